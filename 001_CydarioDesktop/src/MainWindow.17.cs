@@ -1,0 +1,289 @@
+/*
+ * Loads a channel's pinned messages, opens and unpins them, keeps attachment previews tied to the
+ * modal and session that opened them, and renders choices for cloud settings and draft conflicts.
+ * Pin loads take a generation ticket, so only the newest request updates pins, status and the
+ * refresh button. The preview scopes share one IsCurrent test built from cancellation, the owner's
+ * current modal or close action, session, view access and reveal state; work that finishes after
+ * that test fails is discarded. Conflict choices are rebuilt as a whole, and each button carries
+ * the render version it was created under.
+ */
+using Cydario.Core;
+using HtmlAgilityPack;
+using Microsoft.Web.WebView2.Wpf;
+using Microsoft.Win32;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using XamlAnimatedGif;
+using Clipboard = System.Windows.Clipboard;
+using Path = System.IO.Path;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow : Window
+{
+    private sealed partial class mz
+    {
+        internal async Task LoadPinsAsync()
+        {
+                if(!enz()){return;}
+                // A newer load bumps loadGeneration. If load 1 is still waiting when refresh takes
+                // ticket 2, load 1 returns without touching pins or status, and its finally skips
+                // the reset so that load 2 owns busy.
+                int ticket=++loadGeneration;
+                // The read begins before the query, so Reconcile gets the revision from before the
+                // response. The outer finally disposes it on every path, including the early
+                // returns.
+                var read = enw._messageChanges.BeginRead();
+                // A supplied query delegate replaces the default messages.getPinned call.
+                try{busy=true;refresh.IsEnabled=false;status.Text=Localization.T("正在查找…");try{var raw=query is null?await connection.QueryAsync("messages.getPinned",new{channelId=channel}):await query();
+                    if(!enz()||ticket!=loadGeneration){return;}
+                    // A response that is not an array is thrown and caught below, so it becomes
+                    // status text and the previous pins stay.
+                    if(raw is not JsonArray items){throw new InvalidOperationException(Localization.T("未能读取置顶消息列表，请点击刷新重新加载。"));}
+                    // Each object is deep-cloned before it is edited, so the response nodes are
+                    // left as they were. An entry with no "pinned" value is marked pinned. The
+                    // Select is lazy and runs when Reconcile enumerates it.
+                    var arrivals=items.OfType<JsonObject>().Select(_ => { var message=_.DeepClone();if(message["pinned"]is null){message["pinned"]=true;} return message; });
+                    // Keys are the ids, with 0 when an id is missing. A duplicate key makes
+                    // ToDictionary throw, which the catch shows as an error while the old pins
+                    // stay.
+                    pins=enw._messageChanges.Reconcile(channel,read.Revision,arrivals).Where(eoa).ToDictionary(_=>Json.Int(_["id"],0));denied=false;status.Text="";}
+                catch(Exception exception){if(!enz()||ticket!=loadGeneration){return;}if(exception is RpcException{Code:"FORBIDDEN"or"UNAUTHORIZED"or"NOT_FOUND"}){denied=true;pins.Clear();}status.Text=UserError.Format(exception);}
+                finally{if(enz()&&ticket==loadGeneration){busy=false;refresh.IsEnabled=true;eod();}}
+                }finally{read?.Dispose();}
+        }
+        internal async void Refresh_Click(object sender,RoutedEventArgs _)=>await LoadPinsAsync();
+        internal async Task OpenPinAsync(int messageId,int targetChannel=0)
+        {
+                // Only ids from the last successful load can be opened, and none after an access
+                // error.
+                if(denied||!enz()||!pins.ContainsKey(messageId))
+                {
+                    return;
+                }
+                // The navigate delegate takes precedence. targetChannel is passed on unchanged, 0
+                // included.
+                if(navigate is not null)
+                {
+                    await navigate(targetChannel,messageId);
+                    return;
+                }
+                await enw.JumpToMessageAsync(targetChannel,messageId);
+        }
+        internal async Task UnpinAsync(int messageId)
+        {
+                // Add returns false for an id that is already pending, so a double click sends one
+                // request.
+                if(!eob()||!pins.ContainsKey(messageId)||!pendingUnpins.Add(messageId)){return;}
+                // The list is reloaded from the server instead of deleting the entry locally.
+                try{await enw.MutateMessageActionAsync("messages.togglePin",new JsonObject{["messageId"]=messageId,["pinned"]=false});if(!enz()){return;}await LoadPinsAsync();
+                }
+                catch{if(enz())
+                {
+                    enw.Notice(Localization.T("未能更新置顶状态，请检查连接后重试。"),NoticeKind.Error);
+                }
+                }
+                finally
+                {
+                    pendingUnpins.Remove(messageId);
+                    // If the reload dropped the pin, LoadPinsAsync already called eod; it is
+                    // called again here only when the id is still listed, for example after a
+                    // failed request.
+                    if(enz()&&pins.ContainsKey(messageId))
+                    {
+                        eod();
+                    }
+                }
+        }
+    }
+    private sealed class AttachmentPreviewScope
+    {
+        public MainWindow owner;
+        public AttachmentItem attachment;
+        public CancellationToken token;
+        public Border host;
+        public SurfaceContext context;
+        public int sourceChannel;
+        public DispatcherTimer watcher;
+        public CancellationTokenSource cancellation;
+        public bool loading;
+        public Button retry;
+        public TextBlock status;
+        public StackPanel panel;
+        public bool audio;
+        public Func<Task>previewCallback;
+        internal Task PreviewAsync(){return owner.PreviewAttachmentAsync(attachment);}
+        /// <summary>
+        /// A null RevealCurrent counts as current, because null != false.
+        /// </summary>
+        internal bool IsCurrent()=>!token.IsCancellationRequested&&host==owner._modalHost&&context.SameSession(owner)&&owner.CanViewAttachmentSource(attachment,sourceChannel)&&attachment.RevealCurrent?.Invoke()!=false;
+        /// <summary>
+        /// Closes only while this host is still the modal, so a modal opened later is not closed.
+        /// </summary>
+        internal void Watcher_Tick(object sender,EventArgs args){if(!IsCurrent()&&host==owner._modalHost){owner.CloseModal();}}
+        /// <summary>
+        /// Call once: a second call would Cancel a disposed source and throw
+        /// ObjectDisposedException.
+        /// </summary>
+        internal void Release()
+        {
+                owner._attachmentPreviewChannel=0;
+                owner._attachmentPreview=null;watcher.Stop();cancellation.Cancel();cancellation.Dispose();
+        }
+        internal async Task LoadPlayerAsync()
+        {
+                // loading stops a retry click from starting a second load while one is running.
+                if(!IsCurrent()||loading){return;}
+                loading=true;
+                retry.Visibility=Visibility.Collapsed;status.Text=Localization.T("正在准备播放…");
+                try
+                {
+                    var path=await owner.CacheAttachmentAsync(attachment,token,false);
+                    if(!IsCurrent())
+                    {
+                        // A path cached after the preview went stale is released instead of shown.
+                        ReleasePrivatePreview(path);
+                        return;
+                    }
+                    // The player gets RefreshCacheAsync, which repeats the cache call with true as
+                    // its third argument.
+                    status.Visibility=Visibility.Collapsed;owner.AddPreviewPlayer(panel,path,audio,RefreshCacheAsync);
+                }
+                catch (OperationCanceledException) when (token.IsCancellationRequested || !IsCurrent()){}
+                catch(Exception exception)
+                {
+                    if(!IsCurrent())
+                    {
+                        return;
+                    }
+                    status.Text=UserError.Format(exception);retry.Visibility=Visibility.Visible;
+                }
+                finally{loading=false;}
+        }
+        internal Task<string> RefreshCacheAsync()=>owner.CacheAttachmentAsync(attachment,token,true);
+    }
+    private sealed class PreviewOpenScope
+    {
+        public Action close;
+        public AttachmentPreviewScope preview;
+        internal async void Open_Click(object sender,RoutedEventArgs args)
+        {
+                // A click from a media view that has since been replaced does nothing.
+                if(preview.owner._closeMedia!=close){return;}
+                // ??= stores the default callback, so later clicks reuse the same delegate.
+                preview.attachment.Reveal();close();await preview.owner.Safe(Localization.T("预览附件"),preview.previewCallback??=preview.PreviewAsync);
+        }
+    }
+    private sealed partial class ImagePreviewScope
+    {
+        public CancellationTokenSource imageCancellation;
+        public CancellationToken imageToken;
+        public Action close;
+        public SurfaceContext imageContext;
+        public bool imageLoading;
+        public StackPanel recovery;
+        public System.Windows.Controls.Image image;
+        public AttachmentPreviewScope preview;
+        internal void Release(){imageCancellation.Cancel();imageCancellation.Dispose();}
+        /// <summary>
+        /// The channel comes from attachment.SourceChannelId, not from a stored copy, unlike the
+        /// scope above.
+        /// </summary>
+        internal bool IsCurrent()=>!imageToken.IsCancellationRequested&&preview.owner._closeMedia==close&&imageContext.SameSession(preview.owner)&&preview.owner.CanViewAttachmentSource(preview.attachment,preview.attachment.SourceChannelId)&&preview.attachment.RevealCurrent?.Invoke()!=false;
+        internal Task RenewAsync()=>epk(true);
+    }
+    private sealed class PreviewAccessScope
+    {
+        public MainWindow owner;
+        public CancellationToken cancellation;
+        public AttachmentItem attachment;
+        public SurfaceContext previewContext;
+        /// <summary>
+        /// Same tests as the preview scopes, but there is no modal check, so it stays current
+        /// across modal changes.
+        /// </summary>
+        internal bool IsCurrent()=>previewContext.SameSession(owner)&&!cancellation.IsCancellationRequested&&owner.CanViewAttachmentSource(attachment,attachment.SourceChannelId)&&attachment.RevealCurrent?.Invoke()!=false;
+    }
+    private sealed partial class nj
+    {
+        public SurfaceContext context;
+        public MainWindow owner;
+        public long account;
+        public string server;
+        public int form;
+        public Panel panel;
+        public bool retired;
+        public ServerConnection connection;
+        public int choiceVersion;
+        public StackPanel choices;
+        public List<Button> controls;
+        public object actionOwner;
+        public CloudSettingsApi api;
+        internal bool IsCurrent()
+        {
+                // retired is sticky: after one failed check the result stays false, even if the
+                // settings form later matches again.
+                if(!context.SameSession(owner)||account!=owner._cloudAccountGeneration||server!=owner._settings.Server||form!=owner._settingsFormGeneration||owner.SettingsOverlay.Visibility!=Visibility.Visible||!owner.SettingsBody.IsAncestorOf(panel)){retired=true;}return!retired;
+        }
+        internal Task<JsonNode?>QueryUserDataAsync()=>connection.QueryAsync("userData.get");
+        internal Task FlushAsync()=>owner.FlushCloudChangesAsync(connection);
+        internal Task AppendInboxAsync(Panel target)=>owner.AppendInboxPageAsync(target,connection,form);
+        internal void RenderChoices()
+        {
+                // Bumping the version before rebuilding makes buttons from the last render carry
+                // an older number.
+                ++choiceVersion;
+                choices.Children.Clear();controls.Clear();UiKit.Label(choices,owner._cloudStatus.Length>0?owner._cloudStatus:Localization.T("账号同步已启用。语言更改下次启动生效。"));
+                foreach (var key in owner._cloudPreferenceConflicts.ToArray())
+                {
+                    // The local value is captured as JSON text, or "null" when there is none, at
+                    // render time rather than at click time.
+                    var local=owner.CurrentCloudPreferences().GetValueOrDefault(key)?.ToJsonString()??"null";
+                    // A key with no entry in this switch gets the generic label.
+                    var label=key switch{"language"=>Localization.T("语言"),"translationLanguage"=>Localization.T("翻译语言"),"theme"=>Localization.T("外观与聊天"),"notifications"=>Localization.T("通知"),"soundEffects"=>Localization.T("提示音"),"notificationMutes"=>Localization.T("静音"),_=>Localization.T("其他设置")};
+                    UiKit.Label(choices,Localization.T("设置冲突：")+label);
+                    // Re-renders only when resolution reports success and the form is still
+                    // current.
+                    AddChoice("保留本地设置",async()=>{if(await owner.ResolveCloudPreferenceLocallyAsync(key,local,actionOwner)&&IsCurrent())RenderChoices();});
+                    AddChoice("使用云端设置",async()=>{if(await owner.RevertCloudPreferenceAsync(key,actionOwner)&&IsCurrent())RenderChoices();});
+                }
+                // Lists only drafts whose local value differs from the server's; a key the server
+                // lacks is compared against null.
+                foreach (var pair in owner._cloudPending.ToArray().Where(_=>!JsonNode.DeepEquals(_.Value,owner._cloudServerPending.GetValueOrDefault(_.Key))))
+                {
+                    var selected=pair.Value;var channel=Json.Int(selected["channelId"],0);var parent=Json.Int(selected["parentMessageId"],0);
+                    var channelNode=owner._allChannels.FirstOrDefault(_=>AppState.ChannelId(_)==channel);var channelName=channelNode is null?null:Json.Str(channelNode["name"],"");
+                        // Example: channel 12 missing from _allChannels with parent 40 gives the
+                        // channel label, " #12 · ", the thread label and " #40".
+                        var name=string.IsNullOrEmpty(channelName)?Localization.T("频道")+" #"+channel:channelName;if(parent>0)name+=" · "+Localization.T("讨论串")+" #"+parent;
+                        UiKit.Label(choices,Localization.T("未同步草稿：")+name);choices.Children.Add(UiKit.Text(MessageMarkup.ToMarkdown(Json.Str(selected["content"],"")),12,"#F2F3F5",false));
+                    // The && chain stops early: with no connection it skips the flush; a failed
+                    // acceptance skips both the flush and the re-render.
+                    AddChoice("保留本地版本并同步",async()=>{if(await owner.AcceptLocalCloudDraftSelectionAsync(pair.Key,selected,actionOwner)&&(connection is null||await owner.FlushCloudChangesAsync(connection))&&IsCurrent())RenderChoices();});
+                    // The local selection is discarded before the server draft is applied.
+                    AddChoice("使用云端版本",async()=>{owner.DiscardLocalCloudDraftSelection(pair.Key);if(owner.ApplyCloudDraft(pair.Key,owner._cloudServerPending[pair.Key],true)&&IsCurrent())RenderChoices();});
+                }
+        }
+        internal Button AddChoice(string label,Func<Task> action)
+        {
+                // The version is captured now, so RunCloudDecision gets the render that created
+                // the button even if RenderChoices has run since.
+                var version=choiceVersion;var button=UiKit.Button(choices,Localization.T(label),()=>owner.RunCloudDecision(controls,choices,version,actionOwner,action,RenderChoices));controls.Add(button);return button;
+        }
+    }
+}

@@ -1,0 +1,1561 @@
+/*
+ * Opens shared channel, message and event links, manages the scheduled-events drawer, detail,
+ * confirmation and interested-member surfaces, asks for a server access password, and handles
+ * session takeover and remembered-login resumption. Almost every async path snapshots `_server`,
+ * `_token`, `_ownId`, `_communityId` and a generation counter before awaiting, then compares them
+ * afterwards and drops the result when any has moved. The open events surface installs
+ * `_invalidateScheduledEvents` and `_reloadScheduledEvents`, and the `communityEvents.onChange`
+ * subscription calls them, so only the most recently opened surface reacts to server changes. Link
+ * openers finish by completing the durable link or reporting an abandoned story outcome, whichever
+ * way they fail.
+ */
+using Cydario.Core;
+using Cydario.Control.Windows;
+using System;
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
+using System.Web;
+using static Cydario.Core.Json;
+using static Cydario.Core.Localization;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+
+    /// <summary>
+    /// Syncs the community structure for a link being opened. A missing connection throws
+    /// TimeoutException before any request. If the caller's `current` check fails after the query,
+    /// the answer is dropped without being applied. If either revision moved during the query, or
+    /// the payload lacks the channels, communities, categories or channelPermissions collections,
+    /// it throws TimeoutException, so callers handle a stale answer the same way as a lost one.
+    /// </summary>
+    private async Task RefreshLinkedChannelStructureAsync(Func<bool> current)
+    {
+        // Both revisions are read before the await, so a permission or access change that lands
+        // while the query is in flight makes the answer count as stale.
+        var access = _messageChannelAccessRevision;
+        var permissions = _messageChannelPermissionRevision;
+        var structure = await (_server?.QueryAsync("communities.sync")
+            ?? throw new TimeoutException());
+        if (!current()) return;
+        if (access != _messageChannelAccessRevision || permissions != _messageChannelPermissionRevision
+            || structure?["channels"] is not JsonArray || structure["communities"] is not JsonArray
+            || structure["categories"] is not JsonArray
+            || structure["channelPermissions"] is not JsonObject)
+            throw new TimeoutException();
+        ApplyMemberLinkStructure(structure);
+        // The channel list is reloaded only while the caller is still current and a community is
+        // selected (`_communityId > 0`); the structure itself has already been applied either way.
+        if (current() && _communityId > 0) LoadCommunityChannels(false);
+    }
+
+    /// <summary>
+    /// Shows a modal that checks whether a linked channel or thread is reachable and offers a
+    /// retry. The channel, load generation and social-navigation generation are captured at open,
+    /// and the modal closes itself as soon as any of them or the caller's `stillCurrent` changes.
+    /// On success it navigates or selects the thread entry; otherwise it leaves an explanatory
+    /// status under an enabled retry button.
+    /// </summary>
+    private async Task OpenRecoverableMessageLinkAsync(int channelId, int? messageId,
+        Func<bool>? stillCurrent = null)
+    {
+        if (stillCurrent?.Invoke() == false) return;
+        var panel = OpenModal(T(messageId is not null ? "打开消息链接" : "打开频道链接"), 460, true);
+        var scope = CaptureSurfaceContext();
+        var channelAtOpen = _channelId;
+        var loadAtOpen = _loadGeneration;
+        var navigationAtOpen = _socialNavigationGeneration;
+        var server = _settings.Server;
+        var busy = false;
+        // Each attempt rebuilds the panel from scratch. The retry button calls this same function
+        // again. The catch below replaces the status text through `panel.Children[2]`, so the
+        // order in which the heading, button and text are added must stay in step with that index.
+        async Task ProposeAsync()
+        {
+            panel.Children.Clear();
+            UiKit.Heading(panel, T("打开频道链接"), T("正在查询这个频道或子区是否可访问。"));
+            var button = UiKit.Button(panel, T("重试"), ProposeAsync, false);
+            // The retry button stays disabled while a query runs and is re-enabled only in the
+            // catch, so a success never leaves a retry button behind and attempts cannot overlap.
+            button.IsEnabled = false;
+            panel.Children.Add(UiKit.Text("", 13, "#DBDEE1", false));
+            try
+            {
+                if (stillCurrent?.Invoke() == false || SurfaceContextStale(scope)
+                    || _channelId != channelAtOpen || _loadGeneration != loadAtOpen
+                    || _socialNavigationGeneration != navigationAtOpen)
+                { UiKit.Close(panel); return; }
+                if (_server is null) throw new TimeoutException();
+                var structureRevision = _structureRefreshRevision;
+                // The structure refresh's current-check also requires `_structureRefreshRevision`
+                // to be unchanged, so a newer refresh supersedes this one. A TimeoutException
+                // becomes a user-visible error only while `_invalidatedChannelStructureRevision`
+                // is -1; otherwise it reaches the outer catch and shows the cache-refreshing text.
+                try
+                {
+                    await RefreshLinkedChannelStructureAsync(() =>
+                        stillCurrent?.Invoke() != false && !SurfaceContextStale(scope)
+                        && structureRevision == _structureRefreshRevision
+                        && _channelId == channelAtOpen && _loadGeneration == loadAtOpen
+                        && _socialNavigationGeneration == navigationAtOpen);
+                }
+                catch (TimeoutException error) when (_invalidatedChannelStructureRevision == -1)
+                { throw UserError.Visible(error.Message, error); }
+                // The same staleness tests run again after the await, plus the structure revision,
+                // because navigation or another refresh may have happened while the sync was
+                // pending.
+                if (stillCurrent?.Invoke() == false || SurfaceContextStale(scope)
+                    || _channelId != channelAtOpen || _loadGeneration != loadAtOpen
+                    || _socialNavigationGeneration != navigationAtOpen
+                    || _structureRefreshRevision != structureRevision) { UiKit.Close(panel); return; }
+                // Resolution order: a channel already known to the client is navigated to
+                // directly, then a thread-directory entry is selected. Only when neither matches
+                // does the code decide between "channel cache not loaded yet" (nothing loaded or
+                // the list is empty) and the private-channel explanation.
+                if (ChannelPair(channelId) is not null) { UiKit.Close(panel); NavigateToChannel(channelId); return; }
+                if (SelectThreadDirectoryChannel(channelId)) { UiKit.Close(panel); return; }
+                if (!_messageChannelsLoaded || _messageChannels.Count == 0)
+                    throw visibleException();
+                throw new InvalidOperationException(T("这个非公开频道或子区是私密的;当前公开引荐已确认收到消息可见权限并允许作品链接加入。可重试,或向服务器或频道所属家庭管理员索取该频道固定 ID 的链接引荐(不可使用继承该频道作用域的家庭范围引荐)。"));
+                static InvalidOperationException visibleException() => UserError.Visible(
+                    T("截至打开时频道缓存尚无可关联的已知频道,正在刷新;请稍后重试或在服务器目录查看。"), null, "network");
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                // A caller that is no longer current gets the modal closed instead of an error
+                // message, even when the failure happened mid-query.
+                if (stillCurrent?.Invoke() == false) { UiKit.Close(panel); return; }
+                button.IsEnabled = true;
+                // Timeout maps to the cache-refreshing text; InvalidOperationException and
+                // permission errors are formatted with the public-referral fallback; anything else
+                // gets the generic query-failed text. The two expected categories are drawn in
+                // amber and unexpected failures in red.
+                var msg = error is TimeoutException
+                    ? T("截至打开时频道缓存尚无可关联的已知频道,正在刷新;请稍后重试或在服务器目录查看。")
+                    : error is InvalidOperationException || IsPermissionError(error)
+                    ? UserError.Format(error, T("除服务器权限不足外,这个公开频道或子区在本次能力覆盖范围内可以加入;该限制仅作用于当前公开引荐,不授予后续可见性。"))
+                    : SafeUiError(T("查询频道失败，请重试。"), error);
+                panel.Children[2] = UiKit.Text(msg, 13, (error is TimeoutException or InvalidOperationException
+                        || IsPermissionError(error)) ? "#F0B232" : "#F04747", false);
+            }
+        }
+        // Only the first attempt is started here; any later attempt comes from the retry button
+        // created inside ProposeAsync.
+        await ProposeAsync();
+    }
+
+    /// <summary>
+    /// Routes a web link either to the event flow or to the message/channel flow. A URL that
+    /// `WebLinks.Parse` rejects with InvalidOperationException is ignored without any feedback.
+    /// Every failure path ends by completing the durable link or reporting an abandoned outcome, so
+    /// the link is not left pending.
+    /// </summary>
+    private async Task OpenEventMessageUrlAsync(Uri uri, EventApi? supplied = null,
+        Func<bool>? externalCurrent = null)
+    {
+        string rawPath;
+        Dictionary<string, string> query;
+        try { (rawPath, query) = WebLinks.Parse(uri); }
+        catch (InvalidOperationException) { return; }
+        var server = _settings.Server;
+        var token = _token;
+        // Used whenever the event can no longer be opened in this session. It completes the
+        // durable link with the event-ended message and the `true` flag.
+        void NotCurrent() => CompleteDurableLink(uri, Cydario.Core.Localization.T("这个活动都结束了，再找找其他活动吧！"), true);
+        if (MainWindow.WebLinkSpec.Parse(rawPath) is { IsEvent: true } eventLink)
+        {
+            // Event links need a live connection and a token; without both the link is completed
+            // as ended instead of trying to log in.
+            if (_server is not { } activeServer || _token is null)
+            {
+                NotCurrent();
+                return;
+            }
+            var panel = OpenModal(T("打开活动"), 460, true);
+            var scope = CaptureSurfaceContext();
+            var close = CaptureSurfaceCloser();
+            var direct = _socialNavigationGeneration;
+            var connection = activeServer;
+            UiKit.Heading(panel, T("打开活动"), T("正在连接服务器并加载活动。"));
+            // `current` combines the surface context with `EventOpenCurrent`, which is given the
+            // server, connection, token and operation captured here, so any later switch of those
+            // invalidates the open.
+            var current = ActiveEventCurrent(scope, () => ValueTask.FromResult(this.EventOpenCurrent(uri, server, connection, token, eventLink.Operation, externalCurrent)));
+            // Refreshes the session, validates the route, then either performs the link's
+            // operation or shows the event detail and scrolls to the linked reply. A
+            // navigation-generation change or a failed session refresh closes the surface and
+            // completes the link as ended.
+            async Task OpenAsync()
+            {
+                if (externalCurrent?.Invoke() == false) return;
+                if (_socialNavigationGeneration != direct || !await RefreshSessionAsync())
+                { close(true); NotCurrent(); return; }
+                // A non-null `ResolvedRouteOutcome` means validation already decided how the link
+                // ends, for example that the target is gone. The surface closes and that outcome
+                // completes the durable link.
+                var missing = ResolvedRouteOutcome(await NativeStoryActivity.ValidateAfterOutcome(
+                    this, connection, activeServer == connection && current.Invoke(),
+                    NativeCommittedRouter.FenceEpoch(), eventLink.ScopeCommunityId));
+                if (missing is not null)
+                {
+                    close(true);
+                    await DurableLinkCompleteAsync(uri, missing.Item1, missing.Item2);
+                    return;
+                }
+                // Links that carry an operation run the mutation at once and show the confirmation
+                // surface for the returned item. An exception is swallowed only when the open is
+                // no longer current; while still current it propagates to the connect-path catches
+                // below.
+                if (eventLink.Operation is not null)
+                {
+                    try
+                    {
+                        var item = await ExecuteEventMutationAsync(eventLink.Operation, eventLink.ScopeCommunityId!.Value, eventLink.Id, null, current: current);
+                        if (!current()) return;
+                        close(true);
+                        ShowEventConfirmation(item, eventLink.Operation, ScheduledApi());
+                    }
+                    catch when (!current())
+                    {
+                        close(true);
+                        CompleteDurableLink(uri, T("这个活动都结束了，再找找其他活动吧！"), true);
+                    }
+                    return;
+                }
+                // Marking the event read is fire-and-forget, so a failure there never blocks
+                // opening the detail.
+                _ = MarkReadAsync("event", eventLink.Id, token, false, server, scopeCommunityId: eventLink.ScopeCommunityId);
+                await ShowEventDetailAsync(eventLink.Id, ScheduledApi(), notification: eventLink.Notification, scopeCommunity: eventLink.ScopeCommunityId);
+                var detailScope = CaptureSurfaceContext();
+                // The base padding comes from the first child of the DockPanel that hosts the
+                // modal; it is null when the host has no DockPanel parent, and the reply is then
+                // treated as missing.
+                Thickness? basePadding = _modalHost is { Parent: DockPanel parent }
+                    ? ((ContentControl)parent.Children[0]).Padding
+                    : null;
+                var beforeScroll = _eventDetailViewport?.Subtree[eventLink.ReplyId!.Value];
+                // The offset is the reply's top minus the base top padding. For example, a reply
+                // at 340 under 20 padding gives 320.
+                var offset = beforeScroll is { } start ? start.Top - basePadding!.Value.Top : 0;
+                // The reply counts as missing if it is not in the viewport, there is no padding,
+                // the offset is negative, or the offset exceeds the scrollable height. For
+                // example, offset 320 with ScrollableHeight 200 is reported as missing, with two
+                // outcome reports, and no scroll happens.
+                if (beforeScroll is null || basePadding is null || offset < 0 || offset > Math.Max(0, _eventDetailViewport!.ScrollableHeight))
+                {
+                    Notice(T("该讨论已被删除, 无法定位"));
+                    NativeStoryActivity.ReportOutcome(this, detailScope(), eventLink.Id, 6,
+                        "delete", _token, new DeviceStoryOutcome(
+                            ScopeCommunityId: eventLink.ScopeCommunityId, ResourceId: eventLink.ReplyId.Value,
+                            ResourceRunEpoch: 1, ReplyId: eventLink.ReplyId.Value));
+                    NativeStoryActivity.ReportOutcome(this, detailScope(), eventLink.ReplyId.Value, 15,
+                        "discussion.missing", _token, new DeviceStoryOutcome(
+                            ScopeCommunityId: eventLink.ScopeCommunityId));
+                    return;
+                }
+                // The field is cleared before the old clear action is invoked, so that action
+                // cannot reach itself again through `_eventDetailPulseClear`.
+                var previousPulse = _eventDetailPulseClear;
+                _eventDetailPulseClear = null;
+                previousPulse?.Invoke();
+                ScrollTimeline(_eventDetailScroll!, MouseWheelSnapshot.Absolute(offset), default);
+                // An offset under 1 means the reply is already at the top, and the padding shift
+                // is skipped.
+                var left = offset < 1;
+                // Top padding is reduced by the offset so the reply sits at the top even near the
+                // end of the content. For example, padding 20 and offset 320 give a top of -300.
+                if (!left && _modalHost!.Parent is DockPanel p)
+                    ((ContentControl)p.Children[0]).Padding =
+                        new Thickness(basePadding.Value.Left, basePadding.Value.Top - offset,
+                        basePadding.Value.Right, basePadding.Value.Bottom);
+                // The clear action marks the highlight as left. It queues a padding restore on the
+                // dispatcher only when `detailScope()` reports false.
+                _eventDetailPulseClear = () => { left = true; if (!detailScope()) _modalHost?.Dispatcher.BeginInvoke(() =>
+                    { if (_modalHost!.Parent is DockPanel dock) ((ContentControl)dock.Children[0]).Padding = basePadding.Value; }); };
+                // One-shot 1.5-second timer. On its tick it stops and, if the highlight has not
+                // been left yet, calls whatever `_eventDetailPulseClear` holds at that moment.
+                var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+                timer.Tick += (_, _) => { timer.Stop(); if (!left) { left = true; _eventDetailPulseClear(); } };
+                timer.Start(); left = false;
+            }
+            // A supplied EventApi means the caller is already connected, so only OpenAsync runs.
+            // Otherwise the session connection comes first, then the open, then the verified story
+            // boundary, which uses the membership generation of the new connection.
+            if (supplied is not null) await OpenAsync();
+            else
+            {
+                try
+                {
+                    var connected = await ConnectServerInSessionAsync(server, token);
+                    await OpenAsync();
+                    await VerifiedStoryStartBoundary.Apply(this, () => Task.CompletedTask,
+                        this, connected.Item1, MobileStoryOpenKind.Event, _ => connected.Item2,
+                        reportOutcome: false, MobileStoryOpenKind.Event, connected.Item1.Rpc.MembershipGeneration > 0,
+                        current, close, true);
+                }
+                catch (MainWindow.ServerAccessCanceledException generation)
+                {
+                    // A superseded server-access prompt is reported separately and recorded as
+                    // abandoned, with no notice shown, because a newer attempt owns the screen.
+                    ReportSuppressedServerAccessPrompt(generation);
+                    NativeStory.ReportOutcome(this, NonPersistentReporter(server), null,
+                        MobileStoryOpenKind.Event.Code(), eventLink.Id, null, _token,
+                        new DeviceStoryOutcome(ScopeCommunityId: eventLink.ScopeCommunityId, AttemptState: "abandoned"));
+                    return;
+                }
+                catch (Exception error) when (!current())
+                {
+                    // Failures after the open stopped being current are recorded as abandoned
+                    // without any UI.
+                    NativeStory.ReportOutcome(this, NonPersistentReporter(server), null,
+                        MobileStoryOpenKind.Event.Code(), eventLink.Id, null, _token,
+                        new DeviceStoryOutcome(ScopeCommunityId: eventLink.ScopeCommunityId, AttemptState: "abandoned"));
+                    return;
+                }
+                catch (Exception error)
+                {
+                    // Other failures close the surface and record abandonment. A prepared route
+                    // outcome completes the link if one exists; otherwise an actionable notice
+                    // offers to retry the whole URL or to report a resume failure. The report
+                    // delegate answers true when the report call returns and false when it throws.
+                    close(true);
+                    NativeStory.ReportOutcome(this, NonPersistentReporter(server), null,
+                        MobileStoryOpenKind.Event.Code(), eventLink.Id, null, _token,
+                        new DeviceStoryOutcome(ScopeCommunityId: eventLink.ScopeCommunityId, AttemptState: "abandoned"));
+                    var outcome = ResolvedRouteOutcome(
+                        NativeStoryActivity.PrepareOutcome(NonPersistentReporter(server), false));
+                    if (outcome is not null)
+                    {
+                        await DurableLinkCompleteAsync(uri, outcome.Item1, outcome.Item2);
+                        return;
+                    }
+                    panel.Children.Add(ActionableNotice(panel, InviteUnavailableText(error, true),
+                        () => OpenEventMessageUrlAsync(uri), async () =>
+                        {
+                            try
+                            {
+                                await Cydario.Core.ServerConnection.ReportResumeFailureAsync(
+                                    server, token, T("服务器无法确认这条链接是否有效，请稍后再试。"));
+                                return true;
+                            }
+                            catch { return false; }
+                        }));
+                    return;
+                }
+            }
+            return;
+        }
+        // Non-event paths must parse as a message link; anything else is ignored.
+        if (WebLinkMessage.TryParse(rawPath, query) is not { } link)
+        {
+            return;
+        }
+        try
+        {
+            // The resolvers are tried first. The channel resolver runs only when the message
+            // resolver did not resolve the link, and either success completes the durable link
+            // immediately.
+            if (await ChatMarkdown.ResolveMessageLink(this, uri, token, server, externalCurrent))
+            {
+                CompleteDurableLink(uri);
+                return;
+            }
+            if (!link.Resolved && await ChatMarkdown.ResolveChannelLink(this, uri, token, server, externalCurrent))
+            {
+                CompleteDurableLink(uri);
+                return;
+            }
+            // `current` is built before the session refresh and rebuilt afterwards, because the
+            // refresh may replace `_server` or `_token`, and the check must track the session that
+            // is actually live.
+            var current = EventOpenCurrent(uri, server,
+                _server is not null && _token is not null, _server, _token, null, externalCurrent);
+            if (!current() || !await RefreshSessionAsync())
+            {
+                NotCurrent();
+                return;
+            }
+            current = EventOpenCurrent(uri, server, _server is not null && _token is not null,
+                _server, _token, null, externalCurrent);
+            // A link without a channel id is resolved by scope. It is rebuilt with the fresh
+            // `current` check, so the scoped resolution aborts if the session changes.
+            if (link.ChannelId is not { } scopedChannelId)
+            {
+                link = new(link.MessageId, link.Channels, current);
+                await ChatMarkdown.ResolveScopedMessageOutcome(AppendLauncherStoryArrival(uri), token, server, current, link, CompleteDurableLink);
+                return;
+            }
+            // The remembered scope outcome counts as confirmed only when the link is both
+            // confirmed and targets a message.
+            var scopeOutcome = ResolvedRouteOutcome(NativeStoryActivity.RememberScopedChannelOutcome(
+                _server!, scopedChannelId, link.Confirmed && link.MessageId is not null,
+                NativeCommittedRouter.FenceEpoch()));
+            if (scopeOutcome is not null)
+            {
+                await DurableLinkCompleteAsync(uri, scopeOutcome.Item1, scopeOutcome.Item2);
+                return;
+            }
+            if (link.MessageId is not { } messageId)
+            {
+                // `Single` needs exactly one channel entry with the scoped id; zero or several
+                // make it throw, and the generic catch below shows the link as unusable.
+                var scheduledCommunity = link.Channels!.Single(channel => channel.Id == scopedChannelId).CommunityId;
+                _ = MarkReadAsync("resource", scopedChannelId, token, false, server, scopeCommunityId: scheduledCommunity);
+                await OpenChannelFromLinkAsync(scopedChannelId, scheduledCommunity, confirmed: link.Confirmed);
+                await VerifiedStoryStartBoundary.Apply(this, () => Task.CompletedTask, this,
+                    _server ?? throw new TimeoutException(), MobileStoryOpenKind.Channel,
+                    link.Channels, current: current, close: () => UiKit.CloseAll(OverlayHost),
+                    reportOutcome: false, MobileStoryOpenKind.Channel, true);
+                return;
+            }
+            // Message links open the message first; the story boundary then checks that the
+            // confirmed message context is still current, using the link's context token.
+            await OpenMessageLinkAsync(messageId, scopedChannelId, confirmed: link.Confirmed);
+            await VerifiedStoryStartBoundary.Apply(this, () => Task.CompletedTask, this,
+                _server ?? throw new TimeoutException(), NativeMessageOpenTarget.ReportKind(false),
+                link.Channels, messageId, current, close: () => UiKit.CloseAll(OverlayHost),
+                reportOutcome: false, NativeMessageOpenTarget.ReportKind(true),
+                ConfirmedMessageContextCurrent(link.Channels, messageId, _server, "release", link.ContextToken));
+        }
+        catch (MainWindow.ServerAccessCanceledException generation)
+        {
+            ReportSuppressedServerAccessPrompt(generation);
+            // In all three catches the reported kind is the channel code when there is no message
+            // id, and the reported id falls back from message to channel to 0.
+            NativeStory.ReportOutcome(this, NonPersistentReporter(server), null,
+                link.MessageId is null
+                    ? MobileStoryOpenKind.Channel.Code()
+                    : NativeMessageOpenTarget.ReportKind(false),
+                link.MessageId ?? link.ChannelId ?? 0, null, _token,
+                new DeviceStoryOutcome(ScopeCommunityId: link.ScopeCommunityId, AttemptState: "abandoned"));
+        }
+        catch (Exception error) when (externalCurrent?.Invoke() == false)
+        {
+            NativeStory.ReportOutcome(this, NonPersistentReporter(server), null,
+                link.MessageId is null
+                    ? MobileStoryOpenKind.Channel.Code()
+                    : NativeMessageOpenTarget.ReportKind(false),
+                link.MessageId ?? link.ChannelId ?? 0, null, _token,
+                new DeviceStoryOutcome(ScopeCommunityId: link.ScopeCommunityId, AttemptState: "abandoned"));
+        }
+        catch (Exception error)
+        {
+            // Generic failures prefer a prepared route outcome; only when none exists is a notice
+            // shown and abandonment recorded.
+            var outcome = ResolvedRouteOutcome(
+                NativeStoryActivity.PrepareOutcome(NonPersistentReporter(server), true));
+            if (outcome is not null)
+            {
+                await DurableLinkCompleteAsync(uri, outcome.Item1, outcome.Item2);
+                return;
+            }
+            Notice(UserError.Format(error,
+                Cydario.Core.Localization.T("链接无效，服务器或频道不可用，或你暂不能访问。")));
+            NativeStory.ReportOutcome(this, NonPersistentReporter(server), null,
+                link.MessageId is null
+                    ? MobileStoryOpenKind.Channel.Code()
+                    : NativeMessageOpenTarget.ReportKind(false),
+                link.MessageId ?? link.ChannelId ?? 0, null, _token,
+                new DeviceStoryOutcome(ScopeCommunityId: link.ScopeCommunityId, AttemptState: "abandoned"));
+        }
+    }
+    private static string EventError(Exception error) => UserError.Format(error);
+
+    private static Button EventButton(Panel panel, string text, Func<Task> action,
+        bool primary = false) => UiKit.Button(panel, text, action, primary);
+
+    /// <summary>
+    /// Query and mutate both go through CommunityEventRoute and differ only in its last flag.
+    /// </summary>
+    private EventApi ScheduledApi() => new(
+        (route, input) => CommunityEventRoute(route, input, false),
+        (route, input) => CommunityEventRoute(route, input, true));
+
+    /// <summary>
+    /// Callers throughout rely on this InvalidOperationException: their InvalidOperationException
+    /// catches turn it into the "not supported" status text.
+    /// </summary>
+    private void RequireEvents()
+    {
+        if (!SupportsServerFeature("scheduledEvents"))
+            throw new InvalidOperationException(T("当前服务器尚不支持计划活动。"));
+    }
+
+    /// <summary>
+    /// Every state other than active, completed and canceled, including unknown ones, is labelled
+    /// as upcoming.
+    /// </summary>
+    private static string EventState(string state) => state switch
+    {
+        "active" => T("进行中"), "completed" => T("已结束"), "canceled" => T("已取消"),
+        _ => T("即将开始")
+    };
+
+    /// <summary>
+    /// The time zone defaults to UTC when absent. Only ArgumentException from formatting is caught
+    /// and replaced with the time-unavailable text.
+    /// </summary>
+    private static string EventWhen(JsonNode? item)
+    {
+        try
+        {
+            var timeZone = Str(item!["timeZone"], "UTC");
+            var time = ScheduledEventTime.Format(Long(item!["startsAt"]), timeZone);
+            return time + " · " + timeZone;
+        }
+        catch (ArgumentException) { return T("时间信息暂不可用"); }
+    }
+
+    /// <summary>
+    /// The unread count is zeroed when the stored badge belongs to another community or account, so
+    /// a badge never carries over after switching. The menu item is held through a weak reference,
+    /// and the header is updated only while that item is still alive.
+    /// </summary>
+    private void RefreshScheduledEventEntry()
+    {
+        if (_scheduledBadgeCommunity != _communityId || _scheduledBadgeAccount != _ownId)
+            _scheduledEventUnread = 0;
+        if (_scheduledEventMenu?.TryGetTarget(out var item) == true)
+            item.Header = _scheduledEventUnread > 0
+                ? F("计划活动 · {0} 条通知", _scheduledEventUnread)
+                : T("计划活动");
+    }
+    /// <summary>
+    /// Returns null when the server lacks scheduled events or no community is selected. On click
+    /// the item opens the list and then refreshes the badge if its surface context is still
+    /// current; disposal, cancellation and not-supported errors are swallowed, and anything else is
+    /// reported as a runtime error.
+    /// </summary>
+    private MenuItem? CreateScheduledEventMenuItem()
+    {
+        if (!SupportsServerFeature("scheduledEvents") || _communityId <= 0) return null;
+        var scope = CaptureSurfaceContext();
+        var item = new MenuItem();
+        _scheduledEventMenu = new(item);
+        RefreshScheduledEventEntry();
+        item.Click += async (_, _) =>
+        {
+            try
+            {
+                await ShowScheduledEventsAsync();
+                if (scope()) await RefreshScheduledEventBadgeAsync();
+            }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+            catch (OperationCanceledException) { }
+            catch (Exception error) { ReportRuntimeError("scheduled-event-open", error); }
+        };
+        return item;
+    }
+
+    /// <summary>
+    /// Recounts unread event notifications for the badge. A fetch whose unread state is unknown
+    /// throws TimeoutException. A result that arrives after the surface, connection, token, account
+    /// or community changed is dropped. With a supplied EventApi the method only proceeds while an
+    /// invalidation hook is installed.
+    /// </summary>
+    private async Task RefreshScheduledEventBadgeAsync(EventApi? supplied = null)
+    {
+        if (supplied is null && !SupportsServerFeature("scheduledEvents")) return;
+        var invalidated = _invalidateScheduledEvents;
+        if (invalidated is null && supplied is not null) return;
+        var api = supplied ?? ScheduledApi();
+        var scope = CaptureSurfaceContext();
+        var connection = _server;
+        var token = _token;
+        var account = _ownId;
+        var community = _communityId;
+        var (notifications, unreadKnown) = await FetchMergedUnreadAsync("event",
+            () => F("update={0}", _eventReadRevision));
+        if (!unreadKnown) throw new TimeoutException();
+        if (!scope() || !ReferenceEquals(_server, connection) || _token != token
+            || current_account() != account || !community_current()) return;
+        // Only notifications whose resourceId is above `_scheduledEventReadMark` count. For
+        // example, with a mark of 40 and ids 38, 41 and 45, the badge shows 2.
+        _scheduledEventUnread = notifications.OfType<JsonObject>()
+            .Count(item => Int(item["resourceId"]) > _scheduledEventReadMark);
+        _scheduledBadgeCommunity = community;
+        _scheduledBadgeAccount = account;
+        // The generation bump and the stored community and account let RefreshScheduledEventEntry
+        // tell whether the count belongs to the current workspace.
+        _eventBadgeGeneration++;
+        RefreshScheduledEventEntry();
+        if (invalidated is null) _invalidateScheduledEvents = invalidated;
+        // With a supplied API, or a captured community below 1, the community test always passes.
+        bool community_current() => supplied is not null || community < 1 || _communityId == community;
+        long current_account() => supplied is null ? _ownId : 0;
+    }
+
+    /// <summary>
+    /// The change handler ignores events from any connection other than the current one and from
+    /// other communities. It invalidates in-flight loads of the open surface, reloads that surface
+    /// in the background, and reconciles the event notification entry when `action` is 6. Once
+    /// subscribed, it refreshes the badge and reloads the open surface once.
+    /// </summary>
+    private async Task SubscribeScheduledEventsAsync(ServerConnection connection)
+    {
+        if (!SupportsServerFeature("scheduledEvents")) return;
+        await connection.SubscribeAsync("communityEvents.onChange", item =>
+        {
+            if (!ReferenceEquals(connection, _server) || Int(item?["communityId"]) != _communityId)
+                return;
+            _invalidateScheduledEvents?.Invoke();
+            if (_reloadScheduledEvents is not null)
+                _ = RunBackground(_reloadScheduledEvents, T("刷新计划活动"));
+            if (Int(item?["action"]) == 6)
+                _ = ReconcileNotificationEntryAsync(connection, "event");
+        });
+        await RefreshScheduledEventBadgeAsync();
+        if (_reloadScheduledEvents is not null) await _reloadScheduledEvents();
+    }
+
+    /// <summary>
+    /// Opens the events drawer for a community: upcoming, past or notifications views, local
+    /// search, paging and creation. The previous view and query are reused only when no view is
+    /// requested, the same community is shown and the earlier owner is still current. For example,
+    /// reopening after choosing "past" stays on "past", while any other community starts at
+    /// "upcoming".
+    /// </summary>
+    private async Task ShowScheduledEventsAsync(EventApi? supplied = null,
+        string? initialView = null, int? scopeCommunity = null)
+    {
+        RequireEvents();
+        if ((scopeCommunity ?? _communityId) <= 0) return;
+        var connection = _server;
+        var api = supplied ?? ScheduledApi();
+        var token = _token;
+        var account = _ownId;
+        var workspaceCommunity = _communityId;
+        var community = scopeCommunity ?? _communityId;
+        var reuseViewState = initialView is null && _scheduledListCommunity == community
+            && _scheduledListOwnerCurrent?.Invoke() == true;
+        var selectedView = initialView ?? (reuseViewState ? _scheduledListView : "upcoming");
+        var query = reuseViewState ? _scheduledListQuery : "";
+        _scheduledListCommunity = community;
+        _scheduledListView = selectedView;
+        _scheduledListQuery = query;
+        // `generation` is filled in only after OpenDrawer returns, and the owner check reads it
+        // lazily, so the check compares against the drawer opened here.
+        long generation = 0;
+        _scheduledListOwnerCurrent = () => ReferenceEquals(_server, connection)
+            && _token == token && _ownId == account
+            && SupportsServerFeature("scheduledEvents")
+            && workspaceCommunity == _communityId &&
+            generation == _drawerGeneration;
+        _scheduledSurfaceCommunity = community;
+        // Any open modal is closed first so the drawer is the only events surface.
+        CloseModal();
+        var panel = OpenDrawer(T("计划活动"), "scheduled-events");
+        generation = _drawerGeneration;
+        UiKit.Heading(panel, T("一起安排下一次相聚"),
+            T("感兴趣只保存关注，不会自动加入语音。"));
+        var modes = new[] {
+            new ThreadDirectoryFilter("upcoming", T("即将开始与进行中")),
+            new ThreadDirectoryFilter("past", T("历史活动")),
+            new ThreadDirectoryFilter("notifications", T("活动通知"))
+        };
+        var viewBox = UiKit.Select(panel, T("显示"), modes,
+            modes.FirstOrDefault(item => item.Id == selectedView) ?? modes[0]);
+        var search = UiKit.Input(panel, T("搜索已加载活动"), query, 200);
+        var searchStatus = UiKit.Text("", 12, "#F2F3F5", false);
+        var searchableRows = new List<(FrameworkElement Row, string Text)>();
+        EventButton(panel, T("清除搜索"), () =>
+        {
+            search.Clear();
+            ApplyEventSearch();
+            return Task.CompletedTask;
+        });
+        panel.Children.Add(searchStatus);
+        // Filters the loaded rows locally with both sides normalized. An empty needle shows every
+        // row and hides the status. For example, three rows with one match show "1" in the status
+        // and collapse the other two.
+        void ApplyEventSearch()
+        {
+            var needle = Normalize(search.Text);
+            var shown = 0;
+            foreach (var (row, text) in searchableRows)
+            {
+                var match = needle.Length == 0 || Normalize(text).Contains(needle);
+                row.Visibility = match ? Visibility.Visible : Visibility.Collapsed;
+                if (match) shown++;
+            }
+            searchStatus.Text = needle.Length == 0 ? ""
+                : F("匹配 {0} 个已加载活动", shown);
+            searchStatus.Visibility = needle.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+        }
+        // The query is stored on every keystroke so a reopened drawer can restore it.
+        search.TextChanged += (_, _) => { _scheduledListQuery = search.Text; ApplyEventSearch(); };
+        var status = UiKit.Text("", 12, "#F2F3F5", false);
+        panel.Children.Add(status);
+        var rows = new StackPanel(); panel.Children.Add(rows);
+        var actions = new StackPanel(); panel.Children.Add(actions);
+        JsonObject? catalog = null;
+        int? cursor = null;
+        var seen = new HashSet<int>();
+        var version = 0; var loading = false;
+        var unread = 0;
+        var create = EventButton(actions, T("创建计划活动"), () =>
+        {
+            RequireEvents(); EventForm(communityId: community, api: api); return Task.CompletedTask;
+        }, true);
+        create.Visibility = Visibility.Collapsed;
+        var more = null as Button;
+        EventButton(actions, T("刷新活动"), () =>
+        {
+            _scheduledListQuery = search.Text;
+            return Load(true); });
+        more = EventButton(actions, T("加载更多活动"), () => Load(false));
+        more.Visibility = Visibility.Collapsed;
+        // Switching view reopens the whole drawer for the chosen view and the same community;
+        // reselecting the current view does nothing.
+        viewBox.SelectionChanged += async (_, _) =>
+        {
+            var selected = viewBox.SelectedItem is ThreadDirectoryFilter option ? option.Id : "upcoming";
+            if (_scheduledListView == selected) return;
+            _enterScheduledEventsCommunity = null;
+            try { await ShowScheduledEventsAsync(supplied, selected, community); }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+            catch (OperationCanceledException) { }
+            catch (Exception error) { ReportRuntimeError("event-view-reload", error); }
+        };
+        // Loads one page. With refreshOnly the request starts from the beginning but keeps the
+        // existing rows, and ids already in `seen` are skipped, so only new events are appended.
+        // Without it the stored cursor continues paging, and the very first page clears the rows.
+        // Each call bumps `version`, so a later load or an invalidation discards this one's
+        // result.
+        async Task Load(bool refreshOnly)
+        {
+            version++;
+            var loadVersion = version;
+            loading = true;
+            try
+            {
+                var firstLoad = catalog is null;
+                var input = new JsonObject
+                {
+                    ["communityId"] = community, ["limit"] = 25,
+                    ["entryScope"] = "community", ["notificationScope"] = "community"
+                };
+                var entryScopes = new JsonArray(); entryScopes.Add("community");
+                input["entryScopes"] = entryScopes;
+                var notificationScopes = new JsonArray(); notificationScopes.Add("community");
+                input["notificationScopes"] = notificationScopes;
+                // The snapshot returned by the previous page is echoed back so the server can page
+                // within the same listing.
+                if (catalog is not null) input["remoteSnapshot"] = catalog["remoteSnapshot"]?.DeepClone();
+                if (selectedView == "notifications") input["view"] = "notifications";
+                else
+                {
+                    input["state"] = selectedView == "past" ? "past" : "upcoming";
+                    if (selectedView == "upcoming")
+                    {
+                        // For the upcoming view, `now` is the larger of the tick count rounded
+                        // down to a whole second and the bridged server clock divided by 1000. For
+                        // example, 123456 ticks give 123000.
+                        var bridgeNow = Math.Abs(unchecked(_serverEventNowOrigin + Stopwatch.GetTimestamp()));
+                        input["now"] = Math.Max(Environment.TickCount64 / 1000 * 1000, (long)(bridgeNow / 1000));
+                    }
+                }
+                if (!refreshOnly && cursor is int from) input["cursor"] = from;
+                if (selectedView != "notifications") input["search"] = search.Text;
+                var result = await api.Query("communityEvents.list", input);
+                // Results are dropped if the connection, drawer, version, token, account or
+                // workspace changed while the query ran.
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                    version != loadVersion || _drawerGeneration != generation ||
+                    _token != token || _ownId != account || _communityId != workspaceCommunity)
+                    return;
+                // An invalid payload throws TimeoutException; none of the catches below handle it,
+                // so it reaches Load's caller.
+                if (!ScheduledEventPayloadValid(result, selectedView != "notifications",
+                    community, input)) throw new TimeoutException();
+                SyncCommunityCatalog(result!);
+                var first = !refreshOnly && cursor is null;
+                if (first) { rows.Children.Clear(); seen.Clear(); }
+                searchableRows.RemoveAll(row => row.Row.Parent == rows);
+                foreach (var (row, rowId) in ArrayItemsWithRow(result?["items"]))
+                {
+                    // Rows whose id was already seen are skipped, so overlapping pages never show
+                    // an event twice.
+                    if (!seen.Add(Int(row?["id"]))) continue;
+                    var id = Int(row?["id"]); var control = new Border
+                    {
+                        Background = new SolidColorBrush(ParseColor("#1E1F22"))
+                            .Alpha(0.9),
+                        CornerRadius = new CornerRadius(5), Padding = new Thickness(10),
+                        Margin = new Thickness(0, 0, 0, 8)
+                    };
+                    var stack = new StackPanel(); control.Child = stack;
+                    var title = UiKit.Text(Str(row?["title"], T( "计划活动")), 15, "#FFF", false);
+                    title.FontWeight = FontWeights.SemiBold; title.TextWrapping = TextWrapping.Wrap;
+                    stack.Children.Add(title);
+                    stack.Children.Add(UiKit.Text(EventWhen(row), 12, "#808591"));
+                    var location = Str(row?["location"], "").Trim();
+                    if (location.Length > 0) stack.Children.Add(UiKit.Text(location, 12, "#C8CBD1"));
+                    var description = Str(row?["description"], "").Trim();
+                    if (description.Length > 0) stack.Children.Add(UiKit.Text(description, 12, "#DBDEE1"));
+                    // The unread prefix appears only for unread events; the interested count is
+                    // clamped at zero.
+                    var state = UiKit.Text(
+                        (Bool(row?["isUnread"]) ? T("未读活动") + " · " : "")
+                        + EventState(Str(row?["state"])) + " · "
+                        + F("{0} 人感兴趣", Math.Max(0, Int(row?["interestedCount"]))), 12, "#B5BAC1");
+                    state.Margin = new Thickness(0, 4, 0, 0); stack.Children.Add(state);
+                    searchableRows.Add((control, JoinWhitespace(
+                        Str(row?["title"]), Str(row?["description"]),
+                        Str(row?["location"]), EventWhen(row))));
+                    control.Visibility = Cydario.Core.SafeSearch.SearchVisibility(control, search.Text, panel);
+                    // WPF rejects adding an element that already has a parent. In that case the
+                    // search entry for the row is removed and the row is skipped.
+                    try { rows.Children.Add(control); }
+                    catch (InvalidOperationException)
+                    {
+                        searchableRows.RemoveAll(toRemove => toRemove.Row == control);
+                        continue;
+                    }
+                    var duplicateRow = rowId;
+                    rows.Children.Add(new JsonViewportEntry(rowId, result!));
+                    // Clicking a row refetches the event. The detail opens only if the drawer is
+                    // still current and the answer contains an event object; otherwise
+                    // JsonException is thrown inside the background task.
+                    stack.MouseLeftButtonUp += (_, _) => _ = RunBackground(() => {
+                        async Task DuplicateLatest()
+                        {
+                            var latest = await api.Query("communityEvents.get", new(){ ["id"] = id });
+                            if (!ReferenceEquals(_server, connection) || panel.Parent is null || _drawerGeneration != generation ||
+                                _token != token || _ownId != account || _communityId != workspaceCommunity)
+                                return;
+                            if (latest?["event"] is JsonObject eventItem) await ShowEventDetailAsync(id, api, scopeCommunity: community);
+                            else throw new JsonException();
+                        }
+                        return DuplicateLatest();
+                    }, T("查看计划活动"));
+                }
+                // The whole result is deep-cloned into `catalog`, so the next request can send the
+                // snapshot without sharing nodes with the rendered response.
+                var remote = result?["remoteSnapshot"] as JsonObject;
+                var nextSnapshot = Str(remote?["id"]);
+                var nextCursor = ContinuationNumber(remote?["nextCursor"]);
+                catalog = result?.DeepClone() as JsonObject ?? new JsonObject();
+                catalog["remoteSnapshot"] = remote?.DeepClone();
+                // The create button appears only on the first load and only when the server says
+                // the user may create events.
+                if (firstLoad && Bool(remote?["canCreate"]))
+                {
+                    create.Visibility = Cydario.Core.SafeSearch.SearchVisibility(create, search.Text, panel);
+                }
+                // "Load more" is shown only while the server returns a next cursor; otherwise the
+                // cursor is reset.
+                if (nextCursor is null) { cursor = null; more.Visibility = Visibility.Collapsed; }
+                else
+                {
+                    cursor = nextCursor;
+                    more.Visibility = Cydario.Core.SafeSearch.SearchVisibility(
+                        more, search.Text, panel);
+                }
+                ApplyEventSearch();
+                status.Foreground = ParseColor("#B5BAC1");
+                status.TextWrapping = TextWrapping.Wrap;
+                status.Text = rows.Children.Count is 0
+                    ? T("暂无已加载活动。")
+                    : (nextCursor is null
+                        ? T("已加载全部活动。")
+                        : F("已加载 {0} 个活动", rows.Children.Count));
+            }
+            catch (ObjectDisposedException) { status.Text = T("计划活动加载已取消。"); }
+            catch (InvalidOperationException) { status.Text = T("当前服务器尚不支持计划活动。"); }
+            catch (OperationCanceledException) { status.Text = T("计划活动加载已取消。"); }
+            catch (JsonException)
+            {
+                status.Foreground = (Brush)FindResource("MessageBrush");
+                status.Text = UserError.Format(null); }
+            finally { loading = false; }
+        }
+        // These hooks belong to this drawer until another surface replaces them. Invalidation
+        // bumps `version` so an in-flight page is discarded, and reload does nothing once the
+        // drawer or session has changed.
+        _invalidateScheduledEvents = () => { version++; loading = false; };
+        _reloadScheduledEvents = () =>
+        {
+            if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                _drawerGeneration != generation || _token != token || _ownId != account
+                || _communityId != workspaceCommunity) return Task.CompletedTask;
+            return Load(false);
+        };
+        await Load(false);
+    }
+
+    /// <summary>
+    /// Shows one event in a modal, with back and refresh buttons inserted at the top. The captured
+    /// connection, token, account and workspace guard every load result. The installed hooks let
+    /// change notifications invalidate or reload this detail.
+    /// </summary>
+    private async Task ShowEventDetailAsync(int id, EventApi api, bool notification = false, int? scopeCommunity = null)
+    {
+        RequireEvents();
+        var connection = _server;
+        var account = _ownId;
+        var token = _token;
+        var workspaceCommunity = _communityId;
+        var community = scopeCommunity ?? workspaceCommunity;
+        _scheduledSurfaceCommunity = community;
+        var panel = OpenModal(T("计划活动"), 560, false);
+        var host = _modalHost!;
+        var status = UiKit.Text(T("正在加载活动…"), 13, "#F2F3F5", false);
+        panel.Children.Add(status);
+        var body = new StackPanel(); panel.Children.Add(body);
+        var actionsPanel = new WrapPanel();
+        panel.Children.Insert(0, actionsPanel);
+        var version = 0;
+        EventButton(actionsPanel, T("返回活动列表"), () => ShowScheduledEventsAsync(api, scopeCommunity: scopeCommunity), false)
+            .Margin = new Thickness(0, 0, 8, 8);
+        var refresh = EventButton(actionsPanel, T("刷新活动详情"), Load, false);
+        refresh.Style = (Style)FindResource("QuietButton"); refresh.FontSize = 12;
+        refresh.Padding = new Thickness(8, 5, 8, 5); refresh.Margin = new Thickness(0, 0, 0, 8);
+        _invalidateScheduledEvents = () => version++;
+        _reloadScheduledEvents = () =>
+        {
+            if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                _token != token || _communityId != workspaceCommunity || _ownId != account) return Task.CompletedTask;
+            return Load(); };
+        await Load();
+        async Task Load()
+        {
+            version++; var loadVersion = version;
+            body.Children.Clear(); status.Text = T("正在加载活动…"); refresh.IsEnabled = false;
+            try
+            {
+                var result = await api.Query("communityEvents.get", new JsonObject { ["id"] = id });
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                loadVersion != version || _token != token || _ownId != account || _communityId != workspaceCommunity) return;
+                // The response must list the scoped community and the event must belong to it;
+                // otherwise the event is treated as not visible, through TimeoutException.
+                if (result?["communities"] is not JsonArray communities ||
+                    communities.OfType<JsonObject>().FirstOrDefault(value => Int(value["id"]) == community)
+                        is not { } scopedCommunity || Int(scopedCommunity["id"]) != community)
+                    throw new TimeoutException();
+                var item = EventNode(result?["event"]);
+                if (Int(item["communityId"]) != community) throw new TimeoutException();
+                // Opening from a notification marks an unread event read in the background.
+                if (notification && Bool(item["isUnread"]))
+                    _ = MarkReadAsync("event", id, token, false, connection.Uri.ControlUri().AbsoluteUri,
+                        scopeCommunityId: Int(item["communityId"]));
+                await RenderDetailAsync(result!, api);
+                body.Children.Add(new JsonViewportEntry(id, result!));
+                status.Foreground = ParseColor("#B5BAC1"); status.Text = ""; refresh.IsEnabled = true;
+            }
+            catch (InvalidOperationException)
+            {
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                loadVersion != version || _token != token || _ownId != account || _communityId != workspaceCommunity) return;
+                status.Text = T("当前服务器尚不支持计划活动。"); refresh.IsEnabled = false;
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                loadVersion != version || _token != token || _ownId != account || _communityId != workspaceCommunity) return;
+                // JSON, timeout and permission failures mean the event is no longer visible; other
+                // errors show the generic load failure. Refresh stays disabled after either.
+                status.Text = error is JsonException or TimeoutException || IsPermissionError(error)
+                    ? T("这个活动已经不可见。")
+                    : SafeUiError(T("加载活动失败，请重试。"), error); refresh.IsEnabled = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Confirms a start, complete, cancel or delete on an event. The mutation runs through a
+    /// wrapped API that sends the event's last-seen `updatedAt` and gives up after 15 seconds. Any
+    /// operation other than the three state changes is titled and handled as delete.
+    /// </summary>
+    private void ShowEventConfirmation(JsonNode? item, string operation, EventApi api)
+    {
+        RequireEvents(); var connection = _server; var account = _ownId; var token = _token; var community = _communityId;
+        var id = Int(item?["id"]);
+        var title = operation switch
+        {
+            "active" => T("开始活动"),
+            "completed" => T("结束活动"),
+            "canceled" => T("取消活动"),
+            _ => T("删除活动")
+        };
+        _scheduledSurfaceCommunity = Int(item?["communityId"]);
+        var panel = OpenModal(title, 460, false);
+        var host = _modalHost!;
+        UiKit.Heading(panel, Str(item?["title"]), operation == "active"
+            ? T("开始后会通知已关注的成员，但不会自动加入语音。")
+            : operation == "delete" ? T("删除后活动及其通知不可恢复。") : T("此操作完成后不能重新开启该活动。"));
+        EventButton(panel, T("返回活动"),
+            () => ShowEventDetailAsync(id, api, scopeCommunity: Int(item?["communityId"])), false);
+        EventButton(panel, T("确认") + " · " + title, async () =>
+        {
+            // The previous hooks are saved, and invalidation is switched off while the action
+            // runs, so a change notification cannot bump the underlying surface mid-action.
+            var scope = CaptureSurfaceContext(); var oldVersion = _invalidateScheduledEvents; var oldReload = _reloadScheduledEvents;
+            _invalidateScheduledEvents = null; var inFlight = new AsyncGate();
+            // Used when the action surface is gone or the action was invalidated: both hooks are
+            // cleared and the gate is invalidated, so nothing older reacts.
+            void SupersedeActionSurface()
+            {
+                _invalidateScheduledEvents = null;
+                _reloadScheduledEvents = null;
+                inFlight.Invalidate();
+            }
+            // Used after a failure while the surface is still current: the hooks of the surface
+            // underneath come back.
+            void RestoreSupersededSurface()
+            {
+                _invalidateScheduledEvents = oldVersion;
+                _reloadScheduledEvents = oldReload;
+            }
+            // Each call copies the input and adds `expectedUpdatedAt` from the item. A stale
+            // scope, a null answer or a 15-second timeout all surface as TimeoutException.
+            async Task<JsonNode?> Send(Func<string, JsonObject, Task<JsonNode?>> target, string route, JsonObject? value)
+            {
+                var input = value?.DeepClone().AsObject() ?? new JsonObject();
+                input["expectedUpdatedAt"] = Long(item?["updatedAt"]);
+                return scope()
+                    ? (await target(route, input).WaitAsync(TimeSpan.FromSeconds(15)) ?? throw new TimeoutException())
+                    : throw new TimeoutException();
+            }
+            // Exits quietly if the session or community changed. Cancellation is rethrown
+            // untouched, and invalidation supersedes the surface. Any other failure restores the
+            // old hooks while still in scope, or supersedes them otherwise. Every exception is
+            // rethrown to the confirmation dialog.
+            async Task Mutate()
+            {
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null || _token != token ||
+                    _ownId != account || _communityId != community) return;
+                var scopedApi = new EventApi(
+                    (route, value) => Send(api.Query, route, value),
+                    (route, value) => Send(api.Mutate, route, value));
+                try
+                {
+                    if (scope()) await inFlight.RunAsync(() =>
+                        EventActionAsync(operation, item, scopedApi));
+                    else SupersedeActionSurface();
+                }
+                catch (OperationCanceledException) { throw; }
+                catch (OperationInvalidatedException) { SupersedeActionSurface(); throw; }
+                catch { if (scope()) RestoreSupersededSurface(); else SupersedeActionSurface(); throw; }
+            }
+            // Delete additionally requires a named confirmation against the event id, formatted
+            // with the invariant culture, and the event title.
+            if (operation == "delete")
+                await ConfirmNamedActionAsync(title, title, new IdentityReference(id.ToString(CultureInfo.InvariantCulture), Str(item?["title"]), v => v), Mutate);
+            else await ConfirmActionAsync(title, title, Mutate);
+        }, true);
+    }
+
+    /// <summary>
+    /// Lists the members interested in an event, 50 per page. `busy` prevents overlapping loads,
+    /// `seen` removes repeats across pages, and `version` lets the change hook discard a load in
+    /// flight. The reload hook continues from the current cursor.
+    /// </summary>
+    private async Task ShowEventRosterAsync(JsonNode? item, EventApi api)
+    {
+        RequireEvents(); var connection = _server!; var id = Int(item?["id"]);
+        var token = _token; var account = _ownId; var community = _communityId;
+        _scheduledSurfaceCommunity = Int(item?["communityId"]);
+        var panel = OpenModal(T("感兴趣的成员"), 460, false);
+        var host = _modalHost!;
+        UiKit.Heading(panel, Str(item?["title"]), null);
+        var rows = new StackPanel(); panel.Children.Add(rows);
+        var status = UiKit.Text("", 12, "#F2F3F5", false); panel.Children.Add(status);
+        int? cursor = null;
+        var seen = new HashSet<int>(); var busy = false; var version = 0;
+        var more = null as Button;
+        more = EventButton(panel, T("加载更多成员"), Load, false);
+        EventButton(panel, T("返回活动"), () => ShowEventDetailAsync(id, api, scopeCommunity: Int(item?["communityId"])), false);
+        _invalidateScheduledEvents = () => version++; _reloadScheduledEvents = Load;
+        await Load();
+        async Task Load()
+        {
+            if (busy) return; version++; var loadVersion = version;
+            busy = true; status.Text = T("正在加载…");
+            try
+            {
+                var input = new JsonObject { ["id"] = id, ["limit"] = 50 };
+                if (cursor is int from) input["cursor"] = from;
+                var result = await api.Query("communityEventInterestedMembers.list", input);
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                loadVersion != version || _token != token || _ownId != account || _communityId != community) return;
+                var members = result?["users"] is JsonArray items ? items.OfType<JsonObject>().ToArray() : [];
+                // Membership data may come as an object keyed by user id or as an array of entries
+                // with a nested user; array entries without a user become default pairs and are
+                // filtered out.
+                var reported = result?["memberships"] is JsonObject list ? list.OfType<KeyValuePair<string, JsonNode?>>().Select(pair => KeyValuePair.Create(pair.Key, pair.Value as JsonObject))
+                    : result?["members"] is JsonArray array ? array.OfType<JsonObject>().Select(value => value["user"] is JsonObject user
+                        ? KeyValuePair.Create(Str(user["id"]), value) : default).Where(value => value.Key is not null)
+                    : [];
+                // A user is rendered only with a non-empty id, a positive createdAt, and an id not
+                // already in `seen`.
+                var requested = members.Where(value => Str(value["id"]).Length > 0 &&
+                    Long(value["createdAt"], 0, long.MaxValue) > 0 && AddWireId(seen, value["id"])).ToDictionary(value => Str(value["id"]), value => value);
+                // Two passes over `reported`. The first keeps the first matching, non-bot
+                // membership per user that was also returned in `users`. The second renders in
+                // membership order, and Remove makes each user render once. For example,
+                // memberships A, B, A with users B and A render A then B.
+                var activeMembers = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+                foreach (var pair in reported)
+                {
+                    if (pair.Value is not { } value || Str(value["userId"]) != pair.Key || Int(value["communityId"]) != community) continue;
+                    if (activeMembers.ContainsKey(pair.Key) || Bool(value["isBot"]) || !requested.TryGetValue(pair.Key, out var user)) continue;
+                    activeMembers.Add(pair.Key, user);
+                }
+                foreach (var pair in reported)
+                {
+                    if (pair.Value is not { } value || Str(value["userId"]) != pair.Key || Int(value["communityId"]) != community) continue;
+                    if (activeMembers.Remove(pair.Key, out var user))
+                    {
+                        var name = NickText(Str(user["nickname"], Str(user["username"], T("已删除的用户"))),
+                            user["nameStyle"] as JsonObject);
+                        var entry = UiKit.Column(0, 8, UiKit.MemberListItem(rows, (Str(user["avatar"]) is { Length: > 0 } avatarUrl
+                            ? new EnlargeableImage(PlateformMedia.Avatar(avatarUrl, Str(user["avatarFrame"]), true), 34)
+                            { Width = 34, Height = 34, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top }
+                            : new Avatar(UiKit.Ellipse("#404249", 34), Initial(name)) { Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top },
+                            name, null, UiKit.ProfileCard(community, user, () => _ownId, status: value, token: token,
+                            referenceTimestampMs: Long(result?["serverTime"]),
+                            connection: _server?.MintedUri(community), wireHost: connection, wireSourceCommunityId: community))));
+                        foreach (var reaction in value["reactions"] is JsonArray reactions
+                            ? reactions.OfType<JsonObject>() : [])
+                        {
+                            addPayload(entry, Str(reaction?["emoji"]), reaction);
+                        }
+                        foreach (var reply in value["replies"] is JsonArray replies
+                            ? replies.OfType<JsonObject>() : [])
+                        {
+                            var author = reply["user"] as JsonObject;
+                            addPayload(entry, Str(reply?["text"]), reply, author?["avatar"] is JsonNode avatar
+                                ? EmojiImage.Create(Str(avatar), 16) : avatarFallback(author),
+                                author is null ? null : Str(author["nickname"], Str(author["username"])));
+                        }
+                        foreach (var pin in value["pinnedDiscussions"] is JsonArray pins
+                            ? pins.OfType<JsonObject>() : [])
+                        {
+                            addPayload(entry, Str(pin?["content"]), pin);
+                        }
+                        // Adds a reaction, reply or pinned-discussion capsule under the member
+                        // entry. An item counts as expired when its `expiresAt` is above 0 and no
+                        // later than the larger of the tick count and the server time. For
+                        // example, expiresAt 500 with serverTime 800 is expired.
+                        void addPayload(StackPanel panel, string text, JsonObject source,
+                            UIElement? leading = null, string? authorName = null)
+                        {
+                            var host = new Border { Margin = new Thickness(0, 3, 0, 0) };
+                            var capsule = ChatMarkdown.ReactionCapsule(connection, source, text ?? "",
+                                    expired: Long(source["expiresAt"], 0, long.MaxValue) is > 0 and var expires &&
+                                        expires <= Math.Max(Environment.TickCount64, Long(result?["serverTime"])),
+                                    revealImages: false, revealLinkPreviews: false,
+                                    leading: leading, authorName: authorName);
+                            host.Child = capsule;
+                            panel.Children.Add(host);
+                        }
+                        Avatar avatarFallback(JsonObject? user) => new Avatar(UiKit.Ellipse("#404249", 16),
+                            Initial(NickText(Str(user?["nickname"], Str(user?["username"])), user?["nameStyle"] as JsonObject))) {
+                            Width = 16, Height = 16
+                        };
+                    }
+                }
+                // The "load more" button stays visible while the response has a `nextCursor` key,
+                // even when its value is null.
+                cursor = Number(result?["nextCursor"]);
+                status.Text = rows.Children.Count is 0 ? T("暂无已加载成员。") : cursor is null ? T("已加载全部成员。") : F("已加载 {0} 名成员", rows.Children.Count);
+                if (result?.AsObject().ContainsKey("nextCursor") != true) more.Visibility = Visibility.Collapsed;
+                else
+                    more.Visibility = Cydario.Core.SafeSearch.SearchVisibility(more, "", panel);
+            }
+            catch (InvalidOperationException)
+            {
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                loadVersion != version || _token != token || _ownId != account || _communityId != community) return;
+                status.Text = T("当前服务器尚不支持计划活动。");
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
+                    loadVersion != version || _token != token || _ownId != account || _communityId != community) return;
+                status.Text = error is JsonException or TimeoutException || IsPermissionError(error)
+                    ? T("这个活动已经不可见。") : SafeUiError(T("加载活动成员失败，请重试。"), error);
+            }
+            finally { busy = false; }
+        }
+    }
+
+    /// <summary>
+    /// Connects with the token, and prompts for a server password only when the server requires
+    /// one. Each call takes a new access generation. On failure, a still-current attempt clears
+    /// `_server`, and also `_token` when the prompt was canceled. The connection is always
+    /// disposed, and a superseded attempt is rethrown as ServerAccessCanceledException carrying its
+    /// generation.
+    /// </summary>
+    private async Task<(ServerConnection Server, JsonNode? Bootstrap)>ConnectServerAccessAsync(
+        ServerConnection connection, string token, ServerAccessApi? offlineApi = null)
+    {
+        var attempt = ++_serverAccessGeneration;
+        var server = _settings.Server;
+        var account = _ownId;
+        var api = offlineApi ?? new ServerAccessApi(
+            (current, password) => current.ConnectAsync(token, password),
+            current => current.DisposeAsync().AsTask());
+        try
+        {
+            JsonNode? bootstrap;
+            try { bootstrap = await api.Connect(connection, null); }
+            catch (RpcException error) when (error.RequiresServerPassword)
+            {
+                StopServerAccessMove();
+                // The prompt's current check ties it to this attempt's generation, connection and
+                // account, so a newer attempt makes the submission give up.
+                bootstrap = await PromptServerAccessPasswordAsync(password =>
+                    api.Connect(connection, password), () => _serverAccessGeneration == attempt
+                    && ReferenceEquals(_server, connection) && _ownId == account, attempt);
+            }
+            StopServerAccessMove();
+            if (bootstrap is null)
+                throw new InvalidOperationException(T("服务器未确认登录状态，请重试。"));
+            return (connection, bootstrap);
+        }
+        catch (Exception error)
+        {
+            var obsolete = _serverAccessGeneration != attempt || !ReferenceEquals(_server, connection)
+                || !ReferenceEquals(_settings.Server, server) || _ownId != account;
+            if (!obsolete)
+            {
+                _server = null;
+                if (error is ServerAccessCanceledException) _token = null;
+            }
+            // Disposal errors are only logged, by type name, so they never hide the original
+            // exception.
+            try { await api.Dispose(connection); }
+            catch (Exception disposeError) { AppLog.Write("server-access-cleanup", disposeError.GetType().Name); }
+            if (obsolete) throw new ServerAccessCanceledException(attempt);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Shows the server-access password dialog and waits for it to finish. While it is open the
+    /// login panel is disabled and owned by this prompt. The finally block clears the password,
+    /// restores the login panel only if this prompt still owns it, closes the dialog and returns
+    /// focus.
+    /// </summary>
+    private async Task<JsonNode?> PromptServerAccessPasswordAsync(
+        Func<string, Task<JsonNode?>> connect, Func<bool> current, long generation)
+    {
+        // Continuations run asynchronously, so completing from a click or close handler does not
+        // resume the caller inside that handler.
+        var completion = new TaskCompletionSource<JsonNode?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var content = new StackPanel { Margin = new Thickness(24, 16, 24, 12) };
+        content.Children.Add(UiKit.Text(T("此服务器需要额外的访问密码。"), 14, "#F2F3F5", false));
+        var label = UiKit.Text(T("服务器访问密码"), 12, "#F2F3F5", false);
+        label.Margin = new Thickness(0, 16, 0, 8);
+        content.Children.Add(label);
+        var input = new PasswordBox
+        {
+            MaxLength = 128, MinHeight = 36
+        };
+        System.Windows.Automation.AutomationProperties.SetName(input, T("服务器访问密码"));
+        content.Children.Add(input);
+        var error = UiKit.Text("", 13, "#F2A6A6", false);
+        error.Margin = new Thickness(0, 10, 0, 0); content.Children.Add(error);
+        var footer = new WrapPanel
+        {
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(18, 8, 18, 16)
+        };
+        // Cancel is both the default and the cancel button, so Enter and Escape both dismiss.
+        // Submit stays disabled until a password is typed and no submission is pending.
+        var cancel = new Button
+        {
+            Content = T("取消"), IsDefault = true, IsCancel = true, Padding = new Thickness(16, 8, 16, 8), Margin = new Thickness(0, 0, 8, 0)
+        };
+        var submit = new Button { Content = T("确定"), IsEnabled = false, Padding = new Thickness(16, 8, 16, 8) };
+        submit.Style = (Style)FindResource("PrimaryButton");
+        footer.Children.Add(cancel); footer.Children.Add(submit);
+        var chrome = new DockPanel(); DockPanel.SetDock(footer, Dock.Bottom);
+        chrome.Children.Add(footer); chrome.Children.Add(UiKit.Scroll(content));
+        FixedSurface? dialog = null;
+        var alive = true;
+        var pending = false;
+        var loginOwner = new object();
+        var loginEnabled = LoginPanel.IsEnabled;
+        // Closing while a submission is pending leaves the result open, so the outcome comes from
+        // the submission itself.
+        dialog = new FixedSurface(this, T("服务器访问密码"), chrome, 480, 300, () =>
+        {
+            if (alive && pending) return;
+            input.Clear();
+            completion.TrySetResult(null);
+        })
+        { SizeToContent = SizeToContent.Height };
+        // If another fixed dialog blocks this one, the prompt is torn down and reported as a
+        // canceled access attempt with its generation.
+        if (!BeginFixedDialog(dialog))
+        {
+            alive = false;
+            dialog.ForceClose();
+            throw new ServerAccessCanceledException(generation);
+        }
+        _serverAccessLoginOwner = loginOwner;
+        LoginPanel.IsEnabled = false;
+        dialog.Closed += (_, _) =>
+        {
+            if (alive && pending) return;
+            input.Clear();
+            completion.TrySetResult(null);
+        };
+        input.PasswordChanged += (_, _) => submit.IsEnabled = !pending && input.Password.Length > 0;
+
+        // Focus is retried ten times, 5 ms apart, stopping as soon as another fixed dialog
+        // replaces this one.
+        input.Loaded += (_, _) => _ = RunBackground(async () =>
+        {
+            Keyboard.Focus(input);
+            for (var i = 0; i < 10; i++)
+            {
+                await Task.Delay(5);
+                if (!ReferenceEquals(_fixedDialog, dialog)) return;
+                Keyboard.Focus(input);
+            }
+        }, T("聚焦服务器访问密码"));
+        cancel.Click += (_, _) => { input.Clear(); dialog.ForceClose(); completion.TrySetResult(null); };
+        // Submitting marks the prompt pending and connects with the password. Only if still
+        // current, still connecting and connected does it save settings, reconnect in session and
+        // load. The dialog closes after the hand-off only when the new connection has a positive
+        // membership generation.
+        submit.Click += async (_, _) => await RunBusyAsync(async () =>
+        {
+            _showServerAccessPassword = true;
+            pending = true;
+            var password = input.Password;
+            var handedOff = false;
+            async Task Force()
+            {
+                await connect(password);
+                if (!current() || !_connecting || ReferenceEquals(_server, (ServerConnection?)null)) return;
+                await _settings.Save();
+                if (!current()) return;
+                var completed = await ConnectServerInSessionAsync(_settings.Server, _token!);
+                await LoadAndJumpAsync(T("强制登录"));
+                handedOff = completed.Item1.Rpc.MembershipGeneration > 0;
+                completion.TrySetResult(null);
+            }
+            await Safe(Force, false, () => T("确定"));
+            if (handedOff && ReferenceEquals(_fixedDialog, dialog))
+                dialog.ForceClose();
+        });
+        // Tab is handled inside the dialog; when TabKeyNavigation.Move returns false the key is
+        // swallowed so focus does not leave.
+        dialog.PreviewKeyDown += (_, args) =>
+        {
+            if (args.Key == Key.Tab && !TabKeyNavigation.Move(dialog, input, submit))
+                args.Handled = true;
+        };
+        var sanitizationTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        sanitizationTimer.Tick += (_, _) => {};
+        // The focus captured before showing is restored only if that element is still visible and
+        // enabled and no other fixed dialog is open.
+        IInputElement? previousFocus = Keyboard.FocusedElement;
+        try
+        {
+            dialog.Show();
+            FocusFixedSurface();
+            input.Focus();
+            Dispatcher.BeginInvoke(() => { if (ReferenceEquals(_fixedDialog, dialog)) Keyboard.Focus(input); },
+                DispatcherPriority.ContextIdle);
+            sanitizationTimer.Start();
+            return await completion.Task;
+        }
+        finally
+        {
+            // The password box is cleared on every exit path.
+            sanitizationTimer.Stop(); alive = false; input.Clear();
+            if (_serverAccessLoginOwner == loginOwner)
+            {
+                _showServerAccessPassword = false;
+                LoginPanel.IsEnabled = loginEnabled;
+                _serverAccessLoginOwner = null;
+            }
+            dialog.ForceClose(); EndFixedDialog(dialog);
+            if (previousFocus is UIElement restored && restored.IsVisible && restored.IsEnabled
+                && _fixedDialog is null) Keyboard.Focus(restored);
+        }
+    }
+
+    private bool SupportsServerFeature(string name) =>
+        ServerFeatures.Supports(_serverFeatures, name);
+
+    /// <summary>
+    /// A declared feature object replaces the stored features with a deep copy. A missing or
+    /// malformed value keeps the old features unless `reset` is set. The dependent UI entries are
+    /// refreshed either way.
+    /// </summary>
+    private void ApplyServerFeatures(JsonNode? features, bool reset = false)
+    {
+        if (features is JsonObject declared) _serverFeatures = declared.DeepClone().AsObject();
+        else if (reset) _serverFeatures = new();
+        RefreshThreadDirectoryButton();
+        ResetDiscussionSidebar();
+        RefreshScheduledEventEntry();
+        RefreshReplyMentionVisibility();
+    }
+
+    private void ValidateMessageFeatures(string html, bool spoilerAttachments = false)
+    {
+        // Spoiler content, in the markup or as attachments, is refused unless the server declares
+        // spoiler support, so the draft is kept rather than sent in a form the server may not
+        // hide.
+        if ((spoilerAttachments || SpoilerMarkup.Contains(html)) && !SupportsServerFeature("spoilers"))
+            throw new InvalidOperationException(T("当前服务器尚未声明支持剧透消息，已保留草稿。请更新服务器后发送，以免隐藏内容意外显示。"));
+    }
+
+    /// <summary>
+    /// Tears down a session taken over elsewhere, acting only if the connection is still the
+    /// current one. Fields are cleared and the navigation generation bumped before any await, so
+    /// pending link opens and handlers see no session. Then voice is left, the connection disposed
+    /// and the login panel shown.
+    /// </summary>
+    private async Task SessionReplacedAsync(ServerConnection connection, string message)
+    {
+        if (!ReferenceEquals(_server, connection)) return;
+        _server = null;
+        _token = null;
+        _socialNavigationGeneration++;
+        MediaStore.Configure(_settings.Server, null, 0);
+        RetireConnectionAttachments(connection);
+        DismissSessionSurfaces();
+        await LeaveVoiceAsync(false);
+        await connection.DisposeAsync();
+        CloseDrawer(); CloseModal();
+        SettingsOverlay.Visibility = Visibility.Collapsed;
+        Workspace.Visibility = Visibility.Collapsed; LoginPanel.Visibility = Visibility.Visible;
+        // With a remembered token for the typed identity, the message offers to resume on this
+        // device instead of showing the server's text.
+        LoginError.Text = _settings.GetRememberedToken(IdentityBox.Text) is null
+            ? message : T("账号正在其他网页或客户端使用。点击“继续登录”可回到此设备，无需重新输入密码。");
+        UpdateRememberedLogin();
+    }
+
+    private void UpdateRememberedLogin()
+    {
+        RememberedLoginButton.Content = F("继续以 {0} 登录", _settings.Identity);
+        // The resume button is shown only when a remembered token exists for the identity typed in
+        // the box.
+        RememberedLoginButton.Visibility = _settings.GetRememberedToken(IdentityBox.Text) is null
+            ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    private async void RememberedLogin_Click(object? sender, RoutedEventArgs? e) => await ResumeRememberedLoginAsync();
+
+    private async Task ResumeRememberedLoginAsync()
+    {
+        // Does nothing while a connection is already in progress or when no remembered token
+        // exists for the typed identity.
+        if (_connecting || _settings.GetRememberedToken(IdentityBox.Text) is not { } token) return;
+        var remember = RememberBox.IsChecked == true;
+        _connecting = true; SetLoginInputsEnabled(false); LoginButton.IsEnabled = false;
+        await Safe(() => ConnectWithRememberedRenewalAsync(token,
+            async value =>
+            {
+                var connected = await ConnectServerAccessAsync(_settings.Server, value);
+                await RefreshServerCapabilities(connected.Server, connected.Bootstrap, value);
+            },
+            renewed => _settings.SetToken(IdentityBox.Text, renewed, remember)),
+            true, () => T("恢复上次登录"));
+    }
+
+    /// <summary>
+    /// Connects with the token, renewing it at most twice when the failure is a scope-auth renewal.
+    /// Renewal is tried only when independent renewal is supported, and each renewed token is
+    /// stored through `onRenewed` before reconnecting. The remembered-login route is used only when
+    /// the typed identity and stored token match the settings. For example, a different typed
+    /// identity uses the login route, and a null renewal rethrows the original error.
+    /// </summary>
+    private async Task ConnectWithRememberedRenewalAsync(string token,
+        Func<string, Task> connect, Action<string> onRenewed)
+    {
+        try { await connect(token); return; }
+        catch (InvalidOperationException error)
+            when (IsScopeAuthRenewal(error) && SupportsIndependentRenewal())
+        {
+            // The current access scope's invalidator is cleared before renewing.
+            ServerAccessScope.Current?.Invalidator.Clear();
+            var sameToken = string.Equals(IdentityBox.Text, _settings.Identity,
+                    StringComparison.OrdinalIgnoreCase) && _settings.GetToken() == token;
+            var renewed = await RenewRememberedSessionAsync(
+                sameToken ? "rememberedLogin" : "login", () => token);
+            if (renewed is null) throw;
+            onRenewed(renewed);
+            try { await connect(renewed); return; }
+            catch (InvalidOperationException repeated) when (IsScopeAuthRenewal(repeated))
+            {
+                var twice = await RenewRememberedSessionAsync(
+                    sameToken ? "rememberedLogin" : "login", () => renewed);
+                if (twice is null) throw;
+                onRenewed(twice); await connect(twice); return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The stored token is forgotten only if it is the one that was rejected, so a newer token
+    /// saved in the meantime survives.
+    /// </summary>
+    private void ForgetRejectedToken(string token)
+    {
+        if (_settings.GetToken() != token) return;
+        _settings.SetToken(null, null);
+        _settings.Save();
+    }
+
+    /// <summary>
+    /// Resets state after a failed login: the session fields are cleared before the connection is
+    /// disposed, so nothing reuses it. The login panel is shown unless the startup panel is still
+    /// visible.
+    /// </summary>
+    private async Task ResetFailedLoginAsync()
+    {
+        _nativeEventSessionReady = false;
+        _token = null;
+        var connection = _server;
+        _server = null;
+        MediaStore.Configure(_settings.Server, null, 0);
+        if (connection is not null)
+        {
+            RetireConnectionAttachments(connection);
+        }
+        Workspace.Visibility = Visibility.Collapsed;
+        if (StartupPanel.Visibility != Visibility.Visible)
+            LoginPanel.Visibility = Visibility.Visible;
+        if (connection is not null) await connection.DisposeAsync();
+    }
+
+}

@@ -1,0 +1,822 @@
+/*
+ * Runs the main window's group direct-message modals, language and recording settings, recording
+ * buttons, shell header state and audio-device quick menu. Each modal flow snapshots the surface
+ * context, server, cloud account generation and modal open version when it opens, and re-checks
+ * that snapshot after every await, so a reply that lands after the user switched account, server
+ * or modal changes nothing. The create and member-management modals each run a 150 ms
+ * DispatcherTimer that stops itself once the snapshot goes stale, use a shared busy flag to block
+ * overlapping requests, and set _modalClosed to stop that timer. Recording start and stop go
+ * through one toggle guarded by _recordingBusy, and every path ends by re-rendering both record
+ * buttons and the player indicator.
+ */
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Text.Json.Nodes;
+
+namespace Cydario.Desktop
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// Drops one group row from the local conversation list and refreshes the social rows; does
+        /// nothing, not even a refresh, when the channel is not a known group.
+        /// </summary>
+        private void RemoveRevokedGroupConversation(int channelId)
+        {
+            var group = GroupConversation(channelId);
+            if (group is null) return;
+            // The kept rows are deep-cloned because a JsonNode can only have one parent, and
+            // adding a node still attached to the old array to a new JsonArray throws. Removal is
+            // by reference, so only the exact node returned by GroupConversation is dropped.
+            _conversations = new System.Text.Json.Nodes.JsonArray(
+                _conversations.Where(row => row != group).Select(row => row?.DeepClone()).ToArray());
+            RefreshSocialRows();
+        }
+
+        /// <summary>
+        /// True only when the channel is not revoked, the direct rows are the current view (a null
+        /// _directRowsCurrent counts as false), the group exists locally and its memberIds include
+        /// our own id. Used both to decide whether to open management and, later, to re-check while
+        /// it loads.
+        /// </summary>
+        private bool GroupEntryTarget(int channelId) =>
+            !MessageChannelRevoked(channelId)
+            && _directRowsCurrent?.Invoke() == true
+            && GroupConversation(channelId) is { } conversation
+            && Cydario.Core.Json.Arr(conversation["memberIds"]).Any(id => Cydario.Core.Json.Int(id, 0) == _ownId);
+
+        /// <summary>
+        /// Passes a re-check delegate instead of a one-time answer, so the members modal can close
+        /// itself if the channel stops qualifying while its detail request is in flight.
+        /// </summary>
+        private Task OpenGroupManagementEntryAsync(int channelId, bool promptLeave = false) =>
+            GroupEntryTarget(channelId)
+                ? ShowGroupMembersAsync(channelId, entryTargetCurrent: () => GroupEntryTarget(channelId), promptLeave: promptLeave)
+                : Task.CompletedTask;
+
+        /// <summary>
+        /// Only DM channels that resolve to a group conversation are renamed; one-to-one DMs keep
+        /// their names. The header title follows only when Home is shown and the open channel is a
+        /// group.
+        /// </summary>
+        private void RefreshGroupConversationTitles()
+        {
+            foreach (var item in _vm.Channels.Where(channel => channel.IsDm))
+            {
+                if (GroupConversation(item.Id) is { } conversation)
+                    item.UpdateDisplayName(Cydario.Core.Json.Str(conversation["name"]));
+            }
+            if (IsHome && GroupConversation(_channelId) is { } current)
+                _vm.ChannelName = Cydario.Core.Json.Str(current["name"]);
+        }
+
+        /// <summary>
+        /// Group rows carry their own name; any other kind is named after the user in userId.
+        /// </summary>
+        private string ConversationName(System.Text.Json.Nodes.JsonNode? row) =>
+            Cydario.Core.Json.Str(row?["kind"]) == "group"
+                ? Cydario.Core.Json.Str(row?["name"])
+                : UserName(Cydario.Core.Json.Int(row?["userId"]));
+
+        /// <summary>
+        /// Builds a left-aligned footer button, registers the action with UiKit.Actions and also
+        /// awaits it from Click. The button is returned so callers can swap its label or toggle
+        /// IsEnabled.
+        /// </summary>
+        private System.Windows.Controls.Button GroupButton(
+            System.Windows.Controls.Panel panel,
+            string text,
+            Func<Task> action,
+            bool primary = false)
+        {
+            var button = new System.Windows.Controls.Button
+            {
+                Content = text,
+                Padding = new System.Windows.Thickness(12, 7, 12, 7),
+                Margin = new System.Windows.Thickness(0, 6, 8, 0),
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            };
+            // The PrimaryButton resource must exist; FindResource throws if it is missing.
+            if (primary) button.Style = (System.Windows.Style)FindResource("PrimaryButton");
+            UiKit.Actions.Add(button, action);
+            button.Click += async (_, _) =>
+            {
+                await action();
+            };
+            panel.Children.Add(button);
+            return button;
+        }
+
+        /// <summary>
+        /// Parameterless overload for event handlers; null makes the other overload use the default
+        /// group API.
+        /// </summary>
+        private void ShowCreateGroup() => ShowCreateGroup(null);
+
+        private void ShowCreateGroup(GroupApi api)
+        {
+            // A caller-supplied api is kept, which lets the flow run against another GroupApi.
+            api ??= GroupManagementApi();
+            var panel = OpenModal(Cydario.Core.Localization.T("新建群组私信"), 480);
+            var context = CaptureSurfaceContext();
+            var server = _settings.Server;
+            // These snapshots are compared after every await and on every timer tick; any change
+            // means this modal no longer belongs to the current account, server or modal.
+            var account = _cloudAccountGeneration;
+            var modal = _modalOpenVersion;
+            // busy blocks a second submit and freezes the timer's enable logic while a create
+            // request runs.
+            var busy = false;
+            // Set once any create attempt starts, successful or not; the close handler then skips
+            // the post-close refresh.
+            bool invalid = false;
+            var name = UiKit.Input(panel, Cydario.Core.Localization.T("群组名称"), "", 100);
+            panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("选择 2 至 9 位好友，包含自己最多 10 人。"), 12, "#F2F3F5"));
+            var list = new System.Windows.Controls.ListBox { SelectionMode = System.Windows.Controls.SelectionMode.Multiple, MaxHeight = 260, DisplayMemberPath = "Name" };
+            // Offers only accepted relationships, mapped to SocialPerson with just an id and
+            // display name and sorted by that name.
+            list.ItemsSource = _relationships.Where(IsAccepted)
+                .Select(r => new SocialPerson(r.Key, UserName(r.Key), "", "", "", false, false, "", ""))
+                .OrderBy(person => person.Name).ToArray();
+            panel.Children.Add(list);
+            System.Windows.Automation.AutomationProperties.SetName(list, Cydario.Core.Localization.T("选择群组好友"));
+            if (list.Items.Count == 0) panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("还没有可邀请的好友。"), 13, "#F2F3F5"));
+            var error = UiKit.Text("", 13, "#F2A6A6");
+            panel.Children.Add(error);
+            var actions = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new System.Windows.Thickness(20, 4, 16, 16) };
+            System.Windows.Controls.Button create = null;
+            // Assigned in two steps because the click lambda reads create to swap its label, so
+            // the variable has to exist before the lambda is built.
+            create = GroupButton(actions, Cydario.Core.Localization.T("创建群组"), async () =>
+            {
+                // Ignores clicks while busy or once the account or modal has changed since the
+                // dialog opened.
+                if (busy || !_cloudAccountGeneration.Equals(account) || _modalOpenVersion != modal) return;
+                invalid = true;
+                busy = true;
+                // Keeps the original label so the finally block can restore it after the
+                // in-progress text.
+                var oldText = create.Content;
+                create.Content = Cydario.Core.Localization.T("正在创建…");
+                try
+                {
+                    var oldName = name.Text;
+                    var selected = list.SelectedItems.Cast<SocialPerson>().Select(p => p.Id).ToArray();
+                    var created = await api.Create(oldName, selected);
+                    // If the snapshot no longer matches, nothing is touched, not even busy or the
+                    // label, because those controls belong to a modal that is gone.
+                    if (!context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != account || _modalOpenVersion != modal) return;
+                    // The new channel id comes from created.conversation.id; a missing object or
+                    // unreadable id gives 0, which becomes a JsonException and is shown in the
+                    // error line below.
+                    var channelId = Cydario.Core.Json.Obj(created)?["conversation"] is { } conversation
+                        ? Cydario.Core.Json.Int(conversation["id"], 0)
+                        : 0;
+                    if (channelId == 0)
+                        throw new System.Text.Json.JsonException("群组响应缺少频道。");
+                    Notice(Cydario.Core.Localization.T("群组私信已创建。"), Cydario.Core.NoticeKind.Info);
+                    // The create modal is closed before management opens, since that flow opens
+                    // its own modal through OpenModal.
+                    CloseModal();
+                    if (channelId > 0) await OpenGroupManagementEntryAsync(channelId, promptLeave: false);
+                }
+                catch (Exception exception)
+                {
+                    // Errors are shown only while this modal is still current; Friendly turns the
+                    // exception message into display text.
+                    if (context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == account && _modalOpenVersion == modal)
+                        error.Text = Cydario.Core.Localization.Friendly(exception.Message);
+                }
+                finally {
+                    // busy and the label are restored only for a still-current modal, so a stale
+                    // reply never edits a replaced dialog.
+                    if (context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == account && _modalOpenVersion == modal) { busy = false; create.Content = oldText; } }
+            }, true);
+            GroupButton(actions, Cydario.Core.Localization.T("关闭"), async () => CloseModal());
+            SetModalFooter(actions);
+            // Polls every 150 ms instead of listening to selection and text events. Example: three
+            // friends selected and the name "  a " gives true; one friend or a blank name gives
+            // false. Nine friends plus the creator is the ten-person cap shown in the hint.
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
+            timer.Tick += (_, _) =>
+            {
+                // The timer stops itself as soon as the snapshot is stale, so it never touches
+                // controls from an old modal.
+                if (!context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != account || _modalOpenVersion != modal)
+                {
+                    timer.Stop();
+                    return;
+                }
+                if (busy) return;
+                create.IsEnabled = list.SelectedItems.Count is >= 2 and <= 9 && name.Text.Trim().Length > 0;
+            };
+            // Closing stops the timer and, only when no create was attempted and the account and
+            // server are unchanged, refreshes data for that server.
+            _modalClosed = () =>
+            {
+                timer.Stop();
+                if (!invalid && context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == account)
+                    _ = RefreshAfterModalCloseAsync(server);
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Modal leave confirmation. Cancel is both IsCancel and IsDefault, so Esc and Enter both
+        /// decline, and it gets focus on load. Only an explicit confirm returns true; closing the
+        /// window leaves DialogResult null, which counts as false.
+        /// </summary>
+        private bool ConfirmGroupLeave()
+        {
+            var dialog = Dialogs.Create(this, Cydario.Core.Localization.T("离开群组"), out var panel, 480);
+            panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("离开后将无法访问群组消息，当前群主离开会自动转交。"), 14, "#F2F3F5"));
+            var cancel = Dialogs.Button(panel, Cydario.Core.Localization.T("取消"), () => dialog.DialogResult = false);
+            cancel.IsCancel = cancel.IsDefault = true;
+            Dialogs.Button(panel, Cydario.Core.Localization.T("确认离开群组"), () => dialog.DialogResult = true, true);
+            dialog.Loaded += (_, _) => cancel.Focus();
+            return dialog.ShowDialog() == true;
+        }
+
+        /// <summary>
+        /// Opens the members modal and loads group detail from the API into a GroupManagementDraft.
+        /// render rebuilds the body from that draft, the action buttons send draft-built requests
+        /// through submit, and every success reloads detail. Per-modal state lives in locals:
+        /// invalid marks an invalidated modal, busy blocks overlapping requests, ready becomes true
+        /// after the first successful load, load numbers requests so only the newest answer
+        /// applies, viewVersion ties editor handlers to the newest render, and alive is cleared
+        /// when the modal closes. promptLeave asks to leave right after the first load.
+        /// </summary>
+        private async Task ShowGroupMembersAsync(
+            int channelId,
+            GroupApi api = null,
+            bool promptLeave = false,
+            Func<bool> entryTargetCurrent = null)
+        {
+            api ??= GroupManagementApi();
+            var panel = OpenModal(Cydario.Core.Localization.T("群组成员"), 540);
+            var context = CaptureSurfaceContext();
+            var server = _settings.Server;
+            var account = _cloudAccountGeneration;
+            var modal = _modalOpenVersion;
+            var alive = true;
+            bool invalid = false;
+            bool busy = false;
+            bool ready = false;
+            int load = 0;
+            int viewVersion = 0;
+            JsonNode state = null;
+            GroupManagementDraft draft = null;
+            System.Windows.Controls.TextBox nameEditor = null;
+            var message = UiKit.Text("", 13, "#F2A6A6");
+            panel.Children.Add(message);
+            var body = new StackPanel(); panel.Children.Add(body);
+            var actions = new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new System.Windows.Thickness(20, 4, 16, 16) };
+            Button reload = null, leave = null;
+            // Load and Leave are local functions declared further down; C# lets them be passed as
+            // delegates before their declarations.
+            reload = GroupButton(actions, Cydario.Core.Localization.T("重试"), Load);
+            leave = GroupButton(actions, Cydario.Core.Localization.T("离开群组"), Leave);
+            GroupButton(actions, Cydario.Core.Localization.T("关闭"), async () => CloseModal());
+            SetModalFooter(actions);
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
+            // Captured once at open: only a group that was known locally at that point can trigger
+            // invalidation by later disappearing. A group missing at open never does.
+            var knownLocalGroup = GroupConversation(channelId) != null;
+            // Runs at most once per modal. It stops the timer and closes the modal only if it is
+            // still the open one, so a newer modal is never closed by an old invalidation.
+            _invalidateGroupManagement = () =>
+            {
+                if (invalid) return;
+                invalid = true;
+                timer.Stop();
+                if (_modalOpenVersion == modal) CloseModal();
+            };
+            timer.Tick += (_, _) =>
+            {
+                if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != account || _modalOpenVersion != modal)
+                {
+                    timer.Stop();
+                    return;
+                }
+                // Closes management as soon as the group vanishes from the local list, for example
+                // after another path removes the revoked conversation.
+                if (knownLocalGroup && GroupConversation(channelId) is null) _invalidateGroupManagement?.Invoke();
+            };
+            // alive gates only the success notice after a submit; the other checks rely on the
+            // snapshot and invalid.
+            _modalClosed = () =>
+            {
+                alive = false;
+                timer.Stop();
+            };
+            timer.Start();
+            // The leave prompt waits for the first load; Leave returns at once unless ready, so a
+            // failed load means no prompt.
+            await Load();
+            if (promptLeave)
+            {
+                await Leave();
+            }
+            // Fetches group detail and applies it only if this call is still the newest one.
+            // Example: attempt 1 starts, a retry starts attempt 2, then attempt 1 returns; 1 != 2,
+            // so its result and errors are dropped and busy stays set for attempt 2.
+            async Task Load()
+            {
+                if (invalid) return;
+                // The generation is read per call rather than reusing the modal's account
+                // snapshot, so each load is judged against the generation that was current when it
+                // started.
+                var generation = _cloudAccountGeneration;
+                var attempt = ++load;
+                busy = true; UpdateControls();
+                try
+                {
+                    var next = await api.Detail(channelId);
+                    if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != generation || _modalOpenVersion != modal || attempt != load) return;
+                    // A fresh draft replaces any unsaved edits each time detail arrives, including
+                    // after every submit.
+                    state = next; draft = new GroupManagementDraft(state);
+                    message.Text = "";
+                    ready = true;
+                    render();
+                    // If the entry condition stopped holding while the request ran, the modal
+                    // closes and the direct rows are fetched again; a null delegate skips this
+                    // check.
+                    if (entryTargetCurrent?.Invoke() == false)
+                    {
+                        CloseModal();
+                        await FetchDirectRows();
+                    }
+                }
+                catch(System.Text.Json.JsonException)
+                {
+                    if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != generation || _modalOpenVersion != modal || attempt != load) return;
+                    message.Text = Cydario.Core.Localization.T("群组详情响应格式无效。");
+                    // Before the first good load, the retry button is shown and the body cleared;
+                    // after one, the previous view stays with the error above it.
+                    if (!ready) { reload.Visibility = System.Windows.Visibility.Visible; body.Children.Clear(); }
+                }
+                catch(Exception exception) when(exception.HttpStatus()is 401 or 403 or 404)
+                {
+                    if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != generation || _modalOpenVersion != modal || attempt != load) return;
+                    message.Text = Cydario.Core.Localization.T("您不再是该群的有效成员。");
+                    await FetchDirectRows();
+                    if (!CloseModal()) context.Explain(exception);
+                }
+                catch(Exception exception)
+                {
+                    if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != generation || _modalOpenVersion != modal || attempt != load) return;
+                    message.Text = Cydario.Core.Localization.Friendly(exception.Message); if (!ready) reload.Visibility = System.Windows.Visibility.Visible;
+                }
+                finally { if (!invalid && context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == generation && _modalOpenVersion == modal && attempt == load) { busy = false; UpdateControls(); } }
+            }
+            // Rebuilds the whole body from draft and state on each call. viewVersion increments
+            // first so TextChanged handlers from earlier renders stop writing into the form.
+            void render()
+            {
+                var v = ++viewVersion;
+                body.Children.Clear();
+                var form = draft; var model = form.Model; var flags = form.Flags;
+                var info = UiKit.Block(body);
+                nameEditor = UiKit.Input(info, Cydario.Core.Localization.T("群名称"), form.Name, 100, false);
+                // The editor is enabled when renaming is allowed, or when the draft name differs
+                // from the stored group name.
+                nameEditor.IsEnabled = flags.CanRename || form.Name != Cydario.Core.Json.Str(state["name"]);
+                // Edits reach the draft only when no request is running and this render is the
+                // newest; UpdateControls runs on every change either way.
+                nameEditor.TextChanged += (_,_)=>{if(!invalid&&busy==false&&viewVersion==v) form.Name=nameEditor.Text; UpdateControls();};
+                // Warns when the group has no owner and no admins, or is revoked.
+                if((model.OwnerId is null&&model.AdminIds.Count==0)||model.Revoked)info.Children.Add(UiKit.Text(Cydario.Core.Localization.T("此频道没有具备管理权限的群成员。"),13,"#F2A6A6",false));
+                var members = UiKit.Block(body, "#2B2D31");
+                // Sorts owner first, then admins, then members, each group by display name.
+                // Example: owner Zoe, admin Amy, member Bob gives Zoe, Amy, Bob.
+                var people = model.MemberIds.OrderBy(id=>
+                        id==model.OwnerId?0: model.AdminIds.Contains(id)?1: 2)
+                    .ThenBy(id => UserName(id)).Select(id=>{
+                        var flag = id == model.OwnerId ? "owner" : model.AdminIds.Contains(id) ? "admin" : "member";
+                        var text = flag == "owner" ? " (" + Cydario.Core.Localization.T("群主") + ")" : flag == "admin" ? " (" + Cydario.Core.Localization.T("管理员") + ")" : "";
+                        // The last two arguments are true only for plain members when moderation
+                        // is allowed and only for admins when admin configuration is allowed; the
+                        // owner gets neither.
+                        return new GroupMemberItem(id, UserName(id) + text, flag, flag=="member"&&flags.CanOperateModeration, flag=="admin"&&flags.CanConfigureAdmins);}).ToArray();
+                var list = UiKit.Select(members, Cydario.Core.Localization.T("群成员"), people);
+                list.SelectionMode = System.Windows.Controls.SelectionMode.Single;
+                UiKit.VirtualizeAccessibleList(list, false);
+                list.ItemTemplate=(System.Windows.DataTemplate)FindResource("GroupMemberTemplate");
+                // Shared by every action button: ignores the request while busy or stale, sets
+                // busy at once, then runs SubmitAsync without awaiting it so the click returns
+                // immediately.
+                void submit(GroupApi.Request request)
+                {
+                    if(busy||!context.IsCurrent()||_settings.Server!=server||_cloudAccountGeneration!=account||_modalOpenVersion!=modal)return;
+                    busy=true;
+                    UpdateControls();
+                    _=SubmitAsync();
+                    async Task SubmitAsync()
+                    {
+                        try
+                        {
+                            await api.Submit(request);
+                            if(invalid||!context.IsCurrent()||_settings.Server!=server||_cloudAccountGeneration!=account||_modalOpenVersion!=modal)return;
+                            // After a successful submit the detail is reloaded, which rebuilds the
+                            // draft and view; the notice is shown only if the modal was not closed
+                            // meanwhile.
+                            await Load();
+                            if(alive&&context.IsCurrent()&&_settings.Server==server&&_cloudAccountGeneration==account&&_modalOpenVersion==modal)
+                            Notice(Cydario.Core.Localization.T("已更新群组。"),Cydario.Core.NoticeKind.Info);
+                        }
+                        catch(GroupManagementConflict exception)
+                        {
+                            if(invalid||!context.IsCurrent()||_settings.Server!=server||_cloudAccountGeneration!=account||_modalOpenVersion!=modal)return;
+                            await FetchDirectRows();
+                            message.Text=exception.Message;
+                        }
+                        catch(GroupManagementApplyException exception)
+                        {
+                            if(invalid||!context.IsCurrent()||_settings.Server!=server||_cloudAccountGeneration!=account||_modalOpenVersion!=modal)return;
+                            await FetchDirectRows();
+                            message.Text=exception.Message;
+                            context.Explain(exception.Original);
+                        }
+                        catch(Exception exception)
+                        {
+                            if(invalid||!context.IsCurrent()||_settings.Server!=server||_cloudAccountGeneration!=account||_modalOpenVersion!=modal)return;
+                            message.Text=Cydario.Core.Localization.Friendly(exception.Message);
+                        }
+                        finally{if(!invalid&&context.IsCurrent()&&_settings.Server==server&&_cloudAccountGeneration==account&&_modalOpenVersion==modal){busy=false;UpdateControls();}}
+                    }
+                }
+
+                // Friends who can still be invited come from RefreshedGroupSocialCandidates, which
+                // receives a predicate that is true only while this modal's snapshot holds and it
+                // has not been invalidated.
+                var candidate = RefreshedGroupSocialCandidates(state, current: () => invalid == false && context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == account && _modalOpenVersion == modal).Select(id => new MainWindow.GroupCandidate(id, UserName(id)));
+                var candidates = UiKit.Block(body, "#2B2D31");
+                var candidatelist = UiKit.Select(candidates, Cydario.Core.Localization.T("可添加好友"), candidate);
+                candidatelist.SelectionMode = System.Windows.Controls.SelectionMode.Multiple;
+
+                var controls=UiKit.Block(body);
+                controls.IsEnabled = ready;
+                // Shown only with owner-assignment rights, an existing owner, and an owner who is
+                // not us; it needs exactly one selected member and reports an error notice
+                // otherwise.
+                if(flags.CanAssignOwner&&model.OwnerId.HasValue&&model.OwnerId!=_ownId)UiKit.Button(controls,Cydario.Core.Localization.T("转交群主给所选成员"),async ()=>{var member=list.SelectedItems.Cast<GroupMemberItem>().ToArray();if(member.Length!=1)Notice(Cydario.Core.Localization.T("请选择一位群成员。"),Cydario.Core.NoticeKind.Error);
+                        else submit(form.Action(X=>X.AssignOwner(member[0].Id)));},false);
+                // Only selected plain members are promoted; selected admins or the owner are
+                // skipped.
+                UiKit.Button(controls,Cydario.Core.Localization.T("将所选成员设为管理员"),async ()=>submit(form.Action(x=>list.SelectedItems.Cast<GroupMemberItem>().Where(i=>i.OwnerRole=="member").ToList().ForEach(i=>x.AddAdmin(i.Id)))),false);
+                // Only selected admins are demoted; plain members and the owner in the selection
+                // are skipped.
+                UiKit.Button(controls,Cydario.Core.Localization.T("撤销所选成员的管理员身份"),async ()=>submit(form.Action(x=>list.SelectedItems.Cast<GroupMemberItem>().Where(i=>i.OwnerRole=="admin").ToList().ForEach(i=>x.RemoveAdmin(i.Id)))),false);
+                // Only plain members are removed; admins and the owner are filtered out even when
+                // selected.
+                UiKit.Button(controls, Cydario.Core.Localization.T("移出所选群成员"), async () => submit(form.Action(x =>
+                    list.SelectedItems.Cast<GroupMemberItem>().Where(i => i.OwnerRole == "member").ToList().ForEach(i =>
+                    {
+                        x.Remove(i.Id);
+                    }))), false);
+                // Every selected candidate is invited in one request built from the draft.
+                UiKit.Button(controls, Cydario.Core.Localization.T("邀请所选好友加入"), async () => submit(form.Action(x =>
+                    candidatelist.SelectedItems.Cast<GroupCandidate>().ToList().ForEach(i =>
+                    {
+                        x.Invite(i.Id);
+                    }))), false);
+            }
+            // Leave also needs ready, since leaving before detail has loaded is not offered.
+            // Disabling body locks the whole rendered form during a request.
+            void UpdateControls()
+            {
+                reload.IsEnabled = !busy;
+                leave.IsEnabled = !busy && ready;
+                body.IsEnabled = !busy;
+            }
+            // Runs the confirm dialog only when not invalid, not busy and ready. On success the
+            // local row is removed before the modal closes and the direct rows are fetched again.
+            async Task Leave()
+            {
+                if (invalid || busy || !ready || !ConfirmGroupLeave()) return;
+                busy = true; UpdateControls();
+                try
+                {
+                    await api.Leave(channelId);
+                    if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != account || _modalOpenVersion != modal) return;
+                    RemoveRevokedGroupConversation(channelId);
+                    CloseModal();
+                    await FetchDirectRows();
+                }
+                catch (Exception exception)
+                {
+                    if (invalid || !context.IsCurrent() || _settings.Server != server || _cloudAccountGeneration != account || _modalOpenVersion != modal) return;
+                    message.Text = Cydario.Core.Localization.Friendly(exception.Message);
+                }
+                finally { if (!invalid && context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == account && _modalOpenVersion == modal) { busy = false; UpdateControls(); } }
+            }
+        }
+
+        /// <summary>
+        /// Wraps NavigateEntryAsync for the inbox unread API, passing null for its last three
+        /// arguments.
+        /// </summary>
+        private InboxUnreadApi InboxUnreadActions() =>
+            new InboxUnreadApi((entry, current, close) => NavigateEntryAsync(entry, current, close, null, null, null));
+
+        /// <summary>
+        /// Opens the language settings in their own 520-wide modal.
+        /// </summary>
+        private void Language_Click(object sender, RoutedEventArgs e) =>
+            RenderLanguageSettings(OpenModal(Cydario.Core.Localization.T("语言 / Language"), 520));
+
+        /// <summary>
+        /// Renders the language controls into either a modal or the settings page. When the panel
+        /// sits inside SettingsBody, the settings form generation must also stay unchanged for
+        /// saves to apply.
+        /// </summary>
+        private void RenderLanguageSettings(Panel panel)
+        {
+            var scope = CaptureSurfaceContext();
+            var account = _cloudAccountGeneration;
+            var server = _settings.Server;
+            var settingsForm = _settingsFormGeneration;
+            var modal = _modalOpenVersion;
+            var inSettings = SettingsBody.IsAncestorOf(panel);
+            UiKit.Heading(panel, Cydario.Core.Localization.T("语言"), Cydario.Core.Localization.T("默认跟随 Windows 显示语言。中文系统使用中文，其他系统使用英文。"));
+            var languages = new[]
+            {
+                new LanguageOption("system", Cydario.Core.Localization.T("跟随系统 / System")),
+                new LanguageOption("zh", Cydario.Core.Localization.T("中文")),
+                new LanguageOption("en", "English"),
+            };
+            // An unknown stored code falls back to the first option, "system".
+            var language = UiKit.Select(panel, Cydario.Core.Localization.T("显示语言"), languages,
+                languages.FirstOrDefault(option => option.Code == _settings.Language) ?? languages[0]);
+            var translations = new[]
+            {
+                new LanguageOption("zh-Hans", Cydario.Core.Localization.T("简体中文")),
+                new LanguageOption("en", Cydario.Core.Localization.T("英语")),
+            };
+            // First throws if the stored translation code matches neither option.
+            var translation = UiKit.Select(panel, Cydario.Core.Localization.T("翻译目标语言"), translations,
+                translations.First(option => option.Code == _settings.TranslationLanguage));
+            panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("翻译语言与界面语言独立，也可以在每条消息旁切换。"), 12, "#B5BAC1"));
+            // The translation target is saved as soon as it changes; the display language waits
+            // for one of the save buttons.
+            translation.SelectionChanged += (_, _) =>
+            {
+                if (Current() && translation.SelectedItem is LanguageOption option)
+                {
+                    _settings.TranslationLanguage = option.Code;
+                    _settings.Save();
+                }
+            };
+            panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("保存后重启应用生效。语音连接会断开，聊天草稿会保留。"), 12, "#B5BAC1"));
+            UiKit.Button(panel, Cydario.Core.Localization.T("保存语言设置"), async () => Save(), true);
+            // The restart happens only when Save actually wrote the setting.
+            UiKit.Button(panel, Cydario.Core.Localization.T("保存并重启"), async () =>
+            {
+                if (Save()) RestartApplication();
+            }, false).Tag = "settings-independent";
+
+            // True only while the surface, account, server and modal match the snapshot, plus the
+            // settings form generation when shown inside settings.
+            bool Current() =>
+                scope.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server
+                && _modalOpenVersion == modal && (!inSettings || _settingsFormGeneration == settingsForm);
+
+            // Returns false without saving when stale or when no option is selected.
+            bool Save()
+            {
+                if (!Current() || language.SelectedItem is not LanguageOption option) return false;
+                _settings.Language = option.Code;
+                _settings.Save();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Renders the recording settings. Only the surface scope and the settings form generation
+        /// are checked, since these controls live in the settings form.
+        /// </summary>
+        private void RenderRecordingSettings(StackPanel panel)
+        {
+            var scope = CaptureSurfaceContext();
+            var generation = _settingsFormGeneration;
+            UiKit.Heading(panel, Cydario.Core.Localization.T("本地录制"), Cydario.Core.Localization.T("录音和屏幕共享录像保存在这台电脑，不会自动上传。"));
+            var path = UiKit.Input(panel, Cydario.Core.Localization.T("录制保存路径"), _settings.GetRecordingDirectory(), 2048, false);
+            UiKit.Button(panel, Cydario.Core.Localization.T("选择文件夹"), async () =>
+            {
+                // The folder dialog is modal; its result is applied only if the form was not
+                // rebuilt while it was open.
+                var dialog = new Microsoft.Win32.OpenFolderDialog { InitialDirectory = path.Text };
+                if (dialog.ShowDialog(this) == true && scope.IsCurrent() && _settingsFormGeneration == generation)
+                    path.Text = dialog.FolderName;
+            }, false);
+            // Opens the saved directory, not the unsaved text in the path box.
+            UiKit.Button(panel, Cydario.Core.Localization.T("打开录制文件夹"), async () => OpenFolder(_settings.GetRecordingDirectory()), false);
+            UiKit.Label(panel, Cydario.Core.Localization.T("语音连接区点击录音；打开自己或他人的屏幕共享后，在播放器中点击录制共享。一次录制一份文件。"));
+            UiKit.Label(panel, Cydario.Core.Localization.T("录音包含有效麦克风和 Cydario 播放的声音；录制自己的共享时，还会加入正在共享的应用声音。静音和按键说话设置继续生效。"));
+            UiKit.Label(panel, Cydario.Core.Localization.T("音频保存为 M4A；共享保存为 MP4，最高 1080p、30 帧。更改目录对下一次录制生效。停止观看、共享结束或离开语音会自动保存。"));
+            UiKit.Label(panel, Cydario.Core.Localization.T("录制时保留带 recording 的临时文件，正常停止后自动完成命名。请勿在录制中移动或删除文件。"));
+            // The trimmed path is stored as typed; nothing here checks that the folder exists.
+            UiKit.Button(panel, Cydario.Core.Localization.T("保存录制设置"), async () =>
+            {
+                if (!scope.IsCurrent() || _settingsFormGeneration != generation) return;
+                _settings.RecordingDirectory = path.Text.Trim();
+                _settings.Save();
+            }, true);
+        }
+
+        /// <summary>
+        /// async void is required for a Click handler; both buttons share one toggle.
+        /// </summary>
+        private async void RecordVoice_Click(object sender, RoutedEventArgs e) => await ToggleRecordingAsync(false);
+
+        private async void RecordScreen_Click(object sender, RoutedEventArgs e) => await ToggleRecordingAsync(true);
+
+        /// <summary>
+        /// Starts or stops a recording. _recordingBusy blocks re-entry while a toggle is running.
+        /// If any recording is active, either button stops it, whatever kind it is. Otherwise a
+        /// screen recording needs a watched screen share with a positive user id, and a voice
+        /// recording passes null as the screen user. The finally block always clears busy and
+        /// re-renders, even when the work throws.
+        /// </summary>
+        private async Task ToggleRecordingAsync(bool screen)
+        {
+            if (_recordingBusy) return;
+            _recordingBusy = true;
+            UpdateRecordingControls();
+            try
+            {
+                await Safe(async () =>
+                {
+                    var voice = _voice ?? throw new InvalidOperationException(Cydario.Core.Localization.T("请先加入语音房间。"));
+                    if (voice.Recording is not null)
+                    {
+                        await voice.StopRecordingAsync();
+                        return;
+                    }
+                    if (screen && (_watchUser <= 0 || _watchKind != "screen"))
+                        throw new InvalidOperationException(Cydario.Core.Localization.T("请先打开要录制的屏幕共享。"));
+                    await voice.StartRecordingAsync(screen ? _watchUser : null);
+                }, false, null);
+            }
+            finally
+            {
+                _recordingBusy = false;
+                UpdateRecordingControls();
+            }
+        }
+
+        /// <summary>
+        /// With no voice session there is no recording, a zero duration and a disconnected state.
+        /// </summary>
+        private void UpdateRecordingControls()
+        {
+            var recording = _voice?.Recording;
+            RenderRecordingControls(recording?.Path, recording?.Duration ?? TimeSpan.Zero, _voice?.IsConnected ?? false);
+        }
+
+        /// <summary>
+        /// Builds both record buttons and the player indicator from the path, elapsed time and
+        /// connection state; a non-null path means a recording is running. Example: 65 seconds
+        /// gives " · 00:01:05" appended to the stop label.
+        /// </summary>
+        private void RenderRecordingControls(string recordingPath, TimeSpan duration, bool connected)
+        {
+            var recording = recordingPath != null;
+            var elapsed = recording ? " · " + duration.ToString("hh\\:mm\\:ss") : "";
+            RecordVoiceButton.Content = recording ? Cydario.Core.Localization.T("停止录制") + elapsed : Cydario.Core.Localization.T("录音");
+            RecordVoiceButton.Tag = recording ? duration.ToString("hh\\:mm\\:ss") : null;
+            // A running recording keeps the button enabled so it can be stopped even if the
+            // connection dropped; otherwise a connection is required.
+            RecordVoiceButton.IsEnabled = !_recordingBusy && (recording || connected);
+            RecordVoiceButton.Foreground = (System.Windows.Media.Brush)FindResource(recording ? "DangerBrush" : "MutedBrush");
+            RecordVoiceButton.ToolTip = recordingPath ?? Cydario.Core.Localization.T("将语音录制到本机");
+            RecordScreenButton.Content = recording
+                ? "■ " + Cydario.Core.Localization.T("停止录制") + elapsed
+                : "● " + Cydario.Core.Localization.T("录制共享");
+            // && binds tighter than ||, so starting a screen recording needs a connection plus a
+            // watched screen share with a positive user id.
+            RecordScreenButton.IsEnabled = !_recordingBusy && (recording || connected && _watchKind == "screen" && _watchUser > 0);
+            RecordScreenButton.ToolTip = recordingPath ?? Cydario.Core.Localization.T("录制当前共享及语音");
+            // The indicator appears only while the screen is shown and the running recording
+            // targets the watched user.
+            var playerRecording = recording && ShowingScreen && _voice?.Recording?.ScreenUserId == _watchUser;
+            PlayerRecordingStatus.Visibility = playerRecording ? Visibility.Visible : Visibility.Collapsed;
+            PlayerRecordingStatus.ToolTip = playerRecording ? Cydario.Core.Localization.T("正在录制共享") + elapsed : null;
+        }
+
+        /// <summary>
+        /// The chained assignment gives every login control the same enabled value.
+        /// </summary>
+        private void SetLoginInputsEnabled(bool enabled) =>
+            IdentityBox.IsEnabled = PasswordBox.IsEnabled = InviteBox.IsEnabled = RememberBox.IsEnabled = RememberedLoginButton.IsEnabled = enabled;
+
+        /// <summary>
+        /// Wires up the shell once. Layouts below revision 4 are migrated a single time: a sidebar
+        /// width of 248 or 300 counts as not customized and any other width, such as 260, counts as
+        /// customized. The revision is then saved as 4, so the migration never runs again.
+        /// </summary>
+        private void InitializeMainShell()
+        {
+            if (_settings.DesktopLayoutRevision < 4)
+            {
+                _settings.SidebarWidthCustomized = _settings.SidebarWidth is not (248d or 300d);
+                _settings.DesktopLayoutRevision = 4;
+                _settings.Save();
+            }
+            UpdateDrawerLayout(true);
+            // Resizing, moving or deactivating the window closes the member card; resizing also
+            // recomputes the shell.
+            SizeChanged += (_, _) =>
+            {
+                CloseMemberCard(false);
+                UpdateMainShell();
+            };
+            LocationChanged += (_, _) => CloseMemberCard(false);
+            Deactivated += (_, _) => CloseMemberCard(false);
+            ChannelContent.IsVisibleChanged += (_, _) => RefreshChannelTopic();
+            // The heading layout depends on whether the search button and DM avatar are visible,
+            // so it is recomputed whenever either changes.
+            HeaderSearchButton.IsVisibleChanged += (_, _) => UpdateChannelHeadingLayout();
+            HeaderDmAvatar.IsVisibleChanged += (_, _) => UpdateChannelHeadingLayout();
+            UpdateMainShell();
+        }
+
+        /// <summary>
+        /// Recomputes header and navigation state from the current view. The context title is
+        /// "Cydario" while the workspace is hidden; otherwise it shows Friends, the channel name at
+        /// Home, or the community name.
+        /// </summary>
+        private void UpdateMainShell()
+        {
+            HistoryBack.IsEnabled = _channelHistory.Previous.HasValue;
+            HistoryForward.IsEnabled = _channelHistory.Next.HasValue;
+            WindowContext.Text = Workspace.Visibility != Visibility.Visible
+                ? "Cydario"
+                : IsFriends ? Cydario.Core.Localization.T("好友") : IsHome ? _vm.ChannelName : _vm.CommunityName;
+            HomeNavigation.Background = UiKit.Brush(IsHome ? "#5865F2" : "#35373C");
+            HomeNavigation.SetResourceReference(Control.ForegroundProperty, IsHome ? "OnAccentBrush" : "MutedBrush");
+            // At Home the members button appears only for a group DM that passes GroupEntryTarget;
+            // outside Home it always shows.
+            HeaderMembersButton.Visibility = IsHome && !GroupEntryTarget(_channelId) ? Visibility.Collapsed : Visibility.Visible;
+            RefreshChannelTopic();
+            RefreshThreadDirectoryButton();
+            UpdateFriendActivities();
+        }
+
+        /// <summary>
+        /// Both history buttons run NavigateHistoryAsync through Safe with a direction flag: false
+        /// goes back, true goes forward.
+        /// </summary>
+        private async void HistoryBack_Click(object sender, RoutedEventArgs e) =>
+            await Safe(Cydario.Core.Localization.T("返回上一页"), () => NavigateHistoryAsync(false));
+
+        private async void HistoryForward_Click(object sender, RoutedEventArgs e) =>
+            await Safe(Cydario.Core.Localization.T("前进到下一页"), () => NavigateHistoryAsync(true));
+
+        /// <summary>
+        /// Builds a device menu on the fly. A sender Tag of "input" picks the input device and
+        /// anything else picks output. The first item is a disabled title.
+        /// </summary>
+        private void QuickAudioDevice_Click(object sender, RoutedEventArgs e)
+        {
+            var input = (sender as FrameworkElement)?.Tag as string == "input";
+            var current = input ? _settings.InputDevice : _settings.OutputDevice;
+            var menu = new ContextMenu();
+            menu.Items.Add(new MenuItem
+            {
+                Header = input ? Cydario.Core.Localization.T("输入设备") : Cydario.Core.Localization.T("输出设备"),
+                IsEnabled = false,
+            });
+            foreach (var device in SafeAudioDevices(input, current))
+            {
+                var item = new MenuItem
+                {
+                    Header = device.Name,
+                    IsCheckable = true,
+                    IsChecked = device.Id == (current ?? ""),
+                };
+                item.Click += (_, _) =>
+                {
+                    if (input) _settings.InputDevice = device.Id;
+                    else _settings.OutputDevice = device.Id;
+                    _settings.Save();
+                    // Only the saved setting changes; nothing here switches the live voice
+                    // connection, so an active session gets a notice instead.
+                    if (_voice is not null)
+                        Notice(Cydario.Core.Localization.T("设备已保存，将在下次加入语音时使用。"), Cydario.Core.NoticeKind.Info);
+                };
+                menu.Items.Add(item);
+            }
+            menu.Items.Add(new Separator());
+            AddMenu(menu, Cydario.Core.Localization.T("语音与视频设置"), () => ShowSettings(Cydario.Core.Localization.T("语音与视频")));
+            // Anchored to the clicked element and opened right away; nothing keeps the menu once
+            // it closes.
+            menu.PlacementTarget = sender as UIElement;
+            menu.IsOpen = true;
+        }
+    }
+}

@@ -1,0 +1,401 @@
+/*
+ * Part of the main window that re-checks an open event form against the server, routes clicked app
+ * links, runs a local microphone loopback test and opens linked messages or channels in a modal.
+ * Each async path captures a generation or version counter before it awaits, and drops its result
+ * if the form, test, server or navigation has moved on since. UI fields such as state, conflict,
+ * save and place belong to the current settings form, and callbacks check that form's generation
+ * before touching them.
+ */
+using System.Buffers;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.WebSockets;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using Cydario.Core;
+using Cydario.Core.FriendsSocial;
+using Cydario.Core.Key;
+using Cydario.Core.Media;
+using Cydario.Control.EventArgs;
+using Cydario.Control.Enums;
+using Shapes = System.Windows.Shapes;
+using Path = System.IO.Path;
+using UserControl = System.Windows.Controls.UserControl;
+using Button = System.Windows.Controls.Button;
+using CheckBox = System.Windows.Controls.CheckBox;
+using ComboBox = System.Windows.Controls.ComboBox;
+using ProgressBar = System.Windows.Controls.ProgressBar;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+{
+	/// <summary>
+	/// Re-checks permissions after the form changes. A new event (_current null) reads creation
+	/// rights from a one-item list query. An existing event is fetched by id and its revision is
+	/// compared with the one the form was loaded from. The method then decides whether Save is
+	/// enabled.
+	/// </summary>
+	private async Task EditEventAsync(AdminFormApi api)
+	{
+		var community = _selectedCommunityId;
+		var generation = _settingsFormGeneration;
+		if (!IsCurrentSettingsForm(generation)) return;
+		// Incrementing the version invalidates earlier in-flight checks, so a slower older
+		// response fails the comparisons at 46 or 56 and cannot overwrite a newer result.
+		var accessVersion = ++_accessVersion;
+		try
+		{
+			if (_current == null)
+			{
+				var latestEvents = await api.Query("list", new JsonObject { ["communityId"] = community, ["limit"] = 1 });
+				if (!IsCurrentSettingsForm(generation) || accessVersion != _accessVersion) return;
+				var selectedPlace = (EventPlace)place.SelectedItem;
+				// External places need canCreateExternal. Other places need a voiceChannels entry
+				// with the same id and canCreate true. For example, ChannelId 7 with an entry
+				// {id:7, canCreate:false} is not authorized, and a null response is never
+				// authorized.
+				_authorized = selectedPlace.Kind == "external"
+					? latestEvents != null && Json.Bool(latestEvents["canCreateExternal"], false)
+					: latestEvents != null && Json.Arr(latestEvents["voiceChannels"]).Any(c => c != null && Json.Int(c["id"], 0) == selectedPlace.ChannelId && Json.Bool(c["canCreate"], false));
+				state.Text = _authorized ? "" : Localization.T("权限已改变，填写内容已保留，当前不能保存。");
+			}
+			else
+			{
+				var latest = await api.Query("get", new JsonObject { ["eventId"] = Json.Int(_current["id"], 0) });
+				if (!IsCurrentSettingsForm(generation) || accessVersion != _accessVersion) return;
+				// Managing also needs the event to still be scheduled or active, so a cancelled or
+				// ended event blocks saving even with canManage.
+				_authorized = latest != null && Json.Bool(latest["canManage"], false)
+					&& Json.Str(latest["status"], "") is "scheduled" or "active";
+				// Counts as a remote change when the cover result is unconfirmed, when there is no
+				// response, or when the revision differs. For example, the form loaded at revision
+				// 3 and the server returns 4.
+				_changedRemotely = _coverUncertain || latest == null || Json.Int(latest["revision"], 0) != _revision;
+				// Cleared on every check so repeated checks do not stack old comparison panels.
+				conflict.Children.Clear();
+				if (!_authorized) state.Text = Localization.T("权限或活动状态已改变，填写内容已保留，当前不能保存。");
+				else if (_changedRemotely && latest != null)
+				{
+					state.Text = Localization.T("活动已在其他地方更新。你的填写已保留，请先比较最新版本。");
+					if (_coverUncertain)
+					{
+						UiKit.Label(conflict, Localization.T("活动内容已保存，但封面结果尚未确认。请核对服务器封面；保留草稿重试会重新上传，不会重复创建活动。"));
+						conflict.Children.Add(EventCoverPreview(latest["cover"], 120));
+						UiKit.Label(conflict, Localization.T("采用服务器版本会替换本表单的全部填写和封面；保留我的填写会按最新版本重新保存差异。"));
+					}
+					UiKit.Label(conflict, Localization.T("服务器版本：") + Json.Str(latest["title"], "") + " · " + EventWhen(latest) + " · " + Json.Str(latest["description"], ""));
+					EventButton(conflict, Localization.T("采用服务器版本"), () =>
+					{
+						// Rebuilds the editor from the server copy, discarding the user's values.
+						if (IsCurrentSettingsForm(generation)) ShowEventEditor(latest, _catalog, api, community);
+						return Task.CompletedTask;
+					}, false);
+					EventButton(conflict, Localization.T("保留我的填写，使用最新版本重试"), () =>
+					{
+						if (!IsCurrentSettingsForm(generation)) return Task.CompletedTask;
+						// Rebases the draft onto the latest revision and signature, so the next
+						// save diffs against the server's current state while the typed values
+						// stay.
+						_current = latest.DeepClone();
+						_revision = Json.Int(latest["revision"], 0);
+						_savedSignature = EventValuesSignature(latest);
+						// Only for an active event are place, zone, start and location overwritten
+						// from the server. A place with a missing channelId matches places whose
+						// ChannelId is null, and if no place matches, the current selection stays.
+						if (Json.Str(latest["status"], "") == "active")
+						{
+							place.SelectedItem = _places.FirstOrDefault(p =>
+								p.Kind == Json.Str(latest["kind"], "")
+								&& p.ChannelId == (latest["channelId"] == null ? (int?)null : Json.Int(latest["channelId"], 0)))
+								?? place.SelectedItem;
+							zone.Text = Json.Str(latest["timeZone"], "");
+							start.Text = ScheduledEventTime.Format(Json.Long(latest["startsAt"], 0L), zone.Text);
+							location.Text = Json.Str(latest["location"], "");
+						}
+						_coverUncertain = false;
+						_changedRemotely = false;
+						conflict.Children.Clear();
+						OnEventFocusChanged();
+						state.Text = Localization.T("填写已保留，请检查后再次保存。");
+						// _changedRemotely was just cleared, so only saving and authorization gate
+						// the button here.
+						save.IsEnabled = !_saving && _authorized;
+						if (_cover != null) _cover.View.IsEnabled = _authorized && !_saving;
+						return Task.CompletedTask;
+					}, false);
+				}
+				else
+				{
+					state.Text = "";
+				}
+			}
+			// Save stays disabled until an unresolved remote change is taken or rebased through
+			// the conflict buttons.
+			save.IsEnabled = _authorized && !_saving && !_changedRemotely;
+			if (_cover != null) _cover.View.IsEnabled = _authorized && !_saving;
+		}
+		catch (Exception ex)
+		{
+			// Failures from a stale form or a superseded check are ignored. Only the current check
+			// revokes authorization.
+			if (IsCurrentSettingsForm(generation) && accessVersion == _accessVersion)
+			{
+				_authorized = false;
+				save.IsEnabled = false;
+				state.Text = Localization.T("无法核对活动权限：") + EventError(ex);
+			}
+		}
+	}
+
+	private Task OpenAppLinkAsync(Uri uri)
+	{
+		// Checks run in a fixed order: voice, friend invite, community invite, message or channel,
+		// then event links as the fallback. Voice links are handled before any origin check.
+		if (VoiceLink.HasIntent(uri))
+		{
+			// Any user-info part in the URI rejects the link instead of opening it.
+			if (uri.UserInfo.Length > 0)
+			{
+				Notice(Localization.T("语音频道链接无效或包含冲突参数。"), NoticeKind.Error);
+				return Task.CompletedTask;
+			}
+			return OpenMemberVoiceUrlAsync(uri, _memberVoiceApi, null);
+		}
+		// Friend invites from another origin fall through to the later checks and end in the
+		// event-link handler.
+		if (InviteLink.HasFriendIntent(uri) && EventLink.SameOrigin(_settings.Server, uri))
+		{
+			if (!InviteLink.TryParseFriend(uri, out var friendCode))
+				Notice(Localization.T("好友邀请链接无效。"), NoticeKind.Error);
+			else
+				ShowFriendInviteAcceptance(friendCode, null);
+			return Task.CompletedTask;
+		}
+		// An invite carrying user info is rejected whatever its origin, before the same-origin
+		// branch.
+		if (InviteLink.HasIntent(uri) && uri.UserInfo.Length > 0)
+		{
+			Notice(Localization.T("邀请链接无效或包含冲突参数。"), NoticeKind.Error);
+			return Task.CompletedTask;
+		}
+		if (InviteLink.HasIntent(uri) && EventLink.SameOrigin(_settings.Server, uri))
+		{
+			if (!InviteLink.TryParse(uri, out var inviteCode))
+			{
+				Notice(Localization.T("邀请链接无效或包含冲突参数。"), NoticeKind.Error);
+				return Task.CompletedTask;
+			}
+			ShowJoinCommunity(null, inviteCode, null, false);
+			return Task.CompletedTask;
+		}
+		if (MessageLink.HasIntent(uri) && MessageLink.MatchesServer(_settings.Server, uri))
+		{
+			// A full message link is tried first. If that fails, a channel-only link is tried, and
+			// the error text depends on whether the URI had message intent.
+			if (MessageLink.TryParse(uri, out int channelId, out int messageId))
+				return OpenRecoverableMessageLinkAsync(channelId, messageId, null);
+			if (MessageLink.TryParseChannel(uri, ref channelId))
+				return OpenTextChannelLinkAsync(channelId, null);
+			Notice(MessageLink.HasMessageIntent(uri) ? Localization.T("消息链接无效。") : Localization.T("频道链接无效。"), NoticeKind.Error);
+			return Task.CompletedTask;
+		}
+		return OpenEventMessageUrlAsync(uri, _eventLinkApi, null);
+	}
+
+	/// <summary>
+	/// Wires the settings controls to one shared test. Start toggles it, device and noise changes
+	/// stop it, and gain and volume are pushed live to a running monitor.
+	/// </summary>
+	private void WireMicrophoneCheck(int generation, ProgressBar meter, Button start, TextBlock status, ComboBox input, ComboBox output, Slider gain, Slider volume, CheckBox noise, Slider noiseStrength)
+	{
+		void StopCheck()
+		{
+			StopMicrophoneCheck();
+			meter.Value = 0;
+			start.Content = Localization.T("麦克风测试");
+			status.Text = Localization.T("测试已停止。");
+		}
+
+		start.Click += async (_, _) =>
+		{
+			if (_microphoneCheck != null)
+			{
+				StopMicrophoneCheck();
+				meter.Value = 0;
+				start.Content = Localization.T("麦克风测试");
+				status.Text = Localization.T("测试已停止。");
+				return;
+			}
+			start.IsEnabled = false;
+			// A new start number, checked after the await at 201, drops this start if the form was
+			// replaced or another start began while muting.
+			var checkGeneration = ++_microphoneCheckGeneration;
+			try
+			{
+				// While in voice, the user is muted and deafened for the test. The previous flags
+				// and the voice session are recorded in the restore fields first.
+				if (_voice != null)
+				{
+					_microphoneCheckVoice = _voice;
+					_restoreMuted = _muted;
+					_restoreDeafened = _deafened;
+					_muted = true;
+					_deafened = true;
+					await ApplyMuteAsync();
+				}
+				if (generation != _settingsFormGeneration || checkGeneration != _microphoneCheckGeneration) return;
+				_microphoneCheck = new MicrophoneMonitor(
+					(input.SelectedItem as AudioDevice)?.Id,
+					(output.SelectedItem as AudioDevice)?.Id,
+					(float)gain.Value,
+					(float)volume.Value,
+					noise.IsChecked == true,
+					(int)noiseStrength.Value);
+				start.Content = Localization.T("停止测试");
+				status.Text = Localization.T("正在本机回放，不会发送到频道。切换页面或关闭设置即停止。");
+				// Polled every 100 ms. The level is clamped to 0..1, and a monitor error stops the
+				// test and shows the error as the status.
+				_microphoneCheckTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+				_microphoneCheckTimer.Tick += (_, _) =>
+				{
+					meter.Value = Math.Clamp(_microphoneCheck?.Level ?? 0f, 0f, 1f);
+					var error = _microphoneCheck?.Error;
+					if (error != null)
+					{
+						StopMicrophoneCheck();
+						start.Content = Localization.T("麦克风测试");
+						status.Text = error;
+					}
+				};
+				_microphoneCheckTimer.Start();
+			}
+			catch (Exception ex)
+			{
+				StopMicrophoneCheck();
+				status.Text = Localization.T("无法测试当前设备，请检查连接并刷新设备列表。");
+				AppLog.Write("microphone-test", ex.Message);
+			}
+			finally
+			{
+				// Runs even on the early return at 201, so the button is never left disabled.
+				start.IsEnabled = true;
+			}
+		};
+
+		// A device change stops the test but leaves the status text as it is, unlike StopCheck.
+		SelectionChangedEventHandler deviceChanged = (_, _) =>
+		{
+			StopMicrophoneCheck();
+			meter.Value = 0;
+			start.Content = Localization.T("麦克风测试");
+		};
+		input.SelectionChanged += deviceChanged;
+		output.SelectionChanged += deviceChanged;
+		noise.Checked += (_, _) => StopCheck();
+		noise.Unchecked += (_, _) => StopCheck();
+		noiseStrength.ValueChanged += (_, _) => StopCheck();
+		gain.ValueChanged += (_, _) =>
+		{
+			if (_microphoneCheck != null) _microphoneCheck.InputGain = (float)gain.Value;
+		};
+		volume.ValueChanged += (_, _) =>
+		{
+			if (_microphoneCheck != null) _microphoneCheck.OutputVolume = (float)volume.Value;
+		};
+	}
+
+	/// <summary>
+	/// Opens a link inside a modal. StillCurrent is true only while the modal is open and the
+	/// server, channel, load generation and social navigation generation all match their values at
+	/// open, plus the caller's optional check.
+	/// </summary>
+	private Task OpenMessageLinkModalAsync(SurfaceContext scope, StackPanel panel, int channelId, int? messageId, Func<bool>? stillCurrent)
+	{
+		var server = _settings.Server;
+		var channelAtOpen = _channelId;
+		var loadAtOpen = _loadGeneration;
+		var navigationAtOpen = _socialNavigationGeneration;
+		// Guards against overlapping runs from repeated retry clicks.
+		var busy = false;
+
+		bool StillCurrent() =>
+			scope.ModalCurrent(this)
+			&& server == _settings.Server
+			&& _channelId == channelAtOpen
+			&& _loadGeneration == loadAtOpen
+			&& _socialNavigationGeneration == navigationAtOpen
+			&& (stillCurrent?.Invoke() ?? true);
+
+		async Task OpenAsync()
+		{
+			if (busy || !StillCurrent()) return;
+			busy = true;
+			panel.Children.Clear();
+			UiKit.Label(panel, Localization.T("正在打开链接…"));
+			try
+			{
+				if (messageId is int message)
+				{
+					// A revoked channel triggers one structure refresh before the exact message is
+					// opened.
+					if (MessageChannelRevoked(channelId))
+					{
+						await RefreshLinkedChannelStructureAsync(StillCurrent);
+						if (!StillCurrent()) return;
+					}
+					await OpenExactMessageAsync(channelId, message, StillCurrent, true);
+				}
+				else
+				{
+					if (!CanOpenTextChannelLink(channelId))
+					{
+						await RefreshLinkedChannelStructureAsync(StillCurrent);
+						if (!StillCurrent()) return;
+					}
+					if (CanOpenTextChannelLink(channelId))
+					{
+						// committing is true whenever navigation starts, so during navigation the
+						// guard becomes SameSession plus channel access, not the full open-time
+						// snapshot.
+						var committing = StillCurrent();
+						if (committing)
+							await NavigateToMessageAsync(channelId, null,
+								() => (committing ? scope.SameSession(this) : StillCurrent()) && CanOpenTextChannelLink(channelId));
+					}
+					else if (_allChannels.Any(row => Json.Int(row["id"], 0) == channelId))
+					{
+						throw new RpcException("", "FORBIDDEN");
+					}
+					else
+					{
+						throw new RpcException("", "NOT_FOUND");
+					}
+				}
+				if (StillCurrent()) CloseModal();
+			}
+			catch (Exception ex)
+			{
+				if (!StillCurrent()) return;
+				panel.Children.Clear();
+				// These four codes show the formatted error with no retry. Any other failure shows
+				// a generic message and a retry button that reruns OpenAsync.
+				var retryable = !(ex is RpcException { Code: "NOT_FOUND" or "FORBIDDEN" or "UNAUTHORIZED" or "BAD_REQUEST" });
+				UiKit.Label(panel, retryable ? Localization.T("暂时无法打开链接，请重试。") : UserError.Format(ex));
+				if (retryable) UiKit.Button(panel, Localization.T("重试"), OpenAsync, false);
+			}
+			finally
+			{
+				busy = false;
+			}
+		}
+
+		return OpenAsync();
+	}
+}

@@ -1,0 +1,371 @@
+/*
+ * Runs community moderation actions from dialogs: ownership transfer, rules editing and
+ * acceptance, member timeouts, and channel deletion, reordering and permission opening. The nested
+ * classes hold the controls and values a dialog captured, and their methods act as its button
+ * handlers and filter predicates. Each change goes to the server through MutateAsync or the
+ * AdminFormApi and then refreshes the affected view. Checks are repeated after each await so that
+ * a closed modal or a changed session does not receive stale updates.
+ */
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Security;
+using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using HtmlAgilityPack;
+using Cydario.Control;
+using Cydario.Core;
+using XamlAnimatedGif;
+
+namespace Cydario.Desktop
+{
+    public partial class MainWindow : Window
+    {
+        private sealed partial class ok
+        {
+            /// <summary>
+            /// Runs in two phases. A call with refreshOnly false does the transfer. Once
+            /// transferred is true, only a call with refreshOnly true gets past the first guard,
+            /// and it retries just the refresh. For example, a second confirm click after success
+            /// returns at once.
+            /// </summary>
+            internal async Task TransferOwnershipAsync(bool refreshOnly)
+            {
+                // The pending flag stops a second click from starting another call while one is
+                // still awaiting.
+                if (pending || !eug() || refreshOnly != transferred)
+                {
+                    return;
+                }
+
+                if (!transferred)
+                {
+                    if (acknowledged.IsChecked != true)
+                    {
+                        return;
+                    }
+
+                    // Permission is checked again at click time, because roles may have changed
+                    // since the dialog opened.
+                    if (!euf.CanTransferCommunityTo(userId))
+                    {
+                        status.Text = Cydario.Core.Localization.T("服务器或成员管理权限已变化，请重新打开。");
+                        return;
+                    }
+                }
+
+                // The busy flags and the disabled panel are set before any await, and the finally
+                // block undoes them on every path.
+                pending = true;
+                euf._modalBusy = true;
+                panel.IsEnabled = false;
+                status.Text = "";
+
+                try
+                {
+                    if (!transferred)
+                    {
+                        // A supplied transfer delegate replaces the direct connection call.
+                        if (transfer != null)
+                        {
+                            await transfer(scope.CommunityId, userId, scope.AccountId);
+                        }
+                        else
+                        {
+                            if (scope.Connection?.Connected != true)
+                            {
+                                throw new InvalidOperationException(Cydario.Core.Localization.T("尚未连接服务器。"));
+                            }
+
+                            // Sends the current account as expectedOwnerId together with the new
+                            // owner's id.
+                            await scope.Connection.MutateAsync("communities.transferOwnership", new { communityId = scope.CommunityId, userId, expectedOwnerId = scope.AccountId }, default);
+                        }
+
+                        // If eug() fails after the await, the method returns before transferred is
+                        // set.
+                        if (!eug())
+                        {
+                            return;
+                        }
+
+                        // The flag is set only after the mutation has completed. The acknowledge
+                        // and confirm controls are then hidden, so this dialog cannot send the
+                        // transfer again.
+                        transferred = true;
+                        acknowledged.Visibility = confirm.Visibility = Visibility.Collapsed;
+                        cancel.Content = Cydario.Core.Localization.T("关闭");
+                    }
+
+                    status.Text = Cydario.Core.Localization.T("服务器所有权已转移，正在刷新。");
+                    bool refreshed = await eun();
+                    if (!eug())
+                    {
+                        return;
+                    }
+
+                    // When the refresh fails and euh() is false, euo() runs and the modal stays
+                    // open.
+                    if (!refreshed && !euh())
+                    {
+                        euo();
+                        return;
+                    }
+
+                    // The busy flag is cleared before CloseModal is called.
+                    euf._modalBusy = false;
+                    euf.CloseModal();
+                    euf.Notice(Cydario.Core.Localization.T("服务器所有权已转移。"), NoticeKind.Success);
+                }
+                catch (Exception ex)
+                {
+                    if (eug())
+                    {
+                        // Once the transfer has gone through, an exception comes from the refresh,
+                        // so it takes the euo() path instead of showing an error text.
+                        if (transferred)
+                        {
+                            euo();
+                        }
+                        else
+                        {
+                            status.Text = UserError.Format(ex);
+                        }
+                    }
+                }
+                finally
+                {
+                    pending = false;
+                    // Busy state and the panel are restored only while this scope's modal is still
+                    // the active host, so a modal that replaced it keeps its own state.
+                    if (scope.Modal == euf._modalHost)
+                    {
+                        euf._modalBusy = false;
+                        panel.IsEnabled = true;
+                        if (eug() && retry.IsVisible)
+                        {
+                            retry.Focus();
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Holds the controls and the loaded policy that the community policy dialog's handlers
+        /// share.
+        /// </summary>
+        private sealed class CommunityPolicyForm
+        {
+            public ServerConnection connection;
+            public int communityId;
+            public TextBox rules;
+            public JsonNode policy;
+            public MainWindow owner;
+            public ComboBox member;
+            public ComboBox duration;
+
+            internal async Task SaveRulesAsync()
+            {
+                // The revision comes from the loaded policy and falls back to 0. The dialog is
+                // then reopened so that it reads the new revision.
+                await connection.MutateAsync("communities.updateRules", new { communityId, rules = rules.Text, expectedRevision = Json.Int(policy["rulesRevision"], 0) }, default);
+                await owner.ShowCommunityPolicyAsync();
+            }
+
+            internal async Task AcceptRulesAsync()
+            {
+                // Accepts the revision that was displayed. The structure is refreshed before the
+                // policy dialog is reopened.
+                await connection.MutateAsync("communities.acceptRules", new { communityId, revision = Json.Int(policy["rulesRevision"], 0) }, default);
+                await owner.RefreshStructureAsync();
+                await owner.ShowCommunityPolicyAsync();
+            }
+
+            /// <summary>
+            /// Keeps the own account out of the list of members who can be timed out.
+            /// </summary>
+            internal bool IsOtherMember(MemberItem m)
+            {
+                return m.Id != owner._ownId;
+            }
+
+            internal async Task ApplyTimeoutAsync()
+            {
+                Choice choice = member.SelectedItem as Choice;
+                if (choice == null)
+                {
+                    return;
+                }
+
+                Choice choice2 = duration.SelectedItem as Choice;
+                if (choice2 == null)
+                {
+                    return;
+                }
+
+                // A duration Id is a number of minutes. For example, Id 60 gives the current UTC
+                // time plus 3,600,000 ms, and Id 0 sends a null until.
+                long? value;
+                if (choice2.Id != 0)
+                {
+                    value = DateTimeOffset.UtcNow.AddMinutes(choice2.Id).ToUnixTimeMilliseconds();
+                }
+                else
+                {
+                    value = null;
+                }
+
+                // Unlike the rules actions, this refreshes no view and only shows a notice.
+                await connection.MutateAsync("communities.timeout", new { communityId, userId = choice.Id, until = value }, default);
+                owner.Notice(Cydario.Core.Localization.T("成员发言限制已更新。"));
+            }
+        }
+
+        private sealed class EntryIdMatch
+        {
+            /// <summary>
+            /// Both predicate classes keep the captured entry in a field so that their method can
+            /// serve as a search delegate.
+            /// </summary>
+            public KeyValuePair<string, JsonNode?> entry;
+
+            internal bool Matches(JsonNode? c)
+            {
+                // The numeric id is turned into a string to compare with the dictionary key. A
+                // node without an id becomes "0" and matches only a key of "0".
+                return Json.Int(c!["id"], 0).ToString() == this.entry.Key;
+            }
+        }
+
+        private sealed class PermissionKeyMatch
+        {
+            public KeyValuePair<string, JsonNode?> permission;
+
+            internal bool Matches((string Value, string InheritedFrom) item)
+            {
+                // Only the permission value is compared, and InheritedFrom is ignored.
+                return item.Value == this.permission.Key;
+            }
+        }
+
+        private sealed partial class op
+        {
+            public ChannelItem channel;
+            public JsonArray forumTags;
+            public bool suppliedApi;
+            public MainWindow owner;
+            public SurfaceContext context;
+            public bool reopenRequired;
+            public TextBlock status;
+            public StackPanel panel;
+            public bool detailsSaved;
+            public TextBox slow;
+            public TextBox name;
+            public TextBox topic;
+            public CheckBox privacy;
+            public CheckBox requireTag;
+            public int destinationId;
+            public ComboBox category;
+            public AdminFormApi api;
+            public Button saveButton;
+            public bool moveFinished;
+            public bool refreshBeforeMove;
+
+            internal bool IsCurrentCategory(Choice c)
+            {
+                return c.Id == channel.CategoryId;
+            }
+
+            internal bool IsChannelNode(JsonNode item)
+            {
+                return Json.Int(item["id"], 0) == channel.Id;
+            }
+
+            /// <summary>
+            /// Returns true when the caller supplied an api, when the owner can manage the
+            /// community, or when the MANAGE_CHANNELS permission is held.
+            /// </summary>
+            internal bool CanManageChannels()
+            {
+                return suppliedApi || owner.ManageCommunity || owner.Can("MANAGE_CHANNELS");
+            }
+
+            internal bool IsChannelInCommunity(JsonNode c)
+            {
+                // Both the channel id and the community id must match. A missing field reads as 0.
+                return Json.Int(c["id"], 0) == channel.Id && Json.Int(c["communityId"], 0) == context.CommunityId;
+            }
+
+            internal bool IsDestination(Choice c)
+            {
+                return c.Id == destinationId;
+            }
+
+            internal bool IsOtherChannel(int id)
+            {
+                return id != channel.Id;
+            }
+
+            internal Task OpenPermissionsAsync()
+            {
+                return owner.ShowChannelPermissionsAsync(channel, null, null);
+            }
+
+            /// <summary>
+            /// An offset of -1 moves the channel up, and MoveDownAsync passes +1.
+            /// </summary>
+            internal Task MoveUpAsync()
+            {
+                return owner.ReorderChannelAsync(channel, -1);
+            }
+
+            internal Task MoveDownAsync()
+            {
+                return owner.ReorderChannelAsync(channel, 1);
+            }
+
+            internal Task ConfirmDeleteAsync()
+            {
+                // DeleteChannelAsync is passed to ConfirmAction as the action to run. This method
+                // deletes nothing itself and returns at once.
+                owner.ConfirmAction(Cydario.Core.Localization.T("删除频道"), "「" + channel.Name + Cydario.Core.Localization.T("」中的消息及关联的私密讨论也会被删除，此操作无法撤销。"), DeleteChannelAsync, false, false, false);
+                return Task.CompletedTask;
+            }
+
+            internal async Task DeleteChannelAsync()
+            {
+                // The session is checked before and after the delete, so a session switch during
+                // the await skips the refresh and the drawer close.
+                if (!context.SameSession(owner))
+                {
+                    return;
+                }
+
+                await api.Mutate("channels.delete", new { channelId = channel.Id });
+                if (!context.SameSession(owner))
+                {
+                    return;
+                }
+
+                await api.Refresh();
+                // The drawer is closed only if it still shows this channel's context.
+                if (context.DrawerCurrent(owner))
+                {
+                    owner.CloseDrawer();
+                }
+            }
+        }
+    }
+}

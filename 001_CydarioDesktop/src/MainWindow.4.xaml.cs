@@ -1,0 +1,1690 @@
+/*
+ * Builds several main-window flows: a modal that schedules a reminder on a bookmarked message, a
+ * storage panel that measures the image disk cache and prunes it while keeping every image URL
+ * still reachable from loaded view models, a drawer that edits a category's permission template,
+ * and the open and teardown cycle of shared activity views in a voice channel. It also decides
+ * whether the current channel topic may be shown, fits the header search button and topic into the
+ * available width, and routes message replies, mentions and channel links. Async handlers capture
+ * the connection, modal host, drawer generation or session context before awaiting and compare
+ * them afterwards, so late results are dropped rather than applied to a surface the user has
+ * already left.
+ */
+using System.Buffers;
+using System.Globalization;
+using System.IO;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Automation.Provider;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Interop;
+using Cydario.Control;
+using Cydario.Control.Windows;
+using Cydario.Control.Integration;
+using Cydario.Core;
+using Cydario.Core.Media;
+using Microsoft.Win32;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// When saveReminder is given, persistence is handed to that callback and local bookmark state
+    /// is not touched; without it, the server mutation runs and the shared reminder map is updated
+    /// only if the modal, bookmark collection and session are all unchanged after the await.
+    /// </summary>
+    private void ShowBookmarkReminderEditor(
+        int id,
+        Func<int, long?, Task>? saveReminder = null)
+    {
+        var stack = OpenModal(
+            Localization.T("设置消息提醒"),
+            460,
+            false);
+        // The modal host and bookmark collection are captured here so the save handler can tell
+        // after each await whether this modal was replaced or the bookmarks were reloaded.
+        var host = _modalHost;
+        var context = CaptureSurfaceContext();
+        var bookmarks = _bookmarks;
+        var server = _settings.Server;
+        // The modal stays open and shows only the explanation line, with no inputs or save button,
+        // when the server lacks the feature.
+        if (!SupportsServerFeature("bookmarkReminders"))
+        {
+            stack.Children.Add(
+                UiKit.Text(
+                    Localization.T("当前服务器尚不支持书签提醒。"),
+                    14,
+                    "#F2F3F5",
+                    false));
+            return;
+        }
+        stack.Children.Add(
+            UiKit.Text(
+                Localization.T("按本地时间提醒，最多可提前 30 天设置。消息会同时保存在书签中。"),
+                13,
+                "#F2F3F5",
+                false));
+        // An existing reminder is converted from Unix milliseconds to local wall time; otherwise
+        // the editor starts one hour from now.
+        var current = bookmarks.Reminders.TryGetValue(id, out var value)
+            ? DateTimeOffset
+                .FromUnixTimeMilliseconds(value.RemindAt)
+                .LocalDateTime
+            : DateTime.Now.AddHours(1);
+        stack.Children.Add(UiKit.Text(
+            Localization.T("夏令时结束时重复的时间使用第一次。"),
+            13,
+            "#F2F3F5",
+            false));
+        UiKit.Label(
+            stack,
+            Localization.T("日期"));
+        // Offers today plus the next 30 days (31 entries), then appends the current reminder's
+        // date and removes duplicates, so a stored date outside that window, for example one three
+        // days ago, still appears and can be preselected; sorting puts it first in that case.
+        var date = new ComboBox
+        {
+            ItemsSource = Enumerable.Range(0, 31)
+                .Select(offset => DateTime.Today.AddDays(offset))
+                .Append(current.Date)
+                .Distinct()
+                .OrderBy(day => day)
+                .ToArray(),
+            ItemStringFormat = "yyyy-MM-dd (ddd)",
+            SelectedItem = current.Date,
+            Margin = new(0, 0, 0, 12)
+        };
+        stack.Children.Add(date);
+        AutomationProperties.SetName(
+            date,
+            Localization.T("提醒日期"));
+        // Prefilled in invariant 24-hour form, for example "14:05", so the parser below accepts
+        // the default value unchanged.
+        var time = UiKit.Input(
+            stack,
+            Localization.T("时间（24 小时制）"),
+            current.ToString(
+                "HH:mm",
+                CultureInfo.InvariantCulture),
+            5,
+            false);
+        var error = UiKit.Text(
+            "",
+            13,
+            "#F2A6A6",
+            false);
+        stack.Children.Add(error);
+        var save = new Button
+        {
+            Content = Localization.T("保存提醒"),
+            Padding = new(14, 8, 14, 8),
+            HorizontalAlignment = 
+                System.Windows.HorizontalAlignment.Right,
+            Margin = new(0, 12, 0, 0),
+            Style = (Style)FindResource("PrimaryButton")
+        };
+        stack.Children.Add(save);
+        save.Click += async (_, _) =>
+        {
+            // Only outer whitespace is trimmed; NumberStyles.None rejects signs and inner spaces,
+            // so "9:5" passes as 09:05 while " 9 :05", "-1:00" and "24:00" all fail.
+            var day = date.SelectedItem as DateTime?;
+            var parts = time.Text.Trim().Split(':');
+            if (day == null ||
+                parts.Length != 2 ||
+                !int.TryParse(
+                    parts[0],
+                    NumberStyles.None,
+                    CultureInfo.InvariantCulture,
+                    out var hour) ||
+                !int.TryParse(
+                    parts[1],
+                    NumberStyles.None,
+                    CultureInfo.InvariantCulture,
+                    out var minute) ||
+                hour is < 0 or > 23 ||
+                minute is < 0 or > 59)
+            {
+                error.Text = Localization.T("请选择有效日期和时间。");
+                return;
+            }
+            // Dates from DateTime.Today carry local kind, so the DateTimeOffset constructor
+            // applies the local zone's offset when converting to Unix milliseconds.
+            var local = day.Value
+                .AddHours(hour)
+                .AddMinutes(minute);
+            var reminderAt = new DateTimeOffset(local)
+                .ToUnixTimeMilliseconds();
+            // The reminder must be more than 30 seconds ahead, which also rejects a time chosen
+            // for today that has already passed.
+            if (reminderAt <=
+                DateTimeOffset.UtcNow
+                    .AddSeconds(30)
+                    .ToUnixTimeMilliseconds())
+            {
+                error.Text = Localization.T("请选择未来时间。");
+                return;
+            }
+            // The last offered day can still fail this check: at 10:00 now, choosing today+30 days
+            // at 11:00 lands an hour past the 30-day limit and shows the error.
+            if (reminderAt >
+                DateTimeOffset.UtcNow
+                    .AddDays(30)
+                    .ToUnixTimeMilliseconds())
+            {
+                error.Text = Localization.T("最多可提前 30 天设置。");
+                return;
+            }
+            // Callback mode closes the modal only on success and leaves it open with the exception
+            // message on failure.
+            if (saveReminder != null)
+            {
+                try
+                {
+                    await saveReminder(id, reminderAt);
+                    CloseModal();
+                }
+                catch (Exception exception)
+                {
+                    error.Text = exception.Message;
+                }
+                return;
+            }
+            // Before any network call, a replaced modal or reloaded bookmark set means the data
+            // under this editor is gone, so it just closes.
+            if (_modalHost != host ||
+                _bookmarks != bookmarks)
+            {
+                CloseModal();
+                return;
+            }
+            var reminder = new BookmarkReminder(
+                id,
+                reminderAt);
+            try
+            {
+                // The server call uses the message id and the chosen instant; the reminder object
+                // built above is stored locally only after this succeeds.
+                await _server!.MutateAsync(
+                    "reminders.setForMessage",
+                    new JsonObject
+                    {
+                        ["messageId"] = id,
+                        ["remindAt"] = reminderAt
+                    });
+            }
+            catch (Exception exception)
+            {
+                // An error is shown in the modal only when it is still the one this handler built;
+                // otherwise it closes silently.
+                if (_modalHost != host ||
+                    _bookmarks != bookmarks)
+                {
+                    CloseModal();
+                    return;
+                }
+                error.Text = exception.Message;
+                return;
+            }
+            if (_modalHost != host ||
+                _bookmarks != bookmarks)
+            {
+                CloseModal();
+                return;
+            }
+            // Even with the same modal and bookmarks, a different session means the captured
+            // collection must not receive this reminder.
+            if (!context.SameSession(this))
+            {
+                CloseModal();
+                return;
+            }
+            // Overwrites any earlier reminder for the same message id, so saving again reschedules
+            // rather than adding a second entry.
+            bookmarks.Reminders[id] = reminder;
+            RefreshBookmarksPresentationNow();
+            CloseModal();
+            Notice(
+                Localization.T("书签提醒已保存"),
+                NoticeKind.Success);
+        };
+    }
+
+    /// <summary>
+    /// Renders the storage section: a usage line, explanatory labels, a clear button that keeps
+    /// in-use images, a recount button and a shared status line.
+    /// </summary>
+    private void RenderCacheSettings(
+        StackPanel panel)
+    {
+        UiKit.Heading(
+            panel,
+            Localization.T("存储与缓存"),
+            Localization.T(
+                "头像、横幅和聊天图片保存在本机，加快再次打开时的加载。"));
+        var usage = UiKit.Text(
+            "",
+            14,
+            "#F2F3F5",
+            false);
+        panel.Children.Add(usage);
+        // Shared by the initial display, the post-clear recount and the refresh button, so all
+        // three update the same usage text.
+        async Task refresh()
+        {
+            var size = await ImageDiskCache
+                .GetSizeAsync();
+            usage.Text = Localization.T("当前占用：") +
+                FileSize(size);
+        }
+        // Started without awaiting so the panel renders at once and the size fills in when the
+        // scan finishes.
+        _ = refresh();
+        UiKit.Label(
+            panel,
+            Localization.T(
+                "磁盘缓存保留 7 天，最多 256 MiB；内存最多保留 96 张解码图片。"));
+        UiKit.Label(
+            panel,
+            Localization.T(
+                "展示图片时先显示缓存，再后台检查版本；30 秒内复用检查结果。图片未变不重复下载，网络失败时保留缓存。"));
+        UiKit.Label(
+            panel,
+            Localization.T(
+                "清理不会删除登录信息、聊天记录或下载的文件。当前显示的图片会保留，再次加载时重新下载。"));
+        // Created here but added at the end of the method, so it sits below both buttons.
+        var status = UiKit.Text(
+            "",
+            12,
+            "#949BA4",
+            false);
+        UiKit.Button(
+            panel,
+            Localization.T("清理图片缓存"),
+            async () =>
+        {
+            var size = await ImageDiskCache.GetSizeAsync();
+            // Cancel is the default result, so pressing Enter or closing the box leaves the cache
+            // untouched.
+            var result = System.Windows.MessageBox.Show(
+                Localization.T("确认清理") + " " + FileSize(size) + "？",
+                Localization.T("清理图片缓存"),
+                System.Windows.MessageBoxButton.OKCancel,
+                System.Windows.MessageBoxImage.Warning,
+                System.Windows.MessageBoxResult.Cancel);
+            if (result != System.Windows.MessageBoxResult.OK)
+                return;
+            // Collects URLs of images that stay on disk; case-insensitive so differently cased
+            // spellings of one URL count once.
+            var active = new HashSet<string>(
+                StringComparer.OrdinalIgnoreCase);
+            // Falls back to the cached token under its lock when no current one exists; with
+            // neither, the keep set stays empty when passed to ClearUnusedAsync.
+            var token = SessionToken.Current;
+            if (String.IsNullOrWhiteSpace(token))
+                lock (SessionToken.Lock)
+                    token = SessionToken.Cached;
+            if (!String.IsNullOrWhiteSpace(token))
+            {
+                // Adds both variants of a user's avatar URL, the true and false forms of the last
+                // argument, so either one that the UI requested survives.
+                void addUser(int id, string? raw)
+                {
+                    var normalized =
+                        AvatarService.NormalizeRaw(raw);
+                    if (String.IsNullOrEmpty(normalized))
+                        return;
+                    active.Add(
+                        AvatarService.Url(
+                            _settings.Server,
+                            normalized,
+                            token,
+                            id,
+                            true));
+                    active.Add(
+                        AvatarService.Url(
+                            _settings.Server,
+                            normalized,
+                            token,
+                            id,
+                            false));
+                }
+                // Banner URLs are built with a null user id; an empty normalized value adds
+                // nothing.
+                void addBanner(string? raw)
+                {
+                    var normalized =
+                        AvatarService.NormalizeRaw(raw);
+                    if (!String.IsNullOrEmpty(normalized))
+                        active.Add(
+                            AvatarService.Url(
+                                _settings.Server,
+                                normalized,
+                                token,
+                                null));
+                }
+                // Attachments with all four ids positive get their URLs rebuilt per size; any
+                // missing or non-positive id falls back to the item's own ImageUrl, and only for
+                // image attachments.
+                void addAttachment(JsonNode raw)
+                {
+                    var messageId = Json.Int(
+                        raw["messageId"],
+                        0);
+                    var uploadId = Json.Int(raw["uploadId"], 0);
+                    var attachmentId = Json.Int(
+                        raw["id"],
+                        0);
+                    var channelId = Json.Int(
+                        raw["channelId"],
+                        0);
+                    if (messageId <= 0 ||
+                        uploadId <= 0 ||
+                        attachmentId <= 0 ||
+                        channelId <= 0)
+                    {
+                        var attachment = AttachmentItem.From(
+                            raw,
+                            _settings.Server,
+                            token);
+                        if (attachment.Image &&
+                            !String.IsNullOrWhiteSpace(
+                                attachment.ImageUrl))
+                            active.Add(attachment.ImageUrl);
+                        return;
+                    }
+                    // Each entry is a width and height pair; one WebP URL per pair is kept, for
+                    // example 1600x1200, 420x420 and 420x170, each with channel and attachment ids
+                    // appended.
+                    int[][] resolutions =
+                    [
+                        [1600, 1200],
+                        [420, 420],
+                        [420, 170]
+                    ];
+                    foreach (var size in resolutions)
+                        active.Add(
+                            AttachmentItem.Url(
+                                _settings.Server,
+                                token,
+                                messageId,
+                                uploadId,
+                                size[0],
+                                size[1],
+                                "webp",
+                                false) +
+                            "&ch=" + channelId +
+                            "&a=" + attachmentId);
+                }
+                // Unicode emoji keep every resource the catalog lists for their text; custom emoji
+                // need a positive id, and animated ones keep a .gif URL without size or default
+                // arguments.
+                void addEmoji(
+                    EmojiItem? emoji,
+                    int? imageSize,
+                    bool includeDefault)
+                {
+                    if (emoji == null)
+                        return;
+                    if (emoji.Unicode)
+                    {
+                        foreach (var image in
+                            EmojiCatalog.Resources(
+                                emoji.UnicodeText()))
+                            active.Add(
+                                EmojiUrl(
+                                    _settings.Server,
+                                    image,
+                                    imageSize,
+                                    includeDefault));
+                        return;
+                    }
+                    if (emoji.Id <= 0)
+                        return;
+                    if (emoji.Animated)
+                    {
+                        active.Add(
+                            EmojiUrl(
+                                _settings.Server,
+                                emoji.Id + ".gif"));
+                        return;
+                    }
+                    active.Add(
+                        EmojiUrl(
+                            _settings.Server,
+                            emoji.Id + ".png",
+                            imageSize,
+                            includeDefault));
+                }
+                // Any exception while walking the view models ends collection early, and clearing
+                // still proceeds with whatever URLs were gathered up to that point.
+                try
+                {
+                    foreach (var item in _vm.People)
+                        addUser(item.Id, item.Avatar);
+                    foreach (var item in _vm.DmUsers)
+                        addUser(item.Id, item.Avatar);
+                    foreach (var item in _vm.SortedMembers)
+                        addUser(item.Id, item.Avatar);
+                    foreach (var item in _vm.Communities)
+                        addBanner(item.Banner);
+                    // The own avatar is added from both the view model and the loaded profile,
+                    // since the two may hold different raw values.
+                    addBanner(_vm.CommunityBanner);
+                    addUser(
+                        token.OwnId(),
+                        _vm.ProfileAvatar);
+                    addUser(
+                        token.OwnId(),
+                        _profile?.Avatar);
+                    addBanner(_profile?.BannerRaw);
+                    // Iterates a copy of the message list so the walk is not tied to the live
+                    // collection.
+                    foreach (var item in _vm.Messages.ToArray())
+                    {
+                        foreach (var banner in
+                            item.BioBanners)
+                            active.Add(banner);
+                        addUser(
+                            Json.Int(
+                                item.Data["authorId"],
+                                0),
+                            Json.Str(
+                                item.Data["authorAvatar"],
+                                ""));
+                        foreach (var attachment in
+                            item.Attachments)
+                            addAttachment(
+                                attachment.Data);
+                        // Message emoji are kept at size 44 with default variants; custom reaction
+                        // ids and the reaction emoji are kept at size 24, the latter without
+                        // defaults.
+                        addEmoji(item.Emoji, 44, true);
+                        foreach (
+                            var reaction in
+                            item.Reactions)
+                        {
+                            var custom = Json.Int(
+                                reaction["emojiId"],
+                                0);
+                            if (custom > 0)
+                                active.Add(
+                                    EmojiUrl(
+                                        _settings.Server,
+                                        custom + ".png",
+                                        24));
+                        }
+                        addEmoji(
+                            item.ReactionEmoji(),
+                            24,
+                            false);
+                        foreach (
+                            var embed in
+                            item.EmbedItems)
+                        {
+                            // An invite embed banner joins the set only when the message author id
+                            // string equals the server address without its trailing slash followed
+                            // by "-unknown".
+                            if (embed.Banner != null &&
+                                String.Equals(
+                                    embed.Data["type"]?.GetValue<string>(),
+                                    "invite",
+                                    StringComparison.Ordinal) &&
+                                String.Equals(
+                                    Json.Str(
+                                        item.Data["authorId"],
+                                        ""),
+                                    _settings.Server
+                                        .TrimEnd(
+                                            '/') +
+                                        "-unknown",
+                                    StringComparison.Ordinal))
+                                active.Add(
+                                    embed.Banner);
+                            // Friend embed images are reported through the callback below, which
+                            // ignores blank URLs.
+                            AddFriendEmbedImage(
+                                embed.Data["type"]?.GetValue<string>(),
+                                embed.Data["title"]?.GetValue<string>(),
+                                embed.Banner,
+                                AddEmbedImage);
+                    void AddEmbedImage(string? url)
+                        {
+                            if (!String.IsNullOrWhiteSpace(
+                                url))
+                                active.Add(url);
+                        }
+                        }
+                        foreach (
+                            var member in
+                            item.Mentions)
+                            addUser(
+                                member.UserId,
+                                member.Avatar);
+                    }
+                }
+                catch
+                {
+                }
+            }
+            // The returned count is formatted as a file size, so zero or less means nothing was
+            // deleted and the status says so.
+            var removed = await ImageDiskCache
+                .ClearUnusedAsync(active);
+            await refresh();
+            status.Text = removed <= 0
+                ? Localization.T("没有可清理的图片缓存。")
+                : Localization.T(
+                    "已清理 " +
+                    FileSize(removed) +
+                    "。");
+        }, false);
+        // Recounts disk usage without deleting anything.
+        UiKit.Button(
+            panel,
+            Localization.T("刷新缓存占用"),
+            async () =>
+        {
+            await refresh();
+            status.Text = Localization.T(
+                "已重新检查缓存占用。");
+        }, false);
+        panel.Children.Add(status);
+    }
+
+    /// <summary>
+    /// Two modes: with no callbacks it reads and writes through the server's category endpoints and
+    /// sends the account id as expectedId; with query and save it uses those callbacks, sends the
+    /// community id instead and adds the loaded revision.
+    /// </summary>
+    private async Task ShowCategoryPermissionsAsync(
+        int categoryId,
+        string name,
+        Func<Task<JsonNode?>>? query = null,
+        Func<JsonObject, Task>? save = null)
+    {
+        // Hides the settings overlay so the drawer opened next is not covered.
+        SettingsOverlay.Visibility =
+            Visibility.Collapsed;
+        var panel = OpenDrawer(
+            Localization.T("分类权限") + " · " + name,
+            "details");
+        // Drawer generation, connection, account and community are captured for PanelCurrent,
+        // which every post-await step consults before touching the panel.
+        var generation = _drawerGeneration;
+        var connection = _server;
+        var account = _ownId;
+        var community = _communityId;
+        UiKit.Label(
+            panel,
+            Localization.T("加载中…"));
+        JsonNode data;
+        JsonObject template;
+        try
+        {
+            // A null reply and a reply without a template object both become an IOException, so
+            // both reach the same retry view.
+            data = (query == null
+                ? await connection.QueryAsync(
+                    "categories.getPermissions",
+                    new { categoryId })
+                : await query())
+                    ?? throw new IOException(
+                        Localization.T(
+                            "无法加载分类权限。"));
+            // The template is deep-cloned, giving a detached copy whose nodes can be read and
+            // cloned further on their own.
+            template = data["template"]?.DeepClone()
+                as JsonObject
+                ?? throw new IOException(
+                    Localization.T(
+                        "无法加载分类权限。"));
+        }
+        catch (Exception)
+        {
+            // A drawer that was closed or replaced during the load gets no error view.
+            if (!PanelCurrent())
+                return;
+            panel.Children.Clear();
+            UiKit.Label(
+                panel,
+                Localization.T("无法加载分类权限。"));
+            // Retry reruns the whole method with the same arguments, opening a fresh drawer and
+            // generation.
+            UiKit.Button(
+                panel,
+                Localization.T("重试"),
+                async () => await ShowCategoryPermissionsAsync(
+                    categoryId,
+                    name,
+                    query,
+                    save),
+                false);
+            return;
+        }
+        if (!PanelCurrent())
+            return;
+        panel.Children.Clear();
+        UiKit.Heading(
+            panel,
+            Localization.T("分类权限"),
+            Localization.T(
+                "已同步的频道会随分类权限更新；独立频道保留自己的设置。"));
+        var privateChannel = UiKit.Toggle(
+            panel,
+            Localization.T("默认设为私密频道"),
+            Json.Bool(template["private"], false));
+        // The selected index of this list is also the index into template["targets"]: 0 @everyone,
+        // 1 community roles, 2 members and, only before legacy migration, 3 legacy roles.
+        var kinds = Json.Bool(
+            data["legacyRolesMigrated"],
+            false)
+            ? new[]
+            {
+                "@everyone",
+                Localization.T("社区身份组"),
+                Localization.T("成员")
+            }
+            : new[]
+            {
+                "@everyone",
+                Localization.T("社区身份组"),
+                Localization.T("成员"),
+                Localization.T("旧平台身份组")
+            };
+        var kind = UiKit.Select(
+            panel,
+            Localization.T("权限对象"),
+            kinds,
+            kinds[0]);
+        var target = new ComboBox();
+        panel.Children.Add(target);
+        var checks = new StackPanel();
+        panel.Children.Add(checks);
+        // A permission with a string state gives an enabled toggle, checked only for "Allow"; a
+        // missing or non-string state gives a disabled toggle, with the second argument true.
+        // States are read from the selected kind's object, so the target choice does not change
+        // which object is read.
+        void renderChecks()
+        {
+            checks.Children.Clear();
+            var snapshot =
+                template["targets"]?[kind.SelectedIndex]?[
+                    "permissions"] as JsonObject;
+            foreach (var permission in _communityPermissionOrder)
+            {
+                var node = snapshot?[permission];
+                string? state = null;
+                var selected = node is JsonValue value &&
+                    value.TryGetValue<string>(out state);
+                var toggle = DisplayUi.DisabledToggle(
+                    PermissionLabels[permission],
+                    !selected || state == "Allow");
+                toggle.IsEnabled = selected;
+                checks.Children.Add(toggle);
+            }
+        }
+        // Refills targets from the kind's values array and selects the first one, which leaves no
+        // selection when the array is empty.
+        void renderTargets()
+        {
+            target.ItemsSource =
+                template["targets"]?[kind.SelectedIndex]?["values"]
+                    as JsonArray;
+            target.SelectedIndex = 0;
+            renderChecks();
+        }
+        kind.SelectionChanged += (_, _) => renderTargets();
+        target.SelectionChanged += (_, _) => renderChecks();
+        renderTargets();
+        // Each category channel is listed with whether it follows the category or keeps its own
+        // permissions.
+        foreach (
+            var channel in
+            Json.Arr(data["channels"])
+                .OfType<JsonObject>())
+            UiKit.Label(
+                panel,
+                Json.Str(channel["name"], "") +
+                    " · " +
+                    (Json.Bool(channel["synced"], false)
+                        ? Localization.T("与分类同步")
+                        : Localization.T("独立权限")));
+        UiKit.Button(
+            panel,
+            Localization.T("保存权限"),
+            async () =>
+        {
+            // A save clicked after the drawer went stale does nothing.
+            if (!PanelCurrent())
+                return;
+            JsonObject? targetValue;
+            // Members need a concrete target: either a FlexibleSetting item or an item whose text
+            // form is a non-negative integer, such as a JSON number 42 giving id 42; the id must
+            // then match an entry in the members values array.
+            if (kind.SelectedIndex == 2)
+            {
+                var selected = target.SelectedItem as FlexibleSetting;
+                var generic = 0;
+                if (selected is null &&
+                    !int.TryParse(
+                        Convert.ToString(
+                            target.SelectedItem,
+                            CultureInfo.InvariantCulture),
+                        NumberStyles.None,
+                        CultureInfo.InvariantCulture,
+                        out generic))
+                {
+                    Notice(
+                        Localization.T("缺少权限目标。"),
+                        NoticeKind.Error);
+                    return;
+                }
+                var id = selected?.Id ?? generic;
+                var entries = template["targets"]?[2]
+                    ?["values"] as JsonArray;
+                var entry = entries?.OfType<JsonObject>()
+                    .FirstOrDefault(candidate => Json.Int(
+                        candidate["id"],
+                        0) == id);
+                if (entry is null)
+                {
+                    Notice(
+                        Localization.T("缺少权限目标。"),
+                        NoticeKind.Error);
+                    return;
+                }
+                targetValue = new JsonObject
+                {
+                    ["kind"] = kind.SelectedIndex,
+                    ["id"] = id
+                };
+                // A positive revision on the matched entry is copied along with the target.
+                if (Json.Int(entry["revision"], 0) > 0)
+                    targetValue["revision"] =
+                        entry["revision"]!.DeepClone();
+            }
+            else
+            {
+                // Non-member kinds send id 0 for @everyone and 1 for every other kind, legacy
+                // roles included.
+                targetValue = new JsonObject
+                {
+                    ["kind"] = kind.SelectedIndex,
+                    ["id"] = kind.SelectedIndex == 0 ? 0 : 1
+                };
+            }
+            // Built from the loaded template rather than from the toggles: string states become
+            // "Allow" or "Inherit" (a "Deny" becomes "Inherit"), and missing or non-string nodes
+            // are copied as they are, null when absent.
+            var currentTarget = template["targets"]?[
+                kind.SelectedIndex] as JsonObject;
+            var currentPermissions = currentTarget?[
+                "permissions"] as JsonObject;
+            var permissions = new JsonObject();
+            foreach (var permission in
+                _communityPermissionOrder)
+            {
+                var node = currentPermissions?[permission];
+                if (node is not JsonValue value ||
+                    !value.TryGetValue<string>(out var state))
+                {
+                    permissions[permission] =
+                        node?.DeepClone();
+                    continue;
+                }
+                permissions[permission] =
+                    state == "Allow"
+                        ? "Allow"
+                        : "Inherit";
+            }
+            var input = new JsonObject
+            {
+                ["categoryId"] = categoryId,
+                ["expectedId"] = query == null
+                    ? account
+                    : community,
+                ["template"] = new JsonObject
+                {
+                    ["target"] = targetValue,
+                    ["private"] = privateChannel.IsChecked == true,
+                    ["permissions"] = permissions
+                }
+            };
+            // Only callback mode sends the revision read at load time.
+            if (query != null)
+                input["expectedRevision"] =
+                    data["revision"]?.DeepClone();
+            try
+            {
+                if (save == null)
+                    await connection.MutateAsync(
+                        "categories.updatePermissions",
+                        input);
+                else
+                    await save(input);
+            }
+            catch (Exception exception)
+            {
+                // A failed save leaves the drawer as it is and only raises an error notice.
+                Notice(
+                    exception.Message,
+                    NoticeKind.Error);
+                return;
+            }
+            if (!PanelCurrent())
+                return;
+            Notice(
+                Localization.T("分类权限已保存"),
+                NoticeKind.Success);
+            try
+            {
+                // Direct mode reopens the community permissions view; callback mode reruns the
+                // query and discards its result.
+                if (query == null)
+                    await ShowCommunityPermissionsAsync(
+                        community);
+                else
+                    await query();
+            }
+            catch (Exception exception)
+            {
+                if (!PanelCurrent())
+                    return;
+                Notice(
+                    exception.Message,
+                    NoticeKind.Error);
+                return;
+            }
+            if (!PanelCurrent())
+                return;
+        }, true);
+        // The panel is current only while the details drawer from this generation is open and the
+        // connection object, account and community are all unchanged.
+        bool PanelCurrent() =>
+            _drawer?.Tag as string == "details" &&
+            _drawerGeneration == generation &&
+            ReferenceEquals(_server, connection) &&
+            _ownId == account &&
+            _communityId == community;
+    }
+
+    /// <summary>
+    /// Opens or reuses the view for one activity in the joined voice channel; the _openingGame flag
+    /// drops overlapping calls, and the method needs both a voice session and a server.
+    /// </summary>
+    private async Task OpenGameAsync(string game)
+    {
+        if (_openingGame ||
+            _voice == null ||
+            _server == null)
+            return;
+        // The connection and voice session captured here are compared by reference inside the
+        // view's callbacks, so calls made after leaving voice or reconnecting fail.
+        var connection = _server;
+        var voice = _voice;
+        var channel = voice.ChannelId;
+        _openingGame = true;
+        TacticsBoardView? created = null;
+        try
+        {
+            if (!_gameViews.TryGetValue(
+                game,
+                out var view))
+            {
+                // A new view gets the channel, a key made of the server address and own user id,
+                // an RPC delegate, the game name and an avatar loader.
+                view = new(
+                    channel,
+                    _settings.Server + ":" + _ownId,
+                    async (
+                        method,
+                        input,
+                        token) =>
+                    {
+                        // Requests from a view left over from an earlier voice session or
+                        // connection are rejected with a FORBIDDEN RpcException and not sent.
+                        if (!ReferenceEquals(
+                                _voice,
+                                voice) ||
+                            !ReferenceEquals(
+                                _server,
+                                connection))
+                            throw new RpcException(
+                                Localization.T("请先加入此语音频道。"),
+                                "FORBIDDEN");
+                        // The "read" method maps to the activities.read query; every other method
+                        // becomes an activities.write mutation.
+                        var result = method == "read"
+                            ? await connection
+                                .QueryAsync(
+                                    "activities.read",
+                                    input,
+                                    token)
+                            : await connection
+                                .MutateAsync(
+                                    "activities.write",
+                                    input,
+                                    token);
+                        return result;
+                    },
+                    game,
+                    async (userId, token) =>
+                    {
+                        // A stale avatar request is reported as a cancellation rather than an RPC
+                        // error.
+                        if (!ReferenceEquals(
+                                _voice,
+                                voice) ||
+                            !ReferenceEquals(
+                                _server,
+                                connection))
+                            throw new
+                                OperationCanceledException();
+                        return await ActivityAvatarAsync(
+                            userId,
+                            token);
+                    });
+                // Marks the view as new so it is initialized and subscribed below and removed
+                // again if a later step throws.
+                created = view;
+                _gameViews.Add(game, view);
+                GamesContent.Children.Add(view);
+            }
+            // Only the chosen view is Visible; the others are Hidden, not Collapsed, so they keep
+            // their layout while out of sight.
+            foreach (var candidate in
+                _gameViews.Values)
+                candidate.Visibility =
+                    ReferenceEquals(candidate, view)
+                        ? Visibility.Visible
+                        : 
+                           Visibility.Hidden;
+            _gameView = view;
+            _gameChannel = channel;
+            _gameVisible = true;
+            _tacticsVisible = false;
+            UpdateTacticsVisibility();
+            if (ChannelActivityPanel.IsVisible)
+                ActivitySwitchButton.Focus();
+            if (created is not null)
+            {
+                // The view is shown before initialization finishes; if DisposeGames ran meanwhile,
+                // the view is no longer registered and nothing more is done with it.
+                await view.InitializeAsync();
+                if (!_gameViews.ContainsValue(view))
+                    return;
+                try
+                {
+                    var subscription =
+                        await connection.SubscribeAsync(
+                            "activities.onChange",
+                            (JsonNode _) => Ui(() =>
+                            {
+                                if (_gameViews.ContainsValue(
+                                        view))
+                                    view.Refresh();
+                            }),
+                            new
+                            {
+                                channelId = channel,
+                                game
+                            });
+                    // A view disposed while the subscription was pending gets it cancelled at
+                    // once; otherwise the pair is recorded so DisposeGames can stop it on that
+                    // same connection.
+                    if (_gameViews.ContainsValue(view))
+                        _gameSubscriptions.Add(
+                            (connection, subscription));
+                    else
+                        await connection.UnsubscribeAsync(
+                            subscription);
+                }
+                catch (Exception exception)
+                {
+                    // A failed subscription is only logged by exception type, leaving the view
+                    // usable without live updates.
+                    AppLog.Write(
+                        "activity-subscribe",
+                        exception.GetType().Name);
+                }
+            }
+            view.Refresh();
+        }
+        catch
+        {
+            // Rolls back a view created by this call: removed from the panel and dictionary and
+            // disposed; a reused view is left in place before the exception is rethrown.
+            if (created is not null)
+            {
+                GamesContent.Children.Remove(created);
+                _gameViews.Remove(game);
+                created.Dispose();
+            }
+            if (ReferenceEquals(_gameView, created))
+            {
+                _gameView = null;
+                _gameVisible = false;
+                UpdateTacticsVisibility();
+            }
+            throw;
+        }
+        finally
+        {
+            // Cleared on every exit path so a later open is not blocked.
+            _openingGame = false;
+        }
+    }
+
+    /// <summary>
+    /// Stops every recorded activity subscription on its own connection, disposes all views and
+    /// resets the activity state; an open activity launcher modal is closed too.
+    /// </summary>
+    private void DisposeGames()
+    {
+        foreach (var registration in _gameSubscriptions)
+        {
+            var connection = registration.Connection;
+            var id = registration.Subscription;
+            StopTacticsSubscriptionAsync(connection, id);
+        }
+        _gameSubscriptions.Clear();
+        foreach (var view in _gameViews.Values)
+            view.Dispose();
+        _gameViews.Clear();
+        GamesContent.Children.Clear();
+        _gameView = null;
+        _gameChannel = 0;
+        _gameVisible = false;
+        if (_activityLauncherChannel != 0)
+            CloseModal();
+        UpdateTacticsVisibility();
+    }
+
+    /// <summary>
+    /// The scope is captured with Modal set to null so the snapshot's session check does not depend
+    /// on which modal was open when it arrived.
+    /// </summary>
+    private void ApplyChannelTopicPermissions(
+        JsonNode permissions)
+    {
+        _channelTopicPermissions =
+            permissions as JsonObject;
+        _channelTopicPermissionScope =
+            CaptureSurfaceContext() with { Modal = null };
+        RefreshChannelTopic();
+    }
+
+    /// <summary>
+    /// Finds the raw channel for the current id and community, excluding DMs and private
+    /// discussions, and returns null when its topic is blank.
+    /// </summary>
+    private ChannelItem? CurrentChannelTopic()
+    {
+        if (!CanViewCurrentChannelTopic())
+            return null;
+        var channel = _allChannels.FirstOrDefault(
+            item =>
+                Json.Int(item["id"], 0) == _channelId &&
+                Json.Int(
+                    item["communityId"],
+                    0) ==
+                _communityId &&
+                !Json.Bool(item["isDm"], false) &&
+                item["privateDiscussion"] is null);
+        if (channel is null ||
+            string.IsNullOrWhiteSpace(
+                Json.Str(channel["topic"], "")))
+            return null;
+        return ChannelItem.From(channel);
+    }
+
+    /// <summary>
+    /// Base checks come first: visible channel content, a positive id, no revocation and
+    /// VIEW_CHANNEL allowed; only then can a same-session snapshot entry keyed by the channel id
+    /// string decide through its VIEW_CHANNEL flag, and with no such entry the result is true.
+    /// </summary>
+    private bool CanViewCurrentChannelTopic()
+    {
+        if (!ChannelContent.IsVisible ||
+            _channelId <= 0 ||
+            MessageChannelRevoked(_channelId) ||
+            !ChannelAllows(_channelId, "VIEW_CHANNEL"))
+            return false;
+        if (_channelTopicPermissionScope?.SameSession(this) ==
+                true &&
+            _channelTopicPermissions?[_channelId
+                    .ToString(CultureInfo.InvariantCulture)] is
+                        { } snapshot &&
+            snapshot["permissions"]?[
+                    "VIEW_CHANNEL"] is JsonValue value)
+            return Json.Bool(value, false);
+        return true;
+    }
+
+    /// <summary>
+    /// Height-only changes cannot affect the horizontal fit, so they are ignored.
+    /// </summary>
+    private void ChannelHeading_SizeChanged(
+        object sender,
+        SizeChangedEventArgs e)
+    {
+        if (e.WidthChanged)
+            UpdateChannelHeadingLayout();
+    }
+
+    /// <summary>
+    /// Runs when a bound header text changes, since new text changes the widths used in the layout.
+    /// </summary>
+    private void ChannelHeadingText_TargetUpdated(
+        object? sender,
+        DataTransferEventArgs e) =>
+        UpdateChannelHeadingLayout();
+
+    /// <summary>
+    /// The space for the name and symbol is reserved first; the search button shrinks to an icon
+    /// when the full 112-pixel button plus its 10-pixel margin would not fit, and the topic shows
+    /// only if it still fits in what is left.
+    /// </summary>
+    private void UpdateChannelHeadingLayout()
+    {
+        // Skipped before the first layout pass, when the width is still zero.
+        if (HeaderTopic is null || ChannelHeading.ActualWidth <= 0)
+            return;
+        var available = ChannelHeading.ActualWidth -
+            ChannelHeadingLayout.Margin.Left -
+            ChannelHeadingLayout.Margin.Right -
+            HeaderActions.ActualWidth -
+            HeaderTextArea.Margin.Right;
+        var protectedWidth = HeadingTextWidth(HeaderChannelName) +
+            HeadingTextWidth(HeaderChannelSymbol) +
+            HeaderChannelSymbol.Margin.Right;
+        if (HeaderDmAvatar.IsVisible)
+            protectedWidth += HeaderDmAvatar.Width +
+                HeaderDmAvatar.Margin.Right;
+        var showTopic = CanViewCurrentChannelTopic() &&
+            !string.IsNullOrWhiteSpace(HeaderTopic.Text);
+        // The topic counts at most 104 pixels plus its left margin. Example: available 500,
+        // protected 300, topic 104+8: 300+112+122=534 exceeds 500, so search becomes compact;
+        // 500-38=462 covers 412, so the topic stays visible.
+        var topicWidth = showTopic
+            ? Math.Min(104, HeadingTextWidth(HeaderTopic)) +
+                HeaderTopic.Margin.Left
+            : 0;
+        var compactSearch = available < protectedWidth + topicWidth + 112 + 10;
+        HeaderSearchButton.Width = compactSearch ? 34 : 112;
+        HeaderSearchButton.Padding = compactSearch
+            ? new(0)
+            : new(8, 2, 8, 2);
+        HeaderSearchButton.Margin = new(compactSearch ? 4 : 10, 0, 0, 0);
+        HeaderSearchButton.HorizontalContentAlignment = compactSearch
+            ? System.Windows.HorizontalAlignment.Center
+            : System.Windows.HorizontalAlignment.Left;
+        HeaderSearchLabel.Visibility = compactSearch
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        HeaderSearchGlyph.Visibility = compactSearch
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+        // A hidden search button takes no space, so nothing is subtracted for it.
+        if (HeaderSearchButton.IsVisible)
+            available -= HeaderSearchButton.Width +
+                HeaderSearchButton.Margin.Left;
+        HeaderTopic.Visibility = showTopic &&
+            available >= protectedWidth + topicWidth
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Measures the whole text with the element's font, culture, flow direction and DPI, including
+    /// trailing spaces, rounded up to whole pixels; the result is the natural width, independent of
+    /// what is currently rendered.
+    /// </summary>
+    private static double HeadingTextWidth(TextBlock text) =>
+        Math.Ceiling(new FormattedText(
+                text.Text,
+                text.Language.GetEquivalentCulture(),
+                text.FlowDirection,
+                new Typeface(
+                    text.FontFamily,
+                    text.FontStyle,
+                    text.FontWeight,
+                    text.FontStretch),
+                text.FontSize,
+                Brushes.Transparent,
+                VisualTreeHelper.GetDpi(text).PixelsPerDip)
+            .WidthIncludingTrailingWhitespace);
+
+    /// <summary>
+    /// Uses the view-model channel list, not raw channel data, and gives no menu on the home view
+    /// or when the topic rules deny viewing.
+    /// </summary>
+    private ChannelItem? CurrentHeaderMenuChannel() =>
+        CanViewCurrentChannelTopic() && !IsHome
+            ? _vm.Channels.FirstOrDefault(channel =>
+                channel.Id == _channelId &&
+                channel.CommunityId == _communityId &&
+                !channel.IsDm)
+            : null;
+
+    /// <summary>
+    /// Also keeps an open topic modal in sync: it is closed when the scope changes, the topic
+    /// disappears or another channel becomes current, and updated in place otherwise.
+    /// </summary>
+    private void RefreshChannelTopic()
+    {
+        var current = CurrentHeaderMenuChannel();
+        HeaderMoreButton.Visibility = current == null
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        UpdateChannelHeadingLayout();
+        var topicChannel = CurrentChannelTopic();
+        var surface = _channelTopicSurface;
+        // A surface belonging to a modal that is no longer the current host is left alone.
+        if (surface == null ||
+            surface.Scope.Modal != _modalHost)
+            return;
+        if (!surface.Scope.SameScope(this) ||
+            topicChannel == null ||
+            topicChannel.Id != surface.ChannelId)
+        {
+            CloseModal();
+            return;
+        }
+        surface.ChannelName.Text =
+            topicChannel.Symbol + " " + topicChannel.Name;
+        // Assigned only when different, so an unchanged topic leaves the box's text untouched.
+        if (surface.Text.Text != topicChannel.Topic)
+            surface.Text.Text = topicChannel.Topic;
+    }
+
+    /// <summary>
+    /// Builds a new channel menu on every click and anchors it below the button; a hidden button or
+    /// an unavailable channel opens nothing.
+    /// </summary>
+    private void HeaderMore_Click(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button ||
+            !button.IsVisible ||
+            CurrentHeaderMenuChannel() is not { } channel)
+            return;
+        var menu = CreateChannelMenu(channel, true);
+        menu.PlacementTarget = button;
+        menu.Placement = PlacementMode.Bottom;
+        button.ContextMenu = menu;
+        menu.IsOpen = true;
+    }
+
+    /// <summary>
+    /// Opens only for the channel whose topic is currently viewable, so a stale request for another
+    /// channel is ignored.
+    /// </summary>
+    private void OpenChannelTopic(int channelId)
+    {
+        if (CurrentChannelTopic() is not { } channel ||
+            channel.Id != channelId)
+            return;
+        var title = Localization.T("频道主题");
+        var panel = (Panel)OpenModal(title, 540, true);
+        var context = CaptureSurfaceContext();
+        var name = UiKit.Text(
+            channel.Symbol + " " + channel.Name,
+            14,
+            "#F2F3F5",
+            true);
+        panel.Children.Add(name);
+        var box = new TextBox
+        {
+            Text = channel.Topic,
+            IsReadOnly = true,
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new(0, 10, 0, 0)
+        };
+        box.FontSize = 15;
+        AutomationProperties.SetName(
+            box,
+            title);
+        panel.Children.Add(box);
+        // Recording the surface lets RefreshChannelTopic update or close this modal, and the close
+        // callback clears it so later refreshes ignore it.
+        _channelTopicSurface = new(
+            context,
+            channel.Id,
+            name,
+            box);
+        _modalClosed = () => _channelTopicSurface = null;
+        box.Focus();
+    }
+
+    /// <summary>
+    /// Ensures the session, rechecks the caller's predicate after that await, and requires the
+    /// channel to still be listed for the current community before opening it; otherwise it warns
+    /// that access was lost.
+    /// </summary>
+    private async Task JumpToMessageAsync(
+        int channelId,
+        int messageId,
+        Func<bool>? referenceCurrent = null)
+    {
+        await EnsureCurrentSessionAsync();
+        if (referenceCurrent?.Invoke() == false)
+            return;
+        if (!_allChannels.Any(item =>
+                Json.Int(item["id"], 0) == channelId &&
+                Json.Int(item["communityId"], 0) == _communityId))
+        {
+            Notice(
+                Localization.T("接收消息时你还能查看这个频道，现在已经没有权限。"),
+                NoticeKind.Warning);
+            return;
+        }
+        await OpenChannelAsync(channelId);
+    }
+
+    /// <summary>
+    /// Tag takes precedence over DataContext when both hold a message.
+    /// </summary>
+    private static MessageItem? MessageFrom(object? sender) =>
+        (sender as FrameworkElement)?.Tag as MessageItem ??
+        (sender as FrameworkElement)?.DataContext as MessageItem;
+
+    /// <summary>
+    /// A message counts as current if it is in the main list of its own channel, or in the open
+    /// thread's list, or is the thread's entry parent held weakly from the same generation; thread
+    /// matches also need a readable, undeleted, current scope, and a spoiler predicate returning
+    /// false rejects it outright.
+    /// </summary>
+    private bool MessageEntryCurrent(MessageItem message)
+    {
+        if (message.SpoilerCurrent?.Invoke() == false)
+            return false;
+        var channelId = Json.Int(
+            message.Data["channelId"],
+            0);
+        if (channelId == _channelId &&
+            _vm.Messages.Contains(message))
+            return true;
+        var thread = _threadReadScope;
+        if (thread is not null &&
+            !thread.ReadDenied &&
+            !thread.RootDeleted &&
+            thread.Current() &&
+            channelId == thread.Channel &&
+            (_threadMessages.Contains(message) ||
+                (_threadEntryParent is not null &&
+                _threadEntryParentGeneration == thread.Generation &&
+                _threadEntryParent.TryGetTarget(
+                    out var parent) &&
+                ReferenceEquals(parent, message))))
+            return true;
+        return false;
+    }
+
+    internal void OpenMessageMention(
+        MessageItem message,
+        int userId)
+    {
+        // Clicks on messages from a list the user has left are ignored; unknown users get an info
+        // notice instead of a profile.
+        if (!MessageEntryCurrent(message))
+            return;
+        if (_users.ContainsKey(userId))
+            ShowProfile(userId);
+        else
+            Notice(
+                Localization.T(
+                    "该用户资料已不可用。"),
+                NoticeKind.Info);
+    }
+
+    /// <summary>
+    /// Looks the channel up across all loaded communities, not only the current one.
+    /// </summary>
+    internal string? MessageChannelReferenceName(
+        int channelId)
+    {
+        var channel = _allChannels.FirstOrDefault(
+            c => Json.Int(c["id"], 0) == channelId);
+        return channel == null
+            ? null
+            : MessageChannelReferenceName(channel);
+    }
+    private string? MessageChannelReferenceName(JsonNode channel)
+    {
+        var channelId = Json.Int(channel["id"], 0);
+        // Non-positive ids, DMs and revoked channels never produce a name, so they render as
+        // unresolved references.
+        if (channelId <= 0 ||
+            Json.Bool(channel["isDm"], false) ||
+            MessageChannelRevoked(channelId))
+            return null;
+        var permissions = _bootstrap?["channelPermissions"]?[
+            channelId.ToString(CultureInfo.InvariantCulture)]?[
+            "permissions"];
+        // 旧缓存没有频道权限时不用当前快照推断可见性。
+        if ((permissions == null ||
+                !Json.Bool(
+                    permissions["VIEW_CHANNEL"],
+                    false)) ||
+            !_vm.Communities.Any(candidate =>
+                candidate.Id == Json.Int(
+                    channel["communityId"],
+                    0) &&
+                candidate.IsMember))
+            return null;
+        var name = Json.Str(channel["name"], "");
+        return string.IsNullOrWhiteSpace(name)
+            ? null
+            : name;
+    }
+
+    private string MessageClipboardText(MessageItem message)
+    {
+        // Non-poll messages are flattened from the raw content with channel references resolved by
+        // name; poll messages use their display text.
+        if (!message.HasPoll)
+            return MessageItem.PlainText(
+                Json.Str(message.Data["content"], ""),
+                MessageChannelReferenceName);
+        return message.Text;
+    }
+
+    /// <summary>
+    /// References the resolver cannot name become the localized "unknown channel" label in the
+    /// composer HTML.
+    /// </summary>
+    private (string Html, ComposerMention[] Mentions) ImportComposer(
+        string html) =>
+        MessageMarkup.ToComposer(
+            html,
+            MessageChannelReferenceName,
+            Localization.T("未知频道"));
+
+    internal Task OpenMessageChannelReferenceAsync(
+        MessageItem message,
+        int channelId)
+    {
+        return Safe(async () =>
+        {
+            // The first listing only locates the target's community, starting from the message's
+            // active community or the current one; a target not found there falls back to the
+            // current community.
+            var channels = (await _server!.QueryAsync(
+                    "channels.list",
+                    new Rpc<int>
+                    {
+                        Value = message.Communities
+                            ?.ActiveId() ??
+                            _communityId
+                    }))
+                .AsArray()
+                .Select(ChannelItem.From)
+                .ToArray();
+            var communityId = channels.FirstOrDefault(
+                    item => item.Id == channelId &&
+                            item.CommunityId > 0)
+                ?.CommunityId ??
+                _communityId;
+            // Switching communities uses the message's community item, or a placeholder with blank
+            // fields when the message has none.
+            if (communityId != _communityId)
+                await OpenCommunityAsync(
+                    message.Communities ??
+                        new CommunityItem(
+                            communityId,
+                            "",
+                            "",
+                            ""));
+            // A second listing is read after any community switch so the channel data matches the
+            // community now open.
+            var current = await _server!.QueryAsync(
+                "channels.list",
+                new Rpc<int> { Value = communityId })
+                .ContinueWith(
+                    read => read.Result.AsArray()
+                        .Select(ChannelItem.From)
+                        .ToArray());
+            var channel = current.FirstOrDefault(
+                item => item.Id == channelId);
+            // A channel missing from the top level is searched for among the children of each
+            // group that can hold channels, stopping at the first match.
+            if (channel is null)
+            {
+                foreach (var item in current.Where(
+                    item => item.IsGroup &&
+                        item.CanHold))
+                {
+                    var children = (await _server.QueryAsync(
+                            "channels.list",
+                            new Rpc<int>
+                            {
+                                Value = communityId,
+                                RawArray = { item.Id }
+                            }))
+                        .AsArray()
+                        .Select(ChannelItem.From);
+                    channel = children.FirstOrDefault(
+                        child => child.Id == channelId);
+                    if (channel != null)
+                        break;
+                }
+            }
+            // A channel that still cannot be found is raised as an IOException inside Safe with a
+            // no-access message.
+            if (channel == null)
+                throw new IOException(
+                    Localization.T(
+                        "你已无权查看该频道。"));
+            ApplyChannel(null, channel);
+            await OpenChannelAsync(
+                channel.Id,
+                communityId);
+        });
+    }
+    private void Reply_Click(object? sender, RoutedEventArgs e)
+    {
+        if (MessageFrom(sender) is { } message)
+            SetReply(message);
+    }
+
+    /// <summary>
+    /// The order matters: stale messages are rejected first, thread replies are handled by the
+    /// thread composer, and forum messages open their discussion instead of setting a composer
+    /// reply.
+    /// </summary>
+    private async void SetReply(MessageItem message)
+    {
+        if (!MessageEntryCurrent(message))
+            return;
+        if (TrySetThreadReply(message))
+            return;
+        if (_vm.Channels.Any(c =>
+                c.Id == Json.Int(
+                    message.Data["channelId"],
+                    0) &&
+                c.IsForum))
+        {
+            await Safe(
+                Localization.T("打开讨论串"),
+                () =>
+                ShowThreadAsync(message));
+            return;
+        }
+        // 切换到不同消息时重置回复提及选项。
+        if (_replyId != message.Id)
+        {
+            _replyMention = true;
+            _composerReplyMissing = false;
+        }
+        _replyId = message.Id;
+        // The label combines the author and message text after a fixed prefix.
+        _composerReplyLabel =
+            Localization.T("回复 ") +
+            message.Author + "：" + message.Text;
+        RefreshReplyMentionVisibility();
+        RefreshComposerAccess();
+        // Storing the draft keeps the reply target with it.
+        RememberComposerDraft();
+        Composer.Focus();
+    }
+
+    private void CancelReply_Click(
+        object? sender,
+        RoutedEventArgs e)
+    {
+        // Focus returns to the composer only when it can accept it.
+        CancelComposerContext();
+        if (Composer.IsVisible &&
+            Composer.IsEnabled)
+            Composer.Focus();
+    }
+
+    /// <summary>
+    /// The predicate passed to the jump is evaluated again after the session check, since the
+    /// message may have left the list or lost its reply target while awaiting.
+    /// </summary>
+    private async void ReplyTarget_Click(
+        object? sender,
+        RoutedEventArgs e)
+    {
+        if (MessageFrom(sender) is { } message &&
+            message.CanJumpToReply &&
+            MessageEntryCurrent(message))
+            await Safe(
+                Localization.T("跳转到消息"),
+                () => JumpToMessageAsync(
+                    Json.Int(
+                        message.Data["channelId"],
+                        0),
+                    Json.Int(
+                        message.Data["replyToMessageId"],
+                        0),
+                    () => message.CanJumpToReply &&
+                        MessageEntryCurrent(message)));
+    }
+
+    /// <summary>
+    /// The clicked element anchors the menu; a sender with no message does nothing.
+    /// </summary>
+    private void MessageMore_Click(object? sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement element &&
+            MessageFrom(sender) is { } message)
+            ShowMessageMenu(element, message);
+    }
+}

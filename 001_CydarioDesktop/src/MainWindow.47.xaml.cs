@@ -1,0 +1,550 @@
+/*
+ * Backs the main chat window with small handler objects that hold their state in public fields and
+ * expose one method each, used as event handlers or LINQ predicates. Notification and
+ * group-mention handlers write the window's settings, save them, then refresh the counts and
+ * badges that depend on them. Viewport restore passes compare the channel, load generation and
+ * restore counter they captured against the window before scrolling, so a pass stops acting once a
+ * newer load or restore starts. Refresh-window rows are filtered to the requested selection,
+ * channel and thread, and merged with retained attachment data. The poll editor tracks live
+ * permissions, the reply target and send state, and keeps an unconfirmed poll so a retry resends
+ * it unchanged.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Text.Json.Nodes;
+using Cydario.Core;
+using Cydario.Control;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow : Window
+{
+    sealed partial class aam
+    {
+        /// <summary>
+        /// A null mode removes the override entry for gma.key, and a value replaces any earlier
+        /// one. When gma.channel holds, the channel id is also taken out of MutedChannels, so the
+        /// chosen mode is stored without a mute entry beside it.
+        /// </summary>
+        internal void ApplyNotificationMode(object sender, RoutedEventArgs e)
+        {
+            if (!gma.glz())
+                return;
+            if (mode is { } value)
+                gma.gly._settings.NotificationOverrides[gma.key] = value;
+            else
+                gma.gly._settings.NotificationOverrides.Remove(gma.key);
+            if (gma.channel)
+                gma.gly._settings.MutedChannels.Remove(gma.id);
+            gma.gly._settings.Save();
+            gma.gly.RefreshNavigationBadges();
+        }
+    }
+    sealed class MentionSuppressionToggle
+    {
+        public bool everyone; public MenuItem item; public aal target;
+        public MentionSuppressionToggle()
+        {
+        }
+        internal void Toggle(object sender, RoutedEventArgs e)
+        {
+            if (!target.glz())
+                return;
+            // A missing entry starts with both flags false. The with-expression copies the record
+            // and changes only the flag this toggle owns, so the other flag is kept: with current
+            // (true, false), everyone false and the item checked, the result is (true, true).
+            var current = target.gly._settings.GroupMentionSuppressions.GetValueOrDefault(target.key) ?? new GroupMentionSuppression(false, false);
+            target.gly._settings.GroupMentionSuppressions[target.key] = everyone
+                ? current with { Everyone = item.IsChecked }
+                : current with { Roles = item.IsChecked };
+            target.gly._settings.Save();
+            // Counts are recalculated before the refreshes that follow, so the badges and social
+            // rows are built from counts under the new suppression.
+            target.gly.RecalculateMentionCounts();
+            target.gly.RefreshNavigationBadges();
+            target.gly.RefreshSocialRows();
+        }
+    }
+    sealed class ChannelIdMatch
+    {
+        public int channelId;
+        public ChannelIdMatch()
+        {
+        }
+        /// <summary>
+        /// Predicate that holds the channel id for searches over JSON rows, matching on the row's
+        /// "id".
+        /// </summary>
+        internal bool Matches(JsonNode item) => Json.Int(item["id"]) == channelId;
+    }
+    sealed class AttachmentDownloadGuard
+    {
+        public MainWindow window; public AttachmentItem attachment; public SurfaceContext context; public AttachmentDownloadTransfer transfer;
+        public AttachmentDownloadGuard()
+        {
+        }
+        /// <summary>
+        /// All three checks must hold. A null RevealCurrent counts as allowed.
+        /// </summary>
+        internal bool IsAvailable() => context.SameSession(window) && window.CanViewAttachmentSource(attachment, attachment.SourceChannelId) && (attachment.RevealCurrent?.Invoke() ?? true);
+        internal void OnProgress(object sender, EventArgs e)
+        {
+            // This runs on every progress event, so losing the session, view access to the source
+            // channel or the reveal state partway through cancels the transfer.
+            if (!IsAvailable())
+                transfer.CancelUnavailable();
+        }
+    }
+    sealed class TextChannelMatch
+    {
+        public int channel;
+        public TextChannelMatch()
+        {
+        }
+        /// <summary>
+        /// Matches only text-style rows: the same id, a type other than "VOICE", and no
+        /// privateDiscussion node.
+        /// </summary>
+        internal bool Matches(JsonNode row) => Json.Int(row["id"]) == channel && Json.Str(row["type"]) != "VOICE" && row["privateDiscussion"] == null;
+    }
+    sealed class ViewportRestore
+    {
+        public int channel; public MainWindow window; public int generation; public int restore; public Func<bool> currentGuard; public MessageViewport viewport; public bool openingPage; public bool scrollToLoadedEnd;
+        public ViewportRestore()
+        {
+        }
+        /// <summary>
+        /// Any channel switch, new load generation or new restore counter makes this snapshot
+        /// stale. currentGuard is optional, and null counts as current.
+        /// </summary>
+        internal bool IsCurrent() => channel == window._channelId && generation == window._loadGeneration && restore == window._messageViewportRestore && (currentGuard?.Invoke() ?? true);
+    }
+    sealed class ViewportRestorePass
+    {
+        public bool firstPass; public ViewportRestore state;
+        public ViewportRestorePass()
+        {
+        }
+        /// <summary>
+        /// Returns false when the snapshot is stale, no viewer or messages exist, or the view is
+        /// already within half a pixel of its target. Otherwise it returns true after laying out.
+        /// </summary>
+        internal bool Apply()
+        {
+            if (!state.IsCurrent())
+                return false;
+            // Records the saved at-latest flag even when a later step bails out.
+            state.window._atLatest = state.viewport.AtLatest;
+            // Only the first pass of a freshly opened page makes a coarse jump before layout. It
+            // goes to the end for an at-latest chronological timeline, or to the saved offset when
+            // an anchor message and a positive offset exist.
+            if (firstPass && state.openingPage && state.window.MessageScrollViewer() is { } firstViewer)
+            {
+                if (state.viewport.AtLatest && state.window.MessageTimelineIsChronological())
+                    firstViewer.ScrollToEnd();
+                else if (state.viewport.MessageId.HasValue && state.viewport.Offset > 0)
+                    firstViewer.ScrollToVerticalOffset(state.viewport.Offset);
+            }
+            // Forces layout so the viewer's extent and the item containers reflect the loaded
+            // messages before anything is measured.
+            state.window.MessageList.UpdateLayout();
+            if (state.window.MessageScrollViewer() is not { } viewer || state.window._vm.Messages.Count == 0)
+                return false;
+            if (state.viewport.AtLatest || state.scrollToLoadedEnd)
+            {
+                var chronological = state.window.MessageTimelineIsChronological();
+                // Later passes only re-pin the end in a chronological timeline, and stop once the
+                // viewer is already there. With ScrollableHeight 1000 and VerticalOffset 999.7 the
+                // gap is 0.3, so the pass stops. If new content grows the height to 1200, the gap
+                // is 200.3 and the pass scrolls again.
+                if (!firstPass && (!chronological || viewer.ScrollableHeight - viewer.VerticalOffset < .5))
+                    return false;
+                // Scrolling the last item into view first makes its container exist even when the
+                // list is virtualized.
+                state.window.MessageList.ScrollIntoView(state.window._vm.Messages[^1]);
+                state.window.MessageList.UpdateLayout();
+                if (chronological)
+                    viewer.ScrollToEnd();
+            }
+            else if (state.viewport.MessageId is { } id)
+            {
+                // Uses the exact anchor id, or else the loaded message whose id is nearest. With a
+                // saved id 50 and loaded ids 40, 48 and 60, it picks 48. The long cast keeps the
+                // subtraction from overflowing int.
+                var current = state.window._vm.Messages.FirstOrDefault(m => m.Id == id) ?? state.window._vm.Messages.MinBy(m => Math.Abs((long)m.Id - id));
+                if (current == null)
+                    return false;
+                // A virtualized item may have no container yet. Scrolling it into view and laying
+                // out creates one so it can be measured.
+                if (state.window.MessageList.ItemContainerGenerator.ContainerFromItem(current) is not FrameworkElement)
+                {
+                    state.window.MessageList.ScrollIntoView(current);
+                    state.window.MessageList.UpdateLayout();
+                }
+                if (state.window.MessageList.ItemContainerGenerator.ContainerFromItem(current) is FrameworkElement element)
+                {
+                    // y is the element's top relative to the viewer. The target puts that top
+                    // viewport.Top pixels below the viewer's top: an offset of 300, y of 120 and
+                    // Top of 40 give 380, clamped to the range 0 to ScrollableHeight.
+                    var y = element.TransformToAncestor(viewer).Transform(new Point()).Y;
+                    var target = Math.Clamp(viewer.VerticalOffset + y - state.viewport.Top, 0, viewer.ScrollableHeight);
+                    // A target within half a pixel counts as already in place, which lets repeated
+                    // passes end.
+                    if (Math.Abs(target - viewer.VerticalOffset) < .5)
+                        return false;
+                    viewer.ScrollToVerticalOffset(target);
+                }
+            }
+            else
+            {
+                // The clamped value is used only to decide whether the view is already in place.
+                var target = Math.Min(state.viewport.Offset, viewer.ScrollableHeight);
+                if (Math.Abs(target - viewer.VerticalOffset) < .5)
+                    return false;
+                viewer.ScrollToVerticalOffset(state.viewport.Offset);
+            }
+            // Lays out after the scroll so the next pass measures the new positions.
+            state.window.MessageList.UpdateLayout();
+            return true;
+        }
+    }
+    sealed class MessageIdMatch
+    {
+        public int id;
+        public MessageIdMatch()
+        {
+        }
+        internal bool Matches(MessageItem m) => m.Id == id;
+        /// <summary>
+        /// Gives the same nearest-id distance as the restore pass, and computes it in long for the
+        /// same overflow reason.
+        /// </summary>
+        internal long Distance(MessageItem m) => Math.Abs((long)m.Id - id);
+    }
+    sealed class RefreshWindowRequest
+    {
+        public ServerConnection live; public SurfaceContext session; public MainWindow window; public long account; public string origin; public ServerConnection connection; public int generation; public long access; public int channel; public int? parent; public int drawer;
+        public RefreshWindowRequest()
+        {
+        }
+        internal Task<JsonNode?> Query(JsonObject input) => live.QueryAsync("messages.refreshWindow", input);
+        /// <summary>
+        /// A refresh result only applies if the session, cloud account generation, server,
+        /// connection instance, load generation and permission revision are all unchanged, and the
+        /// channel is still unrevoked and viewable. Thread requests also need the same drawer
+        /// generation and open thread id.
+        /// </summary>
+        internal bool IsCurrent() => session.SameSession(window) && account == window._cloudAccountGeneration && origin == window._settings.Server && ReferenceEquals(connection, window._server) && generation == window._loadGeneration && access == window._messageChannelPermissionRevision && !window.MessageChannelRevoked(channel) && window.ChannelAllows(channel, "VIEW_CHANNEL") && (parent is null || (drawer == window._drawerGeneration && parent == window._threadId));
+    }
+    sealed class RefreshWindowRows
+    {
+        public HashSet<int> selected;
+        public HashSet<int> returnedIds;
+        public Dictionary<int, MessageItem> retained;
+        public RefreshWindowRequest request;
+        public RefreshWindowRows()
+        {
+        }
+        /// <summary>
+        /// Rejects non-object rows, ids that were not requested, repeated ids (Add fails on the
+        /// second copy), rows from another channel, and rows whose parent differs. When no parent
+        /// is requested, the parent is compared against 0. The Add only runs after the selection
+        /// check passes, so unrequested ids are never recorded.
+        /// </summary>
+        internal bool IsRejected(JsonNode row) => row is not JsonObject || (!selected.Contains(Json.Int(row["id"])) || !returnedIds.Add(Json.Int(row["id"])) || Json.Int(row["channelId"]) != request.channel || Json.Int(row["parentMessageId"]) != (request.parent ?? 0));
+        internal bool IsSelected(MessageItem row) => selected.Contains(row.Id);
+        /// <summary>
+        /// A row with a retained earlier copy is merged through MergeAttachmentUpdate against the
+        /// old data. Other rows pass through unchanged.
+        /// </summary>
+        internal JsonNode Merge(JsonObject row) => retained.TryGetValue(Json.Int(row["id"]), out var old) ? MessageChangeJournal.MergeAttachmentUpdate(old.Data, row) : row;
+        internal bool IsUnselected(MessageItem row) => !selected.Contains(row.Id);
+    }
+    sealed class PollEditor
+    {
+        /// <summary>
+        /// Each row holds its panel and its two inputs. AddAnswer caps the rows at 10, and
+        /// RemoveAnswerHandler keeps at least 2.
+        /// </summary>
+        public List<(StackPanel row, TextBox answer, TextBox emoji)> rows; public StackPanel options; public Button add;
+        /// <summary>
+        /// Holds a poll whose send result is unconfirmed. While it is set, PublishAsync resends it
+        /// as-is instead of rebuilding it from the form.
+        /// </summary>
+        public JsonObject? pendingPoll;
+        /// <summary>
+        /// livePermissionDenied comes from pushed permission updates, and allowed is the
+        /// caller-supplied check. CanPublish needs both to pass.
+        /// </summary>
+        public bool livePermissionDenied; public Func<bool> allowed;
+        public MainWindow window; public Border host; public TextBlock accessStatus; public Button publish;
+        public bool sending; public Button removeReply; public int? replyChannel;
+        public bool publishAttempted; public Action removeUnavailableReply; public bool replyRemoved; public TextBlock error;
+        public int? replyId; public bool replyDeleted;
+        public TextBox question; public CheckBox multiple; public ComboBox duration;
+        public bool trackSendConfirmation; public StackPanel panel; public WrapPanel actions;
+        public Func<JsonObject, Task> submit;
+        public Action previousClose;
+        public PollEditor()
+        {
+        }
+        internal void AddAnswer()
+        {
+            if (rows.Count >= 10)
+                return;
+            var stack = new StackPanel
+            {
+                Margin = new Thickness(0, 10, 0, 0)
+            };
+            // The handler holds the new panel so removal can find the row by reference.
+            var removal = new RemoveAnswerHandler { editor = this, row = stack };
+            options.Children.Add(stack);
+            var answer = UiKit.Input(stack, Localization.T("答案"));
+            answer.Tag = "poll-answer";
+            var loweredFields = new DockPanel { Margin = new Thickness(0, 5, 0, 0) };
+            stack.Children.Add(loweredFields);
+            var emoji = new TextBox { Width = 110, MinHeight = 32, MaxLength = 64, ToolTip = Localization.T("表情（可选）"), Tag = "poll-emoji" };
+            AutomationProperties.SetName(emoji, Localization.T("表情（可选）"));
+            loweredFields.Children.Add(emoji);
+            var remove = new Button { Content = Localization.T("移除答案"), Margin = new Thickness(8, 0, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+            loweredFields.Children.Add(remove);
+            rows.Add((stack, answer, emoji));
+            remove.Click += removal.Remove;
+            // Renumbers the labels and updates the remove and add buttons for the new count.
+            RefreshAnswerLabels();
+            answer.Focus();
+        }
+        internal void RefreshAnswerLabels()
+        {
+            for (int i = 0; i < rows.Count; i++)
+            {
+                var row = rows[i];
+                var label = Localization.F("答案 {0}", i + 1);
+                // Each row's first TextBlock is used as its label, so labels follow position:
+                // removing answer 2 of 4 renames the old answer 3 to answer 2.
+                row.row.Children.OfType<TextBlock>().First().Text = label;
+                AutomationProperties.SetName(row.answer, label);
+                AutomationProperties.SetName(row.emoji, Localization.F("答案 {0} 的表情", i + 1));
+                foreach (var button in MainWindow.SettingsDescendants(row.row).OfType<Button>())
+                {
+                    // Remove buttons work only while more than two answers exist.
+                    button.IsEnabled = rows.Count > 2;
+                    AutomationProperties.SetName(button, Localization.F("移除答案 {0}", i + 1));
+                }
+            }
+            if (add != null)
+                add.IsEnabled = rows.Count < 10;
+        }
+        internal void OnAddClick(object sender, RoutedEventArgs e)
+        {
+            AddAnswer();
+        }
+        /// <summary>
+        /// Needs pendingPoll to be set. It matches the duration option the pending poll was built
+        /// with.
+        /// </summary>
+        internal bool MatchesPendingDuration(MainWindow.PollDuration option) => option.Minutes == Json.Int(pendingPoll!["durationMinutes"]);
+        internal bool CanPublish() => !livePermissionDenied && allowed();
+        internal void RefreshAccess()
+        {
+            // Does nothing unless this editor's host is still the open modal.
+            if (!ReferenceEquals(window._modalHost, host))
+                return;
+            var enabled = CanPublish();
+            accessStatus.Text = enabled ? "" : Localization.T("当前无法发布投票，填写内容已保留。");
+            accessStatus.Visibility = enabled ? Visibility.Collapsed : Visibility.Visible;
+            if (publish != null)
+                publish.IsEnabled = !sending && enabled && removeReply?.Visibility != Visibility.Visible;
+        }
+        internal void OnPermissionsChanged(JsonObject snapshot)
+        {
+            // Ignores snapshots that carry no permissions object for the reply channel.
+            if (!ReferenceEquals(window._modalHost, host) || replyChannel is not int channel || snapshot[channel.ToString()]?["permissions"] is not JsonObject permissions)
+                return;
+            // Only an explicit false denies, so a missing or non-boolean key leaves publishing
+            // allowed. The flag is recomputed on every snapshot: {VIEW_CHANNEL: true,
+            // CREATE_POLLS: false} denies, and a later snapshot with all true clears it.
+            livePermissionDenied = new[] { "VIEW_CHANNEL", "SEND_MESSAGES", "CREATE_POLLS" }.Any(key => permissions[key] is JsonValue value && value.TryGetValue<bool>(out var enabled) && !enabled);
+            RefreshAccess();
+        }
+        internal void OnAccessLost(int channel)
+        {
+            if (!ReferenceEquals(window._modalHost, host) || channel != replyChannel)
+                return;
+            // Losing access sets the denial, which only a later permission snapshot clears.
+            livePermissionDenied = true;
+            RefreshAccess();
+        }
+        internal Task RemoveUnavailableReplyAsync()
+        {
+            // Acts only before any publish attempt. replyRemoved stops a later deletion notice
+            // from showing the button again.
+            if (!publishAttempted && ReferenceEquals(window._modalHost, host) && removeReply?.Visibility == Visibility.Visible)
+            {
+                removeUnavailableReply!();
+                replyRemoved = true;
+                removeReply.Visibility = Visibility.Collapsed;
+                error.Text = "";
+                RefreshAccess();
+            }
+            return Task.CompletedTask;
+        }
+        internal void OnMessageChanged(int channel, int id, JsonNode? message)
+        {
+            // Reacts only to a null message for the reply target in the reply channel.
+            if (!ReferenceEquals(window._modalHost, host) || channel != replyChannel || id != replyId || message != null)
+                return;
+            replyDeleted = true;
+            // After a publish attempt only replyDeleted is recorded. The catch path in
+            // PublishAsync shows the removal button if the send is then rejected.
+            if (!publishAttempted && !replyRemoved)
+            {
+                removeReply!.Visibility = Visibility.Visible;
+                error.Text = Localization.T("要回复的消息已删除，填写内容已保留。");
+                RefreshAccess();
+            }
+        }
+        internal void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            window._messageChanges.Changed -= OnMessageChanged;
+        }
+        internal async Task PublishAsync()
+        {
+            // Prevents a second send while one is in flight or while a deleted reply is still
+            // waiting for removal.
+            if (sending || removeReply?.Visibility == Visibility.Visible)
+                return;
+            if (!ReferenceEquals(window._modalHost, host) || !CanPublish())
+            {
+                RefreshAccess();
+                return;
+            }
+            // A pending poll is reused exactly. Otherwise the poll is built from the form, which
+            // needs a selected duration item.
+            var poll = pendingPoll ?? PollDraft.Create(question.Text, rows.Select(r => new PollAnswerDraft(r.answer.Text, r.emoji.Text)), multiple.IsChecked.GetValueOrDefault(), ((PollDuration)duration.SelectedItem).Minutes);
+            publishAttempted = true;
+            // With confirmation tracking on, the poll is kept before sending, so a failure with an
+            // unknown outcome leaves it for an identical retry.
+            if (trackSendConfirmation)
+                pendingPoll = poll;
+            sending = true;
+            error.Text = "";
+            actions.IsEnabled = panel.IsEnabled = false;
+            // Marks the modal busy while the send is awaited.
+            window._modalBusy = true;
+            try
+            {
+                await submit(poll);
+                // Closes only if this editor is still the open modal.
+                if (ReferenceEquals(window._modalHost, host))
+                {
+                    window._modalBusy = false;
+                    window.CloseModal();
+                }
+            }
+            catch (Exception ex)
+            {
+                // A server rejection means the poll was not published, so the pending copy and
+                // attempt flag are cleared and editing is allowed again. A missing reply target
+                // marks the reply as deleted.
+                if (ex is RpcException { PollSendRejected: true } rejected)
+                {
+                    pendingPoll = null;
+                    publishAttempted = false;
+                    if (rejected.IsMissingReplyTarget)
+                        replyDeleted = true;
+                }
+                if (ReferenceEquals(window._modalHost, host))
+                {
+                    // Picks one of three messages: a pending poll gets the unconfirmed-retry
+                    // prompt, an InvalidOperationException or rejection gets its formatted text,
+                    // and anything else gets a connection hint.
+                    error.Text = pendingPoll != null ? Localization.T("发布结果尚未确认，请原样重试。") : (ex is InvalidOperationException || ex is RpcException { PollSendRejected: true } ? UserError.Format(ex) : Localization.T("投票未能发布，请检查连接后重试。"));
+                    // Showing the removal button here also keeps publishing off until the reply is
+                    // removed.
+                    if (pendingPoll == null && replyDeleted && !replyRemoved && removeReply != null)
+                    {
+                        removeReply.Visibility = Visibility.Visible;
+                        error.Text = Localization.T("要回复的消息已删除，填写内容已保留。");
+                    }
+                }
+            }
+            finally
+            {
+                sending = false;
+                if (ReferenceEquals(window._modalHost, host))
+                {
+                    window._modalBusy = false;
+                    // The form stays locked while a poll is pending, so the retry sends unchanged
+                    // content. The button text switches to the retry-and-confirm label.
+                    panel.IsEnabled = pendingPoll == null;
+                    actions.IsEnabled = true;
+                    if (publish != null)
+                        publish.Content = Localization.T(pendingPoll != null ? "重试并确认" : "发布投票");
+                    RefreshAccess();
+                }
+            }
+        }
+        internal Task CancelAsync()
+        {
+            window.CloseModal();
+            return Task.CompletedTask;
+        }
+        internal void OnClose()
+        {
+            // Delegate equality compares the target and the method, so the window's callback is
+            // cleared only if it is this editor's RefreshAccess.
+            if (Equals(window._refreshPollEditorAccess, new Action(RefreshAccess)))
+                window._refreshPollEditorAccess = null;
+            window.MessageChannelPermissionsChanged -= OnPermissionsChanged;
+            window.MessageChannelAccessLost -= OnAccessLost;
+            // Runs the close handler that was in place before this editor, keeping it in the
+            // chain.
+            previousClose?.Invoke();
+        }
+    }
+    sealed class RemoveAnswerHandler
+    {
+        public StackPanel row; public PollEditor editor;
+        public RemoveAnswerHandler()
+        {
+        }
+        internal void Remove(object? sender, RoutedEventArgs e)
+        {
+            // Keeps at least two answers.
+            if (editor.rows.Count <= 2)
+                return;
+            editor.rows.RemoveAll(IsRow);
+            editor.options.Children.Remove(row);
+            editor.RefreshAnswerLabels();
+            // Moves focus to the last remaining answer.
+            if (editor.rows.Count > 0)
+                editor.rows[^1].answer.Focus();
+        }
+        internal bool IsRow((StackPanel row, TextBox answer, TextBox emoji) r) => ReferenceEquals(r.row, row);
+    }
+    sealed partial class abc
+    {
+        public SurfaceContext scope; public MainWindow gny; public long account; public string server; public int navigation; public int communityId; public int? categoryId;
+        public Func<JsonNode, bool> gnz; public Func<Task> goa;
+        public abc()
+        {
+        }
+        /// <summary>
+        /// True only while the scope and a connected connection still hold, the account generation,
+        /// server and social navigation generation are unchanged, no inspection is active, and the
+        /// user is still a member of the community.
+        /// </summary>
+        internal bool gob() => scope.SameScope(gny) && (scope.Connection?.Connected ?? false) && account == gny._cloudAccountGeneration && server == gny._settings.Server && navigation == gny._socialNavigationGeneration && !gny._inspectionActive && gny._vm.Communities.Any(community => community.Id == communityId && community.IsMember);
+        /// <summary>
+        /// True when the channel has unread messages, a manual read state, mentions, or any known
+        /// mention read-state count above zero.
+        /// </summary>
+        internal bool god(int channelId) => gny._unread.GetValueOrDefault(channelId) > 0 || gny._readState.IsManual(channelId) || gny._mentions.GetValueOrDefault(channelId) > 0 || (gny._mentionReadStates.TryGetValue(channelId, out var known) && known.Values.Any(count => count > 0));
+    }
+}

@@ -1,0 +1,103 @@
+/*
+ * Logs in over a new server connection and rebuilds all session state from the bootstrap reply.
+ * Any earlier connection is retired first. Disconnect and subscription-error handlers queue
+ * failure handling onto the dispatcher. After subscribing and starting state sync, it opens the
+ * saved workspace. Native event intents are pumped only once checks confirm this connection is
+ * still current.
+ */
+using System;
+using System.Buffers;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
+using Cydario.Core;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    public async Task ConnectAsync(string token)
+    {
+        // Pending intents belong to the previous account, so they are cancelled only when a
+        // different token replaces a non-null one; reconnecting with the same token keeps them.
+        if (_token is not null && _token != token) { CancelNativeEventIntent(); CancelNativeLinkIntent(true); }
+        // Cleared so no intent pump runs against a half-built session; it becomes true only at the
+        // very end.
+        _nativeEventSessionReady = false;
+        _token = token; LoginError.Text = Localization.T("正在连接服务器…");
+        // Retire the previous connection before touching mutable session state.
+        if (_server is { } previous)
+        {
+            RetireConnectionAttachments(previous);
+            await previous.DisposeAsync();
+        }
+        _readState = new();
+        var connection = new ServerConnection();
+        // Stored before the first await so that later `_server != connection` checks can detect a
+        // newer ConnectAsync that replaced this one.
+        _server = connection;
+        _inspectionActive = false; _inspectionScope = null; _activeInspectionApi = null;
+        var connected = await ConnectServerAccessAsync(connection, token);
+        (connection, _bootstrap) = connected;
+        _ownId = Json.Int(_bootstrap?["ownUserId"]);
+        ApplyServerFeatures(_bootstrap?["features"], true);
+        _bookmarks = new(); _bookmarks.Apply(_bootstrap?["bookmarkMessageIds"], null, _bootstrap?["bookmarkReminders"]); _bookmarkBusy = new(); _notifiedBookmarkReminders.Clear(); BindCloudAccount();
+        // Users are deep-cloned away from the bootstrap tree; with duplicate ids the last entry
+        // wins.
+        _users.Clear(); foreach (var u in Json.Arr(_bootstrap?["users"])) if (u is not null) _users[Json.Int(u["id"])] = u.DeepClone();
+        MediaStore.Configure(_settings.Server, token, _ownId);
+        MediaStore.Versions = new ImageVersionCache(ids => connection.QueryAsync("files.versions", new { ids }));
+        _vm.OwnUserId = _ownId; MediaStore.SetEmojis(_bootstrap?["emojis"]);
+        _vm.OwnName = UserName(_ownId); _vm.OwnAvatar = _users.GetValueOrDefault(_ownId)?["avatar"];
+        RefreshOwnPresence();
+        _voiceUsers.Clear();
+        // Voice map keys that are not integer channel ids are skipped.
+        foreach (var p in Json.Obj(_bootstrap?["voiceMap"])) if (int.TryParse(p.Key, out var cid)) _voiceUsers[cid] = Json.Obj(p.Value?["users"]).DeepClone().AsObject();
+        _unread.Clear(); foreach (var p in Json.Obj(_bootstrap?["readStates"])) if (int.TryParse(p.Key, out var rid)) _unread[rid] = Json.Int(p.Value);
+        _readState.Restore(Json.Arr(_bootstrap?["manualUnreadChannelIds"]).Select(n => Json.Int(n)));
+        _mentionReadStates.Clear(); _mentions.Clear(); RestoreMentionReadStates(_bootstrap?["mentionReadStates"]);
+        // True only if bootstrap carries a mentionReadStates object and the server either sends no
+        // feature list or lists that feature.
+        _serverMentionDeltas = _bootstrap?["mentionReadStates"] is JsonObject && (_bootstrap?["features"] is null || SupportsServerFeature("mentionReadStates"));
+        _seenReadDeltaMessages.Clear();
+        ApplyStructure(_bootstrap);
+        // Each handler captures its own connection, so events from a retired connection can be
+        // told apart; `_connectionOps` runs failure handling one at a time.
+        connection.Disconnected += ex => _ = _connectionOps.EnqueueAsync(() => Dispatcher.InvokeAsync(() => HandleConnectionFailure(connection, ex)).Task);
+        connection.SubscriptionError += message => _ = _connectionOps.EnqueueAsync(() => Dispatcher.InvokeAsync(() => {
+            if (_server != connection || _reconnecting || _userClosing || _autoReconnectFailed) return;
+            LoginError.Text = Localization.T("更新订阅失败，正在重连");
+            // Posted rather than called inline, so it runs after this queued callback returns.
+            Dispatcher.BeginInvoke(() => HandleConnectionFailure(connection, new IOException(message)));
+        }).Task);
+        ConfigureMessageRetention();
+        // Subscribing and social setup run in parallel; state sync waits for both.
+        await Task.WhenAll(SubscribeAsync(connection), InitializeSocialAsync(connection)); await StartStateSyncAsync(connection);
+        Workspace.Visibility = Visibility.Visible; LoginPanel.Visibility = Visibility.Collapsed; LoginError.Text = "";
+        var firstCommunity = _vm.Communities.FirstOrDefault(c => c.FriendlyOrganisation) ?? _vm.Communities.FirstOrDefault(c => c.IsMember);
+        // Channels are loaded here only when `_communityId` already equals the chosen community
+        // after selection.
+        if (_settings.LastWorkspace == "server" && firstCommunity is not null) { CommunityList.SelectedItem = firstCommunity; if (_communityId == firstCommunity.Id) { SetHomeShell(false, false); LoadCommunityChannels(true); } }
+        else if (_settings.LastWorkspace == "dm" && _conversations.Any(c => Json.Bool(c["isDm"]))) await LoadDirectMessagesAsync(_settings.LastDirectChannel);
+        else await ShowFriendsAsync();
+        // The awaits above can let exit, a token change or a newer connection intervene; throwing
+        // stops this stale login from finishing.
+        if (_exit || _token != token || _server != connection) throw new OperationCanceledException();
+        if (!connection.Connected) throw new IOException(Localization.T("连接中断"));
+        if (!_reconnecting) ResumeInlineAttachmentImages();
+        _nativeEventSessionReady = true;
+        // Started without awaiting, so ConnectAsync returns before queued intents are handled.
+        _ = Dispatcher.BeginInvoke(async () => await PumpNativeEventIntentAsync());
+    }
+}

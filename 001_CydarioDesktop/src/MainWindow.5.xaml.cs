@@ -1,0 +1,639 @@
+/*
+ * Drives per-message interaction in the main chat window: keyboard and context-menu actions on
+ * message rows, reaction toggles, composer markup insertion and preview, the pinned-messages
+ * drawer, and file drops or pastes onto the composer. Row handlers resolve the MessageItem behind
+ * an element and check MessageEntryCurrent before acting. They capture an action-current token and
+ * pass it to the async operations they start. Thread keys and drops act only when the shared
+ * _threadReadScope is current and readable and its drawer is the topmost fixed surface. The pinned
+ * drawer keeps its state in closure locals and registers suspend and stop hooks in window fields,
+ * so connection changes and drawer closing can pause or detach it.
+ */
+using System.Collections;
+using System.IO.Packaging;
+using System.Net;
+using System.Net.Http;
+using Cydario.Control;
+using Cydario.Core;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading.Channels;
+using Application = System.Windows.Application;
+using Button = System.Windows.Controls.Button;
+using ComboBox = System.Windows.Controls.ComboBox;
+using Control = System.Windows.Controls.Control;
+using DataObject = System.Windows.DataObject;
+using Image = System.Windows.Controls.Image;
+using MessageBox = System.Windows.MessageBox;
+using Orientation = System.Windows.Controls.Orientation;
+using Panel = System.Windows.Controls.Panel;
+using Path = System.IO.Path;
+using RichTextBox = System.Windows.Controls.RichTextBox;
+using TabControl = System.Windows.Controls.TabControl;
+using TextBox = System.Windows.Controls.TextBox;
+using Timer = System.Windows.Threading.DispatcherTimer;
+using Window = System.Windows.Window;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Handles keys only when the row itself has focus (OriginalSource is the row, not a child
+    /// control), no action menu is open, and the row holds a current message that is not being
+    /// edited. Arrow keys move between rows, R and E act on thread rows, and Apps or Shift+F10
+    /// opens the menu anchored below the row.
+    /// </summary>
+    private void MessageRow_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        if (e.Handled || _messageActionMenu?.IsOpen is true
+            || sender is not FrameworkElement element || !ReferenceEquals(e.OriginalSource, element)
+            || MessageFrom(element) is not { Editing: false } message
+            || !MessageEntryCurrent(message))
+            return;
+        var modifiers = System.Windows.Input.Keyboard.Modifiers;
+        // Non-null only when the row sits inside the focused, readable thread panel, so
+        // main-channel rows get no arrow, R or E handling here.
+        var threadScope = FocusedThreadMessageScope(element);
+        // Arrow navigation is checked before the repeat guard, so holding an arrow keeps stepping
+        // through rows.
+        if (modifiers == System.Windows.Input.ModifierKeys.None && threadScope is not null
+            && e.Key is System.Windows.Input.Key.Up or System.Windows.Input.Key.Down)
+        {
+            e.Handled = true;
+            // Rows are collected fresh from the thread panel in visual order, skipping hidden,
+            // disabled, editing or stale ones, so the index follows what is on screen.
+            var rows = VisualDescendants(threadScope.Panel).OfType<FrameworkElement>().Where(element =>
+                element.Name == "MessageRow" && element.IsVisible && element.IsEnabled
+                && element.DataContext is MessageItem candidate && !candidate.Editing
+                && MessageEntryCurrent(candidate)).ToList();
+            var index = rows.IndexOf(element);
+            // Example: with the focused row at index 3, Up gives target 2. At index 0, Up gives -1
+            // and focus stays put, yet the key is still marked handled.
+            var target = index + (e.Key == System.Windows.Input.Key.Up ? -1 : 1);
+            if (index >= 0 && target >= 0 && target < rows.Count)
+            {
+                var row = rows[target];
+                // BringIntoView runs only when focus actually moved, so a row that refuses focus
+                // does not scroll the panel.
+                if (row.Focus()) row.BringIntoView();
+            }
+            return;
+        }
+        // Repeats are ignored for the single-shot keys, so holding R, E or the menu key does not
+        // fire the action again and again.
+        if (e.IsRepeat) return;
+        if (modifiers == System.Windows.Input.ModifierKeys.None && threadScope is not null)
+        {
+            // R passes the message so the reply targets it. When the reply is refused, the key
+            // falls through to the menu check, which ignores R.
+            if (e.Key == System.Windows.Input.Key.R && FocusThreadReplyFromMessage(element, message))
+            {
+                e.Handled = true;
+                return;
+            }
+            if (e.Key == System.Windows.Input.Key.E && message.CanEdit)
+            {
+                e.Handled = true;
+                BeginMessageEdit(message, element);
+                return;
+            }
+        }
+        // Only the Apps key without modifiers or Shift+F10 opens the menu; any other key leaves
+        // the event unhandled.
+        if (!(e.Key == System.Windows.Input.Key.Apps && modifiers == System.Windows.Input.ModifierKeys.None
+            || e.Key == System.Windows.Input.Key.F10 && modifiers == System.Windows.Input.ModifierKeys.Shift))
+            return;
+        e.Handled = true;
+        ShowMessageMenu(element, message, anchored: true);
+    }
+    /// <summary>
+    /// Returns the thread scope only if it is readable and current and the source lies inside its
+    /// panel. The thread surface must also be on top: when docked, no fixed surface may sit above
+    /// it; when floating, the top fixed surface must be DrawerPanel's own floating surface.
+    /// </summary>
+    private ThreadReadScope? FocusedThreadMessageScope(DependencyObject source)
+    {
+        var scope = _threadReadScope;
+        return scope is null || scope.ReadDenied || !scope.Current()
+            || !((Visual)scope.Panel).IsAncestorOf(source)
+            || (_drawerDocked
+                ? TopFixedSurface is not null
+                : !_floatingSurfaces.TryGetValue(DrawerPanel, out var surface)
+                    || !ReferenceEquals(TopFixedSurface, surface))
+            ? null : scope;
+    }
+    /// <summary>
+    /// Besides a usable editor, replying needs the thread reply flag plus SEND_MESSAGES both at
+    /// platform level and in the thread channel. With a message it sets the reply target via
+    /// TrySetThreadReply; without one it only focuses the editor. Either way, the result tells the
+    /// caller whether the key was consumed.
+    /// </summary>
+    private bool FocusThreadReplyFromMessage(FrameworkElement row, MessageItem? replyTo = null)
+    {
+        var editor = FocusedThreadMessageScope(row)?.ReplyEditor;
+        if (editor is null || !editor.IsEnabled || !editor.IsVisible || editor.IsReadOnly
+            || !_threadReplyAllowed || !CanPlatform("SEND_MESSAGES")
+            || !ChannelAllows(_threadChannelId, "SEND_MESSAGES"))
+            return false;
+        return replyTo is not null ? TrySetThreadReply(replyTo) : editor.Focus();
+    }
+    private void ShowMessageMenu(
+        FrameworkElement element, MessageItem message,
+        Action<string>? clipboardWriter = null, bool anchored = false)
+    {
+        if (!MessageEntryCurrent(message) || message.Editing) return;
+        // Any pending press-and-hold is cancelled and a previously opened action menu is closed
+        // first, so only one menu is tracked in _messageActionMenu.
+        CancelMessageHold();
+        _messageActionMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+        // Captured once when the menu opens; the click actions receive this token instead of
+        // reading state again when they run.
+        var actionCurrent = CaptureMessageActionCurrent(message);
+        // True when the element is bound to this message through DataContext or Tag; only then are
+        // the close-on-unload and rebind hooks attached.
+        var boundToRow = ReferenceEquals(element.DataContext, message)
+            || ReferenceEquals(element.Tag, message);
+        var menu = new ContextMenu();
+        AddMenu(menu, T("回复"), () => PrepareReplyTo(message, actionCurrent, true));
+        // Thread replies are offered only for messages from the currently open channel.
+        if (Json.Int(message.Data["channelId"]) == _channelId)
+            AddMenu(menu, T("在讨论串中回复"), () => PrepareThreadReplyTo(message));
+        if (message.HasReactions) AddMenu(menu, T("查看表情回应"), () => ShowReactionDetails(message));
+        AddBookmarkMenu(menu, message, () => MessageActionCurrent(message, actionCurrent));
+        // Refresh is offered when at least one file entry is not flagged deleted; an entry whose
+        // flag is missing counts as live.
+        if (Json.Arr(message.Data["files"]).Any(f => f?["deleted"]?.GetValue<bool>() != true))
+            AddMenu(menu, T("刷新附件"), () => _ = Safe(() => RefreshAttachmentsAsync(message.Id, Json.Int(message.Data["channelId"]), actionCurrent), false));
+        if (SupportsServerFeature("messageForwarding"))
+            AddMenu(menu, T("转发消息"), () => ShowForwardPicker(message));
+        var messageChannelId = Json.Int(message.Data["channelId"]);
+        if (CanReactToMessage(messageChannelId))
+            AddMenu(menu, T("添加表情回应"), () => OpenMessageReactionPicker(message));
+        // The clipboard text is computed once to decide whether to show the item and again when
+        // the item is clicked.
+        if (!string.IsNullOrWhiteSpace(MessageClipboardText(message))) AddMenu(menu, T("复制文字"), () =>
+            CopyClipboardText(MessageClipboardText(message), clipboardWriter, actionCurrent));
+        AddMenu(menu, T("复制消息链接"), () =>
+            CopyClipboardText(MessageLink(Json.Str(message.Data["guildId"], ""),
+                Json.Str(message.Data["channelId"]), message.Id.ToString()), clipboardWriter, actionCurrent));
+        // Marking unread is offered only for top-level messages, those without a parentMessageId.
+        if (message.Data["parentMessageId"] is null)
+            AddMenu(menu, T("从此处标为未读"), () => MarkChannelUnread(Json.Int(message.Data["channelId"]), message.Id));
+        if (message.CanTranslate)
+        {
+            AddMenu(menu, T("翻译成中文"), () => _ = Safe(() => TranslateMessageAsync(message, "zh-CN", actionCurrent), false));
+            AddMenu(menu, T("翻译成英文"), () => _ = Safe(() => TranslateMessageAsync(message, "en", actionCurrent), false));
+        }
+        // Pinning needs a top-level message (parentMessageId missing or not positive), write
+        // access to message actions, and PIN_MESSAGES. The label follows the current Pinned state.
+        if (Json.Int(message.Data["parentMessageId"]) <= 0
+            && CanWriteMessageActions(messageChannelId)
+            && CanManageChannel(messageChannelId, "PIN_MESSAGES"))
+            AddMenu(menu, message.Pinned ? T("取消置顶") : T("置顶消息"), () =>
+                _ = Safe(() => PinMessageAsync(message.Id, Json.Int(message.Data["channelId"]), actionCurrent), false));
+        if (message.CanEdit) AddMenu(menu, T("编辑消息"), () => BeginMessageEdit(message, element));
+        if (CanDeleteMessage(message)) AddMenu(menu, T("删除消息"), () =>
+            _ = Safe(() => DeleteMessageAsync(message.Id, actionCurrent), false));
+        // Stored so the key handler and later menu requests can see that a menu is open and close
+        // it.
+        _messageActionMenu = menu;
+        menu.PlacementTarget = element;
+        if (anchored) menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+        // Hooks are attached only for bound rows and are removed when the menu closes, so the
+        // row's events stop holding delegates to a finished menu.
+        if (boundToRow)
+        {
+            element.Unloaded += Unloaded;
+            element.DataContextChanged += Rebound;
+            menu.Closed += Closed;
+        }
+        menu.IsOpen = true;
+        return;
+        // Closes the menu when the row is unloaded or rebound, unless the row still carries this
+        // message as both its DataContext and its Tag.
+        void ClosePage()
+        {
+            if (ReferenceEquals(element.DataContext, message)
+                && ReferenceEquals(element.Tag, message))
+                return;
+            menu.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+        }
+        void Unloaded(object? _, RoutedEventArgs __) => ClosePage();
+        void Rebound(object? _, DependencyPropertyChangedEventArgs __) => ClosePage();
+        // Named local functions let each handler be removed with a delegate equal to the one that
+        // was added.
+        void Closed(object? _, RoutedEventArgs __)
+        {
+            element.Unloaded -= Unloaded;
+            element.DataContextChanged -= Rebound;
+            menu.Closed -= Closed;
+        }
+    }
+    /// <summary>
+    /// Walks up the visual tree from the button to the first ancestor whose DataContext is the
+    /// message this reaction belongs to, matched by Id. Users who may not react in that channel get
+    /// the reaction details instead of a toggle.
+    /// </summary>
+    private async void Reaction_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: ReactionItem reaction } button) return;
+        for (DependencyObject? parent = System.Windows.Media.VisualTreeHelper.GetParent(button); parent is not null;
+             parent = System.Windows.Media.VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is not FrameworkElement { DataContext: MessageItem message } || message.Id != reaction.MessageId) continue;
+            if (!MessageEntryCurrent(message)) return;
+            if (!CanReactToMessage(Json.Int(message.Data["channelId"])))
+            {
+                ShowReactionDetails(message);
+                return;
+            }
+            var current = CaptureMessageActionCurrent(message);
+            // The button stays disabled while the toggle runs, so repeated clicks cannot start
+            // overlapping toggles. The finally block re-enables it even if the await throws.
+            button.IsEnabled = false;
+            try
+            {
+                await Safe(() => ToggleMessageReactionAsync(message.Id, Json.Int(message.Data["channelId"]),
+                    reaction.Emoji, current), false);
+            }
+            finally
+            {
+                button.IsEnabled = true;
+            }
+            // Stops after the first matching ancestor; if no ancestor matches, the click does
+            // nothing.
+            return;
+        }
+    }
+    private void ReactPicker_Click(object sender, RoutedEventArgs e)
+    { if (MessageFrom(sender) is { } message) OpenMessageReactionPicker(message); }
+    private void Emoji_Click(object sender, RoutedEventArgs e) => ShowEmojiPicker(null, null);
+    private void InsertComposer(string text)
+    {
+        InsertComposerText(Composer, text);
+    }
+    /// <summary>
+    /// Replaces the selection with the text and places the caret right after it, using the
+    /// selection start read before the replacement. Example: with the selection starting at 4,
+    /// inserting "**x**" leaves the caret at 9.
+    /// </summary>
+    private static void InsertComposerText(TextBox editor, string text)
+    {
+        var start = editor.SelectionStart;
+        editor.SelectedText = text;
+        editor.CaretIndex = start + text.Length;
+        editor.Focus();
+    }
+    private void Format_Click(object sender, RoutedEventArgs e)
+    {
+        var type = (sender as FrameworkElement)?.Tag?.ToString() ?? "bold";
+        // Unknown or missing tags fall back to bold. Quote adds only the leading "> " marker;
+        // every other style wraps both sides.
+        var marker = type == "italic" ? "*" : type == "code" ? "`" : type == "strike" ? "~~" : type == "quote" ? "> " : type == "spoiler" ? "||" : "**";
+        // Example: with "hi" selected and tag "strike", the selection becomes "~~hi~~". With
+        // nothing selected, a placeholder word is wrapped instead.
+        var selected = Composer.SelectedText; InsertComposer(marker + (selected.Length > 0 ? selected : T("文字")) + (type == "quote" ? "" : marker));
+    }
+    private void Mention_Click(object sender, RoutedEventArgs e)
+    { InsertComposer("@"); RefreshMentionSuggestions(); }
+    /// <summary>
+    /// Builds the HTML through MessageMarkup.Compose, then rewrites every text node outside code,
+    /// pre and link elements so that :name: tokens found in MediaStore.Emojis become emoji spans.
+    /// </summary>
+    private string ComposeHtml(string source, IEnumerable<ComposerMention>? mentions = null)
+    {
+        var document = new HtmlAgilityPack.HtmlDocument();
+        document.LoadHtml(MessageMarkup.Compose(source, mentions,
+            SupportsServerFeature("structuredMessageMarkup"),
+            SupportsServerFeature("messageTypography")));
+        // ToArray collects the text nodes first, because each one is replaced in the tree during
+        // the loop.
+        foreach (var text in document.DocumentNode.Descendants()
+            .Where(node => node.NodeType == HtmlAgilityPack.HtmlNodeType.Text
+                && !node.Ancestors().Any(ancestor => ancestor.Name is "code" or "pre" or "a")).ToArray())
+        {
+            // Text is decoded once and then re-encoded piece by piece, so entities already in the
+            // markup are not double-encoded.
+            var decoded = HtmlAgilityPack.HtmlEntity.DeEntitize(text.InnerText);
+            // Matches a colon, then 1 to 32 characters that are neither colons nor whitespace,
+            // then a closing colon. The 100 ms timeout bounds regex time on long text and throws
+            // if it is exceeded.
+            const string emojiPattern = @":[^:\s]{1,32}:";
+            var markup = new StringBuilder();
+            var position = 0;
+            foreach (Match match in Regex.Matches(decoded, emojiPattern, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100)))
+            {
+                markup.Append(WebUtility.HtmlEncode(decoded[position..match.Index]));
+                var rendered = WebUtility.HtmlEncode(match.Value);
+                // Example: in "hi :wave: there", ":wave:" becomes a span with data-name "wave"
+                // only if that key exists in MediaStore.Emojis; otherwise it stays as encoded
+                // text.
+                if (MediaStore.Emojis.ContainsKey(match.Value.Trim(':')))
+                    markup.Append($"<span data-type=\"emoji\" data-name=\"{WebUtility.HtmlEncode(match.Value.Trim(':'))}\" class=\"emoji-image\">{rendered}</span>");
+                else markup.Append(rendered);
+                position = match.Index + match.Length;
+            }
+            markup.Append(WebUtility.HtmlEncode(decoded[position..]));
+            // Every text node is swapped for one span wrapper, so a node with no matches still
+            // gains a span around its re-encoded text.
+            var wrapperNode = HtmlAgilityPack.HtmlNode.CreateNode("<span>" + markup + "</span>");
+            text.ParentNode?.ReplaceChild(wrapperNode, text);
+        }
+        return document.DocumentNode.InnerHtml;
+    }
+    private void ComposePreview_Click(object sender, RoutedEventArgs e)
+    {
+        var panel = (Panel)OpenDrawer(T("消息预览"), "details")!;
+        // The preview renders the composer text and mentions once, at the moment of the click.
+        panel.Children.Add(new RichMessage { Html = ComposeHtml(Composer.Text, _composerMentions) });
+        UiKit.Label(panel, T("支持粗体、斜体、代码、链接、提及和表情。关闭预览可以继续编辑。"));
+    }
+    private async void Thread_Click(object sender, RoutedEventArgs e)
+    { if (MessageFrom(sender) is { } message && sender is FrameworkElement opener)
+        await Safe(T("打开讨论串"), () => ShowThreadAsync(message, null, opener: opener)); }
+    private async void Pinned_Click(object sender, RoutedEventArgs e)
+    { await ShowPinnedAsync(); }
+
+    /// <summary>
+    /// Opens the pinned drawer and keeps its state in closure locals: the pin map, pending unpins,
+    /// the busy, denied and suspended flags, and a load generation. A custom query can replace the
+    /// server listing, and a navigate callback can replace the default jump action.
+    /// </summary>
+    private async Task ShowPinnedAsync(Func<Task<JsonNode>>? query = null,
+        Func<int, int, Task>? navigate = null)
+    {
+        // Without a server, a custom query must be supplied, and a channel must be open either
+        // way.
+        if ((_server is null && query is null) || _channelId == 0) return;
+        // The connection and channel are captured so later loads keep targeting the channel the
+        // drawer was opened for.
+        var connection = _server; var account = _ownId; var channel = _channelId;
+        var panel = OpenDrawer(T("置顶消息"), "pinned")!;
+        // The drawer generation and the session check let every async step detect that this drawer
+        // was closed or replaced.
+        var generation = _drawerGeneration;
+        var session = CaptureSurfaceContext();
+        // The drawer's ScrollViewer, held in backButton, is detached and re-parented under a
+        // DockPanel so the status bar stays fixed above the scrolling list. Content is cleared
+        // first because an element can have only one logical parent.
+        var backButton = (ScrollViewer)DrawerContent.Content;
+        DrawerContent.Content = null;
+        var container = new DockPanel();
+        var statusBar = new DockPanel { Margin = new(20, 12, 20, 0) };
+        DockPanel.SetDock(statusBar, Dock.Top);
+        container.Children.Add(statusBar);
+        var actions = new StackPanel();
+        DockPanel.SetDock(actions, Dock.Right);
+        statusBar.Children.Add(actions);
+        var status = UiKit.Text("", 13, "#F2F3F5");
+        status.VerticalAlignment = VerticalAlignment.Center;
+        status.Margin = new(0, 0, 8, 0);
+        // The polite live setting lets screen readers announce count and progress changes to the
+        // status text.
+        System.Windows.Automation.AutomationProperties.SetLiveSetting(
+            status, System.Windows.Automation.AutomationLiveSetting.Polite);
+        statusBar.Children.Add(status);
+        container.Children.Add(backButton);
+        DrawerContent.Content = container;
+        var rows = new StackPanel(); panel.Children.Add(rows);
+        var pins = new Dictionary<int, JsonNode>();
+        var pendingUnpins = new HashSet<int>(); var busy = false; var denied = false;
+        var suspended = false;
+        var loadGeneration = 0;
+        var refresh = new Button { Content = T("刷新"), Margin = new(0, 10, 0, 0) };
+        // A message change in this channel triggers a reload, unless loading is suspended or a
+        // load or mutation is in progress.
+        Action<int, int, JsonNode?> messagesChanged = (_, changedChannel, _) =>
+        {
+            if (changedChannel == channel && !suspended && !busy) _ = LoadAsync();
+        };
+        _messageChanges.Changed += messagesChanged;
+        var server = _settings.Server;
+        // When called with a replacement connection, this clears the list, disables refresh, bumps
+        // loadGeneration so in-flight loads are dropped, and returns a resume callback. Resume
+        // reloads only if the same connection comes back and this drawer is still open. If the
+        // drawer's connection is not the settings server, both steps do nothing.
+        Func<ServerConnection, Func<ServerConnection, Task>> suspend = replacement =>
+        {
+            if (!ReferenceEquals(connection, server))
+                return _ => Task.CompletedTask;
+            suspended = true; loadGeneration++; busy = true; refresh.IsEnabled = false;
+            rows.Children.Clear();
+            return async resumed =>
+            {
+                suspended = false;
+                if (!ReferenceEquals(resumed, connection) || !panel.IsVisible
+                    || _drawerGeneration != generation || !session()) return;
+                busy = false; refresh.IsEnabled = true;
+                await LoadAsync();
+            };
+        };
+        _suspendPinnedDrawer = suspend;
+        // Detaches the change handler and clears the window hooks only if they still point at this
+        // drawer's delegates, so a newer drawer's hooks are left in place.
+        void StopUpdates()
+        {
+            _messageChanges.Changed -= messagesChanged;
+            if (ReferenceEquals(_suspendPinnedDrawer, suspend)) _suspendPinnedDrawer = null;
+            if (_stopPinnedUpdates == (Action)StopUpdates)
+                _stopPinnedUpdates = null;
+        }
+        _stopPinnedUpdates = StopUpdates;
+        refresh.Click += async (_, _) => await LoadAsync();
+        actions.Children.Add(refresh);
+        async Task LoadAsync()
+        {
+            // Every call takes a new generation before the suspended check, so even a skipped call
+            // invalidates older loads still waiting for results.
+            var requestGeneration = ++loadGeneration;
+            if (suspended) return;
+            // Closing is true once the panel is hidden, the drawer generation has moved on, or the
+            // captured session no longer holds.
+            bool closing() => !panel.IsVisible || _drawerGeneration != generation || !session();
+            try
+            {
+                // Runs one mutation at a time and reloads afterwards; the busy flag is released by
+                // the finally block of that reload.
+                async Task MutateAsync(string action, Func<Task> mutate)
+                {
+                    if (busy) return;
+                    busy = true; refresh.IsEnabled = false;
+                    status.Text = action + "...";
+                    var result = Safe(mutate, false);
+                    // Polls every 100 ms for up to 30 seconds. On timeout, the status says the
+                    // outcome is unconfirmed and the controls are released while the mutation task
+                    // is left running.
+                    var deadline = Environment.TickCount64 + 30000;
+                    while (!result.IsCompleted)
+                    {
+                        if (Environment.TickCount64 >= deadline)
+                        {
+                            status.Text = action + T("尚未确认。可能仍在完成，请重新打开后查看真实状态。");
+                            busy = false; refresh.IsEnabled = !denied;
+                            return;
+                        }
+                        await Task.WhenAny(result, Task.Delay(100));
+                    }
+                    await result;
+                    if (closing()) return;
+                    status.Text = action + T("已完成。");
+                    await LoadAsync();
+                }
+                // The HashSet add rejects an id already being unpinned, so a second request for
+                // the same pin returns at once. The id is removed when the request ends, whatever
+                // the outcome.
+                Task UnpinAsync(int pinId) => pendingUnpins.Add(pinId)
+                    ? MutateAsync(T("正在取消置顶"), async () =>
+                    {
+                        try { await connection!.UnpinMessageAsync(channel, pinId); }
+                        finally { pendingUnpins.Remove(pinId); }
+                    })
+                    : Task.CompletedTask;
+                JsonNode root;
+                try
+                {
+                    var pinnedQuery = query ?? (() => connection!.ListPinnedMessagesAsync(channel));
+                    root = await pinnedQuery();
+                }
+                catch
+                {
+                    // A failed query is swallowed when the drawer is closing or a newer load has
+                    // started; otherwise it reaches the catch blocks below.
+                    if (closing() || requestGeneration != loadGeneration) return;
+                    throw;
+                }
+                // The same check after success stops a stale response from overwriting a newer
+                // list.
+                if (closing() || requestGeneration != loadGeneration) return;
+                denied = false;
+                pins.Clear();
+                // Pins are keyed by id, so for a duplicate id the last entry wins.
+                foreach (var item in Json.Arr(root["messages"]))
+                    if (item is not null) pins[Json.Int(item["id"])] = item;
+                var isVoice = _vm.Channels.FirstOrDefault(c => c.Id == channel) is { IsVoice: true };
+                // Forum wording is used when the response reports channel type 15 or the local
+                // channel is marked IsForum.
+                var isForum = root["channel"]?["type"]?.GetValue<int>() == 15
+                    || _vm.Channels.FirstOrDefault(c => c.Id == channel) is { IsForum: true };
+                // Voice channels also show the pinReferences count against pinLimit.
+                status.Text = (isForum ? (T("共 {0} 条内容", pins.Count)) : (T("共 {0} 条消息", pins.Count))) + (isVoice ? (T("；陈旧引用上限 {0}/{1}", Json.Int(root["pinReferences"]), Json.Int(root["pinLimit"]))) : "");
+                // Unpinning is never offered in voice channels; otherwise it needs write access
+                // and PIN_MESSAGES. Rows get no unpin button when the callback is null.
+                var canUnpin = !isVoice && CanWriteMessageActions(channel) && CanManageChannel(channel, "PIN_MESSAGES");
+                Func<int, Task>? unpin = canUnpin ? UnpinAsync : null;
+                rows.Children.Clear();
+                foreach (var item in Json.Arr(root["messages"]))
+                    if (item is not null) AddMessageResult(rows, item, channel, navigate, unpin);
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Forbidden)
+            { denied = true; status.Text = T("无权读取"); rows.Children.Clear(); rows.Children.Add(new TextBlock { Text = T("登录后可以读取频道置顶列表。"), Foreground = BrushFrom("#B5BAC1"), TextWrapping = System.Windows.TextWrapping.Wrap }); }
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
+            { denied = true; status.Text = T("会话无效"); rows.Children.Clear(); rows.Children.Add(new TextBlock { Text = T("会话无效，请重新登录。"), Foreground = BrushFrom("#B5BAC1"), TextWrapping = System.Windows.TextWrapping.Wrap }); }
+            catch (Exception ex)
+            { status.Text = "读取失败。"; UiKit.Label(rows, RecoverableReadFailure(T("置顶列表"), ex)); UiKit.AddRetryButton(rows, T("重试"), LoadAsync); }
+            finally
+            { if (!closing() && requestGeneration == loadGeneration) { busy = false; refresh.IsEnabled = !denied; } }
+        }
+        // Load errors are shown inside the drawer by LoadAsync's own handlers.
+        await LoadAsync();
+    }
+    /// <summary>
+    /// Builds one card per result: a header with the optional channel name, author and time, the
+    /// message HTML, a jump button and, when unpin is given, an unpin button.
+    /// </summary>
+    private void AddMessageResult(
+        Panel panel, JsonNode raw, int channelId,
+        Func<int, int, Task>? navigate = null,
+        Func<int, Task>? unpin = null)
+    {
+        var message = MakeMessage(raw);
+        var item = new StackPanel();
+        var channelName = Json.Str(raw["channelName"]);
+        item.Children.Add(UiKit.Text((!string.IsNullOrEmpty(channelName) ? "# " + channelName + " · " : "") + message.Author + " · " + message.Time, 11, "#B5BAC1"));
+        item.Children.Add(new RichMessage { Html = Json.Str(raw["content"]) });
+        var buttons = new WrapPanel();
+        item.Children.Add(buttons);
+        // Uses the supplied navigate callback when present; otherwise it jumps to the message in
+        // channelId.
+        UiKit.Button(buttons, T("跳转到消息"), () => navigate is not null ? navigate(channelId, message.Id) : JumpToMessageAsync(channelId, message.Id, null), false);
+        if (unpin is not null)
+        {
+            // pending belongs to this card, so a double click on its button starts only one unpin.
+            var pending = false;
+            UiKit.Button(buttons, T("取消置顶"), async () =>
+            {
+                if (pending) return;
+                pending = true;
+                try { await unpin(message.Id); }
+                finally { pending = false; }
+            }, false);
+        }
+        panel.Children.Add(UiKit.Card(item));
+    }
+    /// <summary>
+    /// Only file drops are considered. Inside the thread drawer, a drop needs a current thread
+    /// scope that allows replies and is not already sending; elsewhere the text composer must be
+    /// visible.
+    /// </summary>
+    private void Files_DragOver(object sender, System.Windows.DragEventArgs e)
+    {
+        if (!e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)) return;
+        var allowed = !_navigationOpen && !SettingsOverlay.IsVisible && _channelId != 0
+            && (IsDiscussionDrop(e) && _threadReplyAllowed && _threadReadScope is { ReplySending: false } discussion
+                && discussion.Current() || (!IsDiscussionDrop(e) && TextComposerPanel.IsVisible));
+        e.Effects = allowed ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
+        e.Handled = true;
+    }
+    /// <summary>
+    /// True when the thread drawer is open and the drop target is the drawer panel or lies inside
+    /// it.
+    /// </summary>
+    private bool IsDiscussionDrop(System.Windows.DragEventArgs e)
+    {
+        return _drawerMode == "thread" && e.OriginalSource is DependencyObject target
+            && (ReferenceEquals(DrawerPanel, target) || ((Visual)DrawerPanel).IsAncestorOf(target));
+    }
+    private void Files_Drop(object sender, System.Windows.DragEventArgs e)
+    {
+        // The drop itself re-checks only the navigation and settings overlays. Paths go either to
+        // the thread scope's staging callback or to the main attachment list.
+        if (!_navigationOpen && !SettingsOverlay.IsVisible
+            && e.Data.GetData(System.Windows.DataFormats.FileDrop) is string[] paths)
+        {
+            if (IsDiscussionDrop(e)) _threadReadScope?.StageAttachments?.Invoke(paths);
+            else if (TextComposerPanel.IsVisible) AddAttachments(paths);
+        }
+        e.Handled = true;
+    }
+    private void Composer_Pasting(object sender, DataObjectPastingEventArgs e)
+    {
+        // Cancelling the command stops the normal text paste once the clipboard data has been
+        // taken as attachments.
+        if (TryPasteAttachments(e.DataObject)) e.CancelCommand();
+    }
+    private void AddAttachments(IEnumerable<string> paths)
+    {
+        // Nothing is added without an open channel, or in a voice channel.
+        if (_channelId == 0 || _vm.Channels.FirstOrDefault(c => c.Id == _channelId)?.IsVoice == true) return;
+        // Missing files are skipped, duplicate paths in one call collapse through Distinct, and
+        // paths already pending are skipped below.
+        foreach (var path in paths.Where(File.Exists).Distinct())
+        {
+            // At most 10 attachments are allowed. Once the limit is reached, one notice is shown
+            // and the remaining paths are dropped. Example: with 8 pending and 4 new files, two
+            // are added and the notice appears on the third.
+            if (_attachmentPaths.Count >= 10)
+            { Notice(T("每条消息最多添加 10 个附件。")); break; }
+            if (_attachmentPaths.Contains(path)) continue;
+            _attachmentPaths.Add(path);
+            // Paths for which SpoilerMarkup.IsAttachment is true on the file name are also
+            // recorded in _spoilerAttachmentPaths.
+            if (SpoilerMarkup.IsAttachment(Path.GetFileName(path))) _spoilerAttachmentPaths.Add(path);
+        }
+        // The pending list is redrawn once after the loop, even when nothing was added.
+        RenderPendingAttachments();
+    }
+}

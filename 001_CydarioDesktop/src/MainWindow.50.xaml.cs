@@ -1,0 +1,250 @@
+/*
+ * Drives four asynchronous window flows: opening member voice links, starting screen sharing,
+ * sampling watched-stream quality and reading slow-mode waits. Each method captures its context
+ * before awaiting, such as the surface scope, channel, server, voice session, generation or
+ * revision counters. After the await it checks that context again and drops the result if the user
+ * has moved on. Results go into shared window state (the modal panel, _watchSample, SlowModeView
+ * deadlines) and are then re-rendered.
+ */
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using Cydario.Core;
+using Cydario.Core.Calls;
+using Cydario.Core.GroupCalls;
+using Cydario.Core.Media;
+
+namespace Cydario.Desktop
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// Links from another origin are handed to the external link handler. Same-origin links
+        /// must parse as a voice link. On retry, supplied and externalCurrent pass the same api and
+        /// the caller's own currency check back in.
+        /// </summary>
+        async Task OpenMemberLinkAsync(Uri uri, MemberVoiceApi? supplied = null, Func<bool>? externalCurrent = null)
+        {
+            if (!EventLink.SameOrigin(_settings.Server, uri))
+            {
+                (_externalMessageLink ?? MessageMarkup.OpenLink)(uri.AbsoluteUri);
+                return;
+            }
+            if (!VoiceLink.TryParse(uri, out var channelId))
+            {
+                Notice(Localization.T("语音频道链接无效或包含冲突参数。"), NoticeKind.Error);
+                return;
+            }
+            // The login check applies only when no api is supplied, because a supplied api brings
+            // its own connection.
+            if (supplied == null && (_server?.Connected != true || _ownId <= 0 || string.IsNullOrEmpty(_token)))
+            {
+                Notice(Localization.T("请先登录当前服务，再打开成员语音链接。"), NoticeKind.Error);
+                return;
+            }
+            var api = supplied ?? MemberVoiceConnectionApi();
+            var panel = OpenModal(Localization.T("语音频道链接"), 460);
+            var scope = CaptureSurfaceContext();
+            int? channelAtOpen = _channelId;
+            string origin = _settings.Server;
+            // current() combines the caller's check with the context captured when the modal
+            // opened. It is checked after every await, so a replaced modal, channel, server or
+            // connection is never written to.
+            bool current() => (externalCurrent == null || externalCurrent()) && this.IsCurrent(scope, channelAtOpen, origin, api.Connection);
+            void ShowRetry()
+            {
+                if (!current()) return;
+                ((Panel)panel).Children.Clear();
+                UiKit.Label(panel, Localization.T("正在核验语音频道权限…"));
+                UiKit.Button(panel, Localization.T("重试"), () =>
+                {
+                    _ = OpenMemberLinkAsync(uri, api, externalCurrent);
+                    return Task.CompletedTask;
+                });
+            }
+            UiKit.Label(panel, Localization.T("正在核对成员身份与频道权限…"));
+            try
+            {
+                // The access revision is captured before Sync. If it changes while the sync is in
+                // flight, the fresh snapshot may already be outdated, so a retry is shown instead
+                // of using it.
+                long revision = _messageChannelAccessRevision;
+                var fresh = await api.Sync();
+                if (!current()) return;
+                if (revision != _messageChannelAccessRevision)
+                {
+                    ShowRetry();
+                    return;
+                }
+                // A missing channel or a null snapshot both lead to the retry panel rather than an
+                // error.
+                var channel = MemberVoiceChannel(fresh, channelId, includeInaccessible: false);
+                if (channel == null || fresh == null)
+                {
+                    ShowRetry();
+                    return;
+                }
+                ApplyMemberLinkStructure(fresh);
+                if (!current()) return;
+                ((Panel)panel).Children.Clear();
+                UiKit.Heading(panel, channel.Name, Localization.T("仅已有成员且具备频道权限时才能加入。打开链接不会启动音频，也不会加入服务器。"));
+                // If the channel is absent from _bootstrap, this branch offers a retry that reruns
+                // the whole flow, including a new Sync.
+                if (MemberVoiceChannel(_bootstrap, channelId, true) == null)
+                {
+                    UiKit.Label(panel, Localization.T("你目前没有加入此语音频道的权限。"));
+                    UiKit.Button(panel, Localization.T("重试"), () => OpenMemberLinkAsync(uri, api, externalCurrent));
+                    return;
+                }
+                if (_voice?.ChannelId == channelId)
+                {
+                    UiKit.Label(panel, Localization.T("你已在此语音频道。"));
+                    return;
+                }
+                // switching is true only when the user is already in a different voice channel.
+                // Audio connects only when the button is clicked.
+                bool switching = _voice != null && _voice.ChannelId != channelId;
+                UiKit.Label(panel, switching
+                    ? Localization.T("加入将离开当前语音频道，并保留你的麦克风设置。")
+                    : Localization.T("明确点击加入语音后才会连接音频，麦克风沿用你的设置。"));
+                UiKit.Button(panel, switching ? Localization.T("切换并加入") : Localization.T("加入语音"),
+                    () => JoinVoiceAsync(channelId),
+                    prominent: true);
+            }
+            catch (Exception ex)
+            {
+                if (!current()) return;
+                ((Panel)panel).Children.Clear();
+                UiKit.Label(panel, UserError.Format(ex));
+                UiKit.Button(panel, Localization.T("重试"), () =>
+                {
+                    _ = OpenMemberLinkAsync(uri, api, externalCurrent);
+                    return Task.CompletedTask;
+                });
+            }
+        }
+        async Task StartAdvancedShare(VoiceSession voice)
+        {
+            // Returns early if the session was replaced, a capability check is already running, or
+            // an advanced publisher exists, so two checks or shares cannot overlap.
+            if (!ReferenceEquals(_voice, voice) || _checkingAdvancedShare || _advancedPublisher != null) return;
+            var room = _advancedRoom;
+            var scope = CaptureSurfaceContext();
+            long versionAtOpen = _modalOpenVersion;
+            bool advanced = false;
+            if (room != null && IsCurrent(room))
+            {
+                _checkingAdvancedShare = true;
+                try
+                {
+                    // A failed or cancelled query leaves advanced false, so the picker still opens
+                    // without the advanced option. The finally block clears the flag so that a
+                    // failure does not block later attempts.
+                    var capability = await room.Connection.QueryAsync("voice.advancedScreenCapability", room.Scope, room.Stop.Token);
+                    advanced = capability != null && Json.Bool(capability["canPublish"]) && IsCurrent(room);
+                }
+                catch { }
+                finally
+                {
+                    _checkingAdvancedShare = false;
+                }
+            }
+            // The picker opens only if the surface session and voice session are unchanged and no
+            // modal has been opened since the check began.
+            if (!scope.SameSession(this) || !ReferenceEquals(_voice, voice) || _modalOpenVersion != versionAtOpen) return;
+            ShowSharePicker(choice => StartScreenShareAsync(voice, choice), null, advanced, () => CanStartScreenShare(voice));
+        }
+        async Task UpdateWatchStatsAsync(AdvancedMedia media, VoiceSession voice, long generation)
+        {
+            long revision = media.StatsRevision;
+            // A stats result counts only if no newer poll has changed StatsRevision, the voice
+            // session and generation match, and the media has not been stopped.
+            bool stillCurrent() => media.StatsRevision == revision
+                && ReferenceEquals(_voice, voice)
+                && _generation == generation
+                && !media.Stop.IsCancellationRequested;
+            // Polling stays true for the duration of the request and is cleared in finally, even
+            // on failure.
+            media.Polling = true;
+            try
+            {
+                var result = await media.Renderer.RequestAsync("stats", new JsonObject(), media.Stop.Token, timeoutSeconds: 3);
+                if (!stillCurrent())
+                    return;
+                if (result != null && Json.Bool(result["playing"]))
+                {
+                    // The bitrate is divided by 1000, so a sampled 2500 becomes 2.5. A missing
+                    // metric stays null.
+                    _watchSample = new ReceiveSample(
+                        FormatResolution(ReadStreamMetric(result, "width"), ReadStreamMetric(result, "height"), "—"),
+                        ReadStreamMetric(result, "receiveFps"),
+                        ReadStreamMetric(result, "bitrateKbps") is { } sampledKbps ? sampledKbps / 1000d : null,
+                        ReadStreamMetric(result, "lossPercent"),
+                        Environment.TickCount64,
+                        DateTimeOffset.Now);
+                }
+                else
+                {
+                    // A null result or one that is not playing clears the sample, so the status
+                    // shows no stats.
+                    _watchSample = null;
+                }
+                RefreshWatchStatus();
+            }
+            catch (Exception) when (!stillCurrent())
+            {
+            }
+            catch (Exception failure)
+            {
+                // Stale failures are dropped silently by the filtered catch above. Current ones
+                // are logged by exception type name only, and the status is refreshed.
+                AppLog.Write("watch-stats", failure.GetType().Name);
+                RefreshWatchStatus();
+            }
+            finally
+            {
+                media.Polling = false;
+            }
+        }
+        async Task RefreshSlowModeAsync(SlowModeView view, TextBlock hint)
+        {
+            var scope = view.Scope;
+            if (scope == null) return;
+            var (connection, account, channelId, parentId, waitSeconds, _) = scope.Value;
+            // Incrementing ReadVersion invalidates any read still in flight. NextRead sets the
+            // next read for 20 000 ms after this request started.
+            int version = ++view.ReadVersion;
+            long requestedAt = Environment.TickCount64;
+            view.NextRead = requestedAt + 20_000;
+            try
+            {
+                var objectPayload = new JsonObject { ["channelId"] = channelId };
+                // parentMessageId is sent only when parentId is positive.
+                if (parentId > 0) objectPayload["parentMessageId"] = parentId;
+                var node = await connection.QueryAsync("messages.getSlowMode", objectPayload);
+                // The reply is dropped if the view's scope changed, a newer read started, the
+                // server connection was replaced, or the account generation moved.
+                if (view.Scope != scope
+                    || view.ReadVersion != version
+                    || !ReferenceEquals(_server, connection)
+                    || _cloudAccountGeneration != account) return;
+                long now = Environment.TickCount64;
+                // The remaining time is anchored at the midpoint of the round trip. For example,
+                // requestedAt 1000 and now 1400 give a midpoint of 1200. A remainingMs of 9000
+                // with waitSeconds 5 clamps to 5000, giving a Deadline of 6200. A null reply
+                // yields Deadline equal to the midpoint.
+                long requestMidpoint = now - (now - requestedAt) / 2;
+                view.Deadline = requestMidpoint + Math.Clamp(node is null ? 0 : Json.Int(node["remainingMs"]), 0, waitSeconds * 1000);
+                RenderSlowMode(hint, view, waitSeconds);
+            }
+            catch (Exception) { }
+        }
+    }
+}

@@ -1,0 +1,909 @@
+/*
+ * Holds four resumable async routines of the main window. Each is a struct whose MoveNext runs
+ * until an awaited task is still pending, stores its step and awaiter in fields, and returns so
+ * that its builder can call it again on completion. The routines refresh an attachment's download
+ * data by re-reading its source message, send a presence status change, build a drawer for editing
+ * a channel's permission overrides, and open a modal to remove or ban a member after comparing
+ * role positions. Each copies window state such as _server, _ownId and _communityId into a
+ * captured object before its first await and runs a check on those values after the await,
+ * stopping quietly when the check fails. Optional delegate inputs, when set, replace the live
+ * server call.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using Cydario.Core;
+
+namespace Cydario.Desktop
+{
+    public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+    {
+        /// <summary>
+        /// Produces a bool through ibj: false whenever a precondition or a post-await check fails,
+        /// otherwise the value ghd returns for the files it settles on.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct ahq : IAsyncStateMachine
+        {
+            /// <summary>
+            /// Step marker: 0 means suspended on readMessage, -2 means finished, and any other
+            /// value starts from the top.
+            /// </summary>
+            public int ibi;
+
+            public AsyncTaskMethodBuilder<bool> ibj;
+
+            public AttachmentItem attachment;
+
+            public Func<bool> current;
+
+            public MainWindow ibk;
+
+            /// <summary>
+            /// When left null, the routine first requires a connected server and then uses the
+            /// captured ghf as the reader.
+            /// </summary>
+            public Func<int, CancellationToken, Task<JsonNode>> readMessage;
+
+            public CancellationToken cancellation;
+
+            /// <summary>
+            /// Shared with the event handlers subscribed during the read, so the values it holds
+            /// stay reachable until the routine ends.
+            /// </summary>
+            private zb closure;
+
+            /// <summary>
+            /// Awaiter kept across a suspension; it is cleared as soon as the routine resumes.
+            /// </summary>
+            private TaskAwaiter<JsonNode> pendingAwaiter;
+
+            void IAsyncStateMachine.MoveNext()
+            {
+                int num = ibi;
+                MainWindow mainWindow = ibk;
+                bool flag;
+                try
+                {
+                    do
+                    {
+                        if (num != 0)
+                        {
+                            // Copies the inputs into a fresh captured object; the handlers and
+                            // helper checks used later read from it.
+                            closure = new zb();
+                            closure.attachment = attachment;
+                            closure.current = current;
+                            closure.ggx = mainWindow;
+                            // Bails out with false before any request when current() reports
+                            // false, when RevealCurrent is present and returns false, or when the
+                            // attachment data has no _accessToken. A null RevealCurrent does not
+                            // block.
+                            if (!closure.current() || (closure.attachment.RevealCurrent?.Invoke() == false) || string.IsNullOrEmpty(Json.Str(closure.attachment.Data["_accessToken"])))
+                            {
+                                flag = false;
+                                break;
+                            }
+                            closure.fileId = Json.Int(closure.attachment.Data["id"]);
+                            // Searches the channel messages and the thread messages together and
+                            // takes the first one that ggy accepts; source may be null.
+                            closure.source = mainWindow._vm.Messages.Concat(mainWindow._threadMessages).FirstOrDefault(closure.ggy);
+                            // The attachment's own SourceMessageId wins when it is positive.
+                            // Example: SourceMessageId 0 with a matching source whose Id is 42
+                            // gives 42, and with no source it gives 0, which fails the next check.
+                            closure.messageId = ((closure.attachment.SourceMessageId > 0) ? closure.attachment.SourceMessageId : (closure.source?.Id ?? 0));
+                            // Resolved the same way as messageId: SourceChannelId when positive,
+                            // otherwise the source message's channelId, otherwise 0.
+                            closure.channelId = ((closure.attachment.SourceChannelId > 0) ? closure.attachment.SourceChannelId : ((closure.source != null) ? Json.Int(closure.source.Data["channelId"]) : 0));
+                            // Both ids must be positive and the attachment's channel must still be
+                            // viewable, or the result is false.
+                            if (closure.messageId <= 0 || closure.channelId <= 0 || !mainWindow.CanViewAttachmentSource(closure.attachment, closure.channelId))
+                            {
+                                flag = false;
+                                break;
+                            }
+                            // Snapshot of the window's access and permission revisions at the
+                            // start of the refresh.
+                            closure.accessRevision = mainWindow._messageChannelAccessRevision;
+                            closure.permissionRevision = mainWindow._messageChannelPermissionRevision;
+                            // Deep copy of either the source message's files or the attachment
+                            // data, so later edits to the live nodes leave this snapshot
+                            // unchanged.
+                            closure.original = ((closure.source != null) ? closure.source.Data["files"] : closure.attachment.Data)?.DeepClone();
+                            closure.connection = mainWindow._server;
+                            closure.context = mainWindow.CaptureSurfaceContext();
+                            closure.observedFiles = null;
+                            // observedFiles and sourceRemoved start empty; the handlers subscribed
+                            // below hold the same captured object.
+                            closure.sourceRemoved = false;
+                            if (readMessage == null)
+                            {
+                                if (closure.connection?.Connected != true)
+                                {
+                                    throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
+                                }
+                                readMessage = closure.ghf;
+                            }
+                            // Checked before the handlers are attached, so a cancelled call ends
+                            // here with nothing left subscribed.
+                            cancellation.ThrowIfCancellationRequested();
+                            // Handlers stay attached across the await and are detached in the
+                            // finally block once the routine is no longer suspended.
+                            mainWindow._messageChanges.Changed += closure.ghc;
+                            mainWindow._messageChanges.AttachmentsChanged += closure.ghb;
+                        }
+                        try
+                        {
+                            JsonNode jsonNode;
+                            JsonArray jsonArray;
+                            JsonArray jsonArray2;
+                            try
+                            {
+                                TaskAwaiter<JsonNode> awaiter;
+                                if (num != 0)
+                                {
+                                    // Starts the read; if it is still pending, the routine records
+                                    // step 0, keeps the awaiter and returns, leaving the handlers
+                                    // subscribed.
+                                    awaiter = readMessage(closure.messageId, cancellation).GetAwaiter();
+                                    if (!awaiter.IsCompleted)
+                                    {
+                                        int num2 = (num = 0);
+                                        ibi = num2;
+                                        pendingAwaiter = awaiter;
+                                        ibj.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    // Resumption path: restores the awaiter and resets the step to
+                                    // -1 so that the finally block runs its cleanup.
+                                    awaiter = pendingAwaiter;
+                                    pendingAwaiter = default(TaskAwaiter<JsonNode>);
+                                    int num3 = (num = -1);
+                                    ibi = num3;
+                                }
+                                jsonNode = awaiter.GetResult();
+                            }
+                            catch (RpcException ex) when (ex.Code == "FORBIDDEN" || ex.Code == "UNAUTHORIZED" || ex.Code == "NOT_FOUND")
+                            {
+                                // Only these three error codes are handled here; any other failure
+                                // propagates to the task unchanged.
+                                cancellation.ThrowIfCancellationRequested();
+                                if (!closure.ggz())
+                                {
+                                    flag = false;
+                                    break;
+                                }
+                                // Files recorded by a handler while the read was pending take
+                                // precedence over the error.
+                                if (closure.observedFiles != null)
+                                {
+                                    JsonArray observedFiles = closure.observedFiles;
+                                    flag = closure.ghd(observedFiles);
+                                    break;
+                                }
+                                if (!closure.gha())
+                                {
+                                    flag = false;
+                                    break;
+                                }
+                                // When nothing was observed and gha passes, the message's
+                                // attachment list is set to an empty array, and then the original
+                                // error is rethrown to the caller.
+                                mainWindow.ApplyRefreshedAttachmentFiles(closure.channelId, closure.messageId, closure.source, new JsonArray());
+                                throw;
+                            }
+                            cancellation.ThrowIfCancellationRequested();
+                            if (!closure.ggz())
+                            {
+                                flag = false;
+                                break;
+                            }
+                            // The reply must be the same message in the same channel; a null reply
+                            // or any mismatch throws instead of returning false.
+                            if (jsonNode == null || Json.Int(jsonNode["id"]) != closure.messageId || Json.Int(jsonNode["channelId"]) != closure.channelId)
+                            {
+                                throw new InvalidOperationException(Localization.T("无法刷新附件，请重新打开消息。"));
+                            }
+                            // As in the error path, files already seen through a change event win
+                            // over the freshly read ones.
+                            if (closure.observedFiles != null)
+                            {
+                                jsonArray = closure.observedFiles;
+                                flag = closure.ghd(jsonArray);
+                                break;
+                            }
+                            if (!closure.gha())
+                            {
+                                flag = false;
+                                break;
+                            }
+                            // A null completed file list is treated as a failure and throws rather
+                            // than applying partial data.
+                            jsonArray2 = MessageChangeJournal.CompleteAttachmentFiles(jsonNode);
+                            if (jsonArray2 == null)
+                            {
+                                throw new InvalidOperationException(Localization.T("无法刷新附件，请重新打开消息。"));
+                            }
+                            // ghd is evaluated before the refreshed files are applied, and its
+                            // value becomes the routine's result.
+                            bool result = closure.ghd(jsonArray2);
+                            mainWindow.ApplyRefreshedAttachmentFiles(closure.channelId, closure.messageId, closure.source, jsonArray2);
+                            flag = result;
+                            break;
+                        }
+                        finally
+                        {
+                            // A negative step means the routine is finishing, not suspending, so
+                            // this is the only point where the handlers are removed.
+                            if (num < 0)
+                            {
+                                mainWindow._messageChanges.Changed -= closure.ghc;
+                                mainWindow._messageChanges.AttachmentsChanged -= closure.ghb;
+                            }
+                        }
+                    }
+                    while (false);
+                }
+                catch (Exception exception)
+                {
+                    // Marks the routine finished, drops the captured object and hands the
+                    // exception to the returned task.
+                    ibi = -2;
+                    closure = null;
+                    ibj.SetException(exception);
+                    return;
+                }
+                // Normal completion: the same cleanup, then the bool in flag becomes the task's
+                // result.
+                ibi = -2;
+                closure = null;
+                ibj.SetResult(flag);
+            }
+
+            /// <summary>
+            /// Forwards to the builder, which keeps the boxed copy of this struct.
+            /// </summary>
+            [DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                ibj.SetStateMachine(stateMachine);
+            }
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        private partial struct aif : IAsyncStateMachine
+        {
+            /// <summary>
+            /// Step marker for this routine, with the same convention as the other structs: -2 once
+            /// finished.
+            /// </summary>
+            public int ier;
+
+            public AsyncTaskMethodBuilder ies;
+
+            /// <summary>
+            /// channel, targetMessageId and explicitRead are the values supplied by the caller.
+            /// </summary>
+            public ChannelItem channel;
+
+            public MainWindow iet;
+
+            public int? targetMessageId;
+
+            public bool explicitRead;
+
+            /// <summary>
+            /// The private fields below hold values that must survive across awaits, including one
+            /// awaiter each for a plain Task, a JsonObject task and a bool task.
+            /// </summary>
+            private wn ieu;
+
+            private ReadStateCoordinator iev;
+
+            private long iew;
+
+            private int iex;
+
+            private MessageViewport iey;
+
+            private bool iez;
+
+            private bool ifa;
+
+            private TaskAwaiter ifb;
+
+            private long ifc;
+
+            private TaskAwaiter<JsonObject> ifd;
+
+            private TaskAwaiter<bool> ife;
+
+            [DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                ies.SetStateMachine(stateMachine);
+            }
+        }
+
+        /// <summary>
+        /// Sends a presence change. Nothing is returned; an outdated reply is dropped without any
+        /// error.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct ail : IAsyncStateMachine
+        {
+            /// <summary>
+            /// Step marker: 0 means waiting on mutate, 1 means waiting on the server call, -2 means
+            /// finished, and any other value means a fresh start.
+            /// </summary>
+            public int igk;
+
+            public AsyncTaskMethodBuilder igl;
+
+            public MainWindow igm;
+
+            public string status;
+
+            public Func<string, Task<JsonNode>> mutate;
+
+            private mf closure;
+
+            private int ownId;
+
+            /// <summary>
+            /// Write number given to this call, compared with the window's _presenceWriteVersion
+            /// once the reply arrives.
+            /// </summary>
+            private long version;
+
+            /// <summary>
+            /// Entry added to _presencePending, removed again when the routine finishes.
+            /// </summary>
+            private PresenceRequest request;
+
+            private TaskAwaiter<JsonNode> pendingAwaiter;
+
+            void IAsyncStateMachine.MoveNext()
+            {
+                // Only assigned on a fresh start; on resumption the stored awaiter is used
+                // instead, so the default value is never dereferenced.
+                ServerConnection connection = default(ServerConnection);
+                int num = igk;
+                MainWindow mainWindow = igm;
+                try
+                {
+                    do
+                    {
+                        // The unsigned comparison treats -1 and every other negative value as a
+                        // fresh start, while 0 and 1 resume.
+                        if ((uint)num > 1u)
+                        {
+                            closure.eja = igm;
+                            string text = status;
+                            // Exactly four status strings are accepted; anything else, null
+                            // included, throws before any state changes.
+                            if (!((text == "online" || text == "idle" || text == "offline" || text == "dnd")))
+                            {
+                                throw new ArgumentException(Localization.T("无效的状态。"));
+                            }
+                            if (status == "idle" && !mainWindow.SupportsServerFeature("manualIdlePresence"))
+                            {
+                                throw new InvalidOperationException(Localization.T("当前服务器尚不支持手动离开状态。"));
+                            }
+                            connection = mainWindow._server;
+                            ownId = mainWindow._ownId;
+                            closure.context = mainWindow.CaptureSurfaceContext();
+                            closure.generation = mainWindow._cloudAccountGeneration;
+                            closure.server = mainWindow._settings.Server;
+                            // If an equal request is already pending, the routine returns at once:
+                            // nothing is sent and no version is consumed.
+                            PresenceRequest presenceRequest = new PresenceRequest(ownId, mainWindow._token, connection, closure.generation, closure.server, status, mainWindow._presenceWriteVersion);
+                            if (mainWindow._presencePending.Contains(presenceRequest))
+                            {
+                                break;
+                            }
+                            MainWindow mainWindow2 = mainWindow;
+                            // Each accepted call takes the next write version. Example: call A
+                            // takes 5, then call B takes 6 before A's reply arrives; A then sees 5
+                            // != 6 and discards its reply.
+                            long num2 = mainWindow._presenceWriteVersion + 1;
+                            mainWindow2._presenceWriteVersion = num2;
+                            version = num2;
+                            request = presenceRequest with
+                            {
+                                Intent = version
+                            };
+                            // Added only after the version bump, so the stored entry carries this
+                            // call's Intent.
+                            mainWindow._presencePending.Add(request);
+                        }
+                        try
+                        {
+                            try
+                            {
+                                TaskAwaiter<JsonNode> awaiter;
+                                if (num == 0 || num == 1)
+                                {
+                                    awaiter = pendingAwaiter;
+                                    pendingAwaiter = default(TaskAwaiter<JsonNode>);
+                                    int num3 = (num = -1);
+                                    igk = num3;
+                                }
+                                else
+                                {
+                                    // The connection requirement applies only when no mutate
+                                    // delegate is supplied.
+                                    if (mutate == null)
+                                    {
+                                        if (connection?.Connected != true)
+                                        {
+                                            throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
+                                        }
+                                    }
+                                    if (mutate != null)
+                                    {
+                                        // The two sources use separate step values, but both
+                                        // resume through the same branch above.
+                                        awaiter = mutate(status).GetAwaiter();
+                                        if (!awaiter.IsCompleted)
+                                        {
+                                            int num4 = (num = 0);
+                                            igk = num4;
+                                            pendingAwaiter = awaiter;
+                                            igl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                            return;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        awaiter = connection.MutateAsync("users.setPresence", new
+                                        {
+                                            status = status
+                                        }).GetAwaiter();
+                                        if (!awaiter.IsCompleted)
+                                        {
+                                            int num4 = (num = 1);
+                                            igk = num4;
+                                            pendingAwaiter = awaiter;
+                                            igl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                            return;
+                                        }
+                                    }
+                                }
+                                JsonNode jsonNode = awaiter.GetResult();
+                                // The reply is ignored when the post-await check fails, when a
+                                // newer call has taken the version, or when the server no longer
+                                // supports manual idle.
+                                if (!mainWindow.bpd(ref closure) || version != mainWindow._presenceWriteVersion || (status == "idle" && !mainWindow.SupportsServerFeature("manualIdlePresence")))
+                                {
+                                    break;
+                                }
+                                JsonNode jsonNode2;
+                                if (mainWindow._users.TryGetValue(ownId, out jsonNode2))
+                                {
+                                    // The status echoed by the server is preferred, and the
+                                    // requested status is used when the reply is null or has no
+                                    // status. If the own user is not in _users, nothing is
+                                    // refreshed.
+                                    jsonNode2["status"] = ((jsonNode != null) ? Json.Str(jsonNode["status"]) : null) ?? status;
+                                    mainWindow.RefreshOwnPresence();
+                                    mainWindow.RefreshMembers();
+                                }
+                            }
+                            catch (Exception) when (!mainWindow.bpd(ref closure))
+                            {
+                            }
+                        }
+                        finally
+                        {
+                            // Removes the pending entry only when the routine is not suspended, so
+                            // a retry with the same request is suppressed for the whole round
+                            // trip.
+                            if (num < 0)
+                            {
+                                mainWindow._presencePending.Remove(request);
+                            }
+                        }
+                    }
+                    while (false);
+                }
+                catch (Exception exception)
+                {
+                    // Both failure and success reset the captured values and the request before
+                    // completing the task.
+                    igk = -2;
+                    closure = default(mf);
+                    request = null;
+                    igl.SetException(exception);
+                    return;
+                }
+                igk = -2;
+                closure = default(mf);
+                request = null;
+                igl.SetResult();
+            }
+
+            [DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                igl.SetStateMachine(stateMachine);
+            }
+        }
+
+        /// <summary>
+        /// Loads a channel's permission data into a new drawer and builds the editor for choosing
+        /// targets and per-key values.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct aiu : IAsyncStateMachine
+        {
+            /// <summary>
+            /// Step marker: 0 means waiting on the load, -2 means finished.
+            /// </summary>
+            public int iil;
+
+            public AsyncTaskMethodBuilder iim;
+
+            public MainWindow iin;
+
+            public Func<Task<JsonNode>> query;
+
+            public ChannelItem channel;
+
+            public Func<string, JsonObject, Task> mutate;
+
+            private qf closure;
+
+            private TaskAwaiter<JsonNode> pendingAwaiter;
+
+            void IAsyncStateMachine.MoveNext()
+            {
+                int num = iil;
+                MainWindow mainWindow = iin;
+                try
+                {
+                    do
+                    {
+                        // A fresh start opens the drawer with the channel name in its title and
+                        // captures the drawer generation, connection, account and community for
+                        // the later check.
+                        if (num != 0)
+                        {
+                            closure = new qf();
+                            closure.fbm = iin;
+                            closure.query = query;
+                            closure.channel = channel;
+                            closure.mutate = mutate;
+                            closure.panel = mainWindow.OpenDrawer(Localization.T("频道权限 · ") + closure.channel.Name, "details");
+                            closure.generation = mainWindow._drawerGeneration;
+                            closure.connection = mainWindow._server;
+                            closure.account = mainWindow._ownId;
+                            closure.community = mainWindow._communityId;
+                            closure.writing = false;
+                        }
+                        try
+                        {
+                            TaskAwaiter<JsonNode> awaiter2;
+                            if (num != 0)
+                            {
+                                // fbr performs the load, either through the query delegate or by
+                                // other means that are not visible here.
+                                awaiter2 = closure.fbr().GetAwaiter();
+                                if (!awaiter2.IsCompleted)
+                                {
+                                    int num2 = (num = 0);
+                                    iil = num2;
+                                    pendingAwaiter = awaiter2;
+                                    iim.AwaitUnsafeOnCompleted(ref awaiter2, ref this);
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                awaiter2 = pendingAwaiter;
+                                pendingAwaiter = default(TaskAwaiter<JsonNode>);
+                                int num3 = (num = -1);
+                                iil = num3;
+                            }
+                            JsonNode result2 = awaiter2.GetResult();
+                            closure.data = result2;
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed load shows the formatted error and a retry button only if
+                            // fbq still passes; either way the routine stops without throwing.
+                            if (closure.fbq())
+                            {
+                                UiKit.Label(closure.panel, UserError.Format(ex));
+                                UiKit.Button(closure.panel, Localization.T("重试"), closure.fbt);
+                            }
+                            break;
+                        }
+                        // After a successful load, a failed fbq stops the routine before anything
+                        // further is added to the panel.
+                        if (!closure.fbq())
+                        {
+                            break;
+                        }
+                        closure.panel.Children.Add(UiKit.Text(Localization.T("每项权限可选择允许、拒绝或继承。继承会删除该项覆盖，按社区基础权限与身份组规则计算。私密频道仍需要明确授权。"), 12.0, "#B5BAC1", bold: false));
+                        closure.syncPanel = new StackPanel();
+                        closure.panel.Children.Add(closure.syncPanel);
+                        // fbu fills syncPanel, which is added to the panel just before this call.
+                        closure.fbu();
+                        // The data fields choose the target kinds. Migrated data gives three
+                        // entries starting with "@everyone"; unmigrated data with a communityRoles
+                        // array gives four; otherwise, including null data, only two entries
+                        // without "@everyone" are offered.
+                        bool flag = closure.data?["communityRoles"] is JsonArray;
+                        bool migrated = closure.data != null && Json.Bool(closure.data["legacyRolesMigrated"]);
+                        string[] array2 = (migrated ? new string[3]
+                        {
+                            "@everyone",
+                            Localization.T("社区身份组"),
+                            Localization.T("成员")
+                        } : (flag ? new string[4]
+                        {
+                            "@everyone",
+                            Localization.T("社区身份组"),
+                            Localization.T("旧平台身份组"),
+                            Localization.T("成员")
+                        } : new string[2]
+                        {
+                            Localization.T("旧平台身份组"),
+                            Localization.T("成员")
+                        }));
+                        // The first entry of whichever list applies is preselected.
+                        closure.kind = UiKit.Select(closure.panel, Localization.T("权限对象"), array2, array2[0]);
+                        closure.targets = new ComboBox();
+                        closure.panel.Children.Add(closure.targets);
+                        closure.checks = new StackPanel();
+                        closure.panel.Children.Add(closure.checks);
+                        // Each editable key is paired with its label once, and the pairs are kept
+                        // for fby and the handlers to use.
+                        closure.options = (from key in mainWindow.EditableChannelPermissionKeys()
+                                           select (key, BasePermissionLabel(key))).ToArray();
+                        // Filled elsewhere with one ComboBox per permission key.
+                        closure.selectedChecks = new Dictionary<string, ComboBox>();
+                        // Both selection handlers are attached before fby runs, so every later
+                        // change of kind or target goes through fbz and fca.
+                        closure.kind.SelectionChanged += closure.fbz;
+                        closure.targets.SelectionChanged += closure.fca;
+                        closure.fby();
+                        // Missing data counts as unsynced. The save and reset buttons appear only
+                        // in that case, so synced channels get a read-only view.
+                        bool unsynced = closure.data == null || !Json.Bool(closure.data["permissionsSynced"]);
+                        if (unsynced)
+                        {
+                            UiKit.Button(closure.panel, Localization.T("保存权限"), closure.fcc, primary: true);
+                            UiKit.Button(closure.panel, Localization.T("删除覆盖并恢复继承"), closure.fce);
+                        }
+                    }
+                    while (false);
+                }
+                catch (Exception exception)
+                {
+                    iil = -2;
+                    closure = null;
+                    iim.SetException(exception);
+                    return;
+                }
+                iil = -2;
+                closure = null;
+                iim.SetResult();
+            }
+
+            [DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                iim.SetStateMachine(stateMachine);
+            }
+        }
+
+        /// <summary>
+        /// Opens a modal to remove or ban a member, and offers confirmation only when the role
+        /// check allows it.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct aiw : IAsyncStateMachine
+        {
+            /// <summary>
+            /// Step marker: 0 means waiting on queryRoles, 1 means waiting on the server query, -2
+            /// means finished.
+            /// </summary>
+            public int iiu;
+
+            public AsyncTaskMethodBuilder iiv;
+
+            public MainWindow iiw;
+
+            public int userId;
+
+            public bool ban;
+
+            public Func<Task<JsonNode>> queryRoles;
+
+            public Func<string, JsonObject, Task> mutate;
+
+            private og closure;
+
+            private StackPanel panel;
+
+            private TaskAwaiter<JsonNode> pendingAwaiter;
+
+            void IAsyncStateMachine.MoveNext()
+            {
+                int num = iiu;
+                MainWindow mainWindow = iiw;
+                try
+                {
+                    do
+                    {
+                        if ((uint)num > 1u)
+                        {
+                            closure = new og();
+                            closure.etn = iiw;
+                            closure.userId = userId;
+                            closure.ban = ban;
+                            closure.queryRoles = queryRoles;
+                            closure.mutate = mutate;
+                            // Refuses before any modal opens when moderation is not allowed or the
+                            // target is protected.
+                            if (!mainWindow.CanModerateCommunity || mainWindow.IsProtectedCommunityTarget(closure.userId))
+                            {
+                                throw new InvalidOperationException(Localization.T("当前不能管理此服务器成员。"));
+                            }
+                            // Values are captured before the await so that eto can test them after
+                            // it.
+                            closure.communityId = mainWindow._communityId;
+                            closure.connection = mainWindow._server;
+                            closure.account = mainWindow._ownId;
+                            string header = (closure.ban ? Localization.T("封禁此服务器成员") : Localization.T("移出此服务器"));
+                            panel = mainWindow.OpenModal(header, 480.0);
+                            closure.host = mainWindow._modalHost;
+                            // A placeholder label shown while the role data loads; the panel is
+                            // cleared before any result is shown.
+                            UiKit.Label(panel, Localization.T("正在核对成员等级…"));
+                        }
+                        JsonNode result;
+                        try
+                        {
+                            TaskAwaiter<JsonNode> awaiter;
+                            if (num == 0 || num == 1)
+                            {
+                                awaiter = pendingAwaiter;
+                                pendingAwaiter = default(TaskAwaiter<JsonNode>);
+                                int num4 = (num = -1);
+                                iiu = num4;
+                            }
+                            else if (closure.queryRoles != null)
+                            {
+                                awaiter = closure.queryRoles().GetAwaiter();
+                                if (!awaiter.IsCompleted)
+                                {
+                                    int num3 = (num = 0);
+                                    iiu = num3;
+                                    pendingAwaiter = awaiter;
+                                    iiv.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                if (closure.connection?.Connected != true)
+                                {
+                                    throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
+                                }
+                                awaiter = closure.connection.QueryAsync("communities.roles.list", new
+                                {
+                                    communityId = closure.communityId
+                                }).GetAwaiter();
+                                if (!awaiter.IsCompleted)
+                                {
+                                    int num4 = (num = 1);
+                                    iiu = num4;
+                                    pendingAwaiter = awaiter;
+                                    iiv.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                    return;
+                                }
+                            }
+                            result = awaiter.GetResult();
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed lookup clears the panel and shows the error with a retry
+                            // button, but only while eto passes; either way the routine stops.
+                            if (closure.eto())
+                            {
+                                panel.Children.Clear();
+                                UiKit.ShowError(panel, ex);
+                                UiKit.Button(panel, Localization.T("重试"), closure.etp);
+                            }
+                            break;
+                        }
+                        if (!closure.eto())
+                        {
+                            break;
+                        }
+                        // Role ids from the assignments accepted by etq; a null result gives an
+                        // empty set.
+                        closure.targetRoles = ((result == null) ? null : Json.Arr(result["assignments"]).Where(closure.etq).Select((JsonNode a) => Json.Int(a["roleId"])))?.ToHashSet() ?? new HashSet<int>();
+                        // Highest position among the roles accepted by etr, or 0 when none match.
+                        // Example: positions 3 and 7 give 7.
+                        int num2 = ((result != null) ? Json.Arr(result["roles"]).Where(closure.etr).Select((JsonNode r) => Json.Int(r["position"])).DefaultIfEmpty().Max() : 0);
+                        panel.Children.Clear();
+                        // Denied by default. A null result, or a target that became protected
+                        // meanwhile, stays denied.
+                        bool allowed = false;
+                        if (result != null && !mainWindow.IsProtectedCommunityTarget(closure.userId))
+                        {
+                            JsonNode community = mainWindow.CurrentModerationCommunity;
+                            int? ownerId = (community != null) ? Json.Int(community["ownerId"]) : null;
+                            // The community owner may always proceed; anyone else needs an own
+                            // position strictly above the target's. Example: target 7 with own 7
+                            // is refused, while own 8 is allowed.
+                            allowed = ownerId == mainWindow._ownId || num2 < Json.Int(result["ownPosition"]);
+                        }
+                        if (!allowed)
+                        {
+                            UiKit.Label(panel, Localization.T("无法管理同级、更高等级或受保护的成员。"));
+                            break;
+                        }
+                        UiKit.Heading(panel, mainWindow.UserName(closure.userId), closure.ban ? Localization.T("仅封禁当前服务器。此成员将被移出并无法再次加入，其他服务器和平台账号不受影响。") : Localization.T("仅移出当前服务器并断开这里的语音。此成员以后仍可以重新加入。"));
+                        // The reason input exists only for a ban; for a removal it stays null.
+                        closure.reason = (closure.ban ? UiKit.Input(panel, Localization.T("封禁原因（可选）"), "", 500, multi: true) : null);
+                        // The confirm button runs ets and is styled red with white text to mark a
+                        // destructive action.
+                        Button button = UiKit.Button(panel, closure.ban ? Localization.T("确认封禁此服务器成员") : Localization.T("确认移出此服务器"), closure.ets);
+                        button.Background = UiKit.Brush("#DA373C");
+                        button.Foreground = Brushes.White;
+                        UiKit.Button(panel, Localization.T("取消"), closure.ett);
+                        // Focus goes to the reason box when one exists, otherwise to the confirm
+                        // button.
+                        if (closure.reason != null)
+                        {
+                            closure.reason.Focus();
+                        }
+                        else
+                        {
+                            button.Focus();
+                        }
+                    }
+                    while (false);
+                }
+                catch (Exception exception)
+                {
+                    // Clears the captured values and the panel reference on both failure and
+                    // success paths.
+                    iiu = -2;
+                    closure = null;
+                    panel = null;
+                    iiv.SetException(exception);
+                    return;
+                }
+                iiu = -2;
+                closure = null;
+                panel = null;
+                iiv.SetResult();
+            }
+
+            [DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                iiv.SetStateMachine(stateMachine);
+            }
+        }
+    }
+}

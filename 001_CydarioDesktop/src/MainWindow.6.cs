@@ -1,0 +1,633 @@
+/*
+ * Manages the main window's channel sidebar, which switches between a docked column and an overlay
+ * drawer, and shows a tooltip for a channel name cut off in a keyboard-focused row. It records and
+ * restores the message scroll position and focus around the discussion drawer. It builds the
+ * scheduled-event editor, whose cover draft is cropped locally and uploaded only when the event is
+ * saved. It also copies event links and routes clicked message URLs either to in-app navigation or
+ * to external opening, with confirmation where needed. Async continuations re-check a liveness
+ * predicate or the generation counters, so work started for an editor, account or load that has
+ * since changed stops without touching the new state.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Cydario.Core;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// The default is 300 until the user resizes the sidebar. After that the stored width is
+    /// clamped to 200–400, so a stored 450 gives 400 and a stored 150 gives 200.
+    /// </summary>
+    private double PreferredSidebarWidth => !_settings.SidebarWidthCustomized ? 300 : Math.Clamp(_settings.SidebarWidth, 200, 400);
+    /// <summary>
+    /// Sets every column, span and size on each call, not only when the mode changes, so it must be
+    /// re-run whenever the sidebar width changes as well.
+    /// </summary>
+    private void ApplyChannelTreeLayout(bool compact, double sidebarWidth)
+    {
+        // The toggle is reset only when the mode changes. On entering compact mode the drawer
+        // stays open only if the sidebar held keyboard focus, so focus is not stranded in a
+        // collapsed panel. On leaving compact mode the toggle is unchecked.
+        if (compact != _channelTreeCompact) {
+            ChannelTreeToggle.IsChecked = compact && ChannelSidebar.IsKeyboardFocusWithin;
+            _channelTreeCompact = compact;
+        }
+        ChannelTreeToggle.Visibility = compact ? Visibility.Visible : Visibility.Collapsed;
+        SidebarColumn.MinWidth = compact ? 0 : 200;
+        // In compact mode the column shrinks to zero, and the sidebar instead spans three columns
+        // above the content with ZIndex 2, overlaying it at a fixed width.
+        SidebarColumn.Width = new GridLength(compact ? 0 : sidebarWidth);
+        SidebarSeparatorColumn.Width = new GridLength(compact ? 0 : 4);
+        SidebarSplitter.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+        Grid.SetColumnSpan(ChannelSidebar, compact ? 3 : 1);
+        Panel.SetZIndex(ChannelSidebar, compact ? 2 : 0);
+        ChannelSidebar.Width = compact ? sidebarWidth : double.NaN;
+        ChannelSidebar.HorizontalAlignment = compact ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
+        // In compact mode visibility follows the toggle. When docked, the sidebar is always
+        // visible.
+        ChannelSidebar.Visibility = compact && !ChannelTreeToggle.IsChecked.GetValueOrDefault() ? Visibility.Collapsed : Visibility.Visible;
+        Grid.SetColumnSpan(ConnectionDock, compact ? 4 : 2);
+        // The compact dock covers the server rail plus the sidebar, minus its own margins. A rail
+        // of 72, a sidebar of 300 and margins of 8 and 8 give a width of 356.
+        ConnectionDock.Width = compact ? ServerRailColumn.Width.Value + sidebarWidth - ConnectionDock.Margin.Left - ConnectionDock.Margin.Right : double.NaN;
+        ConnectionDock.HorizontalAlignment = compact ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
+        Grid.SetRowSpan(MainContentGrid, compact ? 1 : 3);
+    }
+    /// <summary>
+    /// The layout is refreshed first, so the visibility check below sees the drawer's new state.
+    /// Focus then moves into the drawer: the selected row if it accepts focus, otherwise the list
+    /// itself.
+    /// </summary>
+    private void ChannelTreeToggle_Click(object sender, RoutedEventArgs e)
+    {
+        UpdateDrawerLayout(true);
+        // When the click closed the drawer, keyboard focus stays on the toggle.
+        if (ChannelSidebar.Visibility != Visibility.Visible)
+        {
+            return;
+        }
+        ListBox activeTree = IsHome ? _directList! : ChannelList;
+        object? selected = activeTree.SelectedItem;
+        if (selected is not null)
+        {
+            // Forcing layout makes the list generate containers, so ContainerFromItem can find the
+            // row in a list that was just shown. Without it the lookup can return null and focus
+            // falls back to the whole list.
+            activeTree.UpdateLayout();
+            if (activeTree.ItemContainerGenerator.ContainerFromItem(selected) is ListBoxItem current && current.Focus())
+            {
+                return;
+            }
+        }
+        activeTree.Focus();
+    }
+    /// <summary>
+    /// Returns true only when an open compact drawer was actually closed, so callers can tell
+    /// whether anything happened.
+    /// </summary>
+    private bool TryCloseChannelTree()
+    {
+        if (!_channelTreeCompact || !ChannelTreeToggle.IsChecked.GetValueOrDefault())
+        {
+            return false;
+        }
+        // Focus moves to the toggle before the sidebar collapses, so it is not left inside a
+        // hidden panel.
+        ChannelTreeToggle.Focus();
+        ChannelTreeToggle.IsChecked = false;
+        UpdateDrawerLayout(true);
+        return true;
+    }
+    private void SidebarChannelRow_Focused(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        // Handles only the row itself gaining focus, not its children, and only rows bound to a
+        // ChannelItem.
+        if (sender is not ListBoxItem { DataContext: ChannelItem channel } row || e.NewFocus != row)
+        {
+            return;
+        }
+        // Deferred to Loaded priority so the label has been measured. The row may have lost focus
+        // by then, which the first check catches.
+        Dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (!row.IsKeyboardFocused)
+            {
+                return;
+            }
+            TextBlock? label = VisualDescendants(row).OfType<TextBlock>().FirstOrDefault(item => item.Name == "ChannelLabel");
+            if (label is null || double.IsNaN(label.ActualWidth))
+            {
+                return;
+            }
+            // Measures the full name in the label's font, size and DPI. A name that measures 180
+            // px in a 150 px label opens the tooltip; one that measures 120 px does not.
+            if (new FormattedText(channel.Name, CultureInfo.CurrentUICulture, label.FlowDirection,
+                new Typeface(label.FontFamily, label.FontStyle, label.FontWeight, label.FontStretch),
+                label.FontSize, label.Foreground, VisualTreeHelper.GetDpi(label).PixelsPerDip).Width <= label.ActualWidth)
+            {
+                return;
+            }
+            // The tooltip is kept so that the blur handler can close it and clear the field.
+            _focusedChannelName = new ToolTip { Content = channel.Name, PlacementTarget = row, Placement = PlacementMode.Right, IsOpen = true };
+        }), DispatcherPriority.Loaded);
+    }
+    private void SidebarChannelRow_Blurred(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        if (_focusedChannelName is null)
+        {
+            return;
+        }
+        _focusedChannelName.IsOpen = false;
+        _focusedChannelName = null;
+    }
+    /// <summary>
+    /// Returns null unless the opener sits inside the message list, so only discussions opened from
+    /// a message get a return position. AtLatest is forced off so that restoring returns to this
+    /// spot instead of jumping to the newest message.
+    /// </summary>
+    private DiscussionOrigin? CaptureDiscussionOrigin(int channel, int root, MessageItem source, FrameworkElement? opener)
+    {
+        if (opener is null || !MessageList.IsAncestorOf(opener))
+        {
+            return null;
+        }
+        MessageViewport anchor = CaptureMessageViewport() with { AtLatest = false };
+        ScrollViewer? viewer = MessageScrollViewer();
+        // When the source message's container is realized, the anchor is pinned to that message
+        // and its offset in the viewer. A message 240 px below the viewer top gives Top 240.
+        if (viewer is not null && MessageList.ItemContainerGenerator.ContainerFromItem(source) is FrameworkElement itemElement)
+        {
+            double y = itemElement.TransformToAncestor(viewer).Transform(new Point()).Y;
+            anchor = anchor with { MessageId = source.Id, Top = y };
+        }
+        return new DiscussionOrigin(channel, root, source.Id, opener, anchor);
+    }
+    /// <summary>
+    /// The generation counters and the focused element are captured before any work, so later
+    /// checks can tell whether the user has switched channels or reloaded in the meantime.
+    /// </summary>
+    private void RestoreDiscussionOrigin(DiscussionOrigin origin, bool restoreFocus)
+    {
+        int generation = _drawerGeneration;
+        int load = _loadGeneration;
+        AsyncOperation restore = BeginMessageViewportRestore();
+        IInputElement? fallbackFocus = Keyboard.FocusedElement;
+        void restoreNow()
+        {
+            // If the anchored message is no longer loaded, a fetch for it starts in the background
+            // without being awaited, while the drawer still closes at once.
+            if (origin.Anchor.MessageId is int id && LoadedMessageById(id) is null)
+            {
+                _ = LoadReferencedChannelMessageAsync(origin.Channel, id, CaptureMessageViewport() with { MessageId = null, AtLatest = false }, load);
+            }
+            DrawerPanel.Visibility = Visibility.Collapsed;
+            // A stale pass completes the restore operation only if it is still the current one, so
+            // it never ends a newer restore.
+            if (OperationInvalidated(generation, load))
+            {
+                if (restore.IsCurrent)
+                {
+                    restore.Complete();
+                }
+                return;
+            }
+            // The opener is tried only when focus sits on a visible element or has left the
+            // element that held it before. If the opener refuses focus, that earlier element gets
+            // focus back.
+            if (restoreFocus && (Keyboard.FocusedElement is UIElement focus && focus.IsVisible || fallbackFocus is DependencyObject dependency && !IsFocusWithin(dependency)) &&
+                !origin.Opener.Focus() && fallbackFocus is UIElement fallback)
+            {
+                fallback.Focus();
+            }
+            ApplyMessageViewportAnchor(origin.Anchor);
+            // The second stage runs after the anchor has been laid out. It re-checks for
+            // invalidation and then hands over to the async history restore, which completes the
+            // operation from then on.
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+            {
+                if (OperationInvalidated(generation, load))
+                {
+                    if (restore.IsCurrent)
+                    {
+                        restore.Complete();
+                    }
+                    return;
+                }
+                _ = RestoreDiscussionOriginAfterHistoryAsync(origin, restoreFocus, generation, load, restore);
+            });
+        }
+        restoreNow();
+    }
+    private void FocusDiscussionComposer(ThreadReadScope scope)
+    {
+        // Acts only when the discussion being opened matches the recorded origin's channel and
+        // root.
+        if (_discussionOrigin is not { } origin || origin.Root != scope.Root || origin.Channel != scope.Channel)
+        {
+            return;
+        }
+        Dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (!scope.Current() || TopFixedSurface is not null || scope.ReplyEditor is not { IsVisible: true, IsEnabled: true } composer)
+            {
+                return;
+            }
+            // Does not take focus away from the user. It goes ahead only when focus is nowhere
+            // visible, is on the opener, is on the window itself, or is already inside the drawer.
+            if (Keyboard.FocusedElement is UIElement focus && focus.IsVisible && focus != origin.Opener && focus != this &&
+                !DrawerPanel.IsAncestorOf(focus))
+            {
+                return;
+            }
+            composer.Focus();
+        }), DispatcherPriority.Loaded);
+    }
+    /// <summary>
+    /// The file node is deep-cloned because a JsonNode can have only one parent, and the caller's
+    /// tree stays untouched.
+    /// </summary>
+    private static FrameworkElement EventCoverPreview(JsonNode? file, double height)
+    {
+        Grid root = new() { Height = height, Margin = new Thickness(0, 6, 0, 10), Background = UiKit.Brush("#232428"), ClipToBounds = true };
+        RemoteImage image = new() { File = file?.DeepClone(), Stretch = Stretch.UniformToFill, IsHitTestVisible = false };
+        TextBlock status = UiKit.Text("", 12, "#949BA4", false);
+        status.HorizontalAlignment = HorizontalAlignment.Center;
+        status.VerticalAlignment = VerticalAlignment.Center;
+        root.Children.Add(image);
+        root.Children.Add(status);
+        void updateStatus()
+        {
+            // The discard lets the switch expression run the assignment in each arm. The status
+            // text is hidden only once the image state is Loaded.
+            _ = image.Sizing switch
+            {
+                MessageImageSizing.Loading => status.Text = Cydario.Core.Localization.T("正在加载图片…"),
+                MessageImageSizing.Failed => status.Text = Cydario.Core.Localization.T("图片加载失败"),
+                MessageImageSizing.Unavailable => status.Text = Cydario.Core.Localization.T("当前无法加载图片"),
+                _ => status.Text = ""
+            };
+            status.Visibility = image.Sizing == MessageImageSizing.Loaded ? Visibility.Collapsed : Visibility.Visible;
+        }
+        // The status is re-evaluated on every preview state change, and once right away for the
+        // initial state.
+        image.PreviewStateChanged += (_, _) => updateStatus();
+        updateStatus();
+        AutomationProperties.SetName(root, Cydario.Core.Localization.T("活动封面"));
+        return root;
+    }
+    /// <summary>
+    /// The draft holds a cover change that has not been sent: Saved is what is shown, Replacement
+    /// is a pending local image, and Cleared is a pending removal. Nothing here calls the server.
+    /// The current delegate is the editor's liveness check.
+    /// </summary>
+    private EventCoverDraft CreateEventCoverDraft(JsonNode? file, Func<bool> current)
+    {
+        StackPanel panel = new();
+        UiKit.Label(panel, Cydario.Core.Localization.T("活动封面"));
+        Grid preview = new() { Height = 140 };
+        panel.Children.Add(preview);
+        TextBlock status = UiKit.Text(Cydario.Core.Localization.T("选图仅保存在此草稿，保存活动时才会上传。"), 12, "#949BA4", false);
+        panel.Children.Add(status);
+        EventCoverDraft? draft = null;
+        // Resets the draft to a server cover and drops any pending replacement or removal. It is
+        // used for the initial value and for the revert button, which passes the original file
+        // again.
+        void accept(JsonNode? value)
+        {
+            draft!.Saved = value?.DeepClone();
+            draft.Cleared = false;
+            draft.Replacement = null;
+            preview.Children.Clear();
+            preview.Children.Add(EventCoverPreview(draft.Saved, 140));
+            status.Text = Cydario.Core.Localization.T("选图不会保存到草稿文件。");
+        }
+        // The draft is assigned before the first call to accept, because accept dereferences it.
+        draft = new EventCoverDraft { View = panel, Accept = accept };
+        accept(file);
+        WrapPanel actions = new(); panel.Children.Add(actions);
+        EventButton(actions, Cydario.Core.Localization.T("选择封面…"), async () =>
+        {
+            // The liveness check is repeated after each await (picker, decode and crop), so a
+            // closed or switched editor's draft is never changed.
+            if (!await ChooseImageAsync() || !current())
+            {
+                return;
+            }
+            byte[] bytes = File.ReadAllBytes(_selectedImagePath!);
+            BitmapSource original = await DecodeDesktopImageAsync(bytes, current, default);
+            BitmapSource? cropped = await CropEventCoverAsync(original, this, current);
+            if (cropped is null || !current())
+            {
+                return;
+            }
+            // The placeholder node is marked uploadPending, and its size is capped at the
+            // wide-banner dimensions. A crop wider than the banner is recorded at the banner's
+            // pixel width.
+            System.Text.Json.Nodes.JsonObject image = new()
+            {
+                ["uploadPending"] = true,
+                ["width"] = Math.Min(ImageCropSize.WideBanner.PixelWidth, cropped.PixelWidth),
+                ["height"] = Math.Min(ImageCropSize.WideBanner.PixelHeight, cropped.PixelHeight)
+            };
+            draft.Saved = image; draft.Replacement = image; draft.Cleared = false;
+            // The preview gets null because the pending image has no server file yet.
+            preview.Children.Clear(); preview.Children.Add(EventCoverPreview(null, 140));
+            status.Text = Cydario.Core.Localization.T("裁切后的本地封面尚未保存；保存活动时会上传。");
+        }, false);
+        EventButton(actions, Cydario.Core.Localization.T("移除封面"), () =>
+        {
+            // Removal is only recorded here. The server cover stays until the event is saved, and
+            // revert restores it in the draft.
+            draft.Cleared = true; draft.Replacement = null;
+            preview.Children.Clear(); preview.Children.Add(EventCoverPreview(null, 140));
+            status.Text = Cydario.Core.Localization.T("保存活动后将移除封面。撤销前不会改动服务器。");
+            return Task.CompletedTask;
+        }, false);
+        EventButton(actions, Cydario.Core.Localization.T("撤销封面更改"), () =>
+        {
+            accept(file); return Task.CompletedTask;
+        }, false);
+        return draft;
+    }
+    private Task<BitmapSource?> CropEventCoverAsync(BitmapSource source, Window owner, Func<bool> current)
+    {
+        // Continuations run asynchronously, so code awaiting the task does not run inside the
+        // window's button or close handlers. TrySetResult makes the cancel, confirm, close and
+        // unload paths idempotent: whichever runs first decides the result.
+        TaskCompletionSource<BitmapSource?> result = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        StackPanel panel = new() { Margin = new Thickness(20) };
+        Window? window = null;
+        panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("拖动和缩放封面。动图将使用当前静态画面。"), 13, "#F2F3F5", false));
+        ImageCropSurface crop = new(source, ImageCropSize.WideBanner);
+        panel.Children.Add(crop);
+        Slider zoom = new() { Minimum = 1, Maximum = 4, Value = 1 };
+        AutomationProperties.SetName(zoom, Cydario.Core.Localization.T("图片缩放"));
+        panel.Children.Add(zoom);
+        // The slider and the crop surface sync both ways. When ZoomChanged sets the slider,
+        // ValueChanged fires again and re-applies the same zoom value.
+        zoom.ValueChanged += (_, _) => { crop.ApplyZoom(zoom.Value); crop.Focus(); };
+        crop.ZoomChanged += value => zoom.Value = value;
+        WrapPanel actions = new(); panel.Children.Add(actions);
+        EventButton(actions, Cydario.Core.Localization.T("取消"), () => { result.TrySetResult(null); window?.CloseFromApplication(); return Task.CompletedTask; }, false);
+        EventButton(actions, Cydario.Core.Localization.T("使用此封面"), async () =>
+        {
+            // If the crop is cancelled, the window stays open and the task stays pending. Any
+            // other failure faults the task, and the window then closes.
+            try { result.TrySetResult(await crop.CropAsync()); }
+            catch (OperationCanceledException) { return; }
+            catch (Exception error) { result.TrySetException(error); }
+            window?.CloseFromApplication();
+        }, true);
+        window = CreateFloatingSurface(Cydario.Core.Localization.T("裁切活动封面"), UiKit.Scroll(panel), 620, 490, () => result.TrySetResult(null), 360);
+        window.Owner = owner;
+        // The modal host is captured when the window opens, and the crop window closes when that
+        // host unloads.
+        Border? editor = _modalHost;
+        if (editor is not null)
+        {
+            editor.Unloaded += (_, _) => window.CloseFromApplication(); // The draft dies with the event editor.
+        }
+        // The last safety net: any close not already handled resolves the task to null, so an
+        // awaiting caller never hangs.
+        window.Closed += (_, _) => { if (!result.Task.IsCompleted) { result.TrySetResult(null); } };
+        window.Show();
+        crop.Focus();
+        return result.Task;
+    }
+
+    /// <summary>
+    /// Uses the injected upload delegate when it is set. Otherwise the bitmap is encoded to a PNG
+    /// in the temp folder and that path is uploaded. The finally block deletes the file whether the
+    /// upload succeeds or throws.
+    /// </summary>
+    private async Task<string> UploadEventCoverAsync(BitmapSource image)
+    {
+        if (_eventCoverUpload is { } replacement)
+        {
+            return await replacement(image);
+        }
+        // The "N" Guid format gives 32 hex digits with no hyphens, so concurrent uploads get
+        // distinct file names.
+        string path = Path.Combine(Path.GetTempPath(), "cydario-event-cover-" + Guid.NewGuid().ToString("N") + ".png");
+        try
+        {
+            PngBitmapEncoder encoder = new();
+            encoder.Frames.Add(BitmapFrame.Create(image));
+            using (FileStream stream = File.Create(path)) { encoder.Save(stream); }
+            return await UploadAsync(path, null, null);
+        }
+        finally
+        {
+            if (File.Exists(path)) { File.Delete(path); }
+        }
+    }
+    /// <summary>
+    /// Copies only the editable fields, in a fixed order, so two nodes with the same values but
+    /// extra or reordered properties give the same string. A missing field is written as null, so
+    /// an event without endsAt yields "endsAt":null.
+    /// </summary>
+    private static string EventValuesSignature(JsonNode value)
+    {
+        JsonObject clone = [];
+        foreach (string field in new[] { "title", "description", "kind", "channelId", "location", "startsAt", "endsAt", "timeZone" })
+        {
+            clone[field] = value[field]?.DeepClone();
+        }
+        return clone.ToJsonString(null);
+    }
+    /// <summary>
+    /// Snapshots the account, token, community, workspace and server when the editor opens.
+    /// isCurrent compares these with the live values and checks that this modal is still active, so
+    /// async work from this editor stops after any switch.
+    /// </summary>
+    private void ShowEventEditor(JsonNode? existing, JsonNode catalog, EventApi api, int? scopeCommunity = null)
+    {
+        RequireEvents();
+        // The community comes from the explicit scope if one is given, else the current community
+        // for a new event, else the existing event's communityId.
+        int account = _ownId, community = scopeCommunity ?? (existing is null ? _communityId : Json.Int(existing["communityId"]));
+        string token = _token;
+        int workspaceCommunity = _communityId;
+        ServerConnection? connection = _server;
+        _scheduledSurfaceCommunity = community;
+        StackPanel panel = OpenModal(existing is null ? Cydario.Core.Localization.T("创建计划活动") : Cydario.Core.Localization.T("编辑计划活动"), 620, false);
+        Border? host = _modalHost;
+        var places = Json.Arr(catalog["voiceChannels"]).Where(c => Json.Str(c["type"]) == "VOICE")
+            .Select(c => new EventPlace("voice", Json.Int(c["id"]), "♪ " + Json.Str(c["name"]))).ToList();
+        // The external place is also offered when the existing event is already external, so
+        // editing it keeps its place even without permission to create new external events.
+        if (Json.Bool(catalog["canCreateExternal"]) || Json.Str(existing?["kind"], "") == "external")
+        {
+            places.Add(new EventPlace("external", null, Cydario.Core.Localization.T("其他地点")));
+        }
+        // Stops with a notice when there is no place to choose, or when an existing event cannot
+        // be managed or is completed or canceled.
+        if (places.Count == 0 || existing is not null && (!Json.Bool(existing["canManage"]) || Json.Str(existing["status"], "") is "completed" or "canceled"))
+        {
+            UiKit.Label(panel, Cydario.Core.Localization.T("当前没有创建或编辑此活动的权限。"));
+            return;
+        }
+        TextBox title = UiKit.Input(panel, Cydario.Core.Localization.T("活动名称"), Json.Str(existing?["title"], ""), 100, false);
+        TextBox description = UiKit.Input(panel, Cydario.Core.Localization.T("活动说明"), Json.Str(existing?["description"], ""), 2000, true);
+        ComboBox place = UiKit.Select(panel, Cydario.Core.Localization.T("活动地点"), places,
+            places.FirstOrDefault(p => p.Kind == Json.Str(existing?["kind"], "")) ?? places[0]);
+        TextBox location = UiKit.Input(panel, Cydario.Core.Localization.T("地点或网址（仅显示文本）"), Json.Str(existing?["location"], ""), 1000, false);
+        string zoneId = existing is null ? Cydario.Core.ScheduledEventTime.LocalZoneId : Json.Str(existing["timeZone"], "");
+        // The local zone comes first. DistinctBy keeps the first entry for each id, so when the
+        // local zone is UTC the labelled local entry stays and the plain UTC entry is dropped.
+        List<EventZone> knownZones = [new(Cydario.Core.ScheduledEventTime.LocalZoneId, Cydario.Core.Localization.T("本机所在时区") + " · " + Cydario.Core.ScheduledEventTime.LocalZoneId), new("Asia/Shanghai", Cydario.Core.Localization.T("北京时间")), new("Asia/Tokyo", Cydario.Core.Localization.T("东京时间")), new("America/New_York", Cydario.Core.Localization.T("美国东部时间")), new("America/Los_Angeles", Cydario.Core.Localization.T("美国西部时间")), new("Europe/London", Cydario.Core.Localization.T("伦敦时间")), new("UTC", "UTC")];
+        knownZones = [.. knownZones.DistinctBy(z => z.Id)];
+        EventZone custom = new("custom", Cydario.Core.Localization.T("其他时区…"));
+        knownZones.Add(custom);
+        ComboBox quickZone = UiKit.Select(panel, Cydario.Core.Localization.T("活动时区"), knownZones,
+            knownZones.FirstOrDefault(z => z.Id == zoneId) ?? custom);
+        TextBox zone = UiKit.Input(panel, Cydario.Core.Localization.T("自定义时区（例如 Asia/Shanghai）"), zoneId, 100, false);
+        // Takes the TextBlock that was added most recently at this point, which becomes the line
+        // describing the zone.
+        TextBlock zoneLabel = panel.Children.OfType<TextBlock>().Last();
+        Action refreshZone = () => zoneLabel.Text = string.Format(Cydario.Core.Localization.T("活动时间按 {0} 计算和显示。"), zone.Text);
+        refreshZone();
+        // A new event's start defaults to 24 hours from now, formatted in the zone shown in the
+        // text box.
+        long startDefault = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeMilliseconds();
+        TextBox start = UiKit.Input(panel, Cydario.Core.Localization.T("开始时间（yyyy-MM-dd HH:mm）"), Cydario.Core.ScheduledEventTime.Format(existing is null ? startDefault : Json.Long(existing["startsAt"]), zone.Text), 16, false);
+        // The end field is left blank when the event has no endsAt.
+        TextBox end = UiKit.Input(panel, Cydario.Core.Localization.T("结束时间（语音活动可留空）"), existing?["endsAt"] is { } endValue ? Cydario.Core.ScheduledEventTime.Format(Json.Long(endValue), zone.Text) : "", 16, false);
+        TextBlock preview = UiKit.Text("", 12, "#949BA4", false); panel.Children.Add(preview);
+        UiKit.Label(panel, Cydario.Core.Localization.T("未开始且迟到超过 8 小时的活动会自动取消；到达结束时间后自动结束。"));
+        TextBlock state = UiKit.Text("", 13, "#F2F3F5", false);
+        StackPanel footer = new() { Margin = new Thickness(24, 8, 24, 16) };
+        footer.Children.Add(state);
+        WrapPanel actions = new(); footer.Children.Add(actions);
+        SetModalFooter(footer);
+        StackPanel conflict = new(); panel.Children.Add(conflict);
+        // Edits work on a private copy, so the caller's node is never changed.
+        JsonNode? current = existing?.DeepClone();
+        int revision = Json.Int(current?["revision"]);
+        string lastPayload = "", requestId = "";
+        bool saving = false, authorized = true, changedRemotely = false;
+        int accessVersion = 0;
+        // The baseline signature is empty for a new event, so any entered values differ from it.
+        string savedSignature = current is null ? "" : EventValuesSignature(current);
+        bool coverUncertain = false;
+        bool isCurrent() => ActiveModal(host, panel) && account == _ownId && community == _communityId && token == _token && connection == _server;
+        // The cover section appears only when the server supports event covers, and it shares the
+        // editor's liveness check.
+        EventCoverDraft? cover = SupportsServerFeature("eventCovers") ? CreateEventCoverDraft(existing?["cover"], isCurrent) : null;
+        if (cover is not null) { panel.Children.Insert(4, cover.View); }
+    }
+    private void CopyEventLink(int eventId)
+    {
+        // The link is built from the configured server. The clipboard writer can be replaced, and
+        // Clipboard.SetText is the default.
+        string link = EventLink.Create(_settings.Server, eventId);
+        Action<string> write = _eventLinkClipboardWriter ?? Clipboard.SetText;
+        ClipboardText.Copy(link, write);
+        Notice(Cydario.Core.Localization.T("活动链接已复制。"), NoticeKind.Success);
+    }
+
+    /// <summary>
+    /// Event and thread references open in the app. Channel links open the channel when it
+    /// qualifies. Every other URL goes through the origin and confirmation checks below before it
+    /// is opened.
+    /// </summary>
+    internal Task OpenMessageUrlAsync(Uri uri) => Safe(async () =>
+    {
+        // /channels/:server/:channel is a shareable reference and the app routes
+        // it; opening it must do the same.
+        if (extractEventFromUrl(uri) is not null || extractThreadFromUrl(uri) is not null)
+        {
+            await OpenActivityReferenceAsync(uri, () => true);
+            return;
+        }
+        int? channelId = channelIdFromMessageUrl(uri, Url(_settings.Server), IsHome, _allChannels);
+        // A link to a channel that cannot be opened here produces a warning instead of falling
+        // through to external opening.
+        if (channelId is int channel && !CanOpenTextChannelLink(channel))
+        {
+            Notice(Cydario.Core.Localization.T("所属社区会话无法在主页聊天中打开，请通过服务器邀请加入后打开。"), NoticeKind.Warning);
+            return;
+        }
+        if (channelId is int targetChannel)
+        {
+            await OpenTextChannelLinkAsync(targetChannel);
+            return;
+        }
+        string value = uri.AbsoluteUri;
+        // Avatar, API, web and attachment URLs on the service count as exempt and skip
+        // confirmation, unless one of the origin checks below applies.
+        bool externalExempt = value.StartsWith(_settings.Server + "/avatars/", StringComparison.OrdinalIgnoreCase) ||
+            ApiPath(value) is not null || value.StartsWith(_settings.Server + "/web/", StringComparison.OrdinalIgnoreCase) || value.StartsWith(_settings.Server + "/attachments/", StringComparison.OrdinalIgnoreCase);
+        bool hasReference = MessageReferencePattern.ReferenceCarrierPath.IsMatch(uri.AbsolutePath);
+        bool loopbackBridge = isLocalhostBridgeUrl(_settings.Server, value, isAcknowledgedLocalFallback(), acceptAcknowledgedLocalHttp())
+            is { Accepted: true };
+        // Checks are needed for any URL off the service. An on-service URL also needs them when it
+        // is not exempt and is not HTTPS, carries a reference path, or is an accepted loopback
+        // bridge.
+        if (!uri.AbsoluteUri.StartsWith(_settings.Server + "/", StringComparison.OrdinalIgnoreCase) || (!externalExempt && (uri.Scheme != Uri.UriSchemeHttps || hasReference || loopbackBridge)))
+        {
+            // An on-service URL with a reference path is navigated inside the shell and is not
+            // opened externally.
+            if (uri.AbsoluteUri.StartsWith(_settings.Server + "/", StringComparison.OrdinalIgnoreCase) && hasReference)
+            {
+                // A service-origin URL carrying our own route space is a
+                // product reference; treat it as internal navigation.
+                Shell.Source = new Uri(_settings.Server + uri.PathAndQuery + uri.Fragment);
+                return;
+            }
+            if (MessageUrlOpening.ExactPluginInstaller(_settings.Server, uri))
+            {
+                // Only this service's plug-in deployment package is exempt;
+                // every sibling `/web*` target remains an ordinary external URL.
+            }
+            else
+            {
+                string reasonCode = MessageUrlOpening.ExternalConfirmationReasonCode(uri, loopbackBridge, _settings.Server);
+                // Unknown reason codes fall back to UnrecognizedLink.
+                ExternalLinkReason reason = reasonCode switch
+                {
+                    "external_loopback" => ExternalLinkReason.LoopbackBridge,
+                    "external_static_site" => ExternalLinkReason.StaticCommunitySite,
+                    _ => ExternalLinkReason.UnrecognizedLink,
+                };
+                // If the user declines the confirmation, nothing is opened.
+                if (!await ConfirmExternalLinkAsync(uri, reason))
+                {
+                    return;
+                }
+            }
+        }
+        // Reached only for exempt URLs, the plug-in installer, or links the user confirmed.
+        ExternalLinks.Open(uri);
+    }, false, null);
+    /// <summary>
+    /// A link qualifies only when the channel is known, is a TEXT or FORUM channel, and resolves to
+    /// a reference name.
+    /// </summary>
+    private bool CanOpenTextChannelLink(int channelId) => _allChannels.Any(row => Json.Int(row["id"]) == channelId && Json.Str(row["type"], "") is "TEXT" or "FORUM") && MessageChannelReferenceName(channelId) is not null;
+
+    private Task OpenTextChannelLinkAsync(int channelId, Func<bool>? stillCurrent = null) =>
+        OpenRecoverableMessageLinkAsync(channelId, null, stillCurrent);
+}

@@ -1,0 +1,6 @@
+namespace Cydario.Desktop
+{
+public partial class MainWindow
+{
+}
+}

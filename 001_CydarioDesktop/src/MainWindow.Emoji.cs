@@ -1,0 +1,441 @@
+/*
+ * These nested objects hold the state that the window's emoji, stream-card, channel-pick and
+ * thread event handlers work on, and each one checks back against the owning MainWindow before it
+ * acts. The emoji management objects compare a captured generation and a page check after every
+ * await, so results that arrive after the page has changed are dropped. The picker and insert
+ * objects rebuild the grid of results and record recent picks in the saved settings. The stream,
+ * channel and thread objects compare items with the window's current watch, channel and revision
+ * state.
+ */
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using Microsoft.Win32;
+using Cydario.Core;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    private sealed partial class EmojiPreviewState
+    {
+        internal void Refresh()
+        {
+            // The preview counts as ready only when the state is Ready and a Source exists. Any
+            // other case, including Ready with no image, shows the placeholder. Only the Loading
+            // state gets the loading text; every other non-ready state gets the unavailable text.
+            bool ready = image.PreviewState == RemoteImage.PlainPreviewState.Ready && image.Source is not null;
+            placeholder.Visibility = ready ? Visibility.Collapsed : Visibility.Visible;
+            status.Text = image.PreviewState == RemoteImage.PlainPreviewState.Loading ? Cydario.Core.Localization.T("正在加载预览…") : Cydario.Core.Localization.T("图片暂不可用");
+            status.Visibility = ready ? Visibility.Collapsed : Visibility.Visible;
+            // When ready, screen readers get a fixed preview name; otherwise they get the same
+            // text as the visible status.
+            AutomationProperties.SetName(row, ready ? Cydario.Core.Localization.T("表情图片预览") : status.Text);
+        }
+
+        internal void PreviewStateChanged(object sender, EventArgs e) { Refresh(); }
+    }
+
+    private sealed class EmojiManagementScope
+    {
+        /// <summary>
+        /// This is a snapshot of the owner's _emojiManagementGeneration. IsCurrent fails as soon as
+        /// the owner's counter moves on, which marks this scope as stale.
+        /// </summary>
+        public int generation;
+        public MainWindow owner;
+        public Func<bool> pageCurrent;
+        public Panel panel;
+        public ManagementApi api;
+        public TextBlock empty;
+        public StackPanel list;
+
+        internal bool IsCurrent()
+        {
+            // Both the generation and the page delegate must still match. Callers check this after
+            // each await, so a request that outlives its page never touches the new page.
+            return generation == owner._emojiManagementGeneration && pageCurrent();
+        }
+
+        internal Task RenderAsync()
+        {
+            return owner.RenderEmojiManagementAsync(panel, api);
+        }
+
+        internal async Task AddEmojisAsync()
+        {
+            if (!IsCurrent() || !owner.ManagementAllowed(panel, "MANAGE_EMOJIS")) { return; }
+            var dialog = new OpenFileDialog { Title = Cydario.Core.Localization.T("添加表情"), Filter = Cydario.Core.Localization.T("图片|*.png;*.gif;*.webp;*.jpg"), Multiselect = true };
+            // IsCurrent is checked again after the modal dialog, because the page may have changed
+            // while the dialog was open.
+            if (dialog.ShowDialog(Window.GetWindow(panel) ?? owner) != true || !IsCurrent()) { return; }
+            // Picking more than 20 files throws before any upload starts. For example, 21 images
+            // upload none rather than the first 20.
+            if (dialog.FileNames.Length > 20) throw new ArgumentException(Cydario.Core.Localization.T("一次最多上传 20 张表情图片。"));
+
+            var emojis = new JsonArray();
+            foreach (string path in dialog.FileNames)
+            {
+                // Currency and permission are rechecked before each file. A change partway through
+                // the batch returns early, and emojis.add is never sent.
+                if (!IsCurrent() || !owner.CanPlatform("MANAGE_EMOJIS")) { return; }
+                string name = System.IO.Path.GetFileNameWithoutExtension(path);
+                // The extension is stripped first, then the name is cut to 32 characters. A
+                // 40-character file name keeps its first 32.
+                if (name.Length > 32) name = name.Substring(0, 32);
+                // Uploads run one at a time, so the array keeps the order the dialog returned.
+                string fileId = await owner.UploadAsync(path, null, null);
+                if (!IsCurrent()) { return; }
+                emojis.Add(new JsonObject { ["fileId"] = fileId, ["name"] = name });
+            }
+
+            if (!owner.ManagementAllowed(panel, "MANAGE_EMOJIS")) { return; }
+            await api.Mutate("emojis.add", emojis);
+            if (!IsCurrent()) { return; }
+            owner.DetectCommunitySettingsDraft();
+            // If the settings form now holds unsaved edits, the list is not re-rendered, because
+            // that would replace the rows holding those edits. The user is told instead.
+            if (owner._settingsDirty)
+            {
+                owner.Notice(Cydario.Core.Localization.T("表情已上传，未保存的名称仍保留。保存后可刷新列表。"), NoticeKind.Success);
+                return;
+            }
+            await owner.RenderEmojiManagementAsync(panel, api);
+        }
+
+        internal async Task ReloadAsync()
+        {
+            // Re-rendering replaces every row, so it also requires MayLeaveSettings to return
+            // true.
+            if (!IsCurrent() || !owner.MayLeaveSettings()) { return; }
+            await owner.RenderEmojiManagementAsync(panel, api);
+        }
+
+        internal void UpdateEmptyState()
+        {
+            empty.Visibility = list.Children.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+
+    private sealed class EmojiManagementRow
+    {
+        public JsonObject emoji;
+        /// <summary>
+        /// This is set only while SaveNameAsync runs. It blocks both a second save and a delete on
+        /// the same row until the request finishes.
+        /// </summary>
+        public bool writing;
+        public TextBox name;
+        public Border border;
+        public EmojiManagementScope scope;
+
+        internal async Task SaveNameAsync()
+        {
+            if (!scope.IsCurrent() || !scope.owner.ManagementAllowed(scope.panel, "MANAGE_EMOJIS") || writing) { return; }
+            // A missing id becomes 0, and surrounding whitespace is trimmed from the name before
+            // it is sent.
+            var request = new JsonObject { ["emojiId"] = Cydario.Core.Json.Int(emoji["id"], 0), ["name"] = name.Text.Trim() };
+            // The submission is captured before the request starts, but accept is called only
+            // after a save that succeeds while the scope is still current.
+            Action accept = scope.owner.CaptureCommunitySettingsSubmission(new Control[] { name });
+            writing = true;
+            try
+            {
+                await scope.api.Mutate("emojis.update", request);
+                if (!scope.IsCurrent()) { return; }
+                accept();
+                scope.owner.Notice(Cydario.Core.Localization.T("表情名称已保存。"), NoticeKind.Success);
+            }
+            finally { writing = false; }
+        }
+
+        internal Task DeleteAsync()
+        {
+            if (!scope.IsCurrent() || !scope.owner.ManagementAllowed(scope.panel, "MANAGE_EMOJIS") || writing) { return Task.CompletedTask; }
+            // This only opens the confirmation and returns at once; DeleteConfirmedAsync does the
+            // actual delete as the confirm callback.
+            scope.owner.ConfirmAction(Cydario.Core.Localization.T("删除表情"), name.Text, DeleteConfirmedAsync, false, false, false);
+            return Task.CompletedTask;
+        }
+
+        internal async Task DeleteConfirmedAsync()
+        {
+            // The confirmation can arrive much later, so currency and platform permission are
+            // checked again here.
+            if (!scope.IsCurrent() || !scope.owner.CanPlatform("MANAGE_EMOJIS")) { return; }
+            await scope.api.Mutate("emojis.delete", new JsonObject { ["emojiId"] = Cydario.Core.Json.Int(emoji["id"], 0) });
+            if (!scope.IsCurrent()) { return; }
+            // The row is removed locally instead of re-rendering the list, so other rows keep
+            // their unsaved names. The empty text and draft detection are then refreshed.
+            scope.list.Children.Remove(border);
+            scope.UpdateEmptyState();
+            scope.owner.DetectCommunitySettingsDraft();
+        }
+    }
+
+    private sealed class EmojiPickerScope
+    {
+        public TextBox search;
+        public ComboBox category;
+        public EmojiOption[] custom;
+        public MainWindow owner;
+        public ListBox rows;
+        public TextBlock status;
+        public Popup popup;
+
+        internal void Refresh()
+        {
+            // group is null when the selected item is not a string, and it then matches no native
+            // DisplayGroup.
+            string query = search.Text.Trim(), group = category.SelectedItem as string;
+            IEnumerable<EmojiOption> matches;
+            if (query.Length > 0)
+            {
+                // A non-empty search ignores the category. Native emojis match on SearchText and
+                // custom ones on Label, with native results listed first.
+                matches = NativeEmoji.All.Where(e => e.SearchText.Contains(query, StringComparison.OrdinalIgnoreCase)).Select(e => new EmojiOption(e.Glyph, e.Description, false))
+                    .Concat(custom.Where(e => e.Label.Contains(query, StringComparison.OrdinalIgnoreCase)));
+            }
+            else if (group == Cydario.Core.Localization.T("最近使用"))
+            {
+                // Entries prefixed with "custom:" are looked up by the text after that 7-character
+                // prefix, so "custom:party" finds the custom Value "party". Other entries go
+                // through NativeEmoji.Find. Entries that cannot be resolved become null and are
+                // dropped by OfType, without changing the saved list.
+                matches = owner._settings.RecentEmojis.Select(value => value.StartsWith("custom:", StringComparison.Ordinal) ? custom.FirstOrDefault(e => e.Value == value[7..]) : NativeEmoji.Find(value) is { } native ? new EmojiOption(native.Glyph, native.Description, false) : null)
+                    .OfType<EmojiOption>();
+            }
+            else if (group == Cydario.Core.Localization.T("服务器表情")) { matches = custom; }
+            else { matches = NativeEmoji.All.Where(e => e.DisplayGroup == group).Select(e => new EmojiOption(e.Glyph, e.Description, false)); }
+
+            var values = matches.ToArray();
+            // Results are laid out in rows of 8; for example, 20 matches give rows of 8, 8 and 4.
+            rows.ItemsSource = values.Chunk(8).ToArray();
+            if (rows.Items.Count > 0) rows.ScrollIntoView(rows.Items[0]);
+            status.Text = values.Length == 0 ? Cydario.Core.Localization.T("没有找到表情，试试其他关键词或分类。") : Cydario.Core.Localization.F("{0} 个表情 · 支持中文、英文搜索", values.Length);
+        }
+        internal void SearchChanged(object sender, TextChangedEventArgs e) { Refresh(); }
+        internal void CategoryChanged(object sender, SelectionChangedEventArgs e) { Refresh(); }
+        internal void SearchKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Escape) { owner.DismissEmojiPicker(); e.Handled = true; }
+        }
+        internal void PopupClosed(object? sender, EventArgs e)
+        {
+            // Only the popup that is currently active clears the owner's editor target. An older
+            // popup closing late must not clear the target of a newer one.
+            if (owner._emojiPopup != popup) { return; }
+            owner._emojiEditor = null;
+            owner._emojiCanInsert = null;
+        }
+        internal void PopupOpened(object? sender, EventArgs e) { search.Focus(); }
+    }
+
+    private sealed class EmojiInsertScope
+    {
+        public Popup popup;
+        public MainWindow owner;
+        public int account;
+        public ServerConnection connection;
+        public int channel;
+        public Func<bool> canInsert;
+        public int? message;
+        public Func<int, string, Task> react;
+        public EmojiOption option;
+        public TextBox editor;
+
+        internal bool IsCurrent()
+        {
+            // Every captured identity must still match the window. A null canInsert counts as
+            // allowed.
+            return popup == owner._emojiPopup && popup?.IsOpen == true && account == owner._ownId && connection == owner._server && channel == owner._channelId &&
+                   ((canInsert?.Invoke() ?? true));
+        }
+        internal async Task CommitAsync()
+        {
+            // When a message id is set, the pick toggles a reaction, using the react callback when
+            // one exists and the connection otherwise. When no id is set, the pick is inserted
+            // into the editor, with custom emojis wrapped as ":name:".
+            if (message is { } id)
+            {
+                if (react is not null) await react(id, option.Value);
+                else if (connection?.Connected == true) await connection.MutateAsync("messages.toggleReaction", new { messageId = id, emoji = option.Value });
+                else throw new InvalidOperationException(Cydario.Core.Localization.T("尚未连接服务器。"));
+            }
+            else if (editor is not null) MainWindow.InsertComposerText(editor, option.Custom ? ":" + option.Value + ":" : option.Value);
+            // 消息反应是即时生效的写操作；原生输入是本机草稿。写操作可能变得
+            // 无关或不确定，但不得回过头清除用户的草稿选择。
+            if (!IsCurrent()) return;
+            // This uses the same "custom:" prefix format that Refresh reads back.
+            string recentValue = option.Custom ? "custom:" + option.Value : option.Value;
+            // Removing before inserting moves a repeated pick to the front instead of duplicating
+            // it. The list is then cut to the 24 newest entries.
+            owner._settings.RecentEmojis.Remove(recentValue);
+            owner._settings.RecentEmojis.Insert(0, recentValue);
+            owner._settings.RecentEmojis = owner._settings.RecentEmojis.Take(24).ToList();
+            owner._settings.Save();
+            // The popup closes only on this current path; a stale commit leaves it as it is.
+            popup.IsOpen = false;
+        }
+    }
+
+    private sealed class StreamCardScope
+    {
+        public JsonObject users;
+        public MainWindow owner;
+        public Button focusedCard;
+
+        internal string UserFingerprint(int id)
+        {
+            // The fingerprint joins the id, the users JSON entry and the owner's cached user. A
+            // change in either source gives a different string, and missing entries render as
+            // empty text.
+            return $"{id}:{users[id.ToString()]}:{owner._users.GetValueOrDefault(id)}";
+        }
+
+        internal bool IsWatched(StreamItem stream)
+        {
+            return stream.UserId == owner._watchUser && stream.Kind == owner._watchKind;
+        }
+
+        internal bool IsNotWatched(StreamItem stream)
+        {
+            return stream.UserId != owner._watchUser || stream.Kind != owner._watchKind;
+        }
+
+        internal bool IsFocusedCard(Button card)
+        {
+            // The cards are compared by Tag through object.Equals, so two boxed ids with equal
+            // values count as the same card.
+            return Equals(card.Tag, focusedCard.Tag);
+        }
+    }
+
+    private sealed class StreamProfileLink
+    {
+        public int id;
+        public StreamCardScope cards;
+
+        internal void OpenProfile(object sender, RoutedEventArgs e)
+        {
+            cards.owner.ShowProfile(id);
+        }
+    }
+
+    private sealed class ChannelPickScope
+    {
+        public MainWindow owner;
+        /// <summary>
+        /// Because this is a set, checking the same id twice does not count against the limit
+        /// twice.
+        /// </summary>
+        public HashSet<string> selected;
+
+        internal bool IsCurrentChannel(JsonNode channel)
+        {
+            return Cydario.Core.Json.Int(channel["id"], 0) == owner._channelId;
+        }
+    }
+
+    private sealed class ChannelPickOption
+    {
+        public CheckBox box;
+        public string id;
+        public ChannelPickScope picks;
+
+        internal void Checked(object sender, RoutedEventArgs e)
+        {
+            // Once five ids are selected, a sixth check is undone. Setting IsChecked to false
+            // fires Unchecked, and its Remove does nothing because the id was never added.
+            if (picks.selected.Count >= 5)
+            {
+                box.IsChecked = false;
+                return;
+            }
+            picks.selected.Add(id);
+        }
+
+        internal void Unchecked(object sender, RoutedEventArgs e)
+        {
+            picks.selected.Remove(id);
+        }
+    }
+
+    private sealed partial class ThreadAccessScope
+    {
+        public ThreadReadScope scope;
+        public JsonNode state;
+        public MainWindow owner;
+        public int messageId;
+        public bool updating;
+        public ServerConnection connection;
+        public int channelId;
+        public int readVersion;
+
+        internal bool IsReadable()
+        {
+            return scope.Current() && !scope.RootDeleted && !scope.ReadDenied;
+        }
+
+        internal void ShowAccessNotice(string text)
+        {
+            TextBlock notice = scope.AccessNotice;
+            if (notice is null) { return; }
+            notice.Text = text;
+            notice.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        internal bool AcceptsState(JsonNode candidate)
+        {
+            // A candidate is rejected when no reply access can be read from it. A missing revision
+            // reads as -1 and is accepted; otherwise the revision must not be older than the one
+            // already seen. With 5 already observed, 4 is rejected and 5 is accepted.
+            if (!MainWindow.ReadThreadReplyAccess(candidate).HasValue) { return false; }
+            int revision = Cydario.Core.Json.Int(candidate["revision"], -1);
+            return revision < 0 || revision >= scope.ObservedThreadRevision;
+        }
+
+        internal void ApplyState()
+        {
+            var access = new ThreadManagementScope();
+            access.thread = this;
+            if (!IsReadable()) { return; }
+            // The observed revision only ever goes up, which keeps AcceptsState turning away older
+            // states.
+            scope.ObservedThreadRevision = Math.Max(scope.ObservedThreadRevision, Cydario.Core.Json.Int(state["revision"], -1));
+            scope.ThreadAccessFingerprint = MainWindow.ThreadAccessFingerprint(state);
+            owner.ApplyThreadReplyAccess(state, messageId);
+            access.locked = Cydario.Core.Json.Bool(state["locked"], false);
+            access.archived = Cydario.Core.Json.Bool(state["archived"], false);
+            // Locked takes precedence over archived. When neither applies, the empty text hides
+            // the notice.
+            ShowAccessNotice(access.locked ? Cydario.Core.Localization.T("讨论已锁定") : access.archived ? Cydario.Core.Localization.T("讨论已归档，未锁定的讨论可回复恢复。") : "");
+            // The menu callback keeps this state's locked and archived flags until a later
+            // ApplyState replaces it.
+            scope.PopulateManagement = access.PopulateMenu;
+        }
+
+        internal async Task ToggleFollowAsync()
+        {
+            if (!IsReadable() || updating) { return; }
+            // This sends the opposite of the current following flag. A missing flag reads as
+            // false, so the first call follows the thread.
+            await connection.MutateAsync("threads.follow", new { messageId, following = !Cydario.Core.Json.Bool(state["following"], false) });
+            // The state is reloaded only if the thread is still readable after the request
+            // finishes.
+            if (IsReadable())
+            {
+                await ReloadStateAsync();
+            }
+        }
+
+        internal bool IsThreadChannel(JsonNode channel)
+        {
+            // A channel node with no id reads as 0.
+            return Cydario.Core.Json.Int(channel["id"], 0) == channelId;
+        }
+    }
+}

@@ -1,0 +1,470 @@
+using System.IO;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Cydario.Core;
+using Application = System.Windows.Application;
+using Button = System.Windows.Controls.Button;
+using CheckBox = System.Windows.Controls.CheckBox;
+using FontFamily = System.Windows.Media.FontFamily;
+using Image = System.Windows.Controls.Image;
+using KeyEventArgs = System.Windows.Input.KeyEventArgs;
+using MatrixTransform = System.Windows.Media.MatrixTransform;
+using MessageBox = System.Windows.MessageBox;
+using Panel = System.Windows.Controls.Panel;
+using Point = System.Windows.Point;
+using RadioButton = System.Windows.Controls.RadioButton;
+using TextBox = System.Windows.Controls.TextBox;
+using UserControl = System.Windows.Controls.UserControl;
+using WinPoint = System.Drawing.Point;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    private static System.Windows.FrameworkElement CreateHoldemArtwork()
+    {
+        var table = new Grid { Height = 126, Background = UiKit.Brush("#1E1F22"), ClipToBounds = true };
+        table.Children.Add(new Border { Margin = new Thickness(12, 16, 12, 16), CornerRadius = new CornerRadius(48), BorderThickness = new Thickness(2), BorderBrush = UiKit.Brush("#42454C"), Background = UiKit.Brush("#2B2D31") });
+        var cards = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        foreach (var rank in new[] { "10♠", "J♠", "Q♠", "K♠", "A♠" })
+        {
+            cards.Children.Add(new Border
+            {
+                Width = 37, Height = 55, CornerRadius = new CornerRadius(4), Margin = new Thickness(2),
+                Background = System.Windows.Media.Brushes.WhiteSmoke,
+                Child = new System.Windows.Controls.TextBlock { Text = rank, Foreground = UiKit.Brush("#222B3B"), FontSize = 13, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center }
+            });
+        }
+        table.Children.Add(cards);
+        return table;
+    }
+
+    private System.Windows.Controls.Button ActivityCard(string id, string title, string description, string detail, System.Windows.FrameworkElement artwork, bool available)
+    {
+        var stack = new StackPanel();
+        stack.Children.Add(new Border { Child = artwork, ClipToBounds = true, CornerRadius = new CornerRadius(8, 8, 0, 0) });
+        var info = new StackPanel { Margin = new Thickness(14, 11, 14, 14) };
+        var header = new DockPanel();
+        var chip = UiKit.Text(detail, 11, "#B5BAC1", false);
+        chip.Margin = new Thickness(10, 3, 0, 0);
+        DockPanel.SetDock(chip, System.Windows.Controls.Dock.Right);
+        header.Children.Add(chip);
+        header.Children.Add(UiKit.Text(title, 16, "#F2F3F5", true));
+        info.Children.Add(header);
+        var body = UiKit.Text(description, 12, "#B5BAC1", false);
+        body.Margin = new Thickness(0, 6, 0, 0);
+        info.Children.Add(body);
+        stack.Children.Add(info);
+        var button = new Button
+        {
+            Content = stack, Padding = new Thickness(0), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
+            Background = UiKit.Brush("#2B2D31"), BorderBrush = UiKit.Brush("#42454C"), BorderThickness = new Thickness(1), Tag = id,
+            IsEnabled = available
+        };
+        AutomationProperties.SetName(button, title + " · " + detail);
+        if (!available)
+        {
+            button.ToolTip = Localization.T("活动正在开发，暂时无法开始。");
+            ToolTipService.SetShowOnDisabled(button, true);
+        }
+        return button;
+    }
+
+    private static System.Windows.FrameworkElement CreateTacticsArtwork()
+    {
+        var grid = new Grid { Height = 126, Background = UiKit.Brush("#1E1F22"), ClipToBounds = true };
+        var map = System.IO.Path.Combine(AppContext.BaseDirectory, "tactics-board", "maps", "archipelago.jpg");
+        if (System.IO.File.Exists(map))
+        {
+            grid.Children.Add(new Image
+            {
+                Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(map)),
+                Opacity = .62, Stretch = System.Windows.Media.Stretch.UniformToFill
+            });
+        }
+        var drawing = new System.Windows.Media.DrawingGroup();
+        var pen = new System.Windows.Media.Pen(System.Windows.Media.Brushes.White, 2.5) { StartLineCap = System.Windows.Media.PenLineCap.Round, EndLineCap = System.Windows.Media.PenLineCap.Round };
+        using (var context = drawing.Open())
+        {
+            context.DrawGeometry(null, pen, System.Windows.Media.Geometry.Parse("M35,83 L130,40 L231,61 M220,48 L231,61 L215,66"));
+            foreach (var point in new[] { new System.Windows.Point(35, 83), new System.Windows.Point(130, 40) })
+            {
+                context.DrawEllipse(System.Windows.Media.Brushes.White, null, point, 4, 4);
+            }
+            context.DrawGeometry(System.Windows.Media.Brushes.White, null, System.Windows.Media.Geometry.Parse("M315,25 L326,65 L304,65 Z M384,72 L395,112 L373,112 Z"));
+            context.DrawEllipse(null, new System.Windows.Media.Pen(System.Windows.Media.Brushes.White, 1.5), new System.Windows.Point(320, 73), 18, 18);
+        }
+        drawing.Freeze();
+        grid.Children.Add(new Image { Source = new System.Windows.Media.DrawingImage(drawing), Stretch = System.Windows.Media.Stretch.Uniform, Margin = new Thickness(30, 16, 30, 16) });
+        return grid;
+    }
+
+    private static System.Windows.FrameworkElement CreateGameArtwork(bool chess)
+    {
+        var table = new Grid { Height = 104, Background = UiKit.Brush("#383A40"), ClipToBounds = true };
+        if (chess)
+        {
+            var grid = new System.Windows.Media.DrawingGroup();
+            using (var context = grid.Open())
+            {
+                var pen = new System.Windows.Media.Pen(UiKit.Brush("#42454C"), 1);
+                for (var i = 0; i < 9; i++) context.DrawLine(pen, new System.Windows.Point(i * 24, 0), new System.Windows.Point(i * 24, 96));
+                for (var i = 0; i < 5; i++) context.DrawLine(pen, new System.Windows.Point(0, i * 24), new System.Windows.Point(192, i * 24));
+            }
+            table.Children.Add(new Image { Source = new System.Windows.Media.DrawingImage(grid), Stretch = System.Windows.Media.Stretch.UniformToFill, Opacity = .55 });
+        }
+        var center = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        var pieces = chess ? new[] { ("帥", -8.0), ("將", 8.0) } : new[] { ("A♠", -12.0), ("K♥", 10.0) };
+        foreach (var (glyph, angle) in pieces)
+        {
+            var label = UiKit.Text(glyph, chess ? 27 : 24, "#F2F3F5", true);
+            label.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            label.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            var piece = new Border
+            {
+                Width = chess ? 60 : 49,
+                Height = chess ? 60 : 70,
+                CornerRadius = new CornerRadius(chess ? 30 : 6),
+                Background = UiKit.Brush("#111214"),
+                BorderBrush = UiKit.Brush("#949BA4"),
+                BorderThickness = new Thickness(1),
+                Child = label,
+                Margin = new Thickness(4, 0, 4, 0),
+                RenderTransformOrigin = new Point(.5, .5),
+                RenderTransform = new System.Windows.Media.RotateTransform(angle)
+            };
+            center.Children.Add(piece);
+        }
+        table.Children.Add(center);
+        return table;
+    }
+
+    private void CommunitySettings_Click(object sender, RoutedEventArgs e) => ShowCommunitySettings();
+
+    private void ShowCommunitySettings(string page = "概览")
+    {
+        page = Localization.T(page);
+        if (_communityId == 0) { Notice(Localization.T("请先选择服务器。")); return; }
+        SettingsOverlay.Visibility = Visibility.Visible;
+        SettingsHeading.Text = _vm.CommunityName;
+        SettingsNavigation.Children.Clear();
+        var pages = new List<string> { Localization.T("概览"), Localization.T("成员"), Localization.T("社区身份组") };
+        if (ManageCommunity || Can("MANAGE_CHANNELS")) pages.Add(Localization.T("频道与分类"));
+        if (CommunityPermission("MANAGE_INVITES")) pages.Add(Localization.T("邀请管理"));
+        if (Can("MANAGE_ROLES")) pages.Add(Localization.T("平台身份组"));
+        if (Can("MANAGE_EMOJIS")) pages.Add(Localization.T("自定义表情"));
+        if (Can("MANAGE_SETTINGS")) pages.Add(Localization.T("平台管理"));
+        foreach (var title in pages)
+        {
+            UiKit.Button(SettingsNavigation, title, () => RenderCommunitySettingsAsync(title), title == page);
+        }
+        Safe(() => RenderCommunitySettingsAsync(page));
+    }
+
+    private System.Collections.Generic.List<Choice> Categories() =>
+        _bootstrap?["categories"] is JsonNode categories
+            ? Cydario.Core.Json.Arr(categories).Where(c => Cydario.Core.Json.Int(c["communityId"], 0) == _communityId).OrderBy(c => Cydario.Core.Json.Int(c["position"], 0)).Select(c => new Choice(Cydario.Core.Json.Int(c["id"], 0), Cydario.Core.Json.Str(c["name"], ""))).ToList()
+            : new List<Choice>();
+
+    private void ShowNewCommunity()
+    {
+        SettingsOverlay.Visibility = Visibility.Collapsed;
+        var panel = OpenModal(Localization.T("你的朋友，你的服务器"), 460);
+        Chooser(panel, "plus", Localization.T("创建服务器"), ShowCreateCommunity);
+        Chooser(panel, "invite", Localization.T("加入服务器"), ShowJoinCommunity);
+        Chooser(panel, "friends", Localization.T("邀请好友（不加入服务器）"), async () =>
+        {
+            var invite = await _server!.MutateAsync("friendInvite.create");
+            var code = Cydario.Core.Json.Str(invite["code"]);
+            if (WpfClipboard.SetFriendInvite(code, out var exception))
+            {
+                string expires;
+                try
+                {
+                    expires = DateTimeOffset.Parse(Cydario.Core.Json.Str(invite["expiresAt"])).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
+                }
+                catch (Exception error)
+                {
+                    Notice(Localization.Format(Localization.T("好友邀请码已创建，但过期时间不可读取：{0}"), error.Message));
+                    return;
+                }
+                Notice(Localization.Format(Localization.T("好友邀请码已复制：{0} · {1} 前有效"), code, expires));
+                return;
+            }
+            var localized = Localization.Apply(
+                exception.InnerException is { Message: not null and not "" } diagnostic
+                    ? $"{exception.Message}\n{diagnostic.Message}"
+                    : exception.Message);
+            Notice(Localization.Format(Localization.T("好友邀请码已创建，但无法写入剪贴板：{0}"), localized));
+        });
+    }
+
+    private void ShowCreateCommunity()
+    {
+        var panel = OpenModal(Localization.T("创建服务器"), 460);
+        panel.Children.Add(UiKit.Text(Localization.T("给这段新的相聚取个名字。"), 14, "#B5BAC1", false));
+        var name = UiKit.Input(panel, Localization.T("服务器名称"), "", 40, false);
+        var description = UiKit.Input(panel, Localization.T("介绍"), "", 240, true);
+        UiKit.Button(panel, Localization.T("创建服务器"), async () =>
+        {
+            ServerInvite invite;
+            try
+            {
+                invite = await _server!.MutateAsync<ServerInvite>("community.create", new { name = name.Text.Trim(), description = description.Text.Trim(), visibility = "INVITE_ONLY", memberApproval = false });
+            }
+            catch (CydarioClientError exception) when (exception.Retryable)
+            {
+                Notice(Localization.Format(Localization.T("创建服务器时网络连接失败：{0}"), exception.Message));
+                return;
+            }
+            string code;
+            bool copied;
+            try
+            {
+                code = System.Text.Json.JsonSerializer.SerializeToNode(invite)?["code"]?.GetValue<string>() ?? "";
+                copied = WpfClipboard.SetInvite(code);
+            }
+            catch (Exception exception)
+            {
+                Notice(Localization.Format(Localization.T("服务器已创建，但无法自动复制邀请链接：{0}"), exception.Message));
+                return;
+            }
+            CloseModal();
+            await RefreshCommunitiesAsync();
+            Notice(Localization.Format(copied ? Localization.T("服务器已创建，邀请链接已复制：{0}") : Localization.T("服务器已创建；邀请链接不会被静默丢弃：{0}"), code));
+        }, true);
+    }
+
+    private void ShowJoinCommunity()
+    {
+        var panel = OpenModal(Localization.T("加入服务器"), 460);
+        var input = UiKit.Input(panel, Localization.T("邀请码或邀请链接"), "", 500, false);
+        UiKit.Button(panel, Localization.T("加入服务器"), async () =>
+        {
+            var resolved = await _server!.QueryAsync("invites.resolve", new { code = input.Text.Trim() });
+            if (InviteStatusClassifier.IsTerminal(InviteStatusClassifier.Status(resolved)))
+            {
+                throw new InviteStatusException(InviteStatusClassifier.Status(resolved) ?? InviteStatus.Unavailable,
+                    Cydario.Core.Json.Str(resolved["verificationError"], ""), InviteCommunityName(resolved));
+            }
+            var community = await _server!.MutateAsync<CommunityDto>("invites.join", new { code = input.Text.Trim() });
+            CloseModal();
+            await RefreshCommunitiesAsync();
+            var communities = _bootstrap?["communities"] is JsonNode item ? Cydario.Core.Json.Arr(item) : new JsonArray();
+            var index = communities.FirstOrDefault(node => Cydario.Core.Json.Int(node["id"], 0) == community.Id);
+            if (index is not null)
+            {
+                SwitchCommunity(_server!, _bootstrap!, _vm.CommunityName, _vm.CommunityAvatarUrl,
+                    communities, index, community, selected: false);
+            }
+            else
+            {
+                await ReloadAsync();
+            }
+            Notice(Localization.T("已加入服务器。"));
+        }, true);
+    }
+
+    private void ShowNewChannel(int? categoryId = null)
+    {
+        if (!ManageCommunity && !Can("MANAGE_CHANNELS")) { Notice(Localization.T("你没有创建频道的权限。")); return; }
+        SettingsOverlay.Visibility = Visibility.Collapsed;
+        var panel = OpenModal(Localization.T("创建频道"), 460);
+        var name = UiKit.Input(panel, Localization.T("频道名称"), "", 40, false);
+        var type = UiKit.Select<string>(panel, Localization.T("频道类型"), new[] { Localization.T("文字频道"), Localization.T("语音频道"), Localization.T("论坛频道") }, _vm.Channels.FirstOrDefault(c => c.CategoryId == categoryId)?.IsVoice == true ? Localization.T("语音频道") : Localization.T("文字频道"));
+        var categories = Categories();
+        var category = UiKit.Select(panel, Localization.T("所属分类"), categories, categories.FirstOrDefault(c => c.Id == categoryId) ?? categories.FirstOrDefault());
+        UiKit.Button(panel, Localization.T("创建频道"), async () =>
+        {
+            if (category.SelectedItem is not Choice selected) throw new ArgumentException(Localization.T("请先在服务器设置中创建一个分类。"));
+            var created = await _server!.MutateAsync("channels.add", new { name = name.Text.Trim(), type = new[] { "TEXT", "VOICE", "FORUM" }[type.SelectedIndex], categoryId = selected.Id });
+            await RefreshStructureAsync();
+            CloseModal();
+            ChannelList.SelectedItem = _vm.Channels.FirstOrDefault(c => c.Id == Cydario.Core.Json.Int(created, 0));
+        }, true);
+    }
+
+    private void EditChannel(ChannelItem channel)
+    {
+        SettingsOverlay.Visibility = Visibility.Collapsed;
+        var panel = OpenDrawer(Localization.T("频道设置"), "details");
+        UiKit.Heading(panel, channel.Name, channel.IsVoice ? Localization.T("语音频道") : Localization.T("文字频道"));
+        var name = UiKit.Input(panel, Localization.T("频道名称"), channel.Name, 40, false);
+        var topic = UiKit.Input(panel, Localization.T("频道主题"), channel.Topic, 1024, true);
+        var privacy = UiKit.Toggle(panel, Localization.T("私密频道（需要指定访问权限）"), channel.Private);
+        var categories = Categories();
+        var category = UiKit.Select(panel, Localization.T("所属分类"), categories, categories.FirstOrDefault(c => c.Id == channel.CategoryId));
+        var raw = _allChannels.FirstOrDefault(c => Cydario.Core.Json.Int(c["id"], 0) == channel.Id);
+        var slow = UiKit.Input(panel, Localization.T("慢速模式（秒，0 关闭）"), (raw == null ? 0L : Cydario.Core.Json.Int(raw["slowModeSeconds"], 0)).ToString(), 5, false);
+        UiKit.Label(panel, Localization.T("最多 21600 秒，管理者不受限制，讨论串独立计时。"));
+        var forumTags = raw == null ? new JsonArray() : Cydario.Core.Json.Arr(raw["forumTags"]).DeepClone().AsArray();
+        CheckBox? requireTag = null;
+        if (channel.IsForum)
+        {
+            requireTag = UiKit.Toggle(panel, Localization.T("发帖必须选择标签"), raw != null && Cydario.Core.Json.Bool(raw["forumRequireTag"], false));
+            var tagsPanel = new StackPanel();
+            panel.Children.Add(tagsPanel);
+            void renderMeta()
+            {
+                tagsPanel.Children.Clear();
+                var display = new StackPanel();
+                tagsPanel.Visibility = requireTag?.IsChecked == true || forumTags.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+                UiKit.Label(display, Localization.T("论坛标签设置"));
+                if (requireTag?.IsChecked == true)
+                {
+                    UiKit.Label(display, Localization.T("发帖必须选择标签"));
+                }
+                foreach (var tag in forumTags.Select(t => t!.AsObject()).OrderBy(tag => Cydario.Core.Json.Int(tag["position"], 0)))
+                {
+                    var moderated = Cydario.Core.Json.Bool(tag["moderated"], false);
+                    var tagPanel = new StackPanel();
+                    UiKit.Label(tagPanel, new[] { Cydario.Core.Json.Str(tag["name"], ""), moderated ? Localization.T("需审核") : null, Cydario.Core.Json.Bool(tag["hidden"], false) ? Localization.T("隐藏") : null }.Where(value => value is not (null or "")).Aggregate((a, b) => a + " · " + b) + (moderated ? "  ▿" : ""));
+                    UiKit.Button(tagPanel, Localization.T("编辑"), () =>
+                    {
+                        var tagEditor = OpenDrawer(Localization.T("编辑标签"));
+                        var tagName = UiKit.Input(tagEditor, Localization.T("标签名称"), Cydario.Core.Json.Str(tag["name"], ""), 128, false);
+                        var tagModerated = UiKit.Toggle(tagEditor, Localization.T("新帖默认需要审核"), moderated);
+                        var tagHidden = UiKit.Toggle(tagEditor, Localization.T("默认隐藏"), Cydario.Core.Json.Bool(tag["hidden"], false));
+                        var tagRequired = UiKit.Toggle(tagEditor, Localization.T("仅管理员可设置"), Cydario.Core.Json.Bool(tag["staffOnly"], false));
+                        var save = UiKit.Button(tagEditor, Localization.T("保存标签"), null);
+                        save.Click += (_, _) =>
+                        {
+                            if (tagName.Text.Trim().Length == 0) { Notice(Localization.T("标签不能为空。")); return; }
+                            tag["name"] = tagName.Text.Trim();
+                            tag["moderated"] = tagModerated.IsChecked == true;
+                            tag["hidden"] = tagHidden.IsChecked == true;
+                            tag["staffOnly"] = tagRequired.IsChecked == true;
+                            CloseOverlay(SettingsOverlay);
+                            renderMeta();
+                        };
+                        UiKit.Button(tagEditor, Localization.T("向上"), () =>
+                        {
+                            var index = forumTags.Select((node, index) => new { node, index }).First(item => ReferenceEquals(item.node, tag)).index;
+                            if (index > 0)
+                            {
+                                forumTags.RemoveAt(index);
+                                forumTags.Insert(index - 1, tag);
+                                renderMeta();
+                            }
+                            return Task.CompletedTask;
+                        }, false);
+                        UiKit.Button(tagEditor, Localization.T("向下"), () =>
+                        {
+                            var index = forumTags.Select((node, index) => new { node, index }).First(item => ReferenceEquals(item.node, tag)).index;
+                            if (index + 1 < forumTags.Count)
+                            {
+                                forumTags.RemoveAt(index);
+                                forumTags.Insert(index + 1, tag);
+                                renderMeta();
+                            }
+                            return Task.CompletedTask;
+                        }, false);
+                        UiKit.Button(tagEditor, Localization.T("删除"), async () =>
+                        {
+                            if (await DeleteForumTagRemoteAsync(Cydario.Core.Json.Int(tag["id"], 0)))
+                            {
+                                forumTags.Remove(tag);
+                                CloseOverlay(SettingsOverlay);
+                                renderMeta();
+                            }
+                        }, false);
+                        return Task.CompletedTask;
+                    }, false);
+                    display.Children.Add(UiKit.Card(tagPanel, new Thickness(0, 6, 0, 0)));
+                }
+                tagsPanel.Children.Add(UiKit.Card(display, new Thickness(0, 8, 0, 8)));
+            }
+            renderMeta();
+            UiKit.Button(panel, Localization.T("新增标签"), () =>
+            {
+                var editor = OpenDrawer(Localization.T("新增标签"));
+                var tagName = UiKit.Input(editor, Localization.T("标签名称"), "", 128, false);
+                var moderated = UiKit.Toggle(editor, Localization.T("新帖默认需要审核"), false);
+                var hidden = UiKit.Toggle(editor, Localization.T("默认隐藏"), false);
+                var required = UiKit.Toggle(editor, Localization.T("仅管理员可设置"), false);
+                var save = UiKit.Button(editor, Localization.T("保存标签"), null);
+                save.Click += (_, _) =>
+                {
+                    if (tagName.Text.Trim().Length == 0) { Notice(Localization.T("标签不能为空。")); return; }
+                    forumTags.Add(new JsonObject { ["name"] = tagName.Text.Trim(), ["moderated"] = moderated.IsChecked == true, ["hidden"] = hidden.IsChecked == true, ["staffOnly"] = required.IsChecked == true, ["position"] = forumTags.Count + 1 });
+                    CloseOverlay(SettingsOverlay);
+                    renderMeta();
+                };
+                return Task.CompletedTask;
+            }, false);
+        }
+        UiKit.Button(panel, Localization.T("保存频道"), async () =>
+        {
+            await _server!.MutateAsync("channels.update", new { id = channel.Id, name = name.Text.Trim(), type = channel.Type, topic = string.IsNullOrWhiteSpace(topic.Text) ? null : topic.Text.Trim(), categoryId = ((Choice)category.SelectedItem).Id, isPrivate = privacy.IsChecked == true, slowModeSeconds = int.TryParse(slow.Text.Trim(), out var seconds) ? Math.Clamp(seconds, 0, 21600) : 0, forumTags = forumTags.ToJsonString(), forumRequireTag = channel.IsForum && requireTag?.IsChecked == true });
+            await RefreshStructureAsync();
+            CloseModal();
+        }, true);
+        if (ManageCommunity || Can("MANAGE_CHANNEL_PERMISSIONS"))
+        {
+            UiKit.Button(panel, Localization.T("频道权限"), () => ShowChannelPermissionsAsync(channel), false);
+        }
+        UiKit.Button(panel, Localization.T("向上移动"), () => ReorderChannelAsync(channel, -1), false);
+        UiKit.Button(panel, Localization.T("向下移动"), () => ReorderChannelAsync(channel, 1), false);
+        UiKit.Button(panel, Localization.T("删除频道…"), async () => { if (Confirm(Localization.T("删除频道"), Localization.T("频道内容会被短暂隐藏，并由服务器端永久删除。"))) { await _server!.MutateAsync("channels.delete", new { id = channel.Id }); await RefreshStructureAsync(); CloseModal(); } }, false);
+    }
+
+    private async Task ReorderChannelAsync(ChannelItem channel, int direction)
+    {
+        var sameCategory = _allChannels.Where(c => Cydario.Core.Json.Int(c["categoryId"], 0) == channel.CategoryId).OrderBy(c => Cydario.Core.Json.Int(c["position"], 0)).Select(c => Cydario.Core.Json.Int(c["id"], 0)).ToList();
+        var index = sameCategory.IndexOf(channel.Id);
+        var target = index + direction;
+        if (index < 0 || target < 0 || target >= sameCategory.Count) return;
+        (sameCategory[index], sameCategory[target]) = (sameCategory[target], sameCategory[index]);
+        await _server!.MutateAsync("channels.reorder", new { categoryId = channel.CategoryId, channelIds = sameCategory });
+        await RefreshStructureAsync();
+        Notice(Localization.T("频道顺序已更新。"));
+    }
+
+    private void RenderCategoryManager(Panel panel)
+    {
+        UiKit.Heading(panel, Localization.T("频道与分类"), Localization.T("管理房间名称、分组和顺序。右键频道也能快速编辑。"));
+        UiKit.Button(panel, Localization.T("创建频道"), () => { ShowNewChannel(); return Task.CompletedTask; }, true);
+        var name = UiKit.Input(panel, Localization.T("新分类名称"), "", 40, false);
+        var communityId = _communityId;
+        UiKit.Button(panel, Localization.T("添加分类"), async () => { await _server!.MutateAsync("categories.add", new { communityId, name = name.Text.Trim() }); await RefreshStructureAsync(); ShowCommunitySettings("频道与分类"); }, false);
+        foreach (var category in Categories())
+        {
+            var group = new StackPanel();
+            var input = UiKit.Input(group, Localization.T("分类"), category.Name, 40, false);
+            UiKit.Button(group, Localization.T("保存分类名称"), async () => { await _server!.MutateAsync("categories.update", new { id = category.Id, name = input.Text.Trim() }); await RefreshStructureAsync(); Notice(Localization.T("分类名称已保存。")); }, false);
+            if (ManageCommunity || Can("MANAGE_CHANNEL_PERMISSIONS"))
+            {
+                UiKit.Button(group, Localization.T("分类权限"), () => ShowChannelPermissionsAsync(category), false);
+            }
+            foreach (var channel in _vm.Channels.Where(c => c.CategoryId == category.Id))
+            {
+                UiKit.Button(group, (channel.IsVoice ? "◉ " : "# ") + channel.Name, () => { CloseModal(); EditChannel(channel); return Task.CompletedTask; }, false);
+            }
+            foreach (var direction in new[] { -1, 1 })
+            {
+                UiKit.Button(group, direction < 0 ? Localization.T("上移分类") : Localization.T("下移分类"), async () =>
+                {
+                    var categories = Categories();
+                    var selected = _vm.CategoryId == category.Id;
+                    var index = categories.FindIndex(c => c.Id == category.Id);
+                    var target = index + direction;
+                    if (index < 0 || target < 0 || target >= categories.Count) return;
+                    (categories[index], categories[target]) = (categories[target], categories[index]);
+                    await _server!.MutateAsync("categories.reorder", new { communityId = _communityId, categoryIds = categories.Select(c => c.Id).ToArray() });
+                    await RefreshStructureAsync();
+                    if (selected) _vm.CategoryId = category.Id;
+                    Notice(Localization.T("分类顺序已更新。"));
+                }, false);
+            }
+            UiKit.Button(group, Localization.T("删除分类…"), async () => { if (Confirm(Localization.T("删除分类"), Localization.T("分类内的频道会转入未分类显示，频道本身不会删除。"))) { await _server!.MutateAsync("categories.delete", new { id = category.Id }); await RefreshStructureAsync(); } }, false);
+            panel.Children.Add(UiKit.Card(group, null));
+        }
+    }
+}

@@ -1,0 +1,416 @@
+/*
+ * Runs one message-search drawer: it builds a request from the query box and the chosen scope,
+ * sends it through api.Search, and renders message and file rows whose buttons call gqc to jump to
+ * a message or preview an attachment. Three counters guard against stale work: request invalidates
+ * an in-flight search, viewVersion disables the buttons of rendered rows, and queryVersion is
+ * captured by each navigation. Every query, kind or scope change goes through the shared reset
+ * gpv, and gpz closes the panel for good once gpq fails. While the panel is open, a timer tick
+ * (gqa) and message-change events (gpx, gpy, gpw) recheck scope, roles and attachments.
+ */
+using System;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Cydario.Core;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    private sealed partial class abi
+    {
+        /// <summary>
+        /// True when id is a direct-message channel in the channel list or, in the home view, a
+        /// conversation row points at it.
+        /// </summary>
+        internal bool gpm(int id)
+            => gpi._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Bool(n["isDm"], false))
+               || (gpi.IsHome && gpi._conversations.Any(row => row is not null && Json.Int(row["channelId"], 0) == id));
+        /// <summary>
+        /// A scoped search is allowed only on the channel open right now, outside the friends view,
+        /// not revoked, with VIEW_CHANNEL, and not a voice channel unless gpm counts it as a DM;
+        /// for example, id 0 or any id other than _channelId fails at once.
+        /// </summary>
+        internal bool gpn(int id) => id > 0 && id == gpi._channelId && !gpi.IsFriends
+                                    && !gpi.MessageChannelRevoked(id) && gpi.ChannelAllows(id, "VIEW_CHANNEL")
+                                    && (gpm(id) || gpi._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Str(n["type"], "") != "VOICE"));
+        internal Task gpo() { if (context.DrawerCurrent(gpi)) gpi.ShowSearch(api, false, true); return Task.CompletedTask; }
+        /// <summary>
+        /// Compares the account generation and server captured for this panel with the window's
+        /// present values, so after a re-login or a server switch every later check fails.
+        /// </summary>
+        internal bool gpp() => context.SameSession(gpi) && accountGeneration == gpi._cloudAccountGeneration
+            && server == gpi._settings.Server;
+        /// <summary>
+        /// Once gpz clears alive this stays false, so every guarded entry point returns early from
+        /// then on.
+        /// </summary>
+        internal bool gpq() => alive && gpp() && context.DrawerCurrent(gpi)
+                              && gpi._drawerMode == "message-search";
+        /// <summary>
+        /// Gives the scope channel, or null to search all conversations: conversationId applies
+        /// when currentChannelOnly is set or the scope box has index 1 selected.
+        /// </summary>
+        internal int? gpr() => !currentChannelOnly && scope?.SelectedIndex != 1 ? null : conversationId;
+        /// <summary>
+        /// An unscoped search is always valid; a scoped one needs gpn to pass for that channel.
+        /// </summary>
+        internal bool gps() => gpr() is not int id || gpn(id);
+        internal bool gpt() => !scopeChanged && gps();
+        internal void gpu()
+        {
+            // All three buttons are disabled while a search is pending, so only one request runs
+            // at a time.
+            search.IsEnabled = gpq() && gpt() && pending == 0;
+            retry.IsEnabled = search.IsEnabled;
+            more.IsEnabled = search.IsEnabled;
+            // More is shown while either cursor remains, even when it is disabled.
+            more.Visibility = next is not null || nextFile is not null ? Visibility.Visible : Visibility.Collapsed;
+        }
+        internal void gpv()
+        {
+            // Bumping request makes the in-flight search's RequestCurrent fail, and bumping
+            // viewVersion disables every rendered row through ResultCurrent; clearing actionOwner
+            // lets a new action start even while an old one is still awaiting.
+            request++; viewVersion++; pending = 0; actionOwner = null;
+            next = nextFile = null; seen.Clear(); messageIds.Clear(); fileRows.Clear();
+            results.Children.Clear(); errors.Visibility = Visibility.Collapsed; status.Text = "";
+            gpu();
+        }
+        internal void gpw(int? deleted)
+        {
+            // A deletion resets the view only when it touches a shown message or a search is
+            // pending, since pending results may contain it; null (a role or access change) always
+            // resets.
+            if (!gpq() || (deleted is int changed && pending == 0 && !messageIds.Contains(changed))) return;
+            gpv(); status.Text = Localization.T("访问权限或内容已改变，请重新搜索。");
+        }
+        internal void gpx(int channel, int messageId, JsonNode message)
+        {
+            // A null message passes null files on to gpy; a message whose attachment list can't be
+            // completed is ignored rather than treated as losing its files.
+            JsonArray files = message is null ? null : MessageChangeJournal.CompleteAttachmentFiles(message);
+            if (message is not null && files is null) return;
+            gpy(channel, messageId, files);
+        }
+        internal void gpy(int channel, int messageId, JsonArray files)
+        {
+            if (!gpq()) return;
+            // Each matching row whose file is missing from files is switched to its unavailable
+            // notice by its Revalidate closure.
+            foreach (var ((rowChannel, rowMessage, rowFile), revalidate) in fileRows)
+                if (rowChannel == channel && rowMessage == messageId && !HasAttachment(files, rowFile))
+                    revalidate();
+        }
+        internal void gpz()
+        {
+            alive = false; gpv(); query.IsEnabled = false;
+            status.Text = Localization.T("账号、连接或服务器已改变，请关闭并重新打开搜索。");
+            timer.Stop();
+            gpi._messageChanges.Changed -= gpx;
+            gpi._messageChanges.AttachmentsChanged -= gpy;
+            // Delegate equality compares target and method, so the window hooks are cleared only
+            // while they still belong to this panel and not to a newer one.
+            if (gpi._invalidateMessageSearch == (Action<int?>)gpw)
+                gpi._invalidateMessageSearch = null;
+            if (gpi._cancelMessageSearch == (Action)gpz)
+                gpi._cancelMessageSearch = null;
+        }
+        internal void gqa(object a, System.EventArgs b)
+        {
+            // Runs on each timer tick; a lost session, a closed drawer or a changed drawer mode
+            // closes the panel.
+            if (!gpq()) { gpz(); return; }
+            if (!gps())
+            {
+                // The reset and the message happen once per scope loss; gqm clears scopeChanged
+                // when a new scope is picked.
+                if (!scopeChanged)
+                {
+                    scopeChanged = true;
+                    gpv();
+                    status.Text = Localization.T("原会话已切换或不可用，请重新选择搜索范围。");
+                }
+                return;
+            }
+            // The user's own role ids are compared as serialized JSON, so any change to them
+            // resets results that might no longer be visible.
+            string roles = gpi._users.GetValueOrDefault(gpi._ownId)?["roleIds"]?.ToJsonString();
+            if (roles != ownRoles)
+            {
+                ownRoles = roles;
+                gpw(null);
+            }
+        }
+        internal async Task gqb(bool append = false)
+        {
+            if (!gpq() || !gpt() || pending != 0) return;
+            string text = query.Text.Trim();
+            if (text.Length < 2)
+            {
+                gpv();
+                status.Text = Localization.T("请输入至少 2 个字符。");
+                return;
+            }
+            // Paging needs the same trimmed text as the first page and a remaining cursor;
+            // otherwise the call does nothing.
+            if (append && (text != searched || (next is null && nextFile is null))) return;
+            if (!append) { gpv(); searched = text; }
+            int? channelScope = gpr();
+            // version identifies this request; gpv bumps request, so any later reset makes this
+            // response stale.
+            int version = ++request; pending = version;
+            errors.Visibility = Visibility.Collapsed; status.Text = Localization.T("正在查找…"); gpu();
+            var req = new JsonObject
+            {
+                ["query"] = text,
+                ["channelId"] = channelScope,
+                ["cursor"] = next?.DeepClone(),
+                ["fileCursor"] = nextFile?.DeepClone(),
+                ["includeMessages"] = kind.SelectedIndex != 2 && (!append || next is not null),
+                ["includeFiles"] = kind.SelectedIndex != 1 && (!append || nextFile is not null),
+            };
+            // Checked after the await and again on failure: the scope, the query text and the
+            // request counter must all be unchanged.
+            bool RequestCurrent() => gpq() && gpt() && gpr() == channelScope && request == version
+                                     && query.Text.Trim() == text;
+            try
+            {
+                JsonNode result = await api.Search(req);
+                if (!RequestCurrent()) return;
+                if (result is not JsonObject || result["messages"] is not JsonArray || result["files"] is not JsonArray)
+                    throw new InvalidOperationException(Localization.T("服务器返回的搜索结果无效，请重试。"));
+                // The buttons built below capture this viewVersion, so they stop acting after the
+                // next gpv.
+                int resultVersion = viewVersion;
+                bool ResultCurrent() => gpq() && gpt() && gpr() == channelScope && viewVersion == resultVersion
+                                        && query.Text.Trim() == text;
+                foreach (var m in Json.Arr(result["messages"]).Where(n => n is not null))
+                {
+                    int id = Json.Int(m!["id"], 0), channel = Json.Int(m["channelId"], 0);
+                    // Rows outside the scope or in revoked channels are dropped, and the seen set
+                    // skips a message repeated on a later page.
+                    if (id <= 0 || channel <= 0 || gpi.MessageChannelRevoked(channel)
+                        || (channelScope is int scopeId && channel != scopeId) || !seen.Add("m:" + id)) continue;
+                    messageIds.Add(id);
+                    gpi.AddMessageResult(results, m, channel, (_, _) => gqc(id, channel, null, ResultCurrent), null);
+                }
+                foreach (var item in Json.Arr(result["files"]).Where(n => n?["file"] is not null))
+                {
+                    int id = Json.Int(item!["messageId"], 0), channel = Json.Int(item["channelId"], 0);
+                    JsonNode f = item["file"]!; int fileId = Json.Int(f["id"], 0);
+                    if (id <= 0 || channel <= 0 || fileId <= 0 || gpi.MessageChannelRevoked(channel)
+                        || (channelScope is int scopeId && channel != scopeId) || !seen.Add(FormattableString.Invariant($"f:{fileId}:{id}"))) continue;
+                    messageIds.Add(id);
+                    string name = new AttachmentItem(Json.Str(f["originalName"], ""), f.DeepClone()).SummaryName;
+                    var row = new StackPanel { Margin = new Thickness(0, 2, 0, 6) };
+                    var actions = new WrapPanel();
+                    row.Children.Add(actions);
+                    results.Children.Add(row);
+                    bool available = true;
+                    // available turns false once Revalidate runs, so an action already in flight
+                    // for this row then treats it as stale.
+                    bool FileCurrent() => available && ResultCurrent() && !gpi.MessageChannelRevoked(channel);
+                    void Revalidate()
+                    {
+                        if (!available) return;
+                        available = false;
+                        // If keyboard focus was on a removed button it moves to the query box, so
+                        // focus is not lost along with the row; the polite live setting lets
+                        // screen readers announce the notice.
+                        bool focus = actions.IsKeyboardFocusWithin;
+                        row.Children.Clear();
+                        var unavailable = UiKit.Text(Localization.T("附件已删除或无权访问。"), 13, "#F2F3F5", false);
+                        System.Windows.Automation.AutomationProperties.SetLiveSetting(unavailable, System.Windows.Automation.AutomationLiveSetting.Polite);
+                        row.Children.Add(unavailable);
+                        if (focus) query.Focus();
+                    }
+                    // Registered so gpy can revalidate this row when the message's attachments
+                    // change; a later row with the same key replaces it.
+                    fileRows[(channel, id, fileId)] = Revalidate;
+                    UiKit.Button(actions, Localization.T("附件 · ") + name, () => gqc(id, channel, fileId, FileCurrent, Revalidate), false);
+                    UiKit.Button(actions, Localization.T("跳转到消息"), () => gqc(id, channel, null, FileCurrent, Revalidate), false);
+                }
+                next = result["nextCursor"]?.DeepClone();
+                nextFile = result["nextFileCursor"]?.DeepClone();
+                status.Text = "";
+                // seen counts rows across all pages, so the empty notice appears only when nothing
+                // was ever found and no cursor remains.
+                if (seen.Count == 0 && next is null && nextFile is null)
+                    status.Text = Localization.T("没有找到匹配的消息或文件。");
+            }
+            catch (Exception ex)
+            {
+                if (!RequestCurrent()) return;
+                // retryAppend records whether the failed call was paging, so Retry repeats the
+                // same kind of request.
+                status.Text = ""; retryAppend = append; error.Text = UserError.Format(ex);
+                errors.Visibility = Visibility.Visible; errors.BringIntoView();
+                AppLog.Write("message-search", ex.GetType().Name);
+            }
+            finally { if (RequestCurrent()) { pending = 0; gpu(); } }
+        }
+
+        internal async Task gqc(int messageId, int channelId, int? fileId, Func<bool> resultCurrent, Action markUnavailable = null)
+        {
+            var navigation = new abq { gre = this, resultCurrent = resultCurrent, channelId = channelId };
+            // actionOwner allows only one navigation or preview at a time across all result rows.
+            if (!navigation.resultCurrent() || actionOwner is not null) return;
+            // A fresh token lets finally clear actionOwner only if this call still owns it, since
+            // gpv may clear it and a later action may set its own.
+            var owner = new object();
+            actionOwner = owner;
+            navigation.navigationDrawer = gpi._messageSearchDrawerOpenVersion;
+            navigation.navigationAccess = gpi._messageSearchAccessVersion;
+            navigation.navigationQuery = queryVersion;
+            navigation.ownedClose = false;
+            bool mayClose = false;
+            try
+            {
+                JsonNode target = await api.GetOne(messageId);
+                if (!navigation.resultCurrent())
+                    return;
+                // A fetched message that is missing or now sits in another channel counts as gone.
+                if (target is null || Json.Int(target["id"], 0) != messageId
+                    || Json.Int(target["channelId"], 0) != channelId)
+                {
+                    if (markUnavailable is not null)
+                    {
+                        markUnavailable();
+                        return;
+                    }
+                    // For a message row this goes to the catch below, which resets the results and
+                    // shows the error.
+                    throw new InvalidOperationException(Localization.T("消息已删除或无权访问。"));
+                }
+                if (fileId is int id)
+                {
+                    var match = new abr { id = id };
+                    // Attachments may come wrapped in a file property or bare; both shapes are
+                    // matched through abr with the wanted id.
+                    var files = Json.Arr(target["files"]).Select(f => f?["file"] ?? f);
+                    var file = files.FirstOrDefault(match.grj);
+                    if (file is null)
+                    {
+                        markUnavailable?.Invoke();
+                        return;
+                    }
+                    if (!navigation.grh())
+                        return;
+                    await api.Preview(new AttachmentItem(Json.Str(file["originalName"], ""),
+                        file.DeepClone()) { SourceMessageId = messageId,
+                            SourceChannelId = channelId,
+                            RevealCurrent = navigation.grh,
+                            RevealAutomatic = navigation.gri });
+                }
+                else
+                {
+                    // Only the jump path sets mayClose, so a stale failure is reported as a notice
+                    // only after Navigate has started and grf returns true.
+                    mayClose = true;
+                    await api.Navigate(target, navigation.grf,
+                        navigation.grg);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (!navigation.resultCurrent())
+                {
+                    if (mayClose && navigation.grf())
+                        gpi.Notice(UserError.Format(ex), NoticeKind.Error);
+                    return;
+                }
+                if (markUnavailable is not null)
+                {
+                    // Access and not-found errors mark a file row unavailable; any other error
+                    // leaves the row in place and shows a notice.
+                    if (ex is RpcException { Code: "FORBIDDEN" or "UNAUTHORIZED" or "NOT_FOUND" })
+                        markUnavailable();
+                    else
+                        gpi.Notice(UserError.Format(ex), NoticeKind.Error);
+                    return;
+                }
+                // gpw resets the results before the error is shown, and retryAppend is cleared so
+                // that Retry runs a fresh search.
+                gpw(null); error.Text = UserError.Format(ex); retryAppend = false;
+                errors.Visibility = Visibility.Visible; errors.BringIntoView();
+                AppLog.Write("message-search-result", ex.GetType().Name);
+            }
+            finally
+            {
+                if (actionOwner == owner)
+                    actionOwner = null;
+            }
+        }
+
+        /// <summary>
+        /// These are the Task-returning forms of a new search, the next page and a retry; the async
+        /// void handlers below wrap the same calls for WPF events.
+        /// </summary>
+        internal Task gqd() => gqb();
+        internal Task gqe() => gqb(true);
+        internal Task gqf() => gqb(retryAppend);
+        internal async void gqg(object a, RoutedEventArgs b)
+        {
+            await gqb();
+        }
+        internal async void gqh(object a, RoutedEventArgs b)
+        {
+            await gqb(true);
+        }
+        internal async void gqi(object a, RoutedEventArgs b)
+        {
+            await gqb(retryAppend);
+        }
+        internal async void gqj(object a, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                // Marked handled so the Enter press is not processed further.
+                e.Handled = true;
+                await gqb();
+            }
+        }
+        internal void gqk(object a, TextChangedEventArgs b)
+        {
+            // gqc captures queryVersion into navigationQuery; clearing searched stops paging until
+            // a new search runs.
+            queryVersion++;
+            gpv(); searched = "";
+        }
+        internal void gql(object a, SelectionChangedEventArgs b)
+        {
+            queryVersion++;
+            gpv(); searched = "";
+        }
+        internal void gqm(object a, SelectionChangedEventArgs b)
+        {
+            queryVersion++;
+            // Clearing scopeChanged enables search again after gqa flagged the old scope as lost.
+            scopeChanged = false;
+            gpv(); searched = "";
+        }
+    }
+
+    private sealed class abj
+    {
+        public JsonNode raw;
+        public Func<bool> current;
+        public MainWindow.abi gqn;
+        public abj() { }
+
+        /// <summary>
+        /// Returns a deep copy of raw for any argument, so callers can change the result without
+        /// altering raw.
+        /// </summary>
+        internal Task<JsonNode> gqo(int a) => Task.FromResult(this.raw.DeepClone());
+        /// <summary>
+        /// Forwards to the window's message navigation, passing the stored current predicate.
+        /// </summary>
+        internal Task gqp(int channel, int? target) => this.gqn.gpi.NavigateToMessageAsync(channel, target, this.current);
+    }
+}

@@ -1,0 +1,217 @@
+/*
+ * Builds the right-click menu for a chat message and opens channels linked from threads,
+ * rechecking before each action that the window still shows the context the action was started
+ * from. A captured SurfaceContext records a generation number, server, token, channel and thread
+ * root. The menu's handlers compare the current view against that record and the clicked row
+ * before acting. Menus tied to a row close when that row unloads or is rebound to different data.
+ * Linked voice channels open through a voice URL, and other channels are opened by navigating to
+ * them.
+ */
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using Cydario.Core;
+namespace Cydario.Desktop;
+public partial class MainWindow
+{
+    /// <summary>
+    /// Pre-increments the generation, so each capture makes every older one stale: if one capture
+    /// takes 7 and a later one takes 8, a check made with 7 fails.
+    /// </summary>
+    private SurfaceContext CaptureSurfaceContext()
+    {
+        return new(
+            ++_surfaceGeneration,
+            _settings.Server,
+            _token,
+            _channelId,
+            _threadRootMessageId);
+    }
+
+    /// <summary>
+    /// Returns false once the window is closing, or when any captured field no longer matches the
+    /// live state.
+    /// </summary>
+    private bool SameSurfaceContext(int generation, string server, string? token, int channelId, long? threadRootMessageId)
+    {
+        return !_closing &&
+               _surfaceGeneration == generation &&
+               _settings.Server == server &&
+               _token == token &&
+               _channelId == channelId &&
+               _threadRootMessageId == threadRootMessageId;
+    }
+
+    private static MessageItem? MessageFrom(FrameworkElement element)
+    {
+        return InteractionMessage(element.DataContext);
+    }
+
+    /// <summary>
+    /// Uses the DataContext first and falls back to an element named ViewModel inside the element's
+    /// name scope.
+    /// </summary>
+    private static MemberItem? MemberFrom(FrameworkElement element)
+    {
+        if (element.DataContext is MemberItem member) return member;
+        return element.FindName("ViewModel") is MemberItem viewModel ? viewModel : null;
+    }
+
+    /// <summary>
+    /// Only a message in edit mode blocks actions; a null message passes, because null?.Editing !=
+    /// true is true.
+    /// </summary>
+    private bool MessageActionAllowed(MessageItem? message)
+    {
+        return message?.Editing != true;
+    }
+
+    private bool MessageActionAllowed(FrameworkElement? element)
+    {
+        return MessageActionAllowed(element is null ? null : MessageFrom(element));
+    }
+
+    private ContextMenu MessageContextMenu(
+        MessageItem message,
+        FrameworkElement? element = null,
+        bool discussion = false,
+        SurfaceContext? capturedScope = null,
+        Action<string>? clipboardWriter = null)
+    {
+        // If no scope is passed in, building the menu takes a new capture, which makes scopes
+        // captured earlier stale.
+        var scope = capturedScope ?? CaptureSurfaceContext();
+        bool boundToRow = element is not null;
+        ContextMenu? menu = null;
+        // Discussion menus skip the channel test; otherwise the message must belong to the current
+        // channel and the drawer must not be in thread mode.
+        Func<bool> actionCurrent = () =>
+            SameScope(scope) &&
+            (discussion || (message.ChannelId == _channelId && _drawerMode != "thread"));
+        // Closes the menu before the action runs, and reports any failure through Safe under the
+        // message's label.
+        async Task closeAndRun(Func<Task> action)
+        {
+            if (menu is not null) menu.IsOpen = false;
+            await Safe(message.Label("消息操作"), action);
+        }
+        var reply = new MenuItem { Header = Localization.T("回复") };
+        reply.Click += (_, _) =>
+        {
+            // When the menu is bound to a row, the click does nothing if that row has unloaded or
+            // now shows a different message.
+            if (actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message))) SetReply(message);
+        };
+        var thread = new MenuItem { Header = Localization.T("打开线程") };
+        // These actions only close the menu and run the task; the scope and row checks are not
+        // applied at this point.
+        thread.Click += async (_, _) => await closeAndRun(() => ShowThreadAsync(message));
+        var reactions = new MenuItem { Header = Localization.T("反应信息") };
+        reactions.Click += (_, _) =>
+        {
+            if (actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message)))
+                ShowReactionDetails(message);
+        };
+        var refreshAttachments = new MenuItem { Header = Localization.T("刷新附件") };
+        refreshAttachments.Click += async (_, _) => await closeAndRun(() => RefreshMessageAttachmentsAsync(message, true));
+        var forward = new MenuItem { Header = Localization.T("转发") };
+        forward.Click += async (_, _) => await closeAndRun(() => ShowForwardMessageAsync(message));
+        var react = new MenuItem { Header = Localization.T("添加反应") };
+        react.Click += (_, _) =>
+        {
+            if (actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message))) OpenMessageReactionPicker(message);
+        };
+        var copy = new MenuItem { Header = Localization.T("复制内容") };
+        copy.Click += (_, _) =>
+        {
+            if (actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message))) CopyPlainText(MessageClipboardText(message), clipboardWriter);
+        };
+        var translate = new MenuItem { Header = Localization.T("翻译") };
+        translate.Click += async (_, _) =>
+        {
+            // Passes the guard as a delegate rather than a result, so it can be evaluated again
+            // later with the current state.
+            await ChooseTranslationAsync(message, "zh-Hans", () => actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message)));
+        };
+        var copyMessageLink = new MenuItem { Header = Localization.T("复制消息链接") };
+        copyMessageLink.Click += async (_, _) => await closeAndRun(() =>
+        {
+            // Checked after the menu has closed; a stale click finishes quietly without copying
+            // anything.
+            if (!actionCurrent() || message.Editing || (boundToRow && (!element!.IsLoaded || MessageFrom(element) != message))) return Task.CompletedTask;
+            // Reads the channel from the message's own data, falling back to 0 when the field is
+            // missing.
+            var channelId = Json.Int(message.Data["channelId"], 0);
+            MessageLink.Copy(_settings.Server, channelId, message.Id, clipboardWriter ?? Clipboard.SetText);
+            Notice(Localization.T("已复制消息链接，可在浏览器中打开。"), NoticeKind.Success);
+            return Task.CompletedTask;
+        });
+        var markUnread = new MenuItem { Header = Localization.T("标记未读至此") };
+        // Does not close the menu itself; failures are reported through Safe under a separate
+        // label.
+        markUnread.Click += async (_, _) =>
+        {
+            if (!actionCurrent() || message.Editing || (boundToRow && (!element!.IsLoaded || MessageFrom(element) != message))) return;
+            await Safe(Localization.T("标记消息为未读"), () => MarkMessageUnreadAsync(message));
+        };
+        // Shown only for the user's own messages; delete below is shown when the message is own or
+        // can be managed.
+        var edit = new MenuItem { Header = Localization.T("编辑"), Visibility = message.Own ? Visibility.Visible : Visibility.Collapsed };
+        edit.Click += (_, _) =>
+        {
+            if (actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message))) BeginMessageEdit(message);
+        };
+        var delete = new MenuItem { Header = Localization.T("删除"), Visibility = message.OwnOrCanManage ? Visibility.Visible : Visibility.Collapsed };
+        delete.Click += (_, _) =>
+        {
+            if (actionCurrent() && !message.Editing && (!boundToRow || (element!.IsLoaded && MessageFrom(element) == message)))
+                ShowMessageDeleteConfirmation(message);
+        };
+        // Items appear in this order, with thread ahead of reply.
+        menu = new ContextMenu { Items = { thread, reply, reactions, refreshAttachments, forward, translate, react, copy, copyMessageLink, markUnread, edit, delete } };
+        // Handlers are removed on Closed, so repeated menus on the same row do not leave handlers
+        // attached.
+        if (element is not null)
+        {
+            RoutedEventHandler closeForUnload = (_, _) => menu.IsOpen = false;
+            DependencyPropertyChangedEventHandler closeForRebind = (_, _) => menu.IsOpen = false;
+            element.Unloaded += closeForUnload;
+            element.DataContextChanged += closeForRebind;
+            menu.Closed += (_, _) =>
+            {
+                element.Unloaded -= closeForUnload;
+                element.DataContextChanged -= closeForRebind;
+            };
+        }
+        return menu;
+    }
+
+    /// <summary>
+    /// Gives up at once if the message entry is no longer current.
+    /// </summary>
+    private async Task OpenThreadChannelLinkAsync(MessageItem message, int channelId)
+    {
+        if (!MessageEntryCurrent(message)) return;
+        // A channel without a reference name is treated as gone or inaccessible.
+        if (MessageChannelReferenceName(channelId) is null)
+        {
+            Notice(Localization.T("这个频道已不存在或无法访问。"));
+            return;
+        }
+        var target = _allChannels.FirstOrDefault(c => Json.Int(c["id"], 0) == channelId);
+        // Voice channels, identified by the type field of the cached channel, open by URL; the
+        // delegate rechecks the message and channel before the open goes ahead.
+        if (Json.Str(target?["type"], "") == "VOICE")
+        {
+            await OpenMemberVoiceUrlAsync(
+                new Uri(VoiceLink.Create(_settings.Server, channelId)),
+                _memberVoiceApi,
+                () => MessageEntryCurrent(message) && MessageChannelReferenceName(channelId) is not null);
+            return;
+        }
+        // Navigates only when the link points to another channel or the thread drawer is showing;
+        // otherwise the channel is already in view.
+        if (channelId != _channelId || (DrawerPanel.IsVisible && _drawerMode == "thread"))
+            await NavigateToMessageAsync(channelId, null, () => MessageChannelReferenceName(channelId) is not null);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using Cydario.Core;
+using Cydario.Control.Windows;
+using Cydario.Control.Ipc;
+
+namespace Cydario.RemoteControl.Integration;
+
+/// <summary>The lifetime and backend produced by one injection source.</summary>
+public readonly record struct InjectionBackendLease(
+    ISendInputBackend Backend,
+    IAsyncDisposable Lifetime);

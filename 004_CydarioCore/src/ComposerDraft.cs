@@ -1,0 +1,23 @@
+namespace Cydario.Core;
+
+/// <summary>普通发送草稿；仅在发送完整成功后清除对应字段。</summary>
+public sealed record ComposerDraft
+{
+    public string Text { get; init; } = "";
+    public string[] Attachments { get; init; } = [];
+    public ComposerMention[] Mentions { get; init; } = [];
+    public int? ReplyId { get; init; }
+    public string ReplyLabel { get; init; } = "";
+    /// <summary>
+    /// Mentions are left out of IsEmpty because they only exist inside Text.
+    /// </summary>
+    public bool IsEmpty => Text.Length == 0 && Attachments.Length == 0 && ReplyId is null;
+    public ComposerDraft CompleteSend(ComposerDraft sent) => this with
+    {
+        Text = Text == sent.Text ? "" : Text,
+        Mentions = Text == sent.Text ? [] : Mentions,
+        Attachments = Attachments.Except(sent.Attachments, StringComparer.OrdinalIgnoreCase).ToArray(),
+        ReplyId = ReplyId == sent.ReplyId ? null : ReplyId,
+        ReplyLabel = ReplyId == sent.ReplyId ? "" : ReplyLabel,
+    };
+}

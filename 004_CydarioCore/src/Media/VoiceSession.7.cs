@@ -1,0 +1,204 @@
+/*
+ * Drives this voice session's calls to the server through rt. JoinAsync registers the channel and
+ * records which media node was chosen. ConnectSenderAsync builds a send-only peer and negotiates
+ * it against the server's producer transport. GetAudioListenersAsync polls listener state while
+ * connected, and DisposeAsync tears down media before leaving. The methods share _joined,
+ * ChannelId, _muted and the _stop token, and a leave is only sent after JoinAsync has marked the
+ * session joined.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using Cydario.Core.Media;
+using SIPSorcery.Net;
+using SIPSorceryMedia.Abstractions;
+
+namespace Cydario.Core.Media;
+
+public sealed partial class VoiceSession : IAsyncDisposable
+{
+    private async Task ConnectSenderAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        Status?.Invoke(Localization.T("正在建立安全语音连接…"));
+        // The transport description returned here is kept because the SDP answer built later from
+        // the local offer depends on it.
+        JsonNode result = await rt.MutateAsync("voice.createProducerTransport", null, cancellationToken);
+        _sendTransport = result;
+        _sender = _createPeer();
+        SIPSorceryMedia.Abstractions.AudioFormat format = new SIPSorceryMedia.Abstractions.AudioFormat(111, "opus", 48000, 2, "minptime=10;useinbandfec=1;stereo=1");
+        ((RTPSession)_sender).addTrack(new MediaStreamTrack(new List<SIPSorceryMedia.Abstractions.AudioFormat> { format }, MediaStreamStatusEnum.SendOnly));
+        ((RTPSession)_sender).addTrack(new MediaStreamTrack(new List<SIPSorceryMedia.Abstractions.AudioFormat> { format }, MediaStreamStatusEnum.SendOnly));
+        ((RTPSession)_sender).addTrack(new MediaStreamTrack(new List<SIPSorceryMedia.Abstractions.VideoFormat>
+        {
+            new SIPSorceryMedia.Abstractions.VideoFormat(102, "H264", 90000, "packetization-mode=1;level-asymmetry-allowed=1;profile-level-id=42e01f")
+        }, MediaStreamStatusEnum.SendOnly));
+        ((RTPSession)_sender).addTrack(new MediaStreamTrack(new List<SIPSorceryMedia.Abstractions.VideoFormat>
+        {
+            new SIPSorceryMedia.Abstractions.VideoFormat(102, "H264", 90000, "packetization-mode=1;level-asymmetry-allowed=1;profile-level-id=42e01f")
+        }, MediaStreamStatusEnum.SendOnly));
+        ObserveStatistics(_sender, isSender: true);
+        JsonNode? capabilities = _capabilities;
+        // Capture-time extensions are added only when the stored capabilities advertise a matching
+        // header extension; with no capabilities recorded they are skipped.
+        bool captureTime = capabilities != null && Json.Arr(capabilities["headerExtensions"]).Any(IsCaptureTimeHeaderExtension);
+
+        void ApplyCaptureTime()
+        {
+            foreach (MediaStreamTrack track in ((RTPSession)_sender).AudioStreamList.Cast<MediaStream>().Concat(((RTPSession)_sender).VideoStreamList).Select((MediaStream s) => s.LocalTrack))
+            {
+                track.HeaderExtensions[12] = new CaptureTimeExtension(12);
+            }
+        }
+
+        if (captureTime)
+        {
+            // The extension is applied before the offer so that the local description includes it.
+            ApplyCaptureTime();
+        }
+        // Observation starts before negotiation so that a state change during the offer and answer
+        // is not missed; the task is awaited at the end.
+        Task connected = ObserveConnection(_sender, Localization.T("发送"));
+        RTCSessionDescriptionInit offer = _sender.createOffer(null);
+        await _sender.setLocalDescription(offer);
+        _sendOffer = offer.sdp;
+        // The server receives the DTLS parameters taken from the local offer, and the answer is
+        // then built locally from that offer and the stored transport rather than received.
+        await rt.MutateAsync("voice.connectProducerTransport", new { dtlsParameters = MediasoupSdp.Dtls(offer.sdp) }, cancellationToken);
+        SetDescriptionResultEnum setDescriptionResultEnum = _sender.setRemoteDescription(new RTCSessionDescriptionInit
+        {
+            type = RTCSdpType.answer,
+            sdp = MediasoupSdp.Answer(offer.sdp, _sendTransport)
+        });
+        // Any result other than OK stops the connection attempt with an IOException that carries
+        // the enum value.
+        if (setDescriptionResultEnum != SetDescriptionResultEnum.OK)
+        {
+            throw new IOException(Localization.T("发送连接协商失败：") + setDescriptionResultEnum);
+        }
+        if (captureTime)
+        {
+            // The extension is applied again once the answer is set, so the local tracks carry it
+            // after negotiation as well as before.
+            ApplyCaptureTime();
+        }
+        using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, cancellationToken);
+        // Either the caller's token or _stop can cancel this wait, and WaitAsync throws
+        // TimeoutException if the connection is not made within 20 seconds.
+        await connected.WaitAsync(TimeSpan.FromSeconds(20.0), linked.Token);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        // Repeated disposal returns immediately.
+        if (_disposed)
+        {
+            return;
+        }
+        // _disposed and _muted are set under _audioSendGate, so code that sends audio under the
+        // same lock sees the session as muted once disposal starts.
+        lock (_audioSendGate)
+        {
+            _disposed = true;
+            _muted = true;
+        }
+        try
+        {
+            await DisposeMediaAsync();
+        }
+        finally
+        {
+            try
+            {
+                try
+                {
+                    // Holding the gate keeps the leave from overlapping a mute update; any failure
+                    // here is only logged, so disposal goes on.
+                    await _muteUpdateGate.WaitAsync();
+                    try
+                    {
+                        if (_joined && rt.Connected)
+                        {
+                            await rt.MutateAsync("voice.leave", null);
+                        }
+                    }
+                    finally
+                    {
+                        _muteUpdateGate.Release();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AppLog.Write("voice-leave", ex.ToString());
+                }
+            }
+            finally
+            {
+                // This cleanup runs whatever happened above, so ChannelId is reset to 0 and Ended
+                // fires even when leaving failed.
+                _joined = false;
+                ChannelId = 0;
+                AudioCleanup.Run("voice ended notification", () => Ended?.Invoke());
+            }
+        }
+    }
+
+    public async Task<IReadOnlyDictionary<int, AudioListener[]>?> GetAudioListenersAsync()
+    {
+        if (!IsConnected)
+        {
+            return null;
+        }
+        try
+        {
+            JsonNode result = await rt.QueryAsync("voice.audioListeners");
+            // This is checked again after the await because the session may have disconnected or
+            // stopped while the query ran; a late answer is discarded as null.
+            if (!IsConnected || _stop.IsCancellationRequested)
+            {
+                return null;
+            }
+            // Each session row maps its remoteId to its non-null listeners. For example, sessions
+            // [{remoteId:4, listeners:[{userId:9, soundMuted:true}]}] gives {4: [AudioListener(9,
+            // true)]}. A repeated remoteId makes ToDictionary throw, and the catch turns that into
+            // null.
+            return result != null
+                ? ((IEnumerable<JsonNode>)Json.Arr(result["sessions"])).Where((JsonNode row) => row != null).ToDictionary((JsonNode row) => Json.Int(row["remoteId"]), (JsonNode row) => ((IEnumerable<JsonNode>)Json.Arr(row["listeners"])).Where((JsonNode listener) => listener != null).Select((JsonNode listener) => new AudioListener(Json.Int(listener["userId"]), Json.Bool(listener["soundMuted"]))).ToArray())
+                : null;
+        }
+        catch (Exception)
+        {
+            // Any failure yields null, the same result as not being connected.
+            return null;
+        }
+    }
+
+    private async Task<JsonNode> JoinAsync(int channelId, bool forceTokyo)
+    {
+        // Being deafened also reports the mic as muted. The media preference is "tokyo" when
+        // forced and "auto" otherwise.
+        JsonNode result = await rt.MutateAsync("voice.join", new
+        {
+            channelId,
+            resumeOnly = _resumeOnly,
+            client = "native",
+            mediaNodeProtocol = 2,
+            mediaPreference = forceTokyo ? "tokyo" : "auto",
+            state = new { micMuted = _muted || _deafened, soundMuted = _deafened }
+        });
+        _joined = true;
+        ChannelId = channelId;
+        // A mediaNode object in the reply selects the node protocol; MediaNodeId becomes "unknown"
+        // only when no mediaNode is returned.
+        _nodeProtocol = result?["mediaNode"] != null;
+        MediaNodeId = (result?["mediaNode"] is JsonNode node ? Json.Str(node["id"], "") : null) ?? "unknown";
+        // A fallback is reported when one was forced or when the server's selection reads
+        // "fallback".
+        UsedNodeFallback = forceTokyo || (result?["mediaNode"] is JsonNode selectionNode ? Json.Str(selectionNode["selection"], "") : null) == "fallback";
+        return result;
+    }
+}
