@@ -3,9 +3,7 @@ using System.Diagnostics;
 using Cydario.Core;
 using System.Threading;
 using System.Threading.Tasks;
-using Cydario.Control.Windows;
-using Cydario.Control.Ipc;
-using Cydario.Control;
+using Cydario.RemoteControl.Windows;
 
 namespace Cydario.RemoteControl.Integration;
 
@@ -50,7 +48,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
     // closes only the host that currently owns the worker.
     _injector.BackendFailed += () => {
       var h = _injectionHost;
-      h?.CloseAsync(ControlRevokeReason.Fault, "input_failed");
+      h?.CloseAsync(ControlRevokeReason.Disconnected, "input_failed");
     };
     InjectionFactory = DefaultInjectionAsync;
     Arbiter = new LocalInputArbiter(SystemControlClock.Instance, LocalInputOptions);
@@ -97,8 +95,8 @@ public sealed class ControlCoordinator : IAsyncDisposable {
     => Arbiter.Observe(virtualKey);
 
   public ControlPumpScheduler? Scheduler => _scheduler;
-  public bool IsHostSessionOpen => _host is { State: not ControlState.Closed };
-  public bool IsControlling => _viewer is { State: ControlState.Controlling };
+  public bool IsHostSessionOpen => _host is { State: not ControlState.Idle };
+  public bool IsControlling => _viewer is { State: ControlState.Active };
 
   public event Action<ControlRequest>? Requested;
   public event Action<ControlGrant>? Granted;
@@ -177,7 +175,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
 
   /// <summary>Closes the host's control session and stops the injection
   /// worker it owned. No-operation when no host session exists.</summary>
-  public async Task ReclaimAsync(ControlRevokeReason reason = ControlRevokeReason.None, CancellationToken cancellationToken = default) {
+  public async Task ReclaimAsync(ControlRevokeReason reason = ControlRevokeReason.Host, CancellationToken cancellationToken = default) {
     if (_host is not { } host) return;
     // The owner is captured before closing, because the close may fire Closed and clear or replace
     // it.
@@ -188,7 +186,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
 
   /// <summary>Closes and disposes the host session. Worker termination is
   /// explicitly part of the close path.</summary>
-  public async Task StopHostingAsync(ControlRevokeReason reason = ControlRevokeReason.HostStopped,
+  public async Task StopHostingAsync(ControlRevokeReason reason = ControlRevokeReason.ShareStopped,
       CancellationToken cancellationToken = default) {
     var host = _host;
     var owner = _injectionOwner;
@@ -209,7 +207,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
     ObjectDisposedException.ThrowIf(_disposed, this);
     var viewer = _viewer;
     // A closed viewer session is replaced by a fresh one.
-    if (viewer is null || viewer.State == ControlState.Closed) {
+    if (viewer is null || viewer.State == ControlState.Idle) {
       viewer?.Dispose();
       viewer = ControlSessions.CreateViewer(_transport, Health, _audit);
       viewer.Closed += reason => ViewerClosed?.Invoke(reason);
@@ -223,7 +221,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
 
   /// <summary>Closes the viewer's control session. No-operation when no
   /// viewer session exists, for the same reason as <see cref="ReclaimAsync"/>.</summary>
-  public async Task StopViewingAsync(ControlRevokeReason reason = ControlRevokeReason.User,
+  public async Task StopViewingAsync(ControlRevokeReason reason = ControlRevokeReason.Viewer,
       CancellationToken cancellationToken = default) {
     if (_viewer is not { } viewer) return;
     await viewer.CloseAsync(reason, null, cancellationToken).ConfigureAwait(false);
@@ -287,7 +285,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
 
   async Task<InjectionBackendLease> DefaultInjectionAsync(CancellationToken cancellationToken) {
     // The 3000 passed here is the worker start argument; the value is used as given.
-    var worker = await global::Cydario.Control.Windows.WorkerInjector.StartAsync(_geometry,
+    var worker = await global::Cydario.RemoteControl.Windows.WorkerInjector.StartAsync(_geometry,
       Health, DryRun, WorkerLogPath, 3000, cancellationToken).ConfigureAwait(false);
     return new InjectionBackendLease(worker.Backend, worker);
   }
@@ -332,7 +330,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
           // A fault from a worker that has since been stopped or replaced is ignored.
           if (!ReferenceEquals(_injectionOwner, request)) return;
           Cydario.Core.AppLog.Write("control-worker", "session terminated: " + reason);
-          _ = host.CloseAsync(ControlRevokeReason.Fault, "worker_failed");
+          _ = host.CloseAsync(ControlRevokeReason.Disconnected, "worker_failed");
         };
         if (!worker.Connected) {
           // The worker vanished during this acceptance; never acknowledge a
@@ -388,7 +386,7 @@ public sealed class ControlCoordinator : IAsyncDisposable {
     // StopInjectionAsync with no owner stops any worker left over.
     _disposed = true;
     await StopSchedulerAsync().ConfigureAwait(false);
-    await StopHostingAsync(ControlRevokeReason.Fault).ConfigureAwait(false);
+    await StopHostingAsync(ControlRevokeReason.Disconnected).ConfigureAwait(false);
     _viewer?.Dispose();
     _viewer = null;
     await StopInjectionAsync().ConfigureAwait(false);

@@ -1,8 +1,5 @@
 using System.IO;
 using Cydario.Core;
-using Cydario.Control.Windows;
-using Cydario.Control.Ipc;
-using Cydario.Control;
 
 namespace Cydario.RemoteControl.Integration;
 

@@ -1,6 +1,4 @@
 using System;
-using Cydario.Control.Windows;
-using Cydario.Control.Ipc;
 
 namespace Cydario.RemoteControl.Integration;
 

@@ -1,7 +1,5 @@
 using System;
 using Cydario.Core;
-using Cydario.Control.Windows;
-using Cydario.Control.Ipc;
 
 namespace Cydario.RemoteControl.Integration;
 
