@@ -32,7 +32,7 @@ namespace Cydario.Desktop
         string Server,
         string Status,
         long Intent);
-    private sealed record ManagementApi(
+    private sealed partial record ManagementApi(
         Func<string, JsonNode, Task<JsonNode>> Query,
         Func<string, JsonNode, Task<JsonNode>> Mutate,
         Func<Task> Refresh);

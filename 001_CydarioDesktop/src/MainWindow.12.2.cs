@@ -137,10 +137,4 @@ public partial class MainWindow : Window
         if (attachment == null) return;
         await Safe(() => PreviewAttachmentAsync(attachment));
     }
-
-    private async void Reaction_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as FrameworkElement)?.DataContext is not ReactionItem r) return;
-        await Safe(async () => await _server!.MutateAsync("messages.toggleReaction", new { messageId = r.MessageId, emoji = r.Emoji })!);
-    }
 }

@@ -29,7 +29,7 @@ using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Rebuilds every channel's participant text and rows from _voiceUsers. Existing

@@ -31,16 +31,6 @@ namespace Cydario.Desktop;
 public partial class MainWindow
 {
     /// <summary>
-    /// Result is the shared in-flight fetch, and Cursor is the cursor it was requested with;
-    /// MatchingOlderMessagePage returns the record only while channel, generation and cursor still
-    /// match.
-    /// </summary>
-    private sealed record OlderMessagePage(
-        int Channel,
-        int Generation,
-        JsonNode Cursor,
-        Task<JsonNode?> Result);
-    /// <summary>
     /// Gets the source from lookup, or from the captured connection's messages.getForwardSource
     /// query, then opens it through navigate or NavigateBookmarkedMessageAsync; callers can replace
     /// either step.

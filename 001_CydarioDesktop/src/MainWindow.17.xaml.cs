@@ -708,9 +708,4 @@ public partial class MainWindow : Window
                 // only while owner is still this call's object.
                 _quickSwitchCurrent = null; _cancelQuickSwitcher = null; _quickSwitchWindow = null; } }
     }
-    /// <summary>
-    /// Navigates with neither a staleness predicate nor the third argument, so the move is never
-    /// cut short as stale.
-    /// </summary>
-    Task NavigateEntryAsync(NavigationEntry entry) => NavigateEntryAsync(entry, null, null);
 }

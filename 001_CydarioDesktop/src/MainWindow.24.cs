@@ -267,21 +267,6 @@ public partial class MainWindow
         internal bool MatchesOrNull(JsonNode? item) => item != null && Json.Int(item["id"], 0) == channelId;
     }
 
-    sealed class ChannelCommunityMatch
-    {
-        public int channelId;
-        public JsonNode channel;
-
-        internal bool Matches(JsonNode item) => Json.Int(item["id"], 0) == channelId;
-
-        internal bool IsCommunity(JsonNode? item)
-        {
-            // A null item gives a null id, which never equals an int, so the result is false.
-            int? id = item == null ? null : Json.Int(item["id"], 0);
-            return id == Json.Int(channel["communityId"], 0);
-        }
-    }
-
     sealed class DeleteConfirmation
     {
         public MainWindow window;

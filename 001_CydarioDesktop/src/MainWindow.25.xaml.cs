@@ -411,9 +411,4 @@ partial class MainWindow
         if (_openProfileUserId > 0 && !_users.ContainsKey(_openProfileUserId)) CloseModal();
         if (_memberCardUserId > 0 && !_users.ContainsKey(_memberCardUserId)) CloseMemberCard(false);
     }
-
-    /// <summary>
-    /// The null is cast so the call resolves to the overload that takes a ProfileActionApi.
-    /// </summary>
-    void ShowProfile(int id) => ShowProfile(id, (ProfileActionApi?)null);
 }

@@ -50,30 +50,6 @@ namespace Cydario.Desktop;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// CurrentAdvanced holds only while _watchKind equals this value, so with the default "screen"
-    /// it is false.
-    /// </summary>
-    private const string AdvancedScreenKind = "advanced-screen";
-    private AdvancedMedia? _advancedViewer;
-    /// <summary>
-    /// Every authentication check compares its stored generation with this value, so any change
-    /// here makes all earlier async results stale.
-    /// </summary>
-    long _cloudAccountGeneration;
-    readonly Settings _settings;
-    ServerConnection? _server;
-    VoiceSession? _voice;
-    int _channelId;
-    int _watchUser;
-    string _watchKind = "screen";
-    readonly DispatcherVideoPresenter _videoFrames;
-    /// <summary>
-    /// MatchingMergedMessageUpdate requires this and the permission revision to equal the values
-    /// stored in the echo.
-    /// </summary>
-    long _messageChannelAccessRevision;
-    long _messageChannelPermissionRevision;
-    /// <summary>
     /// All five conditions must hold. The last one rejects the echo when the message's current
     /// "files" node no longer deep-equals the one stored in the echo.
     /// </summary>

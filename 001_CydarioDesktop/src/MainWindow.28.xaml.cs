@@ -17,7 +17,7 @@ using Cydario.Core;
 
 namespace Cydario.Desktop;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     private sealed partial class AttachmentDownloadTransfer
     {
@@ -170,8 +170,6 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         Func<Task<JsonNode?>> Get,
         Func<Task> Flush,
         Func<Panel, Task> Notifications);
-    private sealed partial record MentionScope(
-        ServerConnection? Connection, int Account, int Channel, long Access, long Permissions);
 
     private sealed record MentionChoice(
         int Id,

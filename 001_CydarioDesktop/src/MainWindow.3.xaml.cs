@@ -24,39 +24,11 @@ namespace Cydario.Desktop;
 public partial class MainWindow
 {
     /// <summary>
-    /// Publisher read by the status modal; it is used only while its Published flag is true, and
-    /// otherwise the modal shows viewer statistics.
-    /// </summary>
-    AdvancedMedia? _advancedPublisher;
-    /// <summary>
-    /// Gives each AttachmentItem that has no positive upload id its own identity object for
-    /// DownloadKey; the entry lives only as long as the item.
-    /// </summary>
-    readonly System.Runtime.CompilerServices.ConditionalWeakTable<AttachmentItem, object>
-        _downloadFallbackIds = [];
-    /// <summary>
     /// Keyed by channel, thread root and file path, so the same file sent to another channel or
     /// thread gets separate progress and reuse state.
     /// </summary>
     readonly Dictionary<(int Channel, int Root, string Path), AttachmentUploadState>
         _attachmentUploads = new();
-    /// <summary>
-    /// Unsent-message error text per channel id, read by ShowCurrentSendError for the channel now
-    /// open.
-    /// </summary>
-    readonly Dictionary<int, string> _sendErrors = new();
-    StackPanel? _audioSessionPanel;
-    /// <summary>
-    /// Snapshot string of the last rendered audio-session state; the drawer is redrawn only when a
-    /// new snapshot differs.
-    /// </summary>
-    string? _audioSessionSignature;
-    bool _audioListenersLoading;
-    /// <summary>
-    /// Tick count of the last listener refresh; with the loading flag above it limits refreshes to
-    /// one every 5 seconds.
-    /// </summary>
-    long _audioListenersAt;
     /// <summary>
     /// Each item stores its id in Tag and SelectedValuePath is "Tag", so SelectedValue reads and
     /// writes ids such as "motion" rather than the shown labels.

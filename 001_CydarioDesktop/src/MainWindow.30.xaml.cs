@@ -40,13 +40,6 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// A close request fixes all of these values when it is created, and two requests with
-    /// identical fields compare equal.
-    /// </summary>
-    private sealed record DmCloseRequest(int Account, string Token,
-        Cydario.Core.ServerConnection Connection, long Generation, string Server, int Channel,
-        int Navigation, int Load);
     private sealed record GroupApi(
         Func<int, Task<JsonNode>> State,
         Func<string, object?, Task<JsonNode>> Mutate,
@@ -74,7 +67,7 @@ public partial class MainWindow
         Func<string, string, Task<JsonNode>>? PreviewInvite = null);
     private sealed record RemoteViewSelection(VoiceSession Voice, int Presenter, string ProducerId);
     private sealed record SharedControlRegion(CaptureSource Source, int X, int Y, int Width, int Height);
-    private sealed record MemberVoiceApi(
+    private sealed partial record MemberVoiceApi(
         Func<Task<JsonNode>> Sync,
         Func<ChannelItem, Func<bool>?, Task> Join);
 }

@@ -90,10 +90,4 @@ public partial class MainWindow : Window
             return base.MeasureOverride(availableSize);
         }
     }
-    private sealed partial record NotificationInboxApi(
-        Func<JsonObject, Task<JsonNode>> List,
-        Func<int, Task<JsonNode>> GetOne,
-        Func<int, Task<JsonNode>> Read,
-        Func<JsonNode, Func<bool>, Task> Navigate,
-        Func<int[], Task<JsonNode>> ReadMany);
 }

@@ -34,7 +34,7 @@ using ProgressBar = System.Windows.Controls.ProgressBar;
 
 namespace Cydario.Desktop;
 
-public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class MainWindow : Window
 {
 	/// <summary>
 	/// Re-checks permissions after the form changes. A new event (_current null) reads creation

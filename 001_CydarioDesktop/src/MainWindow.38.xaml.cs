@@ -77,11 +77,6 @@ public partial class MainWindow
         await NavigateToMessageAsync(channel, target, NavigationCurrent);
     }
 
-    private bool IsCurrentCommunity(JsonNode? community)
-    {
-        return community is not null && Json.Int(community["id"], 0) == _communityId;
-    }
-
     private static bool IsCommunityAccent(AudioColor color, JsonNode? community)
     {
         return color.Id == (community is null ? null : Json.Str(community["accent"], ""));

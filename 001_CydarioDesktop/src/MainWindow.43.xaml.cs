@@ -58,19 +58,6 @@ public partial class MainWindow : Window
 {
     private sealed partial class th
     {
-        /// <summary>
-        /// The invalid flag is sticky: once any check fails, or Detach sets it, this keeps
-        /// returning false even if the counters later match again.
-        /// </summary>
-        internal bool IsCurrent()
-        {
-            if (!fmx() || !context.ModalCurrent(fmv) || modal != fmv._modalOpenVersion)
-            {
-                invalid = true;
-            }
-
-            return !invalid;
-        }
 
         /// <summary>
         /// Keeps only relationship entries whose value is "friend" and drops the user's own id.

@@ -26,7 +26,7 @@ using Cydario.Core;
 
 namespace Cydario.Desktop
 {
-    public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+    public partial class MainWindow : Window
     {
         /// <summary>
         /// Produces a bool through ibj: false whenever a precondition or a post-await check fails,

@@ -20,41 +20,6 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private static void AddColorPresets(Panel panel, TextBox input)
-    {
-        string[] colors = { "#99AAB5", "#FFFFFF", "#1ABC9C", "#2ECC71", "#3498DB", "#5865F2", "#9B59B6", "#E91E63", "#F1C40F", "#E67E22", "#E74C3C", "#95A5A6", "#11806A", "#1F8B4C", "#206694", "#71368A" };
-        WrapPanel palette = new() { Margin = new Thickness(0, 4, 0, 12) };
-        foreach (string color in colors)
-        {
-            Button swatch = new() { Width = 30, MinWidth = 0, Height = 30, Padding = new Thickness(0), Margin = new Thickness(0, 0, 6, 6), Background = (Brush)new BrushConverter().ConvertFromString(color), ToolTip = color };
-            AutomationProperties.SetName(swatch, Localization.T("颜色") + " " + color);
-            swatch.Click += (_, _) => input.Text = color;
-            // The white border marks the swatch that matches the text, ignoring case. Only a
-            // swatch that was white goes back to the theme border, so other borders are left as
-            // they are.
-            void MarkSelected() { if (input.Text.Equals(color, StringComparison.OrdinalIgnoreCase)) swatch.BorderBrush = Brushes.White; else if (swatch.BorderBrush == Brushes.White) swatch.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, "ControlBorder"); }
-            input.TextChanged += (_, _) => MarkSelected();
-            MarkSelected();
-            palette.Children.Add(swatch);
-        }
-        panel.Children.Add(palette);
-        SaturationPalette graphicPalette = new() { Height = 130, MinWidth = 180, MaxWidth = 320, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 8) };
-        Slider hue = new() { Minimum = 0, Maximum = 360, SmallChange = 1, LargeChange = 15, MaxWidth = 320, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 0, 0, 12) };
-        AutomationProperties.SetName(graphicPalette, Localization.T("颜色")); AutomationProperties.SetName(hue, Localization.T("色相"));
-        bool syncing = false;
-        // The alpha byte is masked off, so 0xFF3498DB is written as #3498DB.
-        void SliderChanged() { if (!syncing) input.Text = $"#{graphicPalette.ColorArgb & 0xFFFFFF:X6}"; }
-        // The syncing flag stops the palette and slider handlers from writing back into the text
-        // box while it is the source of the change. Any parsed alpha is replaced by full opacity.
-        // Hue is folded into 0 to 360, so -30 becomes 330. Text that is empty or does not parse
-        // resets the hue to 0.
-        void SyncFromInput() { syncing = true; if (!string.IsNullOrWhiteSpace(input.Text) && ColorSettings.TryParse(input.Text.Trim(), out int argb)) { graphicPalette.ColorArgb = unchecked((int)0xFF000000) | argb & 0xFFFFFF; hue.Value = (graphicPalette.Hue + 360) % 360; } else { graphicPalette.Hue = 0; hue.Value = 0; } syncing = false; }
-        graphicPalette.Selected += SliderChanged;
-        hue.ValueChanged += (_, _) => { if (!syncing) graphicPalette.Hue = hue.Value; };
-        input.TextChanged += (_, _) => SyncFromInput();
-        SyncFromInput();
-        panel.Children.Add(graphicPalette); panel.Children.Add(hue);
-    }
     private void ShowCommunityDirectory(string searchText = "")
     {
         StackPanel modal = OpenModal(Localization.T("发现服务器"), 780);
@@ -217,16 +182,5 @@ public partial class MainWindow : Window
         list.Drop += async (_, e) => { if (!canManage || e.Data.GetData(typeof(ListBoxItem)) is not ListBoxItem dropped || savedPosition < 0) return; int destination = GetDropIndex(list,e), amount = Math.Abs(destination-savedPosition); int from = savedPosition; savedPosition = -1; try { for(int step = 0; step < amount; step++){ JsonNode moved = list.Items[from + (destination > from ? step+1 : -step-1)] is ListBoxItem item ? item.Tag as JsonNode : null; await _server.MutateAsync("communities.roles.update", new { communityId, roleId = Json.Int(moved?["id"],0), position = Math.Max(1, Json.Int(moved?["position"], 0)+(destination > from ? 1 : -1)) }); if(moved != null) moved["position"]=Math.Max(1, Json.Int(moved["position"],0)+(destination > from ? 1 : -1)); } await RenderSettings(ActiveSettingsCategory); } catch (Exception ex){ MessageBox.Show(Localization.T("操作失败") + "：" + ex.Message, Localization.T("内容错误"), MessageBoxButton.OK, MessageBoxImage.Warning); if(_communityId == communityId && GetSettingsBody() == panel) await RenderSettings(ActiveSettingsCategory); } };
         list.SelectedItem = list.Items.Cast<ListBoxItem>().FirstOrDefault(item => item.Tag is JsonNode node && Json.Str(node, "")=="sent") ?? list.Items.Cast<ListBoxItem>().FirstOrDefault();
         if (roles.Length == 0) UiKit.Label(panel, Localization.T("尚未创建社区身份组。"));
-    }
-    private void EditScopedRoleRank(int communityId, JsonNode data, JsonNode role)
-    {
-        StackPanel page = BeginSettingsPage(Localization.T("社区身份组"));
-        UiKit.Heading(page, Localization.T("调整等级") + " · " + Json.Str(role["name"],""), Localization.T("数值越大，等级越高。成员的身份组从左到右按等级递减显示；同等级按创建顺序倒序排列。"));
-        TextBox position = UiKit.Input(page, Localization.T("身份组层级"), Json.Int(role["position"], 0).ToString(), 7);
-        // A rank must be a whole number from 1 to 1000000 and strictly below the user's own top
-        // position. For example, with ownPosition 5 the allowed ranks are 1 to 4. The whole role
-        // is cloned so the update resends its other fields unchanged, with only position replaced.
-        UiKit.Button(page, Localization.T("保存更改"), async () => { if (!int.TryParse(position.Text, out int rank) || rank < 1 || rank > 1000000 || rank >= Json.Int(data["ownPosition"], 0)) throw new ArgumentException(Localization.T("身份组层级必须低于你自己的最高身份组。")); JsonObject mutation = (JsonObject)role.DeepClone(); mutation["communityId"] = communityId; mutation["roleId"] = Json.Int(role["id"], 0); mutation["position"] = rank; await _server.MutateAsync("communities.roles.update", mutation); await RefreshStructureAsync(); if (_communityId == communityId) await RenderCommunitySettingsAsync(Localization.T("社区身份组")); }, true);
-        UiKit.Button(page, Localization.T("取消"), async () => { if (_communityId == communityId) await RenderCommunitySettingsAsync(Localization.T("社区身份组")); }, false);
     }
 }

@@ -114,11 +114,6 @@ public partial class MainWindow : Window {
             }
         } finally { _recoveringVoice = false; }
     }
-    private async Task ExitInspectionAsync() {
-        // The flag is cleared only after the server call returns; a failed call leaves inspection
-        // marked active.
-        if (!_inspectionActive) return; if (_server?.Connected==true) await _server.MutateAsync("communities.exitInspection"); _inspectionActive=false;
-    }
     private async Task RenderEmojiManagementAsync(Panel panel){
         UiKit.Heading(panel,Localization.T("自定义表情"),Localization.T("把你们喜欢的图片做成聊天表情。"));
         // Rejects more than 20 files before uploading any. Names are cut to 32 characters to match
@@ -162,23 +157,4 @@ public partial class MainWindow : Window {
     /// appears only when nextCursor is non-empty.
     /// </summary>
     private async Task ShowAuditAsync(JsonNode? cursor=null){var panel=SettingsBody;panel.Children.Clear();UiKit.Heading(panel,Localization.T("审计日志"),Localization.T("只读；按最近记录逐页加载。"));var entries=(await _server!.QueryAsync("audit.entries",cursor==null?null:new{cursor}))!;foreach(var entry in Json.Arr(Json.Str(entries["entries"])=="" ? entries : entries["entries"])) UiKit.Row(panel,Json.Str(entry?["action"],Localization.T("(日志)")),Json.Str(entry?["actorName"],"System")+" · "+Json.Str(entry?["createdAt"]),Json.Str(entry?["metadata"]),content:Json.Str(entry?["metadata"]));if(Json.Str(entries["nextCursor"])!=""){var next=entries["nextCursor"]!.DeepClone();UiKit.Button(panel,Localization.T("加载更早的日志"),()=>ShowAuditAsync(next));}}
-
-    // ----- Local UI -----
-    private void ShowSettings(string page="个人资料") {
-        page = Localization.T(page);
-        // An open settings panel with unsaved changes may refuse the switch; in that case nothing
-        // changes.
-        if (SettingsOverlay.Visibility == Visibility.Visible && !MayLeaveSettings()) return;
-        CloseMemberCard();
-        CloseModal();
-        SettingsOverlay.Visibility=Visibility.Visible;SettingsHeading.Text=Localization.T("用户设置");SettingsNavigation.Children.Clear();SettingsSearch.Clear();
-        // A group label is added each time the group changes, so pages of one group must be next
-        // to each other in SettingsPages. The name is copied into a local so each button captures
-        // its own page.
-        string? lastGroup=null;foreach(var (name,group,_) in SettingsPages){if(lastGroup!=group){var label=UiKit.Text(group,11,"#949BA4",true);label.Margin=new Thickness(10,20,0,8);SettingsNavigation.Children.Add(label);lastGroup=group;}var n=name;UiKit.Button(SettingsNavigation,name,()=>{if(MayLeaveSettings())RenderSettings(n);return Task.CompletedTask;},page==name).Tag=name;}
-        UiKit.Button(SettingsNavigation,Localization.T("退出登录"),async()=>{if(MayLeaveSettings()) await LogoutAsync();});
-        RenderSettings(page);
-        // Focuses the button for the opened page, found by its Tag.
-        SettingsNavigation.Children.OfType<Button>().FirstOrDefault(b=>b.Tag as string==page)?.Focus();
-    }
 }

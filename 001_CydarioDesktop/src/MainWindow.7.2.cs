@@ -17,7 +17,7 @@ using CoreVoice=Cydario.Core.Media.VoiceSession;
 using WpfApplication=System.Windows.Application;
 namespace Cydario.Desktop
 {
-    public partial class MainWindow:Window, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow:Window
     {
         private void ShowProfile(int id)
         {

@@ -14,19 +14,6 @@ using Cydario.Core;
 namespace Cydario.Desktop;
 public partial class MainWindow
 {
-    /// <summary>
-    /// Pre-increments the generation, so each capture makes every older one stale: if one capture
-    /// takes 7 and a later one takes 8, a check made with 7 fails.
-    /// </summary>
-    private SurfaceContext CaptureSurfaceContext()
-    {
-        return new(
-            ++_surfaceGeneration,
-            _settings.Server,
-            _token,
-            _channelId,
-            _threadRootMessageId);
-    }
 
     /// <summary>
     /// Returns false once the window is closing, or when any captured field no longer matches the

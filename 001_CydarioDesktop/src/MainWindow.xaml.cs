@@ -582,12 +582,6 @@ public partial class MainWindow : Window
     private bool _checkingAdvancedShare;
     private readonly ConditionalWeakTable<AttachmentItem, object> _downloadFallbackIds = [];
     private readonly Dictionary<AttachmentDownloadKey, AttachmentDownloadTransfer> _attachmentDownloads = [];
-    /// <summary>
-    /// One upload state per account, channel and digest text, so the same digest under another
-    /// channel or account is a separate entry. Digest strings compare ordinally and
-    /// case-sensitively, so renderings of one digest in different letter case would not match.
-    /// </summary>
-    private readonly Dictionary<(int Account, int Channel, string Digest), AttachmentUploadState> _attachmentUploads = [];
     private readonly Dictionary<int, string> _sendErrors = [];
     private StackPanel? _audioSessionPanel;
     private string? _audioSessionSignature;

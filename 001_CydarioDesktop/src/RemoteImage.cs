@@ -443,6 +443,94 @@ public sealed partial class RemoteImage : Image
         });
     }
 
+    private async void Refresh()
+    {
+        // Taking a fresh number here also invalidates any earlier Refresh still awaiting.
+        int request = ++_request;
+        if (!InViewport()) return;
+        int session = MediaStore.SessionGeneration;
+        // A result is applied only if no newer request, no session change and the image is still
+        // in view.
+        bool Current() => request == _request && session == MediaStore.SessionGeneration && InViewport();
+        JsonNode? preferred = File;
+        // The session generation prefixes the key, so previews and shown images never carry over
+        // between sessions.
+        string owner = session + (OwnerId > 0
+            ? $":{OwnerKind}:{OwnerId}:{ImageSlot}"
+            : ":" + Json.Str(preferred?["name"]));
+        if (_shownOwner != owner)
+        {
+            Source = OwnerId == 0 && MediaStore.FileUri(preferred) is { } sourceUri
+                ? MediaStore.MemoryBitmap(sourceUri, 640) : null;
+            _shownOwner = owner;
+        }
+        double width = Width;
+        // Small explicit widths under 100 decode at 96 px; anything else, including an unset width
+        // (NaN), uses 640 px.
+        int pixels = width is > 0 and < 100 ? 96 : 640;
+        if (OwnerId > 0)
+        {
+            var preview = MediaStore.Preview(owner, pixels);
+            if (preview is not null) Source = preview;
+        }
+        try
+        {
+            JsonNode? file;
+            var versions = OwnerId > 0 ? MediaStore.Versions : null;
+            if (versions is null)
+            {
+                var preferredUri = MediaStore.FileUri(preferred);
+                var loaded = preferredUri is null ? null : await MediaStore.BitmapAsync(preferredUri, pixels);
+                if (!Current()) return;
+                bool wasEmpty = Source is null;
+                Source = loaded;
+                if (wasEmpty && loaded is not null) UiMotion.Reveal(this);
+                await PrepareAnimationAsync(preferred, Current);
+                return;
+            }
+            // Version resolution is started before the cache read so both proceed concurrently.
+            var pending = versions.ResolveAsync(OwnerKind, OwnerId, ImageSlot, preferred);
+            BitmapSource? cached = null;
+            try
+            {
+                var uri = MediaStore.FileUri(preferred);
+                cached = uri is null ? null : await MediaStore.CachedBitmapAsync(uri, pixels);
+                // The cached bitmap only fills an empty slot, so it never replaces a preview
+                // already shown.
+                if (cached is not null && Current() && Source is null)
+                {
+                    Source = cached;
+                    MediaStore.RememberPreview(owner, pixels, cached);
+                }
+            }
+            catch (Exception ex) { AppLog.Write("image-cache", ex.GetType().Name); }
+            try { file = await pending; }
+            catch { if (Current() && Source is not null) return; file = preferred; }
+            if (!Current()) return;
+            // A null resolution means the owner has no image, so the preview for this key is also
+            // cleared.
+            if (file is null) { ReleaseAnimation(); Source = null;
+                MediaStore.RememberPreview(owner, pixels, null); return; }
+            // The resolved file has the same name as the preferred one, so the cached bitmap is
+            // reused without another download.
+            if (cached is not null && Json.Str(file["name"]) == Json.Str(preferred?["name"]))
+            {
+                Source = cached;
+                MediaStore.RememberPreview(owner, pixels, cached);
+                await PrepareAnimationAsync(file, Current);
+                return;
+            }
+            var fileUri = MediaStore.FileUri(file);
+            var fetched = fileUri is null ? null : await MediaStore.BitmapAsync(fileUri, pixels);
+            // A failed fetch leaves the current picture in place rather than blanking it.
+            if (!Current() || fetched is null) return;
+            Source = fetched;
+            MediaStore.RememberPreview(owner, pixels, fetched);
+            await PrepareAnimationAsync(file, Current);
+        }
+        catch (Exception ex) { AppLog.Write("image", ex.GetType().Name); }
+    }
+
     /// <summary>
     /// Private attachment URIs are rejected, and so is any URI for which
     /// ImageDownloadCache.Identity throws UnauthorizedAccessException. Other exceptions propagate

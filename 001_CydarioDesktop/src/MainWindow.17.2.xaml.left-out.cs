@@ -1,0 +1,97 @@
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.17.2.xaml.cs
+// that another file builds. Kept here unchanged so that no line of the first commit is lost.
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Cydario.Controls;
+using Cydario.Core;
+using Cydario.Native.Properties;
+using Microsoft.Web.WebView2.Core;
+using HtmlAgilityPack;
+using SIPSorceryMedia.Abstractions;
+using PointerEventArgs = System.Windows.TouchEventArgs;
+using WfGeometry = System.Drawing.Drawing2D.GraphicsPath;
+using WfMouseEventArgs = System.Windows.Input.MouseEventArgs;
+using WfPen = System.Drawing.Pen;
+using WfRectangle = System.Drawing.Rectangle;
+using WfSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
+using WfBrush = System.Drawing.Brush;
+using WFDialogResult = System.Windows.Forms.DialogResult;
+using WFFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
+using WFOpenFileDialog = Microsoft.Win32.OpenFileDialog;
+using WFSaveFileDialog = Microsoft.Win32.SaveFileDialog;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+
+    private void RememberSyncEvent(JsonNode? n)
+    {
+        var type = Json.Str(n?["type"]);
+        switch (type)
+        {
+            case "message.replace":
+            case "message.edit":
+            case "message.transcript":
+            case "reaction.add":
+            case "reaction.remove":
+            case "poll.vote":
+                var messageId = Json.Int(n?["messageId"]);
+                // Events without a positive message id are not logged, so the sync log only holds
+                // entries that can be matched to a message.
+                if (messageId <= 0) break;
+                // Falls back to the open channel when the event carries no channel id.
+                var channelId = Json.Int(n?["channelId"], _channelId);
+                // Records a baseline before the first change so later merges can tell what the
+                // message looked like before this event.
+                _messageChanges.EnsureBaseline(channelId, messageId);
+                _syncLog.Enqueue(new JsonObject
+                {
+                    ["channelId"] = channelId,
+                    ["id"] = messageId,
+                    ["data"] = n?["message"]?.DeepClone()
+                });
+                // Caps the sync log at 8192 entries by dropping the oldest; the TryDequeue check
+                // stops the loop if another thread empties the queue first.
+                while (_syncLog.Count > 8192 && _syncLog.TryDequeue(out _)) { }
+                break;
+        }
+    }
+
+    private async Task RecoverVoiceAsync(ChannelItem channel, bool force)
+    {
+        // Nothing is done unless forced, voice was wanted for this channel, or a voice session is
+        // still held.
+        if (!force && !IsVoiceDesired(channel) && _voiceHandle is null) return;
+        var connection = _server;
+        try
+        {
+            if (!ReferenceEquals(connection, _server) || _exit) return;
+            await JoinVoiceAsync(channel, false, GetVoiceStream());
+        }
+        catch (Exception error)
+        {
+            // Failures after a server switch or during exit are ignored so they do not leave the
+            // new session or report errors.
+            if (!ReferenceEquals(connection, _server) || _exit) return;
+            await LeaveVoiceAsync();
+            Notice($"{Localization.T("语音重连失败：")}{error.Message}");
+        }
+    }
+}

@@ -1,0 +1,182 @@
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.2.3.cs
+// that another file builds. Kept here unchanged so that no line of the first commit is lost.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Threading;
+using System.Text.RegularExpressions;
+using System.Runtime.InteropServices;
+using XamlAnimatedGif;
+using Cydario.Core;
+using Cydario.Core.Media;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+private async Task OpenGameAsync(string game){
+// Only one game may be opening at a time; the finally block always clears this flag, even when the
+// join throws.
+if(_openingGame||_voice==null||_server==null) return;
+// The connection and voice session are captured before the first await, so every later check can
+// tell whether the user switched server or left the channel while a request was pending.
+var connection=_server;var voice=_voice;int channel=voice.ChannelId;_openingGame=true;TacticsBoardView created=null;
+try{
+await connection.QueryAsync("activities.read",new{channelId=channel,game});
+// Re-checked after the await: if the user left the channel or server meanwhile, nothing is mounted
+// for a session that no longer exists.
+if(_voice!=voice||_server!=connection) return;
+if(!_gameViews.TryGetValue(game,out var view)){
+// The callbacks below capture the original voice and connection, so a board that outlives its
+// channel is refused instead of reading or writing through a newer session.
+view=new TacticsBoardView(channel,_settings.Server+":"+_ownId,async(method,input,token)=>{
+if(_voice!=voice||_server!=connection) throw new RpcException(Localization.T("请先加入此语音频道。"),"FORBIDDEN");
+return method=="read"?await connection.QueryAsync("activities.read",input,token):await connection.MutateAsync("activities.write",input,token);
+},game,async(userId,token)=>{
+// Avatar loads for a stale session end as cancellation, not as an error the board would show.
+if(_voice!=voice||_server!=connection) throw new OperationCanceledException();
+return await ActivityAvatarAsync(userId,token);
+});created=view;_gameViews.Add(game,view);GamesContent.Children.Add(view);
+}
+// Keep every subscribed session mounted so hidden games continue receiving state.  Only the selected,
+// authorized view is exposed by this one host panel.
+foreach(var item in _gameViews.Values){var element=(UIElement)item;element.Visibility=ReferenceEquals(element,view)?Visibility.Visible:Visibility.Hidden;}
+_gameView=view;_gameChannel=channel;_gameVisible=true;_tacticsVisible=false;
+GamesTitle.Text=Localization.T(game switch{"xiangqi"=>"象棋", "holdem"=>"德州扑克", _=>"斗地主"});
+ExitVideoFullscreen();UpdateTacticsVisibility();
+if(created!=null){
+await view.InitializeAsync();
+// If this panel was closed while the view was initializing, do not create the change subscription
+// and leave a server task mutating a disposed board.
+if(!_gameViews.ContainsValue(view)) return;
+// The view can be removed while the subscribe call is pending, so membership is checked again once
+// it returns. A subscription made for a removed view is dropped right away instead of being
+// tracked.
+int subscription=await connection.SubscribeAsync("activities.onChange",_=>Ui(()=>{if(_gameViews.ContainsValue(view))view.Refresh();}),new{channelId=channel,game});
+if(_gameViews.ContainsValue(view)) _gameSubscriptions.Add((connection,subscription));else await connection.UnsubscribeAsync(subscription);
+}
+// An already mounted view is refreshed here too, because it may have been hidden while state
+// changed.
+view.Refresh();
+}catch(Exception ex){
+// A failed join must not leave an empty or subscribed board mounted under another channel.
+if(created!=null){GamesContent.Children.Remove(created);_gameViews.Remove(game);created.Dispose();}
+// The title and visibility were switched to the new view before initialization, so they are reset
+// when that view is discarded.
+if(ReferenceEquals(_gameView,created)){_gameView=null;_gameVisible=false;UpdateTacticsVisibility();}
+// NOT_FOUND means the server has no activities endpoint, so it becomes a readable message. Any
+// other failure is rethrown unchanged.
+if(ex is RpcException rpc&&rpc.Code=="NOT_FOUND") throw new InvalidOperationException(Localization.T("服务器尚未启用棋牌活动，请等待服务端更新。"));throw;
+}finally{_openingGame=false;}}
+/// <summary>
+/// Subscriptions are stopped before the views are disposed. The activity launcher modal is closed
+/// only if one is open.
+/// </summary>
+private void DisposeGames(){foreach(var (connection,id) in _gameSubscriptions)StopTacticsSubscriptionAsync(connection,id);_gameSubscriptions.Clear();foreach(var view in _gameViews.Values)view.Dispose();_gameViews.Clear();GamesContent.Children.Clear();_gameView=null;_gameChannel=0;_gameVisible=false;if(_activityLauncherChannel!=0)CloseModal();}
+/// <summary>
+/// The Tag is preferred over DataContext, so a button can name a message other than the one its row
+/// is bound to.
+/// </summary>
+private static MessageItem MessageFrom(object sender){return ((sender as FrameworkElement)?.Tag as MessageItem)??(sender as FrameworkElement)?.DataContext as MessageItem;}
+private void Reply_Click(object sender,RoutedEventArgs e){if(MessageFrom(sender) is{} message)SetReply(message);}
+/// <summary>
+/// In forum channels a reply opens the thread instead of setting a reply target in the composer.
+/// </summary>
+private async void SetReply(MessageItem message){if(_vm.Channels.Any(c=>c.Id==Json.Int(message.Data["channelId"],0)&&c.IsForum))await Safe(()=>ShowThreadAsync(message),false);else{_replyId=message.Id;ComposerContext.Text=Localization.T("回复 ")+message.Author+"："+message.Text;ComposerContext.Visibility=Visibility.Visible;ComposerContextBar.Visibility=Visibility.Visible;RememberComposerDraft();Composer.Focus();}}
+private void CancelReply_Click(object sender,RoutedEventArgs e){CancelComposerContext();}
+private async void ReplyTarget_Click(object sender,RoutedEventArgs e){if(MessageFrom(sender) is{} message&&message.Data["replyToMessageId"] is{} target)await Safe(()=>JumpToMessageAsync(Json.Int(message.Data["channelId"],0),Json.Int(target,0)),false);}
+private void MessageMore_Click(object sender,RoutedEventArgs e){if(sender is FrameworkElement element&&MessageFrom(sender) is{} message)ShowMessageMenu(element,message);}
+private void ReactPicker_Click(object sender,RoutedEventArgs e){if(MessageFrom(sender) is{} message)ShowEmojiPicker(message.Id);}
+private void Emoji_Click(object sender,RoutedEventArgs e){ShowEmojiPicker();}
+/// <summary>
+/// The caret goes after the inserted text. With the selection starting at 5, inserting "@" puts the
+/// caret at 6.
+/// </summary>
+private void InsertComposer(string text){int index=Composer.SelectionStart;Composer.SelectedText=text;Composer.CaretIndex=index+text.Length;Composer.Focus();}
+/// <summary>
+/// A quote has only a leading marker. Other styles wrap the selection, so "hi" in bold becomes
+/// "**hi**". With nothing selected, placeholder text is wrapped instead.
+/// </summary>
+private void Format_Click(object sender,RoutedEventArgs e){var tag=((sender as FrameworkElement)?.Tag?.ToString()??"bold");var marker=tag switch{"italic"=>"*", "code"=>"`", "strike"=>"~~", "quote"=>"> ", _=>"**"};var selection=Composer.SelectedText;InsertComposer(marker+(selection.Length>0?selection:Localization.T("文字"))+(tag=="quote"?"":marker));}
+private void Mention_Click(object sender,RoutedEventArgs e){InsertComposer("@");RefreshMentionSuggestions();}
+private void ComposePreview_Click(object sender,RoutedEventArgs e){var panel=OpenDrawer(Localization.T("消息预览"),"details");panel.Children.Add(new RichMessage{Html=ComposeHtml(Composer.Text,_composerMentions)});UiKit.Label(panel,Localization.T("支持粗体、斜体、代码、链接、提及和表情。关闭预览可以继续编辑。"));}
+private async void Thread_Click(object sender,RoutedEventArgs e){if(MessageFrom(sender) is{} message)await Safe(()=>ShowThreadAsync(message),false);}
+/// <summary>
+/// The drawer generation and channel are captured first, so a late response is dropped if another
+/// drawer has opened since.
+/// </summary>
+private async void Pinned_Click(object sender,RoutedEventArgs e){if(_server==null||_channelId==0)return;var panel=OpenDrawer(Localization.T("置顶消息"), "details");var generation=_drawerGeneration;var channel=_channelId;await Safe(async()=>{var values=await _server.QueryAsync("messages.getPinned",new{channelId=channel});if(generation!=_drawerGeneration)return;foreach(var value in Json.Arr(values).Where(n=>n!=null))AddMessageResult(panel,value,channel);if(panel.Children.Count==0)panel.Children.Add(UiKit.Text(Localization.T("这里还没有置顶消息。"),14,"#949BA4",false));},false);}
+// Keep the entire drag/drop surface behind the modal: hidden pages can otherwise receive a
+// drop and mutate the attachment tray before the overlay is dismissed.
+private void Files_DragOver(object sender,DragEventArgs e){e.Effects=!_navigationOpen&&!SettingsOverlay.IsVisible&&e.Data.GetDataPresent(DataFormats.FileDrop)&&_channelId!=0?DragDropEffects.Copy:DragDropEffects.None;e.Handled=true;}
+/// <summary>
+/// The same guards as DragOver are checked again, since a drop can arrive whatever effect was
+/// reported.
+/// </summary>
+private void Files_Drop(object sender,DragEventArgs e){if(!_navigationOpen&&!SettingsOverlay.IsVisible&&e.Data.GetData(DataFormats.FileDrop) is string[] paths)AddAttachments(paths);e.Handled=true;}
+// WPF TextBox exposes clipboard contents through DataObject.Pasting, not TextBox.PastingEvent.
+// Exercise that exact event from the composer, and consume it for image data so a screenshot/copied
+// image becomes an attachment instead of text loss or deferred invalid-object text inspection.
+private void Composer_Pasting(object sender,DataObjectPastingEventArgs e){if(TryPasteAttachments(e.DataObject))e.CancelCommand();}
+private void AddAttachments(IEnumerable<string> paths){
+// Attachments are channel-scoped.  The local channel list is the authority for this guard.
+if(_channelId==0||_vm.Channels.FirstOrDefault(c=>c.Id==_channelId)?.IsVoice==true)return;
+// Only files that exist are taken, and duplicate paths in one drop are collapsed.
+foreach(var path in paths.Where(File.Exists).Distinct()){
+// The limit of 10 counts attachments already pending. After the notice, the rest of the drop is
+// skipped.
+if(_attachmentPaths.Count>=10){Notice(Localization.T("每条消息最多添加 10 个附件。"));break;}
+if(!_attachmentPaths.Contains(path))_attachmentPaths.Add(path);}
+RenderPendingAttachments();}
+private void RenderPendingAttachments(){PendingFiles.Children.Clear();foreach(var path in _attachmentPaths){
+    var card=new StackPanel{Width=170};
+    var thumbnail=ReadAttachmentThumbnail(path);
+    if(thumbnail!=null){var preview=new Button{Content=new Image{Source=thumbnail,Height=90,Stretch=Stretch.Uniform},Padding=new Thickness(0)};preview.ToolTip=Localization.T("附件预览");preview.Click+=(_,_)=>ShowLocalAttachmentPreview(path);card.Children.Add(preview);}
+    else if(IsVideoPath(path)){var preview=new Button{Content=new VoiceIcon{Kind="play",Width=28,Height=28},Height=90,ToolTip=Localization.T("播放视频")};preview.Click+=(_,_)=>ShowLocalAttachmentPreview(path);card.Children.Add(preview);}
+    var row=new DockPanel();var label=UiKit.Text(Path.GetFileName(path),12,"#F2F3F5",false);label.TextTrimming=TextTrimming.CharacterEllipsis;label.ToolTip=Path.GetFileName(path);
+    // Removing an attachment also drops its upload state, which is keyed by the current channel
+    // and the path.
+    var remove=new Button{Content="×",Padding=new Thickness(5,0,5,0),Margin=new Thickness(8,0,0,0)};remove.ToolTip=Localization.T("移除附件");remove.Click+=(_,_)=>{_attachmentPaths.Remove(path);_attachmentUploads.Remove((_channelId,path));RenderPendingAttachments();};DockPanel.SetDock(remove,Dock.Right);row.Children.Add(remove);row.Children.Add(label);card.Children.Add(row);
+    RenderAttachmentUpload(card,path);
+    PendingFiles.Children.Add(UiKit.Card(card,new Thickness(0,4,6,4)));
+}PendingFiles.Visibility=_attachmentPaths.Count==0?Visibility.Collapsed:Visibility.Visible;AttachmentsText.Visibility=Visibility.Collapsed;RememberComposerDraft();}
+private string ComposeHtml(string source,IEnumerable<ComposerMention>mentions=null){
+var document=new HtmlAgilityPack.HtmlDocument();
+document.LoadHtml(MessageMarkup.Compose(source,mentions));
+// Text inside code, pre and links is left alone, so ":name:" there stays literal. ToArray takes a
+// snapshot because the loop replaces nodes while it walks them.
+foreach(var text in document.DocumentNode.Descendants().Where(n=>n.NodeType==HtmlAgilityPack.HtmlNodeType.Text&&!n.Ancestors().Any(a=>a.Name is "code" or "pre" or "a")).ToArray()){
+    // The text is decoded first and re-encoded piece by piece below, so existing entities are not
+    // encoded twice.
+    var value=HtmlAgilityPack.HtmlEntity.DeEntitize(text.InnerText);
+    // This matches a name of 1 to 32 characters with no colon or whitespace between two colons, as
+    // in ":smile:".
+    const string pattern=@":[^:\s]{1,32}:";
+var output=new StringBuilder();var last=0;
+// The timeout bounds matching on long input. Past 100 ms the regex throws
+// RegexMatchTimeoutException.
+foreach(Match match in Regex.Matches(value,pattern,RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(100)))
+{
+    output.Append(WebUtility.HtmlEncode(value[last..match.Index]));
+    // Names missing from the emoji store stay as plain encoded text, colons included.
+    var encoded=WebUtility.HtmlEncode(match.Value);output.Append(MediaStore.Emojis.ContainsKey(match.Value.Trim(':'))
+? $"<span data-type=\"emoji\" data-name=\"{WebUtility.HtmlEncode(match.Value.Trim(':'))}\" class=\"emoji-image\">{encoded}</span>"
+: encoded);last=match.Index+match.Length;
+}
+output.Append(WebUtility.HtmlEncode(value[last..]));
+var replacement=HtmlAgilityPack.HtmlNode.CreateNode("<span>" + output + "</span>");
+ text.ParentNode?.ReplaceChild(replacement,text);
+ }
+return document.DocumentNode.InnerHtml;}
+}

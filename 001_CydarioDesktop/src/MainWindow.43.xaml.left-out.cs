@@ -1,0 +1,23 @@
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.43.xaml.cs
+// that another file builds. Kept here unchanged so that no line of the first commit is lost.
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    private sealed partial class th
+    {
+        /// <summary>
+        /// The invalid flag is sticky: once any check fails, or Detach sets it, this keeps
+        /// returning false even if the counters later match again.
+        /// </summary>
+        internal bool IsCurrent()
+        {
+            if (!fmx() || !context.ModalCurrent(fmv) || modal != fmv._modalOpenVersion)
+            {
+                invalid = true;
+            }
+
+            return !invalid;
+        }
+    }
+}
