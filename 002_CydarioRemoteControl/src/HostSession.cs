@@ -44,6 +44,8 @@ public sealed class HostSession : ControlSessionBase
     public bool IsPaused => State == ControlState.Paused;
     public event Action<ControlRequest>? Requested;
     public event Action<ControlGrant>? Granted;
+    /// <summary>Raised under the session lock when Pause or Resume changes IsPaused.</summary>
+    public event Action? PauseChanged;
 
     public HostSession(IControlTransport transport, IControlClock clock, InputInjector injector,
         ControlAudit? audit = null, IControlLog? log = null, ControlHealth? health = null)
@@ -208,13 +210,13 @@ public sealed class HostSession : ControlSessionBase
                 }
             }
         }
-        // Only a version mismatch maps to VersionIncompatible; every other negotiation or arming
-        // failure is reported as Policy.
+        // Only a version mismatch maps to VersionMismatch; every other negotiation or arming
+        // failure is reported as PreparingFailed.
         if (prepareFailure is not null)
             return await FailReservationAsync(epoch, request.GrantId,
                 prepareFailure == ControlReasons.Code(ControlRejection.VersionMismatch)
-                    ? ControlRevokeReason.VersionIncompatible
-                    : ControlRevokeReason.Policy, prepareFailure).ConfigureAwait(false);
+                    ? ControlRevokeReason.VersionMismatch
+                    : ControlRevokeReason.PreparingFailed, prepareFailure).ConfigureAwait(false);
 
         try
         {
@@ -282,7 +284,7 @@ public sealed class HostSession : ControlSessionBase
 
     public void Pause(string reason = "paused")
     {
-        lock (LifecycleGate) { if (State != ControlState.Active) return; _injector.End(); State = ControlState.Paused; Log.Write("control-pause", reason); }
+        lock (LifecycleGate) { if (State != ControlState.Active) return; _injector.End(); State = ControlState.Paused; Log.Write("control-pause", reason); PauseChanged?.Invoke(); }
     }
 
     public bool Resume()
@@ -292,7 +294,7 @@ public sealed class HostSession : ControlSessionBase
             if (State != ControlState.Paused || Grant is null) return false;
             try { _injector.Begin(Grant.Caps, Grant.WorkerEpoch); }
             catch (Exception ex) { Log.Write("control-resume", ex.Message); return false; }
-            State = ControlState.Active; return true;
+            State = ControlState.Active; PauseChanged?.Invoke(); return true;
         }
     }
 

@@ -6,9 +6,9 @@ public interface IControlTransport
     /// <summary>
     /// Requests and replies are JSON nodes; the path selects the remote operation.
     /// </summary>
-    Task<JsonNode> CallAsync(string path, JsonNode input, CancellationToken cancellationToken = default);
+    Task<JsonNode?> CallAsync(string path, JsonNode input, CancellationToken cancellationToken = default);
     /// <summary>
     /// Disposing the returned handle ends the subscription.
     /// </summary>
-    Task<IDisposable> SubscribeAsync(string path, Action<JsonNode> handler, CancellationToken cancellationToken = default);
+    Task<IDisposable> SubscribeAsync(string path, Action<JsonNode?> handler, CancellationToken cancellationToken = default);
 }

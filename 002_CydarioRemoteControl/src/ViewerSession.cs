@@ -57,6 +57,16 @@ public sealed class ViewerSession : ControlSessionBase
     public event Action<CursorShape>? CursorShapeReceived;
     public event Action<LocalShortcut>? LocalShortcutPressed;
 
+    public ViewerSession(IControlTransport transport, IControlClock clock,
+        ControlAudit? audit = null, IControlLog? log = null, ControlHealth? health = null)
+        : base(transport, clock, audit, log, health)
+    {
+        _queue = new InputBatchQueue();
+        Geometry = ScreenGeometry.Empty;
+        Cursors = new CursorShapeStore();
+        Hotkeys = new LocalHotkeyFilter();
+    }
+
     public void UpdateGeometry(ScreenGeometry geometry)
     {
         Geometry = geometry;
@@ -160,7 +170,7 @@ public sealed class ViewerSession : ControlSessionBase
             lock (LifecycleGate)
             {
                 if (IsCurrentOperation(operationEpoch))
-                    Close(busy ? ControlRevokeReason.Busy : ControlRevokeReason.RequestRejected, rpc.Message);
+                    Close(busy ? ControlRevokeReason.Busy : ControlRevokeReason.Denied, rpc.Message);
             }
             return null;
         }
@@ -170,7 +180,7 @@ public sealed class ViewerSession : ControlSessionBase
             lock (LifecycleGate)
             {
                 if (IsCurrentOperation(operationEpoch))
-                    Close(ControlRevokeReason.RequestRejected, ex.Message);
+                    Close(ControlRevokeReason.Denied, ex.Message);
             }
             return null;
         }
@@ -295,7 +305,8 @@ public sealed class ViewerSession : ControlSessionBase
                 Close(ControlRevokeReason.ProtocolAbuse, "queue_overflow");
                 return false;
             }
-            var batch = _queue.Drain();
+            // One batch per flush; anything beyond the batch limit stays queued for the next one.
+            var batch = _queue.Drain(ControlLimits.MaxBatchBytes);
             if (batch.Count == 0) return false;
             events = new JsonArray();
             var bytes = 0;
@@ -370,7 +381,7 @@ public sealed class ViewerSession : ControlSessionBase
 
     public bool Key(int scanCode, bool extended, bool down,
         ControlModifiers modifiers = ControlModifiers.None) =>
-        Key(scanCode, extended ? ControlKeyPrefix.Extended : ControlKeyPrefix.None, down, modifiers);
+        Key(scanCode, extended ? ControlKeyPrefix.E0 : ControlKeyPrefix.None, down, modifiers);
 
     public bool Key(int scanCode, ControlKeyPrefix prefix, bool down,
         ControlModifiers modifiers = ControlModifiers.None)
