@@ -10,7 +10,6 @@ using Cydario.Core;
 using Cydario.Core.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
-using Point = System.Windows.Point;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Windows.Size;
 

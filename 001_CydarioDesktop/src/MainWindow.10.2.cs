@@ -6,9 +6,6 @@ using Cydario.Core;
 using Cydario.Core.Media;
 using static Cydario.Core.Localization;
 using Brushes = System.Windows.Media.Brushes;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Orientation = System.Windows.Controls.Orientation;
 using StackPanel = System.Windows.Controls.StackPanel;
 
 namespace Cydario.Desktop;

@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Cydario.Core;
-using Cydario.Native.Acrylic;
 using WV2 = Microsoft.Web.WebView2.Core;
 using Forms = System.Windows.Forms;
 

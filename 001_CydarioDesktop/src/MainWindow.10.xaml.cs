@@ -22,15 +22,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using HtmlAgilityPack;
 using Cydario.Core;
-using Mic = Cydario.Desktop.NativeMicrophoneCapture;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 using System.Drawing;
 using SIPSorceryMedia.Abstractions;
-using Cam = Cydario.Desktop.NativeCameraCapture;
-using Ttf = Cydario.Core.TouchToFlow;
-using Dcx = Cydario.Core.DisplayCapture;
-using Dsp = Cydario.Desktop.DisplayShareSender;
 
 namespace Cydario.Desktop;
 

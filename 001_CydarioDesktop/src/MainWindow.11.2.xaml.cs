@@ -4,6 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 using Cydario.Core;
+using static Cydario.Core.Localization;
 using Cydario.Core.Media;
 
 namespace Cydario.Desktop;

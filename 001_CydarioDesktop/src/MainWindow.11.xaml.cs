@@ -108,13 +108,13 @@ public partial class MainWindow : Window
         _remote.HostClosed += reason => Ui(() => {
             // A host session ended because another one superseded it closes without a notice,
             // though the UI is still refreshed.
-            if (reason != ControlRevokeReason.Superseded)
+            if (reason != ControlRevokeReason.Host)
                 Notice(T("远程控制已结束：") + RemoteReason(reason));
             RefreshRemoteUi();
         });
         _remote.ViewerClosed += reason => Ui(() => { Notice(T("控制已结束：") + RemoteReason(reason)); RefreshRemoteUi(); });
         _remote.InputRecoveryFailed += () => Ui(() => Notice(T("无法确认键鼠已释放，远程控制已禁用。请在本机检查按键状态后重启客户端。")));
-        _remote.LocalInputRevoked += reason => Ui(() => Notice(reason == LocalInputRevokeReason.DangerousInput ? T("检测到危险按键，已收回控制。") : T("本机连续被操作，已收回控制。")));
+        _remote.LocalInputRevoked += reason => Ui(() => Notice(reason == LocalInputRevokeReason.DangerousKey ? T("检测到危险按键，已收回控制。") : T("本机连续被操作，已收回控制。")));
         // The local shortcut only stops viewing. When this client is not controlling, it completes
         // at once.
         _remote.LocalShortcutPressed += _ => Ui(() => Safe(() => _remote is { IsControlling: true } ? _remote.StopViewingAsync() : Task.CompletedTask));
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             // while the stop is still in progress.
             _sharedControlRegion = null;
             _sharedSource = null;
-            await remote.StopHostingAsync(ControlRevokeReason.RequesterReleased);
+            await remote.StopHostingAsync(ControlRevokeReason.ShareStopped);
         }
         // The await may have let a detach or reattach run. Geometry is published only if the same
         // coordinator is still current.
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
             var viewer = _remote?.Viewer;
             // Returns the viewer only when it is controlling, its grant is for the selected
             // producer, and that selection is still current. Otherwise it returns null.
-            if (viewer is not { State: ControlState.Controlling } ||
+            if (viewer is not { State: ControlState.Active } ||
                 viewer.Grant is not { } grant ||
                 _remoteViewSelection is not { } selection ||
                 grant.ShareId != selection.ProducerId ||
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
             ControlAgreement? grant;
             try
             {
-                grant = await remote.RequestAsync(shareId, ControlCapability.View | ControlCapability.Keyboard | ControlCapability.Mouse | ControlCapability.Clipboard,
+                grant = await remote.RequestAsync(shareId, ControlCapability.Keyboard | ControlCapability.Mouse | ControlCapability.Text,
                     TimeSpan.FromSeconds(30));
             }
             catch
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
             // that has closed only drops the selection.
             if (!IsCurrentRemoteView(selection))
                 CancelRemoteView();
-            else if (remote?.Viewer?.State == ControlState.Closed)
+            else if (remote?.Viewer?.State == ControlState.Idle)
                 _remoteViewSelection = null;
         }
         RefreshVideoZoomControls();
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         RemoteReclaimButton.Visibility = remote is { IsHostSessionOpen: true } ? Visibility.Visible : Visibility.Collapsed;
         // The banner and reclaim hotkey stay active exactly while the host side is granted or
         // being controlled.
-        if (remote?.Host is { State: ControlState.Granted or ControlState.Controlling })
+        if (remote?.Host is { State: ControlState.Active or ControlState.Paused })
         {
             ShowRemoteBanner();
             RegisterReclaimHotkey();

@@ -14,12 +14,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shell;
 using HtmlAgilityPack;
 using Microsoft.Win32;
-using Cydario.Control;
-using Cydario.Control.Windows;
 using Cydario.Core;
-using Cydario.Core.Update;
-using Cydario.Core.Threading;
-using Localization = Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

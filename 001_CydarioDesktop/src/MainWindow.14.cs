@@ -16,7 +16,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Button = System.Windows.Controls.Button;
 
 namespace Cydario.Desktop {
 public partial class MainWindow : Window {

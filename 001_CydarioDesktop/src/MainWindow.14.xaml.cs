@@ -39,8 +39,6 @@ using DrawingPoint = System.Drawing.Point;
 using DrawingSize = System.Drawing.Size;
 using HtmlAgilityPack;
 using Cydario.Core;
-using Cydario.Desktop.Interop;
-using Cydario.Control.Windows;
 using Microsoft.Win32;
 using SIPSorceryMedia.Abstractions;
 using WinForms = global::System.Windows.Forms;

@@ -17,7 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Cydario.Core;
-using Localization = Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

@@ -32,9 +32,7 @@ using System.Windows.Media;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using Cydario.Core;
-using Cydario.Control.Integration;
 using WinForms = System.Windows.Forms;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Cydario.Desktop;
 

@@ -8,8 +8,6 @@
  * account generation and server first, then compare them after each await or dispatcher hop and
  * drop stale work.
  */
-using Cydario.Control;
-using Cydario.Control.Integration;
 using Cydario.Core;
 using Microsoft.Web.WebView2.Core;
 using System.Buffers;

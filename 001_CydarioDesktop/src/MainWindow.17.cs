@@ -29,7 +29,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using XamlAnimatedGif;
-using Clipboard = System.Windows.Clipboard;
 using Path = System.IO.Path;
 
 namespace Cydario.Desktop;

@@ -35,7 +35,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Cydario.Core;
-using Cydario.Control;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using HtmlAgilityPack;

@@ -15,7 +15,6 @@ using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Cydario.Core;
-using Cydario.Desktop.Chat;
 using WinForms = System.Windows.Forms;
 
 namespace Cydario.Desktop

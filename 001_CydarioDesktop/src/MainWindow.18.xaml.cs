@@ -9,8 +9,6 @@
  * that form stale.
  */
 using HtmlAgilityPack;
-using Cydario.Control;
-using Cydario.Control.Window;
 using Cydario.Core;
 using Cydario.Core.Media;
 using System;
@@ -35,21 +33,11 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
-using Cursors = System.Windows.Input.Cursors;
 using DataFormats = System.Windows.DataFormats;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DragEventArgs = System.Windows.DragEventArgs;
 using Image = System.Windows.Controls.Image;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = System.Windows.MessageBox;
-using Orientation = System.Windows.Controls.Orientation;
-using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
 using Style = System.Windows.Style;
-using TextBox = System.Windows.Controls.TextBox;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace Cydario.Desktop;
 

@@ -27,7 +27,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Cydario.Core;
 using Cydario.Core.Media;
-using Cydario.Game;
 using static Cydario.Core.Json;
 using static Cydario.Core.Localization;
 
@@ -438,11 +437,11 @@ namespace Cydario.Desktop
         private List<Choice> Categories()
         {
             var bootstrap = _bootstrap;
-            var categories = bootstrap is null ? null : Arr(bootstrap["categories"])
+            var categories = bootstrap is null ? null : Json.Arr(bootstrap["categories"])
                 .Where(IsVisibleCategory)
                 .OrderBy(c => c["position"] is JsonValue position && position.TryGetValue(out int value) ? value : (int?)null)
                 .ThenBy(c => c["id"] is JsonValue id && id.TryGetValue(out int value) ? value : (int?)null)
-                .Select(c => new Choice(Int(c["id"]), Str(c["name"]))).ToList();
+                .Select(c => new Choice(Json.Int(c["id"]), Json.Str(c["name"]))).ToList();
             return categories ?? new List<Choice>();
         }
 

@@ -11,11 +11,7 @@ using System.Windows.Controls;
 using System.Threading.Tasks;
 using System.Windows.Media.Animation;
 using Cydario.Core;
-using Cydario.Core.Protocol;
 using Cydario.Core.Media;
-using Cydario.Control.Native;
-using Cydario.Control.Windows;
-using Cydario.Control.Windows.Avatar;
 using System.Security.Cryptography;
 namespace Cydario.Desktop
 {

@@ -25,11 +25,11 @@ namespace Cydario.Desktop
         private sealed partial class CommunityModerationDialog
         {
             internal Task Reopen() => etn.ShowCommunityModerationAsync(userId, ban, queryRoles, mutate);
-            internal bool IsTarget(JsonNode? member) => member != null && Int(member["userId"]) == userId;
+            internal bool IsTarget(JsonNode? member) => member != null && Json.Int(member["userId"]) == userId;
             /// <summary>
             /// A null role maps to id 0, so it matches only if targetRoles contains 0.
             /// </summary>
-            internal bool IsTargetRole(JsonNode? role) => targetRoles.Contains(role != null ? Int(role["id"]) : 0);
+            internal bool IsTargetRole(JsonNode? role) => targetRoles.Contains(role != null ? Json.Int(role["id"]) : 0);
             internal async Task Submit()
             {
                 // Rights are rechecked at submit time, not only when the dialog opened; a failed
@@ -114,10 +114,10 @@ namespace Cydario.Desktop
                     foreach (var item in root?["bans"].Arr().OfType<JsonObject>() ?? Array.Empty<JsonObject>())
                     {
                         // Ids of zero or below and ids already seen are skipped.
-                        int id = Int(item["userId"]); if (id <= 0 || !seen.Add(id)) continue;
+                        int id = Json.Int(item["userId"]); if (id <= 0 || !seen.Add(id)) continue;
                         var card = new StackPanel { Margin = new(0, 4, 0, 12) };
-                        rows.Children.Add(card); UiKit.Label(card, Str(item["name"]));
-                        string cause = Str(item["reason"]); if (cause?.Length > 0) card.Children.Add(UiKit.Text(cause, 13, "#F2F3F5", false));
+                        rows.Children.Add(card); UiKit.Label(card, Json.Str(item["name"]));
+                        string cause = Json.Str(item["reason"]); if (cause?.Length > 0) card.Children.Add(UiKit.Text(cause, 13, "#F2F3F5", false));
                         // Captured by this card's handler, so a second click does nothing while an
                         // unban is in flight.
                         bool pending = false;
@@ -208,7 +208,7 @@ namespace Cydario.Desktop
                 JsonNode? community = app.CurrentModerationCommunity;
                 // A missing community counts as not owned by the target.
                 if (community == null) return false;
-                return Int(community["ownerId"]) == userId;
+                return Json.Int(community["ownerId"]) == userId;
             }
             internal bool Stale() => !Current();
             internal Task Confirm() => eum(false);

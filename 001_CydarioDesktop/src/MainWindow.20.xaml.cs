@@ -10,7 +10,6 @@
  * way they fail.
  */
 using Cydario.Core;
-using Cydario.Control.Windows;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -525,8 +524,8 @@ public partial class MainWindow
     {
         try
         {
-            var timeZone = Str(item!["timeZone"], "UTC");
-            var time = ScheduledEventTime.Format(Long(item!["startsAt"]), timeZone);
+            var timeZone = Json.Str(item!["timeZone"], "UTC");
+            var time = ScheduledEventTime.Format(Json.Long(item!["startsAt"]), timeZone);
             return time + " · " + timeZone;
         }
         catch (ArgumentException) { return T("时间信息暂不可用"); }
@@ -585,12 +584,12 @@ public partial class MainWindow
         if (!SupportsServerFeature("scheduledEvents")) return;
         await connection.SubscribeAsync("communityEvents.onChange", item =>
         {
-            if (!ReferenceEquals(connection, _server) || Int(item?["communityId"]) != _communityId)
+            if (!ReferenceEquals(connection, _server) || Json.Int(item?["communityId"]) != _communityId)
                 return;
             _invalidateScheduledEvents?.Invoke();
             if (_reloadScheduledEvents is not null)
                 _ = RunBackground(_reloadScheduledEvents, T("刷新计划活动"));
-            if (Int(item?["action"]) == 6)
+            if (Json.Int(item?["action"]) == 6)
                 _ = ReconcileNotificationEntryAsync(connection, "event");
         });
         await RefreshScheduledEventBadgeAsync();
@@ -766,8 +765,8 @@ public partial class MainWindow
                 {
                     // Rows whose id was already seen are skipped, so overlapping pages never show
                     // an event twice.
-                    if (!seen.Add(Int(row?["id"]))) continue;
-                    var id = Int(row?["id"]); var control = new Border
+                    if (!seen.Add(Json.Int(row?["id"]))) continue;
+                    var id = Json.Int(row?["id"]); var control = new Border
                     {
                         Background = new SolidColorBrush(ParseColor("#1E1F22"))
                             .Alpha(0.9),
@@ -775,24 +774,24 @@ public partial class MainWindow
                         Margin = new Thickness(0, 0, 0, 8)
                     };
                     var stack = new StackPanel(); control.Child = stack;
-                    var title = UiKit.Text(Str(row?["title"], T( "计划活动")), 15, "#FFF", false);
+                    var title = UiKit.Text(Json.Str(row?["title"], T( "计划活动")), 15, "#FFF", false);
                     title.FontWeight = FontWeights.SemiBold; title.TextWrapping = TextWrapping.Wrap;
                     stack.Children.Add(title);
                     stack.Children.Add(UiKit.Text(EventWhen(row), 12, "#808591"));
-                    var location = Str(row?["location"], "").Trim();
+                    var location = Json.Str(row?["location"], "").Trim();
                     if (location.Length > 0) stack.Children.Add(UiKit.Text(location, 12, "#C8CBD1"));
-                    var description = Str(row?["description"], "").Trim();
+                    var description = Json.Str(row?["description"], "").Trim();
                     if (description.Length > 0) stack.Children.Add(UiKit.Text(description, 12, "#DBDEE1"));
                     // The unread prefix appears only for unread events; the interested count is
                     // clamped at zero.
                     var state = UiKit.Text(
-                        (Bool(row?["isUnread"]) ? T("未读活动") + " · " : "")
-                        + EventState(Str(row?["state"])) + " · "
-                        + F("{0} 人感兴趣", Math.Max(0, Int(row?["interestedCount"]))), 12, "#B5BAC1");
+                        (Json.Bool(row?["isUnread"]) ? T("未读活动") + " · " : "")
+                        + EventState(Json.Str(row?["state"])) + " · "
+                        + F("{0} 人感兴趣", Math.Max(0, Json.Int(row?["interestedCount"]))), 12, "#B5BAC1");
                     state.Margin = new Thickness(0, 4, 0, 0); stack.Children.Add(state);
                     searchableRows.Add((control, JoinWhitespace(
-                        Str(row?["title"]), Str(row?["description"]),
-                        Str(row?["location"]), EventWhen(row))));
+                        Json.Str(row?["title"]), Json.Str(row?["description"]),
+                        Json.Str(row?["location"]), EventWhen(row))));
                     control.Visibility = Cydario.Core.SafeSearch.SearchVisibility(control, search.Text, panel);
                     // WPF rejects adding an element that already has a parent. In that case the
                     // search entry for the row is removed and the row is skipped.
@@ -823,13 +822,13 @@ public partial class MainWindow
                 // The whole result is deep-cloned into `catalog`, so the next request can send the
                 // snapshot without sharing nodes with the rendered response.
                 var remote = result?["remoteSnapshot"] as JsonObject;
-                var nextSnapshot = Str(remote?["id"]);
+                var nextSnapshot = Json.Str(remote?["id"]);
                 var nextCursor = ContinuationNumber(remote?["nextCursor"]);
                 catalog = result?.DeepClone() as JsonObject ?? new JsonObject();
                 catalog["remoteSnapshot"] = remote?.DeepClone();
                 // The create button appears only on the first load and only when the server says
                 // the user may create events.
-                if (firstLoad && Bool(remote?["canCreate"]))
+                if (firstLoad && Json.Bool(remote?["canCreate"]))
                 {
                     create.Visibility = Cydario.Core.SafeSearch.SearchVisibility(create, search.Text, panel);
                 }
@@ -920,15 +919,15 @@ public partial class MainWindow
                 // The response must list the scoped community and the event must belong to it;
                 // otherwise the event is treated as not visible, through TimeoutException.
                 if (result?["communities"] is not JsonArray communities ||
-                    communities.OfType<JsonObject>().FirstOrDefault(value => Int(value["id"]) == community)
-                        is not { } scopedCommunity || Int(scopedCommunity["id"]) != community)
+                    communities.OfType<JsonObject>().FirstOrDefault(value => Json.Int(value["id"]) == community)
+                        is not { } scopedCommunity || Json.Int(scopedCommunity["id"]) != community)
                     throw new TimeoutException();
                 var item = EventNode(result?["event"]);
-                if (Int(item["communityId"]) != community) throw new TimeoutException();
+                if (Json.Int(item["communityId"]) != community) throw new TimeoutException();
                 // Opening from a notification marks an unread event read in the background.
-                if (notification && Bool(item["isUnread"]))
+                if (notification && Json.Bool(item["isUnread"]))
                     _ = MarkReadAsync("event", id, token, false, connection.Uri.ControlUri().AbsoluteUri,
-                        scopeCommunityId: Int(item["communityId"]));
+                        scopeCommunityId: Json.Int(item["communityId"]));
                 await RenderDetailAsync(result!, api);
                 body.Children.Add(new JsonViewportEntry(id, result!));
                 status.Foreground = ParseColor("#B5BAC1"); status.Text = ""; refresh.IsEnabled = true;
@@ -960,7 +959,7 @@ public partial class MainWindow
     private void ShowEventConfirmation(JsonNode? item, string operation, EventApi api)
     {
         RequireEvents(); var connection = _server; var account = _ownId; var token = _token; var community = _communityId;
-        var id = Int(item?["id"]);
+        var id = Json.Int(item?["id"]);
         var title = operation switch
         {
             "active" => T("开始活动"),
@@ -968,14 +967,14 @@ public partial class MainWindow
             "canceled" => T("取消活动"),
             _ => T("删除活动")
         };
-        _scheduledSurfaceCommunity = Int(item?["communityId"]);
+        _scheduledSurfaceCommunity = Json.Int(item?["communityId"]);
         var panel = OpenModal(title, 460, false);
         var host = _modalHost!;
-        UiKit.Heading(panel, Str(item?["title"]), operation == "active"
+        UiKit.Heading(panel, Json.Str(item?["title"]), operation == "active"
             ? T("开始后会通知已关注的成员，但不会自动加入语音。")
             : operation == "delete" ? T("删除后活动及其通知不可恢复。") : T("此操作完成后不能重新开启该活动。"));
         EventButton(panel, T("返回活动"),
-            () => ShowEventDetailAsync(id, api, scopeCommunity: Int(item?["communityId"])), false);
+            () => ShowEventDetailAsync(id, api, scopeCommunity: Json.Int(item?["communityId"])), false);
         EventButton(panel, T("确认") + " · " + title, async () =>
         {
             // The previous hooks are saved, and invalidation is switched off while the action
@@ -1002,7 +1001,7 @@ public partial class MainWindow
             async Task<JsonNode?> Send(Func<string, JsonObject, Task<JsonNode?>> target, string route, JsonObject? value)
             {
                 var input = value?.DeepClone().AsObject() ?? new JsonObject();
-                input["expectedUpdatedAt"] = Long(item?["updatedAt"]);
+                input["expectedUpdatedAt"] = Json.Long(item?["updatedAt"]);
                 return scope()
                     ? (await target(route, input).WaitAsync(TimeSpan.FromSeconds(15)) ?? throw new TimeoutException())
                     : throw new TimeoutException();
@@ -1031,7 +1030,7 @@ public partial class MainWindow
             // Delete additionally requires a named confirmation against the event id, formatted
             // with the invariant culture, and the event title.
             if (operation == "delete")
-                await ConfirmNamedActionAsync(title, title, new IdentityReference(id.ToString(CultureInfo.InvariantCulture), Str(item?["title"]), v => v), Mutate);
+                await ConfirmNamedActionAsync(title, title, new IdentityReference(id.ToString(CultureInfo.InvariantCulture), Json.Str(item?["title"]), v => v), Mutate);
             else await ConfirmActionAsync(title, title, Mutate);
         }, true);
     }
@@ -1043,19 +1042,19 @@ public partial class MainWindow
     /// </summary>
     private async Task ShowEventRosterAsync(JsonNode? item, EventApi api)
     {
-        RequireEvents(); var connection = _server!; var id = Int(item?["id"]);
+        RequireEvents(); var connection = _server!; var id = Json.Int(item?["id"]);
         var token = _token; var account = _ownId; var community = _communityId;
-        _scheduledSurfaceCommunity = Int(item?["communityId"]);
+        _scheduledSurfaceCommunity = Json.Int(item?["communityId"]);
         var panel = OpenModal(T("感兴趣的成员"), 460, false);
         var host = _modalHost!;
-        UiKit.Heading(panel, Str(item?["title"]), null);
+        UiKit.Heading(panel, Json.Str(item?["title"]), null);
         var rows = new StackPanel(); panel.Children.Add(rows);
         var status = UiKit.Text("", 12, "#F2F3F5", false); panel.Children.Add(status);
         int? cursor = null;
         var seen = new HashSet<int>(); var busy = false; var version = 0;
         var more = null as Button;
         more = EventButton(panel, T("加载更多成员"), Load, false);
-        EventButton(panel, T("返回活动"), () => ShowEventDetailAsync(id, api, scopeCommunity: Int(item?["communityId"])), false);
+        EventButton(panel, T("返回活动"), () => ShowEventDetailAsync(id, api, scopeCommunity: Json.Int(item?["communityId"])), false);
         _invalidateScheduledEvents = () => version++; _reloadScheduledEvents = Load;
         await Load();
         async Task Load()
@@ -1075,12 +1074,12 @@ public partial class MainWindow
                 // filtered out.
                 var reported = result?["memberships"] is JsonObject list ? list.OfType<KeyValuePair<string, JsonNode?>>().Select(pair => KeyValuePair.Create(pair.Key, pair.Value as JsonObject))
                     : result?["members"] is JsonArray array ? array.OfType<JsonObject>().Select(value => value["user"] is JsonObject user
-                        ? KeyValuePair.Create(Str(user["id"]), value) : default).Where(value => value.Key is not null)
+                        ? KeyValuePair.Create(Json.Str(user["id"]), value) : default).Where(value => value.Key is not null)
                     : [];
                 // A user is rendered only with a non-empty id, a positive createdAt, and an id not
                 // already in `seen`.
-                var requested = members.Where(value => Str(value["id"]).Length > 0 &&
-                    Long(value["createdAt"], 0, long.MaxValue) > 0 && AddWireId(seen, value["id"])).ToDictionary(value => Str(value["id"]), value => value);
+                var requested = members.Where(value => Json.Str(value["id"]).Length > 0 &&
+                    Json.Long(value["createdAt"], 0, long.MaxValue) > 0 && AddWireId(seen, value["id"])).ToDictionary(value => Json.Str(value["id"]), value => value);
                 // Two passes over `reported`. The first keeps the first matching, non-bot
                 // membership per user that was also returned in `users`. The second renders in
                 // membership order, and Remove makes each user render once. For example,
@@ -1088,41 +1087,41 @@ public partial class MainWindow
                 var activeMembers = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
                 foreach (var pair in reported)
                 {
-                    if (pair.Value is not { } value || Str(value["userId"]) != pair.Key || Int(value["communityId"]) != community) continue;
-                    if (activeMembers.ContainsKey(pair.Key) || Bool(value["isBot"]) || !requested.TryGetValue(pair.Key, out var user)) continue;
+                    if (pair.Value is not { } value || Json.Str(value["userId"]) != pair.Key || Json.Int(value["communityId"]) != community) continue;
+                    if (activeMembers.ContainsKey(pair.Key) || Json.Bool(value["isBot"]) || !requested.TryGetValue(pair.Key, out var user)) continue;
                     activeMembers.Add(pair.Key, user);
                 }
                 foreach (var pair in reported)
                 {
-                    if (pair.Value is not { } value || Str(value["userId"]) != pair.Key || Int(value["communityId"]) != community) continue;
+                    if (pair.Value is not { } value || Json.Str(value["userId"]) != pair.Key || Json.Int(value["communityId"]) != community) continue;
                     if (activeMembers.Remove(pair.Key, out var user))
                     {
-                        var name = NickText(Str(user["nickname"], Str(user["username"], T("已删除的用户"))),
+                        var name = NickText(Json.Str(user["nickname"], Json.Str(user["username"], T("已删除的用户"))),
                             user["nameStyle"] as JsonObject);
-                        var entry = UiKit.Column(0, 8, UiKit.MemberListItem(rows, (Str(user["avatar"]) is { Length: > 0 } avatarUrl
-                            ? new EnlargeableImage(PlateformMedia.Avatar(avatarUrl, Str(user["avatarFrame"]), true), 34)
+                        var entry = UiKit.Column(0, 8, UiKit.MemberListItem(rows, (Json.Str(user["avatar"]) is { Length: > 0 } avatarUrl
+                            ? new EnlargeableImage(PlateformMedia.Avatar(avatarUrl, Json.Str(user["avatarFrame"]), true), 34)
                             { Width = 34, Height = 34, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top }
                             : new Avatar(UiKit.Ellipse("#404249", 34), Initial(name)) { Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top },
                             name, null, UiKit.ProfileCard(community, user, () => _ownId, status: value, token: token,
-                            referenceTimestampMs: Long(result?["serverTime"]),
+                            referenceTimestampMs: Json.Long(result?["serverTime"]),
                             connection: _server?.MintedUri(community), wireHost: connection, wireSourceCommunityId: community))));
                         foreach (var reaction in value["reactions"] is JsonArray reactions
                             ? reactions.OfType<JsonObject>() : [])
                         {
-                            addPayload(entry, Str(reaction?["emoji"]), reaction);
+                            addPayload(entry, Json.Str(reaction?["emoji"]), reaction);
                         }
                         foreach (var reply in value["replies"] is JsonArray replies
                             ? replies.OfType<JsonObject>() : [])
                         {
                             var author = reply["user"] as JsonObject;
-                            addPayload(entry, Str(reply?["text"]), reply, author?["avatar"] is JsonNode avatar
-                                ? EmojiImage.Create(Str(avatar), 16) : avatarFallback(author),
-                                author is null ? null : Str(author["nickname"], Str(author["username"])));
+                            addPayload(entry, Json.Str(reply?["text"]), reply, author?["avatar"] is JsonNode avatar
+                                ? EmojiImage.Create(Json.Str(avatar), 16) : avatarFallback(author),
+                                author is null ? null : Json.Str(author["nickname"], Json.Str(author["username"])));
                         }
                         foreach (var pin in value["pinnedDiscussions"] is JsonArray pins
                             ? pins.OfType<JsonObject>() : [])
                         {
-                            addPayload(entry, Str(pin?["content"]), pin);
+                            addPayload(entry, Json.Str(pin?["content"]), pin);
                         }
                         // Adds a reaction, reply or pinned-discussion capsule under the member
                         // entry. An item counts as expired when its `expiresAt` is above 0 and no
@@ -1133,15 +1132,15 @@ public partial class MainWindow
                         {
                             var host = new Border { Margin = new Thickness(0, 3, 0, 0) };
                             var capsule = ChatMarkdown.ReactionCapsule(connection, source, text ?? "",
-                                    expired: Long(source["expiresAt"], 0, long.MaxValue) is > 0 and var expires &&
-                                        expires <= Math.Max(Environment.TickCount64, Long(result?["serverTime"])),
+                                    expired: Json.Long(source["expiresAt"], 0, long.MaxValue) is > 0 and var expires &&
+                                        expires <= Math.Max(Environment.TickCount64, Json.Long(result?["serverTime"])),
                                     revealImages: false, revealLinkPreviews: false,
                                     leading: leading, authorName: authorName);
                             host.Child = capsule;
                             panel.Children.Add(host);
                         }
                         Avatar avatarFallback(JsonObject? user) => new Avatar(UiKit.Ellipse("#404249", 16),
-                            Initial(NickText(Str(user?["nickname"], Str(user?["username"])), user?["nameStyle"] as JsonObject))) {
+                            Initial(NickText(Json.Str(user?["nickname"], Json.Str(user?["username"])), user?["nameStyle"] as JsonObject))) {
                             Width = 16, Height = 16
                         };
                     }

@@ -15,7 +15,6 @@ using System.IO;
 using System.Text.Json.Nodes;
 using System.Windows.Controls;
 using static Cydario.Core.Localization;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace Cydario.Desktop;
 

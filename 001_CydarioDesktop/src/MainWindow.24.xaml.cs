@@ -26,8 +26,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using XamlAnimatedGif;
 using Cydario.Core;
-using Cydario.Control;
-using Cydario.Control.Utils;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -35,7 +33,6 @@ using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using SIPSorceryMedia.Abstractions;
 using static Cydario.Core.Localization;
-using Point = System.Windows.Point;
 
 namespace Cydario.Desktop
 {

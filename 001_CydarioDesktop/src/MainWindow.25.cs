@@ -11,8 +11,8 @@
 #pragma warning disable CS1591, CS8600, CS8602, CS8603, CS8604, CS8625
 namespace Cydario.Desktop
 {
-    using Cydario.Control;
     using Cydario.Core;
+    using Localization = Cydario.Core.Localization;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
@@ -25,7 +25,6 @@ namespace Cydario.Desktop
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Threading;
-    using AspectRatio = Cydario.Control.Ratio;
     using Border = System.Windows.Controls.Border;
     using Button = System.Windows.Controls.Button;
     using ComboBox = System.Windows.Controls.ComboBox;
@@ -38,7 +37,6 @@ namespace Cydario.Desktop
     using Orientation = System.Windows.Controls.Orientation;
     using Panel = System.Windows.Controls.Panel;
     using TextBox = System.Windows.Controls.TextBox;
-    using MessageBox = Cydario.Control.CydarioMessageBox;
     using Point = System.Windows.Point;
     using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
     using Stretch = System.Windows.Media.Stretch;

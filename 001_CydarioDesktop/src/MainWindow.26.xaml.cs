@@ -34,25 +34,11 @@ using System.Windows.Threading;
 using HtmlAgilityPack;
 using Cydario.Core;
 using Cydario.Core.Media;
-using Cydario.Control;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Application = System.Windows.Application;
-using Binding = System.Windows.Data.Binding;
 using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using Cursors = System.Windows.Input.Cursors;
 using Forms = System.Windows.Forms;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using ListBox = System.Windows.Controls.ListBox;
-using MenuItem = System.Windows.Controls.MenuItem;
-using MessageBox = System.Windows.MessageBox;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using Panel = System.Windows.Controls.Panel;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace Cydario.Desktop;
 

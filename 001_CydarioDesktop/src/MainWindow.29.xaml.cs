@@ -9,12 +9,7 @@
  * user or channel.
  */
 using Cydario.Core;
-using Cydario.Desktop.Services;
-using Cydario.Control;
-using Cydario.Controls;
-using Cydario.Controls.Windows;
 using Microsoft.Win32;
-using SIPSorcery.Media;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -47,11 +42,9 @@ using System.Windows.Shapes;
 using DrawingRectangle = System.Drawing.Rectangle;
 using DrawingSize = System.Drawing.Size;
 using Image = System.Windows.Controls.Image;
-using MessageBox = System.Windows.MessageBox;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using Point = System.Windows.Point;
 using Path = System.IO.Path;
 using Size = System.Windows.Size;
 

@@ -14,12 +14,9 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Cydario.Control;
-using Cydario.Control.Windows;
 using Cydario.Core;
 using static Cydario.Core.Localization;
 using MediaColor = System.Windows.Media.Color;
-using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 
 namespace Cydario.Desktop;

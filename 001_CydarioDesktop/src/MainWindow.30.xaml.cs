@@ -7,15 +7,8 @@
  */
 using Cydario.Core;
 using Cydario.Core.Media;
-using Cydario.Desktop.Panels;
 using MediaCapturePoint = System.Drawing.Point;
 using MediaCaptureSize = System.Drawing.Size;
-using Cydario.Desktop.UI;
-using Cydario.WpfControl.Common;
-using Cydario.WpfControl.Controls;
-using Cydario.WpfControl.Controls.Message;
-using Cydario.WpfControl.WebView;
-using Cydario.WpfControl.Window;
 
 using System;
 using System.Collections.Concurrent;

@@ -5,9 +5,6 @@
  * it is measured.
  */
 using Cydario;
-using Cydario.Controls;
-using Cydario.Controls.Native;
-using Cydario.Controls.Windows;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;

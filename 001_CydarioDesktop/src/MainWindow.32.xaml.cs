@@ -22,9 +22,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Cydario.Core;
-using Cydario.Control.Integration;
-using Cydario.Control.Windows;
-using Cydario.Control;
 
 using WinforeKeys      = System.Windows.Forms.Keys;
 using WinterKeyEventArgs = System.Windows.Forms.KeyEventArgs;

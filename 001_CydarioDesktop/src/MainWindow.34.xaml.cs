@@ -4,8 +4,6 @@
  * saved scroll position, a page of thread messages with its cursor, and the data behind a tray
  * notification.
  */
-using Cydario.Control;
-using Cydario.Control.Windows;
 using Cydario.Core;
 using System.Net.Http;
 using System.Net.WebSockets;
@@ -15,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Control = System.Windows.Controls.Control;
 using Size = System.Windows.Size;
 using Windows = System.Windows;
 

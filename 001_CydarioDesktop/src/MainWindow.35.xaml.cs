@@ -23,7 +23,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Cydario.Core;
 using Microsoft.Web.WebView2.Core;
-using Cydario.Control.Integration;
 
 namespace Cydario.Desktop;
 

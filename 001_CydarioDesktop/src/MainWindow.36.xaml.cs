@@ -11,7 +11,6 @@
  */
 using System.Windows.Controls;
 using XamlAnimatedGif;
-using Cydario.Control.Integration;
 using System;
 using Cydario.Core;
 using Microsoft.Win32;

@@ -19,18 +19,9 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Cydario.Core;
-using Cydario.Core.FriendsSocial;
-using Cydario.Core.Key;
 using Cydario.Core.Media;
-using Cydario.Control.EventArgs;
-using Cydario.Control.Enums;
 using Shapes = System.Windows.Shapes;
 using Path = System.IO.Path;
-using UserControl = System.Windows.Controls.UserControl;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using ProgressBar = System.Windows.Controls.ProgressBar;
 
 namespace Cydario.Desktop;
 

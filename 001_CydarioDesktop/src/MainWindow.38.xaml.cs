@@ -26,8 +26,6 @@ using Cydario.Core;
 using Microsoft.Win32;
 using SIPSorceryMedia.Abstractions;
 using Forms = System.Windows.Forms;
-using Notifications = Cydario.Control.Windows.Notifications;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Cydario.Desktop;
 

@@ -24,7 +24,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using HtmlAgilityPack;
-using Cydario.Control;
 using Cydario.Core;
 using XamlAnimatedGif;
 

@@ -8,11 +8,6 @@
  * the window invalidates it.
  */
 using Cydario.Core;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Clipboard = System.Windows.Clipboard;
-using TextBox = System.Windows.Controls.TextBox;
 using TextBlock = System.Windows.Controls.TextBlock;
 using System;
 using System.Collections.Generic;

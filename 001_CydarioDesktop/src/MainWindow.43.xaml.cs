@@ -8,33 +8,6 @@
  * IsCurrent and, once it fails, clears and disables the form with a message. Detach retires an
  * object for good by setting its flags and stopping its timer.
  */
-global using Cydario.Core;
-global using System.Diagnostics.CodeAnalysis;
-global using System.Globalization;
-global using System.Text.Json.Nodes;
-global using System.Text.RegularExpressions;
-global using System.Windows;
-global using System.Windows.Automation;
-global using System.Windows.Controls;
-global using System.Windows.Data;
-global using System.Windows.Forms;
-global using System.Windows.Input;
-global using System.Windows.Media;
-global using System.Windows.Media.Animation;
-global using System.Windows.Media.Imaging;
-global using System.Windows.Threading;
-global using Button = System.Windows.Controls.Button;
-global using ComboBox = System.Windows.Controls.ComboBox;
-global using ContextMenu = System.Windows.Controls.ContextMenu;
-global using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
-global using ContextMenuStripFill = System.Windows.Forms.ToolStripMenuItem;
-global using ContextMenuStripItem = System.Windows.Forms.ToolStripItem;
-global using ContextMenuStripSeparator = System.Windows.Forms.ToolStripSeparator;
-global using ListBox = System.Windows.Controls.ListBox;
-global using Panel = System.Windows.Controls.Panel;
-global using Point = System.Windows.Point;
-global using TextBox = System.Windows.Controls.TextBox;
-global using UserControl = System.Windows.Controls.UserControl;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Collections.Generic;
@@ -50,7 +23,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.IO.Pipes;
 using System.Diagnostics;
-using Cydario.Control.Integration;
 
 namespace Cydario.Desktop;
 

@@ -24,7 +24,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Cydario.Controls;
 using Cydario.Core;
 using NetSocket = System.Net.Sockets.Socket;
 using WinDrawing = System.Drawing;

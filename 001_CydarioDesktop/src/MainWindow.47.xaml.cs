@@ -18,7 +18,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Text.Json.Nodes;
 using Cydario.Core;
-using Cydario.Control;
 
 namespace Cydario.Desktop;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Cydario.Core;
-using Cydario.Core.Generated;
 using Cydario.Core.Media;
 using Microsoft.Web.WebView2.Core;
 
@@ -77,7 +76,7 @@ public partial class MainWindow
         _syncCursor=String(response["cursor"]);
         // The poll interval comes from the server but never drops below 10 seconds; when it is
         // absent, 30 seconds is used.
-        _nextStateSync=DateTime.UtcNow.AddSeconds(Math.Max(10,Long(response["pollIntervalSeconds"],30))); _stateSyncRunning=false;
+        _nextStateSync=DateTime.UtcNow.AddSeconds(Math.Max(10,Json.Long(response["pollIntervalSeconds"],30))); _stateSyncRunning=false;
         if(response["reset"] is not null) await RequestCurrentStateAsync(forceMessages:true);
     }
     private async Task SynchronizeStateAsync(ServerConnection connection)
@@ -90,7 +89,7 @@ public partial class MainWindow
             // An empty cursor in the reply keeps the previous one, so a partial response does not
             // stop polling, which needs a non-empty cursor.
             _syncCursor=String(response["cursor"])??_syncCursor!;
-            _nextStateSync=DateTime.UtcNow.AddSeconds(Math.Max(10,Long(response["pollIntervalSeconds"],30))); _stateSyncRunning=false;
+            _nextStateSync=DateTime.UtcNow.AddSeconds(Math.Max(10,Json.Long(response["pollIntervalSeconds"],30))); _stateSyncRunning=false;
             if(response["reset"] is not null) await RequestCurrentStateAsync(forceMessages:true);
         }
         catch(RpcException ex)

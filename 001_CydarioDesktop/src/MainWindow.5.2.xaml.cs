@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using Cydario.Core;
-using Cydario.Webview;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using SWControls = System.Windows.Controls;
@@ -287,14 +286,6 @@ public partial class MainWindow : Window
             finally{_modalBusy=false;cancel.IsEnabled=true;}
         },false);danger.Margin=new Thickness(0);danger.Background=UiKit.Brush("#DA373C");
         danger.Foreground=Brushes.White;
-    }
-    async Task ShowQuickSwitcherAsync(bool unreadOnly=false)
-    {
-        if(_modalHost!=null||_navigationOpen||_navigating||_server?.Connected is not true
-            ||SettingsOverlay.IsVisible||DrawerPanel.IsVisible||_inspectionActive)return;
-        _navigationOpen=true;
-        try{await Safe(async()=>await OpenQuickSwitcher(unreadOnly),false);}
-        finally{_navigationOpen=false;}
     }
 
     async Task NavigateEntryAsync(NavigationEntry entry)

@@ -91,4 +91,12 @@ public partial class MainWindow
 
     async void QuickSwitch_Click(object sender,RoutedEventArgs e)=>await ShowQuickSwitcherAsync();
     async void Inbox_Click(object sender,RoutedEventArgs e)=>await ShowQuickSwitcherAsync(true);
+    async Task ShowQuickSwitcherAsync(bool unreadOnly=false)
+    {
+        if(_modalHost!=null||_navigationOpen||_navigating||_server?.Connected is not true
+            ||SettingsOverlay.IsVisible||DrawerPanel.IsVisible||_inspectionActive)return;
+        _navigationOpen=true;
+        try{await Safe(async()=>await OpenQuickSwitcher(unreadOnly),false);}
+        finally{_navigationOpen=false;}
+    }
 }

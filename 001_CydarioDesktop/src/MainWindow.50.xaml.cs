@@ -17,8 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using Cydario.Core;
-using Cydario.Core.Calls;
-using Cydario.Core.GroupCalls;
 using Cydario.Core.Media;
 
 namespace Cydario.Desktop

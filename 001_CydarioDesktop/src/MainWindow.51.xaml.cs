@@ -8,14 +8,8 @@
  * action that disables the whole panel once access is lost, and a version counter keeps stale
  * invite lists from being drawn.
  */
-using Cydario.Control.Media;
-using Cydario.Control.Windows;
 using Cydario.Core;
-using Cydario.Core.Desktop;
-using Cydario.Core.Diagnostics;
-using Cydario.Core.i18n;
 using Cydario.Core.Media;
-using Cydario.Core.Sip;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using SIPSorcery.Net;

@@ -18,14 +18,10 @@ using System.Windows.Threading;
 using System.Buffers;
 using System.Security.Cryptography;
 using Cydario.Core;
-using Cydario.Control.Integration;
-using Cydario.Control.Windows;
-using Cydario.Control;
 using HtmlAgilityPack;
 using Microsoft.Win32;
 using SIPSorceryMedia.Abstractions;
 using XamlAnimatedGif;
-using static Cydario.Core.NativeMethods;
 
 namespace Cydario.Desktop;
 

@@ -30,8 +30,6 @@ using System.Windows.Threading;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using ColorDialog = System.Windows.Forms.ColorDialog;
 using FontFamily = System.Windows.Media.FontFamily;
-using MessageBox = Cydario.Core.CydarioMessageBox;
-using Cursors = System.Windows.Input.Cursors;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Size = System.Windows.Size;

@@ -69,4 +69,54 @@ public partial class MainWindow
         UiKit.Button(page, Localization.T("保存更改"), async () => { if (!int.TryParse(position.Text, out int rank) || rank < 1 || rank > 1000000 || rank >= Json.Int(data["ownPosition"], 0)) throw new ArgumentException(Localization.T("身份组层级必须低于你自己的最高身份组。")); JsonObject mutation = (JsonObject)role.DeepClone(); mutation["communityId"] = communityId; mutation["roleId"] = Json.Int(role["id"], 0); mutation["position"] = rank; await _server.MutateAsync("communities.roles.update", mutation); await RefreshStructureAsync(); if (_communityId == communityId) await RenderCommunitySettingsAsync(Localization.T("社区身份组")); }, true);
         UiKit.Button(page, Localization.T("取消"), async () => { if (_communityId == communityId) await RenderCommunitySettingsAsync(Localization.T("社区身份组")); }, false);
     }
+    private void ShowCommunityDirectory(string searchText = "")
+    {
+        StackPanel modal = OpenModal(Localization.T("发现服务器"), 780);
+        UiKit.Label(modal, Localization.T("搜索公开服务器的名称或介绍。私有服务器仍需邀请加入。"));
+        TextBox query = UiKit.Input(modal, Localization.T("搜索服务器"), searchText, 80);
+        StackPanel results = new();
+        // The modal host and connection are captured so a late reply can tell that the modal was
+        // replaced or the server changed, and then be dropped. queryRevision rises with each new
+        // search so older replies lose.
+        Border currentHost = _modalHost; Cydario.Core.ServerConnection connection = _server; int? cursor = null; bool busy = false, pendingSearch = false; int queryRevision = 0; Button more = null;
+        UiKit.Button(modal, Localization.T("搜索"), async () => await Load(false, ++queryRevision), true);
+        // Enter is swallowed so it does not reach default buttons. Searching happens through the
+        // button or the debounce.
+        query.KeyDown += (_, e) => { if (e.Key == Key.Enter) e.Handled = true; };
+        modal.Children.Add(results);
+        more = UiKit.Button(modal, Localization.T("加载更多"), () => Load(true, queryRevision), false); more.IsEnabled = false;
+        DispatcherTimer debounce = new() { Interval = TimeSpan.FromMilliseconds(300) };
+        // A search runs 300 ms after the last keystroke, and only if typing happened and the modal
+        // host is still tagged "settings-search". pendingSearch is cleared either way.
+        debounce.Tick += async (_, _) => { debounce.Stop(); if (pendingSearch && string.Equals(_modalHost?.Tag as string, "settings-search", StringComparison.Ordinal)) await Load(false, ++queryRevision); pendingSearch = false; };
+        query.Unloaded += (_, _) => debounce.Stop();
+        query.TextChanged += (_, _) => { if (!string.Equals(_modalHost?.Tag as string, "settings-search", StringComparison.Ordinal)) return; pendingSearch = true; debounce.Stop(); debounce.Start(); };
+        Safe(async () => await Load(false, ++queryRevision));
+        async Task Load(bool append = false, int revision = 0)
+        {
+            // Only one load runs at a time, and a busy call returns without queueing. A fresh load
+            // clears the cursor and the rows. An append keeps both and continues from the cursor.
+            if (busy || results != null && results.Tag as string == "settings-search") return; busy = true; if (!append) { cursor = null; results.Children.Clear(); more.IsEnabled = false; }
+            if (!append) results.Children.Add(UiKit.Text(Localization.T("正在搜索…"), 14, "#F2F3F5"));
+            try
+            {
+            if (_server == null) throw new InvalidOperationException(Localization.T("未连接服务器"));
+            JsonNode data = await _server.QueryAsync("communities.directory", new { q = query.Text.Trim(), pageSize = 20, cursor });
+            // A reply for a closed modal or a different connection is ignored. Line 79 also drops
+            // replies from an older query revision. Revision 0 skips that check.
+            if (_modalHost != currentHost || _server != connection) return;
+            if (revision != 0 && (revision != queryRevision || results.Tag as string == "settings-search")) return;
+            if (!append) results.Children.Clear();
+            JsonArray items = data["items"] as JsonArray; int shown = 0;
+            foreach (JsonNode item in items ?? []) { if (item == null) continue; shown++; Border row = CommunitySearchRow(item); results.Children.Add(row); }
+            // A missing nextCursor ends paging, and the "load more" button is then disabled.
+            JsonNode next = data["nextCursor"]; cursor = next == null ? null : Json.Int(next, 0);
+            if (shown == 0) results.Children.Add(UiKit.Text(string.IsNullOrWhiteSpace(query.Text) ? Localization.T("暂时没有可加入的公开服务器。") : Localization.T("没有找到匹配的公开服务器。"), 14, "#F2F3F5"));
+            more.IsEnabled = cursor != null;
+            }
+            catch (InvalidOperationException) { if (_modalHost != currentHost || _server != connection || revision != queryRevision) return; }
+            catch (Exception error) { if (_modalHost != currentHost || _server != connection || revision != queryRevision) return; if (!append) { results.Children.Clear(); results.Children.Add(UiKit.Text(Localization.T("加载失败") + "：" + error.Message, 14, "#F2F3F5")); more.IsEnabled = false; } }
+            finally { busy = false; }
+        }
+    }
 }

@@ -29,11 +29,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using HtmlAgilityPack;
 using Cydario.Core;
-using Cydario.Control;
-using Cydario.Control.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Localization = Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

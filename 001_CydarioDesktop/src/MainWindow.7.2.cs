@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Cydario.Core;
 using Cydario.Core.Media;
-using CoreApplications=Cydario.Core.Applications;
 using CoreVoice=Cydario.Core.Media.VoiceSession;
 using WpfApplication=System.Windows.Application;
 namespace Cydario.Desktop

@@ -23,7 +23,6 @@ using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using XamlAnimatedGif;
-using Cydario.Control.Windows;
 using Microsoft.Web.WebView2.Core;
 using Cydario.Core;
 using Cydario.Core.Media;

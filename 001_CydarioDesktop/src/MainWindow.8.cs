@@ -20,15 +20,10 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
-using Cydario.Control;
 using Cydario.Core;
 using Cydario.Core.Media;
 using static Cydario.Core.Localization;
-using MessageBox = System.Windows.MessageBox;
-using Cursors = System.Windows.Input.Cursors;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using Path = System.IO.Path;
-using Point = System.Windows.Point;
 
 namespace Cydario.Desktop;
 /// <summary>祈（Cydario）桌面端主窗口。</summary>

@@ -12,13 +12,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Cydario.Core;
-using Cydario.Integration;
-using Cydario.Windows;
 using System.Runtime.InteropServices;
 using System.Windows.Shell;
-using Application = System.Windows.Application;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using MenuItem = System.Windows.Controls.MenuItem;
 using static Cydario.Core.Json;
 
 namespace Cydario.Desktop;

@@ -12,7 +12,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Cydario.Core;
-using Cydario.Core.Audio;
 using Cydario.Core.Media;
 using System.Windows.Automation;
 using System.Runtime.InteropServices;

@@ -26,8 +26,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using HtmlAgilityPack;
 using Cydario.Core;
-using Cydario.Control;
-using Cydario.Control.Windows;
 using static Cydario.Core.Localization;
 using Window = System.Windows.Window;
 namespace Cydario.Desktop;

@@ -13,7 +13,6 @@ using System.Linq;
 using Cydario.Core;
 using static Cydario.Core.Json;
 using static Cydario.Core.Localization;
-using Control = System.Windows.Controls.Control;
 
 namespace Cydario.Desktop;
 

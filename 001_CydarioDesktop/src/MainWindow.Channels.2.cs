@@ -25,7 +25,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Cydario.Control.WPF;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;

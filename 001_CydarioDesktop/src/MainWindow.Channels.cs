@@ -8,7 +8,6 @@
  * commits the flip once, refreshes, and reopens the permissions view.
  */
 using System; using System.Collections.Generic; using System.Linq; using System.Text.Json.Nodes; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using Cydario.Core;
-using ComboBox = System.Windows.Controls.ComboBox;
 namespace Cydario.Desktop; public partial class MainWindow
 {
   private sealed partial class ChannelPermissionEditor

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Cydario.Control;
 using Cydario.Core;
 using Cydario.Core.Media;
 using SIPSorceryMedia.Abstractions;

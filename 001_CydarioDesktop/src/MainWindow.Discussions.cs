@@ -18,6 +18,7 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using Cydario.Core;
+using Localization = Cydario.Core.Localization;
 
 using static UiKit;
 

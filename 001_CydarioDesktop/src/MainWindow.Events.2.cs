@@ -4,10 +4,7 @@
  */
 using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
-using Cydario.Control;
-using Cydario.Control.Windows;
 using Cydario.Core;
-using Cydario.Desktop.Interop;
 
 namespace Cydario.Desktop;
 

@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Cydario.Control;
 using Cydario.Core;
 
 namespace Cydario.Desktop;

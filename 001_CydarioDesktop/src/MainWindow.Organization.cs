@@ -28,7 +28,7 @@ public partial class MainWindow
         {
             return;
         }
-        var communityId = Int(data["id"]);
+        var communityId = Json.Int(data["id"]);
         var scope = CaptureSurfaceContext();
         var panel = SettingsPanel();
         var canManage = CommunityPermission("MANAGE_ROLES");
@@ -42,7 +42,7 @@ public partial class MainWindow
         // only then is the live permission re-read on each check, otherwise canManage as captured
         // at open decides alone.
         var liveWorkspace = scope.SameScope(this) &&
-            ReferenceEquals(_community, data) && Int(_community?["id"]) == communityId;
+            ReferenceEquals(_community, data) && Json.Int(_community?["id"]) == communityId;
         // The panel counts as current only while it is still a descendant of the visible settings
         // body in the captured scope.
         bool SurfaceCurrent() => scope.SameScope(this) && SettingsContextCurrent && SettingsOverlay.IsVisible &&
@@ -166,13 +166,13 @@ public partial class MainWindow
             foreach (var r in roles)
             {
                 var item = new StackPanel();
-                var name = Text(Str(r["name"]), 14,
-                    string.IsNullOrEmpty(Str(r["color"])) ? "#DADAE0" : Str(r["color"]));
+                var name = Text(Json.Str(r["name"]), 14,
+                    string.IsNullOrEmpty(Json.Str(r["color"])) ? "#DADAE0" : Json.Str(r["color"]));
                 name.TextWrapping = TextWrapping.Wrap;
                 name.TextTrimming = TextTrimming.CharacterEllipsis;
-                name.ToolTip = Str(r["name"]);
+                name.ToolTip = Json.Str(r["name"]);
                 item.Children.Add(name);
-                item.Children.Add(Text(T("等级") + " " + Int(r["position"]),
+                item.Children.Add(Text(T("等级") + " " + Json.Int(r["position"]),
                     11, "#F2F3F5"));
                 list.Items.Add(new ListBoxItem
                 {
@@ -189,13 +189,13 @@ public partial class MainWindow
         int[] OrderableIds()
         {
             if (!RoleAuthority()) return [];
-            return [.. roles.Where(role => Int(role["position"]) < ceiling)
-                .Select(role => Int(role["id"]))];
+            return [.. roles.Where(role => Json.Int(role["position"]) < ceiling)
+                .Select(role => Json.Int(role["id"]))];
         }
         int SelectedId()
         {
             // Returns 0 when nothing is selected or the item carries no role node.
-            return (list.SelectedItem as ListBoxItem)?.Tag is JsonNode role ? Int(role["id"]) : 0;
+            return (list.SelectedItem as ListBoxItem)?.Tag is JsonNode role ? Json.Int(role["id"]) : 0;
         }
         void UpdateControlState()
         {
@@ -245,10 +245,10 @@ public partial class MainWindow
                 return;
             }
 
-            _selectedScopedRole = Int(role["id"]);
+            _selectedScopedRole = Json.Int(role["id"]);
             // Roles at or above the ceiling get a read-only heading and notice instead of the
             // editor.
-            if (RoleAuthority() && Int(role["position"]) < ceiling)
+            if (RoleAuthority() && Json.Int(role["position"]) < ceiling)
             {
                 EditScopedRole(communityId, data, role, detail, null,
                     () => ceiling, RoleAuthority);
@@ -258,7 +258,7 @@ public partial class MainWindow
             // The read-only path advances the form generation and records the current inputs
             // itself.
             _settingsFormGeneration++;
-            Heading(detail, Str(role["name"]));
+            Heading(detail, Json.Str(role["name"]));
             Label(detail, T("只能管理低于自己的身份组。"));
             RememberCommunitySettingsInputs();
         }

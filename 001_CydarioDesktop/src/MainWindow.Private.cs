@@ -6,7 +6,6 @@
  * method.
  */
 using System.Text.Json.Nodes;
-using Cydario.Control;
 using Cydario.Core;
 using Cydario.Core.Media;
 using Ntf = Cydario.Core.Media.NotificationTone;

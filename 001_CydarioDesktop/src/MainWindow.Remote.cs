@@ -32,7 +32,7 @@ public partial class MainWindow
             accepted = ControlRequestPending(remote, request) && SharedControlRegionIsCurrent();
         }
         // A response is always sent, including for declines.
-        await remote.RespondAsync(request, accepted, ControlCapability.FullControl, default);
+        await remote.RespondAsync(request, accepted, ControlCapabilities.Implemented, default);
     }
 
     private void WireRemoteBanner(Window banner, TextBlock status, HostSession host)
@@ -71,7 +71,7 @@ public partial class MainWindow
             e.Cancel = true;
             var remote = _remote;
             if (remote is not null)
-                _ = Safe(() => remote.ReclaimAsync(ControlRevokeReason.User, default), false);
+                _ = Safe(() => remote.ReclaimAsync(ControlRevokeReason.Host, default), false);
         };
         // This is a static event, so the handler on the next line removes it on close; otherwise
         // the static event would keep the banner closure alive.

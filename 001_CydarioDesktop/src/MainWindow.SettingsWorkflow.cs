@@ -28,19 +28,10 @@ using System.Windows.Interop;
 using System.Collections.Concurrent;
 using SIPSorcery.Net;
 using Cydario.Core;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ContextMenu = System.Windows.Controls.ContextMenu;
 using Grid = System.Windows.Controls.Grid;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using MenuItem = System.Windows.Controls.MenuItem;
 using Path = System.IO.Path;
-using Panel = System.Windows.Controls.Panel;
-using Point = System.Windows.Point;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using SystemColors = System.Windows.SystemColors;
 using Thickness = System.Windows.Thickness;
-using TextBox = System.Windows.Controls.TextBox;
-using ToolTip = System.Windows.Controls.ToolTip;
 
 using System.Text.Json;
 

@@ -11,6 +11,7 @@
  */
 using System.Text.Json.Nodes;
 using Cydario.Core;
+using static Cydario.Core.Localization;
 using Cydario.Core.Media;
 
 namespace Cydario.Desktop;

@@ -4,10 +4,7 @@
  * swapped into _relationships only after the last page. The conversation list is replaced only if
  * channel access did not change during its query.
  */
-using Cydario.Control;
-using Cydario.Control.Windows;
 using Cydario.Core;
-using Cydario.Desktop.Interop;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Automation;

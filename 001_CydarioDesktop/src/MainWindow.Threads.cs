@@ -14,7 +14,6 @@ using Cydario.Core;
 using Microsoft.Win32;
 using static Cydario.Core.Json;
 using static Cydario.Core.Localization;
-using static Cydario.Desktop.Corners;
 
 namespace Cydario.Desktop;
 
@@ -26,7 +25,7 @@ public partial class MainWindow {
     /// state carries no revision.
     /// </summary>
     private static string ThreadAccessFingerprint(JsonNode state) => state is null ? "" : string.Join(":",
-        Bool(state["locked"]), Bool(state["archived"]), Int(state["autoArchiveMinutes"]), string.Join(",", Arr(state["tags"]).Select(t => Str(t, ""))));
+        Json.Bool(state["locked"]), Json.Bool(state["archived"]), Json.Int(state["autoArchiveMinutes"]), string.Join(",", Json.Arr(state["tags"]).Select(t => Json.Str(t, ""))));
     /// <summary>
     /// Acts only when a live, undeleted, readable scope exists, the server has the directory
     /// feature, and the message names the open root in its channel with an object under "thread".
@@ -34,10 +33,10 @@ public partial class MainWindow {
     private void HandleOpenThreadStateUpdate(JsonNode message) {
         var scope = _threadReadScope;
         if (scope is not { RootDeleted: false, ReadDenied: false } || !scope.Current() || !SupportsServerFeature("threadDirectory")
-            || Int(message["channelId"]) != scope.Channel || Int(message["id"]) != scope.Root || message["thread"] is not JsonObject state)
+            || Json.Int(message["channelId"]) != scope.Channel || Json.Int(message["id"]) != scope.Root || message["thread"] is not JsonObject state)
             return;
         // A missing revision becomes -1, which selects the fingerprint comparison below.
-        var revision = Int(state["revision"], -1);
+        var revision = Json.Int(state["revision"], -1);
         var fingerprint = ThreadAccessFingerprint(state);
         // With a revision, only a strictly newer one counts: if 5 was observed, 5 is ignored and 6
         // is accepted. Without a revision, an unchanged fingerprint is ignored.
@@ -79,7 +78,7 @@ public partial class MainWindow {
         if (state is not JsonObject o) return null;
         if (o["canReply"] is JsonValue v && v.TryGetValue<bool>(out var access)) return access;
         if (o["locked"] is JsonValue locked && locked.TryGetValue<bool>(out var isLocked))
-            return !isLocked || Bool(o["canManage"]);
+            return !isLocked || Json.Bool(o["canManage"]);
         return null;
     }
     /// <summary>
@@ -111,7 +110,7 @@ public partial class MainWindow {
         // server supports the directory, and in every other case the grant is left as it was.
         if (_threadReadScope is { Private: true } privateScope)
             _threadReplyAccessGranted = !privateScope.ReadDenied && !privateScope.Loading
-                && Bool(permissions["SEND_MESSAGES"]);
+                && Json.Bool(permissions["SEND_MESSAGES"]);
         else if (_threadChannelPermissionDenied && SupportsServerFeature("threadDirectory"))
             _threadReplyAccessGranted = false;
         RefreshThreadReplyAccess();
@@ -176,7 +175,7 @@ public partial class MainWindow {
             }, fill: true);
         // Rows open by message id, and the current predicate ties the view to this drawer,
         // generation and channel.
-        await BuildThreadDirectoryViewAsync(panel, channelId, (message, _) => OpenDirectoryThreadAsync(Int(message["id"])),
+        await BuildThreadDirectoryViewAsync(panel, channelId, (message, _) => OpenDirectoryThreadAsync(Json.Int(message["id"])),
             () => _drawerMode == "thread-directory" && generation == _drawerGeneration && channelId == _channelId, offlineQuery);
     }
 
@@ -187,8 +186,8 @@ public partial class MainWindow {
     private bool CanCreateStandaloneThread(int channelId) => SupportsServerFeature("standaloneThreads")
         && !MessageChannelRevoked(channelId) && CanPlatform("SEND_MESSAGES")
         && ChannelAllows(channelId, "VIEW_CHANNEL") && ChannelAllows(channelId, "SEND_MESSAGES")
-        && _allChannels.Any(channel => Int(channel["id"]) == channelId && Str(channel["type"]) == "TEXT"
-            && !Bool(channel["isDm"]) && channel["privateDiscussion"] is null);
+        && _allChannels.Any(channel => Json.Int(channel["id"]) == channelId && Json.Str(channel["type"]) == "TEXT"
+            && !Json.Bool(channel["isDm"]) && channel["privateDiscussion"] is null);
 
     private void ShowStandaloneThreadForm(int channelId) {
         var panel = OpenDrawer(T("创建讨论串"), "thread-create");
@@ -335,8 +334,8 @@ public partial class MainWindow {
             || current?.Invoke() == false) return;
         // Only roots open: a missing item, a mismatched id or channel, or a reply with a parent
         // all raise the deleted-or-denied error.
-        if (item is not JsonObject || Int(item["id"]) != id || Int(item["channelId"]) != channelId
-            || Int(item["parentMessageId"]) > 0) throw new InvalidOperationException(T("讨论已删除或无权访问。"));
+        if (item is not JsonObject || Json.Int(item["id"]) != id || Json.Int(item["channelId"]) != channelId
+            || Json.Int(item["parentMessageId"]) > 0) throw new InvalidOperationException(T("讨论已删除或无权访问。"));
         if (open is not null) await open(MakeMessage(item));
         else await ShowThreadAsync(MakeMessage(item));
     }
@@ -445,7 +444,7 @@ public partial class MainWindow {
                 reading ??= () => ShowThreadAsync(scope.RootMessage, scope.Target, opener: scope.Opener);
                 await reading();
             } else if (ReferenceEquals(_threadEntryParent, scope.RootMessage.OriginMessage)
-                       && _threadEntryParentGeneration == Int(scope.RootMessage.OriginMessage?.Data["_channelGeneration"], -1)) {
+                       && _threadEntryParentGeneration == Json.Int(scope.RootMessage.OriginMessage?.Data["_channelGeneration"], -1)) {
                 _threadMessages.Clear(); _threadCursor = null;
                 scope.Panel.Children.Clear();
                 scope.Panel.Children.Add(UiKit.Text(T("正在加载回复…"), 13));
@@ -467,10 +466,10 @@ public partial class MainWindow {
 
     private async Task ShowThreadAsync(MessageItem source, int? targetMessageId = null, ThreadJumpPage? prepared = null,
         FrameworkElement? opener = null) {
-        if (source.SpoilerCurrent?.Invoke() == false || Int(source.Data["channelId"]) != _channelId) return;
+        if (source.SpoilerCurrent?.Invoke() == false || Json.Int(source.Data["channelId"]) != _channelId) return;
         // A reply opens its parent's thread, so reply 42 under parent 10 gives root 10. A
         // non-reply is its own root.
-        var rootId = Int(source.Data["parentMessageId"]) is > 0 and var parent ? parent : source.Id;
+        var rootId = Json.Int(source.Data["parentMessageId"]) is > 0 and var parent ? parent : source.Id;
         if (rootId <= 0) return;
         // If the same root and target are already resolving in a live scope, its floating window
         // is activated instead of building a second drawer.

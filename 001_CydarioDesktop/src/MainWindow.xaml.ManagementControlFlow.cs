@@ -13,8 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Cydario.Core;
-using Button=System.Windows.Controls.Button;
-using Panel=System.Windows.Controls.Panel;
 
 namespace Cydario.Desktop;
 

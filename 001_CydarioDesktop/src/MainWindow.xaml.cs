@@ -26,7 +26,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Cydario.Core;
-using Cydario.Control;
 using Cydario.Core.Media;
 using Cydario.RemoteControl;
 using Cydario.RemoteControl.Integration;
@@ -34,19 +33,8 @@ using Cydario.RemoteControl.Windows;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Markup;
 using System.Windows.Media.Imaging;
-using Cydario.Control.Integration;
 using System.Runtime.InteropServices;
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
 using DataFormats = System.Windows.DataFormats;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DragEventArgs = System.Windows.DragEventArgs;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using ListBox = System.Windows.Controls.ListBox;
-using MessageBox = System.Windows.MessageBox;
-using TextBox = System.Windows.Controls.TextBox;
 using Window = System.Windows.Window;
 using Path = System.IO.Path;
 using HtmlAgilityPack;
@@ -81,7 +69,7 @@ public partial class MainWindow : Window
     /// wheel and keyboard.
     /// </summary>
     private const ControlCapability RemoteCaps =
-        ControlCapability.Pointer | ControlCapability.Buttons | ControlCapability.Wheel | ControlCapability.Keyboard;
+        ControlCapability.Mouse | ControlCapability.Keyboard;
 
     /// <summary>
     /// Reads a key's state at the moment of the call rather than from the window's message queue,

@@ -9,6 +9,8 @@
  */
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
+using System.Windows.Documents;
+using HtmlAgilityPack;
 using System.Windows.Automation;
 
 namespace Cydario.Desktop;
@@ -90,7 +92,7 @@ public sealed class RichMessage : RichTextBox
         // MessageItem, its SpoilerCurrent delegate is absent or returns true, and the owning
         // window reports automatic reveal for the message's channel.
         _automaticSpoilers = allowAutomatic && DataContext is MessageItem message && (message.SpoilerCurrent?.Invoke() ?? true)
-            && (_spoilerOwner ?? MainWindow.FindWorkspaceOwner(this))?.AutomaticallyRevealSpoilers(Int(message.Data["channelId"])) == true;
+            && (_spoilerOwner ?? MainWindow.FindWorkspaceOwner(this))?.AutomaticallyRevealSpoilers(Json.Int(message.Data["channelId"])) == true;
         var doc = new FlowDocument
         {
             PagePadding = new(0), FontFamily = new("Segoe UI, Microsoft YaHei UI"),
