@@ -373,7 +373,9 @@ public sealed class HostSession : ControlSessionBase
     {
         lock (LifecycleGate)
         {
-            if (!_started || State != ControlState.Active || Grant is null) return;
+            // While paused, input still passes the sequence and reliability checks, so resuming
+            // finds no gap; the disarmed injector drops it.
+            if (!_started || State is not (ControlState.Active or ControlState.Paused) || Grant is null) return;
             var obj = data.Obj();
             if (!ControlEnvelope.TryRead(data, out var grantId, out var workerEpoch))
             { Health.OnEnvelopeReject(); return; }
