@@ -108,6 +108,8 @@ public sealed class RTPHeaderExtensionData(int id, byte[] data)
 
 public sealed class RTPHeader
 {
+    public uint SyncSource { get; set; }
+    public ushort SequenceNumber { get; set; }
     public uint Timestamp { get; set; }
     public List<RTPHeaderExtensionData> GetHeaderExtensions() => [];
 }
@@ -115,6 +117,9 @@ public sealed class RTPHeader
 public sealed class RTPPacket
 {
     public RTPHeader Header { get; } = new();
+    public byte[] Payload { get; set; } = [];
+    /// <summary>The stand-in receives no packets and keeps no header bytes: this is the payload alone.</summary>
+    public byte[] GetBytes() => Payload;
 }
 
 public sealed class ReceptionReportSample

@@ -58,7 +58,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             if (Environment.TickCount64 - _audioHealthAt >= 2000) {
                 _audioHealthAt = Environment.TickCount64;
                 AppLog.Write("audio-send-health",
-                    $"own={OwnId}, micRtpCalls={_audioHealthPackets[0]}, applicationRtpCalls={_audioHealthPackets[1]}, "
+                    $"own={_ownId}, micRtpCalls={_audioHealthPackets[0]}, applicationRtpCalls={_audioHealthPackets[1]}, "
                     + $"micQueue={_audioQueues[0].Count}, applicationQueue={_audioQueues[1].Count}, "
                     + $"micExpired={_audioQueues[0].Expired}, applicationExpired={_audioQueues[1].Expired}, "
                     + $"muted={_muted}, deafened={_deafened}, applicationProducer={_hasApplicationProducer}");
@@ -104,7 +104,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
                 muted = _muted || _deafened;
                 deafened = _deafened;
             }
-            await rt.MutateAsync("voice.updateState", new { micMuted = muted, soundMuted = deafened }, _stop.Token);
+            await _server.MutateAsync("voice.updateState", new { micMuted = muted, soundMuted = deafened }, _stop.Token);
         } finally {
             _muteUpdateGate.Release();
         }
@@ -122,10 +122,10 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             // The share lifetime is linked to _stop, so leaving the session also cancels capture
             // and adaptation work that uses this token.
             _shareLifetime = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
-            _shareBitrate = new(ru.ShareBitrateKbps);
+            _shareBitrate = new(_settings.ShareBitrateKbps);
             // With adaptive bitrate the controller starts probing from the configured rate, and
             // the first capture profile uses whatever CurrentKbps reports after that.
-            if (ru.AdaptiveShareBitrate)
+            if (_settings.AdaptiveShareBitrate)
                 _shareBitrate.BeginProbe(Environment.TickCount64);
             _actualShareBitrate = _shareBitrate.CurrentKbps;
             var profile = CaptureSettings(_actualShareBitrate);
@@ -133,10 +133,10 @@ public sealed partial class VoiceSession : IAsyncDisposable {
                 null, _shareLifetime.Token);
             CurrentShareHeight = profile.ShareHeight;
             CurrentShareFps = profile.ShareFps;
-            await rt.MutateAsync("voice.updateState", new { sharingScreen = true });
+            await _server.MutateAsync("voice.updateState", new { sharingScreen = true });
             SharingChanged?.Invoke(true);
             // Adaptation is started without being awaited and receives the share lifetime token.
-            AdaptShareAsync(source, testPattern, _shareBitrate, _shareLifetime.Token);
+            _ = HealthMonitorAsync(source, testPattern, _shareBitrate, _shareLifetime.Token);
         } catch {
             await StopShareCoreAsync();
             throw;
@@ -159,7 +159,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         // Ends a recording of the own screen and any enhanced share first, then clears the local
         // capture, viewer and sender state. When no capture existed it returns early, so an
         // enhanced-only share relies on StopEnhancedShareAsync for its server update.
-        await StopScreenRecordingAsync(OwnId);
+        await StopScreenRecordingAsync(_ownId);
         await StopEnhancedShareAsync();
         _shareLifetime?.Cancel();
         var capture = _capture;
@@ -179,9 +179,9 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         try {
             await StopApplicationAsync();
         } finally {
-            if (rt.Connected && _joined) {
-                await rt.MutateAsync("voice.closeProducer", new { kind = "screen" });
-                await rt.MutateAsync("voice.updateState", new { sharingScreen = false });
+            if (_server.Connected && _joined) {
+                await _server.MutateAsync("voice.closeProducer", new { kind = "screen" });
+                await _server.MutateAsync("voice.updateState", new { sharingScreen = false });
             }
         }
     }
@@ -201,13 +201,50 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         if (_audio != null)
             await _audio.StopApplicationAsync();
         ApplicationSharingChanged?.Invoke(false);
-        if (hadProducer && rt.Connected && _joined)
-            await rt.MutateAsync("voice.closeProducer", new { kind = "screen_audio" });
+        if (hadProducer && _server.Connected && _joined)
+            await _server.MutateAsync("voice.closeProducer", new { kind = "screen_audio" });
     }
     /* Consume remote media */
     public Task RemoveConsumerAsync(int remoteId, string kind,
         bool closeRemote = false) =>
         RemoveConsumerAsync(remoteId, kind, closeRemote, "");
+    /// <summary>
+    /// Deactivates the entry for the member and kind and unmaps its sources, then releases its
+    /// recovery and decoder; with closeRemote the server closes the consumer too.
+    /// </summary>
+    private async Task RemoveConsumerAsync(int remoteId, string kind, bool closeRemote, string reason) {
+        await _receiveGate.WaitAsync(_stop.Token);
+        try {
+            var entry = _entries.FirstOrDefault(e => e.RemoteId == remoteId && e.Kind == kind);
+            if (entry is null)
+                return;
+            // Deactivating under the audio lock stops the mixer from using this entry while its
+            // sources are removed.
+            lock (_audioReceiveGate) {
+                entry.Active = false;
+                RemoveSources(entry);
+                _audio?.Remove(entry.Key);
+            }
+            if (kind == "screen")
+                SharedClock(entry).Reset();
+            if (kind == "screen_audio")
+                SharedClock(entry).ClearAudio();
+            entry.Recovery?.Dispose();
+            entry.Recovery = null;
+            if (closeRemote && _server.Connected) {
+                // A failed remote close is only logged, so local teardown still finishes.
+                try { await _server.MutateAsync("voice.closeConsumer", new { remoteId, kind, consumerId = entry.ConsumerId }, _stop.Token); }
+                catch (Exception ex) { AppLog.Write("close-consumer", ex.Message); }
+            }
+            // The decoder is disposed last, after the entry is inactive and its sources are gone.
+            if (entry.Decoder is not null) {
+                await entry.Decoder.DisposeAsync();
+                entry.Decoder = null;
+            }
+        } finally {
+            _receiveGate.Release();
+        }
+    }
     /// <summary>
     /// A mapping is removed only while it still points at this entry. Another entry that has taken
     /// over the same SSRC keeps its mapping.
@@ -328,7 +365,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         // still attempted.
         foreach (var id in _subscriptions) {
             try {
-                await rt.UnsubscribeAsync(id);
+                await _server.UnsubscribeAsync(id);
             } catch (Exception unsubscribe) {
                 AppLog.Write("voice-unsubscribe", unsubscribe.Message);
             }
@@ -342,7 +379,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
     public Task<JsonNode?> EnhancedAccessAsync() =>
         !Settings.EnhancedMediaRouteEnabled
             ? Task.FromResult<JsonNode?>(null)
-            : rt.QueryAsync("media.status");
+            : _server.QueryAsync("media.status");
     /// <summary>
     /// Uses the same gate and teardown as StartShareAsync, then asks the server to begin a session
     /// with the configured height, fps and bitrate. The returned ticket is used to join and
@@ -354,9 +391,9 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         await _shareGate.WaitAsync(_stop.Token);
         try {
             await StopShareCoreAsync();
-            var begin = await rt.MutateAsync("media.begin", new {
-                height = ru.ShareHeight, fps = ru.ShareFps,
-                kbps = ru.ShareBitrateKbps
+            var begin = await _server.MutateAsync("media.begin", new {
+                height = _settings.ShareHeight, fps = _settings.ShareFps,
+                kbps = _settings.ShareBitrateKbps
             }, _stop.Token);
             _enhancedPublishId = Json.Str(begin["id"]);
             var media = new TrtcShare();
@@ -365,7 +402,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             // or stopped publisher are ignored.
             media.Frame += frame => {
                 if (ReferenceEquals(_enhancedPublisher, media))
-                    VideoFrame?.Invoke(OwnId, "screen", frame);
+                    VideoFrame?.Invoke(_ownId, "screen", frame);
             };
             media.Failed += message => {
                 if (!ReferenceEquals(_enhancedPublisher, media))
@@ -375,11 +412,11 @@ public sealed partial class VoiceSession : IAsyncDisposable {
                 Run(StopShareAsync);
             };
             await media.JoinAsync(begin["ticket"]!, _stop.Token);
-            await media.PublishAsync(source, ru.ShareHeight, ru.ShareFps,
-                ru.ShareBitrateKbps, sound, _stop.Token);
-            CurrentShareHeight = ru.ShareHeight;
-            CurrentShareFps = ru.ShareFps;
-            await rt.MutateAsync("voice.updateState", new { sharingScreen = true }, _stop.Token);
+            await media.PublishAsync(source, _settings.ShareHeight, _settings.ShareFps,
+                _settings.ShareBitrateKbps, sound, _stop.Token);
+            CurrentShareHeight = _settings.ShareHeight;
+            CurrentShareFps = _settings.ShareFps;
+            await _server.MutateAsync("voice.updateState", new { sharingScreen = true }, _stop.Token);
             SharingChanged?.Invoke(true);
             Status?.Invoke(Localization.T("增强线路已连接"));
         } catch {
@@ -401,10 +438,10 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             if (media != null)
                 await media.DisposeAsync();
         } finally {
-            if (id != null && rt.Connected) {
+            if (id != null && _server.Connected) {
                 try {
-                    await rt.MutateAsync("media.leave", new { id });
-                    await rt.MutateAsync("voice.updateState", new { sharingScreen = false });
+                    await _server.MutateAsync("media.leave", new { id });
+                    await _server.MutateAsync("voice.updateState", new { sharingScreen = false });
                 } catch (Exception cleanup) {
                     AppLog.Write("enhanced-close", cleanup.Message);
                 }
@@ -422,7 +459,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         if (!Settings.EnhancedMediaRouteEnabled)
             throw new NotSupportedException("The TRTC preview is shelved.");
         await StopEnhancedWatchingAsync(remoteId);
-        var result = await rt.MutateAsync("media.watch", new {
+        var result = await _server.MutateAsync("media.watch", new {
             id = Json.Str(stream["id"])
         }, _stop.Token);
         var id = Json.Str(result["id"]);
@@ -436,7 +473,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         });
         try {
             await media.JoinAsync(result["ticket"]!, _stop.Token);
-            media.Watch(Json.Str(result["publisherId"]), _deafened, ru.OutputDevice);
+            media.Watch(Json.Str(result["publisherId"]), _deafened, _settings.OutputDevice);
         } catch {
             await StopEnhancedWatchingAsync(remoteId);
             throw;
@@ -448,9 +485,9 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         try {
             await watch.Item2.DisposeAsync();
         } finally {
-            if (rt.Connected) {
+            if (_server.Connected) {
                 try {
-                    await rt.MutateAsync("media.leave", new { id = watch.Item1 });
+                    await _server.MutateAsync("media.leave", new { id = watch.Item1 });
                 } catch (Exception cleanup) {
                     AppLog.Write("enhanced-unwatch", cleanup.Message);
                 }
@@ -472,7 +509,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
     /// before closing the consumer on both sides.
     /// </summary>
     public async Task SetSharedAudioListeningAsync(int remoteId, bool listen) {
-        if (remoteId <= 0 || remoteId == OwnId)
+        if (remoteId <= 0 || remoteId == _ownId)
             throw new ArgumentOutOfRangeException(nameof(remoteId));
         await _viewingGate.WaitAsync(_stop.Token);
         try {
@@ -482,7 +519,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
                     throw new InvalidOperationException("Watch this member's screen first.");
                 _mutedSharedAudio.TryRemove(remoteId, out _);
                 try {
-                    await ConsumeAsync(remoteId, "screen_audio");
+                    await AddReceiveAsync(remoteId, "screen_audio");
                     if (!IsListeningToSharedAudio(remoteId))
                         throw new IOException(Localization.T("共享声音暂不可用，请重试。"));
                 } catch {
@@ -546,6 +583,10 @@ public sealed partial class VoiceSession : IAsyncDisposable {
     public IReadOnlyList<int> ScreenViewers =>
         ScreenViewersAvailable ? _screenViewers : [];
     /* Local media recording */
+    /// <summary>
+    /// A frame raised for the own id while no own share runs: a preview, not a shared screen.
+    /// </summary>
+    private bool IsLocalPreview(int id, string kind) => id == _ownId && kind == "screen" && !IsSharing;
     public LocalMediaRecording? Recording => Volatile.Read(ref _recording);
     public event Action<RecordingResult>? RecordingFinished;
     public async Task StartRecordingAsync(int? screenUserId = null) {
@@ -562,7 +603,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
                     Localization.T("请先停止当前录制。"));
             VideoFrame? first = null;
             if (screenUserId is { } target) {
-                var available = target == OwnId
+                var available = target == _ownId
                     ? IsSharing : _watchedScreens.ContainsKey(target);
                 if (!available)
                     throw new InvalidOperationException(
@@ -586,11 +627,9 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             if (_disposed)
                 throw new InvalidOperationException(
                     Localization.T("你已离开语音房间。"));
-            // Built on the thread pool, with fps kept at 1 or more so a zero setting still gives a
-            // valid rate.
+            // Built on the thread pool.
             var recording = await Task.Run(() => new LocalMediaRecording(
-                OwnId, _store.RecordingsDir, _audioSchedule!.SampleRate, Q.Width, Q.Height,
-                Math.Max(1, Q.Fps), ru.CaptureQuality, ru.LowLatency, ru.LowLight, first));
+                _settings.GetRecordingDirectory(), screenUserId, first));
             Volatile.Write(ref _recording, recording);
             // From here RecordVideo feeds frames, and ObserveRecordingAsync clears state when the
             // recording completes.
@@ -635,7 +674,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
     public Task StopRecordingAsync() => StopRecordingCoreAsync(null);
     /// <summary>
     /// With a member id, only a recording of that member's screen is stopped. StopShareCoreAsync
-    /// passes OwnId, so ending the own share stops only a recording of the own screen.
+    /// passes _ownId, so ending the own share stops only a recording of the own screen.
     /// </summary>
     private async Task StopRecordingCoreAsync(int? onlyScreenUserId) {
         await _recordingGate.WaitAsync();

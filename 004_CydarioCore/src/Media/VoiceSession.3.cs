@@ -15,7 +15,6 @@ using System.Net;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Cydario.Core.Host;
 using SIPSorcery.Net;
 
 namespace Cydario.Core.Media;
@@ -25,12 +24,12 @@ public sealed partial class VoiceSession : IAsyncDisposable
     private Task StopScreenRecordingAsync(int id) => StopRecordingCoreAsync(id);
 
     /// <summary>
-    /// Disabling first stops any screen recording for rv. When an enhanced publisher exists, only
+    /// Disabling first stops any screen recording for _ownId. When an enhanced publisher exists, only
     /// its Preview flag changes and no decoder is created or disposed.
     /// </summary>
     public async Task SetLocalPreviewAsync(bool enabled)
     {
-        if (!enabled) await StopScreenRecordingAsync(rv);
+        if (!enabled) await StopScreenRecordingAsync(_ownId);
         if (_enhancedPublisher != null) { _enhancedPublisher.Preview = enabled; return; }
         if (enabled && _capture != null && !_disposed)
         {
@@ -40,7 +39,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
             // decoder that has been replaced or cleared are dropped.
             created.Frame += frame =>
             {
-                if (ReferenceEquals(_preview, created)) VideoFrame?.Invoke(rv, "screen", frame);
+                if (ReferenceEquals(_preview, created)) VideoFrame?.Invoke(_ownId, "screen", frame);
             };
             _preview = created;
         }
@@ -54,9 +53,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
     }
     public async Task WatchAsync(int remoteId, string kind)
     {
-        // Asking to watch rv turns on the local preview and skips the gate and the consumers
+        // Asking to watch _ownId turns on the local preview and skips the gate and the consumers
         // entirely.
-        if (remoteId == rv) { await SetLocalPreviewAsync(true); return; }
+        if (remoteId == _ownId) { await SetLocalPreviewAsync(true); return; }
         await _viewingGate.WaitAsync(_stop.Token);
         try
         {
@@ -67,12 +66,12 @@ public sealed partial class VoiceSession : IAsyncDisposable
             try
             {
                 if (kind == "screen" && _enhancedStreams.TryGetValue(remoteId, out var enhanced)) { await WatchEnhancedAsync(remoteId, enhanced); return; }
-                await ConsumeAsync(remoteId, kind);
+                await AddReceiveAsync(remoteId, kind);
                 if (kind == "screen")
                 {
                     // A sharer may have no audio producer, so a not-found error here is ignored
                     // and the video watch still succeeds.
-                    try { await ConsumeAsync(remoteId, "screen_audio"); }
+                    try { await AddReceiveAsync(remoteId, "screen_audio"); }
                     catch (RpcException e) when (e.Code == "NOT_FOUND" || e.Message.Contains("Producer not found", StringComparison.OrdinalIgnoreCase)) { }
                 }
             }
@@ -81,12 +80,12 @@ public sealed partial class VoiceSession : IAsyncDisposable
         finally { _viewingGate.Release(); }
     }
     /// <summary>
-    /// Recording is stopped before the gate is taken, and rv is handled as the local preview.
+    /// Recording is stopped before the gate is taken, and _ownId is handled as the local preview.
     /// </summary>
     public async Task StopWatchingAsync(int remoteId, string kind)
     {
         if (kind == "screen") await StopScreenRecordingAsync(remoteId);
-        if (remoteId == rv) { await SetLocalPreviewAsync(false); return; }
+        if (remoteId == _ownId) { await SetLocalPreviewAsync(false); return; }
         await _viewingGate.WaitAsync(_stop.Token);
         try
         {
@@ -267,10 +266,10 @@ public sealed partial class VoiceSession : IAsyncDisposable
         var receive = Math.Max(0, bytesReceived - _lastReceived) * 8 / elapsed / 1000;
         _lastSent = bytesSent; _lastReceived = bytesReceived; _lastSampleSeconds = now;
         // Only reports on the sending side that are less than 15 s old count. They are split by
-        // whether the SSRC equals rv. A missing RTT counts as 0 in the maximum.
+        // whether the SSRC equals _ownId. A missing RTT counts as 0 in the maximum.
         var reports = _reports.Where(report => report.Key.Sending && Stopwatch.GetElapsedTime(report.Value.At).TotalSeconds < 15).ToArray();
-        var uploadReports = reports.Where(report => report.Key.Ssrc == rv).Select(report => report.Value).ToArray();
-        var downloadReports = reports.Where(report => report.Key.Ssrc != rv).Select(report => report.Value).ToArray();
+        var uploadReports = reports.Where(report => report.Key.Ssrc == _ownId).Select(report => report.Value).ToArray();
+        var downloadReports = reports.Where(report => report.Key.Ssrc != _ownId).Select(report => report.Value).ToArray();
         var ice = _iceMeasurement;
         return new VoiceStatistics(sender?.connectionState.ToString() ?? "new", receiver?.connectionState.ToString() ?? "idle", _connectionClock.Elapsed, ice is not null && Stopwatch.GetElapsedTime(ice.At).TotalSeconds < 15 ? ice.Milliseconds : null, downloadReports.Length == 0 ? null : downloadReports.Max(report => report.Rtt ?? 0), uploadReports.Length == 0 ? null : uploadReports.Max(report => report.Jitter), downloadReports.Sum(report => report.CumulativeLost), bytesSent, bytesReceived, audioSent.Sum(session => session!.PacketsSentCount), audioReceived.Sum(session => session!.PacketsReceivedCount), send, receive);
     }
@@ -288,11 +287,11 @@ public sealed partial class VoiceSession : IAsyncDisposable
     }
     private void OnProducerNotification(JsonNode? e)
     {
-        QueueProducerEvent(async () => await ApplyConfirmedReceiveProgressAsync(e));
+        QueueProducerEvent(async () => await ReconcileAudioAvailabilityAsync());
     }
     private void OnProducerAdded(JsonNode? e)
     {
-        QueueProducerEvent(async () => await ReconcileReceiverPresenceAsync(e));
+        QueueProducerEvent(async () => await DispatchProducerAvailableAsync(e));
     }
     private void OnPeerRemove(JsonNode? e)
     {
@@ -320,7 +319,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         foreach(var item in entries){
             if(screenOnly&&item.Kind!="screen") continue;
             if(!string.IsNullOrEmpty(reason)) await RemoveConsumerAsync(item.RemoteId,item.Kind);
-            else if(e?["remoteId"]?.GetValue<int?>()==item.RemoteId||_sender?.Device?.Id==item.RemoteId) await RemoveConsumerAsync(item.RemoteId,item.Kind);
+            else if(e?["remoteId"]?.GetValue<int?>()==item.RemoteId) await RemoveConsumerAsync(item.RemoteId,item.Kind);
         }
     });
     private void OnAudioPacket(byte[] packet) => SendAudio(packet, false);
@@ -331,9 +330,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
     private void OnAudioCaptured(float[] buffer, int offset, int count) => Recording?.AddAudio(0, buffer.AsSpan(offset, count), 2);
     private void OnLoopbackCaptured(float[] samples) => Recording?.AddAudio(1, samples, 1);
     /// <summary>
-    /// Application audio is recorded only when the recording's ScreenUserId equals rv.
+    /// Application audio is recorded only when the recording's ScreenUserId equals _ownId.
     /// </summary>
-    private void OnApplicationAudioCaptured(byte[] samples) { var recording=Recording; if(recording?.ScreenUserId==rv) recording.AddApplication(samples); }
+    private void OnApplicationAudioCaptured(byte[] samples) { var recording=Recording; if(recording?.ScreenUserId==_ownId) recording.AddApplication(samples); }
     private void OnError(string message) => Error?.Invoke(message);
     private void OnMicrophoneLevel(float level) => MicrophoneLevel?.Invoke(level);
     private void OnVoiceProtocolStopped() => Run(StopApplicationAsync);
@@ -368,9 +367,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
             Json.Str(entry["kind"], "") == "screen") is { } match ? Json.Str(match["producerId"], "") : null) ?? "";
 
     /// <summary>
-    /// True only for positive ids other than rv.
+    /// True only for positive ids other than _ownId.
     /// </summary>
-    private bool IsRemoteUser(int id) => id > 0 && id != rv;
+    private bool IsRemoteUser(int id) => id > 0 && id != _ownId;
 
     /// <summary>
     /// Matches active screen entries whose remote is currently in `_watchedScreens`.
@@ -378,6 +377,6 @@ public sealed partial class VoiceSession : IAsyncDisposable
     private bool IsWatchedScreenEntry(ReceiveEntry e) =>
         e.Active && e.Kind == "screen" && _watchedScreens.ContainsKey(e.RemoteId);
 
-    private bool IsOtherUser(int id) => id > 0 && id != rv;
+    private bool IsOtherUser(int id) => id > 0 && id != _ownId;
 
 }

@@ -33,6 +33,13 @@ public sealed partial class VoiceSession : IAsyncDisposable
         public int Width;
         public int Height;
         public uint[] Sources { get; set; } = [];
+        public bool Audio => Kind is "audio" or "screen_audio";
+        /// <summary>
+        /// The first negotiated source; AudioSsrc is the same source for audio entries and 0 for
+        /// video.
+        /// </summary>
+        public uint Ssrc => Sources.Length > 0 ? Sources[0] : 0;
+        public uint AudioSsrc => Audio ? Ssrc : 0;
     }
 
     private record IceMeasurement(double Milliseconds, long At);

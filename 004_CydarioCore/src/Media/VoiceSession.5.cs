@@ -14,8 +14,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Cydario.Abstractions;
-using Cydario.Core.Services;
 using SIPSorcery.Net;
 
 namespace Cydario.Core.Media;
@@ -26,12 +24,12 @@ public sealed partial class VoiceSession : IAsyncDisposable
     {
         // Reconciliation runs only for a joined, ready, connected session. A failed query only
         // logs and returns, so the next call simply retries.
-        if (_disposed || !_joined || !_nodeReady || !realtime.Connected) return;
+        if (_disposed || !_joined || !_nodeReady || !_server.Connected) return;
 
         JsonNode? producersNode;
         try
         {
-            producersNode = await realtime.QueryAsync("voice.getProducers", cancellationToken: _stop.Token);
+            producersNode = await _server.QueryAsync("voice.getProducers", cancellationToken: _stop.Token);
         }
         catch (OperationCanceledException) when (_stop.IsCancellationRequested)
         {
@@ -79,7 +77,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
             // announced.Add returns true only the first time a key is seen. For example, a first
             // reply with remoteAudioIds [4,0,7] raises (4,"audio",true) and (7,"audio",true),
             // skipping 0; later replies raise nothing for that key.
-            if (announced.Add(key))
+            if (_announced.Add(key))
             {
                 foreach (var remoteId in remoteIds.Select(static item => Json.Int(item)).Where(static id => id > 0))
                     ProducerChanged?.Invoke(remoteId, kind, true);
@@ -88,7 +86,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         // At most 32 active consumers are logged. Interlocked.Exchange reads and zeroes
         // AudioPackets, so each line counts packets since the previous reconciliation.
         foreach (var entry in _byIndex.Values.Where(e => e.Active).Take(32))
-            AppLog.Write("audio-receive-health", $"own={ownUserId}, remote={entry.RemoteId}, consumer={entry.ConsumerId}, packetsSinceCheck={Interlocked.Exchange(ref entry.AudioPackets, 0)}, deafened={_deafened}");
+            AppLog.Write("audio-receive-health", $"own={_ownId}, remote={entry.RemoteId}, consumer={entry.ConsumerId}, packetsSinceCheck={Interlocked.Exchange(ref entry.AudioPackets, 0)}, deafened={_deafened}");
 
         // voice.getProducers 返回音频、屏幕音频和屏幕 producer 的明确清单。
         foreach (var (key, kind) in new[]
@@ -133,7 +131,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
                     // The old consumer is removed before its replacement is created, so only one
                     // active entry per id and kind remains.
                     if (existing is not null) await RemoveConsumerAsync(id, kind);
-                    await ConsumeAsync(id, kind);
+                    await AddReceiveAsync(id, kind);
                     AppLog.Write("audio-subscription", $"restored remote={id}, kind={kind}");
                 }
                 catch (OperationCanceledException) when (_stop.IsCancellationRequested)
@@ -177,7 +175,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
             var sendStats = ShareSendStatistics;
             // Repair pressure is checked on every 250 ms tick. now is refreshed after
             // reconfiguring so the log throttle measures from after that call.
-            if (settings.AdaptiveShareBitrate && IsConnected &&
+            if (_settings.AdaptiveShareBitrate && IsConnected &&
                 controller.ObserveRepairPressure(now, sendStats) is { } pressureCapKbps)
             {
                 await ReconfigureShareAsync(source, testPattern, controller, pressureCapKbps, stop,
@@ -207,7 +205,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
                 $"target={CurrentShareBitrateKbps}, fpsTarget={CurrentShareFps}, encoded={encodeRate}, " +
                 $"sent={sentRate}, originalMbps={originalRate?.MegabitsPerSecond:F3}, repairMbps={repairRate?.MegabitsPerSecond:F3}, localIncomplete={capture?.IncompleteFrames}, localWaitDrops={capture?.KeyframeWaitDrops}, connected={IsConnected}, sender={sendStats}");
             // health 不走 RequestKeyframe，只被动观测并驱动自适应码率，而不触发关键帧。
-            if (!settings.AdaptiveShareBitrate) continue;
+            if (!_settings.AdaptiveShareBitrate) continue;
             if (!IsConnected) continue;
             var video = _sender?.VideoStreamList.FirstOrDefault();
             var uplink = video is null ? null : GetUplinkReport(video.LocalTrack!.Ssrc);
@@ -220,10 +218,10 @@ public sealed partial class VoiceSession : IAsyncDisposable
             var framesFlowing = encodeRate is { FramesPerSecond: >= 5 };
             // Observe returns null when no change is needed, and the loop continues without
             // reconfiguring.
-            if (controller.Observe(Environment.TickCount64, uplink.Value.received, uplink.Value.loss,
-                                      uplink.Value.rttMs, sendStats, framesFlowing) is not { } nextKbps) continue;
+            if (controller.Observe(Environment.TickCount64, uplink.Value.At, uplink.Value.Loss,
+                                      uplink.Value.Rtt, sendStats, framesFlowing) is not { } nextKbps) continue;
             await ReconfigureShareAsync(source, testPattern, controller, nextKbps, stop,
-                $"loss={uplink.Value.loss:F1}%, RTT={uplink.Value.rttMs:F0} ms");
+                $"loss={uplink.Value.Loss:F1}%, RTT={uplink.Value.Rtt:F0} ms");
         }
         }
         catch (OperationCanceledException) when (stop.IsCancellationRequested) { }

@@ -12,6 +12,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
@@ -31,8 +32,8 @@ namespace Cydario.Core.Media {
 					// An already active subscription for the same remote and kind returns before
 					// any server call.
 					if(_entries.Any(e=>e.Active&&e.RemoteId==remoteId&&e.Kind==kind))return;
-					_receiveTransport??=await _rpc.MutateAsync("voice.createConsumerTransport",null,_stop.Token);
-					var response=await _rpc.MutateAsync("voice.consume",new{remoteId,kind,rtpCapabilities=_capabilities,paused=true},_stop.Token);
+					_receiveTransport??=await _server.MutateAsync("voice.createConsumerTransport",null,_stop.Token);
+					var response=await _server.MutateAsync("voice.consume",new{remoteId,kind,rtpCapabilities=_capabilities,paused=true},_stop.Token);
 					var parameters=response["consumerRtpParameters"]!;
 					var audio=kind=="audio"||kind=="screen_audio";
 					var signature=parameters["codecs"]?.ToJsonString();
@@ -57,7 +58,7 @@ namespace Cydario.Core.Media {
 					// registered entry.
 					placeholder=entry;
 					if(created)_entries.Add(entry);_byIndex[$"{(audio?"audio":"video")}:{entry.Index}"]=entry;
-					AppLog.Write("receive-binding",$"own={_voiceClientId} remote={remoteId} kind={kind} index={entry.Index} ssrc={parameters["encodings"]?[0]?["ssrc"]} consumer={entry.ConsumerId} protected={entry.ReceivePolicy!=MediaReceivePolicy.Normal}");
+					AppLog.Write("receive-binding",$"own={_ownId} remote={remoteId} kind={kind} index={entry.Index} ssrc={parameters["encodings"]?[0]?["ssrc"]} consumer={entry.ConsumerId} protected={entry.ReceivePolicy!=MediaReceivePolicy.Normal}");
 					var created2=_receiver==null;
 					_receiver??=_createPeer();
 					Task? connected=null;
@@ -71,7 +72,7 @@ namespace Cydario.Core.Media {
 						var playout=repair?entry.ReceivePolicy.VideoRecoveryMilliseconds:kind=="screen"?_settings.ScreenPlayoutMilliseconds:0;
 						var decoder=new VideoDecoder(64,playout);entry.Decoder=decoder;
 						if(kind=="screen"&&!repair)decoder.SynchronizedPlayoutBudget=()=>SynchronizedReceiveMilliseconds;
-						if(kind=="screen"&&playout>0)decoder.PlayoutScheduled+=(t,e)=>{_speechClock.Observe(remoteId,t,e);UpdateScreenInterpolationDemand();AppLog.Write("av-playout","source=video-decoder remote="+remoteId+" rtp="+t+" expected="+e.ToString(System.Globalization.CultureInfo.InvariantCulture));};
+						if(kind=="screen"&&playout>0)decoder.PlayoutScheduled+=(t,e)=>{SharedClock(entry).ScheduleVideo(t,e,MediaNow);AppLog.Write("av-playout","source=video-decoder remote="+remoteId+" rtp="+t+" expected="+e.ToString(System.Globalization.CultureInfo.InvariantCulture));};
 						// A reused entry's previous recovery is disposed so it stops feeding
 						// frames and loss reports.
 						entry.Recovery?.Dispose();
@@ -79,13 +80,13 @@ namespace Cydario.Core.Media {
 						if(repair){entry.Recovery.RepairWindowMs=900;entry.Recovery.KeyframeAdvanceGraceMs=320;decoder.PacketArrivalMilliseconds=entry.Recovery.PacketArrivalMilliseconds;}
 						entry.Recovery.FrameLost+=decoder.RequireKeyframe;
 						entry.Recovery.Frame+=(t,b)=>decoder.EnqueueTimed(t,b);
-						entry.Recovery.MissingBatch+=(first,count)=>_=_rpc.SendAsync("report.lost",new{remoteId,kind,ssrc=entry.Sources.FirstOrDefault(),first,count});
+						entry.Recovery.MissingBatch+=(first,count)=>_=_server.MutateAsync("report.lost",new{remoteId,kind,ssrc=entry.Sources.FirstOrDefault(),first,count});
 						decoder.KeyframeRequired+=()=>RequestKeyframe(entry);
 						entry.PayloadBytes=0;entry.Width=0;entry.Height=0;
 						_reports.TryRemove((false,(uint)(Json.Long(parameters["encodings"]?[0]?["ssrc"],0))),out _);
 						decoder.Frame+=f=>{
 							// Frames that arrive after closing or cancellation are ignored.
-							if (_closing || _stop.IsCancellationRequested) return;
+							if (_disposed || _stop.IsCancellationRequested) return;
 							entry.PayloadBytes += (long)f.PayloadBytes;
 							entry.Width=f.Width;entry.Height=f.Height;
 							RenderVideo(remoteId,kind,decoder,f);
@@ -103,9 +104,9 @@ namespace Cydario.Core.Media {
 					await _receiver.setLocalDescription(answer);
 					// Only the first subscription sends the answer's DTLS parameters and waits up
 					// to 20 seconds for the connection.
-					if(created2){await _rpc.MutateAsync("voice.connectConsumerTransport",new{dtlsParameters=MediasoupSdp.Dtls(answer.sdp)},_stop.Token);await connected!.WaitAsync(TimeSpan.FromSeconds(20),_stop.Token);}
+					if(created2){await _server.MutateAsync("voice.connectConsumerTransport",new{dtlsParameters=MediasoupSdp.Dtls(answer.sdp)},_stop.Token);await connected!.WaitAsync(TimeSpan.FromSeconds(20),_stop.Token);}
 					// The consumer is resumed only when the server reports that it started paused.
-					if(Json.Bool(response["startPaused"],false))await _rpc.MutateAsync("voice.resumeConsumer",new{remoteId,kind,consumerId=entry.ConsumerId},_stop.Token);
+					if(Json.Bool(response["startPaused"],false))await _server.MutateAsync("voice.resumeConsumer",new{remoteId,kind,consumerId=entry.ConsumerId},_stop.Token);
 					// A keyframe request lets video decoding start without waiting for the next
 					// keyframe.
 					if(!audio)RequestKeyframe(entry);
@@ -125,5 +126,41 @@ namespace Cydario.Core.Media {
 					ExceptionDispatchInfo.Capture(ex).Throw();
 				} finally { _receiveGate.Release(); }
 			}
+			/// <summary>
+			/// Routes a received RTP packet to the active entry that owns its SSRC. Audio goes to the
+			/// mixer under the entry's key, with the member's shared clock for screen audio; video
+			/// goes to the entry's loss recovery, which feeds the decoder. A packet whose media type
+			/// does not match its entry is only counted.
+			/// </summary>
+			private void OnRtp(int remoteId,SDPMediaTypesEnum media,int index,IPEndPoint endpoint,RTPPacket packet) {
+				ReceiveEntry? entry;
+				lock(_audioReceiveGate)
+					if(!_bySsrc.TryGetValue(packet.Header.SyncSource,out entry)||!entry.Active)return;
+				if(entry.Audio!=(media==SDPMediaTypesEnum.audio)){Interlocked.Increment(ref entry.MisroutedPackets);return;}
+				ObserveCaptureTime(entry,packet);
+				if(!entry.Audio){entry.Recovery?.Push(packet.GetBytes());return;}
+				Interlocked.Increment(ref entry.AudioPackets);
+				if(entry.Kind=="screen_audio"&&!ShouldReceiveSharedAudio(entry.RemoteId))return;
+				_audio?.Receive(entry.Key,packet.Header.SequenceNumber,packet.Payload,packet.Header.Timestamp,entry.Kind=="screen_audio"?SharedClock(entry):null,entry.ReceivePolicy.VoiceRecoveryMilliseconds);
+				AudioPacketReceived?.Invoke(entry.RemoteId,entry.Kind,packet.Payload);
+			}
+			/// <summary>
+			/// A frame the stack assembled itself is decoded only for a video entry without loss
+			/// recovery; entries with recovery are fed from their RTP packets.
+			/// </summary>
+			private void OnVideoFrame(int remoteId,int index,IPEndPoint endpoint,uint timestamp,byte[] frame,VideoFormat format) {
+				if(_byIndex.TryGetValue($"video:{index}",out var entry)&&entry.Active&&entry.Recovery==null)
+					entry.Decoder?.Push(endpoint,timestamp,frame,format);
+			}
+			/// <summary>
+			/// Frames from a decoder that no active entry holds any more are dropped.
+			/// </summary>
+			private void RenderVideo(int remoteId,string kind,VideoDecoder decoder,VideoFrame frame) {
+				if(_byIndex.Values.Any(e=>e.Active&&ReferenceEquals(e.Decoder,decoder)))VideoFrame?.Invoke(remoteId,kind,frame);
+			}
+			/// <summary>
+			/// The playout budget of an unprotected screen stream: the configured screen playout delay.
+			/// </summary>
+			private int SynchronizedReceiveMilliseconds=>_settings.ScreenPlayoutMilliseconds;
 		}
 	}

@@ -1,5 +1,5 @@
 /*
- * Drives this voice session's calls to the server through rt. JoinAsync registers the channel and
+ * Drives this voice session's calls to the server through _server. JoinAsync registers the channel and
  * records which media node was chosen. ConnectSenderAsync builds a send-only peer and negotiates
  * it against the server's producer transport. GetAudioListenersAsync polls listener state while
  * connected, and DisposeAsync tears down media before leaving. The methods share _joined,
@@ -27,7 +27,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         Status?.Invoke(Localization.T("正在建立安全语音连接…"));
         // The transport description returned here is kept because the SDP answer built later from
         // the local offer depends on it.
-        JsonNode result = await rt.MutateAsync("voice.createProducerTransport", null, cancellationToken);
+        JsonNode result = await _server.MutateAsync("voice.createProducerTransport", null, cancellationToken);
         _sendTransport = result;
         _sender = _createPeer();
         SIPSorceryMedia.Abstractions.AudioFormat format = new SIPSorceryMedia.Abstractions.AudioFormat(111, "opus", 48000, 2, "minptime=10;useinbandfec=1;stereo=1");
@@ -41,7 +41,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         {
             new SIPSorceryMedia.Abstractions.VideoFormat(102, "H264", 90000, "packetization-mode=1;level-asymmetry-allowed=1;profile-level-id=42e01f")
         }, MediaStreamStatusEnum.SendOnly));
-        ObserveStatistics(_sender, isSender: true);
+        ObserveStatistics(_sender, sending: true);
         JsonNode? capabilities = _capabilities;
         // Capture-time extensions are added only when the stored capabilities advertise a matching
         // header extension; with no capabilities recorded they are skipped.
@@ -68,7 +68,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         _sendOffer = offer.sdp;
         // The server receives the DTLS parameters taken from the local offer, and the answer is
         // then built locally from that offer and the stored transport rather than received.
-        await rt.MutateAsync("voice.connectProducerTransport", new { dtlsParameters = MediasoupSdp.Dtls(offer.sdp) }, cancellationToken);
+        await _server.MutateAsync("voice.connectProducerTransport", new { dtlsParameters = MediasoupSdp.Dtls(offer.sdp) }, cancellationToken);
         SetDescriptionResultEnum setDescriptionResultEnum = _sender.setRemoteDescription(new RTCSessionDescriptionInit
         {
             type = RTCSdpType.answer,
@@ -121,9 +121,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
                     await _muteUpdateGate.WaitAsync();
                     try
                     {
-                        if (_joined && rt.Connected)
+                        if (_joined && _server.Connected)
                         {
-                            await rt.MutateAsync("voice.leave", null);
+                            await _server.MutateAsync("voice.leave", null);
                         }
                     }
                     finally
@@ -155,7 +155,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         }
         try
         {
-            JsonNode result = await rt.QueryAsync("voice.audioListeners");
+            JsonNode result = await _server.QueryAsync("voice.audioListeners");
             // This is checked again after the await because the session may have disconnected or
             // stopped while the query ran; a late answer is discarded as null.
             if (!IsConnected || _stop.IsCancellationRequested)
@@ -181,7 +181,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
     {
         // Being deafened also reports the mic as muted. The media preference is "tokyo" when
         // forced and "auto" otherwise.
-        JsonNode result = await rt.MutateAsync("voice.join", new
+        JsonNode result = await _server.MutateAsync("voice.join", new
         {
             channelId,
             resumeOnly = _resumeOnly,

@@ -12,8 +12,6 @@ using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using Cydario.TencentSdk;
-using Cydario.TencentSdk.Imports;
 using NAudio.Wasapi.CoreAudioApi;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
@@ -56,6 +54,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
         {
         }
     }
+
+    public Task StartApplicationAsync(AudioApplication app, bool excludeTree = false) =>
+        StartAudioCaptureCoreAsync(app, excludeTree);
 
     /// <summary>
     /// Requires _audio to be set. Any earlier application share is stopped before a new producer is
@@ -120,7 +121,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
                 {
                     // A reply slower than ten seconds throws and is logged below, and the loop
                     // keeps polling.
-                    var health = await rt.QueryAsync("voice.connection").WaitAsync(TimeSpan.FromSeconds(10), _stop.Token);
+                    var health = await _server.QueryAsync("voice.connection").WaitAsync(TimeSpan.FromSeconds(10), _stop.Token);
                     if (health?["reconnect"]?.GetValue<bool>() == true)
                     {
                         RequestReconnect();

@@ -10,15 +10,15 @@ public sealed partial class VoiceSession : IAsyncDisposable
     /// </summary>
     private async Task ConsumerHealthLoopAsync()
     {
-        if (_disposed || !_joined || !ny.Connected) return;
-        var response = await ny.QueryAsync("voice.getProducers", token: _stop.Token);
+        if (_disposed || !_joined || !_server.Connected) return;
+        var response = await _server.QueryAsync("voice.getProducers", cancellationToken: _stop.Token);
         // Disposal can happen during the query await, so it is checked again before touching
         // state.
         if (_disposed || response is null) return;
         if (response["remoteScreenIds"] is JsonArray authoredScreens)
         {
             var expectedScreens = authoredScreens.Select(id => Json.Int(id)).ToHashSet();
-            foreach (var expected in expectedScreens) _availableScreens[expected] = 0;
+            foreach (var expected in expectedScreens) _availableScreens.TryAdd(expected, "");
             // Screens only leave the available set when the server omits them; an empty array
             // clears it.
             foreach (var stale in _availableScreens.Keys.Where(id => !expectedScreens.Contains(id))) _availableScreens.TryRemove(stale, out _);
@@ -28,14 +28,14 @@ public sealed partial class VoiceSession : IAsyncDisposable
                 await RemoveConsumerAsync(stale.RemoteId, stale.Kind, true);
         }
         foreach (var e in _byIndex.Values.Where(e => e.Active && e.Kind == "audio").Take(32))
-            AppLog.Write("audio-receive-health", $"own={oa}, remote={e.RemoteId}, consumer={e.ConsumerId}, packetsSinceCheck={Interlocked.Exchange(ref e.AudioPackets, 0)}, deafened={_deafened}");
+            AppLog.Write("audio-receive-health", $"own={_ownId}, remote={e.RemoteId}, consumer={e.ConsumerId}, packetsSinceCheck={Interlocked.Exchange(ref e.AudioPackets, 0)}, deafened={_deafened}");
         var producerVersions = new[] { ("remoteAudioIds", "audio"), ("remoteScreenAudioIds", "screen_audio"), ("remoteScreenIds", "screen") };
         foreach (var (field, kind) in producerVersions)
         {
             if (response[field] is not JsonArray remote) continue;
-            // Our own id (oa) is excluded, so we never subscribe to ourselves and any such entry
+            // Our own id (_ownId) is excluded, so we never subscribe to ourselves and any such entry
             // is removed below.
-            var expected = remote.Select(id => Json.Int(id)).Where(id => id != oa).ToHashSet();
+            var expected = remote.Select(id => Json.Int(id)).Where(id => id != _ownId).ToHashSet();
             foreach (var id in expected)
             {
                 if (kind == "screen_audio" && !ShouldReceiveSharedAudio(id) || kind == "screen" && !_watchedScreens.ContainsKey(id)) continue;
@@ -55,7 +55,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
                             continue;
                         await RemoveConsumerAsync(id, kind, true);
                     }
-                    await ConsumeAsync(id, kind);
+                    await AddReceiveAsync(id, kind);
                     AppLog.Write("audio-subscription", $"restored remote={id}, kind={kind}");
                 }
                 catch (OperationCanceledException) when (_stop.IsCancellationRequested) { return; }
@@ -74,15 +74,15 @@ public sealed partial class VoiceSession : IAsyncDisposable
         return Task.Run(async () =>
         {
             var id = Json.Int(e?["remoteId"]); var kind = Json.Str(e?["kind"], "") ?? "";
-            if (id != oa)
+            if (id != _ownId)
             {
                 if (kind == "screen")
                 {
-                    _availableScreens[id] = 0;
+                    _availableScreens[id] = "";
                     if (!_watchedScreens.ContainsKey(id)) await RemoveConsumerAsync(id, "screen_audio", true);
                 }
                 ProducerChanged?.Invoke(id, kind, true);
-                if (kind == "audio" || kind == "screen_audio" && ShouldReceiveSharedAudio(id)) await ConsumeAsync(id, kind);
+                if (kind == "audio" || kind == "screen_audio" && ShouldReceiveSharedAudio(id)) await AddReceiveAsync(id, kind);
             }
         });
     }

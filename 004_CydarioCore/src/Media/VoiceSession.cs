@@ -13,9 +13,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using SIPSorcery.Net;
 using System.Text.Json.Nodes;
-using SIPSorcery.Media;
 using SIPSorceryMedia.Abstractions;
-using SIPSorceryMedia.FFmpeg;
 
 namespace Cydario.Core.Media;
 
@@ -136,16 +134,20 @@ public sealed partial class VoiceSession : IAsyncDisposable
     /// Keyed by (direction flag, SSRC). GetVideoReceiveCounters reads the false-flag entry for a
     /// receive SSRC.
     /// </summary>
-    private readonly ConcurrentDictionary<(bool, uint), ReportMetrics> _reports = new();
+    private readonly ConcurrentDictionary<(bool Sending, uint Ssrc), ReportMetrics> _reports = new();
     private long _lastSent;
     private long _lastReceived;
     private double _lastSampleSeconds;
-    private readonly ConcurrentDictionary<string, (long, string)> _stunRequests = new();
+    private readonly ConcurrentDictionary<string, (long Timestamp, string Origin)> _stunRequests = new();
     private IceMeasurement? _iceMeasurement;
     private IceMeasurement? _receiveIceMeasurement;
     private int _stunSent;
     private int _stunReceived;
     private int _stunMatches;
+    /// <summary>
+    /// The producer lists of voice.getProducers already announced through ProducerChanged.
+    /// </summary>
+    private readonly HashSet<string> _announced = [];
 /// <summary>
 /// Replaces any running camera. The video producer (media index 3, H.264) is created on the server
 /// before the capture starts, and the capture is fixed at 720 lines, 30 fps and 2500 kbps whatever
@@ -251,107 +253,106 @@ public async Task StartCameraAsync(string camera, bool testPattern = false)
     }
     private Settings CaptureSettings(int bitrate) => ShareEncodingProfile.For(_settings, bitrate);
     /// <summary>
-    /// Every five seconds passes the share send counters to the controller and reconfigures when it
-    /// returns a bitrate. The reconfiguration is labelled congestion or headroom according to the
-    /// controller's Congested flag. Cancelling the token ends the loop through the delay's
-    /// OperationCanceledException.
-    /// </summary>
-    private async Task AdaptShareAsync(CaptureSource source, bool testPattern, AdaptiveShareBitrate controller, CancellationToken stop)
-    {
-        while (!stop.IsCancellationRequested && !_disposed)
-        {
-            await Task.Delay(TimeSpan.FromSeconds(5), stop);
-            // && binds tighter than ||, so a sample counts as degraded when send ICE is
-            // disconnected or failed, or when the member is muted while audio could otherwise be
-            // sent.
-            var degraded = _sender?.iceConnectionState is RTCIceConnectionState.disconnected or RTCIceConnectionState.failed
-                || _muted && CanSendAudio;
-            var next = controller.Sample(ShareVideoCounters, null, degraded);
-            if (next is { } bitrate)
-                await ReconfigureShareAsync(source, testPattern, controller, bitrate, stop,
-                    controller.Congested ? "bitrate-feedback:congestion" : "bitrate-feedback:headroom");
-        }
-    }
-    /// <summary>
-    /// Restarts the share at a new bitrate under the share gate. The server's catalog answer
-    /// decides the result: its bitrateKbps overrides the requested value, and if that equals the
-    /// current bitrate only the controller is updated. For example, a request of 4000 answered with
-    /// 3000 while 3000 is already running just calls SetActual(3000). Otherwise a fresh capture
-    /// starts with the adopted profile and becomes current. A new adaptation loop then runs on the
-    /// new lifetime, mute is reapplied, the old capture is disposed, and the adopted values are
-    /// written back to settings.
+    /// Builds a new share encoder at the target bitrate and swaps it in only once it has produced a
+    /// complete keyframe chain. Any failure keeps the old encoder running and restores the
+    /// controller to the bitrate actually in use.
     /// </summary>
     private async Task ReconfigureShareAsync(CaptureSource source, bool testPattern,
         AdaptiveShareBitrate controller, int bitrate, CancellationToken stop, string feedback)
     {
+        // Keeps the bitrate between 4000 and the controller's maximum, so a request of 2500
+        // becomes 4000.
+        bitrate = Math.Clamp(bitrate, 4000, controller.MaximumKbps);
+        // Reconfigurations are serialised, so two swaps can never race on _capture.
         await _shareGate.WaitAsync(stop);
         try
         {
-            if (_capture is not { } active || stop.IsCancellationRequested) return;
-            var catalog = await _server.MutateAsync("voice.updateScreenCapture", new { feedback });
-            var adopted = catalog?["bitrateKbps"]?.GetValue<int>() ?? bitrate;
-            if (adopted == _actualShareBitrate)
-            {
-                controller.SetActual(adopted);
+            // If sharing stopped while this call waited at the gate, there is no encoder to
+            // replace.
+            if (stop.IsCancellationRequested || _capture is not { } old)
                 return;
-            }
-            var previous = active;
-            // Cancelling the old lifetime ends the adaptation loop for the previous capture. The
-            // new source is linked, so it also ends with the shared server lifetime or with the
-            // passed token.
-            _shareLifetime?.Cancel();
-            _shareLifetime = CancellationTokenSource.CreateLinkedTokenSource(ServerLifetime.Shared, stop);
-            var life = _shareLifetime.Token;
-            var capture = CreateShareCapture();
-            await capture.StartAsync(source, CaptureSettings(adopted), testPattern, adapter: source.Display.ToString());
-            ApplyShareCodec(capture);
-            // A catalog without a producerId causes the new capture to be disposed, and _capture
-            // keeps pointing at the previous capture.
-            if (catalog?["producerId"]?.GetValue<string?>() is null)
+            var replacement = CreateShareCapture();
+            var warmup = new EncoderWarmupFrames();
+            var forwarder = (uint duration, byte[] payload) => warmup.Collect(duration, payload);
+            replacement.EncodedFrame += forwarder;
+            try
             {
-                await capture.DisposeAsync();
-                return;
+                var settings = CaptureSettings(bitrate);
+                await replacement.StartAsync(source, settings, testPattern, null, stop);
+                stop.ThrowIfCancellationRequested();
+
+                // Held across the swap and the replay of the chain, so live frames from either
+                // encoder cannot interleave with the priming chain.
+                lock (_shareFrameGate)
+                {
+                    // The old encoder stays current until the new one has a complete
+                    // decoder-priming chain.
+                    (uint Duration, byte[] Payload)[] chain = warmup.Take();
+                    if (chain.Length == 0)
+                        throw new IOException("New encoder has no complete bounded keyframe chain.");
+                    _capture = replacement;
+                    _actualShareBitrate = bitrate;
+                    CurrentShareHeight = settings.ShareHeight;
+                    CurrentShareFps = settings.ShareFps;
+                    // Sender 0 is told a new encoder starts before any of its frames are
+                    // forwarded.
+                    if (_videoSenders.TryGetValue(0, out RtpVideoSender? sender))
+                        sender.BeginEncoder();
+                    _preview?.RequireKeyframe();
+                    foreach (var frame in chain)
+                        ForwardShareFrame(frame.Duration, frame.Payload, replacement);
+                }
+                replacement.EncodedFrame -= forwarder;
+                // The old encoder is disposed only after the swap, so the share never goes without
+                // an encoder.
+                await old.DisposeAsync();
+                controller.Applied(Environment.TickCount64, ShareSendStatistics);
+                AppLog.Write("share-adaptation", $"target={bitrate} kbps, profile={CurrentShareHeight}p/{CurrentShareFps}, {feedback}, sender={ShareSendStatistics}");
             }
-            CurrentShareHeight = capture.RequestedHeight;
-            CurrentShareFps = capture.RequestedFps;
-            _actualShareBitrate = adopted;
-            _capture = capture;
-            controller.SetActual(adopted);
-            _ = AdaptShareAsync(source, testPattern, controller, life);
-            // The new capture starts muted when the member is muted or deafened, or when an
-            // application audio producer is active.
-            await capture.SetMutedAsync(_muted || _deafened || _hasApplicationProducer);
-            await previous.DisposeAsync();
-            _settings.ShareHeight = CurrentShareHeight;
-            _settings.ShareFps = CurrentShareFps;
-            _settings.ShareBitrateKbps = adopted;
+            catch (Exception ex)
+            {
+                // After the swap the replacement is the live capture and must not be disposed
+                // here.
+                if (!ReferenceEquals(_capture, replacement))
+                    await replacement.DisposeAsync();
+                controller.Restore(_actualShareBitrate, Environment.TickCount64);
+                // Rethrows with the original stack, so the outer handlers either ignore it or log
+                // it.
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
+            }
         }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (Exception ex) { AppLog.Write("share-adaptation", ex.Message); }
         finally { _shareGate.Release(); }
     }
-/// <summary>
-/// When no NativeAudio has started, a new instance answers the query.
-/// </summary>
-public async Task<IReadOnlyDictionary<int, AudioListener[]>> GetAudioListenersAsync() =>
-        (_audio ?? new NativeAudio()).GetActiveListeners();
+
     /// <summary>
-    /// Every two seconds sends a node heartbeat and logs each active, non-closing audio entry. The
-    /// announced set lives as long as the loop, so a remote/producer pair is logged only once
-    /// unless its producer id changes.
+    /// Frames of a new encoder from its latest keyframe on, at most 300 of them, so that the swap
+    /// can replay a chain a decoder can start from. Without a keyframe the chain is empty.
     /// </summary>
-    private Task ReconcileAudioLoopAsync()
+    private sealed class EncoderWarmupFrames
     {
-        var announced = new HashSet<string>();
-        return RunReconciliationTicksAsync(async () =>
+        private readonly List<(uint Duration, byte[] Payload)> _chain = [];
+
+        public void Collect(uint duration, byte[] payload)
         {
-            await SendNodeHeartbeatAsync();
-            foreach (var entry in _entries.ToArray())
+            lock (_chain)
             {
-                if (!entry.Active || entry.Kind != "audio" || entry.Closing)
-                    continue;
-                if (announced.Add(entry.RemoteId + ":" + entry.ProducerId))
-                    AppLog.Write("audio", $"remote={entry.RemoteId} consumer={entry.ConsumerId} producer={entry.ProducerId} receiveCodec={entry.ReceiveCodec ?? ""} receiveSslFingerprint={entry.ReceiveSslFingerprint ?? ""} csrcObservedLast={entry.ExposesCsrc} activeTalkers={entry.LastActiveTalkers}");
+                if (VideoDecoder.IsKeyframe(payload)) _chain.Clear();
+                else if (_chain.Count == 0 || _chain.Count >= 300) return;
+                _chain.Add((duration, payload));
             }
-        }, ex => AppLog.Write("audio-reconciliation", ex.GetType().Name), TimeSpan.FromSeconds(2), _stop.Token);
+        }
+
+        public (uint Duration, byte[] Payload)[] Take()
+        {
+            lock (_chain)
+            {
+                var chain = _chain.ToArray();
+                _chain.Clear();
+                return chain;
+            }
+        }
     }
 
     /// <summary>
@@ -423,7 +424,7 @@ public async Task<IReadOnlyDictionary<int, AudioListener[]>> GetAudioListenersAs
             var sender = _videoSenders.GetOrAdd(index, i =>
             {
                 var instance = _createVideoSender?.Invoke(_sender.VideoStreamList[i])
-                    ?? new RtpVideoSender(_sender.VideoStreamList[i], mediaScheduler: _mediaScheduler);
+                    ?? new RtpVideoSender(_sender.VideoStreamList[i], scheduler: _mediaScheduler);
                 // Index 0 forwards keyframe requests to the share capture and other indexes to the
                 // camera. The target is read at request time, so a replaced capture receives them.
                 instance.KeyframeRequested += () =>
@@ -515,13 +516,13 @@ public event Action? TakenOver;
             .Select(e => $"remote={e.RemoteId}, kind={e.Kind}, {e.Recovery?.Diagnostics}; {e.Decoder?.Diagnostics}"));
     public string SharedAudioDiagnostics => _audio?.SharedDiagnostics ?? "no-audio-output";
     public string SharedSyncDiagnostics => string.Join("; ",
-        _sharedClocks.Select(p => $"{p.Key}: {p.Value.Diagnostics}"));
+        _sharedClocks.Select(p => $"{p.Key}: aligned={p.Value.AlignedPackets}, video={p.Value.VideoSamples}, audio={p.Value.AudioSamples}"));
     /// <summary>
     /// Tears down any previous session first and clears _disposed so the instance can be reused.
-    /// The first voice.join advertises capabilities, and its clientProtocol answer picks the path.
-    /// The node-channel protocol starts audio and hands off to ConnectNodeMediaAsync. Otherwise the
-    /// transports are read, and a missing send transport is an error. The send peer must connect
-    /// before the second voice.join, whose snapshot supplies the revision and the receive offer.
+    /// voice.join registers the channel with the initial mute state, then the audio devices start
+    /// and the send peer is negotiated; a send connection that fails or does not connect within 20
+    /// seconds surfaces here. Once connected, the producer reconciliation, health and keyframe
+    /// loops start and the microphone is published.
     /// </summary>
     public async Task JoinAsync(int channelId, bool useAudioDevices = true, bool? initiallyMuted = null, bool initiallyDeafened = false, bool forceTokyo = false, bool resumeOnly = false, CancellationToken cancellationToken = default)
     {
@@ -532,119 +533,31 @@ public event Action? TakenOver;
             await DisposeAsync();
             _disposed = false;
         }
-        var response = await _server.MutateAsync("voice.join",
-            new { channel = channelId, forceTokyo, caps = new { apps = ScreenApplicationCatalog.GetVisibleApplications().Select(app => new { id = app.Id, name = app.Name, icon = app.IconBase64 }), enhancedScreenAudio = true, accessibleVideoSurface = true } }, cancellationToken);
-        _nodeProtocol = string.Equals(Json.Str(response?["clientProtocol"]), Transport.Protocol.nodeChannel, StringComparison.Ordinal);
-        if (_nodeProtocol)
-        {
-            _audio ??= new NativeAudio();
-            _audio.Start(useAudioDevices);
-            ChannelId = channelId;
-            var node = Json.Obj(response?["mediaNode"]);
-            await ConnectNodeMediaAsync(node, Json.Str(response?["transport"]), cancellationToken);
-            return;
-        }
+        SetLocalMute(initiallyMuted ?? _muted, initiallyDeafened);
+        var response = await JoinAsync(channelId, forceTokyo);
+        _nodeReady = true;
         _capabilities = response?["capabilities"];
-
-        ChannelId = channelId;
-        _audio ??= new NativeAudio();
-        _audio.Start(useAudioDevices);
-        _sendTransport = Json.Obj(response?["sendTransport"]) ?? throw new IOException(Localization.T("缺少发送传输"));
-        _receiveTransport = Json.Obj(response?["receiveTransport"]);
-
-// Disposes peers from earlier negotiation and completes every pending consumer task with an empty
-// pair, so nothing keeps waiting on the old connection.
-_sender?.Dispose();
-        _receiver?.Dispose();
-        _videoSenders.Clear();
-        _sharedClocks.Clear();
-        foreach (var extra in _byIndex.Values) extra.ConsumerTask.TrySetResult((null, null));
-        _sender = _createPeer();
-        await CreateSenderAsync(cancellationToken);
-        _receiver = _receiveTransport is null ? null : _createPeer();
-        _receiver?.GetRtpChannel().KeepNominatedPairOnConsent = true;
+        _audio = new NativeAudio();
+        _audio.MicrophonePacket += OnAudioPacket;
+        _audio.ApplicationPacket += OnLoopbackPacket;
+        _audio.PlaybackSamples += OnAudioCaptured;
+        _audio.MicrophoneSamples += OnLoopbackCaptured;
+        _audio.ApplicationSamples += OnApplicationAudioCaptured;
+        _audio.DeviceError += OnError;
+        _audio.MicrophoneLevel += OnMicrophoneLevel;
+        _audio.ApplicationStopped += OnVoiceProtocolStopped;
+        _audio.Muted = _muted;
+        _audio.Deafened = _deafened;
+        _audio.Start(_settings, useAudioDevices);
         _reports.Clear();
         _senderReports.Clear();
         _connectionClock.Restart();
-        // Observers are attached before the receive offer is applied, so an early connected or
-        // failed state is still seen.
-        var receiveConnected = _receiver is null ? null : ObserveConnection(_receiver, Localization.T("观看连接"));
-        if (_receiver is not null)
-            _receiver.GetRtpChannel().OnStunMessageReceived += ObserveIceMessage;
-        _sender.GetRtpChannel().OnStunMessageReceived += ObserveIceMessage;
-        var sendConnected = ObserveConnection(_sender, Localization.T("发送连接"));
-        // A send connection that closes or fails before connecting surfaces here as an
-        // IOException, before the second join.
-        await sendConnected;
-
-        var result = await _server.MutateAsync("voice.join", null, cancellationToken);
-        _joined = true;
-        if (result is not null) JoinResult = result;
-        var snapshot = result?["snapshot"] ?? result;
-        _revision = Json.RequiredInt(snapshot?["revision"], "snapshot.revision");
-
-        try
-        {
-            if (_receiver is not null)
-            {
-                // The server sends the receive offer. The answer's SHA-256 fingerprint goes back
-                // as server-role DTLS parameters, with the snapshot's media node id or
-                // BootstrapNodeId when it is absent.
-                _receiver.setRemoteDescription(new RTCSessionDescriptionInit
-                { type = RTCSdpType.offer, sdp = Json.Str(snapshot?["recvSdp"], string.Empty) });
-                var answer = _receiver.createAnswer();
-                await _receiver.setLocalDescription(answer);
-                var remoteNode = Json.Str(snapshot?["mediaNodeId"], BootstrapNodeId);
-                await _server.MutateAsync("voice.completeReceive", new
-                {
-                    dtlsParameters = new
-                    {
-                        role = "server",
-                        fingerprints = new[] { new { algorithm = "sha-256", value = Signal.SslFingerprint(answer.sdp) } }
-                    },
-                    targetMediaNodeId = remoteNode
-                }, cancellationToken);
-                if (receiveConnected is not null) await receiveConnected;
-            }
-        }
-finally
-        {
-            // Runs even if receive setup throws: audio healing, then a mute update sent only when
-            // both muted and deafened and audio can be sent, then the reconciliation loop.
-            await HealAudioAfterCompleteSetupAsync(_stop.Token);
-            if (_muted && _deafened && CanSendAudio)
-                await SendMuteStateAsync();
-            _audioReconciliation = ReconcileAudioLoopAsync();
-        }
-    }
-    /// <summary>
-    /// Reuses the mids of the previous send offer, collected in reverse order. The last two entries
-    /// of that reversed list, which are the old offer's first two mids, become video transceivers,
-    /// and the rest become audio. For mids a, b, c, d the reversed list is d, c, b, a, so d and c
-    /// are audio and b and a are video. The first call has no previous offer and adds no
-    /// transceivers. The new offer is kept for producer RTP parameters.
-    /// </summary>
-    private async Task CreateSenderAsync(CancellationToken cancellationToken)
-    {
-        var mids = _sendOffer is null ? [] : _sendOffer.Replace("\r\n", "\n").Split('\n')
-            .Where(line => line.StartsWith("a=mid:", StringComparison.Ordinal)).Select(line => line[6..]).Reverse().ToArray();
-        for (var i = 0; i < mids.Length; i++)
-        {
-            var mid = mids[i];
-            AddTransceiver(mid, i >= mids.Length - 2 ? MediaStreamTrackType.Video : MediaStreamTrackType.Audio);
-        }
-        var offer = _sender!.createOffer();
-        await _sender.setLocalDescription(offer);
-        await _server.MutateAsync("voice.completeSend", new
-        {
-            dtlsParameters = new
-            {
-                role = "server",
-                fingerprints = new[] { new { algorithm = "sha-256", value = Signal.SslFingerprint(offer.sdp) } }
-            }
-        }, cancellationToken);
-
-        _sendOffer = offer.sdp;
+        await ConnectSenderAsync(cancellationToken);
+        _audioReconciliation = RunReconciliationTicksAsync(ReconcileAudioAvailabilityAsync,
+            ex => AppLog.Write("audio-reconciliation", ex.GetType().Name), TimeSpan.FromSeconds(2), _stop.Token);
+        _ = HealthLoopAsync();
+        _keyframes = RequestKeyframesAsync();
+        await PublishMicrophoneAsync();
     }
     /// <summary>
     /// Returns a task that completes on the first connected state and faults with an IOException on
