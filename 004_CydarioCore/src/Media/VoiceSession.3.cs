@@ -128,7 +128,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
             // requests that never get an answer do not pile up.
             _stunRequests.TryAdd(Convert.ToHexString(message.Header.TransactionId), (started, Normalize(endpoint)));
             foreach (var pending in _stunRequests)
-                if (Stopwatch.GetElapsedTime(pending.Value.Timestamp, started).TotalSeconds > 30) _stunRequests.TryRemove(pending.Key, out _);
+                if (Stopwatch.GetElapsedTime(pending.Value.Timestamp, started).TotalSeconds > 30) _stunRequests.TryRemove(pending.Key, out var _);
         };
         channel.OnStunMessageReceived += (message, endpoint, _) =>
         {
@@ -271,7 +271,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
         var uploadReports = reports.Where(report => report.Key.Ssrc == _ownId).Select(report => report.Value).ToArray();
         var downloadReports = reports.Where(report => report.Key.Ssrc != _ownId).Select(report => report.Value).ToArray();
         var ice = _iceMeasurement;
-        return new VoiceStatistics(sender?.connectionState.ToString() ?? "new", receiver?.connectionState.ToString() ?? "idle", _connectionClock.Elapsed, ice is not null && Stopwatch.GetElapsedTime(ice.At).TotalSeconds < 15 ? ice.Milliseconds : null, downloadReports.Length == 0 ? null : downloadReports.Max(report => report.Rtt ?? 0), uploadReports.Length == 0 ? null : uploadReports.Max(report => report.Jitter), downloadReports.Sum(report => report.CumulativeLost), bytesSent, bytesReceived, audioSent.Sum(session => session!.PacketsSentCount), audioReceived.Sum(session => session!.PacketsReceivedCount), send, receive);
+        return new VoiceStatistics(sender?.connectionState.ToString() ?? "new", receiver?.connectionState.ToString() ?? "idle", _connectionClock.Elapsed, ice is not null && Stopwatch.GetElapsedTime(ice.At).TotalSeconds < 15 ? ice.Milliseconds : null, downloadReports.Length == 0 ? null : downloadReports.Max(report => report.Rtt ?? 0), uploadReports.Length == 0 ? null : uploadReports.Max(report => report.Jitter), downloadReports.Sum(report => report.Lost), bytesSent, bytesReceived, audioSent.Sum(session => session!.PacketsSentCount), audioReceived.Sum(session => session!.PacketsReceivedCount), send, receive);
     }
     /// <summary>
     /// Frames are dropped unless the session is live and the sending peer is connected.

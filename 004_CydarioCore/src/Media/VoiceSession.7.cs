@@ -92,6 +92,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
         await connected.WaitAsync(TimeSpan.FromSeconds(20.0), linked.Token);
     }
 
+    private static bool IsCaptureTimeHeaderExtension(JsonNode? extension) =>
+        extension is not null && Json.Str(extension["uri"]) == "http://www.webrtc.org/experiments/rtp-hdrext/abs-capture-time";
+
     public async ValueTask DisposeAsync()
     {
         // Repeated disposal returns immediately.
