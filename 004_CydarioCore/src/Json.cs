@@ -1,6 +1,7 @@
 /*
  * Reads loosely typed JSON without throwing. Each accessor returns the node's value when its kind
- * and type match, and the fallback otherwise. Node serializes with the shared Web options, which
+ * and type match, and the fallback otherwise; only RequiredInt throws, for a value the caller
+ * cannot go on without. Node serializes with the shared Web options, which
  * use camelCase and case-insensitive names.
  */
 using System.Text.Json;
@@ -20,6 +21,7 @@ public static class Json
     public static string Str(this JsonNode? n, string fallback = "") => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : fallback;
     public static int Int(this JsonNode? n, int fallback = 0) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : fallback;
     public static long Long(this JsonNode? n, long fallback = 0) => n is JsonValue v && v.TryGetValue<long>(out var i) ? i : fallback;
+    public static int RequiredInt(this JsonNode? n, string name) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : throw new InvalidDataException($"The server's reply has no integer {name}.");
     public static bool Bool(this JsonNode? n, bool fallback = false) => n is JsonValue v && v.TryGetValue<bool>(out var b) ? b : fallback;
     public static JsonNode? Node(object? o) => JsonSerializer.SerializeToNode(o, Options);
 }

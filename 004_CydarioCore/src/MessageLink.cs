@@ -39,9 +39,9 @@ public static class MessageLink
     /// origin, its API host is accepted as the same origin.</summary>
     public static bool MatchesServer(string server, Uri uri) =>
         EventLink.SameOrigin(server, uri) ||
-        ServiceEndpoints.AccountOrigin(server) == "https://voice.example" &&
-        (EventLink.SameOrigin("https://voice.example", uri) ||
-            EventLink.SameOrigin("https://api.voice.example", uri));
+        ServiceEndpoints.AccountOrigin(server) == ServiceEndpoints.Legacy &&
+        (EventLink.SameOrigin(ServiceEndpoints.Legacy, uri) ||
+            EventLink.SameOrigin(ServiceEndpoints.Api, uri));
 
     public static bool TryParse(Uri uri,
         out int channelId, out int messageId)

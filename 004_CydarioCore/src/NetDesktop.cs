@@ -136,7 +136,7 @@ public sealed partial class ImageDownloadCache(HttpClient http, string directory
                 using var response = await client.SendAsync(request, timeout.Token);
                 // 404, 410 and 403 become NOT_FOUND, which the catch below treats as permanent.
                 // Every other failure status becomes TEMPORARY_UNAVAILABLE.
-                if (!response.IsSuccessStatusCode) throw new RpcException(response.StatusCode == System.Net.HttpStatusCode.NotFound || response.StatusCode == System.Net.HttpStatusCode.Gone || response.StatusCode == System.Net.HttpStatusCode.Forbidden ? "NOT_FOUND" : "TEMPORARY_UNAVAILABLE", "Image is unavailable.");
+                if (!response.IsSuccessStatusCode) throw new RpcException("Image is unavailable.", response.StatusCode == System.Net.HttpStatusCode.NotFound || response.StatusCode == System.Net.HttpStatusCode.Gone || response.StatusCode == System.Net.HttpStatusCode.Forbidden ? "NOT_FOUND" : "TEMPORARY_UNAVAILABLE");
                 if (response.Content.Headers.ContentType?.MediaType is not "image/png" and not "image/jpeg" and not "image/webp" and not "image/gif") throw new InvalidDataException("Unsupported image type.");
                 if (response.Content.Headers.ContentLength is > MaxImageBytes) throw new InvalidDataException("Image is too large.");
                 await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);

@@ -23,7 +23,7 @@ public sealed class H264RtpAssembler(byte? payloadType = null)
     public long RejectedPackets => Interlocked.Read(ref _rejectedPackets);
 
     /// Returns a complete framebuffer payload when the current frame has a valid last-packet boundary.
-    public (uint Timestamp, byte[] Payload)? Push(ReadOnlySpan<byte> packet)
+    public (uint Stamp, byte[] Frame)? Push(ReadOnlySpan<byte> packet)
     {
         // Accept only RTP version 2; second-byte values 192 to 223 are RTCP packet types (200 to
         // 204 among them) arriving on a shared port, so they are rejected before the payload-type
@@ -147,7 +147,7 @@ public sealed class H264RtpAssembler(byte? payloadType = null)
         // Only the marker bit ends a frame; a frame ending damaged or mid-fragment is reported as
         // lost and discarded.
         if ((packet[1] & 0x80) == 0) return null;
-        (uint Timestamp, byte[] Payload)? frame = _damaged || _fragment || _frame.Length <= 0L ? null : (timestamp, _frame.ToArray());
+        (uint Stamp, byte[] Frame)? frame = _damaged || _fragment || _frame.Length <= 0L ? null : (timestamp, _frame.ToArray());
         if (frame is null) FrameLost?.Invoke();
         _frame.SetLength(0);
         _timestamp = null;
