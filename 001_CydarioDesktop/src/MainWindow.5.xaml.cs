@@ -9,6 +9,7 @@
  * so connection changes and drawer closing can pause or detach it.
  */
 using System.Collections;
+using System.IO;
 using System.IO.Packaging;
 using System.Net;
 using System.Net.Http;

@@ -10,6 +10,7 @@
  */
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Media.Imaging;

@@ -7,6 +7,7 @@
  * newest few pages, and KeepAuthorizedAsync or ClearAsync remove pages by channel set or all at
  * once.
  */
+using System.IO;
 using System.Text.Json.Nodes;
 using Cydario.Core;
 
