@@ -16,7 +16,7 @@ public static class NativeEventIntent
     {
         eventId = 0;
         if (raw == null || raw.Length > 64 || !raw.StartsWith("cydario://event/", StringComparison.Ordinal)) return false;
-        var part = raw[14..];
+        var part = raw["cydario://event/".Length..];
         // A first digit of 1–9 rules out signs and leading zeros, so "0" and "007" fail.
         // int.TryParse then rejects values that overflow, such as "3000000000".
         if (part.Length == 0 || part[0] is < '1' or > '9' || !part.All(char.IsAsciiDigit)) return false;
