@@ -40,7 +40,8 @@ public sealed class TestServer : IAsyncDisposable
     {
         public JsonNode? Json => Body.Length == 0 ? null : JsonNode.Parse(Body);
     }
-    public sealed record Response(int Status, string Body = "", string ContentType = "application/json", IReadOnlyDictionary<string, string>? Headers = null);
+    /// <summary>Data, when set, is sent instead of Body.</summary>
+    public sealed record Response(int Status, string Body = "", string ContentType = "application/json", IReadOnlyDictionary<string, string>? Headers = null, byte[]? Data = null);
     /// <summary>Thrown by a procedure handler to answer with an error frame.</summary>
     public sealed class Failure(string message, string code = "", JsonObject? data = null) : Exception(message)
     {
@@ -132,7 +133,7 @@ public sealed class TestServer : IAsyncDisposable
             var request = new Request(method, target, headers, Encoding.UTF8.GetString(await ReadBodyAsync(stream, headers)));
             _calls.Enqueue(new(method, path, request.Body.Length == 0 ? null : JsonNode.Parse(request.Body)));
             var response = _routes.TryGetValue(method + " " + path, out var route) ? await route(request) : new Response(404, "{}");
-            var payload = Encoding.UTF8.GetBytes(response.Body);
+            var payload = response.Data ?? Encoding.UTF8.GetBytes(response.Body);
             var head = new StringBuilder($"HTTP/1.1 {response.Status} {(HttpStatusCode)response.Status}\r\nContent-Type: {response.ContentType}\r\nContent-Length: {payload.Length}\r\nConnection: close\r\n");
             foreach (var (name, text) in response.Headers ?? new Dictionary<string, string>()) head.Append($"{name}: {text}\r\n");
             await stream.WriteAsync(Encoding.ASCII.GetBytes(head.Append("\r\n").ToString()));
