@@ -35,6 +35,63 @@ public class CoreConnectionTests
         await WaitUntil(() => server.Calls.Any(call => call.Kind == "subscription.stop" && call.Path == "messages.onNew"));
     }
 
+    [Fact]
+    public async Task ReportsSignInFailures()
+    {
+        await using var server = new TestServer();
+        var reply = TestServer.Json(new { error = "Invalid credentials" }, 401);
+        server.Http("POST /login", _ => reply);
+        server.Http("POST /login/renew", request => request.Headers["authorization"] == "Bearer kept"
+            ? TestServer.Json(new { token = "fresh" }) : TestServer.Json(new { error = "Remembered sign-in is no longer valid" }, 401));
+
+        Assert.Equal("", (await Assert.ThrowsAsync<RpcException>(() => ServerConnection.LoginAsync(server.Address, "a", "b"))).Code);
+        reply = new TestServer.Response(429, "{}", Headers: new Dictionary<string, string> { ["Retry-After"] = "12" });
+        Assert.Contains("12", (await Assert.ThrowsAsync<ArgumentException>(() => ServerConnection.LoginAsync(server.Address, "a", "b"))).Message);
+        reply = new TestServer.Response(503);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ServerConnection.LoginAsync(server.Address, "a", "b"));
+        reply = TestServer.Json(new { message = "" });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ServerConnection.LoginAsync(server.Address, "a", "b"));
+        Assert.Throws<ArgumentException>(() => ServerConnection.ValidateServer("http://127.0.0.1:1"));
+
+        Assert.Equal("fresh", await ServerConnection.RenewRememberedCredentialAsync(server.Address, "kept"));
+        Assert.Equal("UNAUTHORIZED", (await Assert.ThrowsAsync<RpcException>(() => ServerConnection.RenewRememberedCredentialAsync(server.Address, "gone"))).Code);
+    }
+
+    [Fact]
+    public async Task JoinsThroughTheHandshakeAndCarriesServerErrors()
+    {
+        await using var server = new TestServer();
+        server.Handle("others.handshake", _ => new { handshakeHash = "h1" });
+        server.Handle("others.joinServer", input => new { joined = Json.Str(input?["handshakeHash"]) + "/" + Json.Str(input?["password"]) });
+        server.Handle("messages.send", _ => throw new TestServer.Failure("Slow down", "TOO_MANY_REQUESTS", new JsonObject { ["slowModeRetryAfterSeconds"] = 30 }));
+
+        await using var connection = new ServerConnection();
+        Assert.Equal("h1/secret", Json.Str((await connection.ConnectAsync(server.Address, "t", "secret"))?["joined"]));
+        var error = await Assert.ThrowsAsync<RpcException>(() => connection.MutateAsync("messages.send", new { content = "x" }));
+        Assert.Equal(("Slow down", "TOO_MANY_REQUESTS", 30), (error.Message, error.Code, error.SlowModeRetryAfterSeconds));
+    }
+
+    [Fact]
+    public async Task EndsAReplacedSession()
+    {
+        await using var server = new TestServer();
+        var hold = new TaskCompletionSource<object?>();
+        server.Handle("others.initialize", _ => new { });
+        server.HandleAsync("channels.list", _ => hold.Task);
+        await using var connection = new ServerConnection();
+        var disconnected = new TaskCompletionSource<Exception?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        connection.Disconnected += error => disconnected.TrySetResult(error);
+        await connection.ConnectAsync(server.Address, "t");
+
+        var pending = connection.QueryAsync("channels.list");
+        await WaitUntil(() => server.Calls.Any(call => call.Path == "channels.list"));
+        await server.CloseSocketsAsync((WebSocketCloseStatus)4003);
+        Assert.IsType<SessionReplacedException>(await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAsync<SessionReplacedException>(() => pending);
+        Assert.False(connection.Connected);
+        hold.SetResult(null);
+    }
+
     internal static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
