@@ -316,10 +316,10 @@ public partial class MainWindow : Window
         SettingsFrame.Margin = new(0); SettingsFrame.MaxWidth = SettingsFrame.MaxHeight = double.PositiveInfinity;
         SettingsFrame.BorderThickness = new(0); SettingsFrame.CornerRadius = new(0);
         SettingsOverlay.Background = null;
-        RegisterFixedSurface(SettingsOverlay, () => Localization.T("设置"), 1040, 780,
+        RegisterFloatingSurface(SettingsOverlay, () => Localization.T("设置"), 1040, 780,
             () => CloseSettings_Click(this, new()), 700);
-        RegisterFixedSurface(DrawerPanel, () => DrawerTitle.Text, 520, 760, CloseDrawer, 360);
-        RegisterFixedSurface(MediaLightbox, () => Localization.T("媒体预览"), 1000, 720,
+        RegisterFloatingSurface(DrawerPanel, () => DrawerTitle.Text, 520, 760, CloseDrawer, 360);
+        RegisterFloatingSurface(MediaLightbox, () => Localization.T("媒体预览"), 1000, 720,
             () => _closeMedia?.Invoke(), 420);
         _fixedSurfaceLayer.Visibility = Workspace.Visibility == Visibility.Visible
             ? Visibility.Visible : Visibility.Collapsed;

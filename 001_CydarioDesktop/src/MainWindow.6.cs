@@ -378,7 +378,7 @@ public partial class MainWindow : Window
         // unload paths idempotent: whichever runs first decides the result.
         TaskCompletionSource<BitmapSource?> result = new(TaskCreationOptions.RunContinuationsAsynchronously);
         StackPanel panel = new() { Margin = new Thickness(20) };
-        Window? window = null;
+        FixedSurface? window = null;
         panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("拖动和缩放封面。动图将使用当前静态画面。"), 13, "#F2F3F5", false));
         ImageCropSurface crop = new(source, ImageCropSize.WideBanner);
         panel.Children.Add(crop);
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
         zoom.ValueChanged += (_, _) => { crop.ApplyZoom(zoom.Value); crop.Focus(); };
         crop.ZoomChanged += value => zoom.Value = value;
         WrapPanel actions = new(); panel.Children.Add(actions);
-        EventButton(actions, Cydario.Core.Localization.T("取消"), () => { result.TrySetResult(null); window?.CloseFromApplication(); return Task.CompletedTask; }, false);
+        EventButton(actions, Cydario.Core.Localization.T("取消"), () => { result.TrySetResult(null); window?.ForceClose(); return Task.CompletedTask; }, false);
         EventButton(actions, Cydario.Core.Localization.T("使用此封面"), async () =>
         {
             // If the crop is cancelled, the window stays open and the task stays pending. Any
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
             try { result.TrySetResult(await crop.CropAsync()); }
             catch (OperationCanceledException) { return; }
             catch (Exception error) { result.TrySetException(error); }
-            window?.CloseFromApplication();
+            window?.ForceClose();
         }, true);
         window = CreateFloatingSurface(Cydario.Core.Localization.T("裁切活动封面"), UiKit.Scroll(panel), 620, 490, () => result.TrySetResult(null), 360);
         window.Owner = owner;
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         Border? editor = _modalHost;
         if (editor is not null)
         {
-            editor.Unloaded += (_, _) => window.CloseFromApplication(); // The draft dies with the event editor.
+            editor.Unloaded += (_, _) => window.ForceClose(); // The draft dies with the event editor.
         }
         // The last safety net: any close not already handled resolves the task to null, so an
         // awaiting caller never hangs.

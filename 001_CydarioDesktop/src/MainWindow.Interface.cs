@@ -212,7 +212,7 @@ public partial class MainWindow
                 }, false);
             }
             UiKit.Button(group, Localization.T("删除分类…"), async () => { if (Confirm(Localization.T("删除分类"), Localization.T("分类内的频道会转入未分类显示，频道本身不会删除。"))) { await _server!.MutateAsync("categories.delete", new { id = category.Id }); await RefreshStructureAsync(); } }, false);
-            panel.Children.Add(UiKit.Card(group, null));
+            panel.Children.Add(UiKit.Card(group));
         }
     }
 }
