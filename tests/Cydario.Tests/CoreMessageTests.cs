@@ -34,6 +34,34 @@ public class CoreMessageTests
     }
 
     [Fact]
+    public void KeepsMentionsThroughComposerEdits()
+    {
+        var mention = new ComposerMention(3, 4, 5, "@Bob");
+        Assert.Equal(mention with { Start = 8 }, Assert.Single(ComposerMention.AfterEdit("hi @Bob!", "hey you @Bob!", [mention])));
+        Assert.Equal([mention], ComposerMention.AfterEdit("hi @Bob", "hi @Bob and more", [mention]));
+        Assert.Empty(ComposerMention.AfterEdit("hi @Bob", "hi @Rob", [mention]));
+    }
+
+    [Fact]
+    public void CountsRepeatedNoticesAndResolvesTrayState()
+    {
+        var notices = new TransientNotices();
+        notices.Add("saved", 0, NoticeKind.Success);
+        notices.Add("saved", 10, NoticeKind.Success);
+        notices.Add("saved", 20, NoticeKind.Error);
+        Assert.Equal([2, 1], notices.Items.Select(item => item.Count));
+        for (var i = 0; i < 5; i++) notices.Add("n" + i, 30);
+        Assert.Equal("n0", notices.Items[0].Message);
+        Assert.True(notices.Expire(30 + TransientNotices.LifetimeMilliseconds));
+        Assert.Empty(notices.Items);
+
+        Assert.Equal(TrayPresenceKind.Deafened, TrayPresence.Resolve(true, false, true, true, false).Kind);
+        Assert.Equal(TrayPresenceKind.Speaking, TrayPresence.Resolve(true, false, false, true, true).Kind);
+        Assert.Equal(TrayPresenceKind.Unread, TrayPresence.Resolve(false, true, false, true, true).Kind);
+        Assert.False(TrayPresence.Resolve(false, true, true, true, false).Muted);
+    }
+
+    [Fact]
     public void BuildsAndParsesLinks()
     {
         const string server = "https://chat.example:8443/some/path";

@@ -38,6 +38,36 @@ public class CoreSettingsTests
     }
 
     [Fact]
+    public async Task CachesDownloadedImages()
+    {
+        await using var server = new TestServer();
+        var image = new byte[] { 1, 2, 3 };
+        server.Http("GET /public/a.png", request => request.Headers.TryGetValue("authorization", out var bearer) && bearer == "Bearer t"
+            ? new TestServer.Response(200, ContentType: "image/png", Data: image) : new TestServer.Response(401));
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            using var http = new HttpClient();
+            var cache = new ImageDownloadCache(http, directory);
+            var uri = new Uri(server.Address + "/public/a.png");
+            Assert.Null(cache.TryGetCached(uri, "s"));
+            Assert.Equal(image, await cache.GetAsync(uri, "s", "t"));
+            Assert.Equal(image, cache.TryGetCached(uri, "s"));
+            Assert.Null(cache.TryGetCached(uri, "other"));
+            Assert.Equal(image, await cache.GetAsync(uri, "s"));
+            Assert.Single(server.Calls);
+            cache.Invalidate(uri, "s");
+            Assert.Null(cache.TryGetCached(uri, "s"));
+            await Assert.ThrowsAsync<RpcException>(() => cache.GetAsync(uri, "s"));
+        }
+        finally { Directory.Delete(directory, true); }
+    }
+
+    [Fact]
+    public void ShipsTheEnglishStrings() =>
+        Assert.Equal("Cydario remote control isolated beta", Localization.EnglishStrings["Cydario 远程控制隔离测试版"]);
+
+    [Fact]
     public async Task ChecksForAndDownloadsAnUpdate()
     {
         await using var server = new TestServer();
