@@ -8,9 +8,8 @@ using SIPSorcery.Net;
 
 namespace Cydario.Core.Media;
 
-public sealed class CaptureTimeExtension(int id) : RTPHeaderExtension(id, CaptureTimeExtension.Uri)
+public sealed class CaptureTimeExtension(int id) : RTPHeaderExtension(id, "http://www.webrtc.org/experiments/rtp-hdrext/abs-capture-time")
 {
-    public new const string Uri = "http://www.webrtc.org/experiments/rtp-hdrext/abs-capture-time";
     static readonly DateTime NtpEpoch = new(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     ulong _value;
 
