@@ -68,6 +68,19 @@ internal static class Dialogs
         return button;
     }
 
+    /// <summary>The × button of a dialog header; a click runs close.</summary>
+    public static Button CloseButton(Action close)
+    {
+        var button = new Button
+        {
+            Content = "×", FontSize = 20, Padding = new Thickness(8, 0, 8, 0), ToolTip = Localization.T("关闭（Esc）"),
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top
+        };
+        if (Application.Current.TryFindResource("QuietButton") is Style quiet) button.Style = quiet;
+        button.Click += (_, _) => close();
+        return button;
+    }
+
     public static string? Prompt(Window? owner, string title, string label, string initial = "", int maxLength = 240)
     {
         var window = Create(owner, title, out var body);
