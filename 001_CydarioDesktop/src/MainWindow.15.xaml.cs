@@ -451,7 +451,7 @@ public partial class MainWindow
         async Task SelectInboxTab(string tab)
         {
             // Also ignores clicks from a drawer that has since been replaced by another panel.
-            if (!ContinueSurfaceOperation(context, account, server)
+            if (!IsSurfaceCurrent(context, account, server)
                 || _inboxBody == null || !ReferenceEquals(panel, _drawerPanel)) return;
             _inboxTab = tab;
             if (tab == "bookmarks") await Safe(Localization.T("加载消息书签"), () => LoadBookmarkTabAsync());
@@ -535,8 +535,8 @@ public partial class MainWindow
         var originalLoad = _loadGeneration;
         var originalNavigation = _socialNavigationGeneration;
         bool Continue() => stillCurrent == null
-            ? ContinueSurfaceOperation(context, account, server)
-            : stillCurrent() && ContinueSurfaceOperation(context, account, server);
+            ? IsSurfaceCurrent(context, account, server)
+            : stillCurrent() && IsSurfaceCurrent(context, account, server);
         if (!Continue()) return;
         var message = lookup != null ? await lookup(id)
             : (connection?.Connected == true ? await connection.QueryAsync("messages.getOne", new { messageId = id })

@@ -165,7 +165,7 @@ namespace Cydario.Desktop
                 // update from LoadImage.
                 var close = OpenMediaSurface(image, () => imageCancellation.Cancel(), attachment, null, true);
                 // The surface context is captured right after opening, so a surface that later
-                // replaces this one makes IsSurfaceCurrent false.
+                // replaces this one makes its IsCurrent false.
                 var imageContext = CaptureSurfaceContext();
                 var recovery = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
                 recovery.Children.Add(new TextBlock { Text = Localization.T("图片加载失败，可以下载后查看。"), Foreground = Brushes.White });
@@ -187,7 +187,7 @@ namespace Cydario.Desktop
                         var path = await CacheAttachmentAsync(attachment, imageToken, fresh);
                         // After the await the lightbox may have been closed or replaced; in either
                         // case it is left untouched.
-                        if (imageToken.IsCancellationRequested || !IsSurfaceCurrent(imageContext)) return;
+                        if (imageToken.IsCancellationRequested || !imageContext.IsCurrent()) return;
                         // An attachment that is no longer current closes the lightbox instead of
                         // showing old content.
                         if (!attachment.IsCurrent())
@@ -201,7 +201,7 @@ namespace Cydario.Desktop
                     {
                         // Failures after cancellation or replacement are dropped. Any other
                         // failure clears the image and shows the retry panel.
-                        if (imageToken.IsCancellationRequested || !IsSurfaceCurrent(imageContext)) return;
+                        if (imageToken.IsCancellationRequested || !imageContext.IsCurrent()) return;
                         image.Source = null;
                         recovery.Visibility = Visibility.Visible;
                         image.Tag = null;
@@ -278,7 +278,7 @@ namespace Cydario.Desktop
                 try
                 {
                     var path = await CacheAttachmentAsync(attachment, token);
-                    if (token.IsCancellationRequested || !IsSurfaceCurrent(context)) return;
+                    if (token.IsCancellationRequested || !context.IsCurrent()) return;
                     // The token covers channel switches and modal close, and host visibility
                     // covers the modal being hidden by other means. In either case nothing is
                     // added.
@@ -323,7 +323,7 @@ namespace Cydario.Desktop
                 {
                     // Errors after cancellation or replacement stay silent. Other errors are shown
                     // only while the modal is open and the attachment is current.
-                    if (token.IsCancellationRequested || !IsSurfaceCurrent(context)) return;
+                    if (token.IsCancellationRequested || !context.IsCurrent()) return;
                     if (host.IsVisible == true && attachment.IsCurrent())
                     { status.Text = UserError.Format(error); if (retry != null) retry.IsEnabled = true; }
                 }
@@ -372,7 +372,7 @@ namespace Cydario.Desktop
             var previewContext = CaptureSurfaceContext();
             // Current means both the attachment and the surface captured here. It is checked after
             // renewal and for every chunk read.
-            bool IsPreviewCurrent() => attachment.IsCurrent() && IsSurfaceCurrent(previewContext);
+            bool IsPreviewCurrent() => attachment.IsCurrent() && previewContext.IsCurrent();
             var cached = new FileInfo(path);
             // A cached file is reused only when the expected size is known and matches exactly.
             // With an unknown size the file is always downloaded again.
@@ -508,7 +508,7 @@ namespace Cydario.Desktop
                 // A stale surface only gives back the form generation. A change of account, server
                 // or connection account also clears in-flight preferences, because they belonged
                 // to the previous account.
-                if (retired || !IsSurfaceCurrent(context))
+                if (retired || !context.IsCurrent())
                 {
                     _settingsFormGeneration = parts.Form;
                     return;
@@ -544,7 +544,7 @@ namespace Cydario.Desktop
                     }
                     // The surface is checked again before each field is applied, so nothing is
                     // written for a surface that was replaced in the meantime.
-                    if (retired || !IsSurfaceCurrent(context)) return;
+                    if (retired || !context.IsCurrent()) return;
                     switch (field)
                     {
                         // Language and translation values change in memory. Translation changes
@@ -579,10 +579,10 @@ namespace Cydario.Desktop
                     }
                     // After each field, a change of account, server or connection account stops
                     // the loop, so later fields are not applied to another account.
-                    if (retired || !IsSurfaceCurrent(context) ||
+                    if (retired || !context.IsCurrent() ||
                         account != _cloudAccountGeneration || server != _settings.Server || !string.Equals(_server?.Account, connection!.Account, StringComparison.Ordinal)) return;
                 }
-                if (retired || !IsSurfaceCurrent(context)) return;
+                if (retired || !context.IsCurrent()) return;
                 panel.Children.Add(UiKit.Section(Localization.T("云同步")));
                 // The banner shows readiness first and only then whether any conflict was found.
                 if (!_cloudReady) panel.Children.Add(UiKit.Text(Localization.T("正在连接账号同步服务。离线期间草稿会保留在本机账号空间。"), 12, "#B5BAC1", false));
@@ -663,7 +663,7 @@ namespace Cydario.Desktop
                                 try { _cloudDraftSnapshots[key] = await api.ReadDraftAsync(key); }
                                 catch (Exception error) { AppLog.Write("cloud-draft-cache", error.GetType().Name); }
                             }
-                            if (retired || !IsSurfaceCurrent(context)) return;
+                            if (retired || !context.IsCurrent()) return;
                             // If another action has taken ownership meanwhile, this one steps
                             // back, enables the controls and renders again when a remote choice is
                             // still pending.
@@ -765,7 +765,7 @@ namespace Cydario.Desktop
                         try
                         {
                             var remote = await parts.RequestRemoteSelectionAsync(selectedPart!, selectedVersion);
-                            if (api.ChoiceVersion != selectedVersion || !IsSurfaceCurrent(context)) return;
+                            if (api.ChoiceVersion != selectedVersion || !context.IsCurrent()) return;
                             var remoteValues = remote.RootElement.EnumerateArray()
                                 .Select(item => item.GetProperty("currentVersion").GetInt32()).ToList();
                             // The reply must hold exactly one currentVersion per expected version
@@ -779,7 +779,7 @@ namespace Cydario.Desktop
                             if (parts.ApplyDecisionPlan(selectedPart!, choice).PatchVersions.Values.Except(remoteValues).Any())
                             {
                                 var fresh = await parts.EvaluateAsync(_cloudPending, CurrentCloudPreferences(), _cloudPreferenceVersions, _cloudPreferenceBaseline, _cloudPreferenceInFlight, _cloudPreferenceConflicts);
-                                if (api.ChoiceVersion != selectedVersion || !IsSurfaceCurrent(context)) return;
+                                if (api.ChoiceVersion != selectedVersion || !context.IsCurrent()) return;
                                 if (account != _cloudAccountGeneration || server != _settings.Server || !string.Equals(_server?.Account, connection!.Account, StringComparison.Ordinal))
                                 {
                                     _settingsFormGeneration = fresh.Form;
@@ -836,7 +836,7 @@ namespace Cydario.Desktop
                     {
                         parts = await api.EvaluateAsync(_cloudPending, CurrentCloudPreferences(),
                             _cloudPreferenceVersions, _cloudPreferenceBaseline, _cloudPreferenceInFlight, _cloudPreferenceConflicts);
-                        if (retired || !IsSurfaceCurrent(context)) { _settingsFormGeneration = parts.Form; return; }
+                        if (retired || !context.IsCurrent()) { _settingsFormGeneration = parts.Form; return; }
                         if (currentAccount != _cloudAccountGeneration || currentServer != _settings.Server || !string.Equals(_server?.Account, connection!.Account, StringComparison.Ordinal))
                         {
                             _settingsFormGeneration = parts.Form;
@@ -859,7 +859,7 @@ namespace Cydario.Desktop
                                 _cloudPreferenceSnapshots[field] = data?.DeepClone();
                                 _cloudPreferenceConflicts.Remove(field);
                             }
-                            if (retired || !IsSurfaceCurrent(context)) return;
+                            if (retired || !context.IsCurrent()) return;
                             switch (field)
                             {
                                 case "language": _settings.Language = Json.Str(data, "system"); Localization.Active = _settings.Language; break;
@@ -885,10 +885,10 @@ namespace Cydario.Desktop
                                         SaveSetting("interface.sounds", _settings.InterfaceSounds = cloudSounds.ToString().ToLowerInvariant());
                                     break;
                             }
-                            if (retired || !IsSurfaceCurrent(context) ||
+                            if (retired || !context.IsCurrent() ||
                                 currentAccount != _cloudAccountGeneration || currentServer != _settings.Server || !string.Equals(_server?.Account, connection!.Account, StringComparison.Ordinal)) return;
                         }
-                        if (retired || !IsSurfaceCurrent(context)) return;
+                        if (retired || !context.IsCurrent()) return;
                         RenderPart(parts.DefaultChoice());
                         EnableActionsFromState("loaded");
                     }

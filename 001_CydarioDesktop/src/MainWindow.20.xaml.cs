@@ -106,7 +106,7 @@ public partial class MainWindow
             panel.Children.Add(UiKit.Text("", 13, "#DBDEE1", false));
             try
             {
-                if (stillCurrent?.Invoke() == false || SurfaceContextStale(scope)
+                if (stillCurrent?.Invoke() == false || !scope.IsCurrent()
                     || _channelId != channelAtOpen || _loadGeneration != loadAtOpen
                     || _socialNavigationGeneration != navigationAtOpen)
                 { UiKit.Close(panel); return; }
@@ -119,7 +119,7 @@ public partial class MainWindow
                 try
                 {
                     await RefreshLinkedChannelStructureAsync(() =>
-                        stillCurrent?.Invoke() != false && !SurfaceContextStale(scope)
+                        stillCurrent?.Invoke() != false && scope.IsCurrent()
                         && structureRevision == _structureRefreshRevision
                         && _channelId == channelAtOpen && _loadGeneration == loadAtOpen
                         && _socialNavigationGeneration == navigationAtOpen);
@@ -129,7 +129,7 @@ public partial class MainWindow
                 // The same staleness tests run again after the await, plus the structure revision,
                 // because navigation or another refresh may have happened while the sync was
                 // pending.
-                if (stillCurrent?.Invoke() == false || SurfaceContextStale(scope)
+                if (stillCurrent?.Invoke() == false || !scope.IsCurrent()
                     || _channelId != channelAtOpen || _loadGeneration != loadAtOpen
                     || _socialNavigationGeneration != navigationAtOpen
                     || _structureRefreshRevision != structureRevision) { UiKit.Close(panel); return; }

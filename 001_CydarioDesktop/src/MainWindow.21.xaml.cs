@@ -66,6 +66,34 @@ public partial class MainWindow
         if (hint.Text != text) hint.Text = text;
     }
     /// <summary>
+    /// Ticks one composer's slow-mode hint. An inactive hint is hidden and forgets its view. An
+    /// active one keeps a view per channel and thread root, reads the cooldown again once
+    /// NextRead is due, and shows only when the channel has an interval.
+    /// </summary>
+    private void UpdateSlowModeHint(TextBlock hint, int channel, bool active = false, int root = 0)
+    {
+        if (!active || channel <= 0)
+        {
+            hint.DataContext = null;
+            hint.Visibility = Visibility.Collapsed;
+            return;
+        }
+        var view = _slowModeViews.GetValue(hint, _ => new SlowModeView());
+        if (view.Channel != channel || view.Root != root)
+        {
+            view.Channel = channel; view.Root = root; view.Interval = 0;
+            view.Deadline = 0; view.NextRead = 0; view.Reading = false;
+        }
+        hint.DataContext = view;
+        if (!view.Reading && Environment.TickCount64 >= view.NextRead && _server?.Connected == true)
+        {
+            view.Reading = true;
+            _ = Safe(() => ReadSlowModeAsync(hint, view), false);
+        }
+        RenderSlowMode(hint, view, view.Interval);
+        hint.Visibility = view.Interval > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+    /// <summary>
     /// The main composer's hint is active only when a channel is selected and both the
     /// platform-level and channel-level SEND_MESSAGES checks pass. The thread scope is copied to a
     /// local so both reads see the same object, and its hint is active only while the thread is

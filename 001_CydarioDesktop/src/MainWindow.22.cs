@@ -149,7 +149,7 @@ public partial class MainWindow : Window {
         // The open is still wanted only if it is the latest intent, the scope and channel are
         // unchanged, and the item is still a public discussion of the parent.
         bool StillDisplayed() => intent == _discussionOpenIntent && session.SameScope(this) && _channelId == parent.Id && _vm.Channels.Any(row => row.Id == parent.Id && row.Discussions.Any(candidate => !candidate.IsPrivate && candidate.Id == item.Id));
-        if (_channelId != parent.Id) await SelectChannelAsync(parent, exactIfLoaded: true);
+        if (_channelId != parent.Id) await SelectChannelAsync(parent);
         if (!StillDisplayed()) return;
         var query = CaptureThreadQuery();
         // On a forbidden, unauthorized or not-found reply, the stale sidebar entry is removed if

@@ -311,7 +311,7 @@ namespace Cydario.Desktop
       object owner = new object();
 
       bool OwnsRequest() => _translationRequests.TryGetValue(message, out TranslationRequest request) && ReferenceEquals(request.Owner, owner);
-      bool RequestCurrent() => SurfaceContextCurrent(scope) && _cloudAccountGeneration == account && _settings.Server == origin && _channelId == channel && _loadGeneration == load;
+      bool RequestCurrent() => scope.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == origin && _channelId == channel && _loadGeneration == load;
 
       _translationRequests[message] = new TranslationRequest(owner, RequestCurrent);
       message.Translating = true;

@@ -252,6 +252,12 @@ public partial class MainWindow : Window
             UpdateEmpty();
     }
 
+    /// <summary>
+    /// Shows the empty-channel placeholder while a channel is open and holds no message.
+    /// </summary>
+    private void UpdateEmpty() =>
+        EmptyMessages.Visibility = _channelId != 0 && _vm.Messages.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+
     private void UiTimer_Tick(object? sender, EventArgs e)
     {
         // Every subsystem is ticked on each timer event before the engine text is refreshed.

@@ -733,6 +733,7 @@ namespace Cydario.Desktop
             SizeChanged += (_, _) =>
             {
                 CloseMemberCard(false);
+                UpdateDrawerLayout(true);
                 UpdateMainShell();
             };
             LocationChanged += (_, _) => CloseMemberCard(false);

@@ -482,7 +482,7 @@ public partial class MainWindow
         // rebuilt player gets no reload, so it cannot retry again.
         retryAction = async () =>
         {
-            if (ready || reload == null || !IsCurrentSurface(captured)) return;
+            if (ready || reload == null || !captured.IsCurrent()) return;
             error.Text = Localization.T("正在重新安全下载…"); retry.Visibility = Visibility.Collapsed;
             play.IsEnabled = pause.IsEnabled = false;
             try
@@ -549,12 +549,12 @@ public partial class MainWindow
                             // The dispatcher throws ObjectDisposedException once the application
                             // is shutting down, so that case is ignored.
                             try { return Dispatcher.InvokeAsync(() =>
-                            { if (IsCurrentSurface(captured)) AddPreviewPlayer(panel, downloaded, audio, reload); }).Task; }
+                            { if (captured.IsCurrent()) AddPreviewPlayer(panel, downloaded, audio, reload); }).Task; }
                             catch (ObjectDisposedException) { return Task.CompletedTask; }
                         }, TaskScheduler.Default).Unwrap(); }
                         catch (Exception redownload)
                         {
-                        try { return Dispatcher.InvokeAsync(() => { if (!IsCurrentSurface(captured)) return; error.Text = Localization.T("预览播放失败且无法重新下载：") + UserError.Format(redownload) + " · " + reason;
+                        try { return Dispatcher.InvokeAsync(() => { if (!captured.IsCurrent()) return; error.Text = Localization.T("预览播放失败且无法重新下载：") + UserError.Format(redownload) + " · " + reason;
                             retry.Visibility = Visibility.Visible; play.IsEnabled = pause.IsEnabled = false; }).Task; }
                         catch (ObjectDisposedException) { return Task.CompletedTask; }
                         }

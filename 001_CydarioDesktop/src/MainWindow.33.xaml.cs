@@ -63,6 +63,10 @@ public partial class MainWindow : Window
         public long Deadline;
         public long NextRead;
         public int ReadVersion;
+        public int Channel;
+        public int Root;
+        public int Interval;
+        public bool Reading;
     }
     private sealed record SurfaceContext(
         int AccountId,
@@ -93,6 +97,26 @@ public partial class MainWindow : Window
             SameScope(owner)
             && owner._drawerGeneration == DrawerGeneration
             && owner.DrawerPanel.Visibility == Visibility.Visible;
+        /// <summary>
+        /// The window that captured this context; CaptureSurfaceContext sets it.
+        /// </summary>
+        public MainWindow? Owner { get; init; }
+        /// <summary>
+        /// Still the surface captured here: same session and community, the same modal host (or
+        /// still none) and no drawer opened or closed since.
+        /// </summary>
+        public bool IsCurrent() =>
+            Owner is { } owner
+            && SameScope(owner)
+            && ReferenceEquals(owner._modalHost, Modal)
+            && owner._drawerGeneration == DrawerGeneration;
+        /// <summary>
+        /// Shows the failure as a notice, only while this surface is still current.
+        /// </summary>
+        public void Explain(Exception exception)
+        {
+            if (IsCurrent()) Owner!.Notice(UserError.Format(exception));
+        }
     }
     private sealed record ThreadDirectoryFilter(string Value, string Label)
     {

@@ -1390,7 +1390,7 @@ public partial class MainWindow : Window
                 NoticeKind.Warning);
             return;
         }
-        await OpenChannelAsync(channelId);
+        await NavigateToMessageAsync(channelId, messageId, referenceCurrent);
     }
 
     /// <summary>

@@ -204,12 +204,12 @@ public partial class MainWindow : Window
         if(MessageFrom(sender) is {} message) message.TranslationVisible=false;
     }
 
-    StackPanel OpenModal(string title,double width=460)
+    StackPanel OpenModal(string title,double width=460,bool preserveDrawer=false)
     {
         if(_modalBusy)throw new InvalidOperationException(Localization.T("操作正在进行，请稍候。"));
         CloseMemberCard(false);
         CloseModal();
-        CloseDrawer();
+        if(!preserveDrawer)CloseDrawer();
         _modalPreferredWidth=width;
         _modalPreviousFocus=Keyboard.FocusedElement;
         var body=new StackPanel{Margin=new Thickness(24,12,24,24)};

@@ -76,6 +76,17 @@ public partial class MainWindow : Window
         Grid.SetRowSpan(MainContentGrid, compact ? 1 : 3);
     }
     /// <summary>
+    /// With channelTree the sidebar is laid out first: it turns into the overlay drawer when the
+    /// window leaves the content less than 560 px beside the server rail and the sidebar. The
+    /// discussion drawer is laid out after it.
+    /// </summary>
+    private void UpdateDrawerLayout(bool channelTree)
+    {
+        if (channelTree)
+            ApplyChannelTreeLayout(ActualWidth - ServerRailColumn.Width.Value - PreferredSidebarWidth < 560, PreferredSidebarWidth);
+        UpdateDrawerLayout();
+    }
+    /// <summary>
     /// The layout is refreshed first, so the visibility check below sees the drawer's new state.
     /// Focus then moves into the drawer: the selected row if it accepts focus, otherwise the list
     /// itself.

@@ -902,7 +902,7 @@ public partial class MainWindow : Window
         var back = DirectoryActionButton(actions, Localization.T("返回目录"),
             () => !reading && !joining, () =>
             {
-                CloseModal(shell);
+                CloseModalOf(shell);
                 if (host.IsAlive()) ShowCommunityDirectory(searchText, api);
                 return Task.CompletedTask;
             });

@@ -186,10 +186,17 @@ public partial class MainWindow
 
         /// <summary>
         /// Snapshot of the session, connection, community, modal host and drawer generation,
-        /// checked later through AsyncCurrent and ModalCurrent.
+        /// checked later through IsCurrent and ModalCurrent.
         /// </summary>
         private SurfaceContext CaptureSurfaceContext()
-            => new(_ownId, _token, _server, _communityId, _modalHost, _drawerGeneration);
+            => new(_ownId, _token, _server, _communityId, _modalHost, _drawerGeneration) { Owner = this };
+
+        /// <summary>
+        /// The captured surface is still current and the cloud account generation and server are
+        /// the ones captured with it.
+        /// </summary>
+        private bool IsSurfaceCurrent(SurfaceContext context, long account, string server)
+            => context.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server;
 
         /// <summary>
         /// The toolbar button goes through the activity launcher rather than opening the board
@@ -295,7 +302,7 @@ public partial class MainWindow
             var openingChanged = false;
             bool Current() => ReferenceEquals(surface, ChannelActivityPanel)
                 && ReferenceEquals(view, TacticsContent.IsVisible ? _tactics : _gameView)
-                && scope.AsyncCurrent() && _cloudAccountGeneration == account && _settings.Server == server
+                && scope.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server
                 && _modalOpenVersion == modal && _drawerGeneration == drawer && _channelId == channel
                 && !openingChanged;
             Func<bool> isCurrent = Current;

@@ -448,6 +448,29 @@ public partial class MainWindow : Window
         finally { _markReadPending = false; }
     }
     /// <summary>
+    /// Marks a channel read on the server. Without replaceMarker a channel the user marked unread
+    /// stays unread, and a version that moved past expectedVersion means a newer read came first.
+    /// Local counts are cleared only after the server call, and only while the read state, its
+    /// version and the caller's current check still hold.
+    /// </summary>
+    private async Task MarkChannelReadAsync(int channelId, bool replaceMarker = true, long? expectedVersion = null, Func<bool>? current = null)
+    {
+        var state = _readState;
+        if (state is null || _server is not { Connected: true } server
+            || (!replaceMarker && state.IsSuppressed(channelId))
+            || (expectedVersion is not null && state.Version(channelId) != expectedVersion)) return;
+        var version = state.Version(channelId);
+        state.BeginIntent();
+        try { await server.MutateAsync("channels.markAsRead", new { id = channelId }); }
+        finally { state.EndIntent(); }
+        if (!ReferenceEquals(state, _readState) || state.Version(channelId) != version || current?.Invoke() == false) return;
+        state.MarkRead(channelId);
+        _unread[channelId] = 0;
+        _mentions.Remove(channelId);
+        if (_vm.Channels.FirstOrDefault(c => c.Id == channelId) is { } item) item.Unread = "";
+        RefreshNavigationBadges();
+    }
+    /// <summary>
     /// Platform permissions come from the current user's roleIds in _users; a missing user or
     /// missing roles give false.
     /// </summary>

@@ -11,9 +11,10 @@ public partial class MainWindow
 {
     /// <summary>
     /// Opens a channel. With targetMessageId, it anchors on that message instead of the saved
-    /// viewport and skips restoring the cached page.
+    /// viewport and skips restoring the cached page. explicitRead marks an open the user asked
+    /// for, whose read also clears a manual unread marker.
     /// </summary>
-    private async Task OpenChannelAsync(ChannelItem channel, int? targetMessageId = null)
+    private async Task SelectChannelAsync(ChannelItem channel, int? targetMessageId = null, bool explicitRead = false)
     {
         // Raising _loadingChannels around the selection change lets the list's selection handler
         // tell it apart from a user click, so the channel is not opened twice.
@@ -135,13 +136,8 @@ public partial class MainWindow
             // that is still shown.
             if (_channelId == channel.Id) UpdateEmpty();
         }
-        // The channel is marked read only if it is still shown and the connection is up. Unread
-        // and mention counts are cleared locally only after the server call finishes.
+        // The channel is marked read only if it is still shown and the connection is up.
         if (_channelId != channel.Id || _server?.Connected != true) return;
-        await _server.MutateAsync("channels.markAsRead", new { id = channel.Id });
-        _unread[channel.Id] = 0;
-        _mentions.Remove(channel.Id);
-        channel.Unread = "";
-        RefreshNavigationBadges();
+        await MarkChannelReadAsync(channel.Id, explicitRead);
     }
 }

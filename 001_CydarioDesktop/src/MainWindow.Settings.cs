@@ -652,7 +652,7 @@ public partial class MainWindow
         bool canShareAdvanced = false,
         Func<bool>? ownerCurrent = null)
     {
-        var panel = OpenModal(Localization.T("分享你的画面"), 760, assignClosed: false);
+        var panel = OpenModal(Localization.T("分享你的画面"), 760, false);
         // The host, connection and account are captured so async callbacks can see that the modal
         // was replaced or the account or server changed, and skip the re-render.
         var host = _modalHost;

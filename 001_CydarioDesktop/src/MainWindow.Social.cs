@@ -23,7 +23,7 @@ public partial class MainWindow
         var server = _settings.Server;
         // Becomes false once the view, account generation or configured server changes. Every
         // await is followed by this check so that stale results are discarded.
-        bool current() => IsSurfaceCurrent(this, context) && accountGeneration == _cloudAccountGeneration && server == _settings.Server;
+        bool current() => context.IsCurrent() && accountGeneration == _cloudAccountGeneration && server == _settings.Server;
         try
         {
             do
