@@ -4,7 +4,8 @@ using System.Text.Json.Nodes;
 namespace Cydario.Desktop;
 
 /// <summary>Friends/requests page person row.</summary>
-public sealed record SocialPerson(int UserId, int ChannelId, string Name, string Relation, string Status, bool Online, JsonNode Avatar, int Unread = 0)
+public sealed record SocialPerson(int UserId, int ChannelId, string Name, string Relation, string Status, bool Online, JsonNode Avatar, int Unread = 0,
+    bool ManualUnread = false)
 {
     public string Initial => MainModel.Initial(Name);
     public string Color => MainModel.UserColor(UserId);

@@ -70,6 +70,14 @@ public static class CaptureSources
 		return (width, height);
 	}
 
+	/// <summary>
+	/// The FFmpeg lavfi input that captures the window or monitor as a GPU texture, scaled to
+	/// width x height with its aspect kept, at up to fps frames per second, cursor included.
+	/// </summary>
+	public static string GraphicsCaptureInput(CaptureSource source, int width, int height, int fps) =>
+		$"gfxcapture={(source.IsMonitor ? "hmonitor" : "hwnd")}={source.Handle}:" +
+		$"max_framerate={fps}:capture_cursor=1:width={width}:height={height}:resize_mode=scale_aspect";
+
 	public static (int X, int Y, int Width, int Height) Bounds(CaptureSource source)
 	{
 		Rect rect;
