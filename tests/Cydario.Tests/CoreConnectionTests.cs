@@ -92,6 +92,29 @@ public class CoreConnectionTests
         hold.SetResult(null);
     }
 
+    [Fact]
+    public async Task RoutesReadsThroughARegionalNodeUntilAWrite()
+    {
+        await using var server = new TestServer();
+        var node = new { id = "n1", url = server.Address + "/", name = "near" };
+        server.Handle("others.initialize", _ => new { regionalReadProtocol = 1 });
+        server.Handle("regional.nodes", _ => new[] { node });
+        server.Handle("regional.open", _ => new { node, ticket = new string('a', 64), expiresAt = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeMilliseconds() });
+        server.Http("GET /healthz", _ => TestServer.Json(new { }));
+        server.Http("POST /read", request => TestServer.Json(new { data = new { via = "node", path = Json.Str(request.Json?["operation"]?["path"]) } }));
+        server.Handle("messages.get", _ => new { via = "socket" });
+        server.Handle("messages.send", _ => new { });
+
+        await using var connection = new ServerConnection();
+        await connection.ConnectAsync(server.Address, "t");
+        await WaitUntil(() => connection.BusinessReadNode == "near");
+        var read = await connection.QueryAsync("messages.get");
+        Assert.Equal(("node", "messages.get"), (Json.Str(read?["via"]), Json.Str(read?["path"])));
+        Assert.Equal(new string('a', 64), Json.Str(server.Calls.Last(call => call.Path == "/read").Input?["ticket"]));
+        await connection.MutateAsync("messages.send");
+        Assert.Equal("socket", Json.Str((await connection.QueryAsync("messages.get"))?["via"]));
+    }
+
     internal static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
