@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             if (context.ModalCurrent(owner)) { owner._modalBusy = false; owner.CloseModal(); }
             if (removeAccess) owner.RevokeMessageChannel(id);
             try { await owner.RefreshStructureAsync(IsAlive); }
-            catch { if (IsAlive()) owner.Notice(Localization.T(deleted ? "讨论已删除，但列表刷新失败。请刷新服务器列表，无需再次删除。" : "已退出讨论，但列表刷新失败。请刷新服务器列表。"), NoticeKind.Failed); }
+            catch { if (IsAlive()) owner.Notice(Localization.T(deleted ? "讨论已删除，但列表刷新失败。请刷新服务器列表，无需再次删除。" : "已退出讨论，但列表刷新失败。请刷新服务器列表。"), NoticeKind.Error); }
         }
 
         private async Task OpenInChannelListAsync(int id)

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         _voiceJoinedSound = false;
         try { if (old is not null) await old.DisposeAsync(); }
             catch (Exception ex) { Cydario.Core.AppLog.Write("voice-leave", "cleanup: " + ex); }
-        if (playLeft && !_reconnecting) PlaySound(Cydario.Core.Media.NotificationTone.SelfLeft);
+        if (playLeft && !_reconnecting) PlaySound(Cydario.Core.Media.NotificationTone.Left);
         VoiceStatusPanel.Visibility = Visibility.Collapsed;
         VideoPanel.Visibility = Visibility.Collapsed;
         _vm.Streams.Clear();
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         // The session update is started before the tone plays, and awaited only afterwards, so the
         // tone does not wait for the session call to finish.
         Task update = ApplyMuteAsync();
-        PlaySound(_muted || _deafened ? Cydario.Core.Media.NotificationTone.LocalMute : Cydario.Core.Media.NotificationTone.LocalUnmute);
+        PlaySound(_muted || _deafened ? Cydario.Core.Media.NotificationTone.MicOff : Cydario.Core.Media.NotificationTone.MicOn);
         await update;
     }
 
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         StopMicrophoneCheck();
         _deafened = !_deafened;
         Task update = ApplyMuteAsync();
-        PlaySound(_deafened ? Cydario.Core.Media.NotificationTone.LocalDeafen : Cydario.Core.Media.NotificationTone.LocalUndeafen);
+        PlaySound(_deafened ? Cydario.Core.Media.NotificationTone.SoundOff : Cydario.Core.Media.NotificationTone.SoundOn);
         await update;
     }
 

@@ -96,7 +96,7 @@ public partial class MainWindow : Window
 	private async Task InspectCommunityAsync(int communityId,int? channelId=null,JsonNode? cursor=null,ManagementApi? api=null)
 	{
 		// Inspection is refused while a voice session exists. The user must leave voice first.
-		if(_voice!=null){Notice(Core.Localization.T("你正在语音中。请先离开语音，再进入巡查模式。"),NoticeKind.Warn);return;}
+		if(_voice!=null){Notice(Core.Localization.T("你正在语音中。请先离开语音，再进入巡查模式。"),NoticeKind.Warning);return;}
 		// If settings are already open, MayLeaveSettings can veto the switch. In that case nothing
 		// below runs.
 		if(SettingsOverlay.Visibility==Visibility.Visible&&!MayLeaveSettings())return;if(!SettingsContextCurrent)BindCommunitySettingsContext();SettingsOverlay.Visibility=Visibility.Visible;

@@ -355,7 +355,7 @@ public partial class MainWindow
         {
             (channel ? Localization.T("继承服务器通知设置") : Localization.T("默认（所有消息）"), (MessageNotificationMode?)null),
             (Localization.T("所有消息"), MessageNotificationMode.All),
-            (Localization.T("仅提及和回复我"), MessageNotificationMode.MentionsAndReplies),
+            (Localization.T("仅提及和回复我"), MessageNotificationMode.Mentions),
             (Localization.T("不提醒"), MessageNotificationMode.None)
         })
         {

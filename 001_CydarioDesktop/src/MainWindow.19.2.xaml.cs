@@ -255,7 +255,7 @@ public partial class MainWindow : Window
             // good.
             if (text == "ringing")
             {
-                owner.PlaySound(NotificationTone.RingtoneLoop, false);
+                owner.PlaySound(NotificationTone.CallRing, false);
             }
             else
             {

@@ -167,7 +167,7 @@ public partial class MainWindow : Window {
             _callTimerReady = true;
         }
         if (state == "ringing") {
-            if (!wasRinging) PlaySound(NotificationTone.Ring, false, null);
+            if (!wasRinging) PlaySound(NotificationTone.CallRing, false, null);
             _callRingTimer.Start();
             if (incoming && !wasRinging && !IsActive) {
                 _notificationChannel = Json.Int(call["channelId"]);

@@ -45,7 +45,7 @@ public partial class MainWindow {
                 g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 // Falls back to the system application icon when no base icon is loaded.
                 g.DrawIcon(_trayBaseIcon ?? System.Drawing.SystemIcons.Application,new System.Drawing.Rectangle(0,0,32,32));
-                if(state.Kind!=TrayPresenceKind.Offline) {
+                if(state.Kind!=TrayPresenceKind.Disconnected) {
                     // The badge is a 16px circle in the lower-right quarter: green for speaking,
                     // blue for connected, and red for muted, deafened and any other non-offline
                     // kind.

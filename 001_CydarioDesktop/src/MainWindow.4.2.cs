@@ -71,7 +71,7 @@ public partial class MainWindow
         (string Text,MessageNotificationMode? Mode)[] modes=[
             (channel?Localization.T("继承服务器通知设置"):Localization.T("默认（所有消息）"),null),
             (Localization.T("所有消息"),MessageNotificationMode.All),
-            (Localization.T("仅提及和回复我"),MessageNotificationMode.MentionsOnly),
+            (Localization.T("仅提及和回复我"),MessageNotificationMode.Mentions),
             (Localization.T("不提醒"),MessageNotificationMode.None)];
         foreach(var option in modes)
         {

@@ -78,7 +78,7 @@ public partial class MainWindow
                 if (!_callTimerReady) { _callRingTimer.Tick += PrivateCallTimerElapsed; _callTimerReady = true; }
                 if (state == "ringing" && _endingPrivateCall != id)
                 {
-                    if (!wasRinging) PlaySound(Ntf.Message);
+                    if (!wasRinging) PlaySound(Ntf.CallRing);
                     _callRingTimer.Start();
                     if (incoming && !wasRinging && !IsActive)
                         ShowTrayNotification(10000, "Cydario · " + title, Localization.T("邀请你进行语音通话"),

@@ -197,7 +197,7 @@ public partial class MainWindow
             string? callState = window._privateCall == null ? null : Json.Str(window._privateCall["state"], "");
             if (callState == "ringing" && window._endingPrivateCall != Json.Str(window._privateCall!["id"], ""))
             {
-                window.PlaySound(NotificationTone.Ring, false, null);
+                window.PlaySound(NotificationTone.CallRing, false, null);
                 return;
             }
             window._callRingTimer.Stop();

@@ -43,7 +43,7 @@ public partial class MainWindow
     private bool HasMessagePageReader => _server is not null;
     private Task<JsonNode?> QueryMessagePageAsync(JsonObject input)
         => _server!.QueryAsync("messages.get", input);
-    private void Notice(string message, NoticeKind kind = NoticeKind.Information)
+    private void Notice(string message, NoticeKind kind = NoticeKind.Info)
     {
         // Error notices stay for 8000 ms and all others for 5000 ms, measured from the current
         // tick count.

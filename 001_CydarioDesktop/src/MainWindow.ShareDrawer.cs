@@ -482,7 +482,7 @@ public partial class MainWindow
             _vm.Streams.Add(new StreamItem(_ownId, AdvancedScreenKind,
                 T("你的高级屏幕共享")));
             UpdateSharingButtons();
-            PlaySound(NotificationTone.ScreenShareStart);
+            PlaySound(NotificationTone.ShareOn);
             // The renewal loop runs unawaited for as long as this media lives.
             _ = RenewAdvancedAsync(room, media, credentials, publish: true);
             await WatchStreamAsync(room.Voice, _ownId, AdvancedScreenKind);
@@ -748,7 +748,7 @@ public partial class MainWindow
             UpdateSharingButtons();
             // The stop sound plays only while the room's voice session is still the active one.
             if (ReferenceEquals(_voice, room.Voice))
-                PlaySound(NotificationTone.ScreenShareStop);
+                PlaySound(NotificationTone.ShareOff);
         }
         try
         {
