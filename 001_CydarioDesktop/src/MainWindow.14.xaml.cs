@@ -129,7 +129,7 @@ public partial class MainWindow : Window
 			panel.Children.Add(UiKit.Text(Core.Localization.T("成员：")+string.Join("、",Core.Json.Arr(data["memberIds"]).Select(m=>UserName(Core.Json.Int(m)))),12d,"#B5BAC1",false));
 			// Only real text channels become buttons. Group-DM roster entries and channels whose
 			// inferred kind is not Text are left out.
-			var channels=Core.Json.Arr(data["channels"]).Where(c=>c!=null&&Core.Json.Bool(c["isGroupDmRoster"])==false && CommunityItem.Infer(Core.Json.Int(c["type"]))==ChannelKind.Text).ToArray();
+			var channels=Core.Json.Arr(data["channels"]).Where(c=>c!=null&&Core.Json.Bool(c["isGroupDmRoster"])==false && IsTextChannelNode(c)).ToArray();
 			if(channels.Length==0)UiKit.Label(panel,Core.Localization.T("没有可查看的文字频道。"));foreach(var channel in channels){var label="# "+Core.Json.Str(channel["name"]);var button=UiKit.Button(panel,label,()=>InspectCommunityAsync(communityId,Core.Json.Int(channel["id"]),api:api));button.Content=UiKit.Text(label,14d,"#F2F3F5",false);}
 			// The "no messages" note appears only for a selected channel. The community overview
 			// may return no messages at all.
@@ -177,6 +177,14 @@ public partial class MainWindow : Window
 	/// The returned delegate closes this viewer. Calling it twice is harmless, because close
 	/// returns early once _closeMedia is null.
 	/// </summary>
+	/// <summary>
+	/// Gives focus back to the element that held it before a surface opened, while that element is
+	/// still shown and enabled.
+	/// </summary>
+	private static void RestorePreviousFocus(IInputElement? focus)
+	{
+		if(focus is UIElement previous&&previous.IsVisible&&previous.IsEnabled)Keyboard.Focus(previous);
+	}
 	internal Action OpenMediaSurface(UIElement content,Action? closed=null,AttachmentItem? attachment=null,int? sourceChannel=null,bool showDownload=true)
 	{
 		// Only one viewer is open at a time. An open one is closed through its own close first,
@@ -273,6 +281,11 @@ public partial class MainWindow : Window
 	/// Windows narrower than 1200 follow the separate _narrowMembers choice, not the saved
 	/// ShowMembers setting.
 	/// </summary>
+	/// <summary>
+	/// The drawer sits in its own column beside the content; in the narrow overlay layout its
+	/// column is 0 wide.
+	/// </summary>
+	private bool IsDrawerDockVisible=>DrawerPanel.Visibility==Visibility.Visible&&DrawerColumn.Width.Value>0;
 	private bool MemberRailPreference=>!IsHome&&((ActualWidth>0?ActualWidth:Width)<1200?_narrowMembers:_settings.ShowMembers);
 	private void ApplyMemberRail(bool visible)
 	{

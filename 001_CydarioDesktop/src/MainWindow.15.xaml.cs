@@ -499,19 +499,10 @@ public partial class MainWindow
                 ToolTip = entry.Context + " · " + entry.BadgeHint,
             };
             AutomationProperties.SetName(item, label);
-            // Closes the drawer, then uses the first action the API provides. `Activate` takes
-            // priority, then `OpenChat` when the entry has a channel, then `OpenThread` when it
-            // has both a parent and a channel. If none applies, the click only closes the drawer.
-            item.Click += (_, _) =>
-            {
-                CloseDrawer();
-                if (api.Activate != null) api.Activate(entry);
-                else if (api.OpenChat != null && entry.ChannelId is { } channel)
-                    api.OpenChat(channel, entry.MentionAfter);
-                else if (api.OpenThread != null && entry.ParentMessageId is { } parent
-                    && entry.ChannelId is { } threadChannel)
-                    api.OpenThread(threadChannel, parent);
-            };
+            // Closes the drawer, then opens the entry through the API while the inbox it was
+            // clicked in is still current.
+            item.Click += (_, _) => _ = Safe(() => api.Navigate(entry,
+                () => context.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server, CloseDrawer));
             inbox.Children.Add(item);
         }
     }

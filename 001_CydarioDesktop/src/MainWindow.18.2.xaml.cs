@@ -86,6 +86,82 @@ namespace Cydario.Desktop
          };
       }
       private void ShowQuickSwitcher(bool unreadOnly) => _ = ShowQuickSwitcherAsync(unreadOnly);
+      private async Task ShowQuickSwitcherAsync(bool unreadOnly = false)
+      {
+         var communities = await _server.QueryAsync("communities.sync") ?? throw new System.IO.IOException(Localization.T("无法加载频道列表。"));
+         var dms = await _server.QueryAsync("dms.get");
+         // Both queries are awaited first, so the switcher is not opened if settings or inspection
+         // came up in the meantime.
+         if (SettingsOverlay.IsVisible || _inspectionActive) return;
+         // Muted channels are left out of the unread counts given to the catalog.
+         var unread = _unread.Where(p => !_settings.MutedChannels.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
+         var entries = NavigationCatalog.Build(communities, dms, _users.ToDictionary(p => p.Key, p => Json.Str(p.Value["name"], "")), unread);
+         var host = new Border { Background = UiKit.Brush("#99000000") };
+         Grid.SetRow(host, 1); Panel.SetZIndex(host, 100);
+         var panel = new StackPanel { Margin = new(26) };
+         var bar = new Border { Width = 650, MaxHeight = Math.Max(400, ActualHeight - 90), Background = UiKit.Brush("#313338"), BorderBrush = UiKit.Brush("#484B52"), BorderThickness = new(1), CornerRadius = new(12), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Child = UiKit.Scroll(panel) };
+         KeyboardNavigation.SetTabNavigation(bar, KeyboardNavigationMode.Cycle);
+         host.Child = bar;
+         // Continuations run asynchronously, so cleanup and navigation never run inline inside the
+         // click or key handler that sets the result.
+         var completion = new TaskCompletionSource<NavigationEntry?>(TaskCreationOptions.RunContinuationsAsynchronously);
+         var header = new DockPanel { Margin = new(0, 0, 0, 16) };
+         var close = new Button { Content = "×", Style = (Style)FindResource("QuietButton"), ToolTip = Localization.T("关闭（Esc）") };
+         close.Click += (_, _) => completion.TrySetResult(null);
+         DockPanel.SetDock(close, Dock.Right);
+         header.Children.Add(close);
+         header.Children.Add(UiKit.Text(unreadOnly ? Localization.T("未读消息") : Localization.T("快速切换"), 23, "#F2F3F5", false));
+         panel.Children.Add(header);
+         panel.Children.Add(UiKit.Text(unreadOnly ? Localization.T("打开未读频道，回到朋友的对话中。") : Localization.T("查找服务器、频道与私信。语音房间打开后需主动加入。"), 12, "#A7ABB5", false));
+         var input = UiKit.Input(panel, Localization.T("搜索（# 文字 · ! 语音 · @ 私信 · * 服务器）"));
+         AutomationProperties.SetName(input, Localization.T("快速切换搜索"));
+         var results = new ListBox { Height = Math.Clamp(ActualHeight - 410, 200, 340), Margin = new(0, 12, 0, 10), ItemTemplate = (DataTemplate)FindResource("NavigationResultTemplate") };
+         AutomationProperties.SetName(results, Localization.T("快速切换结果"));
+         panel.Children.Add(results);
+         var empty = UiKit.Text(unreadOnly ? Localization.T("当前没有未读消息") : Localization.T("没有匹配的频道或私信"), 14, "#A7ABB5", false);
+         panel.Children.Add(empty);
+         panel.Children.Add(UiKit.Text(Localization.T("↑ ↓ 选择     Enter 打开     Esc 返回"), 11, "#9298A5", false));
+         void Refresh()
+         {
+            var filtered = NavigationCatalog.Filter(entries, input.Text, unreadOnly);
+            // With an empty query, the channel or DM visited before the current one moves to the
+            // top. The sort is stable, so every other entry keeps its order. Servers are excluded
+            // because their ids can match a channel id.
+            if (input.Text.Length == 0 && !unreadOnly && _channelHistory.Previous is { } recent) filtered = filtered.OrderByDescending(r => r.Kind != "server" && r.Id == recent).ToList();
+            results.ItemsSource = filtered;
+            results.SelectedIndex = filtered.Count > 0 ? 0 : -1;
+            empty.Visibility = filtered.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+         }
+         void Open() { if (results.SelectedItem is NavigationEntry route) completion.TrySetResult(route); }
+         input.TextChanged += (_, _) => Refresh();
+         host.PreviewKeyDown += (_, e) => {
+            // Keys that the IME is composing are left alone, so Enter and the arrow keys can
+            // confirm candidates.
+            if (e.Key == Key.ImeProcessed) return;
+            if (e.Key == Key.Escape) { completion.TrySetResult(null); e.Handled = true; }
+            // Up and Down wrap around. Adding Count before the modulo keeps the index at or above
+            // zero when moving up from the first item.
+            if (e.Key is Key.Down or Key.Up) { if (results.Items.Count > 0) { results.SelectedIndex = (results.SelectedIndex + (e.Key == Key.Down ? 1 : -1) + results.Items.Count) % results.Items.Count; results.ScrollIntoView(results.SelectedItem); } e.Handled = true; }
+            if (e.Key == Key.Enter) { Open(); e.Handled = true; }
+         };
+         // Only a release over an actual list item opens it. Clicks on the scrollbar or empty
+         // space are ignored.
+         results.PreviewMouseLeftButtonUp += (_, e) => { if (ItemsControl.ContainerFromElement(results, e.OriginalSource as DependencyObject) is ListBoxItem) Open(); };
+         host.MouseLeftButtonDown += (_, e) => { if (e.OriginalSource == host) completion.TrySetResult(null); };
+         Refresh();
+         var root = (Grid)Workspace.Parent;
+         var focusedBeforeDialog = Keyboard.FocusedElement;
+         host.Loaded += (_, _) => input.Focus();
+         // The workspace behind the switcher stops taking mouse input while it is open, and the
+         // finally block always restores it along with the earlier focus.
+         Workspace.IsHitTestVisible = false;
+         root.Children.Add(host);
+         NavigationEntry? selected;
+         try { selected = await completion.Task; }
+         finally { root.Children.Remove(host); Workspace.IsHitTestVisible = true; if (focusedBeforeDialog is not null) Keyboard.Focus(focusedBeforeDialog); }
+         // Navigation happens only after the overlay has been removed.
+         if (selected is not null) await NavigateEntryAsync(selected);
+      }
 
       private void SelectCommunity(CommunityItem community) { ((Selector)CommunityList).SelectedItem = community; }
       private void OpenCommunityCurrentMembers(CommunityItem community) => _ = Safe(async () => { ((Selector)CommunityList).SelectedItem = community; var channel = (await LoadTextChannelsAsync()).Cast<ChannelItem>().FirstOrDefault(c => !Json.Bool(c.Raw["isDm"], false) && Json.Int(c.Raw["communityId"], 0) == community.Id); if (channel is null) { Status(Localization.T("服务器没有可访问的聊天频道")); return; } await LoadChannelAsync(channel); ShowMemberList(true); });

@@ -517,11 +517,16 @@ namespace Cydario.Desktop
         }
 
         /// <summary>
-        /// Wraps NavigateEntryAsync for the inbox unread API, passing null for its last three
-        /// arguments.
+        /// Wraps NavigateEntryAsync for the inbox unread API: a click that is no longer current does
+        /// nothing; otherwise the surface closes and the entry opens.
         /// </summary>
         private InboxUnreadApi InboxUnreadActions() =>
-            new InboxUnreadApi((entry, current, close) => NavigateEntryAsync(entry, current, close, null, null, null));
+            new InboxUnreadApi(async (entry, current, close) =>
+            {
+                if (current?.Invoke() == false) return;
+                close?.Invoke();
+                await NavigateEntryAsync(entry);
+            });
 
         /// <summary>
         /// Opens the language settings in their own 520-wide modal.

@@ -197,7 +197,7 @@ public partial class MainWindow : Window
 			Notice(MessageLink.HasMessageIntent(uri) ? Localization.T("消息链接无效。") : Localization.T("频道链接无效。"), NoticeKind.Error);
 			return Task.CompletedTask;
 		}
-		return OpenEventMessageUrlAsync(uri, _eventLinkApi, null);
+		return OpenEventLinkAsync(uri, _eventLinkApi, null);
 	}
 
 	/// <summary>

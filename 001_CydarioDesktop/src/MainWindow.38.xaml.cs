@@ -69,10 +69,7 @@ public partial class MainWindow
 
     private async Task OpenChannelAsync(int channel, int? target)
     {
-        // A stale navigation returns before committing is set, so the flag stays untouched.
-        if (!NavigationCurrent()) return;
-        committing = true;
-        await NavigateToMessageAsync(channel, target, NavigationCurrent);
+        await NavigateToMessageAsync(channel, target);
     }
 
     private static bool IsCommunityAccent(AudioColor color, JsonNode? community)

@@ -267,7 +267,14 @@ public partial class MainWindow : Window
         if(_modalPreviousFocus is UIElement previous&&previous.IsVisible&&previous.IsEnabled)
             Keyboard.Focus(previous);
         _modalPreviousFocus=null;
+        _modalUserDismissHandler=null;
         var closed=_modalClosed;_modalClosed=null;closed?.Invoke();
+    }
+
+    // Escape on a modal: the modal's own dismiss handler decides when it has one.
+    void RequestModalDismiss()
+    {
+        if(_modalUserDismissHandler is {} dismiss)dismiss();else CloseModal();
     }
 
     void ConfirmAction(string title,string description,Func<Task> action)

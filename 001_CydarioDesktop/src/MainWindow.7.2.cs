@@ -92,20 +92,20 @@ namespace Cydario.Desktop
             try{var menu=new ContextMenu();JsonNode? selectedCommunity=null;
             AddMenu(menu,Localization.T("服务器首页"),RenderHome);
             AddMenu(menu,Localization.T("邀请朋友"),async()=>CreateInvite(null,null,_channelId,_communityId));
-            AddMenu(menu,Localization.T("服务器规则与有效权限"),async()=>await ShowThisCommunityDetailsAsync());
-            if(ManageCommunity||Can("MANAGE_CHANNELS"))AddMenu(menu,Localization.T("创建频道"),async()=>await CreateWizardAsync());
+            AddMenu(menu,Localization.T("服务器规则与有效权限"),async()=>await OpenServerPolicyAsync());
+            if(ManageCommunity||Can("MANAGE_CHANNELS"))AddMenu(menu,Localization.T("创建频道"),()=>ShowNewChannel());
             if(ManageCommunity||Can("MANAGE_CHANNELS")||Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器设置"),()=>EditCommunity(selectedCommunity!));
             if(Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器巡查"),ShowGovernance);
-            AddMenu(menu,Localization.T("查找频道  Ctrl+K"),async()=>await GlobalSearchAsync());AddNotificationMenu(menu,_communityId,false);
+            AddMenu(menu,Localization.T("查找频道  Ctrl+K"),async()=>await ShowQuickSwitcherAsync());AddNotificationMenu(menu,_communityId,false);
             // Looked up after the menu items are added; the settings and leave handlers read this
             // captured variable only when clicked, by which point it is set.
             selectedCommunity=Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c=>Json.Int(c["id"],0)==_communityId);
             // Only joined communities without a system key offer leaving.
             if(Json.Bool(selectedCommunity?["isMember"],false)&&string.IsNullOrEmpty(Json.Str(selectedCommunity?["systemKey"],"")))
             {menu.Items.Add(new Separator());AddMenu(menu,Localization.T("退出服务器"),()=>ShowLeaveCommunity(selectedCommunity!));}
-            AddMenu(menu,Localization.T("将此服务器标记为已读"),()=>{_unread.Remove(_communityId);RenderRail();ApplyNavigation();});
+            AddMenu(menu,Localization.T("将此服务器标记为已读"),()=>{if(_vm.Communities.FirstOrDefault(c=>c.Id==_communityId) is {} community)_=Safe(()=>MarkCommunityReadAsync(community));});
             menu.PlacementTarget=sender as UIElement;menu.IsOpen=true;}
-            catch(Exception ex){Error(ex);}
+            catch(Exception ex){Notice(UserError.Format(ex));}
         }
         private void ShowLeaveCommunity(JsonNode community)
         {
@@ -117,7 +117,7 @@ namespace Cydario.Desktop
         private void Channel_ContextMenu(object sender, ContextMenuEventArgs e)
         {
             if(sender is not FrameworkElement fe||fe.DataContext is not ChannelItem node)return;
-            var menu=new ContextMenu();AddMenu(menu,Localization.T("打开频道"),()=>OpenChannel(node));AddMenu(menu,Localization.T("标记为已读"),()=>{_unread.Remove(node.Id);ApplyUnread();});AddNotificationMenu(menu,node.Id,true);
+            var menu=new ContextMenu();AddMenu(menu,Localization.T("打开频道"),()=>_=Safe(()=>SelectChannelAsync(node,null,true)));AddMenu(menu,Localization.T("标记为已读"),()=>_=Safe(()=>MarkChannelReadAsync(node.Id)));AddNotificationMenu(menu,node.Id,true);
             if(!node.IsDm&&(ManageCommunity||Can("MANAGE_CHANNELS")))AddMenu(menu,Localization.T("编辑频道"),()=>EditChannel(node));
             // Assigning the menu to the element and marking the event handled stops WPF opening
             // any other context menu for this right-click.

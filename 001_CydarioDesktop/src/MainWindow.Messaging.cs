@@ -140,4 +140,23 @@ public partial class MainWindow
         if (_channelId != channel.Id || _server?.Connected != true) return;
         await MarkChannelReadAsync(channel.Id, explicitRead);
     }
+
+    private bool IsForumChannel => _vm.Channels.FirstOrDefault(c => c.Id == _channelId)?.IsForum == true;
+
+    /// <summary>
+    /// A forum post is open while the post form (title and tags above the composer) shows; opening
+    /// a forum channel shows it.
+    /// </summary>
+    private bool IsForumPostOpen => IsForumChannel && ForumHeader.Visibility == System.Windows.Visibility.Visible;
+
+    /// <summary>
+    /// Closes the post form and drops its title draft; focus moves to the new-post button.
+    /// </summary>
+    private void CloseForumPost()
+    {
+        ForumHeader.Visibility = System.Windows.Visibility.Collapsed;
+        _forumTitles.Remove(_channelId);
+        ForumTitleInput.Clear();
+        ForumNewPostButton.Focus();
+    }
 }

@@ -83,6 +83,10 @@ internal static class SmoothScroll
     }
     public static void Cancel(ScrollViewer scroll) { if (scroll is not null && Motions.TryGetValue(scroll, out var motion)) motion.Stop(); }
     public static void Shift(ScrollViewer scroll, double delta) { if (Motions.TryGetValue(scroll, out var motion)) motion.Shift(delta); }
+    /// <summary>
+    /// False when the system wheel setting scrolls nothing (0 lines).
+    /// </summary>
+    public static bool CanWheel => SystemParameters.WheelScrollLines != 0;
     public static bool MovingAwayFromEnd(ScrollViewer scroll) => Motions.TryGetValue(scroll, out var motion) && motion.AwayFromEnd;
     /// <summary>
     /// One notch is 120. In pixel mode each line is 20 units, so 3 lines scroll 60. When
