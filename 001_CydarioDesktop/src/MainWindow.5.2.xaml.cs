@@ -56,16 +56,16 @@ public partial class MainWindow : Window
                         scroll.ScrollToEnd();
                         return;
                     }
-                    var container=viewport.AnchorId is int id
+                    var container=viewport.MessageId is int id
                         ? _vm.Messages.FirstOrDefault(m=>m.Id==id) is MessageItem item
                             ? MessageList.ItemContainerGenerator.ContainerFromItem(item)
                                 as FrameworkElement
                             : null
                         : null;
-                    if(container==null){scroll.ScrollToVerticalOffset(viewport.VerticalOffset);return;}
+                    if(container==null){scroll.ScrollToVerticalOffset(viewport.Offset);return;}
                     container.BringIntoView();
                     var delta=container.TransformToAncestor(scroll).Transform(new Point()).Y
-                        -viewport.AnchorTop;
+                        -viewport.Top;
                     scroll.ScrollToVerticalOffset(
                         Math.Max(0,Math.Min(scroll.ScrollableHeight,scroll.VerticalOffset+delta)));
                 },DispatcherPriority.Loaded);
@@ -178,9 +178,9 @@ public partial class MainWindow : Window
         _settings.TranslationLanguage=target;_settings.Save();UpdateTranslationLabel();
     }
 
-    async Task ChooseTranslationAsync(MessageItem message,string target)
+    async Task ChooseTranslationAsync(MessageItem message,string target,Func<bool>? current=null)
     {
-        if(message.Translating)return;
+        if(message.Translating||current?.Invoke()==false)return;
         SetTranslationTarget(target);
         await TranslateMessageAsync(message);
     }

@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         var boundToRow = ReferenceEquals(element.DataContext, message)
             || ReferenceEquals(element.Tag, message);
         var menu = new ContextMenu();
-        AddMenu(menu, T("回复"), () => PrepareReplyTo(message, actionCurrent, true));
+        AddMenu(menu, T("回复"), () => { if (MessageActionCurrent(message, actionCurrent)) SetReply(message); });
         // Thread replies are offered only for messages from the currently open channel.
         if (Json.Int(message.Data["channelId"]) == _channelId)
             AddMenu(menu, T("在讨论串中回复"), () => PrepareThreadReplyTo(message));
@@ -157,26 +157,26 @@ public partial class MainWindow : Window
         // Refresh is offered when at least one file entry is not flagged deleted; an entry whose
         // flag is missing counts as live.
         if (Json.Arr(message.Data["files"]).Any(f => f?["deleted"]?.GetValue<bool>() != true))
-            AddMenu(menu, T("刷新附件"), () => _ = Safe(() => RefreshAttachmentsAsync(message.Id, Json.Int(message.Data["channelId"]), actionCurrent), false));
+            AddMenu(menu, T("刷新附件"), () => { if (actionCurrent()) _ = Safe(() => RefreshMessageAttachmentsAsync(message), false); });
         if (SupportsServerFeature("messageForwarding"))
-            AddMenu(menu, T("转发消息"), () => ShowForwardPicker(message));
+            AddMenu(menu, T("转发消息"), () => { if (actionCurrent()) _ = Safe(() => OpenForwardMessageAsync(message), false); });
         var messageChannelId = Json.Int(message.Data["channelId"]);
         if (CanReactToMessage(messageChannelId))
             AddMenu(menu, T("添加表情回应"), () => OpenMessageReactionPicker(message));
         // The clipboard text is computed once to decide whether to show the item and again when
         // the item is clicked.
         if (!string.IsNullOrWhiteSpace(MessageClipboardText(message))) AddMenu(menu, T("复制文字"), () =>
-            CopyClipboardText(MessageClipboardText(message), clipboardWriter, actionCurrent));
+            { if (actionCurrent()) CopyPlainText(MessageClipboardText(message), clipboardWriter); });
         AddMenu(menu, T("复制消息链接"), () =>
-            CopyClipboardText(MessageLink(Json.Str(message.Data["guildId"], ""),
-                Json.Str(message.Data["channelId"]), message.Id.ToString()), clipboardWriter, actionCurrent));
+            { if (actionCurrent()) CopyPlainText(MessageLink.Create(_settings.Server,
+                Json.Int(message.Data["channelId"]), message.Id), clipboardWriter); });
         // Marking unread is offered only for top-level messages, those without a parentMessageId.
         if (message.Data["parentMessageId"] is null)
             AddMenu(menu, T("从此处标为未读"), () => MarkChannelUnread(Json.Int(message.Data["channelId"]), message.Id));
         if (message.CanTranslate)
         {
-            AddMenu(menu, T("翻译成中文"), () => _ = Safe(() => TranslateMessageAsync(message, "zh-CN", actionCurrent), false));
-            AddMenu(menu, T("翻译成英文"), () => _ = Safe(() => TranslateMessageAsync(message, "en", actionCurrent), false));
+            AddMenu(menu, T("翻译成中文"), () => _ = Safe(() => ChooseTranslationAsync(message, "zh-Hans", actionCurrent), false));
+            AddMenu(menu, T("翻译成英文"), () => _ = Safe(() => ChooseTranslationAsync(message, "en", actionCurrent), false));
         }
         // Pinning needs a top-level message (parentMessageId missing or not positive), write
         // access to message actions, and PIN_MESSAGES. The label follows the current Pinned state.
