@@ -41,6 +41,10 @@ internal static class UiKit
     /// <summary>A drop-down whose SelectedValue is the selected item itself, typed.</summary>
     internal sealed class SelectBox<T> : ComboBox where T : class
     {
+        // Implicit styles are found by the element's own type, so the window's ComboBox style is
+        // taken over explicitly.
+        public SelectBox() => SetResourceReference(StyleProperty, typeof(ComboBox));
+
         public new T? SelectedValue
         {
             get => SelectedItem as T;
