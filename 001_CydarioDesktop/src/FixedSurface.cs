@@ -192,7 +192,7 @@ internal sealed class FixedSurface : Border
     /// </summary>
     public void DismissTopChoiceOrClose()
     {
-        foreach (var box in Descendants(this).OfType<ComboBox>())
+        foreach (var box in MainWindow.VisualDescendants(this).OfType<ComboBox>())
             if (box.IsDropDownOpen) { box.IsDropDownOpen = false; return; }
         _close();
     }
@@ -243,14 +243,4 @@ internal sealed class FixedSurface : Border
 
     private static Brush Brush(string key, string fallback)
         => Application.Current?.TryFindResource(key) as Brush ?? UiKit.Brush(fallback);
-
-    private static IEnumerable<DependencyObject> Descendants(DependencyObject root)
-    {
-        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-        {
-            var child = VisualTreeHelper.GetChild(root, i);
-            yield return child;
-            foreach (var nested in Descendants(child)) yield return nested;
-        }
-    }
 }

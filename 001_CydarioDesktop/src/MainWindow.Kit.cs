@@ -2,10 +2,12 @@
  * The window's error wrapper and dispatcher hop that every screen uses. Safe runs a piece of
  * work, writes any failure to the app log and shows it as a notice in user text; a cancelled
  * operation stays quiet. Ui queues work onto the window's dispatcher, so handlers raised on other
- * threads update controls on the UI thread, after the current handler has finished.
+ * threads update controls on the UI thread, after the current handler has finished. Beside them
+ * sit the small tree and surface helpers the screens share.
  */
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media;
 using Cydario.Core;
 
 namespace Cydario.Desktop;
@@ -49,6 +51,20 @@ public partial class MainWindow
                 Notice(UserError.Format(error));
             }
         });
+
+    /// <summary>
+    /// Walks the visual tree depth-first, parent before children, so elements inside control
+    /// templates are found too. The results are yielded lazily.
+    /// </summary>
+    internal static IEnumerable<DependencyObject> VisualDescendants(DependencyObject root)
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+        {
+            var child = VisualTreeHelper.GetChild(root, i);
+            yield return child;
+            foreach (var descendant in VisualDescendants(child)) yield return descendant;
+        }
+    }
 
     /// <summary>Moves keyboard focus to the top fixed surface, if one is open.</summary>
     void FocusFixedSurface() => TopFixedSurface?.Focus();
