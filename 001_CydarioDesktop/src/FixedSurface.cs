@@ -151,14 +151,14 @@ internal sealed class FixedSurface : Border
     public bool? ShowDialog()
     {
         if (_closed) return _dialogResult;
-        if (!Hosted)
+        // While another fixed dialog holds the window, this one could not go above it, so it
+        // shows as a modal window of its own instead.
+        if (!Hosted || !_host!.BeginFixedDialog(this))
         {
             _modal = true;
-            var window = EnsureWindow();
-            window.ShowDialog();
+            EnsureWindow().ShowDialog();
             return _dialogResult;
         }
-        var began = _host!.BeginFixedDialog(this);
         Show();
         if (!_closed)
         {
@@ -166,7 +166,7 @@ internal sealed class FixedSurface : Border
             Dispatcher.PushFrame(_frame);
             _frame = null;
         }
-        if (began) _host.EndFixedDialog(this);
+        _host.EndFixedDialog(this);
         return _dialogResult;
     }
 
