@@ -195,9 +195,9 @@ public sealed class InlineVideoPreview : UserControl
         _timer.Tick += (_, _) => { UpdateProgress(); if (_playing && (!_keyboardControls || !IsKeyboardFocusWithin) && !IsMouseCaptureWithin && DateTime.UtcNow > _controlsUntil) _controls.Visibility = Visibility.Collapsed; };
         SizeChanged += (_, _) => Fit();
         // Registers with the owning workspace, then tries to load the poster.
-        Loaded += (_, _) => { _workspace = MainWindow.FindWorkspaceOwner(this); _workspace?.TrackInlineAttachment(this, track: true); BeginPoster(); };
+        Loaded += (_, _) => { _workspace = MainWindow.FindWorkspaceOwner(this); _workspace?.TrackInlineAttachment(this, loaded: true); BeginPoster(); };
         // Unloading releases everything through Reset, including an owned private file.
-        Unloaded += (_, _) => { _workspace?.TrackInlineAttachment(this, track: false); _workspace = null; Reset(); };
+        Unloaded += (_, _) => { _workspace?.TrackInlineAttachment(this, loaded: false); _workspace = null; Reset(); };
         IsVisibleChanged += (_, _) =>
         {
             // Hiding fully resets, so a preview scrolled out of view stops, and showing it again

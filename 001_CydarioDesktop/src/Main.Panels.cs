@@ -110,13 +110,13 @@ public partial class MainWindow
                 if (string.IsNullOrWhiteSpace(content)) content = Localization.T("附件消息");
                 var card = new StackPanel { Margin = new Thickness(0, 5, 0, 10) };
                 var open = new Button { Content = new TextBlock { Text = UserName(Json.Int(message["userId"], 0)) + " · " + content, TextWrapping = TextWrapping.Wrap, MaxHeight = 100 }, Padding = new Thickness(10), HorizontalContentAlignment = HorizontalAlignment.Left, ToolTip = Localization.T("打开原消息") };
-                open.Click += (_, _) => ReferenceBookmark(message);
+                open.Click += (_, _) => _ = Safe(() => NavigateBookmarkedMessageAsync(id), false);
                 card.Children.Add(open);
                 // A bookmark whose save is still running starts with its remove button disabled.
                 var remove = new Button { Content = Localization.T("取消书签"), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(7, 4, 7, 4), IsEnabled = !_bookmarkBusy.Contains(id) };
                 // After unbookmarking, the whole list is rebuilt; errors go to a toast and the
                 // button is always re-enabled.
-                remove.Click += async (_, _) => { remove.IsEnabled = false; try { await SaveBookmarkAsync(message, false); await RefreshBookmarkListAsync(); } catch (Exception error) { await Toast(UserError.Format(error)); } finally { remove.IsEnabled = true; } };
+                remove.Click += async (_, _) => { remove.IsEnabled = false; try { await SetMessageBookmarkAsync(id, false); await RefreshBookmarkListAsync(); } catch (Exception error) { await Toast(UserError.Format(error)); } finally { remove.IsEnabled = true; } };
                 card.Children.Add(remove);
                 AddBookmarkReminderControls(card, id);
                 body.Children.Add(card);

@@ -188,6 +188,9 @@ public partial class MainWindow
         var accessRevision = _messageChannelAccessRevision;
         var permissionRevision = _messageChannelPermissionRevision;
         var originalFiles = message.Data["files"]?.DeepClone();
+        bool ContinueMessageOperation() => ReferenceEquals(_server, generation) && context.SameSession(this)
+            && accessRevision == _messageChannelAccessRevision && permissionRevision == _messageChannelPermissionRevision
+            && MessageEntryCurrent(message);
         try
         {
             if (generation?.Connected != true)
@@ -285,7 +288,7 @@ public partial class MainWindow
             // In offline mode the tab is reloaded from a copy of the same rows instead of querying
             // again. With a live connection, null lets the tab do its own query.
             if (_drawerMode == "inbox" && _inboxTab == "bookmarks")
-                await LoadBookmarkTabAsync(offlineQuery == null ? null
+                await RefreshBookmarkListAsync(offlineQuery == null ? null
                     : () => Task.FromResult<JsonNode?>(rows.DeepClone()));
         }
         catch (Exception error)
@@ -294,7 +297,7 @@ public partial class MainWindow
             // After a failure, the tab is still reloaded on the same connection so the placeholder
             // does not stay on screen.
             if (ReferenceEquals(_server, connection) && _drawerMode == "inbox" && _inboxTab == "bookmarks")
-                await LoadBookmarkTabAsync(offlineQuery);
+                await RefreshBookmarkListAsync(offlineQuery);
         }
     }
 
@@ -308,7 +311,7 @@ public partial class MainWindow
             data?["bookmarkReminders"])) return;
         RefreshBookmarkMenu();
         CheckBookmarkReminders();
-        if (_drawerMode == "inbox" && _inboxTab == "bookmarks") _ = LoadBookmarkTabAsync();
+        if (_drawerMode == "inbox" && _inboxTab == "bookmarks") _ = RefreshBookmarkListAsync();
     }
 
     /// <summary>
@@ -438,6 +441,7 @@ public partial class MainWindow
         };
         tabs.Children.Add(unread);
         tabs.Children.Add(saved);
+        _inboxTabBar = tabs;
         // The bookmark tab button is kept so that its label can be updated from outside this
         // method.
         _bookmarkTabButton = saved;
@@ -454,7 +458,7 @@ public partial class MainWindow
             if (!IsSurfaceCurrent(context, account, server)
                 || _inboxBody == null || !ReferenceEquals(panel, _drawerPanel)) return;
             _inboxTab = tab;
-            if (tab == "bookmarks") await Safe(Localization.T("加载消息书签"), () => LoadBookmarkTabAsync());
+            if (tab == "bookmarks") await Safe(Localization.T("加载消息书签"), () => RefreshBookmarkListAsync());
             else RenderInboxUnread(unreadApi);
         }
     }
@@ -552,7 +556,7 @@ public partial class MainWindow
         {
             var item = MakeMessage(message);
             if (thread != null) await thread(item, id);
-            else await ShowThreadAsync(item, focusMessageId: id);
+            else await ShowThreadAsync(item, targetMessageId: id);
         }
     }
 
@@ -588,7 +592,7 @@ public partial class MainWindow
     /// Retires the source of every tracked preview or image whose attachment matches, passing the
     /// unavailable flag through. Both loops use snapshots so retiring can safely change the sets.
     /// </summary>
-    private void RetireInlineAttachments(Func<AttachmentItem, bool> matches, bool unavailable)
+    private void RetireInlineAttachments(Func<AttachmentItem, bool> matches, bool unavailable = true)
     {
         foreach (var preview in _inlineAttachmentPreviews.ToArray())
             if (preview.Attachment is { } attachment && matches(attachment))

@@ -79,8 +79,8 @@ public partial class MainWindow
                 await navigate(Json.Int(data["messageId"]));
                 return;
             }
-            await NavigateBookmarkedMessageAsync(Json.Int(data["messageId"]), ownerCurrent: OwnerCurrent,
-                beforeDrawers: () => ownedClose = true);
+            await NavigateBookmarkedMessageAsync(Json.Int(data["messageId"]), stillCurrent: () => ownedClose || OwnerCurrent(),
+                closeDrawer: () => { ownedClose = true; CloseDrawer(); });
         }
         // Disposing a modal closes its connection while its query is in flight.
         // That owner-scoped disconnect is expected, and it reopening this modal

@@ -477,7 +477,7 @@ public partial class MainWindow
             if (tab == "bookmarks")
             {
                 // The bookmark load is started but not awaited.
-                window.LoadBookmarkTabAsync(null);
+                window.RefreshBookmarkListAsync(null);
                 return;
             }
             window.RenderInboxUnread(unreadApi);

@@ -4,7 +4,7 @@
  * a message or preview an attachment. Three counters guard against stale work: request invalidates
  * an in-flight search, viewVersion disables the buttons of rendered rows, and queryVersion is
  * captured by each navigation. Every query, kind or scope change goes through the shared reset
- * gpv, and gpz closes the panel for good once gpq fails. While the panel is open, a timer tick
+ * gpv, and gpz closes the panel for good once IsCurrent fails. While the panel is open, a timer tick
  * (gqa) and message-change events (gpx, gpy, gpw) recheck scope, roles and attachments.
  */
 using System;
@@ -21,36 +21,36 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class abi
+    private sealed partial class MessageSearchScope
     {
         /// <summary>
         /// True when id is a direct-message channel in the channel list or, in the home view, a
         /// conversation row points at it.
         /// </summary>
         internal bool gpm(int id)
-            => gpi._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Bool(n["isDm"], false))
-               || (gpi.IsHome && gpi._conversations.Any(row => row is not null && Json.Int(row["channelId"], 0) == id));
+            => Window._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Bool(n["isDm"], false))
+               || (Window.IsHome && Window._conversations.Any(row => row is not null && Json.Int(row["channelId"], 0) == id));
         /// <summary>
         /// A scoped search is allowed only on the channel open right now, outside the friends view,
         /// not revoked, with VIEW_CHANNEL, and not a voice channel unless gpm counts it as a DM;
         /// for example, id 0 or any id other than _channelId fails at once.
         /// </summary>
-        internal bool gpn(int id) => id > 0 && id == gpi._channelId && !gpi.IsFriends
-                                    && !gpi.MessageChannelRevoked(id) && gpi.ChannelAllows(id, "VIEW_CHANNEL")
-                                    && (gpm(id) || gpi._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Str(n["type"], "") != "VOICE"));
-        internal Task gpo() { if (context.DrawerCurrent(gpi)) gpi.ShowSearch(api, false, true); return Task.CompletedTask; }
+        internal bool gpn(int id) => id > 0 && id == Window._channelId && !Window.IsFriends
+                                    && !Window.MessageChannelRevoked(id) && Window.ChannelAllows(id, "VIEW_CHANNEL")
+                                    && (gpm(id) || Window._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Str(n["type"], "") != "VOICE"));
+        internal Task gpo() { if (context.DrawerCurrent(Window)) Window.ShowSearch(api, false, true); return Task.CompletedTask; }
         /// <summary>
         /// Compares the account generation and server captured for this panel with the window's
         /// present values, so after a re-login or a server switch every later check fails.
         /// </summary>
-        internal bool gpp() => context.SameSession(gpi) && accountGeneration == gpi._cloudAccountGeneration
-            && server == gpi._settings.Server;
+        internal bool gpp() => context.SameSession(Window) && accountGeneration == Window._cloudAccountGeneration
+            && server == Window._settings.Server;
         /// <summary>
         /// Once gpz clears alive this stays false, so every guarded entry point returns early from
         /// then on.
         /// </summary>
-        internal bool gpq() => alive && gpp() && context.DrawerCurrent(gpi)
-                              && gpi._drawerMode == "message-search";
+        internal bool IsCurrent() => alive && gpp() && context.DrawerCurrent(Window)
+                              && Window._drawerMode == "message-search";
         /// <summary>
         /// Gives the scope channel, or null to search all conversations: conversationId applies
         /// when currentChannelOnly is set or the scope box has index 1 selected.
@@ -65,7 +65,7 @@ public partial class MainWindow
         {
             // All three buttons are disabled while a search is pending, so only one request runs
             // at a time.
-            search.IsEnabled = gpq() && gpt() && pending == 0;
+            search.IsEnabled = IsCurrent() && gpt() && pending == 0;
             retry.IsEnabled = search.IsEnabled;
             more.IsEnabled = search.IsEnabled;
             // More is shown while either cursor remains, even when it is disabled.
@@ -86,7 +86,7 @@ public partial class MainWindow
             // A deletion resets the view only when it touches a shown message or a search is
             // pending, since pending results may contain it; null (a role or access change) always
             // resets.
-            if (!gpq() || (deleted is int changed && pending == 0 && !messageIds.Contains(changed))) return;
+            if (!IsCurrent() || (deleted is int changed && pending == 0 && !messageIds.Contains(changed))) return;
             gpv(); status.Text = Localization.T("访问权限或内容已改变，请重新搜索。");
         }
         internal void gpx(int channel, int messageId, JsonNode message)
@@ -99,7 +99,7 @@ public partial class MainWindow
         }
         internal void gpy(int channel, int messageId, JsonArray files)
         {
-            if (!gpq()) return;
+            if (!IsCurrent()) return;
             // Each matching row whose file is missing from files is switched to its unavailable
             // notice by its Revalidate closure.
             foreach (var ((rowChannel, rowMessage, rowFile), revalidate) in fileRows)
@@ -111,20 +111,20 @@ public partial class MainWindow
             alive = false; gpv(); query.IsEnabled = false;
             status.Text = Localization.T("账号、连接或服务器已改变，请关闭并重新打开搜索。");
             timer.Stop();
-            gpi._messageChanges.Changed -= gpx;
-            gpi._messageChanges.AttachmentsChanged -= gpy;
+            Window._messageChanges.Changed -= gpx;
+            Window._messageChanges.AttachmentsChanged -= gpy;
             // Delegate equality compares target and method, so the window hooks are cleared only
             // while they still belong to this panel and not to a newer one.
-            if (gpi._invalidateMessageSearch == (Action<int?>)gpw)
-                gpi._invalidateMessageSearch = null;
-            if (gpi._cancelMessageSearch == (Action)gpz)
-                gpi._cancelMessageSearch = null;
+            if (Window._invalidateMessageSearch == (Action<int?>)gpw)
+                Window._invalidateMessageSearch = null;
+            if (Window._cancelMessageSearch == (Action)gpz)
+                Window._cancelMessageSearch = null;
         }
         internal void gqa(object a, System.EventArgs b)
         {
             // Runs on each timer tick; a lost session, a closed drawer or a changed drawer mode
             // closes the panel.
-            if (!gpq()) { gpz(); return; }
+            if (!IsCurrent()) { gpz(); return; }
             if (!gps())
             {
                 // The reset and the message happen once per scope loss; gqm clears scopeChanged
@@ -139,7 +139,7 @@ public partial class MainWindow
             }
             // The user's own role ids are compared as serialized JSON, so any change to them
             // resets results that might no longer be visible.
-            string roles = gpi._users.GetValueOrDefault(gpi._ownId)?["roleIds"]?.ToJsonString();
+            string roles = Window._users.GetValueOrDefault(Window._ownId)?["roleIds"]?.ToJsonString();
             if (roles != ownRoles)
             {
                 ownRoles = roles;
@@ -148,7 +148,7 @@ public partial class MainWindow
         }
         internal async Task gqb(bool append = false)
         {
-            if (!gpq() || !gpt() || pending != 0) return;
+            if (!IsCurrent() || !gpt() || pending != 0) return;
             string text = query.Text.Trim();
             if (text.Length < 2)
             {
@@ -176,7 +176,7 @@ public partial class MainWindow
             };
             // Checked after the await and again on failure: the scope, the query text and the
             // request counter must all be unchanged.
-            bool RequestCurrent() => gpq() && gpt() && gpr() == channelScope && request == version
+            bool RequestCurrent() => IsCurrent() && gpt() && gpr() == channelScope && request == version
                                      && query.Text.Trim() == text;
             try
             {
@@ -187,23 +187,23 @@ public partial class MainWindow
                 // The buttons built below capture this viewVersion, so they stop acting after the
                 // next gpv.
                 int resultVersion = viewVersion;
-                bool ResultCurrent() => gpq() && gpt() && gpr() == channelScope && viewVersion == resultVersion
+                bool ResultCurrent() => IsCurrent() && gpt() && gpr() == channelScope && viewVersion == resultVersion
                                         && query.Text.Trim() == text;
                 foreach (var m in Json.Arr(result["messages"]).Where(n => n is not null))
                 {
                     int id = Json.Int(m!["id"], 0), channel = Json.Int(m["channelId"], 0);
                     // Rows outside the scope or in revoked channels are dropped, and the seen set
                     // skips a message repeated on a later page.
-                    if (id <= 0 || channel <= 0 || gpi.MessageChannelRevoked(channel)
+                    if (id <= 0 || channel <= 0 || Window.MessageChannelRevoked(channel)
                         || (channelScope is int scopeId && channel != scopeId) || !seen.Add("m:" + id)) continue;
                     messageIds.Add(id);
-                    gpi.AddMessageResult(results, m, channel, (_, _) => gqc(id, channel, null, ResultCurrent), null);
+                    Window.AddMessageResult(results, m, channel, (_, _) => gqc(id, channel, null, ResultCurrent), null);
                 }
                 foreach (var item in Json.Arr(result["files"]).Where(n => n?["file"] is not null))
                 {
                     int id = Json.Int(item!["messageId"], 0), channel = Json.Int(item["channelId"], 0);
                     JsonNode f = item["file"]!; int fileId = Json.Int(f["id"], 0);
-                    if (id <= 0 || channel <= 0 || fileId <= 0 || gpi.MessageChannelRevoked(channel)
+                    if (id <= 0 || channel <= 0 || fileId <= 0 || Window.MessageChannelRevoked(channel)
                         || (channelScope is int scopeId && channel != scopeId) || !seen.Add(FormattableString.Invariant($"f:{fileId}:{id}"))) continue;
                     messageIds.Add(id);
                     string name = new AttachmentItem(Json.Str(f["originalName"], ""), f.DeepClone()).SummaryName;
@@ -214,7 +214,7 @@ public partial class MainWindow
                     bool available = true;
                     // available turns false once Revalidate runs, so an action already in flight
                     // for this row then treats it as stale.
-                    bool FileCurrent() => available && ResultCurrent() && !gpi.MessageChannelRevoked(channel);
+                    bool FileCurrent() => available && ResultCurrent() && !Window.MessageChannelRevoked(channel);
                     void Revalidate()
                     {
                         if (!available) return;
@@ -257,15 +257,15 @@ public partial class MainWindow
 
         internal async Task gqc(int messageId, int channelId, int? fileId, Func<bool> resultCurrent, Action markUnavailable = null)
         {
-            var navigation = new abq { gre = this, resultCurrent = resultCurrent, channelId = channelId };
+            var navigation = new MessageSearchResultScope { search = this, resultCurrent = resultCurrent, channelId = channelId };
             // actionOwner allows only one navigation or preview at a time across all result rows.
             if (!navigation.resultCurrent() || actionOwner is not null) return;
             // A fresh token lets finally clear actionOwner only if this call still owns it, since
             // gpv may clear it and a later action may set its own.
             var owner = new object();
             actionOwner = owner;
-            navigation.navigationDrawer = gpi._messageSearchDrawerOpenVersion;
-            navigation.navigationAccess = gpi._messageSearchAccessVersion;
+            navigation.navigationDrawer = Window._messageSearchDrawerOpenVersion;
+            navigation.navigationAccess = Window._messageSearchAccessVersion;
             navigation.navigationQuery = queryVersion;
             navigation.ownedClose = false;
             bool mayClose = false;
@@ -289,39 +289,39 @@ public partial class MainWindow
                 }
                 if (fileId is int id)
                 {
-                    var match = new abr { id = id };
+                    var match = new JsonIdMatch { id = id };
                     // Attachments may come wrapped in a file property or bare; both shapes are
-                    // matched through abr with the wanted id.
+                    // matched through JsonIdMatch with the wanted id.
                     var files = Json.Arr(target["files"]).Select(f => f?["file"] ?? f);
-                    var file = files.FirstOrDefault(match.grj);
+                    var file = files.FirstOrDefault(match.Matches);
                     if (file is null)
                     {
                         markUnavailable?.Invoke();
                         return;
                     }
-                    if (!navigation.grh())
+                    if (!navigation.MayRevealSpoilers())
                         return;
                     await api.Preview(new AttachmentItem(Json.Str(file["originalName"], ""),
                         file.DeepClone()) { SourceMessageId = messageId,
                             SourceChannelId = channelId,
-                            RevealCurrent = navigation.grh,
-                            RevealAutomatic = navigation.gri });
+                            RevealCurrent = navigation.MayRevealSpoilers,
+                            RevealAutomatic = navigation.ShouldAutoRevealSpoilers });
                 }
                 else
                 {
                     // Only the jump path sets mayClose, so a stale failure is reported as a notice
                     // only after Navigate has started and grf returns true.
                     mayClose = true;
-                    await api.Navigate(target, navigation.grf,
-                        navigation.grg);
+                    await api.Navigate(target, navigation.IsCurrent,
+                        navigation.CloseOwnedDrawer);
                 }
             }
             catch (Exception ex)
             {
                 if (!navigation.resultCurrent())
                 {
-                    if (mayClose && navigation.grf())
-                        gpi.Notice(UserError.Format(ex), NoticeKind.Error);
+                    if (mayClose && navigation.IsCurrent())
+                        Window.Notice(UserError.Format(ex), NoticeKind.Error);
                     return;
                 }
                 if (markUnavailable is not null)
@@ -331,7 +331,7 @@ public partial class MainWindow
                     if (ex is RpcException { Code: "FORBIDDEN" or "UNAUTHORIZED" or "NOT_FOUND" })
                         markUnavailable();
                     else
-                        gpi.Notice(UserError.Format(ex), NoticeKind.Error);
+                        Window.Notice(UserError.Format(ex), NoticeKind.Error);
                     return;
                 }
                 // gpw resets the results before the error is shown, and retryAppend is cleared so
@@ -400,7 +400,7 @@ public partial class MainWindow
     {
         public JsonNode raw;
         public Func<bool> current;
-        public MainWindow.abi gqn;
+        public MainWindow.MessageSearchScope gqn;
         public abj() { }
 
         /// <summary>
@@ -411,6 +411,6 @@ public partial class MainWindow
         /// <summary>
         /// Forwards to the window's message navigation, passing the stored current predicate.
         /// </summary>
-        internal Task gqp(int channel, int? target) => this.gqn.gpi.NavigateToMessageAsync(channel, target, this.current);
+        internal Task gqp(int channel, int? target) => this.gqn.Window.NavigateToMessageAsync(channel, target, this.current);
     }
 }

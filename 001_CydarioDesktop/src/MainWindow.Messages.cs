@@ -3,6 +3,7 @@
  * opens, the permission checks for reacting, pinning and deleting, the pin, delete and reaction
  * writes, and the message editor (begin, cancel, save).
  */
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using Cydario.Core;
@@ -104,4 +105,312 @@ public partial class MainWindow
         var current = CaptureMessageActionCurrent(message);
         ShowEmojiPicker(message.Id, (id, emoji) => ToggleMessageReactionAsync(id, channel, emoji, current));
     }
+    /// <summary>
+    /// Wraps a message node for the lists: author, reply author and avatars come from the user
+    /// cache, the name colour from the author's role in the channel's community, and the spoiler
+    /// callbacks follow the channel the message belongs to.
+    /// </summary>
+    private MessageItem MakeMessage(JsonNode data)
+    {
+        int channel = Json.Int(data["channelId"]), replyUser = Json.Int(data["replyTo"]?["userId"]);
+        return new MessageItem
+        {
+            Data = data,
+            Author = UserName(Json.Int(data["userId"])),
+            ReplyAuthor = data["replyTo"] is null ? "" : UserName(replyUser),
+            OwnId = _ownId,
+            Avatar = _users.GetValueOrDefault(Json.Int(data["userId"]))?["avatar"],
+            ReplyAvatar = _users.GetValueOrDefault(replyUser)?["avatar"],
+            NameColor = MessageRoleColor(data),
+            ReactionUserName = UserName,
+            SpoilerCurrent = () => MayRevealSpoilerSource(channel),
+            SpoilerAutomatic = () => AutomaticallyRevealSpoilers(channel)
+        };
+    }
+
+    /// <summary>The author's role colour in the community of the message's channel.</summary>
+    private string MessageRoleColor(JsonNode data)
+    {
+        var channel = _allChannels.FirstOrDefault(row => Json.Int(row["id"]) == Json.Int(data["channelId"]));
+        return CommunityRoleColor(Json.Int(data["userId"]), Json.Int(channel?["communityId"]));
+    }
+
+    /// <summary>
+    /// Raised when spoilers must be drawn again; the argument asks every view to hide what it
+    /// revealed (a session or access change) instead of only re-evaluating automatic reveal.
+    /// </summary>
+    internal event Action<bool>? SpoilerDisplayChanged;
+
+    private void RefreshSpoilerDisplays(bool conceal = false)
+    {
+        if (conceal)
+            foreach (var file in _vm.Messages.Concat(_threadMessages).SelectMany(message => message.Files)) file.Conceal();
+        SpoilerDisplayChanged?.Invoke(conceal);
+    }
+
+    /// <summary>
+    /// Spoilers of a source may be shown only while the channel is known, visible and not revoked.
+    /// </summary>
+    internal bool MayRevealSpoilerSource(int channelId) =>
+        channelId > 0 && !MessageChannelRevoked(channelId) && ChannelAllows(channelId, "VIEW_CHANNEL")
+        && _allChannels.Any(row => Json.Int(row["id"]) == channelId);
+
+    /// <summary>
+    /// Applies the spoiler setting: always, or moderated in a channel (not a direct message) where
+    /// the user manages messages.
+    /// </summary>
+    internal bool AutomaticallyRevealSpoilers(int channelId) =>
+        SpoilerDisplayPolicy.Automatic(_settings.SpoilerDisplay, MayRevealSpoilerSource(channelId),
+            _allChannels.Any(row => Json.Int(row["id"]) == channelId && Json.Bool(row["isDm"])),
+            CanManageChannel(channelId, "MANAGE_MESSAGES"));
+
+    /// <summary>The editor of the message being edited, so the emoji picker may insert into it.</summary>
+    private TextBox? _editingMessageEditor;
+
+    /// <summary>
+    /// Opens the inline editor of an own message. A kept edit text (and its mentions) is reused,
+    /// otherwise the message content is imported into composer text; the message data is kept to
+    /// compare with on save. The editor is focused once the row has laid out.
+    /// </summary>
+    private void BeginMessageEdit(MessageItem message, FrameworkElement? row = null)
+    {
+        if (!MessageEntryCurrent(message) || !message.CanEdit || message.Editing) return;
+        foreach (var other in _vm.Messages.Concat(_threadMessages).Where(item => item.Editing).ToList())
+            CancelMessageEdit(other, null);
+        if (_messageEdits.TryGetValue(message.Id, out var kept))
+            message.EditText = kept;
+        else
+        {
+            var (text, mentions) = ImportComposer(Json.Str(message.Data["content"], ""));
+            message.EditText = text;
+            _messageEditMentions[message.Id] = mentions;
+        }
+        _messageEditExpected[message.Id] = (JsonObject)message.Data.DeepClone();
+        message.Editing = true;
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+        {
+            var container = row ?? MessageList.ItemContainerGenerator.ContainerFromItem(message) as FrameworkElement;
+            if (!message.Editing || container is null
+                || VisualDescendants(container).OfType<TextBox>().FirstOrDefault(box => ReferenceEquals(box.DataContext, message) && box.IsVisible) is not { } editor)
+                return;
+            _editingMessageEditor = editor;
+            var scope = new MessageEditMentions { box = editor, owner = this };
+            var refresh = ComposerMentionHighlight.Bind(editor, scope.GetMentions);
+            var previous = editor.Text;
+            editor.TextChanged += (_, _) =>
+            {
+                if (!scope.IsEditing()) return;
+                scope.SetMentions(ComposerMention.AfterEdit(previous, editor.Text, scope.GetMentions()));
+                previous = editor.Text;
+                _messageEdits[message.Id] = editor.Text;
+                refresh();
+            };
+            editor.Focus();
+            editor.CaretIndex = editor.Text.Length;
+        });
+    }
+
+    /// <summary>Leaves edit mode and drops the kept edit; focus goes back to the row or the composer.</summary>
+    private void CancelMessageEdit(MessageItem message, FrameworkElement? source)
+    {
+        message.Editing = false;
+        message.EditText = "";
+        _messageEdits.Remove(message.Id);
+        _messageEditMentions.Remove(message.Id);
+        _messageEditExpected.Remove(message.Id);
+        if (ReferenceEquals(_editingMessageEditor?.DataContext, message)) _editingMessageEditor = null;
+        if (MessageEditorRow(source, message) is { } row && row.Focus()) return;
+        if (Composer.IsVisible && Composer.IsEnabled) Composer.Focus();
+    }
+
+    /// <summary>The "MessageRow" element around source that shows the message.</summary>
+    private static FrameworkElement? MessageEditorRow(FrameworkElement? source, MessageItem message)
+    {
+        for (DependencyObject? node = source; node is not null; node = VisualTreeHelper.GetParent(node))
+            if (node is FrameworkElement { Name: "MessageRow" } row && ReferenceEquals(row.DataContext, message)) return row;
+        return null;
+    }
+
+    /// <summary>The message row the key event came from, if any.</summary>
+    private static FrameworkElement? FocusedMessageRow(KeyEventArgs e)
+    {
+        for (DependencyObject? node = e.OriginalSource as DependencyObject; node is not null; node = VisualTreeHelper.GetParent(node))
+            if (node is FrameworkElement { Name: "MessageRow", DataContext: MessageItem } row) return row;
+        return null;
+    }
+
+    private static MessageItem? InteractionMessage(object? context) => context as MessageItem;
+
+    /// <summary>
+    /// Any change of access (a role, permission or deleted message) retires what an open message
+    /// search shows: messageId names a deleted message, null a change of access.
+    /// </summary>
+    private void InvalidateMessageSearchAccess(int? messageId = null)
+    {
+        _messageSearchAccessVersion++;
+        _invalidateMessageSearch?.Invoke(messageId);
+    }
+
+    /// <summary>
+    /// Opens the message search drawer. Without an api it searches through the server's search
+    /// endpoint and opens results through the message navigation and attachment preview. With
+    /// currentChannelOnly the search stays in the open conversation; reopen keeps the focus on
+    /// the query box when the drawer is rebuilt from inside itself.
+    /// </summary>
+    private void ShowSearch(MessageSearchApi? api, bool currentChannelOnly = false, bool reopen = false)
+    {
+        _cancelMessageSearch?.Invoke();
+        var connection = _server;
+        api ??= new MessageSearchApi(
+            SearchMessagesAsync,
+            async id => connection?.Connected == true
+                ? await connection.QueryAsync("messages.getOne", new { messageId = id }) ?? throw new InvalidOperationException(Localization.T("消息已删除或无权访问。"))
+                : throw new InvalidOperationException(Localization.T("尚未连接服务器。")),
+            (target, current, close) => NavigateBookmarkedMessageAsync(Json.Int(target["id"]),
+                _ => Task.FromResult<JsonNode?>(target), stillCurrent: current, closeDrawer: close),
+            PreviewAttachmentAsync);
+        var panel = OpenDrawer(Localization.T(IsHome && _channelId > 0 ? "搜索这段私信" : "搜索消息和文件"), "message-search");
+        _messageSearchDrawerOpenVersion++;
+        var search = new MessageSearchScope
+        {
+            Window = this, api = api, context = CaptureSurfaceContext(), accountGeneration = _cloudAccountGeneration,
+            server = _settings.Server, currentChannelOnly = currentChannelOnly, conversationId = _channelId > 0 ? _channelId : null,
+            ownRoles = _users.GetValueOrDefault(_ownId)?["roleIds"]?.ToJsonString()
+        };
+        search.query = UiKit.Input(panel, Localization.T("搜索关键词或使用筛选条件"), "", 200);
+        search.kind = UiKit.Select(panel, Localization.T("搜索类型"),
+            new[] { Localization.T("全部"), Localization.T("消息"), Localization.T("文件") }, Localization.T("全部"));
+        if (!currentChannelOnly && search.conversationId is not null)
+            search.scope = UiKit.Select(panel, Localization.T("搜索范围"),
+                new[] { Localization.T("全部会话"), Localization.T("当前会话") }, Localization.T("全部会话"));
+        var actions = new WrapPanel();
+        panel.Children.Add(actions);
+        search.search = UiKit.Button(actions, Localization.T("搜索"), search.gqd, true);
+        search.status = UiKit.Text("", 12, "#B5BAC1");
+        panel.Children.Add(search.status);
+        search.error = UiKit.Text("", 13, "#F2A6A6");
+        var errors = new StackPanel { Visibility = Visibility.Collapsed };
+        errors.Children.Add(search.error);
+        search.retry = UiKit.Button(errors, Localization.T("重试"), search.gqf);
+        search.errors = errors;
+        panel.Children.Add(errors);
+        search.results = new StackPanel();
+        panel.Children.Add(search.results);
+        search.more = UiKit.Button(panel, Localization.T("加载更多结果"), search.gqe);
+        search.query.KeyDown += search.gqj;
+        search.query.TextChanged += search.gqk;
+        search.kind.SelectionChanged += search.gql;
+        if (search.scope is not null) search.scope.SelectionChanged += search.gqm;
+        search.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        search.timer.Tick += search.gqa;
+        search.timer.Start();
+        _messageChanges.Changed += search.gpx;
+        _messageChanges.AttachmentsChanged += search.gpy;
+        _invalidateMessageSearch = search.gpw;
+        _cancelMessageSearch = search.gpz;
+        search.gpu();
+        if (reopen) search.query.Focus();
+    }
+
+    /// <summary>
+    /// The server's search endpoint: a page of 20 message results before the message cursor and
+    /// of file results before the file cursor, files grouped under items.files or flat under files
+    /// with their data under attachment. A full page leaves a cursor at its last row.
+    /// </summary>
+    private async Task<JsonNode> SearchMessagesAsync(JsonObject input)
+    {
+        var address = _settings.Server + "/search?q=" + Uri.EscapeDataString(Json.Str(input["query"], ""))
+            + (input["channelId"] is { } channel ? "&channel=" + Json.Int(channel) : "")
+            + (input["fileCursor"] is JsonObject fileCursor ? "&fileBeforeMessageId=" + Json.Int(fileCursor["messageId"]) + "&fileBeforeId=" + Json.Int(fileCursor["id"]) : "")
+            + (input["cursor"] is JsonObject cursor ? "&before=" + Json.Int(cursor["id"]) : "") + "&limit=20";
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        using var request = new HttpRequestMessage(HttpMethod.Get, address);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+        using var response = await http.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var body = JsonNode.Parse(await response.Content.ReadAsStringAsync());
+        var messages = new JsonArray(Json.Bool(input["includeMessages"], true)
+            ? Json.Arr(body?["results"]).Where(row => row is not null).Select(row => row!.DeepClone()).ToArray() : []);
+        var files = new JsonArray();
+        if (Json.Bool(input["includeFiles"], true))
+            foreach (var item in Json.Obj(body?["items"]) is { } grouped ? Json.Arr(grouped["files"]) : Json.Arr(body?["files"]))
+            {
+                var file = Json.Obj(item?["attachment"]) ?? item;
+                var messageId = Json.Int(item?["messageId"], Json.Int(file?["messageId"]));
+                if (file is null || messageId == 0) continue;
+                files.Add(new JsonObject
+                {
+                    ["messageId"] = messageId, ["channelId"] = Json.Int(item?["channelId"], Json.Int(file["channelId"])),
+                    ["file"] = file.DeepClone()
+                });
+            }
+        return new JsonObject
+        {
+            ["messages"] = messages, ["files"] = files,
+            ["nextCursor"] = messages.Count >= 20 ? new JsonObject { ["id"] = Json.Int(messages[^1]!["id"]) } : null,
+            ["nextFileCursor"] = files.Count >= 20
+                ? new JsonObject { ["messageId"] = Json.Int(files[^1]!["messageId"]), ["id"] = Json.Int(files[^1]!["file"]!["id"]) } : null
+        };
+    }
+
+    /// <summary>The state one message search drawer keeps between its handlers.</summary>
+    private sealed partial class MessageSearchScope
+    {
+        public MainWindow Window;
+        public MessageSearchApi api;
+        public SurfaceContext context;
+        public long accountGeneration;
+        public string server;
+        public bool alive = true, currentChannelOnly, scopeChanged, retryAppend;
+        public int? conversationId;
+        public string? ownRoles;
+        public string searched = "";
+        public TextBox query;
+        public ComboBox kind;
+        public ComboBox? scope;
+        public Button search, retry, more;
+        public TextBlock status, error;
+        public FrameworkElement errors;
+        public Panel results;
+        public DispatcherTimer timer;
+        public int pending, request, viewVersion, queryVersion;
+        public object? actionOwner;
+        public JsonNode? next, nextFile;
+        public readonly HashSet<string> seen = [];
+        public readonly HashSet<int> messageIds = [];
+        public readonly Dictionary<(int Channel, int Message, int File), Action> fileRows = [];
+    }
+
+    /// <summary>
+    /// Renews the access of an attachment by fetching its message again. Returns false when the
+    /// message no longer carries the file or the caller stopped wanting it; the refreshed file
+    /// list is applied to every view of the message either way.
+    /// </summary>
+    private async Task<bool> RenewAttachmentAsync(AttachmentItem attachment, Func<bool> current, CancellationToken cancellation = default)
+    {
+        var connection = _server;
+        if (connection?.Connected != true || attachment.SourceMessageId <= 0) return false;
+        var complete = await connection.QueryAsync("messages.getOne", new { messageId = attachment.SourceMessageId }, cancellation);
+        if (!current() || !ReferenceEquals(connection, _server) || complete is null
+            || Json.Int(complete["id"]) != attachment.SourceMessageId
+            || MessageChangeJournal.CompleteAttachmentFiles(complete) is not { } files) return false;
+        var file = files.FirstOrDefault(row => Json.Int(row?["id"]) == Json.Int(attachment.Data["id"]));
+        if (file is not null) attachment.UpdateAccess(file);
+        var source = _vm.Messages.Concat(_threadMessages).FirstOrDefault(item => item.Id == attachment.SourceMessageId);
+        ApplyRefreshedAttachmentFiles(attachment.SourceChannelId, attachment.SourceMessageId, source, files);
+        return file is not null;
+    }
+
+    private StackPanel? _inboxTabBar;
+
+    /// <summary>
+    /// A bookmark load still owns the drawer: same load generation, drawer, session, connection
+    /// and bookmark store, the drawer in the given mode, and (when channel is positive) the same
+    /// channel open.
+    /// </summary>
+    private bool IsActiveDrawer(long generation, long drawer, SurfaceContext context, ServerConnection? connection,
+        MessageBookmarks? owner, string mode, int channel) =>
+        generation == _bookmarkLoadGeneration && drawer == _drawerGeneration && context.SameSession(this)
+        && ReferenceEquals(connection, _server) && ReferenceEquals(owner, _bookmarks) && _drawerMode == mode
+        && (channel <= 0 || channel == _channelId);
 }

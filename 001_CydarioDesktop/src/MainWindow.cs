@@ -340,7 +340,7 @@ public partial class MainWindow
         // notification opens the inbox bookmark tab.
         if (!_qaMode && _settings.Notifications && _users.GetValueOrDefault(_ownId)?["status"]?.GetValue<string>() != "dnd")
             ShowTrayNotification(6000, "Cydario · " + Localization.T("消息提醒"), message, _ => { ShowInboxPanel("bookmarks"); return Task.CompletedTask; });
-        if (refreshInbox && _drawerMode == "inbox" && _inboxTab == "bookmarks") LoadBookmarkTabAsync();
+        if (refreshInbox && _drawerMode == "inbox" && _inboxTab == "bookmarks") RefreshBookmarkListAsync();
     }
     /// <summary>
     /// Sets or clears one message's reminder, either through the server or through a supplied
