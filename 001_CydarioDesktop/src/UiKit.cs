@@ -51,6 +51,7 @@ internal static class UiKit
             set => SelectedItem = value;
         }
 
+        /// <summary>The selected item, as SelectedValue reads it.</summary>
         public T? Selected => SelectedItem as T;
     }
 
