@@ -219,7 +219,7 @@ namespace Cydario.Desktop
             {
                 timer.Stop();
                 if (!invalid && context.IsCurrent() && _settings.Server == server && _cloudAccountGeneration == account)
-                    _ = RefreshAfterModalCloseAsync(server);
+                    _ = RefreshSocialAsync();
             };
             timer.Start();
         }

@@ -102,13 +102,14 @@ public partial class MainWindow : Window
         /// </summary>
         public MainWindow? Owner { get; init; }
         /// <summary>
-        /// Still the surface captured here: same session and community, the same modal host (or
-        /// still none) and no drawer opened or closed since.
+        /// Still the surface captured here: same session and community, no other modal opened in
+        /// place of the captured one and no drawer opened or closed since. A modal that has only
+        /// closed still counts; callers that need it open also compare their modal version.
         /// </summary>
         public bool IsCurrent() =>
             Owner is { } owner
             && SameScope(owner)
-            && ReferenceEquals(owner._modalHost, Modal)
+            && (owner._modalHost is null || ReferenceEquals(owner._modalHost, Modal))
             && owner._drawerGeneration == DrawerGeneration;
         /// <summary>
         /// Shows the failure as a notice, only while this surface is still current.

@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         // which also ends recursion through child channels.
         if (channel <= 0 || !_revokedMessageChannels.Add(channel)) return;
         _sendErrors.Remove(channel);
-        foreach (var key in _attachmentUploads.Keys.Where(key => key.ChannelId == channel).ToArray())
+        foreach (var key in _attachmentUploads.Keys.Where(key => key.Channel == channel).ToArray())
             _attachmentUploads.Remove(key);
         MessageChannelAccessLost?.Invoke(channel);
         RetireInlineAttachments(att => att.SourceChannelId == channel);

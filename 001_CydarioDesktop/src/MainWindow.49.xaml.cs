@@ -98,6 +98,6 @@ public partial class MainWindow
         if (!_reconnecting) ResumeInlineAttachmentImages();
         _nativeEventSessionReady = true;
         // Started without awaiting, so ConnectAsync returns before queued intents are handled.
-        _ = Dispatcher.BeginInvoke(async () => await PumpNativeEventIntentAsync());
+        _ = Dispatcher.BeginInvoke(async () => await ConsumePendingNativeEntriesAsync());
     }
 }

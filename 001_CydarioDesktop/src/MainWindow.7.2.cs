@@ -117,14 +117,20 @@ namespace Cydario.Desktop
         private void Channel_ContextMenu(object sender, ContextMenuEventArgs e)
         {
             if(sender is not FrameworkElement fe||fe.DataContext is not ChannelItem node)return;
-            var menu=new ContextMenu();AddMenu(menu,Localization.T("打开频道"),()=>_=Safe(()=>SelectChannelAsync(node,null,true)));AddMenu(menu,Localization.T("标记为已读"),()=>_=Safe(()=>MarkChannelReadAsync(node.Id)));AddNotificationMenu(menu,node.Id,true);
-            if(!node.IsDm&&(ManageCommunity||Can("MANAGE_CHANNELS")))AddMenu(menu,Localization.T("编辑频道"),()=>EditChannel(node));
+            var menu=CreateChannelMenu(node,false);
             // Assigning the menu to the element and marking the event handled stops WPF opening
             // any other context menu for this right-click.
             fe.ContextMenu=menu;
             menu.PlacementTarget=fe;
             e.Handled=true;
             menu.IsOpen=true;
+        }
+        // The channel's menu; the header's copy (header) leaves out opening the channel it shows.
+        private ContextMenu CreateChannelMenu(ChannelItem node,bool header)
+        {
+            var menu=new ContextMenu();if(!header)AddMenu(menu,Localization.T("打开频道"),()=>_=Safe(()=>SelectChannelAsync(node,null,true)));AddMenu(menu,Localization.T("标记为已读"),()=>_=Safe(()=>MarkChannelReadAsync(node.Id)));AddNotificationMenu(menu,node.Id,true);
+            if(!node.IsDm&&(ManageCommunity||Can("MANAGE_CHANNELS")))AddMenu(menu,Localization.T("编辑频道"),()=>EditChannel(node));
+            return menu;
         }
 
         private void Messages_PreviewMouseWheel(object sender, MouseWheelEventArgs e)

@@ -535,7 +535,7 @@ public partial class MainWindow
         || _threadReadScope is not { ReadDenied: false, RootDeleted: false } scope
         || !scope.Current()) return;
     var menu = new ContextMenu { PlacementTarget = button, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-    AddMenu(menu, Localization.T("返回最新消息"), () => _ = OpenThreadAsync(scope.Root, scope.Channel, true));
+    AddMenu(menu, Localization.T("返回最新消息"), () => _ = LoadThreadAsync(false));
     if (scope.Private) AddMenu(menu, Localization.T("私密讨论串"), () => { });
     scope.PopulateManagement?.Invoke(menu);
     button.ContextMenu = menu; menu.IsOpen = true;

@@ -192,20 +192,16 @@ public partial class MainWindow : System.Windows.Window
             // Results are discarded when the session, token or parent validity changed during the
             // await.
             if (!Same() || response?["threads"] is not JsonArray rows) return;
-            // HashSet.Add returns false for a common root already seen, so only the first message
-            // per root is kept. Only type-0 threads that are not retired pass.
+            // HashSet.Add returns false for a root already seen, so only the first message per root
+            // is kept. Only root messages (no parent message) pass, as in the thread directory. The
+            // parent is never a forum (TextDiscussionParent), so titles are not forum titles.
             HashSet<int> seen = [];
             _publicDiscussionRows[parentId] = rows.OfType<JsonObject>()
                 .Select(row => row["message"]).OfType<JsonObject>()
-                .Where(message => ThreadListItem.FromMessage(message) is { ThreadType: 0, Retired: false } &&
-                    seen.Add(ThreadListItem.CommonRootId(message)))
-                .Select(message =>
-                {
-                    bool forum = ThreadListItem.SurfaceKind(message, ChannelAllows(Json.Int(message["channelId"]),
-                        VellelinPermissions.CreatePublicThreads)) == ThreadSurfaceKind.Forum;
-                    return new DiscussionSidebarItem(parentId, ThreadListItem.SourceId(message),
-                        DiscussionSidebarTitle(message, forum));
-                }).ToArray();
+                .Where(message => Json.Int(message["id"]) > 0 && Json.Int(message["parentMessageId"]) <= 0 &&
+                    seen.Add(Json.Int(message["id"])))
+                .Select(message => new DiscussionSidebarItem(parentId, Json.Int(message["id"]),
+                    DiscussionSidebarTitle(message, false), false)).ToArray();
             RefreshDiscussionSidebar();
         }
         catch (RpcException ex) when (ex.Code is "FORBIDDEN" or "UNAUTHORIZED" or "NOT_FOUND")
@@ -290,7 +286,7 @@ public partial class MainWindow : System.Windows.Window
         // The read version is taken before rendering and passed to the mark-read call along with
         // the Current check. Marking read happens only after a successful, still-current render.
         var readVersion = readState.Version(child.Id);
-        await RenderThreadAsync(null, scope, target);
+        await InitializeThreadReadAsync(scope, null, target, null);
         if (scope.Current() && !scope.ReadDenied && scope.Error.Length == 0 && HasThreadReader)
             await MarkChannelReadAsync(child.Id, explicitRead, readVersion, () => scope.Current());
     }
@@ -304,7 +300,7 @@ public partial class MainWindow : System.Windows.Window
         _settings.ChannelDrafts.Remove(channel); _settings.Drafts.Remove(channel);
         // Keys are copied with ToArray before removal so the dictionary is not modified while
         // being enumerated.
-        foreach (var key in _attachmentUploads.Keys.Where(key => key.Scope == channel).ToArray()) _attachmentUploads.Remove(key);
+        foreach (var key in _attachmentUploads.Keys.Where(key => key.Channel == channel).ToArray()) _attachmentUploads.Remove(key);
         ScheduleComposerDraftSave();
     }
     private Action AddThreadAttachments(ThreadReadScope scope, Panel footer)

@@ -11,6 +11,13 @@ namespace Cydario.Desktop;
 public partial class MainWindow
 {
     /// <summary>
+    /// The open community's row in the bootstrap structure, or null outside a community.
+    /// </summary>
+    private JsonNode? _community => _communityId > 0
+        ? Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c => Json.Int(c?["id"]) == _communityId)
+        : null;
+
+    /// <summary>
     /// Replaces the community list and the retained channel rows with a sync snapshot and revokes
     /// any previously held channel the snapshot no longer shows. _loadingChannels stays set for the
     /// whole pass, and the finally clears it even if a step throws.

@@ -500,13 +500,13 @@ public partial class MainWindow {
         // requires the same account, server, modal, settings form and channel identity that were
         // captured above.
         scope = new ThreadReadScope {
-            Current = () => ReferenceEquals(_drawerFloating, DrawerPanel) && _threadReadScope is { } active
+            Current = () => DrawerPanel.Visibility == Visibility.Visible && _threadReadScope is { } active
                 && ReferenceEquals(active, scope) && active.Panel == panel && active.Generation == generation
                 && active.Root == rootId && active.Channel == sourceChannel && _threadId == rootId && _threadChannelId == sourceChannel
                 && CloudAccountCurrent(sourceAccount, sourceServer)
                 && _modalOpenVersion == sourceModal && _settingsFormGeneration == sourceSettings
                 && CurrentChannelIdentity(sourceChannel, sourceSession),
-            OwnSurface = () => ReferenceEquals(_drawerFloating, DrawerPanel) && _threadReadScope is { } active
+            OwnSurface = () => DrawerPanel.Visibility == Visibility.Visible && _threadReadScope is { } active
                 && ReferenceEquals(active, scope) && active.Panel == panel && active.Generation == generation
                 && active.Root == rootId && active.Channel == sourceChannel,
             Query = CaptureThreadQuery(),
@@ -516,10 +516,30 @@ public partial class MainWindow {
         // The scope is published before resolving so state updates and deletions arriving during
         // the load find it.
         _threadReadScope = scope;
-        await ResolveThreadReadAsync(source, rootId, opener, origin, sourceSession,
-            sourceAccount, sourceServer, sourceChannel, sourceModal, sourceSettings,
-            panel, generation, scope, targetMessageId, prepared);
+        await InitializeThreadReadAsync(scope, source.Id == rootId ? source : _vm.Messages.FirstOrDefault(m => m.Id == rootId),
+            targetMessageId, prepared);
     }
+
+    /// <summary>
+    /// The channel a discussion was opened from is still listed, in the session and community
+    /// captured with it.
+    /// </summary>
+    private bool CurrentChannelIdentity(int channel, SurfaceContext session) =>
+        session.SameScope(this) && _vm.Channels.Any(item => item.Id == channel);
+
+    /// <summary>
+    /// Opens the message's discussion and makes the message the thread reply's target.
+    /// </summary>
+    private void PrepareThreadReplyTo(MessageItem message) => _ = Safe(async () =>
+    {
+        await ShowThreadAsync(message);
+        TrySetThreadReply(message);
+    });
+
+    /// <summary>
+    /// Replies in a private discussion are blocked where the channel denies sending.
+    /// </summary>
+    private bool IsPrivateDiscussionEditBlocked(int channel) => !ChannelAllows(channel, "SEND_MESSAGES");
 
     private void UpdateThreadReadUi(ThreadReadScope scope) {
         if (!scope.Current()) { RetireThreadRead(scope); return; }

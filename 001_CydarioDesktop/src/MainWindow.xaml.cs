@@ -1,11 +1,12 @@
 /*
  * Holds the state that the main chat window's members share across its partial class: account,
  * channel and voice identifiers, per-feature caches and pending-request sets, single-holder async
- * gates, dispatcher timers, weak side tables attached to UI objects, and the controls that code
- * reaches by name. Four user32 imports give global key state, system-wide hotkey registration and
- * removal, icon-handle release and virtual-key mapping, with constants for the hotkey's modifier
- * flags and key. Readonly fields declared without an initializer can be assigned only in a
- * constructor of this class and otherwise stay at their default. The WPF controls and the
+ * gates, dispatcher timers and weak side tables attached to UI objects; the controls that code
+ * reaches by name come from MainWindow.xaml. Four user32 imports give global key state,
+ * system-wide hotkey registration and removal, icon-handle release and virtual-key mapping, with
+ * constants for the hotkey's modifier flags and key. Readonly fields declared without an
+ * initializer can be assigned only in a constructor of this class and otherwise stay at their
+ * default. The WPF controls and the
  * ObservableCollection fields belong to the window's dispatcher thread, since WPF objects may only
  * be touched from the thread that created them.
  */
@@ -96,7 +97,7 @@ public partial class MainWindow : Window
     private static extern bool UnregisterHotKey(nint window, int id);
 
     private readonly MainModel _vm = new();
-    private readonly Settings _settings = new();
+    private readonly Settings _settings;
     private ServerConnection? _server;
     private VoiceSession? _voice;
     private JsonNode? _bootstrap;
@@ -383,177 +384,6 @@ public partial class MainWindow : Window
     private bool _channelTreeCompact;
     private bool _narrowMembers;
     private System.Windows.Controls.ToolTip? _focusedChannelName;
-    /// <summary>
-    /// These named controls are internal and not readonly, so any code in this assembly can reach
-    /// them, and each field can be reassigned after construction.
-    /// </summary>
-    internal System.Windows.Controls.Button HistoryBack, HistoryForward;
-    internal System.Windows.Controls.TextBlock WindowContext;
-    internal System.Windows.Controls.Button GlobalInbox, UpdateReadyButton;
-    internal System.Windows.Controls.Grid Workspace;
-    internal System.Windows.Controls.ColumnDefinition ServerRailColumn, SidebarColumn, SidebarSeparatorColumn, MembersColumn;
-    internal System.Windows.Controls.Button HomeNavigation;
-    internal System.Windows.Controls.Primitives.ToggleButton ChannelTreeToggle;
-    internal System.Windows.Controls.ScrollViewer ServerRailScroll;
-    internal System.Windows.Controls.ListBox CommunityList;
-    internal System.Windows.Controls.StackPanel CommunityActions;
-    internal System.Windows.Controls.Border ChannelSidebar;
-    internal System.Windows.Controls.Grid ServerSidebarHeader;
-    internal CommunityBannerFrame ServerBanner;
-    internal System.Windows.Controls.Grid BannerArtwork;
-    internal RemoteImage ServerBannerImage;
-    internal System.Windows.Controls.Grid BannerFrost;
-    internal System.Windows.Controls.Button CommunityMenuButton;
-    internal System.Windows.Controls.DockPanel BannerCaption;
-    internal System.Windows.Controls.DockPanel DirectSidebar;
-    internal System.Windows.Controls.ScrollViewer ChannelTreeScroll;
-    internal System.Windows.Controls.ListBox ChannelList;
-    internal System.Windows.Controls.Border ConnectionDock;
-    internal System.Windows.Controls.Border VoiceStatusPanel;
-    internal System.Windows.Controls.Button VoiceStatusRoomButton, RecordVoiceButton,
-        MemberVolumesButton, DockConnectionButton;
-    internal System.Windows.Controls.DockPanel DockConnectionSummary;
-    internal System.Windows.Controls.TextBlock DockLatency, DockTransferRates;
-    internal System.Windows.Controls.Border VoiceMediaBand;
-    internal System.Windows.Controls.Button WatchingRoomButton;
-    internal System.Windows.Controls.TextBlock WatchingRoomLabel;
-    internal System.Windows.Controls.Button PublisherShareStatus, ScreenViewersButton;
-    internal System.Windows.Controls.TextBlock DockViewerCount;
-    internal System.Windows.Controls.Button SharedAudioSessionsButton;
-    internal System.Windows.Controls.Button DisconnectButton;
-    internal System.Windows.Controls.TextBlock DisconnectLabel;
-    internal System.Windows.Controls.Button AudioShareButton;
-    internal VoiceIcon AudioShareIcon;
-    internal System.Windows.Controls.Button SidebarCameraButton;
-    internal VoiceIcon SidebarCameraIcon;
-    internal System.Windows.Controls.Button ShareButton;
-    internal VoiceIcon ShareIcon;
-    internal System.Windows.Controls.TextBlock ShareButtonLabel;
-    internal System.Windows.Controls.Grid AccountDock;
-    internal System.Windows.Controls.Button MuteButton;
-    internal VoiceIcon MuteIcon;
-    internal System.Windows.Controls.Button DeafenButton;
-    internal VoiceIcon DeafenIcon;
-    internal System.Windows.Controls.GridSplitter SidebarSplitter;
-    internal System.Windows.Controls.Grid MainContentGrid;
-    internal System.Windows.Controls.ColumnDefinition DrawerColumn;
-    internal System.Windows.Controls.RowDefinition ChannelHeadingRow;
-    internal System.Windows.Controls.Border ChannelHeading;
-    internal System.Windows.Controls.DockPanel ChannelHeadingLayout;
-    internal System.Windows.Controls.Button HeaderSearchButton;
-    internal System.Windows.Controls.TextBlock HeaderSearchLabel;
-    internal VoiceIcon HeaderSearchGlyph;
-    internal System.Windows.Controls.StackPanel HeaderActions;
-    internal System.Windows.Controls.Button HeaderCallButton, HeaderThreadsButton,
-        HeaderPinnedButton, HeaderMembersButton, ForumNewPostButton, HeaderMoreButton;
-    internal System.Windows.Controls.DockPanel HeaderTextArea;
-    internal RemoteImage HeaderDmAvatar;
-    internal System.Windows.Controls.TextBlock HeaderChannelSymbol, HeaderChannelName,
-        HeaderTopic;
-    internal System.Windows.Controls.Border NoticePanel;
-    internal System.Windows.Controls.StackPanel NoticeItems;
-    internal System.Windows.Controls.Grid FriendsPanel, ChannelContent;
-    internal System.Windows.Controls.Border Stage;
-    internal System.Windows.Controls.Button StageActivityButton, CameraButton,
-        JoinVoiceButton;
-    internal System.Windows.Controls.WrapPanel VoiceCards;
-    internal System.Windows.Controls.ItemsControl StreamSelector;
-    internal System.Windows.Controls.Grid InlineVideoHost;
-    internal System.Windows.Controls.Border VideoPanel;
-    internal System.Windows.Controls.DockPanel VideoToolbar;
-    internal System.Windows.Controls.Button ReturnVoiceButton, PlayerShareStatus;
-    internal System.Windows.Controls.TextBlock PlayerRecordingStatus, SharingCaption;
-    internal System.Windows.Controls.Grid VideoViewport;
-    internal System.Windows.Controls.Image VideoImage;
-    internal System.Windows.Media.ScaleTransform VideoScale;
-    internal System.Windows.Media.TranslateTransform VideoPan;
-    internal System.Windows.Controls.TextBox RemoteImeInput;
-    internal System.Windows.Controls.Border VideoControls;
-    internal System.Windows.Controls.Button VideoSettingsButton, VideoStopWatchingButton,
-        VideoRestoreButton, VideoFullscreenButton, VideoDirectFullscreenButton;
-    internal System.Windows.Controls.Border VideoSettingsMenu;
-    internal System.Windows.Controls.CheckBox VideoPinControls, VideoShowParticipants;
-    internal System.Windows.Controls.Button VideoMiniPreviewButton, RecordScreenButton,
-        VideoMemberVolumesButton;
-    internal System.Windows.Controls.DockPanel VideoZoomControls;
-    internal System.Windows.Controls.Button VideoZoomInButton, VideoZoomOutButton,
-        RemoteControlButton, RemoteReclaimButton;
-    internal System.Windows.Controls.TextBlock VideoZoomLabel;
-    internal System.Windows.Controls.Button VideoSettingsClose;
-    internal System.Windows.Controls.Border VideoReceiveMenu;
-    internal System.Windows.Controls.TextBlock PlayerReceiveDetails;
-    internal System.Windows.Controls.Button VideoReceiveClose;
-    internal System.Windows.Controls.Border FocusFooter;
-    internal System.Windows.Controls.Primitives.ToggleButton FocusMembersToggle;
-    internal System.Windows.Controls.ScrollViewer FocusMembersScroll;
-    internal System.Windows.Controls.StackPanel FocusCards;
-    internal System.Windows.Controls.StackPanel WatchCallControls;
-    internal System.Windows.Controls.Button WatchMuteButton, WatchDeafenButton, WatchCameraButton,
-        WatchShareButton, WatchDisconnectButton;
-    internal System.Windows.Controls.Grid TextMessagesPanel;
-    internal System.Windows.Controls.DockPanel ForumFilterRow;
-    internal System.Windows.Controls.TextBox ForumFilterInput;
-    internal System.Windows.Controls.Button OlderButton;
-    internal System.Windows.Controls.ListBox MessageList;
-    internal System.Windows.Controls.TextBlock ForumEmptyResult;
-    internal System.Windows.Controls.StackPanel EmptyMessages;
-    internal System.Windows.Controls.Button JumpLatest;
-    internal System.Windows.Controls.StackPanel TextComposerPanel, ForumHeader;
-    internal System.Windows.Controls.Button ForumCancelPostButton;
-    internal System.Windows.Controls.TextBox ForumTitleInput;
-    internal System.Windows.Controls.Border ComposerSurface;
-    internal System.Windows.Controls.DockPanel UnsentMessageBar;
-    internal System.Windows.Controls.TextBlock UnsentMessageText;
-    internal System.Windows.Controls.DockPanel ComposerContextBar;
-    internal System.Windows.Controls.Button CancelComposerReplyButton;
-    internal System.Windows.Controls.CheckBox ReplyMentionToggle;
-    internal System.Windows.Controls.TextBlock ComposerContext, AttachmentsText;
-    internal System.Windows.Controls.WrapPanel PendingFiles;
-    internal System.Windows.Controls.DockPanel ComposerRow;
-    internal System.Windows.Controls.Button ComposerAttachment;
-    internal System.Windows.Controls.StackPanel ComposerToolbar;
-    internal System.Windows.Controls.Button SendButton;
-    internal System.Windows.Controls.TextBlock ComposerSlowMode;
-    internal System.Windows.Controls.TextBox Composer;
-    internal System.Windows.Controls.TextBlock ComposerPlaceholder;
-    internal System.Windows.Controls.Grid ChannelActivityPanel;
-    internal System.Windows.Controls.TextBlock ActivityTitle;
-    internal System.Windows.Controls.Button ActivitySwitchButton, ActivityReturnButton;
-    internal System.Windows.Controls.ContentControl TacticsContent;
-    internal System.Windows.Controls.Grid GamesContent;
-    internal System.Windows.Controls.ScrollViewer HomePanel;
-    internal System.Windows.Controls.StackPanel HomeBody;
-    internal System.Windows.Controls.Grid DockedDrawerHost;
-    internal System.Windows.Controls.Border DrawerPanel, DrawerHeader;
-    internal System.Windows.Controls.Button ThreadManagementButton, DrawerCloseButton;
-    internal VoiceIcon DiscussionHeadingIcon;
-    internal System.Windows.Controls.TextBlock DrawerTitle;
-    internal System.Windows.Controls.ContentControl DrawerContent;
-    internal System.Windows.Controls.Border MembersPanel;
-    internal System.Windows.Controls.ListBox MemberList;
-    internal System.Windows.Controls.GridSplitter MemberResizeHandle;
-    internal System.Windows.Controls.Border SettingsOverlay, SettingsFrame;
-    internal System.Windows.Controls.TextBox SettingsSearch;
-    internal System.Windows.Controls.StackPanel SettingsNavigation;
-    internal System.Windows.Controls.TextBlock SettingsHeading;
-    internal System.Windows.Controls.Border SettingsSaveBar;
-    internal System.Windows.Controls.Button SettingsSaveButton;
-    internal System.Windows.Controls.TextBlock SettingsSaveStatus;
-    internal System.Windows.Controls.Border SettingsContextBanner;
-    internal System.Windows.Controls.TextBlock SettingsContextMessage;
-    internal System.Windows.Controls.ScrollViewer SettingsScroll;
-    internal System.Windows.Controls.StackPanel SettingsBody;
-    internal System.Windows.Controls.Grid LoginPanel;
-    internal System.Windows.Controls.TextBox IdentityBox, InviteBox;
-    internal System.Windows.Controls.PasswordBox PasswordBox;
-    internal System.Windows.Controls.CheckBox RememberBox;
-    internal System.Windows.Controls.Button RememberedLoginButton, LoginButton;
-    internal System.Windows.Controls.TextBlock LoginError;
-    internal System.Windows.Controls.Grid StartupPanel;
-    internal System.Windows.Controls.TextBlock StartupMessage;
-    internal LoadingBar StartupProgress;
-    internal System.Windows.Controls.Canvas VideoOverlay;
-    internal System.Windows.Controls.Grid MediaLightbox;
 
     private long _presenceWriteVersion;
     private int _activityLauncherChannel;
@@ -735,7 +565,7 @@ public partial class MainWindow : Window
     private string _focusSignature = "";
     private readonly Dictionary<int, Button> _focusSpeakerCards = new();
     private Border? _focusAdvancedSharePreview;
-    private DiscussionOrigin _discussionOrigin = DiscussionOrigin.Automatic;
+    private DiscussionOrigin? _discussionOrigin;
     private readonly Dictionary<int, string> _forumTitles = [];
     private readonly Dictionary<int, HashSet<string>> _forumSelectedTags = [];
     private MessageViewport? _forumBrowseViewport;
