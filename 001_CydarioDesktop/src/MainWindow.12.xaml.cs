@@ -178,7 +178,7 @@ public partial class MainWindow : Window
         // Channel, draft, connection, reply sender, session and server are all captured before any
         // await, so the request uses values from the moment of sending even if the user switches
         // channel or account meanwhile.
-        int channel = _channelId; ComposerSnapshot sent = CaptureComposerDraft();
+        int channel = _channelId; ComposerDraft sent = CaptureComposerDraft();
         ServerConnection? connection = _server;
         object? sender = CaptureReplySender(connection);
         SurfaceContext? session = CaptureSurfaceContext();
@@ -211,8 +211,8 @@ public partial class MainWindow : Window
                         // it cannot overwrite another screen's status.
                         if (!sentIsCurrent()) return;
                         _vm.Status = count == 1
-                            ? Localization.T("正在上传文件，{0}%", (int)Math.Round(value * 100))
-                            : Localization.T("正在上传第 {0}/{1} 个文件，{2}%", index, count,
+                            ? Localization.F("正在上传文件，{0}%", (int)Math.Round(value * 100))
+                            : Localization.F("正在上传第 {0}/{1} 个文件，{2}%", index, count,
                                 (int)Math.Round(value * 100));
                     });
                     urls.Add(await UploadAsync(_attachmentPaths[i], progress));
@@ -230,22 +230,15 @@ public partial class MainWindow : Window
             if (!sentIsCurrent()) return;
             // Sent tags are written back only for a channel that already has a selection entry.
             if (_forumSelectedTags.ContainsKey(channel)) _forumSelectedTags[channel] = new(forumTags);
-            sendStep = Localization.T("隐藏临时内容");
-            // URLs under /temp/ are passed to RemoveFromTempAsync only after the message has been
-            // saved.
-            var tempUrls = urls.Where(url => url.StartsWith("/temp/")).ToArray();
-            if (tempUrls.Length > 0) await RemoveFromTempAsync(tempUrls);
-            if (!sentIsCurrent()) return;
             sendStep = Localization.T("恢复输入");
-            // Clear only after the send completes, still matches this exact draft, and preserves rich content.
-            bool matchesDraft = !sent.IsPlain && ComposerHtml() == sent.Html
-                || sent.IsPlain && _composer is null && Composer.Text == sent.Text;
+            // Clear only after the send completes and the composer still holds this exact draft.
+            bool matchesDraft = Composer.Text == sent.Text;
             // The reply id is kept before restoring, so a quote the user picks during the restore
             // can be detected below.
             var hadReply = _replyId;
-            // Only a plain draft with no reply, and with text or mentions, asks
+            // Only a draft with no reply, and with text or mentions, asks
             // RemoveConfirmedPlainMention to run.
-            bool removeSent = sent.IsPlain && hadReply is null && (sent.Text.Length != 0 || sent.Mentions.Count != 0);
+            bool removeSent = hadReply is null && (sent.Text.Length != 0 || sent.Mentions.Length != 0);
             _sending = false;
             SendButton.IsEnabled = true;
             // The connection was replaced, the user signed out (own id 0), or the window is
@@ -257,9 +250,8 @@ public partial class MainWindow : Window
                 SendStatusAfterLoad(Localization.T("已发送。"));
                 return;
             }
-            // Rich drafts must still produce the same HTML; plain drafts must have no rich
-            // composer and identical text. Any edit made during the send keeps the composer as it
-            // is.
+            // The composer must still hold identical text. Any edit made during the send keeps the
+            // composer as it is.
             if (matchesDraft)
             {
                 // RestoreComposerAsync is given the permission the composer needs, SEND_MESSAGES.

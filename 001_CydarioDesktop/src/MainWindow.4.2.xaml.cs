@@ -21,11 +21,6 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-  private async Task<string> UploadAsync(string path,IProgress<double>? progress=null)
-  {
-    using var stream=File.OpenRead(path);
-    return await _server!.UploadAsync(stream,Path.GetFileName(path),progress:progress);
-  }
   private async Task LoadDirectMessagesAsync(int? destination)
   {
     if(_server is null)return;

@@ -593,4 +593,9 @@ public partial class MainWindow
     }
     },false);
   }
+  private async Task<string> UploadAsync(string path,IProgress<double>? progress=null)
+  {
+    using var stream=File.OpenRead(path);
+    return await _server!.UploadAsync(stream,Path.GetFileName(path),progress:progress);
+  }
 }

@@ -38,7 +38,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private async Task<string> UploadAttachmentAsync(string path, IProgress<double> progress, string fileName)
+    private async Task<string> UploadAsync(string path, IProgress<double>? progress = null, string? fileName = null)
     {
         // The injected factory's client is used when one is set; otherwise a fresh client with a
         // ten-minute timeout is built. Either client is disposed when the method ends.

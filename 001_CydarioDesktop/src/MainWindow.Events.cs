@@ -77,10 +77,9 @@ public partial class MainWindow
                 return;
             // The with expression copies the draft, so ReplyDraft is replaced as a whole instead
             // of being changed in place.
-            ComposerDraft draft = scope.ReplyDraft with { };
             // An indeterminate (null) checkbox counts as mention on; only an explicit false turns
             // mention off.
-            draft.ReplyMention = scope.ReplyMention.IsChecked != false;
+            ComposerDraft draft = scope.ReplyDraft with { ReplyMention = scope.ReplyMention.IsChecked != false };
             scope.ReplyDraft = draft;
             main.StoreThreadReplyQuote(scope);
         }

@@ -413,4 +413,35 @@ public partial class MainWindow
         generation == _bookmarkLoadGeneration && drawer == _drawerGeneration && context.SameSession(this)
         && ReferenceEquals(connection, _server) && ReferenceEquals(owner, _bookmarks) && _drawerMode == mode
         && (channel <= 0 || channel == _channelId);
+    /// <summary>
+    /// After a send, the composer keeps only what was typed or attached meanwhile: the draft is
+    /// completed against what was sent, stored and shown again, and the composer takes focus when
+    /// the channel still grants the permission it needs.
+    /// </summary>
+    private Task RestoreComposerAsync(ComposerDraft sent, string permission)
+    {
+        var remaining = CaptureComposerDraft().CompleteSend(sent);
+        StoreComposerDraft(_channelId, remaining);
+        RestoreComposerDraft(remaining);
+        RefreshComposerAccess();
+        if (CanPlatform(permission) && ChannelAllows(_channelId, permission) && Composer.IsVisible) Composer.Focus();
+        return Task.CompletedTask;
+    }
+
+    private void ClearComposerAttachments()
+    {
+        _attachmentPaths.Clear();
+        RenderPendingAttachments();
+        RememberComposerDraft();
+    }
+
+    /// <summary>The mentions of a sent text were confirmed by the server; the composer keeps none.</summary>
+    private void RemoveConfirmedPlainMention()
+    {
+        _composerMentions = [];
+        _refreshPrimaryMentionHighlight?.Invoke();
+        RememberComposerDraft();
+    }
+
+    private void SendStatusAfterLoad(string status) => _vm.Status = status;
 }

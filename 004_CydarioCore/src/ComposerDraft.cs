@@ -8,6 +8,10 @@ public sealed record ComposerDraft
     public ComposerMention[] Mentions { get; init; } = [];
     public int? ReplyId { get; init; }
     public string ReplyLabel { get; init; } = "";
+    /// <summary>Whether the reply pings the quoted author; a new reply starts with it on.</summary>
+    public bool ReplyMention { get; init; } = true;
+    /// <summary>Set once the quoted message turned out to be deleted or out of reach.</summary>
+    public bool ReplyMissing { get; init; }
     /// <summary>
     /// Mentions are left out of IsEmpty because they only exist inside Text.
     /// </summary>
