@@ -79,25 +79,27 @@ public partial class MainWindow : Window
         }
     }
 
-    void ApplyMessageItems(IReadOnlyList<MessageItem> rows)
+    void ApplyMessageItems(IReadOnlyList<MessageItem> rows)=>ApplyMessageItems(_vm.Messages,rows);
+
+    void ApplyMessageItems(ObservableCollection<MessageItem> target,IReadOnlyList<MessageItem> rows)
     {
         var ids=rows.Select(m=>m.Id).ToHashSet();
-        for(var i=_vm.Messages.Count-1;i>=0;i--)
+        for(var i=target.Count-1;i>=0;i--)
         {
             // The page query wins over any event that arrived while it was in
             // flight; a deleted or inaccessible message cannot be revived here.
-            if(!ids.Contains(_vm.Messages[i].Id))_vm.Messages.RemoveAt(i);
+            if(!ids.Contains(target[i].Id))target.RemoveAt(i);
         }
         for(var i=0;i<rows.Count;i++)
         {
-            var current=_vm.Messages.FirstOrDefault(m=>m.Id==rows[i].Id);
-            if(current==null){_vm.Messages.Insert(i,rows[i]);continue;}
-            var at=_vm.Messages.IndexOf(current);
-            if(at!=i)_vm.Messages.Move(at,i);
+            var current=target.FirstOrDefault(m=>m.Id==rows[i].Id);
+            if(current==null){target.Insert(i,rows[i]);continue;}
+            var at=target.IndexOf(current);
+            if(at!=i)target.Move(at,i);
             // DeepEquals compares document-tree values, not serializer
             // formatting. Reassigning an unchanged node would announce an item
             // change and make ListBox rebuild its realized container.
-            if(!JsonNode.DeepEquals(current.Data,rows[i].Data))_vm.Messages[i]=rows[i];
+            if(!JsonNode.DeepEquals(current.Data,rows[i].Data))target[i]=rows[i];
         }
         RefreshMessageGroups();
     }

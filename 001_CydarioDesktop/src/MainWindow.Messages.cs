@@ -444,4 +444,136 @@ public partial class MainWindow
     }
 
     private void SendStatusAfterLoad(string status) => _vm.Status = status;
+    /// <summary>
+    /// Loads a page of the open channel through messages.get: the newest page, the page around
+    /// anchorId, or with preserveHistory the next older page before the kept cursor (taken from
+    /// the prefetch when it matches). Rows are reconciled with the changes recorded while the page
+    /// was in flight; a newer open or load drops the reply. A saved viewport is restored after a
+    /// fresh page.
+    /// </summary>
+    private async Task LoadMessagesAsync(int? anchorId = null, MessageViewport? saveInitialViewport = null, bool preserveHistory = false)
+    {
+        int channel = _channelId, generation = _loadGeneration;
+        if (channel <= 0 || !CanReadMessagePage(channel) || preserveHistory && _olderCursor is null) return;
+        var cursor = preserveHistory ? _olderCursor!.DeepClone() : null;
+        JsonObject input = new() { ["channelId"] = channel, ["limit"] = MessageHistoryPageLimit };
+        if (cursor is not null) input["cursor"] = cursor.DeepClone();
+        else if (anchorId is int anchor) input["targetMessageId"] = anchor;
+        bool Current() => channel == _channelId && generation == _loadGeneration;
+        JsonNode? page;
+        if (cursor is not null)
+            page = MatchingOlderMessagePage(channel, cursor) is { } prefetched ? await prefetched.Result
+                : await FetchOlderMessagePageAsync(channel, input, CaptureMessagePageQuery(), Current);
+        else
+        {
+            using var read = _messageChanges.BeginRead();
+            try { page = await CaptureMessagePageQuery()(input); }
+            catch (RpcException error) when (error.Code is "FORBIDDEN" or "NOT_FOUND")
+            {
+                if (Current()) RevokeMessageChannel(channel);
+                return;
+            }
+            if (!Current()) return;
+            if (!IsValidMessagePage(page, channel, anchorId))
+                throw new InvalidOperationException(Localization.T("服务器返回的消息列表无效。"));
+            page = new JsonObject
+            {
+                ["messages"] = new JsonArray(_messageChanges.Reconcile(channel, read.Revision,
+                    Json.Arr(page!["messages"]).OfType<JsonObject>()).ToArray()),
+                ["nextCursor"] = page["nextCursor"]?.DeepClone(), ["hasNewer"] = page["hasNewer"]?.DeepClone()
+            };
+        }
+        if (!Current() || page is null) return;
+        var rows = Json.Arr(page["messages"]).OfType<JsonObject>()
+            .OrderBy(row => Json.Long(row["createdAt"])).ThenBy(row => Json.Int(row["id"])).Select(MakeMessage).ToList();
+        if (preserveHistory)
+        {
+            var known = _vm.Messages.Select(item => item.Id).ToHashSet();
+            var older = rows.Where(item => !known.Contains(item.Id)).ToList();
+            for (var i = older.Count - 1; i >= 0; i--) _vm.Messages.Insert(0, older[i]);
+            RefreshMessageGroups();
+        }
+        else
+        {
+            ApplyMessageItems(rows);
+            _messageHistoryDetached = anchorId is not null && Json.Bool(page["hasNewer"]);
+        }
+        _olderCursor = page["nextCursor"]?.DeepClone();
+        OlderButton.Visibility = _olderCursor is null ? Visibility.Collapsed : Visibility.Visible;
+        UpdateEmpty();
+        PrefetchOlderMessagePage();
+        if (saveInitialViewport is not null)
+            await RestoreMessageViewportAsync(saveInitialViewport, channel, generation, BeginMessageViewportRestore());
+        else if (!preserveHistory) UpdateLatestIndicator();
+    }
+
+    /// <summary>
+    /// Keeps the loaded page of a channel for a later open: in memory always, and on disk when the
+    /// disk cache may hold it. The disk copy keeps only the anchor message, never the offset.
+    /// </summary>
+    private Task RetainMessagePage(int channel, MessageViewport viewport)
+    {
+        var snapshot = new JsonObject
+        {
+            ["messages"] = new JsonArray(_vm.Messages.Select(item => item.Data.DeepClone()).ToArray()),
+            ["nextCursor"] = _olderCursor?.DeepClone(), ["hasNewer"] = _messageHistoryDetached
+        };
+        _messagePages.Put(channel, snapshot.DeepClone());
+        if (!CanUseDiskMessagePage(channel)) return Task.CompletedTask;
+        snapshot["anchorMessageId"] = viewport.AtLatest ? null : viewport.MessageId;
+        return _diskMessagePages.WriteAsync(_messageAccount, channel, snapshot);
+    }
+
+    /// <summary>
+    /// A message created or changed on the server (messages.onNew / onUpdate): it is recorded in
+    /// the change journal that open views and pending pages reconcile with, alerts are decided,
+    /// thread replies go to the thread view, and the open channel's list takes it in place or at
+    /// its end; while the reader is away from the latest page it is counted as arrived.
+    /// </summary>
+    private void OnMessage(JsonNode? data, bool update)
+    {
+        if (data is not JsonObject || Json.Int(data["id"]) <= 0 || Json.Int(data["channelId"]) <= 0) return;
+        int channel = Json.Int(data["channelId"]), id = Json.Int(data["id"]);
+        if (MessageChannelRevoked(channel)) return;
+        _messageChanges.Record(channel, id, data, !update);
+        InvalidateRetainedMessagePage(channel, false);
+        if (!update) NotifyMessage(data);
+        if (Json.Int(data["parentMessageId"]) > 0)
+        {
+            ReceiveThreadMessage(data, update);
+            return;
+        }
+        if (channel != _channelId) return;
+        var existing = _vm.Messages.FirstOrDefault(item => item.Id == id);
+        if (existing is not null)
+            _vm.Messages[_vm.Messages.IndexOf(existing)] = ReplaceLiveMessage(existing, MessageChangeJournal.MergeAttachmentUpdate(existing.Data, data));
+        else if (!update && !_messageHistoryDetached) _vm.Messages.Add(MakeMessage(data));
+        else if (!update)
+        {
+            if (!_arrivedWhileReading.TryGetValue(channel, out var arrived)) _arrivedWhileReading[channel] = arrived = [];
+            arrived.Add(id);
+            UpdateLatestIndicator();
+            return;
+        }
+        RefreshMessageGroups();
+        UpdateEmpty();
+        if (!update && _atLatest) MessageScrollViewer()?.ScrollToEnd();
+    }
+
+    /// <summary>
+    /// A fresh item for changed message data that keeps what the reader had open on the old one:
+    /// the editor and its text, and a shown translation.
+    /// </summary>
+    private MessageItem ReplaceLiveMessage(MessageItem existing, JsonNode data)
+    {
+        var item = MakeMessage(data);
+        item.Editing = existing.Editing;
+        item.EditText = existing.EditText;
+        item.TranslationText = existing.TranslationText;
+        item.TranslationTarget = existing.TranslationTarget;
+        item.TranslationSource = existing.TranslationSource;
+        item.TranslationVisible = existing.TranslationVisible;
+        item.Translating = existing.Translating;
+        return item;
+    }
 }
