@@ -19,57 +19,57 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class hl
+    private sealed partial class EventDetailItem
     {
-        internal async Task OpenEventEditorAsync()
+        internal async Task EditAsync()
         {
-            // dsy() is checked before the query and again after it, because the await can finish
+            // IsCurrent is checked before the query and again after it, because the await can finish
             // after the state it guarded has changed.
-            if (!dth.dtf.dsy()) return;
+            if (!Request.Detail.IsCurrent()) return;
             // The editor is given the whole "list" response for the community, fetched with limit
             // 1, and is shown only when that response is non-null.
-            JsonNode events = await dth.dtf.api.Query("list", new JsonObject { ["communityId"] = dth.dtf.community, ["limit"] = 1 });
-            if (dth.dtf.dsy() && events != null)
-                dth.dtf.dsx.ShowEventEditor(item, events, dth.dtf.api, dth.dtf.community);
+            JsonNode events = await Request.Detail.Api.Query("list", new JsonObject { ["communityId"] = Request.Detail.Community, ["limit"] = 1 });
+            if (Request.Detail.IsCurrent() && events != null)
+                Request.Detail.Owner.ShowEventEditor(Item, events, Request.Detail.Api, Request.Detail.Community);
         }
 
-        internal async Task JoinEventVoiceAsync()
+        internal async Task JoinVoiceAsync()
         {
-            if (!dth.dtg()) return;
-            JsonNode detail = await dth.dtf.api.Query("get", new JsonObject { ["eventId"] = dth.dtf.id });
-            if (!dth.dtg()) return;
-            // The channel to join comes from the cached item, and the fresh detail must agree with
-            // it; for example, item channelId 12 with detail channelId 15 throws.
-            int targetId = Json.Int(item["channelId"], 0);
+            if (!Request.IsCurrent()) return;
+            JsonNode detail = await Request.Detail.Api.Query("get", new JsonObject { ["eventId"] = Request.Detail.Id });
+            if (!Request.IsCurrent()) return;
+            // The channel to join comes from the cached Item, and the fresh detail must agree with
+            // it; for example, Item channelId 12 with detail channelId 15 throws.
+            int targetId = Json.Int(Item["channelId"], 0);
             // Any mismatch in id, community, kind "voice", status "active", channel, or a missing
             // canJoin flag aborts with an exception instead of joining a stale or different event.
-            if (detail == null || !Json.Bool(detail["canJoin"], false) || Json.Int(detail["id"], 0) != dth.dtf.id
-                || Json.Int(detail["communityId"], 0) != dth.dtf.community || Json.Str(detail["kind"], "") != "voice"
+            if (detail == null || !Json.Bool(detail["canJoin"], false) || Json.Int(detail["id"], 0) != Request.Detail.Id
+                || Json.Int(detail["communityId"], 0) != Request.Detail.Community || Json.Str(detail["kind"], "") != "voice"
                 || Json.Str(detail["status"], "") != "active" || Json.Int(detail["channelId"], 0) != targetId)
                 throw new InvalidOperationException(Localization.T("现在无法加入此活动语音。"));
             // A null result means the channel can no longer be resolved for this community, so the
             // join stops before it starts.
-            ChannelItem channel = dth.dtf.dsx.InviteVoiceChannel(dth.dtf.community, targetId);
+            ChannelItem channel = Request.Detail.Owner.InviteVoiceChannel(Request.Detail.Community, targetId);
             if (channel == null)
                 throw new InvalidOperationException(Localization.T("语音频道已不可用。"));
-            // The callback reports whether dtg() still holds and the channel still resolves, and
+            // The callback reports whether the request is still current and the channel still resolves, and
             // JoinVoiceAsync receives it with the window's current state.
-            await dth.dtf.dsx.JoinVoiceAsync(channel, false, false, null,
-                () => dth.dtg() && dth.dtf.dsx.InviteVoiceChannel(dth.dtf.community, targetId) != null, default);
-            // The modal is closed only if dtg() still holds after the join; otherwise whatever
+            await Request.Detail.Owner.JoinVoiceAsync(channel, false, false, null,
+                () => Request.IsCurrent() && Request.Detail.Owner.InviteVoiceChannel(Request.Detail.Community, targetId) != null, default);
+            // The modal is closed only if the request is still current after the join; otherwise whatever
             // modal is now showing is left alone.
-            if (dth.dtg()) dth.dtf.dsx.CloseModal();
+            if (Request.IsCurrent()) Request.Detail.Owner.CloseModal();
         }
     }
 
-    private sealed class EventMenu
+    private sealed class EventManageMenu
     {
-        public ContextMenu menu;
-        public hl detail;
+        public ContextMenu Menu;
+        public EventDetailItem Detail;
 
-        internal Task OpenAsync()
+        internal Task ShowAsync()
         {
-            if (detail.dth.dtf.dsy()) menu.IsOpen = true;
+            if (Detail.Request.Detail.IsCurrent()) Menu.IsOpen = true;
             return Task.CompletedTask;
         }
 
@@ -78,13 +78,13 @@ public partial class MainWindow : Window
             MenuItem entry = new() { Header = Localization.T(label) };
             entry.Click += (_, _) =>
             {
-                // The menu closes on every click, even when the dsy() check below fails and no
+                // The menu closes on every click, even when the IsCurrent check below fails and no
                 // confirmation opens.
-                menu.IsOpen = false;
-                if (detail.dth.dtf.dsy())
-                    detail.dth.dtf.dsx.ShowEventConfirmation(detail.item, operation, detail.dth.dtf.api);
+                Menu.IsOpen = false;
+                if (Detail.Request.Detail.IsCurrent())
+                    Detail.Request.Detail.Owner.ShowEventConfirmation(Detail.Item, operation, Detail.Request.Detail.Api);
             };
-            menu.Items.Add(entry);
+            Menu.Items.Add(entry);
         }
     }
 

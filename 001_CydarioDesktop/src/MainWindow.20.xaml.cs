@@ -74,112 +74,17 @@ public partial class MainWindow
         if (current() && _communityId > 0) LoadCommunityChannels(false);
     }
 
-    /// <summary>
-    /// Shows a modal that checks whether a linked channel or thread is reachable and offers a
-    /// retry. The channel, load generation and social-navigation generation are captured at open,
-    /// and the modal closes itself as soon as any of them or the caller's `stillCurrent` changes.
-    /// On success it navigates or selects the thread entry; otherwise it leaves an explanatory
-    /// status under an enabled retry button.
-    /// </summary>
-    private async Task OpenRecoverableMessageLinkAsync(int channelId, int? messageId,
-        Func<bool>? stillCurrent = null)
-    {
-        if (stillCurrent?.Invoke() == false) return;
-        var panel = OpenModal(T(messageId is not null ? "打开消息链接" : "打开频道链接"), 460, true);
-        var scope = CaptureSurfaceContext();
-        var channelAtOpen = _channelId;
-        var loadAtOpen = _loadGeneration;
-        var navigationAtOpen = _socialNavigationGeneration;
-        var server = _settings.Server;
-        var busy = false;
-        // Each attempt rebuilds the panel from scratch. The retry button calls this same function
-        // again. The catch below replaces the status text through `panel.Children[2]`, so the
-        // order in which the heading, button and text are added must stay in step with that index.
-        async Task ProposeAsync()
-        {
-            panel.Children.Clear();
-            UiKit.Heading(panel, T("打开频道链接"), T("正在查询这个频道或子区是否可访问。"));
-            var button = UiKit.Button(panel, T("重试"), ProposeAsync, false);
-            // The retry button stays disabled while a query runs and is re-enabled only in the
-            // catch, so a success never leaves a retry button behind and attempts cannot overlap.
-            button.IsEnabled = false;
-            panel.Children.Add(UiKit.Text("", 13, "#DBDEE1", false));
-            try
-            {
-                if (stillCurrent?.Invoke() == false || !scope.IsCurrent()
-                    || _channelId != channelAtOpen || _loadGeneration != loadAtOpen
-                    || _socialNavigationGeneration != navigationAtOpen)
-                { UiKit.Close(panel); return; }
-                if (_server is null) throw new TimeoutException();
-                var structureRevision = _structureRefreshRevision;
-                // The structure refresh's current-check also requires `_structureRefreshRevision`
-                // to be unchanged, so a newer refresh supersedes this one. A TimeoutException
-                // becomes a user-visible error only while `_invalidatedChannelStructureRevision`
-                // is -1; otherwise it reaches the outer catch and shows the cache-refreshing text.
-                try
-                {
-                    await RefreshLinkedChannelStructureAsync(() =>
-                        stillCurrent?.Invoke() != false && scope.IsCurrent()
-                        && structureRevision == _structureRefreshRevision
-                        && _channelId == channelAtOpen && _loadGeneration == loadAtOpen
-                        && _socialNavigationGeneration == navigationAtOpen);
-                }
-                catch (TimeoutException error) when (_invalidatedChannelStructureRevision == -1)
-                { throw UserError.Visible(error.Message, error); }
-                // The same staleness tests run again after the await, plus the structure revision,
-                // because navigation or another refresh may have happened while the sync was
-                // pending.
-                if (stillCurrent?.Invoke() == false || !scope.IsCurrent()
-                    || _channelId != channelAtOpen || _loadGeneration != loadAtOpen
-                    || _socialNavigationGeneration != navigationAtOpen
-                    || _structureRefreshRevision != structureRevision) { UiKit.Close(panel); return; }
-                // Resolution order: a channel already known to the client is navigated to
-                // directly, then a thread-directory entry is selected. Only when neither matches
-                // does the code decide between "channel cache not loaded yet" (nothing loaded or
-                // the list is empty) and the private-channel explanation.
-                if (ChannelPair(channelId) is not null) { UiKit.Close(panel); NavigateToChannel(channelId); return; }
-                if (SelectThreadDirectoryChannel(channelId)) { UiKit.Close(panel); return; }
-                if (!_messageChannelsLoaded || _messageChannels.Count == 0)
-                    throw visibleException();
-                throw new InvalidOperationException(T("这个非公开频道或子区是私密的;当前公开引荐已确认收到消息可见权限并允许作品链接加入。可重试,或向服务器或频道所属家庭管理员索取该频道固定 ID 的链接引荐(不可使用继承该频道作用域的家庭范围引荐)。"));
-                static InvalidOperationException visibleException() => UserError.Visible(
-                    T("截至打开时频道缓存尚无可关联的已知频道,正在刷新;请稍后重试或在服务器目录查看。"), null, "network");
-            }
-            catch (Exception error) when (error is not OperationCanceledException)
-            {
-                // A caller that is no longer current gets the modal closed instead of an error
-                // message, even when the failure happened mid-query.
-                if (stillCurrent?.Invoke() == false) { UiKit.Close(panel); return; }
-                button.IsEnabled = true;
-                // Timeout maps to the cache-refreshing text; InvalidOperationException and
-                // permission errors are formatted with the public-referral fallback; anything else
-                // gets the generic query-failed text. The two expected categories are drawn in
-                // amber and unexpected failures in red.
-                var msg = error is TimeoutException
-                    ? T("截至打开时频道缓存尚无可关联的已知频道,正在刷新;请稍后重试或在服务器目录查看。")
-                    : error is InvalidOperationException || IsPermissionError(error)
-                    ? UserError.Format(error, T("除服务器权限不足外,这个公开频道或子区在本次能力覆盖范围内可以加入;该限制仅作用于当前公开引荐,不授予后续可见性。"))
-                    : SafeUiError(T("查询频道失败，请重试。"), error);
-                panel.Children[2] = UiKit.Text(msg, 13, (error is TimeoutException or InvalidOperationException
-                        || IsPermissionError(error)) ? "#F0B232" : "#F04747", false);
-            }
-        }
-        // Only the first attempt is started here; any later attempt comes from the retry button
-        // created inside ProposeAsync.
-        await ProposeAsync();
-    }
-
     private static string EventError(Exception error) => UserError.Format(error);
 
     private static Button EventButton(Panel panel, string text, Func<Task> action,
         bool primary = false) => UiKit.Button(panel, text, action, primary);
 
     /// <summary>
-    /// Query and mutate both go through CommunityEventRoute and differ only in its last flag.
+    /// Query and mutate both go through CommunityEvents and differ only in its last flag.
     /// </summary>
     private EventApi ScheduledApi() => new(
-        (route, input) => CommunityEventRoute(route, input, false),
-        (route, input) => CommunityEventRoute(route, input, true));
+        (route, input) => CommunityEvents(route, input, false),
+        (route, input) => CommunityEvents(route, input, true));
 
     /// <summary>
     /// Callers throughout rely on this InvalidOperationException: their InvalidOperationException
@@ -248,7 +153,7 @@ public partial class MainWindow
             try
             {
                 await ShowScheduledEventsAsync();
-                if (scope()) await RefreshScheduledEventBadgeAsync();
+                if (scope.SameScope(this)) await RefreshScheduledEventBadgeAsync();
             }
             catch (ObjectDisposedException) { }
             catch (InvalidOperationException) { }
@@ -273,7 +178,7 @@ public partial class MainWindow
                 return;
             _invalidateScheduledEvents?.Invoke();
             if (_reloadScheduledEvents is not null)
-                _ = RunBackground(_reloadScheduledEvents, T("刷新计划活动"));
+                _ = Safe(T("刷新计划活动"), _reloadScheduledEvents);
             if (Json.Int(item?["action"]) == 6)
                 _ = ReconcileNotificationEntryAsync(connection, "event");
         });
@@ -327,7 +232,7 @@ public partial class MainWindow
             new ThreadDirectoryFilter("notifications", T("活动通知"))
         };
         var viewBox = UiKit.Select(panel, T("显示"), modes,
-            modes.FirstOrDefault(item => item.Id == selectedView) ?? modes[0]);
+            modes.FirstOrDefault(item => item.Value == selectedView) ?? modes[0]);
         var search = UiKit.Input(panel, T("搜索已加载活动"), query, 200);
         var searchStatus = UiKit.Text("", 12, "#F2F3F5", false);
         var searchableRows = new List<(FrameworkElement Row, string Text)>();
@@ -341,6 +246,7 @@ public partial class MainWindow
         // Filters the loaded rows locally with both sides normalized. An empty needle shows every
         // row and hides the status. For example, three rows with one match show "1" in the status
         // and collapse the other two.
+        static string Normalize(string? text) => (text ?? "").Trim().ToLowerInvariant();
         void ApplyEventSearch()
         {
             var needle = Normalize(search.Text);
@@ -368,7 +274,7 @@ public partial class MainWindow
         var unread = 0;
         var create = EventButton(actions, T("创建计划活动"), () =>
         {
-            RequireEvents(); EventForm(communityId: community, api: api); return Task.CompletedTask;
+            RequireEvents(); ShowEventEditor(null, catalog ?? new JsonObject(), api, community); return Task.CompletedTask;
         }, true);
         create.Visibility = Visibility.Collapsed;
         var more = null as Button;
@@ -382,7 +288,7 @@ public partial class MainWindow
         // reselecting the current view does nothing.
         viewBox.SelectionChanged += async (_, _) =>
         {
-            var selected = viewBox.SelectedItem is ThreadDirectoryFilter option ? option.Id : "upcoming";
+            var selected = viewBox.SelectedItem is ThreadDirectoryFilter option ? option.Value : "upcoming";
             if (_scheduledListView == selected) return;
             _enterScheduledEventsCommunity = null;
             try { await ShowScheduledEventsAsync(supplied, selected, community); }
@@ -422,16 +328,14 @@ public partial class MainWindow
                     input["state"] = selectedView == "past" ? "past" : "upcoming";
                     if (selectedView == "upcoming")
                     {
-                        // For the upcoming view, `now` is the larger of the tick count rounded
-                        // down to a whole second and the bridged server clock divided by 1000. For
-                        // example, 123456 ticks give 123000.
-                        var bridgeNow = Math.Abs(unchecked(_serverEventNowOrigin + Stopwatch.GetTimestamp()));
-                        input["now"] = Math.Max(Environment.TickCount64 / 1000 * 1000, (long)(bridgeNow / 1000));
+                        // For the upcoming view, `now` is the Unix time in milliseconds rounded
+                        // down to a whole second.
+                        input["now"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() * 1000;
                     }
                 }
                 if (!refreshOnly && cursor is int from) input["cursor"] = from;
                 if (selectedView != "notifications") input["search"] = search.Text;
-                var result = await api.Query("communityEvents.list", input);
+                var result = await api.Query("list", input);
                 // Results are dropped if the connection, drawer, version, token, account or
                 // workspace changed while the query ran.
                 if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
@@ -440,13 +344,11 @@ public partial class MainWindow
                     return;
                 // An invalid payload throws TimeoutException; none of the catches below handle it,
                 // so it reaches Load's caller.
-                if (!ScheduledEventPayloadValid(result, selectedView != "notifications",
-                    community, input)) throw new TimeoutException();
-                SyncCommunityCatalog(result!);
+                if (result?["items"] is not JsonArray) throw new TimeoutException();
                 var first = !refreshOnly && cursor is null;
                 if (first) { rows.Children.Clear(); seen.Clear(); }
                 searchableRows.RemoveAll(row => row.Row.Parent == rows);
-                foreach (var (row, rowId) in ArrayItemsWithRow(result?["items"]))
+                foreach (var row in Json.Arr(result?["items"]))
                 {
                     // Rows whose id was already seen are skipped, so overlapping pages never show
                     // an event twice.
@@ -474,7 +376,7 @@ public partial class MainWindow
                         + EventState(Json.Str(row?["state"])) + " · "
                         + F("{0} 人感兴趣", Math.Max(0, Json.Int(row?["interestedCount"]))), 12, "#B5BAC1");
                     state.Margin = new Thickness(0, 4, 0, 0); stack.Children.Add(state);
-                    searchableRows.Add((control, JoinWhitespace(
+                    searchableRows.Add((control, string.Join(" ",
                         Json.Str(row?["title"]), Json.Str(row?["description"]),
                         Json.Str(row?["location"]), EventWhen(row))));
                     control.Visibility = Cydario.Core.SafeSearch.SearchVisibility(control, search.Text, panel);
@@ -486,29 +388,27 @@ public partial class MainWindow
                         searchableRows.RemoveAll(toRemove => toRemove.Row == control);
                         continue;
                     }
-                    var duplicateRow = rowId;
-                    rows.Children.Add(new JsonViewportEntry(rowId, result!));
                     // Clicking a row refetches the event. The detail opens only if the drawer is
                     // still current and the answer contains an event object; otherwise
                     // JsonException is thrown inside the background task.
-                    stack.MouseLeftButtonUp += (_, _) => _ = RunBackground(() => {
+                    stack.MouseLeftButtonUp += (_, _) => _ = Safe(T("查看计划活动"), () => {
                         async Task DuplicateLatest()
                         {
-                            var latest = await api.Query("communityEvents.get", new(){ ["id"] = id });
+                            var latest = await api.Query("get", new(){ ["eventId"] = id });
                             if (!ReferenceEquals(_server, connection) || panel.Parent is null || _drawerGeneration != generation ||
                                 _token != token || _ownId != account || _communityId != workspaceCommunity)
                                 return;
-                            if (latest?["event"] is JsonObject eventItem) await ShowEventDetailAsync(id, api, scopeCommunity: community);
+                            if (latest is JsonObject eventItem && Json.Int(eventItem["id"]) == id) await ShowEventDetailAsync(id, api, scopeCommunity: community);
                             else throw new JsonException();
                         }
                         return DuplicateLatest();
-                    }, T("查看计划活动"));
+                    });
                 }
                 // The whole result is deep-cloned into `catalog`, so the next request can send the
                 // snapshot without sharing nodes with the rendered response.
                 var remote = result?["remoteSnapshot"] as JsonObject;
                 var nextSnapshot = Json.Str(remote?["id"]);
-                var nextCursor = ContinuationNumber(remote?["nextCursor"]);
+                int? nextCursor = remote?["nextCursor"] is JsonValue next && next.TryGetValue<int>(out var after) ? after : null;
                 catalog = result?.DeepClone() as JsonObject ?? new JsonObject();
                 catalog["remoteSnapshot"] = remote?.DeepClone();
                 // The create button appears only on the first load and only when the server says
@@ -559,92 +459,45 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Shows one event in a modal, with back and refresh buttons inserted at the top. The captured
-    /// connection, token, account and workspace guard every load result. The installed hooks let
-    /// change notifications invalidate or reload this detail.
+    /// Shows one event in a modal, with back and refresh buttons inserted at the top. The
+    /// ScheduledEventDetail captures the connection, token, account, workspace and modal host that
+    /// guard every load result; the installed hooks let change notifications invalidate or reload
+    /// this detail.
     /// </summary>
     private async Task ShowEventDetailAsync(int id, EventApi api, bool notification = false, int? scopeCommunity = null)
     {
         RequireEvents();
-        var connection = _server;
-        var account = _ownId;
-        var token = _token;
-        var workspaceCommunity = _communityId;
-        var community = scopeCommunity ?? workspaceCommunity;
+        var community = scopeCommunity ?? _communityId;
         _scheduledSurfaceCommunity = community;
         var panel = OpenModal(T("计划活动"), 560, false);
-        var host = _modalHost!;
         var status = UiKit.Text(T("正在加载活动…"), 13, "#F2F3F5", false);
         panel.Children.Add(status);
         var body = new StackPanel(); panel.Children.Add(body);
+        var detail = new ScheduledEventDetail
+        {
+            Owner = this, Connection = _server!, Account = _ownId, Token = _token!, WorkspaceCommunity = _communityId,
+            Host = _modalHost!, Body = body, Status = status, Api = api, Id = id, Community = community,
+            Notification = notification
+        };
         var actionsPanel = new WrapPanel();
         panel.Children.Insert(0, actionsPanel);
-        var version = 0;
-        EventButton(actionsPanel, T("返回活动列表"), () => ShowScheduledEventsAsync(api, scopeCommunity: scopeCommunity), false)
-            .Margin = new Thickness(0, 0, 8, 8);
-        var refresh = EventButton(actionsPanel, T("刷新活动详情"), Load, false);
+        EventButton(actionsPanel, T("返回活动列表"), detail.ShowAllAsync, false).Margin = new Thickness(0, 0, 8, 8);
+        var refresh = EventButton(actionsPanel, T("刷新活动详情"), detail.ReloadAsync, false);
         refresh.Style = (Style)FindResource("QuietButton"); refresh.FontSize = 12;
         refresh.Padding = new Thickness(8, 5, 8, 5); refresh.Margin = new Thickness(0, 0, 0, 8);
-        _invalidateScheduledEvents = () => version++;
-        _reloadScheduledEvents = () =>
-        {
-            if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                _token != token || _communityId != workspaceCommunity || _ownId != account) return Task.CompletedTask;
-            return Load(); };
-        await Load();
-        async Task Load()
-        {
-            version++; var loadVersion = version;
-            body.Children.Clear(); status.Text = T("正在加载活动…"); refresh.IsEnabled = false;
-            try
-            {
-                var result = await api.Query("communityEvents.get", new JsonObject { ["id"] = id });
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                loadVersion != version || _token != token || _ownId != account || _communityId != workspaceCommunity) return;
-                // The response must list the scoped community and the event must belong to it;
-                // otherwise the event is treated as not visible, through TimeoutException.
-                if (result?["communities"] is not JsonArray communities ||
-                    communities.OfType<JsonObject>().FirstOrDefault(value => Json.Int(value["id"]) == community)
-                        is not { } scopedCommunity || Json.Int(scopedCommunity["id"]) != community)
-                    throw new TimeoutException();
-                var item = EventNode(result?["event"]);
-                if (Json.Int(item["communityId"]) != community) throw new TimeoutException();
-                // Opening from a notification marks an unread event read in the background.
-                if (notification && Json.Bool(item["isUnread"]))
-                    _ = MarkReadAsync("event", id, token, false, connection.Uri.ControlUri().AbsoluteUri,
-                        scopeCommunityId: Json.Int(item["communityId"]));
-                await RenderDetailAsync(result!, api);
-                body.Children.Add(new JsonViewportEntry(id, result!));
-                status.Foreground = ParseColor("#B5BAC1"); status.Text = ""; refresh.IsEnabled = true;
-            }
-            catch (InvalidOperationException)
-            {
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                loadVersion != version || _token != token || _ownId != account || _communityId != workspaceCommunity) return;
-                status.Text = T("当前服务器尚不支持计划活动。"); refresh.IsEnabled = false;
-            }
-            catch (Exception error) when (error is not OperationCanceledException)
-            {
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                loadVersion != version || _token != token || _ownId != account || _communityId != workspaceCommunity) return;
-                // JSON, timeout and permission failures mean the event is no longer visible; other
-                // errors show the generic load failure. Refresh stays disabled after either.
-                status.Text = error is JsonException or TimeoutException || IsPermissionError(error)
-                    ? T("这个活动已经不可见。")
-                    : SafeUiError(T("加载活动失败，请重试。"), error); refresh.IsEnabled = false;
-            }
-        }
+        _invalidateScheduledEvents = detail.ResetForPermissionCheck;
+        _reloadScheduledEvents = detail.ReloadAsync;
+        await detail.LoadAsync();
     }
 
     /// <summary>
-    /// Confirms a start, complete, cancel or delete on an event. The mutation runs through a
-    /// wrapped API that sends the event's last-seen `updatedAt` and gives up after 15 seconds. Any
-    /// operation other than the three state changes is titled and handled as delete.
+    /// Confirms a start, complete, cancel or delete on an event through EventConfirmation, which
+    /// sends setStatus or delete with the event's revision. Any operation other than the three
+    /// state changes is titled and handled as delete.
     /// </summary>
     private void ShowEventConfirmation(JsonNode? item, string operation, EventApi api)
     {
-        RequireEvents(); var connection = _server; var account = _ownId; var token = _token; var community = _communityId;
-        var id = Json.Int(item?["id"]);
+        RequireEvents();
         var title = operation switch
         {
             "active" => T("开始活动"),
@@ -654,205 +507,40 @@ public partial class MainWindow
         };
         _scheduledSurfaceCommunity = Json.Int(item?["communityId"]);
         var panel = OpenModal(title, 460, false);
-        var host = _modalHost!;
+        var confirmation = new EventConfirmation
+        {
+            owner = this, connection = _server!, account = _ownId, token = _token!, community = _communityId,
+            host = _modalHost!, id = Json.Int(item?["id"]), api = api, item = item!, panel = panel, operation = operation
+        };
         UiKit.Heading(panel, Json.Str(item?["title"]), operation == "active"
             ? T("开始后会通知已关注的成员，但不会自动加入语音。")
             : operation == "delete" ? T("删除后活动及其通知不可恢复。") : T("此操作完成后不能重新开启该活动。"));
-        EventButton(panel, T("返回活动"),
-            () => ShowEventDetailAsync(id, api, scopeCommunity: Json.Int(item?["communityId"])), false);
-        EventButton(panel, T("确认") + " · " + title, async () =>
-        {
-            // The previous hooks are saved, and invalidation is switched off while the action
-            // runs, so a change notification cannot bump the underlying surface mid-action.
-            var scope = CaptureSurfaceContext(); var oldVersion = _invalidateScheduledEvents; var oldReload = _reloadScheduledEvents;
-            _invalidateScheduledEvents = null; var inFlight = new AsyncGate();
-            // Used when the action surface is gone or the action was invalidated: both hooks are
-            // cleared and the gate is invalidated, so nothing older reacts.
-            void SupersedeActionSurface()
-            {
-                _invalidateScheduledEvents = null;
-                _reloadScheduledEvents = null;
-                inFlight.Invalidate();
-            }
-            // Used after a failure while the surface is still current: the hooks of the surface
-            // underneath come back.
-            void RestoreSupersededSurface()
-            {
-                _invalidateScheduledEvents = oldVersion;
-                _reloadScheduledEvents = oldReload;
-            }
-            // Each call copies the input and adds `expectedUpdatedAt` from the item. A stale
-            // scope, a null answer or a 15-second timeout all surface as TimeoutException.
-            async Task<JsonNode?> Send(Func<string, JsonObject, Task<JsonNode?>> target, string route, JsonObject? value)
-            {
-                var input = value?.DeepClone().AsObject() ?? new JsonObject();
-                input["expectedUpdatedAt"] = Json.Long(item?["updatedAt"]);
-                return scope()
-                    ? (await target(route, input).WaitAsync(TimeSpan.FromSeconds(15)) ?? throw new TimeoutException())
-                    : throw new TimeoutException();
-            }
-            // Exits quietly if the session or community changed. Cancellation is rethrown
-            // untouched, and invalidation supersedes the surface. Any other failure restores the
-            // old hooks while still in scope, or supersedes them otherwise. Every exception is
-            // rethrown to the confirmation dialog.
-            async Task Mutate()
-            {
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null || _token != token ||
-                    _ownId != account || _communityId != community) return;
-                var scopedApi = new EventApi(
-                    (route, value) => Send(api.Query, route, value),
-                    (route, value) => Send(api.Mutate, route, value));
-                try
-                {
-                    if (scope()) await inFlight.RunAsync(() =>
-                        EventActionAsync(operation, item, scopedApi));
-                    else SupersedeActionSurface();
-                }
-                catch (OperationCanceledException) { throw; }
-                catch (OperationInvalidatedException) { SupersedeActionSurface(); throw; }
-                catch { if (scope()) RestoreSupersededSurface(); else SupersedeActionSurface(); throw; }
-            }
-            // Delete additionally requires a named confirmation against the event id, formatted
-            // with the invariant culture, and the event title.
-            if (operation == "delete")
-                await ConfirmNamedActionAsync(title, title, new IdentityReference(id.ToString(CultureInfo.InvariantCulture), Json.Str(item?["title"]), v => v), Mutate);
-            else await ConfirmActionAsync(title, title, Mutate);
-        }, true);
+        EventButton(panel, T("返回活动"), confirmation.BackAsync, false);
+        EventButton(panel, T("确认") + " · " + title, confirmation.ApplyAsync, true);
     }
 
     /// <summary>
-    /// Lists the members interested in an event, 50 per page. `busy` prevents overlapping loads,
-    /// `seen` removes repeats across pages, and `version` lets the change hook discard a load in
-    /// flight. The reload hook continues from the current cursor.
+    /// Lists the members interested in an event page by page through EventInterest; the change
+    /// hooks reset the list and load it again.
     /// </summary>
     private async Task ShowEventRosterAsync(JsonNode? item, EventApi api)
     {
-        RequireEvents(); var connection = _server!; var id = Json.Int(item?["id"]);
-        var token = _token; var account = _ownId; var community = _communityId;
+        RequireEvents();
         _scheduledSurfaceCommunity = Json.Int(item?["communityId"]);
         var panel = OpenModal(T("感兴趣的成员"), 460, false);
-        var host = _modalHost!;
         UiKit.Heading(panel, Json.Str(item?["title"]), null);
         var rows = new StackPanel(); panel.Children.Add(rows);
         var status = UiKit.Text("", 12, "#F2F3F5", false); panel.Children.Add(status);
-        int? cursor = null;
-        var seen = new HashSet<int>(); var busy = false; var version = 0;
-        var more = null as Button;
-        more = EventButton(panel, T("加载更多成员"), Load, false);
-        EventButton(panel, T("返回活动"), () => ShowEventDetailAsync(id, api, scopeCommunity: Json.Int(item?["communityId"])), false);
-        _invalidateScheduledEvents = () => version++; _reloadScheduledEvents = Load;
-        await Load();
-        async Task Load()
+        var roster = new EventInterest
         {
-            if (busy) return; version++; var loadVersion = version;
-            busy = true; status.Text = T("正在加载…");
-            try
-            {
-                var input = new JsonObject { ["id"] = id, ["limit"] = 50 };
-                if (cursor is int from) input["cursor"] = from;
-                var result = await api.Query("communityEventInterestedMembers.list", input);
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                loadVersion != version || _token != token || _ownId != account || _communityId != community) return;
-                var members = result?["users"] is JsonArray items ? items.OfType<JsonObject>().ToArray() : [];
-                // Membership data may come as an object keyed by user id or as an array of entries
-                // with a nested user; array entries without a user become default pairs and are
-                // filtered out.
-                var reported = result?["memberships"] is JsonObject list ? list.OfType<KeyValuePair<string, JsonNode?>>().Select(pair => KeyValuePair.Create(pair.Key, pair.Value as JsonObject))
-                    : result?["members"] is JsonArray array ? array.OfType<JsonObject>().Select(value => value["user"] is JsonObject user
-                        ? KeyValuePair.Create(Json.Str(user["id"]), value) : default).Where(value => value.Key is not null)
-                    : [];
-                // A user is rendered only with a non-empty id, a positive createdAt, and an id not
-                // already in `seen`.
-                var requested = members.Where(value => Json.Str(value["id"]).Length > 0 &&
-                    Json.Long(value["createdAt"], 0, long.MaxValue) > 0 && AddWireId(seen, value["id"])).ToDictionary(value => Json.Str(value["id"]), value => value);
-                // Two passes over `reported`. The first keeps the first matching, non-bot
-                // membership per user that was also returned in `users`. The second renders in
-                // membership order, and Remove makes each user render once. For example,
-                // memberships A, B, A with users B and A render A then B.
-                var activeMembers = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
-                foreach (var pair in reported)
-                {
-                    if (pair.Value is not { } value || Json.Str(value["userId"]) != pair.Key || Json.Int(value["communityId"]) != community) continue;
-                    if (activeMembers.ContainsKey(pair.Key) || Json.Bool(value["isBot"]) || !requested.TryGetValue(pair.Key, out var user)) continue;
-                    activeMembers.Add(pair.Key, user);
-                }
-                foreach (var pair in reported)
-                {
-                    if (pair.Value is not { } value || Json.Str(value["userId"]) != pair.Key || Json.Int(value["communityId"]) != community) continue;
-                    if (activeMembers.Remove(pair.Key, out var user))
-                    {
-                        var name = NickText(Json.Str(user["nickname"], Json.Str(user["username"], T("已删除的用户"))),
-                            user["nameStyle"] as JsonObject);
-                        var entry = UiKit.Column(0, 8, UiKit.MemberListItem(rows, (Json.Str(user["avatar"]) is { Length: > 0 } avatarUrl
-                            ? new EnlargeableImage(PlateformMedia.Avatar(avatarUrl, Json.Str(user["avatarFrame"]), true), 34)
-                            { Width = 34, Height = 34, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top }
-                            : new Avatar(UiKit.Ellipse("#404249", 34), Initial(name)) { Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top },
-                            name, null, UiKit.ProfileCard(community, user, () => _ownId, status: value, token: token,
-                            referenceTimestampMs: Json.Long(result?["serverTime"]),
-                            connection: _server?.MintedUri(community), wireHost: connection, wireSourceCommunityId: community))));
-                        foreach (var reaction in value["reactions"] is JsonArray reactions
-                            ? reactions.OfType<JsonObject>() : [])
-                        {
-                            addPayload(entry, Json.Str(reaction?["emoji"]), reaction);
-                        }
-                        foreach (var reply in value["replies"] is JsonArray replies
-                            ? replies.OfType<JsonObject>() : [])
-                        {
-                            var author = reply["user"] as JsonObject;
-                            addPayload(entry, Json.Str(reply?["text"]), reply, author?["avatar"] is JsonNode avatar
-                                ? EmojiImage.Create(Json.Str(avatar), 16) : avatarFallback(author),
-                                author is null ? null : Json.Str(author["nickname"], Json.Str(author["username"])));
-                        }
-                        foreach (var pin in value["pinnedDiscussions"] is JsonArray pins
-                            ? pins.OfType<JsonObject>() : [])
-                        {
-                            addPayload(entry, Json.Str(pin?["content"]), pin);
-                        }
-                        // Adds a reaction, reply or pinned-discussion capsule under the member
-                        // entry. An item counts as expired when its `expiresAt` is above 0 and no
-                        // later than the larger of the tick count and the server time. For
-                        // example, expiresAt 500 with serverTime 800 is expired.
-                        void addPayload(StackPanel panel, string text, JsonObject source,
-                            UIElement? leading = null, string? authorName = null)
-                        {
-                            var host = new Border { Margin = new Thickness(0, 3, 0, 0) };
-                            var capsule = ChatMarkdown.ReactionCapsule(connection, source, text ?? "",
-                                    expired: Json.Long(source["expiresAt"], 0, long.MaxValue) is > 0 and var expires &&
-                                        expires <= Math.Max(Environment.TickCount64, Json.Long(result?["serverTime"])),
-                                    revealImages: false, revealLinkPreviews: false,
-                                    leading: leading, authorName: authorName);
-                            host.Child = capsule;
-                            panel.Children.Add(host);
-                        }
-                        Avatar avatarFallback(JsonObject? user) => new Avatar(UiKit.Ellipse("#404249", 16),
-                            Initial(NickText(Json.Str(user?["nickname"], Json.Str(user?["username"])), user?["nameStyle"] as JsonObject))) {
-                            Width = 16, Height = 16
-                        };
-                    }
-                }
-                // The "load more" button stays visible while the response has a `nextCursor` key,
-                // even when its value is null.
-                cursor = Number(result?["nextCursor"]);
-                status.Text = rows.Children.Count is 0 ? T("暂无已加载成员。") : cursor is null ? T("已加载全部成员。") : F("已加载 {0} 名成员", rows.Children.Count);
-                if (result?.AsObject().ContainsKey("nextCursor") != true) more.Visibility = Visibility.Collapsed;
-                else
-                    more.Visibility = Cydario.Core.SafeSearch.SearchVisibility(more, "", panel);
-            }
-            catch (InvalidOperationException)
-            {
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                loadVersion != version || _token != token || _ownId != account || _communityId != community) return;
-                status.Text = T("当前服务器尚不支持计划活动。");
-            }
-            catch (Exception error) when (error is not OperationCanceledException)
-            {
-                if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
-                    loadVersion != version || _token != token || _ownId != account || _communityId != community) return;
-                status.Text = error is JsonException or TimeoutException || IsPermissionError(error)
-                    ? T("这个活动已经不可见。") : SafeUiError(T("加载活动成员失败，请重试。"), error);
-            }
-            finally { busy = false; }
-        }
+            owner = this, connection = _server!, host = _modalHost!, token = _token!, account = _ownId, community = _communityId,
+            status = status, api = api, id = Json.Int(item?["id"]), seen = [], rows = rows, item = item!
+        };
+        roster.more = EventButton(panel, T("加载更多成员"), roster.LoadAsync, false);
+        EventButton(panel, T("返回活动"), roster.BackAsync, false);
+        _invalidateScheduledEvents = roster.Reset;
+        _reloadScheduledEvents = roster.ReloadAsync;
+        await roster.LoadAsync();
     }
 
     /// <summary>
@@ -906,6 +594,9 @@ public partial class MainWindow
             throw;
         }
     }
+
+    // Set while a server access password prompt is submitting.
+    private bool _showServerAccessPassword;
 
     /// <summary>
     /// Shows the server-access password dialog and waits for it to finish. While it is open the
@@ -982,7 +673,7 @@ public partial class MainWindow
 
         // Focus is retried ten times, 5 ms apart, stopping as soon as another fixed dialog
         // replaces this one.
-        input.Loaded += (_, _) => _ = RunBackground(async () =>
+        input.Loaded += (_, _) => _ = Safe(T("聚焦服务器访问密码"), async () =>
         {
             Keyboard.Focus(input);
             for (var i = 0; i < 10; i++)
@@ -991,13 +682,13 @@ public partial class MainWindow
                 if (!ReferenceEquals(_fixedDialog, dialog)) return;
                 Keyboard.Focus(input);
             }
-        }, T("聚焦服务器访问密码"));
+        });
         cancel.Click += (_, _) => { input.Clear(); dialog.ForceClose(); completion.TrySetResult(null); };
         // Submitting marks the prompt pending and connects with the password. Only if still
         // current, still connecting and connected does it save settings, reconnect in session and
         // load. The dialog closes after the hand-off only when the new connection has a positive
         // membership generation.
-        submit.Click += async (_, _) => await RunBusyAsync(async () =>
+        submit.Click += async (_, _) => await Safe(async () =>
         {
             _showServerAccessPassword = true;
             pending = true;

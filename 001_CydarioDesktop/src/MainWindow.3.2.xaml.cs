@@ -72,6 +72,7 @@ public partial class MainWindow : Window
         );
 
         await SubscribePrivateCallsAsync(connection);
+        await SubscribeScheduledEventsAsync(connection);
     }
 
     private string UserName(int id) => _users.TryGetValue(id, out var u) ? Json.Str(u?["name"], T("用户 ") + id) : T("用户 ") + id;

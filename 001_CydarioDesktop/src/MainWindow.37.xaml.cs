@@ -191,7 +191,7 @@ public partial class MainWindow : Window
 			// A full message link is tried first. If that fails, a channel-only link is tried, and
 			// the error text depends on whether the URI had message intent.
 			if (MessageLink.TryParse(uri, out int channelId, out int messageId))
-				return OpenRecoverableMessageLinkAsync(channelId, messageId, null);
+				return Safe(Localization.T("打开消息链接"), () => NavigateToMessageAsync(channelId, messageId));
 			if (MessageLink.TryParseChannel(uri, ref channelId))
 				return OpenTextChannelLinkAsync(channelId, null);
 			Notice(MessageLink.HasMessageIntent(uri) ? Localization.T("消息链接无效。") : Localization.T("频道链接无效。"), NoticeKind.Error);

@@ -93,6 +93,7 @@ namespace Cydario.Desktop
             AddMenu(menu,Localization.T("服务器首页"),RenderHome);
             AddMenu(menu,Localization.T("邀请朋友"),async()=>CreateInvite(null,null,_channelId,_communityId));
             AddMenu(menu,Localization.T("服务器规则与有效权限"),async()=>await OpenServerPolicyAsync());
+            if(CreateScheduledEventMenuItem() is {} events)menu.Items.Add(events);
             if(ManageCommunity||Can("MANAGE_CHANNELS"))AddMenu(menu,Localization.T("创建频道"),()=>ShowNewChannel());
             if(ManageCommunity||Can("MANAGE_CHANNELS")||Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器设置"),()=>EditCommunity(selectedCommunity!));
             if(Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器巡查"),ShowGovernance);
