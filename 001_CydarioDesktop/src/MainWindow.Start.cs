@@ -1,8 +1,8 @@
 /*
  * Starts the main window and ends it. The constructor loads the settings, creates what the
  * readonly fields hold (timers, message caches, history and the fixed-surface layer), builds the
- * controls from MainWindow.xaml, binds them to the view model and runs each part's initialiser;
- * hotkeys wait for the window handle. Once loaded, the window takes the startup intents App holds
+ * controls from MainWindow.xaml, applies the saved theme, binds the controls to the view model and
+ * runs each part's initialiser; hotkeys wait for the window handle. Once loaded, the window takes the startup intents App holds
  * and resumes a remembered sign-in behind the startup panel, or shows the login panel. The tray
  * icon keeps the app reachable while the window is hidden. Closing hides the window to the tray
  * when MinimizeToTray is set; a real exit leaves voice and disposes the connection first, then
@@ -42,6 +42,7 @@ public partial class MainWindow
         _fixedSurfaceLayer = new Grid();
         _fixedSurfaceScrim = new Border { Background = new SolidColorBrush(Color.FromArgb(0x99, 0, 0, 0)), Visibility = Visibility.Collapsed };
         InitializeComponent();
+        ThemePalette.Apply(_settings.Theme);
         DataContext = _vm;
         _vm.Messages.CollectionChanged += Messages_CollectionChanged;
         InitializeWorkspace();
