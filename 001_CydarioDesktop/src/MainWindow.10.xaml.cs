@@ -206,8 +206,8 @@ public partial class MainWindow : Window
             .Select(e => new EmojiOption(Json.Str(e!["name"]), Json.Str(e!["name"]), true)).ToArray();
         // Rebuilds every row from the search text, category, server emoji and recent emoji each
         // time one of them changes.
-        void ShowOptions() => rows.ItemsSource = NativeEmoji.BuildRows(search.Text, category.SelectedItem as string,
-            custom, _settings.RecentEmojis);
+        var picker = new EmojiPickerScope { search = search, category = category, custom = custom, owner = this, rows = rows, status = status, popup = popup };
+        void ShowOptions() => picker.Refresh();
         search.TextChanged += (_, __) => ShowOptions(); category.SelectionChanged += (_, __) => ShowOptions();
         panel.PreviewKeyDown += (_, e) => { if (e.Key is Key.Escape or Key.Enter) { e.Handled = true; popup.IsOpen = false; } };
         // Clears the field only if it still points at this popup, so an older popup that closes

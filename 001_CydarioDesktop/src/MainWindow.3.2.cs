@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         }
         if (args.Key is Key.Tab or Key.Enter && _mentionChoices.SelectedItem is MentionChoice member)
         {
-            ChooseMention(member);
+            (_chooseMention ?? ChooseMention)(member);
             args.Handled = true;
             return true;
         }

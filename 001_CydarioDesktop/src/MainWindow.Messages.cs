@@ -576,4 +576,43 @@ public partial class MainWindow
         item.Translating = existing.Translating;
         return item;
     }
+    /// <summary>
+    /// Shows the mention popup above the editor with the choices matching query: names that start
+    /// with it before names that merely contain it, then alphabetical, at most 8. The popup and
+    /// list are built once; a pick (click, Tab or Enter) goes to choose.
+    /// </summary>
+    private void ShowMentionSuggestions(TextBox editor, IEnumerable<MentionChoice> choices, string query, Action<MentionChoice> choose)
+    {
+        var matches = choices.Where(choice => choice.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(choice => !choice.Name.StartsWith(query, StringComparison.OrdinalIgnoreCase)).ThenBy(choice => choice.Name)
+            .Take(8).ToArray();
+        if (matches.Length == 0) { CloseMentionSuggestions(); return; }
+        if (_mentionPopup is null)
+        {
+            _mentionChoices = new() { MinWidth = 240, MaxHeight = 250, DisplayMemberPath = nameof(MentionChoice.DisplayName), Focusable = false };
+            _mentionChoices.PreviewMouseLeftButtonDown += (_, args) =>
+            {
+                // Choosing happens on mouse down and the event is handled there, so the editor
+                // keeps keyboard focus and the popup is not closed by focus loss first.
+                if (ItemsControl.ContainerFromElement(_mentionChoices, args.OriginalSource as DependencyObject) is ListBoxItem { DataContext: MentionChoice member })
+                {
+                    args.Handled = true;
+                    _chooseMention?.Invoke(member);
+                }
+            };
+            _mentionPopup = new()
+            {
+                Placement = System.Windows.Controls.Primitives.PlacementMode.Top, StaysOpen = true,
+                Child = new Border { Background = (Brush)FindResource("SurfaceBrush"), Padding = new Thickness(6), CornerRadius = new CornerRadius(8), Child = _mentionChoices }
+            };
+        }
+        _chooseMention = choose;
+        _mentionPopup.PlacementTarget = editor;
+        var previous = _mentionChoices!.SelectedItem as MentionChoice;
+        _mentionChoices.ItemsSource = matches;
+        // The highlight stays on the same (Id, Kind) choice when the list changes; otherwise the
+        // first row is chosen.
+        _mentionChoices.SelectedIndex = Math.Max(0, Array.FindIndex(matches, item => previous is not null && item.Id == previous.Id && item.Kind == previous.Kind));
+        _mentionPopup.IsOpen = true;
+    }
 }
