@@ -482,7 +482,7 @@ public partial class MainWindow : Window
                             CanReply = canReply,
                             Row = button
                         };
-                        entry.Row.Click += entry.eef;
+                        entry.Row.Click += async (_, _) => await Owner.Safe(entry.ChooseAsync);
                         Rows.Children.Add(entry.Row);
                     }
                     var next = answer["nextCursor"] as JsonObject;

@@ -276,21 +276,20 @@ public partial class MainWindow {
         panel.Children.Add(status);
         panel.Children.Add(more);
         panel.Children.Add(refresh);
-        // Paging and request state stay in these locals, so each built view keeps its own cursor
-        // and seen set.
-        JsonNode? cursor = null;
-        var seen = new HashSet<int>();
-        long requestVersion = 0;
-        var loading = false;
-        var deletedRoots = new HashSet<int>();
-        var failed = false;
+        // Paging and request state stay in this view's ThreadDirectory, so each built view keeps
+        // its own cursor and seen set.
+        var directory = new ThreadDirectory {
+            Current = current, Connection = connection!, Owner = this, Status = status, Seen = [],
+            ChannelId = channelId, DeletedRoots = [], Rows = rows, More = more, Filter = filter,
+            OfflineQuery = offlineQuery, Selection = selection, Choose = choose
+        };
 
         // Every change goes to HandleOpenThreadStateUpdate first, which does its own filtering.
         // The list refreshes only for changes in this channel.
         void OnChanged(int ChannelId, int id, JsonNode? m) {
             if (m is not null) HandleOpenThreadStateUpdate(m);
             if (ChannelId != channelId) return;
-            Safe(() => RefreshAsync(true), false);
+            Safe(() => directory.LoadAsync(false), false);
         }
 
         // True only while the "all" segment, index 2, is selected.
@@ -303,16 +302,16 @@ public partial class MainWindow {
         panel.Unloaded += (_, _) => _messageChanges.Changed -= OnChanged;
         if (panel.IsLoaded) _messageChanges.Changed += OnChanged;
 
-        filter.SelectionChanged += (_, _) => Safe(() => RefreshAsync(true));
-        more.Click += (_, _) => Safe(() => LoadAsync(true));
-        refresh.Click += (_, _) => Safe(() => RefreshAsync(true));
+        filter.SelectionChanged += (_, _) => Safe(() => directory.LoadAsync(false));
+        more.Click += (_, _) => Safe(() => directory.LoadAsync(true));
+        refresh.Click += (_, _) => Safe(() => directory.LoadAsync(false));
         // Only the browsing view registers the shared reload, and that reload reloads only under
         // the "all" filter.
         if (!selection)
             _reloadThreadDirectory = async () => {
-                if (descending()) await LoadAsync(false);
+                if (descending()) await directory.LoadAsync(false);
             };
-        await LoadAsync(false);
+        await directory.LoadAsync(false);
     }
 
     private async Task OpenDirectoryThreadAsync(
