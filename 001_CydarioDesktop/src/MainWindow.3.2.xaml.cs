@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         await Task.WhenAll(
         connection.SubscribeAsync("messages.onNew", n => Ui(() => OnMessage(n, false))),
         connection.SubscribeAsync("messages.onUpdate", n => Ui(() => OnMessage(n, true))),
-        connection.SubscribeAsync("messages.onThreadReplyCountUpdate", n => Ui(() => { if (Json.Int(n, "messageId") == _threadId) LoadThreadAsync(); })),
+        connection.SubscribeAsync("messages.onThreadReplyCountUpdate", n => Ui(() => { if (Json.Int(n?["messageId"]) == _threadId) _ = LoadThreadAsync(false); })),
         connection.SubscribeAsync("categories.onCreate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onUpdate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onDelete", _ => Ui(() => Safe(RefreshStructureAsync))),
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
             if (_vm.Messages.FirstOrDefault(m => m.Id == id) is { } m) m.Deleted = true;
             _imageLayouts.Clear();
             _metaCache.Clear();
-            if (Json.Int(n, "threadId") == _threadId) LoadThreadAsync();
+            if (Json.Int(n?["threadId"]) == _threadId) _ = LoadThreadAsync(false);
         })),
         connection.SubscribeAsync("messages.onTyping", n =>
         {
