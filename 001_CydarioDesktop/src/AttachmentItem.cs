@@ -39,6 +39,11 @@ namespace Cydario.Desktop
         internal Func<bool>? RevealAutomatic { get; init; }
 
         public bool IsSpoiler => SpoilerMarkup.IsAttachment(Json.Str(Data["originalName"]));
+        /// <summary>
+        /// The attachment still belongs to a view that may show it: its message's source has not
+        /// turned unreadable.
+        /// </summary>
+        internal bool IsCurrent() => RevealCurrent?.Invoke() != false;
         private bool _revealed, _automaticSuppressed;
         /// <summary>
         /// A false from RevealCurrent always hides; otherwise a manual Reveal shows it, and without

@@ -146,7 +146,7 @@ namespace Cydario.Desktop
                 {
                     attachment.Reveal();
                     close();
-                    PickAttachment(attachment);
+                    _ = Safe(Localization.T("预览附件"), () => PreviewAttachmentAsync(attachment));
                 };
                 return;
             }
@@ -287,12 +287,10 @@ namespace Cydario.Desktop
                     var uri = MediaStore.FileUri(path);
                     if (attachment.IsVideo)
                     {
-                        var player = new ConstraintMediaView();
+                        // The video plays from the cached file as soon as it loads, and the player
+                        // is then stored in host.Tag.
+                        var player = new MediaElement { Source = uri, LoadedBehavior = MediaState.Play, UnloadedBehavior = MediaState.Close, MaxHeight = 540 };
                         panel.Children.Add(player);
-                        // The renderer is attached to the player's surface before Open, and the
-                        // player is then stored in host.Tag.
-                        MediaRenderer.Attach(player.Surface);
-                        player.Open(MediaStore.SystemPath(path) ?? path);
                         host.Tag = player;
                         return;
                     }

@@ -212,7 +212,7 @@ public partial class MainWindow : Window
         CloseMemberCard(false);
         CloseModal();
         if(!preserveDrawer)CloseDrawer();
-        _modalPreferredWidth=width;
+        _modalPreferredWidth=width;_modalMediaRatio=0;
         _modalPreviousFocus=Keyboard.FocusedElement;
         var body=new StackPanel{Margin=new Thickness(24,12,24,24)};
         var layout=new DockPanel();
@@ -245,6 +245,7 @@ public partial class MainWindow : Window
 
     void FitMediaModal(double ratio)
     {
+        _modalMediaRatio=ratio;
         if(_modalHost?.Child is not Border card || ratio<=0) return;
         var availableHeight=Math.Max(120,ActualHeight-250);
         _modalPreferredWidth=Math.Max(260,Math.Min(900, ratio*availableHeight)+50);

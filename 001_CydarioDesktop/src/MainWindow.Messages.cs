@@ -615,4 +615,15 @@ public partial class MainWindow
         _mentionChoices.SelectedIndex = Math.Max(0, Array.FindIndex(matches, item => previous is not null && item.Id == previous.Id && item.Kind == previous.Kind));
         _mentionPopup.IsOpen = true;
     }
+    /// <summary>The width-to-height ratio the open modal's media asked for; 0 for other modals.</summary>
+    private double _modalMediaRatio;
+
+    /// <summary>
+    /// The size a download should have: the stored size when the attachment carries one, else the
+    /// length the response declares, else unknown.
+    /// </summary>
+    private static long? GetAttachmentDownloadSize(AttachmentItem attachment, HttpResponseMessage response) =>
+        Json.Long(attachment.Data["size"], -1) is >= 0 and var size ? size : response.Content.Headers.ContentLength;
+
+    private static void PlayPreview(MediaPlayer player) => player.Play();
 }
