@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                                                    () => remote.Host?.Pending?.ShareId == request.ShareId);
         // The answer is sent on the coordinator captured at entry, not on whatever _remote holds
         // after the dialog.
-        await Safe(() => choice ? remote.AllowAsync() : remote.DenyAsync());
+        await Safe(() => RespondToControlRequestAsync(remote, request, choice));
         RefreshRemoteUi();
     }
 

@@ -80,4 +80,92 @@ public partial class MainWindow
         // The banner is re-centred whenever ActualWidth changes.
         banner.SizeChanged += (_, _) => Place();
     }
+
+    /// <summary>
+    /// Shows the topmost banner while this computer is being controlled. One banner at a time;
+    /// its close button goes through the banner's closing, which reclaims control.
+    /// </summary>
+    private void ShowRemoteBanner()
+    {
+        var host = _remote?.Host;
+        if (_remoteBanner != null || host == null) return;
+        var status = UiKit.Text(T(host.IsPaused ? "远程控制已暂停" : "对方正在控制你的电脑"), 14, "#F2F3F5", true);
+        status.VerticalAlignment = VerticalAlignment.Center;
+        AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        var row = new StackPanel { Orientation = Orientation.Horizontal };
+        row.Children.Add(status);
+        var banner = new Window
+        {
+            Title = "Cydario",
+            WindowStyle = WindowStyle.None,
+            ResizeMode = ResizeMode.NoResize,
+            SizeToContent = SizeToContent.WidthAndHeight,
+            Topmost = true,
+            ShowInTaskbar = false,
+            ShowActivated = false,
+            Background = UiKit.Brush("#1E1F22"),
+            Content = new Border { Padding = new Thickness(14, 8, 8, 8), Child = row }
+        };
+        var reclaim = UiKit.Button(row, T("收回控制"), () => banner.Close());
+        reclaim.Margin = new Thickness(12, 0, 0, 0);
+        _remoteBanner = banner;
+        WireRemoteBanner(banner, status, host);
+        banner.Show();
+    }
+
+    private void HideRemoteBanner()
+    {
+        var banner = _remoteBanner;
+        if (banner == null) return;
+        // Cleared first, so the banner's closing no longer reclaims.
+        _remoteBanner = null;
+        banner.Close();
+    }
+
+    /// <summary>
+    /// Ctrl+Alt+F12 takes control back from anywhere while this computer is controlled.
+    /// </summary>
+    private void RegisterReclaimHotkey()
+    {
+        if (_reclaimHotkeyRegistered || _windowSource == null) return;
+        _reclaimHotkeyRegistered = RegisterHotKey(_windowSource.Handle, ReclaimHotkeyId, MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, VK_F12);
+        if (!_reclaimHotkeyRegistered) AppLog.Write("hotkey", "Ctrl+Alt+F12 is already in use");
+    }
+
+    private void UnregisterReclaimHotkey()
+    {
+        if (!_reclaimHotkeyRegistered) return;
+        _reclaimHotkeyRegistered = false;
+        if (_windowSource != null) UnregisterHotKey(_windowSource.Handle, ReclaimHotkeyId);
+    }
+
+    private void ReclaimFromHotkey()
+    {
+        var remote = _remote;
+        if (remote is not { IsHostSessionOpen: true }) return;
+        _ = Safe(async () =>
+        {
+            await remote.ReclaimAsync();
+            Notice(T("已收回控制。"));
+            RefreshRemoteUi();
+        }, false);
+    }
+
+    private static string RemoteReason(ControlRevokeReason reason) => reason switch
+    {
+        ControlRevokeReason.Host => T("共享者已收回控制"),
+        ControlRevokeReason.Viewer => T("控制方已断开"),
+        ControlRevokeReason.Denied => T("对方拒绝了请求"),
+        ControlRevokeReason.Timeout => T("请求超时"),
+        ControlRevokeReason.Busy => T("对方正被其他人控制"),
+        ControlRevokeReason.Idle => T("长时间无操作"),
+        ControlRevokeReason.ShareStopped => T("屏幕共享已停止"),
+        ControlRevokeReason.Locked => T("电脑已锁定"),
+        ControlRevokeReason.Disconnected => T("连接已断开"),
+        ControlRevokeReason.VersionMismatch => T("双方版本不兼容"),
+        ControlRevokeReason.Expired => T("授权已到期"),
+        ControlRevokeReason.PreparingFailed => T("无法准备键鼠输入"),
+        ControlRevokeReason.LocalInput => T("本机有人操作"),
+        _ => T("连接异常")
+    };
 }
