@@ -124,7 +124,7 @@ public partial class MainWindow
         {
             // The viewport is restored before focus is moved, so the origin message can be
             // realized in the list.
-            await main.RestoreMessageViewportAsync(origin.Viewport, origin.Channel, load, restore, IsCurrent, false, false);
+            await main.RestoreMessageViewportAsync(origin.Viewport, origin.Channel, load, restore);
             if (!IsCurrent() || !restoreFocus) return;
             // If the user has already focused a visible element other than the window itself or
             // the fallback, that focus is kept.
@@ -149,7 +149,7 @@ public partial class MainWindow
                 // Focusing can scroll the list, so the layout is updated and the viewport is
                 // restored a second time.
                 main.MessageList.UpdateLayout();
-                await main.RestoreMessageViewportAsync(origin.Viewport, origin.Channel, load, restore, IsCurrent, false, false);
+                await main.RestoreMessageViewportAsync(origin.Viewport, origin.Channel, load, restore);
                 return;
             }
             // When the message has no realized container, focus goes to the composer, then to the
