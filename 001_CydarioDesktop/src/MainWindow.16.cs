@@ -388,7 +388,7 @@ public partial class MainWindow : Window
             {
                 // The unpin callback is omitted while an unpin for that id is pending or unpinning
                 // is not permitted, so the row shows no unpin action.
-                window.AddMessageResult(rows, raw, channel, eoe, CanUnpin() && !pendingUnpins.Contains(Json.Int(raw["id"])) ? (Func<int, Task>)eoc : null);
+                window.AddMessageResult(rows, raw, channel, (target, id) => OpenPinAsync(id, target), CanUnpin() && !pendingUnpins.Contains(Json.Int(raw["id"])) ? (Func<int, Task>)UnpinAsync : null);
             }
             // The empty-state text shows only when idle and no status message is present, so it
             // never hides a loading or error line.

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     {
         internal async Task LoadPinsAsync()
         {
-                if(!enz()){return;}
+                if(!IsCurrent()){return;}
                 // A newer load bumps loadGeneration. If load 1 is still waiting when refresh takes
                 // ticket 2, load 1 returns without touching pins or status, and its finally skips
                 // the reset so that load 2 owns busy.
@@ -47,10 +47,10 @@ public partial class MainWindow : Window
                 // The read begins before the query, so Reconcile gets the revision from before the
                 // response. The outer finally disposes it on every path, including the early
                 // returns.
-                var read = enw._messageChanges.BeginRead();
+                var read = window._messageChanges.BeginRead();
                 // A supplied query delegate replaces the default messages.getPinned call.
                 try{busy=true;refresh.IsEnabled=false;status.Text=Localization.T("正在查找…");try{var raw=query is null?await connection.QueryAsync("messages.getPinned",new{channelId=channel}):await query();
-                    if(!enz()||ticket!=loadGeneration){return;}
+                    if(!IsCurrent()||ticket!=loadGeneration){return;}
                     // A response that is not an array is thrown and caught below, so it becomes
                     // status text and the previous pins stay.
                     if(raw is not JsonArray items){throw new InvalidOperationException(Localization.T("未能读取置顶消息列表，请点击刷新重新加载。"));}
@@ -61,9 +61,9 @@ public partial class MainWindow : Window
                     // Keys are the ids, with 0 when an id is missing. A duplicate key makes
                     // ToDictionary throw, which the catch shows as an error while the old pins
                     // stay.
-                    pins=enw._messageChanges.Reconcile(channel,read.Revision,arrivals).Where(eoa).ToDictionary(_=>Json.Int(_["id"],0));denied=false;status.Text="";}
-                catch(Exception exception){if(!enz()||ticket!=loadGeneration){return;}if(exception is RpcException{Code:"FORBIDDEN"or"UNAUTHORIZED"or"NOT_FOUND"}){denied=true;pins.Clear();}status.Text=UserError.Format(exception);}
-                finally{if(enz()&&ticket==loadGeneration){busy=false;refresh.IsEnabled=true;eod();}}
+                    pins=window._messageChanges.Reconcile(channel,read.Revision,arrivals).Where(IsPinnedInChannel).ToDictionary(_=>Json.Int(_["id"],0));denied=false;status.Text="";}
+                catch(Exception exception){if(!IsCurrent()||ticket!=loadGeneration){return;}if(exception is RpcException{Code:"FORBIDDEN"or"UNAUTHORIZED"or"NOT_FOUND"}){denied=true;pins.Clear();}status.Text=UserError.Format(exception);}
+                finally{if(IsCurrent()&&ticket==loadGeneration){busy=false;refresh.IsEnabled=true;Render();}}
                 }finally{read?.Dispose();}
         }
         internal async void Refresh_Click(object sender,RoutedEventArgs _)=>await LoadPinsAsync();
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         {
                 // Only ids from the last successful load can be opened, and none after an access
                 // error.
-                if(denied||!enz()||!pins.ContainsKey(messageId))
+                if(denied||!IsCurrent()||!pins.ContainsKey(messageId))
                 {
                     return;
                 }
@@ -82,30 +82,30 @@ public partial class MainWindow : Window
                     await navigate(targetChannel,messageId);
                     return;
                 }
-                await enw.JumpToMessageAsync(targetChannel,messageId);
+                await window.JumpToMessageAsync(targetChannel,messageId);
         }
         internal async Task UnpinAsync(int messageId)
         {
                 // Add returns false for an id that is already pending, so a double click sends one
                 // request.
-                if(!eob()||!pins.ContainsKey(messageId)||!pendingUnpins.Add(messageId)){return;}
+                if(!CanUnpin()||!pins.ContainsKey(messageId)||!pendingUnpins.Add(messageId)){return;}
                 // The list is reloaded from the server instead of deleting the entry locally.
-                try{await enw.MutateMessageActionAsync("messages.togglePin",new JsonObject{["messageId"]=messageId,["pinned"]=false});if(!enz()){return;}await LoadPinsAsync();
+                try{await window.MutateMessageActionAsync("messages.togglePin",new JsonObject{["messageId"]=messageId,["pinned"]=false});if(!IsCurrent()){return;}await LoadPinsAsync();
                 }
-                catch{if(enz())
+                catch{if(IsCurrent())
                 {
-                    enw.Notice(Localization.T("未能更新置顶状态，请检查连接后重试。"),NoticeKind.Error);
+                    window.Notice(Localization.T("未能更新置顶状态，请检查连接后重试。"),NoticeKind.Error);
                 }
                 }
                 finally
                 {
                     pendingUnpins.Remove(messageId);
-                    // If the reload dropped the pin, LoadPinsAsync already called eod; it is
+                    // If the reload dropped the pin, LoadPinsAsync already called Render; it is
                     // called again here only when the id is still listed, for example after a
                     // failed request.
-                    if(enz()&&pins.ContainsKey(messageId))
+                    if(IsCurrent()&&pins.ContainsKey(messageId))
                     {
-                        eod();
+                        Render();
                     }
                 }
         }

@@ -626,4 +626,31 @@ public partial class MainWindow
         Json.Long(attachment.Data["size"], -1) is >= 0 and var size ? size : response.Content.Headers.ContentLength;
 
     private static void PlayPreview(MediaPlayer player) => player.Play();
+    /// <summary>
+    /// Opens the pinned drawer of the open channel. Its state lives in a pinned-drawer scope:
+    /// messages.getPinned (or the given query) fills it, message changes keep it in step, unpins
+    /// go through messages.togglePin, and a reconnect suspends and resumes it.
+    /// </summary>
+    private async Task ShowPinnedAsync(Func<Task<JsonNode>>? query = null, Func<int, int, Task>? navigate = null)
+    {
+        if ((_server is null && query is null) || _channelId == 0) return;
+        _stopPinnedUpdates?.Invoke();
+        var panel = OpenDrawer(Localization.T("置顶消息"), "pinned");
+        var pinned = new mz
+        {
+            window = this, connection = _server, account = _ownId, channel = _channelId, generation = _drawerGeneration,
+            session = CaptureSurfaceContext(), server = _settings.Server, query = query, navigate = navigate,
+            pins = [], pendingUnpins = [], rows = new StackPanel(), status = UiKit.Text("", 13, "#F2F3F5"),
+            refresh = new Button { Content = Localization.T("刷新"), Margin = new Thickness(0, 10, 0, 0) }
+        };
+        pinned.suspend = pinned.Suspend;
+        panel.Children.Add(pinned.status);
+        panel.Children.Add(pinned.refresh);
+        panel.Children.Add(pinned.rows);
+        pinned.refresh.Click += pinned.Refresh_Click;
+        _messageChanges.Changed += pinned.OnMessageChanged;
+        _suspendPinnedDrawer = pinned.suspend;
+        _stopPinnedUpdates = pinned.Detach;
+        await pinned.LoadPinsAsync();
+    }
 }
