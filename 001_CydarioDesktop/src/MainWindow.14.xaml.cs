@@ -287,6 +287,92 @@ public partial class MainWindow : Window
 	/// </summary>
 	private bool IsDrawerDockVisible=>DrawerPanel.Visibility==Visibility.Visible&&DrawerColumn.Width.Value>0;
 	private bool MemberRailPreference=>!IsHome&&((ActualWidth>0?ActualWidth:Width)<1200?_narrowMembers:_settings.ShowMembers);
+	/// <summary>
+	/// Rebuilds the member list from the known users through xa: in a community only its members,
+	/// banned and deleted users left out, higher role groups first, then by name.
+	/// </summary>
+	private void RefreshMembers()
+	{
+		var members=new xa{fzi=this};
+		members.community=Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(members.fzj);
+		members.memberIds=members.community?["memberIds"] is System.Text.Json.Nodes.JsonArray ids?ids.Select(id=>Core.Json.Int(id)).ToHashSet():null;
+		_vm.Members.Clear();
+		foreach(var member in _users.Values.Where(members.fzk).Select(members.fzl).OrderByDescending(m=>m.GroupPosition).ThenBy(m=>m.Name,StringComparer.CurrentCultureIgnoreCase))_vm.Members.Add(member);
+	}
+	// Member row builder for RefreshMembers (moved from MainWindow.45.xaml.cs, which stays out of the build).
+	private sealed class xa
+	{
+		public MainWindow fzi;
+		public HashSet<int> memberIds;
+		public JsonNode community;
+		internal bool fzj(JsonNode c)
+		{
+			return c != null && Json.Int(c["id"]) == fzi._communityId;
+		}
+		internal bool fzk(JsonNode u)
+		{
+			// Leaves out banned users and users named exactly "Deleted User". The member-id filter
+			// applies only when a set exists and a community is selected; with community 0 every
+			// remaining user passes.
+			return !Json.Bool(u["banned"]) && Json.Str(u["name"], "") != "Deleted User" && (this.memberIds is null || this.fzi._communityId == 0 || this.memberIds.Contains(Json.Int(u["id"])));
+		}
+		internal MemberItem fzl(JsonNode u)
+		{
+			var id = Json.Int(u["id"]);
+			// Status is lower-cased, so "DND" and "dnd" are handled the same way.
+			var status = Json.Str(u["status"]).ToLowerInvariant();
+			// Idle, away and do-not-disturb users count as online, so they get online grouping and
+			// role groups.
+			var Online = status == "online"
+				|| status == "idle"
+				|| status == "away"
+				|| status == "dnd";
+			// Finds the first voice channel whose participant object has this user's id as a key.
+			// If none has it, the default pair has a null Value, so voiceState becomes null.
+			var voice = fzi._voiceUsers.FirstOrDefault(p => p.Value.ContainsKey(id.ToString()));
+			var voiceState = voice.Value?[id.ToString()];
+			// Voice activity takes priority: screen sharing, then muted, then plain voice. Without
+			// voice, the label comes from online or offline status.
+			var activity = voiceState != null
+				? (Json.Bool(voiceState["sharingScreen"]) ? Localization.T("正在共享屏幕") : Json.Bool(voiceState["micMuted"]) ? Localization.T("语音中 · 已静音") : Localization.T("语音中"))
+				: Online ? Localization.T("在线")
+				: Localization.T("离线");
+			// Outside voice, idle/away and dnd replace the plain online label with their own. For
+			// example, "dnd" with no voice state gives the dnd label.
+			if (voiceState == null)
+			{
+				activity = status switch
+				{
+					"idle" or "away" => Localization.T("离开"),
+					"dnd" => Localization.T("请勿打扰"),
+					_ => activity
+				};
+			}
+			// Role groups are used only for online members, so offline members always fall into
+			// the offline group.
+			var group = Online ? this.community?["memberRoleGroups"]?[id.ToString()] : null;
+			var roleNames = this.community?["memberRoleNames"]?[id.ToString()];
+			var roles = RoleDisplay.Labels(roleNames is null ? Array.Empty<string>()
+				: Json.Arr(roleNames).Select(n => Json.Str(n, "")), null);
+			// Each status has its own color: offline, idle/away, dnd, and the remaining online
+			// statuses.
+			return new MemberItem(id, Json.Str(u["name"], ""), activity,
+					!Online ? "#80848E"
+					: status is "idle" or "away" ? "#E2B45E"
+					: status == "dnd" ? "#DA373C"
+					: "#23A55A",
+					Online)
+			{
+				Avatar = u["avatar"],
+				Roles = roles,
+				Activity = voiceState != null ? activity : "",
+				CustomStatus = this.fzi.UserCustomStatus(id),
+				NameColor = this.fzi.CommunityRoleColor(id, this.fzi._communityId),
+				DisplayGroup = group == null ? new MemberDisplayGroup(Online ? 0 : -1, Online ? Localization.T("在线") : Localization.T("离线")) : new MemberDisplayGroup(Json.Int(group["id"]), Json.Str(group["name"], "")),
+				GroupPosition = group != null ? Json.Int(group["position"]) : (Online ? 0 : -1)
+			};
+		}
+	}
 	private void ApplyMemberRail(bool visible)
 	{
 		// A watch presentation overrides the requested visibility with its own flag.
