@@ -64,7 +64,7 @@ public partial class MainWindow
         // 如果信令重连期间媒体层因传输断开而自行退出，晚到的重试不应拆掉新的加入流程
         if (_voice is { Closed: true })
         {
-            await DisconnectMediaAsync();
+            await LeaveVoiceAsync(true);
         }
     }
 }

@@ -5,6 +5,7 @@
  * checks that the session is still the current one, so a replaced or disposed session never
  * touches the current call. SetVoiceSessionState shows the connected call once the join succeeded.
  */
+using System.Windows.Controls.Primitives;
 using Cydario.Core.Media;
 using static Cydario.Core.Localization;
 
@@ -131,4 +132,73 @@ public partial class MainWindow
         UpdateSharingButtons();
         RefreshVoiceLabels();
     }
+    /// <summary>
+    /// The participant strip under an enlarged video: shown in the focus and fullscreen
+    /// presentations while participants are wanted, with one card per member of the call. The
+    /// cards are rebuilt only when the members change.
+    /// </summary>
+    private void UpdateFocusFilmstrip()
+    {
+        bool show = _voice != null && _videoPresentation is "focus" or "fullscreen" && VideoShowParticipants.IsChecked == true;
+        FocusFooter.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        FocusMembersScroll.Visibility = FocusMembersToggle.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        var ids = show && _voiceUsers.TryGetValue(_voice!.ChannelId, out var users)
+            ? users.Select(entry => int.TryParse(entry.Key, out var id) ? id : 0).Where(id => id > 0).ToArray()
+            : [];
+        var key = string.Join(",", ids);
+        if (Equals(FocusCards.Tag, key)) return;
+        FocusCards.Tag = key;
+        FocusCards.Children.Clear();
+        foreach (var id in ids)
+        {
+            var card = new Button { Content = UiKit.Text(UserName(id), 12, "#F2F3F5"), Margin = new Thickness(0, 6, 6, 6), Padding = new Thickness(10, 4, 10, 4) };
+            AutomationProperties.SetName(card, UserName(id));
+            card.Click += (_, _) => ShowProfile(id);
+            FocusCards.Children.Add(card);
+        }
+    }
+
+    /// <summary>
+    /// The member volume buttons are offered only in a call with someone else in it.
+    /// </summary>
+    private void UpdateMemberVolumeControls()
+    {
+        bool others = _voice != null && _voiceUsers.TryGetValue(_voice.ChannelId, out var users)
+            && users.Any(entry => int.TryParse(entry.Key, out var id) && id != _ownId);
+        MemberVolumesButton.Visibility = VideoMemberVolumesButton.Visibility = others ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// One member's volume for one kind ("audio" or "screen_audio"), stored per server. current
+    /// tells whether the slider still belongs to the shown view; saving waits for the drag to end
+    /// or focus to leave, so dragging does not write on every tick.
+    /// </summary>
+    private void AddParticipantVolumeSlider(Panel panel, int userId, string kind, string label, string server, Func<bool> current)
+    {
+        float initial = _settings.GetUserVolume(server, userId, kind);
+        var value = UiKit.Text($"{initial * 100f:F0}%", 12, "#F2F3F5");
+        panel.Children.Add(value);
+        var slider = new Slider { Minimum = 0, Maximum = RemoteUserVolume.Maximum(kind), Value = initial, Margin = new Thickness(0, 8, 0, 8) };
+        AutomationProperties.SetName(slider, label);
+        var handler = new VolumeSlider { current = current, slider = slider, value = value, window = this, server = server, userId = userId, kind = kind };
+        slider.ValueChanged += handler.OnChanged;
+        void Save()
+        {
+            if (!current()) return;
+            try { _settings.Save(); }
+            catch (Exception error) { handler.OnSaveFailed(error); }
+        }
+        slider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => Save()));
+        slider.LostKeyboardFocus += (_, _) => Save();
+        panel.Children.Add(slider);
+    }
+}
+
+/// <summary>
+/// Waits between voice recovery rounds: 1, 2, 4, 8 and 16 seconds, then 30 seconds per round.
+/// </summary>
+internal static class VoiceRecoveryTiming
+{
+    public static TimeSpan RetryDelay(int attempt) =>
+        TimeSpan.FromSeconds(attempt >= 5 ? 30 : 1 << Math.Max(attempt, 0));
 }

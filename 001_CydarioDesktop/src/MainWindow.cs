@@ -169,13 +169,10 @@ public partial class MainWindow
             {
                 var selectedInput = input.SelectedItem as AudioDevice;
                 var selectedOutput = output.SelectedItem as AudioDevice;
-                // Noise reduction is the strength slider divided by 100, for example 60 becomes
-                // 0.6. It is 0 when the checkbox is off.
-                _microphoneCheck = new MicrophoneMonitor(selectedInput?.Id, selectedOutput?.Id)
-                {
-                    Reduction = noise.IsChecked == true ? noiseStrength.Value / 100 : 0,
-                    Gain = gain.Value, Volume = volume.Value
-                };
+                // Noise reduction runs only with the checkbox on, at the strength slider's value in
+                // dB, for example 30.
+                _microphoneCheck = new MicrophoneMonitor(selectedInput?.Id, selectedOutput?.Id,
+                    (float)gain.Value, (float)volume.Value, noise.IsChecked == true, (int)noiseStrength.Value);
                 // While in a call, the current mute and deafen values are saved before both are
                 // forced on, so the test does not transmit or mix with the call.
                 if (_voice is { } voice)
@@ -214,13 +211,10 @@ public partial class MainWindow
         };
         input.SelectionChanged += deviceChanged;
         output.SelectionChanged += deviceChanged;
-        // The remaining handlers push slider and checkbox changes straight into a running monitor,
-        // so they take effect without restarting it.
-        noise.Checked += (_, _) => { if (_microphoneCheck != null) _microphoneCheck.Reduction = noiseStrength.Value / 100; };
-        noise.Unchecked += (_, _) => { if (_microphoneCheck != null) _microphoneCheck.Reduction = 0; };
-        noiseStrength.ValueChanged += (_, _) => { if (_microphoneCheck != null && noise.IsChecked == true) _microphoneCheck.Reduction = noiseStrength.Value / 100; };
-        gain.ValueChanged += (_, _) => { if (_microphoneCheck != null) _microphoneCheck.Gain = gain.Value; };
-        volume.ValueChanged += (_, _) => { if (_microphoneCheck != null) _microphoneCheck.Volume = volume.Value; };
+        // The remaining handlers push slider changes straight into a running monitor, so they take
+        // effect without restarting it; noise reduction is set when the test starts.
+        gain.ValueChanged += (_, _) => { if (_microphoneCheck != null) _microphoneCheck.InputGain = (float)gain.Value; };
+        volume.ValueChanged += (_, _) => { if (_microphoneCheck != null) _microphoneCheck.OutputVolume = (float)volume.Value; };
     }
     /// <summary>
     /// Lists devices without throwing. If enumeration fails, it logs the error and offers one

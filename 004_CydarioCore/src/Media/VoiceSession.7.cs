@@ -95,6 +95,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
     private static bool IsCaptureTimeHeaderExtension(JsonNode? extension) =>
         extension is not null && Json.Str(extension["uri"]) == "http://www.webrtc.org/experiments/rtp-hdrext/abs-capture-time";
 
+    /// <summary>True once the session has been disposed, whether by its owner or on its own.</summary>
+    public bool Closed => _disposed;
+
     public async ValueTask DisposeAsync()
     {
         // Repeated disposal returns immediately.
