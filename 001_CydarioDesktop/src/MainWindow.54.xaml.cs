@@ -205,7 +205,7 @@ public partial class MainWindow
 					loadedTargets = await offlineTargets();
 				}
 				(JsonNode, JsonNode) targets = loadedTargets;
-				if (!surface.IsCurrentWhen(() => _cloudAccountGeneration == account && _settings.Server == server && _loadGeneration == generation && _channelId == selectedChannel))
+				if (!surface.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server && _loadGeneration == generation && _channelId == selectedChannel)
 					return;
 				// A source channel id of 0 skips the access check and goes straight to the form.
 				if (sourceChannel > 0 && (sourceInvalidated || MessageChannelRevoked(sourceChannel) || !ChannelAllows(sourceChannel, "VIEW_CHANNEL")))
@@ -222,7 +222,7 @@ public partial class MainWindow
 			{
 				// Errors are shown only if the view is still current. Retry reopens the whole
 				// modal with the same offline supplier.
-				if (surface.IsCurrentWhen(() => _cloudAccountGeneration == account && _settings.Server == server && _loadGeneration == generation && _channelId == selectedChannel))
+				if (surface.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server && _loadGeneration == generation && _channelId == selectedChannel)
 				{
 					panel.Children.Clear();
 					panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("暂时无法加载转发目标：") + UserError.Format(ex), 13.0, "#F2F3F5", false));

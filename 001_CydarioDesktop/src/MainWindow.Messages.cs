@@ -653,4 +653,44 @@ public partial class MainWindow
         _stopPinnedUpdates = pinned.Detach;
         await pinned.LoadPinsAsync();
     }
+    /// <summary>
+    /// A translation belongs to a message entry that is still shown, not being edited and whose
+    /// source may still be read.
+    /// </summary>
+    private bool TranslationEntryCurrent(MessageItem message) =>
+        MessageEntryCurrent(message) && !message.Editing && message.SpoilerCurrent?.Invoke() != false;
+
+    /// <summary>A message the server returned after a reaction change, applied like a live update.</summary>
+    private void ApplyReactionSnapshot(JsonNode message, bool isNew) => OnMessage(message, !isNew);
+
+    /// <summary>
+    /// A reaction change reported for one message: with an emoji, that emoji's reactions become
+    /// the listed users; without one, the message is read again through messages.getOne.
+    /// </summary>
+    private async void ApplyReactionsFromGateway(int channelId, string messageId, string payload)
+    {
+        if (!int.TryParse(messageId, out var id) || id <= 0) return;
+        var change = JsonNode.Parse(payload);
+        var loaded = _vm.Messages.Concat(_threadMessages).FirstOrDefault(item => item.Id == id);
+        if (Json.Str(change?["emoji"]) is { Length: > 0 } emoji && loaded is not null)
+        {
+            var data = loaded.Data.DeepClone();
+            var reactions = new JsonArray(Json.Arr(data["reactions"]).Where(row => Json.Str(row?["emoji"]) != emoji)
+                .Select(row => row!.DeepClone())
+                .Concat(Json.Arr(change!["users"]).Select(user => (JsonNode)new JsonObject { ["emoji"] = emoji, ["userId"] = Json.Int(user) }))
+                .ToArray());
+            data["reactions"] = reactions;
+            OnMessage(data, true);
+            return;
+        }
+        var connection = _server;
+        if (connection?.Connected != true) return;
+        try
+        {
+            if (await connection.QueryAsync("messages.getOne", new { messageId = id }) is JsonObject message
+                && ReferenceEquals(connection, _server) && Json.Int(message["channelId"]) == channelId)
+                OnMessage(message, true);
+        }
+        catch (Exception error) { AppLog.Write("reactions", error.GetType().Name); }
+    }
 }
