@@ -456,7 +456,7 @@ public partial class MainWindow
         {
             // Also ignores clicks from a drawer that has since been replaced by another panel.
             if (!IsSurfaceCurrent(context, account, server)
-                || _inboxBody == null || !ReferenceEquals(panel, _drawerPanel)) return;
+                || _inboxBody == null || !ReferenceEquals(panel, (DrawerContent.Content as ScrollViewer)?.Content)) return;
             _inboxTab = tab;
             if (tab == "bookmarks") await Safe(Localization.T("加载消息书签"), () => RefreshBookmarkListAsync());
             else RenderInboxUnread(unreadApi);
@@ -485,7 +485,7 @@ public partial class MainWindow
         var entries = NavigationCatalog.Filter(NavigationCatalog.Build(_bootstrap ?? new JsonObject(),
             new JsonArray(_conversations.Select(c => c?.DeepClone()).ToArray<JsonNode?>()),
             _users.ToDictionary(p => p.Key, p => Json.Str(p.Value["name"])),
-            _unread.Keys.ToDictionary(id => id, id => _unread.Get(id)), _readState.ManualChannels), "", true);
+            _unread.Keys.ToDictionary(id => id, id => _unread[id]), _readState.ManualChannels), "", true);
         if (entries.Count == 0)
         {
             inbox.Children.Add(UiKit.Text(Localization.T("当前没有未读消息。"), 13, "#F2F3F5"));

@@ -484,14 +484,14 @@ namespace Cydario.Desktop
             var description = UiKit.Input(panel, T("介绍"), "", 240, true);
             UiKit.Button(panel, T("创建服务器"), async () =>
             {
-                if (!MainWindow.SessionContextIsCurrent(context)) return;
+                if (!context.IsCurrent()) return;
                 var input = new ServerNameInput(name.Text, description.Text);
                 // ServerNameInput validates both fields; on failure its message is shown and no
                 // request is sent.
                 if (!input.IsOk) { Notice(input.Message); return; }
                 var created = await api.MutateAsync("/api/communities",
                     new { server_name = input.Name, profile_description = input.Description });
-                if (!MainWindow.SessionContextIsCurrent(context)) return;
+                if (!context.IsCurrent()) return;
                 // Selection waits for the structure refresh, using the id read from community.id
                 // in the create response.
                 Safe(async () => { await RefreshStructureAsync(); SelectCommunity(Int(created?["community"]?["id"])); });
@@ -511,7 +511,7 @@ namespace Cydario.Desktop
             var panel = OpenModal(T("加入服务器"), 460);
             var context = CaptureSurfaceContext();
             var invite = UiKit.Input(panel, T("邀请码或邀请链接"), initialCode, 500, false);
-            var acceptTemporary = TemporaryInviteGate(panel, () => MainWindow.SessionContextIsCurrent(context));
+            var acceptTemporary = TemporaryInviteGate(panel, () => context.IsCurrent());
             UiKit.Button(panel, T("加入服务器"), async () =>
             {
                 const string code = "(?:[A-Za-z0-9]{8,32}|[A-Za-z0-9]{8}-[A-Za-z0-9]{8}-[A-Za-z0-9]{8}-[A-Za-z0-9]{8})";
@@ -531,7 +531,7 @@ namespace Cydario.Desktop
                 // If the caller's state is no longer current, the response is ignored and the
                 // modal is left open.
                 if (externalCurrent is not null && !externalCurrent()) return;
-                if (MainWindow.SessionContextIsCurrent(context)) CloseModal();
+                if (context.IsCurrent()) CloseModal();
                 Safe(async () =>
                 {
                     await RefreshStructureAsync();

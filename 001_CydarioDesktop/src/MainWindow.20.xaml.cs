@@ -557,7 +557,7 @@ public partial class MainWindow
         var server = _settings.Server;
         var account = _ownId;
         var api = offlineApi ?? new ServerAccessApi(
-            (current, password) => current.ConnectAsync(token, password),
+            (current, password) => current.ConnectAsync(server, token, password),
             current => current.DisposeAsync().AsTask());
         try
         {
@@ -819,14 +819,16 @@ public partial class MainWindow
         if (_connecting || _settings.GetRememberedToken(IdentityBox.Text) is not { } token) return;
         var remember = RememberBox.IsChecked == true;
         _connecting = true; SetLoginInputsEnabled(false); LoginButton.IsEnabled = false;
-        await Safe(() => ConnectWithRememberedRenewalAsync(token,
-            async value =>
-            {
-                var connected = await ConnectServerAccessAsync(_settings.Server, value);
-                await RefreshServerCapabilities(connected.Server, connected.Bootstrap, value);
-            },
-            renewed => _settings.SetToken(IdentityBox.Text, renewed, remember)),
-            true, () => T("恢复上次登录"));
+        try
+        {
+            await Safe(() => ConnectWithRememberedRenewalAsync(token, ConnectAsync,
+                renewed => { _settings.SetToken(renewed, _settings.GetRenewalCredential(_settings.GetToken())); _settings.Save(); }),
+                true, () => T("恢复上次登录"));
+        }
+        finally
+        {
+            _connecting = false; SetLoginInputsEnabled(true); LoginButton.IsEnabled = true;
+        }
     }
 
     /// <summary>
@@ -840,7 +842,7 @@ public partial class MainWindow
         Func<string, Task> connect, Action<string> onRenewed)
     {
         try { await connect(token); return; }
-        catch (InvalidOperationException error)
+        catch (RpcException error)
             when (IsScopeAuthRenewal(error) && SupportsIndependentRenewal())
         {
             // The current access scope's invalidator is cleared before renewing.
@@ -852,7 +854,7 @@ public partial class MainWindow
             if (renewed is null) throw;
             onRenewed(renewed);
             try { await connect(renewed); return; }
-            catch (InvalidOperationException repeated) when (IsScopeAuthRenewal(repeated))
+            catch (RpcException repeated) when (IsScopeAuthRenewal(repeated))
             {
                 var twice = await RenewRememberedSessionAsync(
                     sameToken ? "rememberedLogin" : "login", () => renewed);

@@ -405,7 +405,7 @@ public partial class MainWindow
                         _users[id] = user!;
                         // The profile status is updated only when both the settings id and the
                         // loaded profile id match this user.
-                        if (id == _settings.UserId && WholeUserId(_currentUserProfile?["id"]) == id)
+                        if (id == _ownId && WholeUserId(_currentUserProfile?["id"]) == id)
                             UpdateCurrentUserProfileStatus(user);
                     }
                 }
@@ -446,7 +446,7 @@ public partial class MainWindow
                 // Unread totals are recomputed before the rows, server list and shell are rebuilt,
                 // because those read the totals. Notifications and the visible home view follow
                 // last.
-                RecomputeServerUnread();
+                RefreshNavigationBadges();
                 RefreshSocialRows();
                 RebuildServers();
                 UpdateMainShell();

@@ -100,7 +100,7 @@ public partial class MainWindow {
         _lastTrayTick=now;
         bool speaking=LocalMicrophoneSpeaking;
         // Unread counts when the inbox has items or is flagged unread manually.
-        ApplyTrayPresence(TrayPresence.Resolve(_voice?.IsConnected==true,_muted,_deafened,speaking,_vm.InboxCount>0 || _vm.InboxManualUnread));
+        ApplyTrayPresence(TrayPresence.Resolve(_voice?.IsConnected==true,_muted,_deafened,speaking,_vm.InboxCount>0 || _readState.ManualChannels.Count>0));
     }
     private void ApplyTrayPresence(TrayPresence state) {
         // A state equal to the last one returns here, so the icon, text and menu items change only
@@ -179,7 +179,7 @@ public partial class MainWindow {
                 // A null release means nothing newer exists, so the status shows the current
                 // version.
                 if(release==null) { SetUpdateStatus(DesktopUpdate.DisplayVersion(current,currentIsPreview)+" · "+Localization.T("当前已是最新版本。")); if(manual) Notice(_updateStatus); return; }
-                SetUpdateStatus(Localization.F("正在下载 {0}，你可以继续聊天和通话…",release.DisplayVersion));
+                SetUpdateStatus(Localization.F("正在下载 {0}，你可以继续聊天和通话…",DesktopUpdate.DisplayVersion(release.Version,release.IsPreview)));
                 // updateStep names the phase in error texts, so a failure after this point is
                 // reported as a download or verification failure.
                 updateStep=Localization.T("下载并验证更新包");
@@ -187,8 +187,8 @@ public partial class MainWindow {
                 var installer=await DesktopUpdate.DownloadAsync(http,release,directory,cancellation);
                 // These two fields are what UpdateReady_Click needs before it can install.
                 _availableUpdate=release; _updateInstaller=installer;
-                SetUpdateStatus(Localization.F("{0} 已下载并校验完成，重启后即可使用。",release.DisplayVersion));
-                UpdateReadyButton.Content=Localization.F("新版本 {0} · 重启并更新",release.DisplayVersion);
+                SetUpdateStatus(Localization.F("{0} 已下载并校验完成，重启后即可使用。",DesktopUpdate.DisplayVersion(release.Version,release.IsPreview)));
+                UpdateReadyButton.Content=Localization.F("新版本 {0} · 重启并更新",DesktopUpdate.DisplayVersion(release.Version,release.IsPreview));
                 UpdateReadyButton.Visibility=Visibility.Visible;
                 if(manual) Notice(_updateStatus);
             }

@@ -556,7 +556,7 @@ namespace Cydario.Desktop
             };
             // An unknown stored code falls back to the first option, "system".
             var language = UiKit.Select(panel, Cydario.Core.Localization.T("显示语言"), languages,
-                languages.FirstOrDefault(option => option.Code == _settings.Language) ?? languages[0]);
+                languages.FirstOrDefault(option => option.Id == _settings.Language) ?? languages[0]);
             var translations = new[]
             {
                 new LanguageOption("zh-Hans", Cydario.Core.Localization.T("简体中文")),
@@ -564,7 +564,7 @@ namespace Cydario.Desktop
             };
             // First throws if the stored translation code matches neither option.
             var translation = UiKit.Select(panel, Cydario.Core.Localization.T("翻译目标语言"), translations,
-                translations.First(option => option.Code == _settings.TranslationLanguage));
+                translations.First(option => option.Id == _settings.TranslationLanguage));
             panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("翻译语言与界面语言独立，也可以在每条消息旁切换。"), 12, "#B5BAC1"));
             // The translation target is saved as soon as it changes; the display language waits
             // for one of the save buttons.
@@ -572,7 +572,7 @@ namespace Cydario.Desktop
             {
                 if (Current() && translation.SelectedItem is LanguageOption option)
                 {
-                    _settings.TranslationLanguage = option.Code;
+                    _settings.TranslationLanguage = option.Id;
                     _settings.Save();
                 }
             };
@@ -594,7 +594,7 @@ namespace Cydario.Desktop
             bool Save()
             {
                 if (!Current() || language.SelectedItem is not LanguageOption option) return false;
-                _settings.Language = option.Code;
+                _settings.Language = option.Id;
                 _settings.Save();
                 return true;
             }

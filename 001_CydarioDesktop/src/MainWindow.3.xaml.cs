@@ -128,7 +128,7 @@ public partial class MainWindow
                         { DurationSeconds: > 0, CaptureFrames: var captureFrames } ? $"{captureFrames / stats.DurationSeconds:0} FPS" : "--";
                         // Shows the configured stream resolution from settings, not a measured
                         // one.
-                        resolutionValue.Text = Settings.Values.StreamResolution;
+                        resolutionValue.Text = _settings.ShareHeight + "p";
                         var rates = stats == null ? (double?)null : senderRates.Update(
                             $"{stats.ConnectionId}:{stats.PeerId}:{stats.MediaId}", stats.DurationSeconds, stats.Frames, stats.Bytes);
                         sendFpsValue.Text = rates == null ? "--" : $"{rates.Value.PacketsPerSecond:0} FPS";

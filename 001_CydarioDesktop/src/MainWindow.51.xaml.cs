@@ -45,14 +45,14 @@ namespace Cydario.Desktop
         /// by translated text. An unmatched title leaves only the shell from BeginSettingsPage, and
         /// the remembered-inputs step still runs.
         /// </summary>
-        private async Task RenderCommunitySettingsSectionAsync(string page)
+        private async Task RenderCommunitySettingsAsync(string page)
         {
             EnsureSettingsContext();
             _settingsPage = page;
             StackPanel content=BeginSettingsPage(page);
             // Every later read of community goes through ?[...], so a community missing from
             // bootstrap yields null nodes instead of throwing.
-            var community=Cydario.Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(x=>Cydario.Core.Json.I(x?["id"])==_communityId);
+            var community=Cydario.Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(x=>Cydario.Core.Json.Int(x?["id"])==_communityId);
             // This local copy is what the save and delete closures capture, so they act on the
             // community this page was built for even if _communityId changes afterwards.
             int community_id=_communityId;
@@ -64,7 +64,7 @@ namespace Cydario.Desktop
                 // The preselected colour is the one whose value equals the stored theme-primary
                 // setting under "community.<id>", defaulting to "rose". A stored value matching
                 // none of the five leaves the selection null.
-                var colors=new[]{new AudioColor("rose",T("樱粉")),new AudioColor("violet",T("暮紫")),new AudioColor("ocean",T("海蓝")),new AudioColor("mint",T("薄荷")),new AudioColor("amber",T("琥珀"))}; ComboBox accent=UiKit.Select(content,T("服务器主题色"),colors,colors.FirstOrDefault(color=>color.value==ReadString("theme-primary","community."+community_id,"rose")));
+                var colors=new[]{new AudioColor("rose",T("樱粉")),new AudioColor("violet",T("暮紫")),new AudioColor("ocean",T("海蓝")),new AudioColor("mint",T("薄荷")),new AudioColor("amber",T("琥珀"))}; ComboBox accent=UiKit.Select(content,T("服务器主题色"),colors,colors.FirstOrDefault(color=>color.Id==ReadString("theme-primary","community."+community_id,"rose")));
                 // Managers can edit the fields, but the listing toggle stays disabled for a
                 // community whose systemKey is "devblog". Non-managers get read-only text and
                 // disabled pickers.
@@ -75,7 +75,7 @@ namespace Cydario.Desktop
                     // sent as null. Both ServerId and CommunityId carry the same id. Only the
                     // primary colour comes from the user, while accent, mode and background are
                     // fixed. After saving, bootstrap is reloaded and Render repaints everything.
-                    RenderCommunityImages(content,community,community_id); UiKit.Button(content,T("保存更改"),async()=>{var values=new JsonArray();foreach(var value in new[]{EncodeImageValue("icon","image/webp",128),EncodeImageValue("banner","image/webp",256)})values.Add(value is null?null:JsonValue.Create(Convert.ToBase64String(value)));await _server.QueryAsync("server.updateSettings",new{ServerId=community_id,CommunityId=community_id,Name=name.Text,Description=description.Text,IsDiscoverable=discoverable.IsChecked==true,Theme=new{Primary=((AudioColor)accent.SelectedItem!).value,Accent="lily",Mode="dark",Background="aurora"},Icon=values[0]?.GetValue<string>(),Banner=values[1]?.GetValue<string>()});await LoadBootstrap();Render();},true);
+                    RenderCommunityImages(content,community,community_id); UiKit.Button(content,T("保存更改"),async()=>{var values=new JsonArray();foreach(var value in new[]{EncodeImageValue("icon","image/webp",128),EncodeImageValue("banner","image/webp",256)})values.Add(value is null?null:JsonValue.Create(Convert.ToBase64String(value)));await _server.QueryAsync("server.updateSettings",new{ServerId=community_id,CommunityId=community_id,Name=name.Text,Description=description.Text,IsDiscoverable=discoverable.IsChecked==true,Theme=new{Primary=((AudioColor)accent.SelectedItem!).Id,Accent="lily",Mode="dark",Background="aurora"},Icon=values[0]?.GetValue<string>(),Banner=values[1]?.GetValue<string>()});await LoadBootstrap();Render();},true);
                     // Delete is offered only with ManageCommunity, a community id other than 1,
                     // and an empty systemKey.
                     if(ManageCommunity&&community_id!=1&&string.IsNullOrEmpty(Cydario.Core.Json.Str(community?["systemKey"])))UiKit.Button(content,T("删除服务器…"),()=>DestroyCommunityAsync(community_id,Cydario.Core.Json.Str(community?["name"],T("服务器"))),false);
@@ -154,7 +154,7 @@ namespace Cydario.Desktop
                     if(invite.Length>0)WindowsClipboard.SetText(invite);
                     Error(T("邀请已创建"),invite);
                     // A full re-render is what makes the new invite appear in the list.
-                    if(!accessInvalidated)RenderCommunitySettingsSection();
+                    if(!accessInvalidated)_ = RenderCommunitySettingsAsync(T("邀请管理"));
                 }
                 catch(Exception exception)
                 {
@@ -172,7 +172,7 @@ namespace Cydario.Desktop
                     UiKit.SetBusy(createButton,false,T("正在创建"),T("创建邀请"));
                 }
             },true);
-            var bootstrapCommunity=Cydario.Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(x=>Cydario.Core.Json.I(x?["id"])==communityId);
+            var bootstrapCommunity=Cydario.Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(x=>Cydario.Core.Json.Int(x?["id"])==communityId);
             var pauseState=bootstrapCommunity?["invitesPaused"];
             // The pause card needs both an invitesPaused value in bootstrap and the MANAGE_INVITES
             // permission.
@@ -255,7 +255,7 @@ namespace Cydario.Desktop
                     string paused_at=Cydario.Core.Json.Str(node?["invitesPausedAt"],Cydario.Core.Json.Str(node?["InvitesPausedAt"]));
                     // A negative maxUses means unlimited. Otherwise usage is shown as current over
                     // max, for example 3/10.
-                    var limits=new StringBuilder(Cydario.Core.Json.I(node?["maxUses"],Cydario.Core.Json.I(node?["MaxUses"]))<0?T("无限次使用"):$"{Cydario.Core.Json.I(node?["currentUses"],Cydario.Core.Json.I(node?["CurrentUses"]))}/{Cydario.Core.Json.I(node?["maxUses"],Cydario.Core.Json.I(node?["MaxUses"]))}");
+                    var limits=new StringBuilder(Cydario.Core.Json.Int(node?["maxUses"],Cydario.Core.Json.Int(node?["MaxUses"]))<0?T("无限次使用"):$"{Cydario.Core.Json.Int(node?["currentUses"],Cydario.Core.Json.Int(node?["CurrentUses"]))}/{Cydario.Core.Json.Int(node?["maxUses"],Cydario.Core.Json.Int(node?["MaxUses"]))}");
                     // The paused marker depends only on whether invitesPausedAt is non-empty.
                     if(paused_at.Length>0)limits.Append(T("  ·  已暂停"));
                     info.Children.Add(UiKit.Text(limits.ToString(),15,"#F2F3F5",true));
@@ -284,7 +284,7 @@ namespace Cydario.Desktop
                             if(revoke is null)await connection.QueryAsync("invites.revoke",new{inviteId=revoke_id});else await revoke(int.Parse(revoke_id));
                         Error(T("邀请已撤销"),T("此邀请已经不能再加入服务器。"));
                         // Re-rendering the section reloads the list without the revoked invite.
-                        RenderCommunitySettingsSection();
+                        _ = RenderCommunitySettingsAsync(T("邀请管理"));
                         }
                         catch(Exception exception){Error(T("无法撤销邀请"),T("当前连接不可用或你没有足够权限。请重试。"));FileLogger.Exception(exception,"invite revoke");}
                         finally{if(!accessInvalidated)mutationBusy=false;}

@@ -377,14 +377,13 @@ public partial class MainWindow : Window
         var syncing = false;
         void Apply(Color color)
         {
-            // The write is skipped, and the flag consumed, when the change came from code or the
-            // palette reports IsMixed. The flag is reset in both cases.
-            if (syncing || palette.IsMixed) { syncing = false; return; }
+            // The write is skipped, and the flag consumed, when the change came from code.
+            if (syncing) { syncing = false; return; }
             // Formats RGB as uppercase two-digit hex; for example, R=88, G=101, B=242 gives
             // #5865F2.
             input.Text = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
         }
-        palette.Selected += () => Apply(palette.SelectedColor);
+        palette.Selected += () => Apply(palette.Color);
         // The flag is set before the hue changes so the palette's resulting selection does not
         // overwrite the text.
         hue.ValueChanged += (_, _) => { syncing = true; palette.Hue = hue.Value; };
@@ -394,21 +393,19 @@ public partial class MainWindow : Window
             // ColorHex.TryParse accepts it. Swatch clicks and Apply write the box while focus is
             // elsewhere, so they do not feed back here.
             if (!input.IsFocused || !ColorHex.TryParse(input.Text, out var hex)) return;
-            // The parsed colour is converted to HSV so its hue can drive the slider and the
-            // palette.
-            var color = ((Color)ColorConverter.ConvertFromString(hex)!).ToHsv();
+            // The palette takes the parsed colour and its hue drives the slider.
+            var color = (Color)ColorConverter.ConvertFromString(hex)!;
             // Both assignments below can move the palette, and the flag makes the next Apply skip
             // its write.
             syncing = true;
-            hue.Value = color.Hue;
-            palette.SelectedColor = color;
+            palette.SetColor(color);
+            hue.Value = palette.Hue;
         };
         // Seeds the slider and palette from an existing valid value when the picker is built.
         if (ColorHex.TryParse(input.Text, out var existingHex))
         {
-            var color = ((Color)ColorConverter.ConvertFromString(existingHex)!).ToHsv();
-            hue.Value = color.Hue;
-            palette.SelectedColor = color;
+            palette.SetColor((Color)ColorConverter.ConvertFromString(existingHex)!);
+            hue.Value = palette.Hue;
         }
         var custom = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         custom.Children.Add(palette);

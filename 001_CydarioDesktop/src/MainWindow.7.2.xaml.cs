@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                 break;
             case var value when value == Localization.T("关于 Cydario"):
                 panel.Children.Add(new BrandSignature());
-                UiKit.Heading(panel, ControlLabProfile.Enabled ? ControlLabProfile.DisplayName : Localization.T("保持最新，随时相聚"), Localization.T("版本 ") + DesktopUpdate.DisplayVersion(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version));
+                UiKit.Heading(panel, ControlLabProfile.Enabled ? ControlLabProfile.DisplayName : Localization.T("保持最新，随时相聚"), Localization.T("版本 ") + DesktopUpdate.DisplayVersion(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version!, System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(System.Reflection.Assembly.GetExecutingAssembly())?.InformationalVersion.Contains('-') == true));
                 if (ControlLabProfile.Enabled)
                 {
                     panel.Children.Add(UiKit.Text(ControlLabProfile.Description, 14, "#FEE75C", false));

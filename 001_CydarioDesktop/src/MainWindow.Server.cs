@@ -51,6 +51,14 @@ public partial class MainWindow
             kind == NoticeKind.Error ? 8000 : 5000);
         RenderNotices();
     }
+    /// <summary>
+    /// A short warning notice for a failed action; awaitable so handlers can use it in a catch.
+    /// </summary>
+    private Task Toast(string message)
+    {
+        Notice(message, NoticeKind.Warning);
+        return Task.CompletedTask;
+    }
     private void ShowSubscriptionError(ServerConnection connection, string message)
     {
         // Errors from a replaced connection, or errors raised while exiting, are not shown.
