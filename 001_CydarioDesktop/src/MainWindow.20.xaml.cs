@@ -122,6 +122,18 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Logs a failure of an events surface under its area and shows it as a notice.
+    /// </summary>
+    private void ReportRuntimeError(string area, Exception error)
+    {
+        AppLog.Write(area, error.ToString());
+        Notice(UserError.Format(error));
+    }
+
+    // The community whose events a pending entry was to open; a view switch drops it.
+    private int? _enterScheduledEventsCommunity;
+
+    /// <summary>
     /// The unread count is zeroed when the stored badge belongs to another community or account, so
     /// a badge never carries over after switching. The menu item is held through a weak reference,
     /// and the header is updated only while that item is still alive.
@@ -166,7 +178,7 @@ public partial class MainWindow
     /// <summary>
     /// The change handler ignores events from any connection other than the current one and from
     /// other communities. It invalidates in-flight loads of the open surface, reloads that surface
-    /// in the background, and reconciles the event notification entry when `action` is 6. Once
+    /// in the background, and refreshes the event notification badge when `action` is 6. Once
     /// subscribed, it refreshes the badge and reloads the open surface once.
     /// </summary>
     private async Task SubscribeScheduledEventsAsync(ServerConnection connection)
@@ -180,7 +192,7 @@ public partial class MainWindow
             if (_reloadScheduledEvents is not null)
                 _ = Safe(T("刷新计划活动"), _reloadScheduledEvents);
             if (Json.Int(item?["action"]) == 6)
-                _ = ReconcileNotificationEntryAsync(connection, "event");
+                _ = RefreshScheduledEventBadgeAsync();
         });
         await RefreshScheduledEventBadgeAsync();
         if (_reloadScheduledEvents is not null) await _reloadScheduledEvents();

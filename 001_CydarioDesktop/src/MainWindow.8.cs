@@ -199,6 +199,14 @@ public partial class MainWindow
             => context.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server;
 
         /// <summary>
+        /// Closes the modal captured in context, only while that modal is still the one shown.
+        /// </summary>
+        private void CloseSurfaceContext(SurfaceContext context)
+        {
+            if (context.ModalCurrent(this)) CloseModal();
+        }
+
+        /// <summary>
         /// The toolbar button goes through the activity launcher rather than opening the board
         /// directly.
         /// </summary>
