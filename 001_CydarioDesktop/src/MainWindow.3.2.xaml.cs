@@ -41,18 +41,7 @@ public partial class MainWindow : Window
             _metaCache.Clear();
             if (Json.Int(n?["threadId"]) == _threadId) _ = LoadThreadAsync(false);
         })),
-        connection.SubscribeAsync("messages.onTyping", n =>
-        {
-            Ui(() =>
-            {
-                if (Json.Int(n, "channelId") != _channelId) return;
-                string name = UserName(Json.Int(n, "userId")); string text = name + " " + T("正在输入…");
-                if (MessageSender.DecorationText(_vm.Profile?["id"]?.GetValue<int>() ?? 0, _vm.Profile?["pronouns"]?.AsArray()) is { Length: > 0 } p)
-                    text += "  " + p;
-                _vm.TypingText = text;
-                _typingTimer.Stop(); _typingTimer.Start();
-            });
-        }),
+        connection.SubscribeAsync("messages.onTyping", n => Ui(() => ReceiveTyping(n, connection))),
         connection.SubscribeAsync("communities.onChange", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("channels.onCreate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("channels.onUpdate", _ => Ui(() => Safe(RefreshStructureAsync))),

@@ -62,9 +62,9 @@ public partial class MainWindow : Window
                 new JsonObject { ["Int"] = messageId }),
             Read = id => connection.Raw("notifications.read",
                 new JsonObject { ["notificationId"] = id }),
-            Navigate = (raw, current) => NavigateToMessageAsync(raw, current,
-                _ => Task.FromResult(raw.DeepClone()),
-                (channel, target) => NavigateToMessageAsync(channel, target, current))
+            Navigate = (raw, current) => NavigateBookmarkedMessageAsync(Json.Int(raw["id"]),
+                _ => Task.FromResult<JsonNode?>(raw.DeepClone()),
+                (channel, target) => NavigateToMessageAsync(channel, target, current), stillCurrent: current)
         };
 
         // A restored view seeds the search text and the filter, so a rebuild after reconnecting

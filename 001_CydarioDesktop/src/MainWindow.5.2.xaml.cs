@@ -320,7 +320,7 @@ public partial class MainWindow : Window
                 CommunityList.SelectedItem=_vm.Communities.First(c=>c.Id==entry.Id);
                 RenderHome();return;
             }
-            await NavigateToMessageAsync(entry.Id);
+            await NavigateToMessageAsync(entry.Id,null);
             if(entry.Kind=="voice")JoinVoiceButton.Focus();else Composer.Focus();
         }finally{_navigating=false;}
     }
