@@ -145,7 +145,11 @@ public partial class MainWindow : Window
 		}
 	}
 
-	private Task OpenAppLinkAsync(Uri uri)
+	/// <summary>
+	/// Opens a link clicked in a message or a link preview: app links in the app, anything else
+	/// through the event-link fallback, which hands other origins to the external opener.
+	/// </summary>
+	internal Task OpenMessageUrlAsync(Uri uri)
 	{
 		// Checks run in a fixed order: voice, friend invite, community invite, message or channel,
 		// then event links as the fallback. Voice links are handled before any origin check.

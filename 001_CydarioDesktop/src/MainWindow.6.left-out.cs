@@ -1,0 +1,107 @@
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.6.cs
+// that another file builds. Kept here unchanged so that no line of the first commit is lost.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Cydario.Core;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    // Another version's message-URL router; clicked message URLs open through
+    // OpenMessageUrlAsync in MainWindow.37.xaml.cs.
+    /// <summary>
+    /// Event and thread references open in the app. Channel links open the channel when it
+    /// qualifies. Every other URL goes through the origin and confirmation checks below before it
+    /// is opened.
+    /// </summary>
+    internal Task OpenMessageUrlAsync(Uri uri) => Safe(async () =>
+    {
+        // /channels/:server/:channel is a shareable reference and the app routes
+        // it; opening it must do the same.
+        if (extractEventFromUrl(uri) is not null || extractThreadFromUrl(uri) is not null)
+        {
+            await OpenActivityReferenceAsync(uri, () => true);
+            return;
+        }
+        int? channelId = channelIdFromMessageUrl(uri, Url(_settings.Server), IsHome, _allChannels);
+        // A link to a channel that cannot be opened here produces a warning instead of falling
+        // through to external opening.
+        if (channelId is int channel && !CanOpenTextChannelLink(channel))
+        {
+            Notice(Cydario.Core.Localization.T("所属社区会话无法在主页聊天中打开，请通过服务器邀请加入后打开。"), NoticeKind.Warning);
+            return;
+        }
+        if (channelId is int targetChannel)
+        {
+            await OpenTextChannelLinkAsync(targetChannel);
+            return;
+        }
+        string value = uri.AbsoluteUri;
+        // Avatar, API, web and attachment URLs on the service count as exempt and skip
+        // confirmation, unless one of the origin checks below applies.
+        bool externalExempt = value.StartsWith(_settings.Server + "/avatars/", StringComparison.OrdinalIgnoreCase) ||
+            ApiPath(value) is not null || value.StartsWith(_settings.Server + "/web/", StringComparison.OrdinalIgnoreCase) || value.StartsWith(_settings.Server + "/attachments/", StringComparison.OrdinalIgnoreCase);
+        bool hasReference = MessageReferencePattern.ReferenceCarrierPath.IsMatch(uri.AbsolutePath);
+        bool loopbackBridge = isLocalhostBridgeUrl(_settings.Server, value, isAcknowledgedLocalFallback(), acceptAcknowledgedLocalHttp())
+            is { Accepted: true };
+        // Checks are needed for any URL off the service. An on-service URL also needs them when it
+        // is not exempt and is not HTTPS, carries a reference path, or is an accepted loopback
+        // bridge.
+        if (!uri.AbsoluteUri.StartsWith(_settings.Server + "/", StringComparison.OrdinalIgnoreCase) || (!externalExempt && (uri.Scheme != Uri.UriSchemeHttps || hasReference || loopbackBridge)))
+        {
+            // An on-service URL with a reference path is navigated inside the shell and is not
+            // opened externally.
+            if (uri.AbsoluteUri.StartsWith(_settings.Server + "/", StringComparison.OrdinalIgnoreCase) && hasReference)
+            {
+                // A service-origin URL carrying our own route space is a
+                // product reference; treat it as internal navigation.
+                Shell.Source = new Uri(_settings.Server + uri.PathAndQuery + uri.Fragment);
+                return;
+            }
+            if (MessageUrlOpening.ExactPluginInstaller(_settings.Server, uri))
+            {
+                // Only this service's plug-in deployment package is exempt;
+                // every sibling `/web*` target remains an ordinary external URL.
+            }
+            else
+            {
+                string reasonCode = MessageUrlOpening.ExternalConfirmationReasonCode(uri, loopbackBridge, _settings.Server);
+                // Unknown reason codes fall back to UnrecognizedLink.
+                ExternalLinkReason reason = reasonCode switch
+                {
+                    "external_loopback" => ExternalLinkReason.LoopbackBridge,
+                    "external_static_site" => ExternalLinkReason.StaticCommunitySite,
+                    _ => ExternalLinkReason.UnrecognizedLink,
+                };
+                // If the user declines the confirmation, nothing is opened.
+                if (!await ConfirmExternalLinkAsync(uri, reason))
+                {
+                    return;
+                }
+            }
+        }
+        // Reached only for exempt URLs, the plug-in installer, or links the user confirmed.
+        ExternalLinks.Open(uri);
+    }, false, null);
+}
