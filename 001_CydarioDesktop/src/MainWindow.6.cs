@@ -549,6 +549,11 @@ public partial class MainWindow : Window
         EventCoverDraft? cover = SupportsServerFeature("eventCovers") ? CreateEventCoverDraft(existing?["cover"], isCurrent) : null;
         if (cover is not null) { panel.Children.Insert(4, cover.View); }
     }
+    /// <summary>
+    /// The modal host is still the one shown and still holds panel.
+    /// </summary>
+    private bool ActiveModal(Border? host, FrameworkElement panel) =>
+        host is not null && ReferenceEquals(host, _modalHost) && host.IsAncestorOf(panel);
     private void CopyEventLink(int eventId)
     {
         // The link is built from the configured server. The clipboard writer can be replaced, and
