@@ -693,4 +693,56 @@ public partial class MainWindow
         }
         catch (Exception error) { AppLog.Write("reactions", error.GetType().Name); }
     }
+    /// <summary>
+    /// Fills the forward modal: the message excerpt, a searchable list of the text channels and
+    /// direct chats the user can reach (threads through the thread directory), the chosen targets
+    /// as removable chips, a note and the send button. The session behind it sends the batch and
+    /// follows deletions, lost access, permission changes and reconnects until the modal closes.
+    /// </summary>
+    private void RenderForwardMessageForm(StackPanel panel, Border modal, MessageItem message, JsonNode channels, JsonNode directs)
+    {
+        panel.Children.Clear();
+        var entries = NavigationCatalog.Build(channels, directs, _users.Keys.ToDictionary(id => id, UserName), new Dictionary<int, int>())
+            .Where(entry => entry.Kind is not ("server" or "voice")).ToList();
+        var session = new ForwardSession
+        {
+            gjs = this, message = message, sourceChannel = Json.Int(message.Data["channelId"]), channel = _channelId,
+            load = _loadGeneration, navigation = _socialNavigationGeneration, account = _cloudAccountGeneration,
+            server = _settings.Server, context = CaptureSurfaceContext(), connection = _server, host = modal, entries = entries,
+            forums = Json.Arr(channels["channels"]).Where(row => Json.Str(row?["type"]) == "FORUM").Select(row => Json.Int(row!["id"])).ToHashSet(),
+            targets = new StackPanel(), selectedPanel = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) },
+            status = UiKit.Text("", 12, "#B5BAC1")
+        };
+        session.excerpt = UiKit.Text(message.Author + "：" + message.Text, 13, "#B5BAC1");
+        panel.Children.Add(session.excerpt);
+        session.search = UiKit.Input(panel, Localization.T("搜索"), "", 100);
+        panel.Children.Add(new ScrollViewer { Content = session.targets, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        panel.Children.Add(session.selectedPanel);
+        session.note = UiKit.Input(panel, Localization.T("转发附言"), "", 1000, true);
+        panel.Children.Add(session.status);
+        session.send = UiKit.Button(panel, Localization.T("转发"), () =>
+        {
+            if (!session.IsCurrent() || _modalBusy) return;
+            try { session.batch ??= new MessageForwardBatch(message.Id, session.selected.ToArray(), session.note.Text.Trim()); }
+            catch (ArgumentException error)
+            {
+                session.status.Text = error.Message;
+                return;
+            }
+            session.RunBatch(session.batch);
+        }, true);
+        session.search.TextChanged += session.OnSearchChanged;
+        session.AttachHandlers();
+        var registration = new SuspendRegistration { session = session, suspend = session.SuspendFor };
+        _suspendForwardBatch = registration.suspend;
+        var previousClose = _modalClosed;
+        _modalClosed = () =>
+        {
+            registration.Release();
+            session.OnUnloaded(session, new RoutedEventArgs());
+            previousClose?.Invoke();
+        };
+        session.Render();
+        session.RenderChips();
+    }
 }
