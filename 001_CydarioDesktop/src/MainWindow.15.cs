@@ -22,66 +22,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class jk
-    {
-        /// <summary>
-        /// async void lets these be attached directly as handlers; the awaited outcome is not
-        /// passed back to whoever triggered them.
-        /// </summary>
-        internal async void Accept()
-        {
-            await ebc("accept");
-        }
 
-        internal async void Decline()
-        {
-            await ebc("decline");
-        }
-
-        internal async void Cancel()
-        {
-            await ebc("cancel");
-        }
-
-        internal async void Unblock()
-        {
-            await ebc("unblock");
-        }
-
-        internal async void Request()
-        {
-            await ebc("request");
-        }
-
-        /// <summary>
-        /// The ??= stores the method group in eay on first use, so later calls hand the same
-        /// delegate instance to ConfirmUserBlock; relation == "friend" is passed as a plain bool.
-        /// </summary>
-        internal void Block()
-        {
-            if (eba())
-                eaw.ConfirmUserBlock(id, relation == "friend", eay ??= BlockIfStillCurrentAsync);
-        }
-
-        /// <summary>
-        /// The check runs when the confirmation callback fires, not when it was set up, so
-        /// ebb("block") happens only if eaz() still holds then; otherwise a completed task lets the
-        /// caller await without branching.
-        /// </summary>
-        internal Task BlockIfStillCurrentAsync() => eaz() ? ebb("block") : Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Pairs an action string with a row so the pair can be run later through RunAsync, which
-    /// forwards the action to the row's ebb.
-    /// </summary>
-    private sealed class RelationshipAction
-    {
-        public string Action;
-        public jk Row;
-
-        internal Task RunAsync() => Row.ebb(Action);
-    }
 
     private sealed class SyncScope
     {

@@ -164,7 +164,6 @@ namespace Cydario.Desktop
       }
 
       private void SelectCommunity(CommunityItem community) { ((Selector)CommunityList).SelectedItem = community; }
-      private void OpenCommunityCurrentMembers(CommunityItem community) => _ = Safe(async () => { ((Selector)CommunityList).SelectedItem = community; var channel = (await LoadTextChannelsAsync()).Cast<ChannelItem>().FirstOrDefault(c => !Json.Bool(c.Raw["isDm"], false) && Json.Int(c.Raw["communityId"], 0) == community.Id); if (channel is null) { Status(Localization.T("服务器没有可访问的聊天频道")); return; } await LoadChannelAsync(channel); ShowMemberList(true); });
       private void OpenCommunityInvites(CommunityItem community) { ((Selector)CommunityList).SelectedItem = community; Invite_Click(this, new RoutedEventArgs()); }
       private void OpenServerCreationChannels() { ((Selector)CommunityList).SelectedItem = null; NewCommunity_Click(this, new RoutedEventArgs()); }
    }

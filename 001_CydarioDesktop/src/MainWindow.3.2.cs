@@ -91,38 +91,6 @@ public partial class MainWindow : Window
         UiKit.Button(p, T("删除身份组…"), () => { ConfirmAction(T("删除身份组"), Json.Str(role["name"]), async () => { await _server!.MutateAsync("communities.roles.delete", new { communityId, roleId }); CloseDrawer(); await RefreshStructureAsync(); if (_communityId == communityId) await RenderCommunitySettingsAsync(T("社区身份组")); }); return Task.CompletedTask; });
     }
 
-    async Task LoadGroupMentionChoicesAsync()
-    {
-        var channel = _channelId;
-        // Choices are cached per channel for 10 seconds. The channel and timestamp are set before
-        // the first await, so calls that overlap the load return here instead of querying again.
-        if (channel <= 0 || _groupMentionChannel == channel && Environment.TickCount64 - _groupMentionLoadedAt < 10000) return;
-        _groupMentionChannel = channel;
-        // Choices are cleared at once so suggestions never show the previous channel's groups
-        // while loading.
-        _groupMentionChoices = [];
-        _groupMentionLoadedAt = Environment.TickCount64;
-        var loaded = new List<MentionChoice>();
-        try
-        {
-            var response = await _server!.QueryAsync("members.list", new { channelId = channel, page = 1, pageSize = 500 }, CancellationToken.None);
-            loaded.AddRange(Json.Arr(Json.Obj(response?["data"])?["data"]).Select(item => new { id = Json.Int(item?["id"]), name = Json.Str(item?["name"], Json.Str(item?["nick"])) }).Where(item => item.id > 0 && item.name.Length > 0).Select(item => new MentionChoice(item.id, item.name, "user")));
-        }
-        catch (Exception error) when (ServerConnection.IsCancellation(error)) { return; }
-        catch (Exception error) { Log(error, channel); }
-        // Roles load even if the member query failed. A non-cancellation failure is logged and the
-        // other list is kept.
-        try
-        {
-            var response = await _server!.QueryAsync("communities.roles.list", new { channelId = channel }, CancellationToken.None);
-            loaded.AddRange(Json.Arr(Json.Obj(response?["data"])?["roles"]).Where(item => Json.Bool(item?["mentionable"])).Select(item => new { id = Json.Int(item?["id"]), name = Json.Str(item?["name"], Json.Str(item?["label"])), position = Json.Int(item?["position"]) }).Where(item => item.id > 0 && item.name.Length > 0).OrderByDescending(item => item.position).Select(item => new MentionChoice(item.id, item.name, "role")));
-        }
-        catch (Exception error) when (ServerConnection.IsCancellation(error)) { return; }
-        catch (Exception error) { Log(error, channel); }
-        // The result is dropped if the channel changed during the awaits. Duplicates by (Kind, Id)
-        // are removed, keeping members first and then roles from highest position down.
-        if (channel == _channelId) _groupMentionChoices = loaded.DistinctBy(item => (item.Kind, item.Id)).ToArray();
-    }
 
     bool HandleMentionKey(KeyEventArgs args)
     {

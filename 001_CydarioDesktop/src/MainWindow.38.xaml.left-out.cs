@@ -32,4 +32,53 @@ public partial class MainWindow
     {
         return community is not null && Json.Int(community["id"], 0) == _communityId;
     }
+
+    /// <summary>
+    /// Queries a message by id, not a channel, and returns that node. It throws TimeoutException
+    /// when disconnected, and RpcException NOT_FOUND when nothing comes back or the message's
+    /// channelId differs from channelId (for example, message in channel 7 while channelId is 3).
+    /// If navigation is still current, beforeNavigation is set and the channel is missing from
+    /// _allChannels, it refreshes the channel structure before returning.
+    /// </summary>
+    private async Task<JsonNode?> FetchChannelRecoverableAsync(int id)
+    {
+        if (connection?.Connected != true) throw new TimeoutException();
+        JsonNode? channel = await connection.QueryAsync("messages.getOne", new { messageId = id });
+        if (channel is null || Json.Int(channel["channelId"], 0) != channelId) throw new RpcException("", "NOT_FOUND");
+        if (NavigationCurrent() && beforeNavigation is not null && !_allChannels.Any(row => Json.Int(row["id"], 0) == channelId))
+        {
+            if (recoverableLink)
+            {
+                await RefreshLinkedChannelStructureAsync(NavigationCurrent);
+            }
+            else
+            {
+                // The revision is read before the await so that an access change during the sync
+                // makes the result stale and it is not applied.
+                long revision = _messageChannelAccessRevision;
+                var structure = await connection.QueryAsync("communities.sync");
+                // The result is applied only if it has a channels array and a channelPermissions
+                // object.
+                if (NavigationCurrent() && revision == _messageChannelAccessRevision &&
+                    (structure?["channels"] is JsonArray && structure["channelPermissions"] is JsonObject))
+                {
+                    ApplyMemberLinkStructure(structure);
+                }
+            }
+        }
+        return channel;
+    }
+    /// <summary>
+    /// Adds a role, then reloads the full list, because the editor is opened with the listed node
+    /// whose id equals the int returned by the mutation; if no id matches, no editor opens.
+    /// </summary>
+    private async Task EditRoleAsync()
+    {
+        JsonNode? result = await _server.MutateAsync("roles.add");
+        JsonNode? roles = await _server.QueryAsync("roles.getAll");
+        // A JsonNode can have only one parent, so a clone is stored rather than the queried node.
+        _bootstrap["roles"] = roles?.DeepClone();
+        JsonNode? role = Json.Arr(roles).FirstOrDefault(r => r is not null && Json.Int(r["id"], 0) == Json.Int(result, 0));
+        if (role is not null) EditRole(role);
+    }
 }

@@ -99,4 +99,16 @@ public partial class MainWindow
         try{await Safe(async()=>await OpenQuickSwitcher(unreadOnly),false);}
         finally{_navigationOpen=false;}
     }
+
+    async Task RefreshMessageWindowAsync(int channel,ObservableCollection<MessageItem> target,
+        int? parent=null)
+    {
+        var packet=await _server!.QueryAsync("messages.query",new{channelId=channel,threadParentId=parent,limit=50});
+        if(target==null||packet?["messages"] is not JsonArray rows||channel!=_channelId||MainModel.CollectionFor(target)!=_vm.Messages)return;
+        var page=rows.Where(m=>m!=null).OrderBy(m=>Json.Long(m!["createdAt"],0)).ThenBy(m=>Json.Int(m!["id"],0)).ToArray();
+        _olderCursor=packet["nextCursor"]?.DeepClone();_messageHistoryDetached=Json.Bool(packet["hasNewer"],false);
+        if(page.Length>0)foreach(var message in page)ApplyMessage(channel,message!);
+        _messagePages.Put(channel,new JsonObject{["messages"]=new JsonArray(_vm.Messages.Select(m=>m.Data.DeepClone()).ToArray()),
+            ["nextCursor"]=_olderCursor?.DeepClone(),["hasNewer"]=_messageHistoryDetached});
+    }
 }

@@ -1,0 +1,77 @@
+// Left out of the build (see the README): MainWindow members from MainWindow.13.2.xaml.cs that nothing calls and that
+// need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Cydario.Core;
+using Cydario.Core.Media;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    sealed partial class PagedSearch
+    {
+        public MainWindow Owner = null!;
+        public Border Host = null!;
+        public ServerConnection Connection = null!;
+        public StackPanel Results = null!;
+        public bool Busy;
+        public bool PendingSearch;
+        public int QueryRevision;
+        public int? Cursor;
+        public TextBox Query = null!;
+        public Button More = null!;
+        public DispatcherTimer Debounce = null!;
+
+        public Task SearchFirstPageAsync() => SearchAsync(false);
+
+        public Task SearchNextPageAsync() => SearchAsync(true);
+
+        public async void Query_KeyDown(object sender, KeyEventArgs args)
+        {
+            if (args.Key != Key.Enter) return;
+            // Marked handled so Enter does not also reach other handlers; it searches at once
+            // instead of waiting for the debounce.
+            args.Handled = true;
+            await Owner.Safe(() => SearchAsync(false), false);
+        }
+
+        public async void Debounce_Tick(object? sender, EventArgs e)
+        {
+            // The timer is stopped first so it fires once per pause rather than repeating every
+            // interval.
+            Debounce.Stop();
+            await Owner.Safe(() => SearchAsync(false), false);
+        }
+
+        public void Host_Unloaded(object sender, RoutedEventArgs e)
+        {
+            // Stopping on unload keeps a pending tick from searching for a view that is no longer
+            // shown.
+            Debounce.Stop();
+            PendingSearch = false;
+        }
+
+        /// <summary>
+        /// Each edit bumps the revision, drops the paging cursor and clears results, so pages from
+        /// an older query are not mixed with the new one.
+        /// </summary>
+        public void Query_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            QueryRevision++;
+            Cursor = null;
+            More.IsEnabled = false;
+            Results.Children.Clear();
+            // Stop then Start restarts the debounce interval, so a search runs only after typing
+            // pauses for the full interval.
+            Debounce.Stop();
+            Debounce.Start();
+        }
+    }
+}

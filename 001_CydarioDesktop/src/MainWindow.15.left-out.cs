@@ -1,0 +1,76 @@
+// Left out of the build (see the README): MainWindow members from MainWindow.15.cs that nothing calls and that
+// need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Cydario.Core;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    private sealed partial class jk
+    {
+        /// <summary>
+        /// async void lets these be attached directly as handlers; the awaited outcome is not
+        /// passed back to whoever triggered them.
+        /// </summary>
+        internal async void Accept()
+        {
+            await ebc("accept");
+        }
+
+        internal async void Decline()
+        {
+            await ebc("decline");
+        }
+
+        internal async void Cancel()
+        {
+            await ebc("cancel");
+        }
+
+        internal async void Unblock()
+        {
+            await ebc("unblock");
+        }
+
+        internal async void Request()
+        {
+            await ebc("request");
+        }
+
+        /// <summary>
+        /// The ??= stores the method group in eay on first use, so later calls hand the same
+        /// delegate instance to ConfirmUserBlock; relation == "friend" is passed as a plain bool.
+        /// </summary>
+        internal void Block()
+        {
+            if (eba())
+                eaw.ConfirmUserBlock(id, relation == "friend", eay ??= BlockIfStillCurrentAsync);
+        }
+
+        /// <summary>
+        /// The check runs when the confirmation callback fires, not when it was set up, so
+        /// ebb("block") happens only if eaz() still holds then; otherwise a completed task lets the
+        /// caller await without branching.
+        /// </summary>
+        internal Task BlockIfStillCurrentAsync() => eaz() ? ebb("block") : Task.CompletedTask;
+    }
+    /// <summary>
+    /// Pairs an action string with a row so the pair can be run later through RunAsync, which
+    /// forwards the action to the row's ebb.
+    /// </summary>
+    private sealed class RelationshipAction
+    {
+        public string Action;
+        public jk Row;
+
+        internal Task RunAsync() => Row.ebb(Action);
+    }
+}

@@ -1,0 +1,72 @@
+// Left out of the build (see the README): MainWindow members from MainWindow.9.xaml.cs that nothing calls and that
+// need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Automation;
+using System.Windows.Data;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
+using HtmlAgilityPack;
+using Cydario.Core;
+using static Cydario.Core.Localization;
+using Window = System.Windows.Window;
+
+namespace Cydario.Desktop;
+
+public partial class MainWindow
+{
+    private static FrameworkElement EmojiManagementPreview(JsonNode file)
+    {
+        var row = new Grid { Height = 56, Margin = new System.Windows.Thickness(0, 0, 0, 2) };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(56) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var frame = new Grid { Width = 56, Height = 56 };
+        var preview = new Border { CornerRadius = new CornerRadius(8), Background = UiKit.Brush("#35313E"), Child = frame };
+        row.Children.Add(preview);
+        var placeholder = new Path
+        {
+            Data = Geometry.Parse("M3,3 L21,3 21,21 3,21 Z M3,17 L9,11 14,16 17,13 21,17 M16,7 L17,7"), Stroke = UiKit.Brush("#949BA4"),
+            StrokeThickness = 1.5, Width = 24, Height = 24, Stretch = Stretch.Uniform, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            VerticalAlignment = System.Windows.VerticalAlignment.Center
+        };
+        frame.Children.Add(placeholder);
+        var image = new RemoteImage { File = file, Width = 56, Height = 56, Stretch = Stretch.Uniform };
+        frame.Children.Add(image);
+        var status = UiKit.Text("", 12, "#949BA4", false);
+        status.Margin = new System.Windows.Thickness(12, 0, 0, 0);
+        status.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        Grid.SetColumn(status, 1);
+        row.Children.Add(status);
+        void UpdatePreview()
+        {
+            // The placeholder icon sits under the image and is hidden only once the image has
+            // loaded.
+            placeholder.Visibility = image.State == RemoteImageState.Loaded ? Visibility.Collapsed : Visibility.Visible;
+            // Loaded and None show no status. Loading shows a loading message, and any other state
+            // shows the failure text for image.FailureKind.
+            var (visible, text) = image.State == RemoteImageState.Loaded ? (Visibility.Collapsed, "") :
+                image.State == RemoteImageState.None ? (Visibility.Collapsed, "") :
+                image.State == RemoteImageState.Loading ? (Visibility.Visible, T("正在加载预览…")) : (Visibility.Visible, Media.ImageLoadStatus(image.FailureKind));
+            // The status column shrinks to Auto while text shows and returns to star sizing
+            // otherwise.
+            row.ColumnDefinitions[1].Width = visible == Visibility.Visible ? GridLength.Auto : new GridLength(1, GridUnitType.Star);
+            status.Visibility = visible; status.Text = text;
+            AutomationProperties.SetName(status, text);
+        }
+        image.PreviewStateChanged += (_, _) => UpdatePreview();
+        // The first call syncs the row with whatever state the image already has before any change
+        // event fires.
+        UpdatePreview();
+        return row;
+    }
+}
