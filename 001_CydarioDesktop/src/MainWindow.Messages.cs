@@ -745,4 +745,18 @@ public partial class MainWindow
         session.Render();
         session.RenderChips();
     }
+    /// <summary>
+    /// Saves the inline edit of a message. An edit that leaves the text as imported closes the
+    /// editor. No procedure for changing a sent message is named in this program, so a changed
+    /// text stays in the editor (it can be copied) and the user is told the edit was not saved.
+    /// </summary>
+    private Task SaveMessageEditAsync(MessageItem message)
+    {
+        if (!message.Editing || !MessageEntryCurrent(message)) return Task.CompletedTask;
+        var (original, _) = ImportComposer(Json.Str(message.Data["content"], ""));
+        if (message.EditText.TrimEnd() == original.TrimEnd())
+            CancelMessageEdit(message, _editingMessageEditor);
+        else Notice(Localization.T("当前服务器尚不支持编辑消息。"), NoticeKind.Warning);
+        return Task.CompletedTask;
+    }
 }
