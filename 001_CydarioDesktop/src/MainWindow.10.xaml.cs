@@ -137,24 +137,11 @@ public partial class MainWindow : Window
         popupBody.IsEnabled = false;
         try
         {
-            await Safe(async () =>
-            {
-                // A reaction sends the message id and the emoji name to the react callback; recent
-                // emoji are recorded only for inserts.
-                if (message is not null) await react!(message.Value, option.Name);
-                else
-                {
-                    _settings.AddRecentEmoji(option.Name); _settings.Save();
-                    // The token goes in at the caret and the caret is moved past it: caret 4 with
-                    // a 7-character token ends at 11.
-                    var offset = editor.CaretIndex; var insert = TopicCatalog.EmojiToken(option.Name);
-                    editor.Text = editor.Text.Insert(offset, insert);
-                    editor.Focus(); editor.CaretIndex = offset + insert.Length;
-                    // Typing is only signalled when RememberDraft returns true and the target is
-                    // the main Composer.
-                    if (RememberDraft(true) && editor == Composer) await SendTyping();
-                }
-            }, false);
+            // The pick toggles a reaction on the target message or goes into the editor; the
+            // insert scope also records it as recent and closes the popup while still current.
+            var pick = new EmojiInsertScope { popup = popup, owner = this, account = account, connection = connection, channel = channel,
+                canInsert = canInsert, message = message, react = react, option = option, editor = editor };
+            await Safe(pick.CommitAsync, false);
         }
         finally
         {

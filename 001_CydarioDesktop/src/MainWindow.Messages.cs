@@ -386,7 +386,7 @@ public partial class MainWindow
     /// message no longer carries the file or the caller stopped wanting it; the refreshed file
     /// list is applied to every view of the message either way.
     /// </summary>
-    private async Task<bool> RenewAttachmentAsync(AttachmentItem attachment, Func<bool> current, CancellationToken cancellation = default)
+    internal async Task<bool> RenewAttachmentAsync(AttachmentItem attachment, Func<bool> current, CancellationToken cancellation = default)
     {
         var connection = _server;
         if (connection?.Connected != true || attachment.SourceMessageId <= 0) return false;
