@@ -759,4 +759,16 @@ public partial class MainWindow
         else Notice(Localization.T("当前服务器尚不支持编辑消息。"), NoticeKind.Warning);
         return Task.CompletedTask;
     }
+    /// <summary>
+    /// The main timeline runs oldest to newest except in a forum, whose posts list newest first.
+    /// </summary>
+    private bool MessageTimelineIsChronological() => !_vm.Channels.Any(row => row.Id == _channelId && row.IsForum);
+
+    /// <summary>
+    /// Work started from a message view is still wanted: same session, account generation, server,
+    /// channel, load and modal, and the caller's own check for the channel.
+    /// </summary>
+    private bool StillCurrent(SurfaceContext origin, long account, string server, int channel, int generation, long modal, Func<int, bool> current) =>
+        origin.SameSession(this) && account == _cloudAccountGeneration && server == _settings.Server && channel == _channelId
+        && generation == _loadGeneration && modal == _modalOpenVersion && current(channel);
 }

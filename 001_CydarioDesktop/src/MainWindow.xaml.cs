@@ -231,7 +231,7 @@ public partial class MainWindow : Window
     /// </summary>
     private System.Func<ServerConnection, Func<ServerConnection, Task>>? _suspendForwardBatch;
     private OlderMessagePage? _olderMessagePage;
-    private (int, int)? _olderMessageLoad;
+    private (int Channel, int Generation)? _olderMessageLoad;
     private readonly Dictionary<int, HashSet<int>> _arrivedWhileReading = [];
     /// <summary>
     /// Readonly with no initializer, like the three fields after it, so each can be set only in a
