@@ -594,6 +594,20 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Directory search text that names a server directly: a server UUID or a server invite link.
+    /// </summary>
+    private static class Channel
+    {
+        internal static (string Kind, string Value)? ParseDirectoryExternalReference(string text)
+        {
+            var value = text.Trim();
+            if (Guid.TryParse(value, out var id)) return ("uuid", id.ToString());
+            return Uri.TryCreate(value, UriKind.Absolute, out var uri) && InviteLink.TryParse(uri, out var code)
+                ? ("invite", code) : null;
+        }
+    }
+
+    /// <summary>
     /// Opens the directory modal. A search runs 300 ms after typing stops, or on Enter or the
     /// Search button. Results are kept by community id and paged by cursor. Each edit raises
     /// queryRevision and clears results. A load discards its response if the revision, account,
