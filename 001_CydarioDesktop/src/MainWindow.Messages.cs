@@ -3,6 +3,7 @@
  * opens, the permission checks for reacting, pinning and deleting, the pin, delete and reaction
  * writes, and the message editor (begin, cancel, save).
  */
+using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
@@ -771,4 +772,61 @@ public partial class MainWindow
     private bool StillCurrent(SurfaceContext origin, long account, string server, int channel, int generation, long modal, Func<int, bool> current) =>
         origin.SameSession(this) && account == _cloudAccountGeneration && server == _settings.Server && channel == _channelId
         && generation == _loadGeneration && modal == _modalOpenVersion && current(channel);
+    /// <summary>
+    /// Saves an attachment to a file the user picks. The transfer is registered under the
+    /// attachment's download key, so a second click on the button cancels it and access changes
+    /// cancel it as unavailable; the button shows its progress until it ends. A file that did not
+    /// arrive whole is removed.
+    /// </summary>
+    private async Task DownloadAttachmentToFileAsync(AttachmentItem attachment, Button button)
+    {
+        if (!CanViewAttachmentSource(attachment, attachment.SourceChannelId) || attachment.RevealCurrent?.Invoke() == false) return;
+        var key = DownloadKey(attachment);
+        using var cancellation = new CancellationTokenSource();
+        var transfer = new AttachmentDownloadTransfer(cancellation);
+        _attachmentDownloads[key] = transfer;
+        transfer.Attach(button, attachment);
+        var context = CaptureSurfaceContext();
+        bool Current() => context.SameSession(this) && attachment.IsCurrent() && !cancellation.IsCancellationRequested;
+        string? path = null;
+        try
+        {
+            var dialog = new SaveFileDialog { FileName = Json.Str(attachment.Data["originalName"], Json.Str(attachment.Data["name"], "")) };
+            if (dialog.ShowDialog(this) != true || !Current()) return;
+            transfer.Picking = false;
+            path = dialog.FileName;
+            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+            using var response = await RequestAttachmentAsync(http, attachment, Current, cancellation.Token);
+            var expected = GetAttachmentDownloadSize(attachment, response);
+            await using (var stream = await response.Content.ReadAsStreamAsync(cancellation.Token))
+            await using (var output = File.Create(path))
+            {
+                var buffer = new byte[65536];
+                long received = 0;
+                int read;
+                while ((read = await stream.ReadAsync(buffer, cancellation.Token)) > 0)
+                {
+                    if (!Current()) throw new OperationCanceledException();
+                    await output.WriteAsync(buffer.AsMemory(0, read), cancellation.Token);
+                    received += read;
+                    transfer.Report(received, expected);
+                }
+                if (expected.HasValue && received != expected.Value)
+                    throw new IOException(Localization.T("附件下载不完整，请重试。"));
+            }
+            path = null;
+        }
+        catch (OperationCanceledException) when (transfer.SourceUnavailable)
+        {
+            throw new InvalidOperationException(Localization.T("消息已删除或无权访问。"));
+        }
+        catch (OperationCanceledException) { }
+        finally
+        {
+            if (path is not null) try { File.Delete(path); } catch (IOException) { }
+            if (_attachmentDownloads.TryGetValue(key, out var registered) && ReferenceEquals(registered, transfer))
+                _attachmentDownloads.Remove(key);
+            transfer.Restore();
+        }
+    }
 }
