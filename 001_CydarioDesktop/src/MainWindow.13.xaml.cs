@@ -340,7 +340,7 @@ public partial class MainWindow : Window
         await Safe(async () =>
         {
             if (_advancedRoom is { } room && _advancedPublisher is { } advanced)
-            { await StopAdvancedPublisherAsync(room, advanced, advancedOnly: true); return; }
+            { await StopAdvancedPublisherAsync(room, advanced); return; }
             if (session.IsSharing) { await session.StopShareAsync(); return; }
             await OpenScreenShareAsync(session);
         });
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
             throw new InvalidOperationException(Cydario.Core.Localization.T("语音房间已改变，请重新选择共享。"));
         }
         _sharedSource = choice.Source;
-        await session.StartShareAsync(choice.Source, preserveAudio: false);
+        await session.StartShareAsync(choice.Source);
         try
         {
             if (choice.Audio)
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
         _videoFrames.Clear();
         // Later checks treat a changed frame generation, or a different session, as a newer
         // request or a leave having taken over. In that case this call leaves the UI alone.
-        int watchGeneration = _videoFrames.Generation;
+        long watchGeneration = _videoFrames.Generation;
         VideoImage.Source = null;
         UpdateVideoPresentation();
         try

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         public CancellationTokenSource Stop { get; } = new();
         public AdvancedScreenCapture? Capture;
         public AdvancedStream? Stream;
-        public bool Published, Ready, Polling, Reconnecting;
+        public bool Published, Ready, Polling, Reconnecting, Connected;
         public int StatsRevision;
         public string Preference = "balanced";
         public bool ChangingPreference;

@@ -327,57 +327,77 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Refuses to start while capabilities are still being negotiated or after a capability
-    /// failure. It then requires a connected voice session and the screenSharing feature, and
-    /// chooses between the advanced path and the legacy paths.
+    /// Refuses to start while the advanced capability is still being checked. It then requires a
+    /// connected voice session and the screenSharing feature, asks the current advanced room
+    /// whether this client may publish there, and opens the share picker, which offers the
+    /// advanced path only when that capability allows it.
     /// </summary>
     async Task OpenScreenShareAsync(VoiceSession voice)
     {
-        if (_voiceCapabilityNegotiating)
+        if (_checkingAdvancedShare)
         {
             Notice(T("正在确认当前服务器的音视频能力…"), NoticeKind.Info);
             return;
         }
-        if (CurrentVoiceServerFailure() is { } failure)
-        {
-            PresentVoiceCapabilityFailure(failure, T("当前服务器不支持屏幕共享。"), VoiceCapabilityNegotiation.FreshAttemptId);
-            Notice(failure.Message, NoticeKind.Warning);
-            return;
-        }
-        if (!voice.Connected) return;
-        var advanced = SupportsServerFeature("advancedScreenSharing");
+        if (!voice.IsConnected) return;
         if (!SupportsServerFeature("screenSharing"))
         {
             Notice(T("服务器暂不支持屏幕共享。"), NoticeKind.Warning);
             return;
         }
-        // The x264 capability is fetched only when advanced sharing is supported; otherwise false
-        // is passed to the chooser.
-        var x264 = advanced && await FetchX264CapabilityAsync();
-        var choice = await ChooseScreenShareAsync(voice.Settings?.X264Quality ?? X264.Default, x264);
-        // voice is checked again because the dialog awaited the user.
-        if (choice is null || !voice.Connected) return;
-        if (advanced)
+        // Returns early if the session was replaced or an advanced publisher exists, so two
+        // checks or shares cannot overlap.
+        if (!ReferenceEquals(_voice, voice) || _advancedPublisher != null) return;
+        var room = _advancedRoom;
+        var scope = CaptureSurfaceContext();
+        long versionAtOpen = _modalOpenVersion;
+        bool advanced = false;
+        if (room != null && IsCurrent(room))
         {
-            var room = _advancedRoom;
-            // The advanced path needs the active room to be current and bound to this same voice
-            // session; otherwise it returns silently.
-            if (room is null || !IsCurrent(room) || !ReferenceEquals(room.Voice, voice)) return;
-            await PublishAdvancedAsync(room, choice);
-            return;
+            _checkingAdvancedShare = true;
+            try
+            {
+                // A failed or cancelled query leaves advanced false, so the picker still opens
+                // without the advanced option. The finally block clears the flag so that a
+                // failure does not block later attempts.
+                var capability = await room.Connection.QueryAsync("voice.advancedScreenCapability", room.Scope, room.Stop.Token);
+                advanced = capability != null && Json.Bool(capability["canPublish"]) && IsCurrent(room);
+            }
+            catch { }
+            finally
+            {
+                _checkingAdvancedShare = false;
+            }
         }
-        // The guided legacy path is used only when a broadcast exists, the choice has no quality
-        // preset, and FetchScreenTagShareAsync returns true; null counts as no.
-        if (voice.Broadcast is not null && choice.QualityPresetId is null
-            && await FetchScreenTagShareAsync() == true)
-        {
-            await GuideLegacyScreenShareAsync(voice, choice);
-            return;
-        }
-        // Any failure of a direct share becomes a warning notice.
-        try { await voice.ShareScreenAsync(choice); }
-        catch { Notice(T("屏幕共享启动失败，请重试。"), NoticeKind.Warning); }
+        // The picker opens only if the surface session and voice session are unchanged and no
+        // modal has been opened since the check began.
+        if (!scope.SameSession(this) || !ReferenceEquals(_voice, voice) || _modalOpenVersion != versionAtOpen) return;
+        // The picker takes the source and the audio choice; quality comes from the settings, and
+        // a room that lets this client publish takes the share on the advanced path.
+        if (Dialogs.Share(this, _settings) is not { } picked || !CanStartScreenShare(voice)) return;
+        await StartScreenShareAsync(voice, new ScreenShareChoice(picked.Source, _settings.ShareHeight, _settings.ShareFps,
+            _settings.ShareBitrateKbps, _settings.AdaptiveShareBitrate, picked.Audio, advanced, _settings.AdvancedSharePreference));
     }
+
+    /// <summary>
+    /// The picker's start: an advanced choice publishes in the current advanced room, any other
+    /// choice starts a standard share. Any failure becomes a warning notice.
+    /// </summary>
+    async Task StartScreenShareAsync(VoiceSession voice, ScreenShareChoice choice)
+    {
+        try { await ApplyScreenShareChoiceAsync(voice, choice.Advanced ? _advancedRoom : null, choice); }
+        catch (Exception ex)
+        {
+            AppLog.Write("screen-share", ex.Message);
+            Notice(T("屏幕共享启动失败，请重试。"), NoticeKind.Warning);
+        }
+    }
+
+    /// <summary>
+    /// A share can start only on the current, connected voice session while nothing is shared.
+    /// </summary>
+    bool CanStartScreenShare(VoiceSession voice) =>
+        ReferenceEquals(_voice, voice) && voice.IsConnected && !voice.IsSharing && _advancedPublisher is null;
 
     /// <summary>
     /// Throws when the room isn't current, a publisher already exists, voice is already sharing, or
@@ -421,19 +441,15 @@ public partial class MainWindow
                     media.Reconnecting = true;
                     break;
                 case "restart-capture":
-                    // Capture is restarted only when media.RestartCapture is set and the message
-                    // parses into a choice and generation; otherwise the publisher is stopped.
-                    if (media.RestartCapture
-                        && TryReadCaptureChoice(message, out var captureChoice, out var restartGeneration))
-                        _ = RestartCaptureAsync(room, media, captureChoice!, restartGeneration);
-                    else
-                        _ = StopAdvancedPublisherAsync(room, media);
+                    // The publisher does not restart its capture with another choice, so the
+                    // publisher is stopped.
+                    _ = StopAdvancedPublisherAsync(room, media);
                     break;
                 case "renewal-failed":
                     // If the voice session reports a screen broadcast, that broadcast is stopped;
                     // otherwise the advanced publisher is stopped.
-                    _ = (room.Voice.SharingScreen
-                        ? room.Voice.StopScreenBroadcastAsync()
+                    _ = (room.Voice.IsSharing
+                        ? room.Voice.StopShareAsync()
                         : StopAdvancedPublisherAsync(room, media));
                     break;
                 case "failed":
@@ -506,7 +522,7 @@ public partial class MainWindow
         media.Renderer.Detach();
         var view = media.Renderer.View;
         view.Width = view.Height = 1;
-        view.Opacity = 0;
+        ((UIElement)view).Opacity = 0;
         view.IsHitTestVisible = false;
         Workspace.Children.Insert(0, view);
     }
@@ -677,6 +693,73 @@ public partial class MainWindow
         view.Focusable = false;
         VideoViewport.Children.Add(view);
         RefreshAdvancedFocusPreview();
+    }
+
+    /// <summary>
+    /// The video view shows either the advanced renderer or the frame image: the frame image gives
+    /// way while an advanced renderer view sits in VideoViewport.
+    /// </summary>
+    void RefreshAdvancedFocusPreview()
+    {
+        bool advanced = VideoViewport.Children.OfType<UIElement>().Any(child =>
+            ReferenceEquals(child, _advancedViewer?.Renderer.View) || ReferenceEquals(child, _advancedPublisher?.Renderer.View));
+        VideoImage.Visibility = advanced ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>
+    /// One stats poll of the watched advanced stream. A result counts only if no newer poll has
+    /// changed StatsRevision, the voice session and the frame generation match, and the media has
+    /// not been stopped.
+    /// </summary>
+    async Task PollAdvancedWatchAsync(AdvancedMedia media, VoiceSession voice, long generation)
+    {
+        long revision = media.StatsRevision;
+        bool stillCurrent() => media.StatsRevision == revision
+            && ReferenceEquals(_voice, voice)
+            && _videoFrames.Generation == generation
+            && !media.Stop.IsCancellationRequested;
+        // Polling stays true for the duration of the request and is cleared in finally, even on
+        // failure.
+        media.Polling = true;
+        try
+        {
+            var result = await media.Renderer.RequestAsync("stats", new JsonObject(), media.Stop.Token, 3);
+            if (!stillCurrent())
+                return;
+            if (result != null && Json.Bool(result["playing"]))
+            {
+                // The bitrate is divided by 1000, so a sampled 2500 becomes 2.5. A missing metric
+                // stays null.
+                _watchSample = new ReceiveSample(
+                    FormatResolution(ReadStreamMetric(result, "width"), ReadStreamMetric(result, "height"), "—"),
+                    ReadStreamMetric(result, "receiveFps"),
+                    ReadStreamMetric(result, "bitrateKbps") is { } sampledKbps ? sampledKbps / 1000d : null,
+                    ReadStreamMetric(result, "lossPercent"),
+                    Environment.TickCount64,
+                    DateTimeOffset.Now);
+            }
+            else
+            {
+                // A null result or one that is not playing clears the sample, so the status shows
+                // no stats.
+                _watchSample = null;
+            }
+            RefreshWatchStatus();
+        }
+        catch (Exception) when (!stillCurrent())
+        {
+        }
+        catch (Exception failure)
+        {
+            // Current failures are logged by exception type name only, and the status is
+            // refreshed.
+            AppLog.Write("watch-stats", failure.GetType().Name);
+            RefreshWatchStatus();
+        }
+        finally
+        {
+            media.Polling = false;
+        }
     }
 
     async Task StopWatchingStreamAsync(VoiceSession voice, int userId, string kind)
