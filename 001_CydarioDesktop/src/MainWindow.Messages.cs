@@ -829,4 +829,11 @@ public partial class MainWindow
             transfer.Restore();
         }
     }
+    /// <summary>Asks for one line of text in a prompt over the window; false when it is cancelled.</summary>
+    private bool AskText(string title, string label, string initial, out string value)
+    {
+        var answer = Dialogs.Prompt(this, title, label, initial);
+        value = answer ?? "";
+        return answer is not null;
+    }
 }

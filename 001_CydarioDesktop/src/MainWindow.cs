@@ -354,6 +354,7 @@ public partial class MainWindow
         if (offlineMutation == null && connection?.Connected != true)
             throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
         var context = CaptureSurfaceContext(); var state = _bookmarks; var server = _settings.Server;
+        bool Current() => context.SameSession(this) && ReferenceEquals(state, _bookmarks) && server == _settings.Server;
         // The busy set is captured by reference. If it is replaced during the save, the final
         // removal goes to the old set and the menu refresh is skipped.
         var busy = _bookmarkBusy;
@@ -411,7 +412,7 @@ public partial class MainWindow
             var item = new MenuItem { Header = label };
             item.Click += async (_, _) =>
             {
-                if (state != _bookmarks || account != _cloudAccountGeneration || !context.Current()
+                if (state != _bookmarks || account != _cloudAccountGeneration || !context.IsCurrent()
                     || _bookmarkBusy.Contains(id) || messageCurrent?.Invoke() == false
                     || _bookmarks.Reminders.GetValueOrDefault(id) != expected) return;
                 // When the account generation is 0, the server response is built locally with the
@@ -426,7 +427,7 @@ public partial class MainWindow
                         }])
                     }) : null;
                 try { await SetBookmarkReminderAsync(id, StatusNow + duration, offline, messageCurrent); }
-                catch (Exception ex) { Notice(OperationError(ex), NoticeKind.Error); }
+                catch (Exception ex) { Notice(UserError.Format(ex), NoticeKind.Error); }
             }; reminder.Items.Add(item);
         }
         // Custom time passes no offline mutation, so SetBookmarkReminderAsync throws when not
@@ -434,7 +435,7 @@ public partial class MainWindow
         var custom = new MenuItem { Header = Localization.T("选择时间…") };
         custom.Click += async (_, _) =>
         {
-            if (state != _bookmarks || account != _cloudAccountGeneration || !context.Current() || _bookmarkBusy.Contains(id)
+            if (state != _bookmarks || account != _cloudAccountGeneration || !context.IsCurrent() || _bookmarkBusy.Contains(id)
                 || messageCurrent?.Invoke() == false || _bookmarks.Reminders.GetValueOrDefault(id) != expected) return;
             // The prompt is prefilled with the existing reminder in local time, or with one hour
             // from now.
@@ -453,7 +454,7 @@ public partial class MainWindow
                 DateTimeOffset parsed = new(local); if (parsed <= DateTimeOffset.Now) throw new InvalidOperationException(Localization.T("请输入晚于当前的时间。"));
                 await SetBookmarkReminderAsync(id, parsed.ToUnixTimeMilliseconds(), null, messageCurrent);
             }
-            catch (Exception ex) { Notice(OperationError(ex), NoticeKind.Error); }
+            catch (Exception ex) { Notice(UserError.Format(ex), NoticeKind.Error); }
         }; reminder.Items.Add(custom);
         // The clear option appears only when the message already has a reminder.
         if (_bookmarks.Reminders.ContainsKey(id))
@@ -461,14 +462,14 @@ public partial class MainWindow
             reminder.Items.Add(new Separator()); var clear = new MenuItem { Header = Localization.T("取消提醒") };
             clear.Click += async (_, _) =>
             {
-                if (state != _bookmarks || account != _cloudAccountGeneration || !context.Current() || _bookmarkBusy.Contains(id)
+                if (state != _bookmarks || account != _cloudAccountGeneration || !context.IsCurrent() || _bookmarkBusy.Contains(id)
                     || messageCurrent?.Invoke() == false || _bookmarks.Reminders.GetValueOrDefault(id) != expected) return;
                 Func<Task<JsonNode>>? offline = account == 0 ? () =>
                     Task.FromResult<JsonNode>(new JsonObject
                     {
                         ["bookmarkMessageIds"] = new JsonArray([id]), ["bookmarkReminders"] = new JsonArray()
                     }) : null;
-                try { await SetBookmarkReminderAsync(id, null, offline, messageCurrent); } catch (Exception ex) { Notice(OperationError(ex), NoticeKind.Error); }
+                try { await SetBookmarkReminderAsync(id, null, offline, messageCurrent); } catch (Exception ex) { Notice(UserError.Format(ex), NoticeKind.Error); }
             }; reminder.Items.Add(clear);
         }
         menu.Items.Add(reminder);
@@ -490,7 +491,7 @@ public partial class MainWindow
         // passes an offline mutation, so while disconnected this returns without doing anything.
         async Task SetAsync(long? value, Func<Task<JsonNode>>? offline = null)
         {
-            if (state != _bookmarks || account != _cloudAccountGeneration || !context.Current()
+            if (state != _bookmarks || account != _cloudAccountGeneration || !context.IsCurrent()
                     || _bookmarks.Reminders.GetValueOrDefault(id) != reminder)
                     return;
             var connection = _server;
@@ -506,7 +507,7 @@ public partial class MainWindow
         {
             UiKit.Button(actions, Localization.T("设置提醒"), async () =>
             {
-                if (state != _bookmarks || account != _cloudAccountGeneration || !context.Current()
+                if (state != _bookmarks || account != _cloudAccountGeneration || !context.IsCurrent()
                     || _bookmarks.Reminders.GetValueOrDefault(id) != reminder)
                     return;
                 if (!AskText(Localization.T("提醒时间"), Localization.T("输入本地时间，格式：2026-04-20 18:30"), DateTimeOffset.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm"), out string value)) return;
@@ -527,7 +528,7 @@ public partial class MainWindow
         UiKit.Button(actions, Localization.T("10 分钟后再提醒"), () => SetAsync(StatusNow + 600_000), false);
         UiKit.Button(actions, Localization.T("更改时间"), async () =>
         {
-            if (state != _bookmarks || account != _cloudAccountGeneration || !context.Current()
+            if (state != _bookmarks || account != _cloudAccountGeneration || !context.IsCurrent()
                     || _bookmarks.Reminders.GetValueOrDefault(id) != reminder)
                     return;
             if (!AskText(Localization.T("提醒时间"), Localization.T("输入本地时间，格式：2026-04-20 18:30"), LocalText(reminder.RemindAt), out string value)) return;
