@@ -74,4 +74,30 @@ public partial class MainWindow
             Debounce.Start();
         }
     }
+
+    RoutedEventHandler LoadMoreInboxHandler(Button more, Panel panel, ServerConnection connection, int generation,
+        int cursor) => async (_, _) =>
+    {
+        // Disabled during the load so a second click cannot request the same cursor page twice.
+        more.IsEnabled = false;
+        try
+        {
+            await AppendInboxPageAsync(panel, connection, generation, cursor);
+            // The button is removed only if the page still belongs to this connection and form
+            // generation; otherwise the panel may already be discarded and is left alone.
+            if (ReferenceEquals(_server, connection) && generation == _settingsFormGeneration)
+                panel.Children.Remove(more);
+        }
+        catch (Exception error)
+        {
+            // Errors from a stale connection or generation are swallowed silently, so a late
+            // failure cannot re-enable a button or overwrite the status of a newer view.
+            if (ReferenceEquals(_server, connection) && generation == _settingsFormGeneration)
+            {
+                more.IsEnabled = true;
+                _cloudStatus = error.Message;
+                AppLog.Write("inbox-load", error.Message);
+            }
+        }
+    };
 }

@@ -344,4 +344,227 @@ public partial class MainWindow
             _ownId == account &&
             _communityId == community;
     }
+
+    /// <summary>
+    /// When saveReminder is given, persistence is handed to that callback and local bookmark state
+    /// is not touched; without it, the server mutation runs and the shared reminder map is updated
+    /// only if the modal, bookmark collection and session are all unchanged after the await.
+    /// </summary>
+    private void ShowBookmarkReminderEditor(
+        int id,
+        Func<int, long?, Task>? saveReminder = null)
+    {
+        var stack = OpenModal(
+            Localization.T("设置消息提醒"),
+            460,
+            false);
+        // The modal host and bookmark collection are captured here so the save handler can tell
+        // after each await whether this modal was replaced or the bookmarks were reloaded.
+        var host = _modalHost;
+        var context = CaptureSurfaceContext();
+        var bookmarks = _bookmarks;
+        var server = _settings.Server;
+        // The modal stays open and shows only the explanation line, with no inputs or save button,
+        // when the server lacks the feature.
+        if (!SupportsServerFeature("bookmarkReminders"))
+        {
+            stack.Children.Add(
+                UiKit.Text(
+                    Localization.T("当前服务器尚不支持书签提醒。"),
+                    14,
+                    "#F2F3F5",
+                    false));
+            return;
+        }
+        stack.Children.Add(
+            UiKit.Text(
+                Localization.T("按本地时间提醒，最多可提前 30 天设置。消息会同时保存在书签中。"),
+                13,
+                "#F2F3F5",
+                false));
+        // An existing reminder is converted from Unix milliseconds to local wall time; otherwise
+        // the editor starts one hour from now.
+        var current = bookmarks.Reminders.TryGetValue(id, out var value)
+            ? DateTimeOffset
+                .FromUnixTimeMilliseconds(value.RemindAt)
+                .LocalDateTime
+            : DateTime.Now.AddHours(1);
+        stack.Children.Add(UiKit.Text(
+            Localization.T("夏令时结束时重复的时间使用第一次。"),
+            13,
+            "#F2F3F5",
+            false));
+        UiKit.Label(
+            stack,
+            Localization.T("日期"));
+        // Offers today plus the next 30 days (31 entries), then appends the current reminder's
+        // date and removes duplicates, so a stored date outside that window, for example one three
+        // days ago, still appears and can be preselected; sorting puts it first in that case.
+        var date = new ComboBox
+        {
+            ItemsSource = Enumerable.Range(0, 31)
+                .Select(offset => DateTime.Today.AddDays(offset))
+                .Append(current.Date)
+                .Distinct()
+                .OrderBy(day => day)
+                .ToArray(),
+            ItemStringFormat = "yyyy-MM-dd (ddd)",
+            SelectedItem = current.Date,
+            Margin = new(0, 0, 0, 12)
+        };
+        stack.Children.Add(date);
+        AutomationProperties.SetName(
+            date,
+            Localization.T("提醒日期"));
+        // Prefilled in invariant 24-hour form, for example "14:05", so the parser below accepts
+        // the default value unchanged.
+        var time = UiKit.Input(
+            stack,
+            Localization.T("时间（24 小时制）"),
+            current.ToString(
+                "HH:mm",
+                CultureInfo.InvariantCulture),
+            5,
+            false);
+        var error = UiKit.Text(
+            "",
+            13,
+            "#F2A6A6",
+            false);
+        stack.Children.Add(error);
+        var save = new Button
+        {
+            Content = Localization.T("保存提醒"),
+            Padding = new(14, 8, 14, 8),
+            HorizontalAlignment = 
+                System.Windows.HorizontalAlignment.Right,
+            Margin = new(0, 12, 0, 0),
+            Style = (Style)FindResource("PrimaryButton")
+        };
+        stack.Children.Add(save);
+        save.Click += async (_, _) =>
+        {
+            // Only outer whitespace is trimmed; NumberStyles.None rejects signs and inner spaces,
+            // so "9:5" passes as 09:05 while " 9 :05", "-1:00" and "24:00" all fail.
+            var day = date.SelectedItem as DateTime?;
+            var parts = time.Text.Trim().Split(':');
+            if (day == null ||
+                parts.Length != 2 ||
+                !int.TryParse(
+                    parts[0],
+                    NumberStyles.None,
+                    CultureInfo.InvariantCulture,
+                    out var hour) ||
+                !int.TryParse(
+                    parts[1],
+                    NumberStyles.None,
+                    CultureInfo.InvariantCulture,
+                    out var minute) ||
+                hour is < 0 or > 23 ||
+                minute is < 0 or > 59)
+            {
+                error.Text = Localization.T("请选择有效日期和时间。");
+                return;
+            }
+            // Dates from DateTime.Today carry local kind, so the DateTimeOffset constructor
+            // applies the local zone's offset when converting to Unix milliseconds.
+            var local = day.Value
+                .AddHours(hour)
+                .AddMinutes(minute);
+            var reminderAt = new DateTimeOffset(local)
+                .ToUnixTimeMilliseconds();
+            // The reminder must be more than 30 seconds ahead, which also rejects a time chosen
+            // for today that has already passed.
+            if (reminderAt <=
+                DateTimeOffset.UtcNow
+                    .AddSeconds(30)
+                    .ToUnixTimeMilliseconds())
+            {
+                error.Text = Localization.T("请选择未来时间。");
+                return;
+            }
+            // The last offered day can still fail this check: at 10:00 now, choosing today+30 days
+            // at 11:00 lands an hour past the 30-day limit and shows the error.
+            if (reminderAt >
+                DateTimeOffset.UtcNow
+                    .AddDays(30)
+                    .ToUnixTimeMilliseconds())
+            {
+                error.Text = Localization.T("最多可提前 30 天设置。");
+                return;
+            }
+            // Callback mode closes the modal only on success and leaves it open with the exception
+            // message on failure.
+            if (saveReminder != null)
+            {
+                try
+                {
+                    await saveReminder(id, reminderAt);
+                    CloseModal();
+                }
+                catch (Exception exception)
+                {
+                    error.Text = exception.Message;
+                }
+                return;
+            }
+            // Before any network call, a replaced modal or reloaded bookmark set means the data
+            // under this editor is gone, so it just closes.
+            if (_modalHost != host ||
+                _bookmarks != bookmarks)
+            {
+                CloseModal();
+                return;
+            }
+            var reminder = new BookmarkReminder(
+                id,
+                reminderAt);
+            try
+            {
+                // The server call uses the message id and the chosen instant; the reminder object
+                // built above is stored locally only after this succeeds.
+                await _server!.MutateAsync(
+                    "reminders.setForMessage",
+                    new JsonObject
+                    {
+                        ["messageId"] = id,
+                        ["remindAt"] = reminderAt
+                    });
+            }
+            catch (Exception exception)
+            {
+                // An error is shown in the modal only when it is still the one this handler built;
+                // otherwise it closes silently.
+                if (_modalHost != host ||
+                    _bookmarks != bookmarks)
+                {
+                    CloseModal();
+                    return;
+                }
+                error.Text = exception.Message;
+                return;
+            }
+            if (_modalHost != host ||
+                _bookmarks != bookmarks)
+            {
+                CloseModal();
+                return;
+            }
+            // Even with the same modal and bookmarks, a different session means the captured
+            // collection must not receive this reminder.
+            if (!context.SameSession(this))
+            {
+                CloseModal();
+                return;
+            }
+            // Overwrites any earlier reminder for the same message id, so saving again reschedules
+            // rather than adding a second entry.
+            bookmarks.Reminders[id] = reminder;
+            RefreshBookmarksPresentationNow();
+            CloseModal();
+            Notice(
+                Localization.T("书签提醒已保存"),
+                NoticeKind.Success);
+        };
+    }
 }

@@ -104,4 +104,61 @@ public partial class MainWindow
         // Reached only for exempt URLs, the plug-in installer, or links the user confirmed.
         ExternalLinks.Open(uri);
     }, false, null);
+
+    /// <summary>
+    /// The generation counters and the focused element are captured before any work, so later
+    /// checks can tell whether the user has switched channels or reloaded in the meantime.
+    /// </summary>
+    private void RestoreDiscussionOrigin(DiscussionOrigin origin, bool restoreFocus)
+    {
+        int generation = _drawerGeneration;
+        int load = _loadGeneration;
+        AsyncOperation restore = BeginMessageViewportRestore();
+        IInputElement? fallbackFocus = Keyboard.FocusedElement;
+        void restoreNow()
+        {
+            // If the anchored message is no longer loaded, a fetch for it starts in the background
+            // without being awaited, while the drawer still closes at once.
+            if (origin.Anchor.MessageId is int id && LoadedMessageById(id) is null)
+            {
+                _ = LoadReferencedChannelMessageAsync(origin.Channel, id, CaptureMessageViewport() with { MessageId = null, AtLatest = false }, load);
+            }
+            DrawerPanel.Visibility = Visibility.Collapsed;
+            // A stale pass completes the restore operation only if it is still the current one, so
+            // it never ends a newer restore.
+            if (OperationInvalidated(generation, load))
+            {
+                if (restore.IsCurrent)
+                {
+                    restore.Complete();
+                }
+                return;
+            }
+            // The opener is tried only when focus sits on a visible element or has left the
+            // element that held it before. If the opener refuses focus, that earlier element gets
+            // focus back.
+            if (restoreFocus && (Keyboard.FocusedElement is UIElement focus && focus.IsVisible || fallbackFocus is DependencyObject dependency && !IsFocusWithin(dependency)) &&
+                !origin.Opener.Focus() && fallbackFocus is UIElement fallback)
+            {
+                fallback.Focus();
+            }
+            ApplyMessageViewportAnchor(origin.Anchor);
+            // The second stage runs after the anchor has been laid out. It re-checks for
+            // invalidation and then hands over to the async history restore, which completes the
+            // operation from then on.
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+            {
+                if (OperationInvalidated(generation, load))
+                {
+                    if (restore.IsCurrent)
+                    {
+                        restore.Complete();
+                    }
+                    return;
+                }
+                _ = RestoreDiscussionOriginAfterHistoryAsync(origin, restoreFocus, generation, load, restore);
+            });
+        }
+        restoreNow();
+    }
 }
