@@ -408,7 +408,7 @@ public sealed class RichMessage : RichTextBox
             }
             else output.Add(new Run(node.GetAttributeValue("alt", Localization.T("[表情]"))) { Foreground = UiKit.Brush("#B5BAC1") });
         }
-        else if (node.Name == "a" && MessageMarkup.SafeLink(node.GetAttributeValue("href", ""), ref uri))
+        else if (node.Name == "a" && MessageMarkup.SafeLink(node.GetAttributeValue("href", ""), out uri))
         {
             Hyperlink link = new() { NavigateUri = uri, Foreground = UiKit.Brush("#B5BAC1"), ToolTip = uri.AbsoluteUri };
             link.RequestNavigate += async (_, e) => {
