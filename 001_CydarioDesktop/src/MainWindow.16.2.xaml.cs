@@ -71,48 +71,6 @@ public partial class MainWindow : Window
         return (p is null ? null : Json.Str(p["permission"], "")) == key;
     }
 
-    /// <summary>生成社区邀请或好友邀请链接。</summary>
-    /// <param name="manager">是否生成社区邀请。</param>
-    /// <param name="communityId">社区标识。</param>
-    /// <param name="uses">最大使用次数选择框。</param>
-    /// <param name="days">有效天数选择框。</param>
-    /// <param name="result">显示链接的文本框。</param>
-    /// <returns>表示异步操作的任务。</returns>
-    private async Task CreateInviteAsync(bool manager, int communityId, ComboBox uses, ComboBox days, TextBox result)
-    {
-        JsonNode? response;
-        if (manager)
-            response = await _server.MutateAsync("invites.add", new
-            {
-                communityId,
-                maxUses = (int)uses.SelectedItem,
-                expiresAt = DateTimeOffset.UtcNow.AddDays((int)days.SelectedItem).ToUnixTimeMilliseconds()
-            });
-        else
-            response = await _server.MutateAsync("invites.createFriend", new { });
-        string? code = response is null ? null : Json.Str(response["code"], "");
-        // A missing or empty code is reported as an error instead of producing a link with no code
-        // in it.
-        if (string.IsNullOrEmpty(code))
-            throw new System.IO.IOException(Localization.T("未能生成邀请链接。"));
-        // Trailing slashes are trimmed from the server address first so the link never has "//"
-        // before the query. The code is escaped because it is placed inside a query string.
-        result.Text = _settings.Server.TrimEnd('/') + (manager ? "/?invite=" : "/?friendInvite=") + Uri.EscapeDataString(code);
-    }
-
-    /// <summary>复制已生成的邀请链接。</summary>
-    /// <param name="result">显示链接的文本框。</param>
-    /// <returns>已完成的任务。</returns>
-    private Task CopyInviteAsync(TextBox result)
-    {
-        // An empty box means no link has been generated yet, so there is nothing to copy.
-        if (result.Text.Length == 0)
-            throw new ArgumentException(Localization.T("请先生成邀请链接。"));
-        Clipboard.SetText(result.Text);
-        Notice(Localization.T("邀请链接已复制。"));
-        return Task.CompletedTask;
-    }
-
     /// <summary>确认后断开成员连接。</summary>
     /// <param name="userId">成员标识。</param>
     /// <param name="reason">原因文本框。</param>

@@ -697,9 +697,8 @@ public partial class MainWindow
         });
         cancel.Click += (_, _) => { input.Clear(); dialog.ForceClose(); completion.TrySetResult(null); };
         // Submitting marks the prompt pending and connects with the password. Only if still
-        // current, still connecting and connected does it save settings, reconnect in session and
-        // load. The dialog closes after the hand-off only when the new connection has a positive
-        // membership generation.
+        // current, still connecting and connected is the server's reply handed to the waiting
+        // connect, which then opens the session; the dialog closes after that hand-off.
         submit.Click += async (_, _) => await Safe(async () =>
         {
             _showServerAccessPassword = true;
@@ -708,14 +707,9 @@ public partial class MainWindow
             var handedOff = false;
             async Task Force()
             {
-                await connect(password);
+                var bootstrap = await connect(password);
                 if (!current() || !_connecting || ReferenceEquals(_server, (ServerConnection?)null)) return;
-                await _settings.Save();
-                if (!current()) return;
-                var completed = await ConnectServerInSessionAsync(_settings.Server, _token!);
-                await LoadAndJumpAsync(T("强制登录"));
-                handedOff = completed.Item1.Rpc.MembershipGeneration > 0;
-                completion.TrySetResult(null);
+                handedOff = completion.TrySetResult(bootstrap);
             }
             await Safe(Force, false, () => T("确定"));
             if (handedOff && ReferenceEquals(_fixedDialog, dialog))

@@ -185,11 +185,25 @@ public partial class MainWindow : Window
             // Both maps are kept in step so either lookup gives the same text.
             _settings.Drafts[channel] = draft.Text;
         }
+        ScheduleComposerDraftSave();
+    }
+
+    /// <summary>
+    /// Saves the settings' drafts one second after the last change, then pushes changed drafts
+    /// and preferences to the account's cloud copy.
+    /// </summary>
+    void ScheduleComposerDraftSave()
+    {
         // The tick handler is attached only once. Attaching it on every store would save
         // repeatedly.
         if (!_draftTimerInitialized)
         {
-            _draftSaveTimer.Tick += (_, _) => { _draftSaveTimer.Stop(); try { _settings.Save(); } catch (Exception error) { AppLog.Write("draft-save", error.Message); } };
+            _draftSaveTimer.Tick += (_, _) =>
+            {
+                _draftSaveTimer.Stop();
+                try { _settings.Save(); } catch (Exception error) { AppLog.Write("draft-save", error.Message); }
+                if (_server is { } connection) _ = SyncCloudAccountAsync(connection);
+            };
             _draftTimerInitialized = true;
         }
         // Restarting the timer debounces saving, so bursts of typing end in a single save after

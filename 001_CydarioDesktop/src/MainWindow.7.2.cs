@@ -91,12 +91,12 @@ namespace Cydario.Desktop
         {
             try{var menu=new ContextMenu();JsonNode? selectedCommunity=null;
             AddMenu(menu,Localization.T("服务器首页"),RenderHome);
-            AddMenu(menu,Localization.T("邀请朋友"),async()=>CreateInvite(null,null,_channelId,_communityId));
+            AddMenu(menu,Localization.T("邀请朋友"),()=>ShowInvite(false));
             AddMenu(menu,Localization.T("服务器规则与有效权限"),async()=>await OpenServerPolicyAsync());
             if(CreateScheduledEventMenuItem() is {} events)menu.Items.Add(events);
             if(ManageCommunity||Can("MANAGE_CHANNELS"))AddMenu(menu,Localization.T("创建频道"),()=>ShowNewChannel());
-            if(ManageCommunity||Can("MANAGE_CHANNELS")||Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器设置"),()=>EditCommunity(selectedCommunity!));
-            if(Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器巡查"),ShowGovernance);
+            if(ManageCommunity||Can("MANAGE_CHANNELS")||Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器设置"),()=>ShowCommunitySettings());
+            if(Can("MANAGE_SETTINGS"))AddMenu(menu,Localization.T("服务器巡查"),()=>InspectCommunityAsync(_communityId,null,null,null));
             AddMenu(menu,Localization.T("查找频道  Ctrl+K"),async()=>await ShowQuickSwitcherAsync());AddNotificationMenu(menu,_communityId,false);
             // Looked up after the menu items are added; the settings and leave handlers read this
             // captured variable only when clicked, by which point it is set.

@@ -475,7 +475,7 @@ public partial class MainWindow : Window
     /// missing roles give false.
     /// </summary>
     bool CanPlatform(string permission) => _users.GetValueOrDefault(_ownId)?["roleIds"]
-        is JsonNode roles && Json.Arr(roles).Any(role => Platform(role) == permission);
+        is JsonNode roles && Json.Arr(roles).Any(role => Platform(role).Contains(permission));
     /// <summary>
     /// Community management permissions go to CommunityPermission, message permissions to the open
     /// channel's check, and everything else to platform roles.

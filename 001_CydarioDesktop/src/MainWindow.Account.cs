@@ -8,7 +8,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
 using Cydario.Core;
+using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 
@@ -185,5 +188,156 @@ public partial class MainWindow
             hex = valid ? "#" + digits.ToUpperInvariant() : "";
             return valid;
         }
+    }
+
+    /// <summary>
+    /// The current community's entry in the bootstrap (owner, system key), or null.
+    /// </summary>
+    private JsonNode? CurrentModerationCommunity => _communityId <= 0 ? null
+        : Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c => Json.Int(c?["id"]) == _communityId);
+
+    /// <summary>
+    /// Removing and banning members of the current community takes MANAGE_USERS there.
+    /// </summary>
+    private bool CanModerateCommunity => _communityId > 0 && CommunityPermission("MANAGE_USERS");
+
+    /// <summary>
+    /// Opens the invitation form: an invite to the current community (with MANAGE_INVITES), or with
+    /// friend a friend invite. A link is made on request through invites.add or
+    /// invites.createFriend and can then be copied.
+    /// </summary>
+    private void ShowInvite(bool friend)
+    {
+        var manager = !friend;
+        if (manager && (_communityId <= 0 || !CommunityPermission("MANAGE_INVITES")))
+        {
+            Notice(T("请先选择服务器。"));
+            return;
+        }
+        var communityId = _communityId;
+        var panel = OpenModal(T("创建邀请"), 460);
+        var uses = new ComboBox { ItemsSource = new[] { 5, 10 }, SelectedIndex = 0, Margin = new Thickness(0, 8, 0, 0), IsEnabled = manager };
+        var days = new ComboBox { ItemsSource = new[] { 1, 7 }, SelectedIndex = 0, Margin = new Thickness(0, 8, 0, 0), IsEnabled = manager };
+        panel.Children.Add(uses);
+        panel.Children.Add(days);
+        var result = UiKit.Input(panel, T("邀请码或邀请链接"), "", 500);
+        result.IsReadOnly = true;
+        UiKit.Button(panel, T("创建邀请"), () => CreateInviteAsync(manager, communityId, uses, days, result), true);
+        UiKit.Button(panel, T("复制链接"), () => CopyInviteAsync(result), false);
+    }
+
+    /// <summary>生成社区邀请或好友邀请链接。</summary>
+    /// <param name="manager">是否生成社区邀请。</param>
+    /// <param name="communityId">社区标识。</param>
+    /// <param name="uses">最大使用次数选择框。</param>
+    /// <param name="days">有效天数选择框。</param>
+    /// <param name="result">显示链接的文本框。</param>
+    /// <returns>表示异步操作的任务。</returns>
+    private async Task CreateInviteAsync(bool manager, int communityId, ComboBox uses, ComboBox days, TextBox result)
+    {
+        JsonNode? response;
+        if (manager)
+            response = await _server.MutateAsync("invites.add", new
+            {
+                communityId,
+                maxUses = (int)uses.SelectedItem,
+                expiresAt = DateTimeOffset.UtcNow.AddDays((int)days.SelectedItem).ToUnixTimeMilliseconds()
+            });
+        else
+            response = await _server.MutateAsync("invites.createFriend", new { });
+        string? code = response is null ? null : Json.Str(response["code"], "");
+        // A missing or empty code is reported as an error instead of producing a link with no code
+        // in it.
+        if (string.IsNullOrEmpty(code))
+            throw new System.IO.IOException(Localization.T("未能生成邀请链接。"));
+        // Trailing slashes are trimmed from the server address first so the link never has "//"
+        // before the query. The code is escaped because it is placed inside a query string.
+        result.Text = _settings.Server.TrimEnd('/') + (manager ? "/?invite=" : "/?friendInvite=") + Uri.EscapeDataString(code);
+    }
+
+    /// <summary>复制已生成的邀请链接。</summary>
+    /// <param name="result">显示链接的文本框。</param>
+    /// <returns>已完成的任务。</returns>
+    private Task CopyInviteAsync(TextBox result)
+    {
+        // An empty box means no link has been generated yet, so there is nothing to copy.
+        if (result.Text.Length == 0)
+            throw new ArgumentException(Localization.T("请先生成邀请链接。"));
+        Clipboard.SetText(result.Text);
+        Notice(Localization.T("邀请链接已复制。"));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Offers to send a friend request through a friend invite code; stillCurrent lets the link
+    /// that opened it give up once it is superseded.
+    /// </summary>
+    private void ShowFriendInviteAcceptance(string code, Func<bool>? stillCurrent)
+    {
+        if (_server is not { } connection) return;
+        var accept = new FriendInviteAccept
+        {
+            owner = this, connection = connection, code = code, context = CaptureSurfaceContext(),
+            server = _settings.Server, stillCurrent = stillCurrent
+        };
+        var panel = OpenModal(T("添加好友"), 460);
+        UiKit.Button(panel, T("接受好友申请"), async () => { await accept.AcceptAsync(); if (accept.IsCurrent()) CloseModal(); }, true);
+        UiKit.Button(panel, T("取消"), CloseModal, false);
+    }
+
+    private sealed class FriendInviteAccept {
+        public System.Func<bool>? stillCurrent;
+        public ServerConnection connection = default!;
+        public string code = default!;
+        public MainWindow.SurfaceContext context = default!;
+        public MainWindow owner = null!;
+        public string server = null!;
+        public FriendInviteAccept() {
+        }
+        internal bool IsCurrent() =>
+            context.SameScope(owner) && owner._settings.Server==server &&
+            (stillCurrent?.Invoke() ?? true);
+        internal async Task AcceptAsync() {
+            if(!IsCurrent())return;
+            await connection.MutateAsync("invites.acceptFriend",new{code});
+            // The notice appears only if the context still matches after the await. A failed
+            // mutation throws before reaching it.
+            if(IsCurrent())owner.Notice(T("好友申请已发送，可在“待处理”中查看。"),NoticeKind.Success);
+        }
+    }
+
+
+    /// <summary>
+    /// The permissions of the platform role with this id in the bootstrap's roles.
+    /// </summary>
+    private IEnumerable<string> Platform(JsonNode? roleId) =>
+        Json.Arr(Json.Arr(_bootstrap?["roles"]).FirstOrDefault(role => Json.Int(role?["id"]) == Json.Int(roleId))?["permissions"])
+            .Select(permission => Json.Str(permission, ""));
+
+    /// <summary>
+    /// A member's role colour when it is a valid hex colour, otherwise the plain name colour.
+    /// </summary>
+    private static string DisplayRoleColor(string? color) => ColorHex.TryParse(color, out var hex) ? hex : "#DADAE0";
+
+    /// <summary>
+    /// Presence and other account features backed by the cloud account show once its sync is
+    /// ready on a live connection.
+    /// </summary>
+    private bool CanShowCloudFeatures => _cloudReady && _server?.Connected == true;
+
+    /// <summary>
+    /// The cloud sync's steps keep going only while the session, account generation, server and
+    /// connection they started with are still the window's.
+    /// </summary>
+    private bool IsCurrentSurfaceGeneration(SurfaceContext context, long generation, string server, ServerConnection connection)
+        => context.SameSession(this) && CurrentCloudOperation(connection, generation, server);
+
+    /// <summary>
+    /// A refused or failed entry into inspection leaves no inspection state behind in the window.
+    /// </summary>
+    private Task CancelInspectionPresentation()
+    {
+        _inspectionActive = false; _inspectionScope = null; _activeInspectionApi = null;
+        return Task.CompletedTask;
     }
 }

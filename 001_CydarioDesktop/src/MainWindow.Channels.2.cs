@@ -143,27 +143,6 @@ public partial class MainWindow {
 		}
 	}
 
-	private sealed class FriendInviteAccept {
-		public System.Func<bool>? stillCurrent;
-		public ServerConnection connection = default!;
-		public string code = default!;
-		public MainWindow.SurfaceContext context = default!;
-		public MainWindow owner = null!;
-		public string server = null!;
-		public FriendInviteAccept() {
-		}
-		internal bool IsCurrent() =>
-			context.SameScope(owner) && owner._settings.Server==server &&
-			(stillCurrent?.Invoke() ?? true);
-		internal async Task AcceptAsync() {
-			if(!IsCurrent())return;
-			await connection.MutateAsync("invites.acceptFriend",new{code});
-			// The notice appears only if the context still matches after the await. A failed
-			// mutation throws before reaching it.
-			if(IsCurrent())owner.Notice(T("好友申请已发送，可在“待处理”中查看。"),NoticeKind.Success);
-		}
-	}
-
 	private sealed class GroupChannelMatch {
 		public int channelId;
 		public GroupChannelMatch() {

@@ -626,7 +626,7 @@ public partial class MainWindow : Window
     private System.Action<bool>? _remoteSharingChanged;
     private SettingsContext _communitySettingsContext;
     private bool _settingsContextInvalid;
-    private List<(System.Windows.Controls.Control Control, object Value)> _communitySettingsBaseline = [];
+    private List<(System.Windows.Controls.Control Input, object Value)> _communitySettingsBaseline = [];
 
     private string _settingsPage = "platform-notifications";
 
