@@ -282,10 +282,9 @@ public partial class MainWindow : Window
 	/// ShowMembers setting.
 	/// </summary>
 	/// <summary>
-	/// The drawer sits in its own column beside the content; in the narrow overlay layout its
-	/// column is 0 wide.
+	/// The drawer is shown docked beside the content rather than in its floating window.
 	/// </summary>
-	private bool IsDrawerDockVisible=>DrawerPanel.Visibility==Visibility.Visible&&DrawerColumn.Width.Value>0;
+	private bool IsDrawerDockVisible=>_drawerDocked&&DrawerPanel.Visibility==Visibility.Visible;
 	private bool MemberRailPreference=>!IsHome&&((ActualWidth>0?ActualWidth:Width)<1200?_narrowMembers:_settings.ShowMembers);
 	/// <summary>
 	/// Rebuilds the member list from the known users through xa: in a community only its members,

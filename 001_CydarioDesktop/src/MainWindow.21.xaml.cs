@@ -66,13 +66,15 @@ public partial class MainWindow
         if (hint.Text != text) hint.Text = text;
     }
     /// <summary>
-    /// Ticks one composer's slow-mode hint. An inactive hint is hidden and forgets its view. An
-    /// active one keeps a view per channel and thread root, reads the cooldown again once
-    /// NextRead is due, and shows only when the channel has an interval.
+    /// Ticks one composer's slow-mode hint. An inactive hint, or one for a channel without slow
+    /// mode (slowModeSeconds 0), is hidden and forgets its view. An active one keeps a view per
+    /// channel and thread root, reads the cooldown again once NextRead is due, and shows only when
+    /// the server reports an interval.
     /// </summary>
     private void UpdateSlowModeHint(TextBlock hint, int channel, bool active = false, int root = 0)
     {
-        if (!active || channel <= 0)
+        if (!active || channel <= 0
+            || Json.Int(_allChannels.FirstOrDefault(c => Json.Int(c["id"]) == channel)?["slowModeSeconds"]) <= 0)
         {
             hint.DataContext = null;
             hint.Visibility = Visibility.Collapsed;
