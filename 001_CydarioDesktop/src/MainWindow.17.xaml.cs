@@ -39,6 +39,7 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using HtmlAgilityPack;
 using XamlAnimatedGif;
+using WpfBrushes = System.Windows.Media.Brushes;
 using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;

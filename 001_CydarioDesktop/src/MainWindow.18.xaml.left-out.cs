@@ -293,4 +293,75 @@ public partial class MainWindow
         (member, current) => OpenDmAsync(member, current, null, null),
         () => ShowSettings(Localization.T("个人资料")),
         ShowMemberManagement);
+
+    /// <summary>
+    /// Only users.changeAvatar gets the avatar crop; any other route gets the wide banner crop. The
+    /// uploaded id is then sent to that route. With no picker given, _profileImageFilePicker is
+    /// used, and if that is also null a file dialog opens.
+    /// </summary>
+    private async Task<BitmapSource?> ChangeProfileImage(string route, Func<string?>? selectFile = null) => await ChangeImageAsync(route == "users.changeAvatar" ? ImageCropSize.Avatar : ImageCropSize.WideBanner,
+        async id => await _server!.MutateAsync(route, new { id }), selectFile ?? _profileImageFilePicker);
+    private async Task<BitmapSource?> ChangeImageAsync(ImageCropSize size, Func<string, Task> save, Func<string?>? selectFile = null)
+    {
+        // Current() is checked after every await, and any stale check returns null without a
+        // notice.
+        var Current = CaptureImageContext();
+        string? temp = null;
+        try
+        {
+            string? selectedPath;
+            if (selectFile is null)
+            {
+                var dialog = new Microsoft.Win32.OpenFileDialog { Title = Localization.T("选择图片"), Filter = Localization.T("图片|*.png;*.jpg;*.jpeg;*.webp;*.gif") };
+                // The dialog is owned by the settings overlay's window when it is visible, and by
+                // this window otherwise.
+                selectedPath = dialog.ShowDialog(SettingsOverlay.IsVisible ? Window.GetWindow(SettingsOverlay) ?? this : this) == true ? dialog.FileName : null;
+            }
+            else
+            {
+                selectedPath = selectFile();
+            }
+            if (selectedPath is null || !Current()) return null;
+            // The connection is captured only after the file is chosen. After cropping it must be
+            // the same connection and still connected, or an IOException is thrown.
+            var connection = _server;
+            var source = await ReadProfileImageAsync(selectedPath);
+            if (!Current()) return null;
+            // Animation is decided by file extension alone; a .gif goes through the animated
+            // export, and everything else is re-encoded as PNG.
+            var animated = Path.GetExtension(selectedPath).Equals(".gif", StringComparison.OrdinalIgnoreCase);
+            var choice = await CropProfileImageAsync(source, size, animated);
+            if (choice is null || !Current()) return null;
+            if (!ReferenceEquals(_server, connection) || connection?.Connected != true)
+                throw new IOException(Localization.T("连接已改变，请重新选择图片。"));
+            // An unchanged crop uploads the original file and creates no temp file. Otherwise a
+            // uniquely named temp file holds the cropped output.
+            temp = choice.Value.Unchanged ? null : Path.Combine(Path.GetTempPath(), $"cydario-crop-{Guid.NewGuid():N}{(animated ? ".gif" : ".png")}");
+            if (temp != null && animated) await ExportAnimatedCropAsync(selectedPath, temp, choice.Value.Crop, size);
+            else if (temp != null)
+            {
+                var encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(choice.Value.Image));
+                await using var output = File.Create(temp);
+                encoder.Save(output);
+            }
+            if (!Current()) return null;
+            var id = await UploadAsync(temp ?? selectedPath);
+            if (!Current()) return null;
+            await save(id);
+            if (!Current()) return null;
+            Notice(Localization.T("图片已更新。"), NoticeKind.Info);
+            // Returns the cropped image so the caller can preview it.
+            return choice.Value.Image;
+        }
+        catch (Exception exception) when (!Current())
+        {
+            AppLog.Write("image-upload-stale", exception.GetType().Name);
+            return null;
+        }
+        finally
+        {
+            if (temp != null && File.Exists(temp)) File.Delete(temp);
+        }
+    }
 }

@@ -21,6 +21,13 @@ namespace Cydario.Desktop
     public partial class MainWindow
     {
         /// <summary>
+        /// The group row of the local conversation list for a channel, or null when the channel
+        /// is no known group conversation.
+        /// </summary>
+        private System.Text.Json.Nodes.JsonNode? GroupConversation(int channelId) =>
+            _conversations.FirstOrDefault(new GroupRowMatch { channelId = channelId }.Matches);
+
+        /// <summary>
         /// Drops one group row from the local conversation list and refreshes the social rows; does
         /// nothing, not even a refresh, when the channel is not a known group.
         /// </summary>
@@ -619,7 +626,7 @@ namespace Cydario.Desktop
                     path.Text = dialog.FolderName;
             }, false);
             // Opens the saved directory, not the unsaved text in the path box.
-            UiKit.Button(panel, Cydario.Core.Localization.T("打开录制文件夹"), async () => OpenFolder(_settings.GetRecordingDirectory()), false);
+            UiKit.Button(panel, Cydario.Core.Localization.T("打开录制文件夹"), OpenRecordingDirectoryAsync, false);
             UiKit.Label(panel, Cydario.Core.Localization.T("语音连接区点击录音；打开自己或他人的屏幕共享后，在播放器中点击录制共享。一次录制一份文件。"));
             UiKit.Label(panel, Cydario.Core.Localization.T("录音包含有效麦克风和 Cydario 播放的声音；录制自己的共享时，还会加入正在共享的应用声音。静音和按键说话设置继续生效。"));
             UiKit.Label(panel, Cydario.Core.Localization.T("音频保存为 M4A；共享保存为 MP4，最高 1080p、30 帧。更改目录对下一次录制生效。停止观看、共享结束或离开语音会自动保存。"));
