@@ -60,8 +60,7 @@ public partial class MainWindow : Window
         // three update the same usage text.
         async Task refresh()
         {
-            var size = await ImageDiskCache
-                .GetSizeAsync();
+            var size = MediaStore.ImageCacheUsage().Bytes;
             usage.Text = Localization.T("当前占用：") +
                 FileSize(size);
         }
@@ -91,7 +90,7 @@ public partial class MainWindow : Window
             Localization.T("清理图片缓存"),
             async () =>
         {
-            var size = await ImageDiskCache.GetSizeAsync();
+            var size = MediaStore.ImageCacheUsage().Bytes;
             // Cancel is the default result, so pressing Enter or closing the box leaves the cache
             // untouched.
             var result = System.Windows.MessageBox.Show(
@@ -357,8 +356,9 @@ public partial class MainWindow : Window
             }
             // The returned count is formatted as a file size, so zero or less means nothing was
             // deleted and the status says so.
-            var removed = await ImageDiskCache
-                .ClearUnusedAsync(active);
+            var before = MediaStore.ImageCacheUsage().Bytes;
+            MediaStore.ClearImageCache();
+            var removed = before - MediaStore.ImageCacheUsage().Bytes;
             await refresh();
             status.Text = removed <= 0
                 ? Localization.T("没有可清理的图片缓存。")

@@ -836,4 +836,12 @@ public partial class MainWindow
         value = answer ?? "";
         return answer is not null;
     }
+    /// <summary>A byte count for people: 512 B, 1.5 KB, 3.0 MB, 1.20 GB.</summary>
+    private static string FileSize(long bytes) => bytes switch
+    {
+        < 1024 => bytes + " B",
+        < 1024 * 1024 => (bytes / 1024.0).ToString("0.0", CultureInfo.CurrentCulture) + " KB",
+        < 1024L * 1024 * 1024 => (bytes / 1048576.0).ToString("0.0", CultureInfo.CurrentCulture) + " MB",
+        _ => (bytes / 1073741824.0).ToString("0.00", CultureInfo.CurrentCulture) + " GB"
+    };
 }
