@@ -437,7 +437,7 @@ public partial class MainWindow
                         continue;
                     }
                     _unread[channel] = Json.Int(item?["unreadCount"], 0);
-                    _channelMentions[channel] = Json.Int(item?["mentionCount"], 0);
+                    _mentions[channel] = Json.Int(item?["mentionCount"], 0);
                     var kind = Json.Str(item?["kind"]);
                     // Only non-group conversations carry a peer user, so groups are kept out of
                     // _directChannels.

@@ -37,7 +37,7 @@ public partial class MainWindow
         }
         Action close=() => {
             // The reading position is stored per channel when the viewer closes.
-            _settings.MediaReadingViewports[_channelId]=CaptureMessageViewport();_settings.Save();
+            _messageViewports[_channelId]=CaptureMessageViewport();
             _closeMedia=null;
             MediaLightbox.Children.Clear();
             MediaLightbox.Visibility=Visibility.Collapsed;

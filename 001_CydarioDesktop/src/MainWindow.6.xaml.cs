@@ -472,7 +472,7 @@ public partial class MainWindow : Window
             version++; loading = false; seen.Clear(); rows.Children.Clear();
             cursor = null; status.Text = "";
             if (more is not null) more.Visibility = Visibility.Collapsed;
-            UiKit.SetActionsEnabled(status, true);
+            UiKit.SetActionsEnabled(panel, true);
         };
         // Rebuilds the whole view on the same panel with the same community and query.
         _reloadCommunityAudit = () => RenderCommunityAuditAsync(panel, communityId, query);
@@ -481,11 +481,14 @@ public partial class MainWindow : Window
         // asks for the stored cursor. A second read while one is loading is refused.
         async Task Read(bool append)
         {
-            // When NoMoney.Scope returns null the read returns at once. Otherwise the scope is
-            // disposed when the method ends.
-            var money = NoMoney.Scope(ref loading);
-            if (money is null) return;
-            using var _ = money;
+            // A read while another is loading returns at once; loading is cleared when it ends.
+            if (loading) return;
+            loading = true;
+            try { await ReadPage(append); }
+            finally { loading = false; }
+        }
+        async Task ReadPage(bool append)
+        {
             if (!append) version++;
             var current = version;
             var client = ManagementClient();
@@ -496,8 +499,8 @@ public partial class MainWindow : Window
                 // append with no stored cursor also falls back to 0.
                 var pages = append && cursor is not null ? new[] { cursor.Value } : new[] { 0 };
                 var page = await (query is null
-                    ? client.Client.GetAsync(Endpoints.CommunityAudit(communityId),
-                        new JsonObject { ["cursor"] = pages[0] })
+                    ? client.Query("communities.getAudit",
+                        new JsonObject { ["communityId"] = communityId, ["cursor"] = pages[0] })
                     : query(new JsonObject { ["cursor"] = pages[0] }));
                 // The result is dropped if the connection, settings form, account, read version or
                 // permission changed during the await.
@@ -526,10 +529,10 @@ public partial class MainWindow : Window
                 // A failed fresh read clears the list so stale rows are not shown beside the
                 // error. A failed append keeps the rows already loaded.
                 if (!append) { seen.Clear(); rows.Children.Clear(); }
-                status.Text = Localization.T("操作记录读取失败：") + SystemManager.Friendly(ex);
+                status.Text = Localization.T("操作记录读取失败：") + UserError.Format(ex);
             }
             // Reached after success or failure, but not after a stale result returned early.
-            UiKit.SetActionsEnabled(status, true);
+            UiKit.SetActionsEnabled(panel, true);
         }
         // Builds one wrapped text row per new item from the actor, action label, subject and time.
         // Items without a positive id, or already seen, are skipped.
@@ -772,7 +775,7 @@ public partial class MainWindow : Window
                 // A failed fresh search empties the list; a failed append keeps the loaded
                 // entries.
                 if (!append) { entries.Clear(); results.Children.Clear(); }
-                status.Text = Localization.T("公开目录读取失败：") + ApiMediaClient.GetReplyMessage(ex);
+                status.Text = Localization.T("公开目录读取失败：") + UserError.Format(ex);
             }
             finally
             {
