@@ -133,6 +133,37 @@ public partial class MainWindow
         RefreshVoiceLabels();
     }
     /// <summary>
+    /// Applies voice.onJoin, voice.onUpdateState (left false) and voice.onLeave (left true) to
+    /// _voiceUsers. The user entry is the event's state object, or the event itself without one. A
+    /// user is in one voice channel at a time, so a join moves them out of every other channel. A
+    /// newcomer to, or a leaver of, this client's call plays the remote tone.
+    /// </summary>
+    private void VoiceUserEvent(JsonNode? n, bool left)
+    {
+        int channelId = Json.Int(n?["channelId"]);
+        int userId = Json.Int(n?["userId"]);
+        if (n is not JsonObject payload || channelId == 0 || userId == 0) return;
+        var key = userId.ToString(CultureInfo.InvariantCulture);
+        bool present = _voiceUsers.TryGetValue(channelId, out var users) && users.ContainsKey(key);
+        if (left)
+        {
+            users?.Remove(key);
+        }
+        else
+        {
+            foreach (var (other, members) in _voiceUsers)
+                if (other != channelId) members.Remove(key);
+            if (users == null) _voiceUsers[channelId] = users = new JsonObject();
+            users[key] = (payload["state"] as JsonObject ?? payload).DeepClone();
+        }
+        if (userId != _ownId && _voice?.ChannelId == channelId && present == left)
+            PlaySound(left ? NotificationTone.RemoteLeft : NotificationTone.RemoteJoined);
+        RefreshVoiceLabels();
+        RenderVoiceCards();
+        UpdateFriendActivities();
+    }
+
+    /// <summary>
     /// The participant strip under an enlarged video: shown in the focus and fullscreen
     /// presentations while participants are wanted, with one card per member of the call. The
     /// cards are rebuilt only when the members change.
