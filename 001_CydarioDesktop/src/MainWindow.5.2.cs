@@ -73,7 +73,7 @@ public partial class MainWindow
         // The connection may have been replaced while awaiting; a reply from a stale connection
         // must not overwrite the cursor or the poll schedule of the current one.
         if(!ReferenceEquals(_server,connection)) return;
-        _syncCursor=String(response["cursor"]);
+        _syncCursor=Json.Str(response["cursor"],null);
         // The poll interval comes from the server but never drops below 10 seconds; when it is
         // absent, 30 seconds is used.
         _nextStateSync=DateTime.UtcNow.AddSeconds(Math.Max(10,Json.Long(response["pollIntervalSeconds"],30))); _stateSyncRunning=false;
@@ -88,7 +88,7 @@ public partial class MainWindow
             if(!ReferenceEquals(_server,connection)) return;
             // An empty cursor in the reply keeps the previous one, so a partial response does not
             // stop polling, which needs a non-empty cursor.
-            _syncCursor=String(response["cursor"])??_syncCursor!;
+            _syncCursor=Json.Str(response["cursor"],null)??_syncCursor!;
             _nextStateSync=DateTime.UtcNow.AddSeconds(Math.Max(10,Json.Long(response["pollIntervalSeconds"],30))); _stateSyncRunning=false;
             if(response["reset"] is not null) await RequestCurrentStateAsync(forceMessages:true);
         }

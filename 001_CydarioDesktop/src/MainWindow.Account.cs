@@ -340,4 +340,35 @@ public partial class MainWindow
         _inspectionActive = false; _inspectionScope = null; _activeInspectionApi = null;
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// The sync.state request after the first: the cursor of the last reply.
+    /// </summary>
+    private sealed record SyncStateRequest(string cursor);
+
+    /// <summary>
+    /// A sync reply that reset the cursor means changes may have been missed: the structure and
+    /// the social lists are read again, and with forceMessages the open channel's messages too.
+    /// </summary>
+    private async Task RequestCurrentStateAsync(bool forceMessages)
+    {
+        var connection = _server;
+        await RefreshStructureAsync();
+        await RefreshSocialAsync();
+        if (forceMessages && _channelId != 0 && ReferenceEquals(_server, connection)) await LoadMessagesAsync();
+    }
+
+    /// <summary>
+    /// The brand line at the top of the About page.
+    /// </summary>
+    private sealed class BrandSignature : TextBlock
+    {
+        public BrandSignature()
+        {
+            Text = Localization.T("CYDARIO · 让每次相聚都有回响");
+            FontSize = 11;
+            Foreground = UiKit.Brush("#5865F2");
+            Margin = new Thickness(0, 0, 0, 8);
+        }
+    }
 }
