@@ -844,4 +844,14 @@ public partial class MainWindow
         < 1024L * 1024 * 1024 => (bytes / 1048576.0).ToString("0.0", CultureInfo.CurrentCulture) + " MB",
         _ => (bytes / 1073741824.0).ToString("0.00", CultureInfo.CurrentCulture) + " GB"
     };
+    /// <summary>
+    /// The preview's player and the surface it draws on: a MediaPlayer shown through a
+    /// VideoDrawing in an image added to the panel (an audio file leaves the image empty).
+    /// </summary>
+    private static void AddPlatformPlayerHost(Panel panel, out MediaPlayer player)
+    {
+        player = new MediaPlayer();
+        var drawing = new VideoDrawing { Player = player, Rect = new Rect(0, 0, 16, 9) };
+        panel.Children.Add(new Image { Source = new DrawingImage(drawing), Stretch = Stretch.Uniform, MaxHeight = 540 });
+    }
 }
