@@ -49,18 +49,6 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// All five conditions must hold. The last one rejects the echo when the message's current
-    /// "files" node no longer deep-equals the one stored in the echo.
-    /// </summary>
-    bool MatchingMergedMessageUpdate(ref MergedEchoSubmission echo)
-    {
-        return echo.context.SameSession(this)
-            && MessageEntryCurrent(echo.message)
-            && echo.accessRevision == _messageChannelAccessRevision
-            && echo.permissionRevision == _messageChannelPermissionRevision
-            && JsonNode.DeepEquals(echo.originalFiles, echo.message.Data["files"]);
-    }
     internal static TextBlock AttachmentResult(string caption, JsonObject item)
     {
         // A missing or blank preview falls back to "", so only the caption is shown.
@@ -83,15 +71,6 @@ public partial class MainWindow : Window
             // extreme timestamp shows localized text here instead of failing.
             return Cydario.Core.Localization.T("时间未知");
         }
-    }
-    /// <summary>
-    /// Besides the session and account generation, the server setting must be unchanged, so
-    /// switching servers also invalidates the result.
-    /// </summary>
-    bool SameCloudAuthentication(ref CloudAuthentication authentication)
-    {
-        return authentication.context.SameSession(this) && authentication.generation == _cloudAccountGeneration
-            && authentication.server == _settings.Server;
     }
     private async Task<JsonNode> CommunityEvents(string route, JsonObject input, bool mutation)
     {
@@ -121,33 +100,10 @@ public partial class MainWindow : Window
         _ => null
     };
     /// <summary>
-    /// This check and the three that follow match SameCloudAuthentication, each reading its own
-    /// struct's generation field.
-    /// </summary>
-    bool SameVoiceAuthentication(ref VoiceConnectionAuthentication authentication) =>
-        authentication.context.SameSession(this) && authentication.accountGeneration == _cloudAccountGeneration
-            && authentication.server == _settings.Server;
-    bool SameChannelAvailabilityAuthentication(ref ChannelAvailabilityAuthentication authentication) =>
-        authentication.context.SameSession(this) && authentication.generation == _cloudAccountGeneration && authentication.server == _settings.Server;
-    bool SameOutgoingCallAuthentication(ref OutgoingCallAuthentication authentication) =>
-        authentication.context.SameSession(this) && authentication.generation == _cloudAccountGeneration && authentication.server == _settings.Server;
-    /// <summary>
-    /// When the viewer has no Stream, PublisherId is null and the comparison with _watchUser is
-    /// false. Changing the stats revision or the video frame generation also invalidates the check.
-    /// </summary>
-    bool CurrentAdvanced(ref AdvancedMediaAuthentication authentication) =>
-        !Dispatcher.HasShutdownStarted && ReferenceEquals(_advancedViewer, authentication.media) &&
-        !authentication.media.Stop.IsCancellationRequested && ReferenceEquals(_voice, authentication.voice) &&
-        _watchUser == authentication.media.Stream?.PublisherId && _watchKind == AdvancedScreenKind &&
-        _videoFrames.Generation == authentication.generation && authentication.media.StatsRevision == authentication.revision;
-    /// <summary>
     /// The channel must still be selected and must still be a forum.
     /// </summary>
     bool CurrentForumChannel(ChannelItem channel) =>
         channel.Id == _channelId && channel.IsForum;
-    bool SameMessageUploadAuthentication(ref MessageUploadAuthentication authentication)
-        => authentication.context.SameSession(this) && authentication.generation == _cloudAccountGeneration
-            && authentication.server == _settings.Server;
     /// <summary>
     /// ToString returns Name so that list controls display the name while code reads Id.
     /// </summary>
