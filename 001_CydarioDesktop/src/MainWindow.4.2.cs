@@ -41,9 +41,9 @@ public partial class MainWindow
             _closeMedia=null;
             MediaLightbox.Children.Clear();
             MediaLightbox.Visibility=Visibility.Collapsed;
-            // Snaps back to the newest message unless history is detached or the jump button is
-            // disabled; assumes the message list is not empty.
-            if(!_messageHistoryDetached&&!_settings.DisableJumpButton) MessageList.ScrollIntoView(_vm.Messages[^1]);
+            // Snaps back to the newest message unless history is detached; assumes the message
+            // list is not empty.
+            if(!_messageHistoryDetached) MessageList.ScrollIntoView(_vm.Messages[^1]);
             UpdateLatestIndicator();
             if(focus is FrameworkElement element&&element.IsVisible) element.Focus();
             closed?.Invoke();
