@@ -92,7 +92,7 @@ public partial class MainWindow
         _ = modal.PollAsync();
     }
     static Task ExportAnimatedCropAsync(string input, string output, ImageCrop crop, ImageCropSize size)
-        => AnimatedGifCrop.ExportAsync(input, output, crop, size);
+        => AnimatedGifCrop.ExportAsync(input, output, crop, size == ImageCropSize.Avatar);
     /// <summary>
     /// Both handlers are added for the preview (tunneling) routed events, so they run before the
     /// text box's own paste handling.
