@@ -36,9 +36,13 @@ public partial class MainWindow
         // very end.
         _nativeEventSessionReady = false;
         _token = token; LoginError.Text = Localization.T("正在连接服务器…");
-        // Retire the previous connection before touching mutable session state.
+        // Retire the previous connection before touching mutable session state. An open pinned
+        // drawer and a running forward batch pause on it and resume on the new connection.
+        Func<ServerConnection, Task>? resumePinned = null, resumeForward = null;
         if (_server is { } previous)
         {
+            resumePinned = _suspendPinnedDrawer?.Invoke(previous);
+            resumeForward = _suspendForwardBatch?.Invoke(previous);
             RetireConnectionAttachments(previous);
             await previous.DisposeAsync();
         }
@@ -96,6 +100,8 @@ public partial class MainWindow
         if (_exit || _token != token || _server != connection) throw new OperationCanceledException();
         if (!connection.Connected) throw new IOException(Localization.T("连接中断"));
         if (!_reconnecting) ResumeInlineAttachmentImages();
+        if (resumePinned is not null) await resumePinned(connection);
+        if (resumeForward is not null) await resumeForward(connection);
         _nativeEventSessionReady = true;
         // Started without awaiting, so ConnectAsync returns before queued intents are handled.
         _ = Dispatcher.BeginInvoke(async () => await ConsumePendingNativeEntriesAsync());
