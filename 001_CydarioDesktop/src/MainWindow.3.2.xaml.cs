@@ -34,13 +34,9 @@ public partial class MainWindow : Window
         connection.SubscribeAsync("emojis.onCreate", n => Ui(() => ApplyBootstrapItem("emojis", n, false))),
         connection.SubscribeAsync("emojis.onUpdate", n => Ui(() => ApplyBootstrapItem("emojis", n, false))),
         connection.SubscribeAsync("emojis.onDelete", n => Ui(() => ApplyBootstrapItem("emojis", n, true))),
-        connection.SubscribeAsync("messages.onDelete", n => Ui(() => {
-            int id = Json.Int(n, "messageId"); RemoveCachedMessage(id);
-            if (_vm.Messages.FirstOrDefault(m => m.Id == id) is { } m) m.Deleted = true;
-            _imageLayouts.Clear();
-            _metaCache.Clear();
-            if (Json.Int(n?["threadId"]) == _threadId) _ = LoadThreadAsync(false);
-        })),
+        connection.SubscribeAsync("messages.onDelete", n => Ui(() => OnMessageDeleted(n))),
+        SupportsServerFeature("messageBookmarks")
+            ? connection.SubscribeAsync("messages.onBookmarksChange", n => Ui(() => ApplyBookmarkState(n))) : Task.CompletedTask,
         connection.SubscribeAsync("messages.onTyping", n => Ui(() => ReceiveTyping(n, connection))),
         connection.SubscribeAsync("communities.onChange", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("channels.onCreate", _ => Ui(() => Safe(RefreshStructureAsync))),

@@ -854,4 +854,23 @@ public partial class MainWindow
         var drawing = new VideoDrawing { Player = player, Rect = new Rect(0, 0, 16, 9) };
         panel.Children.Add(new Image { Source = new DrawingImage(drawing), Stretch = Stretch.Uniform, MaxHeight = 540 });
     }
+    /// <summary>
+    /// A message deleted on the server (messages.onDelete): the change journal records it, the
+    /// open list drops it, replies quoting it lose their preview, a bookmark of it goes, and an
+    /// open thread it belonged to reloads its latest page.
+    /// </summary>
+    private void OnMessageDeleted(JsonNode? data)
+    {
+        int id = Json.Int(data?["messageId"]), channel = Json.Int(data?["channelId"]);
+        if (id <= 0) return;
+        if (channel <= 0) channel = Json.Int(_vm.Messages.Concat(_threadMessages).FirstOrDefault(item => item.Id == id)?.Data["channelId"]);
+        _messageChanges.Record(channel, id, null);
+        if (channel > 0) InvalidateRetainedMessagePage(channel, false);
+        if (_vm.Messages.FirstOrDefault(item => item.Id == id) is { } removed) _vm.Messages.Remove(removed);
+        foreach (var item in _vm.Messages.Concat(_threadMessages)) item.ClearDeletedReplyPreview(id);
+        BookmarkMessageDeleted(id);
+        RefreshMessageGroups();
+        UpdateEmpty();
+        if (Json.Int(data?["threadId"]) == _threadId) _ = LoadThreadAsync(false);
+    }
 }
