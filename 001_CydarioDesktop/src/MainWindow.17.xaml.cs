@@ -398,7 +398,7 @@ public partial class MainWindow : Window
         // Dispatch follows the first match in this order: message id, channel link, event id,
         // friend invite, invite, otherwise member voice. Each target receives a guard tied to the
         // captured generation.
-        if (intent.MessageId > 0) await Safe(T("打开消息链接"), () => NavigateToMessageAsync(intent.ChannelId, intent.MessageId, () => generation == _nativeLinkGeneration));
+        if (intent.MessageId > 0) await OpenRecoverableMessageLinkAsync(intent.ChannelId, intent.MessageId, () => generation == _nativeLinkGeneration);
         else if (intent.IsChannelLink) await OpenTextChannelLinkAsync(intent.ChannelId, () => generation == _nativeLinkGeneration);
         else if (intent.EventId > 0) { if (SupportsServerFeature("scheduledEvents")) await OpenEventLinkAsync(intent.Target, _eventLinkApi, () => generation == _nativeLinkGeneration); else Notice(T("当前服务器尚不支持计划活动。"), NoticeKind.Warning); }
         else if (intent.IsFriendInvite) ShowFriendInviteAcceptance(intent.Code, () => generation == _nativeLinkGeneration);

@@ -396,8 +396,8 @@ public partial class MainWindow
         }
     }
 
-    // Another version's link check modal; message and channel links open through
-    // NavigateToMessageAsync (MainWindow.12.xaml.cs).
+    // Another version's link check modal; message and channel links open in the modal of
+    // OpenMessageLinkModalAsync (MainWindow.37.xaml.cs).
     /// <summary>
     /// Shows a modal that checks whether a linked channel or thread is reachable and offers a
     /// retry. The channel, load generation and social-navigation generation are captured at open,

@@ -78,7 +78,7 @@ public partial class MainWindow : Window
 			// A full message link is tried first. If that fails, a channel-only link is tried, and
 			// the error text depends on whether the URI had message intent.
 			if (MessageLink.TryParse(uri, out int channelId, out int messageId))
-				return Safe(Localization.T("打开消息链接"), () => NavigateToMessageAsync(channelId, messageId));
+				return OpenRecoverableMessageLinkAsync(channelId, messageId, null);
 			if (MessageLink.TryParseChannel(uri, ref channelId))
 				return OpenTextChannelLinkAsync(channelId, null);
 			Notice(MessageLink.HasMessageIntent(uri) ? Localization.T("消息链接无效。") : Localization.T("频道链接无效。"), NoticeKind.Error);
@@ -187,6 +187,17 @@ public partial class MainWindow : Window
 		{
 			if (_microphoneCheck != null) _microphoneCheck.OutputVolume = (float)volume.Value;
 		};
+	}
+
+	/// <summary>
+	/// Opens a shared message or channel link in its own modal, where OpenMessageLinkModalAsync
+	/// checks access and offers a retry.
+	/// </summary>
+	private Task OpenRecoverableMessageLinkAsync(int channelId, int? messageId, Func<bool>? stillCurrent = null)
+	{
+		if (stillCurrent?.Invoke() == false) return Task.CompletedTask;
+		var panel = OpenModal(Localization.T(messageId is not null ? "打开消息链接" : "打开频道链接"), 460, true);
+		return OpenMessageLinkModalAsync(CaptureSurfaceContext(), panel, channelId, messageId, stillCurrent);
 	}
 
 	/// <summary>

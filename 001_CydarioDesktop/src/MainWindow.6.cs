@@ -515,5 +515,5 @@ public partial class MainWindow : Window
     private bool CanOpenTextChannelLink(int channelId) => _allChannels.Any(row => Json.Int(row["id"]) == channelId && Json.Str(row["type"], "") is "TEXT" or "FORUM") && MessageChannelReferenceName(channelId) is not null;
 
     private Task OpenTextChannelLinkAsync(int channelId, Func<bool>? stillCurrent = null) =>
-        Safe(Cydario.Core.Localization.T("打开频道链接"), () => NavigateToMessageAsync(channelId, null, stillCurrent));
+        OpenRecoverableMessageLinkAsync(channelId, null, stillCurrent);
 }
