@@ -22,6 +22,9 @@ public partial class MainWindow
         RenderNotices();
     }
 
+    /// <summary>Where the mini video was dragged to; null keeps the corner position.</summary>
+    private Point? _miniPosition;
+
     void MiniVideo_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
     {
         if (_videoPresentation != "mini") return;

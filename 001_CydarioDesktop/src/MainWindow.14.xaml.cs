@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 			UiKit.Heading(panel,Core.Json.Str(data["community"]!["name"]),Core.Localization.T("管理员巡查模式 · 当前操作已记录"));
 			UiKit.Button(panel,Core.Localization.T("退出巡查"),()=>ExitInspectionAsync());
 			var community=_vm.Communities.FirstOrDefault(c=>c.Id==communityId);
-			if(community?.IsMember==false)UiKit.Button(panel,Core.Localization.T("正式加入此服务器"),()=>JoinInspectedCommunityAsync(community),true);
+			if(community?.IsMember==false)UiKit.Button(panel,Core.Localization.T("正式加入此服务器"),()=>JoinInspectedCommunityAsync(community.Id),true);
 			panel.Children.Add(UiKit.Text(Core.Localization.T("成员：")+string.Join("、",Core.Json.Arr(data["memberIds"]).Select(m=>UserName(Core.Json.Int(m)))),12d,"#B5BAC1",false));
 			// Only real text channels become buttons. Group-DM roster entries and channels whose
 			// inferred kind is not Text are left out.
@@ -184,6 +184,17 @@ public partial class MainWindow : Window
 	private static void RestorePreviousFocus(IInputElement? focus)
 	{
 		if(focus is UIElement previous&&previous.IsVisible&&previous.IsEnabled)Keyboard.Focus(previous);
+	}
+	/// <summary>
+	/// Runs a surface's close callback and then closed; a failure of either is only logged under
+	/// the operation's name, so the surface still finishes closing.
+	/// </summary>
+	private static void ProtectTransientCall(Action callback,Action? closed,string operation)
+	{
+		try{callback();}
+		catch(Exception error){AppLog.Write("transient-surface",operation+": "+error.Message);}
+		try{closed?.Invoke();}
+		catch(Exception error){AppLog.Write("transient-surface",operation+": "+error.Message);}
 	}
 	internal Action OpenMediaSurface(UIElement content,Action? closed=null,AttachmentItem? attachment=null,int? sourceChannel=null,bool showDownload=true)
 	{

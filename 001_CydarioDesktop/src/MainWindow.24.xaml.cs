@@ -149,8 +149,12 @@ namespace Cydario.Desktop
                 // + 34, 700 − 72) = 281.5, left 1000 − 440 − 12 = 548, top 60.
                 VideoPanel.Width = Math.Min(440, Math.Max(0, VideoOverlay.ActualWidth - 24));
                 VideoPanel.Height = Math.Min(VideoPanel.Width * 9 / 16 + Math.Max(34, VideoToolbar.ActualHeight), Math.Max(0, VideoOverlay.ActualHeight - 60 - 12));
-                Canvas.SetLeft(VideoPanel, Math.Max(0, VideoOverlay.ActualWidth - VideoPanel.Width - 12));
-                Canvas.SetTop(VideoPanel, Math.Min(60, VideoOverlay.ActualHeight));
+                // A dragged position replaces the corner and is clamped so the panel stays inside
+                // the overlay.
+                var position = _miniPosition ?? new Point(Math.Max(0, VideoOverlay.ActualWidth - VideoPanel.Width - 12),
+                    Math.Min(60, VideoOverlay.ActualHeight));
+                Canvas.SetLeft(VideoPanel, Math.Clamp(position.X, 0, Math.Max(0, VideoOverlay.ActualWidth - VideoPanel.Width)));
+                Canvas.SetTop(VideoPanel, Math.Clamp(position.Y, 0, Math.Max(0, VideoOverlay.ActualHeight - VideoPanel.Height)));
             }
             }
             finally { _updatingVideoPresentation = false; }
@@ -295,8 +299,8 @@ namespace Cydario.Desktop
             // The join re-checks state at click time. A caller test that returns false cancels;
             // switching channels since the preview leaves a notice instead of joining; and the
             // channel is resolved again so a lost permission yields no join. Without a join
-            // callback it joins through JoinVoice with the scope captured here.
-            UiKit.Button(panel, T("加入语音"), async () => { if (externalCurrent?.Invoke() == false) return; if (_channelId != origin) { _nativeNotice = T("已取消加入语音：你在邀请预览中切换了频道。"); return; } var current = InviteVoiceChannel(community, target); if (current == null) return; if (join != null) await join(current); else await JoinVoice(current, false, true, scope); }, primary: true);
+            // callback it joins through JoinVoiceAsync while the scope captured here is current.
+            UiKit.Button(panel, T("加入语音"), async () => { if (externalCurrent?.Invoke() == false) return; if (_channelId != origin) { Notice(T("已取消加入语音：你在邀请预览中切换了频道。"), NoticeKind.Info); return; } var current = InviteVoiceChannel(community, target); if (current == null) return; if (join != null) await join(current); else await JoinVoiceAsync(current, stillCurrent: () => scope.SameSession(this)); }, primary: true);
             return true;
         }
         void ShowAcceptedInviteWithoutVoiceTarget(bool accepted = true) => UiKit.Label(OpenModal(T("服务器邀请"), 460), accepted ? T("已接受邀请，但未提供可用的语音频道目标。请从服务器列表查看；不会自动加入语音。") : T("已登录，但当前服务未提供可用的语音频道目标。请从服务器列表查看；不会自动加入语音。"));
@@ -348,7 +352,7 @@ namespace Cydario.Desktop
         /// </summary>
         bool EditingOwnText()
         {
-            if (Keyboard.FocusedElement is not DependencyObject f || (f is not System.Windows.Controls.Primitives.TextBoxBase && f is not PasswordBox)) return false;
+            if (Keyboard.FocusedElement is not DependencyObject f || (f is not System.Windows.Controls.Primitives.TextBoxBase && f is not System.Windows.Controls.PasswordBox)) return false;
             var w = Window.GetWindow(f)!;
             if (w?.IsActive != true) return false;
             while (w != null) { if (ReferenceEquals(w, this)) return true; w = w.Owner; }

@@ -190,14 +190,48 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The member volume buttons are offered only in a call with someone else in it.
+    /// The member volume buttons are offered only in a call with someone else in it, and an open
+    /// member volume panel follows the call's members.
     /// </summary>
     private void UpdateMemberVolumeControls()
     {
         bool others = _voice != null && _voiceUsers.TryGetValue(_voice.ChannelId, out var users)
             && users.Any(entry => int.TryParse(entry.Key, out var id) && id != _ownId);
         MemberVolumesButton.Visibility = VideoMemberVolumesButton.Visibility = others ? Visibility.Visible : Visibility.Collapsed;
+        _refreshMemberVolumes?.Invoke();
     }
+
+    /// <summary>
+    /// Opens the per-member volume panel of the current call: a member picker and, for the chosen
+    /// member, the voice and application-sound sliders.
+    /// </summary>
+    private void MemberVolumes_Click(object sender, RoutedEventArgs e)
+    {
+        if (_voice is not { } voice) return;
+        var panel = OpenModal(T("成员音量"), 420);
+        var picker = new ComboBox { DisplayMemberPath = nameof(VolumeParticipant.Name), Margin = new Thickness(0, 0, 0, 12) };
+        AutomationProperties.SetName(picker, T("成员音量"));
+        var controls = new StackPanel();
+        panel.Children.Add(picker);
+        panel.Children.Add(controls);
+        var volumes = new MemberVolumePanel
+        {
+            context = CaptureSurfaceContext(), owner = this, voice = voice, account = _cloudAccountGeneration,
+            server = _settings.Server, controls = controls, picker = picker, channel = voice.ChannelId
+        };
+        picker.SelectionChanged += volumes.OnPickerSelectionChanged;
+        _refreshMemberVolumes = volumes.Refresh;
+        _modalClosed = volumes.Detach;
+        volumes.Refresh();
+    }
+
+    /// <summary>
+    /// A member whose volume may still be set: one present in the call's channel, or the member
+    /// being watched.
+    /// </summary>
+    private bool IsVolumeParticipant(int channel, int userId) =>
+        userId == _watchUser || _voiceUsers.GetValueOrDefault(channel)?.ContainsKey(userId.ToString(CultureInfo.InvariantCulture)) == true;
+
 
     /// <summary>
     /// One member's volume for one kind ("audio" or "screen_audio"), stored per server. current
@@ -222,6 +256,96 @@ public partial class MainWindow
         slider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => Save()));
         slider.LostKeyboardFocus += (_, _) => Save();
         panel.Children.Add(slider);
+    }
+
+    private sealed class MemberVolumePanel
+    {
+        public SurfaceContext context = null!;
+        public MainWindow owner = null!;
+        public VoiceSession voice = null!;
+        public long account;
+        public string server = "";
+        public StackPanel controls = null!;
+        public ComboBox picker = null!;
+        public int channel;
+        public VolumeParticipant[] displayed = [];
+        public bool refreshing;
+
+        internal bool IsCurrent() =>
+            context.ModalCurrent(owner) && owner._voice == voice && account == owner._cloudAccountGeneration &&
+            server == owner._settings.Server;
+
+        internal void ShowSelectedControls()
+        {
+            controls.Children.Clear();
+            var participant = picker.SelectedItem as VolumeParticipant;
+            if (participant is null)
+            {
+                controls.Children.Add(UiKit.Text(Localization.T("当前语音中没有其他成员。"), 13d, "#F2F3F5", false));
+                return;
+            }
+            // Both sliders use this closure to stop applying changes once the selection moves, the
+            // panel goes stale or the participant leaves the channel.
+            bool StillSelected() =>
+                IsCurrent() && ReferenceEquals(picker.SelectedItem, participant) && owner.IsVolumeParticipant(channel, participant.Id);
+            owner.AddParticipantVolumeSlider(controls, participant.Id, "audio", Localization.T("此成员的语音音量"), server, StillSelected);
+            owner.AddParticipantVolumeSlider(controls, participant.Id, "screen_audio", Localization.T("此成员的应用声音"), server, StillSelected);
+        }
+
+        internal void Refresh()
+        {
+            if (!IsCurrent())
+            {
+                // A stale panel unregisters itself and closes the modal only if that modal is
+                // still the one hosted.
+                owner._refreshMemberVolumes = null;
+                if (context.Modal == owner._modalHost) owner.CloseModal();
+                return;
+            }
+            JsonObject? users = owner._voiceUsers.GetValueOrDefault(channel);
+            IEnumerable<string> keys = users?.Select(entry => entry.Key) ?? Array.Empty<string>();
+            // Keys are parsed as ints, with non-numeric keys becoming 0. The watched user is
+            // added, and ids that are not positive or equal the own id are dropped. The list is
+            // deduplicated and sorted by name and then id. Example: keys "7", "3" and "x", watched
+            // user 3 and own id 7 give 7, 3, 0, 3, then 3, 3, then just 3.
+            VolumeParticipant[] participants = keys
+                .Select(key => int.TryParse(key, out var parsed) ? parsed : 0)
+                .Append(owner._watchUser)
+                .Where(id => id > 0 && id != owner._ownId)
+                .Distinct()
+                .Select(ToParticipant)
+                .OrderBy(participant => participant.Name, StringComparer.CurrentCultureIgnoreCase)
+                .ThenBy(participant => participant.Id)
+                .ToArray();
+            // Skips the rebuild when the sequence is equal under VolumeParticipant equality and
+            // the picker is still bound to the displayed array.
+            if (participants.AsSpan().SequenceEqual(displayed) && ReferenceEquals(picker.ItemsSource, displayed)) return;
+            // The previous selection is kept by id. With no selection, the watched user is
+            // preferred, then the first participant.
+            int selectedId = (picker.SelectedItem as VolumeParticipant)?.Id ?? owner._watchUser;
+            displayed = participants;
+            // The flag stops OnPickerSelectionChanged from rebuilding the controls while the
+            // source and selection change, so they are rebuilt once at the end.
+            refreshing = true;
+            picker.ItemsSource = participants;
+            picker.SelectedItem = participants.FirstOrDefault(participant => participant.Id == selectedId) ?? participants.FirstOrDefault();
+            picker.IsEnabled = participants.Length != 0;
+            refreshing = false;
+            ShowSelectedControls();
+        }
+
+        internal VolumeParticipant ToParticipant(int id) => new VolumeParticipant(id, owner.UserName(id));
+
+        internal void OnPickerSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!refreshing && IsCurrent()) ShowSelectedControls();
+        }
+
+        internal void Detach()
+        {
+            // Clears the window's refresh hook so it no longer calls back into this panel.
+            owner._refreshMemberVolumes = null;
+        }
     }
 }
 
