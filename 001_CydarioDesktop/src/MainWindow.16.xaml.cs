@@ -346,7 +346,7 @@ public partial class MainWindow
         int community = sourceChannel is not null && Json.Bool(sourceChannel["isDm"]) ? 0
             : sourceChannel is null ? 0 : Json.Int(sourceChannel["communityId"]);
         GroupMentionSuppression suppression = _settings.GroupMentionSuppressions.GetValueOrDefault(
-            MessageNotifications.Key(_settings, _ownId, community)) ?? new(false, false);
+            MessageNotifications.Key(_settings, _ownId, community, false)) ?? new(false, false);
         // The server's per-user mention source is looked up by own id formatted with the invariant
         // culture, and it is filtered by the group suppressions. Without it, mention falls back to
         // the content and mentionedUserIds.

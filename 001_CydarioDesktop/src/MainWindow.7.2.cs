@@ -196,9 +196,10 @@ namespace Cydario.Desktop
             // Long previews are cut to 150 characters plus an ellipsis; a 400-character message
             // shows its first 150.
             if(pre.Length>150)pre=pre[..150]+"…";
-            // Remembered so that clicking the balloon can open the channel the message came from.
-            _notificationChannel=Json.Int(data["channelId"],0);
-            _tray?.ShowBalloonTip(4000,"Cydario · "+UserName(Json.Int(data["userId"],0)),pre,System.Windows.Forms.ToolTipIcon.None);
+            // The balloon's destination opens the message it announces.
+            int channel=Json.Int(data["channelId"],0), message=Json.Int(data["id"],0);
+            PlaySound(NotificationTone.MessageReceived);
+            ShowTrayNotification(4000,"Cydario · "+UserName(Json.Int(data["userId"],0)),pre,current=>NavigateToMessageAsync(channel,message,current));
         }
     }
 }

@@ -499,11 +499,11 @@ public partial class MainWindow
                 System.Windows.Automation.AutomationProperties.SetName(selector, name);
                 // A click persists the key, applies it at once, and re-borders every card so
                 // exactly one is highlighted.
-                selector.Click += (_, _) => { _settings.Theme = key; _settings.Save(); ThemePalette.Apply(key); foreach (var card in cards) card.Value.BorderBrush = card.Key == key ? Brush("#F2F3F5") : Brush("#575F73"); };
+                selector.Click += (_, _) => { _settings.Theme = key; _settings.Save(); ThemePalette.Apply(key); foreach (var card in cards) card.Value.BorderBrush = card.Key == key ? UiKit.Brush("#F2F3F5") : UiKit.Brush("#575F73"); };
                 grid.Children.Add(selector);
             }
             // Mark the persisted choice when creating the dialog.
-            foreach (var card in cards) card.Value.BorderBrush = card.Key == (_settings.Theme ?? "nebula") ? Brush("#F2F3F5") : Brush("#575F73");
+            foreach (var card in cards) card.Value.BorderBrush = card.Key == (_settings.Theme ?? "nebula") ? UiKit.Brush("#F2F3F5") : UiKit.Brush("#575F73");
             panel.Children.Add(grid);
         }
 

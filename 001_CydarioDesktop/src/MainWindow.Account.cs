@@ -10,6 +10,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Cydario.Core;
 using static Cydario.Core.Localization;
 
@@ -369,6 +370,25 @@ public partial class MainWindow
             FontSize = 11;
             Foreground = UiKit.Brush("#5865F2");
             Margin = new Thickness(0, 0, 0, 8);
+        }
+    }
+
+    /// <summary>
+    /// Tab inside a small dialog moves focus among its enabled stops in order (Shift+Tab backwards)
+    /// and never out of the dialog. It returns true only when the dialog has no enabled stop, so
+    /// the default handling applies.
+    /// </summary>
+    private static class TabKeyNavigation
+    {
+        internal static bool Move(FrameworkElement dialog, params Control[] stops)
+        {
+            var enabled = stops.Where(stop => stop.IsEnabled && stop.IsVisible).ToArray();
+            if (enabled.Length == 0) return true;
+            var back = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+            var at = dialog.IsKeyboardFocusWithin ? Array.FindIndex(enabled, stop => stop.IsKeyboardFocusWithin) : -1;
+            var next = at < 0 ? (back ? enabled.Length - 1 : 0) : (at + (back ? enabled.Length - 1 : 1)) % enabled.Length;
+            enabled[next].Focus();
+            return false;
         }
     }
 }

@@ -105,6 +105,13 @@ public partial class MainWindow
             _settings.Server, open);
         _tray.ShowBalloonTip(duration, title, message, System.Windows.Forms.ToolTipIcon.None);
     }
+    /// <summary>
+    /// A balloon's destination opens only in the session, cloud account and server it was shown
+    /// for.
+    /// </summary>
+    private bool CloudNotificationCurrent(TrayNotification destination) =>
+        destination.Session.SameSession(this) && destination.Account == _cloudAccountGeneration
+        && destination.Server == _settings.Server;
     private void ActivateTrayNotification()
     {
         var destination = _trayNotification;
@@ -133,7 +140,7 @@ public partial class MainWindow
         // Navigation stays valid only while the window is open, the same connection and session
         // remain, and no newer jump has started.
         bool Current() => !_exit && _server is { } current && ReferenceEquals(current, connection)
-            && ReferenceEquals(_session, session) && _exactMessageNavigation == request;
+            && session.SameSession(this) && _exactMessageNavigation == request;
         if (!Current()) return Task.CompletedTask;
         return NavigateBookmarkedMessageAsync(
             messageId,

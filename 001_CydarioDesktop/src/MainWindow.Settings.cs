@@ -363,7 +363,7 @@ public partial class MainWindow
         {
             return;
         }
-        await Safe(Localization.T("预览服务器"), () => InspectCommunityAsync(_communityId));
+        await Safe(Localization.T("预览服务器"), () => InspectCommunityAsync(_communityId, null, null, null));
     }
 
     /// <summary>
