@@ -567,4 +567,85 @@ public partial class MainWindow
                 NoticeKind.Success);
         };
     }
+    internal Task OpenMessageChannelReferenceAsync(
+        MessageItem message,
+        int channelId)
+    {
+        return Safe(async () =>
+        {
+            // The first listing only locates the target's community, starting from the message's
+            // active community or the current one; a target not found there falls back to the
+            // current community.
+            var channels = (await _server!.QueryAsync(
+                    "channels.list",
+                    new Rpc<int>
+                    {
+                        Value = message.Communities
+                            ?.ActiveId() ??
+                            _communityId
+                    }))
+                .AsArray()
+                .Select(ChannelItem.From)
+                .ToArray();
+            var communityId = channels.FirstOrDefault(
+                    item => item.Id == channelId &&
+                            item.CommunityId > 0)
+                ?.CommunityId ??
+                _communityId;
+            // Switching communities uses the message's community item, or a placeholder with blank
+            // fields when the message has none.
+            if (communityId != _communityId)
+                await OpenCommunityAsync(
+                    message.Communities ??
+                        new CommunityItem(
+                            communityId,
+                            "",
+                            "",
+                            ""));
+            // A second listing is read after any community switch so the channel data matches the
+            // community now open.
+            var current = await _server!.QueryAsync(
+                "channels.list",
+                new Rpc<int> { Value = communityId })
+                .ContinueWith(
+                    read => read.Result.AsArray()
+                        .Select(ChannelItem.From)
+                        .ToArray());
+            var channel = current.FirstOrDefault(
+                item => item.Id == channelId);
+            // A channel missing from the top level is searched for among the children of each
+            // group that can hold channels, stopping at the first match.
+            if (channel is null)
+            {
+                foreach (var item in current.Where(
+                    item => item.IsGroup &&
+                        item.CanHold))
+                {
+                    var children = (await _server.QueryAsync(
+                            "channels.list",
+                            new Rpc<int>
+                            {
+                                Value = communityId,
+                                RawArray = { item.Id }
+                            }))
+                        .AsArray()
+                        .Select(ChannelItem.From);
+                    channel = children.FirstOrDefault(
+                        child => child.Id == channelId);
+                    if (channel != null)
+                        break;
+                }
+            }
+            // A channel that still cannot be found is raised as an IOException inside Safe with a
+            // no-access message.
+            if (channel == null)
+                throw new IOException(
+                    Localization.T(
+                        "你已无权查看该频道。"));
+            ApplyChannel(null, channel);
+            await OpenChannelAsync(
+                channel.Id,
+                communityId);
+        });
+    }
 }

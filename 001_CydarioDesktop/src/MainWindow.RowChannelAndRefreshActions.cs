@@ -44,4 +44,32 @@ public partial class MainWindow
         return MessageActionAllowed(element is null ? null : MessageFrom(element));
     }
 
+    /// <summary>
+    /// Gives up at once if the message entry is no longer current.
+    /// </summary>
+    internal async Task OpenThreadChannelLinkAsync(MessageItem message, int channelId)
+    {
+        if (!MessageEntryCurrent(message)) return;
+        // A channel without a reference name is treated as gone or inaccessible.
+        if (MessageChannelReferenceName(channelId) is null)
+        {
+            Notice(Localization.T("这个频道已不存在或无法访问。"));
+            return;
+        }
+        var target = _allChannels.FirstOrDefault(c => Json.Int(c["id"], 0) == channelId);
+        // Voice channels, identified by the type field of the cached channel, open by URL; the
+        // delegate rechecks the message and channel before the open goes ahead.
+        if (Json.Str(target?["type"], "") == "VOICE")
+        {
+            await OpenMemberVoiceUrlAsync(
+                new Uri(VoiceLink.Create(_settings.Server, channelId)),
+                _memberVoiceApi,
+                () => MessageEntryCurrent(message) && MessageChannelReferenceName(channelId) is not null);
+            return;
+        }
+        // Navigates only when the link points to another channel or the thread drawer is showing;
+        // otherwise the channel is already in view.
+        if (channelId != _channelId || (DrawerPanel.IsVisible && _drawerMode == "thread"))
+            await NavigateToMessageAsync(channelId, null, () => MessageChannelReferenceName(channelId) is not null);
+    }
 }

@@ -327,7 +327,7 @@ public sealed class RichMessage : RichTextBox
                     // The channel opens only while the control is loaded and still shows the same
                     // render of the same message.
                     if (IsLoaded && version == _spoilerRenderVersion && message == DataContext)
-                        await owner.OpenMessageChannelReferenceAsync(message, channelId);
+                        await owner.OpenThreadChannelLinkAsync(message, channelId);
                 };
                 output.Add(link);
             }
