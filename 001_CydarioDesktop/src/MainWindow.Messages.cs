@@ -1,7 +1,9 @@
 /*
- * Message actions the menus, keys and rows call: the action-current token captured when a menu
- * opens, the permission checks for reacting, pinning and deleting, the pin, delete and reaction
- * writes, and the message editor (begin, cancel, save).
+ * The message side of the window that the menus, keys, rows and server events call: the
+ * action-current token captured when a menu opens, the permission checks and the pin, delete and
+ * reaction writes, message items and spoiler display, the inline editor, history pages and live
+ * message events, the search drawer, the pinned drawer, the forward form, the mention popup, the
+ * composer's after-send steps, and attachment renewal, download and preview helpers.
  */
 using System.IO;
 using System.Net.Http;
@@ -106,6 +108,7 @@ public partial class MainWindow
         var current = CaptureMessageActionCurrent(message);
         ShowEmojiPicker(message.Id, (id, emoji) => ToggleMessageReactionAsync(id, channel, emoji, current));
     }
+
     /// <summary>
     /// Wraps a message node for the lists: author, reply author and avatars come from the user
     /// cache, the name colour from the author's role in the channel's community, and the spoiler
