@@ -160,7 +160,7 @@ namespace Cydario.Desktop
          try { selected = await completion.Task; }
          finally { root.Children.Remove(host); Workspace.IsHitTestVisible = true; if (focusedBeforeDialog is not null) Keyboard.Focus(focusedBeforeDialog); }
          // Navigation happens only after the overlay has been removed.
-         if (selected is not null) await NavigateEntryAsync(selected);
+         if (selected is not null) await OpenNavigationEntryAsync(selected);
       }
 
       private void SelectCommunity(CommunityItem community) { ((Selector)CommunityList).SelectedItem = community; }

@@ -524,16 +524,11 @@ namespace Cydario.Desktop
         }
 
         /// <summary>
-        /// Wraps NavigateEntryAsync for the inbox unread API: a click that is no longer current does
-        /// nothing; otherwise the surface closes and the entry opens.
+        /// Wraps OpenNavigationEntryAsync for the inbox unread API, passing the click's current check
+        /// and the drawer close.
         /// </summary>
         private InboxUnreadApi InboxUnreadActions() =>
-            new InboxUnreadApi(async (entry, current, close) =>
-            {
-                if (current?.Invoke() == false) return;
-                close?.Invoke();
-                await NavigateEntryAsync(entry);
-            });
+            new InboxUnreadApi((entry, current, close) => OpenNavigationEntryAsync(entry, current, closeDrawer: close));
 
         /// <summary>
         /// Opens the language settings in their own 520-wide modal.
