@@ -72,7 +72,7 @@ public sealed class EmojiGlyph : System.Windows.Controls.ContentControl
             if (MediaStore.Emojis.TryGetValue(key, out var file))
             { image = new RemoteImage { File = file, Width = 22, Height = 22, ToolTip = name }; }
             else
-            { image = NativeEmoji.Image(name, 22) ?? new System.Windows.Controls.TextBlock { Text = name, FontFamily = new System.Windows.Media.FontFamily("Segoe UI Emoji"), FontSize = 16 }; }
+            { image = (System.Windows.FrameworkElement?)NativeEmoji.Image(name, 22) ?? new System.Windows.Controls.TextBlock { Text = name, FontFamily = new System.Windows.Media.FontFamily("Segoe UI Emoji"), FontSize = 16 }; }
             // The Viewbox scales the child up or down, capped at 72 by 72.
             glyph.Content = new System.Windows.Controls.Viewbox { Child = image, StretchDirection = StretchDirection.Both, MaxWidth = 72, MaxHeight = 72 };
         }));

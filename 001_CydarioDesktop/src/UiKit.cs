@@ -159,6 +159,9 @@ internal static class UiKit
         button.Content = busy ? busyText : text;
     }
 
+    /// <summary>Lets the dispatcher run pending work (change handlers, layout) before continuing.</summary>
+    public static async Task Yield() => await System.Windows.Threading.Dispatcher.Yield();
+
     /// <summary>Enables or disables every button inside the panel.</summary>
     public static void SetActionsEnabled(Panel panel, bool enabled)
     {
