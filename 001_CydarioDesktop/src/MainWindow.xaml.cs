@@ -152,7 +152,12 @@ public partial class MainWindow : Window
     private System.Windows.Forms.NotifyIcon? _tray;
     private int _watchUser;
     private string? _watchKind;
-    private readonly DispatcherVideoPresenter _videoFrames = new();
+    /// <summary>
+    /// Watched frames are painted through PaintFrame on the window's dispatcher; the presenter is
+    /// made on first use, since a field initializer cannot reach the window.
+    /// </summary>
+    private DispatcherVideoPresenter? _videoFramePresenter;
+    private DispatcherVideoPresenter _videoFrames => _videoFramePresenter ??= new(Dispatcher, PaintFrame);
     private FixedSurface _popout;
     private System.Windows.Controls.Image _popoutImage;
     private long _structureRefreshRequest;
