@@ -324,19 +324,19 @@ public partial class MainWindow
         var drawerOpen = _messageSearchDrawerOpenVersion;
         // Account generation, server, modal version and search-drawer version are captured when
         // the menu opens. A later click acts only if all four still match and the window is open.
-        bool CurrentMenu() => !IsClosed
+        bool CurrentMenu() => !_exit
             && _cloudAccountGeneration == accountGeneration
             && _settings.Server == server
             && _modalOpenVersion == modalOpen
             && _messageSearchDrawerOpenVersion == drawerOpen;
         var menu = new ContextMenu();
-        AddMenu(menu, Localization.T("个人资料"), () => { if (CurrentMenu()) ShowOwnProfile(_ownId); });
+        AddMenu(menu, Localization.T("个人资料"), () => { if (CurrentMenu()) ShowProfile(_ownId); });
         var customStatusItem = new WpfMenuItemView { Header = Localization.T("自定义状态") };
         // Without the customStatus server feature the item stays visible but disabled, with a
         // tooltip giving the reason.
         customStatusItem.IsEnabled = SupportsServerFeature("customStatus");
         customStatusItem.ToolTip = SupportsServerFeature("customStatus") ? null : Localization.T("当前服务器尚不支持自定义状态。");
-        customStatusItem.Click += (_, _) => { if (CurrentMenu()) ShowCustomStatus(); };
+        customStatusItem.Click += (_, _) => { if (CurrentMenu()) ShowCustomStatusEditor(); };
         menu.Items.Add(customStatusItem);
         menu.Items.Add(new WpfSeparator());
         // The Where filter does not depend on the item, so all four presence entries appear when

@@ -4,6 +4,9 @@
  * reply still belongs to the account, connection and server it was requested for.
  */
 using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -389,6 +392,253 @@ public partial class MainWindow
             var next = at < 0 ? (back ? enabled.Length - 1 : 0) : (at + (back ? enabled.Length - 1 : 1)) % enabled.Length;
             enabled[next].Focus();
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Starts this executable again, which waits for this process to end (--wait-pid), once the
+    /// composer draft and the settings are written, and closes the window.
+    /// </summary>
+    private void RestartApplication()
+    {
+        RememberComposerDraft();
+        _settings.Save();
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, ArgumentList = { "--wait-pid", Environment.ProcessId.ToString() } });
+        _exit = true;
+        Close();
+    }
+
+    /// <summary>
+    /// Sets the own presence (online, idle, offline or dnd) through users.setPresence, or through
+    /// mutate when one is supplied; the work is the state machine ail below.
+    /// </summary>
+    private Task SetOwnPresenceAsync(string status, Func<string, Task<JsonNode>>? mutate = null)
+    {
+        var machine = new ail { igm = this, status = status, mutate = mutate, igl = AsyncTaskMethodBuilder.Create(), igk = -1 };
+        machine.igl.Start(ref machine);
+        return machine.igl.Task;
+    }
+
+    /// <summary>
+    /// What ail keeps across its await: the window, and the surface, cloud account generation and
+    /// server it started under.
+    /// </summary>
+    private struct mf
+    {
+        public MainWindow eja;
+        public SurfaceContext context;
+        public long generation;
+        public string server;
+    }
+
+    /// <summary>
+    /// ail's check after its await: still the same session, cloud account generation and server.
+    /// </summary>
+    private bool bpd(ref mf closure) =>
+        closure.context.SameSession(this) && closure.generation == _cloudAccountGeneration && closure.server == _settings.Server;
+
+    /// <summary>
+    /// Sends a presence change. Nothing is returned; an outdated reply is dropped without any
+    /// error.
+    /// </summary>
+    [StructLayout(LayoutKind.Auto)]
+    private struct ail : IAsyncStateMachine
+    {
+        /// <summary>
+        /// Step marker: 0 means waiting on mutate, 1 means waiting on the server call, -2 means
+        /// finished, and any other value means a fresh start.
+        /// </summary>
+        public int igk;
+
+        public AsyncTaskMethodBuilder igl;
+
+        public MainWindow igm;
+
+        public string status;
+
+        public Func<string, Task<JsonNode>> mutate;
+
+        private mf closure;
+
+        private int ownId;
+
+        /// <summary>
+        /// Write number given to this call, compared with the window's _presenceWriteVersion
+        /// once the reply arrives.
+        /// </summary>
+        private long version;
+
+        /// <summary>
+        /// Entry added to _presencePending, removed again when the routine finishes.
+        /// </summary>
+        private PresenceRequest request;
+
+        private TaskAwaiter<JsonNode> pendingAwaiter;
+
+        void IAsyncStateMachine.MoveNext()
+        {
+            // Only assigned on a fresh start; on resumption the stored awaiter is used
+            // instead, so the default value is never dereferenced.
+            ServerConnection connection = default(ServerConnection);
+            int num = igk;
+            MainWindow mainWindow = igm;
+            try
+            {
+                do
+                {
+                    // The unsigned comparison treats -1 and every other negative value as a
+                    // fresh start, while 0 and 1 resume.
+                    if ((uint)num > 1u)
+                    {
+                        closure.eja = igm;
+                        string text = status;
+                        // Exactly four status strings are accepted; anything else, null
+                        // included, throws before any state changes.
+                        if (!((text == "online" || text == "idle" || text == "offline" || text == "dnd")))
+                        {
+                            throw new ArgumentException(Localization.T("无效的状态。"));
+                        }
+                        if (status == "idle" && !mainWindow.SupportsServerFeature("manualIdlePresence"))
+                        {
+                            throw new InvalidOperationException(Localization.T("当前服务器尚不支持手动离开状态。"));
+                        }
+                        connection = mainWindow._server;
+                        ownId = mainWindow._ownId;
+                        closure.context = mainWindow.CaptureSurfaceContext();
+                        closure.generation = mainWindow._cloudAccountGeneration;
+                        closure.server = mainWindow._settings.Server;
+                        // If an equal request is already pending, the routine returns at once:
+                        // nothing is sent and no version is consumed.
+                        PresenceRequest presenceRequest = new PresenceRequest(ownId, mainWindow._token, connection, closure.generation, closure.server, status, mainWindow._presenceWriteVersion);
+                        if (mainWindow._presencePending.Contains(presenceRequest))
+                        {
+                            break;
+                        }
+                        MainWindow mainWindow2 = mainWindow;
+                        // Each accepted call takes the next write version. Example: call A
+                        // takes 5, then call B takes 6 before A's reply arrives; A then sees 5
+                        // != 6 and discards its reply.
+                        long num2 = mainWindow._presenceWriteVersion + 1;
+                        mainWindow2._presenceWriteVersion = num2;
+                        version = num2;
+                        request = presenceRequest with
+                        {
+                            Intent = version
+                        };
+                        // Added only after the version bump, so the stored entry carries this
+                        // call's Intent.
+                        mainWindow._presencePending.Add(request);
+                    }
+                    try
+                    {
+                        try
+                        {
+                            TaskAwaiter<JsonNode> awaiter;
+                            if (num == 0 || num == 1)
+                            {
+                                awaiter = pendingAwaiter;
+                                pendingAwaiter = default(TaskAwaiter<JsonNode>);
+                                int num3 = (num = -1);
+                                igk = num3;
+                            }
+                            else
+                            {
+                                // The connection requirement applies only when no mutate
+                                // delegate is supplied.
+                                if (mutate == null)
+                                {
+                                    if (connection?.Connected != true)
+                                    {
+                                        throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
+                                    }
+                                }
+                                if (mutate != null)
+                                {
+                                    // The two sources use separate step values, but both
+                                    // resume through the same branch above.
+                                    awaiter = mutate(status).GetAwaiter();
+                                    if (!awaiter.IsCompleted)
+                                    {
+                                        int num4 = (num = 0);
+                                        igk = num4;
+                                        pendingAwaiter = awaiter;
+                                        igl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    awaiter = connection.MutateAsync("users.setPresence", new
+                                    {
+                                        status = status
+                                    }).GetAwaiter();
+                                    if (!awaiter.IsCompleted)
+                                    {
+                                        int num4 = (num = 1);
+                                        igk = num4;
+                                        pendingAwaiter = awaiter;
+                                        igl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                            }
+                            JsonNode jsonNode = awaiter.GetResult();
+                            // The reply is ignored when the post-await check fails, when a
+                            // newer call has taken the version, or when the server no longer
+                            // supports manual idle.
+                            if (!mainWindow.bpd(ref closure) || version != mainWindow._presenceWriteVersion || (status == "idle" && !mainWindow.SupportsServerFeature("manualIdlePresence")))
+                            {
+                                break;
+                            }
+                            JsonNode jsonNode2;
+                            if (mainWindow._users.TryGetValue(ownId, out jsonNode2))
+                            {
+                                // The status echoed by the server is preferred, and the
+                                // requested status is used when the reply is null or has no
+                                // status. If the own user is not in _users, nothing is
+                                // refreshed.
+                                jsonNode2["status"] = ((jsonNode != null) ? Json.Str(jsonNode["status"]) : null) ?? status;
+                                mainWindow.RefreshOwnPresence();
+                                mainWindow.RefreshMembers();
+                            }
+                        }
+                        catch (Exception) when (!mainWindow.bpd(ref closure))
+                        {
+                        }
+                    }
+                    finally
+                    {
+                        // Removes the pending entry only when the routine is not suspended, so
+                        // a retry with the same request is suppressed for the whole round
+                        // trip.
+                        if (num < 0)
+                        {
+                            mainWindow._presencePending.Remove(request);
+                        }
+                    }
+                }
+                while (false);
+            }
+            catch (Exception exception)
+            {
+                // Both failure and success reset the captured values and the request before
+                // completing the task.
+                igk = -2;
+                closure = default(mf);
+                request = null;
+                igl.SetException(exception);
+                return;
+            }
+            igk = -2;
+            closure = default(mf);
+            request = null;
+            igl.SetResult();
+        }
+
+        [DebuggerHidden]
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+            igl.SetStateMachine(stateMachine);
         }
     }
 }
