@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         foreach (var item in Json.Arr(data["supportedPermissions"]))
         {
             var key = Json.Str(item);
-            var label = key switch { "MENTION_EVERYONE" => T("提及全体成员和所有身份组"), "MANAGE_SETTINGS" => T("管理服务器设置"), _ => PermissionLabels.FirstOrDefault(x => x.Id == key).Label ?? key };
+            var label = key switch { "MENTION_EVERYONE" => T("提及全体成员和所有身份组"), "MANAGE_SETTINGS" => T("管理服务器设置"), _ => PermissionLabels.FirstOrDefault(x => x.Item1 == key).Item2 ?? key };
             checks[key] = UiKit.Toggle(p, label, role is not null && Json.Arr(role["permissions"]).Any(x => Json.Str(x) == key));
             // Permission toggles the caller does not hold are greyed out. This happens only when
             // the server sends an ownPermissions array; otherwise every toggle stays editable.
