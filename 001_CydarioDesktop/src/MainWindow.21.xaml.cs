@@ -450,12 +450,11 @@ public partial class MainWindow
                 // last.
                 RefreshNavigationBadges();
                 RefreshSocialRows();
-                RebuildServers();
                 UpdateMainShell();
                 await RefreshNotificationsAsync();
                 if (HomeUtility.Visibility == Visibility.Visible) RenderHome();
             }
-            catch (Exception error) when (error is not ServerForbiddenException)
+            catch (Exception error) when (error is not RpcException { Code: "FORBIDDEN" })
             {
                 _socialAvailable = false;
                 UpdateMainShell();
@@ -464,6 +463,16 @@ public partial class MainWindow
             }
         } while (_socialAgain && ReferenceEquals(_server, connection));
     }
+    /// <summary>
+    /// The overview's relationship counts, read by position: online, all, pending and blocked
+    /// friends, as the friend tabs are ordered.
+    /// </summary>
+    private sealed record RelationshipCountState(int Online, int All, int Pending, int Blocked);
+    private readonly List<RelationshipCountState> _relationshipCounts = [];
+    /// <summary>A one-to-one conversation's channel, its peer and its kind.</summary>
+    private sealed record DirectChannelState(int ChannelId, int UserId, string Kind);
+    private readonly List<DirectChannelState> _directChannels = [];
+
     /// <summary>
     /// Builds a row for one user. A user missing from _users counts as "offline". Online covers
     /// idle, away and dnd as well as online. A pending or blocked relation replaces the status
