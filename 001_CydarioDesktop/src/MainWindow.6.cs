@@ -335,14 +335,14 @@ public partial class MainWindow : Window
         StackPanel panel = new() { Margin = new Thickness(20) };
         FixedSurface? window = null;
         panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("拖动和缩放封面。动图将使用当前静态画面。"), 13, "#F2F3F5", false));
-        ImageCropSurface crop = new(source, ImageCropSize.WideBanner);
+        ImageCropSurface crop = new(source, avatar: false);
         panel.Children.Add(crop);
         Slider zoom = new() { Minimum = 1, Maximum = 4, Value = 1 };
         AutomationProperties.SetName(zoom, Cydario.Core.Localization.T("图片缩放"));
         panel.Children.Add(zoom);
         // The slider and the crop surface sync both ways. When ZoomChanged sets the slider,
         // ValueChanged fires again and re-applies the same zoom value.
-        zoom.ValueChanged += (_, _) => { crop.ApplyZoom(zoom.Value); crop.Focus(); };
+        zoom.ValueChanged += (_, _) => { crop.Zoom = zoom.Value; crop.Focus(); };
         crop.ZoomChanged += value => zoom.Value = value;
         WrapPanel actions = new(); panel.Children.Add(actions);
         EventButton(actions, Cydario.Core.Localization.T("取消"), () => { result.TrySetResult(null); window?.ForceClose(); return Task.CompletedTask; }, false);
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         {
             // If the crop is cancelled, the window stays open and the task stays pending. Any
             // other failure faults the task, and the window then closes.
-            try { result.TrySetResult(await crop.CropAsync()); }
+            try { result.TrySetResult(crop.Export()); }
             catch (OperationCanceledException) { return; }
             catch (Exception error) { result.TrySetException(error); }
             window?.ForceClose();

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         var temp = choice.Value.original ? null : Path.Combine(Path.GetTempPath(), "cydario-crop-" + Guid.NewGuid().ToString("N") + (animated ? ".gif" : ".png"));
         try
         {
-            if (temp != null && animated) await ExportAnimatedCropAsync(dialog.FileName, temp, choice.Value.crop, square);
+            if (temp != null && animated) await ExportAnimatedCropAsync(dialog.FileName, temp, choice.Value.crop, square ? ImageCropSize.Avatar : ImageCropSize.WideBanner);
             else if (temp != null) { var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(choice.Value.image)); using var file = File.Create(temp); encoder.Save(file); }
             var id = await UploadAsync(temp ?? dialog.FileName);
             // The upload is another await, so the connection is checked again; a new session must
