@@ -72,7 +72,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ReceiveTyping(System.Text.Json.Nodes.JsonNode? notification, Cydario.Core.ServerConnection? connection)
     {
-        if (connection == _server && Cydario.Core.Json.NullableInt(notification?["userId"]) is > 0 &&
+        if (connection == _server && Cydario.Core.Json.IntOrNull(notification?["userId"]) is > 0 &&
             Cydario.Core.Json.Int(notification?["userId"]) == _ownId)
         { return; }
         int channel = Cydario.Core.Json.Int(notification?["channelId"]);

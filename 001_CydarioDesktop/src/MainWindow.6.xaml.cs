@@ -711,7 +711,7 @@ public partial class MainWindow : Window
         // load more. Only one load runs at a time.
         async Task LoadDirectoryAsync(bool append)
         {
-            var money = NoMoney.Scope(ref busy);
+            var money = NoMoney.Scope(ref busy, () => busy = false);
             if (money is null) return;
             using var _ = money;
             var revision = queryRevision;

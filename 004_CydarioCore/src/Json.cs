@@ -20,6 +20,7 @@ public static class Json
     public static JsonArray Arr(this JsonNode? n) => n as JsonArray ?? new JsonArray();
     public static string Str(this JsonNode? n, string fallback = "") => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : fallback;
     public static int Int(this JsonNode? n, int fallback = 0) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : fallback;
+    public static int? IntOrNull(this JsonNode? n) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : null;
     public static long Long(this JsonNode? n, long fallback = 0) => n is JsonValue v && v.TryGetValue<long>(out var i) ? i : fallback;
     public static int RequiredInt(this JsonNode? n, string name) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : throw new InvalidDataException($"The server's reply has no integer {name}.");
     public static bool Bool(this JsonNode? n, bool fallback = false) => n is JsonValue v && v.TryGetValue<bool>(out var b) ? b : fallback;
