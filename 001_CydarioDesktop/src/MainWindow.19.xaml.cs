@@ -208,7 +208,7 @@ public partial class MainWindow
                     Padding = new Thickness(10, 7, 10, 7)
                 };
                 // Profile clicks are also ignored once this render has been replaced.
-                person.Click += async (_, _) => { if (renderVersion == _reactionDetailsRenderVersion) await ShowProfileAsync(user); };
+                person.Click += (_, _) => { if (renderVersion == _reactionDetailsRenderVersion) ShowProfile(user); };
                 row.Children.Add(person);
                 panel.Children.Add(row);
             }
