@@ -22,39 +22,6 @@ namespace Cydario.Desktop
 {
     public partial class MainWindow
     {
-        private sealed partial class CommunityModerationDialog
-        {
-            internal Task Reopen() => etn.ShowCommunityModerationAsync(userId, ban, queryRoles, mutate);
-            internal bool IsTarget(JsonNode? member) => member != null && Json.Int(member["userId"]) == userId;
-            /// <summary>
-            /// A null role maps to id 0, so it matches only if targetRoles contains 0.
-            /// </summary>
-            internal bool IsTargetRole(JsonNode? role) => targetRoles.Contains(role != null ? Json.Int(role["id"]) : 0);
-            internal async Task Submit()
-            {
-                // Rights are rechecked at submit time, not only when the dialog opened; a failed
-                // check throws before any request is sent.
-                if (!eto() || etn.IsProtectedCommunityTarget(userId)) throw new InvalidOperationException(T("服务器或成员管理权限已变化，请重新打开。"));
-                var payload = new JsonObject { ["communityId"] = communityId, ["userId"] = userId };
-                // Only bans carry a reason, trimmed; a kick payload holds just the two ids.
-                if (ban) payload["reason"] = reason.Text.Trim();
-                string method = ban ? "communities.ban" : "communities.kick";
-                // An injected mutate replaces the connection call and also skips the structure
-                // refresh at the end.
-                if (mutate != null) await mutate(method, payload);
-                else await connection.MutateAsync(method, payload);
-                // Returning here skips closing the modal and the success notice.
-                if (!eto()) return;
-                etn.CloseModal();
-                etn.Notice(ban ? T("已封禁此服务器成员。") : T("已移出此服务器。"), NoticeKind.Success);
-                if (mutate == null) await etn.RefreshStructureAsync();
-            }
-            internal Task Cancel()
-            {
-                etn.CloseModal();
-                return Task.CompletedTask;
-            }
-        }
         private sealed class ModerationBansController
         {
             /// <summary>

@@ -641,4 +641,279 @@ public partial class MainWindow
             igl.SetStateMachine(stateMachine);
         }
     }
+
+    /// <summary>
+    /// The member menu's entries for removing or banning a member of the current community, for
+    /// a moderator and a target that is neither themself nor the owner.
+    /// </summary>
+    private void AddCommunityModerationMenu(ContextMenu menu, int userId)
+    {
+        if (!CanModerateCommunity || IsProtectedCommunityTarget(userId)) return;
+        AddMenu(menu, T("移出服务器成员"), () => ShowCommunityModerationAsync(userId, false));
+        AddMenu(menu, T("封禁服务器成员"), () => ShowCommunityModerationAsync(userId, true));
+    }
+
+    /// <summary>
+    /// The current community's owner and the user themself cannot be removed or banned.
+    /// </summary>
+    private bool IsProtectedCommunityTarget(int userId) =>
+        userId == _ownId || CurrentModerationCommunity is { } community && Json.Int(community["ownerId"]) == userId;
+
+    /// <summary>
+    /// Opens the remove or ban dialog for a member (communities.kick / communities.ban); the work
+    /// is the state machine aiw below. queryRoles and mutate replace the server calls when given.
+    /// </summary>
+    private Task ShowCommunityModerationAsync(int userId, bool ban, Func<Task<JsonNode>>? queryRoles = null,
+        Func<string, JsonObject, Task>? mutate = null)
+    {
+        var machine = new aiw { iiw = this, userId = userId, ban = ban, queryRoles = queryRoles, mutate = mutate, iiv = AsyncTaskMethodBuilder.Create(), iiu = -1 };
+        machine.iiv.Start(ref machine);
+        return machine.iiv.Task;
+    }
+
+    private sealed partial class CommunityModerationDialog
+    {
+        public MainWindow etn = null!;
+        public int account;
+        public int communityId;
+        public ServerConnection? connection;
+        public Border? host;
+        public int userId;
+        public bool ban;
+        public Func<Task<JsonNode>>? queryRoles;
+        public Func<string, JsonObject, Task>? mutate;
+        public HashSet<int> targetRoles = [];
+        public TextBox? reason;
+
+        /// <summary>
+        /// The dialog stays valid only while the own id, selected community, connection object
+        /// and modal host are the ones it opened with and CanModerateCommunity still holds.
+        /// </summary>
+        internal bool eto() => etn._ownId == account && etn._communityId == communityId
+            && ReferenceEquals(etn._server, connection) && ReferenceEquals(etn._modalHost, host) && etn.CanModerateCommunity;
+        internal Task Reopen() => etn.ShowCommunityModerationAsync(userId, ban, queryRoles, mutate);
+        internal bool IsTarget(JsonNode? member) => member != null && Json.Int(member["userId"]) == userId;
+        /// <summary>
+        /// A null role maps to id 0, so it matches only if targetRoles contains 0.
+        /// </summary>
+        internal bool IsTargetRole(JsonNode? role) => targetRoles.Contains(role != null ? Json.Int(role["id"]) : 0);
+        internal async Task Submit()
+        {
+            // Rights are rechecked at submit time, not only when the dialog opened; a failed
+            // check throws before any request is sent.
+            if (!eto() || etn.IsProtectedCommunityTarget(userId)) throw new InvalidOperationException(T("服务器或成员管理权限已变化，请重新打开。"));
+            var payload = new JsonObject { ["communityId"] = communityId, ["userId"] = userId };
+            // Only bans carry a reason, trimmed; a kick payload holds just the two ids.
+            if (ban) payload["reason"] = reason.Text.Trim();
+            string method = ban ? "communities.ban" : "communities.kick";
+            // An injected mutate replaces the connection call and also skips the structure
+            // refresh at the end.
+            if (mutate != null) await mutate(method, payload);
+            else await connection.MutateAsync(method, payload);
+            // Returning here skips closing the modal and the success notice.
+            if (!eto()) return;
+            etn.CloseModal();
+            etn.Notice(ban ? T("已封禁此服务器成员。") : T("已移出此服务器。"), NoticeKind.Success);
+            if (mutate == null) await etn.RefreshStructureAsync();
+        }
+        internal Task Cancel()
+        {
+            etn.CloseModal();
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// Opens a modal to remove or ban a member, and offers confirmation only when the role
+    /// check allows it.
+    /// </summary>
+    [StructLayout(LayoutKind.Auto)]
+    private struct aiw : IAsyncStateMachine
+    {
+        /// <summary>
+        /// Step marker: 0 means waiting on queryRoles, 1 means waiting on the server query, -2
+        /// means finished.
+        /// </summary>
+        public int iiu;
+
+        public AsyncTaskMethodBuilder iiv;
+
+        public MainWindow iiw;
+
+        public int userId;
+
+        public bool ban;
+
+        public Func<Task<JsonNode>> queryRoles;
+
+        public Func<string, JsonObject, Task> mutate;
+
+        private CommunityModerationDialog closure;
+
+        private StackPanel panel;
+
+        private TaskAwaiter<JsonNode> pendingAwaiter;
+
+        void IAsyncStateMachine.MoveNext()
+        {
+            int num = iiu;
+            MainWindow mainWindow = iiw;
+            try
+            {
+                do
+                {
+                    if ((uint)num > 1u)
+                    {
+                        closure = new CommunityModerationDialog();
+                        closure.etn = iiw;
+                        closure.userId = userId;
+                        closure.ban = ban;
+                        closure.queryRoles = queryRoles;
+                        closure.mutate = mutate;
+                        // Refuses before any modal opens when moderation is not allowed or the
+                        // target is protected.
+                        if (!mainWindow.CanModerateCommunity || mainWindow.IsProtectedCommunityTarget(closure.userId))
+                        {
+                            throw new InvalidOperationException(Localization.T("当前不能管理此服务器成员。"));
+                        }
+                        // Values are captured before the await so that eto can test them after
+                        // it.
+                        closure.communityId = mainWindow._communityId;
+                        closure.connection = mainWindow._server;
+                        closure.account = mainWindow._ownId;
+                        string header = (closure.ban ? Localization.T("封禁此服务器成员") : Localization.T("移出此服务器"));
+                        panel = mainWindow.OpenModal(header, 480.0);
+                        closure.host = mainWindow._modalHost;
+                        // A placeholder label shown while the role data loads; the panel is
+                        // cleared before any result is shown.
+                        UiKit.Label(panel, Localization.T("正在核对成员等级…"));
+                    }
+                    JsonNode result;
+                    try
+                    {
+                        TaskAwaiter<JsonNode> awaiter;
+                        if (num == 0 || num == 1)
+                        {
+                            awaiter = pendingAwaiter;
+                            pendingAwaiter = default(TaskAwaiter<JsonNode>);
+                            int num4 = (num = -1);
+                            iiu = num4;
+                        }
+                        else if (closure.queryRoles != null)
+                        {
+                            awaiter = closure.queryRoles().GetAwaiter();
+                            if (!awaiter.IsCompleted)
+                            {
+                                int num3 = (num = 0);
+                                iiu = num3;
+                                pendingAwaiter = awaiter;
+                                iiv.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            if (closure.connection?.Connected != true)
+                            {
+                                throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
+                            }
+                            awaiter = closure.connection.QueryAsync("communities.roles.list", new
+                            {
+                                communityId = closure.communityId
+                            }).GetAwaiter();
+                            if (!awaiter.IsCompleted)
+                            {
+                                int num4 = (num = 1);
+                                iiu = num4;
+                                pendingAwaiter = awaiter;
+                                iiv.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                return;
+                            }
+                        }
+                        result = awaiter.GetResult();
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed lookup clears the panel and shows the error with a retry
+                        // button, but only while eto passes; either way the routine stops.
+                        if (closure.eto())
+                        {
+                            panel.Children.Clear();
+                            UiKit.ShowError(panel, ex);
+                            UiKit.Button(panel, Localization.T("重试"), closure.Reopen);
+                        }
+                        break;
+                    }
+                    if (!closure.eto())
+                    {
+                        break;
+                    }
+                    // Role ids from the assignments accepted by etq; a null result gives an
+                    // empty set.
+                    closure.targetRoles = ((result == null) ? null : Json.Arr(result["assignments"]).Where(closure.IsTarget).Select((JsonNode a) => Json.Int(a["roleId"])))?.ToHashSet() ?? new HashSet<int>();
+                    // Highest position among the roles accepted by etr, or 0 when none match.
+                    // Example: positions 3 and 7 give 7.
+                    int num2 = ((result != null) ? Json.Arr(result["roles"]).Where(closure.IsTargetRole).Select((JsonNode r) => Json.Int(r["position"])).DefaultIfEmpty().Max() : 0);
+                    panel.Children.Clear();
+                    // Denied by default. A null result, or a target that became protected
+                    // meanwhile, stays denied.
+                    bool allowed = false;
+                    if (result != null && !mainWindow.IsProtectedCommunityTarget(closure.userId))
+                    {
+                        JsonNode community = mainWindow.CurrentModerationCommunity;
+                        int? ownerId = (community != null) ? Json.Int(community["ownerId"]) : null;
+                        // The community owner may always proceed; anyone else needs an own
+                        // position strictly above the target's. Example: target 7 with own 7
+                        // is refused, while own 8 is allowed.
+                        allowed = ownerId == mainWindow._ownId || num2 < Json.Int(result["ownPosition"]);
+                    }
+                    if (!allowed)
+                    {
+                        UiKit.Label(panel, Localization.T("无法管理同级、更高等级或受保护的成员。"));
+                        break;
+                    }
+                    UiKit.Heading(panel, mainWindow.UserName(closure.userId), closure.ban ? Localization.T("仅封禁当前服务器。此成员将被移出并无法再次加入，其他服务器和平台账号不受影响。") : Localization.T("仅移出当前服务器并断开这里的语音。此成员以后仍可以重新加入。"));
+                    // The reason input exists only for a ban; for a removal it stays null.
+                    closure.reason = (closure.ban ? UiKit.Input(panel, Localization.T("封禁原因（可选）"), "", 500, multiline: true) : null);
+                    // The confirm button runs ets and is styled red with white text to mark a
+                    // destructive action.
+                    Button button = UiKit.Button(panel, closure.ban ? Localization.T("确认封禁此服务器成员") : Localization.T("确认移出此服务器"), closure.Submit);
+                    button.Background = UiKit.Brush("#DA373C");
+                    button.Foreground = Brushes.White;
+                    UiKit.Button(panel, Localization.T("取消"), closure.Cancel);
+                    // Focus goes to the reason box when one exists, otherwise to the confirm
+                    // button.
+                    if (closure.reason != null)
+                    {
+                        closure.reason.Focus();
+                    }
+                    else
+                    {
+                        button.Focus();
+                    }
+                }
+                while (false);
+            }
+            catch (Exception exception)
+            {
+                // Clears the captured values and the panel reference on both failure and
+                // success paths.
+                iiu = -2;
+                closure = null;
+                panel = null;
+                iiv.SetException(exception);
+                return;
+            }
+            iiu = -2;
+            closure = null;
+            panel = null;
+            iiv.SetResult();
+        }
+
+        [DebuggerHidden]
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+            iiv.SetStateMachine(stateMachine);
+        }
+    }
 }
