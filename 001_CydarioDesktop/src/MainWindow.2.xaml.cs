@@ -456,10 +456,9 @@ namespace Cydario.Desktop
                     // are 5 uses and 1 day.
                     var maxUses = (uses.SelectedItem as ComboBoxItem)?.Tag as int? ?? 5;
                     var days = (day.SelectedItem as ComboBoxItem)?.Tag as int? ?? 1;
-                    // Days are converted to hours for the request, so 7 days becomes
-                    // expires_in_hours 168.
-                    var response = await api.MutateAsync("/api/communities/" + _communityId + "/invites/temporary", new { max_uses = maxUses, expires_in_hours = days * 24 });
-                    var copied = Str(response?["invite"]?["code"]);
+                    // The expiry is now plus the chosen days, in milliseconds.
+                    var response = await api.Mutate("invites.add", new { communityId = _communityId, maxUses, expiresAt = DateTimeOffset.UtcNow.AddDays(days).ToUnixTimeMilliseconds(), temporary = true });
+                    var copied = Json.Str(response?["code"]);
                     Clipboard.SetText(copied);
                     CloseModal();
                     Notice(T("邀请码已创建") + " · " + copied);
@@ -489,12 +488,11 @@ namespace Cydario.Desktop
                 // ServerNameInput validates both fields; on failure its message is shown and no
                 // request is sent.
                 if (!input.IsOk) { Notice(input.Message); return; }
-                var created = await api.MutateAsync("/api/communities",
-                    new { server_name = input.Name, profile_description = input.Description });
+                var created = await api.Mutate("communities.create",
+                    new { name = input.Name, description = input.Description, accent = "rose" });
                 if (!context.IsCurrent()) return;
-                // Selection waits for the structure refresh, using the id read from community.id
-                // in the create response.
-                Safe(async () => { await RefreshStructureAsync(); SelectCommunity(Int(created?["community"]?["id"])); });
+                // Selection waits for the structure refresh, using the id of the create response.
+                Safe(async () => { await RefreshStructureAsync(); CommunityList.SelectedItem = _vm.Communities.FirstOrDefault(c => c.Id == Json.Int(created?["id"])); });
             }, true);
         }
 
@@ -524,10 +522,8 @@ namespace Cydario.Desktop
                 var temporary = normalized.Length > 32;
                 // A temporary invite is sent only after the confirmation gate built for this panel
                 // has been accepted.
-                if (temporary && !acceptTemporary()) { Notice(T("继续加入前请确认加入时限和临时昵称规则。")); return; }
-                // The code is URL-escaped into the path; a temporary join sends an empty body and
-                // a permanent one sends null.
-                var response = await api.MutateAsync("/api/invites/" + Uri.EscapeDataString(normalized), temporary ? new { } : null);
+                if (temporary && !await acceptTemporary(normalized)) { Notice(T("继续加入前请确认加入时限和临时昵称规则。")); return; }
+                var response = await api.Mutate("communities.join", new { code = normalized });
                 // If the caller's state is no longer current, the response is ignored and the
                 // modal is left open.
                 if (externalCurrent is not null && !externalCurrent()) return;
@@ -535,9 +531,10 @@ namespace Cydario.Desktop
                 Safe(async () =>
                 {
                     await RefreshStructureAsync();
-                    var next = Int(response?["community"]?["id"]);
-                    // A response without a community id gives 0, and nothing is then selected.
-                    if (!preserveWorkspace && next != 0) SelectCommunity(next);
+                    // The join reply is a bare community id or an object carrying communityId;
+                    // without one it gives 0, and nothing is then selected.
+                    var next = response is JsonValue ? Json.Int(response) : Json.Int(response?["communityId"]);
+                    if (!preserveWorkspace && next != 0) CommunityList.SelectedItem = _vm.Communities.FirstOrDefault(c => c.Id == next);
                 });
             }, true);
         }

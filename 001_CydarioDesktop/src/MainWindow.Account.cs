@@ -916,4 +916,27 @@ public partial class MainWindow
             iiv.SetStateMachine(stateMachine);
         }
     }
+
+    /// <summary>
+    /// One choice of a modal: a button with the icon and the text that runs the action.
+    /// </summary>
+    private void Option(Panel panel, string icon, string text, Action action)
+    {
+        var button = UiKit.Button(panel, text, action, false);
+        var content = new StackPanel { Orientation = Orientation.Horizontal };
+        content.Children.Add(new VoiceIcon { Kind = icon, Width = 18, Height = 18, Margin = new Thickness(0, 0, 10, 0) });
+        content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
+        button.Content = content;
+    }
+
+    /// <summary>
+    /// The create-server form's input: the trimmed name, which must not be empty, and the
+    /// description as typed.
+    /// </summary>
+    private sealed record ServerNameInput(string RawName, string Description)
+    {
+        public string Name => RawName.Trim();
+        public bool IsOk => Name.Length > 0;
+        public string Message => Localization.T("给这段新的相聚取个名字。");
+    }
 }
