@@ -61,24 +61,22 @@ namespace Cydario.Desktop
                 bool manage=CommunityPermission("MANAGE_SETTINGS");
                 UiKit.Heading(content,T("服务器概览"),T("为你的朋友们打造一个熟悉的聚集地。"));
                 TextBox name=UiKit.Input(content,T("服务器名称"),_vm.CommunityName,40); TextBox description=UiKit.Input(content,T("服务器介绍"),Cydario.Core.Json.Str(community?["description"]),240,true);
-                // The preselected colour is the one whose value equals the stored theme-primary
-                // setting under "community.<id>", defaulting to "rose". A stored value matching
-                // none of the five leaves the selection null.
-                var colors=new[]{new AudioColor("rose",T("樱粉")),new AudioColor("violet",T("暮紫")),new AudioColor("ocean",T("海蓝")),new AudioColor("mint",T("薄荷")),new AudioColor("amber",T("琥珀"))}; ComboBox accent=UiKit.Select(content,T("服务器主题色"),colors,colors.FirstOrDefault(color=>color.Id==ReadString("theme-primary","community."+community_id,"rose")));
+                // The preselected colour is the one whose value equals the community's stored
+                // accent, defaulting to "rose". A stored value matching none of the five leaves
+                // the selection null.
+                var colors=new[]{new AudioColor("rose",T("樱粉")),new AudioColor("violet",T("暮紫")),new AudioColor("ocean",T("海蓝")),new AudioColor("mint",T("薄荷")),new AudioColor("amber",T("琥珀"))}; ComboBox accent=UiKit.Select(content,T("服务器主题色"),colors,colors.FirstOrDefault(color=>color.Id==Cydario.Core.Json.Str(community?["accent"],"rose")));
                 // Managers can edit the fields, but the listing toggle stays disabled for a
                 // community whose systemKey is "devblog". Non-managers get read-only text and
                 // disabled pickers.
                 CheckBox discoverable=UiKit.Toggle(content,T("允许在公开服务器目录中搜索和加入"),Cydario.Core.Json.Bool(community?["isDiscoverable"])); discoverable.IsEnabled=manage&&Cydario.Core.Json.Str(community?["systemKey"])!="devblog"; name.IsReadOnly=description.IsReadOnly=!manage;accent.IsEnabled=manage;
                 if(manage)
                 {
-                    // The icon is encoded at 128 and the banner at 256, and a null encoding is
-                    // sent as null. Both ServerId and CommunityId carry the same id. Only the
-                    // primary colour comes from the user, while accent, mode and background are
-                    // fixed. After saving, bootstrap is reloaded and Render repaints everything.
-                    RenderCommunityImages(content,community,community_id); UiKit.Button(content,T("保存更改"),async()=>{var values=new JsonArray();foreach(var value in new[]{EncodeImageValue("icon","image/webp",128),EncodeImageValue("banner","image/webp",256)})values.Add(value is null?null:JsonValue.Create(Convert.ToBase64String(value)));await _server.QueryAsync("server.updateSettings",new{ServerId=community_id,CommunityId=community_id,Name=name.Text,Description=description.Text,IsDiscoverable=discoverable.IsChecked==true,Theme=new{Primary=((AudioColor)accent.SelectedItem!).Id,Accent="lily",Mode="dark",Background="aurora"},Icon=values[0]?.GetValue<string>(),Banner=values[1]?.GetValue<string>()});await LoadBootstrap();Render();},true);
+                    // Saving sends the name, description, accent and listing through
+                    // communities.update and refreshes the structure; the images save on their own.
+                    RenderCommunityImages(content,community,community_id); UiKit.Button(content,T("保存更改"),()=>SaveServerAsync(community_id,name,description,accent,discoverable),true);
                     // Delete is offered only with ManageCommunity, a community id other than 1,
                     // and an empty systemKey.
-                    if(ManageCommunity&&community_id!=1&&string.IsNullOrEmpty(Cydario.Core.Json.Str(community?["systemKey"])))UiKit.Button(content,T("删除服务器…"),()=>DestroyCommunityAsync(community_id,Cydario.Core.Json.Str(community?["name"],T("服务器"))),false);
+                    if(ManageCommunity&&community_id!=1&&string.IsNullOrEmpty(Cydario.Core.Json.Str(community?["systemKey"])))UiKit.Button(content,T("删除服务器…"),()=>DeleteServer(name,community_id),false);
                 }
             }
             else if(page==T("社区身份组"))await RenderScopedRolesAsync(content,community_id);
@@ -97,10 +95,9 @@ namespace Cydario.Desktop
                 {
                     results.Children.Clear();
             // A blank or whitespace filter shows every member. Otherwise the match is a
-            // case-insensitive substring test on the display name or the account, so "ann" finds
-            // "Joanna".
-            foreach(var member in _vm.Members.Where(member=>string.IsNullOrWhiteSpace(filter.Text)||member.displayName.Contains(filter.Text,StringComparison.OrdinalIgnoreCase)||member.userAccount.Contains(filter.Text,StringComparison.OrdinalIgnoreCase)))
-                        UiKit.Button(results,member.displayName,()=>{{OpenUserProfile(new JsonObject{["account"]=new JsonObject{["account"]=member.userAccount}});return Task.CompletedTask;}},false);
+            // case-insensitive substring test on the name, so "ann" finds "Joanna".
+            foreach(var member in _vm.Members.Where(member=>string.IsNullOrWhiteSpace(filter.Text)||member.Name.Contains(filter.Text,StringComparison.OrdinalIgnoreCase)))
+                        UiKit.Button(results,member.Name,()=>{{ShowProfile(member.Id);return Task.CompletedTask;}},false);
                 }
             }
             else if(page==T("服务器操作记录"))await RenderCommunityAuditAsync(content,community_id);
