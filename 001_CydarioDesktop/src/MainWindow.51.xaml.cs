@@ -127,7 +127,7 @@ namespace Cydario.Desktop
             // The connection and server address are captured once, so actions started later still
             // use the connection this panel was built with.
             var connection=_server;
-            string account=_ownId;
+            int account=_ownId;
             string serverAddress=_settings.Server;
             // mutationBusy is shared by create, pause and revoke, loading guards load, and
             // requestVersion increases with each load.
@@ -158,7 +158,7 @@ namespace Cydario.Desktop
                     if(!accessInvalidated)
                     {
                         Error(T("无法创建邀请"),T("当前连接不可用或你没有足够权限。请重试。"));
-                        FileLogger.Exception(exception,"invite create");
+                        AppLog.Write("invite create",exception.Message);
                     }
                 }
                 finally
@@ -201,7 +201,7 @@ namespace Cydario.Desktop
                         displayedPaused=result;
                         Error(desired?T("邀请已暂停"):T("邀请已恢复"),desired?T("现有链接仍保留，但暂时无法加入。"):T("邀请链接可继续使用。"));
                     }
-                    catch(Exception exception){Error(T("无法更新邀请状态"),T("当前连接不可用或你没有足够权限。请重试。"));FileLogger.Exception(exception,"invite pause");}
+                    catch(Exception exception){Error(T("无法更新邀请状态"),T("当前连接不可用或你没有足够权限。请重试。"));AppLog.Write("invite pause",exception.Message);}
                     finally
                     {
                     if(!accessInvalidated)mutationBusy=false;
@@ -283,13 +283,13 @@ namespace Cydario.Desktop
                         // Re-rendering the section reloads the list without the revoked invite.
                         _ = RenderCommunitySettingsAsync(T("邀请管理"));
                         }
-                        catch(Exception exception){Error(T("无法撤销邀请"),T("当前连接不可用或你没有足够权限。请重试。"));FileLogger.Exception(exception,"invite revoke");}
+                        catch(Exception exception){Error(T("无法撤销邀请"),T("当前连接不可用或你没有足够权限。请重试。"));AppLog.Write("invite revoke",exception.Message);}
                         finally{if(!accessInvalidated)mutationBusy=false;}
                     },false);
-                    Grid.SetColumn(revoke_button,1);row.IsEnabled=!networkUnavailable;rows.Children.Add(UiKit.Card(row,default));
+                    Grid.SetColumn(revoke_button,1);row.IsEnabled=!networkUnavailable;rows.Children.Add(UiKit.Card(row));
                 }
                 }
-                catch(Exception exception){feedback.Text=T("无法加载邀请");FileLogger.Exception(exception,"invite load");}
+                catch(Exception exception){feedback.Text=T("无法加载邀请");AppLog.Write("invite load",exception.Message);}
                 finally{loading=false;}
             }
         }

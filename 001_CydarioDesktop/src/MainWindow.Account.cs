@@ -1086,4 +1086,10 @@ public partial class MainWindow
             await Load(false);
         }
     }
+
+    /// <summary>
+    /// Reports the outcome of a settings action as a notice: its title, then the detail.
+    /// </summary>
+    private void Error(string title, string message) =>
+        Notice(string.IsNullOrEmpty(message) ? title : title + " · " + message);
 }
