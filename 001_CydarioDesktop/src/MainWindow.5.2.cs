@@ -18,15 +18,15 @@ public partial class MainWindow
         var modal=OpenModal(Cydario.Core.Localization.T("新建私信"),460); var input=UiKit.Input(modal,Cydario.Core.Localization.T("搜索用户")); var list=new ListBox { MaxHeight=320, DisplayMemberPath="Name" };
         modal.Children.Add(list); void refresh()
         {
-            string scoped=_settings.Server+":"; var q=(input.Text??"").Trim(); IEnumerable<KeyValuePair<int,string>> candidates=_relationships;
+            var q=(input.Text??"").Trim(); IEnumerable<KeyValuePair<int,string>> candidates=_relationships;
             // The query matches the numeric user ID as typed or the display name; unknown users
             // match by ID alone.
-            if(!string.IsNullOrWhiteSpace(q)) candidates=candidates.Where(p=>p.Key.ToString(System.Globalization.CultureInfo.InvariantCulture).Contains(q,StringComparison.OrdinalIgnoreCase)||((Users.TryGetValue(p.Key,out var t)?t.DisplayName:"")??"").Contains(q,StringComparison.OrdinalIgnoreCase));
+            if(!string.IsNullOrWhiteSpace(q)) candidates=candidates.Where(p=>p.Key.ToString(System.Globalization.CultureInfo.InvariantCulture).Contains(q,StringComparison.OrdinalIgnoreCase)||(_users.ContainsKey(p.Key)?UserName(p.Key):"").Contains(q,StringComparison.OrdinalIgnoreCase));
             // Only friends and outgoing requests can be picked. Friends are listed first, then
             // everything sorts by name, ignoring case.
             list.ItemsSource=candidates.Where(p=>p.Value is "friend" or "outgoing")
-                .Select(p=>new MemberItem(p.Key,UserName(p.Key),"",p.Value,p.Value=="friend",PreferenceCache.Load<string>("ConnectedUserAvatar",scoped+p.Key,null,n=>n==null||n.Length<=IdentityStore.MaxAvatarCharacters?n:null)))
-                .OrderByDescending(p=>p.Relation=="friend").ThenBy(p=>p.Name,StringComparer.CurrentCultureIgnoreCase).ToList();
+                .Select(p=>new MemberItem(p.Key,UserName(p.Key),"",p.Value,p.Value=="friend"){Avatar=_users.GetValueOrDefault(p.Key)?["avatar"]})
+                .OrderByDescending(p=>p.Online).ThenBy(p=>p.Name,StringComparer.CurrentCultureIgnoreCase).ToList();
         }
         input.TextChanged+=(_,_)=>refresh(); refresh();
         UiKit.Button(modal,Cydario.Core.Localization.T("打开私信"),async()=>{if(list.SelectedItem is MemberItem m)await OpenDmAsync(m);});
@@ -35,18 +35,18 @@ public partial class MainWindow
     {
         // Keyed by user and action, so a double click sends one request per action, while
         // different actions on the same user can still run together.
-        string key=id+":"+action; if(!_socialPending.Add(key)) return;
-        try { await _server!.MutateAsync("relationships."+action,new UserRequest(id));await RefreshSocialAsync(); }
+        var key=new SocialMutationKey(_ownId,_token,_server!,_cloudAccountGeneration,_settings.Server,id,action); if(!_socialPending.Add(key)) return;
+        try { await _server!.MutateAsync("relationships."+action,new{userId=id});await RefreshSocialAsync(); }
         finally { _socialPending.Remove(key); }
     }
     private void ShowSocialMenu(FrameworkElement target,SocialPerson person)
     {
-        if(person.Relation=="group") { var gm=new ContextMenu();AddMenu(gm,Cydario.Core.Localization.T("群组成员"),()=>_=Safe(()=>ToggleMemberCardAsync(new MemberItem(person.UserId,person.Name,"",person.Relation))));gm.PlacementTarget=target;gm.IsOpen=true;return; }
+        if(person.Relation=="group") { var gm=new ContextMenu();AddMenu(gm,Cydario.Core.Localization.T("群组成员"),()=>_=Safe(()=>ShowGroupMembersAsync(person.ChannelId)));gm.PlacementTarget=target;gm.IsOpen=true;return; }
         var menu=new ContextMenu();
-        AddMenu(menu,Cydario.Core.Localization.T("个人资料"),()=>_=Safe(()=>ToggleMemberCardAsync(new MemberItem(person.UserId,person.Name,"",person.Relation))));
+        AddMenu(menu,Cydario.Core.Localization.T("个人资料"),()=>ShowProfile(person.UserId));
         if(!person.Blocked) AddMenu(menu,Cydario.Core.Localization.T("发送消息"),()=>_=Safe(()=>OpenSocialDmAsync(person.UserId)));
         AddRelationshipMenu(menu,person.UserId);
-        if(person.ChannelId>0) AddMenu(menu,Cydario.Core.Localization.T("关闭私信"),()=>_=Safe(async()=>{await _server!.MutateAsync("dms.close",new ChannelRequest(person.ChannelId));if(_channelId==person.ChannelId)await ShowFriendsAsync();else await RefreshSocialAsync();}));
+        if(person.ChannelId>0) AddMenu(menu,Cydario.Core.Localization.T("关闭私信"),()=>_=Safe(async()=>{await _server!.MutateAsync("dms.close",new{channelId=person.ChannelId});if(_channelId==person.ChannelId)await ShowFriendsAsync();else await RefreshSocialAsync();}));
         AddMenu(menu,Cydario.Core.Localization.T("复制 Cydario ID"),()=>Clipboard.SetText(person.UserId.ToString()));
         menu.PlacementTarget=target; menu.IsOpen=true;
     }

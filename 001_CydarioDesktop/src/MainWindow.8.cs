@@ -243,7 +243,7 @@ public partial class MainWindow
                     return method == "read"
                         ? await connection.QueryAsync("tactics.read", input, token)
                         : await connection.MutateAsync("tactics." + method, input, token);
-                }, ownUserId: _ownId);
+                }, accountUserId: _ownId);
                 _gameVisible = false;
                 // The board is published before InitializeAsync, so a close or dispose during the
                 // await replaces _tactics and is detected below.

@@ -181,7 +181,7 @@ public partial class MainWindow
         var activeVoice = _voice;
         if (activeVoice is not null && !_allChannels.Any(c => Json.Int(c["id"]) == activeVoice.ChannelId))
         {
-            await LeaveVoiceAsync(sendState: false);
+            await LeaveVoiceAsync();
         }
         // Leaving voice is awaited, so the caller's currency is checked again before the current
         // channel is touched.
