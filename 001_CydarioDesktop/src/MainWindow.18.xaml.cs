@@ -251,7 +251,7 @@ public partial class MainWindow
             RetireConnectionAttachments(retiredServer);
         }
         DismissSessionSurfaces();
-        await ForgetMessageRetention();
+        ForgetMessageRetention();
         StopMicrophoneCheck();
         _relationships.Clear();
         _conversations.Clear();
