@@ -260,10 +260,12 @@ public partial class MainWindow : Window
 
     private void UiTimer_Tick(object? sender, EventArgs e)
     {
-        // Every subsystem is ticked on each timer event before the engine text is refreshed.
+        // Every subsystem, the tray's voice and unread state included, is ticked on each timer
+        // event before the engine text is refreshed.
         TickVoicePanel();
         TickNotices();
         TickNotificationMutes();
+        RefreshTrayStatus();
         TickCustomStatus(null);
         CheckBookmarkReminders(null, true);
         TickStateSync();
