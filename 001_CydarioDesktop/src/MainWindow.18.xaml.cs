@@ -64,15 +64,15 @@ public partial class MainWindow
         var (gainColumn, volumeColumn) = SettingsColumns(panel);
         var gain = AudioVolume(gainColumn, Localization.T("麦克风音量"), _settings.MicrophoneGain);
         var volume = AudioVolume(volumeColumn, Localization.T("扬声器音量"), _settings.OutputVolume);
-        // Re-enumerates devices through AudioCapture.Devices and restores the previous choice by
+        // Re-enumerates devices through SafeAudioDevices and restores the previous choice by
         // id. If that device is gone it falls back to the first device, or to null when the list
         // is empty.
         UiKit.Button(panel, Localization.T("刷新设备列表"), async () =>
         {
             var inputId = input.SelectedValue?.Id;
             var outputId = output.SelectedValue?.Id;
-            var newInputs = AudioCapture.Devices(true);
-            var newOutputs = AudioCapture.Devices(false);
+            var newInputs = SafeAudioDevices(true, inputId ?? "");
+            var newOutputs = SafeAudioDevices(false, outputId ?? "");
             UiKit.SetItems(input, newInputs);
             UiKit.SetItems(output, newOutputs);
             input.SelectedValue = newInputs.FirstOrDefault(item => item.Id == inputId) ?? newInputs.FirstOrDefault();
@@ -112,7 +112,7 @@ public partial class MainWindow
         // that is not in this list leaves the picker empty, and save then falls back to 86, the
         // "V" entry.
         Choice[] gestures = [new(86, "V"), new(119, "F8"), new(164, Localization.T("左 Alt")), new(5, Localization.T("鼠标侧键 1")), new(6, Localization.T("鼠标侧键 2"))];
-        var pttKey = UiKit.Select(panel, Localization.T("说话按键"), gestures, gestures.FirstOrDefault(item => item.Value == _settings.PushToTalkKey));
+        var pttKey = UiKit.Select(panel, Localization.T("说话按键"), gestures, gestures.FirstOrDefault(item => item.Id == _settings.PushToTalkKey));
         UiKit.Label(panel, Localization.T("可在游戏后台按键说话；在 Cydario 输入框编辑时暂停。切换语音、按键或重新连接后，请松开再按。"));
         // Range 0–2000 ms in 50 ms steps, enabled only while push-to-talk is checked. The label
         // above it is rewritten on every value change and shows no decimals.
@@ -134,9 +134,9 @@ public partial class MainWindow
 
         panel = AddSettingsSection(Localization.T("屏幕共享"), Localization.T("使用显卡编码，共享清晰度与帧率独立设置。"));
         // AudioDevice is reused here as a plain id/label pair. The id is what gets saved to
-        // VideoEncoder, and "auto" is the fallback.
+        // Encoder, and "auto" is the fallback.
         Cydario.Core.Media.AudioDevice[] encoders = [new("auto", Localization.T("自动选择（推荐）")), new("h264_nvenc", "NVIDIA NVENC"), new("h264_nvenc_compat", Localization.T("NVIDIA NVENC（旧驱动兼容）")), new("h264_qsv", "Intel Quick Sync"), new("h264_amf", "AMD AMF")];
-        var encoder = UiKit.Select(panel, Localization.T("共享编码器"), encoders, encoders.FirstOrDefault(item => item.Id == _settings.VideoEncoder));
+        var encoder = UiKit.Select(panel, Localization.T("共享编码器"), encoders, encoders.FirstOrDefault(item => item.Id == _settings.Encoder));
         var (heightColumn, fpsColumn) = SettingsColumns(panel);
         var height = UiKit.Select(heightColumn, Localization.T("共享清晰度"), new[] { 720, 1080, 1440, 2160 }, _settings.ShareHeight);
         var fps = UiKit.Select(fpsColumn, Localization.T("共享帧率"), new[] { 30, 60 }, _settings.ShareFps);
@@ -150,30 +150,25 @@ public partial class MainWindow
         // If the saved smoothing value is not one of the three options, the 67 ms entry is
         // preselected.
         var smoothing = UiKit.Select(panel, Localization.T("观看平滑缓冲"), smoothingChoices,
-            smoothingChoices.FirstOrDefault(choice => choice.Value == _settings.ShareSmoothingMs) ?? smoothingChoices[2]);
+            smoothingChoices.FirstOrDefault(choice => choice.Id == _settings.ScreenPlayoutMilliseconds) ?? smoothingChoices[2]);
         UiKit.Label(panel, Localization.T("默认使用 67 毫秒平滑缓冲；共享带声音时预留最多 100 毫秒以校准音画。频道语音和共享者码率不变，下次开始观看生效。"));
         var report = UiKit.Text("", 12, "#A7D9BA", false);
-        // Shows progress text, then awaits a fresh detection. A null result returns and leaves the
-        // progress text in place.
+        // Shows progress text, then probes the chosen share encoder; the report tells whether it is
+        // available, with the probe's detail either way.
         UiKit.Button(panel, Localization.T("检测硬件编码"), async () =>
         {
             try
             {
-                report.Text = Localization.T("正在检测拉流用 H.265 与发流用 H.264 编码器...");
-                if (await VideoHardwareDetector.FreshAsync(CurrentPath()) is not { } detection)
-                    return;
-                // The settings context is rechecked after the await, so a detection from a
-                // connection that has since changed is never published or applied.
+                report.Text = Localization.T("正在检测…");
+                var probe = await Cydario.Core.Media.NativeCapture.ProbeScreenAsync(encoder.SelectedValue?.Id ?? "auto");
+                // The settings context is rechecked after the await, so a probe from a connection
+                // that has since changed is never shown.
                 if (!SettingsContextCurrent)
                 {
                     report.Text = Localization.T("连接已更改，请重试。");
                     return;
                 }
-                // Publishes the result first and then applies receive support, before the report
-                // text replaces the progress message.
-                VideoHardwareDetector.Publish(detection);
-                ApplyReceiveSupport(detection.SupportedReceivers);
-                report.Text = detection.Report;
+                report.Text = (probe.Available ? Localization.T("可用 · ") : Localization.T("不可用 · ")) + probe.Detail;
             }
             catch (Exception ex) when (SettingsContextCurrent)
             {
@@ -203,27 +198,24 @@ public partial class MainWindow
             _settings.NoiseSuppression = noise.IsChecked == true;
             _settings.NoiseSuppressionDb = (int)noiseStrength.Value;
             _settings.EchoCancellation = echo.IsChecked == true;
-            _settings.VoiceBitrateKbps = AudioQuality.Voice((int)(voiceQuality.SelectedValue ?? AudioQuality.DefaultVoiceKbps));
-            _settings.ApplicationBitrateKbps = AudioQuality.Application((int)(applicationQuality.SelectedValue ?? AudioQuality.DefaultApplicationKbps));
-            // CaptureSystemAudio is copied from the existing ShareSystemAudio setting, not from
-            // any control on this form.
-            _settings.CaptureSystemAudio = _settings.ShareSystemAudio;
+            // AudioQuality snaps an empty choice to its default, 64 for voice and 160 for
+            // application sound.
+            _settings.VoiceBitrateKbps = AudioQuality.Voice((int)(voiceQuality.SelectedValue ?? 0));
+            _settings.ApplicationBitrateKbps = AudioQuality.Application((int)(applicationQuality.SelectedValue ?? 0));
             _settings.VoiceThreshold = Math.Round(threshold.Value);
             _settings.PushToTalk = ptt.IsChecked == true;
-            _settings.PushToTalkKey = pttKey.SelectedValue?.Value ?? 86;
+            _settings.PushToTalkKey = pttKey.SelectedValue?.Id ?? 86;
             _settings.PushToTalkReleaseDelayMs = (int)releaseDelay.Value;
-            _settings.CameraDevice = camera.SelectedValue?.Id ?? "";
-            // Camera fps comes from VideoTargetFps, and ScreenWidth is always 1920 whatever height
-            // is chosen.
-            _settings.CameraFps = (int)VideoTargetFps;
-            _settings.ScreenWidth = 1920;
+            // Push-to-talk follows the new switch, key and delay together.
+            UpdatePushToTalk();
+            _settings.CameraDevice = (camera.SelectedItem as Cydario.Core.Media.AudioDevice)?.Id ?? "";
             // The fallbacks apply only when nothing is selected: 1080 height, 60 fps and 8 Mbps
             // (8000 kbps).
-            _settings.ScreenHeight = (int)(height.SelectedValue ?? 1080);
-            _settings.ScreenFps = (int)(fps.SelectedValue ?? 60);
-            _settings.VideoBitrateKbps = ((int)(bitrate.SelectedValue ?? 8)) * 1000;
-            _settings.VideoEncoder = encoder.SelectedValue?.Id ?? "auto";
-            _settings.ShareSmoothingMs = smoothing.SelectedValue?.Value ?? ShareSmoothing.Default;
+            _settings.ShareHeight = (int)(height.SelectedValue ?? 1080);
+            _settings.ShareFps = (int)(fps.SelectedValue ?? 60);
+            _settings.ShareBitrateKbps = ((int)(bitrate.SelectedValue ?? 8)) * 1000;
+            _settings.Encoder = encoder.SelectedValue?.Id ?? "auto";
+            _settings.ScreenPlayoutMilliseconds = smoothing.SelectedValue?.Id ?? smoothingChoices[2].Id;
             _settings.Save();
             // Post-increment: the first save sees 0 and shows the success notice, while later
             // saves see 1 or more and show the info notice. The increment also makes image
