@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     private void RenderCommunityImages(Panel panel, JsonNode community, int communityId)
     {
         var columns = SettingsColumns(panel);
-        foreach ((string target, Panel host, string label, double width, double height) in new[] { ("icon", columns.left, Localization.T("服务器图标"), 96.0, 96.0), ("banner", columns.right, Localization.T("服务器横幅"), 320.0, 96.0) })
+        foreach ((string target, Panel host, string label, double width, double height) in new[] { ("icon", columns.Left, Localization.T("服务器图标"), 96.0, 96.0), ("banner", columns.Right, Localization.T("服务器横幅"), 320.0, 96.0) })
         {
             UiKit.Label(host, label);
             RemoteImage preview = new() { OwnerId = communityId, OwnerKind = "community", ImageSlot = target, File = community?[target], Height = height, Stretch = Stretch.UniformToFill };

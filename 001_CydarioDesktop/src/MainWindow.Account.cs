@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media.Imaging;
 using Cydario.Core;
 using static Cydario.Core.Localization;
 
@@ -1092,4 +1093,29 @@ public partial class MainWindow
     /// </summary>
     private void Error(string title, string message) =>
         Notice(string.IsNullOrEmpty(message) ? title : title + " · " + message);
+
+    /// <summary>
+    /// Replaces the community's icon (square crop) or banner with a chosen picture through
+    /// communities.changeImage, shows it in the frame and refreshes the structure; a cancelled
+    /// choice changes nothing.
+    /// </summary>
+    private async Task ReplaceCommunityImage(int communityId, string target, Grid frame)
+    {
+        var changed = await ChangeImageAsync(target == "icon",
+            id => _server!.MutateAsync("communities.changeImage", new { communityId, target, fileId = id }));
+        if (changed is null) return;
+        if (frame.Children.OfType<RemoteImage>().FirstOrDefault() is { } preview) preview.Source = changed;
+        await RefreshStructureAsync();
+    }
+
+    /// <summary>
+    /// Removes the community's icon or banner through communities.changeImage without a file; the
+    /// frame falls back to the default look.
+    /// </summary>
+    private async Task RemoveCommunityImage(int communityId, string target, Grid frame)
+    {
+        if (!await RemoveImageAsync(() => _server!.MutateAsync("communities.changeImage", new { communityId, target }))) return;
+        if (frame.Children.OfType<RemoteImage>().FirstOrDefault() is { } preview) { preview.File = null; preview.Source = null; }
+        await RefreshStructureAsync();
+    }
 }
