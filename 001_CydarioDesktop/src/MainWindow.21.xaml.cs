@@ -405,10 +405,10 @@ public partial class MainWindow
                     if (id > 0)
                     {
                         _users[id] = user!;
-                        // The profile status is updated only when both the settings id and the
-                        // loaded profile id match this user.
-                        if (id == _ownId && WholeUserId(_currentUserProfile?["id"]) == id)
-                            UpdateCurrentUserProfileStatus(user);
+                        // The own presence is refreshed from this user only when both the settings
+                        // id and the loaded profile id of the account panel match this user.
+                        if (id == _ownId && _vm.OwnUserId == id)
+                            RefreshOwnPresence();
                     }
                 }
                 var counts = Json.Arr(overview["relationshipCounts"]);
