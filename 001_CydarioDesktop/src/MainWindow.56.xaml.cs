@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         workspace.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         ListBox list = new() { AllowDrop = canManage, MinHeight = 240, VerticalAlignment = VerticalAlignment.Top };
         StackPanel detail = new() { Margin = new Thickness(22, 0, 0, 0) };
-        if (canManage && ceiling > 1) UiKit.Button(panel, Localization.T("创建身份组"), async () => await EditRole(communityId, null), true);
+        if (canManage && ceiling > 1) UiKit.Button(panel, Localization.T("创建身份组"), () => EditScopedRole(communityId, data, null), true);
         Grid.SetColumn(detail, 1); workspace.Children.Add(list); workspace.Children.Add(detail); panel.Children.Add(workspace);
         UiKit.Label(detail, Localization.T("选择左侧身份组，在这里编辑。拖动身份组可调整等级。"));
         foreach (JsonNode role in roles)
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             ListBoxItem item = new() { Content = new Border { Child = content }, Tag = role, Padding = new Thickness(10, 9, 10, 9), Margin = new Thickness(0, 2, 0, 2) };
             list.Items.Add(item);
         }
-        list.SelectionChanged += async (_, _) => { if (list.SelectedItem is ListBoxItem selected && selected.Tag is JsonNode role) await EditRole(communityId, role); };
+        list.SelectionChanged += (_, _) => { if (list.SelectedItem is ListBoxItem selected && selected.Tag is JsonNode role) { detail.Children.Clear(); EditScopedRole(communityId, data, role, detail); } };
         Point origin = default;
         list.PreviewMouseLeftButtonDown += (_, e) => origin = e.GetPosition(null);
         // A drag starts only once the pointer has moved at least 8 device-independent pixels from
