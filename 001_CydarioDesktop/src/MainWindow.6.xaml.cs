@@ -80,11 +80,11 @@ public partial class MainWindow : Window
                     continue;
                 }
                 // This is an echo of this client's own upload: the value was sent at revision N
-                // and the server stored it as N+1 with identical JSON. For example, sent.Revision
+                // and the server stored it as N+1 with identical JSON. For example, sent.Version
                 // 4, remote 5 and the same value mean the upload landed, so the sent value becomes
                 // the baseline.
                 if (_cloudPreferenceInFlight.TryGetValue(key, out var sent) &&
-                    sent.Revision + 1 == remoteRevision &&
+                    sent.Version + 1 == remoteRevision &&
                     p["value"]?.ToJsonString() == sent.Value)
                 {
                     _cloudPreferenceBaseline[key] = sent.Value;
