@@ -45,9 +45,18 @@ public partial class MainWindow : Window
   private async Task OpenDmAsync(MemberItem member)
   {
     if(_server is null||member.Id==_ownId)return;
-    await Safe(async()=>{
-      var result=await FriendAsync("createDm",member.Id);
-      await LoadDirectMessagesAsync(Json.Int(result["channelId"]));
-    },false);
+    await Safe(()=>OpenDirectMessageAsync(member),false);
+  }
+  /// <summary>
+  /// The direct-conversation entry's open: dms.open for the member, then the list opens on the
+  /// conversation while current still holds. Returns whether it was opened.
+  /// </summary>
+  private async Task<bool> OpenDmAsync(MemberItem member,Func<bool> current)
+  {
+    if(_server is not {} connection||member.Id==_ownId||!current())return false;
+    var notice=await connection.MutateAsync("dms.open",new{accountId=member.Id});
+    if(!current())return false;
+    await LoadDirectMessagesAsync(notice is null?null:Json.Int(notice["channelId"],0));
+    return true;
   }
 }

@@ -136,7 +136,7 @@ public partial class MainWindow : Window {
         foreach(var community in _vm.Communities)UiKit.Button(panel,community.Name+(community.IsMember?Localization.T(" · 已加入"):Localization.T(" · 未加入")),()=>InspectCommunityAsync(community.Id),false);
     }
     private async Task InspectCommunityAsync(int communityId,int? channelId=null,JsonNode? cursor=null){
-        var panel=SettingsBody;panel.Children.Clear();if(_vm.Channels.Any(c=>c.IsVoice))_vm.VoiceLeft=Localization.T("语音已让位于服务器巡查；离开巡查即可重新连接此服务器的语音。");UiKit.Heading(panel,Localization.T("服务器巡查"),Localization.T("查看文字频道会进入管理员巡查模式并记录操作。"));
+        var panel=SettingsBody;panel.Children.Clear();if(_vm.Channels.Any(c=>c.IsVoice))_vm.VoiceStatus=Localization.T("语音已让位于服务器巡查；离开巡查即可重新连接此服务器的语音。");UiKit.Heading(panel,Localization.T("服务器巡查"),Localization.T("查看文字频道会进入管理员巡查模式并记录操作。"));
         // Inspection mode counts as active once the channel and role sync has returned.
         var channels=await _server!.QueryAsync("communities.inspect.syncChannelsAndRoles",new{communityId})!;_inspectionActive=true;
         // V walks a dotted path through JSON nodes and yields null at the first missing key. P
