@@ -648,4 +648,266 @@ public partial class MainWindow
                 communityId);
         });
     }
+
+    /// <summary>
+    /// The other version's keep set for the image cache clear in RenderCacheSettings (MainWindow.4.xaml.cs), which handed it
+    /// to ImageDiskCache.ClearUnusedAsync; the built clear goes through MediaStore.ClearImageCache, which takes no keep set.
+    /// </summary>
+    private HashSet<string> CollectKeptImageUrls()
+    {
+                // Collects URLs of images that stay on disk; case-insensitive so differently cased
+                // spellings of one URL count once.
+                var active = new HashSet<string>(
+                    StringComparer.OrdinalIgnoreCase);
+                // Falls back to the cached token under its lock when no current one exists; with
+                // neither, the keep set stays empty when passed to ClearUnusedAsync.
+                var token = SessionToken.Current;
+                if (String.IsNullOrWhiteSpace(token))
+                    lock (SessionToken.Lock)
+                        token = SessionToken.Cached;
+                if (!String.IsNullOrWhiteSpace(token))
+                {
+                    // Adds both variants of a user's avatar URL, the true and false forms of the last
+                    // argument, so either one that the UI requested survives.
+                    void addUser(int id, string? raw)
+                    {
+                        var normalized =
+                            AvatarService.NormalizeRaw(raw);
+                        if (String.IsNullOrEmpty(normalized))
+                            return;
+                        active.Add(
+                            AvatarService.Url(
+                                _settings.Server,
+                                normalized,
+                                token,
+                                id,
+                                true));
+                        active.Add(
+                            AvatarService.Url(
+                                _settings.Server,
+                                normalized,
+                                token,
+                                id,
+                                false));
+                    }
+                    // Banner URLs are built with a null user id; an empty normalized value adds
+                    // nothing.
+                    void addBanner(string? raw)
+                    {
+                        var normalized =
+                            AvatarService.NormalizeRaw(raw);
+                        if (!String.IsNullOrEmpty(normalized))
+                            active.Add(
+                                AvatarService.Url(
+                                    _settings.Server,
+                                    normalized,
+                                    token,
+                                    null));
+                    }
+                    // Attachments with all four ids positive get their URLs rebuilt per size; any
+                    // missing or non-positive id falls back to the item's own ImageUrl, and only for
+                    // image attachments.
+                    void addAttachment(JsonNode raw)
+                    {
+                        var messageId = Json.Int(
+                            raw["messageId"],
+                            0);
+                        var uploadId = Json.Int(raw["uploadId"], 0);
+                        var attachmentId = Json.Int(
+                            raw["id"],
+                            0);
+                        var channelId = Json.Int(
+                            raw["channelId"],
+                            0);
+                        if (messageId <= 0 ||
+                            uploadId <= 0 ||
+                            attachmentId <= 0 ||
+                            channelId <= 0)
+                        {
+                            var attachment = AttachmentItem.From(
+                                raw,
+                                _settings.Server,
+                                token);
+                            if (attachment.Image &&
+                                !String.IsNullOrWhiteSpace(
+                                    attachment.ImageUrl))
+                                active.Add(attachment.ImageUrl);
+                            return;
+                        }
+                        // Each entry is a width and height pair; one WebP URL per pair is kept, for
+                        // example 1600x1200, 420x420 and 420x170, each with channel and attachment ids
+                        // appended.
+                        int[][] resolutions =
+                        [
+                            [1600, 1200],
+                            [420, 420],
+                            [420, 170]
+                        ];
+                        foreach (var size in resolutions)
+                            active.Add(
+                                AttachmentItem.Url(
+                                    _settings.Server,
+                                    token,
+                                    messageId,
+                                    uploadId,
+                                    size[0],
+                                    size[1],
+                                    "webp",
+                                    false) +
+                                "&ch=" + channelId +
+                                "&a=" + attachmentId);
+                    }
+                    // Unicode emoji keep every resource the catalog lists for their text; custom emoji
+                    // need a positive id, and animated ones keep a .gif URL without size or default
+                    // arguments.
+                    void addEmoji(
+                        EmojiItem? emoji,
+                        int? imageSize,
+                        bool includeDefault)
+                    {
+                        if (emoji == null)
+                            return;
+                        if (emoji.Unicode)
+                        {
+                            foreach (var image in
+                                EmojiCatalog.Resources(
+                                    emoji.UnicodeText()))
+                                active.Add(
+                                    EmojiUrl(
+                                        _settings.Server,
+                                        image,
+                                        imageSize,
+                                        includeDefault));
+                            return;
+                        }
+                        if (emoji.Id <= 0)
+                            return;
+                        if (emoji.Animated)
+                        {
+                            active.Add(
+                                EmojiUrl(
+                                    _settings.Server,
+                                    emoji.Id + ".gif"));
+                            return;
+                        }
+                        active.Add(
+                            EmojiUrl(
+                                _settings.Server,
+                                emoji.Id + ".png",
+                                imageSize,
+                                includeDefault));
+                    }
+                    // Any exception while walking the view models ends collection early, and clearing
+                    // still proceeds with whatever URLs were gathered up to that point.
+                    try
+                    {
+                        foreach (var item in _vm.People)
+                            addUser(item.Id, item.Avatar);
+                        foreach (var item in _vm.DmUsers)
+                            addUser(item.Id, item.Avatar);
+                        foreach (var item in _vm.SortedMembers)
+                            addUser(item.Id, item.Avatar);
+                        foreach (var item in _vm.Communities)
+                            addBanner(item.Banner);
+                        // The own avatar is added from both the view model and the loaded profile,
+                        // since the two may hold different raw values.
+                        addBanner(_vm.CommunityBanner);
+                        addUser(
+                            token.OwnId(),
+                            _vm.ProfileAvatar);
+                        addUser(
+                            token.OwnId(),
+                            _profile?.Avatar);
+                        addBanner(_profile?.BannerRaw);
+                        // Iterates a copy of the message list so the walk is not tied to the live
+                        // collection.
+                        foreach (var item in _vm.Messages.ToArray())
+                        {
+                            foreach (var banner in
+                                item.BioBanners)
+                                active.Add(banner);
+                            addUser(
+                                Json.Int(
+                                    item.Data["authorId"],
+                                    0),
+                                Json.Str(
+                                    item.Data["authorAvatar"],
+                                    ""));
+                            foreach (var attachment in
+                                item.Attachments)
+                                addAttachment(
+                                    attachment.Data);
+                            // Message emoji are kept at size 44 with default variants; custom reaction
+                            // ids and the reaction emoji are kept at size 24, the latter without
+                            // defaults.
+                            addEmoji(item.Emoji, 44, true);
+                            foreach (
+                                var reaction in
+                                item.Reactions)
+                            {
+                                var custom = Json.Int(
+                                    reaction["emojiId"],
+                                    0);
+                                if (custom > 0)
+                                    active.Add(
+                                        EmojiUrl(
+                                            _settings.Server,
+                                            custom + ".png",
+                                            24));
+                            }
+                            addEmoji(
+                                item.ReactionEmoji(),
+                                24,
+                                false);
+                            foreach (
+                                var embed in
+                                item.EmbedItems)
+                            {
+                                // An invite embed banner joins the set only when the message author id
+                                // string equals the server address without its trailing slash followed
+                                // by "-unknown".
+                                if (embed.Banner != null &&
+                                    String.Equals(
+                                        embed.Data["type"]?.GetValue<string>(),
+                                        "invite",
+                                        StringComparison.Ordinal) &&
+                                    String.Equals(
+                                        Json.Str(
+                                            item.Data["authorId"],
+                                            ""),
+                                        _settings.Server
+                                            .TrimEnd(
+                                                '/') +
+                                            "-unknown",
+                                        StringComparison.Ordinal))
+                                    active.Add(
+                                        embed.Banner);
+                                // Friend embed images are reported through the callback below, which
+                                // ignores blank URLs.
+                                AddFriendEmbedImage(
+                                    embed.Data["type"]?.GetValue<string>(),
+                                    embed.Data["title"]?.GetValue<string>(),
+                                    embed.Banner,
+                                    AddEmbedImage);
+                        void AddEmbedImage(string? url)
+                            {
+                                if (!String.IsNullOrWhiteSpace(
+                                    url))
+                                    active.Add(url);
+                            }
+                            }
+                            foreach (
+                                var member in
+                                item.Mentions)
+                                addUser(
+                                    member.UserId,
+                                    member.Avatar);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+        return active;
+    }
 }
