@@ -440,7 +440,7 @@ public partial class MainWindow : Window
     /// rejects duplicates, unlike the sets nearby.
     /// </summary>
     private readonly List<(ServerConnection Connection, int Subscription)> _gameSubscriptions = [];
-    private TacticsBoardView _gameView = new();
+    private TacticsBoardView? _gameView;
     private int _gameChannel;
     private bool _gameVisible;
     private bool _openingGame;
@@ -716,7 +716,7 @@ public partial class MainWindow : Window
     /// each other's values.
     /// </summary>
     private readonly AsyncLocal<SurfaceContext?> _confirmationSurface = new();
-    private TacticsBoardView _tactics = new();
+    private TacticsBoardView? _tactics;
     private bool _openingTactics;
     private bool _tacticsVisible;
     private int _tacticsChannel;
