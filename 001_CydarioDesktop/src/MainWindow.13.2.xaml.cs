@@ -40,6 +40,8 @@ public partial class MainWindow : Window
     static Choice ChoiceFromRole(JsonObject role) => new(Json.Int(role["id"], 0), Json.Str(role["name"], ""));
     static MentionChoice MentionFromRole(JsonObject role) =>
         new(Json.Int(role["id"], 0), Json.Str(role["name"], ""), "role");
+    static MentionChoice MentionRoleChoice(JsonObject role, HashSet<int> allowedRoles) =>
+        MentionFromRole(role) with { CanMention = allowedRoles.Contains(Json.Int(role["id"], 0)) };
     static int MessageId(MessageItem message) => message.Id;
     static MessageItem LastOfGroup(IGrouping<int, MessageItem> group) => group.Last();
     static long MessageCreatedAt(MessageItem message) => Json.Long(message.Data["createdAt"], 0L);
