@@ -161,4 +161,113 @@ public partial class MainWindow
         }
         restoreNow();
     }
+    // The other version's cover preview and cover draft (Saved/Replacement/Cleared); the built ones in MainWindow.6.cs go
+    // through CoverStatusScope and CoverEditorScope (MainWindow.Events.cs) and the built EventCoverDraft (Image/Dirty/Remove).
+    /// <summary>
+    /// The file node is deep-cloned because a JsonNode can have only one parent, and the caller's
+    /// tree stays untouched.
+    /// </summary>
+    private static FrameworkElement EventCoverPreview(JsonNode? file, double height)
+    {
+        Grid root = new() { Height = height, Margin = new Thickness(0, 6, 0, 10), Background = UiKit.Brush("#232428"), ClipToBounds = true };
+        RemoteImage image = new() { File = file?.DeepClone(), Stretch = Stretch.UniformToFill, IsHitTestVisible = false };
+        TextBlock status = UiKit.Text("", 12, "#949BA4", false);
+        status.HorizontalAlignment = HorizontalAlignment.Center;
+        status.VerticalAlignment = VerticalAlignment.Center;
+        root.Children.Add(image);
+        root.Children.Add(status);
+        void updateStatus()
+        {
+            // The discard lets the switch expression run the assignment in each arm. The status
+            // text is hidden only once the image state is Loaded.
+            _ = image.Sizing switch
+            {
+                MessageImageSizing.Loading => status.Text = Cydario.Core.Localization.T("正在加载图片…"),
+                MessageImageSizing.Failed => status.Text = Cydario.Core.Localization.T("图片加载失败"),
+                MessageImageSizing.Unavailable => status.Text = Cydario.Core.Localization.T("当前无法加载图片"),
+                _ => status.Text = ""
+            };
+            status.Visibility = image.Sizing == MessageImageSizing.Loaded ? Visibility.Collapsed : Visibility.Visible;
+        }
+        // The status is re-evaluated on every preview state change, and once right away for the
+        // initial state.
+        image.PreviewStateChanged += (_, _) => updateStatus();
+        updateStatus();
+        AutomationProperties.SetName(root, Cydario.Core.Localization.T("活动封面"));
+        return root;
+    }
+    /// <summary>
+    /// The draft holds a cover change that has not been sent: Saved is what is shown, Replacement
+    /// is a pending local image, and Cleared is a pending removal. Nothing here calls the server.
+    /// The current delegate is the editor's liveness check.
+    /// </summary>
+    private EventCoverDraft CreateEventCoverDraft(JsonNode? file, Func<bool> current)
+    {
+        StackPanel panel = new();
+        UiKit.Label(panel, Cydario.Core.Localization.T("活动封面"));
+        Grid preview = new() { Height = 140 };
+        panel.Children.Add(preview);
+        TextBlock status = UiKit.Text(Cydario.Core.Localization.T("选图仅保存在此草稿，保存活动时才会上传。"), 12, "#949BA4", false);
+        panel.Children.Add(status);
+        EventCoverDraft? draft = null;
+        // Resets the draft to a server cover and drops any pending replacement or removal. It is
+        // used for the initial value and for the revert button, which passes the original file
+        // again.
+        void accept(JsonNode? value)
+        {
+            draft!.Saved = value?.DeepClone();
+            draft.Cleared = false;
+            draft.Replacement = null;
+            preview.Children.Clear();
+            preview.Children.Add(EventCoverPreview(draft.Saved, 140));
+            status.Text = Cydario.Core.Localization.T("选图不会保存到草稿文件。");
+        }
+        // The draft is assigned before the first call to accept, because accept dereferences it.
+        draft = new EventCoverDraft { View = panel, Accept = accept };
+        accept(file);
+        WrapPanel actions = new(); panel.Children.Add(actions);
+        EventButton(actions, Cydario.Core.Localization.T("选择封面…"), async () =>
+        {
+            // The liveness check is repeated after each await (picker, decode and crop), so a
+            // closed or switched editor's draft is never changed.
+            if (!await ChooseImageAsync() || !current())
+            {
+                return;
+            }
+            byte[] bytes = File.ReadAllBytes(_selectedImagePath!);
+            BitmapSource original = await DecodeDesktopImageAsync(bytes, current, default);
+            BitmapSource? cropped = await CropEventCoverAsync(original, this, current);
+            if (cropped is null || !current())
+            {
+                return;
+            }
+            // The placeholder node is marked uploadPending, and its size is capped at the
+            // wide-banner dimensions. A crop wider than the banner is recorded at the banner's
+            // pixel width.
+            System.Text.Json.Nodes.JsonObject image = new()
+            {
+                ["uploadPending"] = true,
+                ["width"] = Math.Min(ImageCropSize.WideBanner.PixelWidth, cropped.PixelWidth),
+                ["height"] = Math.Min(ImageCropSize.WideBanner.PixelHeight, cropped.PixelHeight)
+            };
+            draft.Saved = image; draft.Replacement = image; draft.Cleared = false;
+            // The preview gets null because the pending image has no server file yet.
+            preview.Children.Clear(); preview.Children.Add(EventCoverPreview(null, 140));
+            status.Text = Cydario.Core.Localization.T("裁切后的本地封面尚未保存；保存活动时会上传。");
+        }, false);
+        EventButton(actions, Cydario.Core.Localization.T("移除封面"), () =>
+        {
+            // Removal is only recorded here. The server cover stays until the event is saved, and
+            // revert restores it in the draft.
+            draft.Cleared = true; draft.Replacement = null;
+            preview.Children.Clear(); preview.Children.Add(EventCoverPreview(null, 140));
+            status.Text = Cydario.Core.Localization.T("保存活动后将移除封面。撤销前不会改动服务器。");
+            return Task.CompletedTask;
+        }, false);
+        EventButton(actions, Cydario.Core.Localization.T("撤销封面更改"), () =>
+        {
+            accept(file); return Task.CompletedTask;
+        }, false);
+        return draft;
+    }
 }
