@@ -68,7 +68,7 @@ public partial class MainWindow
             || structure["categories"] is not JsonArray
             || structure["channelPermissions"] is not JsonObject)
             throw new TimeoutException();
-        ApplyMemberLinkStructure(structure);
+        ApplyStructure(structure);
         // The channel list is reloaded only while the caller is still current and a community is
         // selected (`_communityId > 0`); the structure itself has already been applied either way.
         if (current() && _communityId > 0) LoadCommunityChannels(false);
