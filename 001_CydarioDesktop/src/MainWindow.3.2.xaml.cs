@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         connection.SubscribeAsync("channels.onDelete", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("users.onJoin", n => Ui(() =>
         {
-            if (Json.Obj(n, "user") is { } u) { _users[u["id"]!.GetValue<int>()] = u; UpdateUserEvent(u, Json.Str(n, "status", "online")); }
+            if (n?["user"] is JsonObject u) { _users[u["id"]!.GetValue<int>()] = u; UpdateUserEvent(u, Json.Str(n?["status"], "online")); }
         })),
         connection.SubscribeAsync("users.onLeave", n => Ui(() => UpdateUserEvent(n, "offline"))),
         connection.SubscribeAsync("users.onUpdate", n => Ui(() => UpdateUserEvent(n, null))),
@@ -58,6 +58,22 @@ public partial class MainWindow : Window
 
         await SubscribePrivateCallsAsync(connection);
         await SubscribeScheduledEventsAsync(connection);
+    }
+    /// <summary>
+    /// A users.* event carries the user (users.onJoin's "user", users.onUpdate, users.onCreate) or, like
+    /// users.onDelete, the bare id. Its fields are merged into the stored user in _users, a non-null
+    /// status replaces the stored one, and the member list is rebuilt.
+    /// </summary>
+    private void UpdateUserEvent(JsonNode? n, string? status)
+    {
+        var id = n is JsonValue ? Json.Int(n) : Json.Int(n?["id"]);
+        if (id <= 0) return;
+        var user = _users.TryGetValue(id, out var known) ? known : new JsonObject { ["id"] = id };
+        if (!ReferenceEquals(user, n) && n is JsonObject fields)
+            foreach (var (key, value) in fields) user[key] = value?.DeepClone();
+        if (status != null) user["status"] = status;
+        _users[id] = user;
+        RefreshMembers();
     }
 
     private string UserName(int id) => _users.TryGetValue(id, out var u) ? Json.Str(u?["name"], T("用户 ") + id) : T("用户 ") + id;
