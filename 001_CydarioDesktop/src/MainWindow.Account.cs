@@ -1118,4 +1118,28 @@ public partial class MainWindow
         if (frame.Children.OfType<RemoteImage>().FirstOrDefault() is { } preview) { preview.File = null; preview.Source = null; }
         await RefreshStructureAsync();
     }
+
+    /// <summary>
+    /// The row of the role list under the pointer during a drag; below the last row, the end.
+    /// </summary>
+    private static int GetDropIndex(ListBox list, DragEventArgs e)
+    {
+        for (var index = 0; index < list.Items.Count; index++)
+            if (list.Items[index] is ListBoxItem row && row.IsVisible && e.GetPosition(row).Y < row.ActualHeight)
+                return index;
+        return Math.Max(0, list.Items.Count - 1);
+    }
+
+    /// <summary>
+    /// Shows the ranks in their slots while a role is dragged: the rows keep the list's ranks from
+    /// highest to lowest, so each row reads the rank it will hold once the drop is saved.
+    /// </summary>
+    private static void RefreshRoleListOrder(ListBox list)
+    {
+        var rows = list.Items.OfType<ListBoxItem>().ToArray();
+        var ranks = rows.Select(row => Json.Int((row.Tag as JsonNode)?["position"], 0)).OrderByDescending(rank => rank).ToArray();
+        for (var index = 0; index < rows.Length; index++)
+            if (rows[index].Content is Border { Child: StackPanel { Children.Count: > 1 } content } && content.Children[1] is TextBlock level)
+                level.Text = T("等级") + " " + ranks[index];
+    }
 }
