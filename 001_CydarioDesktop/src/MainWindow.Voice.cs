@@ -164,6 +164,81 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Opens a member voice-channel link. A link of another origin goes to the external link
+    /// handler. The modal names the channel and joins it only on a click, through the
+    /// MemberVoiceJoin handlers, which sync the structure first and join only while the link is
+    /// still current and the channel still joinable.
+    /// </summary>
+    private Task OpenMemberVoiceUrlAsync(Uri uri, MemberVoiceApi? supplied, Func<bool>? externalCurrent)
+    {
+        if (!EventLink.SameOrigin(_settings.Server, uri))
+        {
+            (_externalMessageLink ?? MessageMarkup.OpenLink)(uri.AbsoluteUri);
+            return Task.CompletedTask;
+        }
+        if (!VoiceLink.TryParse(uri, out var channelId))
+        {
+            Notice(T("语音频道链接无效或包含冲突参数。"), NoticeKind.Error);
+            return Task.CompletedTask;
+        }
+        // A supplied api brings its own connection; otherwise this window must be signed in.
+        if (supplied == null && (_server?.Connected != true || _ownId <= 0 || string.IsNullOrEmpty(_token)))
+        {
+            Notice(T("请先登录当前服务，再打开成员语音链接。"), NoticeKind.Error);
+            return Task.CompletedTask;
+        }
+        var panel = OpenModal(T("语音频道链接"), 460);
+        var join = new MemberVoiceJoin
+        {
+            externalCurrent = externalCurrent, scope = CaptureSurfaceContext(), owner = this, channelAtOpen = _channelId,
+            origin = _settings.Server, panel = panel, uri = uri, api = supplied ?? MemberVoiceConnectionApi(), id = channelId
+        };
+        if (MemberVoiceChannel(_bootstrap, channelId, true) is not { } channel)
+        {
+            join.ShowUnavailable();
+            return Task.CompletedTask;
+        }
+        UiKit.Heading(panel, channel.Name, T("仅已有成员且具备频道权限时才能加入。打开链接不会启动音频，也不会加入服务器。"));
+        if (_voice?.ChannelId == channelId)
+        {
+            UiKit.Label(panel, T("你已在此语音频道。"));
+            return Task.CompletedTask;
+        }
+        // Audio connects only when the button is clicked.
+        bool switching = _voice != null;
+        UiKit.Label(panel, switching ? T("加入将离开当前语音频道，并保留你的麦克风设置。") : T("明确点击加入语音后才会连接音频，麦克风沿用你的设置。"));
+        UiKit.Button(panel, switching ? T("切换并加入") : T("加入语音"), join.JoinAsync, true);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// A link's voice channel in a structure snapshot: a non-DM voice channel of a community this
+    /// account is a member of. Without includeInaccessible the channel must also pass the
+    /// snapshot's channel permissions.
+    /// </summary>
+    private ChannelItem? MemberVoiceChannel(JsonNode? snapshot, int id, bool includeInaccessible)
+    {
+        var filter = new VoiceChannelFilter { id = id };
+        if (Json.Arr(snapshot?["channels"]).FirstOrDefault(filter.IsVoiceChannel) is not { } raw) return null;
+        filter.raw = raw;
+        if (!Json.Arr(snapshot?["communities"]).Any(filter.IsJoinedCommunity)) return null;
+        if (!includeInaccessible && !CanRetainChannel(raw, snapshot?["channelPermissions"])) return null;
+        return ChannelItem.From(raw);
+    }
+
+    /// <summary>
+    /// The window's member-voice api: the structure comes from communities.sync on the current
+    /// connection and the join is the window's voice join.
+    /// </summary>
+    private MemberVoiceApi MemberVoiceConnectionApi()
+    {
+        var connection = _server;
+        return new MemberVoiceApi(
+            async () => (connection == null ? null : await connection.QueryAsync("communities.sync")) ?? throw new TimeoutException(),
+            (channel, current) => JoinVoiceAsync(channel, stillCurrent: current));
+    }
+
+    /// <summary>
     /// The participant strip under an enlarged video: shown in the focus and fullscreen
     /// presentations while participants are wanted, with one card per member of the call. The
     /// cards are rebuilt only when the members change.
@@ -346,6 +421,90 @@ public partial class MainWindow
             // Clears the window's refresh hook so it no longer calls back into this panel.
             owner._refreshMemberVolumes = null;
         }
+    }
+
+    private sealed class VoiceChannelFilter
+    {
+        public int id;
+        public JsonNode raw = null!;
+
+        internal bool IsVoiceChannel(JsonNode? c) =>
+            c != null && Json.Int(c["id"], 0) == id && Json.Str(c["type"], "") == "VOICE" && !Json.Bool(c["isDm"], false);
+
+        internal bool IsJoinedCommunity(JsonNode? c)
+        {
+            int? channelCommunity = c == null ? null : Json.Int(c["id"], 0);
+            // When c is null, channelCommunity is null and the comparison is false, so && stops
+            // before c! is dereferenced.
+            return channelCommunity == Json.Int(raw["communityId"], 0) && Json.Bool(c!["isMember"], false);
+        }
+    }
+
+    private sealed class MemberVoiceJoin
+    {
+        public Func<bool>? externalCurrent;
+        public SurfaceContext scope = null!;
+        public MainWindow owner = null!;
+        public int channelAtOpen;
+        public string origin = "";
+        public StackPanel panel = null!;
+        public Uri uri = null!;
+        public MemberVoiceApi api = null!;
+        public int id;
+
+        internal bool IsCurrent() =>
+            (externalCurrent?.Invoke() ?? true) && scope.ModalCurrent(owner) && owner._channelId == channelAtOpen &&
+            owner._settings.Server == origin;
+
+        internal void ShowUnavailable()
+        {
+            panel.Children.Clear();
+            UiKit.Label(panel, Localization.T("频道不可用，或你不是有访问权限的成员。"));
+            UiKit.Button(panel, Localization.T("重试"), Retry, false);
+        }
+
+        internal Task Retry() => IsCurrent() ? owner.OpenMemberVoiceUrlAsync(uri, api, externalCurrent) : Task.CompletedTask;
+
+        internal Task Reload() => IsCurrent() ? owner.OpenMemberVoiceUrlAsync(uri, api, externalCurrent) : Task.CompletedTask;
+
+        internal async Task JoinAsync()
+        {
+            if (!IsCurrent()) return;
+            // The channel must exist in the cached bootstrap before a sync is attempted.
+            if (owner.MemberVoiceChannel(owner._bootstrap, id, true) == null)
+            {
+                ShowUnavailable();
+                return;
+            }
+            // The access revision is recorded before the sync. If it changed during the sync, the
+            // synced data is not trusted and the channel is reported unavailable.
+            long revision = owner._messageChannelAccessRevision;
+            JsonNode? synced = await api.Sync();
+            if (!IsCurrent()) return;
+            if (revision != owner._messageChannelAccessRevision)
+            {
+                ShowUnavailable();
+                return;
+            }
+            ChannelItem? channel = owner.MemberVoiceChannel(synced, id, true);
+            if (channel == null || synced == null)
+            {
+                ShowUnavailable();
+                return;
+            }
+            owner.ApplyStructure(synced);
+            if (!IsCurrent()) return;
+            // StillJoinable is passed along so Join can recheck it. The modal closes only if the
+            // voice session actually landed on this channel.
+            await api.Join(channel, StillJoinable);
+            if (StillJoinable() && owner._voice?.ChannelId == id)
+                owner.CloseModal();
+        }
+
+        internal bool StillJoinable() =>
+            IsCurrent() && !owner.MessageChannelRevoked(id) && owner.MemberVoiceChannel(owner._bootstrap, id, true) != null;
+
+        internal Task Reopen() => IsCurrent() ? owner.OpenMemberVoiceUrlAsync(uri, api, externalCurrent) : Task.CompletedTask;
     }
 }
 
