@@ -1142,4 +1142,18 @@ public partial class MainWindow
             if (rows[index].Content is Border { Child: StackPanel { Children.Count: > 1 } content } && content.Children[1] is TextBlock level)
                 level.Text = T("等级") + " " + ranks[index];
     }
+
+    /// <summary>
+    /// The default member permissions page: the community's default channel permissions as
+    /// checks, saved through communities.roles.updateDefaults (RenderCommunityRolesAsync), which
+    /// returns to the roles page.
+    /// </summary>
+    private void EditDefaultPermissions(int communityId, JsonNode data)
+    {
+        var page = BeginSettingsPage(T("社区身份组"));
+        UiKit.Heading(page, T("默认成员权限"), T("这些权限作为当前社区成员的基础权限，频道覆盖可以进一步调整。"));
+        var checks = RenderBasePermissionChecks(page, data, data["defaultChannelPermissions"]);
+        UiKit.Button(page, T("保存更改"), () => RenderCommunityRolesAsync(communityId, checks), true);
+        RememberCommunitySettingsInputs();
+    }
 }
