@@ -571,6 +571,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// A directory entry is listed only with a name; RenderEntries shows the returned error and the
+    /// placeholder in place of one without.
+    /// </summary>
+    private static class CommunityDirectoryEntryValidation
+    {
+        internal static string InvalidPlaceholder => Localization.T("此服务器的目录信息不完整。");
+        internal static string? Validate(JsonObject entry) =>
+            string.IsNullOrWhiteSpace(Json.Str(entry["name"])) ? Localization.T("服务器目录条目缺少名称。") : null;
+    }
+    /// <summary>
     /// Only an isDiscoverable value that reads as boolean true counts as public. A missing value,
     /// or one that is not a boolean, counts as not public.
     /// </summary>
@@ -640,19 +650,19 @@ public partial class MainWindow : Window
         // started with. Only the newest load may render or re-enable actions.
         var queryRevision = 0;
         var activeRevision = -1;
-        Button? search = null;
+        Button? search = null, more = null;
         // Search and load more run only while the query box is enabled.
         search = DirectoryActionButton(panel, Localization.T("搜索"),
             () => query.IsEnabled, () => LoadDirectoryAsync(false), true);
         panel.Children.Add(status); panel.Children.Add(results);
-        var more = DirectoryActionButton(panel, Localization.T("加载更多"),
+        more = DirectoryActionButton(panel, Localization.T("加载更多"),
             () => query.IsEnabled, () => LoadDirectoryAsync(true));
         // Load more stays disabled until a page returns a cursor of 0 or greater.
         more.IsEnabled = false;
         var debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         // On tick, a closed panel or disabled box only marks the search pending; otherwise the
         // first page loads.
-        debounce.Tick += (_, _) => { debounce.Stop(); if (!panel.IsAlive() || !query.IsEnabled) MarkSearchPending(); else _ = LoadDirectoryAsync(false); };
+        debounce.Tick += (_, _) => { debounce.Stop(); if (!ActiveModal(host, panel) || !query.IsEnabled) MarkSearchPending(); else _ = LoadDirectoryAsync(false); };
         query.Unloaded += (_, _) => debounce.Stop(); // Avoid a delayed search against a closed catalog surface.
         // Every edit clears results at once and then picks one path. A disabled box marks the
         // search pending. Text recognised as an external reference shows a hint, and fewer than 2
@@ -683,17 +693,15 @@ public partial class MainWindow : Window
                 var name = Json.Str(entry["name"]);
                 var description = Json.Str(entry["description"]);
                 var box = UiKit.Box(results, name);
-                var icon = Json.Str(entry["iconUrl"]);
-                // The icon is applied only when a URL is present, keyed by community id at size
-                // 36.
-                if (!string.IsNullOrWhiteSpace(icon)) _communityIcons.Apply(id, icon, 36);
+                // The icon is shown only when the entry has one, at size 36.
+                if (entry["icon"] is { } icon) box.Children.Add(new RemoteImage { File = icon.DeepClone(), Width = 36, Height = 36, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.UniformToFill });
                 if (!string.IsNullOrWhiteSpace(description)) box.Children.Add(UiKit.Text(description, 12, "#F2F3F5"));
                 box.Children.Add(UiKit.Text($"{Json.Int(entry["membersCount"])} {Localization.T("名成员")} · {Json.Int(entry["onlineCount"])} {Localization.T("名在线")}", 12, "#83888D"));
                 UiKit.Button(box, Localization.T("查看服务器"), () =>
                 {
                     // Opens the detail view only while the panel is alive and the surface context
                     // is the one captured at open.
-                    if (panel.IsAlive() && CurrentSurfaceContext() == context)
+                    if (ActiveModal(host, panel) && context.IsCurrent())
                         _ = ShowCommunityDirectoryDetailAsync(id, query.Text);
                     return Task.CompletedTask;
                 });
@@ -728,7 +736,7 @@ public partial class MainWindow : Window
             // Load more with no stored cursor does nothing.
             if (append && cursor is null) return;
             // Each request asks for at most 20 entries.
-            var directoryQuery = new JsonObject { ["search"] = term, ["limit"] = 20 };
+            var directoryQuery = new JsonObject { ["query"] = term, ["limit"] = 20 };
             if (append && cursor is not null) directoryQuery["cursor"] = cursor.Value;
             search.IsEnabled = false; more.IsEnabled = false; status.Text = Localization.T("正在搜索…");
             // Checked before the request so a surface that has become stale does not call the
@@ -736,11 +744,11 @@ public partial class MainWindow : Window
             if (account != _cloudAccountGeneration || server != _settings.Server ||
                 channel != _channelId ||
                 navigation != _socialNavigationGeneration || settings != _settingsFormGeneration ||
-                !panel.IsAlive()) return;
-            AppLog.Write($"Directory.Load.{_communityId}.{_channelId}");
+                !ActiveModal(host, panel)) return;
+            AppLog.Write("Directory.Load", $"{_communityId}.{_channelId}");
             try
             {
-                var page = await api!.Client.GetAsync(Endpoints.CommunityDirectory, directoryQuery);
+                var page = await api!.Query("communities.discover", directoryQuery);
                 // After the await, both revisions must still match along with every captured
                 // generation and the panel.
                 if (revision != queryRevision ||
@@ -748,7 +756,7 @@ public partial class MainWindow : Window
                     account != _cloudAccountGeneration || server != _settings.Server ||
                     channel != _channelId ||
                     navigation != _socialNavigationGeneration || settings != _settingsFormGeneration ||
-                    !panel.IsAlive()) return;
+                    !ActiveModal(host, panel)) return;
                 // A fresh search replaces entries, and an append adds to them.
                 if (!append) entries.Clear();
                 foreach (var entry in Json.Arr(page?["items"]))
@@ -760,7 +768,7 @@ public partial class MainWindow : Window
                         Json.Int(entry["lockedBy"]) == 0)
                         entries.TryAdd(id, entry.DeepClone().AsObject());
                 }
-                cursor = Json.Int(page?["cursor"]);
+                cursor = page?["nextCursor"] is null ? null : Json.Int(page["nextCursor"]);
                 // RenderEntries redraws the full list, then load more follows the new cursor.
                 RenderEntries(); more.IsEnabled = cursor is >= 0;
             }
@@ -771,7 +779,7 @@ public partial class MainWindow : Window
                     account != _cloudAccountGeneration || server != _settings.Server ||
                     channel != _channelId ||
                     navigation != _socialNavigationGeneration || settings != _settingsFormGeneration ||
-                    !panel.IsAlive()) return;
+                    !ActiveModal(host, panel)) return;
                 // A failed fresh search empties the list; a failed append keeps the loaded
                 // entries.
                 if (!append) { entries.Clear(); results.Children.Clear(); }
@@ -782,7 +790,7 @@ public partial class MainWindow : Window
                 // Actions are re-enabled only by the newest load on a live panel. An older load
                 // that finishes later leaves them to the newer one.
                 if (revision == queryRevision &&
-                    activeRevision == revision && panel.IsAlive())
+                    activeRevision == revision && ActiveModal(host, panel))
                     UiKit.SetActionsEnabled(panel, true);
             }
         }
