@@ -1156,4 +1156,15 @@ public partial class MainWindow
         UiKit.Button(page, T("保存更改"), () => RenderCommunityRolesAsync(communityId, checks), true);
         RememberCommunitySettingsInputs();
     }
+
+    /// <summary>
+    /// Opens a community from the directory: the structure is read again so a community just
+    /// joined is listed, the modal closes and the community is selected.
+    /// </summary>
+    private async Task OpenCommunity(int communityId)
+    {
+        await RefreshStructureAsync();
+        CloseModal();
+        CommunityList.SelectedItem = _vm.Communities.FirstOrDefault(c => c.Id == communityId);
+    }
 }
