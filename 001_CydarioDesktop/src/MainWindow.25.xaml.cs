@@ -309,6 +309,17 @@ public partial class MainWindow
         // was already cancelled.
         menu.IsOpen = true;
     }
+    /// <summary>
+    /// Adds an item that marks every channel of one category of the community read, one
+    /// MarkChannelReadAsync at a time; false, with nothing added, when the category has no channel.
+    /// </summary>
+    private bool AddMarkReadGroupMenu(ContextMenu menu, string label, int communityId, int categoryId)
+    {
+        var ids = _vm.Channels.Where(c => !c.IsDm && c.CommunityId == communityId && c.CategoryId == categoryId).Select(c => c.Id).ToArray();
+        if (ids.Length == 0) return false;
+        AddMenu(menu, label, () => _ = Safe(async () => { foreach (var id in ids) await MarkChannelReadAsync(id); }));
+        return true;
+    }
 
     void OwnProfile_Click(object sender, RoutedEventArgs e) => ShowOwnProfileMenu(sender as UIElement, null);
 

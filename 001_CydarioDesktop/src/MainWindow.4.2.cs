@@ -85,7 +85,7 @@ public partial class MainWindow
                 if(option.Mode is {} value) _settings.NotificationOverrides[key]=value;
                 if(channel)_settings.MutedChannels.Remove(id);
                 _settings.Save();
-                UpdateSidebar();
+                RefreshNavigationBadges();
             };
             notifications.Items.Add(item);
         }

@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         _modalPreferredWidth=width;_modalMediaRatio=0;
         _modalPreviousFocus=Keyboard.FocusedElement;
         var body=new StackPanel{Margin=new Thickness(24,12,24,24)};
-        var layout=new DockPanel();
+        var layout=new ModalLayout();
         _modalLayout=layout;
         var header=new DockPanel{Margin=new Thickness(24,18,16,6)};
         var close=new Button{Content="×",Padding=new Thickness(8,0,8,0),FontSize=24,
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         if(community.IsMember)
         {
             AddNotificationMenu(menu,community.Id,false);
-            AddMenu(menu,Localization.T("将此服务器标记为已读"),async()=>await Safe(()=>MarkCommunityRead(community.Id),false));
+            AddMenu(menu,Localization.T("将此服务器标记为已读"),async()=>await Safe(()=>MarkCommunityReadAsync(community),false));
             if(community.CanManage || Can("MANAGE_INVITES")) AddMenu(menu,Localization.T("邀请朋友"),async()=>await Safe(()=>OpenDrawer("invite"),false));
         }
         AddMenu(menu,Localization.T("创建或加入服务器"),async()=>await Safe(()=>OpenDrawer("join"),false));

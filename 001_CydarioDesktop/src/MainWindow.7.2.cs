@@ -179,7 +179,7 @@ namespace Cydario.Desktop
                 if (_messageHistoryDetached)
                     await LoadMessagesAsync();
                 _atLatest = true;
-                ScrollLatest();
+                MessageScrollViewer()?.ScrollToEnd();
                 UpdateLatestIndicator();
             });
         }
