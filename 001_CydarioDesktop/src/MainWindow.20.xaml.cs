@@ -367,8 +367,8 @@ public partial class MainWindow
                     if (!seen.Add(Json.Int(row?["id"]))) continue;
                     var id = Json.Int(row?["id"]); var control = new Border
                     {
-                        Background = new SolidColorBrush(ParseColor("#1E1F22"))
-                            .Alpha(0.9),
+                        Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1E1F22"))
+                            { Opacity = 0.9 },
                         CornerRadius = new CornerRadius(5), Padding = new Thickness(10),
                         Margin = new Thickness(0, 0, 0, 8)
                     };
@@ -439,7 +439,7 @@ public partial class MainWindow
                         more, search.Text, panel);
                 }
                 ApplyEventSearch();
-                status.Foreground = ParseColor("#B5BAC1");
+                status.Foreground = UiKit.Brush("#B5BAC1");
                 status.TextWrapping = TextWrapping.Wrap;
                 status.Text = rows.Children.Count is 0
                     ? T("暂无已加载活动。")

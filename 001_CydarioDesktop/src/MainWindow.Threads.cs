@@ -173,7 +173,7 @@ public partial class MainWindow {
                 if (_drawerGeneration == generation && _channelId == channelId && CanCreateStandaloneThread(channelId))
                     ShowStandaloneThreadForm(channelId);
                 return Task.CompletedTask;
-            }, fill: true);
+            }, primary: true);
         // Rows open by message id, and the current predicate ties the view to this drawer,
         // generation and channel.
         await BuildThreadDirectoryViewAsync(panel, channelId, (message, _) => OpenDirectoryThreadAsync(Json.Int(message["id"])),
@@ -203,7 +203,7 @@ public partial class MainWindow {
             Key = $"standalone-thread:{channelId}"
         };
         composer.Input = UiKit.Input(panel, T("讨论主题"), "", 120);
-        composer.CreateButton = UiKit.Button(panel, T("创建讨论串"), composer.CreateAsync, fill: true);
+        composer.CreateButton = UiKit.Button(panel, T("创建讨论串"), composer.CreateAsync, primary: true);
         // Creation starts disabled and turns on only for a non-blank title.
         composer.CreateButton.IsEnabled = false;
         composer.Input.TextChanged += composer.OnInputChanged;
