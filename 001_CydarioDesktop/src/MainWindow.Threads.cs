@@ -425,6 +425,11 @@ public partial class MainWindow {
     /// Replies in a private discussion are blocked where the channel denies sending.
     /// </summary>
     private bool IsPrivateDiscussionEditBlocked(int channel) => !ChannelAllows(channel, "SEND_MESSAGES");
+    /// <summary>
+    /// Keeps the latest channel permission snapshot together with the surface it arrived on.
+    /// </summary>
+    private void ApplyPrivateDiscussionEditPermissions(JsonObject snapshot) =>
+        _privateDiscussionEditPermissions = (CaptureSurfaceContext(), snapshot);
 
     private void UpdateThreadReadUi(ThreadReadScope scope) {
         if (!scope.Current()) { RetireThreadRead(scope); return; }
