@@ -22,6 +22,91 @@ public partial class MainWindow
 {
     private partial class CloudSettingsScope
     {
+        public SurfaceContext context;
+
+        public MainWindow window;
+
+        public long account;
+
+        public string server;
+
+        public int form;
+
+        public Panel panel;
+
+        public bool retired;
+
+        public int choiceVersion;
+
+        public StackPanel choices;
+
+        public List<Button> controls;
+
+        public object actionOwner;
+
+        public CloudSettingsApi api;
+
+        /// <summary>
+        /// retired is sticky: after one failed check the result stays false, even if the settings
+        /// form later matches again.
+        /// </summary>
+        internal bool Current()
+        {
+            if (!context.SameSession(window) || account != window._cloudAccountGeneration || server != window._settings.Server ||
+                form != window._settingsFormGeneration || window.SettingsOverlay.Visibility != System.Windows.Visibility.Visible ||
+                !window.SettingsBody.IsAncestorOf(panel)) retired = true;
+            return !retired;
+        }
+
+        internal Task Retry() => LoadAsync();
+
+        /// <summary>
+        /// Bumping the version before rebuilding makes buttons from the last render carry an older
+        /// number. Each preference conflict and each blocked draft gets a keep-local and a
+        /// use-cloud button.
+        /// </summary>
+        internal void RenderChoices()
+        {
+            ++choiceVersion;
+            choices.Children.Clear(); controls.Clear();
+            UiKit.Label(choices, window._cloudStatus.Length > 0 ? window._cloudStatus : Localization.T("账号同步已启用。语言更改下次启动生效。"));
+            foreach (var key in window._cloudPreferenceConflicts.ToArray())
+            {
+                var preference = new PreferenceChoiceScope
+                {
+                    preference = new PreferenceKeyScope { key = key, scope = this },
+                    local = window.CurrentCloudPreferences().GetValueOrDefault(key)?.ToJsonString() ?? "null"
+                };
+                var label = key switch { "language" => Localization.T("语言"), "translationLanguage" => Localization.T("翻译语言"), "theme" => Localization.T("外观与聊天"), "notifications" => Localization.T("通知"), "soundEffects" => Localization.T("提示音"), "notificationMutes" => Localization.T("静音"), _ => Localization.T("其他设置") };
+                UiKit.Label(choices, Localization.T("设置冲突：") + label);
+                AddChoice("保留本地设置", preference.KeepLocalAsync);
+                AddChoice("使用云端设置", preference.UseCloudAsync);
+            }
+            foreach (var pair in (window._cloudPending ?? []).ToArray())
+            {
+                if (pair.Value is null) continue;
+                var draft = new DraftChoiceScope { pair = pair, selected = pair.Value, channel = Cydario.Core.Json.Int(pair.Value["channelId"], 0), parent = Cydario.Core.Json.Int(pair.Value["parentMessageId"], 0), scope = this };
+                if (!draft.Pending()) continue;
+                var channelName = Cydario.Core.Json.Str(window._allChannels.FirstOrDefault(draft.MatchesChannel)?["name"], "");
+                var name = string.IsNullOrEmpty(channelName) ? Localization.T("频道") + " #" + draft.channel : channelName;
+                if (draft.parent > 0) name += " · " + Localization.T("讨论串") + " #" + draft.parent;
+                UiKit.Label(choices, Localization.T("未同步草稿：") + name);
+                choices.Children.Add(UiKit.Text(MessageMarkup.ToMarkdown(Cydario.Core.Json.Str(pair.Value["content"], "")), 12, "#F2F3F5", false));
+                AddChoice("保留本地版本并同步", draft.KeepLocalAsync);
+                AddChoice("使用云端版本", draft.UseCloudAsync);
+            }
+        }
+
+        /// <summary>
+        /// The version is captured now, so the action runs only while this render is the newest.
+        /// </summary>
+        internal Button AddChoice(string label, Func<Task> action)
+        {
+            var button = UiKit.Button(choices, Localization.T(label), new CloudActionScope { version = choiceVersion, action = action, scope = this }.RunAsync);
+            controls.Add(button);
+            return button;
+        }
+
         /// <summary>
         /// Shows a loading line, fetches the account data, applies it to the window and then draws
         /// the choices. Inbox notifications load only after that succeeded, and if they fail, an

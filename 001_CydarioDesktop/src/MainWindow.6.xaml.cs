@@ -238,10 +238,29 @@ public partial class MainWindow : Window
 
 
     /// <summary>
-    /// Forwards to the cloud sync settings renderer.
+    /// Renders the account sync and inbox page through a CloudSettingsScope bound to the current
+    /// connection: userData.get reads the account data and the cloud sync pushes local changes.
+    /// The in-page inbox renderer (RenderNotificationInboxAsync, MainWindow.36.xaml.cs) is out of
+    /// the build, so the page draws no inbox below the choices; the inbox is the 收件箱 drawer.
     /// </summary>
     private async Task RenderCloudSettingsAsync(Panel panel)
-        => await RenderCloudSyncSettingsAsync(panel);
+    {
+        if (_server is not { } connection) return;
+        var scope = new CloudSettingsScope
+        {
+            context = CaptureSurfaceContext(), window = this, account = _cloudAccountGeneration, server = _settings.Server,
+            form = _settingsFormGeneration, panel = panel, choices = new StackPanel(), controls = []
+        };
+        scope.api = new CloudSettingsApi(() => connection.QueryAsync("userData.get"),
+            () => SyncCloudAccountAsync(connection),
+            _ => Task.CompletedTask);
+        await scope.LoadAsync();
+    }
+
+    /// <summary>
+    /// userData.get answers with the payload itself; an empty answer applies nothing.
+    /// </summary>
+    private static JsonNode UserDataPayload(JsonNode? data) => data ?? new JsonObject();
 
     /// <summary>
     /// Builds the inbox page request. For example, null gives {} for the newest page, and 42 gives
