@@ -150,7 +150,7 @@ public partial class MainWindow
         }
         UiKit.Button(panel, Localization.T("保存频道"), async () =>
         {
-            await _server!.MutateAsync("channels.update", new { id = channel.Id, name = name.Text.Trim(), type = channel.Type, topic = string.IsNullOrWhiteSpace(topic.Text) ? null : topic.Text.Trim(), categoryId = ((Choice)category.SelectedItem).Id, isPrivate = privacy.IsChecked == true, slowModeSeconds = int.TryParse(slow.Text.Trim(), out var seconds) ? Math.Clamp(seconds, 0, 21600) : 0, forumTags = forumTags.ToJsonString(), forumRequireTag = channel.IsForum && requireTag?.IsChecked == true });
+            await _server!.MutateAsync("channels.update", new { id = channel.Id, name = name.Text.Trim(), type = channel.IsForum ? "FORUM" : channel.IsVoice ? "VOICE" : "TEXT", topic = string.IsNullOrWhiteSpace(topic.Text) ? null : topic.Text.Trim(), categoryId = ((Choice)category.SelectedItem).Id, isPrivate = privacy.IsChecked == true, slowModeSeconds = int.TryParse(slow.Text.Trim(), out var seconds) ? Math.Clamp(seconds, 0, 21600) : 0, forumTags = forumTags.ToJsonString(), forumRequireTag = channel.IsForum && requireTag?.IsChecked == true });
             await RefreshStructureAsync();
             CloseModal();
         }, true);
@@ -161,6 +161,27 @@ public partial class MainWindow
         UiKit.Button(panel, Localization.T("向上移动"), () => ReorderChannelAsync(channel, -1), false);
         UiKit.Button(panel, Localization.T("向下移动"), () => ReorderChannelAsync(channel, 1), false);
         UiKit.Button(panel, Localization.T("删除频道…"), async () => { if (Confirm(Localization.T("删除频道"), Localization.T("频道内容会被短暂隐藏，并由服务器端永久删除。"))) { await _server!.MutateAsync("channels.delete", new { id = channel.Id }); await RefreshStructureAsync(); CloseModal(); } }, false);
+    }
+
+    /// <summary>
+    /// Hides an overlay such as SettingsOverlay.
+    /// </summary>
+    private static void CloseOverlay(UIElement overlay) => overlay.Visibility = Visibility.Collapsed;
+
+    /// <summary>
+    /// Asks before a destructive step: Cancel is both IsCancel and IsDefault and has the focus, so
+    /// Esc, Enter and closing the window all decline; only the confirm button (labelled with the
+    /// title) returns true.
+    /// </summary>
+    private bool Confirm(string title, string message)
+    {
+        var dialog = Dialogs.Create(this, title, out var panel, 480);
+        panel.Children.Add(UiKit.Text(message, 14, "#F2F3F5"));
+        var cancel = Dialogs.Button(panel, Localization.T("取消"), () => dialog.DialogResult = false);
+        cancel.IsCancel = cancel.IsDefault = true;
+        Dialogs.Button(panel, title, () => dialog.DialogResult = true, true);
+        dialog.Loaded += (_, _) => cancel.Focus();
+        return dialog.ShowDialog() == true;
     }
 
     private async Task ReorderChannelAsync(ChannelItem channel, int direction)
