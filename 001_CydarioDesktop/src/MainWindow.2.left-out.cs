@@ -1,17 +1,6 @@
 // Left out of the build (see the README): MainWindow.2.cs's RenderCloudSyncSettingsAsync, another version's
 // account-sync page, over names no file holds (ServerConnection.Request/Account, CloudSettingsApi.EvaluateAsync,
 // SettingsSyncHost and that version's composer and notification members). Kept here unchanged.
-/*
- * Builds the composer's pending-attachment cards, previews received attachments, copies text and
- * keeps drafts and preferences in step with the account's cloud copy. Previews go through
- * CacheAttachmentAsync, which downloads into a per-account preview folder through a temporary file
- * with a 256 MiB cap. Every async step re-checks that the attachment and the visible surface are
- * still current before it touches the UI. Cloud sync keeps its state in window fields: pending
- * drafts, known draft and preference versions, snapshots, conflicts and in-flight fields.
- * BindCloudAccount must run when the account changes, so that those fields are reset and a
- * generation counter stops renders begun for the old account. Drafts reach disk through a debounce
- * timer.
- */
 using System;
 using System.Collections.Generic;
 using System.IO;
