@@ -208,6 +208,8 @@ public partial class MainWindow : Window
 		// closed. After that, the content is detached, the lightbox is emptied and hidden, and
 		// focus returns.
 		void close(){if(_closeMedia==null)return;ProtectTransientCall(()=>{var callback=_closeMedia;_closeMedia=null;callback();},closed,"显示全屏媒体失败");((FrameworkElement)MediaLightbox.Children[0]).DataContext=null;MediaLightbox.Children.Clear();MediaLightbox.Visibility=Visibility.Collapsed;_lightboxAttachment=null;RestorePreviousFocus(focus);}
+		// Adds a button to the action bar; the icon name is kept in Tag.
+		Button Action(string icon,string tip,System.Action click){var button=new Button{Tag=icon,Content=tip,ToolTip=tip};button.Click+=(_,_)=>click();actions.Children.Add(button);return button;}
 		if(attachment!=null&&showDownload){var download=Action("download",Core.Localization.T("下载文件"),()=>{});download.Tag=attachment;download.Click+=Download_Click;}
 		// The source channel is chosen by precedence. A positive sourceChannel wins, then the
 		// attachment's positive SourceChannelId, then _channelId. For example, sourceChannel 0
