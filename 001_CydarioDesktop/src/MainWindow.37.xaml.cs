@@ -79,7 +79,7 @@ public partial class MainWindow : Window
 			// the error text depends on whether the URI had message intent.
 			if (MessageLink.TryParse(uri, out int channelId, out int messageId))
 				return OpenRecoverableMessageLinkAsync(channelId, messageId, null);
-			if (MessageLink.TryParseChannel(uri, ref channelId))
+			if (MessageLink.TryParseChannel(uri, out channelId))
 				return OpenTextChannelLinkAsync(channelId, null);
 			Notice(MessageLink.HasMessageIntent(uri) ? Localization.T("消息链接无效。") : Localization.T("频道链接无效。"), NoticeKind.Error);
 			return Task.CompletedTask;
