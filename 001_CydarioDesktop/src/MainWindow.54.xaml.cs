@@ -75,7 +75,7 @@ public partial class MainWindow
 				if (!ReferenceEquals(_server, conn))
 					return;
 				// Resynchronizes before reopening, so the redrawn drawer reflects the acceptance.
-				await SynchronizeAsync(conn);
+				await SynchronizeStateAsync(conn);
 				await OpenServerPolicyAsync();
 			});
 		JsonNode timeout = node["timeoutUntil"];
@@ -102,11 +102,13 @@ public partial class MainWindow
 		}
 		if (CommunityPermission("MANAGE_USERS"))
 		{
-			// Every member except the one whose Id equals ownerId can be picked.
+			// Every member except the one whose Id equals ownerId (the community's owner) can be
+			// picked.
+			int ownerId = Json.Int(Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c => Json.Int(c?["id"], 0) == communityId)?["ownerId"], 0);
 			Choice[] members = _vm.Members.Where((MemberItem m) => m.Id != ownerId).Select((MemberItem m) => new Choice(m.Id, m.Name)).ToArray<Choice>();
-			Choice target = UiKit.Select<Choice>(panel, Cydario.Core.Localization.T("限制成员发言"), members, members.FirstOrDefault<Choice>());
+			var target = UiKit.Select<Choice>(panel, Cydario.Core.Localization.T("限制成员发言"), members, members.FirstOrDefault<Choice>());
 			// Choice ids are minutes; 0 lifts the restriction instead of setting one.
-			Choice duration = UiKit.Select<Choice>(panel, Cydario.Core.Localization.T("限制时长"), new Choice[4]
+			var duration = UiKit.Select<Choice>(panel, Cydario.Core.Localization.T("限制时长"), new Choice[4]
 			{
 				new Choice(0, Cydario.Core.Localization.T("解除限制")),
 				new Choice(10, Cydario.Core.Localization.T("10 分钟")),
@@ -115,14 +117,17 @@ public partial class MainWindow
 			}, new Choice(10, Cydario.Core.Localization.T("10 分钟")));
 			UiKit.Button(panel, Cydario.Core.Localization.T("应用发言限制"), async () =>
 			{
-				if (duration.Id <= 0)
+				// The picks are read when the button is pressed; with no member to pick nothing is sent.
+				if (target.SelectedValue is not { } chosen || duration.SelectedValue is not { } length)
+					return;
+				if (length.Id <= 0)
 				{
 					// A duration of zero or less calls unsuspend rather than suspending for zero
 					// minutes.
 					await conn.MutateAsync("communities.user.unsuspend", new
 					{
 						communityId,
-						userId = target.Id
+						userId = chosen.Id
 					}, default(CancellationToken));
 				}
 				else
@@ -130,15 +135,15 @@ public partial class MainWindow
 					await conn.MutateAsync("communities.user.suspend", new
 					{
 						communityId,
-						userId = target.Id,
-						durationMinutes = duration.Id,
+						userId = chosen.Id,
+						durationMinutes = length.Id,
 						reason = ""
 					}, default(CancellationToken));
 				}
 				if (ReferenceEquals(_server, conn))
 				{
 					// Refreshes the member list before reopening the drawer.
-					await OpenMembersAsync(communityId);
+					RefreshMembers();
 					await OpenServerPolicyAsync();
 				}
 			});
