@@ -41,4 +41,23 @@ public partial class MainWindow
         // Focuses the button for the opened page, found by its Tag.
         SettingsNavigation.Children.OfType<Button>().FirstOrDefault(b=>b.Tag as string==page)?.Focus();
     }
+    // The other version's community inspection page; MainWindow.14.xaml.cs builds InspectCommunityAsync (with the
+    // management api and the voice check).
+    private async Task InspectCommunityAsync(int communityId,int? channelId=null,JsonNode? cursor=null){
+        var panel=SettingsBody;panel.Children.Clear();if(_vm.Channels.Any(c=>c.IsVoice))_vm.VoiceStatus=Localization.T("语音已让位于服务器巡查；离开巡查即可重新连接此服务器的语音。");UiKit.Heading(panel,Localization.T("服务器巡查"),Localization.T("查看文字频道会进入管理员巡查模式并记录操作。"));
+        // Inspection mode counts as active once the channel and role sync has returned.
+        var channels=await _server!.QueryAsync("communities.inspect.syncChannelsAndRoles",new{communityId})!;_inspectionActive=true;
+        // V walks a dotted path through JSON nodes and yields null at the first missing key. P
+        // pulls the value after "key=" from metadata text up to the next whitespace.
+        static JsonNode? V(JsonNode? n,string p){foreach(var x in p.Split('.'))n=n?[x];return n;}static string? P(string t,string k)=>Regex.Match(t??"",k+@"=([^\s]+)").Groups[1].Value;
+        // With a channelId, only actions whose metadata names that channel are shown.
+        var actions=Json.Arr(V(channels,"inspectionHistory.actions")).ToArray();var rows=actions.Cast<JsonNode?>().Where(a=>channelId==null||P(Json.Str(a?["metadata"]),"channel")==channelId.ToString()).ToArray();
+        foreach(var x in rows){var t=Json.Str(x?["metadata"]);UiKit.Row(panel,"〓 #"+(P(t,"channel")??"?"),$"{Json.Str(x?["actorName"],"管理员")} · 原作者 {Json.Str(V(x,"actorUser.name"),"未知")} (#{P(t,"author")??"?"}) · {Json.Str(x?["createdAt"])}",Json.Str(x?["messageContent"]),content:Json.Str(x?["messageContent"]));}
+        UiKit.Card(panel,UiKit.Text(Localization.T("页面记录当前轮询窗口；服务器仍保存完整巡查日志。"),color:UiKit.Muted));
+        // The next cursor is cloned because a JsonNode can belong to only one parent and is later
+        // sent again as a parameter.
+        if(Json.Str(V(channels,"inspectionHistory.nextCursor?.id"))!=""){var next=V(channels,"inspectionHistory.nextCursor")!.DeepClone();
+            UiKit.Button(panel,Localization.T("加载较早巡查记录"),async()=>{SettingsBody.Children.Clear();await InspectCommunityAsync(communityId,channelId,next);});}
+        UiKit.Button(panel,Localization.T("退出所有巡查"),async()=>{await _server.MutateAsync("communities.exitInspection");_inspectionActive=false;ShowInspectionList();});
+    }
 }
