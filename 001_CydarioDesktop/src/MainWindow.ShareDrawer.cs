@@ -21,7 +21,7 @@ public partial class MainWindow
     /// <summary>
     /// Opens nothing when the caller lacks MANAGE_USERS or the user is unknown. Every button below
     /// shares one pending flag and one captured context, so at most one mutation from this drawer
-    /// runs at a time, and all calls use the same Cancellation and Server whenever they are
+    /// runs at a time, and all checks use the same captured connection whenever they are
     /// clicked.
     /// </summary>
     void ShowMemberManagement(int userId)
@@ -58,12 +58,12 @@ public partial class MainWindow
             {
                 // pending is checked before the confirmation dialog, and only a confirmed dialog
                 // leads to a server call.
-                if (pending || !await Confirm(T("修改身份组"), $"{roleAction}？", T(assigned ? "移除" : "授予"))) return;
+                if (pending || !Confirm(T("修改身份组"), $"{roleAction}？")) return;
                 pending = true;
                 SetStatus(T("正在更新身份组…"));
                 // On success the bootstrap is refreshed, but the action and label captured in this
                 // closure stay as computed when the drawer opened.
-                try { await _server!.MutateAsync("auth.mutateRole", new { action = assigned ? "remove" : "assign", userId, roleId }, context.Cancellation); await RefreshBootstrapAsync(); }
+                try { await _server!.MutateAsync("auth.mutateRole", new { action = assigned ? "remove" : "assign", userId, roleId }); await RefreshStructureAsync(); }
                 catch (Exception ex) { SetStatus(ex is OperationCanceledException ? T("操作已取消。") : ex.Message); }
                 finally { pending = false; }
             });
@@ -95,10 +95,10 @@ public partial class MainWindow
                     return;
                 }
                 var email = membership["email"].Str();
-                var confirmation = $"{T("将扬声器上的 ")}{UserName(userId)}{T(" 移动到 ")}{Target.Value}？";
+                var confirmation = $"{T("将扬声器上的 ")}{UserName(userId)}{T(" 移动到 ")}{Target.Name}？";
                 // The email line is appended only when it is non-empty.
                 if (email.Length > 0) confirmation += "\n\n" + email;
-                if (!await Confirm(T("移动成员"), confirmation, T("移动"))) return;
+                if (!Confirm(T("移动成员"), confirmation)) return;
                 pending = true;
                 SetStatus(T("正在移动成员…"));
                 try
@@ -109,8 +109,7 @@ public partial class MainWindow
                         new { userId, channelId = Target.Id,
                               ifCurrent = current is null ? null
                                   : new { channelId = current["channelId"].IntOrNull(),
-                                          presenceSeq = current["presenceSeq"].Int(0) } },
-                        context.Cancellation);
+                                          presenceSeq = current["presenceSeq"].Int(0) } });
                 }
                 catch (RpcException ex) when (ex.Code is "NOT_FOUND" or "CONFLICT")
                 {
@@ -118,9 +117,9 @@ public partial class MainWindow
                     // the admin to retry. If that refresh fails with FORBIDDEN or UNAUTHORIZED,
                     // authentication-loss handling takes over and no status is set; finally still
                     // clears pending.
-                    try { await ApplyRealtimeSnapshotAsync(context.Server, context.Cancellation); }
+                    try { await RefreshStructureAsync(); }
                     catch (RpcException refreshFailure) when (refreshFailure.Code is "FORBIDDEN" or "UNAUTHORIZED")
-                    { HandleAuthenticationLoss(refreshFailure); return; }
+                    { await SessionReplacedAsync(context.Connection, refreshFailure.Message); return; }
                     SetStatus(T("该成员已离开语音频道，请刷新后重试。"));
                 }
                 catch (Exception ex) { SetStatus(ex is OperationCanceledException ? T("操作已取消。") : ex.Message); }
@@ -134,15 +133,15 @@ public partial class MainWindow
         var reason = UiKit.Input(panel, T("原因（可选）"), "", 240);
         UiKit.Button(panel, T("断开此成员的连接…"), async () =>
         {
-            // Disconnect is also skipped when the captured server's ExecutionCompletedUnknown flag
-            // is set or the user has vanished from _users since the drawer opened.
-            if (pending || context.Server.ExecutionCompletedUnknown || !_users.ContainsKey(userId)
-                || !await Confirm(T("断开连接"), T("这会结束该成员当前的会话，不会删除账号。"), T("断开连接"), "danger")) return;
+            // Disconnect is also skipped when the captured connection is no longer open or the
+            // user has vanished from _users since the drawer opened.
+            if (pending || !context.Connection.Connected || !_users.ContainsKey(userId)
+                || !Confirm(T("断开连接"), T("这会结束该成员当前的会话，不会删除账号。"))) return;
             pending = true;
             SetStatus(T("正在断开连接…"));
             // Only disconnect reports success in the status line; the role path refreshes instead,
             // and ban sets no success text.
-            try { await _server!.MutateAsync("auth.mutateMember", new { action = "disconnect", userId, reason = reason.Text?.Trim() ?? "" }, context.Cancellation); SetStatus(T("已断开该成员的连接。")); }
+            try { await _server!.MutateAsync("auth.mutateMember", new { action = "disconnect", userId, reason = reason.Text?.Trim() ?? "" }); SetStatus(T("已断开该成员的连接。")); }
             catch (Exception ex) { SetStatus(ex is OperationCanceledException ? T("操作已取消。") : ex.Message); }
             finally { pending = false; }
         });
@@ -151,12 +150,12 @@ public partial class MainWindow
         var banned = user?["banned"].Bool(false) == true;
         UiKit.Button(panel, banned ? T("解除封禁") : T("封禁此成员…"), async () =>
         {
-            // Banning uses the danger dialog style and unbanning an empty style. Both are blocked
-            // while another action is pending or ExecutionCompletedUnknown is set.
-            if (pending || context.Server.ExecutionCompletedUnknown || !await Confirm(banned ? T("解除封禁") : T("封禁成员"), T(banned ? "解除封禁不会恢复已断开的会话。" : "封禁后该成员无法登录，并会断开未完成的传输。"), T(banned ? "解除封禁" : "封禁"), banned ? "" : "danger")) return;
+            // Both are blocked while another action is pending or the captured connection is no
+            // longer open.
+            if (pending || !context.Connection.Connected || !Confirm(banned ? T("解除封禁") : T("封禁成员"), T(banned ? "解除封禁不会恢复已断开的会话。" : "封禁后该成员无法登录，并会断开未完成的传输。"))) return;
             pending = true;
             SetStatus(T(banned ? "正在解除封禁…" : "正在封禁该成员…"));
-            try { await _server!.MutateAsync("auth.mutateMember", new { action = banned ? "unban" : "ban", userId, reason = reason.Text?.Trim() ?? "" }, context.Cancellation); }
+            try { await _server!.MutateAsync("auth.mutateMember", new { action = banned ? "unban" : "ban", userId, reason = reason.Text?.Trim() ?? "" }); }
             catch (Exception ex) { SetStatus(ex is OperationCanceledException ? T("操作已取消。") : ex.Message); }
             finally { pending = false; }
         });
