@@ -31,29 +31,6 @@ public partial class MainWindow : Window
 {
 
 
-    private async void SaveAttachment(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: AttachmentItem attachment })
-        {
-            return;
-        }
-        var file = attachment.Data;
-        var dialog = new Microsoft.Win32.SaveFileDialog
-        {
-            FileName = Path.GetFileName(Json.Str(file["originalName"], Json.Str(file["name"], "")))
-        };
-        dialog.Title = T("保存附件");
-        if (dialog.ShowDialog(this) != true)
-        {
-            return;
-        }
-        await Safe(async () =>
-        {
-            var bytes = await _server!.FileAsync(FileUrl(file)).ConfigureAwait(true);
-            await File.WriteAllBytesAsync(dialog.FileName, bytes).ConfigureAwait(true);
-        }).ConfigureAwait(true);
-    }
-
     private async void OpenVoiceChannel(object? sender, MouseButtonEventArgs e)
     {
         // Only a double-click on a voice channel joins; anything else falls through to the normal
@@ -75,22 +52,5 @@ public partial class MainWindow : Window
         {
             await Safe(() => SelectChannelAsync(channel)).ConfigureAwait(true);
         }
-    }
-
-    private async void SelectEmoji(object? sender, RoutedEventArgs e)
-    {
-        if ((sender as FrameworkElement)?.DataContext is not EmojiOption option)
-        {
-            return;
-        }
-        // The target message is captured before the await, so a later change of target does not
-        // redirect this reaction.
-        var message = _emojiTargetMessage;
-        await Safe(async () =>
-        {
-            await ToggleReactionAsync(message, option.Value).ConfigureAwait(true);
-            // Recorded only after the toggle completes without throwing.
-            _lastUsedEmoji = option.Value;
-        }).ConfigureAwait(true);
     }
 }
