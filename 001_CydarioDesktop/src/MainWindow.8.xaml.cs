@@ -356,6 +356,11 @@ public partial class MainWindow
         retired = true;
       return !retired;
     }
+    // Both buttons wait while a save runs, as long as the account it started under is current.
+    void SetBusy(bool busy, long started)
+    {
+      if (started == _cloudAccountGeneration) clear.IsEnabled = save.IsEnabled = !busy;
+    }
     async Task Submit(JsonObject? body)
     {
       // Ignores double clicks while a save is pending. Also ignores clicks after this modal has
