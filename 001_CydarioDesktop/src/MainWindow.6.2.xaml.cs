@@ -125,10 +125,9 @@ public partial class MainWindow : Window {
         foreach(var emoji in Json.Arr(emojis).Where(e=>e!=null).Cast<JsonNode>()){var card=new StackPanel{};card.Children.Add(new RemoteImage{File=emoji["file"],Width=56,Height=56,HorizontalAlignment=HorizontalAlignment.Left});var name=UiKit.Input(card,Localization.T("表情名称"),Json.Str(emoji["name"]),32);UiKit.Button(card,Localization.T("保存名称"),async()=>{await _server.MutateAsync("emojis.update",new{id=Json.Int(emoji["id"]),name=name.Text.Trim()});Notice(Localization.T("表情名称已保存。"));},false);UiKit.Button(card,Localization.T("删除表情"),async()=>{await _server.MutateAsync("emojis.delete",new{id=Json.Int(emoji["id"])});await RenderCommunitySettingsAsync(Localization.T("自定义表情"));},false);panel.Children.Add(UiKit.Card(card));}
     }
     private async Task RenderPlatformAsync(Panel panel){
-        // Uses the health URL from the server setup when it exists, otherwise the configured
-        // server URL plus /health. The client has a 5-second timeout, and any failure shows the
-        // catch card.
-        try{var health=await new HttpClient(){Timeout=TimeSpan.FromSeconds(5)}.GetFromJsonAsync<JsonNode>(((ServerSetup?)Application.Current.Properties[nameof(ServerSetup)])?.HealthUrl??$"{_server!.ConfiguredServerUrl}/health");UiKit.Card(panel,UiKit.Text(string.Format(Localization.T("平台「{0}」已上线。\n\nHTTP {1} · WebSocket {2}\n用户 {3} · 社区 {4} · 成员 {5} · 频道 {6} · 在线 {7}"),Json.Str(health?["serverName"]),Json.Str(health?["platform"]),Json.Str(health?["realtime"]),Json.Str(health?["counts"]?["users"]),Json.Str(health?["counts"]?["communities"]),Json.Str(health?["counts"]?["memberships"]),Json.Str(health?["counts"]?["channels"]),Json.Str(health?["counts"]?["online"]))),pad:new Thickness(14));}
+        // Reads the configured server URL plus /health. The client has a 5-second timeout, and any
+        // failure shows the catch card.
+        try{var health=await new HttpClient(){Timeout=TimeSpan.FromSeconds(5)}.GetFromJsonAsync<JsonNode>($"{_settings.Server}/health");UiKit.Card(panel,UiKit.Text(string.Format(Localization.T("平台「{0}」已上线。\n\nHTTP {1} · WebSocket {2}\n用户 {3} · 社区 {4} · 成员 {5} · 频道 {6} · 在线 {7}"),Json.Str(health?["serverName"]),Json.Str(health?["platform"]),Json.Str(health?["realtime"]),Json.Str(health?["counts"]?["users"]),Json.Str(health?["counts"]?["communities"]),Json.Str(health?["counts"]?["memberships"]),Json.Str(health?["counts"]?["channels"]),Json.Str(health?["counts"]?["online"]))),pad:new Thickness(14));}
         catch(Exception error){UiKit.Card(panel,UiKit.Text(Localization.T("无法读取平台状态。\n\n")+error.Message,color:UiKit.Danger),pad:new Thickness(14));}
     }
     private void ShowInspectionList(){
