@@ -21,6 +21,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Cydario.Core;
+using WpfDrawerAlignment = System.Windows.VerticalAlignment;
 
 namespace Cydario.Desktop;
 
@@ -174,5 +175,191 @@ public partial class MainWindow : Window
         // If the scope became stale while loading, its drawer state is retired.
         await LoadThreadAsync(false, targetMessageId, null, null, prepared);
         if (!scope.Current()) RetireThreadRead(scope);
+    }
+
+    /// <summary>
+    /// A draft may be edited only while its scope is current, replies are allowed and no send is in
+    /// progress.
+    /// </summary>
+    bool ThreadReplyInputIsActive(ThreadReadScope scope) => scope.Current() && _threadReplyAllowed && !scope.ReplySending;
+    void RenderThreadReplyAttachments(ThreadReadScope scope, StackPanel rows, ScrollViewer files) {
+        // All rows are rebuilt on every call, so each row's handlers capture only their own path.
+        rows.Children.Clear();
+        files.Visibility = scope.ReplyDraft.Attachments.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+        foreach (var path in scope.ReplyDraft.Attachments) {
+            var row = new DockPanel();
+            var remove = new Button { Content = "×", ToolTip = Localization.T("移除附件"), Padding = new Thickness(6, 0, 6, 0) };
+            DockPanel.SetDock(remove, Dock.Right);
+            row.Children.Add(remove);
+            remove.Click += (_, _) => {
+                if (!ThreadReplyInputIsActive(scope)) return;
+                // Removing a file also drops its spoiler flag, which keeps SpoilerAttachments a
+                // subset of Attachments.
+                scope.ReplyDraft = scope.ReplyDraft with {
+                    Attachments = scope.ReplyDraft.Attachments.Where(file => file != path).ToArray(),
+                    SpoilerAttachments = scope.ReplyDraft.SpoilerAttachments.Where(file => file != path).ToArray()
+                };
+                StoreThreadReplyQuote(scope);
+                // Also forgets any upload recorded for this channel, root and path, so a removed
+                // file is not sent.
+                _attachmentUploads.Remove((scope.Channel, scope.Root, path));
+                RenderThreadReplyAttachments(scope, rows, files);
+            };
+            // Without server support no checkbox is shown, but existing spoiler flags stay in the
+            // draft.
+            if (SupportsServerFeature("spoilers")) {
+                var spoiler = new CheckBox { Content = Localization.T("剧透"), IsChecked = scope.ReplyDraft.SpoilerAttachments.Contains(path) };
+                DockPanel.SetDock(spoiler, Dock.Right);
+                row.Children.Add(spoiler);
+                spoiler.Checked += (_, _) => { UpdateSpoiler(); };
+                spoiler.Unchecked += (_, _) => { UpdateSpoiler(); };
+                void UpdateSpoiler() {
+                    if (!ThreadReplyInputIsActive(scope)) return;
+                    // Filtering out the path before appending it keeps it in the array at most
+                    // once, however often the box is toggled.
+                    var spoilers = scope.ReplyDraft.SpoilerAttachments.Where(file => file != path);
+                    var updated = spoiler.IsChecked == true ? spoilers.Append(path).ToArray() : spoilers.ToArray();
+                    scope.ReplyDraft = scope.ReplyDraft with { SpoilerAttachments = updated };
+                    StoreThreadReplyQuote(scope);
+                }
+            }
+            // Right-docked controls were added first, so the file name fills the remaining space
+            // to their left.
+            row.Children.Add(new TextBlock { Text = Path.GetFileName(path), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = WpfDrawerAlignment.Center });
+            rows.Children.Add(row);
+        }
+    }
+
+    void AttachThreadReplyFiles(ThreadReadScope scope, StackPanel rows, ScrollViewer files, IEnumerable<string> selectedPaths) {
+        if (!ThreadReplyInputIsActive(scope)) return;
+        // Existing attachments come first, then the picked files that exist on disk, with
+        // duplicates removed ignoring case.
+        var paths = scope.ReplyDraft.Attachments.Concat(selectedPaths.Where(File.Exists)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        // For example, with 8 attached and 5 newly picked, 13 paths trigger the notice, and Take
+        // keeps the first 10: all 8 old ones and the first 2 new ones.
+        if (paths.Length > 10) Notice(Localization.T("每条消息最多添加 10 个附件。"));
+        paths = paths.Take(10).ToArray();
+        // Only newly added paths whose file name SpoilerMarkup.IsAttachment accepts are flagged
+        // automatically. Existing flags are kept.
+        scope.ReplyDraft = scope.ReplyDraft with {
+            Attachments = paths,
+            SpoilerAttachments = scope.ReplyDraft.SpoilerAttachments.Concat(paths.Where(path => !scope.ReplyDraft.Attachments.Contains(path) && SpoilerMarkup.IsAttachment(Path.GetFileName(path)))).Distinct().ToArray()
+        };
+        StoreThreadReplyQuote(scope);
+        RenderThreadReplyAttachments(scope, rows, files);
+    }
+
+    Task ChooseThreadReplyFilesAsync(ThreadReadScope scope, StackPanel rows, ScrollViewer files) {
+        if (!ThreadReplyInputIsActive(scope)) return Task.CompletedTask;
+        var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect=true, Title=Localization.T("选择发送的附件") }; if (dialog.ShowDialog(this) == true) AttachThreadReplyFiles(scope, rows, files, dialog.FileNames);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Gives another editor (the thread reply box) the composer's mention handling: an edit moves
+    /// the tracked mentions along (ComposerMention.AfterEdit), an "@" or "#" query before the caret
+    /// opens the suggestions for channel(), a pick replaces the query with "@Name " and records the
+    /// mention, and the suggestion keys go to HandleMentionKey before keyDown sees the key.
+    /// </summary>
+    private void BindChannelMentionEditor(TextBox editor, Func<bool> current, Func<ComposerMention[]> mentions,
+        Action<ComposerMention[]> setMentions, System.Windows.Input.KeyEventHandler keyDown, Func<int> channel)
+    {
+        var previous = editor.Text;
+        var choosing = false;
+        editor.TextChanged += (_, _) =>
+        {
+            if (current()) setMentions(ComposerMention.AfterEdit(previous, editor.Text, mentions()));
+            previous = editor.Text;
+            Refresh();
+        };
+        editor.PreviewKeyDown += (sender, e) => { if (!HandleMentionKey(e)) keyDown(sender, e); };
+        editor.LostKeyboardFocus += (_, _) => { if (ReferenceEquals(_mentionPopup?.PlacementTarget, editor)) CloseMentionSuggestions(); };
+        void Refresh()
+        {
+            var id = channel();
+            var match = choosing || !current() || !editor.IsKeyboardFocusWithin || editor.SelectionLength > 0
+                ? null : MentionQuery.Match(editor.Text[..editor.CaretIndex]);
+            if (match is not { Success: true } || ActiveMentionScope(id) is null)
+            {
+                // Only a popup anchored to this editor is closed.
+                if (ReferenceEquals(_mentionPopup?.PlacementTarget, editor)) CloseMentionSuggestions();
+                return;
+            }
+            var channelReference = match.Groups["channel"].Success;
+            var query = match.Groups[channelReference ? "channelQuery" : "userQuery"].Value;
+            var start = match.Groups[channelReference ? "channel" : "user"].Index;
+            // A mention already recorded at this trigger was completed earlier.
+            if (mentions().Any(mention => mention.Start == start)) { CloseMentionSuggestions(); return; }
+            var text = editor.Text;
+            var caret = editor.CaretIndex;
+            var choices = channelReference ? ChannelMentionChoices() : MentionChoicesForChannel(id, Refresh);
+            ShowMentionSuggestions(editor, choices, query, choice =>
+            {
+                if (!current() || channel() != id || editor.Text != text || editor.CaretIndex != caret
+                    || editor.SelectionLength > 0 || !MentionChoiceIsCurrent(choice, id))
+                {
+                    CloseMentionSuggestions();
+                    return;
+                }
+                choosing = true;
+                try
+                {
+                    var inserted = "@" + choice.Name;
+                    editor.Select(start, caret - start);
+                    editor.SelectedText = inserted + " ";
+                    editor.CaretIndex = start + inserted.Length + 1;
+                    // The recorded length covers "@Name" only, not the trailing space.
+                    setMentions([.. mentions(), new ComposerMention(start, inserted.Length, choice.Id, inserted, choice.Kind)]);
+                }
+                finally { choosing = false; CloseMentionSuggestions(); }
+            });
+        }
+    }
+
+    /// <summary>
+    /// Sends the thread reply draft through messages.send (CaptureReplySender): each attachment is
+    /// uploaded first (UploadMessageAttachmentAsync under the thread root, with its spoiler flag),
+    /// then the content goes out with the root as parentMessageId and the quoted reply, under one
+    /// clientMessageId per channel and root until it succeeds. A success drops what was sent from
+    /// the draft; a failure keeps the draft and shows its reason above the editor.
+    /// </summary>
+    private async Task SendThreadReplyAsync(ThreadReadScope scope, Action attachments, TextBlock sendError)
+    {
+        var sent = scope.ReplyDraft with { Text = scope.ReplyEditor?.Text ?? scope.ReplyDraft.Text };
+        if (!ThreadReplyInputIsActive(scope) || !HasReplySender || sent.ReplyMissing
+            || string.IsNullOrWhiteSpace(sent.Text) && sent.Attachments.Length == 0) return;
+        var send = CaptureReplySender(_server!);
+        var key = $"{scope.Channel}:{scope.Root}";
+        scope.ReplySending = true;
+        sendError.Visibility = Visibility.Collapsed;
+        try
+        {
+            var files = new JsonArray();
+            foreach (var path in sent.Attachments)
+                files.Add(await UploadMessageAttachmentAsync(path, scope.Channel, sent.SpoilerAttachments.Contains(path), scope.Root));
+            if (!scope.Current()) return;
+            var request = new JsonObject
+            {
+                ["channelId"] = scope.Channel, ["content"] = ComposeHtml(sent.Text, sent.Mentions),
+                ["files"] = files, ["parentMessageId"] = scope.Root
+            };
+            AddReplyMentionRequest(request, sent);
+            var clientMessageId = _sendAttempts.Identify(key, request);
+            request["clientMessageId"] = clientMessageId;
+            await send(request);
+            _sendAttempts.Complete(key, clientMessageId);
+            if (!scope.Current()) return;
+            scope.ReplyDraft = scope.ReplyDraft.CompleteSend(sent);
+            if (scope.ReplyEditor is { } editor && editor.Text == sent.Text) editor.Text = scope.ReplyDraft.Text;
+            StoreThreadReplyQuote(scope);
+            RenderThreadReplyQuote(scope);
+            attachments();
+        }
+        catch (Exception ex) when (scope.Current())
+        {
+            sendError.Text = UserError.Format(ex);
+            sendError.Visibility = Visibility.Visible;
+        }
+        finally { scope.ReplySending = false; }
     }
 }

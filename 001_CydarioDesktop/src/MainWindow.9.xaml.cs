@@ -71,10 +71,9 @@ public partial class MainWindow : System.Windows.Window
         placeholderStyle.Triggers.Add(new DataTrigger { Binding = new Binding("Text") { Source = draft }, Value = "", Setters = { new Setter(TextBlock.VisibilityProperty, Visibility.Visible) } });
         TextBlock placeholder = new() { Style = placeholderStyle };
         host.Children.Add(placeholder);
-        // The emoji callback returns scope.CommandEmoji's result only while the popup's generation
-        // still matches this thread. The id must equal the root or the original source id, and no
-        // reply may be generating; otherwise it yields null.
-        emoji.Click += (_, _) => AttachReactionEmojiPopup(new ReactionToolbar(), "\uD83D\uDE04", _ => scope.ComposerEmoji, value => scope.CommandEmoji = value, (int id, int generation, string emoji, System.Collections.Generic.IEnumerable<System.Text.Json.Nodes.JsonNode>? detail) => ThreadMatches(scope, generation, () => scope.Root == id || ThreadListItem.OriginalSourceId(scope.ThreadMetadata!) == id) && !scope.Generating ? scope.CommandEmoji?.Invoke() : null, false);
+        // The emoji picker inserts into the reply editor, above the emoji button, while the reply
+        // can still be edited.
+        emoji.Click += (_, _) => ShowEmojiPicker(null, null, scope.ReplyEditor, scope.ComposerEmoji, () => ThreadReplyInputIsActive(scope));
         scope.ReplyPrompt = placeholder;
         scope.ReplyEditor = draft;
         // The tools panel is returned so the caller can add more buttons beside the emoji button.
@@ -303,50 +302,35 @@ public partial class MainWindow : System.Windows.Window
         foreach (var key in _attachmentUploads.Keys.Where(key => key.Channel == channel).ToArray()) _attachmentUploads.Remove(key);
         ScheduleComposerDraftSave();
     }
+    /// <summary>
+    /// The reply's attachment rows above the editor (RenderThreadReplyAttachments), filled by the
+    /// picker (ChooseThreadReplyFilesAsync) or by staged paths (AttachThreadReplyFiles); the returned
+    /// action redraws them.
+    /// </summary>
     private Action AddThreadAttachments(ThreadReadScope scope, Panel footer)
     {
         var rows = new StackPanel { Margin = new System.Windows.Thickness(0, 2, 0, 2) };
         var files = new ScrollViewer { Content = rows, MaxHeight = 92, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         footer.Children.Add(files);
-        // eligible is shared by reference. CommandPanel updates it during each render, and
-        // ChooseAttachments reads it when picking files.
-        int eligible = 0;
-        scope.StageAttachments = paths => _ = FormatFailure(() => StageScopedFilesAsync(scope, paths.ToArray(), generation => generation == _drawerGeneration, SelectThreadAttachments));
-        scope.ChooseAttachments = () => SafeResult(async () => await StageScopedFilesAsync(scope, PickScopedAttachmentFilesAsync(eligible), generation => generation == _drawerGeneration, SelectThreadAttachments), []);
+        scope.StageAttachments = paths => AttachThreadReplyFiles(scope, rows, files, paths);
+        scope.ChooseAttachments = () => ChooseThreadReplyFilesAsync(scope, rows, files);
         Render();
-        // Render is returned so the caller can redraw the strip after outside changes.
         return Render;
-        void SelectThreadAttachments()
-        {
-            if (_drawerGeneration != scope.Generation || _selectedAttachments is not { } selected || selected.Scope.Id != scope.Channel) return;
-            // A null result from Add means the files were not accepted. Selections over 10 files
-            // are also rejected and leave the current selection as it was.
-            var selection = selected.Value.Add(scope.RootSelected ? selected.Scope.Thread!.Root : scope.Root);
-            if (selection is null || selection.Count > 10) return;
-            selected.Value = selection; Render(); AttachmentsChanged();
-        }
-        void Render()
-        {
-            Dispatcher.Invoke(() =>
-            {
-                // Rows are cleared before the ownership checks, so a strip for a closed or
-                // replaced scope ends up empty.
-                rows.Children.Clear(); if (_drawerMode != "thread" || _threadReadScope != scope || _selectedAttachments is not { } selected || selected.Scope.Id != scope.Channel) return;
-                var files = selected.Value.ToList();
-                // The footer collapses when no files are selected. The command panel is still
-                // appended after the file rows.
-                footer.Visibility = files.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-                files.Add(Attachment.CommandPanel(files.Count, ref eligible, SelectAttachment, InvalidAttachment));
-                foreach (var item in files) rows.Children.Add(item);
-                void SelectAttachment(int index)
-                {
-                    if (_drawerGeneration != scope.Generation || _threadReadScope is not { } activeScope || index < 0 || index >= activeScope.Attachments.Count || _selectedAttachments is not { } selected || selected.Scope.Id != activeScope.Channel) return;
-                    var value = selected.Value; value.RemoveAt(index); selected.Value = value;
-                    Render(); AttachmentsChanged();
-                }
-                void InvalidAttachment(string file) => Popup.Show(string.Format(T("已跳过不受支持的附件：{0}"), System.IO.Path.GetFileName(file))).From(ToastKind.Error);
-            });
-        }
+        void Render() => RenderThreadReplyAttachments(scope, rows, files);
+    }
+    /// <summary>
+    /// The thread composer's actions menu above its button: upload files, then the discussion's
+    /// management items when the scope offers them.
+    /// </summary>
+    private void ShowComposerActionsMenu(ThreadReadScope scope)
+    {
+        if (!scope.Current()) return;
+        var menu = new ContextMenu();
+        AddMenu(menu, T("上传文件"), () => _ = Safe(scope.ChooseAttachments));
+        scope.PopulateManagement?.Invoke(menu);
+        menu.PlacementTarget = scope.ComposerActions;
+        menu.Placement = PlacementMode.Top;
+        menu.IsOpen = true;
     }
     private async void SidebarDiscussion_Click(object sender, RoutedEventArgs e)
     {

@@ -69,4 +69,51 @@ public partial class MainWindow
         UpdatePreview();
         return row;
     }
+    // The other version's thread attachment strip (scoped attachment selections); the built AddThreadAttachments in
+    // MainWindow.9.xaml.cs draws the reply draft's own attachments (RenderThreadReplyAttachments).
+    private Action AddThreadAttachments(ThreadReadScope scope, Panel footer)
+    {
+        var rows = new StackPanel { Margin = new System.Windows.Thickness(0, 2, 0, 2) };
+        var files = new ScrollViewer { Content = rows, MaxHeight = 92, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        footer.Children.Add(files);
+        // eligible is shared by reference. CommandPanel updates it during each render, and
+        // ChooseAttachments reads it when picking files.
+        int eligible = 0;
+        scope.StageAttachments = paths => _ = FormatFailure(() => StageScopedFilesAsync(scope, paths.ToArray(), generation => generation == _drawerGeneration, SelectThreadAttachments));
+        scope.ChooseAttachments = () => SafeResult(async () => await StageScopedFilesAsync(scope, PickScopedAttachmentFilesAsync(eligible), generation => generation == _drawerGeneration, SelectThreadAttachments), []);
+        Render();
+        // Render is returned so the caller can redraw the strip after outside changes.
+        return Render;
+        void SelectThreadAttachments()
+        {
+            if (_drawerGeneration != scope.Generation || _selectedAttachments is not { } selected || selected.Scope.Id != scope.Channel) return;
+            // A null result from Add means the files were not accepted. Selections over 10 files
+            // are also rejected and leave the current selection as it was.
+            var selection = selected.Value.Add(scope.RootSelected ? selected.Scope.Thread!.Root : scope.Root);
+            if (selection is null || selection.Count > 10) return;
+            selected.Value = selection; Render(); AttachmentsChanged();
+        }
+        void Render()
+        {
+            Dispatcher.Invoke(() =>
+            {
+                // Rows are cleared before the ownership checks, so a strip for a closed or
+                // replaced scope ends up empty.
+                rows.Children.Clear(); if (_drawerMode != "thread" || _threadReadScope != scope || _selectedAttachments is not { } selected || selected.Scope.Id != scope.Channel) return;
+                var files = selected.Value.ToList();
+                // The footer collapses when no files are selected. The command panel is still
+                // appended after the file rows.
+                footer.Visibility = files.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+                files.Add(Attachment.CommandPanel(files.Count, ref eligible, SelectAttachment, InvalidAttachment));
+                foreach (var item in files) rows.Children.Add(item);
+                void SelectAttachment(int index)
+                {
+                    if (_drawerGeneration != scope.Generation || _threadReadScope is not { } activeScope || index < 0 || index >= activeScope.Attachments.Count || _selectedAttachments is not { } selected || selected.Scope.Id != activeScope.Channel) return;
+                    var value = selected.Value; value.RemoveAt(index); selected.Value = value;
+                    Render(); AttachmentsChanged();
+                }
+                void InvalidAttachment(string file) => Popup.Show(string.Format(T("已跳过不受支持的附件：{0}"), System.IO.Path.GetFileName(file))).From(ToastKind.Error);
+            });
+        }
+    }
 }

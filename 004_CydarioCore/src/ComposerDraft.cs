@@ -5,6 +5,8 @@ public sealed record ComposerDraft
 {
     public string Text { get; init; } = "";
     public string[] Attachments { get; init; } = [];
+    /// <summary>The attachments sent as spoilers; a subset of Attachments.</summary>
+    public string[] SpoilerAttachments { get; init; } = [];
     public ComposerMention[] Mentions { get; init; } = [];
     public int? ReplyId { get; init; }
     public string ReplyLabel { get; init; } = "";
@@ -21,6 +23,7 @@ public sealed record ComposerDraft
         Text = Text == sent.Text ? "" : Text,
         Mentions = Text == sent.Text ? [] : Mentions,
         Attachments = Attachments.Except(sent.Attachments, StringComparer.OrdinalIgnoreCase).ToArray(),
+        SpoilerAttachments = SpoilerAttachments.Except(sent.Attachments, StringComparer.OrdinalIgnoreCase).ToArray(),
         ReplyId = ReplyId == sent.ReplyId ? null : ReplyId,
         ReplyLabel = ReplyId == sent.ReplyId ? "" : ReplyLabel,
     };
