@@ -36,7 +36,7 @@ public partial class MainWindow
     {
         if ((sender as FrameworkElement)?.DataContext is not SocialPerson person) return;
         // Friends open a direct message, and anyone else opens their profile.
-        if (person.Friend) await Safe(() => OpenDirectMessageAsync(person.UserId), false);
+        if (person.Friend) await Safe(() => OpenDirectConversationAsync(person.UserId), false);
         else ShowProfile(person.UserId);
     }
 }

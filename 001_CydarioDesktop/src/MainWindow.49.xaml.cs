@@ -27,6 +27,23 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
+    private bool _autoReconnectFailed;
+    /// <summary>
+    /// A drop or a failed subscription of the window's current connection reconnects the session
+    /// through ReconnectAsync. When its attempts end without a connection, the failure is shown
+    /// and no further automatic attempt runs until a connection succeeds.
+    /// </summary>
+    private async Task HandleConnectionFailure(ServerConnection connection, Exception error)
+    {
+        if (_server != connection || _reconnecting || _userClosing || _exit || _autoReconnectFailed) return;
+        _reconnecting = true;
+        try { await ReconnectAsync(); }
+        finally { _reconnecting = false; }
+        if (_server?.Connected == true) return;
+        _autoReconnectFailed = true;
+        Notice(UserError.Format(error));
+    }
+
     public async Task ConnectAsync(string token)
     {
         // Pending intents belong to the previous account, so they are cancelled only when a
@@ -89,7 +106,7 @@ public partial class MainWindow
         // Subscribing and social setup run in parallel; state sync waits for both.
         await Task.WhenAll(SubscribeAsync(connection), InitializeSocialAsync(connection)); await StartStateSyncAsync(connection);
         Workspace.Visibility = Visibility.Visible; LoginPanel.Visibility = Visibility.Collapsed; LoginError.Text = "";
-        var firstCommunity = _vm.Communities.FirstOrDefault(c => c.FriendlyOrganisation) ?? _vm.Communities.FirstOrDefault(c => c.IsMember);
+        var firstCommunity = _vm.Communities.FirstOrDefault(c => Current(c)) ?? _vm.Communities.FirstOrDefault(c => c.IsMember);
         // Channels are loaded here only when `_communityId` already equals the chosen community
         // after selection.
         if (_settings.LastWorkspace == "server" && firstCommunity is not null) { CommunityList.SelectedItem = firstCommunity; if (_communityId == firstCommunity.Id) { SetHomeShell(false, false); LoadCommunityChannels(true); } }
@@ -102,7 +119,7 @@ public partial class MainWindow
         if (!_reconnecting) ResumeInlineAttachmentImages();
         if (resumePinned is not null) await resumePinned(connection);
         if (resumeForward is not null) await resumeForward(connection);
-        _nativeEventSessionReady = true;
+        _nativeEventSessionReady = true; _autoReconnectFailed = false;
         // Started without awaiting, so ConnectAsync returns before queued intents are handled.
         _ = Dispatcher.BeginInvoke(async () => await ConsumePendingNativeEntriesAsync());
     }

@@ -3,7 +3,7 @@
  * signalling connection with growing pauses, and turns user ids into display names from the local
  * user cache. SubscribeAsync starts most subscriptions at once and only then adds the private-call
  * and scheduled-event subscriptions, one after the other. Two topics are subscribed only when a
- * server capability allows them. ReconnectAsync reconnects to the current server origin and, once
+ * server capability allows them. ReconnectAsync reconnects to the configured server and, once
  * its retries end, tears down media that closed on its own during the outage. UserName reads the
  * same _users cache that the users.* handlers fill and prune.
  */
@@ -30,10 +30,9 @@ public partial class MainWindow
         Func<TimeSpan, Task>? delay = null,
         Func<bool>? connected = null)
     {
-        connect ??= noninteractive => ConnectServerAsync(
-            _server!.Origin is { } origin
-                ? $"{origin.Scheme}://{origin.Host}{(origin.IsDefaultPort ? "" : ":" + origin.Port)}" : "",
-            noninteractive);
+        // The session reconnects with the token it holds (ConnectAsync keeps an account's intents
+        // when the token is the same).
+        connect ??= _ => ConnectAsync(_token!);
         delay ??= Task.Delay;
         connected ??= () => _server?.Connected == true;
         // At most three attempts: the first at once, then after 2 s and 4 s (2^attempt). Each
