@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             _vm.Status = Localization.T("正在发送消息…");
             sendStep = Localization.T("保存消息");
             // Record only the primary quote relation. The server still delivers it to the complete recipient set.
-            await connection!.MutateAsync("messages.send", new { channel, html, reply = sender, mentionReply = mentionSupport ? (bool?)_replyMention : null,
+            await connection!.MutateAsync("messages.send", new { channel, html, reply = sent.ReplyId, mentionReply = mentionSupport ? (bool?)_replyMention : null,
                 attachment = urls.FirstOrDefault(), attachments = urls.Count == 0 ? null : urls,
                 title = forum ? forumTitle : null, tags = forum && forumTags.Length > 0 ? forumTags : null });
             // Each await is followed by a fresh check, because the window may have changed account
