@@ -374,6 +374,35 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
+	/// A member row outside the member list, drawn with the list's own item template (profile on
+	/// click, the member menu on right-click).
+	/// </summary>
+	private FrameworkElement MemberRow(MemberItem member) =>
+		new ContentPresenter { Content = member, ContentTemplate = MemberList.ItemTemplate };
+
+	/// <summary>
+	/// The profile texts a user carries as JSON text (pronounsJson, aboutJson). Json reads the text;
+	/// Localized gives a plain string, an array's entries joined with the separator, or an object's
+	/// entry for the interface language (else its first entry).
+	/// </summary>
+	private static class NativeProfileCard
+	{
+		internal static JsonNode? Json(JsonNode? raw)
+		{
+			if (raw is not JsonValue value || !value.TryGetValue<string>(out var text)) return raw;
+			try { return text.Length == 0 ? null : JsonNode.Parse(text); }
+			catch (System.Text.Json.JsonException) { return value; }
+		}
+		internal static string Localized(JsonNode? value, string separator) => value switch
+		{
+			JsonValue text when text.TryGetValue<string>(out var plain) => plain,
+			JsonArray items => string.Join(separator, items.Select(item => Localized(item, separator)).Where(item => item.Length > 0)),
+			JsonObject map => Localized(map[Localization.Language] ?? map.FirstOrDefault().Value, separator),
+			_ => ""
+		};
+	}
+
+	/// <summary>
 	/// `Add` loads one page. Each run takes a new `version` token, so a response that is overtaken
 	/// by a later load or by `_invalidatePollVoters` is discarded. Results are also dropped if the
 	/// connection, account, drawer generation or shown message has changed.
@@ -429,9 +458,13 @@ public partial class MainWindow : Window
 					// stay in the list.
 					if (id <= 0 || !seen.Add(id)) continue;
 					accepted++;
-					var member = MemberItem(user!, true);
-					member.Activity = NativeProfileCard.Localized(NativeProfileCard.Json(user?["pronounsJson"]), ";");
-					member.Status = NativeProfileCard.Localized(NativeProfileCard.Json(user?["aboutJson"]), "⏎ ");
+					// Built as the member list builds its rows (RefreshMembers), with the voter's pronouns
+					// and about text as the second line.
+					var member = new xa { fzi = this }.fzl(user!) with
+					{
+						Activity = NativeProfileCard.Localized(NativeProfileCard.Json(user?["pronounsJson"]), ";"),
+						CustomStatus = NativeProfileCard.Localized(NativeProfileCard.Json(user?["aboutJson"]), "⏎ ")
+					};
 					var row = MemberRow(member);
 					rows.Children.Add(row);
 				}
