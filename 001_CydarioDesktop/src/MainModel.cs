@@ -14,6 +14,8 @@ public sealed class MainModel : Bindable
     /// </summary>
     private JsonNode? _ownAvatar; private int _ownUserId; private string _unreadLabel = "", _composerHint = Localization.T("发送消息"), _connectionDetail = Localization.T("一切就绪"), _micLevelText = "", _translationButtonLabel = Localization.T("翻译消息"); private int _inboxCount;
     public int OwnUserId { get => _ownUserId; set => Set(ref _ownUserId, value); }
+    /// <summary>The category the category manager keeps selected across a reorder.</summary>
+    public int CategoryId { get; set; }
     public JsonNode? OwnAvatar { get => _ownAvatar; set => Set(ref _ownAvatar, value); }
     public string UnreadLabel { get => _unreadLabel; set => Set(ref _unreadLabel, value); }
     public string ComposerHint { get => _composerHint; set => Set(ref _composerHint, value); }

@@ -114,14 +114,14 @@ public partial class MainWindow
                             }
                             return Task.CompletedTask;
                         }, false);
-                        UiKit.Button(tagEditor, Localization.T("删除"), async () =>
+                        UiKit.Button(tagEditor, Localization.T("删除"), () =>
                         {
-                            if (await DeleteForumTagRemoteAsync(Cydario.Core.Json.Int(tag["id"], 0)))
-                            {
-                                forumTags.Remove(tag);
-                                CloseOverlay(SettingsOverlay);
-                                renderMeta();
-                            }
+                            // The tag leaves the server with the channel's save, which sends the
+                            // remaining forumTags through channels.update.
+                            forumTags.Remove(tag);
+                            CloseOverlay(SettingsOverlay);
+                            renderMeta();
+                            return Task.CompletedTask;
                         }, false);
                         return Task.CompletedTask;
                     }, false);
