@@ -49,6 +49,25 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Adds a role, then reloads the full list, because the editor is opened with the listed node
+    /// whose id equals the int returned by the mutation; if no id matches, no editor opens.
+    /// </summary>
+    private async Task EditRoleAsync()
+    {
+        JsonNode? result = await _server.MutateAsync("roles.add");
+        JsonNode? roles = await _server.QueryAsync("roles.getAll");
+        // A JsonNode can have only one parent, so a clone is stored rather than the queried node.
+        _bootstrap["roles"] = roles?.DeepClone();
+        JsonNode? role = Json.Arr(roles).FirstOrDefault(r => r is not null && Json.Int(r["id"], 0) == Json.Int(result, 0));
+        if (role is not null) EditRole(role);
+    }
+
+    /// <summary>
+    /// The program names no procedure that changes a platform role, so the editor only says so.
+    /// </summary>
+    private void EditRole(JsonNode role) => Notice(Localization.T("当前服务器尚不支持编辑平台身份组。"), NoticeKind.Warning);
+
     private async Task SaveServerAsync(int communityId, System.Windows.Controls.TextBox name, System.Windows.Controls.TextBox description, System.Windows.Controls.ComboBox accent, System.Windows.Controls.CheckBox discoverable)
     {
         // Captured before the mutation and run only after it succeeds; if MutateAsync throws, the

@@ -68,17 +68,4 @@ public partial class MainWindow
         }
         return channel;
     }
-    /// <summary>
-    /// Adds a role, then reloads the full list, because the editor is opened with the listed node
-    /// whose id equals the int returned by the mutation; if no id matches, no editor opens.
-    /// </summary>
-    private async Task EditRoleAsync()
-    {
-        JsonNode? result = await _server.MutateAsync("roles.add");
-        JsonNode? roles = await _server.QueryAsync("roles.getAll");
-        // A JsonNode can have only one parent, so a clone is stored rather than the queried node.
-        _bootstrap["roles"] = roles?.DeepClone();
-        JsonNode? role = Json.Arr(roles).FirstOrDefault(r => r is not null && Json.Int(r["id"], 0) == Json.Int(result, 0));
-        if (role is not null) EditRole(role);
-    }
 }

@@ -106,10 +106,10 @@ namespace Cydario.Desktop
             else if(page==T("平台身份组"))
             {
                 // Roles are fetched fresh, and a deep clone replaces bootstrap["roles"], so the
-                // cached copy shares no nodes with the list drawn here. Role id 0 opens the editor
-                // in create mode.
-                UiKit.Heading(content,T("平台身份组"),T("仅管理平台权限。当前服务器的身份组和姓名颜色请在社区身份组中修改。"));var roles=await _server.QueryAsync("roles.getAll");_bootstrap["roles"]=roles?.DeepClone();UiKit.Button(content,T("创建身份组"),()=>OpenRoleEditor(JsonValue.Create(0),1),true);
-                foreach(var r in Cydario.Core.Json.Arr(roles).Where(r=>r!=null))UiKit.Button(content,Cydario.Core.Json.Str(r["name"])+(Cydario.Core.Json.Bool(r["isDefault"])?T(" · 默认身份组"):""),()=>OpenRoleEditor(r["id"],1),false);
+                // cached copy shares no nodes with the list drawn here. Creating adds a role and opens it
+                // in the editor.
+                UiKit.Heading(content,T("平台身份组"),T("仅管理平台权限。当前服务器的身份组和姓名颜色请在社区身份组中修改。"));var roles=await _server.QueryAsync("roles.getAll");_bootstrap["roles"]=roles?.DeepClone();UiKit.Button(content,T("创建身份组"),()=>EditRoleAsync(),true);
+                foreach(var r in Cydario.Core.Json.Arr(roles).Where(r=>r!=null))UiKit.Button(content,Cydario.Core.Json.Str(r["name"])+(Cydario.Core.Json.Bool(r["isDefault"])?T(" · 默认身份组"):""),()=>OpenRoleEditor(r),false);
             }
             else if(page==T("自定义表情"))await RenderEmojiManagementAsync(content);
             else if(page==T("平台管理"))await RenderPlatformAsync(content);
