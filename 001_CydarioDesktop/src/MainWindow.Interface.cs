@@ -154,10 +154,6 @@ public partial class MainWindow
             await RefreshStructureAsync();
             CloseModal();
         }, true);
-        if (ManageCommunity || Can("MANAGE_CHANNEL_PERMISSIONS"))
-        {
-            UiKit.Button(panel, Localization.T("频道权限"), () => ShowChannelPermissionsAsync(channel), false);
-        }
         UiKit.Button(panel, Localization.T("向上移动"), () => ReorderChannelAsync(channel, -1), false);
         UiKit.Button(panel, Localization.T("向下移动"), () => ReorderChannelAsync(channel, 1), false);
         UiKit.Button(panel, Localization.T("删除频道…"), async () => { if (Confirm(Localization.T("删除频道"), Localization.T("频道内容会被短暂隐藏，并由服务器端永久删除。"))) { await _server!.MutateAsync("channels.delete", new { id = channel.Id }); await RefreshStructureAsync(); CloseModal(); } }, false);
@@ -182,6 +178,21 @@ public partial class MainWindow
         Dialogs.Button(panel, title, () => dialog.DialogResult = true, true);
         dialog.Loaded += (_, _) => cancel.Focus();
         return dialog.ShowDialog() == true;
+    }
+
+    /// <summary>
+    /// Shows a form with its subtitle and body; the save button runs save and closes the form only
+    /// when save succeeds, so a failed save keeps the edits open.
+    /// </summary>
+    private async Task FormDialog(string title, string subtitle, UIElement body, Func<Task> save, string saveLabel)
+    {
+        var dialog = Dialogs.Create(this, title, out var panel, 560);
+        Dialogs.Label(panel, subtitle);
+        panel.Children.Add(body);
+        Dialogs.Button(panel, saveLabel, () => _ = Safe(async () => { await save(); dialog.DialogResult = true; }), true);
+        Dialogs.Button(panel, Localization.T("取消"), () => dialog.DialogResult = false).IsCancel = true;
+        await Task.Yield();
+        dialog.ShowDialog();
     }
 
     private async Task ReorderChannelAsync(ChannelItem channel, int direction)
@@ -210,7 +221,7 @@ public partial class MainWindow
             UiKit.Button(group, Localization.T("保存分类名称"), async () => { await _server!.MutateAsync("categories.update", new { id = category.Id, name = input.Text.Trim() }); await RefreshStructureAsync(); Notice(Localization.T("分类名称已保存。")); }, false);
             if (ManageCommunity || Can("MANAGE_CHANNEL_PERMISSIONS"))
             {
-                UiKit.Button(group, Localization.T("分类权限"), () => ShowChannelPermissionsAsync(category), false);
+                UiKit.Button(group, Localization.T("分类权限"), () => ShowCategoryPermissionsAsync(category.Id, category.Name), false);
             }
             foreach (var channel in _vm.Channels.Where(c => c.CategoryId == category.Id))
             {
