@@ -7,7 +7,7 @@
  * confirmation modal and disables the editor panel until that modal closes; the confirmation then
  * commits the flip once, refreshes, and reopens the permissions view.
  */
-using System; using System.Collections.Generic; using System.Linq; using System.Text.Json.Nodes; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using Cydario.Core;
+using System; using System.Collections.Generic; using System.Linq; using System.Text.Json.Nodes; using System.Threading.Tasks; using System.Diagnostics; using System.Runtime.CompilerServices; using System.Runtime.InteropServices; using System.Windows; using System.Windows.Controls; using Cydario.Core;
 namespace Cydario.Desktop; public partial class MainWindow
 {
   private sealed partial class ChannelPermissionEditor
@@ -237,6 +237,292 @@ namespace Cydario.Desktop; public partial class MainWindow
         return false;
       }
       return (p is null ? null : Json.Str(p["permission"], "")) == key;
+    }
+  }
+
+  /// <summary>
+  /// Opens the drawer "频道权限 · name" over the channel's permission overrides; query and mutate,
+  /// when supplied, replace channels.getPermissions and the server mutations. The work is the
+  /// state machine aiu below.
+  /// </summary>
+  private Task ShowChannelPermissionsAsync(ChannelItem channel, Func<Task<JsonNode>>? query = null, Func<string, JsonObject, Task>? mutate = null)
+  {
+    var machine = new aiu { iin = this, channel = channel, query = query, mutate = mutate, iim = AsyncTaskMethodBuilder.Create(), iil = -1 };
+    machine.iim.Start(ref machine);
+    return machine.iim.Task;
+  }
+
+  /// <summary>
+  /// The permission keys a channel override can set, the ones BasePermissionLabel names.
+  /// </summary>
+  private string[] EditableChannelPermissionKeys() => new[] { "VIEW_CHANNEL", "SEND_MESSAGES", "JOIN", "SPEAK", "SHARE_SCREEN", "WEBCAM" };
+
+  private sealed partial class ChannelPermissionEditor
+  {
+    public MainWindow fbm = null!;
+    public Func<Task<JsonNode>>? query;
+    public ChannelItem channel = null!;
+    public Func<string, JsonObject, Task>? mutate;
+    public StackPanel panel = null!;
+    public int generation;
+    public ServerConnection? connection;
+    public int account;
+    public int community;
+    public bool writing;
+    public JsonNode? data;
+    public StackPanel syncPanel = null!;
+    public ComboBox kind = null!;
+    public ComboBox targets = null!;
+    public StackPanel checks = null!;
+    public (string key, string label)[] options = null!;
+    public Dictionary<string, ComboBox> selectedChecks = null!;
+
+    /// <summary>
+    /// The drawer, connection, account and community the editor was opened under are still the
+    /// window's.
+    /// </summary>
+    internal bool IsCurrent() => generation == fbm._drawerGeneration && ReferenceEquals(connection, fbm._server) && account == fbm._ownId && community == fbm._communityId;
+
+    internal async Task<JsonNode> LoadDataAsync() => query is not null ? await query() : (await connection!.QueryAsync("channels.getPermissions", new { channelId = channel.Id }))!;
+
+    internal Task RetryAsync() => fbm.ShowChannelPermissionsAsync(channel, query, mutate);
+
+    /// <summary>
+    /// Sends one write, through mutate when supplied, one at a time, and runs after only while the
+    /// editor is still current.
+    /// </summary>
+    internal async Task MutateAsync(string name, JsonObject payload, Func<Task>? after)
+    {
+      if (!IsCurrent() || writing)
+      {
+        return;
+      }
+      writing = true;
+      try
+      {
+        if (mutate is not null)
+        {
+          await mutate(name, payload);
+        }
+        else
+        {
+          await connection!.MutateAsync(name, payload);
+        }
+      }
+      finally
+      {
+        writing = false;
+      }
+      if (after is not null && IsCurrent())
+      {
+        await after();
+      }
+    }
+
+    internal string TargetProperty()
+    {
+      // The kind is matched against the labels the selector was filled with; any other item
+      // maps to "roleId".
+      if ((string)kind.SelectedItem == "@everyone")
+      {
+        return "everyone";
+      }
+      if ((string)kind.SelectedItem == Localization.T("成员"))
+      {
+        return "userId";
+      }
+      if ((string)kind.SelectedItem == Localization.T("社区身份组"))
+      {
+        return "communityRoleId";
+      }
+      return "roleId";
+    }
+
+    /// <summary>
+    /// Fills the sync panel: a channel in a category shows whether it follows the category and a
+    /// button that flips it after a confirmation.
+    /// </summary>
+    internal void Render()
+    {
+      syncPanel.Children.Clear();
+      // Channels outside a category have nothing to sync with, so the panel stays empty.
+      if (data?["categoryId"] == null)
+      {
+        return;
+      }
+      var toggle = new ChannelSyncToggle { editor = this, synced = Json.Bool(data["permissionsSynced"], false), categoryId = Json.Int(data["categoryId"], 0) };
+      UiKit.Label(syncPanel, toggle.synced ? Localization.T("与分类同步") : Localization.T("独立权限"));
+      toggle.label = toggle.synced ? Localization.T("使用独立权限") : Localization.T("同步分类权限（替换当前覆盖）");
+      UiKit.Button(syncPanel, toggle.label, toggle.ConfirmAsync, false);
+    }
+  }
+
+  /// <summary>
+  /// Loads a channel's permission data into a new drawer and builds the editor for choosing
+  /// targets and per-key values.
+  /// </summary>
+  [StructLayout(LayoutKind.Auto)]
+  private struct aiu : IAsyncStateMachine
+  {
+    /// <summary>
+    /// Step marker: 0 means waiting on the load, -2 means finished.
+    /// </summary>
+    public int iil;
+
+    public AsyncTaskMethodBuilder iim;
+
+    public MainWindow iin;
+
+    public Func<Task<JsonNode>> query;
+
+    public ChannelItem channel;
+
+    public Func<string, JsonObject, Task> mutate;
+
+    private ChannelPermissionEditor closure;
+
+    private TaskAwaiter<JsonNode> pendingAwaiter;
+
+    void IAsyncStateMachine.MoveNext()
+    {
+      int num = iil;
+      MainWindow mainWindow = iin;
+      try
+      {
+        do
+        {
+          // A fresh start opens the drawer with the channel name in its title and
+          // captures the drawer generation, connection, account and community for
+          // the later check.
+          if (num != 0)
+          {
+            closure = new ChannelPermissionEditor();
+            closure.fbm = iin;
+            closure.query = query;
+            closure.channel = channel;
+            closure.mutate = mutate;
+            closure.panel = mainWindow.OpenDrawer(Localization.T("频道权限 · ") + closure.channel.Name, "details");
+            closure.generation = mainWindow._drawerGeneration;
+            closure.connection = mainWindow._server;
+            closure.account = mainWindow._ownId;
+            closure.community = mainWindow._communityId;
+            closure.writing = false;
+          }
+          try
+          {
+            TaskAwaiter<JsonNode> awaiter2;
+            if (num != 0)
+            {
+              // LoadDataAsync performs the load, either through the query delegate or
+              // through channels.getPermissions.
+              awaiter2 = closure.LoadDataAsync().GetAwaiter();
+              if (!awaiter2.IsCompleted)
+              {
+                int num2 = (num = 0);
+                iil = num2;
+                pendingAwaiter = awaiter2;
+                iim.AwaitUnsafeOnCompleted(ref awaiter2, ref this);
+                return;
+              }
+            }
+            else
+            {
+              awaiter2 = pendingAwaiter;
+              pendingAwaiter = default(TaskAwaiter<JsonNode>);
+              int num3 = (num = -1);
+              iil = num3;
+            }
+            JsonNode result2 = awaiter2.GetResult();
+            closure.data = result2;
+          }
+          catch (Exception ex)
+          {
+            // A failed load shows the formatted error and a retry button only if
+            // IsCurrent still passes; either way the routine stops without throwing.
+            if (closure.IsCurrent())
+            {
+              UiKit.Label(closure.panel, UserError.Format(ex));
+              UiKit.Button(closure.panel, Localization.T("重试"), closure.RetryAsync);
+            }
+            break;
+          }
+          // After a successful load, a failed IsCurrent stops the routine before anything
+          // further is added to the panel.
+          if (!closure.IsCurrent())
+          {
+            break;
+          }
+          closure.panel.Children.Add(UiKit.Text(Localization.T("每项权限可选择允许、拒绝或继承。继承会删除该项覆盖，按社区基础权限与身份组规则计算。私密频道仍需要明确授权。"), 12.0, "#B5BAC1", bold: false));
+          closure.syncPanel = new StackPanel();
+          closure.panel.Children.Add(closure.syncPanel);
+          // Render fills syncPanel, which is added to the panel just before this call.
+          closure.Render();
+          // The data fields choose the target kinds. Migrated data gives three
+          // entries starting with "@everyone"; unmigrated data with a communityRoles
+          // array gives four; otherwise, including null data, only two entries
+          // without "@everyone" are offered.
+          bool flag = closure.data?["communityRoles"] is JsonArray;
+          bool migrated = closure.data != null && Json.Bool(closure.data["legacyRolesMigrated"]);
+          string[] array2 = (migrated ? new string[3]
+          {
+            "@everyone",
+            Localization.T("社区身份组"),
+            Localization.T("成员")
+          } : (flag ? new string[4]
+          {
+            "@everyone",
+            Localization.T("社区身份组"),
+            Localization.T("旧平台身份组"),
+            Localization.T("成员")
+          } : new string[2]
+          {
+            Localization.T("旧平台身份组"),
+            Localization.T("成员")
+          }));
+          // The first entry of whichever list applies is preselected.
+          closure.kind = UiKit.Select(closure.panel, Localization.T("权限对象"), array2, array2[0]);
+          closure.targets = new ComboBox();
+          closure.panel.Children.Add(closure.targets);
+          closure.checks = new StackPanel();
+          closure.panel.Children.Add(closure.checks);
+          // Each editable key is paired with its label once, and the pairs are kept
+          // for LoadTargets and the handlers to use.
+          closure.options = (from key in mainWindow.EditableChannelPermissionKeys()
+                   select (key, BasePermissionLabel(key))).ToArray();
+          // Filled elsewhere with one ComboBox per permission key.
+          closure.selectedChecks = new Dictionary<string, ComboBox>();
+          // Both selection handlers are attached before LoadTargets runs, so every later
+          // change of kind or target goes through OnTargetKindChanged and OnTargetChanged.
+          closure.kind.SelectionChanged += closure.OnTargetKindChanged;
+          closure.targets.SelectionChanged += closure.OnTargetChanged;
+          closure.LoadTargets();
+          // Missing data counts as unsynced. The save and reset buttons appear only
+          // in that case, so synced channels get a read-only view.
+          bool unsynced = closure.data == null || !Json.Bool(closure.data["permissionsSynced"]);
+          if (unsynced)
+          {
+            UiKit.Button(closure.panel, Localization.T("保存权限"), closure.SaveAsync, primary: true);
+            UiKit.Button(closure.panel, Localization.T("删除覆盖并恢复继承"), closure.ResetAsync);
+          }
+        }
+        while (false);
+      }
+      catch (Exception exception)
+      {
+        iil = -2;
+        closure = null;
+        iim.SetException(exception);
+        return;
+      }
+      iil = -2;
+      closure = null;
+      iim.SetResult();
+    }
+
+    [DebuggerHidden]
+    void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+    {
+      iim.SetStateMachine(stateMachine);
     }
   }
 }

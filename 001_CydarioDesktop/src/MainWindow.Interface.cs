@@ -154,6 +154,10 @@ public partial class MainWindow
             await RefreshStructureAsync();
             CloseModal();
         }, true);
+        if (ManageCommunity || Can("MANAGE_CHANNEL_PERMISSIONS"))
+        {
+            UiKit.Button(panel, Localization.T("频道权限"), () => ShowChannelPermissionsAsync(channel), false);
+        }
         UiKit.Button(panel, Localization.T("向上移动"), () => ReorderChannelAsync(channel, -1), false);
         UiKit.Button(panel, Localization.T("向下移动"), () => ReorderChannelAsync(channel, 1), false);
         UiKit.Button(panel, Localization.T("删除频道…"), async () => { if (Confirm(Localization.T("删除频道"), Localization.T("频道内容会被短暂隐藏，并由服务器端永久删除。"))) { await _server!.MutateAsync("channels.delete", new { id = channel.Id }); await RefreshStructureAsync(); CloseModal(); } }, false);

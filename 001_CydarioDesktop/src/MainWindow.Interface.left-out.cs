@@ -273,13 +273,4 @@ public partial class MainWindow
             Notice(Localization.T("已加入服务器。"));
         }, true);
     }
-    // Cut unchanged from EditChannel in MainWindow.Interface.cs: the channel permission editor it
-    // opens, ShowChannelPermissionsAsync, stands in no file.
-    void EditChannelPermissionsButton(StackPanel panel, ChannelItem channel)
-    {
-        if (ManageCommunity || Can("MANAGE_CHANNEL_PERMISSIONS"))
-        {
-            UiKit.Button(panel, Localization.T("频道权限"), () => ShowChannelPermissionsAsync(channel), false);
-        }
-    }
 }
