@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         connection.SubscribeAsync("dms.onConversationOpen", _ => Ui(() => Safe(RefreshSocialAsync)))
         );
 
-        await SubscribePrivateCallsAsync(connection);
+        await RestorePrivateCallAsync(connection);
         await SubscribeScheduledEventsAsync(connection);
     }
     /// <summary>
