@@ -64,7 +64,8 @@ public partial class MainWindow
             case "blocked": AddMenu(menu,Cydario.Core.Localization.T("解除屏蔽"),()=>_=ChangeSocialAsync(id,"unblock"));return;
             default: AddMenu(menu,Cydario.Core.Localization.T("添加好友"),()=>_=ChangeSocialAsync(id,"request")); break;
         }
-        AddMenu(menu,Cydario.Core.Localization.T("屏蔽"),()=>_=ChangeSocialAsync(id,"block"));
+        // Blocking goes through the confirmation, which for a friend also tells that the friendship ends.
+        AddMenu(menu,Cydario.Core.Localization.T("屏蔽"),()=>ConfirmUserBlock(id,_relationships.GetValueOrDefault(id,"")=="friend",()=>ChangeSocialAsync(id,"block")));
     }
 
     private async Task StartStateSyncAsync(ServerConnection connection)

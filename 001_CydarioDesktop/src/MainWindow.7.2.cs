@@ -68,21 +68,20 @@ namespace Cydario.Desktop
             }
             // Cydario 的本机音量滑杆：只改当前用户播放层，不改变成员频道/管理音量。
             UiKit.Label(modal,Localization.T("此成员的语音音量"));
-            // Volumes are keyed per member and stream kind, e.g. "42:audio"; a missing entry means
-            // 1.0, shown as 100%.
-            var volumeKey=id+":audio";var volumeLabel=UiKit.Text($"{_settings.UserVolumes.GetValueOrDefault(volumeKey,1f)*100:F0}%",12,"#F2F3F5",false);
+            // Volumes are kept per server, member and stream kind, as the call's volume panel
+            // reads them; a missing entry means 1.0, shown as 100%.
+            var volumeServer=_settings.Server;var volumeLabel=UiKit.Text($"{_settings.GetUserVolume(volumeServer,id,"audio")*100:F0}%",12,"#F2F3F5",false);
             modal.Children.Add(volumeLabel);
             // The range 0–2 allows boosting up to 200% of the normal level.
-            var slider=new Slider{Minimum=0,Maximum=2,Value=_settings.UserVolumes.GetValueOrDefault(volumeKey,1f),Margin=new Thickness(0,10,0,16)};
-            slider.ValueChanged+=(_,_)=>{var v=(float)slider.Value;volumeLabel.Text=$"{v*100:F0}%";_settings.UserVolumes[volumeKey]=v;_voice?.SetRemoteVolume(id,"audio",v);};
+            var slider=new Slider{Minimum=0,Maximum=2,Value=_settings.GetUserVolume(volumeServer,id,"audio"),Margin=new Thickness(0,10,0,16)};
+            slider.ValueChanged+=(_,_)=>{var v=(float)slider.Value;volumeLabel.Text=$"{v*100:F0}%";_settings.SetUserVolume(volumeServer,id,"audio",v);_voice?.SetRemoteVolume(id,"audio",v);};
             // Settings are written to disk only when a drag ends, not on every value change while
             // dragging.
             slider.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent,new System.Windows.Controls.Primitives.DragCompletedEventHandler((_,_)=>_settings.Save()));
             modal.Children.Add(slider);
             UiKit.Label(modal,Localization.T("此成员的应用声音"));
-            var appKey=id+":screen_audio";
-            var appSlider=new Slider{Minimum=0,Maximum=2,Value=_settings.UserVolumes.GetValueOrDefault(appKey,1f),Margin=new Thickness(0,10,0,16)};
-            appSlider.ValueChanged+=(_,_)=>{_settings.UserVolumes[appKey]=(float)appSlider.Value;_voice?.SetRemoteVolume(id,"screen_audio",(float)appSlider.Value);};
+            var appSlider=new Slider{Minimum=0,Maximum=2,Value=_settings.GetUserVolume(volumeServer,id,"screen_audio"),Margin=new Thickness(0,10,0,16)};
+            appSlider.ValueChanged+=(_,_)=>{_settings.SetUserVolume(volumeServer,id,"screen_audio",(float)appSlider.Value);_voice?.SetRemoteVolume(id,"screen_audio",(float)appSlider.Value);};
             appSlider.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent,new System.Windows.Controls.Primitives.DragCompletedEventHandler((_,_)=>_settings.Save()));
             modal.Children.Add(appSlider);
             if(Can("MANAGE_USERS"))UiKit.Button(modal,Localization.T("管理该成员"),()=>{CloseModal();ShowMemberManagement(id);return Task.CompletedTask;},false);
