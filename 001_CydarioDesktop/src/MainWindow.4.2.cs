@@ -90,6 +90,7 @@ public partial class MainWindow
             notifications.Items.Add(item);
         }
         menu.Items.Add(notifications);
+        AddNotificationMuteMenu(menu,id,channel);
         if(channel) return;
         foreach(var everyone in new[]{true,false})
         {

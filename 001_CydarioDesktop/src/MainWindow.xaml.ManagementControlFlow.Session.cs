@@ -62,5 +62,21 @@ public partial class MainWindow
                 RevokeConfirmed,true,true,false);
             return Task.CompletedTask;
         }
+        /// <summary>
+        /// The confirmed revoke runs through RevokeInvitationAsync over the owning list's rows,
+        /// revoke delegate and reload, while the list's mutationBusy keeps its other actions out.
+        /// </summary>
+        internal async Task RevokeConfirmed()
+        {
+            var owner=entry.owner;
+            if(!owner.Authorized()||owner.mutationBusy||owner.loading)return;
+            owner.mutationBusy=true;
+            try
+            {
+                await owner.window.RevokeInvitationAsync(new InvitationListState{Rows=owner.rows,Revoke=owner.revoke,Context=owner.lifetime,
+                    Current=owner.Authorized,Alive=owner.Current,ReloadAsync=owner.Refresh},entry.invite,row);
+            }
+            finally{owner.mutationBusy=false;}
+        }
     }
 }

@@ -19,6 +19,40 @@ namespace Cydario.Desktop;
 public partial class MainWindow
 {
     #region Membership pause and invite revocation
+    /// <summary>
+    /// The invite-administration page. The optional delegates replace the server calls for
+    /// pausing, listing and revoking; the list, the pause card and the row actions run through
+    /// one AdministrationRefresh, which registers its Invalidate as the window's invalidation
+    /// action while the panel is shown.
+    /// </summary>
+    private async Task RenderInvitesAsync(Panel panel,int communityId,Func<bool,Task<bool>>? pause=null,Func<Task<JsonNode?>>? query=null,Func<int,Task>? revoke=null)
+    {
+        var refresh=new AdministrationRefresh{lifetime=CaptureSurfaceContext(),window=this,connection=_server,account=_ownId,communityId=communityId,
+            panel=panel,pause=pause,query=query,revoke=revoke,serverAddress=_settings.Server,rows=new StackPanel(),feedback=UiKit.Text("",12,"#B5BAC1",false)};
+        UiKit.Heading(panel,Localization.T("邀请管理"),Localization.T("管理当前服务器的邀请，撤销后链接立即失效。"));
+        refresh.createButton=UiKit.Button(panel,Localization.T("创建邀请"),refresh.Cancel,true);
+        var community=Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c=>c!=null&&Json.Int(c["id"],0)==communityId);
+        // The pause card needs both an invitesPaused value in bootstrap and MANAGE_INVITES.
+        if(community?["invitesPaused"]!=null&&CommunityPermission("MANAGE_INVITES"))
+        {
+            var paused=Json.Bool(community["invitesPaused"],false);
+            var card=new StackPanel();
+            var toggle=new InvitePauseToggle{displayedPaused=paused,owner=refresh,
+                status=UiKit.Text(paused?Localization.T("邀请已暂停"):Localization.T("邀请已开放"),16,"#F2F3F5",true)};
+            card.Children.Add(toggle.status);
+            card.Children.Add(UiKit.Text(Localization.T("暂停后无法通过邀请链接加入。现有链接会保留，恢复后可继续使用。"),13,"#B5BAC1",false));
+            toggle.toggle=refresh.pauseControl=UiKit.Button(card,paused?Localization.T("恢复邀请"):Localization.T("暂停邀请"),toggle.Toggle,false);
+            panel.Children.Add(UiKit.Card(card));
+        }
+        panel.Children.Add(refresh.feedback);
+        panel.Children.Add(refresh.rows);
+        refresh.invalidate=refresh.Invalidate;
+        _invalidateInvitationAccess=refresh.invalidate;
+        panel.Unloaded+=refresh.Detached;
+        UiKit.Button(panel,Localization.T("刷新"),refresh.RefreshIfIdle,false);
+        await refresh.Refresh();
+    }
+
     // Loading state belongs to a surface; all UI work also requires that surface to still
     // contain its panel, so settings navigation or reopening cannot render a stale response.
     private sealed class AdministrationRefresh
@@ -47,7 +81,7 @@ public partial class MainWindow
             if(Authorized()&&!mutationBusy)
             {
                 window.SettingsOverlay.Visibility=Visibility.Collapsed;
-                window.ShowInvite(false,null,null);
+                window.ShowInvite(false);
             }
             return Task.CompletedTask;
         }
