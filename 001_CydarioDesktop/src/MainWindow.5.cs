@@ -531,4 +531,172 @@ public partial class MainWindow : Window
 		SettingsOverlay.UpdateLayout();
 		SettingsNavigation.Children.OfType<Button>().FirstOrDefault(b => b.Tag as string == page)?.Focus();
 	}
+	/// <summary>
+	/// `query` and `save` replace the default `others.getSettings` and `others.setSettings` calls
+	/// when given. The permission and shape checks run after the read returns. Any failure replaces
+	/// the loading text with an error and a retry button.
+	/// </summary>
+	private async Task RenderPlatformAsync(Panel panel, Func<Task<JsonNode?>>? query = null, Func<JsonObject, Task>? save = null)
+	{
+		var scope = CaptureSurfaceContext();
+		var formGeneration = _settingsFormGeneration;
+		var loadGeneration = ++_platformSettingsGeneration;
+		panel.Children.Clear();
+		UiKit.Heading(panel, Localization.T("平台管理"), Localization.T("这些设置作用于整个平台，包括所有服务器。"));
+		var loading = UiKit.Text(Localization.T("正在加载平台设置…"), 13, "#949BA4");
+		panel.Children.Add(loading);
+		JsonNode? settings;
+		try
+		{
+			settings = await (query is null
+				? scope.Connection!.QueryAsync("others.getSettings")
+				: query());
+			if (!CanRenderSettings(scope, formGeneration)) return;
+			if (!CanPlatform("MANAGE_SETTINGS"))
+				throw new ArgumentException(Localization.T("你没有管理平台设置的权限。"));
+			if (settings is not JsonObject)
+				throw new ArgumentException(Localization.T("平台设置暂不可用，请重试。"));
+		}
+		catch (Exception ex)
+		{
+			if (CanRenderSettings(scope, formGeneration))
+			{
+				panel.Children.Remove(loading);
+				ShowManagementReadError(panel, ex);
+				// Retry re-runs the whole render, which clears the panel first.
+				UiKit.Button(panel, Localization.T("重试"), () => RenderPlatformAsync(panel, query, save));
+			}
+			return;
+		}
+		panel.Children.Remove(loading);
+		var name = UiKit.Input(panel, Localization.T("平台名称"), Json.Str(settings["name"], ""), 24);
+		var description = UiKit.Input(panel, Localization.T("平台介绍"), Json.Str(settings["description"], ""), 128, true);
+		var flags = new Dictionary<string, CheckBox>();
+		var flagItems = new[]
+		{
+			("allowNewUsers", Localization.T("允许新用户注册")),
+			("directMessagesEnabled", Localization.T("允许私信")),
+			("enableSearch", Localization.T("启用消息搜索")),
+			("showWelcomeDialog", Localization.T("显示欢迎信息")),
+			("enablePlugins", Localization.T("启用服务器插件"))
+		};
+		foreach (var (key, label) in flagItems)
+			flags[key] = UiKit.Toggle(panel, label, Json.Bool(settings[key], false));
+		var writing = false;
+		UiKit.Button(panel, Localization.T("保存平台设置"), async () =>
+		{
+			// `writing` blocks a second submit while a save is in flight and is reset in the
+			// finally block.
+			if (!CanRenderSettings(scope, formGeneration) || writing) return;
+			writing = true;
+			try
+			{
+				var input = new JsonObject
+				{
+					["name"] = name.Text.Trim(),
+					["description"] = description.Text.Trim()
+				};
+				foreach (var (key, checkbox) in flags)
+					input[key] = checkbox.IsChecked == true;
+				var saveTask = save is not null ? save(input)
+					: scope.Connection!.MutateAsync("others.setSettings", input);
+				await saveTask;
+				if (CanRenderSettings(scope, formGeneration))
+					Notice(Localization.T("平台设置已保存。"));
+			}
+			catch (Exception ex) when (ex is not OperationCanceledException && CanRenderSettings(scope, formGeneration))
+			{
+				MessageBox.Show(ex.Message);
+			}
+			finally
+			{
+				writing = false;
+			}
+		}, true);
+		// The metrics header and list are appended to the same panel below the settings form.
+		UiKit.Button(panel, Localization.T("服务器巡查"), async () =>
+		{
+			try
+			{
+				var result = await scope.Connection!.QueryAsync("captchaAssessments.listServerMetrics");
+				if (!CanRenderSettings(scope, formGeneration)) return;
+				var latest = result as JsonObject
+					?? throw new InvalidOperationException(Localization.T("目标服务器未返回服务器巡查数据。"));
+				Surface.RenderManagementHeader(panel,
+					Localization.T("服务器巡查"),
+					Localization.T("查看每个服务器的使用情况、保存空间、带宽、CPU 和人脸检测，并可单独修改配额。"),
+					Localization.T("编辑 TURN/STUN"), Localization.T("展开全部"), Localization.T("收起全部"));
+				// A response without `servers` renders as an empty list instead of failing.
+				Surface.RenderServerMetrics(panel, scope, formGeneration,
+					latest["servers"] as JsonArray ?? new JsonArray(),
+					Json.Obj(latest["trend"]),
+					false);
+			}
+			catch (Exception ex) when (CanRenderSettings(scope, formGeneration))
+			{
+				Notice(ex.Message, NoticeKind.Error);
+			}
+		});
+		UiKit.Button(panel, Localization.T("查看巡查与管理记录"), async () =>
+		{
+			try
+			{
+				await ShowAuditAsync(null, null);
+			}
+			catch (Exception ex)
+			{
+				Notice(ex.Message);
+			}
+		});
+		// Runs after every input has been created.
+		RememberCommunitySettingsInputs();
+	}
+	/// <summary>
+	/// A settings form may write only while the surface it was built for is current: the same
+	/// session and community, the same settings context and form generation, and the overlay shown.
+	/// </summary>
+	private bool CanRenderSettings(SurfaceContext scope, int formGeneration) =>
+		scope.SameScope(this) && SettingsContextCurrent && formGeneration == _settingsFormGeneration
+		&& SettingsOverlay.Visibility == Visibility.Visible;
+
+	/// <summary>
+	/// The platform page's server survey: a header with expand and collapse buttons over one
+	/// collapsible card per server, each listing the values the server reports. Editing TURN/STUN
+	/// or a server's quota names no procedure in any file, so no control is drawn for them.
+	/// </summary>
+	private static class Surface
+	{
+		internal static void RenderManagementHeader(Panel panel, string title, string description,
+			string editNetwork, string expandAll, string collapseAll)
+		{
+			UiKit.Heading(panel, title, description);
+			UiKit.Button(panel, expandAll, () => SetExpanded(panel, true));
+			UiKit.Button(panel, collapseAll, () => SetExpanded(panel, false));
+		}
+
+		internal static void RenderServerMetrics(Panel panel, SurfaceContext scope, int formGeneration,
+			JsonArray servers, JsonObject trend, bool expanded)
+		{
+			if (servers.Count == 0) UiKit.Label(panel, Localization.T("暂无数据"));
+			foreach (var server in servers.OfType<JsonObject>())
+			{
+				var values = new StackPanel();
+				foreach (var (key, value) in server)
+					values.Children.Add(UiKit.Text($"{key}: {value?.ToJsonString()}", 12, "#B5BAC1"));
+				panel.Children.Add(new Expander
+				{
+					Header = Json.Str(server["name"], Json.Int(server["id"]).ToString()),
+					IsExpanded = expanded,
+					Content = values
+				});
+			}
+			foreach (var (key, value) in trend)
+				panel.Children.Add(UiKit.Text($"{key}: {value?.ToJsonString()}", 12, "#949BA4"));
+		}
+
+		static void SetExpanded(Panel panel, bool expanded)
+		{
+			foreach (var expander in panel.Children.OfType<Expander>()) expander.IsExpanded = expanded;
+		}
+	}
 }

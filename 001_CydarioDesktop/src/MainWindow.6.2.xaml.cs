@@ -124,12 +124,6 @@ public partial class MainWindow : Window {
         var emojis=await _server!.QueryAsync("emojis.getAll");_bootstrap["emojis"]=emojis?.DeepClone();
         foreach(var emoji in Json.Arr(emojis).Where(e=>e!=null).Cast<JsonNode>()){var card=new StackPanel{};card.Children.Add(new RemoteImage{File=emoji["file"],Width=56,Height=56,HorizontalAlignment=HorizontalAlignment.Left});var name=UiKit.Input(card,Localization.T("表情名称"),Json.Str(emoji["name"]),32);UiKit.Button(card,Localization.T("保存名称"),async()=>{await _server.MutateAsync("emojis.update",new{id=Json.Int(emoji["id"]),name=name.Text.Trim()});Notice(Localization.T("表情名称已保存。"));},false);UiKit.Button(card,Localization.T("删除表情"),async()=>{await _server.MutateAsync("emojis.delete",new{id=Json.Int(emoji["id"])});await RenderCommunitySettingsAsync(Localization.T("自定义表情"));},false);panel.Children.Add(UiKit.Card(card));}
     }
-    private async Task RenderPlatformAsync(Panel panel){
-        // Reads the configured server URL plus /health. The client has a 5-second timeout, and any
-        // failure shows the catch card.
-        try{var health=await new HttpClient(){Timeout=TimeSpan.FromSeconds(5)}.GetFromJsonAsync<JsonNode>($"{_settings.Server}/health");UiKit.Card(panel,UiKit.Text(string.Format(Localization.T("平台「{0}」已上线。\n\nHTTP {1} · WebSocket {2}\n用户 {3} · 社区 {4} · 成员 {5} · 频道 {6} · 在线 {7}"),Json.Str(health?["serverName"]),Json.Str(health?["platform"]),Json.Str(health?["realtime"]),Json.Str(health?["counts"]?["users"]),Json.Str(health?["counts"]?["communities"]),Json.Str(health?["counts"]?["memberships"]),Json.Str(health?["counts"]?["channels"]),Json.Str(health?["counts"]?["online"]))),pad:new Thickness(14));}
-        catch(Exception error){UiKit.Card(panel,UiKit.Text(Localization.T("无法读取平台状态。\n\n")+error.Message,color:UiKit.Danger),pad:new Thickness(14));}
-    }
     private void ShowInspectionList(){
         SettingsBody.Children.Clear();var panel=SettingsBody;UiKit.Heading(panel,Localization.T("服务器巡查"),Localization.T("查看文字频道会进入管理员巡查模式并记录操作。加入语音前需要明确加入服务器。"));
         foreach(var community in _vm.Communities)UiKit.Button(panel,community.Name+(community.IsMember?Localization.T(" · 已加入"):Localization.T(" · 未加入")),()=>InspectCommunityAsync(community.Id),false);

@@ -60,4 +60,10 @@ public partial class MainWindow
             UiKit.Button(panel,Localization.T("加载较早巡查记录"),async()=>{SettingsBody.Children.Clear();await InspectCommunityAsync(communityId,channelId,next);});}
         UiKit.Button(panel,Localization.T("退出所有巡查"),async()=>{await _server.MutateAsync("communities.exitInspection");_inspectionActive=false;ShowInspectionList();});
     }
+    private async Task RenderPlatformAsync(Panel panel){
+        // Reads the configured server URL plus /health. The client has a 5-second timeout, and any
+        // failure shows the catch card.
+        try{var health=await new HttpClient(){Timeout=TimeSpan.FromSeconds(5)}.GetFromJsonAsync<JsonNode>($"{_settings.Server}/health");UiKit.Card(panel,UiKit.Text(string.Format(Localization.T("平台「{0}」已上线。\n\nHTTP {1} · WebSocket {2}\n用户 {3} · 社区 {4} · 成员 {5} · 频道 {6} · 在线 {7}"),Json.Str(health?["serverName"]),Json.Str(health?["platform"]),Json.Str(health?["realtime"]),Json.Str(health?["counts"]?["users"]),Json.Str(health?["counts"]?["communities"]),Json.Str(health?["counts"]?["memberships"]),Json.Str(health?["counts"]?["channels"]),Json.Str(health?["counts"]?["online"]))),pad:new Thickness(14));}
+        catch(Exception error){UiKit.Card(panel,UiKit.Text(Localization.T("无法读取平台状态。\n\n")+error.Message,color:UiKit.Danger),pad:new Thickness(14));}
+    }
 }
