@@ -53,8 +53,11 @@ public partial class App : Application {
         intent=null;
         return false;
     }
+    /// <summary>
+    /// The configured server, the one the window signs in to.
+    /// </summary>
     private static string TrustedInitialLinkServer
-        =>"https://api.voice-service.example";
+        =>Settings.Load().Server;
     /// <summary>
     /// Each Take method reads its field and clears it, so a held value is handed out only once.
     /// </summary>

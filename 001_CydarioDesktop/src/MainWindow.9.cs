@@ -461,7 +461,7 @@ public partial class MainWindow : Window
             || (expectedVersion is not null && state.Version(channelId) != expectedVersion)) return;
         var version = state.Version(channelId);
         state.BeginIntent();
-        try { await server.MutateAsync("channels.markAsRead", new { id = channelId }); }
+        try { await server.MutateAsync("channels.markAsRead", new { channelId }); }
         finally { state.EndIntent(); }
         if (!ReferenceEquals(state, _readState) || state.Version(channelId) != version || current?.Invoke() == false) return;
         state.MarkRead(channelId);

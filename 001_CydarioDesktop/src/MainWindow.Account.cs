@@ -168,18 +168,22 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Marks the channel unread on this device from the chosen message on: it counts at least one
-    /// unread and joins the manually unread channels until it is read again. The server keeps no
-    /// such mark, so the next sync's list of manually unread channels replaces it.
+    /// Marks the channel unread from the chosen message on through channels.markAsUnread: it counts
+    /// at least one unread and joins the manually unread channels, which the server keeps and
+    /// sends back as manualUnreadChannelIds, until it is read again.
     /// </summary>
-    private void MarkChannelUnread(int channelId, int messageId)
+    private void MarkChannelUnread(int channelId, int messageId) => _ = Safe(Localization.T("标记消息为未读"), async () =>
     {
-        if (channelId <= 0 || messageId <= 0) return;
-        _readState.Restore(_readState.ManualChannels.Append(channelId).ToArray());
+        if (channelId <= 0 || messageId <= 0 || _readState is not { } state || _server is not { Connected: true } server) return;
+        state.BeginIntent();
+        try { await server.MutateAsync("channels.markAsUnread", new { channelId, messageId }); }
+        finally { state.EndIntent(); }
+        if (!ReferenceEquals(state, _readState)) return;
+        state.Restore(state.ManualChannels.Append(channelId).ToArray());
         _unread[channelId] = Math.Max(1, _unread.GetValueOrDefault(channelId));
         RefreshNavigationBadges();
         RefreshTrayStatus();
-    }
+    });
 
     /// <summary>
     /// A colour typed as six hex digits, with or without a leading #, normalized to "#RRGGBB".
@@ -645,13 +649,15 @@ public partial class MainWindow
 
     /// <summary>
     /// The member menu's entries for removing or banning a member of the current community, for
-    /// a moderator and a target that is neither themself nor the owner.
+    /// a moderator and a target that is neither themself nor the owner; the owner also gets the
+    /// ownership transfer.
     /// </summary>
     private void AddCommunityModerationMenu(ContextMenu menu, int userId)
     {
         if (!CanModerateCommunity || IsProtectedCommunityTarget(userId)) return;
         AddMenu(menu, T("移出服务器成员"), () => ShowCommunityModerationAsync(userId, false));
         AddMenu(menu, T("封禁服务器成员"), () => ShowCommunityModerationAsync(userId, true));
+        if (CanTransferCommunityTo(userId)) AddMenu(menu, T("转移服务器所有权"), () => ShowCommunityOwnershipTransfer(userId));
     }
 
     /// <summary>
