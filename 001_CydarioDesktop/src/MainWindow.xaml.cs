@@ -673,7 +673,7 @@ public partial class MainWindow : Window
     private long _socialRefreshAccountGeneration;
     private string? _socialRefreshServer;
 
-    private string _friendTab = "online";
+    private string _friendTab = Cydario.Core.Localization.T("在线");
     private ListBox? _directList;
     private ListBox? _friendList;
     private Button? _friendsNavigation;
