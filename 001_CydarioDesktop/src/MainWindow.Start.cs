@@ -28,11 +28,14 @@ public partial class MainWindow
         _settings = Settings.Load();
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += UiTimer_Tick;
+        _timer.Tick += MarkRead_Tick;
         _messageHoldTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         _callRingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _draftSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         _inputTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(20) };
+        _readTalkKey = key => (GetAsyncKeyState(key) & 0x8000) != 0;
+        _talkClock = () => Environment.TickCount64;
         _messagePages = new MessagePageCache();
         _diskMessagePages = new MessagePageDiskCache(Path.Combine(Settings.DataDirectory, "cache", "messages"));
         _sendAttempts = new MessageSendAttempts(Path.Combine(Settings.DataDirectory, "pending-sends"));
