@@ -678,6 +678,7 @@ public partial class MainWindow : Window
                         await ApplyMuteAsync();
                     }
                     AttachRemoteControl(session);
+                    EnterAdvancedRoom(session);
                 }
                 catch (Exception ex)
                 {

@@ -861,6 +861,19 @@ public partial class MainWindow
         catch (Exception) { }
     }
 
+    /// <summary>
+    /// Binds the advanced room to a joined voice session on the current connection and starts its
+    /// observer; LeaveAdvancedRoomAsync undoes it when voice is left. Without the server feature
+    /// there is no room.
+    /// </summary>
+    void EnterAdvancedRoom(VoiceSession voice)
+    {
+        if (_advancedRoom != null || _server is not { } connection || !SupportsServerFeature("advancedScreenSharing")) return;
+        var room = new AdvancedRoom(connection, voice);
+        _advancedRoom = room;
+        _ = ObserveAdvancedRoomAsync(room);
+    }
+
     async Task LeaveAdvancedRoomAsync()
     {
         if (_advancedRoom is not { } room) return;
