@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -206,5 +207,85 @@ public sealed partial class VoiceSession : IAsyncDisposable
         // "fallback".
         UsedNodeFallback = forceTokyo || (result?["mediaNode"] is JsonNode selectionNode ? Json.Str(selectionNode["selection"], "") : null) == "fallback";
         return result;
+    }
+
+    /// <summary>
+    /// Every five seconds while connected: reports the reception of each watched screen and reads
+    /// its viewer list, reads the viewers of the own share, and feeds the own audio's reported loss
+    /// to the encoder. It ends with the session's _stop.
+    /// </summary>
+    private async Task ScreenReceivePolicyLoopAsync()
+    {
+        try
+        {
+            while (!this._stop.IsCancellationRequested)
+            {
+                try
+                {
+                    if (this.IsConnected)
+                    {
+                        var entries = this._byIndex.Values
+                            .Where(e => e.Active && e.Kind == "screen" && this._watchedScreens.ContainsKey(e.RemoteId))
+                            .ToArray();
+                        foreach (var entry in entries)
+                        {
+                            // With no first encoding or ssrc this is 0, which matches no report,
+                            // so loss and jitter are sent as null.
+                            var ssrc = (uint)(entry.Parameters["encodings"]?[0] is { } encoding ? Json.Long(encoding["ssrc"], 0) : 0);
+                            ReportMetrics metrics;
+                            // Reports older than 10 seconds count as missing, so the server gets
+                            // null rather than old loss and jitter.
+                            var hasFreshMetrics = this._reports.TryGetValue((false, ssrc), out metrics) && Stopwatch.GetElapsedTime(metrics.At).TotalSeconds < 10;
+                            await this._server.MutateAsync("voice.reportScreenReception", new
+                            {
+                                remoteId = entry.RemoteId,
+                                consumerId = entry.ConsumerId,
+                                lossRatio = hasFreshMetrics ? metrics!.Loss : (double?)null,
+                                jitterMs = hasFreshMetrics ? metrics!.Jitter : (double?)null,
+                            });
+                            var viewerState = await this._server.QueryAsync("voice.screenViewers", new { owner = entry.RemoteId });
+                            // The awaits above can outlast the screen share or the watch, so this
+                            // is checked again before storing, and no viewer list is kept for a
+                            // screen that has stopped or is no longer watched.
+                            if (entry.Active && this._watchedScreens.ContainsKey(entry.RemoteId) && this._byIndex.Values.Any(e => e.Active && e.Kind == "screen" && e.RemoteId == entry.RemoteId))
+                                this._remoteViewers[entry.RemoteId] = (viewerState is null ? [] : Json.Arr(viewerState["viewers"]).Select(v => Json.Int(v)).Where(id => id > 0).Distinct().ToArray(), Environment.TickCount64);
+                        }
+                        if (!this.IsEnhancedSharing)
+                        {
+                            if (this.IsSharing)
+                            {
+                                var capture = this._capture;
+                                var viewerState = await this._server.QueryAsync("voice.screenViewers");
+                                // The capture can be replaced or cleared while the query is
+                                // awaited; skipping this round keeps a stale viewer list from
+                                // being stored against the new capture.
+                                if (!ReferenceEquals(this._capture, capture)) continue;
+                                var viewers = (viewerState is null ? [] : Json.Arr(viewerState["viewers"]).ToArray()) ?? [];
+                                this._screenViewers = viewers.Select(v => Json.Int(v)).Where(id => id > 0 && id != this._ownId).Distinct().ToArray();
+                                Interlocked.Exchange(ref this._viewersAt, Environment.TickCount64);
+                            }
+                            else
+                            {
+                                this._screenViewers = [];
+                                Interlocked.Exchange(ref this._viewersAt, 0);
+                            }
+                        }
+                        var localSsrc = ((RTPSession?)this._sender)?.AudioStreamList.FirstOrDefault()?.LocalTrack.Ssrc;
+                        // Expected loss is only fed to the encoder from a report on our own first
+                        // audio stream that is under 15 seconds old.
+                        if (localSsrc.HasValue && this._reports.TryGetValue((true, localSsrc.Value), out var ownAudioReport) && Stopwatch.GetElapsedTime(ownAudioReport.At).TotalSeconds < 15)
+                            this._audio?.SetExpectedLoss(ownAudioReport.Loss);
+                    }
+                }
+                catch (Exception ex) when (!this._stop.IsCancellationRequested)
+                {
+                    AppLog.Write("screen-reception", ex.Message);
+                }
+                // A cancelled delay ends the loop through the OperationCanceledException catch
+                // below.
+                await Task.Delay(5000, this._stop.Token);
+            }
+        }
+        catch (OperationCanceledException) { }
     }
 }

@@ -521,8 +521,8 @@ public event Action? TakenOver;
     /// Tears down any previous session first and clears _disposed so the instance can be reused.
     /// voice.join registers the channel with the initial mute state, then the audio devices start
     /// and the send peer is negotiated; a send connection that fails or does not connect within 20
-    /// seconds surfaces here. Once connected, the producer reconciliation, health and keyframe
-    /// loops start and the microphone is published.
+    /// seconds surfaces here. Once connected, the producer reconciliation, health, screen-reception
+    /// and keyframe loops start and the microphone is published.
     /// </summary>
     public async Task JoinAsync(int channelId, bool useAudioDevices = true, bool? initiallyMuted = null, bool initiallyDeafened = false, bool forceTokyo = false, bool resumeOnly = false, CancellationToken cancellationToken = default)
     {
@@ -556,6 +556,7 @@ public event Action? TakenOver;
         _audioReconciliation = RunReconciliationTicksAsync(ReconcileAudioAvailabilityAsync,
             ex => AppLog.Write("audio-reconciliation", ex.GetType().Name), TimeSpan.FromSeconds(2), _stop.Token);
         _ = HealthLoopAsync();
+        _ = ScreenReceivePolicyLoopAsync();
         _keyframes = RequestKeyframesAsync();
         await PublishMicrophoneAsync();
     }
