@@ -827,9 +827,17 @@ public partial class MainWindow
         _connecting = true; SetLoginInputsEnabled(false); LoginButton.IsEnabled = false;
         try
         {
-            await Safe(() => ConnectWithRememberedRenewalAsync(token, ConnectAsync,
-                renewed => { _settings.SetToken(renewed, _settings.GetRenewalCredential(_settings.GetToken())); _settings.Save(); }),
-                true, () => T("恢复上次登录"));
+            await ConnectWithRememberedRenewalAsync(token, ConnectAsync,
+                renewed => { _settings.SetToken(renewed, _settings.GetRenewalCredential(_settings.GetToken())); _settings.Save(); });
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception error)
+        {
+            // The failure shows under the login fields, as a typed sign-in's does; a token the
+            // server rejected hides the resume button.
+            AppLog.Write("login", T("恢复上次登录") + ": " + error);
+            LoginError.Text = UserError.ForAction(T("恢复上次登录"), error);
+            UpdateRememberedLogin();
         }
         finally
         {

@@ -50,29 +50,27 @@ public partial class MainWindow : Window
     {
         // The context and server are captured once and compared with the window's live values in
         // ContextCurrent, so a later account, token or server change makes this inbox stale.
-        var context = new SurfaceContext(this);
+        var context = CaptureSurfaceContext();
         var server = _settings.Server;
         // Every delegate calls the captured connection rather than _server, so each reply belongs
         // to the socket the list was loaded on; Navigate's resolver returns a clone of the message
         // already fetched instead of asking the server again.
-        var api = new NotificationInboxApi
-        {
-            Get = input => connection.Raw("notifications.get", input),
-            GetOne = messageId => connection.Raw("messages.getOne",
-                new JsonObject { ["Int"] = messageId }),
-            Read = id => connection.Raw("notifications.read",
-                new JsonObject { ["notificationId"] = id }),
-            Navigate = (raw, current) => NavigateBookmarkedMessageAsync(Json.Int(raw["id"]),
+        var api = new NotificationInboxApi(
+            Get: input => connection.QueryAsync("notifications.get", input),
+            GetOne: messageId => connection.QueryAsync("messages.getOne",
+                new { messageId }),
+            Read: id => connection.MutateAsync("notifications.read",
+                new { ids = new[] { id } }),
+            Navigate: (raw, current) => NavigateBookmarkedMessageAsync(Json.Int(raw["id"]),
                 _ => Task.FromResult<JsonNode?>(raw.DeepClone()),
-                (channel, target) => NavigateToMessageAsync(channel, target, current), stillCurrent: current)
-        };
+                (channel, target) => NavigateToMessageAsync(channel, target, current), stillCurrent: current));
 
         // A restored view seeds the search text and the filter, so a rebuild after reconnecting
         // keeps what the user typed.
         var search = new TextBox { MinWidth = 360, MaxWidth = 720,
             HorizontalAlignment = HorizontalAlignment.Left,
             Padding = new(14, 9, 14, 9), Margin = new(0, 6, 0, 0),
-            Text = restore?.MessageSearch ?? "",
+            Text = restore?.Search ?? "",
             ToolTip = Localization.T("支持频道或消息 搜索") };
         AutomationProperties.SetName(search, Localization.T("搜索消息通知"));
         var scopeText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Left,
@@ -111,14 +109,15 @@ public partial class MainWindow : Window
         bool loading = false, retired = false; object? actionOwner = null;
         int? nextCursor = null, retryCursor = null;
         // Starts from the restored count and is saved in the snapshot that suspend takes.
-        int loadedPages = restore?.LoadedPages ?? 0;
+        int loadedPages = restore?.Pages ?? 0;
         // Non-null only while a page request is in flight, collecting read events that arrive
         // meanwhile.
         HashSet<int>? readsDuringLoad = null;
         // The more button continues from nextCursor, while retry repeats the cursor of the request
         // that failed, which LoadNext stores in retryCursor.
-        var more = PanelButton(Localization.T("加载更早的通知"), async _ => await LoadNext(nextCursor));
-        var retry = PanelButton(Localization.T("重试"), async _ => await LoadNext(retryCursor));
+        Button more = null!, retry = null!;
+        more = PanelButton(Localization.T("加载更早的通知"), async _ => await LoadNext(nextCursor));
+        retry = PanelButton(Localization.T("重试"), async _ => await LoadNext(retryCursor));
         host.Children.Add(rows); host.Children.Add(noMatches);
         host.Children.Add(status); host.Children.Add(errors);
         host.Children.Add(more); host.Children.Add(retry);
@@ -161,7 +160,7 @@ public partial class MainWindow : Window
             {
                 changed |= entries.Remove(id); acknowledged.Remove(id);
             }
-            if (changed) BeginInvoke(Render);
+            if (changed) Dispatcher.BeginInvoke((Action)Render);
         }
         // Losing access to a channel drops all of its loaded notifications and their read marks.
         void accessLost(int channelId)
@@ -173,7 +172,7 @@ public partial class MainWindow : Window
             {
                 changed |= entries.Remove(id); acknowledged.Remove(id);
             }
-            if (changed) BeginInvoke(Render);
+            if (changed) Dispatcher.BeginInvoke((Action)Render);
         }
         // Ids are also recorded for an in-flight page, whose entries are not in entries yet and
         // would otherwise miss this read event.
@@ -294,7 +293,7 @@ public partial class MainWindow : Window
                     if (item["readAt"] != null || pendingReads.Contains(id)) if (entries.ContainsKey(id) || page.ContainsKey(id)) acknowledged.Add(id);
                 }
                 // Merging happens only after every check passed, so a failed page adds nothing.
-                foreach (var item in page) { entries.Add(item.Key, item.Value); UpdateFriendController(item.Value); }
+                foreach (var item in page) entries.Add(item.Key, item.Value);
                 loadedPages++;
                 // Only real cursors are recorded; the first page's null cursor is not.
                 if (cursor is { } loadedCursor) cursors.Add(loadedCursor);
@@ -356,7 +355,8 @@ public partial class MainWindow : Window
                 if (filter.SelectedIndex == 1 && !read) continue;
                 ContextMenu? preferences = null;
                 var messageButton = InboxButton(MessagePreview(entry["messagePreview"]?.GetValue<string>() ?? ""), openMessageAsync);
-                var notification = InboxButton(Localization.T("通知设置"), openPreferences);
+                Button notification = null!;
+                notification = InboxButton(Localization.T("通知设置"), openPreferences);
                 // An open preferences menu is closed when its button is hidden or disabled, for
                 // example when a rerender starts an action.
                 notification.IsVisibleChanged += (_, _) => { if (!notification.IsVisible && preferences != null) preferences.IsOpen = false; };
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
                     if (!preferencesCurrent()) return Task.CompletedTask;
                     if (preferences != null) preferences.IsOpen = false;
                     preferences = new ContextMenu { PlacementTarget = notification };
-                    AddNotificationMenu(preferences, channel, true, preferencesCurrent);
+                    AddNotificationMenu(preferences, channel, true);
                     preferences.IsOpen = true;
                     return Task.CompletedTask;
                 }
@@ -451,5 +451,46 @@ public partial class MainWindow : Window
             errors.Children.Add(new TextBlock { Text = UserError.Format(error), Foreground = ThemeBrush("Error", Brushes.DarkRed),
                 HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0,8,0,0), TextWrapping = TextWrapping.Wrap });
         }
+    }
+
+    // Raised with the ids of notifications read elsewhere, so an open inbox marks them read too.
+    private event Action<int[]>? InboxNotificationsRead;
+
+    // The theme's brush under key, or fallback when the theme has none.
+    Brush ThemeBrush(string key, Brush fallback) => TryFindResource(key) as Brush ?? fallback;
+
+    // A toolbar button of the inbox; the action gets the button that was clicked.
+    static Button PanelButton(string text, Func<Button, Task> click)
+    {
+        var button = UiKit.Button(text, null);
+        button.Click += async (_, _) => await click(button);
+        return button;
+    }
+
+    // A card button of the inbox; its content is text or a preview element.
+    static Button InboxButton(object content, Func<Task> click)
+    {
+        var button = new Button { Content = content, Padding = new(10, 5, 10, 5), Margin = new(0, 0, 6, 0),
+            HorizontalContentAlignment = HorizontalAlignment.Left };
+        button.Click += async (_, _) => await click();
+        return button;
+    }
+
+    // One line of the notified message, cut with an ellipsis when it is longer than the card.
+    static TextBlock MessagePreview(string text) => new()
+    {
+        Text = text.ReplaceLineEndings(" "), TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis
+    };
+
+    // Closes the settings overlay as its close button does, while current still holds. False when
+    // leaving was refused or the inbox went stale meanwhile.
+    async Task<bool> TryCloseSettingsAsync(Func<bool> current)
+    {
+        if (!current() || !MayLeaveSettings()) return false;
+        StopMicrophoneCheck();
+        await ExitInspectionAsync();
+        if (!current()) return false;
+        SettingsOverlay.Visibility = Visibility.Collapsed;
+        return true;
     }
 }

@@ -240,8 +240,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Renders the account sync and inbox page through a CloudSettingsScope bound to the current
     /// connection: userData.get reads the account data and the cloud sync pushes local changes.
-    /// The in-page inbox renderer (RenderNotificationInboxAsync, MainWindow.36.xaml.cs) is out of
-    /// the build, so the page draws no inbox below the choices; the inbox is the 收件箱 drawer.
+    /// The notification inbox (RenderNotificationInboxAsync, MainWindow.36.xaml.cs) is drawn below
+    /// the choices once the account data loaded.
     /// </summary>
     private async Task RenderCloudSettingsAsync(Panel panel)
     {
@@ -253,9 +253,16 @@ public partial class MainWindow : Window
         };
         scope.api = new CloudSettingsApi(() => connection.QueryAsync("userData.get"),
             () => SyncCloudAccountAsync(connection),
-            _ => Task.CompletedTask);
+            target => AppendInboxPageAsync(target, connection, scope.form));
         await scope.LoadAsync();
     }
+
+    /// <summary>
+    /// Forwards to the notification inbox renderer with the same paging argument.
+    /// </summary>
+    private Task AppendInboxPageAsync(Panel panel, ServerConnection connection, int generation,
+        int? beforeId = null)
+        => RenderNotificationInboxAsync(panel, connection, generation, beforeId);
 
     /// <summary>
     /// userData.get answers with the payload itself; an empty answer applies nothing.

@@ -90,12 +90,6 @@ public partial class MainWindow
         _communityIcons.Reload();
         RefreshNotificationMutes();
     }
-    /// <summary>
-    /// Forwards to the notification inbox renderer with the same paging argument.
-    /// </summary>
-    private Task AppendInboxPageAsync(Panel panel, ServerConnection connection, int generation,
-        int? beforeId = null)
-        => RenderNotificationInboxAsync(panel, connection, generation, beforeId);
     /// <summary>Shows public metadata and one advertised Community's safe preview before joining it.</summary>
     private async Task ShowCommunityDirectoryDetailAsync(int communityId, string searchText,
         ManagementApi? api = null)
