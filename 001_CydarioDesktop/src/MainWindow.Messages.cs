@@ -751,17 +751,28 @@ public partial class MainWindow
     }
     /// <summary>
     /// Saves the inline edit of a message. An edit that leaves the text as imported closes the
-    /// editor. No procedure for changing a sent message is named in this program, so a changed
-    /// text stays in the editor (it can be copied) and the user is told the edit was not saved.
+    /// editor. A changed text is composed as the composer sends it (with the edit's mentions) and
+    /// saved through messages.edit; the new content arrives with the message update. The editor
+    /// closes once the save succeeds, unless the text was changed again meanwhile.
     /// </summary>
-    private Task SaveMessageEditAsync(MessageItem message)
+    private async Task SaveMessageEditAsync(MessageItem message)
     {
-        if (!message.Editing || !MessageEntryCurrent(message)) return Task.CompletedTask;
+        if (!message.Editing || !MessageEntryCurrent(message)) return;
         var (original, _) = ImportComposer(Json.Str(message.Data["content"], ""));
-        if (message.EditText.TrimEnd() == original.TrimEnd())
+        var text = message.EditText;
+        if (text.TrimEnd() == original.TrimEnd())
+        {
             CancelMessageEdit(message, _editingMessageEditor);
-        else Notice(Localization.T("当前服务器尚不支持编辑消息。"), NoticeKind.Warning);
-        return Task.CompletedTask;
+            return;
+        }
+        var html = ComposeHtml(text, _messageEditMentions.GetValueOrDefault(message.Id));
+        var context = CaptureSurfaceContext();
+        await Safe(async () =>
+        {
+            await MutateMessageActionAsync("messages.edit", new JsonObject { ["messageId"] = message.Id, ["html"] = html });
+            if (context.SameSession(this) && message.Editing && message.EditText == text && MessageEntryCurrent(message))
+                CancelMessageEdit(message, _editingMessageEditor);
+        }, false);
     }
     /// <summary>
     /// The main timeline runs oldest to newest except in a forum, whose posts list newest first.
