@@ -483,4 +483,104 @@ public partial class MainWindow
         scope.ReplyEditor?.Focus();
         return true;
     }
+
+    /// <summary>
+    /// Needs both MANAGE_USERS and VIEW_USER_SENSITIVE_DATA. It opens a details drawer, loads up to
+    /// 50 sessions, and pages further back with the nextBeforeEventId cursor from each response.
+    /// </summary>
+    async Task ShowRecentLoginsAsync(int userId)
+    {
+        if (!Can("MANAGE_USERS") || !Can("VIEW_USER_SENSITIVE_DATA")) return;
+        var panel = OpenDrawer(T("登录历史"), "details");
+        var context = CaptureSurfaceContext();
+        UiKit.Heading(panel, UserName(userId));
+        var status = UiKit.Text("", 12);
+        panel.Children.Add(status);
+        var rows = new StackPanel();
+        panel.Children.Add(rows);
+        // busy, revision and next are shared by Load and the access refresher below. The refresher
+        // is stored in a field, so it reads this drawer's locals until another call replaces it.
+        bool busy = false;
+        long revision = 0;
+        var refresh = new Button { Content = T("刷新记录"), Margin = new Thickness(0, 10, 0, 0) };
+        var more = new Button { Content = T("加载更多"), Margin = new Thickness(0, 10, 0, 0), IsEnabled = false };
+        int? next = null;
+        refresh.Click += async (_, _) => await Load(false);
+        more.Click += async (_, _) => await Load(true);
+        panel.Children.Add(refresh);
+        panel.Children.Add(more);
+        _refreshRecentLoginAccess = () =>
+        {
+            // Refresh needs no load in progress, a connected server and MANAGE_USERS. "Load more"
+            // also needs a positive cursor.
+            refresh.IsEnabled = !busy && _server?.Connected == true && Can("MANAGE_USERS");
+            more.IsEnabled = refresh.IsEnabled && next is > 0;
+        };
+        UiKit.Button(panel, T("返回成员管理"), () => ShowMemberManagement(userId), false);
+        await Load(false);
+
+        async Task Load(bool append)
+        {
+            // The busy check ignores clicks while a load is running. The permission and drawer
+            // checks are repeated because both can change between clicks.
+            if (busy || _server is null || !context.DrawerCurrent(this)
+                || !Can("MANAGE_USERS") || !Can("VIEW_USER_SENSITIVE_DATA")) return;
+            // Each load takes a new revision, so a response that arrives after a newer load has
+            // started can be recognized and dropped.
+            busy = true; long token = ++revision; _refreshRecentLoginAccess();
+            try
+            {
+                var body = new JsonObject
+                {
+                    ["limit"] = 50
+                };
+                // The cursor is sent only for append loads that have a positive next id. A refresh
+                // always asks for the newest page.
+                if (append && next is > 0) body["beforeEventId"] = next.Value;
+                var result = (await _server.QueryAsync("users.sessions", body)).AsObject();
+                // Results are discarded if a newer load started or the drawer was replaced during
+                // the await.
+                if (token != revision || !context.DrawerCurrent(this)) return;
+                if (!append) rows.Children.Clear();
+                // The selector reads each item's eventId, and passes null when the item is not an
+                // object or has no eventId.
+                Retain(result,
+                    item => Json.Int(item is JsonObject o && o.TryGetPropertyValue("eventId", out var id) ? id : null));
+                foreach (var item in Json.Arr(result["items"]))
+                {
+                    var record = item as JsonObject;
+                    // A missing or unparsable createdAt leaves created at DateTime.MinValue.
+                    // Parsing uses the current culture.
+                    DateTime.TryParse(Json.Str(record?["createdAt"]), out var created);
+                    rows.Children.Add(UiKit.Text(
+                        $"{created}  {Json.Str(record?["address"])}"));
+                }
+                // A missing or non-integer nextBeforeEventId clears the cursor, which keeps "Load
+                // more" disabled.
+                next = result["nextBeforeEventId"] is JsonValue v && v.TryGetValue(out int n) ? n : null;
+                // The count covers only the items in this response. After appending a second page
+                // of 50, it still reads 50.
+                status.Text = T("已显示 ") + Json.Arr(result["items"]).Count + T(" 条");
+            }
+            catch (Exception ex) { if (token == revision) { AppLog.Write("加载登录历史", ex.Message); status.Text = UserError.Format(ex); } }
+            finally
+            {
+                // Only the newest load clears busy, so an older load finishing cannot re-enable
+                // the buttons under a newer one.
+                if (token == revision) { busy = false; _refreshRecentLoginAccess(); }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Keeps in the response's items only the records with a positive id, each once, so a record
+    /// the server repeats is drawn once.
+    /// </summary>
+    static void Retain(JsonObject result, Func<JsonNode?, int> id)
+    {
+        if (result["items"] is not JsonArray items) return;
+        var seen = new HashSet<int>();
+        foreach (var item in items.ToArray())
+            if (id(item) <= 0 || !seen.Add(id(item))) items.Remove(item);
+    }
 }

@@ -126,6 +126,7 @@ public partial class MainWindow
                 finally { pending = false; }
             });
         }
+        if (Can("VIEW_USER_SENSITIVE_DATA")) UiKit.Button(panel, T("登录历史"), () => ShowRecentLoginsAsync(userId));
         // Disconnect, ban and the reason field are never built for the admin's own account.
         if (userId == _ownId) return;
         // One reason box is shared by disconnect and ban; its text is trimmed, and null becomes an
