@@ -128,7 +128,7 @@ namespace Cydario.Core.Media {
 			}
 			/// <summary>
 			/// Routes a received RTP packet to the active entry that owns its SSRC. Audio goes to the
-			/// mixer under the entry's key, with the member's shared clock for screen audio; video
+			/// mixer under the entry's key, with the member's shared clock for screen audio and the member's saved volume; video
 			/// goes to the entry's loss recovery, which feeds the decoder. A packet whose media type
 			/// does not match its entry is only counted.
 			/// </summary>
@@ -141,7 +141,7 @@ namespace Cydario.Core.Media {
 				if(!entry.Audio){entry.Recovery?.Push(packet.GetBytes());return;}
 				Interlocked.Increment(ref entry.AudioPackets);
 				if(entry.Kind=="screen_audio"&&!ShouldReceiveSharedAudio(entry.RemoteId))return;
-				_audio?.Receive(entry.Key,packet.Header.SequenceNumber,packet.Payload,packet.Header.Timestamp,entry.Kind=="screen_audio"?SharedClock(entry):null,entry.ReceivePolicy.VoiceRecoveryMilliseconds);
+				_audio?.Receive(entry.Key,packet.Header.SequenceNumber,packet.Payload,packet.Header.Timestamp,entry.Kind=="screen_audio"?SharedClock(entry):null,entry.ReceivePolicy.VoiceRecoveryMilliseconds,_settings.GetUserVolumeForOrigin(_volumeOrigin,entry.RemoteId,entry.Kind));
 				AudioPacketReceived?.Invoke(entry.RemoteId,entry.Kind,packet.Payload);
 			}
 			/// <summary>
