@@ -168,7 +168,9 @@ namespace Cydario.Desktop
             if (e.ExtentHeightChange != 0 && e.VerticalChange == 0 && _atLatest)
                 viewer.ScrollToEnd();
             UpdateLatestIndicator();
+            LoadOlderMessagesNearTop(viewer);
         }
+        private async void OlderButton_Click(object sender, RoutedEventArgs e) => await OpenOlderMessagePageAsync();
         private async void JumpLatest_Click(object sender, RoutedEventArgs e)
         {
             await Safe(async () =>
