@@ -427,7 +427,7 @@ public partial class MainWindow : Window
     /// </summary>
     async System.Threading.Tasks.Task MarkVisibleReadAsync()
     {
-        if (_readState.IsSuppressed(_channelId) || _markReadPending || !IsActive || !_atLatest
+        if (_readState is null || _readState.IsSuppressed(_channelId) || _markReadPending || !IsActive || !_atLatest
             || _channelId == 0 || HomePanel.Visibility == Visibility.Visible) return;
         _markReadPending = true;
         // Channel, read state and version are captured before the delay. The mark is skipped if
