@@ -14,6 +14,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Cydario.Core;
@@ -303,6 +304,211 @@ public partial class MainWindow : Window
 		&& !_allChannels.Any(c => Json.Int(c["id"], 0) == channelId
 			&& Json.Str(c["type"], "") == "VOICE" && !Json.Bool(c["isDm"], false));
 
+	private void OpenPollComposer(int? parentMessageId = null, int? targetChannel = null)
+	{
+		var channel = targetChannel ?? _channelId;
+		var account = _ownId;
+		// With a parent message the main composer's reply is ignored; the thread scope supplies
+		// the reply instead.
+		var replyId = parentMessageId.HasValue ? (int?)null : _replyId;
+		if (_server?.Connected != true || _reconnecting)
+		{
+			Notice(Localization.T("尚未连接服务器。"), NoticeKind.Error);
+			return;
+		}
+		// Without a parent message, channels listed in `_vm.Channels` are refused, and the user is
+		// told to open a discussion first.
+		if (parentMessageId is null && _vm.Channels.Any(item => item.Id == channel))
+		{
+			Notice(Localization.T("请先打开一个讨论，再在讨论中创建投票。"));
+			return;
+		}
+		// The thread scope applies when a parent is given, or when the current scope is private
+		// and belongs to this channel.
+		var threadScope = parentMessageId is not null || (_threadReadScope is not null &&
+		    _threadReadScope.Private && _threadReadScope.Channel == channel)
+		    ? _threadReadScope : null;
+		int? activeReplyId = threadScope is null ? replyId : threadScope.ReplyDraft.ReplyId;
+		bool? replyMention = activeReplyId.HasValue && SupportsServerFeature("replyMention") ?
+		    (threadScope is null ? _replyMention : threadScope.ReplyDraft.ReplyMention) : (bool?)null;
+		// Channel 12 with no parent gives "poll:12:"; with parent 7 it gives "poll:12:7".
+		var key = $"poll:{channel}:{parentMessageId}";
+		var destination = (Channel: channel, ParentMessageId: parentMessageId);
+		if (!_pendingPollSends.TryGetValue(destination, out var queued))
+			queued = null;
+		// A queued unsent poll for the same destination takes over the reply target and mention
+		// flag, and pre-fills the editor.
+		if (queued is not null)
+		{
+			activeReplyId = queued["replyToMessageId"]?.GetValue<int>();
+			replyMention = queued["replyMention"]?.GetValue<bool>();
+		}
+		var token = _token;
+		var server = _settings.Server;
+		ShowPollEditor(async input =>
+		{
+			try
+			{
+				await SendPollAsync(channel, input, key, new JsonArray(), parentMessageId, activeReplyId, account: account, threadScope: threadScope);
+				// The reply is cleared and the thread hidden only if the user is still on the same
+				// scope, channel and reply as when the poll was sent.
+				if ((_threadReadScope is null || ReferenceEquals(_threadReadScope, threadScope!)) && _channelId == channel && _replyId == activeReplyId)
+				{
+					CancelComposerContext();
+					HideThread();
+				}
+			}
+			catch (Exception) when (!ReferenceEquals(_token, token) || _settings.Server != server) { }
+		}, () => _token == token && _settings.Server == server,
+			activeReplyId.HasValue ? () => JumpToMessageAsync(channel, activeReplyId.Value) : null, channel, activeReplyId, true, threadScope is not null,
+			threadScope?.ReplyDraft.ReplyMissing ?? _composerReplyMissing, queued?["poll"] as JsonObject);
+		if (threadScope is not null)
+		{
+			// Reopens the composer for the same parent message in the channel that was previously
+			// shown.
+			_restoreThreadPollEditor = (previous, _) => OpenPollComposer(parentMessageId, previous.Channel);
+			var close = _modalClosed;
+			// Chains the existing close handler rather than replacing it, and drops the restore
+			// hook when the modal closes.
+			_modalClosed = () =>
+			{
+				_restoreThreadPollEditor = null;
+				close?.Invoke();
+			};
+		}
+	}
+
+	/// <summary>Closes the drawer while it shows a thread.</summary>
+	private void HideThread()
+	{
+		if (_drawerMode == "thread") CloseDrawer();
+	}
+
+	/// <summary>
+	/// The poll editor modal (PollEditor): the reply it answers, with a jump to it and, once that
+	/// message is gone, its removal; the question, 2 to 10 answers each with an optional emoji,
+	/// multiple choice and the duration; publish and cancel. A pending poll (sent before with no
+	/// confirmed result) fills the form, which stays locked so the retry sends it unchanged. While
+	/// open the editor follows permission changes, lost access and the deletion of the reply.
+	/// </summary>
+	private void ShowPollEditor(Func<JsonObject, Task> submit, Func<bool> allowed, Func<Task>? openReply, int channel, int? replyId,
+		bool trackSendConfirmation, bool thread, bool replyMissing, JsonObject? pending)
+	{
+		var body = OpenModal(Localization.T("创建投票"), 520, thread);
+		var editor = new PollEditor
+		{
+			window = this, host = _modalHost!, submit = submit, allowed = allowed, replyChannel = channel, replyId = replyId,
+			trackSendConfirmation = trackSendConfirmation, pendingPoll = pending, rows = new(), panel = new StackPanel(),
+			options = new StackPanel(), accessStatus = UiKit.Text("", 12, "#F0B232", false), error = UiKit.Text("", 12, "#F23F43", false),
+			actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) }
+		};
+		editor.accessStatus.Visibility = Visibility.Collapsed;
+		body.Children.Add(editor.accessStatus);
+		if (replyId is int reply)
+		{
+			var quote = new WrapPanel();
+			body.Children.Add(quote);
+			if (openReply is not null) UiKit.Button(quote, Localization.T("跳转到消息"), openReply);
+			editor.removeReply = UiKit.Button(quote, Localization.T("移除失效引用"), editor.RemoveUnavailableReplyAsync);
+			editor.removeReply.Visibility = replyMissing ? Visibility.Visible : Visibility.Collapsed;
+			if (replyMissing) editor.error.Text = Localization.T("要回复的消息已删除，填写内容已保留。");
+			// The quote is dropped where the poll was composed, so SendPollAsync no longer sends it.
+			editor.removeUnavailableReply = () =>
+			{
+				if (!thread)
+				{
+					if (_replyId == reply) CancelComposerContext();
+				}
+				else if (_threadReadScope is { } scope && scope.ReplyDraft.ReplyId == reply)
+				{
+					scope.ReplyDraft = scope.ReplyDraft with { ReplyId = null, ReplyMention = true, ReplyLabel = "", ReplyMissing = false };
+					StoreThreadReplyQuote(scope);
+					RenderThreadReplyQuote(scope);
+					RefreshThreadReplyAccess();
+				}
+			};
+		}
+		body.Children.Add(editor.panel);
+		editor.question = UiKit.Input(editor.panel, Localization.T("投票问题"), "", 300);
+		editor.panel.Children.Add(editor.options);
+		editor.add = UiKit.Button(editor.panel, Localization.T("添加答案"), (Action?)null);
+		editor.add.Click += editor.OnAddClick;
+		editor.multiple = UiKit.Toggle(editor.panel, Localization.T("允许多选"));
+		var durations = new List<PollDuration>
+		{
+			new(60, Localization.T("1 小时")), new(240, Localization.T("4 小时")), new(480, Localization.T("8 小时")),
+			new(1440, Localization.T("24 小时")), new(4320, Localization.T("3 天")), new(10080, Localization.T("7 天"))
+		};
+		editor.duration = UiKit.Select(editor.panel, Localization.T("投票时长"), durations, durations[3]);
+		if (pending is not null)
+		{
+			editor.question.Text = Json.Str(pending["question"]);
+			foreach (var option in Json.Arr(pending["options"]))
+			{
+				editor.AddAnswer();
+				editor.rows[^1].answer.Text = Json.Str(option?["text"]);
+				editor.rows[^1].emoji.Text = Json.Str(option?["emoji"]);
+			}
+			editor.multiple.IsChecked = Json.Bool(pending["allowMultiple"]);
+			editor.duration.SelectedItem = durations.FirstOrDefault(editor.MatchesPendingDuration);
+			editor.panel.IsEnabled = false;
+			editor.error.Text = Localization.T("发布结果尚未确认，请原样重试。");
+		}
+		else
+		{
+			editor.AddAnswer();
+			editor.AddAnswer();
+			editor.question.Focus();
+		}
+		body.Children.Add(editor.error);
+		body.Children.Add(editor.actions);
+		UiKit.Button(editor.actions, Localization.T("取消"), editor.CancelAsync);
+		editor.publish = UiKit.Button(editor.actions, pending is not null ? Localization.T("重试并确认") : Localization.T("发布投票"),
+			() => Safe(editor.PublishAsync, false), true);
+		editor.previousClose = _modalClosed;
+		_modalClosed = editor.OnClose;
+		_refreshPollEditorAccess = editor.RefreshAccess;
+		MessageChannelPermissionsChanged += editor.OnPermissionsChanged;
+		MessageChannelAccessLost += editor.OnAccessLost;
+		_messageChanges.Changed += editor.OnMessageChanged;
+		editor.host.Unloaded += editor.OnUnloaded;
+		editor.RefreshAccess();
+	}
+
+	/// <summary>
+	/// Sends a poll through messages.send (CaptureReplySender) as a message with empty content, the
+	/// given files and the poll body PollDraft.Create built, under the parent message when it goes
+	/// to a thread, and answering the reply while that is still quoted. The request is kept per
+	/// destination until it succeeds or the server rejects the poll, so an unconfirmed poll reopens
+	/// in the editor and is sent again unchanged under the same clientMessageId.
+	/// </summary>
+	private async Task SendPollAsync(int channel, JsonObject poll, string key, JsonArray files, int? parentMessageId, int? replyId,
+		int account = 0, ThreadReadScope? threadScope = null)
+	{
+		if (_ownId != account || _server?.Connected != true) throw new InvalidOperationException(Localization.T("当前会话已变化。"));
+		var send = CaptureReplySender(_server);
+		var destination = (channel, parentMessageId);
+		if (!_pendingPollSends.TryGetValue(destination, out var request) || !JsonNode.DeepEquals(request["poll"], poll))
+		{
+			var quote = threadScope?.ReplyDraft ?? new ComposerDraft { ReplyId = _replyId, ReplyMention = _replyMention };
+			request = new JsonObject { ["channelId"] = channel, ["content"] = "", ["files"] = files, ["poll"] = poll.DeepClone() };
+			if (parentMessageId is int parent) request["parentMessageId"] = parent;
+			if (replyId is int reply && quote.ReplyId == reply) AddReplyMentionRequest(request, quote);
+			_pendingPollSends[destination] = request;
+		}
+		var clientMessageId = _sendAttempts.Identify(key, request);
+		request["clientMessageId"] = clientMessageId;
+		try { await send(request); }
+		catch (RpcException error) when (error.PollSendRejected)
+		{
+			_pendingPollSends.Remove(destination);
+			_sendAttempts.Complete(key, clientMessageId);
+			throw;
+		}
+		_pendingPollSends.Remove(destination);
+		_sendAttempts.Complete(key, clientMessageId);
+	}
+
 
 	private async void PollCard_Loaded(object sender, RoutedEventArgs e)
 	{
@@ -371,6 +577,270 @@ public partial class MainWindow : Window
 			return _server!.MutateAsync("messages.closePoll", new JsonObject { ["id"] = message.Id });
 		}, optionId => _ownId == account && _channelId == channel
 			? ShowPollVotersAsync(message.Id, optionId) : Task.CompletedTask, sameMessage);
+	}
+
+	sealed class PollEditor
+	{
+		/// <summary>
+		/// Each row holds its panel and its two inputs. AddAnswer caps the rows at 10, and
+		/// RemoveAnswerHandler keeps at least 2.
+		/// </summary>
+		public List<(StackPanel row, TextBox answer, TextBox emoji)> rows; public StackPanel options; public Button add;
+		/// <summary>
+		/// Holds a poll whose send result is unconfirmed. While it is set, PublishAsync resends it
+		/// as-is instead of rebuilding it from the form.
+		/// </summary>
+		public JsonObject? pendingPoll;
+		/// <summary>
+		/// livePermissionDenied comes from pushed permission updates, and allowed is the
+		/// caller-supplied check. CanPublish needs both to pass.
+		/// </summary>
+		public bool livePermissionDenied; public Func<bool> allowed;
+		public MainWindow window; public Border host; public TextBlock accessStatus; public Button publish;
+		public bool sending; public Button removeReply; public int? replyChannel;
+		public bool publishAttempted; public Action removeUnavailableReply; public bool replyRemoved; public TextBlock error;
+		public int? replyId; public bool replyDeleted;
+		public TextBox question; public CheckBox multiple; public ComboBox duration;
+		public bool trackSendConfirmation; public StackPanel panel; public WrapPanel actions;
+		public Func<JsonObject, Task> submit;
+		public Action previousClose;
+		public PollEditor()
+		{
+		}
+		internal void AddAnswer()
+		{
+			if (rows.Count >= 10)
+				return;
+			var stack = new StackPanel
+			{
+				Margin = new Thickness(0, 10, 0, 0)
+			};
+			// The handler holds the new panel so removal can find the row by reference.
+			var removal = new RemoveAnswerHandler { editor = this, row = stack };
+			options.Children.Add(stack);
+			var answer = UiKit.Input(stack, Localization.T("答案"));
+			answer.Tag = "poll-answer";
+			var loweredFields = new DockPanel { Margin = new Thickness(0, 5, 0, 0) };
+			stack.Children.Add(loweredFields);
+			var emoji = new TextBox { Width = 110, MinHeight = 32, MaxLength = 64, ToolTip = Localization.T("表情（可选）"), Tag = "poll-emoji" };
+			AutomationProperties.SetName(emoji, Localization.T("表情（可选）"));
+			loweredFields.Children.Add(emoji);
+			var remove = new Button { Content = Localization.T("移除答案"), Margin = new Thickness(8, 0, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+			loweredFields.Children.Add(remove);
+			rows.Add((stack, answer, emoji));
+			remove.Click += removal.Remove;
+			// Renumbers the labels and updates the remove and add buttons for the new count.
+			RefreshAnswerLabels();
+			answer.Focus();
+		}
+		internal void RefreshAnswerLabels()
+		{
+			for (int i = 0; i < rows.Count; i++)
+			{
+				var row = rows[i];
+				var label = Localization.F("答案 {0}", i + 1);
+				// Each row's first TextBlock is used as its label, so labels follow position:
+				// removing answer 2 of 4 renames the old answer 3 to answer 2.
+				row.row.Children.OfType<TextBlock>().First().Text = label;
+				AutomationProperties.SetName(row.answer, label);
+				AutomationProperties.SetName(row.emoji, Localization.F("答案 {0} 的表情", i + 1));
+				foreach (var button in MainWindow.SettingsDescendants(row.row).OfType<Button>())
+				{
+					// Remove buttons work only while more than two answers exist.
+					button.IsEnabled = rows.Count > 2;
+					AutomationProperties.SetName(button, Localization.F("移除答案 {0}", i + 1));
+				}
+			}
+			if (add != null)
+				add.IsEnabled = rows.Count < 10;
+		}
+		internal void OnAddClick(object sender, RoutedEventArgs e)
+		{
+			AddAnswer();
+		}
+		/// <summary>
+		/// Needs pendingPoll to be set. It matches the duration option the pending poll was built
+		/// with.
+		/// </summary>
+		internal bool MatchesPendingDuration(MainWindow.PollDuration option) => option.Minutes == Json.Int(pendingPoll!["durationMinutes"]);
+		internal bool CanPublish() => !livePermissionDenied && allowed();
+		internal void RefreshAccess()
+		{
+			// Does nothing unless this editor's host is still the open modal.
+			if (!ReferenceEquals(window._modalHost, host))
+				return;
+			var enabled = CanPublish();
+			accessStatus.Text = enabled ? "" : Localization.T("当前无法发布投票，填写内容已保留。");
+			accessStatus.Visibility = enabled ? Visibility.Collapsed : Visibility.Visible;
+			if (publish != null)
+				publish.IsEnabled = !sending && enabled && removeReply?.Visibility != Visibility.Visible;
+		}
+		internal void OnPermissionsChanged(JsonObject snapshot)
+		{
+			// Ignores snapshots that carry no permissions object for the reply channel.
+			if (!ReferenceEquals(window._modalHost, host) || replyChannel is not int channel || snapshot[channel.ToString()]?["permissions"] is not JsonObject permissions)
+				return;
+			// Only an explicit false denies, so a missing or non-boolean key leaves publishing
+			// allowed. The flag is recomputed on every snapshot: {VIEW_CHANNEL: true,
+			// CREATE_POLLS: false} denies, and a later snapshot with all true clears it.
+			livePermissionDenied = new[] { "VIEW_CHANNEL", "SEND_MESSAGES", "CREATE_POLLS" }.Any(key => permissions[key] is JsonValue value && value.TryGetValue<bool>(out var enabled) && !enabled);
+			RefreshAccess();
+		}
+		internal void OnAccessLost(int channel)
+		{
+			if (!ReferenceEquals(window._modalHost, host) || channel != replyChannel)
+				return;
+			// Losing access sets the denial, which only a later permission snapshot clears.
+			livePermissionDenied = true;
+			RefreshAccess();
+		}
+		internal Task RemoveUnavailableReplyAsync()
+		{
+			// Acts only before any publish attempt. replyRemoved stops a later deletion notice
+			// from showing the button again.
+			if (!publishAttempted && ReferenceEquals(window._modalHost, host) && removeReply?.Visibility == Visibility.Visible)
+			{
+				removeUnavailableReply!();
+				replyRemoved = true;
+				removeReply.Visibility = Visibility.Collapsed;
+				error.Text = "";
+				RefreshAccess();
+			}
+			return Task.CompletedTask;
+		}
+		internal void OnMessageChanged(int channel, int id, JsonNode? message)
+		{
+			// Reacts only to a null message for the reply target in the reply channel.
+			if (!ReferenceEquals(window._modalHost, host) || channel != replyChannel || id != replyId || message != null)
+				return;
+			replyDeleted = true;
+			// After a publish attempt only replyDeleted is recorded. The catch path in
+			// PublishAsync shows the removal button if the send is then rejected.
+			if (!publishAttempted && !replyRemoved)
+			{
+				removeReply!.Visibility = Visibility.Visible;
+				error.Text = Localization.T("要回复的消息已删除，填写内容已保留。");
+				RefreshAccess();
+			}
+		}
+		internal void OnUnloaded(object sender, RoutedEventArgs e)
+		{
+			window._messageChanges.Changed -= OnMessageChanged;
+		}
+		internal async Task PublishAsync()
+		{
+			// Prevents a second send while one is in flight or while a deleted reply is still
+			// waiting for removal.
+			if (sending || removeReply?.Visibility == Visibility.Visible)
+				return;
+			if (!ReferenceEquals(window._modalHost, host) || !CanPublish())
+			{
+				RefreshAccess();
+				return;
+			}
+			// A pending poll is reused exactly. Otherwise the poll is built from the form, which
+			// needs a selected duration item.
+			var poll = pendingPoll ?? PollDraft.Create(question.Text, rows.Select(r => new PollAnswerDraft(r.answer.Text, r.emoji.Text)), multiple.IsChecked.GetValueOrDefault(), ((PollDuration)duration.SelectedItem).Minutes);
+			publishAttempted = true;
+			// With confirmation tracking on, the poll is kept before sending, so a failure with an
+			// unknown outcome leaves it for an identical retry.
+			if (trackSendConfirmation)
+				pendingPoll = poll;
+			sending = true;
+			error.Text = "";
+			actions.IsEnabled = panel.IsEnabled = false;
+			// Marks the modal busy while the send is awaited.
+			window._modalBusy = true;
+			try
+			{
+				await submit(poll);
+				// Closes only if this editor is still the open modal.
+				if (ReferenceEquals(window._modalHost, host))
+				{
+					window._modalBusy = false;
+					window.CloseModal();
+				}
+			}
+			catch (Exception ex)
+			{
+				// A server rejection means the poll was not published, so the pending copy and
+				// attempt flag are cleared and editing is allowed again. A missing reply target
+				// marks the reply as deleted.
+				if (ex is RpcException { PollSendRejected: true } rejected)
+				{
+					pendingPoll = null;
+					publishAttempted = false;
+					if (rejected.IsMissingReplyTarget)
+						replyDeleted = true;
+				}
+				if (ReferenceEquals(window._modalHost, host))
+				{
+					// Picks one of three messages: a pending poll gets the unconfirmed-retry
+					// prompt, an InvalidOperationException or rejection gets its formatted text,
+					// and anything else gets a connection hint.
+					error.Text = pendingPoll != null ? Localization.T("发布结果尚未确认，请原样重试。") : (ex is InvalidOperationException || ex is RpcException { PollSendRejected: true } ? UserError.Format(ex) : Localization.T("投票未能发布，请检查连接后重试。"));
+					// Showing the removal button here also keeps publishing off until the reply is
+					// removed.
+					if (pendingPoll == null && replyDeleted && !replyRemoved && removeReply != null)
+					{
+						removeReply.Visibility = Visibility.Visible;
+						error.Text = Localization.T("要回复的消息已删除，填写内容已保留。");
+					}
+				}
+			}
+			finally
+			{
+				sending = false;
+				if (ReferenceEquals(window._modalHost, host))
+				{
+					window._modalBusy = false;
+					// The form stays locked while a poll is pending, so the retry sends unchanged
+					// content. The button text switches to the retry-and-confirm label.
+					panel.IsEnabled = pendingPoll == null;
+					actions.IsEnabled = true;
+					if (publish != null)
+						publish.Content = Localization.T(pendingPoll != null ? "重试并确认" : "发布投票");
+					RefreshAccess();
+				}
+			}
+		}
+		internal Task CancelAsync()
+		{
+			window.CloseModal();
+			return Task.CompletedTask;
+		}
+		internal void OnClose()
+		{
+			// Delegate equality compares the target and the method, so the window's callback is
+			// cleared only if it is this editor's RefreshAccess.
+			if (Equals(window._refreshPollEditorAccess, new Action(RefreshAccess)))
+				window._refreshPollEditorAccess = null;
+			window.MessageChannelPermissionsChanged -= OnPermissionsChanged;
+			window.MessageChannelAccessLost -= OnAccessLost;
+			// Runs the close handler that was in place before this editor, keeping it in the
+			// chain.
+			previousClose?.Invoke();
+		}
+	}
+	sealed class RemoveAnswerHandler
+	{
+		public StackPanel row; public PollEditor editor;
+		public RemoveAnswerHandler()
+		{
+		}
+		internal void Remove(object? sender, RoutedEventArgs e)
+		{
+			// Keeps at least two answers.
+			if (editor.rows.Count <= 2)
+				return;
+			editor.rows.RemoveAll(IsRow);
+			editor.options.Children.Remove(row);
+			editor.RefreshAnswerLabels();
+			// Moves focus to the last remaining answer.
+			if (editor.rows.Count > 0)
+				editor.rows[^1].answer.Focus();
+		}
+		internal bool IsRow((StackPanel row, TextBox answer, TextBox emoji) r) => ReferenceEquals(r.row, row);
 	}
 
 	/// <summary>

@@ -71,6 +71,33 @@ public partial class MainWindow
     if (item is not null)
       BeginMessageEdit(item, MessageEditorRow(sender as System.Windows.FrameworkElement, item));
   }
+  private void OpenThreadComposerActions(Button button, ThreadReadScope scope)
+  {
+    // No menu while replies are disallowed or a reply is still sending.
+    if (!scope.Current() || !_threadReplyAllowed || scope.ReplySending) return;
+    var menu = new ContextMenu
+    {
+      PlacementTarget = button,
+      Placement = System.Windows.Controls.Primitives.PlacementMode.Top
+    };
+    if (scope.ChooseAttachments is { } choose)
+      AddMenu(menu, Localization.T("选择发送的附件"), async () => await Safe(choose));
+    if (CanCreatePoll(scope.Channel)) AddMenu(menu, Localization.T("创建投票"),
+      () =>
+      {
+        // Checked again at click time, because the menu can stay open while the thread or the
+        // reply permission changes.
+        if (scope.Current() && _threadReplyAllowed)
+        {
+          // Private discussions pass no root, so the poll targets only the channel.
+          OpenPollComposer(scope.Private ? null : scope.Root, scope.Channel);
+        }
+      });
+    // The discussion's management items, when the scope offers them.
+    scope.PopulateManagement?.Invoke(menu);
+    button.ContextMenu = menu;
+    menu.IsOpen = true;
+  }
   private void RefreshMessageGroups()
   {
     ApplyMessageGrouping(_vm.Messages);
@@ -199,6 +226,8 @@ public partial class MainWindow
           status["expiresAt"] is JsonValue expiry && expiry.TryGetValue<long>(out var at) && at <= now)
         user["customStatus"] = null;
     RefreshMembers();
+    // The next expiry is looked up again once these are cleared.
+    ScheduleCustomStatusExpiry();
   }
   private void RefreshProfileCustomStatus()
   {
@@ -254,6 +283,7 @@ public partial class MainWindow
       if (previous is { } cached && cached == _users.GetValueOrDefault(ownId))
         cached["customStatus"] = ack["customStatus"]?.DeepClone();
       RefreshMembers();
+      ScheduleCustomStatusExpiry();
     }
     catch (Exception) when (!StillCurrent()) { }
 

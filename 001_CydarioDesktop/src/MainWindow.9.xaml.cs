@@ -45,7 +45,7 @@ public partial class MainWindow : System.Windows.Window
             Margin = new System.Windows.Thickness(0, 0, 5, 3), VerticalAlignment = System.Windows.VerticalAlignment.Bottom, ToolTip = T("附件与讨论操作")
         };
         AutomationProperties.SetName(actions, actions.ToolTip?.ToString());
-        actions.Click += (_, _) => ShowComposerActionsMenu(scope);
+        actions.Click += (_, _) => OpenThreadComposerActions(actions, scope);
         row.Children.Add(actions);
         scope.ComposerActions = actions;
         StackPanel tools = new() { Orientation = Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Bottom, Height = 40 };
@@ -317,20 +317,6 @@ public partial class MainWindow : System.Windows.Window
         Render();
         return Render;
         void Render() => RenderThreadReplyAttachments(scope, rows, files);
-    }
-    /// <summary>
-    /// The thread composer's actions menu above its button: upload files, then the discussion's
-    /// management items when the scope offers them.
-    /// </summary>
-    private void ShowComposerActionsMenu(ThreadReadScope scope)
-    {
-        if (!scope.Current()) return;
-        var menu = new ContextMenu();
-        AddMenu(menu, T("上传文件"), () => _ = Safe(scope.ChooseAttachments));
-        scope.PopulateManagement?.Invoke(menu);
-        menu.PlacementTarget = scope.ComposerActions;
-        menu.Placement = PlacementMode.Top;
-        menu.IsOpen = true;
     }
     private async void SidebarDiscussion_Click(object sender, RoutedEventArgs e)
     {
