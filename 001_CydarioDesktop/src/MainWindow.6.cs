@@ -426,6 +426,227 @@ public partial class MainWindow : Window
         // editor's liveness check.
         EventCoverDraft? cover = SupportsServerFeature("eventCovers") ? CreateEventCoverDraft(existing?["cover"], isCurrent) : null;
         if (cover is not null) { panel.Children.Insert(4, cover.View); }
+        EventEditorScope scope = new()
+        {
+            account = account, main = this, token = token, workspaceCommunity = workspaceCommunity, connection = connection,
+            host = host!, existing = existing, zoneId = zoneId, zone = zone, zoneLabel = zoneLabel, quickZone = quickZone,
+            current = current, place = place, start = start, location = location, preview = preview, knownZones = knownZones,
+            accessVersion = accessVersion, api = api, community = community, authorized = authorized, state = state,
+            changedRemotely = changedRemotely, cover = cover
+        };
+        quickZone.SelectionChanged += scope.QuickZoneChanged;
+        zone.TextChanged += scope.ZoneChanged;
+        zone.TextChanged += (_, _) => refreshZone();
+        start.TextChanged += scope.StartChanged;
+        place.SelectionChanged += scope.PlaceChanged;
+        place.SelectionChanged += (_, _) => { scope.BeginAccessCheck(); _ = CheckAccessAsync(); };
+        scope.SyncZoneMode();
+        scope.RefreshState();
+        scope.UpdatePreview();
+        EventButton(actions, Cydario.Core.Localization.T("返回活动列表"), scope.ReturnToListAsync, false);
+        scope.save = EventButton(actions, Cydario.Core.Localization.T("保存"), SaveAsync, true);
+        // A change notification for the community rechecks the form's access and revision, as the
+        // detail view rechecks its permissions.
+        _invalidateScheduledEvents = scope.BeginAccessCheck;
+        _reloadScheduledEvents = () => scope.StillCurrent() ? CheckAccessAsync() : Task.CompletedTask;
+        scope.BeginAccessCheck();
+        _ = CheckAccessAsync();
+
+        // Re-checks permissions after the form changes. A new event (scope.current null) reads creation
+        // rights from a one-item list query. An existing event is fetched by id and its revision is
+        // compared with the one the form was loaded from. The method then decides whether Save is
+        // enabled.
+        async Task CheckAccessAsync()
+        {
+            if (!scope.StillCurrent()) return;
+            // Incrementing the version invalidates earlier in-flight checks, so a slower older
+            // response fails the version comparisons below and cannot overwrite a newer result.
+            var check = ++scope.accessVersion;
+            try
+            {
+                if (scope.current == null)
+                {
+                    var latestEvents = await api.Query("list", new JsonObject { ["communityId"] = community, ["limit"] = 1 });
+                    if (!scope.StillCurrent() || check != scope.accessVersion) return;
+                    var selectedPlace = (EventPlace)place.SelectedItem!;
+                    // External places need canCreateExternal. Other places need a voiceChannels entry
+                    // with the same id and canCreate true. For example, ChannelId 7 with an entry
+                    // {id:7, canCreate:false} is not authorized, and a null response is never
+                    // authorized.
+                    scope.authorized = selectedPlace.Kind == "external"
+                        ? latestEvents != null && Json.Bool(latestEvents["canCreateExternal"], false)
+                        : latestEvents != null && Json.Arr(latestEvents["voiceChannels"]).Any(c => c != null && Json.Int(c["id"], 0) == selectedPlace.ChannelId && Json.Bool(c["canCreate"], false));
+                    state.Text = scope.authorized ? "" : Localization.T("权限已改变，填写内容已保留，当前不能保存。");
+                }
+                else
+                {
+                    var latest = await api.Query("get", new JsonObject { ["eventId"] = Json.Int(scope.current["id"], 0) });
+                    if (!scope.StillCurrent() || check != scope.accessVersion) return;
+                    // Managing also needs the event to still be scheduled or active, so a cancelled or
+                    // ended event blocks saving even with canManage.
+                    scope.authorized = latest != null && Json.Bool(latest["canManage"], false)
+                        && Json.Str(latest["status"], "") is "scheduled" or "active";
+                    // Counts as a remote change when the cover result is unconfirmed, when there is no
+                    // response, or when the revision differs. For example, the form loaded at revision
+                    // 3 and the server returns 4.
+                    scope.changedRemotely = coverUncertain || latest == null || Json.Int(latest["revision"], 0) != revision;
+                    // Cleared on every check so repeated checks do not stack old comparison panels.
+                    conflict.Children.Clear();
+                    if (!scope.authorized) state.Text = Localization.T("权限或活动状态已改变，填写内容已保留，当前不能保存。");
+                    else if (scope.changedRemotely && latest != null)
+                    {
+                        state.Text = Localization.T("活动已在其他地方更新。你的填写已保留，请先比较最新版本。");
+                        if (coverUncertain)
+                        {
+                            UiKit.Label(conflict, Localization.T("活动内容已保存，但封面结果尚未确认。请核对服务器封面；保留草稿重试会重新上传，不会重复创建活动。"));
+                            conflict.Children.Add(EventCoverPreview(latest["cover"], 120));
+                            UiKit.Label(conflict, Localization.T("采用服务器版本会替换本表单的全部填写和封面；保留我的填写会按最新版本重新保存差异。"));
+                        }
+                        UiKit.Label(conflict, Localization.T("服务器版本：") + Json.Str(latest["title"], "") + " · " + EventWhen(latest) + " · " + Json.Str(latest["description"], ""));
+                        EventButton(conflict, Localization.T("采用服务器版本"), () =>
+                        {
+                            // Rebuilds the editor from the server copy, discarding the user's values.
+                            if (scope.StillCurrent()) ShowEventEditor(latest, catalog, api, community);
+                            return Task.CompletedTask;
+                        }, false);
+                        EventButton(conflict, Localization.T("保留我的填写，使用最新版本重试"), () =>
+                        {
+                            if (!scope.StillCurrent()) return Task.CompletedTask;
+                            // Rebases the draft onto the latest revision and signature, so the next
+                            // save diffs against the server's current state while the typed values
+                            // stay.
+                            scope.current = latest.DeepClone();
+                            revision = Json.Int(latest["revision"], 0);
+                            savedSignature = EventValuesSignature(latest);
+                            // Only for an active event are place, zone, start and location overwritten
+                            // from the server. A place with a missing channelId matches places whose
+                            // ChannelId is null, and if no place matches, the current selection stays.
+                            if (Json.Str(latest["status"], "") == "active")
+                            {
+                                place.SelectedItem = places.FirstOrDefault(p =>
+                                    p.Kind == Json.Str(latest["kind"], "")
+                                    && p.ChannelId == (latest["channelId"] == null ? (int?)null : Json.Int(latest["channelId"], 0)))
+                                    ?? place.SelectedItem;
+                                zone.Text = Json.Str(latest["timeZone"], "");
+                                start.Text = ScheduledEventTime.Format(Json.Long(latest["startsAt"], 0L), zone.Text);
+                                location.Text = Json.Str(latest["location"], "");
+                            }
+                            coverUncertain = false;
+                            scope.changedRemotely = false;
+                            conflict.Children.Clear();
+                            scope.RefreshState();
+                            state.Text = Localization.T("填写已保留，请检查后再次保存。");
+                            // The remote change was just cleared, so only saving and authorization gate
+                            // the button here.
+                            scope.save.IsEnabled = !saving && scope.authorized;
+                            if (cover != null) cover.View.IsEnabled = scope.authorized && !saving;
+                            return Task.CompletedTask;
+                        }, false);
+                    }
+                    else
+                    {
+                        state.Text = "";
+                    }
+                }
+                // Save stays disabled until an unresolved remote change is taken or rebased through
+                // the conflict buttons.
+                scope.save.IsEnabled = scope.authorized && !saving && !scope.changedRemotely;
+                if (cover != null) cover.View.IsEnabled = scope.authorized && !saving;
+            }
+            catch (Exception ex)
+            {
+                // Failures from a stale form or a superseded check are ignored. Only the current check
+                // revokes authorization.
+                if (scope.StillCurrent() && check == scope.accessVersion)
+                {
+                    scope.authorized = false;
+                    scope.save.IsEnabled = false;
+                    state.Text = Localization.T("无法核对活动权限：") + EventError(ex);
+                }
+            }
+        }
+
+        // Uploads a drafted cover through the built upload first, then sends create (every field)
+        // or update (only the fields that differ from the saved version, with the revision it was
+        // loaded from). The request id stays the same while the payload is unchanged, so a retry
+        // after an unknown outcome does not create the event twice.
+        async Task SaveAsync()
+        {
+            if (!scope.StillCurrent() || saving || !scope.authorized || scope.changedRemotely) return;
+            EventPlace selected = (EventPlace)place.SelectedItem!;
+            long startsAt;
+            long? endsAt;
+            try
+            {
+                startsAt = Cydario.Core.ScheduledEventTime.Parse(start.Text, zone.Text);
+                endsAt = end.Text.Trim().Length == 0 ? null : Cydario.Core.ScheduledEventTime.Parse(end.Text, zone.Text);
+            }
+            catch (ArgumentException ex) { state.Text = Cydario.Core.Localization.T(ex.Message); return; }
+            JsonObject values = new()
+            {
+                ["title"] = title.Text.Trim(), ["description"] = description.Text.Trim(), ["kind"] = selected.Kind,
+                ["channelId"] = selected.ChannelId, ["location"] = selected.Kind == "external" ? location.Text.Trim() : null,
+                ["startsAt"] = startsAt, ["endsAt"] = endsAt, ["timeZone"] = zone.Text.Trim()
+            };
+            JsonObject input = scope.current is null ? new JsonObject { ["communityId"] = community }
+                : new JsonObject { ["eventId"] = Json.Int(scope.current["id"]), ["expectedRevision"] = revision };
+            foreach (var (field, value) in values)
+            {
+                // An update sends only the fields that differ from the version it was loaded from.
+                if (scope.current is null || !JsonNode.DeepEquals(value, scope.current[field])) { input[field] = value?.DeepClone(); }
+            }
+            bool coverChanged = cover is { Dirty: true };
+            // Nothing differs from the saved version, so there is nothing to send.
+            if (EventValuesSignature(values) == savedSignature && !coverChanged)
+            {
+                await ShowEventDetailAsync(Json.Int(scope.current!["id"]), api, false, community);
+                return;
+            }
+            string payload = input.ToJsonString(null) + (coverChanged ? cover!.Remove ? "|remove" : "|" + cover.Image?.GetHashCode() : "");
+            if (payload != lastPayload) { lastPayload = payload; requestId = Guid.NewGuid().ToString("N"); }
+            input["requestId"] = requestId;
+            saving = true;
+            scope.save.IsEnabled = false;
+            if (cover is not null) { cover.View.IsEnabled = false; }
+            try
+            {
+                if (coverChanged)
+                {
+                    input["coverFileId"] = cover!.Remove || cover.Image is null ? null : await UploadEventCoverAsync(cover.Image);
+                    if (!isCurrent()) { return; }
+                }
+                JsonNode saved = await api.Mutate(scope.current is null ? "create" : "update", input);
+                if (!isCurrent()) { return; }
+                scope.current = saved.DeepClone();
+                revision = Json.Int(saved["revision"]);
+                savedSignature = EventValuesSignature(saved);
+                lastPayload = "";
+                // The event is saved; a cover the answer does not show as asked stays unconfirmed,
+                // and the access check then offers the server's version or a retry of the draft.
+                coverUncertain = coverChanged && (saved["cover"] is null) != (cover!.Remove || cover.Image is null);
+                if (coverUncertain)
+                {
+                    scope.BeginAccessCheck();
+                    await CheckAccessAsync();
+                    return;
+                }
+                if (coverChanged) { cover!.Accept(saved["cover"]); }
+                Notice(Cydario.Core.Localization.T("活动已保存。"), NoticeKind.Success);
+                await ShowEventDetailAsync(Json.Int(saved["id"]), api, false, community);
+            }
+            catch (Exception ex) when (isCurrent())
+            {
+                state.Text = EventError(ex);
+            }
+            finally
+            {
+                saving = false;
+                if (isCurrent())
+                {
+                    scope.ApplyAccess();
+                }
+            }
+        }
     }
     /// <summary>
     /// The modal host is still the one shown and still holds panel.
