@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         // channel or account meanwhile.
         int channel = _channelId; ComposerDraft sent = CaptureComposerDraft();
         ServerConnection? connection = _server;
-        object? sender = CaptureReplySender(connection);
+        var sender = CaptureReplySender(connection!);
         SurfaceContext? session = CaptureSurfaceContext();
         long account = _cloudAccountGeneration;
         string? server = _settings.Server;
@@ -221,10 +221,25 @@ public partial class MainWindow : Window
             if (!sentIsCurrent()) return;
             _vm.Status = Localization.T("正在发送消息…");
             sendStep = Localization.T("保存消息");
+            // The request has the fields the other sends (thread replies, forwards) and the message
+            // data use: channelId, content, the uploaded files and, for a forum post, its title
+            // and tags.
+            var request = new JsonObject
+            {
+                ["channelId"] = channel, ["content"] = html, ["files"] = new JsonArray(urls.Select(id => (JsonNode?)id).ToArray())
+            };
+            if (forum)
+            {
+                request["forumTitle"] = forumTitle;
+                request["forumTags"] = new JsonArray(forumTags.Select(tag => (JsonNode?)tag).ToArray());
+            }
             // Record only the primary quote relation. The server still delivers it to the complete recipient set.
-            await connection!.MutateAsync("messages.send", new { channel, html, reply = sent.ReplyId, mentionReply = mentionSupport ? (bool?)_replyMention : null,
-                attachment = urls.FirstOrDefault(), attachments = urls.Count == 0 ? null : urls,
-                title = forum ? forumTitle : null, tags = forum && forumTags.Length > 0 ? forumTags : null });
+            AddReplyMentionRequest(request, sent with { ReplyMention = _replyMention }, mentionSupport);
+            // The attempt id follows the final fields, and a failed send keeps it for the retry.
+            var sendId = _sendAttempts.Identify(channel, request);
+            request["clientMessageId"] = sendId;
+            await sender(request);
+            _sendAttempts.Complete(channel, sendId);
             // Each await is followed by a fresh check, because the window may have changed account
             // or session during it.
             if (!sentIsCurrent()) return;

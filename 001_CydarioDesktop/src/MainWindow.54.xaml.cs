@@ -210,7 +210,7 @@ public partial class MainWindow
 					loadedTargets = await offlineTargets();
 				}
 				(JsonNode, JsonNode) targets = loadedTargets;
-				if (!surface.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server && _loadGeneration == generation && _channelId == selectedChannel)
+				if (!(surface.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server && _loadGeneration == generation && _channelId == selectedChannel))
 					return;
 				// A source channel id of 0 skips the access check and goes straight to the form.
 				if (sourceChannel > 0 && (sourceInvalidated || MessageChannelRevoked(sourceChannel) || !ChannelAllows(sourceChannel, "VIEW_CHANNEL")))
