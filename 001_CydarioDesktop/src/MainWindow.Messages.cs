@@ -769,7 +769,7 @@ public partial class MainWindow
         var context = CaptureSurfaceContext();
         await Safe(async () =>
         {
-            await MutateMessageActionAsync("messages.edit", new JsonObject { ["messageId"] = message.Id, ["html"] = html });
+            await MutateMessageActionAsync("messages.edit", new JsonObject { ["messageId"] = message.Id, ["content"] = html });
             if (context.SameSession(this) && message.Editing && message.EditText == text && MessageEntryCurrent(message))
                 CancelMessageEdit(message, _editingMessageEditor);
         }, false);
