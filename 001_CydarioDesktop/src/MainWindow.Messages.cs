@@ -770,8 +770,10 @@ public partial class MainWindow
         await Safe(async () =>
         {
             await MutateMessageActionAsync("messages.edit", new JsonObject { ["messageId"] = message.Id, ["content"] = html });
-            if (context.SameSession(this) && message.Editing && message.EditText == text && MessageEntryCurrent(message))
-                CancelMessageEdit(message, _editingMessageEditor);
+            // The update may have replaced the item (with its editor) before the reply came.
+            var current = _vm.Messages.Concat(_threadMessages).FirstOrDefault(item => item.Id == message.Id);
+            if (context.SameSession(this) && current is { Editing: true } && current.EditText == text && MessageEntryCurrent(current))
+                CancelMessageEdit(current, _editingMessageEditor);
         }, false);
     }
     /// <summary>
