@@ -411,6 +411,7 @@ public partial class MainWindow
                             RefreshOwnPresence();
                     }
                 }
+                ScheduleCustomStatusExpiry();
                 var counts = Json.Arr(overview["relationshipCounts"]);
                 _relationshipCounts.Clear();
                 // The counts are read by position from the first four array entries.

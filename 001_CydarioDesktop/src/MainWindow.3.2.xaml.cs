@@ -74,6 +74,7 @@ public partial class MainWindow : Window
         if (status != null) user["status"] = status;
         _users[id] = user;
         RefreshMembers();
+        ScheduleCustomStatusExpiry();
     }
 
     private string UserName(int id) => _users.TryGetValue(id, out var u) ? Json.Str(u?["name"], T("用户 ") + id) : T("用户 ") + id;

@@ -110,6 +110,8 @@ public partial class MainWindow : Window
                 RenderLanguageSettings(panel); break;
             case var value when value == Localization.T("存储与缓存"):
                 RenderCacheSettings(panel); break;
+            case var value when value == Localization.T("本地录制"):
+                RenderRecordingSettings(panel); break;
             case var value when value == Localization.T("提示音"):
                 UiKit.Heading(panel, Localization.T("提示音"), Localization.T("沿用网页的提示音，使用当前输出设备播放。"));
                 RenderSoundSettings(panel); break;

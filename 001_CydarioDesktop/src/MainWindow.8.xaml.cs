@@ -284,6 +284,7 @@ public partial class MainWindow
         cached["customStatus"] = ack["customStatus"]?.DeepClone();
       RefreshMembers();
       ScheduleCustomStatusExpiry();
+      ScheduleCustomStatusExpiry();
     }
     catch (Exception) when (!StillCurrent()) { }
 
