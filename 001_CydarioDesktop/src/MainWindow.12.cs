@@ -14,23 +14,23 @@ namespace Cydario.Desktop
 {
 public partial class MainWindow : Window
 {
-    private sealed partial class PrivateThreadsModal
+    private sealed partial class PrivateThreadsSession
     {
      private async Task LoadPrivateChannelParticipantsAsync()
         {
             // Cleared before the query so OpenInChannelListAsync refuses to run while a load is
             // still in flight.
             directoryFresh = false;
-            string auth = AuthorizationKey();
+            string auth = AuthorizationSnapshot();
             JsonNode directory = await connection.QueryAsync("threads.listPrivate", new { parentChannelId = channelId });
 
             // If the dialog changed or the authorization key changed during the await, the result
             // is dropped and directoryFresh stays false.
-            if (!IsCurrent() || auth != AuthorizationKey()) return;
+            if (!DirectoryCurrent() || auth != AuthorizationSnapshot()) return;
             directoryAuthorization = auth;
             this.directory = directory;
             directoryFresh = true;
-            RenderDirectory();
+            RenderList();
             createPanel.Visibility = Json.Bool(this.directory?["canCreate"], false) ? Visibility.Visible : Visibility.Collapsed;
             var available = ((this.directory is { } source ? Json.Arr(source["candidateIds"]) : null) ?? new JsonArray()).Select(value => Json.Int(value)).ToHashSet();
             // Selections no longer among the candidates are dropped, and the notice appears only
@@ -42,19 +42,19 @@ public partial class MainWindow : Window
             {
                 int uid = Json.Int(c);
                 // The user's own id is skipped, so it never counts toward the cap.
-                if (uid == owner._ownId) continue;
-                var check = UiKit.Toggle(choices, owner.UserName(uid), selected.Contains(uid));
+                if (uid == window._ownId) continue;
+                var check = UiKit.Toggle(choices, window.UserName(uid), selected.Contains(uid));
                 check.Checked += (_, _) =>
                 {
                     // With 49 already selected, checking a 50th resets the box, which raises
                     // Unchecked and removes an id that was never added.
                     if (selected.Count >= 49 && !selected.Contains(uid)) check.IsChecked = false; else selected.Add(uid);
-                    UpdateSelectionSummary();
+                    RefreshCapacity();
                 };
-                check.Unchecked += (_, _) => { selected.Remove(uid); UpdateSelectionSummary(); };
+                check.Unchecked += (_, _) => { selected.Remove(uid); RefreshCapacity(); };
             }
-            UpdateSelectionSummary();
-            UpdateCreateButton();
+            RefreshCapacity();
+            RefreshState();
             // Only an empty detail is filled from "current", so a discussion already shown is
             // kept.
             if (detail == null && this.directory?["current"] is JsonObject current)
@@ -68,19 +68,19 @@ public partial class MainWindow : Window
 
         private async Task FinishRemovalAsync(int id, bool removeAccess, bool deleted)
         {
-            if (!IsAlive()) return;
+            if (!SessionCurrent()) return;
             // The dialog closes only while it is still the current one.
-            if (context.ModalCurrent(owner)) { owner._modalBusy = false; owner.CloseModal(); }
-            if (removeAccess) owner.RevokeMessageChannel(id);
-            try { await owner.RefreshStructureAsync(IsAlive); }
-            catch { if (IsAlive()) owner.Notice(Localization.T(deleted ? "讨论已删除，但列表刷新失败。请刷新服务器列表，无需再次删除。" : "已退出讨论，但列表刷新失败。请刷新服务器列表。"), NoticeKind.Error); }
+            if (context.ModalCurrent(window)) { window._modalBusy = false; window.CloseModal(); }
+            if (removeAccess) window.RevokeMessageChannel(id);
+            try { await window.RefreshStructureAsync(SessionCurrent); }
+            catch { if (SessionCurrent()) window.Notice(Localization.T(deleted ? "讨论已删除，但列表刷新失败。请刷新服务器列表，无需再次删除。" : "已退出讨论，但列表刷新失败。请刷新服务器列表。"), NoticeKind.Error); }
         }
 
         private async Task OpenInChannelListAsync(int id)
         {
             if (!directoryFresh) return;
-            bool refreshed = await owner.RefreshStructureAsync(IsCurrent);
-            if (!IsCurrent()) return;
+            bool refreshed = await window.RefreshStructureAsync(DirectoryCurrent);
+            if (!DirectoryCurrent()) return;
             // A failed refresh marks the directory stale and keeps unsaved input.
             if (!refreshed)
             {
@@ -88,11 +88,11 @@ public partial class MainWindow : Window
                 error.Text = Localization.T("讨论串已在其他地方更新，请刷新后继续。未保存的输入会保留。");
                 return;
             }
-            JsonNode? mainThread = owner._allChannels.FirstOrDefault(c => Json.Int(c["id"]) == id && c["privateDiscussion"] is JsonObject);
+            JsonNode? mainThread = window._allChannels.FirstOrDefault(c => Json.Int(c["id"]) == id && c["privateDiscussion"] is JsonObject);
             // A match needs the private-discussion marker and a reference name; otherwise
-            // ShowThreadUnavailable runs.
-            if (mainThread != null && owner.MessageChannelReferenceName(id) != null) { owner._modalBusy = false; owner.CloseModal(); await owner.SelectChannelAsync(ChannelItem.From(mainThread)); return; }
-            ShowThreadUnavailable(id);
+            // RemoveDiscussion drops it as unavailable.
+            if (mainThread != null && window.MessageChannelReferenceName(id) != null) { window._modalBusy = false; window.CloseModal(); await window.SelectChannelAsync(ChannelItem.From(mainThread)); return; }
+            RemoveDiscussion(id);
         }
     }
     }

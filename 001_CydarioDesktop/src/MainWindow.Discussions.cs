@@ -2,9 +2,9 @@
  * Drives the private-discussion modal's list and detail editor against an RPC connection. Every
  * user action runs through Mutate, which lets only one action run at a time using the pending
  * flag, disables the panel while it runs and turns RPC failures into state resets plus a localized
- * error line. Writes send the thread's expectedRevision, and detail loads are discarded if dkd()
+ * error line. Writes send the thread's expectedRevision, and detail loads are discarded if AuthorizationSnapshot()
  * changed while they were in flight. After a successful write, committedRefresh records the
- * affected id and whether an unsaved rename must survive, and then dlc() runs. CloseDraft and the
+ * affected id and whether an unsaved rename must survive, and then ReloadDirectoryAsync runs. CloseDraft and the
  * discard footer stop the modal from closing over an unsaved name, member selection or detail
  * rename.
  */
@@ -24,6 +24,63 @@ using static UiKit;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// The private discussions of a text channel in a modal: the directory list, the detail editor
+    /// (rename, archive, lock, members, delete) and the create form, all kept by one
+    /// PrivateThreadsSession. Closing over unsaved input asks through the discard footer.
+    /// </summary>
+    private async Task ShowPrivateDiscussionsAsync(int channelId)
+    {
+        if (!SupportsServerFeature("privateThreads") || !ChannelAllows(channelId, "VIEW_CHANNEL"))
+        {
+            return;
+        }
+        var panel = OpenModal(Localization.T("私密讨论串"), 640);
+        var session = new PrivateThreadsSession
+        {
+            context = CaptureSurfaceContext(), window = this, connection = _server, channelId = channelId, panel = panel, selected = []
+        };
+        Heading(panel, Localization.T("私密讨论串"), Localization.T("仅受邀成员及有管理权限的成员可查看，成员仍需有权访问所属频道。"));
+        session.error = Text("", 13, "#F2F3F5", false);
+        panel.Children.Add(session.error);
+        session.discussionSearch = Input(panel, Localization.T("搜索讨论串"), "", 80);
+        session.showArchived = Toggle(panel, Localization.T("显示已归档讨论串"), false);
+        session.list = new StackPanel();
+        session.detailPanel = new StackPanel();
+        session.createPanel = new StackPanel();
+        panel.Children.Add(session.list);
+        panel.Children.Add(session.detailPanel);
+        panel.Children.Add(session.createPanel);
+        session.changedNotice = Text("", 13, "#F2F3F5", false);
+        panel.Children.Insert(panel.Children.IndexOf(session.detailPanel), session.changedNotice);
+        // A structure change reaches the open modal through _privateDiscussionStateChanged; the
+        // Unloaded handler clears it only while it is still this modal's.
+        session.refreshState = session.RefreshState;
+        _privateDiscussionStateChanged = session.refreshState;
+        panel.Unloaded += session.PanelUnloaded;
+        session.name = Input(session.createPanel, Localization.T("讨论串名称"), "", 27);
+        session.memberFilter = Input(session.createPanel, Localization.T("搜索成员"), "", 80);
+        session.capacity = Text("", 12, "#F2F3F5", false);
+        session.createPanel.Children.Add(session.capacity);
+        session.selectionNotice = Text("", 12, "#F2F3F5", false);
+        session.createPanel.Children.Add(session.selectionNotice);
+        session.choices = new StackPanel();
+        session.createPanel.Children.Add(session.choices);
+        session.memberFilter.TextChanged += session.MemberFilterChanged;
+        session.discussionSearch.TextChanged += session.SearchChanged;
+        session.showArchived.Checked += session.ArchivedChanged;
+        session.showArchived.Unchecked += session.ArchivedChanged;
+        UiKit.Button(session.createPanel, Localization.T("创建私密讨论串"), session.Create, true);
+        session.discardFooter = new StackPanel { Margin = new Thickness(24, 12, 24, 16), Visibility = Visibility.Collapsed };
+        SetModalFooter(session.discardFooter);
+        session.discardFooter.Children.Add(Text(Localization.T("还有未保存的输入。要放弃并关闭吗？"), 14, "#F2F3F5", false));
+        session.keepEditing = UiKit.Button(session.discardFooter, Localization.T("继续编辑"), session.KeepEditingClicked);
+        UiKit.Button(session.discardFooter, Localization.T("放弃并关闭"), session.DiscardDraft);
+        _modalUserDismissHandler = session.CloseDraft;
+        UiKit.Button(panel, Localization.T("刷新"), session.RetryRefresh);
+        await session.RetryRefresh();
+    }
+
     private sealed partial class PrivateThreadsSession
     {
         /// <summary>
@@ -41,11 +98,11 @@ public partial class MainWindow
         /// </summary>
         internal async Task Mutate(Func<Task> action)
         {
-            // A second action started while one is pending, or while djz() is false, is silently
+            // A second action started while one is pending, or while DirectoryCurrent() is false, is silently
             // skipped rather than queued.
-            if (pending || !djz()) return;
+            if (pending || !DirectoryCurrent()) return;
             pending = true;
-            djw._modalBusy = true;
+            window._modalBusy = true;
             panel.IsEnabled = false;
             error.Text = "";
             try { await action(); }
@@ -54,7 +111,7 @@ public partial class MainWindow
                 // If the modal was replaced or the connection swapped during the await, the
                 // failure belongs to an old session and leaves the UI untouched; finally still
                 // runs.
-                if (!context.ModalCurrent(djw) || !ReferenceEquals(connection, djw._server)) return;
+                if (!context.ModalCurrent(window) || !ReferenceEquals(connection, window._server)) return;
                 // A revision conflict also marks the directory stale, which makes ChangeMember
                 // refuse additions and CreateAsync refuse creation until a refresh succeeds.
                 if (ex is RpcException { Code: "CONFLICT" })
@@ -94,11 +151,11 @@ public partial class MainWindow
                 // pending is always reset so the session cannot get stuck, but the panel is
                 // re-enabled only while this modal is still the current one.
                 pending = false;
-                if (context.ModalCurrent(djw))
+                if (context.ModalCurrent(window))
                 {
-                    djw._modalBusy = false;
+                    window._modalBusy = false;
                     panel.IsEnabled = true;
-                    dkf();
+                    RefreshState();
                 }
             }
         }
@@ -116,11 +173,11 @@ public partial class MainWindow
         internal async Task RefreshDetail(int id, bool preserveName = false)
         {
             var draft = preserveName ? detailName?.Text : null;
-            var startedAuthorization = dkd();
+            var startedAuthorization = AuthorizationSnapshot();
             var result = await connection.QueryAsync("threads.getPrivate", new { channelId = id }, CancellationToken.None);
-            // The result is dropped if djz() turned false or dkd() changed during the query;
+            // The result is dropped if DirectoryCurrent() turned false or AuthorizationSnapshot() changed during the query;
             // detailAuthorization records the value it was loaded under.
-            if (!djz() || startedAuthorization != dkd()) return;
+            if (!DirectoryCurrent() || startedAuthorization != AuthorizationSnapshot()) return;
             detailAuthorization = startedAuthorization;
             detailConflict = false;
             detail = result;
@@ -142,41 +199,41 @@ public partial class MainWindow
             // Additions need a fresh directory, because the candidate list may include users who
             // left; removals are still allowed.
             if (joined && !directoryFresh) return;
-            if (detail is null || dke()) return;
+            if (detail is null || DetailStale()) return;
             int id = Json.Int(detail["thread"]!["channelId"], 0);
-            bool leaving = userId == djw._ownId && !joined;
+            bool leaving = userId == window._ownId && !joined;
             bool retainsAccess = Json.Bool(detail["retainsAccessAfterLeave"], false);
             var result = await connection.MutateAsync("threads.changePrivateMember",
                 new { channelId = id, userId, joined, expectedRevision = Json.Int(detail["thread"]!["revision"], 0) });
             if (leaving)
             {
                 // The response's retainsAccess wins when present; otherwise the pre-call detail
-                // value is used. Example: a response of false calls dkb(id, true, false).
+                // value is used. Example: a response of false calls FinishRemovalAsync(id, true, false).
                 bool? retained = result?["retainsAccess"] is JsonNode node ? Json.Bool(node, false) : null;
-                await dkb(id, !(retained ?? retainsAccess), false);
+                await FinishRemovalAsync(id, !(retained ?? retainsAccess), false);
                 return;
             }
-            if (!djz()) return;
+            if (!DirectoryCurrent()) return;
             // The third item records whether the textbox still holds an unsaved rename, so the
-            // refresh after dlc() can keep it.
+            // refresh after ReloadDirectoryAsync can keep it.
             committedRefresh = (id, false, DetailNameChanged());
-            await dlc();
+            await ReloadDirectoryAsync();
         }
 
         internal async Task ApplyPatch(JsonObject patch)
         {
-            if (detail is null || dke()) return;
+            if (detail is null || DetailStale()) return;
             var id = Json.Int(detail["thread"]!["channelId"], 0);
             // The caller's patch object is modified in place, and these two keys overwrite any
             // values it already had.
             patch["channelId"] = id;
             patch["expectedRevision"] = Json.Int(detail["thread"]!["revision"], 0);
             await connection.MutateAsync("threads.updatePrivate", patch);
-            if (!djz()) return;
+            if (!DirectoryCurrent()) return;
             // A rename patch commits the name, so only other patches carry an unsaved-rename flag
             // forward.
             committedRefresh = (id, false, !patch.ContainsKey("name") && DetailNameChanged());
-            await dlc();
+            await ReloadDirectoryAsync();
         }
 
         /// <summary>
@@ -204,7 +261,7 @@ public partial class MainWindow
                 ?? NameFrom(detail["channel"])
                 ?? NameFrom(directory is null ? null : Json.Arr(directory["threads"])
                     .FirstOrDefault(item => item?["channel"] is JsonNode channel && Json.Int(channel["id"], 0) == id)?["channel"])
-                ?? NameFrom(djw._allChannels.FirstOrDefault(item => item is not null && Json.Int(item["id"], 0) == id))
+                ?? NameFrom(window._allChannels.FirstOrDefault(item => item is not null && Json.Int(item["id"], 0) == id))
                 ?? "", 27);
             detailName.IsEnabled = canManage;
             if (canManage)
@@ -260,7 +317,7 @@ public partial class MainWindow
                         {
                             var deletedId = Json.Int(detailOwner["thread"]!["channelId"], 0);
                             await connection.MutateAsync("threads.deletePrivate", new { channelId = deletedId, expectedRevision = revision });
-                            if (!djz()) return;
+                            if (!DirectoryCurrent()) return;
                             // The discussion is removed from local state instead of reloading the
                             // directory.
                             RemoveDiscussion(deletedId);
@@ -271,17 +328,17 @@ public partial class MainWindow
 
             // The hash set collapses duplicate ids, so the count shows distinct members.
             var members = Json.Arr(detail["memberIds"]).Select(item => Json.Int(item, 0)).ToHashSet();
-            if (members.Contains(djw._ownId))
+            if (members.Contains(window._ownId))
                 UiKit.Label(detailPanel, Localization.T(Json.Bool(detail["retainsAccessAfterLeave"], false)
                     ? "退出仅移除你的讨论成员身份；管理权限仍允许你查看此讨论。"
                     : "退出后，你需要重新受邀才能查看此讨论。"));
             foreach (var user in members)
             {
-                UiKit.Label(detailPanel, djw.UserName(user));
+                UiKit.Label(detailPanel, window.UserName(user));
                 // Users without manage rights get a button only on their own row, which leaves the
                 // discussion.
-                if (canManage || user == djw._ownId)
-                    UiKit.Button(detailPanel, user == djw._ownId ? Localization.T("退出讨论串") : Localization.T("移除成员"),
+                if (canManage || user == window._ownId)
+                    UiKit.Button(detailPanel, user == window._ownId ? Localization.T("退出讨论串") : Localization.T("移除成员"),
                         () => Mutate(() => ChangeMember(user, false)));
             }
             UiKit.Label(detailPanel, Localization.F("成员 {0}/50", members.Count));
@@ -302,18 +359,18 @@ public partial class MainWindow
                     // empty result leaves nothing selected, so Add does nothing.
                     search.TextChanged += (_, _) =>
                     {
-                        var filtered = candidates.Where(candidate => candidate.Label.Contains(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase)).OrderBy(item => item.Label, StringComparer.CurrentCultureIgnoreCase)
-                            .ThenBy(item => item.Value).ToArray();
-                        picker.ItemsSource = filtered; picker.DisplayMemberPath = nameof(Choice.Label); picker.SelectedValuePath = nameof(Choice.Value); picker.SelectedIndex = 0;
+                        var filtered = candidates.Where(candidate => candidate.Name.Contains(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase)).OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
+                            .ThenBy(item => item.Id).ToArray();
+                        picker.ItemsSource = filtered; picker.DisplayMemberPath = nameof(Choice.Name); picker.SelectedValuePath = nameof(Choice.Id); picker.SelectedIndex = 0;
                     };
                     UiKit.Button(detailPanel, Localization.T("添加成员"), () => picker.SelectedItem is Choice choice
-                        ? Mutate(() => ChangeMember(choice.Value, true))
+                        ? Mutate(() => ChangeMember(choice.Id, true))
                         : Task.CompletedTask);
                 }
             }
         }
 
-        internal Choice ToChoice(int id) => new Choice(id, djw.UserName(id));
+        internal Choice ToChoice(int id) => new Choice(id, window.UserName(id));
 
         /// <summary>
         /// Clears the detail only if it shows this id, but always re-renders the list and sets the
@@ -336,12 +393,12 @@ public partial class MainWindow
         internal async Task ReloadDetail(int id)
         {
             // FORBIDDEN or NOT_FOUND counts as the discussion being gone, but it is removed only
-            // if djz() still holds and dkd() is unchanged; other errors propagate to Mutate.
-            var authorization = dkd();
+            // if DirectoryCurrent() still holds and AuthorizationSnapshot() is unchanged; other errors propagate to Mutate.
+            var authorization = AuthorizationSnapshot();
             try { await RefreshDetail(id); }
             catch (RpcException ex) when (ex.Code is "FORBIDDEN" or "NOT_FOUND")
             {
-                if (djz() && authorization == dkd()) RemoveDiscussion(id);
+                if (DirectoryCurrent() && authorization == AuthorizationSnapshot()) RemoveDiscussion(id);
             }
         }
 
@@ -360,7 +417,7 @@ public partial class MainWindow
                 Heading(list, name, Json.Bool(row["thread"]!["locked"], false) ? Localization.T("已锁定") : Json.Bool(row["thread"]!["archived"], false) ? Localization.T("已归档") : "");
                 UiKit.Button(list, Localization.T("管理与成员"), () => Mutate(() => ReloadDetail(id)));
                 // The open task is discarded, not awaited, and does not go through Mutate.
-                UiKit.Button(list, Localization.T("打开讨论串"), () => _ = djw.OpenChannel(id, name, "discussion"), true);
+                UiKit.Button(list, Localization.T("打开讨论串"), () => _ = OpenInChannelListAsync(id), true);
             }
         }
 
@@ -384,18 +441,18 @@ public partial class MainWindow
             if (string.IsNullOrWhiteSpace(name.Text)) throw new ArgumentException(Localization.T("请输入讨论串名称。"));
             var result = await connection.MutateAsync("threads.createPrivate",
                 new { parentChannelId = ValidatedParentId(), name = name.Text.Trim(), memberIds = selected.ToArray() });
-            if (!djz()) return;
+            if (!DirectoryCurrent()) return;
             // The new channel id is recorded with true, and no unsaved rename is carried forward.
             committedRefresh = (Json.Int(result["channel"]!["id"], 0), true, false);
             name.Clear();
             selected.Clear();
             selectionNotice.Text = "";
-            await dlc();
+            await ReloadDirectoryAsync();
         }
 
         internal void KeepEditing()
         {
-            if (!context.ModalCurrent(djw)) return;
+            if (!context.ModalCurrent(window)) return;
             discardFooter.Visibility = Visibility.Collapsed;
             panel.IsEnabled = true;
             // Focus returns only to an element that is still visible and enabled.
@@ -411,16 +468,16 @@ public partial class MainWindow
         internal Task DiscardDraft()
         {
             // While an action is pending the discard request is ignored and the modal stays open.
-            if (context.ModalCurrent(djw) && !pending) djw.CloseModal();
+            if (context.ModalCurrent(window) && !pending) window.CloseModal();
             return Task.CompletedTask;
         }
 
         internal void CloseDraft()
         {
             // The request is ignored unless the window's modal host is this session's modal. If
-            // djz() is false the modal closes at once, and a pending action blocks closing.
-            if (!ReferenceEquals(djw._modalHost, context.Modal)) return;
-            if (!djz()) { djw.CloseModal(); return; }
+            // DirectoryCurrent() is false the modal closes at once, and a pending action blocks closing.
+            if (!ReferenceEquals(window._modalHost, context.Modal)) return;
+            if (!DirectoryCurrent()) { window.CloseModal(); return; }
             if (pending) return;
             // A second close request while the footer is shown acts like Keep Editing.
             if (discardFooter.Visibility == Visibility.Visible)
@@ -434,7 +491,7 @@ public partial class MainWindow
             bool privateNameChanged = committedRefresh?.Item3 ?? DetailNameChanged();
             if (name.Text.Length == 0 && selected.Count == 0 && !privateNameChanged)
             {
-                djw.CloseModal();
+                window.CloseModal();
                 return;
             }
 
@@ -447,8 +504,146 @@ public partial class MainWindow
         }
 
         /// <summary>
-        /// A retry reruns dlc through Mutate, so it gets the same busy state and error handling.
+        /// A retry reruns ReloadDirectoryAsync through Mutate, so it gets the same busy state and error handling.
         /// </summary>
-        internal Task RetryRefresh() => Mutate(dlc);
+        internal Task RetryRefresh() => Mutate(ReloadDirectoryAsync);
+    }
+
+    private sealed partial class PrivateThreadsSession
+    {
+        public SurfaceContext context;
+        public MainWindow window;
+        public ServerConnection? connection;
+        public int channelId;
+        public JsonNode? detail;
+        public bool directoryFresh;
+        public string? directoryAuthorization;
+        public string? detailAuthorization;
+        public bool detailConflict;
+        public StackPanel list;
+        public StackPanel detailPanel;
+        public StackPanel createPanel;
+        public JsonNode? directory;
+        public TextBlock changedNotice;
+        public Action refreshState;
+        public TextBlock capacity;
+        public HashSet<int> selected;
+        public StackPanel choices;
+        public TextBox memberFilter;
+        public bool pending;
+        public StackPanel panel;
+        public TextBlock? error;
+        public TextBox? detailName;
+        public TextBlock? selectionNotice;
+        public (int, bool, bool)? committedRefresh;
+        public CheckBox? showArchived;
+        public TextBox? discussionSearch;
+        public TextBox? name;
+        public StackPanel? discardFooter;
+        public IInputElement? previousDraftFocus;
+        public Button? keepEditing;
+
+        /// <summary>
+        /// A directory is current only while this modal is shown, the connection is unchanged, the
+        /// server supports "privateThreads" and the channel still allows VIEW_CHANNEL.
+        /// </summary>
+        internal bool DirectoryCurrent() => context.ModalCurrent(window) && connection == window._server && window.SupportsServerFeature("privateThreads") && window.ChannelAllows(channelId, "VIEW_CHANNEL");
+
+        internal bool SessionCurrent() => context.SameSession(window) && connection == window._server;
+
+        /// <summary>
+        /// True only when this surface's modal is still the one on screen but its directory is no
+        /// longer current.
+        /// </summary>
+        internal bool ModalStale() => window._modalHost == context.Modal && !DirectoryCurrent();
+
+        /// <summary>
+        /// Joins the JSON text of the bootstrap permissions, roles and communities with each
+        /// channel's id:privateDiscussion pair. Missing parts become empty. Any textual change,
+        /// even reordering, makes later snapshots unequal.
+        /// </summary>
+        internal string AuthorizationSnapshot() => string.Join("|",
+            window._bootstrap?["channelPermissions"]?.ToJsonString(),
+            window._bootstrap?["roles"]?.ToJsonString(),
+            window._bootstrap?["communities"]?.ToJsonString(),
+            string.Join(";", window._allChannels.Select(c => Json.Int(c["id"], 0).ToString() + ":" + c["privateDiscussion"]?.ToJsonString())));
+
+        /// <summary>
+        /// With no detail nothing can be stale. Otherwise it is stale when the directory is not
+        /// fresh, either stored snapshot differs from now, a conflict is flagged, the channel has
+        /// lost its privateDiscussion, or the channel's revision is higher. For example, detail 3
+        /// against channel 4 is stale, while 3 against 3 is not.
+        /// </summary>
+        internal bool DetailStale()
+        {
+            if (detail == null) return false;
+            int id = Json.Int(detail["thread"]!["channelId"], 0);
+            JsonNode? current = window._allChannels.FirstOrDefault(c => Json.Int(c["id"], 0) == id);
+            int? revision = current?["privateDiscussion"] is { } discussion ? Json.Int(discussion["revision"], 0) : null;
+            return !directoryFresh || directoryAuthorization != AuthorizationSnapshot() || detailAuthorization != AuthorizationSnapshot() || detailConflict ||
+                !revision.HasValue || revision.Value > Json.Int(detail["thread"]!["revision"], 0);
+        }
+
+        internal void RefreshState()
+        {
+            // Nothing is changed once the modal has been replaced or the connection has switched.
+            if (!context.ModalCurrent(window) || connection != window._server) return;
+            bool currentDirectory = DirectoryCurrent() && directoryAuthorization == AuthorizationSnapshot();
+            list.Visibility = currentDirectory ? Visibility.Visible : Visibility.Collapsed;
+            detailPanel.Visibility = currentDirectory && detailAuthorization == AuthorizationSnapshot() ? Visibility.Visible : Visibility.Collapsed;
+            createPanel.Visibility = currentDirectory && Json.Bool(directory?["canCreate"], false) ? Visibility.Visible : Visibility.Collapsed;
+            // A stale detail stays visible but is disabled rather than collapsed, so text already
+            // typed into it is kept while the notice is shown.
+            bool readOnly = DetailStale() || !currentDirectory;
+            detailPanel.IsEnabled = !readOnly;
+            // Creating also needs a fresh directory, not just a current one.
+            createPanel.IsEnabled = directoryFresh && currentDirectory;
+            changedNotice.Text = readOnly ? Localization.T("讨论串已在其他地方更新，请刷新后继续。未保存的输入会保留。") : "";
+        }
+
+        internal void PanelUnloaded(object sender, RoutedEventArgs e)
+        {
+            // The callback is cleared only if it is still this surface's, so a newer panel's
+            // callback is not removed.
+            if (ReferenceEquals(window._privateDiscussionStateChanged, refreshState))
+                window._privateDiscussionStateChanged = null;
+        }
+
+        internal void RefreshCapacity()
+        {
+            // The +1 counts the user, so 49 others reach the total of 50. Checked boxes stay
+            // enabled so they can be unchecked. With 48 selected, others can still be checked. At
+            // 49, every unchecked box is disabled.
+            capacity.Text = Localization.F("成员 {0}/50（包含你自己）", selected.Count + 1);
+            foreach (CheckBox toggle in choices.Children.OfType<CheckBox>())
+                toggle.IsEnabled = toggle.IsChecked.GetValueOrDefault() || selected.Count < 49;
+        }
+
+        // 过滤器只改变可见性，已授权快照的成员集合不受影响。
+        internal void ApplyMemberFilter()
+        {
+            // Matching uses the trimmed filter text, ignoring case in the current culture. An
+            // empty filter shows every box, because Contains("") is true.
+            foreach (CheckBox toggle in choices.Children.OfType<CheckBox>())
+                toggle.Visibility = (toggle.Content?.ToString() ?? "").Contains(memberFilter.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        internal void MemberFilterChanged(object sender, TextChangedEventArgs e) => ApplyMemberFilter();
+
+        internal void SearchChanged(object sender, TextChangedEventArgs e) => RenderList();
+
+        internal void ArchivedChanged(object sender, RoutedEventArgs e) => RenderList();
+
+        /// <summary>
+        /// Reloads the directory, then the detail a committed write named (keeping an unsaved
+        /// rename when it says so); the committed refresh is cleared only once both have loaded.
+        /// </summary>
+        internal async Task ReloadDirectoryAsync()
+        {
+            await LoadPrivateChannelParticipantsAsync();
+            if (!DirectoryCurrent() || !directoryFresh || committedRefresh is not { } committed) return;
+            await RefreshDetail(committed.Item1, committed.Item3);
+            if (DirectoryCurrent()) committedRefresh = null;
+        }
     }
 }
