@@ -563,7 +563,7 @@ public partial class MainWindow
   }
   /// <summary>
   /// The menu is built fresh on each click, so it always reflects the current scope. The private
-  /// entry is an inert label.
+  /// entry opens the private discussions of the discussion's parent channel.
   /// </summary>
   private void ThreadManagement_Click(object sender, RoutedEventArgs e)
   {
@@ -572,7 +572,7 @@ public partial class MainWindow
         || !scope.Current()) return;
     var menu = new ContextMenu { PlacementTarget = button, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
     AddMenu(menu, Localization.T("返回最新消息"), () => _ = LoadThreadAsync(false));
-    if (scope.Private) AddMenu(menu, Localization.T("私密讨论串"), () => { });
+    if (scope.Private) AddMenu(menu, Localization.T("私密讨论串"), async () => await Safe(() => scope.Current() ? ShowPrivateDiscussionsAsync(scope.ParentChannel) : Task.CompletedTask));
     scope.PopulateManagement?.Invoke(menu);
     button.ContextMenu = menu; menu.IsOpen = true;
   }
