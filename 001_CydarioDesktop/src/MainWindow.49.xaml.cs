@@ -36,6 +36,9 @@ public partial class MainWindow
     private async Task HandleConnectionFailure(ServerConnection connection, Exception error)
     {
         if (_server != connection || _reconnecting || _userClosing || _exit || _autoReconnectFailed) return;
+        // A session taken over elsewhere is not reconnected, which would take it back; the login
+        // panel offers to continue on this device.
+        if (error is SessionReplacedException) { await SessionReplacedAsync(connection, error.Message); return; }
         _reconnecting = true;
         try { await ReconnectAsync(); }
         finally { _reconnecting = false; }
@@ -54,12 +57,14 @@ public partial class MainWindow
         _nativeEventSessionReady = false;
         _token = token; LoginError.Text = Localization.T("正在连接服务器…");
         // Retire the previous connection before touching mutable session state. An open pinned
-        // drawer and a running forward batch pause on it and resume on the new connection.
-        Func<ServerConnection, Task>? resumePinned = null, resumeForward = null;
+        // drawer, a running forward batch and the settings page's notification inbox pause on it
+        // and resume on the new connection.
+        Func<ServerConnection, Task>? resumePinned = null, resumeForward = null, resumeInbox = null;
         if (_server is { } previous)
         {
             resumePinned = _suspendPinnedDrawer?.Invoke(previous);
             resumeForward = _suspendForwardBatch?.Invoke(previous);
+            resumeInbox = _suspendNotificationInbox?.Invoke(previous);
             RetireConnectionAttachments(previous);
             await previous.DisposeAsync();
         }
@@ -119,6 +124,7 @@ public partial class MainWindow
         if (!_reconnecting) ResumeInlineAttachmentImages();
         if (resumePinned is not null) await resumePinned(connection);
         if (resumeForward is not null) await resumeForward(connection);
+        if (resumeInbox is not null) await resumeInbox(connection);
         _nativeEventSessionReady = true; _autoReconnectFailed = false;
         // Started without awaiting, so ConnectAsync returns before queued intents are handled.
         _ = Dispatcher.BeginInvoke(async () => await ConsumePendingNativeEntriesAsync());
