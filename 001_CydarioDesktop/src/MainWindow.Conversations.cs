@@ -37,6 +37,29 @@ public partial class MainWindow
         return (HasConversation, Current);
     }
 
+    (Action ReloadThread, Action ShowDiscussions) ThreadScopeActions(ThreadReadScope scope)
+    {
+        // Both actions are async lambdas wrapped in `Safe`. They check the scope only when they
+        // fire, so an action from a scope that is no longer current does nothing.
+        Action reloadThread = async () => await Safe(() => scope.Current() ? LoadThreadAsync(false, null, null, null, null) : Task.CompletedTask);
+        Action showDiscussions = async () => await Safe(() => scope.Current() ? ShowPrivateDiscussionsAsync(scope.Channel) : Task.CompletedTask);
+        return (reloadThread, showDiscussions);
+    }
+
+
+    (RoutedEventHandler OpenActions, RoutedEventHandler InsertEmoji) ThreadReplyActionHandlers(WpfButton actions, ThreadReadScope scope, WpfTextBox draft)
+    {
+        // This check runs before the picker opens and is also passed into it. A draft that becomes
+        // read-only, or a send that starts while the picker is open, therefore blocks the insert.
+        bool ThreadReplyContextCurrent() => scope.Current() && _threadReplyAllowed && !draft.IsReadOnly && !scope.ReplySending;
+        RoutedEventHandler openActions = (_, _) => OpenThreadComposerActions(actions, scope);
+        RoutedEventHandler insertEmoji = (_, _) =>
+        {
+            if (ThreadReplyContextCurrent())
+                ShowEmojiPicker(null, null, draft, _threadReplySend, ThreadReplyContextCurrent);
+        };
+        return (openActions, insertEmoji);
+    }
 
     /// <summary>
     /// A row matches only if it has the channel's id and its `privateDiscussion` is a JSON object.
