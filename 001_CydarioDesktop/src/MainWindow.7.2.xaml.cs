@@ -102,7 +102,7 @@ public partial class MainWindow : Window
                 var remember = UiKit.Toggle(panel, Localization.T("自动登录此账号"), _settings.RememberLogin);
                 // The stored token is dropped whenever auto-login is off, so the next start
                 // requires a password even though this session continues.
-                UiKit.Button(panel, Localization.T("保存登录设置"), () => { _settings.RememberLogin=remember.IsChecked==true; _settings.SetToken(_settings.RememberLogin?_token:null); _settings.Save(); Notice(Localization.T("登录设置已保存。")); return Task.CompletedTask; });
+                UiKit.Button(panel, Localization.T("保存登录设置"), () => { _settings.RememberLogin=remember.IsChecked==true; _settings.SetToken(_settings.RememberLogin?_token:null, _settings.GetRenewalCredential(_token!)); _settings.Save(); Notice(Localization.T("登录设置已保存。")); return Task.CompletedTask; });
                 break;
             case var value when value == Localization.T("语音与视频"):
                 RenderAudioSettings(panel); break;

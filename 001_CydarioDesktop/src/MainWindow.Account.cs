@@ -602,7 +602,7 @@ public partial class MainWindow
                                 // requested status is used when the reply is null or has no
                                 // status. If the own user is not in _users, nothing is
                                 // refreshed.
-                                jsonNode2["status"] = ((jsonNode != null) ? Json.Str(jsonNode["status"]) : null) ?? status;
+                                jsonNode2["status"] = ((jsonNode != null) ? Json.Str(jsonNode["status"], null!) : null) ?? status;
                                 mainWindow.RefreshOwnPresence();
                                 mainWindow.RefreshMembers();
                             }
