@@ -284,7 +284,6 @@ public partial class MainWindow
         cached["customStatus"] = ack["customStatus"]?.DeepClone();
       RefreshMembers();
       ScheduleCustomStatusExpiry();
-      ScheduleCustomStatusExpiry();
     }
     catch (Exception) when (!StillCurrent()) { }
 
