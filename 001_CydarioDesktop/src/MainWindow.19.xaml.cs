@@ -178,7 +178,7 @@ public partial class MainWindow
                         {
                             // The message id is deep-cloned because a JsonNode can belong to only
                             // one parent, and it is still attached to the message data.
-                            var payload = (await _server.MutateAsync("reactions.toggle", new JsonObject
+                            var payload = (await _server.MutateAsync("messages.toggleReaction", new JsonObject
                             {
                                 ["messageId"] = message["id"]?.DeepClone(),
                                 ["emoji"] = group.Key, ["remove"] = true
