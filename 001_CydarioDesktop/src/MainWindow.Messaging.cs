@@ -85,6 +85,7 @@ public partial class MainWindow
         // channel never inherits forum ordering.
         if (channel.IsForum) view.SortDescriptions.Add(new SortDescription(nameof(MessageItem.Id), ListSortDirection.Descending));
         ForumHeader.Visibility = channel.IsForum ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        ForumNewPostButton.Visibility = System.Windows.Visibility.Collapsed;
         ForumTitleInput.Text = _forumTitles.GetValueOrDefault(channel.Id, "");
         TextMessagesPanel.Visibility = TextComposerPanel.Visibility = channel.IsVoice ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         // In the devblog community, non-forum channels hide the composer unless the user holds
@@ -157,6 +158,18 @@ public partial class MainWindow
         ForumHeader.Visibility = System.Windows.Visibility.Collapsed;
         _forumTitles.Remove(_channelId);
         ForumTitleInput.Clear();
+        ForumNewPostButton.Visibility = System.Windows.Visibility.Visible;
         ForumNewPostButton.Focus();
+    }
+
+    private void ForumCancelPost_Click(object sender, System.Windows.RoutedEventArgs e) => CloseForumPost();
+
+    /// <summary>Reopens the post form of the forum channel shown.</summary>
+    private void ForumNewPost_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (!IsForumChannel) return;
+        ForumHeader.Visibility = System.Windows.Visibility.Visible;
+        ForumNewPostButton.Visibility = System.Windows.Visibility.Collapsed;
+        ForumTitleInput.Focus();
     }
 }
