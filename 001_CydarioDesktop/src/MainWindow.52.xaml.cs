@@ -69,10 +69,11 @@ public partial class MainWindow : Window
         scope.AccessNotice.Visibility = Visibility.Collapsed;
         panel.Children.Add(scope.AccessNotice);
         // Older passes true to load earlier replies, Latest passes false to return to the newest
-        // replies, and Retry repeats the initial load at targetMessageId.
+        // replies, and Retry repeats the read that failed (the initial load at targetMessageId
+        // until a read sets RetryRead).
         scope.Older = ThreadReadButton(scope, "加载更多回复", () => LoadThreadAsync(true, null, null, null, null));
         scope.Latest = ThreadReadButton(scope, "返回最新消息", () => LoadThreadAsync(false, null, null, null, null));
-        scope.Retry = ThreadReadButton(scope, "重试", () => LoadThreadAsync(false, targetMessageId, null, null, null));
+        scope.Retry = ThreadReadButton(scope, "重试", () => scope.RetryRead?.Invoke() ?? LoadThreadAsync(false, targetMessageId, null, null, null));
         scope.Retry.Visibility = Visibility.Collapsed;
         var messageList = new ItemsControl { ItemsSource = _threadMessages, ItemTemplate = (DataTemplate)FindResource("ChatMessageTemplate") };
         scope.MessageList = messageList;
