@@ -73,10 +73,10 @@ public partial class MainWindow : Window {
             // Pin and delete permissions are checked against the message's own channel.
             case Key.P when CanManageChannel(Json.Int(selected.Data["channelId"]), "PIN_MESSAGES"):
                 e.Handled = true;
-                await Safe(async () => await _server!.MutateAsync("messages.togglePin", new { id = selected.Id })); return true;
+                await Safe(async () => await _server!.MutateAsync("messages.togglePin", new { messageId = selected.Id, pinned = !selected.Pinned })); return true;
             case Key.Back when selected.CanEdit || CanManageChannel(Json.Int(selected.Data["channelId"]), "MANAGE_MESSAGES"):
                 // Deletion waits for confirmation; the drawer is closed after a successful delete.
-                ConfirmAction(Localization.T("删除这条消息"), Localization.T("删除后无法恢复。\n") + selected.Text, async () => { await _server!.MutateAsync("messages.delete", new { id = selected.Id }); CloseDrawer(); });
+                ConfirmAction(Localization.T("删除这条消息"), Localization.T("删除后无法恢复。\n") + selected.Text, async () => { await _server!.MutateAsync("messages.delete", new { messageId = selected.Id }); CloseDrawer(); });
                 return true;
             default: return false;
         }
