@@ -389,7 +389,7 @@ public partial class MainWindow {
                 && active.Root == rootId && active.Channel == sourceChannel,
             Query = CaptureThreadQuery(),
             Panel = panel, Root = rootId, Channel = sourceChannel, Generation = generation,
-            Target = targetMessageId,
+            Target = targetMessageId, Resolving = true,
         };
         // The scope is published before resolving so state updates and deletions arriving during
         // the load find it.
@@ -401,8 +401,10 @@ public partial class MainWindow {
             _reloadThreadAccess = threadState.RefreshAsync;
             _ = Safe(threadState.RefreshAsync, false);
         }
-        await InitializeThreadReadAsync(scope, source.Id == rootId ? source : _vm.Messages.FirstOrDefault(m => m.Id == rootId),
-            targetMessageId, prepared);
+        try {
+            await InitializeThreadReadAsync(scope, source.Id == rootId ? source : _vm.Messages.FirstOrDefault(m => m.Id == rootId),
+                targetMessageId, prepared);
+        } finally { scope.Resolving = false; }
     }
 
     /// <summary>
