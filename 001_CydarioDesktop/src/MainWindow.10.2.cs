@@ -57,7 +57,7 @@ public partial class MainWindow
     }
     private async Task ShowCategoryPermissionsAsync(int categoryId,string name)
     {
-        var data=await _server.QueryAsync("categories.permissions",new JsonObject{["categoryId"]=categoryId});
+        var data=await _server.QueryAsync("categories.getPermissions",new JsonObject{["categoryId"]=categoryId});
         // The clone keeps the handlers' edits off the server response. Every edit then writes into
         // this object until save.
         var template=(Json.Obj(data["template"])??new JsonObject()).DeepClone()!.AsObject();
