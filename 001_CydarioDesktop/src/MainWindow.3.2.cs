@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             UiKit.Button(p, assign ? T("添加成员到身份组") : T("从身份组移除成员"), async () =>
             {
                 if (member.SelectedItem is not Choice selected) return;
-                await _server!.MutateAsync("communities.roles.assign", new { communityId, roleId, memberId = selected.Id, assign });
+                await _server!.MutateAsync("communities.roles.assign", new { communityId, roleId, userId = selected.Id, assign });
                 await RefreshStructureAsync();
                 Notice(T("成员身份组已更新。"));
             });
