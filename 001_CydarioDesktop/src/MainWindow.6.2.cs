@@ -123,6 +123,8 @@ public partial class MainWindow
         {
             await ExitInspectionAsync();
             SettingsOverlay.Visibility = Visibility.Collapsed;
+            RestorePreviousFocus(_settingsPreviousFocus);
+            _settingsPreviousFocus = null;
         }, false);
     }
 
