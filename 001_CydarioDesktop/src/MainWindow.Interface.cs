@@ -150,7 +150,7 @@ public partial class MainWindow
         }
         UiKit.Button(panel, Localization.T("保存频道"), async () =>
         {
-            await _server!.MutateAsync("channels.update", new { id = channel.Id, name = name.Text.Trim(), type = channel.IsForum ? "FORUM" : channel.IsVoice ? "VOICE" : "TEXT", topic = string.IsNullOrWhiteSpace(topic.Text) ? null : topic.Text.Trim(), categoryId = ((Choice)category.SelectedItem).Id, isPrivate = privacy.IsChecked == true, slowModeSeconds = int.TryParse(slow.Text.Trim(), out var seconds) ? Math.Clamp(seconds, 0, 21600) : 0, forumTags = forumTags.ToJsonString(), forumRequireTag = channel.IsForum && requireTag?.IsChecked == true });
+            await _server!.MutateAsync("channels.update", new { channelId = channel.Id, name = name.Text.Trim(), type = channel.IsForum ? "FORUM" : channel.IsVoice ? "VOICE" : "TEXT", topic = string.IsNullOrWhiteSpace(topic.Text) ? null : topic.Text.Trim(), categoryId = ((Choice)category.SelectedItem).Id, @private = privacy.IsChecked == true, slowModeSeconds = int.TryParse(slow.Text.Trim(), out var seconds) ? Math.Clamp(seconds, 0, 21600) : 0, forumTags, forumRequireTag = channel.IsForum && requireTag?.IsChecked == true });
             await RefreshStructureAsync();
             CloseDrawer();
         }, true);
@@ -160,7 +160,7 @@ public partial class MainWindow
         }
         UiKit.Button(panel, Localization.T("向上移动"), () => ReorderChannelAsync(channel, -1), false);
         UiKit.Button(panel, Localization.T("向下移动"), () => ReorderChannelAsync(channel, 1), false);
-        UiKit.Button(panel, Localization.T("删除频道…"), async () => { if (Confirm(Localization.T("删除频道"), Localization.T("频道内容会被短暂隐藏，并由服务器端永久删除。"))) { await _server!.MutateAsync("channels.delete", new { id = channel.Id }); await RefreshStructureAsync(); CloseDrawer(); } }, false);
+        UiKit.Button(panel, Localization.T("删除频道…"), async () => { if (Confirm(Localization.T("删除频道"), Localization.T("频道内容会被短暂隐藏，并由服务器端永久删除。"))) { await _server!.MutateAsync("channels.delete", new { channelId = channel.Id }); await RefreshStructureAsync(); CloseDrawer(); } }, false);
     }
 
     /// <summary>
