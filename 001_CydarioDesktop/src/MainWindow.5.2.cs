@@ -83,6 +83,7 @@ public partial class MainWindow
     private async Task SynchronizeStateAsync(ServerConnection connection)
     {
         if(!ReferenceEquals(_server,connection)||!connection.Connected||_reconnecting||string.IsNullOrEmpty(_syncCursor)) return;
+        _stateSyncRunning=true;
         try
         {
             var response=await connection.QueryAsync("sync.state",new SyncStateRequest(_syncCursor),CancellationToken.None);
