@@ -155,10 +155,11 @@ namespace Cydario.Desktop
          // The workspace behind the switcher stops taking mouse input while it is open, and the
          // finally block always restores it along with the earlier focus.
          Workspace.IsHitTestVisible = false;
+         _navigationOpen = true;
          root.Children.Add(host);
          NavigationEntry? selected;
          try { selected = await completion.Task; }
-         finally { root.Children.Remove(host); Workspace.IsHitTestVisible = true; if (focusedBeforeDialog is not null) Keyboard.Focus(focusedBeforeDialog); }
+         finally { root.Children.Remove(host); Workspace.IsHitTestVisible = true; _navigationOpen = false; if (focusedBeforeDialog is not null) Keyboard.Focus(focusedBeforeDialog); }
          // Navigation happens only after the overlay has been removed.
          if (selected is not null) await OpenNavigationEntryAsync(selected);
       }
