@@ -2,7 +2,7 @@
  * Binds thread and message queries to the current `ServerConnection` and runs the short on-screen
  * notices and the tray balloon alerts. The `Capture*` query helpers freeze the connection when
  * they are created. `OpenExactMessageAsync` freezes connection, session and request number, and
- * passes that check down to `LoadThreadAsync` as `requestCurrent`, so a reconnect, sign-out or
+ * passes that check down to `NavigateToMessageAsync` as its guard, so a reconnect, sign-out or
  * newer jump ends the navigation. Notices are timed with `Environment.TickCount64`, and only one
  * is drawn at a time. A tray balloon records the destination when it is shown and opens it only if
  * the same account context still applies when clicked.
@@ -144,8 +144,8 @@ public partial class MainWindow
         if (!Current()) return Task.CompletedTask;
         return NavigateBookmarkedMessageAsync(
             messageId,
-            async value => await _server!.QueryAsync("messages.get", new JsonObject { ["targetMessageId"] = value }),
-            (value, _) => LoadThreadAsync(false, value, Current),
+            async value => await _server!.QueryAsync("messages.getOne", new JsonObject { ["messageId"] = value }),
+            (channel, target) => NavigateToMessageAsync(channel, target, Current),
             null,
             Current,
             null);
