@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         connection.SubscribeAsync("users.onLeave", n => Ui(() => UpdateUserEvent(n, "offline"))),
         connection.SubscribeAsync("users.onUpdate", n => Ui(() => UpdateUserEvent(n, null))),
         connection.SubscribeAsync("users.onCreate", n => Ui(() => UpdateUserEvent(n, null))),
-        connection.SubscribeAsync("users.onDelete", n => Ui(() => { if (int.TryParse(n?.ToString(), out int id)) _users.Remove(id); RefreshMembers(); })),
+        connection.SubscribeAsync("users.onDelete", n => Ui(() => { if (int.TryParse(n?.ToString(), out int id)) _users.Remove(id); CloseUnavailableProfiles(); RefreshMembers(); })),
         connection.SubscribeAsync("voice.onJoin", n => Ui(() => VoiceUserEvent(n, false))),
         connection.SubscribeAsync("voice.onLeave", n => Ui(() => VoiceUserEvent(n, true))),
         connection.SubscribeAsync("voice.onUpdateState", n => Ui(() => VoiceUserEvent(n, false))),

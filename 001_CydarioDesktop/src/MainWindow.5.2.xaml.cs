@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         _closeMedia?.Invoke();
         if(_modalBusy||_modalHost is null)return;
         ((Grid)Workspace.Parent).Children.Remove(_modalHost);
-        _modalHost=null;_modalLayout=null;_modalFooter=null;Workspace.IsHitTestVisible=true;
+        _modalHost=null;_modalLayout=null;_modalFooter=null;_openProfileUserId=0;Workspace.IsHitTestVisible=true;
         if(_modalPreviousFocus is UIElement previous&&previous.IsVisible&&previous.IsEnabled)
             Keyboard.Focus(previous);
         _modalPreviousFocus=null;

@@ -21,7 +21,7 @@ namespace Cydario.Desktop
         private void ShowProfile(int id)
         {
             if(!_users.TryGetValue(id,out var user))return;
-            var modal=OpenModal(Localization.T("个人资料"),460);
+            var modal=OpenModal(Localization.T("个人资料"),460);_openProfileUserId=id;
             modal.Children.Add(new Border{Height=125,CornerRadius=new CornerRadius(12),Background=UiKit.Brush(ProfileAccent(user)),Child=new RemoteImage{OwnerId=id,ImageSlot="banner",File=user["banner"],Height=125,Stretch=Stretch.UniformToFill}});
             modal.Children.Add(new Border{Height=4,Background=UiKit.Brush(ProfileAccent(user)),Margin=new Thickness(0,4,0,0)});
             var avatarFrame=new Grid{Height=72,Width=72,Margin=new Thickness(0,6,0,14),HorizontalAlignment=HorizontalAlignment.Left};
