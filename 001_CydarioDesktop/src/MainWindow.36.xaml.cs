@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             ToolTip = Localization.T("支持频道或消息 搜索") };
         AutomationProperties.SetName(search, Localization.T("搜索消息通知"));
         var scopeText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Left,
-            Margin = new(0, 5, 0, 0), Foreground = ThemeBrush("TextMuted", Brushes.Gray),
+            Margin = new(0, 5, 0, 0), Foreground = ThemeBrush("MutedBrush", Brushes.Gray),
             TextWrapping=TextWrapping.Wrap, MaxWidth=720 };
         var toolbar = new Grid(); toolbar.ColumnDefinitions.Add(new() { Width =
             new GridLength(1, GridUnitType.Star) });
@@ -92,10 +92,10 @@ public partial class MainWindow : Window
         var rows = new StackPanel { Margin = new(0, 12, 0, 0) };
         var noMatches = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new(0, 14, 0, 0), Visibility = Visibility.Collapsed,
-            Text = Localization.T("不存在匹配数据。"), Foreground = ThemeBrush("TextMuted", Brushes.Gray) };
+            Text = Localization.T("不存在匹配数据。"), Foreground = ThemeBrush("MutedBrush", Brushes.Gray) };
         var status = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new(0, 18, 0, 0), Text = Localization.T("正在加载消息通知…"),
-            Foreground = ThemeBrush("TextMuted", Brushes.Gray) };
+            Foreground = ThemeBrush("MutedBrush", Brushes.Gray) };
         var errors = new StackPanel { Margin = new(0, 12, 0, 0) };
         // Holds only notifications whose channel is in _allChannels, keyed by notification id.
         var entries = new Dictionary<int, JsonObject>();
@@ -417,14 +417,14 @@ public partial class MainWindow : Window
                     }
                     finally { if (actionOwner == owner) { actionOwner = null; if (Current()) Render(); } }
                 }
-                var card = new Border { BorderBrush = ThemeBrush("Border", Brushes.DimGray), BorderThickness = new Thickness(1), Background = ThemeBrush("Card", Brushes.White), CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 12, 8) };
+                var card = new Border { BorderBrush = ThemeBrush("LineBrush", Brushes.DimGray), BorderThickness = new Thickness(1), Background = ThemeBrush("ElevatedBrush", Brushes.White), CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 12, 8) };
                 var grid = new Grid { Background = Brushes.Transparent, Margin = new Thickness(9) };
                 // Channel names get a fixed 140-unit column, the preview takes the remaining width
                 // and the actions size to content.
                 grid.ColumnDefinitions.Add(new() { Width = new GridLength(140) });
                 grid.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
                 grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-                var channelText = new TextBlock { Text = channelName, Foreground = ThemeBrush("TextMuted", Brushes.Gray),
+                var channelText = new TextBlock { Text = channelName, Foreground = ThemeBrush("MutedBrush", Brushes.Gray),
                     VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new(0, 0, 8, 0) };
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 // The mark-read button is offered only for unread entries.
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
         void ShowInboxError(Exception error)
         {
             errors.Children.Clear();
-            errors.Children.Add(new TextBlock { Text = UserError.Format(error), Foreground = ThemeBrush("Error", Brushes.DarkRed),
+            errors.Children.Add(new TextBlock { Text = UserError.Format(error), Foreground = ThemeBrush("DangerBrush", Brushes.DarkRed),
                 HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0,8,0,0), TextWrapping = TextWrapping.Wrap });
         }
     }
