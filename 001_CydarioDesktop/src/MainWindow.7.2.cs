@@ -32,7 +32,7 @@ namespace Cydario.Desktop
             modal.Children.Add(avatarFrame);
             modal.Children.Add(UiKit.Text($"Cydario ID  #{id}",12,"#949BA4",false));
             var member=_vm.Members.FirstOrDefault(m=>m.Id==id);
-            UiKit.Heading(modal,UserName(id),id==_ownId?Localization.T("这是你的个人资料"):member?.StatusText ?? Localization.T("成员"));
+            UiKit.Heading(modal,UserName(id),id==_ownId?Localization.T("这是你的个人资料"):member?.StatusText ?? Localization.T("成员"));AddProfileCustomStatus(modal,id);
             // Null entries are skipped before reading their id.
             var currentCommunity=Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c=>c!=null&&Json.Int(c["id"],0)==_communityId);
             var serverRoles=currentCommunity?["memberRoleNames"]?[id.ToString()];
