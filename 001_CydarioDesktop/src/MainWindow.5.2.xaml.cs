@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         host.MouseLeftButtonDown+=(_,e)=>e.Handled=true;
         host.Loaded+=(_,_)=>(body.Children.OfType<Control>().FirstOrDefault() ?? close).Focus();
         Grid.SetRow(host,1);Panel.SetZIndex(host,110);
-        _modalHost=host;Workspace.IsHitTestVisible=false;
+        _modalHost=host;_modalOpenVersion++;Workspace.IsHitTestVisible=false;
         ((Grid)Workspace.Parent).Children.Add(host);
         return body;
     }
