@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         connection.SubscribeAsync("categories.onCreate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onUpdate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onDelete", _ => Ui(() => Safe(RefreshStructureAsync))),
-        connection.SubscribeAsync("channels.onPermissionsUpdate", _ => Ui(() => Safe(RefreshStructureAsync))),
+        connection.SubscribeAsync("channels.onPermissionsUpdate", _ => Ui(() => { _messageChannelPermissionRevision++; Safe(RefreshStructureAsync); })),
         connection.SubscribeAsync("channels.onReadStateUpdate", n => Ui(() => ApplyReadStates(n))),
         connection.SubscribeAsync("roles.onCreate", n => Ui(() => ApplyBootstrapItem("roles", n, false))),
         connection.SubscribeAsync("roles.onUpdate", n => Ui(() => ApplyBootstrapItem("roles", n, false))),
