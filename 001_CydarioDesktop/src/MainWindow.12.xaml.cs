@@ -243,6 +243,7 @@ public partial class MainWindow : Window
             // Each await is followed by a fresh check, because the window may have changed account
             // or session during it.
             if (!sentIsCurrent()) return;
+            RefreshSlowModeForOwnMessage(channel, 0);
             // Sent tags are written back only for a channel that already has a selection entry.
             if (_forumSelectedTags.ContainsKey(channel)) _forumSelectedTags[channel] = new(forumTags);
             sendStep = Localization.T("恢复输入");
