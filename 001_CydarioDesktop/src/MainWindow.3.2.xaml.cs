@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         connection.SubscribeAsync("categories.onCreate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onUpdate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onDelete", _ => Ui(() => Safe(RefreshStructureAsync))),
-        connection.SubscribeAsync("channels.onPermissionsUpdate", _ => Ui(() => { _messageChannelPermissionRevision++; Safe(RefreshStructureAsync); })),
+        connection.SubscribeAsync("channels.onPermissionsUpdate", _ => Ui(ChannelPermissionsChanged)),
         connection.SubscribeAsync("channels.onReadStateUpdate", n => Ui(() => ApplyReadStates(n))),
         connection.SubscribeAsync("roles.onCreate", n => Ui(() => ApplyBootstrapItem("roles", n, false))),
         connection.SubscribeAsync("roles.onUpdate", n => Ui(() => ApplyBootstrapItem("roles", n, false))),
@@ -58,6 +58,26 @@ public partial class MainWindow : Window
 
         await RestorePrivateCallAsync(connection);
         await SubscribeScheduledEventsAsync(connection);
+    }
+    /// <summary>
+    /// A channel permission change drops what was read under the old rights (polls, voters, audit,
+    /// events), reads the structure again, then checks the bookmarks and reloads the open
+    /// discussion directory or discussion access under the new rights.
+    /// </summary>
+    private void ChannelPermissionsChanged()
+    {
+        _messageChannelPermissionRevision++;
+        InvalidatePollAccess();
+        _invalidatePollVoters?.Invoke();
+        _invalidateCommunityAudit?.Invoke();
+        _invalidateScheduledEvents?.Invoke();
+        _ = Safe(async () =>
+        {
+            await RefreshStructureAsync();
+            await RefreshBookmarkAccessAsync();
+            if (_drawerMode == "thread-directory" && _reloadThreadDirectory is { } directory) await directory();
+            if (_drawerMode == "thread" && _reloadThreadAccess is { } access) await access();
+        }, false);
     }
     /// <summary>
     /// A users.* event carries the user (users.onJoin's "user", users.onUpdate, users.onCreate) or, like
