@@ -194,6 +194,7 @@ public partial class MainWindow : Window
         {
             // Empty optional fields are omitted so existing servers accept the same request.
             List<string> urls = new();
+            ValidateMessageFeatures(html, _attachmentPaths.Any(_spoilerAttachmentPaths.Contains));
             // Attachments upload one at a time, in order, and their URLs are collected in the same
             // order.
             if (_attachmentPaths.Count > 0)
@@ -215,7 +216,8 @@ public partial class MainWindow : Window
                             : Localization.F("正在上传第 {0}/{1} 个文件，{2}%", index, count,
                                 (int)Math.Round(value * 100));
                     });
-                    urls.Add(await UploadAsync(_attachmentPaths[i], progress));
+                    urls.Add(await UploadAsync(_attachmentPaths[i], progress,
+                        SpoilerMarkup.FileName(Path.GetFileName(_attachmentPaths[i]), _spoilerAttachmentPaths.Contains(_attachmentPaths[i]))));
                 }
             }
             if (!sentIsCurrent()) return;
