@@ -190,6 +190,7 @@ public partial class MainWindow : Window
         // channel during the upload.
         StoreComposerDraft(channel, sent);
         string? sendStep = Localization.T("准备发送消息");
+        bool released = false;
         await Safe(async () =>
         {
             // Empty optional fields are omitted so existing servers accept the same request.
@@ -257,7 +258,7 @@ public partial class MainWindow : Window
             // Only a draft with no reply, and with text or mentions, asks
             // RemoveConfirmedPlainMention to run.
             bool removeSent = hadReply is null && (sent.Text.Length != 0 || sent.Mentions.Length != 0);
-            _sending = false;
+            _sending = false; released = true;
             SendButton.IsEnabled = true;
             // The connection was replaced, the user signed out (own id 0), or the window is
             // closing.
@@ -290,7 +291,9 @@ public partial class MainWindow : Window
             // progress, and the same session; a null session is never current.
             bool sentIsCurrent() => _server == connection && _ownId > 0 && !_exit
                 && session?.SameSession(this) == true;
-        }, false, null);
+        }, false, () => sendStep!);
+        // A send that failed or went stale before it was saved gives the composer back.
+        if (!released) { _sending = false; RefreshComposerAccess(); }
     }
 
     /// <summary>
