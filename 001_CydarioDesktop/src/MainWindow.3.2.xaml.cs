@@ -60,8 +60,8 @@ public partial class MainWindow : Window
         await SubscribeScheduledEventsAsync(connection);
     }
     /// <summary>
-    /// A channel permission change drops what was read under the old rights (polls, voters, audit,
-    /// events), reads the structure again, then checks the bookmarks and reloads the open
+    /// A channel permission change drops what was read under the old rights (polls, voters, bans,
+    /// audit, events), reads the structure again, then checks the bookmarks and reloads the open
     /// discussion directory or discussion access under the new rights.
     /// </summary>
     private void ChannelPermissionsChanged()
@@ -69,6 +69,7 @@ public partial class MainWindow : Window
         _messageChannelPermissionRevision++;
         InvalidatePollAccess();
         _invalidatePollVoters?.Invoke();
+        _invalidateCommunityBans?.Invoke();
         _invalidateCommunityAudit?.Invoke();
         _invalidateScheduledEvents?.Invoke();
         _ = Safe(async () =>

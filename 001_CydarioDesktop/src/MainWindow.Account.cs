@@ -963,6 +963,10 @@ public partial class MainWindow
         panel.Children.Add(bans.rows);
         bans.more = UiKit.Button(panel, T("加载更多"), bans.LoadMoreAsync, false);
         bans.more.Visibility = Visibility.Collapsed;
+        // A permission change empties the list while the rights are checked again, and the
+        // structure refresh that follows reloads it (or shows that the rights are gone).
+        _invalidateCommunityBans = bans.ResetForAsynchronousQuery;
+        _reloadCommunityBans = bans.InitializeAsync;
         return bans.InitializeAsync();
     }
 
