@@ -259,6 +259,8 @@ public partial class MainWindow : Window
             }
             return;
         }
+        // The open quick switcher takes its own keys (Esc, arrows, Enter) on its overlay.
+        if (_navigationOpen) return;
         if (_closeMedia is not null && e.Key == Key.Escape) { _closeMedia(); e.Handled = true; return; }
         // While remote control is active and its input has focus, every key is left for the remote
         // session.
