@@ -21,10 +21,11 @@ public partial class MainWindow
         _loadingChannels = true;
         ChannelList.SelectedItem = channel;
         _loadingChannels = false;
-        // The outgoing channel's scroll position and draft must be saved before _channelId changes
-        // below, or they would be filed under the new channel.
+        // The outgoing channel's scroll position and draft (with an open forum post's title) must
+        // be saved before _channelId changes below, or they would be filed under the new channel.
         RememberMessageViewport();
         RememberComposerDraft();
+        if (IsForumPostOpen) _forumTitles[_channelId] = ForumTitleInput.Text;
         _switchingChannel = true;
         // Each open takes a new generation. After any await, a mismatch means a newer open has
         // started, so this one must stop touching the UI.
