@@ -45,6 +45,9 @@ public partial class MainWindow
         _fixedSurfaceLayer = new Grid();
         _fixedSurfaceScrim = new Border { Background = new SolidColorBrush(Color.FromArgb(0x99, 0, 0, 0)), Visibility = Visibility.Collapsed };
         InitializeComponent();
+        Width = _settings.WindowWidth;
+        Height = _settings.WindowHeight;
+        if (_settings.WindowMaximized) WindowState = WindowState.Maximized;
         ThemePalette.Apply(_settings.Theme);
         DataContext = _vm;
         _vm.Messages.CollectionChanged += Messages_CollectionChanged;
@@ -160,6 +163,9 @@ public partial class MainWindow
             _timer.Stop(); _inputTimer.Stop(); _updateTimer.Stop(); _callRingTimer.Stop();
             RememberComposerDraft();
             _draftSaveTimer.Stop();
+            // The size kept is the normal one, also when the window closes maximized or hidden.
+            _settings.WindowMaximized = WindowState == WindowState.Maximized;
+            if (!RestoreBounds.IsEmpty) { _settings.WindowWidth = RestoreBounds.Width; _settings.WindowHeight = RestoreBounds.Height; }
             _settings.Save();
             await LeaveVoiceAsync(false);
             var server = _server; _server = null;
