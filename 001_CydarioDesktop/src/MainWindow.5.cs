@@ -1021,7 +1021,7 @@ public partial class MainWindow : Window
 			settings = await (query is null
 				? scope.Connection!.QueryAsync("others.getSettings")
 				: query());
-			if (!CanRenderSettings(scope, formGeneration)) return;
+			if (!CanRenderSettings(scope, formGeneration) || loadGeneration != _platformSettingsGeneration) return;
 			if (!CanPlatform("MANAGE_SETTINGS"))
 				throw new ArgumentException(Localization.T("你没有管理平台设置的权限。"));
 			if (settings is not JsonObject)
@@ -1029,7 +1029,7 @@ public partial class MainWindow : Window
 		}
 		catch (Exception ex)
 		{
-			if (CanRenderSettings(scope, formGeneration))
+			if (CanRenderSettings(scope, formGeneration) && loadGeneration == _platformSettingsGeneration)
 			{
 				panel.Children.Remove(loading);
 				ShowManagementReadError(panel, ex);
