@@ -150,6 +150,10 @@ public partial class MainWindow
     private async void ToggleMembers_Click(object sender, RoutedEventArgs e)
     {
         if (GroupConversation(_channelId) != null) await Safe(() => ShowGroupMembersAsync(_channelId), false);
+        // A watch presentation keeps its own rail choice, and windows narrower than 1200 follow
+        // _narrowMembers (MemberRailPreference) rather than the saved ShowMembers setting.
+        else if (ToggleWatchMemberRail()) return;
+        else if ((ActualWidth > 0 ? ActualWidth : Width) < 1200) { _narrowMembers = !_narrowMembers; ApplyMemberRail(MemberRailPreference); }
         else { _settings.ShowMembers = !_settings.ShowMembers; ApplyAppearance(); _settings.Save(); }
     }
     private void Home_Click(object sender, RoutedEventArgs e) => RenderHome();
