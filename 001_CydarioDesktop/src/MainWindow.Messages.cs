@@ -547,6 +547,7 @@ public partial class MainWindow
             ReceiveThreadMessage(data, update);
             return;
         }
+        if (update) RefreshOpenDiscussionTitle(data);
         if (channel != _channelId) return;
         var existing = _vm.Messages.FirstOrDefault(item => item.Id == id);
         if (existing is not null)
