@@ -883,6 +883,7 @@ public partial class MainWindow
         if (channel <= 0) channel = Json.Int(_vm.Messages.Concat(_threadMessages).FirstOrDefault(item => item.Id == id)?.Data["channelId"]);
         _messageChanges.Record(channel, id, null);
         if (channel > 0) InvalidateRetainedMessagePage(channel, false);
+        if (channel > 0) RemoveSidebarDiscussion(channel, id);
         if (_vm.Messages.FirstOrDefault(item => item.Id == id) is { } removed) _vm.Messages.Remove(removed);
         foreach (var item in _vm.Messages.Concat(_threadMessages)) item.ClearDeletedReplyPreview(id);
         BookmarkMessageDeleted(id);
