@@ -350,6 +350,7 @@ public partial class MainWindow : Window
             await send(request);
             _sendAttempts.Complete(key, clientMessageId);
             if (!scope.Current()) return;
+            RefreshSlowModeForOwnMessage(scope.Channel, scope.Root);
             scope.ReplyDraft = scope.ReplyDraft.CompleteSend(sent);
             if (scope.ReplyEditor is { } editor && editor.Text == sent.Text) editor.Text = scope.ReplyDraft.Text;
             StoreThreadReplyQuote(scope);
