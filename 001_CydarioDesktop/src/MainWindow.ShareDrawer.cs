@@ -456,6 +456,9 @@ public partial class MainWindow
                     _ = StopAdvancedPublisherAsync(room, media);
                     Notice(T("高级屏幕共享发布中断，请重新开始。"), NoticeKind.Warning);
                     break;
+                default:
+                    OnAdvancedPublisherMessage(message, room, media);
+                    break;
             }
         });
         capture.Failed += () => Ui(() => _ = StopAdvancedPublisherAsync(room, media));
