@@ -291,7 +291,12 @@ public partial class MainWindow : Window
             // progress, and the same session; a null session is never current.
             bool sentIsCurrent() => _server == connection && _ownId > 0 && !_exit
                 && session?.SameSession(this) == true;
-        }, false, () => sendStep!);
+        }, false, () =>
+        {
+            // A failed send leaves the channel's unsent-message bar naming the step that failed.
+            if (_server == connection) _sendErrors[channel] = Localization.F("「{0}」：{1}", sendStep!, Localization.T("尚未发送"));
+            return sendStep!;
+        });
         // A send that failed or went stale before it was saved gives the composer back.
         if (!released) { _sending = false; RefreshComposerAccess(); }
     }

@@ -40,6 +40,7 @@ public partial class MainWindow
         // Sending also requires no send already in flight and a live server connection. Read-only
         // state depends only on permissions, so drafts stay editable while offline.
         SendButton.IsEnabled = ready && !_sending && _server?.Connected is true;
+        ShowCurrentSendError();
     }
 
     private void ApplyBootstrapItem(string key, JsonNode? data, bool delete = false)
