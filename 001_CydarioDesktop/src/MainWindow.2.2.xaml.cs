@@ -69,5 +69,12 @@ public partial class MainWindow : Window
             UiKit.Button(panel, Localization.T("邀请好友"), new GroupMemberAdding { list = list, editor = editor }.AddSelectedAsync);
         }
         UiKit.Button(panel, Localization.T("离开群组"), editor.ConfirmLeave);
+        // A social refresh that finds the group gone, or this account no longer in it, closes this
+        // modal (if still open), so no action goes out for a group the account has left.
+        long modal = _modalOpenVersion;
+        _invalidateGroupManagement = () =>
+        {
+            if (_modalOpenVersion == modal && _modalHost is not null && !GroupEntryTarget(channelId)) CloseModal();
+        };
     }
 }
