@@ -159,58 +159,6 @@ namespace Cydario.Desktop
             if (!scope.SameSession(this) || !ReferenceEquals(_voice, voice) || _modalOpenVersion != versionAtOpen) return;
             ShowSharePicker(choice => StartScreenShareAsync(voice, choice), null, advanced, () => CanStartScreenShare(voice));
         }
-        async Task UpdateWatchStatsAsync(AdvancedMedia media, VoiceSession voice, long generation)
-        {
-            long revision = media.StatsRevision;
-            // A stats result counts only if no newer poll has changed StatsRevision, the voice
-            // session and generation match, and the media has not been stopped.
-            bool stillCurrent() => media.StatsRevision == revision
-                && ReferenceEquals(_voice, voice)
-                && _generation == generation
-                && !media.Stop.IsCancellationRequested;
-            // Polling stays true for the duration of the request and is cleared in finally, even
-            // on failure.
-            media.Polling = true;
-            try
-            {
-                var result = await media.Renderer.RequestAsync("stats", new JsonObject(), media.Stop.Token, timeoutSeconds: 3);
-                if (!stillCurrent())
-                    return;
-                if (result != null && Json.Bool(result["playing"]))
-                {
-                    // The bitrate is divided by 1000, so a sampled 2500 becomes 2.5. A missing
-                    // metric stays null.
-                    _watchSample = new ReceiveSample(
-                        FormatResolution(ReadStreamMetric(result, "width"), ReadStreamMetric(result, "height"), "—"),
-                        ReadStreamMetric(result, "receiveFps"),
-                        ReadStreamMetric(result, "bitrateKbps") is { } sampledKbps ? sampledKbps / 1000d : null,
-                        ReadStreamMetric(result, "lossPercent"),
-                        Environment.TickCount64,
-                        DateTimeOffset.Now);
-                }
-                else
-                {
-                    // A null result or one that is not playing clears the sample, so the status
-                    // shows no stats.
-                    _watchSample = null;
-                }
-                RefreshWatchStatus();
-            }
-            catch (Exception) when (!stillCurrent())
-            {
-            }
-            catch (Exception failure)
-            {
-                // Stale failures are dropped silently by the filtered catch above. Current ones
-                // are logged by exception type name only, and the status is refreshed.
-                AppLog.Write("watch-stats", failure.GetType().Name);
-                RefreshWatchStatus();
-            }
-            finally
-            {
-                media.Polling = false;
-            }
-        }
         async Task RefreshSlowModeAsync(SlowModeView view, TextBlock hint)
         {
             var scope = view.Scope;

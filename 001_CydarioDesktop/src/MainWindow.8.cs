@@ -123,7 +123,7 @@ public partial class MainWindow
                 // stale frames.
                 if (media is { Ready: true, Polling: false, Reconnecting: false }
                     && media.Stream?.PublisherId == _watchUser && !media.Stop.IsCancellationRequested)
-                    _ = PollAdvancedWatchAsync(media, voice, _videoFrames.Generation);
+                    _ = UpdateWatchStatsAsync(media, voice, _videoFrames.Generation);
             }
             else
             {

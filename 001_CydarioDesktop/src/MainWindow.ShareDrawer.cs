@@ -709,30 +709,27 @@ public partial class MainWindow
         VideoImage.Visibility = advanced ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    /// <summary>
-    /// One stats poll of the watched advanced stream. A result counts only if no newer poll has
-    /// changed StatsRevision, the voice session and the frame generation match, and the media has
-    /// not been stopped.
-    /// </summary>
-    async Task PollAdvancedWatchAsync(AdvancedMedia media, VoiceSession voice, long generation)
+    async Task UpdateWatchStatsAsync(AdvancedMedia media, VoiceSession voice, long generation)
     {
         long revision = media.StatsRevision;
+        // A stats result counts only if no newer poll has changed StatsRevision, the voice
+        // session and generation match, and the media has not been stopped.
         bool stillCurrent() => media.StatsRevision == revision
             && ReferenceEquals(_voice, voice)
             && _videoFrames.Generation == generation
             && !media.Stop.IsCancellationRequested;
-        // Polling stays true for the duration of the request and is cleared in finally, even on
-        // failure.
+        // Polling stays true for the duration of the request and is cleared in finally, even
+        // on failure.
         media.Polling = true;
         try
         {
-            var result = await media.Renderer.RequestAsync("stats", new JsonObject(), media.Stop.Token, 3);
+            var result = await media.Renderer.RequestAsync("stats", new JsonObject(), media.Stop.Token, seconds: 3);
             if (!stillCurrent())
                 return;
             if (result != null && Json.Bool(result["playing"]))
             {
-                // The bitrate is divided by 1000, so a sampled 2500 becomes 2.5. A missing metric
-                // stays null.
+                // The bitrate is divided by 1000, so a sampled 2500 becomes 2.5. A missing
+                // metric stays null.
                 _watchSample = new ReceiveSample(
                     FormatResolution(ReadStreamMetric(result, "width"), ReadStreamMetric(result, "height"), "—"),
                     ReadStreamMetric(result, "receiveFps"),
@@ -743,8 +740,8 @@ public partial class MainWindow
             }
             else
             {
-                // A null result or one that is not playing clears the sample, so the status shows
-                // no stats.
+                // A null result or one that is not playing clears the sample, so the status
+                // shows no stats.
                 _watchSample = null;
             }
             RefreshWatchStatus();
@@ -754,8 +751,8 @@ public partial class MainWindow
         }
         catch (Exception failure)
         {
-            // Current failures are logged by exception type name only, and the status is
-            // refreshed.
+            // Stale failures are dropped silently by the filtered catch above. Current ones
+            // are logged by exception type name only, and the status is refreshed.
             AppLog.Write("watch-stats", failure.GetType().Name);
             RefreshWatchStatus();
         }
