@@ -1,14 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.10.2.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using Cydario.Core;
-using Cydario.Core.Media;
-using static Cydario.Core.Localization;
-using Brushes = System.Windows.Media.Brushes;
-using StackPanel = System.Windows.Controls.StackPanel;
 
 namespace Cydario.Desktop;
 

@@ -1,15 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.10.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.IO;
-using System.Net.Http;
-using System.Windows;
-using Cydario.Core;
-using System.Runtime.InteropServices;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

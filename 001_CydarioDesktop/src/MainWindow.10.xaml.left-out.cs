@@ -1,23 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.10.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Net.WebSockets;
-using System.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using HtmlAgilityPack;
-using Cydario.Core;
-using Microsoft.Web.WebView2.Wpf;
-using Microsoft.Win32;
-using System.Drawing;
-using SIPSorceryMedia.Abstractions;
 
 namespace Cydario.Desktop;
 

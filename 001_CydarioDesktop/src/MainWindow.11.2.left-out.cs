@@ -1,31 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.11.2.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using Cydario.Core;
-using static Cydario.Core.Localization;
-using Brush = System.Windows.Media.Brush;
-using Brushes = System.Windows.Media.Brushes;
-using Color = System.Windows.Media.Color;
-using DataFormats = System.Windows.DataFormats;
-using Grid = System.Windows.Controls.Grid;
-using ItemsControl = System.Windows.Controls.ItemsControl;
-using Keyboard = System.Windows.Input.Keyboard;
-using Label = System.Windows.Controls.Label;
-using ListView = System.Windows.Controls.ListView;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using Mouse = System.Windows.Input.Mouse;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using Path = System.IO.Path;
-using RoutedEventArgs = System.Windows.RoutedEventArgs;
-using ScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
-using ScrollViewer = System.Windows.Controls.ScrollViewer;
-using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
-using Size = System.Windows.Size;
-using StackPanel = System.Windows.Controls.StackPanel;
-using Stretch = System.Windows.Media.Stretch;
-using Window = System.Windows.Window;
-using WrapPanel = System.Windows.Controls.WrapPanel;
 
 namespace Cydario.Desktop;
 

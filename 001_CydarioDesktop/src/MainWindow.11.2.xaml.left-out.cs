@@ -1,12 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.11.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Net.Http;
-using System.Text.Json.Nodes;
-using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
-using Forms = System.Windows.Forms;
-using Cydario.Core;
-using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 

@@ -2,8 +2,6 @@
 // wrote it, against another version's VoiceSession (a constructor with a device callback, JoinPrimaryAsync
 // with media regions, VOICEVOX and mixed admission) that no file holds. MainWindow.12.xaml.cs builds the
 // same method over the core's VoiceSession. Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json;
-using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 

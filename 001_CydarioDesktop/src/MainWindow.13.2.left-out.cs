@@ -1,10 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.13.2.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using Cydario.Core;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

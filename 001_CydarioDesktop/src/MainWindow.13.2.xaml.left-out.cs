@@ -1,15 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.13.2.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Diagnostics;
-using System.IO;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
-using Cydario.Core;
-using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 

@@ -1,29 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.14.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using Cydario.Core;
-using System;
-using System.Collections;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
-using WinInput = System.Windows.Input;
-using SysDrawing = System.Drawing;
-using WinForms = System.Windows.Forms;
 
 namespace Cydario.Desktop;
 

@@ -1,40 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.17.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Markup;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Cydario.Controls;
-using Cydario.Core;
-using Cydario.Native.Properties;
-using Microsoft.Web.WebView2.Core;
-using HtmlAgilityPack;
-using SIPSorceryMedia.Abstractions;
-using PointerEventArgs = System.Windows.TouchEventArgs;
-using WfGeometry = System.Drawing.Drawing2D.GraphicsPath;
-using WfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WfPen = System.Drawing.Pen;
-using WfRectangle = System.Drawing.Rectangle;
-using WfSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
-using WfBrush = System.Drawing.Brush;
-using WFDialogResult = System.Windows.Forms.DialogResult;
-using WFFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using WFOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using WFSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace Cydario.Desktop;
 

@@ -1,28 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.17.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using Cydario.Core;
-using HtmlAgilityPack;
-using Microsoft.Web.WebView2.Wpf;
-using Microsoft.Win32;
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using XamlAnimatedGif;
-using Path = System.IO.Path;
 
 namespace Cydario.Desktop;
 

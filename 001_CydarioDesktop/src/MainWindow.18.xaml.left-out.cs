@@ -1,35 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.18.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using HtmlAgilityPack;
-using Cydario.Core;
-using Cydario.Core.Media;
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using Color = System.Windows.Media.Color;
-using DataFormats = System.Windows.DataFormats;
-using Image = System.Windows.Controls.Image;
-using Rect = System.Windows.Rect;
-using Style = System.Windows.Style;
 
 namespace Cydario.Desktop;
 

@@ -1,29 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.19.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Diagnostics;
-using System.Drawing.Imaging;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Controls;
-using System.Windows.Automation;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using Microsoft.Win32;
-using Cydario.Core;
-using Cydario.Core.Media;
-using static Cydario.Core.Localization;
-using PointI = System.Drawing.Point;
-using PointF = System.Windows.Point;
-using RectI = System.Drawing.Rectangle;
 
 namespace Cydario.Desktop;
 

@@ -1,25 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.2.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Diagnostics;
-using System.IO;
-using System.Net.WebSockets;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Input;
-using Cydario.Core;
-using Cydario.Core.Media;
-using Cydario.RemoteControl;
-using Cydario.RemoteControl.Integration;
-using WpfButton = System.Windows.Controls.Button;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
-using WinMouse = System.Windows.Input.Mouse;
-using WinPoint = System.Windows.Point;
 
 namespace Cydario.Desktop;
 

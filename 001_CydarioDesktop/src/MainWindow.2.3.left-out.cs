@@ -1,25 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.2.3.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Input;
-using System.Windows.Threading;
-using System.Text.RegularExpressions;
-using System.Runtime.InteropServices;
-using XamlAnimatedGif;
-using Cydario.Core;
-using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 

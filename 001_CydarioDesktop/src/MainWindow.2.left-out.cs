@@ -1,24 +1,6 @@
 // Left out of the build (see the README): MainWindow.2.cs's RenderCloudSyncSettingsAsync, another version's
 // account-sync page, over names no file holds (ServerConnection.Request/Account, CloudSettingsApi.EvaluateAsync,
 // SettingsSyncHost and that version's composer and notification members). Kept here unchanged.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Threading;
-using Cydario.Core;
-using Path = System.IO.Path;
 
 namespace Cydario.Desktop
 {

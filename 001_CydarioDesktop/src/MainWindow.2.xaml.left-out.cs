@@ -1,25 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using Cydario.Core;
-using Cydario.Core.Media;
-using static Cydario.Core.Json;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop
 {

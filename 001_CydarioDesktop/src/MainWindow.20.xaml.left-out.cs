@@ -1,38 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.20.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using Cydario.Core;
-using Cydario.Control.Windows;
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Globalization;
-using System.IO;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Web;
-using static Cydario.Core.Json;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

@@ -1,20 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.21.2.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Collections.ObjectModel;
-using System.IO;
-using System.Net.Http.Headers;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Automation.Peers;
-using System.Windows.Automation;
-using System.Windows.Input;
-using System.Windows.Threading;
-using WF = System.Windows.Forms;
-using WM = System.Windows.Media;
-using Cydario.Core;
-using Cydario.Core.Media;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

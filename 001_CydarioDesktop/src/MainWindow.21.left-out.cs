@@ -1,14 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.21.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using Cydario.Core;
-using static Cydario.Core.Localization;
-using WpfPanel = System.Windows.Controls.Panel;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfTextBox = System.Windows.Controls.TextBox;
-#pragma warning disable CS0067, CS0169, CS0219, CS0414, CS0649, CS1998, CS8618
 
 namespace Cydario.Desktop;
 

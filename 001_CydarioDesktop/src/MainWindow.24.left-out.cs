@@ -1,15 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.24.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Linq;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using Cydario.Core;
-using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 

@@ -1,12 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.26.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows;
-using Cydario.Core;
 
 namespace Cydario.Desktop
 {

@@ -1,13 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.28.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.ComponentModel;
-using System.Globalization;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Markup;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

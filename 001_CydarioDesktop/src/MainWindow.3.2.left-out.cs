@@ -1,28 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.3.2.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
-using Cydario.Control;
-using Cydario.Control.Windows;
-using Cydario.Core;
-using static Cydario.Core.Localization;
-using MediaColor = System.Windows.Media.Color;
-using MessageBox = System.Windows.MessageBox;
-using Path = System.IO.Path;
 
 namespace Cydario.Desktop;
 

@@ -1,19 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.3.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Media;
-using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Forms;
-using System.Windows.Interop;
-using Cydario.Core;
-using Cydario.Core.Media;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 

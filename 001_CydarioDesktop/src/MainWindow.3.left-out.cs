@@ -3,12 +3,6 @@
 // file holds. The built ones (ShowCreateGroup in MainWindow.3.cs, ShowGroupMembersAsync in
 // MainWindow.2.2.xaml.cs) run the GroupCreation and GroupEditing handlers of FeatureWindows.Social.cs.
 // Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Text.Json.Nodes;
 
 namespace Cydario.Desktop
 {

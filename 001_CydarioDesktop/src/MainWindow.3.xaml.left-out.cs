@@ -1,18 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.3.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.IO;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using Cydario.Core;
-using Cydario.Core.Media;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using SIPSorceryMedia.Abstractions;
 
 namespace Cydario.Desktop;
 

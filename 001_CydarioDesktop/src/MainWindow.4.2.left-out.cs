@@ -1,25 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.4.2.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
-using Cydario.Core;
-using Cydario.Core.Media;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using WpfApplication = System.Windows.Application;
-using WpfClipboard = System.Windows.Clipboard;
-using FormsClipboard = System.Windows.Forms.Clipboard;
 
 namespace Cydario.Desktop;
 

@@ -1,28 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.4.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using Cydario.Core;
-using Cydario.Core.Media;
-using Microsoft.Win32;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Application = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Control = System.Windows.Controls.Control;
-using DataFormats = System.Windows.DataFormats;
-using DragDrop = System.Windows.DragDrop;
-using MessageBox = System.Windows.MessageBox;
-using Path = System.IO.Path;
 
 namespace Cydario.Desktop;
 

@@ -1,41 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.4.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Channels;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using Forms = System.Windows.Forms;
-using System.Windows.Media.Media3D;
-using HtmlAgilityPack;
-using Cydario.Core;
-using SIPSorcery.Net;
-using SIPSorceryMedia.Abstractions;
-using XamlAnimatedGif;
-using DColor = System.Drawing.Color;
-using DFont = System.Drawing.Font;
-using DFontStyle = System.Drawing.FontStyle;
-using DPoint = System.Drawing.Point;
 
 namespace Cydario.Desktop;
 

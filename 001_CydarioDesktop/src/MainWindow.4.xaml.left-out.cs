@@ -1,28 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.4.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Buffers;
-using System.Globalization;
-using System.IO;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Runtime.InteropServices;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Automation.Provider;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Data;
-using System.Windows.Media;
-using System.Windows.Interop;
-using Cydario.Core;
-using Cydario.Core.Media;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace Cydario.Desktop;
 

@@ -1,15 +1,6 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.5.2.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 #nullable enable
-using System.Diagnostics;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using Cydario.Core;
-using Cydario.Core.Generated;
-using Cydario.Core.Media;
-using Microsoft.Web.WebView2.Core;
 
 namespace Cydario.Desktop;
 

@@ -1,28 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.5.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Collections.ObjectModel;
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.TextFormatting;
-using System.Windows.Threading;
-using Cydario.Core;
-using Cydario.Webview;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using SWControls = System.Windows.Controls;
-using WpfPath = System.IO.Path;
 
 namespace Cydario.Desktop;
 

@@ -1,23 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.5.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Collections;
-using System.IO;
-using System.IO.Packaging;
-using System.Net;
-using System.Net.Http;
-using Cydario.Core;
-using static Cydario.Core.Localization;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Text;
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Threading.Channels;
-using Image = System.Windows.Controls.Image;
-using Path = System.IO.Path;
-using TabControl = System.Windows.Controls.TabControl;
-using Timer = System.Windows.Threading.DispatcherTimer;
-using Window = System.Windows.Window;
 
 namespace Cydario.Desktop;
 

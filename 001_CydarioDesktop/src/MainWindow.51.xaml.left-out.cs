@@ -2,34 +2,6 @@
 // page (invites.createJwt, communities.invites, invites.search, invites.revoke). The built page is the one in
 // MainWindow.xaml.ManagementControlFlow.cs (invites.getAll, invites.setPaused, invites.delete). Kept here unchanged so that no
 // line of the first commit is lost.
-using Cydario.Core;
-using Cydario.Core.Media;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using SIPSorcery.Net;
-using System;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.IO;
-using System.IO.Packaging;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Channels;
-using System.Runtime.Versioning;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using static Cydario.Core.Localization;
-using WindowsClipboard = System.Windows.Clipboard;
-using WindowsOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using WindowsSaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using WpfMessageBox = System.Windows.MessageBox;
 namespace Cydario.Desktop
 {
     public partial class MainWindow

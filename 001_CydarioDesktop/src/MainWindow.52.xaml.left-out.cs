@@ -1,19 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.52.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Collections.Concurrent;
-using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

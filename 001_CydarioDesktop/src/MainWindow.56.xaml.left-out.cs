@@ -1,23 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.56.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

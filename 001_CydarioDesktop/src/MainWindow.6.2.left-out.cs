@@ -1,20 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.6.2.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Data;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using Cydario.Core;
-using Cydario.Core.Media;
-using static Cydario.Core.Localization;
-using WinForms = System.Windows.Forms;
 
 namespace Cydario.Desktop;
 

@@ -1,17 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.6.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using Cydario.Core;
-using Cydario.Core.Media;
 
 namespace Cydario.Desktop;
 

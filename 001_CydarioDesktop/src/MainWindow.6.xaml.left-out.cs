@@ -1,30 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.6.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Globalization;
-using System.IO;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Web;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using HtmlAgilityPack;
-using Cydario.Core;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-            using var _ = money;
-            using var _ = money;
-            using var _ = money;
-            using var guard = money;
 
 namespace Cydario.Desktop;
 

@@ -1,29 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.7.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Globalization;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Channels;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using XamlAnimatedGif;
-using Microsoft.Web.WebView2.Core;
-using Cydario.Core;
-using Cydario.Core.Media;
-using HtmlAgilityPack;
-using static Cydario.Core.Localization;
-using Wpf = System.Windows.Controls;
-using DrawColor = System.Drawing.Color;
-using DrawPoint = System.Drawing.Point;
-using DrawSize = System.Drawing.Size;
 
 namespace Cydario.Desktop;
 

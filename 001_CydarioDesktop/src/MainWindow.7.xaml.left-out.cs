@@ -1,14 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.7.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using Cydario.Core;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using MediaColor = System.Windows.Media.Color;
 
 namespace Cydario.Desktop;
 

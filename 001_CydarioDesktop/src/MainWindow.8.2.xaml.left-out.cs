@@ -1,18 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.8.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Imaging;
-using Cydario.Core;
-using Cydario.Core.Media;
-using Microsoft.Win32;
-using SIPSorceryMedia.Abstractions;
 
 namespace Cydario.Desktop;
 

@@ -5,9 +5,6 @@
  * Also that version's profile and login pages, which nothing calls (the built ones are in
  * MainWindow.7.2.xaml.cs's RenderSettings).
  */
-using System.Windows;
-using System.Windows.Controls;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

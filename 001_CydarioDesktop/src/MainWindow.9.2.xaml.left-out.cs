@@ -1,25 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.9.2.xaml.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Threading.Tasks;
-using Cydario.Core;
-using Cydario.Core.Audio;
-using Cydario.Core.Media;
-using System.Windows.Automation;
-using System.Runtime.InteropServices;
-using System.Windows.Data;
-using SIPSorceryMedia.Abstractions;
 
 namespace Cydario.Desktop;
 

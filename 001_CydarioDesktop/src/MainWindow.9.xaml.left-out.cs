@@ -1,25 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.9.xaml.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Text.Json.Nodes;
-using System.Runtime.InteropServices;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Automation;
-using System.Windows.Data;
-using System.Windows.Documents;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using HtmlAgilityPack;
-using Cydario.Core;
-using static Cydario.Core.Localization;
-using Window = System.Windows.Window;
 
 namespace Cydario.Desktop;
 

@@ -1,10 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.CommunitySettings.2.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
-using Cydario.Core;
-using Microsoft.Win32;
 
 namespace Cydario.Desktop;
 

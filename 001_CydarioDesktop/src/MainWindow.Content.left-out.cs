@@ -1,15 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.Content.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using Cydario.Control;
-using Cydario.Core;
-using Cydario.Core.Media;
-using SIPSorceryMedia.Abstractions;
 
 namespace Cydario.Desktop;
 

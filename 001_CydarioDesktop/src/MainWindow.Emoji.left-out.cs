@@ -1,13 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.Emoji.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using Microsoft.Win32;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

@@ -1,16 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.Frames.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System;
-using System.Linq;
-using System.Net.Http;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media;
-using System.Windows.Shapes;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

@@ -1,30 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.Interface.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.IO;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Cydario.Core;
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using FontFamily = System.Windows.Media.FontFamily;
-using Image = System.Windows.Controls.Image;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MatrixTransform = System.Windows.Media.MatrixTransform;
-using MessageBox = System.Windows.MessageBox;
-using Panel = System.Windows.Controls.Panel;
-using Point = System.Windows.Point;
-using RadioButton = System.Windows.Controls.RadioButton;
-using TextBox = System.Windows.Controls.TextBox;
-using UserControl = System.Windows.Controls.UserControl;
-using WinPoint = System.Drawing.Point;
 
 namespace Cydario.Desktop;
 

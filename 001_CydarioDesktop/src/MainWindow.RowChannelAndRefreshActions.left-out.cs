@@ -1,9 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.RowChannelAndRefreshActions.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using Cydario.Core;
 
 namespace Cydario.Desktop;
 

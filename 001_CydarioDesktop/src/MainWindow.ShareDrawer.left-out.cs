@@ -2,8 +2,6 @@
 // commit wrote it, against another version's capability negotiation, x264 chooser, broadcast and
 // VoiceSession.ShareScreenAsync that no file holds. MainWindow.ShareDrawer.cs builds the same method over
 // the built share picker. Kept here unchanged so that no line of the first commit is lost.
-using Cydario.Core.Media;
-using static Cydario.Core.Localization;
 
 namespace Cydario.Desktop;
 
