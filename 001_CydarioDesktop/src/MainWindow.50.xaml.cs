@@ -128,37 +128,6 @@ namespace Cydario.Desktop
                 });
             }
         }
-        async Task StartAdvancedShare(VoiceSession voice)
-        {
-            // Returns early if the session was replaced, a capability check is already running, or
-            // an advanced publisher exists, so two checks or shares cannot overlap.
-            if (!ReferenceEquals(_voice, voice) || _checkingAdvancedShare || _advancedPublisher != null) return;
-            var room = _advancedRoom;
-            var scope = CaptureSurfaceContext();
-            long versionAtOpen = _modalOpenVersion;
-            bool advanced = false;
-            if (room != null && IsCurrent(room))
-            {
-                _checkingAdvancedShare = true;
-                try
-                {
-                    // A failed or cancelled query leaves advanced false, so the picker still opens
-                    // without the advanced option. The finally block clears the flag so that a
-                    // failure does not block later attempts.
-                    var capability = await room.Connection.QueryAsync("voice.advancedScreenCapability", room.Scope, room.Stop.Token);
-                    advanced = capability != null && Json.Bool(capability["canPublish"]) && IsCurrent(room);
-                }
-                catch { }
-                finally
-                {
-                    _checkingAdvancedShare = false;
-                }
-            }
-            // The picker opens only if the surface session and voice session are unchanged and no
-            // modal has been opened since the check began.
-            if (!scope.SameSession(this) || !ReferenceEquals(_voice, voice) || _modalOpenVersion != versionAtOpen) return;
-            ShowSharePicker(choice => StartScreenShareAsync(voice, choice), null, advanced, () => CanStartScreenShare(voice));
-        }
         async Task RefreshSlowModeAsync(SlowModeView view, TextBlock hint)
         {
             var scope = view.Scope;

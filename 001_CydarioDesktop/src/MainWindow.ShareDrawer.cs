@@ -345,9 +345,14 @@ public partial class MainWindow
             Notice(T("服务器暂不支持屏幕共享。"), NoticeKind.Warning);
             return;
         }
-        // Returns early if the session was replaced or an advanced publisher exists, so two
-        // checks or shares cannot overlap.
-        if (!ReferenceEquals(_voice, voice) || _advancedPublisher != null) return;
+        await StartAdvancedShare(voice);
+    }
+
+    async Task StartAdvancedShare(VoiceSession voice)
+    {
+        // Returns early if the session was replaced, a capability check is already running, or
+        // an advanced publisher exists, so two checks or shares cannot overlap.
+        if (!ReferenceEquals(_voice, voice) || _checkingAdvancedShare || _advancedPublisher != null) return;
         var room = _advancedRoom;
         var scope = CaptureSurfaceContext();
         long versionAtOpen = _modalOpenVersion;
