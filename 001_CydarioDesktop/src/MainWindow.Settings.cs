@@ -531,15 +531,35 @@ public partial class MainWindow
             button.Visibility = Visibility.Collapsed;
         }
         var generation = _settingsFormGeneration;
-        // The draft check waits until Loaded priority, after the new inputs have settled. The
-        // generation guard drops it if another form rendered in the meantime.
+        // The draft check and the editor hooks wait until Loaded priority, after the new inputs
+        // have settled. The generation guard drops them if another form rendered in the meantime.
         Dispatcher.BeginInvoke(() =>
         {
             if (generation == _settingsFormGeneration)
             {
                 DetectCommunitySettingsDraft();
+                foreach (var child in SettingsDescendants(SettingsBody).Where(IsNotSoundPreview).ToArray()) HookEditor(child);
             }
         }, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>
+    /// An edit in one of the form's editors marks the form dirty and shows the save bar.
+    /// </summary>
+    private void HookEditor(DependencyObject child)
+    {
+        void Changed(object sender, RoutedEventArgs e)
+        {
+            _settingsDirty = true;
+            SettingsSaveBar.Visibility = Visibility.Visible;
+        }
+        switch (child)
+        {
+            case TextBox text: text.TextChanged += Changed; break;
+            case CheckBox check: check.Checked += Changed; check.Unchecked += Changed; break;
+            case ComboBox combo: combo.SelectionChanged += Changed; break;
+            case Slider slider: slider.ValueChanged += Changed; break;
+        }
     }
 
     /// <summary>
