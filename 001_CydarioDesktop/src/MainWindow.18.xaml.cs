@@ -193,8 +193,8 @@ public partial class MainWindow
             // listed default for numeric and encoder values.
             _settings.InputDevice = input.SelectedValue?.Id ?? "";
             _settings.OutputDevice = output.SelectedValue?.Id ?? "";
-            _settings.MicrophoneGain = Math.Round(gain.Value);
-            _settings.OutputVolume = Math.Round(volume.Value);
+            _settings.MicrophoneGain = Math.Round(gain.Value, 2);
+            _settings.OutputVolume = Math.Round(volume.Value, 2);
             _settings.NoiseSuppression = noise.IsChecked == true;
             _settings.NoiseSuppressionDb = (int)noiseStrength.Value;
             _settings.EchoCancellation = echo.IsChecked == true;
