@@ -235,8 +235,8 @@ namespace Cydario.Desktop
         }
 
         /// <summary>
-        /// Renders the recording settings. Only the surface scope and the settings form generation
-        /// are checked, since these controls live in the settings form.
+        /// Renders the recording settings. Browse and save check the form through
+        /// RecordingFormCurrent, since these controls live in the settings form.
         /// </summary>
         private void RenderRecordingSettings(StackPanel panel)
         {
@@ -244,27 +244,14 @@ namespace Cydario.Desktop
             var generation = _settingsFormGeneration;
             UiKit.Heading(panel, Cydario.Core.Localization.T("本地录制"), Cydario.Core.Localization.T("录音和屏幕共享录像保存在这台电脑，不会自动上传。"));
             var path = UiKit.Input(panel, Cydario.Core.Localization.T("录制保存路径"), _settings.GetRecordingDirectory(), 2048, false);
-            UiKit.Button(panel, Cydario.Core.Localization.T("选择文件夹"), async () =>
-            {
-                // The folder dialog is modal; its result is applied only if the form was not
-                // rebuilt while it was open.
-                var dialog = new Microsoft.Win32.OpenFolderDialog { InitialDirectory = path.Text };
-                if (dialog.ShowDialog(this) == true && scope.IsCurrent() && _settingsFormGeneration == generation)
-                    path.Text = dialog.FolderName;
-            }, false);
+            UiKit.Button(panel, Cydario.Core.Localization.T("选择文件夹"), () => BrowseRecordingDirectoryAsync(scope, generation, panel, path), false);
             // Opens the saved directory, not the unsaved text in the path box.
             UiKit.Button(panel, Cydario.Core.Localization.T("打开录制文件夹"), OpenRecordingDirectoryAsync, false);
             UiKit.Label(panel, Cydario.Core.Localization.T("语音连接区点击录音；打开自己或他人的屏幕共享后，在播放器中点击录制共享。一次录制一份文件。"));
             UiKit.Label(panel, Cydario.Core.Localization.T("录音包含有效麦克风和 Cydario 播放的声音；录制自己的共享时，还会加入正在共享的应用声音。静音和按键说话设置继续生效。"));
             UiKit.Label(panel, Cydario.Core.Localization.T("音频保存为 M4A；共享保存为 MP4，最高 1080p、30 帧。更改目录对下一次录制生效。停止观看、共享结束或离开语音会自动保存。"));
             UiKit.Label(panel, Cydario.Core.Localization.T("录制时保留带 recording 的临时文件，正常停止后自动完成命名。请勿在录制中移动或删除文件。"));
-            // The trimmed path is stored as typed; nothing here checks that the folder exists.
-            UiKit.Button(panel, Cydario.Core.Localization.T("保存录制设置"), async () =>
-            {
-                if (!scope.IsCurrent() || _settingsFormGeneration != generation) return;
-                _settings.RecordingDirectory = path.Text.Trim();
-                _settings.Save();
-            }, true);
+            UiKit.Button(panel, Cydario.Core.Localization.T("保存录制设置"), () => SaveRecordingDirectoryAsync(scope, generation, panel, path), true);
         }
 
         /// <summary>
