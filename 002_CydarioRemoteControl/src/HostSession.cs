@@ -86,8 +86,9 @@ public sealed class HostSession : ControlSessionBase
             message = ControlHostMessages.EncodeGeometry(_injector.Geometry.Current);
         }
         // The geometry message and its outer payload both carry the envelope. Each is stamped with
-        // the grant, or the reservation while preparing, or an empty id and epoch 0 when neither
-        // exists.
+        // the grant, or the reservation while preparing. When neither exists nothing is sent;
+        // control.respond carries the geometry.
+        if (grantId.Length == 0) return epoch;
         ControlEnvelope.Write(message, grantId, workerEpoch);
         var payload = new JsonObject { ["message"] = message };
         ControlEnvelope.Write(payload, grantId, workerEpoch);

@@ -90,9 +90,9 @@ public sealed class ControlCoordinator : IAsyncDisposable {
   public LocalInputArbiterOptions LocalInputOptions { get; }
   public event Action<LocalInputRevokeReason>? LocalInputRevoked;
 
-  /// <summary>Records genuine local input.</summary>
+  /// <summary>Records genuine local input while a host session holds a grant; otherwise it is ignored.</summary>
   public bool ObserveLocalInput(int virtualKey = 0)
-    => Arbiter.Observe(virtualKey);
+    => _host is { State: ControlState.Active or ControlState.Paused } && Arbiter.Observe(virtualKey);
 
   public ControlPumpScheduler? Scheduler => _scheduler;
   public bool IsHostSessionOpen => _host is { State: not ControlState.Idle };

@@ -50,6 +50,18 @@ public class RemoteIntegrationTests
         Assert.Equal(ControlState.Active, s.Host.Host!.State);
     }
 
+    [Fact]
+    public async Task LocalInputIsArbitratedOnlyOnTheHostHoldingAGrant()
+    {
+        await using var s = await RemotePair.StartAsync();
+        Assert.False(s.Host.ObserveLocalInput());
+        await s.GrantAsync();
+
+        Assert.False(s.Viewer.ObserveLocalInput(0x1B));
+        Assert.True(s.Host.ObserveLocalInput());
+        Assert.True(s.Host.Host!.IsPaused);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
