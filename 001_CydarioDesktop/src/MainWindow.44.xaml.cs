@@ -72,7 +72,7 @@ namespace Cydario.Desktop
             {
                 try
                 {
-                    string attemptServer = "https://api.service.example";
+                    string attemptServer = _settings.Server;
                     // The pending friend invite is used only without hooks, when the option is on
                     // and the invite matches this server; it then replaces the typed invite, so
                     // loginInvite is empty.
