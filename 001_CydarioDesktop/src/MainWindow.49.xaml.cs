@@ -109,7 +109,8 @@ public partial class MainWindow
         }).Task);
         ConfigureMessageRetention();
         // Subscribing and social setup run in parallel; state sync waits for both.
-        await Task.WhenAll(SubscribeAsync(connection), InitializeSocialAsync(connection)); await StartStateSyncAsync(connection);
+        await Task.WhenAll(SubscribeAsync(connection), InitializeSocialAsync(connection));
+        await RestoreSyncStateAsync(connection); await RefreshNotificationSettingsAsync(connection); await StartStateSyncAsync(connection);
         Workspace.Visibility = Visibility.Visible; LoginPanel.Visibility = Visibility.Collapsed; LoginError.Text = "";
         var firstCommunity = _vm.Communities.FirstOrDefault(c => Current(c)) ?? _vm.Communities.FirstOrDefault(c => c.IsMember);
         // Channels are loaded here only when `_communityId` already equals the chosen community
