@@ -196,9 +196,8 @@ namespace Cydario.Desktop
                 new LanguageOption("zh-Hans", Cydario.Core.Localization.T("简体中文")),
                 new LanguageOption("en", Cydario.Core.Localization.T("英语")),
             };
-            // First throws if the stored translation code matches neither option.
             var translation = UiKit.Select(panel, Cydario.Core.Localization.T("翻译目标语言"), translations,
-                translations.First(option => option.Id == _settings.TranslationLanguage));
+                translations.First(option => option.Id == _settings.GetTranslationTarget()));
             panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("翻译语言与界面语言独立，也可以在每条消息旁切换。"), 12, "#B5BAC1"));
             // The translation target is saved as soon as it changes; the display language waits
             // for one of the save buttons.
