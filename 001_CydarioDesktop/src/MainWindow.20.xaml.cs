@@ -580,8 +580,16 @@ public partial class MainWindow
                 StopServerAccessMove();
                 // The prompt's current check ties it to this attempt's generation, connection and
                 // account, so a newer attempt makes the submission give up.
-                bootstrap = await PromptServerAccessPasswordAsync(password =>
-                    api.Connect(connection, password), () => _serverAccessGeneration == attempt
+                // A connection opens its socket once, so each password try swaps the refused
+                // connection for a new one, as the first connect does.
+                bootstrap = await PromptServerAccessPasswordAsync(async password =>
+                {
+                    if (!ReferenceEquals(_server, connection)) return null;
+                    var refused = connection;
+                    _server = connection = new ServerConnection();
+                    await api.Dispose(refused);
+                    return await api.Connect(connection, password);
+                }, () => _serverAccessGeneration == attempt
                     && ReferenceEquals(_server, connection) && _ownId == account, attempt);
             }
             StopServerAccessMove();
@@ -711,7 +719,9 @@ public partial class MainWindow
                 if (!current() || !_connecting || ReferenceEquals(_server, (ServerConnection?)null)) return;
                 handedOff = completion.TrySetResult(bootstrap);
             }
-            await Safe(Force, false, () => T("确定"));
+            try { await Force(); }
+            catch (Exception refusal) { error.Text = UserError.Format(refusal); }
+            finally { pending = false; }
             if (handedOff && ReferenceEquals(_fixedDialog, dialog))
                 dialog.ForceClose();
         });
