@@ -123,7 +123,7 @@ internal static class UiKit
         if (click is not null)
         {
             Actions.Add(button, click);
-            button.Click += async (_, _) => await button.RunActionAsync();
+            button.Click += async (_, _) => await ((Application.Current.MainWindow as MainWindow)?.Safe(button.RunActionAsync, false) ?? button.RunActionAsync());
         }
         panel.Children.Add(button);
         return button;
