@@ -626,8 +626,8 @@ public partial class MainWindow : Window
         _joiningVoice = true;
         await Safe(async () =>
         {
-            if (!(stillCurrent?.Invoke() ?? true)) return;
-            if (!recovering && _voice?.ChannelId == channel.Id) { _vm.VoiceStatus = Localization.T("已在语音频道"); return; }
+            if (!(stillCurrent?.Invoke() ?? true)) { _joiningVoice = false; return; }
+            if (!recovering && _voice?.ChannelId == channel.Id) { _joiningVoice = false; _vm.VoiceStatus = Localization.T("已在语音频道"); return; }
             // At most one voice call may ever be connected. Leave the previous channel first.
             bool localLifecycleHeld = _voice is not null;
             if (localLifecycleHeld) await _voiceLifecycle.WaitAsync();
