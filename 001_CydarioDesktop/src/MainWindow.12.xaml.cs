@@ -725,7 +725,7 @@ public partial class MainWindow : Window
                         : Localization.T("无法连接语音");
                     if (!recovering) _desiredVoiceChannel = previousDesired;
                     // An unserved failure ends without any retry.
-                    if (!served) return;
+                    if (!served) { Notice(Localization.T("无法连接语音：") + UserError.Format(ex), NoticeKind.Error); return; }
                     // A served failure sets up one retry, run after the Safe block has finished
                     // and released the lifecycle hold.
                     retryConfirmedJoin = true;
