@@ -107,6 +107,8 @@ public partial class MainWindow
         };
         session.ProducerChanged += streamStateChanged;
         session.Error += notify;
+        session.RecordingFinished += result => Ui(() => Notice(result.Error ?? F("录制已保存到 {0}", result.Path),
+            result.Error is null ? NoticeKind.Success : NoticeKind.Error));
         session.MicrophoneLevel += level;
     }
 
