@@ -609,7 +609,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists users in the current voice channel whose audio_enabled flag is true, excluding this
+    /// Lists users in the current voice channel whose sharingAudio flag is true, excluding this
     /// user, then adds this user when sharing audio without a screen share.
     /// </summary>
     int[] SharedAudioSources()
@@ -618,7 +618,7 @@ public partial class MainWindow
         if (current == null) return Array.Empty<int>();
         var voice = _voiceUsers.GetValueOrDefault(current.ChannelId);
         var users = voice?.Where(pair => pair.Value is JsonObject value &&
-            Json.Bool(value["audio_enabled"])).Select(pair => int.Parse(pair.Key)).Where(id => id != _ownId).ToList()
+            Json.Bool(value["sharingAudio"])).Select(pair => int.Parse(pair.Key)).Where(id => id != _ownId).ToList()
             ?? new List<int>();
         if (current.IsSharingAudio && !current.IsSharing) users.Add(_ownId);
         // Duplicates are removed and the list is sorted by display name, so the order stays stable
