@@ -57,7 +57,7 @@ public partial class MainWindow
         HeaderDmAvatar.Visibility = channel.IsDm && GroupConversation(channel.Id) is null ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         if (channel.IsDm)
         {
-            var peer = _conversations.FirstOrDefault(item => Json.Int(item?["id"]) == channel.Id);
+            var peer = _conversations.FirstOrDefault(item => Json.Int(item?["channelId"]) == channel.Id);
             var userId = Json.Int(peer?["userId"]);
             HeaderDmAvatar.OwnerId = userId;
             HeaderDmAvatar.File = _users.GetValueOrDefault(userId)?["avatar"];
