@@ -438,6 +438,7 @@ public partial class MainWindow
         {
             Content = Localization.T("书签"),
             Padding = new Thickness(15, 7, 15, 7),
+            Tag = "bookmarks",
         };
         tabs.Children.Add(unread);
         tabs.Children.Add(saved);
