@@ -99,7 +99,7 @@ internal static class UserError
                     Localization.T("另一台设备正在使用语音。请先在那里断开，再加入此频道。"),
                 _ when rpc.Message == "User already in a voice channel" =>
                     Localization.T("你已连接到一个语音频道。请查看当前语音连接，再切换频道。"),
-                "INVALID_CREDENTIALS" when rpc.Message == "Invalid credentials" =>
+                "INVALID_CREDENTIALS" or "" when rpc.Message == "Invalid credentials" =>
                     Localization.T("账号或密码不正确，请重新输入。"),
                 "INTERNAL_SERVER_ERROR" or "BAD_GATEWAY" or "SERVICE_UNAVAILABLE" =>
                     Localization.T("服务器处理请求时出错。请先刷新查看结果，再决定是否重试。"),
