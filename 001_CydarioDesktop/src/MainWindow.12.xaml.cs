@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                 for (int i = 0; i < _attachmentPaths.Count; i++)
                 {
                     // index and count are captured per iteration so each progress callback reports
-                    // its own file; the second of three files at 0.456 shows 2/3 and 46%.
+                    // its own file; the second of three files at 45.6 shows 2/3 and 46%.
                     int index = i + 1, count = _attachmentPaths.Count;
                     var progress = new Progress<double>(value =>
                     {
@@ -213,9 +213,9 @@ public partial class MainWindow : Window
                         // it cannot overwrite another screen's status.
                         if (!sentIsCurrent()) return;
                         _vm.Status = count == 1
-                            ? Localization.F("正在上传文件，{0}%", (int)Math.Round(value * 100))
+                            ? Localization.F("正在上传文件，{0}%", (int)Math.Round(value))
                             : Localization.F("正在上传第 {0}/{1} 个文件，{2}%", index, count,
-                                (int)Math.Round(value * 100));
+                                (int)Math.Round(value));
                     });
                     urls.Add(await UploadAsync(_attachmentPaths[i], progress,
                         SpoilerMarkup.FileName(Path.GetFileName(_attachmentPaths[i]), _spoilerAttachmentPaths.Contains(_attachmentPaths[i]))));
