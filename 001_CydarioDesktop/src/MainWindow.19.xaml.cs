@@ -532,6 +532,7 @@ public partial class MainWindow
             {
                 var body = new JsonObject
                 {
+                    ["userId"] = userId,
                     ["limit"] = 50
                 };
                 // The cursor is sent only for append loads that have a positive next id. A refresh
