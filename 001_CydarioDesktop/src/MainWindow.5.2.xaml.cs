@@ -339,9 +339,9 @@ public partial class MainWindow : Window
         {
             AddNotificationMenu(menu,community.Id,false);
             AddMenu(menu,Localization.T("将此服务器标记为已读"),async()=>await Safe(()=>MarkCommunityReadAsync(community),false));
-            if(community.CanManage || Can("MANAGE_INVITES")) AddMenu(menu,Localization.T("邀请朋友"),async()=>await Safe(()=>OpenDrawer("invite"),false));
+            if(community.CanManage || Can("MANAGE_INVITES")) AddMenu(menu,Localization.T("邀请朋友"),()=>{CommunityList.SelectedItem=community;ShowInvite(false);});
         }
-        AddMenu(menu,Localization.T("创建或加入服务器"),async()=>await Safe(()=>OpenDrawer("join"),false));
+        AddMenu(menu,Localization.T("创建或加入服务器"),ShowNewCommunity);
         source.ContextMenu=menu;menu.PlacementTarget=source;e.Handled=true;menu.IsOpen=true;
     }
 
