@@ -513,7 +513,7 @@ namespace Cydario.Desktop
             UiKit.Button(panel, T("加入服务器"), async () =>
             {
                 const string code = "(?:[A-Za-z0-9]{8,32}|[A-Za-z0-9]{8}-[A-Za-z0-9]{8}-[A-Za-z0-9]{8}-[A-Za-z0-9]{8})";
-                var raw = invite.Text.Trim();
+                var raw = Uri.TryCreate(invite.Text.Trim(), UriKind.Absolute, out var link) && InviteLink.HasIntent(link) ? ExtractInvite(invite.Text) : invite.Text.Trim();
                 var match = Regex.Match(raw, "^(?:(?:https?://|cydario://)(?:[^/?#]+/)+join/)?(" + code + ")(?:[/?].*)?$");
                 if (!match.Success) { Notice(T("请粘贴有效的邀请链接，或输入 8 到 32 位邀请码。")); return; }
                 var normalized = match.Groups[1].Value;
