@@ -321,6 +321,7 @@ public partial class MainWindow : System.Windows.Window
     private async void SidebarDiscussion_Click(object sender, RoutedEventArgs e)
     {
         e.Handled = true; if (sender is not Button { DataContext: DiscussionSidebarItem item }) return;
-        await Safe(() => OpenPrivateDiscussionAsync(_vm.Channels.First(channel => channel.Id == item.Id)));
+        if (item.IsPrivate) await Safe(() => OpenPrivateDiscussionAsync(_vm.Channels.First(channel => channel.Id == item.Id)));
+        else await Safe(async () => { if (_channelId != item.Parent) await SelectChannelAsync(_vm.Channels.First(channel => channel.Id == item.Parent)); await OpenDirectoryThreadAsync(item.Id); });
     }
 }
