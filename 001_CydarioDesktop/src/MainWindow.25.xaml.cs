@@ -293,9 +293,10 @@ public partial class MainWindow
     // Right-click a category header to mark its channels read. Uncategorized has no target.
     void Category_ContextMenu(object sender, ContextMenuEventArgs e)
     {
-        // Groups whose name is not a category with a positive id get no menu; marking the event
-        // handled suppresses any default menu.
-        if (sender is not FrameworkElement { DataContext: CollectionViewGroup { Name: ChannelCategory { Id: > 0 } category } } header)
+        // Groups whose first channel has no category with a positive id get no menu; marking the
+        // event handled suppresses any default menu.
+        if (sender is not FrameworkElement { DataContext: CollectionViewGroup { Items: var items } } header
+            || items.OfType<ChannelItem>().FirstOrDefault()?.Category is not { Id: > 0 } category)
         {
             e.Handled = true;
             return;
