@@ -410,7 +410,7 @@ public partial class MainWindow
                             if (!ReferenceEquals(_server, connection) || panel.Parent is null || _drawerGeneration != generation ||
                                 _token != token || _ownId != account || _communityId != workspaceCommunity)
                                 return;
-                            if (latest is JsonObject eventItem && Json.Int(eventItem["id"]) == id) await ShowEventDetailAsync(id, api, scopeCommunity: community);
+                            if (latest is JsonObject eventItem && Json.Int(eventItem["id"]) == id) await ShowEventDetailAsync(id, api, selectedView == "notifications", scopeCommunity: community);
                             else throw new JsonException();
                         }
                         return DuplicateLatest();
