@@ -465,6 +465,7 @@ public partial class MainWindow
             if (!ReferenceEquals(_server, connection) || panel.Parent is null ||
                 _drawerGeneration != generation || _token != token || _ownId != account
                 || _communityId != workspaceCommunity) return Task.CompletedTask;
+            cursor = null;
             return Load(false);
         };
         await Load(false);
