@@ -54,6 +54,7 @@ public partial class MainWindow
         _drawerMode = mode;
         // Only thread mode keeps _threadId; any other drawer forgets the open thread.
         if (mode != "thread") _threadId = 0;
+        ThreadManagementButton.Visibility = mode == "thread" ? Visibility.Visible : Visibility.Collapsed;
         DrawerTitle.Text = title;
         DrawerPanel.Visibility = Visibility.Visible;
         UiMotion.Reveal(DrawerPanel);
