@@ -146,6 +146,7 @@ public partial class MainWindow
     private void SidebarResized(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
     {
         _settings.SidebarWidth = SidebarColumn.ActualWidth;
+        _settings.SidebarWidthCustomized = true;
         _settings.Save();
     }
     private async void ToggleMembers_Click(object sender, RoutedEventArgs e)
