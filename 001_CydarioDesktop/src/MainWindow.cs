@@ -290,7 +290,8 @@ public partial class MainWindow
         if (_bookmarkTabButton is null) return;
         int due = SupportsServerFeature("bookmarkReminders")
             ? _bookmarks.Reminders.Values.Count(reminder => reminder.Due(StatusNow)) : 0;
-        _bookmarkTabButton.Content = due == 0 ? Localization.T("书签") : Localization.F("书签 · {0} 待处理", due);
+        // The last text block is left for the bookmark search's match count.
+        _bookmarkTabButton.Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = due == 0 ? Localization.T("书签") : Localization.F("书签 · {0} 待处理", due) }, new TextBlock { Margin = new Thickness(6, 0, 0, 0) } } };
     }
     /// <summary>
     /// Turns server bookmark rows into message ids and reminder entries, then hands them to the
