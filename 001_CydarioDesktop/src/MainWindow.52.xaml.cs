@@ -133,11 +133,20 @@ public partial class MainWindow : Window
         var draftChannel = _threadChannelId;
         var draftParent = _threadId;
         var lastThreadTyping = DateTime.MinValue;
-        draft.TextChanged += (_, _) =>
+        draft.TextChanged += async (_, _) =>
         {
             if (!scope.Current() || _threadChannelId != draftChannel || _threadId != draftParent) return;
             scope.ReplyDraft = scope.ReplyDraft with { Text = draft.Text };
+            StoreThreadReplyQuote(scope);
+            QueueCloudDraft(draftChannel, draft.Text, "", draftParent, scope.ReplyDraft.Mentions);
+            // As in the channel composer, a typing signal (with the thread root) goes out at most
+            // once per interval, for a focused, editable, non-empty box that may send.
+            if (_server?.Connected != true || draft.IsReadOnly || !draft.IsKeyboardFocusWithin || scope.ReplySending
+                || string.IsNullOrWhiteSpace(draft.Text) || !CanPlatform("SEND_MESSAGES") || !ChannelAllows(draftChannel, "SEND_MESSAGES")
+                || DateTime.UtcNow - lastThreadTyping < TypingSendInterval) return;
             lastThreadTyping = DateTime.UtcNow;
+            try { await _server.MutateAsync("messages.signalTyping", new { channelId = draftChannel, parentMessageId = draftParent }); }
+            catch (Exception ex) { AppLog.Write("typing", ex.Message); }
         };
         // Enter without modifiers sends by raising Click on the send button, but only while that
         // button is enabled. Modified Enter keys pass through to the editor.
