@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         await Task.WhenAll(
         connection.SubscribeAsync("messages.onNew", n => Ui(() => OnMessage(n, false))),
         connection.SubscribeAsync("messages.onUpdate", n => Ui(() => OnMessage(n, true))),
-        connection.SubscribeAsync("messages.onThreadReplyCountUpdate", n => Ui(() => { if (Json.Int(n?["messageId"]) == _threadId) _ = LoadThreadAsync(false); })),
+        connection.SubscribeAsync("messages.onThreadReplyCountUpdate", n => Ui(() => { if (Json.IntOrNull(n?["replyCount"]) is int count) _vm.Messages.FirstOrDefault(m => m.Id == Json.Int(n?["messageId"]))?.UpdateReplyCount(count); if (Json.Int(n?["messageId"]) == _threadId) _ = LoadThreadAsync(false); })),
         connection.SubscribeAsync("categories.onCreate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onUpdate", _ => Ui(() => Safe(RefreshStructureAsync))),
         connection.SubscribeAsync("categories.onDelete", _ => Ui(() => Safe(RefreshStructureAsync))),
