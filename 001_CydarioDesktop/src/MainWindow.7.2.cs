@@ -112,7 +112,7 @@ namespace Cydario.Desktop
             // Owners are stopped here before any request is sent.
             if(Json.Int(community["ownerId"],0)==_ownId){Notice(Localization.T("服务器所有者不能直接退出，请先转移所有权。"));return;}
             var id=Json.Int(community["id"],0);var name=Json.Str(community["name"],"");
-            ConfirmAction(Localization.T("退出服务器"),string.Format(Localization.T("确定退出「{0}」？将断开该服务器内的语音、共享和远控。历史消息会保留，重新加入需要邀请或通过服务器目录。"),name),async()=>{await _server.MutateAsync("communities.leave",new{id});await RefreshStructureAsync();Notice(string.Format(Localization.T("已退出「{0}」。"),name));});
+            ConfirmAction(Localization.T("退出服务器"),string.Format(Localization.T("确定退出「{0}」？将断开该服务器内的语音、共享和远控。历史消息会保留，重新加入需要邀请或通过服务器目录。"),name),async()=>{await _server.MutateAsync("communities.leave",new{communityId=id});await RefreshStructureAsync();Notice(string.Format(Localization.T("已退出「{0}」。"),name));});
         }
         private void Channel_ContextMenu(object sender, ContextMenuEventArgs e)
         {
