@@ -385,7 +385,7 @@ public partial class MainWindow
                     // clamped at zero.
                     var state = UiKit.Text(
                         (Json.Bool(row?["isUnread"]) ? T("未读活动") + " · " : "")
-                        + EventState(Json.Str(row?["state"])) + " · "
+                        + EventState(Json.Str(row?["status"])) + " · "
                         + F("{0} 人感兴趣", Math.Max(0, Json.Int(row?["interestedCount"]))), 12, "#B5BAC1");
                     state.Margin = new Thickness(0, 4, 0, 0); stack.Children.Add(state);
                     searchableRows.Add((control, string.Join(" ",
