@@ -722,7 +722,7 @@ public partial class MainWindow : Window
                 // The icon is shown only when the entry has one, at size 36.
                 if (entry["icon"] is { } icon) box.Children.Add(new RemoteImage { File = icon.DeepClone(), Width = 36, Height = 36, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.UniformToFill });
                 if (!string.IsNullOrWhiteSpace(description)) box.Children.Add(UiKit.Text(description, 12, "#F2F3F5"));
-                box.Children.Add(UiKit.Text($"{Json.Int(entry["membersCount"])} {Localization.T("名成员")} · {Json.Int(entry["onlineCount"])} {Localization.T("名在线")}", 12, "#83888D"));
+                box.Children.Add(UiKit.Text($"{Json.Int(entry["memberCount"])} {Localization.T("名成员")} · {Json.Int(entry["onlineCount"])} {Localization.T("名在线")}", 12, "#83888D"));
                 UiKit.Button(box, Localization.T("查看服务器"), () =>
                 {
                     // Opens the detail view only while the panel is alive and the surface context
