@@ -130,7 +130,7 @@ public partial class MainWindow : Window
 			option.Click += async (_, _) =>
 			{
 				if ((stillCurrent is null || stillCurrent()) && IsSurfaceCurrent(context, generation, server))
-					await SaveNotificationMuteAsync(key, minutes is null ? null : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + minutes.Value * 60000L, false, offlineApi);
+					await Safe(() => SaveNotificationMuteAsync(key, minutes is null ? null : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + minutes.Value * 60000L, false, offlineApi));
 			};
 			item.Items.Add(option);
 		}
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
 			clear.Click += async (_, _) =>
 			{
 				if ((stillCurrent is null || stillCurrent()) && IsSurfaceCurrent(context, generation, server))
-					await SaveNotificationMuteAsync(key, null, true, offlineApi);
+					await Safe(() => SaveNotificationMuteAsync(key, null, true, offlineApi));
 			};
 			item.Items.Add(clear);
 		}
