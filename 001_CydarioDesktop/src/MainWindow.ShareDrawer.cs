@@ -80,10 +80,10 @@ public partial class MainWindow
                 if (pending) return;
                 // Read at click time, so whatever channel is selected now is used.
                 var Target = target.Selected;
-                // Finds the bootstrap voiceChannels entry that matches both this user and the
-                // selected channel; its email is used in the confirmation text.
+                // Finds this user's bootstrap voiceChannels entry; its email is used in the
+                // confirmation text.
                 var membership = _bootstrap?["voiceChannels"]?.Arr().FirstOrDefault(n =>
-                    n?["userId"].Int(0) == userId && n["channelId"].Int(0) == Target.Id);
+                    n?["userId"].Int(0) == userId);
                 var current = _users.GetValueOrDefault(userId)?["voice"];
                 // The move is refused with a status message when no such entry exists, or when the
                 // user's live voice record already shows the target channel.
