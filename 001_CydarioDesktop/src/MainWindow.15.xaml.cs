@@ -530,9 +530,8 @@ public partial class MainWindow
         var server = _settings.Server;
         var originalLoad = _loadGeneration;
         var originalNavigation = _socialNavigationGeneration;
-        bool Continue() => stillCurrent == null
-            ? IsSurfaceCurrent(context, account, server)
-            : stillCurrent() && IsSurfaceCurrent(context, account, server);
+        bool Continue() => stillCurrent?.Invoke() != false && context.SameSession(this)
+            && _cloudAccountGeneration == account && _settings.Server == server;
         if (!Continue()) return;
         var message = lookup != null ? await lookup(id)
             : (connection?.Connected == true ? await connection.QueryAsync("messages.getOne", new { messageId = id })
