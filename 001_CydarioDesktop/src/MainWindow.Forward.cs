@@ -592,7 +592,7 @@ namespace Cydario.Desktop
             {
                 status.Text = string.Join("\n", run.Attempts.Where(attempt => !attempt.Succeeded).Select(attempt =>
                     (labels.GetValueOrDefault(attempt.Destination) ?? entries.FirstOrDefault(entry => entry.Id == attempt.ChannelId)?.Name ?? "")
-                    + "：" + (attempt.Failure is null ? Localization.T("转发结果暂未确认，请重试此目标。") : UserError.Format(attempt.Failure))));
+                    + "：" + ForwardFailureText(attempt.Failure)));
             }
 
             /// <summary>A finished batch may be sent again while a failed attempt still has a target.</summary>
