@@ -504,10 +504,10 @@ public partial class MainWindow
                 ToolTip = entry.Context + " · " + entry.BadgeHint,
             };
             AutomationProperties.SetName(item, label);
-            // Closes the drawer, then opens the entry through the API while the inbox it was
-            // clicked in is still current.
+            // Closes the drawer, then opens the entry through the API while the session, account
+            // and server it was clicked in are unchanged.
             item.Click += (_, _) => _ = Safe(() => api.Navigate(entry,
-                () => context.IsCurrent() && _cloudAccountGeneration == account && _settings.Server == server, CloseDrawer));
+                () => context.SameSession(this) && _cloudAccountGeneration == account && _settings.Server == server, CloseDrawer));
             inbox.Children.Add(item);
         }
     }

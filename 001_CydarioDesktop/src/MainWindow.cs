@@ -291,7 +291,9 @@ public partial class MainWindow
         int due = SupportsServerFeature("bookmarkReminders")
             ? _bookmarks.Reminders.Values.Count(reminder => reminder.Due(StatusNow)) : 0;
         // The last text block is left for the bookmark search's match count.
-        _bookmarkTabButton.Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = due == 0 ? Localization.T("书签") : Localization.F("书签 · {0} 待处理", due) }, new TextBlock { Margin = new Thickness(6, 0, 0, 0) } } };
+        if (_bookmarkTabButton.Content is not StackPanel label)
+            _bookmarkTabButton.Content = label = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock(), new TextBlock { Margin = new Thickness(6, 0, 0, 0) } } };
+        ((TextBlock)label.Children[0]).Text = due == 0 ? Localization.T("书签") : Localization.F("书签 · {0} 待处理", due);
     }
     /// <summary>
     /// Turns server bookmark rows into message ids and reminder entries, then hands them to the
