@@ -124,7 +124,7 @@ public partial class App : Application {
             Shutdown(2);
             return;
         }
-        var name=@"Local\CydarioNativeDesktop";
+        var name=@"Local\CydarioNativeDesktop"+(ControlLabProfile.Enabled?"Lab"+ControlLabProfile.InstanceSlot:"");
         // The calling thread takes ownership of the mutex. created is false when another process
         // already holds the name.
         _instance=new Mutex(true,name,out var created);

@@ -36,7 +36,7 @@ public sealed class Settings
     {
         get
         {
-            var folder = "Cydario Native";
+            var folder = ControlLabProfile.Enabled ? "Cydario Native Lab " + ControlLabProfile.InstanceSlot : "Cydario Native";
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
         }
     }
@@ -44,7 +44,7 @@ public sealed class Settings
     /// Because JSON deserialization also goes through this setter, a saved legacy root address is
     /// rewritten to the API address on load as well as on assignment.
     /// </summary>
-    public string Server { get => _server; set => _server = ServiceEndpoints.MigrateServer(value); }
+    public string Server { get => ControlLabProfile.Enabled ? ControlLabProfile.Server : _server; set => _server = ServiceEndpoints.MigrateServer(value); }
     public string Language { get; set; } = "system";
     public string TranslationLanguage { get; set; } = "";
     string _spoilerDisplay = "click";
