@@ -56,13 +56,13 @@ public partial class MainWindow
         if(id==_ownId||!_socialAvailable) return;
         switch(_relationships.GetValueOrDefault(id,""))
         {
-            case "friend": AddMenu(menu,Cydario.Core.Localization.T("删除好友"),()=>_=ChangeSocialAsync(id,"remove")); break;
-            case "incoming": AddMenu(menu,Cydario.Core.Localization.T("接受好友申请"),()=>_=ChangeSocialAsync(id,"accept"));AddMenu(menu,Cydario.Core.Localization.T("忽略好友申请"),()=>_=ChangeSocialAsync(id,"decline"));break;
-            case "outgoing": AddMenu(menu,Cydario.Core.Localization.T("取消好友申请"),()=>_=ChangeSocialAsync(id,"cancel"));break;
+            case "friend": AddMenu(menu,Cydario.Core.Localization.T("删除好友"),()=>_=Safe(()=>ChangeSocialAsync(id,"remove"))); break;
+            case "incoming": AddMenu(menu,Cydario.Core.Localization.T("接受好友申请"),()=>_=Safe(()=>ChangeSocialAsync(id,"accept")));AddMenu(menu,Cydario.Core.Localization.T("忽略好友申请"),()=>_=Safe(()=>ChangeSocialAsync(id,"decline")));break;
+            case "outgoing": AddMenu(menu,Cydario.Core.Localization.T("取消好友申请"),()=>_=Safe(()=>ChangeSocialAsync(id,"cancel")));break;
             // A blocked user gets only the unblock item; the return skips the block entry at the
             // end.
-            case "blocked": AddMenu(menu,Cydario.Core.Localization.T("解除屏蔽"),()=>_=ChangeSocialAsync(id,"unblock"));return;
-            default: AddMenu(menu,Cydario.Core.Localization.T("添加好友"),()=>_=ChangeSocialAsync(id,"request")); break;
+            case "blocked": AddMenu(menu,Cydario.Core.Localization.T("解除屏蔽"),()=>_=Safe(()=>ChangeSocialAsync(id,"unblock")));return;
+            default: AddMenu(menu,Cydario.Core.Localization.T("添加好友"),()=>_=Safe(()=>ChangeSocialAsync(id,"request"))); break;
         }
         // Blocking goes through the confirmation, which for a friend also tells that the friendship ends.
         AddMenu(menu,Cydario.Core.Localization.T("屏蔽"),()=>ConfirmUserBlock(id,_relationships.GetValueOrDefault(id,"")=="friend",()=>ChangeSocialAsync(id,"block")));
