@@ -116,7 +116,7 @@ public partial class MainWindow
         // Channels are loaded here only when `_communityId` already equals the chosen community
         // after selection.
         if (_settings.LastWorkspace == "server" && firstCommunity is not null) { CommunityList.SelectedItem = firstCommunity; if (_communityId == firstCommunity.Id) { SetHomeShell(false, false); LoadCommunityChannels(true); } }
-        else if (_settings.LastWorkspace == "dm" && _conversations.Any(c => Json.Bool(c["isDm"]))) await LoadDirectMessagesAsync(_settings.LastDirectChannel);
+        else if (_settings.LastWorkspace == "dm" && _conversations.Count > 0) await LoadDirectMessagesAsync(_settings.LastDirectChannel);
         else await ShowFriendsAsync();
         // The awaits above can let exit, a token change or a newer connection intervene; throwing
         // stops this stale login from finishing.
