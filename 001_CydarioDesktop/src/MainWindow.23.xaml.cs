@@ -175,7 +175,7 @@ public partial class MainWindow {
                 // token alone.
                 using var checkTimeout=CancellationTokenSource.CreateLinkedTokenSource(cancellation);
                 checkTimeout.CancelAfter(TimeSpan.FromSeconds(20));
-                var release=await DesktopUpdate.CheckAsync(http,new Uri("https://download.example"),current,checkTimeout.Token,currentIsPreview);
+                var release=await DesktopUpdate.CheckAsync(http,new Uri(ServiceEndpoints.Downloads),current,checkTimeout.Token,currentIsPreview);
                 // A null release means nothing newer exists, so the status shows the current
                 // version.
                 if(release==null) { SetUpdateStatus(DesktopUpdate.DisplayVersion(current,currentIsPreview)+" · "+Localization.T("当前已是最新版本。")); if(manual) Notice(_updateStatus); return; }
