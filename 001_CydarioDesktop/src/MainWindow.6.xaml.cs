@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                 case "theme":
                     _settings.Theme = value;
                     // Applied immediately so the window shows the synced theme without a restart.
-                    ApplyAppearance();
+                    ThemePalette.Apply(value);
                     break;
                 case "notifications":
                     // Parsing ignores case. IsDefined rejects numeric text that parses to an
