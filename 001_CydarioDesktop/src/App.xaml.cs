@@ -196,6 +196,7 @@ public partial class App : Application {
             error.Handled=true;
         };
         base.OnStartup(e);
+        new MainWindow().Show();
     }
 
     /// <summary>
