@@ -105,9 +105,10 @@ public partial class MainWindow
         void FillTargets()
         {
             var targetKind=TargetKind();
-            // "everyone" has one pseudo-target with id 0. "community" lists roles from the
-            // bootstrap data, while "role" lists roles from the category query.
-            target.ItemsSource=targetKind switch{"everyone"=>new[]{new Choice(0,"@everyone")},"user"=>Json.Arr(data["memberIds"]).Select(id=>new Choice(Json.Int(id),UserName(Json.Int(id)))).ToArray(),"community"=>Json.Arr(_bootstrap?["roles"]).OfType<JsonObject>().Select(role=>new Choice(Json.Int(role["id"]),Json.Str(role["name"]))).ToArray(),_=>Json.Arr(data["roles"]).OfType<JsonObject>().Select(role=>new Choice(Json.Int(role["id"]),Json.Str(role["name"]))).ToArray()};
+            // "everyone" has one pseudo-target with id 0. "community" lists the community roles
+            // from the category query, while "role" lists the platform roles from the bootstrap
+            // data.
+            target.ItemsSource=targetKind switch{"everyone"=>new[]{new Choice(0,"@everyone")},"user"=>Json.Arr(data["memberIds"]).Select(id=>new Choice(Json.Int(id),UserName(Json.Int(id)))).ToArray(),"community"=>Json.Arr(data["roles"]).OfType<JsonObject>().Select(role=>new Choice(Json.Int(role["id"]),Json.Str(role["name"]))).ToArray(),_=>Json.Arr(_bootstrap?["roles"]).OfType<JsonObject>().Select(role=>new Choice(Json.Int(role["id"]),Json.Str(role["name"]))).ToArray()};
             // Selecting index 0 raises SelectionChanged and redraws the permission rows. An empty
             // list leaves nothing selected, so FillTarget clears the rows and returns.
             target.SelectedIndex=0;
