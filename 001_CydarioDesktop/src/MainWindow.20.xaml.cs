@@ -359,7 +359,7 @@ public partial class MainWindow
                 if (result?["items"] is not JsonArray) throw new TimeoutException();
                 var first = !refreshOnly && cursor is null;
                 if (first) { rows.Children.Clear(); seen.Clear(); }
-                searchableRows.RemoveAll(row => row.Row.Parent == rows);
+                searchableRows.RemoveAll(row => row.Row.Parent != rows);
                 foreach (var row in Json.Arr(result?["items"]))
                 {
                     // Rows whose id was already seen are skipped, so overlapping pages never show
