@@ -113,7 +113,7 @@ namespace Cydario.Desktop
             var activityVisible = ChannelActivityPanel.IsVisible;
             // Voice cards and the stream selector stay visible unless the video is shown inline on
             // the stage, and they come back while the activity panel is open.
-            var showVoiceControls = !subscribed || !stage || activityVisible;
+            var showVoiceControls = !subscribed || presentation != "stage" || activityVisible;
             VoiceCards.Visibility = StreamSelector.Visibility = showVoiceControls ? Visibility.Visible : Visibility.Collapsed;
             UpdateFocusFilmstrip();
             VideoPanel.Visibility = presentation == "hidden" || activityVisible ? Visibility.Collapsed : Visibility.Visible;
