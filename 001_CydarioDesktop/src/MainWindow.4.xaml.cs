@@ -110,9 +110,9 @@ public partial class MainWindow : Window
             status.Text = removed <= 0
                 ? Localization.T("没有可清理的图片缓存。")
                 : Localization.T(
-                    "已清理 " +
+                    "已清理 ") +
                     FileSize(removed) +
-                    "。");
+                    "。";
         }, false);
         // Recounts disk usage without deleting anything.
         UiKit.Button(
