@@ -245,24 +245,9 @@ public partial class MainWindow
         var control = UiKit.Select(panel, Localization.T("视频设备"), cameras, cameras.Last());
         var status = UiKit.Text(Localization.T("正在查找摄像头…"), 12, "#949BA4"); panel.Children.Add(status);
         int generation = _settingsFormGeneration;
-        // Re-enumerates devices off the UI thread and keeps the previous selection when its id is
-        // still present, otherwise the first entry.
-        async Task RefreshCamerasAsync()
-        {
-            if (generation != _settingsFormGeneration) return;
-            var previous = control.SelectedItem as AudioDevice;
-            var current = (await Task.Run(() => SafeAudioDevices(false, previous?.Id ?? ""))).ToList();
-            // Checked again after the await, because the form may have been rebuilt while devices
-            // were being enumerated.
-            if (generation != _settingsFormGeneration) return;
-            if (current.Count == 0) current.Add(new("", Localization.T("未找到摄像头")));
-            control.Items.Clear();
-            foreach (var device in current) control.Items.Add(device);
-            control.SelectedItem = current.FirstOrDefault(device => device.Id == (previous?.Id ?? "")) ?? current[0];
-            // An empty id on the first entry means there is only the default or fallback entry, so
-            // a not-found hint is shown instead of a count.
-            status.Text = current[0].Id.Length == 0 ? Localization.T("未找到可用摄像头，请检查 Windows 隐私设置或连接摄像头后刷新。") : Localization.F("已找到 {0} 个摄像头", current.Count);
-        }
+        // Lists the cameras through LoadCameraDevicesAsync, which keeps the previous selection by id
+        // and keeps a saved camera that is not connected.
+        Task RefreshCamerasAsync() => LoadCameraDevicesAsync(control, status, generation);
         UiKit.Button(panel, Localization.T("刷新摄像头"), RefreshCamerasAsync, false).HorizontalAlignment = HorizontalAlignment.Left;
         _ = RefreshCamerasAsync(); return control;
     }
