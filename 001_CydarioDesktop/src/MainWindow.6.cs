@@ -421,7 +421,7 @@ public partial class MainWindow : Window
         // The baseline signature is empty for a new event, so any entered values differ from it.
         string savedSignature = current is null ? "" : EventValuesSignature(current);
         bool coverUncertain = false;
-        bool isCurrent() => ActiveModal(host, panel) && account == _ownId && community == _communityId && token == _token && connection == _server;
+        bool isCurrent() => ActiveModal(host, panel) && account == _ownId && workspaceCommunity == _communityId && token == _token && connection == _server;
         // The cover section appears only when the server supports event covers, and it shares the
         // editor's liveness check.
         EventCoverDraft? cover = SupportsServerFeature("eventCovers") ? CreateEventCoverDraft(existing?["cover"], isCurrent) : null;
