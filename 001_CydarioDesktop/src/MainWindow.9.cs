@@ -353,7 +353,7 @@ public partial class MainWindow : Window
             if (_voice.IsCameraOn)
             {
                 await _voice.StopCameraAsync();
-                PlaySound(NotificationTone.ShareOff);
+                PlaySound(NotificationTone.CameraOff);
                 CameraButton.Content = Localization.T("摄像头");
                 return;
             }
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
                     // started for a still-current session is confirmed even if the modal was
                     // closed meanwhile.
                     if (!context.SameSession(this) || !ReferenceEquals(_voice, session)) return;
-                    PlaySound(NotificationTone.ShareOn);
+                    PlaySound(NotificationTone.CameraOn);
                     _settings.Save();
                     CameraButton.Content = Localization.T("关闭摄像头");
                     if (context.ModalCurrent(this)) CloseModal();
