@@ -381,7 +381,7 @@ public partial class MainWindow : Window
         TextBox title = UiKit.Input(panel, Cydario.Core.Localization.T("活动名称"), Json.Str(existing?["title"], ""), 100, false);
         TextBox description = UiKit.Input(panel, Cydario.Core.Localization.T("活动说明"), Json.Str(existing?["description"], ""), 2000, true);
         ComboBox place = UiKit.Select(panel, Cydario.Core.Localization.T("活动地点"), places,
-            places.FirstOrDefault(p => p.Kind == Json.Str(existing?["kind"], "")) ?? places[0]);
+            places.FirstOrDefault(p => p.Kind == Json.Str(existing?["kind"], "") && p.ChannelId == (existing?["channelId"] == null ? (int?)null : Json.Int(existing["channelId"], 0))) ?? places[0]);
         TextBox location = UiKit.Input(panel, Cydario.Core.Localization.T("地点或网址（仅显示文本）"), Json.Str(existing?["location"], ""), 1000, false);
         string zoneId = existing is null ? Cydario.Core.ScheduledEventTime.LocalZoneId : Json.Str(existing["timeZone"], "");
         // The local zone comes first. DistinctBy keeps the first entry for each id, so when the
