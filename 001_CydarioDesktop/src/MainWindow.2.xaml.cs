@@ -491,6 +491,7 @@ namespace Cydario.Desktop
                 var created = await api.Mutate("communities.create",
                     new { name = input.Name, description = input.Description, accent = "rose" });
                 if (!context.IsCurrent()) return;
+                CloseModal();
                 // Selection waits for the structure refresh, using the id of the create response.
                 Safe(async () => { await RefreshStructureAsync(); CommunityList.SelectedItem = _vm.Communities.FirstOrDefault(c => c.Id == Json.Int(created?["id"])); });
             }, true);
