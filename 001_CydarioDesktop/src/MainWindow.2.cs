@@ -314,6 +314,8 @@ namespace Cydario.Desktop
                     // At the end the player rewinds, marks itself as not paused, and the switch
                     // shows the paused entry and is disabled.
                     audioPlayer.MediaEnded += (_, _) => { audioPlayer.Position = TimeSpan.Zero; audioPlayer.Tag = false; audioStatus.SelectedIndex = 1; audioStatus.IsEnabled = false; };
+                    // Playback starts once the player is in the tree, and the switch is then enabled.
+                    audioPlayer.Loaded += (_, _) => { audioPlayer.Tag = false; audioPlayer.Play(); audioStatus.IsEnabled = true; };
                     panel.Children.Add(audioPlayer); panel.Children.Add(audioStatus);
                     host.Tag = audioPlayer;
                 }
