@@ -76,7 +76,7 @@ public partial class MainWindow
                     UiKit.Label(tagPanel, new[] { Cydario.Core.Json.Str(tag["name"], ""), moderated ? Localization.T("需审核") : null, Cydario.Core.Json.Bool(tag["hidden"], false) ? Localization.T("隐藏") : null }.Where(value => value is not (null or "")).Aggregate((a, b) => a + " · " + b) + (moderated ? "  ▿" : ""));
                     UiKit.Button(tagPanel, Localization.T("编辑"), () =>
                     {
-                        var tagEditor = OpenDrawer(Localization.T("编辑标签"));
+                        var tagEditor = OpenModal(Localization.T("编辑标签"), 460, true);
                         var tagName = UiKit.Input(tagEditor, Localization.T("标签名称"), Cydario.Core.Json.Str(tag["name"], ""), 128, false);
                         var tagModerated = UiKit.Toggle(tagEditor, Localization.T("新帖默认需要审核"), moderated);
                         var tagHidden = UiKit.Toggle(tagEditor, Localization.T("默认隐藏"), Cydario.Core.Json.Bool(tag["hidden"], false));
@@ -89,7 +89,7 @@ public partial class MainWindow
                             tag["moderated"] = tagModerated.IsChecked == true;
                             tag["hidden"] = tagHidden.IsChecked == true;
                             tag["staffOnly"] = tagRequired.IsChecked == true;
-                            CloseOverlay(SettingsOverlay);
+                            CloseModal();
                             renderMeta();
                         };
                         UiKit.Button(tagEditor, Localization.T("向上"), () =>
@@ -119,7 +119,7 @@ public partial class MainWindow
                             // The tag leaves the server with the channel's save, which sends the
                             // remaining forumTags through channels.update.
                             forumTags.Remove(tag);
-                            CloseOverlay(SettingsOverlay);
+                            CloseModal();
                             renderMeta();
                             return Task.CompletedTask;
                         }, false);
@@ -132,7 +132,7 @@ public partial class MainWindow
             renderMeta();
             UiKit.Button(panel, Localization.T("新增标签"), () =>
             {
-                var editor = OpenDrawer(Localization.T("新增标签"));
+                var editor = OpenModal(Localization.T("新增标签"), 460, true);
                 var tagName = UiKit.Input(editor, Localization.T("标签名称"), "", 128, false);
                 var moderated = UiKit.Toggle(editor, Localization.T("新帖默认需要审核"), false);
                 var hidden = UiKit.Toggle(editor, Localization.T("默认隐藏"), false);
@@ -142,7 +142,7 @@ public partial class MainWindow
                 {
                     if (tagName.Text.Trim().Length == 0) { Notice(Localization.T("标签不能为空。")); return; }
                     forumTags.Add(new JsonObject { ["name"] = tagName.Text.Trim(), ["moderated"] = moderated.IsChecked == true, ["hidden"] = hidden.IsChecked == true, ["staffOnly"] = required.IsChecked == true, ["position"] = forumTags.Count + 1 });
-                    CloseOverlay(SettingsOverlay);
+                    CloseModal();
                     renderMeta();
                 };
                 return Task.CompletedTask;
