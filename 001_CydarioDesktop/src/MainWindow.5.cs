@@ -1002,7 +1002,7 @@ public partial class MainWindow : Window
 		SettingsNavigation.Children.OfType<Button>().FirstOrDefault(b => b.Tag as string == page)?.Focus();
 	}
 	/// <summary>
-	/// `query` and `save` replace the default `others.getSettings` and `others.setSettings` calls
+	/// `query` and `save` replace the default `others.getSettings` and `others.updateSettings` calls
 	/// when given. The permission and shape checks run after the read returns. Any failure replaces
 	/// the loading text with an error and a retry button.
 	/// </summary>
@@ -1069,7 +1069,7 @@ public partial class MainWindow : Window
 				foreach (var (key, checkbox) in flags)
 					input[key] = checkbox.IsChecked == true;
 				var saveTask = save is not null ? save(input)
-					: scope.Connection!.MutateAsync("others.setSettings", input);
+					: scope.Connection!.MutateAsync("others.updateSettings", input);
 				await saveTask;
 				if (CanRenderSettings(scope, formGeneration))
 					Notice(Localization.T("平台设置已保存。"));
