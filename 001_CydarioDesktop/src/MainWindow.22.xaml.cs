@@ -204,7 +204,7 @@ public partial class MainWindow
     }
     private ThreadViewport? CaptureThreadViewport(ThreadReadScope scope, HashSet<int>? retainedIds = null)
     {
-        if (!scope.Current() || scope.MessageList is not { } itemsControl || DrawerContent.Content is not ScrollViewer scroll
+        if (!scope.Current() || scope.MessageList is not { } itemsControl || ((DrawerContent.Content as DockPanel)?.Children.OfType<ScrollViewer>().FirstOrDefault() ?? DrawerContent.Content as ScrollViewer) is not { } scroll
             || !scroll.IsAncestorOf(itemsControl)) return null;
         foreach (var message in _threadMessages)
         {
