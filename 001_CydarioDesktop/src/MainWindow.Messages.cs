@@ -886,6 +886,7 @@ public partial class MainWindow
         if (channel > 0) RemoveSidebarDiscussion(channel, id);
         if (_vm.Messages.FirstOrDefault(item => item.Id == id) is { } removed) _vm.Messages.Remove(removed);
         foreach (var item in _vm.Messages.Concat(_threadMessages)) item.ClearDeletedReplyPreview(id);
+        MarkDeletedReplyTarget(channel, id);
         BookmarkMessageDeleted(id);
         RefreshMessageGroups();
         UpdateEmpty();
