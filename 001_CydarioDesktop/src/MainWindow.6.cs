@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         _scheduledSurfaceCommunity = community;
         StackPanel panel = OpenModal(existing is null ? Cydario.Core.Localization.T("创建计划活动") : Cydario.Core.Localization.T("编辑计划活动"), 620, false);
         Border? host = _modalHost;
-        var places = Json.Arr(catalog["voiceChannels"]).Where(c => Json.Str(c["type"]) == "VOICE")
+        var places = Json.Arr(catalog["voiceChannels"]).Where(c => Json.Str(c["type"]) == "VOICE" && (Json.Bool(c["canCreate"]) || existing is not null && Json.Int(existing["channelId"]) == Json.Int(c["id"])))
             .Select(c => new EventPlace("voice", Json.Int(c["id"]), "♪ " + Json.Str(c["name"]))).ToList();
         // The external place is also offered when the existing event is already external, so
         // editing it keeps its place even without permission to create new external events.
