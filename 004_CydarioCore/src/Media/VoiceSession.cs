@@ -260,9 +260,9 @@ public async Task StartCameraAsync(string camera, bool testPattern = false)
     private async Task ReconfigureShareAsync(CaptureSource source, bool testPattern,
         AdaptiveShareBitrate controller, int bitrate, CancellationToken stop, string feedback)
     {
-        // Keeps the bitrate between 4000 and the controller's maximum, so a request of 2500
-        // becomes 4000.
-        bitrate = Math.Clamp(bitrate, 4000, controller.MaximumKbps);
+        // Keeps the bitrate between the controller's floor of 1000 and its maximum, so a request
+        // of 500 becomes 1000.
+        bitrate = Math.Clamp(bitrate, ShareEncodingProfile.MinimumBitrateKbps, controller.MaximumKbps);
         // Reconfigurations are serialised, so two swaps can never race on _capture.
         await _shareGate.WaitAsync(stop);
         try
