@@ -817,7 +817,7 @@ public partial class MainWindow : Window
                 // that finishes later leaves them to the newer one.
                 if (revision == queryRevision &&
                     activeRevision == revision && ActiveModal(host, panel))
-                    UiKit.SetActionsEnabled(panel, true);
+                { UiKit.SetActionsEnabled(panel, true); more.IsEnabled = cursor is >= 0; }
             }
         }
     }
