@@ -341,6 +341,7 @@ public partial class MainWindow : Window
         var send = CaptureReplySender(_server!);
         var key = $"{scope.Channel}:{scope.Root}";
         scope.ReplySending = true;
+        RefreshThreadReplyAccess();
         sendError.Visibility = Visibility.Collapsed;
         try
         {
@@ -371,6 +372,6 @@ public partial class MainWindow : Window
             sendError.Text = UserError.Format(ex);
             sendError.Visibility = Visibility.Visible;
         }
-        finally { scope.ReplySending = false; }
+        finally { scope.ReplySending = false; RefreshThreadReplyAccess(); }
     }
 }
