@@ -207,6 +207,7 @@ public partial class MainWindow : Window
                     // When nextCursor is absent the cursor becomes null and the more button is
                     // collapsed.
                     cursor = page["nextCursor"] != null ? Json.Int(page["nextCursor"], 0) : null;
+                    more.Content = Localization.T("加载更多成员");
                     more.Visibility = cursor.HasValue ? Visibility.Visible : Visibility.Collapsed;
                     status.Text = seen.Count == 0 ? Localization.T("还没有人关注此活动。") : Localization.F("已显示 {0} 位成员", seen.Count);
                 }
