@@ -247,7 +247,7 @@ public partial class MainWindow
                     Notice(Localization.T("分类顺序已更新。"));
                 }, false);
             }
-            UiKit.Button(group, Localization.T("删除分类…"), async () => { if (Confirm(Localization.T("删除分类"), Localization.T("分类内的频道会转入未分类显示，频道本身不会删除。"))) { await _server!.MutateAsync("categories.delete", new { id = category.Id }); await RefreshStructureAsync(); } }, false);
+            UiKit.Button(group, Localization.T("删除分类…"), async () => { if (Confirm(Localization.T("删除分类"), Localization.T("分类内的频道会转入未分类显示，频道本身不会删除。"))) { await _server!.MutateAsync("categories.delete", new { id = category.Id }); await RefreshStructureAsync(); ShowCommunitySettings("频道与分类"); } }, false);
             panel.Children.Add(UiKit.Card(group));
         }
     }
