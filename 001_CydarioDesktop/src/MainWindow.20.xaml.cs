@@ -847,6 +847,7 @@ public partial class MainWindow
             // The failure shows under the login fields, as a typed sign-in's does; a token the
             // server rejected hides the resume button.
             AppLog.Write("login", T("恢复上次登录") + ": " + error);
+            await ResetFailedLoginAsync();
             LoginError.Text = UserError.ForAction(T("恢复上次登录"), error);
             UpdateRememberedLogin();
         }
