@@ -159,7 +159,9 @@ public partial class MainWindow : Window
         Mentions = _composerMentions.ToArray(),
         Attachments = _attachmentPaths.ToArray(),
         ReplyId = _replyId,
-        ReplyLabel = _replyId is null ? "" : ComposerContext.Text
+        ReplyLabel = _replyId is null ? "" : ComposerContext.Text,
+        ReplyMention = _replyMention,
+        ReplyMissing = _composerReplyMissing
     };
 
     /// <summary>
@@ -239,8 +241,8 @@ public partial class MainWindow : Window
             // attachments.
             _attachmentPaths.Clear();
             _attachmentPaths.AddRange(draft.Attachments);
-            ComposerContext.Text = draft.ReplyLabel;
-            ComposerContextBar.Visibility = ComposerContext.Visibility = draft.ReplyId is null ? Visibility.Collapsed : Visibility.Visible;
+            _composerReplyLabel = draft.ReplyLabel; _replyMention = draft.ReplyMention; _composerReplyMissing = draft.ReplyMissing;
+            RefreshReplyMentionVisibility();
             RenderPendingAttachments();
         }
         finally { _switchingChannel = restoring; }
