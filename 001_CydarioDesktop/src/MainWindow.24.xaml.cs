@@ -300,7 +300,8 @@ namespace Cydario.Desktop
             // switching channels since the preview leaves a notice instead of joining; and the
             // channel is resolved again so a lost permission yields no join. Without a join
             // callback it joins through JoinVoiceAsync while the scope captured here is current.
-            UiKit.Button(panel, T("加入语音"), async () => { if (externalCurrent?.Invoke() == false) return; if (_channelId != origin) { Notice(T("已取消加入语音：你在邀请预览中切换了频道。"), NoticeKind.Info); return; } var current = InviteVoiceChannel(community, target); if (current == null) return; if (join != null) await join(current); else await JoinVoiceAsync(current, stillCurrent: () => scope.SameSession(this)); }, primary: true);
+            // Once the voice session lands on the channel, the preview closes.
+            UiKit.Button(panel, T("加入语音"), async () => { if (externalCurrent?.Invoke() == false) return; if (_channelId != origin) { Notice(T("已取消加入语音：你在邀请预览中切换了频道。"), NoticeKind.Info); return; } var current = InviteVoiceChannel(community, target); if (current == null) return; if (join != null) await join(current); else await JoinVoiceAsync(current, stillCurrent: () => scope.SameSession(this)); if (_voice?.ChannelId == current.Id && scope.ModalCurrent(this)) CloseModal(); }, primary: true);
             return true;
         }
         void ShowAcceptedInviteWithoutVoiceTarget(bool accepted = true) => UiKit.Label(OpenModal(T("服务器邀请"), 460), accepted ? T("已接受邀请，但未提供可用的语音频道目标。请从服务器列表查看；不会自动加入语音。") : T("已登录，但当前服务未提供可用的语音频道目标。请从服务器列表查看；不会自动加入语音。"));
