@@ -207,6 +207,7 @@ namespace Cydario.Desktop
                 {
                     _settings.TranslationLanguage = option.Id;
                     _settings.Save();
+                    UpdateTranslationLabel();
                 }
             };
             panel.Children.Add(UiKit.Text(Cydario.Core.Localization.T("保存后重启应用生效。语音连接会断开，聊天草稿会保留。"), 12, "#B5BAC1"));
