@@ -484,6 +484,7 @@ public sealed partial class RemoteImage : Image
                 if (!Current()) return;
                 bool wasEmpty = Source is null;
                 Source = loaded;
+                if (MayDisplayAttachment()) SetPlainPreviewState(loaded is null ? PlainPreviewState.Unavailable : PlainPreviewState.Ready);
                 if (wasEmpty && loaded is not null) UiMotion.Reveal(this);
                 await PrepareAnimationAsync(preferred, Current);
                 return;
@@ -528,7 +529,7 @@ public sealed partial class RemoteImage : Image
             MediaStore.RememberPreview(owner, pixels, fetched);
             await PrepareAnimationAsync(file, Current);
         }
-        catch (Exception ex) { AppLog.Write("image", ex.GetType().Name); }
+        catch (Exception ex) { AppLog.Write("image", ex.GetType().Name); if (Current() && Source is null && MayDisplayAttachment()) SetPlainPreviewState(PlainPreviewState.Unavailable); }
     }
 
     /// <summary>
