@@ -155,7 +155,7 @@ public sealed class NativePollCard : Border
                 {
                     if (generation == _generation)
                     {
-                        _error = refreshError.Message;
+                        _error = UserError.Format(refreshError);
                         if (refreshError is RpcException { Code: "FORBIDDEN" or "NOT_FOUND" })
                         {
                             _state = null; _draft.Clear();
