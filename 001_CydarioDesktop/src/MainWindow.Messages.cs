@@ -548,7 +548,7 @@ public partial class MainWindow
             return;
         }
         if (update) RefreshOpenDiscussionTitle(data);
-        if (channel != _channelId) return;
+        if (channel != _channelId) { ReceiveThreadMessage(data, update); return; }
         var existing = _vm.Messages.FirstOrDefault(item => item.Id == id);
         if (existing is not null)
             _vm.Messages[_vm.Messages.IndexOf(existing)] = ReplaceLiveMessage(existing, MessageChangeJournal.MergeAttachmentUpdate(existing.Data, data));
