@@ -161,6 +161,7 @@ public partial class MainWindow
         if (userId != _ownId && _voice?.ChannelId == channelId && present == left)
             PlaySound(left ? NotificationTone.RemoteLeft : NotificationTone.RemoteJoined);
         RefreshVoiceLabels();
+        RefreshMembers();
         RenderVoiceCards();
         UpdateFriendActivities();
     }
