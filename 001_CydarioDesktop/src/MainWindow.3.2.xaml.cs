@@ -95,6 +95,7 @@ public partial class MainWindow : Window
         if (status != null) user["status"] = status;
         _users[id] = user;
         RefreshMembers();
+        RefreshVoiceLabels();
         // Reaction tooltips read names through UserName, so a renamed user is shown at once.
         if (n?["name"] is not null) foreach (var message in _vm.Messages.Concat(_threadMessages)) message.RefreshReactionNames();
         ScheduleCustomStatusExpiry();
