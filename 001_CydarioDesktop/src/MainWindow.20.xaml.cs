@@ -840,6 +840,7 @@ public partial class MainWindow
         {
             await ConnectWithRememberedRenewalAsync(token, ConnectAsync,
                 renewed => { _settings.SetToken(renewed, _settings.GetRenewalCredential(_settings.GetToken())); _settings.Save(); });
+            _settings.RememberLogin = remember; if (!remember) _settings.SetToken(null); _settings.Save();
         }
         catch (OperationCanceledException) { }
         catch (Exception error)
