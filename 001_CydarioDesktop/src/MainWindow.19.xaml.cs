@@ -196,7 +196,7 @@ public partial class MainWindow
                             if (renderVersion != _reactionDetailsRenderVersion) return;
                             if (_drawerMode == "reactions") CloseDrawer();
                         }
-                        catch (Exception ex) { if (renderVersion == _reactionDetailsRenderVersion) Toast(ex.Message); }
+                        catch (Exception ex) { if (renderVersion == _reactionDetailsRenderVersion) Toast(UserError.Format(ex)); }
                     };
                     DockPanel.SetDock(remove, Dock.Right);
                     row.Children.Add(remove);
