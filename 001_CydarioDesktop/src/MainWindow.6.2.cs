@@ -36,10 +36,9 @@ public partial class MainWindow
         MediaStore.ReduceMotion = _settings.ReduceMotion;
         UiMotion.ReduceMotion = _settings.ReduceMotion;
         ServerBanner.Visibility = _settings.ShowArtwork ? Visibility.Visible : Visibility.Collapsed;
-        // The members column is removed both on the home page and when the setting is off. Width
-        // and visibility are set together.
-        MembersColumn.Width = new GridLength(IsHome || !_settings.ShowMembers ? 0 : 240);
-        MembersPanel.Visibility = IsHome || !_settings.ShowMembers ? Visibility.Collapsed : Visibility.Visible;
+        // The member rail is removed both on the home page and when the setting is off; its width,
+        // limits, panel and resize handle are set together.
+        ApplyMemberRail(MemberRailPreference);
         Resources["MessageFontSize"] = _settings.TextSize;
         Composer.FontSize = _settings.TextSize;
         MessageList.FontSize = _settings.TextSize;
