@@ -241,6 +241,7 @@ namespace Cydario.Desktop
             {
                 if (!session.IsCurrent() || session.gjs._modalBusy) return;
                 session.selected.Remove(destination);
+                session.status.Text = Localization.F("已选择 {0} / 5", session.selected.Count);
                 session.Render();
                 session.RenderChips();
             }
