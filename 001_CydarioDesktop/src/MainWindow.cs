@@ -163,8 +163,8 @@ public partial class MainWindow
         start.Click += (_, _) =>
         {
             // The same button toggles: if a test is running, a click stops it and resets the
-            // meter.
-            if (_microphoneCheck != null) { StopMicrophoneCheck(); start.Content = Localization.T("麦克风测试"); meter.Value = 0; return; }
+            // meter and the status.
+            if (_microphoneCheck != null) { StopMicrophoneCheck(); start.Content = Localization.T("麦克风测试"); meter.Value = 0; status.Text = Localization.T("测试已停止。"); return; }
             try
             {
                 var selectedInput = input.SelectedItem as AudioDevice;
