@@ -354,7 +354,7 @@ internal static class UiKit
         panel.Children.Add(text);
     }
 
-    static readonly object ErrorTag = new();
+    static readonly object ErrorTag = "cydario-form-error";
 
     /// <summary>Closes the modal or surface that holds panel.</summary>
     public static void Close(FrameworkElement panel)
