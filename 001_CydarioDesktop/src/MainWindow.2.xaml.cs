@@ -177,7 +177,7 @@ namespace Cydario.Desktop
             UiKit.Actions.Add(tactics, async () => { await launchTactics(); OpenActivityLauncher(); });
             // A local async void function lets the synchronous click handler start the launch
             // without awaiting it.
-            tactics.Click += (_, _) => { CloseModal(); async void Open() => await launchTactics(); Open(); };
+            tactics.Click += (_, _) => { CloseModal(); async void Open() => await Safe(launchTactics, false); Open(); };
             // The two-column grid fills row by row, with tactics and doudizhu on the first row and
             // xiangqi and holdem on the second; the 6-unit inner margins leave a 12-unit gutter.
             var pair = new UniformGrid { Columns = 2 };
@@ -202,7 +202,7 @@ namespace Cydario.Desktop
                 var button = item.Button;
                 var game = item.Game;
                 UiKit.Actions.Add(button, async () => { await launchGame(game); OpenActivityLauncher(); });
-                button.Click += async (_, _) => { CloseModal(); await launchGame(game); };
+                button.Click += async (_, _) => { CloseModal(); await Safe(() => launchGame(game), false); };
             }
             // Once the panel loads, focus goes to the tactics card if it is enabled, otherwise to
             // doudizhu when enabled, otherwise to xiangqi.
