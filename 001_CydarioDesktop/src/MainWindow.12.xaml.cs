@@ -198,15 +198,15 @@ public partial class MainWindow : Window
             ValidateMessageFeatures(html, _attachmentPaths.Any(_spoilerAttachmentPaths.Contains));
             // Attachments upload one at a time, in order, and their URLs are collected in the same
             // order.
-            if (_attachmentPaths.Count > 0)
+            if (sent.Attachments.Length > 0)
             {
                 sendStep = Localization.T("准备上传文件");
                 if (!sentIsCurrent()) return;
-                for (int i = 0; i < _attachmentPaths.Count; i++)
+                for (int i = 0; i < sent.Attachments.Length; i++)
                 {
                     // index and count are captured per iteration so each progress callback reports
                     // its own file; the second of three files at 45.6 shows 2/3 and 46%.
-                    int index = i + 1, count = _attachmentPaths.Count;
+                    int index = i + 1, count = sent.Attachments.Length;
                     var progress = new Progress<double>(value =>
                     {
                         // Progress that arrives after the session or account changed is ignored so
@@ -217,8 +217,8 @@ public partial class MainWindow : Window
                             : Localization.F("正在上传第 {0}/{1} 个文件，{2}%", index, count,
                                 (int)Math.Round(value));
                     });
-                    urls.Add(await UploadAsync(_attachmentPaths[i], progress,
-                        SpoilerMarkup.FileName(Path.GetFileName(_attachmentPaths[i]), _spoilerAttachmentPaths.Contains(_attachmentPaths[i]))));
+                    urls.Add(await UploadAsync(sent.Attachments[i], progress,
+                        SpoilerMarkup.FileName(Path.GetFileName(sent.Attachments[i]), _spoilerAttachmentPaths.Contains(sent.Attachments[i]))));
                 }
             }
             if (!sentIsCurrent()) return;
