@@ -450,10 +450,10 @@ public partial class MainWindow
             catch (ObjectDisposedException) { status.Text = T("计划活动加载已取消。"); }
             catch (InvalidOperationException) { status.Text = T("当前服务器尚不支持计划活动。"); }
             catch (OperationCanceledException) { status.Text = T("计划活动加载已取消。"); }
-            catch (JsonException)
+            catch (JsonException error)
             {
                 status.Foreground = (Brush)FindResource("MessageBrush");
-                status.Text = UserError.Format(null); }
+                status.Text = UserError.Format(error); }
             finally { loading = false; }
         }
         // These hooks belong to this drawer until another surface replaces them. Invalidation
