@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         var danger=UiKit.Button(footer,Localization.T("确认"),async()=>{
             _modalBusy=true;cancel.IsEnabled=false;
             try{await action();_modalBusy=false;CloseModal();}
-            catch(Exception error){UiKit.ShowError(body,error.Message);}
+            catch(Exception error){UiKit.ShowError(body,error);}
             finally{_modalBusy=false;cancel.IsEnabled=true;}
         },false);danger.Margin=new Thickness(0);danger.Background=UiKit.Brush("#DA373C");
         danger.Foreground=Brushes.White;
