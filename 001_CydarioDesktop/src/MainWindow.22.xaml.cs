@@ -163,7 +163,7 @@ public partial class MainWindow
                 }
             }
             scope.Error = Localization.T("回复暂时无法加载，请重试。");
-            scope.RetryRead = retryJump ?? (() => LoadThreadAsync(false, targetMessageId));
+            scope.RetryRead = retryJump ?? (() => LoadThreadAsync(older, targetMessageId));
             AppLog.Write("thread-page-read", e.GetType().Name);
         }
         finally
