@@ -415,7 +415,7 @@ public partial class MainWindow
         }
         else { await SaveCustomStatusAsync(body); CloseModal(); }
       }
-      catch (Exception exception) { error.Text = Localization.F("状态保存失败：{0}", exception.Message); }
+      catch (Exception exception) { error.Text = Localization.F("状态保存失败：{0}", UserError.Format(exception)); }
       finally { pending = false; SetBusy(false, generation); }
     }
   }
