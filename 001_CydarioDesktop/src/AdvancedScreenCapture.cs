@@ -54,6 +54,7 @@ internal sealed class AdvancedScreenCapture : IAsyncDisposable
     /// disposal.
     /// </summary>
     private Task<string>? _videoError;
+    private volatile bool _disposing;
 
     public AdvancedScreenCapture(AdvancedScreenRenderer renderer) => _renderer = renderer;
 
@@ -145,7 +146,7 @@ internal sealed class AdvancedScreenCapture : IAsyncDisposable
     private async Task PumpAsync(Func<Task> pump, CancellationToken cancellation)
     {
         try { await pump(); }
-        catch (Exception) when (cancellation.IsCancellationRequested) { }
+        catch (Exception) when (cancellation.IsCancellationRequested || _disposing) { }
         catch (Exception error)
         {
             AppLog.Write("advanced-screen-capture", error.Message);
@@ -161,6 +162,7 @@ internal sealed class AdvancedScreenCapture : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        _disposing = true;
         // Completing the writer ends the audio pump's ReadAllAsync loop.
         _audioFrames.Writer.TryComplete();
         try { if (_audio is not null) await _audio.DisposeAsync(); }
