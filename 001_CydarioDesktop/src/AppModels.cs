@@ -130,7 +130,7 @@ public sealed class ChannelItem : Bindable
     /// </summary>
     internal void UpdateDisplayName(string name)
     {
-        if (Set(ref _name, name)) Changed(nameof(InteractionHint));
+        if (Set(ref _name, name, nameof(Name))) Changed(nameof(InteractionHint));
     }
     public ObservableCollection<VoiceParticipantItem> VoiceParticipants { get; } = new();
     string _participants = "";
