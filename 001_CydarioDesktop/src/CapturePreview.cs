@@ -75,9 +75,9 @@ internal sealed class CapturePreview : Border, IDisposable
         _label.Margin = new Thickness(8);
         Child = new Grid { Children = { _label, _image } };
         IsHitTestVisible = false;
-        // Once Unloaded has disposed the control, _disposed stays true, so loading it again starts
-        // the timer but every update returns early.
-        Loaded += (_, _) => { _timer.Start(); Update(); };
+        // Once Unloaded has disposed the control, loading it again clears _disposed, so the timer
+        // and updates resume until the next Unloaded disposes it again.
+        Loaded += (_, _) => { _disposed = false; _timer.Start(); Update(); };
         Unloaded += (_, _) => Dispose();
         // The DWM thumbnail sits at fixed client coordinates of the owner window and does not move
         // with the WPF visual, so it is repositioned after every layout pass, such as on scrolling
