@@ -99,7 +99,7 @@ public partial class MainWindow
             var cards = new List<(int Id, string SearchText, StackPanel Card)>();
             // Entries are grouped by whether their reminder is due; OrderByDescending is stable,
             // so each group keeps the server's order.
-            foreach (var item in messages.OrderByDescending(entry => !_bookmarks.Reminders.TryGetValue(Json.Int(entry?["message"]?["id"], 0), out var reminder) || !reminder.Due(StatusNow)))
+            foreach (var item in messages.OrderByDescending(entry => _bookmarks.Reminders.TryGetValue(Json.Int(entry?["message"]?["id"], 0), out var reminder) && reminder.Due(StatusNow)))
             {
                 // Entries without a positive message id and channel id cannot be opened, so they
                 // get no card.
