@@ -16,16 +16,17 @@ public partial class MainWindow
     {
         p.Children.Clear();
         var cards=new Dictionary<string,Border>();
+        var marks=new Dictionary<string,TextBlock>();
         foreach(var m in new[]{(Key:"dark",Name:T("暗夜"),A:"#171923",B:"#1E1F22",C:"#5865F2"),(Key:"light",Name:T("浅色"),A:"#FFFFFF",B:"#F4F6F8",C:"#5865F2"),(Key:"purple",Name:T("紫罗兰"),A:"#15111F",B:"#201A31",C:"#9B7BFF"),(Key:"dynamic",Name:T("天空动态"),A:"#102334",B:"#082031",C:"#38BDF8")})
         {
             // Each colour falls back to transparent if UiKit.Brush returns a non-solid brush.
             var card=new Border{Width=108,Height=74,Margin=new(0,0,8,8),CornerRadius=new(8),BorderBrush=m.Key==_settings.Theme?UiKit.Brush("#5865F2"):Brushes.Transparent,BorderThickness=new(2),Background=new LinearGradientBrush{GradientStops={new GradientStop(UiKit.Brush(m.A) is SolidColorBrush sa?sa.Color:Colors.Transparent,0),new GradientStop(UiKit.Brush(m.B) is SolidColorBrush sb?sb.Color:Colors.Transparent,0.7),new GradientStop(UiKit.Brush(m.C) is SolidColorBrush sc?sc.Color:Colors.Transparent,1)}}};
             var panel=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};
             panel.Children.Add(new Border{Width=22,Height=22,CornerRadius=new(11),Background=UiKit.Brush(m.C)});
-            var check=new TextBlock{Text="✓",Foreground=m.Key=="light"?UiKit.Brush("#111827"):Brushes.White,FontWeight=System.Windows.FontWeights.Bold,Margin=new(7,0,0,0),Visibility=m.Key==_settings.Theme?Visibility.Visible:Visibility.Hidden};panel.Children.Add(check);
+            var check=new TextBlock{Text="✓",Foreground=m.Key=="light"?UiKit.Brush("#111827"):Brushes.White,FontWeight=System.Windows.FontWeights.Bold,Margin=new(7,0,0,0),Visibility=m.Key==_settings.Theme?Visibility.Visible:Visibility.Hidden};panel.Children.Add(check);marks[m.Key]=check;
             // The dictionary is filled as cards are built. By the time any card is clicked, every
             // card is in it, so all borders can be restyled.
-            card.Child=panel;card.MouseLeftButtonUp+=(_,_)=>{_settings.Theme=m.Key;ThemePalette.Apply(m.Key);_settings.Save();foreach(var c in cards)c.Value.BorderBrush=c.Key==_settings.Theme?UiKit.Brush("#5865F2"):Brushes.Transparent;};cards[m.Key]=card;p.Children.Add(card);
+            card.Child=panel;card.MouseLeftButtonUp+=(_,_)=>{_settings.Theme=m.Key;ThemePalette.Apply(m.Key);_settings.Save();foreach(var c in cards)c.Value.BorderBrush=c.Key==_settings.Theme?UiKit.Brush("#5865F2"):Brushes.Transparent;foreach(var c in marks)c.Value.Visibility=c.Key==_settings.Theme?Visibility.Visible:Visibility.Hidden;};cards[m.Key]=card;p.Children.Add(card);
         }
         p.Children.Add(UiKit.Check(T("启动时自动登录"),_settings.RememberLogin,v=>_settings.RememberLogin=v));
     }
