@@ -207,9 +207,8 @@ public partial class MainWindow : Window
             // server call.
             int index = ids.IndexOf(rename.entry.category.Id);
             int target = index + direction;
-            // Also covers the category not being found, where IndexOf gives -1 and a direction of
-            // -1 makes the target negative.
-            if (target < 0 || target >= ids.Count)
+            // Also covers the category not being found, where IndexOf gives -1.
+            if (index < 0 || target < 0 || target >= ids.Count)
             {
                 return;
             }
