@@ -128,9 +128,11 @@ public partial class MainWindow : Window
                     // Works on a copy so the item being replaced keeps its own data until the
                     // swap.
                     var data = current.Data.DeepClone();
-                    // Only replyCount is taken from the event; other fields keep the values of the
-                    // loaded message.
-                    data["replyCount"] = n?["replyCount"]?.DeepClone();
+                    // Fields of the event's message, and replyCount when the event carries one,
+                    // replace those of the loaded message; other fields keep their values.
+                    if (n?["message"] is JsonObject message)
+                        foreach (var field in message) data[field.Key] = field.Value?.DeepClone();
+                    if (n?["replyCount"] is { } replyCount) data["replyCount"] = replyCount.DeepClone();
                     _messageChanges.Record(Json.Int(data["channelId"]), Json.Int(data["id"]), data);
                     // Replacing the item at the same index keeps the list order and fires a
                     // replace notification rather than remove plus add.
@@ -261,8 +263,8 @@ public partial class MainWindow : Window
                                         RoleId = Json.Int(item?["roleId"]),
                                         Notification = Json.Int(item?["notification"])
                                     })
-                                    .Where(item => item.RoleId > 0 && item.Notification is not (0 or > 4)))
-                                    .Where(item => item.RoleId != roleNotification.RoleId).ToList();
+                                    .Where(item => item.RoleId > 0 && item.Notification is not (0 or > 4))
+                                    .Where(item => item.RoleId != roleNotification.RoleId)).ToList();
                             var values = new JsonObject
                             {
                                 ["noticeNotification"] = notification,
@@ -357,6 +359,7 @@ public partial class MainWindow : Window
         // superseded.
         var generation = ReferenceEquals(_server, _failedServer) ? _generation : ++_generation;
         _server ??= await Connect();
+        if (generation != _generation) return;
         InitializeChannelMenus(c);
         _vm.CurrentChannelText = c.Name; _vm.CurrentTopic = c.Topic;
         _channelId = c.Id;
@@ -470,6 +473,7 @@ public partial class MainWindow : Window
         // Waits at most 8 seconds for the first page; on timeout the view is cleared and a footer
         // message is shown.
         await Task.WhenAny(selectionTask, Task.Delay(8000));
+        if (generation != _generation) return;
         if (!selectionTask.IsCompleted || ReferenceEquals(_server, _failedServer))
         {
             SetLoading(false);
@@ -495,6 +499,7 @@ public partial class MainWindow : Window
                 isCommunityThread ? c.Id : null, _pageSize);
             // Yields to input so the cached page renders before the network request.
             await Dispatcher.Yield(DispatcherPriority.Input);
+            if (generation != _generation) return;
             firstVisibleMessages = _vm.Messages.ToArray();
             // Boundary flags from the cache apply only if the first shown message is the cache's
             // virtual top.
@@ -516,6 +521,7 @@ public partial class MainWindow : Window
         {
             var response = await InitialMessagesAsync(new { channelId = _channelId,
                 limit = _pageSize, syncCursor = _messagePages.CachedSyncCursor(_channelId, startPosition), position = startPosition });
+            if (generation != _generation) return;
             firstMessages = response.Messages;
             firstPinned = response.Pinned;
             refreshedWindow = _messagePages.TryReplaceInitialPage(_channelId, firstMessages ?? [],
@@ -561,13 +567,14 @@ public partial class MainWindow : Window
             firstMessages = refreshedWindow.Messages;
             firstPinned = refreshedWindow.Pinned;
         }
+        if (firstVisibleMessages is not null) _vm.Messages.Clear();
         ApplyPageMessages(firstMessages, isCommunityThread ? c.Id : _communityId == 0 ? 0 : _channelId,
             isCommunityThread ? c.Id : null, preserveMention: true, firstVisit: false, sort: refreshedWindow is null);
         ApplyPinnedMessages(firstPinned ?? []);
         _messagePages.ReplaceWindow(_channelId, _vm.Messages.Select(item => item.Data),
             isCommunityThread ? c.Id : null, _pageSize);
         await Dispatcher.Yield(DispatcherPriority.Input);
-        if (ReferenceEquals(_server, _failedServer)) return;
+        if (ReferenceEquals(_server, _failedServer) || generation != _generation) return;
         IReadOnlyList<MessageItem> pendingVisibleMessages;
         var visibleWindowReplaced = false;
         // When the cached list was shown, it stays on screen and the fresh list is only published
@@ -581,8 +588,8 @@ public partial class MainWindow : Window
         {
             _unreadDividerMessageId = earlierUnreadDividerMessageId;
             visibleWindowReplaced = true;
-            _vm.Reset();
             pendingVisibleMessages = [.. _vm.Messages];
+            _vm.Reset();
         }
         _vm.Messages.ReplaceAll(pendingVisibleMessages); if (visibleWindowReplaced) TrimMessages(TrimEdge.Center);
         // Lists longer than one page are published in batches; shorter ones at once.
@@ -618,9 +625,10 @@ public partial class MainWindow : Window
         {
             _ = Dispatcher.BeginInvoke(() =>
             {
-                var memberNodes = task.Result?["users"]?.AsArray();
-                var members = task.Result?["members"]?.AsArray();
-                var directReceipts = task.Result?["readReceipts"]?.AsArray();
+                var result = task.IsCompletedSuccessfully ? task.Result : null;
+                var memberNodes = result?["users"]?.AsArray();
+                var members = result?["members"]?.AsArray();
+                var directReceipts = result?["readReceipts"]?.AsArray();
                 var directReadPointers = new JsonObject();
                 foreach (var member in members ?? [])
                 {
@@ -665,7 +673,7 @@ public partial class MainWindow : Window
                 {
                     // The local user's own read pointer is skipped.
                     if (Json.Int(pair.Key) == id) continue;
-                    RememberReadPointer(_channelId, id, Json.Int(pair.Key),
+                    RememberReadPointer(c.Id, id, Json.Int(pair.Key),
                         _messageLookup.ContainsKey(Json.Int(bottomMessage?["id"])) ? Json.Int(bottomMessage?["id"]) : null,
                         Json.Int(pair.Value), true);
                 }
