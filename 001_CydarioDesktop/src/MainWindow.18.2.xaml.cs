@@ -85,7 +85,7 @@ namespace Cydario.Desktop
             UiMotion.Reveal(card);
          };
       }
-      private void ShowQuickSwitcher(bool unreadOnly) => _ = ShowQuickSwitcherAsync(unreadOnly);
+      private void ShowQuickSwitcher(bool unreadOnly) => _ = Safe(() => ShowQuickSwitcherAsync(unreadOnly));
       private async Task ShowQuickSwitcherAsync(bool unreadOnly = false)
       {
          var communities = await _server.QueryAsync("communities.sync") ?? throw new System.IO.IOException(Localization.T("无法加载频道列表。"));
