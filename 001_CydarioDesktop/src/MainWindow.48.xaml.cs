@@ -302,9 +302,9 @@ public partial class MainWindow : Window
 
         internal async Task ConfirmAsync()
         {
-            // Only with a fixed footer does the submitting flag block a second run and the confirm
+            // The submitting flag blocks a second run; only with a fixed footer does the confirm
             // button get disabled.
-            if (fixedFooter & submitting)
+            if (submitting)
             {
                 return;
             }
