@@ -75,6 +75,7 @@ public partial class MainWindow
         _server = connection;
         _inspectionActive = false; _inspectionScope = null; _activeInspectionApi = null;
         var connected = await ConnectServerAccessAsync(connection, token);
+        if (_exit || _token != token || _server != connected.Server) throw new OperationCanceledException();
         (connection, _bootstrap) = connected;
         _ownId = Json.Int(_bootstrap?["ownUserId"]);
         ApplyServerFeatures(_bootstrap?["features"], true);
