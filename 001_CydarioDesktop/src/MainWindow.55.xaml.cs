@@ -59,7 +59,9 @@ public partial class MainWindow : Window
             var text = await result.Content.ReadAsStringAsync();
             // The body is parsed before the status is checked so that an error reply can still
             // supply its "error" text.
-            var response = JsonNode.Parse(text);
+            JsonNode? response;
+            try { response = JsonNode.Parse(text); }
+            catch (System.Text.Json.JsonException) when (!result.IsSuccessStatusCode) { response = null; }
             if (!result.IsSuccessStatusCode)
             {
                 // The localized generic message is used when the body is JSON null or has no
