@@ -99,7 +99,7 @@ namespace Cydario.Desktop
             AddMenu(menu,Localization.T("查找频道  Ctrl+K"),async()=>await ShowQuickSwitcherAsync());AddNotificationMenu(menu,_communityId,false);
             // Looked up after the menu items are added; the settings and leave handlers read this
             // captured variable only when clicked, by which point it is set.
-            selectedCommunity=Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c=>Json.Int(c["id"],0)==_communityId);
+            selectedCommunity=Json.Arr(_bootstrap?["communities"]).FirstOrDefault(c=>c!=null&&Json.Int(c["id"],0)==_communityId);
             // Only joined communities without a system key offer leaving.
             if(Json.Bool(selectedCommunity?["isMember"],false)&&string.IsNullOrEmpty(Json.Str(selectedCommunity?["systemKey"],"")))
             {menu.Items.Add(new Separator());AddMenu(menu,Localization.T("退出服务器"),()=>ShowLeaveCommunity(selectedCommunity!));}
