@@ -27,6 +27,7 @@ public partial class MainWindow : Window
         var panel = OpenModal(Localization.T("分享你的画面"), 760);
         var previews = new List<CapturePreview>();
         CapturePreview? selected = null;
+        Action? showAudio = null;
         var sources = fixtures ?? CaptureSources.List();
         // Starts on the monitor tab only when every source is a monitor. If any application source
         // exists, the picker opens on the application tab. An empty source list also opens on
@@ -61,11 +62,13 @@ public partial class MainWindow : Window
             // Each rebuild disposes every preview and clears the selection first. So a tab switch
             // or a footer change always drops the chosen source, and the Go button stays inert
             // until a card is picked again.
-            previews.ForEach(p => p.Dispose()); previews.Clear(); selected = null; panel.Children.Clear();
+            previews.ForEach(p => p.Dispose()); previews.Clear(); selected = null; showAudio = null; panel.Children.Clear();
             // At this point previews is already empty, so this stop call disposes nothing. It
             // matters only when select calls it.
             stop();
-            UiKit.Text(showingMonitors ? Localization.T("分享你的画面") : Localization.T("指定要分享的应用"), 20, "#F2F3F5", true).Margin = new Thickness(0, 0, 0, 15);
+            var heading = UiKit.Text(showingMonitors ? Localization.T("分享你的画面") : Localization.T("指定要分享的应用"), 20, "#F2F3F5", true);
+            heading.Margin = new Thickness(0, 0, 0, 15);
+            panel.Children.Add(heading);
             var closeLayout = new Grid { Margin = new Thickness(0, 0, 0, 15) };
             closeLayout.ColumnDefinitions.Add(new ColumnDefinition());
             closeLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -158,7 +161,7 @@ public partial class MainWindow : Window
                 if (adaptive)
                 {
                     C(footer, Localization.T("分享码率"), kbps, [1000, 2000, 3000, 4000, 6000, 8000, 12000, 20000], i => i == 0 ? Localization.T("1 Mbps") : $"{i / 1000m:0.#} Mbps", v => kbps = v);
-                    var resolution = Res(footer, Localization.T("分享分辨率"), resolutions.GetValueOrDefault(height) ?? new VideoResolution(1440, 2456, 1440), [.. resolutions.Values], r => $"{r.Label} 2456 x {r.Height}", r => height = r.Height);
+                    var resolution = Res(footer, Localization.T("分享分辨率"), resolutions.GetValueOrDefault(height) ?? new VideoResolution(1440, 1440 * 16 / 9, 1440), [.. resolutions.Values], r => $"{r.Label} {r.Height * 16 / 9} x {r.Height}", r => height = r.Height);
                     // The frame-rate cap follows the selected resolution's MaxFps, or 120 if it
                     // has none. The current fps is clamped into 1..cap so the chooser never starts
                     // above the allowed levels.
@@ -168,15 +171,14 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    footer.Children.Add(UiKit.Text($"{Localization.T("分享分辨率")} 2456 x {height}", 15, bold: true));
+                    footer.Children.Add(UiKit.Text($"{Localization.T("分享分辨率")} {height * 16 / 9} x {height}", 15, bold: true));
                     footer.Children.Add(UiKit.Text(Localization.T("比较 1280 至 3840 的全部 16:9 质量"), 13, "#B5BAC1"));
                     C(footer, Localization.T("固定画质分享帧率"), fps, [15, 30, 60, 120, 144, 165, 240], i => i.ToString(), v => fps = v);
                 }
-                // selected is always null right after the rebuild in this method. The audio option
-                // only appears if a selection survives into this point.
-                if (selected is not null && selected.Source.CanCaptureSystemAudio)
+                // The audio option is built collapsed here. select shows it when the chosen source
+                // supports system audio.
                 {
-                    var t = UiKit.Text(Localization.T("共享系统音频"), 15, bold: true); t.Background = Brushes.Transparent; t.Cursor = Cursors.Hand; t.Focusable = true;
+                    var t = UiKit.Text(Localization.T("共享系统音频"), 15, bold: true); t.Background = Brushes.Transparent; t.Cursor = Cursors.Hand; t.Focusable = true; t.Visibility = Visibility.Collapsed;
                     MouseButtonEventHandler toggle = (_, _) => { audio = !audio; t.Background = audio ? UiKit.Brush("#5865F2") : Brushes.Transparent; };
                     t.MouseLeftButtonUp += toggle;
                     AutomationProperties.SetName(t, Localization.T("共享系统音频")); AutomationProperties.SetHelpText(t, Localization.T("切换") + " " + Localization.T("共享系统音频")); AutomationProperties.SetItemType(t, Localization.T("屏幕共享选项"));
@@ -184,7 +186,9 @@ public partial class MainWindow : Window
                     // reach it.
                     t.KeyDown += (_, e) => { if (e.Key is Key.Enter or Key.Space) { toggle(null!, null!); e.Handled = true; } };
                     footer.Children.Add(t);
-                    footer.Children.Add(UiKit.Text(Localization.T("分享声音，以便其他人听见您正在播放的内容。如果音频也对我隐藏，那么也会对他人隐藏"), 12, "#B5BAC1"));
+                    var note = UiKit.Text(Localization.T("分享声音，以便其他人听见您正在播放的内容。如果音频也对我隐藏，那么也会对他人隐藏"), 12, "#B5BAC1"); note.Visibility = Visibility.Collapsed;
+                    footer.Children.Add(note);
+                    showAudio = () => { var v = selected?.Source.CanCaptureSystemAudio == true ? Visibility.Visible : Visibility.Collapsed; t.Visibility = v; note.Visibility = v; };
                 }
             }
             else
@@ -192,7 +196,7 @@ public partial class MainWindow : Window
                 footer.Children.Add(UiKit.Text(Localization.T("未检测到游戏"), 15, bold: true));
                 footer.Children.Add(UiKit.Text(Localization.T("请添加游戏！点添加游戏，启动您的游戏，然后回到这里。这样其他人就能看到你的游戏画面了。"), 13, "#B5BAC1"));
                 var button = new Button { Content = Localization.T("添加游戏"), Width = 150, Style = (Style)FindResource("QuietButton"), Padding = new Thickness(0, 10, 0, 10), Background = UiKit.Brush("#4E5058"), Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 18, 0, 0) };
-                button.Click += (_, _) => { _ = refresh(); };
+                button.Click += (_, _) => { sources = fixtures ?? CaptureSources.List(); _ = refresh(); };
                 footer.Children.Add(button);
             }
             var go = new Button { Content = showingMonitors ? Localization.T("Go Live") : Localization.T("流媒体"), Style = (Style)FindResource("QuietButton"), Padding = new Thickness(20, showingMonitors ? 10 : 0, 20, showingMonitors ? 10 : 0), Background = UiKit.Brush(selected != null ? "#5865F2" : "#7280EA"), Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
@@ -208,7 +212,7 @@ public partial class MainWindow : Window
         // Disposes every preview except the selected one, so only the chosen source keeps
         // capturing. It runs after selection changes and when the picker rebuilds.
         void stop() { foreach (var p in previews.Where(p => p != selected)) p.Dispose(); }
-        void select(CapturePreview card) { selected = card; stop(); foreach (var p in previews) p.Border.Background = UiKit.Brush(p == card ? "#2A2B37" : "#242529"); }
+        void select(CapturePreview card) { selected = card; stop(); showAudio?.Invoke(); foreach (var p in previews) p.Border.Background = UiKit.Brush(p == card ? "#2A2B37" : "#242529"); }
         _ = refresh();
     }
 }
