@@ -230,7 +230,7 @@ public partial class MainWindow : System.Windows.Window
     {
         // Dropping an in-flight token makes that fetch discard its result, which might still
         // include the removed message, and a new refresh is queued instead.
-        if (_discussionSidebarRequests.Remove(channel)) QueuePublicDiscussionRefresh(channel);
+        if (_discussionSidebarRequests.Remove(channel)) { _discussionSidebarRefreshes.Remove(channel); QueuePublicDiscussionRefresh(channel); }
         if (_publicDiscussionRows.TryGetValue(channel, out var rows))
             _publicDiscussionRows[channel] = rows.Where(row => row.Id != message).ToArray();
         if (_openPublicDiscussionRow is { } open && open.Parent == channel && open.Id == message) _openPublicDiscussionRow = null;
