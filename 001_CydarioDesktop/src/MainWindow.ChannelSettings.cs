@@ -4,7 +4,8 @@
  * privacy and forum tags, then a channels.reorder call appends the channel to the destination
  * category's order. Flags captured by the save handler record which phase finished, so a retry
  * skips the update and, once a move was attempted, first refreshes and checks the server state
- * before trying again. Window handlers attached here are removed when the window closes.
+ * before trying again. Window handlers attached here are removed after a successful save or when
+ * the window closes.
  */
 using System.Windows.Controls;
 using System.Text.Json.Nodes;
@@ -293,6 +294,7 @@ public partial class MainWindow
                         return;
                     }
                     Notice(T("频道设置已保存。"));
+                    DetachFormLifetime();
                     CloseDrawer();
                 }
                 catch (Exception error) when (detailsSaved)
