@@ -51,7 +51,7 @@ public partial class MainWindow
                 {
                     var updated = await _server!.MutateAsync("communities.update", new
                     {
-                        id = _communityId,
+                        id = communityId,
                         name = name.Text.Trim(),
                         description = description.Text.Trim(),
                         accentColor = accent.SelectedValue?.Value ?? "rose",
@@ -64,7 +64,7 @@ public partial class MainWindow
                     {
                         foreach (var current in communities)
                         {
-                            if (Json.Int(current?["id"]) != _communityId || current is not JsonObject value) continue;
+                            if (Json.Int(current?["id"]) != communityId || current is not JsonObject value) continue;
                             value["name"] = updated?["name"]?.DeepClone() ?? value["name"]?.DeepClone();
                             value["description"] = updated?["description"]?.DeepClone() ?? value["description"]?.DeepClone();
                             value["accentColor"] = updated?["accentColor"]?.DeepClone() ?? value["accentColor"]?.DeepClone();
@@ -76,7 +76,7 @@ public partial class MainWindow
                             break;
                         }
                     }
-                    _vm.CommunityName = name.Text.Trim();
+                    if (communityId == _communityId) _vm.CommunityName = name.Text.Trim();
                     ToastSuccess("服务器设置已保存");
                 }, primary: true);
                 // Deleting needs the broader ManageCommunity right on top of MANAGE_SETTINGS.
