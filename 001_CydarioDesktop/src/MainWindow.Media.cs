@@ -30,7 +30,7 @@ namespace Cydario.Desktop
         private void StopMicrophoneCheck()
         {
             _microphoneCheckGeneration++; _microphoneCheckTimer?.Stop(); _microphoneCheckTimer = null;
-            _microphoneCheck?.Dispose(); _microphoneCheck = null;
+            _microphoneCheck?.Cancel(); _microphoneCheck?.Dispose(); _microphoneCheck = null;
             // Mute and deafen are restored only if the check began in this same voice session.
             // After a reconnect, the saved states belong to a session that is gone.
             if (_microphoneCheckVoice is not null && ReferenceEquals(_voice, _microphoneCheckVoice))
@@ -57,6 +57,7 @@ namespace Cydario.Desktop
                 // The settings form may have been rebuilt during the await. In that case the check
                 // is not started for controls that are no longer shown.
                 if (_settingsFormGeneration != generation) return;
+                var run = _microphoneCheckGeneration;
                 if (_voice is not null)
                 {
                     _microphoneCheckVoice = _voice; _restoreMuted = _muted; _restoreDeafened = _deafened;
@@ -75,10 +76,10 @@ namespace Cydario.Desktop
                     // Ticks fire every 60 ms. The generation checks before and after the await
                     // stop a tick that was already in flight from touching the meter once the
                     // check has ended.
-                    if (generation != _microphoneCheckGeneration) return;
+                    if (run != _microphoneCheckGeneration) return;
                     var check = await NativeCapture.LoopbackAsync(input.SelectedValue as string, output.SelectedValue as string,
                         (float)gain.Value, (float)volume.Value, noise.IsChecked == true, (float)noiseStrength.Value, _microphoneCheck.Token);
-                    if (generation != _microphoneCheckGeneration) return;
+                    if (run != _microphoneCheckGeneration) return;
                     meter.Value = check.Level;
                     if (check.Status == MicrophoneCheckStatus.Failed) StopMicrophoneCheck();
                 };
@@ -89,19 +90,19 @@ namespace Cydario.Desktop
                 // earlier capture. One more loopback is then awaited to report whether the noise
                 // gate is open.
                 await Task.Delay(100);
-                if (generation == _microphoneCheckGeneration)
+                if (run == _microphoneCheckGeneration)
                 {
-                    _microphoneCheck.Dispose(); _microphoneCheck = new();
+                    _microphoneCheck.Cancel(); _microphoneCheck.Dispose(); _microphoneCheck = new();
                     var first = await NativeCapture.LoopbackAsync(input.SelectedValue as string, output.SelectedValue as string,
                         (float)gain.Value, (float)volume.Value, noise.IsChecked == true, (float)noiseStrength.Value, _microphoneCheck.Token);
-                    if (first.Status != MicrophoneCheckStatus.Failed && generation == _microphoneCheckGeneration)
+                    if (first.Status != MicrophoneCheckStatus.Failed && run == _microphoneCheckGeneration)
                         status.Text = first.Status == MicrophoneCheckStatus.Active ? T("正在回放 · 噪声门已打开") : T("正在回放 · 噪声门抑制中");
                 }
-                if (generation != _microphoneCheckGeneration) return;
                 // The check ends by itself about 3 seconds after it starts, unless it was already
                 // stopped or restarted.
-                await Task.Delay(2900);
-                if (generation == _microphoneCheckGeneration) StopMicrophoneCheck();
+                if (run == _microphoneCheckGeneration) await Task.Delay(2900);
+                if (run == _microphoneCheckGeneration) StopMicrophoneCheck();
+                if (_microphoneCheck is null) { start.Content = T("麦克风测试"); start.Background = UiKit.Brush("#5865F2"); status.Text = T("通过所选扬声器回放麦克风声音；通话中测试会暂时关闭麦克风和耳机。"); }
             };
             // Any change to a device or a processing setting ends the running check, so playback
             // never goes on with stale parameters.
@@ -147,18 +148,19 @@ namespace Cydario.Desktop
                 // Index 0 means no saved camera. Otherwise the saved entry is pulled out of the
                 // found list and put back at position 1, marked unavailable when it was not found.
                 var savedIndex = cameras.FindIndex(c => c.Id == current);
+                var available = found.Any(c => c.Id == current);
                 if (savedIndex != 0) found.RemoveAll(c => c.Id == current);
                 cameras = [new AudioDevice("", T("默认摄像头")), .. found];
-                if (savedIndex > 0) cameras.Insert(1, new(current, found.Any(c => c.Id == current) ? current : T("此前使用的摄像头暂时不可用")));
+                if (savedIndex > 0) cameras.Insert(1, new(current, available ? current : T("此前使用的摄像头暂时不可用")));
                 AutomationProperties.SetItemStatus(selected, found.Count == 0 ? T("没有发现摄像头") : F("已找到 {0} 个摄像头", found.Count));
                 status.Text = found.Count == 0 ? T("没有发现摄像头") : F("已找到 {0} 个摄像头", found.Count);
                 var previous = selected.SelectedValue as string;
                 await Dispatcher.InvokeAsync(() =>
                 {
                     selected.ItemsSource = cameras.Select(c => c.Name).ToList();
-                    // The earlier selection is kept by id. If it is gone, the default at index 0
-                    // is chosen.
-                    selected.SelectedIndex = Math.Max(0, cameras.FindIndex(c => c.Id == previous));
+                    // The earlier selection is kept by id or shown name. If it is gone, the default
+                    // at index 0 is chosen.
+                    selected.SelectedIndex = Math.Max(0, cameras.FindIndex(c => c.Id == previous || c.Name == previous));
                 });
             }
             UiKit.Button(panel, T("刷新摄像头"), refresh).HorizontalAlignment = HorizontalAlignment.Left;
@@ -183,12 +185,14 @@ namespace Cydario.Desktop
         {
             UiKit.Heading(panel, T("存储与缓存"), T("头像、横幅和聊天图片保存在本机，加快再次打开时的加载。"));
             var usage = UiKit.Text("", 14, "#F2F3F5"); panel.Children.Add(usage);
-            async Task refresh()
+            async Task<HttpImageCache> refresh()
             {
                 // Without a server connection, a new cache instance is used to read and clear the
                 // disk cache.
-                await ((_server?.Images ?? new HttpImageCache()).DiskStatisticsAsync());
-                usage.Text = F("当前占用：{0}", (_server?.Images ?? new HttpImageCache()).DiskStatistics);
+                var images = _server?.Images ?? new HttpImageCache();
+                await images.DiskStatisticsAsync();
+                usage.Text = F("当前占用：{0}", images.DiskStatistics);
+                return images;
             }
             _ = refresh();
             UiKit.Label(panel, T("磁盘缓存保留 7 天，最多 256 MiB；内存最多保留 96 张解码图片。"));
@@ -196,8 +200,8 @@ namespace Cydario.Desktop
             UiKit.Label(panel, T("清理不会删除登录信息、聊天记录或下载的文件。当前显示的图片会保留，再次加载时重新下载。"));
             var status = UiKit.Text("", 12, "#949BA4");
             UiKit.Button(panel, T("清理图片缓存"), async () => {
-                (_server?.Images ?? new HttpImageCache()).ClearDisk(); await refresh();
-                status.Text = F("已清理图片缓存（{0}）", (_server?.Images ?? new HttpImageCache()).DiskStatistics);
+                (_server?.Images ?? new HttpImageCache()).ClearDisk();
+                status.Text = F("已清理图片缓存（{0}）", (await refresh()).DiskStatistics);
             });
             UiKit.Button(panel, T("刷新缓存占用"), async () => { await refresh(); status.Text = ""; });
             panel.Children.Add(status);
@@ -260,7 +264,7 @@ namespace Cydario.Desktop
             JsonObject current() => kind.SelectedIndex switch
             {
                 0 => Json.Obj(data["everyone"]),
-                1 => Json.Obj(Json.Arr(data["roles"])[target.SelectedIndex]?["permissions"]),
+                1 => Json.Obj(Json.Arr(data["roles"]).OfType<JsonObject>().Where(r => !Json.Bool(r["isDefault"], false)).ElementAtOrDefault(target.SelectedIndex)?["permissions"]),
                 2 => Json.Obj(data["member"]),
                 _ => Json.Obj(data["legacyRoles"]),
             };
@@ -275,7 +279,7 @@ namespace Cydario.Desktop
             {
                 var permissions = template.DeepClone().AsObject();
                 // Non-root users always send admin as false, whatever the template held.
-                if (!Json.Bool(data["isRoot"], false)) permissions["admin"] = "false";
+                if (!Json.Bool(data["isRoot"], false)) permissions["admin"] = false;
                 permissions["private"] = privateChannel.IsChecked == true;
                 // Reopening the drawer reloads the permissions from the server and discards local
                 // edits.
