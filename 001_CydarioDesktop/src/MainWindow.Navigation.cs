@@ -205,13 +205,15 @@ public partial class MainWindow
             {
                 _vm.CommunityName = currentCommunity.Name;
                 _vm.CommunityDescription = currentCommunity.Description;
+                LoadCommunityChannels(autoNavigate: true);
             }
             else
             {
-                _communityId = _vm.Communities.FirstOrDefault(c => c.IsMember)?.Id ?? 0;
-                CommunityList.SelectedItem = _vm.Communities.FirstOrDefault(c => c.Id == _communityId);
+                // Community_Changed switches to the selected community and reloads its channels.
+                _communityId = 0;
+                CommunityList.SelectedItem = _vm.Communities.FirstOrDefault(c => c.IsMember);
+                if (_communityId == 0) LoadCommunityChannels(autoNavigate: true);
             }
-            LoadCommunityChannels(autoNavigate: true);
         }
         // The header is rebuilt from the retained row. With no channel selected, the header fields
         // are blanked.
