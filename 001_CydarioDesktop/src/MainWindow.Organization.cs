@@ -118,9 +118,10 @@ public partial class MainWindow
         {
             return;
         }
-        // The same checks as SurfaceCurrent, without the role authority already tested just above.
+        // The same checks as SurfaceCurrent plus the defaults data check, without the role
+        // authority already tested just above.
         if (scope.SameScope(this) && SettingsContextCurrent &&
-            SettingsOverlay.IsVisible && SettingsBody.IsAncestorOf(panel))
+            SettingsOverlay.IsVisible && SettingsBody.IsAncestorOf(panel) && DefaultsAvailable())
         {
             RenderDefaultMemberPermissions(communityId, data, null, null, null, null);
         }
@@ -140,7 +141,7 @@ public partial class MainWindow
         // Switches layout by the grid's own width: below 560 the detail moves under the list in
         // one column and the list is capped at 180 high; at 600, for example, the list column is
         // 190 wide and the detail fills the rest.
-        SizeChanged += (_, _) =>
+        workspace.SizeChanged += (_, _) =>
         {
             var vertical = workspace.ActualWidth < 560;
             workspace.ColumnDefinitions[0].Width = vertical
