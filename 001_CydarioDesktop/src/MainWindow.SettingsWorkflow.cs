@@ -141,6 +141,10 @@ public partial class MainWindow : Window
                 }
                 Notice(conflict ? Localization.T("顺序已刷新，请核对后重试。") : Localization.T("顺序已更新。"), conflict ? NoticeKind.Info : NoticeKind.Success);
             }
+            catch(Exception ex)
+            {
+                Notice(ex.Message, NoticeKind.Error);
+            }
             finally
             {
                 reorderPending = false;
@@ -249,13 +253,14 @@ public partial class MainWindow : Window
                         // gives [1,2,3], and row 2 is at index 1. On the lower half the index
                         // becomes 2 and the result is [1,2,4,3]; on the upper half it is
                         // [1,4,2,3].
-                        var ids = channelIds(categoryId).ToList();
+                        var expected = categoryId == 0 ? categoryOrder
+                            : channelOrders.TryGetValue(categoryId, out var shown) ? shown : channelIds(categoryId);
+                        var ids = expected.ToList();
                         if(ids.Remove(target.Value))
                         {
                             var position = ids.IndexOf(id);
                             if(e.GetPosition(row).Y > row.ActualHeight / 2) position++;
                             ids.Insert(Math.Clamp(position, 0, ids.Count), target.Value);
-                            var expected = channelIds(categoryId);
                             // Fire-and-forget; syncListOrder handles its own conflicts, and the
                             // finally block resets the pending flag.
                             _ = syncListOrder(categoryId, expected, ids.ToArray());
@@ -286,7 +291,7 @@ public partial class MainWindow : Window
             var confirm = new System.Windows.Controls.Button { Content = Localization.T("确定"), Tag = CydarioPalette.Accent };
             confirm.Click += async (_, _) =>
             {
-                if (name.Text.Length == 0)
+                if (string.IsNullOrWhiteSpace(name.Text))
                 {
                     Notice(Localization.T("先输入分类名。"), NoticeKind.Info);
                     return;
