@@ -48,7 +48,12 @@ public partial class MainWindow
             if (signature != _audioListenersSignature && _drawerMode == "audio-sessions" && _audioSessionPanel is { } panel) RenderAudioSessions(panel);
             _audioListenersSignature = signature;
         }
-        finally { _audioListenersLoading = false; _audioListenersAt = Environment.TickCount64; }
+        finally
+        {
+            _audioListenersLoading = false; _audioListenersAt = Environment.TickCount64;
+            // The drawer was reopened during this fetch, so its own fetch starts now.
+            if (generation != _drawerGeneration && _drawerMode == "audio-sessions") _ = RefreshAudioListenersAsync();
+        }
     }
     /// <summary>
     /// Opens the shared-audio drawer, draws it at once from an empty cache, then starts a fetch.
