@@ -150,9 +150,9 @@ public partial class MainWindow
                     if(Json.Bool(entry.invite["temporary"],false))UiKit.Label(item.row,Localization.T("临时成员邀请"));
                     var expiry=Localization.T("永不过期");
                     var expiresAt=entry.invite["expiresAt"];
-                    // A missing expiresAt shows as never expiring. A value outside
+                    // A missing, zero or negative expiresAt shows as never expiring. A value outside
                     // DateTimeOffset's range shows as unknown.
-                    if(expiresAt!=null)
+                    if(expiresAt!=null&&Json.Long(expiresAt,0)>0)
                         try
                         {
                             expiry=DateTimeOffset.FromUnixTimeMilliseconds(Json.Long(expiresAt,0))
