@@ -9,7 +9,8 @@ namespace Cydario.Desktop;
 /// <summary>Saturation/value palette for a colour picker; the hue is set through <see cref="Hue"/>.</summary>
 internal sealed class SaturationPalette : FrameworkElement
 {
-    public double Hue { get; set; }
+    double _hue;
+    public double Hue { get => _hue; set { _hue = value; InvalidateVisual(); } }
     public event Action? Selected;
     /// <summary>
     /// Saturation runs along X from 0 at the left to 1 at the right. Value runs along Y from 1 at
