@@ -166,7 +166,7 @@ public sealed class RichMessage : RichTextBox
             if (Uri.TryCreate(src, UriKind.Absolute, out var absoluteImage)) src = absoluteImage.PathAndQuery;
             // Only /public/ paths without ".." become images. Any other src shows its alt text
             // instead.
-            if (src.StartsWith("/public/", StringComparison.Ordinal) && !src.Contains(".."))
+            if (src.StartsWith("/public/", StringComparison.Ordinal) && !Uri.UnescapeDataString(src).Contains(".."))
             {
                 // The name is the part after "/public/" (8 characters), with any query removed and
                 // then unescaped. For example, "/public/a%20b.png?x=1" gives "a b.png".
