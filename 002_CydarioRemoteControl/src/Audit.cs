@@ -108,9 +108,10 @@ public sealed class ControlAudit
             {
                 // Skips blank lines, such as the empty one after the final newline.
                 if (line.Length == 0) continue;
-                // A line that parses to something other than an object is skipped. A line that
-                // fails to parse throws, which ends the loop, so later lines are not returned.
-                if (JsonNode.Parse(line) is JsonObject o) all.Add(o);
+                // A line that parses to something other than an object, or that fails to parse,
+                // is skipped, so later lines are still returned.
+                try { if (JsonNode.Parse(line) is JsonObject o) all.Add(o); }
+                catch (System.Text.Json.JsonException ex) { logger?.Write("control-audit", ex.Message); }
             }
         }
         catch (System.IO.IOException ex) { logger?.Write("control-audit", ex.Message); }
