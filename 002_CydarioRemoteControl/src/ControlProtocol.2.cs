@@ -140,8 +140,8 @@ public sealed class ControlHealth
     /// concurrent sample can make one read slightly stale.
     /// </summary>
     public long AverageRttMs =>
-        Interlocked.Read(ref _rttSamples) == 0 ? -1
-        : Interlocked.Read(ref _rttSum) / Interlocked.Read(ref _rttSamples);
+        Interlocked.Read(ref _rttSamples) is var n && n != 0
+        ? Interlocked.Read(ref _rttSum) / n : -1;
     public long RttSamples => Interlocked.Read(ref _rttSamples);
 
     public void OnQueued() => Interlocked.Increment(ref _queued);
