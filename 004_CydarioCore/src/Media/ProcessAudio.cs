@@ -56,6 +56,7 @@ public sealed partial class ProcessAudio : IAsyncDisposable
         while (!_stop.IsCancellationRequested)
         {
             long started = Environment.TickCount64;
+            failure = null;
             try
             {
                 var current = await IdentityAsync(app.Id, app.Name);
