@@ -253,7 +253,8 @@ internal sealed class TrtcShare : CallbackBase, trtc.ITRTCVideoRenderCallback, I
                 return;
             _closed=true;
         }
-        if(_application!=null) await _application.DisposeAsync();
+        var application=Interlocked.Exchange(ref _application,null);
+        if(application!=null) await application.DisposeAsync();
         if(_audioStarted)
         {
             _cloud.stopLocalAudio();
