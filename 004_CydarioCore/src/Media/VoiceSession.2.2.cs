@@ -54,7 +54,9 @@ public sealed partial class VoiceSession : IAsyncDisposable
             await ProduceAsync("screen", 2, MediasoupSdp.H264Codec);
             var capture = CreateShareCapture();
             _capture = capture;
+            var oldLifetime = _shareLifetime;
             _shareLifetime = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+            oldLifetime?.Dispose();
             _shareBitrate = new(Settings.ShareBitrateKbps);
             if (Settings.AdaptiveShareBitrate)
                 _shareBitrate.BeginProbe(Environment.TickCount64);
@@ -436,7 +438,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
                         ex.Message.Contains("Producer not found", StringComparison.OrdinalIgnoreCase))
                     { }
             }
-            catch { _watchedScreens.TryRemove(remoteId, out _); throw; }
+            catch { if (kind == "screen") _watchedScreens.TryRemove(remoteId, out _); throw; }
         }
         finally { _viewingGate.Release(); }
     }
