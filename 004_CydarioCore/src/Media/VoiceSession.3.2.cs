@@ -129,9 +129,8 @@ public sealed partial class VoiceSession : IAsyncDisposable
         var received = receiver?.AudioStreamList.Cast<MediaStream>().Concat(receiver.VideoStreamList)
             .Select(s => s.RtcpSession)
             .Where(s => s != null).ToArray() ?? Array.Empty<RTCPSession>();
-        // This sums packet counts, not bytes, although the name and the kilobit rate below treat
-        // it as bytes.
-        var bytesSent = sent.Sum(s => (long)s!.PacketsSentCount);
+        // This sums the octets sent, which the kilobit rate below is computed from.
+        var bytesSent = sent.Sum(s => (long)s!.OctetsSentCount);
         var bytesReceived = received.Sum(s => (long)s!.BytesReceived);
         var seconds = _connectionClock.Elapsed.TotalSeconds;
         // Interval is floored at 0.1 seconds so two quick calls cannot divide by a near-zero span.
