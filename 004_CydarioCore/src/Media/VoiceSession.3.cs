@@ -75,7 +75,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
                     catch (RpcException e) when (e.Code == "NOT_FOUND" || e.Message.Contains("Producer not found", StringComparison.OrdinalIgnoreCase)) { }
                 }
             }
-            catch { _watchedScreens.TryRemove(remoteId, out _); throw; }
+            catch { if (kind == "screen") _watchedScreens.TryRemove(remoteId, out _); throw; }
         }
         finally { _viewingGate.Release(); }
     }
