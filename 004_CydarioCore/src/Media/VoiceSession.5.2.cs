@@ -15,7 +15,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
         await _receiveGate.WaitAsync(_stop.Token);
         ReceiveEntry? created = null;
         try {
-            if (_entries.Any(item => item.RemoteId == remoteId && item.Kind == kind)) return;
+            if (_entries.Any(item => item.RemoteId == remoteId && item.Kind == kind && item.Active)) return;
             _receiveTransport ??= await _api.MutateAsync("voice.createConsumerTransport", null, _stop.Token);
             JsonNode consumed = await _api.MutateAsync("voice.consume", new { peerId=remoteId, kind, rtpCapabilities=_capabilities, paused=true }, _stop.Token);
             JsonNode rtp = consumed["consumerRtpParameters"]!;
@@ -25,7 +25,7 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             // Mid is the entry's position in _entries and Index counts only entries of the same
             // audio/video class, so each new entry gets the next free m-line and per-kind slot;
             // both stay fixed when the entry is reused.
-            bool createdNow=entry==null; entry ??= new ReceiveEntry { Mid=_entries.Count.ToString(), Index=_entries.Count(item=>item.Audio==audio), RemoteId=remoteId, Kind=kind };
+            bool createdNow=entry==null; entry ??= new ReceiveEntry { Mid=_entries.Count.ToString(), Index=_entries.Count(item=>(item.Kind is "audio" or "screen_audio")==audio), RemoteId=remoteId, Kind=kind };
             uint[] sources=Json.Arr(rtp["encodings"]).Select(item=>(uint)Json.Int(item?["ssrc"])).Where(s=>s!=0).Distinct().ToArray();
             if (sources.Length==0) throw new IOException("Receiver has no negotiated RTP source.");
             lock(_audioReceiveGate) {
