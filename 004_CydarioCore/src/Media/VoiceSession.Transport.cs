@@ -42,8 +42,10 @@ public sealed partial class VoiceSession : IAsyncDisposable
                 try
                 {
                     var entry = _byIndex.Values.FirstOrDefault(e => e.Kind == kind && e.RemoteId == id);
-                    var evidence = Json.Arr(response[kind == "screen" ? "videoProducerVersions" : "audioProducerVersions"])
-                        .FirstOrDefault(v => Json.Int(Json.Obj(v)?["userId"]) == id);
+                    var versions = Json.Arr(response[kind == "screen" ? "videoProducerVersions" : "audioProducerVersions"])
+                        .Where(v => Json.Int(Json.Obj(v)?["userId"]) == id).ToList();
+                    var evidence = versions.FirstOrDefault(v => entry is not null && Json.Str(Json.Obj(v)?["producerId"], "") == entry.ProducerId)
+                        ?? versions.FirstOrDefault();
                     var producerId = evidence is null ? null : Json.Str(evidence["producerId"], "");
                     if (entry is not null)
                     {
