@@ -263,7 +263,7 @@ public static class MessageMarkup
             "div" or "p" => inner + "\n\n",
             "pre" => "\n```\n" + HtmlEntity.DeEntitize(node.InnerText) + "\n```\n",
             "code" => "`" + inner + "`",
-            "blockquote" => "> " + inner.Trim().Replace("\n", "\n> ") + "\n",
+            "blockquote" => "> " + inner.Trim().Replace("\n", "\n> ") + "\n\n",
             "li" => "- " + inner.Trim() + "\n",
             "a" => "[" + inner + "](" + node.GetAttributeValue("href", "") + ")",
             "script" or "style" => "",
