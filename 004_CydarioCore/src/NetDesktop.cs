@@ -123,8 +123,7 @@ public sealed partial class ImageDownloadCache(HttpClient http, string directory
         var client = publicHttp ?? this.client;
         try {
             // Updating the access time keeps recently read files marked as used.
-            lock (_diskGate) if (generation == _generation && File.Exists(path)) new FileInfo(path).LastAccessTimeUtc = DateTime.UtcNow;
-            if (generation == _generation && File.Exists(path)) return await File.ReadAllBytesAsync(path);
+            lock (_diskGate) if (generation == _generation && File.Exists(path)) { new FileInfo(path).LastAccessTimeUtc = DateTime.UtcNow; return File.ReadAllBytes(path); }
             var downloads = IsPrivateAttachment(uri) ? _artworkDownloads : _downloads;
             await downloads.WaitAsync();
             try {
