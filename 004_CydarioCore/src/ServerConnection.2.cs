@@ -72,7 +72,8 @@ public sealed class ServerConnection : IAsyncDisposable
         // its authority.
         using var response = await client.PostAsJsonAsync(new Uri(ValidateServer(server), "/login"), request, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
-        var json = JsonNode.Parse(body);
+        JsonObject? json;
+        try { json = JsonNode.Parse(body) as JsonObject; } catch (JsonException) { json = null; }
         var token = Json.Str(json?["token"]);
 
         // A success status without a token is still treated as a failed login.
