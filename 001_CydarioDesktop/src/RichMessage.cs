@@ -401,7 +401,7 @@ public sealed class RichMessage : RichTextBox
         {
             string src = node.GetAttributeValue("src", "");
             if (Uri.TryCreate(src, UriKind.Absolute, out Uri? absolute)) src = absolute.PathAndQuery;
-            if (src.StartsWith("/public/", StringComparison.Ordinal) && !src.Contains(".."))
+            if (src.StartsWith("/public/", StringComparison.Ordinal) && !Uri.UnescapeDataString(src).Contains(".."))
             {
                 JsonObject file = new() { ["name"] = Uri.UnescapeDataString(src[8..].Split('?')[0]) };
                 output.Add(new InlineUIContainer(new RemoteImage { File = file, Width = 24, Height = 24, ToolTip = node.GetAttributeValue("alt", Localization.T("表情")) }) { BaselineAlignment = BaselineAlignment.Center });
