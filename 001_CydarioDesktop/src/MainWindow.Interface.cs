@@ -217,7 +217,7 @@ public partial class MainWindow
         UiKit.Button(panel, Localization.T("创建频道"), () => { ShowNewChannel(); return Task.CompletedTask; }, true);
         var name = UiKit.Input(panel, Localization.T("新分类名称"), "", 40, false);
         var communityId = _communityId;
-        UiKit.Button(panel, Localization.T("添加分类"), async () => { await _server!.MutateAsync("categories.add", new { communityId, name = name.Text.Trim() }); await RefreshStructureAsync(); ShowCommunitySettings("频道与分类"); }, false);
+        UiKit.Button(panel, Localization.T("添加分类"), async () => { if (string.IsNullOrWhiteSpace(name.Text)) { Notice(Localization.T("先输入分类名。")); return; } await _server!.MutateAsync("categories.add", new { communityId, name = name.Text.Trim() }); await RefreshStructureAsync(); ShowCommunitySettings("频道与分类"); }, false);
         foreach (var category in Categories())
         {
             var group = new StackPanel();
