@@ -121,7 +121,9 @@ public sealed partial class VoiceSession : IAsyncDisposable {
             _capture = capture;
             // The share lifetime is linked to _stop, so leaving the session also cancels capture
             // and adaptation work that uses this token.
+            var oldLifetime = _shareLifetime;
             _shareLifetime = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+            oldLifetime?.Dispose();
             _shareBitrate = new(_settings.ShareBitrateKbps);
             // With adaptive bitrate the controller starts probing from the configured rate, and
             // the first capture profile uses whatever CurrentKbps reports after that.
