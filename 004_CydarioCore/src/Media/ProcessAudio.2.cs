@@ -54,6 +54,7 @@ public sealed partial class ProcessAudio : IAsyncDisposable
 		while (!_stop.IsCancellationRequested)
 		{
 			long started = Environment.TickCount64;
+			failure = null;
 			try
 			{
 				// The recorded creation value must still match; a different process now holding
