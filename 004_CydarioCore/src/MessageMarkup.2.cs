@@ -117,7 +117,7 @@ public static class MessageMarkup
                 "div" or "p" => value + "\n\n",
                 "pre" => "\n```\n" + HtmlEntity.DeEntitize(node.InnerText) + "\n```\n",
                 "code" => "`" + value + "`",
-                "blockquote" => "> " + value.Trim().Replace("\n", "\n> ") + "\n",
+                "blockquote" => "> " + value.Trim().Replace("\n", "\n> ") + "\n\n",
                 "li" => "- " + value.Trim() + "\n",
                 "a" => "[" + value + "](" + node.GetAttributeValue("href", "") + ")",
                 "script" or "style" => "",
