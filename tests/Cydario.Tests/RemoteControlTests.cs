@@ -235,6 +235,19 @@ public class RemoteControlTests
         Assert.Equal(1, failed);
     }
 
+    [Fact]
+    public void AuditReadKeepsRecordsAfterATornLine()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".jsonl");
+        var audit = new ControlAudit(path);
+        var now = DateTimeOffset.UtcNow;
+        audit.Append(new ControlAuditEntry("g1", "s", "h", "v", ControlCapability.Mouse, now, now, ControlRevokeReason.Viewer));
+        File.AppendAllText(path, "{\"grant\":\"g2\",\"sha" + Environment.NewLine);
+        audit.Append(new ControlAuditEntry("g3", "s", "h", "v", ControlCapability.Mouse, now, now, ControlRevokeReason.Viewer));
+        try { Assert.Equal(new[] { "g1", "g3" }, audit.Read().Select(o => o["grant"]!.GetValue<string>())); }
+        finally { File.Delete(path); }
+    }
+
     // ---- helpers ----
 
     static readonly ScreenGeometry Screen = new(0, [new MonitorGeometry("m1", 0, 0, 1920, 1080, 96, 1)],
