@@ -23,6 +23,14 @@ public class CoreMessageTests
     }
 
     [Fact]
+    public void QuoteFollowedByParagraphStaysApartWhenRecomposed()
+    {
+        var html = MessageMarkup.Compose("> quoted\n\nafter", structured: true);
+        var (text, _) = MessageMarkup.ToComposer(html, _ => null, "unknown");
+        Assert.Equal(html, MessageMarkup.Compose(text, structured: true));
+    }
+
+    [Fact]
     public void StaleOrOverlappingMentionRangesStayPlainText()
     {
         Assert.DoesNotContain("data-user-id", MessageMarkup.Compose("hi @Bob", [new ComposerMention(3, 4, 5, "@Rob")]));
