@@ -1,4 +1,4 @@
-// Left out of the build (see the README): copies of MainWindow members from MainWindow.3.xaml.cs
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.AttachmentPasteUpload.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -34,7 +34,7 @@ public partial class MainWindow
     /// </summary>
     long _audioListenersAt;
 
-    // MainWindow.3.xaml.cs's AdvancedStatus_Click as the first commit wrote it, over another version's
+    // MainWindow.AttachmentPasteUpload.cs's AdvancedStatus_Click as the first commit wrote it, over another version's
     // MediaStats, AdvancedMedia.CollectStatsAsync and VoiceSession downlink statistics that no file holds;
     // the built one runs the ShareStatsModal handlers of MainWindow.24.cs.
     void AdvancedStatus_Click(object sender, System.Windows.RoutedEventArgs e)

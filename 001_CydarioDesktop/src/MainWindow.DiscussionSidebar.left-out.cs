@@ -1,4 +1,4 @@
-// Left out of the build (see the README): MainWindow members from MainWindow.9.xaml.cs that nothing calls and that
+// Left out of the build (see the README): MainWindow members from MainWindow.DiscussionSidebar.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -50,7 +50,7 @@ public partial class MainWindow
         return row;
     }
     // The other version's thread attachment strip (scoped attachment selections); the built AddThreadAttachments in
-    // MainWindow.9.xaml.cs draws the reply draft's own attachments (RenderThreadReplyAttachments).
+    // MainWindow.DiscussionSidebar.cs draws the reply draft's own attachments (RenderThreadReplyAttachments).
     private Action AddThreadAttachments(ThreadReadScope scope, Panel footer)
     {
         var rows = new StackPanel { Margin = new System.Windows.Thickness(0, 2, 0, 2) };

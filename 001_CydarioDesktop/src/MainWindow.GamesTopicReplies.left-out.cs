@@ -1,4 +1,4 @@
-// Left out of the build (see the README): MainWindow members from MainWindow.4.xaml.cs that nothing calls and that
+// Left out of the build (see the README): MainWindow members from MainWindow.GamesTopicReplies.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -627,7 +627,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The other version's keep set for the image cache clear in RenderCacheSettings (MainWindow.4.xaml.cs), which handed it
+    /// The other version's keep set for the image cache clear in RenderCacheSettings (MainWindow.GamesTopicReplies.cs), which handed it
     /// to ImageDiskCache.ClearUnusedAsync; the built clear goes through MediaStore.ClearImageCache, which takes no keep set.
     /// </summary>
     private HashSet<string> CollectKeptImageUrls()

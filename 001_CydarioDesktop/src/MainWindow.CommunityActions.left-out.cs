@@ -1,9 +1,9 @@
 /*
  * Another version of the "账号同步与收件箱" settings page (general, notification and tray options
  * stored on Settings members this version does not have). The built page is
- * RenderCloudSettingsAsync(Panel) in MainWindow.6.xaml.cs, which renders the cloud sync settings.
+ * RenderCloudSettingsAsync(Panel) in MainWindow.CloudAuditDirectory.cs, which renders the cloud sync settings.
  * Also that version's profile and login pages, which nothing calls (the built ones are in
- * MainWindow.7.2.xaml.cs's RenderSettings).
+ * MainWindow.SettingsPages.cs's RenderSettings).
  */
 
 namespace Cydario.Desktop;

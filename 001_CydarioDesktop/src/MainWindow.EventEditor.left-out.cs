@@ -1,4 +1,4 @@
-// Left out of the build (see the README): copies of MainWindow members from MainWindow.6.cs
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.EventEditor.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -138,7 +138,7 @@ public partial class MainWindow
         }
         restoreNow();
     }
-    // The other version's cover preview and cover draft (Saved/Replacement/Cleared); the built ones in MainWindow.6.cs go
+    // The other version's cover preview and cover draft (Saved/Replacement/Cleared); the built ones in MainWindow.EventEditor.cs go
     // through CoverStatusScope and CoverEditorScope (MainWindow.Events.cs) and the built EventCoverDraft (Image/Dirty/Remove).
     /// <summary>
     /// The file node is deep-cloned because a JsonNode can have only one parent, and the caller's

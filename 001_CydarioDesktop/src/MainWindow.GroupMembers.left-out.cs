@@ -1,4 +1,4 @@
-// Left out of the build (see the README): copies of MainWindow members from MainWindow.2.2.xaml.cs
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.GroupMembers.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -270,7 +270,7 @@ public partial class MainWindow
         RefreshRemoteUi();
     }
 
-    // MainWindow.2.2.xaml.cs's ShowGroupMembersAsync as the first commit wrote it, over other procedure
+    // MainWindow.GroupMembers.cs's ShowGroupMembersAsync as the first commit wrote it, over other procedure
     // names (dms.transferGroupOwner, dms.addGroupMember) and a _dialog/RefreshAsync no file holds; the built
     // one runs the GroupEditing handlers of FeatureWindows.Social.cs.
     private async Task ShowGroupMembersAsync(int channelId)

@@ -1,4 +1,4 @@
-// Left out of the build (see the README): MainWindow.2.cs's RenderCloudSyncSettingsAsync, another version's
+// Left out of the build (see the README): MainWindow.AttachmentsCloudSync.cs's RenderCloudSyncSettingsAsync, another version's
 // account-sync page, over names no file holds (ServerConnection.Request/Account, CloudSettingsApi.EvaluateAsync,
 // SettingsSyncHost and that version's composer and notification members). Kept here unchanged.
 
