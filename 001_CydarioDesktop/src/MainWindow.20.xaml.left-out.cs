@@ -462,7 +462,7 @@ public partial class MainWindow
 
     // Another version's event detail, confirmation and roster surfaces; the built ones run on
     // ScheduledEventDetail (MainWindow.Notifications.cs), EventConfirmation and EventInterest
-    // (MainWindow.13.cs).
+    // (MainWindow.ScheduledEventHelpers.cs).
     /// <summary>
     /// Shows one event in a modal, with back and refresh buttons inserted at the top. The captured
     /// connection, token, account and workspace guard every load result. The installed hooks let

@@ -29,7 +29,7 @@ public partial class MainWindow
         // Focuses the button for the opened page, found by its Tag.
         SettingsNavigation.Children.OfType<Button>().FirstOrDefault(b=>b.Tag as string==page)?.Focus();
     }
-    // The other version's community inspection page; MainWindow.14.xaml.cs builds InspectCommunityAsync (with the
+    // The other version's community inspection page; MainWindow.InspectionMediaMembers.cs builds InspectCommunityAsync (with the
     // management api and the voice check).
     private async Task InspectCommunityAsync(int communityId,int? channelId=null,JsonNode? cursor=null){
         var panel=SettingsBody;panel.Children.Clear();if(_vm.Channels.Any(c=>c.IsVoice))_vm.VoiceStatus=Localization.T("语音已让位于服务器巡查；离开巡查即可重新连接此服务器的语音。");UiKit.Heading(panel,Localization.T("服务器巡查"),Localization.T("查看文字频道会进入管理员巡查模式并记录操作。"));

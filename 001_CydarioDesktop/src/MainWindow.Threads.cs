@@ -191,7 +191,7 @@ public partial class MainWindow {
             && !Json.Bool(channel["isDm"]) && channel["privateDiscussion"] is null);
 
     /// <summary>
-    /// The form that creates a standalone discussion in a channel; ThreadComposer (MainWindow.15.cs)
+    /// The form that creates a standalone discussion in a channel; ThreadComposer (MainWindow.ThreadDirectoryScopes.cs)
     /// sends threads.create once and opens what it created.
     /// </summary>
     private void ShowStandaloneThreadForm(int channelId) {

@@ -90,7 +90,7 @@ public partial class MainWindow
     }
 
     // Another version's standalone discussion form (stamped sends, pending-send halts); the
-    // built form runs on ThreadComposer (MainWindow.15.cs).
+    // built form runs on ThreadComposer (MainWindow.ThreadDirectoryScopes.cs).
     private void ShowStandaloneThreadForm(int channelId) {
         var panel = OpenDrawer(T("创建讨论串"), "thread-create");
         var session = CaptureSurfaceContext();

@@ -1,6 +1,6 @@
-// Left out of the build (see the README): MainWindow.12.xaml.cs's JoinVoiceAsync as the first commit
+// Left out of the build (see the README): MainWindow.ComposerNavigationVoice.cs's JoinVoiceAsync as the first commit
 // wrote it, against another version's VoiceSession (a constructor with a device callback, JoinPrimaryAsync
-// with media regions, VOICEVOX and mixed admission) that no file holds. MainWindow.12.xaml.cs builds the
+// with media regions, VOICEVOX and mixed admission) that no file holds. MainWindow.ComposerNavigationVoice.cs builds the
 // same method over the core's VoiceSession. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;

@@ -1,4 +1,4 @@
-// Left out of the build (see the README): copies of MainWindow members from MainWindow.17.xaml.cs
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.NativeLinkIntents.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -12,7 +12,7 @@ public partial class MainWindow
     Task NavigateEntryAsync(NavigationEntry entry) => NavigateEntryAsync(entry, null, null);
 
     // Another version's quick switcher (server navigation search, ranked results); the built one
-    // is the NavigationCatalog switcher in MainWindow.18.2.xaml.cs.
+    // is the NavigationCatalog switcher in MainWindow.QuickSwitcher.cs.
     /// <summary>
     /// Shows the switcher and waits for a choice, then navigates. A custom query replaces the
     /// server navigation request and relaxes the staleness checks to server and drawer only.
