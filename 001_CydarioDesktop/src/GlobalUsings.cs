@@ -1,4 +1,4 @@
-// Project-wide usings, first kept at the top of MainWindow.43.xaml.cs.
+// Project-wide usings, first kept at the top of MainWindow.GroupLanguageStates.cs.
 global using Cydario.Core;
 global using System.Diagnostics.CodeAnalysis;
 global using System.Globalization;

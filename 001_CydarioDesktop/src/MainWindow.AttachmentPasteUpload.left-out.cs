@@ -36,7 +36,7 @@ public partial class MainWindow
 
     // MainWindow.AttachmentPasteUpload.cs's AdvancedStatus_Click as the first commit wrote it, over another version's
     // MediaStats, AdvancedMedia.CollectStatsAsync and VoiceSession downlink statistics that no file holds;
-    // the built one runs the ShareStatsModal handlers of MainWindow.24.cs.
+    // the built one runs the ShareStatsModal handlers of MainWindow.ShareStatsModal.cs.
     void AdvancedStatus_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         // A non-null media means publisher mode; null means the modal shows what this client is

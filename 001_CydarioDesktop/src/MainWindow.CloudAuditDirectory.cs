@@ -240,7 +240,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Renders the account sync and inbox page through a CloudSettingsScope bound to the current
     /// connection: userData.get reads the account data and the cloud sync pushes local changes.
-    /// The notification inbox (RenderNotificationInboxAsync, MainWindow.36.xaml.cs) is drawn below
+    /// The notification inbox (RenderNotificationInboxAsync, MainWindow.NotificationInbox.cs) is drawn below
     /// the choices once the account data loaded.
     /// </summary>
     private async Task RenderCloudSettingsAsync(Panel panel)

@@ -6,7 +6,7 @@ namespace Cydario.Desktop;
 public partial class MainWindow
 {
     // Another version's message-URL router; clicked message URLs open through
-    // OpenMessageUrlAsync in MainWindow.37.xaml.cs.
+    // OpenMessageUrlAsync in MainWindow.LinksAndMicCheck.cs.
     /// <summary>
     /// Event and thread references open in the app. Channel links open the channel when it
     /// qualifies. Every other URL goes through the origin and confirmation checks below before it

@@ -311,7 +311,7 @@ public partial class MainWindow : Window
 		_vm.Members.Clear();
 		foreach(var member in _users.Values.Where(members.fzk).Select(members.fzl).OrderByDescending(m=>m.GroupPosition).ThenBy(m=>m.Name,StringComparer.CurrentCultureIgnoreCase))_vm.Members.Add(member);
 	}
-	// Member row builder for RefreshMembers (moved from MainWindow.45.xaml.cs, which stays out of the build).
+	// Member row builder for RefreshMembers (moved from MainWindow.ServerEventClosures.cs, which stays out of the build).
 	private sealed class xa
 	{
 		public MainWindow fzi;

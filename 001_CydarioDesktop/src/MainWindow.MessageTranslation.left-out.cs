@@ -1,4 +1,4 @@
-// Left out of the build (see the README): MainWindow members from MainWindow.26.cs that nothing calls and that
+// Left out of the build (see the README): MainWindow members from MainWindow.MessageTranslation.cs that nothing calls and that
 // need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop

@@ -1,4 +1,4 @@
-// Left out of the build (see the README): copies of MainWindow members from MainWindow.20.xaml.cs
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.ScheduledEvents.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
@@ -46,7 +46,7 @@ public partial class MainWindow
 
     // Another version's link router (story outcomes, committed router fences); the event links it
     // opens go through OpenEventLinkAsync in CydarioView.Navigation.cs, message and channel links
-    // through MainWindow.37.xaml.cs.
+    // through MainWindow.LinksAndMicCheck.cs.
     /// <summary>
     /// Routes a web link either to the event flow or to the message/channel flow. A URL that
     /// `WebLinks.Parse` rejects with InvalidOperationException is ignored without any feedback.
@@ -364,7 +364,7 @@ public partial class MainWindow
     }
 
     // Another version's link check modal; message and channel links open in the modal of
-    // OpenMessageLinkModalAsync (MainWindow.37.xaml.cs).
+    // OpenMessageLinkModalAsync (MainWindow.LinksAndMicCheck.cs).
     /// <summary>
     /// Shows a modal that checks whether a linked channel or thread is reachable and offers a
     /// retry. The channel, load generation and social-navigation generation are captured at open,
