@@ -3,7 +3,7 @@
  * the requested page title with translated titles and filling the panel returned by
  * BeginSettingsPage. The overview page reads the cached bootstrap JSON, saves through
  * communities.update, then refreshes the structure. Invite management is drawn by
- * RenderInvitesAsync (MainWindow.xaml.ManagementControlFlow.cs).
+ * RenderInvitesAsync (MainWindow.InviteManagement.cs).
  */
 using Cydario.Core;
 using Cydario.Core.Media;

@@ -1,6 +1,6 @@
 // Left out of the build (see the README): MainWindow.CommunitySettingsPages.cs's RenderInvitesAsync, another version of the invite-management
 // page (invites.createJwt, communities.invites, invites.search, invites.revoke). The built page is the one in
-// MainWindow.xaml.ManagementControlFlow.cs (invites.getAll, invites.setPaused, invites.delete). Kept here unchanged so that no
+// MainWindow.InviteManagement.cs (invites.getAll, invites.setPaused, invites.delete). Kept here unchanged so that no
 // line of the first commit is lost.
 namespace Cydario.Desktop
 {

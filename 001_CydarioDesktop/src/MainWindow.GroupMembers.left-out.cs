@@ -272,7 +272,7 @@ public partial class MainWindow
 
     // MainWindow.GroupMembers.cs's ShowGroupMembersAsync as the first commit wrote it, over other procedure
     // names (dms.transferGroupOwner, dms.addGroupMember) and a _dialog/RefreshAsync no file holds; the built
-    // one runs the GroupEditing handlers of FeatureWindows.Social.cs.
+    // one runs the GroupEditing handlers of MainWindow.GroupConversations.cs.
     private async Task ShowGroupMembersAsync(int channelId)
     {
         if (_server is not { } connection) return;

@@ -1,7 +1,7 @@
 // Left out of the build (see the README): MainWindow.GroupsAndRecording.cs's group-DM create and members modals of another
 // version, over a GroupApi with Create/Detail/Submit/Leave, GroupManagementDraft and FetchDirectRows that no
 // file holds. The built ones (ShowCreateGroup in MainWindow.GroupsAndRecording.cs, ShowGroupMembersAsync in
-// MainWindow.GroupMembers.cs) run the GroupCreation and GroupEditing handlers of FeatureWindows.Social.cs.
+// MainWindow.GroupMembers.cs) run the GroupCreation and GroupEditing handlers of MainWindow.GroupConversations.cs.
 // Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop

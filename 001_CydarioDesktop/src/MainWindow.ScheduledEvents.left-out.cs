@@ -45,7 +45,7 @@ public partial class MainWindow
     }
 
     // Another version's link router (story outcomes, committed router fences); the event links it
-    // opens go through OpenEventLinkAsync in CydarioView.Navigation.cs, message and channel links
+    // opens go through OpenEventLinkAsync in MainWindow.NavigationActions.cs, message and channel links
     // through MainWindow.LinksAndMicCheck.cs.
     /// <summary>
     /// Routes a web link either to the event flow or to the message/channel flow. A URL that

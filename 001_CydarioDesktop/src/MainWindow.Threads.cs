@@ -486,7 +486,7 @@ public partial class MainWindow {
     }
 
 	// The loaded state of an open public discussion (threads.getState): its reply access and its
-	// management menu. The classes below come from MainWindow.Channels.2.cs; this part holds their
+	// management menu. The classes below come from MainWindow.ThreadStateMenus.cs; this part holds their
 	// state and the checks they call.
 	private sealed partial class sv {
 		public MainWindow flb = default!;

@@ -1,5 +1,5 @@
 /*
- * The lookup half of NetDesktop.cs's ImageDownloadCache: reading a cached file without downloading
+ * The lookup half of ImageCaches.cs's ImageDownloadCache: reading a cached file without downloading
  * and dropping one entry.
  */
 using System.Text;

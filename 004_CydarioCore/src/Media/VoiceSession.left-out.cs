@@ -1,9 +1,9 @@
 // Left out of the build (see the README): members of VoiceSession.cs from another version of the class, whose
 // helpers exist in no file. The built class uses the other parts' versions of these steps instead:
-// GetAudioListenersAsync is VoiceSession.7.cs's; the share adaptation loop AdaptShareAsync is VoiceSession.5.cs's
-// HealthMonitorAsync; ReconfigureShareAsync has the body of VoiceSession.7.2.cs's RunShareReconfigurationAsync;
+// GetAudioListenersAsync is VoiceSession.ServerCalls.cs's; the share adaptation loop AdaptShareAsync is VoiceSession.ProducerReconciliation.cs's
+// HealthMonitorAsync; ReconfigureShareAsync has the body of VoiceSession.PeerMonitor.cs's RunShareReconfigurationAsync;
 // the node-channel JoinAsync, CreateSenderAsync and ReconcileAudioLoopAsync give way to a JoinAsync built from
-// VoiceSession.7.cs's JoinAsync(int, bool) and ConnectSenderAsync, with VoiceSession.5.cs's
+// VoiceSession.ServerCalls.cs's JoinAsync(int, bool) and ConnectSenderAsync, with VoiceSession.ProducerReconciliation.cs's
 // ReconcileAudioAvailabilityAsync as the reconciliation. Kept here unchanged so that no line of the first commit
 // is lost.
 namespace Cydario.Core.Media;

@@ -1,4 +1,4 @@
-// Left out of the build (see the README): copies of MainWindow members from MainWindow.CommunitySettings.2.cs
+// Left out of the build (see the README): copies of MainWindow members from MainWindow.SettingsPageBuilder.cs
 // that another file builds. Kept here unchanged so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
