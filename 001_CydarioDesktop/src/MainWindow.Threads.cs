@@ -397,7 +397,7 @@ public partial class MainWindow {
         // The discussion's state (reply access, follow, archive, lock, tags) loads beside the
         // replies; access changes reload it through _reloadThreadAccess.
         if (_server is { } stateConnection) {
-            var threadState = new sv { flb = this, scope = scope, connection = stateConnection, messageId = rootId, channelId = sourceChannel };
+            var threadState = new ThreadStateScope { window = this, scope = scope, connection = stateConnection, messageId = rootId, channelId = sourceChannel };
             _reloadThreadAccess = threadState.RefreshAsync;
             _ = Safe(threadState.RefreshAsync, false);
         }
@@ -488,8 +488,8 @@ public partial class MainWindow {
 	// The loaded state of an open public discussion (threads.getState): its reply access and its
 	// management menu. The classes below come from MainWindow.ThreadStateMenus.cs; this part holds their
 	// state and the checks they call.
-	private sealed partial class sv {
-		public MainWindow flb = default!;
+	private sealed partial class ThreadStateScope {
+		public MainWindow window = default!;
 		public ThreadReadScope scope = default!;
 		public ServerConnection connection = default!;
 		public int messageId;
@@ -497,50 +497,50 @@ public partial class MainWindow {
 		public JsonNode? state;
 		public bool updating;
 		public int readVersion;
-		public Action? flf;
-		public Action? fld;
-		public Func<JsonNode, bool>? fle;
+		public Action? retryAction;
+		public Action? followAction;
+		public Func<JsonNode, bool>? forumMatcher;
 		// Still the open discussion of this scope, on the connection the state was read from.
-		internal bool flg() => scope.Current() && ReferenceEquals(connection, flb._server);
+		internal bool IsCurrent() => scope.Current() && ReferenceEquals(connection, window._server);
 		// A state answer must be an object.
-		internal static bool fli(JsonNode? current) => current is JsonObject;
+		internal static bool IsValidState(JsonNode? current) => current is JsonObject;
 		// Applies loaded state: reply access from it, and the management menu built from it.
-		internal void flj() {
-			flb.ApplyThreadReplyAccess(state!, messageId);
+		internal void ApplyState() {
+			window.ApplyThreadReplyAccess(state!, messageId);
 			scope.PopulateManagement = new ThreadManagementMenu{thread=this,archived=Json.Bool(state!["archived"]),locked=Json.Bool(state["locked"])}.Populate;
 		}
 		// Shows a load failure in the discussion's status line.
-		internal void flh(string text) { scope.Error = text; flb.UpdateThreadReadUi(scope); }
+		internal void ShowErrorText(string text) { scope.Error = text; window.UpdateThreadReadUi(scope); }
 		// Follows or unfollows the discussion, then reloads its state.
-		internal async void flk() => await flb.Safe(async () => {
+		internal async void ToggleFollow() => await window.Safe(async () => {
 			await connection.MutateAsync("threads.follow", new { id = messageId, enabled = !Json.Bool(state!["following"]) });
-			if (flg()) await RefreshAsync();
+			if (IsCurrent()) await RefreshAsync();
 		});
 		// The forum channel whose tags the discussion can carry.
-		internal bool flm(JsonNode c) => c != null && Json.Int(c["id"]) == channelId;
+		internal bool IsForumChannel(JsonNode c) => c != null && Json.Int(c["id"]) == channelId;
 	}
 
-	private sealed partial class sv {
+	private sealed partial class ThreadStateScope {
 		internal async Task RefreshAsync() {
 			// Skipped while an update is running, because UpdateAsync refreshes on its own once it
 			// clears updating.
-			if(!flg()||updating)return;
+			if(!IsCurrent()||updating)return;
 			// Bumping the counter makes any earlier read that is still running discard its result.
 			// If reads 4 and 5 overlap, only read 5's response is applied.
 			readVersion++;
-			int version=readVersion;long permissionRevision=flb._messageChannelPermissionRevision;
+			int version=readVersion;long permissionRevision=window._messageChannelPermissionRevision;
 			// State is replaced only if no newer read has started, the permission revision is
-			// unchanged and flg still holds. A response that fli rejects is turned into an error
+			// unchanged and IsCurrent still holds. A response that IsValidState rejects is turned into an error
 			// and shown through the catch.
-			try{var current=await scope.Query("threads.getState",new JsonObject{["messageId"]=messageId});if(version!=readVersion||permissionRevision!=flb._messageChannelPermissionRevision||!flg())return;if(!fli(current))throw new InvalidOperationException(T("讨论暂时无法加载。"));state=current;flj();}
-			catch(Exception error){if(version!=readVersion||permissionRevision!=flb._messageChannelPermissionRevision||!flg())return;ShowError(error);}
+			try{var current=await scope.Query("threads.getState",new JsonObject{["messageId"]=messageId});if(version!=readVersion||permissionRevision!=window._messageChannelPermissionRevision||!IsCurrent())return;if(!IsValidState(current))throw new InvalidOperationException(T("讨论暂时无法加载。"));state=current;ApplyState();}
+			catch(Exception error){if(version!=readVersion||permissionRevision!=window._messageChannelPermissionRevision||!IsCurrent())return;ShowError(error);}
 		}
 		internal async Task UpdateAsync(JsonObject changes) {
-			if(!flg()||updating)return;
+			if(!IsCurrent()||updating)return;
 			updating=true;
 			// Changing the lock bumps readVersion so that a read already in flight with the old
 			// lock state is dropped. Reply access stays off until the refresh.
-			if(changes.ContainsKey("locked")){readVersion++;flb.SetThreadReplyAccess(messageId,false);}
+			if(changes.ContainsKey("locked")){readVersion++;window.SetThreadReplyAccess(messageId,false);}
 			// Requires loaded state. The server is sent the revision this client last saw.
 			changes["messageId"]=messageId;changes["expectedRevision"]=Json.Int(state!["revision"]);
 			Exception? failure=null;
@@ -548,25 +548,25 @@ public partial class MainWindow {
 			catch(Exception error){failure=error;}
 			// updating must be cleared first, because RefreshAsync returns early while it is set.
 			// A failure is rethrown only after the refresh, keeping its original stack trace.
-			updating=false;if(flg())await RefreshAsync();if(failure!=null)ExceptionDispatchInfo.Capture(failure).Throw();
+			updating=false;if(IsCurrent())await RefreshAsync();if(failure!=null)ExceptionDispatchInfo.Capture(failure).Throw();
 		}
 		internal void ShowError(Exception error) {
 			// A deleted thread is handed to root-deletion handling instead of showing error text
 			// or a retry item.
-			if(error is RpcException rpc&&rpc.Code=="NOT_FOUND"&&error.Message=="Thread not found"){flb.HandleOpenThreadRootDeletion(channelId,messageId);return;}
-			flb.SetThreadReplyAccess(messageId,false);flh(UserError.Format(error));
+			if(error is RpcException rpc&&rpc.Code=="NOT_FOUND"&&error.Message=="Thread not found"){window.HandleOpenThreadRootDeletion(channelId,messageId);return;}
+			window.SetThreadReplyAccess(messageId,false);ShowErrorText(UserError.Format(error));
 			// After an error, the management menu offers only a retry.
 			scope.PopulateManagement=AddRetryMenu;
 		}
 		/// <summary>
-		/// The delegate is cached in flf, so the same instance is reused on every menu build.
+		/// The delegate is cached in retryAction, so the same instance is reused on every menu build.
 		/// </summary>
-		internal void AddRetryMenu(ContextMenu menu) {AddMenu(menu,T("重试"),flf??=Retry);}
-		internal async void Retry() {await flb.Safe(RefreshAsync);}
+		internal void AddRetryMenu(ContextMenu menu) {AddMenu(menu,T("重试"),retryAction??=Retry);}
+		internal async void Retry() {await window.Safe(RefreshAsync);}
 	}
 
 	private sealed class ThreadManagementMenu {
-		public sv thread = default!;
+		public ThreadStateScope thread = default!;
 		public bool archived;
 		public bool locked;
 		public Func<Task>? archiveTask;
@@ -578,16 +578,16 @@ public partial class MainWindow {
 
 		internal void Populate(ContextMenu menu) {
 			var tagMenu = new ThreadTagMenu{owner=this};
-			// No thread items are added while an update runs or when flg fails.
-			if(!thread.flg()||thread.updating)return;
+			// No thread items are added while an update runs or when IsCurrent fails.
+			if(!thread.IsCurrent()||thread.updating)return;
 			menu.Items.Add(new Separator());
-			AddMenu(menu,Json.Bool(thread.state!["following"])?T("取消关注讨论"):T("关注讨论"),thread.fld??=thread.flk);
+			AddMenu(menu,Json.Bool(thread.state!["following"])?T("取消关注讨论"):T("关注讨论"),thread.followAction??=thread.ToggleFollow);
 			// Archive and tags need canManage or canEdit. Locking needs canManage.
 			if(!Json.Bool(thread.state!["canManage"])&&!Json.Bool(thread.state["canEdit"]))return;
 			AddMenu(menu,archived?T("恢复讨论"):T("归档讨论"),archiveAction??=ToggleArchive);
 			if(Json.Bool(thread.state["canManage"]))AddMenu(menu,locked?T("解除锁定"):T("锁定讨论"),lockAction??=ToggleLock);
 			var selected = Json.Arr(thread.state["tags"]).Select(t=>Json.Str(t)).ToHashSet();
-			var forum = thread.flb._allChannels.FirstOrDefault(thread.fle??=thread.flm);
+			var forum = thread.window._allChannels.FirstOrDefault(thread.forumMatcher??=thread.IsForumChannel);
 			var tags = new MenuItem{Header=T("帖子标签")};
 			tagMenu.boxes = new List<(string id, MenuItem item)>();
 			// Moderated tags stay disabled unless the user can manage. Items remain open on click
@@ -599,12 +599,12 @@ public partial class MainWindow {
 			tags.Items.Add(new Separator());tags.Items.Add(save);
 			menu.Items.Add(tags);
 		}
-		internal async void ToggleArchive() {await thread.flb.Safe(archiveTask??=ToggleArchiveAsync);}
+		internal async void ToggleArchive() {await thread.window.Safe(archiveTask??=ToggleArchiveAsync);}
 		internal Task ToggleArchiveAsync() {
 			// The request asks for the opposite of the archived flag the menu was built with.
 			return thread.UpdateAsync(new JsonObject{["archived"]=!archived});
 		}
-		internal async void ToggleLock() {await thread.flb.Safe(lockTask??=ToggleLockAsync);}
+		internal async void ToggleLock() {await thread.window.Safe(lockTask??=ToggleLockAsync);}
 		internal Task ToggleLockAsync() {
 			return thread.UpdateAsync(new JsonObject{["locked"]=!locked});
 		}
@@ -618,7 +618,7 @@ public partial class MainWindow {
 		}
 
 		internal async void OnSaveClick(object sender, RoutedEventArgs e) {
-			await owner.thread.flb.Safe(saveTask??=SaveAsync);
+			await owner.thread.window.Safe(saveTask??=SaveAsync);
 		}
 
 		internal Task SaveAsync() {
