@@ -207,9 +207,7 @@ public partial class MainWindow
             }
             else
             {
-                System.Text.Json.Nodes.JsonNode jsonNode = p["key"];
-                string fallback = "";
-                text = Cydario.Core.Json.Str(jsonNode, fallback);
+                text = Cydario.Core.Json.Str(p["key"], "");
             }
             return text == key;
         }
