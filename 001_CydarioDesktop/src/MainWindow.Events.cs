@@ -79,8 +79,7 @@ public partial class MainWindow
             // of being changed in place.
             // An indeterminate (null) checkbox counts as mention on; only an explicit false turns
             // mention off.
-            ComposerDraft draft = scope.ReplyDraft with { ReplyMention = scope.ReplyMention.IsChecked != false };
-            scope.ReplyDraft = draft;
+            scope.ReplyDraft = scope.ReplyDraft with { ReplyMention = scope.ReplyMention.IsChecked != false };
             main.StoreThreadReplyQuote(scope);
         }
 
