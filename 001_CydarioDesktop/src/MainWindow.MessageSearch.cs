@@ -1,11 +1,11 @@
 /*
  * Runs one message-search drawer: it builds a request from the query box and the chosen scope,
- * sends it through api.Search, and renders message and file rows whose buttons call gqc to jump to
+ * sends it through api.Search, and renders message and file rows whose buttons call OpenResultAsync to jump to
  * a message or preview an attachment. Three counters guard against stale work: request invalidates
  * an in-flight search, viewVersion disables the buttons of rendered rows, and queryVersion is
  * captured by each navigation. Every query, kind or scope change goes through the shared reset
- * gpv, and gpz closes the panel for good once IsCurrent fails. While the panel is open, a timer tick
- * (gqa) and message-change events (gpx, gpy, gpw) recheck scope, roles and attachments.
+ * ResetResults, and Cancel closes the panel for good once IsCurrent fails. While the panel is open, a timer tick
+ * (OnTimerTick) and message-change events (OnMessageChanged, OnAttachmentsChanged, InvalidateResults) recheck scope, roles and attachments.
  */
 using System;
 using System.Linq;
@@ -27,51 +27,51 @@ public partial class MainWindow
         /// True when id is a direct-message channel in the channel list or, in the home view, a
         /// conversation row points at it.
         /// </summary>
-        internal bool gpm(int id)
+        internal bool IsDirectMessage(int id)
             => Window._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Bool(n["isDm"], false))
                || (Window.IsHome && Window._conversations.Any(row => row is not null && Json.Int(row["channelId"], 0) == id));
         /// <summary>
         /// A scoped search is allowed only on the channel open right now, outside the friends view,
-        /// not revoked, with VIEW_CHANNEL, and not a voice channel unless gpm counts it as a DM;
+        /// not revoked, with VIEW_CHANNEL, and not a voice channel unless IsDirectMessage counts it as a DM;
         /// for example, id 0 or any id other than _channelId fails at once.
         /// </summary>
-        internal bool gpn(int id) => id > 0 && id == Window._channelId && !Window.IsFriends
+        internal bool CanSearchChannel(int id) => id > 0 && id == Window._channelId && !Window.IsFriends
                                     && !Window.MessageChannelRevoked(id) && Window.ChannelAllows(id, "VIEW_CHANNEL")
-                                    && (gpm(id) || Window._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Str(n["type"], "") != "VOICE"));
-        internal Task gpo() { if (context.DrawerCurrent(Window)) Window.ShowSearch(api, false, true); return Task.CompletedTask; }
+                                    && (IsDirectMessage(id) || Window._allChannels.Any(n => Json.Int(n["id"], 0) == id && Json.Str(n["type"], "") != "VOICE"));
+        internal Task Reopen() { if (context.DrawerCurrent(Window)) Window.ShowSearch(api, false, true); return Task.CompletedTask; }
         /// <summary>
         /// Compares the account generation and server captured for this panel with the window's
         /// present values, so after a re-login or a server switch every later check fails.
         /// </summary>
-        internal bool gpp() => context.SameSession(Window) && accountGeneration == Window._cloudAccountGeneration
+        internal bool SessionCurrent() => context.SameSession(Window) && accountGeneration == Window._cloudAccountGeneration
             && server == Window._settings.Server;
         /// <summary>
-        /// Once gpz clears alive this stays false, so every guarded entry point returns early from
+        /// Once Cancel clears alive this stays false, so every guarded entry point returns early from
         /// then on.
         /// </summary>
-        internal bool IsCurrent() => alive && gpp() && context.DrawerCurrent(Window)
+        internal bool IsCurrent() => alive && SessionCurrent() && context.DrawerCurrent(Window)
                               && Window._drawerMode == "message-search";
         /// <summary>
         /// Gives the scope channel, or null to search all conversations: conversationId applies
         /// when currentChannelOnly is set or the scope box has index 1 selected.
         /// </summary>
-        internal int? gpr() => !currentChannelOnly && scope?.SelectedIndex != 1 ? null : conversationId;
+        internal int? ScopeChannel() => !currentChannelOnly && scope?.SelectedIndex != 1 ? null : conversationId;
         /// <summary>
-        /// An unscoped search is always valid; a scoped one needs gpn to pass for that channel.
+        /// An unscoped search is always valid; a scoped one needs CanSearchChannel to pass for that channel.
         /// </summary>
-        internal bool gps() => gpr() is not int id || gpn(id);
-        internal bool gpt() => !scopeChanged && gps();
-        internal void gpu()
+        internal bool ScopeValid() => ScopeChannel() is not int id || CanSearchChannel(id);
+        internal bool SearchAllowed() => !scopeChanged && ScopeValid();
+        internal void UpdateButtons()
         {
             // All three buttons are disabled while a search is pending, so only one request runs
             // at a time.
-            search.IsEnabled = IsCurrent() && gpt() && pending == 0;
+            search.IsEnabled = IsCurrent() && SearchAllowed() && pending == 0;
             retry.IsEnabled = search.IsEnabled;
             more.IsEnabled = search.IsEnabled;
             // More is shown while either cursor remains, even when it is disabled.
             more.Visibility = next is not null || nextFile is not null ? Visibility.Visible : Visibility.Collapsed;
         }
-        internal void gpv()
+        internal void ResetResults()
         {
             // Bumping request makes the in-flight search's RequestCurrent fail, and bumping
             // viewVersion disables every rendered row through ResultCurrent; clearing actionOwner
@@ -79,25 +79,25 @@ public partial class MainWindow
             request++; viewVersion++; pending = 0; actionOwner = null;
             next = nextFile = null; seen.Clear(); messageIds.Clear(); fileRows.Clear();
             results.Children.Clear(); errors.Visibility = Visibility.Collapsed; status.Text = "";
-            gpu();
+            UpdateButtons();
         }
-        internal void gpw(int? deleted)
+        internal void InvalidateResults(int? deleted)
         {
             // A deletion resets the view only when it touches a shown message or a search is
             // pending, since pending results may contain it; null (a role or access change) always
             // resets.
             if (!IsCurrent() || (deleted is int changed && pending == 0 && !messageIds.Contains(changed))) return;
-            gpv(); status.Text = Localization.T("访问权限或内容已改变，请重新搜索。");
+            ResetResults(); status.Text = Localization.T("访问权限或内容已改变，请重新搜索。");
         }
-        internal void gpx(int channel, int messageId, JsonNode message)
+        internal void OnMessageChanged(int channel, int messageId, JsonNode message)
         {
-            // A null message passes null files on to gpy; a message whose attachment list can't be
+            // A null message passes null files on to OnAttachmentsChanged; a message whose attachment list can't be
             // completed is ignored rather than treated as losing its files.
             JsonArray files = message is null ? null : MessageChangeJournal.CompleteAttachmentFiles(message);
             if (message is not null && files is null) return;
-            gpy(channel, messageId, files);
+            OnAttachmentsChanged(channel, messageId, files);
         }
-        internal void gpy(int channel, int messageId, JsonArray files)
+        internal void OnAttachmentsChanged(int channel, int messageId, JsonArray files)
         {
             if (!IsCurrent()) return;
             // Each matching row whose file is missing from files is switched to its unavailable
@@ -106,33 +106,33 @@ public partial class MainWindow
                 if (rowChannel == channel && rowMessage == messageId && !HasAttachment(files, rowFile))
                     revalidate();
         }
-        internal void gpz()
+        internal void Cancel()
         {
-            alive = false; gpv(); query.IsEnabled = false;
+            alive = false; ResetResults(); query.IsEnabled = false;
             status.Text = Localization.T("账号、连接或服务器已改变，请关闭并重新打开搜索。");
             timer.Stop();
-            Window._messageChanges.Changed -= gpx;
-            Window._messageChanges.AttachmentsChanged -= gpy;
+            Window._messageChanges.Changed -= OnMessageChanged;
+            Window._messageChanges.AttachmentsChanged -= OnAttachmentsChanged;
             // Delegate equality compares target and method, so the window hooks are cleared only
             // while they still belong to this panel and not to a newer one.
-            if (Window._invalidateMessageSearch == (Action<int?>)gpw)
+            if (Window._invalidateMessageSearch == (Action<int?>)InvalidateResults)
                 Window._invalidateMessageSearch = null;
-            if (Window._cancelMessageSearch == (Action)gpz)
+            if (Window._cancelMessageSearch == (Action)Cancel)
                 Window._cancelMessageSearch = null;
         }
-        internal void gqa(object a, System.EventArgs b)
+        internal void OnTimerTick(object sender, System.EventArgs e)
         {
             // Runs on each timer tick; a lost session, a closed drawer or a changed drawer mode
             // closes the panel.
-            if (!IsCurrent()) { gpz(); return; }
-            if (!gps())
+            if (!IsCurrent()) { Cancel(); return; }
+            if (!ScopeValid())
             {
-                // The reset and the message happen once per scope loss; gqm clears scopeChanged
+                // The reset and the message happen once per scope loss; OnScopeChanged clears scopeChanged
                 // when a new scope is picked.
                 if (!scopeChanged)
                 {
                     scopeChanged = true;
-                    gpv();
+                    ResetResults();
                     status.Text = Localization.T("原会话已切换或不可用，请重新选择搜索范围。");
                 }
                 return;
@@ -143,28 +143,28 @@ public partial class MainWindow
             if (roles != ownRoles)
             {
                 ownRoles = roles;
-                gpw(null);
+                InvalidateResults(null);
             }
         }
-        internal async Task gqb(bool append = false)
+        internal async Task SearchAsync(bool append = false)
         {
-            if (!IsCurrent() || !gpt() || pending != 0) return;
+            if (!IsCurrent() || !SearchAllowed() || pending != 0) return;
             string text = query.Text.Trim();
             if (text.Length < 2)
             {
-                gpv();
+                ResetResults();
                 status.Text = Localization.T("请输入至少 2 个字符。");
                 return;
             }
             // Paging needs the same trimmed text as the first page and a remaining cursor;
             // otherwise the call does nothing.
             if (append && (text != searched || (next is null && nextFile is null))) return;
-            if (!append) { gpv(); searched = text; }
-            int? channelScope = gpr();
-            // version identifies this request; gpv bumps request, so any later reset makes this
+            if (!append) { ResetResults(); searched = text; }
+            int? channelScope = ScopeChannel();
+            // version identifies this request; ResetResults bumps request, so any later reset makes this
             // response stale.
             int version = ++request; pending = version;
-            errors.Visibility = Visibility.Collapsed; status.Text = Localization.T("正在查找…"); gpu();
+            errors.Visibility = Visibility.Collapsed; status.Text = Localization.T("正在查找…"); UpdateButtons();
             var req = new JsonObject
             {
                 ["query"] = text,
@@ -176,7 +176,7 @@ public partial class MainWindow
             };
             // Checked after the await and again on failure: the scope, the query text and the
             // request counter must all be unchanged.
-            bool RequestCurrent() => IsCurrent() && gpt() && gpr() == channelScope && request == version
+            bool RequestCurrent() => IsCurrent() && SearchAllowed() && ScopeChannel() == channelScope && request == version
                                      && query.Text.Trim() == text;
             try
             {
@@ -185,9 +185,9 @@ public partial class MainWindow
                 if (result is not JsonObject || result["messages"] is not JsonArray || result["files"] is not JsonArray)
                     throw new InvalidOperationException(Localization.T("服务器返回的搜索结果无效，请重试。"));
                 // The buttons built below capture this viewVersion, so they stop acting after the
-                // next gpv.
+                // next ResetResults.
                 int resultVersion = viewVersion;
-                bool ResultCurrent() => IsCurrent() && gpt() && gpr() == channelScope && viewVersion == resultVersion
+                bool ResultCurrent() => IsCurrent() && SearchAllowed() && ScopeChannel() == channelScope && viewVersion == resultVersion
                                         && query.Text.Trim() == text;
                 foreach (var m in Json.Arr(result["messages"]).Where(n => n is not null))
                 {
@@ -197,7 +197,7 @@ public partial class MainWindow
                     if (id <= 0 || channel <= 0 || Window.MessageChannelRevoked(channel)
                         || (channelScope is int scopeId && channel != scopeId) || !seen.Add("m:" + id)) continue;
                     messageIds.Add(id);
-                    Window.AddMessageResult(results, m, channel, (_, _) => gqc(id, channel, null, ResultCurrent), null);
+                    Window.AddMessageResult(results, m, channel, (_, _) => OpenResultAsync(id, channel, null, ResultCurrent), null);
                 }
                 foreach (var item in Json.Arr(result["files"]).Where(n => n?["file"] is not null))
                 {
@@ -229,11 +229,11 @@ public partial class MainWindow
                         row.Children.Add(unavailable);
                         if (focus) query.Focus();
                     }
-                    // Registered so gpy can revalidate this row when the message's attachments
+                    // Registered so OnAttachmentsChanged can revalidate this row when the message's attachments
                     // change; a later row with the same key replaces it.
                     fileRows[(channel, id, fileId)] = Revalidate;
-                    UiKit.Button(actions, Localization.T("附件 · ") + name, () => gqc(id, channel, fileId, FileCurrent, Revalidate), false);
-                    UiKit.Button(actions, Localization.T("跳转到消息"), () => gqc(id, channel, null, FileCurrent, Revalidate), false);
+                    UiKit.Button(actions, Localization.T("附件 · ") + name, () => OpenResultAsync(id, channel, fileId, FileCurrent, Revalidate), false);
+                    UiKit.Button(actions, Localization.T("跳转到消息"), () => OpenResultAsync(id, channel, null, FileCurrent, Revalidate), false);
                 }
                 next = result["nextCursor"]?.DeepClone();
                 nextFile = result["nextFileCursor"]?.DeepClone();
@@ -252,16 +252,16 @@ public partial class MainWindow
                 errors.Visibility = Visibility.Visible; errors.BringIntoView();
                 AppLog.Write("message-search", ex.GetType().Name);
             }
-            finally { if (RequestCurrent()) { pending = 0; gpu(); } }
+            finally { if (RequestCurrent()) { pending = 0; UpdateButtons(); } }
         }
 
-        internal async Task gqc(int messageId, int channelId, int? fileId, Func<bool> resultCurrent, Action markUnavailable = null)
+        internal async Task OpenResultAsync(int messageId, int channelId, int? fileId, Func<bool> resultCurrent, Action markUnavailable = null)
         {
             var navigation = new MessageSearchResultScope { search = this, resultCurrent = resultCurrent, channelId = channelId };
             // actionOwner allows only one navigation or preview at a time across all result rows.
             if (!navigation.resultCurrent() || actionOwner is not null) return;
             // A fresh token lets finally clear actionOwner only if this call still owns it, since
-            // gpv may clear it and a later action may set its own.
+            // ResetResults may clear it and a later action may set its own.
             var owner = new object();
             actionOwner = owner;
             navigation.navigationDrawer = Window._messageSearchDrawerOpenVersion;
@@ -310,7 +310,7 @@ public partial class MainWindow
                 else
                 {
                     // Only the jump path sets mayClose, so a stale failure is reported as a notice
-                    // only after Navigate has started and grf returns true.
+                    // only after Navigate has started and navigation.IsCurrent returns true.
                     mayClose = true;
                     await api.Navigate(target, navigation.IsCurrent,
                         navigation.CloseOwnedDrawer);
@@ -334,9 +334,9 @@ public partial class MainWindow
                         Window.Notice(UserError.Format(ex), NoticeKind.Error);
                     return;
                 }
-                // gpw resets the results before the error is shown, and retryAppend is cleared so
+                // InvalidateResults resets the results before the error is shown, and retryAppend is cleared so
                 // that Retry runs a fresh search.
-                gpw(null); error.Text = UserError.Format(ex); retryAppend = false;
+                InvalidateResults(null); error.Text = UserError.Format(ex); retryAppend = false;
                 errors.Visibility = Visibility.Visible; errors.BringIntoView();
                 AppLog.Write("message-search-result", ex.GetType().Name);
             }
@@ -351,66 +351,66 @@ public partial class MainWindow
         /// These are the Task-returning forms of a new search, the next page and a retry; the async
         /// void handlers below wrap the same calls for WPF events.
         /// </summary>
-        internal Task gqd() => gqb();
-        internal Task gqe() => gqb(true);
-        internal Task gqf() => gqb(retryAppend);
-        internal async void gqg(object a, RoutedEventArgs b)
+        internal Task NewSearchAsync() => SearchAsync();
+        internal Task NextPageAsync() => SearchAsync(true);
+        internal Task RetryAsync() => SearchAsync(retryAppend);
+        internal async void OnSearchClick(object sender, RoutedEventArgs e)
         {
-            await gqb();
+            await SearchAsync();
         }
-        internal async void gqh(object a, RoutedEventArgs b)
+        internal async void OnMoreClick(object sender, RoutedEventArgs e)
         {
-            await gqb(true);
+            await SearchAsync(true);
         }
-        internal async void gqi(object a, RoutedEventArgs b)
+        internal async void OnRetryClick(object sender, RoutedEventArgs e)
         {
-            await gqb(retryAppend);
+            await SearchAsync(retryAppend);
         }
-        internal async void gqj(object a, KeyEventArgs e)
+        internal async void OnQueryKeyDown(object a, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
             {
                 // Marked handled so the Enter press is not processed further.
                 e.Handled = true;
-                await gqb();
+                await SearchAsync();
             }
         }
-        internal void gqk(object a, TextChangedEventArgs b)
+        internal void OnQueryChanged(object sender, TextChangedEventArgs e)
         {
-            // gqc captures queryVersion into navigationQuery; clearing searched stops paging until
+            // OpenResultAsync captures queryVersion into navigationQuery; clearing searched stops paging until
             // a new search runs.
             queryVersion++;
-            gpv(); searched = "";
+            ResetResults(); searched = "";
         }
-        internal void gql(object a, SelectionChangedEventArgs b)
+        internal void OnKindChanged(object sender, SelectionChangedEventArgs e)
         {
             queryVersion++;
-            gpv(); searched = "";
+            ResetResults(); searched = "";
         }
-        internal void gqm(object a, SelectionChangedEventArgs b)
+        internal void OnScopeChanged(object sender, SelectionChangedEventArgs e)
         {
             queryVersion++;
-            // Clearing scopeChanged enables search again after gqa flagged the old scope as lost.
+            // Clearing scopeChanged enables search again after OnTimerTick flagged the old scope as lost.
             scopeChanged = false;
-            gpv(); searched = "";
+            ResetResults(); searched = "";
         }
     }
 
-    private sealed class abj
+    private sealed class MessageSearchNavigation
     {
         public JsonNode raw;
         public Func<bool> current;
-        public MainWindow.MessageSearchScope gqn;
-        public abj() { }
+        public MainWindow.MessageSearchScope search;
+        public MessageSearchNavigation() { }
 
         /// <summary>
         /// Returns a deep copy of raw for any argument, so callers can change the result without
         /// altering raw.
         /// </summary>
-        internal Task<JsonNode> gqo(int a) => Task.FromResult(this.raw.DeepClone());
+        internal Task<JsonNode> CopyRaw(int messageId) => Task.FromResult(this.raw.DeepClone());
         /// <summary>
         /// Forwards to the window's message navigation, passing the stored current predicate.
         /// </summary>
-        internal Task gqp(int channel, int? target) => this.gqn.Window.NavigateToMessageAsync(channel, target, this.current);
+        internal Task NavigateAsync(int channel, int? target) => this.search.Window.NavigateToMessageAsync(channel, target, this.current);
     }
 }

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
 
         internal bool IsCurrent()
         {
-            if ((ownedClose ? search.gpp() : search.IsCurrent())
+            if ((ownedClose ? search.SessionCurrent() : search.IsCurrent())
                 && navigationDrawer == search.Window._messageSearchDrawerOpenVersion
                 && navigationAccess == search.Window._messageSearchAccessVersion
                 && navigationQuery == search.queryVersion)
