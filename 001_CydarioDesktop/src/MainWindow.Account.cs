@@ -415,31 +415,31 @@ public partial class MainWindow
 
     /// <summary>
     /// Sets the own presence (online, idle, offline or dnd) through users.setPresence, or through
-    /// mutate when one is supplied; the work is the state machine ail below.
+    /// mutate when one is supplied; the work is the state machine SetOwnPresenceStateMachine below.
     /// </summary>
     private Task SetOwnPresenceAsync(string status, Func<string, Task<JsonNode>>? mutate = null)
     {
-        var machine = new ail { igm = this, status = status, mutate = mutate, igl = AsyncTaskMethodBuilder.Create(), igk = -1 };
-        machine.igl.Start(ref machine);
-        return machine.igl.Task;
+        var machine = new SetOwnPresenceStateMachine { _window = this, status = status, mutate = mutate, _builder = AsyncTaskMethodBuilder.Create(), _state = -1 };
+        machine._builder.Start(ref machine);
+        return machine._builder.Task;
     }
 
     /// <summary>
-    /// What ail keeps across its await: the window, and the surface, cloud account generation and
+    /// What SetOwnPresenceStateMachine keeps across its await: the window, and the surface, cloud account generation and
     /// server it started under.
     /// </summary>
-    private struct mf
+    private struct PresenceClosure
     {
-        public MainWindow eja;
+        public MainWindow window;
         public SurfaceContext context;
         public long generation;
         public string server;
     }
 
     /// <summary>
-    /// ail's check after its await: still the same session, cloud account generation and server.
+    /// SetOwnPresenceStateMachine's check after its await: still the same session, cloud account generation and server.
     /// </summary>
-    private bool bpd(ref mf closure) =>
+    private bool PresenceClosureCurrent(ref PresenceClosure closure) =>
         closure.context.SameSession(this) && closure.generation == _cloudAccountGeneration && closure.server == _settings.Server;
 
     /// <summary>
@@ -447,23 +447,23 @@ public partial class MainWindow
     /// error.
     /// </summary>
     [StructLayout(LayoutKind.Auto)]
-    private struct ail : IAsyncStateMachine
+    private struct SetOwnPresenceStateMachine : IAsyncStateMachine
     {
         /// <summary>
         /// Step marker: 0 means waiting on mutate, 1 means waiting on the server call, -2 means
         /// finished, and any other value means a fresh start.
         /// </summary>
-        public int igk;
+        public int _state;
 
-        public AsyncTaskMethodBuilder igl;
+        public AsyncTaskMethodBuilder _builder;
 
-        public MainWindow igm;
+        public MainWindow _window;
 
         public string status;
 
         public Func<string, Task<JsonNode>> mutate;
 
-        private mf closure;
+        private PresenceClosure closure;
 
         private int ownId;
 
@@ -485,21 +485,20 @@ public partial class MainWindow
             // Only assigned on a fresh start; on resumption the stored awaiter is used
             // instead, so the default value is never dereferenced.
             ServerConnection connection = default(ServerConnection);
-            int num = igk;
-            MainWindow mainWindow = igm;
+            int state = _state;
+            MainWindow mainWindow = _window;
             try
             {
                 do
                 {
                     // The unsigned comparison treats -1 and every other negative value as a
                     // fresh start, while 0 and 1 resume.
-                    if ((uint)num > 1u)
+                    if ((uint)state > 1u)
                     {
-                        closure.eja = igm;
-                        string text = status;
+                        closure.window = _window;
                         // Exactly four status strings are accepted; anything else, null
                         // included, throws before any state changes.
-                        if (!((text == "online" || text == "idle" || text == "offline" || text == "dnd")))
+                        if (!(status == "online" || status == "idle" || status == "offline" || status == "dnd"))
                         {
                             throw new ArgumentException(Localization.T("无效的状态。"));
                         }
@@ -519,13 +518,11 @@ public partial class MainWindow
                         {
                             break;
                         }
-                        MainWindow mainWindow2 = mainWindow;
                         // Each accepted call takes the next write version. Example: call A
                         // takes 5, then call B takes 6 before A's reply arrives; A then sees 5
                         // != 6 and discards its reply.
-                        long num2 = mainWindow._presenceWriteVersion + 1;
-                        mainWindow2._presenceWriteVersion = num2;
-                        version = num2;
+                        version = mainWindow._presenceWriteVersion + 1;
+                        mainWindow._presenceWriteVersion = version;
                         request = presenceRequest with
                         {
                             Intent = version
@@ -539,12 +536,11 @@ public partial class MainWindow
                         try
                         {
                             TaskAwaiter<JsonNode> awaiter;
-                            if (num == 0 || num == 1)
+                            if (state == 0 || state == 1)
                             {
                                 awaiter = pendingAwaiter;
                                 pendingAwaiter = default(TaskAwaiter<JsonNode>);
-                                int num3 = (num = -1);
-                                igk = num3;
+                                _state = state = -1;
                             }
                             else
                             {
@@ -564,10 +560,9 @@ public partial class MainWindow
                                     awaiter = mutate(status).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
-                                        int num4 = (num = 0);
-                                        igk = num4;
+                                        _state = state = 0;
                                         pendingAwaiter = awaiter;
-                                        igl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                        _builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                         return;
                                     }
                                 }
@@ -579,35 +574,34 @@ public partial class MainWindow
                                     }).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
-                                        int num4 = (num = 1);
-                                        igk = num4;
+                                        _state = state = 1;
                                         pendingAwaiter = awaiter;
-                                        igl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                        _builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                         return;
                                     }
                                 }
                             }
-                            JsonNode jsonNode = awaiter.GetResult();
+                            JsonNode reply = awaiter.GetResult();
                             // The reply is ignored when the post-await check fails, when a
                             // newer call has taken the version, or when the server no longer
                             // supports manual idle.
-                            if (!mainWindow.bpd(ref closure) || version != mainWindow._presenceWriteVersion || (status == "idle" && !mainWindow.SupportsServerFeature("manualIdlePresence")))
+                            if (!mainWindow.PresenceClosureCurrent(ref closure) || version != mainWindow._presenceWriteVersion || (status == "idle" && !mainWindow.SupportsServerFeature("manualIdlePresence")))
                             {
                                 break;
                             }
-                            JsonNode jsonNode2;
-                            if (mainWindow._users.TryGetValue(ownId, out jsonNode2))
+                            JsonNode ownUser;
+                            if (mainWindow._users.TryGetValue(ownId, out ownUser))
                             {
                                 // The status echoed by the server is preferred, and the
                                 // requested status is used when the reply is null or has no
                                 // status. If the own user is not in _users, nothing is
                                 // refreshed.
-                                jsonNode2["status"] = ((jsonNode != null) ? Json.Str(jsonNode["status"], null!) : null) ?? status;
+                                ownUser["status"] = ((reply != null) ? Json.Str(reply["status"], null!) : null) ?? status;
                                 mainWindow.RefreshOwnPresence();
                                 mainWindow.RefreshMembers();
                             }
                         }
-                        catch (Exception) when (!mainWindow.bpd(ref closure))
+                        catch (Exception) when (!mainWindow.PresenceClosureCurrent(ref closure))
                         {
                         }
                     }
@@ -616,7 +610,7 @@ public partial class MainWindow
                         // Removes the pending entry only when the routine is not suspended, so
                         // a retry with the same request is suppressed for the whole round
                         // trip.
-                        if (num < 0)
+                        if (state < 0)
                         {
                             mainWindow._presencePending.Remove(request);
                         }
@@ -628,22 +622,22 @@ public partial class MainWindow
             {
                 // Both failure and success reset the captured values and the request before
                 // completing the task.
-                igk = -2;
-                closure = default(mf);
+                _state = -2;
+                closure = default(PresenceClosure);
                 request = null;
-                igl.SetException(exception);
+                _builder.SetException(exception);
                 return;
             }
-            igk = -2;
-            closure = default(mf);
+            _state = -2;
+            closure = default(PresenceClosure);
             request = null;
-            igl.SetResult();
+            _builder.SetResult();
         }
 
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            igl.SetStateMachine(stateMachine);
+            _builder.SetStateMachine(stateMachine);
         }
     }
 
