@@ -662,19 +662,19 @@ public partial class MainWindow
 
     /// <summary>
     /// Opens the remove or ban dialog for a member (communities.kick / communities.ban); the work
-    /// is the state machine aiw below. queryRoles and mutate replace the server calls when given.
+    /// is the state machine ShowCommunityModerationStateMachine below. queryRoles and mutate replace the server calls when given.
     /// </summary>
     private Task ShowCommunityModerationAsync(int userId, bool ban, Func<Task<JsonNode>>? queryRoles = null,
         Func<string, JsonObject, Task>? mutate = null)
     {
-        var machine = new aiw { iiw = this, userId = userId, ban = ban, queryRoles = queryRoles, mutate = mutate, iiv = AsyncTaskMethodBuilder.Create(), iiu = -1 };
-        machine.iiv.Start(ref machine);
-        return machine.iiv.Task;
+        var machine = new ShowCommunityModerationStateMachine { _window = this, userId = userId, ban = ban, queryRoles = queryRoles, mutate = mutate, _builder = AsyncTaskMethodBuilder.Create(), _state = -1 };
+        machine._builder.Start(ref machine);
+        return machine._builder.Task;
     }
 
     private sealed partial class CommunityModerationDialog
     {
-        public MainWindow etn = null!;
+        public MainWindow window = null!;
         public int account;
         public int communityId;
         public ServerConnection? connection;
@@ -690,9 +690,9 @@ public partial class MainWindow
         /// The dialog stays valid only while the own id, selected community, connection object
         /// and modal host are the ones it opened with and CanModerateCommunity still holds.
         /// </summary>
-        internal bool eto() => etn._ownId == account && etn._communityId == communityId
-            && ReferenceEquals(etn._server, connection) && ReferenceEquals(etn._modalHost, host) && etn.CanModerateCommunity;
-        internal Task Reopen() => etn.ShowCommunityModerationAsync(userId, ban, queryRoles, mutate);
+        internal bool IsCurrent() => window._ownId == account && window._communityId == communityId
+            && ReferenceEquals(window._server, connection) && ReferenceEquals(window._modalHost, host) && window.CanModerateCommunity;
+        internal Task Reopen() => window.ShowCommunityModerationAsync(userId, ban, queryRoles, mutate);
         internal bool IsTarget(JsonNode? member) => member != null && Json.Int(member["userId"]) == userId;
         /// <summary>
         /// A null role maps to id 0, so it matches only if targetRoles contains 0.
@@ -702,7 +702,7 @@ public partial class MainWindow
         {
             // Rights are rechecked at submit time, not only when the dialog opened; a failed
             // check throws before any request is sent.
-            if (!eto() || etn.IsProtectedCommunityTarget(userId)) throw new InvalidOperationException(T("服务器或成员管理权限已变化，请重新打开。"));
+            if (!IsCurrent() || window.IsProtectedCommunityTarget(userId)) throw new InvalidOperationException(T("服务器或成员管理权限已变化，请重新打开。"));
             var payload = new JsonObject { ["communityId"] = communityId, ["userId"] = userId };
             // Only bans carry a reason, trimmed; a kick payload holds just the two ids.
             if (ban) payload["reason"] = reason.Text.Trim();
@@ -712,14 +712,14 @@ public partial class MainWindow
             if (mutate != null) await mutate(method, payload);
             else await connection.MutateAsync(method, payload);
             // Returning here skips closing the modal and the success notice.
-            if (!eto()) return;
-            etn.CloseModal();
-            etn.Notice(ban ? T("已封禁此服务器成员。") : T("已移出此服务器。"), NoticeKind.Success);
-            if (mutate == null) await etn.RefreshStructureAsync();
+            if (!IsCurrent()) return;
+            window.CloseModal();
+            window.Notice(ban ? T("已封禁此服务器成员。") : T("已移出此服务器。"), NoticeKind.Success);
+            if (mutate == null) await window.RefreshStructureAsync();
         }
         internal Task Cancel()
         {
-            etn.CloseModal();
+            window.CloseModal();
             return Task.CompletedTask;
         }
     }
@@ -729,17 +729,17 @@ public partial class MainWindow
     /// check allows it.
     /// </summary>
     [StructLayout(LayoutKind.Auto)]
-    private struct aiw : IAsyncStateMachine
+    private struct ShowCommunityModerationStateMachine : IAsyncStateMachine
     {
         /// <summary>
         /// Step marker: 0 means waiting on queryRoles, 1 means waiting on the server query, -2
         /// means finished.
         /// </summary>
-        public int iiu;
+        public int _state;
 
-        public AsyncTaskMethodBuilder iiv;
+        public AsyncTaskMethodBuilder _builder;
 
-        public MainWindow iiw;
+        public MainWindow _window;
 
         public int userId;
 
@@ -757,16 +757,16 @@ public partial class MainWindow
 
         void IAsyncStateMachine.MoveNext()
         {
-            int num = iiu;
-            MainWindow mainWindow = iiw;
+            int state = _state;
+            MainWindow mainWindow = _window;
             try
             {
                 do
                 {
-                    if ((uint)num > 1u)
+                    if ((uint)state > 1u)
                     {
                         closure = new CommunityModerationDialog();
-                        closure.etn = iiw;
+                        closure.window = _window;
                         closure.userId = userId;
                         closure.ban = ban;
                         closure.queryRoles = queryRoles;
@@ -777,7 +777,7 @@ public partial class MainWindow
                         {
                             throw new InvalidOperationException(Localization.T("当前不能管理此服务器成员。"));
                         }
-                        // Values are captured before the await so that eto can test them after
+                        // Values are captured before the await so that IsCurrent can test them after
                         // it.
                         closure.communityId = mainWindow._communityId;
                         closure.connection = mainWindow._server;
@@ -793,22 +793,20 @@ public partial class MainWindow
                     try
                     {
                         TaskAwaiter<JsonNode> awaiter;
-                        if (num == 0 || num == 1)
+                        if (state == 0 || state == 1)
                         {
                             awaiter = pendingAwaiter;
                             pendingAwaiter = default(TaskAwaiter<JsonNode>);
-                            int num4 = (num = -1);
-                            iiu = num4;
+                            _state = state = -1;
                         }
                         else if (closure.queryRoles != null)
                         {
                             awaiter = closure.queryRoles().GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                int num3 = (num = 0);
-                                iiu = num3;
+                                _state = state = 0;
                                 pendingAwaiter = awaiter;
-                                iiv.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                _builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
                         }
@@ -824,10 +822,9 @@ public partial class MainWindow
                             }).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                int num4 = (num = 1);
-                                iiu = num4;
+                                _state = state = 1;
                                 pendingAwaiter = awaiter;
-                                iiv.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                _builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
                         }
@@ -836,8 +833,8 @@ public partial class MainWindow
                     catch (Exception ex)
                     {
                         // A failed lookup clears the panel and shows the error with a retry
-                        // button, but only while eto passes; either way the routine stops.
-                        if (closure.eto())
+                        // button, but only while IsCurrent passes; either way the routine stops.
+                        if (closure.IsCurrent())
                         {
                             panel.Children.Clear();
                             UiKit.ShowError(panel, ex);
@@ -845,16 +842,16 @@ public partial class MainWindow
                         }
                         break;
                     }
-                    if (!closure.eto())
+                    if (!closure.IsCurrent())
                     {
                         break;
                     }
-                    // Role ids from the assignments accepted by etq; a null result gives an
+                    // Role ids from the assignments accepted by IsTarget; a null result gives an
                     // empty set.
                     closure.targetRoles = ((result == null) ? null : Json.Arr(result["assignments"]).Where(closure.IsTarget).Select((JsonNode a) => Json.Int(a["roleId"])))?.ToHashSet() ?? new HashSet<int>();
-                    // Highest position among the roles accepted by etr, or 0 when none match.
+                    // Highest position among the roles accepted by IsTargetRole, or 0 when none match.
                     // Example: positions 3 and 7 give 7.
-                    int num2 = ((result != null) ? Json.Arr(result["roles"]).Where(closure.IsTargetRole).Select((JsonNode r) => Json.Int(r["position"])).DefaultIfEmpty().Max() : 0);
+                    int targetPosition = ((result != null) ? Json.Arr(result["roles"]).Where(closure.IsTargetRole).Select((JsonNode r) => Json.Int(r["position"])).DefaultIfEmpty().Max() : 0);
                     panel.Children.Clear();
                     // Denied by default. A null result, or a target that became protected
                     // meanwhile, stays denied.
@@ -866,7 +863,7 @@ public partial class MainWindow
                         // The community owner may always proceed; anyone else needs an own
                         // position strictly above the target's. Example: target 7 with own 7
                         // is refused, while own 8 is allowed.
-                        allowed = ownerId == mainWindow._ownId || num2 < Json.Int(result["ownPosition"]);
+                        allowed = ownerId == mainWindow._ownId || targetPosition < Json.Int(result["ownPosition"]);
                     }
                     if (!allowed)
                     {
@@ -876,7 +873,7 @@ public partial class MainWindow
                     UiKit.Heading(panel, mainWindow.UserName(closure.userId), closure.ban ? Localization.T("仅封禁当前服务器。此成员将被移出并无法再次加入，其他服务器和平台账号不受影响。") : Localization.T("仅移出当前服务器并断开这里的语音。此成员以后仍可以重新加入。"));
                     // The reason input exists only for a ban; for a removal it stays null.
                     closure.reason = (closure.ban ? UiKit.Input(panel, Localization.T("封禁原因（可选）"), "", 500, multiline: true) : null);
-                    // The confirm button runs ets and is styled red with white text to mark a
+                    // The confirm button runs Submit and is styled red with white text to mark a
                     // destructive action.
                     Button button = UiKit.Button(panel, closure.ban ? Localization.T("确认封禁此服务器成员") : Localization.T("确认移出此服务器"), closure.Submit);
                     button.Background = UiKit.Brush("#DA373C");
@@ -899,22 +896,22 @@ public partial class MainWindow
             {
                 // Clears the captured values and the panel reference on both failure and
                 // success paths.
-                iiu = -2;
+                _state = -2;
                 closure = null;
                 panel = null;
-                iiv.SetException(exception);
+                _builder.SetException(exception);
                 return;
             }
-            iiu = -2;
+            _state = -2;
             closure = null;
             panel = null;
-            iiv.SetResult();
+            _builder.SetResult();
         }
 
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            iiv.SetStateMachine(stateMachine);
+            _builder.SetStateMachine(stateMachine);
         }
     }
 

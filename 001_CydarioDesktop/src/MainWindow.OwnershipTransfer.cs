@@ -1,5 +1,5 @@
 /*
- * Drives three moderation surfaces inside the main window. The ban-or-kick dialog rechecks eto()
+ * Drives three moderation surfaces inside the main window. The ban-or-kick dialog rechecks IsCurrent()
  * and the target's protection, then sends communities.ban or communities.kick through the injected
  * mutate delegate if one is given, or through the connection otherwise. The bans controller pages
  * through communities.getBans with a cursor and removes duplicate members by user id, and each
