@@ -61,13 +61,13 @@ namespace Cydario.Desktop; public partial class MainWindow
       }
       else if (TargetProperty() == "userId")
       {
-        targets.ItemsSource = fbm._vm.Members.Select(m => new Choice(m.Id, m.Name)).ToList();
+        targets.ItemsSource = window._vm.Members.Select(m => new Choice(m.Id, m.Name)).ToList();
       }
       else
       {
         // Community roles come from the loaded channel data, while plain roles come from the
         // window bootstrap.
-        JsonNode? roles = TargetProperty() == "communityRoleId" ? data?["communityRoles"] : fbm._bootstrap?["roles"];
+        JsonNode? roles = TargetProperty() == "communityRoleId" ? data?["communityRoles"] : window._bootstrap?["roles"];
         targets.ItemsSource = Json.Arr(roles).Select(r => new Choice(Json.Int(r["id"], 0), Json.Str(r["name"], ""))).ToList();
       }
       targets.SelectedIndex = 0;
@@ -123,7 +123,7 @@ namespace Cydario.Desktop; public partial class MainWindow
       data = next;
       Select();
       Render();
-      fbm.Notice(Localization.T("频道权限已保存。"), NoticeKind.Success);
+      window.Notice(Localization.T("频道权限已保存。"), NoticeKind.Success);
     }
 
     internal async Task ResetAsync()
@@ -141,7 +141,7 @@ namespace Cydario.Desktop; public partial class MainWindow
       data = next;
       Select();
       Render();
-      fbm.Notice(Localization.T("已删除该对象的频道权限覆盖。"), NoticeKind.Success);
+      window.Notice(Localization.T("已删除该对象的频道权限覆盖。"), NoticeKind.Success);
     }
   }
 
@@ -162,11 +162,11 @@ namespace Cydario.Desktop; public partial class MainWindow
       // syncing lets the category template replace the overrides.
       string message = synced ? Localization.T("保留当前权限，此频道以后独立管理。") : Localization.T("分类模板将替换此频道的权限覆盖。");
       var confirmation = new ChannelSyncConfirmation { toggle = this, committed = false };
-      editor.fbm.ConfirmAction(label, message, confirmation.CommitAsync, true, true, true);
+      editor.window.ConfirmAction(label, message, confirmation.CommitAsync, true, true, true);
       // The panel stays disabled while the modal is open, and the close callback set next
       // re-enables it.
       editor.panel.IsEnabled = false;
-      editor.fbm._modalClosed = () => editor.panel.IsEnabled = true;
+      editor.window._modalClosed = () => editor.panel.IsEnabled = true;
       return Task.CompletedTask;
     }
   }
@@ -185,7 +185,7 @@ namespace Cydario.Desktop; public partial class MainWindow
       }
       // Without a supplied mutate delegate, the user needs channel-permission or community
       // management rights; otherwise the confirmation does nothing.
-      if (editor.mutate is null && !editor.fbm.Can("MANAGE_CHANNEL_PERMISSIONS") && !editor.fbm.ManageCommunity)
+      if (editor.mutate is null && !editor.window.Can("MANAGE_CHANNEL_PERMISSIONS") && !editor.window.ManageCommunity)
       {
         return;
       }
@@ -206,13 +206,13 @@ namespace Cydario.Desktop; public partial class MainWindow
       // The structure is refreshed only on the default path, when no mutate delegate was supplied.
       if (editor.IsCurrent() && editor.mutate is null)
       {
-        await editor.fbm.RefreshStructureAsync();
+        await editor.window.RefreshStructureAsync();
       }
       if (editor.IsCurrent())
       {
         // Reopens the permissions view with the same query and mutate delegate to show the new
         // sync state.
-        await editor.fbm.ShowChannelPermissionsAsync(editor.channel, editor.query, editor.mutate);
+        await editor.window.ShowChannelPermissionsAsync(editor.channel, editor.query, editor.mutate);
       }
     }
   }
@@ -243,13 +243,13 @@ namespace Cydario.Desktop; public partial class MainWindow
   /// <summary>
   /// Opens the drawer "频道权限 · name" over the channel's permission overrides; query and mutate,
   /// when supplied, replace channels.getPermissions and the server mutations. The work is the
-  /// state machine aiu below.
+  /// state machine ShowChannelPermissionsStateMachine below.
   /// </summary>
   private Task ShowChannelPermissionsAsync(ChannelItem channel, Func<Task<JsonNode>>? query = null, Func<string, JsonObject, Task>? mutate = null)
   {
-    var machine = new aiu { iin = this, channel = channel, query = query, mutate = mutate, iim = AsyncTaskMethodBuilder.Create(), iil = -1 };
-    machine.iim.Start(ref machine);
-    return machine.iim.Task;
+    var machine = new ShowChannelPermissionsStateMachine { _window = this, channel = channel, query = query, mutate = mutate, _builder = AsyncTaskMethodBuilder.Create(), _state = -1 };
+    machine._builder.Start(ref machine);
+    return machine._builder.Task;
   }
 
   /// <summary>
@@ -259,7 +259,7 @@ namespace Cydario.Desktop; public partial class MainWindow
 
   private sealed partial class ChannelPermissionEditor
   {
-    public MainWindow fbm = null!;
+    public MainWindow window = null!;
     public Func<Task<JsonNode>>? query;
     public ChannelItem channel = null!;
     public Func<string, JsonObject, Task>? mutate;
@@ -281,11 +281,11 @@ namespace Cydario.Desktop; public partial class MainWindow
     /// The drawer, connection, account and community the editor was opened under are still the
     /// window's.
     /// </summary>
-    internal bool IsCurrent() => generation == fbm._drawerGeneration && ReferenceEquals(connection, fbm._server) && account == fbm._ownId && community == fbm._communityId;
+    internal bool IsCurrent() => generation == window._drawerGeneration && ReferenceEquals(connection, window._server) && account == window._ownId && community == window._communityId;
 
     internal async Task<JsonNode> LoadDataAsync() => query is not null ? await query() : (await connection!.QueryAsync("channels.getPermissions", new { channelId = channel.Id }))!;
 
-    internal Task RetryAsync() => fbm.ShowChannelPermissionsAsync(channel, query, mutate);
+    internal Task RetryAsync() => window.ShowChannelPermissionsAsync(channel, query, mutate);
 
     /// <summary>
     /// Sends one write, through mutate when supplied, one at a time, and runs after only while the
@@ -362,16 +362,16 @@ namespace Cydario.Desktop; public partial class MainWindow
   /// targets and per-key values.
   /// </summary>
   [StructLayout(LayoutKind.Auto)]
-  private struct aiu : IAsyncStateMachine
+  private struct ShowChannelPermissionsStateMachine : IAsyncStateMachine
   {
     /// <summary>
     /// Step marker: 0 means waiting on the load, -2 means finished.
     /// </summary>
-    public int iil;
+    public int _state;
 
-    public AsyncTaskMethodBuilder iim;
+    public AsyncTaskMethodBuilder _builder;
 
-    public MainWindow iin;
+    public MainWindow _window;
 
     public Func<Task<JsonNode>> query;
 
@@ -385,8 +385,8 @@ namespace Cydario.Desktop; public partial class MainWindow
 
     void IAsyncStateMachine.MoveNext()
     {
-      int num = iil;
-      MainWindow mainWindow = iin;
+      int state = _state;
+      MainWindow mainWindow = _window;
       try
       {
         do
@@ -394,10 +394,10 @@ namespace Cydario.Desktop; public partial class MainWindow
           // A fresh start opens the drawer with the channel name in its title and
           // captures the drawer generation, connection, account and community for
           // the later check.
-          if (num != 0)
+          if (state != 0)
           {
             closure = new ChannelPermissionEditor();
-            closure.fbm = iin;
+            closure.window = _window;
             closure.query = query;
             closure.channel = channel;
             closure.mutate = mutate;
@@ -410,30 +410,27 @@ namespace Cydario.Desktop; public partial class MainWindow
           }
           try
           {
-            TaskAwaiter<JsonNode> awaiter2;
-            if (num != 0)
+            TaskAwaiter<JsonNode> awaiter;
+            if (state != 0)
             {
               // LoadDataAsync performs the load, either through the query delegate or
               // through channels.getPermissions.
-              awaiter2 = closure.LoadDataAsync().GetAwaiter();
-              if (!awaiter2.IsCompleted)
+              awaiter = closure.LoadDataAsync().GetAwaiter();
+              if (!awaiter.IsCompleted)
               {
-                int num2 = (num = 0);
-                iil = num2;
-                pendingAwaiter = awaiter2;
-                iim.AwaitUnsafeOnCompleted(ref awaiter2, ref this);
+                _state = state = 0;
+                pendingAwaiter = awaiter;
+                _builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                 return;
               }
             }
             else
             {
-              awaiter2 = pendingAwaiter;
+              awaiter = pendingAwaiter;
               pendingAwaiter = default(TaskAwaiter<JsonNode>);
-              int num3 = (num = -1);
-              iil = num3;
+              _state = state = -1;
             }
-            JsonNode result2 = awaiter2.GetResult();
-            closure.data = result2;
+            closure.data = awaiter.GetResult();
           }
           catch (Exception ex)
           {
@@ -461,14 +458,14 @@ namespace Cydario.Desktop; public partial class MainWindow
           // entries starting with "@everyone"; unmigrated data with a communityRoles
           // array gives four; otherwise, including null data, only two entries
           // without "@everyone" are offered.
-          bool flag = closure.data?["communityRoles"] is JsonArray;
+          bool hasCommunityRoles = closure.data?["communityRoles"] is JsonArray;
           bool migrated = closure.data != null && Json.Bool(closure.data["legacyRolesMigrated"]);
-          string[] array2 = (migrated ? new string[3]
+          string[] kinds = (migrated ? new string[3]
           {
             "@everyone",
             Localization.T("社区身份组"),
             Localization.T("成员")
-          } : (flag ? new string[4]
+          } : (hasCommunityRoles ? new string[4]
           {
             "@everyone",
             Localization.T("社区身份组"),
@@ -480,7 +477,7 @@ namespace Cydario.Desktop; public partial class MainWindow
             Localization.T("成员")
           }));
           // The first entry of whichever list applies is preselected.
-          closure.kind = UiKit.Select(closure.panel, Localization.T("权限对象"), array2, array2[0]);
+          closure.kind = UiKit.Select(closure.panel, Localization.T("权限对象"), kinds, kinds[0]);
           closure.targets = new ComboBox();
           closure.panel.Children.Add(closure.targets);
           closure.checks = new StackPanel();
@@ -509,20 +506,20 @@ namespace Cydario.Desktop; public partial class MainWindow
       }
       catch (Exception exception)
       {
-        iil = -2;
+        _state = -2;
         closure = null;
-        iim.SetException(exception);
+        _builder.SetException(exception);
         return;
       }
-      iil = -2;
+      _state = -2;
       closure = null;
-      iim.SetResult();
+      _builder.SetResult();
     }
 
     [DebuggerHidden]
     void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
     {
-      iim.SetStateMachine(stateMachine);
+      _builder.SetStateMachine(stateMachine);
     }
   }
 }
