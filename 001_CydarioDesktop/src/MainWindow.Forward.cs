@@ -74,7 +74,7 @@ namespace Cydario.Desktop
                     target.row.Children.Add(line);
                     // The thread button is added only when the server reports the
                     // "threadDirectory" feature, so rows have no expansion on servers without it.
-                    if (gjs.SupportsServerFeature("threadDirectory"))
+                    if (window.SupportsServerFeature("threadDirectory"))
                     {
                         var toggle = new ThreadToggle { owner = target };
                         var button = new Button { Content = Localization.T("讨论串"), Tag = "threads:" + toggle.owner.target.entry.Id, Padding = new(6, 3, 6, 3), Margin = new(8, 2, 0, 2) };
@@ -162,12 +162,12 @@ namespace Cydario.Desktop
             /// </summary>
             internal void AttachHandlers()
             {
-                gjs._messageChanges.Changed -= OnMessageChanged;
-                gjs._messageChanges.Changed += OnMessageChanged;
-                gjs.MessageChannelAccessLost -= OnAccessLost;
-                gjs.MessageChannelAccessLost += OnAccessLost;
-                gjs.MessageChannelPermissionsChanged -= OnPermissionsChanged;
-                gjs.MessageChannelPermissionsChanged += OnPermissionsChanged;
+                window._messageChanges.Changed -= OnMessageChanged;
+                window._messageChanges.Changed += OnMessageChanged;
+                window.MessageChannelAccessLost -= OnAccessLost;
+                window.MessageChannelAccessLost += OnAccessLost;
+                window.MessageChannelPermissionsChanged -= OnPermissionsChanged;
+                window.MessageChannelPermissionsChanged += OnPermissionsChanged;
             }
 
             internal void OnLoaded(object sender, RoutedEventArgs e)
@@ -177,15 +177,15 @@ namespace Cydario.Desktop
 
             internal void OnUnloaded(object sender, RoutedEventArgs e)
             {
-                gjs._messageChanges.Changed -= OnMessageChanged;
-                gjs.MessageChannelAccessLost -= OnAccessLost;
-                gjs.MessageChannelPermissionsChanged -= OnPermissionsChanged;
+                window._messageChanges.Changed -= OnMessageChanged;
+                window.MessageChannelAccessLost -= OnAccessLost;
+                window.MessageChannelPermissionsChanged -= OnPermissionsChanged;
             }
 
             /// <summary>
             /// Pauses the batch only when one exists, the session is current, and the dropped
             /// connection is the one the session was using; otherwise it returns null. The returned
-            /// resume delegate is cached in gjt, so every suspension hands back the same instance.
+            /// resume delegate is cached in the resume field, so every suspension hands back the same instance.
             /// </summary>
             internal Func<ServerConnection, Task> SuspendFor(ServerConnection previous)
             {
@@ -194,7 +194,7 @@ namespace Cydario.Desktop
                 verifySource = true;
                 excerpt.Visibility = Visibility.Collapsed;
                 send.IsEnabled = false;
-                return gjt ??= ResumeAsync;
+                return resume ??= ResumeAsync;
             }
 
             /// <summary>
@@ -208,17 +208,17 @@ namespace Cydario.Desktop
             internal async Task ResumeAsync(ServerConnection replacement)
             {
                 if (pendingBatch != null) await pendingBatch;
-                if (gjs._exit || !ReferenceEquals(gjs._modalHost, host) || gjs._ownId != context.AccountId || gjs._token != context.Token
-                    || gjs._communityId != context.CommunityId || gjs._settings.Server != server || gjs._channelId != channel
-                    || gjs._socialNavigationGeneration != navigation || !ReferenceEquals(gjs._server, replacement)
-                    || !replacement.Connected || !gjs.SupportsServerFeature("messageForwarding")) return;
+                if (window._exit || !ReferenceEquals(window._modalHost, host) || window._ownId != context.AccountId || window._token != context.Token
+                    || window._communityId != context.CommunityId || window._settings.Server != server || window._channelId != channel
+                    || window._socialNavigationGeneration != navigation || !ReferenceEquals(window._server, replacement)
+                    || !replacement.Connected || !window.SupportsServerFeature("messageForwarding")) return;
                 connection = replacement;
-                context = gjs.CaptureSurfaceContext();
-                account = gjs._cloudAccountGeneration;
-                load = gjs._loadGeneration;
+                context = window.CaptureSurfaceContext();
+                account = window._cloudAccountGeneration;
+                load = window._loadGeneration;
                 latestPermissions = null;
                 suspended = false;
-                if (gjs.MessageChannelRevoked(sourceChannel) || !gjs.ChannelAllows(sourceChannel, "VIEW_CHANNEL")) DisableSource();
+                if (window.MessageChannelRevoked(sourceChannel) || !window.ChannelAllows(sourceChannel, "VIEW_CHANNEL")) DisableSource();
                 RunBatch(batch);
             }
 
@@ -239,7 +239,7 @@ namespace Cydario.Desktop
             /// </summary>
             internal void OnRemoveClick(object sender, RoutedEventArgs e)
             {
-                if (!session.IsCurrent() || session.gjs._modalBusy) return;
+                if (!session.IsCurrent() || session.window._modalBusy) return;
                 session.selected.Remove(destination);
                 session.status.Text = Localization.F("已选择 {0} / 5", session.selected.Count);
                 session.Render();
@@ -273,7 +273,7 @@ namespace Cydario.Desktop
             {
                 var session = pass.session;
                 var threadDestination = new ForwardDestination(entry.Id, Json.Int(root["id"], 0));
-                if (!session.IsCurrent() || session.gjs._modalBusy || !canReply || session.deletedTargets.Contains(threadDestination)) return Task.CompletedTask;
+                if (!session.IsCurrent() || session.window._modalBusy || !canReply || session.deletedTargets.Contains(threadDestination)) return Task.CompletedTask;
                 // The five-target limit rejects only new destinations; a destination that is
                 // already selected passes this check.
                 if (session.selected.Count >= 5 && !session.selected.Contains(threadDestination))
@@ -312,7 +312,7 @@ namespace Cydario.Desktop
             internal void OnChecked(object sender, RoutedEventArgs e)
             {
                 var session = target.pass.session;
-                if (!session.IsCurrent() || session.gjs._modalBusy) return;
+                if (!session.IsCurrent() || session.window._modalBusy) return;
                 if (session.selected.Count >= 5 && !session.selected.Contains(destination))
                 {
                     // Resetting the box raises OnUnchecked synchronously, which removes nothing
@@ -330,7 +330,7 @@ namespace Cydario.Desktop
             internal void OnUnchecked(object sender, RoutedEventArgs e)
             {
                 var session = target.pass.session;
-                if (!session.IsCurrent() || session.gjs._modalBusy) return;
+                if (!session.IsCurrent() || session.window._modalBusy) return;
                 session.selected.Remove(destination);
                 session.status.Text = Localization.F("已选择 {0} / 5", session.selected.Count);
                 session.RenderChips();
@@ -350,7 +350,7 @@ namespace Cydario.Desktop
             internal async void OnClick(object sender, RoutedEventArgs e)
             {
                 var session = owner.target.pass.session;
-                if (!session.IsCurrent() || session.gjs._modalBusy) return;
+                if (!session.IsCurrent() || session.window._modalBusy) return;
                 if (children != null)
                 {
                     owner.row.Children.Remove(children);
@@ -362,7 +362,7 @@ namespace Cydario.Desktop
                 // The offline loader is passed only when the session has offline thread data;
                 // otherwise null is passed.
                 Func<JsonObject, Task<JsonNode>> offline = session.offlineThreads != null ? owner.target.LoadOfflineThreads : null;
-                await session.gjs.BuildThreadDirectoryViewAsync(children, owner.target.entry.Id, owner.target.SelectThread, IsShown, offline, true);
+                await session.window.BuildThreadDirectoryViewAsync(children, owner.target.entry.Id, owner.target.SelectThread, IsShown, offline, true);
             }
 
             /// <summary>
@@ -387,7 +387,7 @@ namespace Cydario.Desktop
             /// </summary>
             internal void Release()
             {
-                if (ReferenceEquals(session.gjs._suspendForwardBatch, suspend)) session.gjs._suspendForwardBatch = null;
+                if (ReferenceEquals(session.window._suspendForwardBatch, suspend)) session.window._suspendForwardBatch = null;
             }
         }
 
@@ -417,7 +417,7 @@ namespace Cydario.Desktop
                 if (!IsCurrent()) throw new OperationCanceledException();
                 if (session.sourceChannel > 0)
                 {
-                    if (session.gjs.MessageChannelRevoked(session.sourceChannel) || !session.gjs.ChannelAllows(session.sourceChannel, "VIEW_CHANNEL")) session.DisableSource();
+                    if (session.window.MessageChannelRevoked(session.sourceChannel) || !session.window.ChannelAllows(session.sourceChannel, "VIEW_CHANNEL")) session.DisableSource();
                 }
                 if (session.sourceDeleted || session.deletedTargets.Contains(attempt.Destination))
                     throw new RpcException(Localization.T("原消息或转发目标已不存在。"), "NOT_FOUND");
@@ -506,8 +506,8 @@ namespace Cydario.Desktop
         /// </summary>
         private sealed partial class ForwardSession
         {
-            public MainWindow gjs;
-            public Func<ServerConnection, Task> gjt;
+            public MainWindow window;
+            public Func<ServerConnection, Task> resume;
             public MessageItem message;
             public int sourceChannel, channel, load, navigation;
             public long account, targetVersion;
@@ -531,24 +531,24 @@ namespace Cydario.Desktop
             public Func<int, JsonObject, Task<JsonNode>> offlineThreads;
             public Func<MessageForwardBatch, ForwardAttempt, Task> offlineSend;
 
-            internal bool IsCurrent() => !suspended && ReferenceEquals(gjs._modalHost, host) && context.SameSession(gjs)
-                && account == gjs._cloudAccountGeneration && server == gjs._settings.Server;
+            internal bool IsCurrent() => !suspended && ReferenceEquals(window._modalHost, host) && context.SameSession(window)
+                && account == window._cloudAccountGeneration && server == window._settings.Server;
 
             /// <summary>
             /// A target is blocked when its channel is revoked or the latest permission snapshot
             /// (or, before one arrives, the bootstrap's) does not grant sending there.
             /// </summary>
             internal bool TargetBlocked(int channelId) =>
-                gjs.MessageChannelRevoked(channelId)
+                window.MessageChannelRevoked(channelId)
                 || (latestPermissions?[channelId.ToString()]?["permissions"] is { } granted
                     ? !Json.Bool(granted["VIEW_CHANNEL"]) || !Json.Bool(granted["SEND_MESSAGES"])
-                    : !gjs.ChannelAllows(channelId, "SEND_MESSAGES"));
+                    : !window.ChannelAllows(channelId, "SEND_MESSAGES"));
 
             internal void OnPermissionsChanged(JsonObject permissions)
             {
                 if (!IsCurrent()) return;
                 latestPermissions = permissions;
-                if (gjs.MessageChannelRevoked(sourceChannel) || !gjs.ChannelAllows(sourceChannel, "VIEW_CHANNEL")) DisableSource();
+                if (window.MessageChannelRevoked(sourceChannel) || !window.ChannelAllows(sourceChannel, "VIEW_CHANNEL")) DisableSource();
                 if (batch is null && selected.RemoveWhere(destination => TargetBlocked(destination.ChannelId)) > 0)
                 {
                     Render();
@@ -585,7 +585,7 @@ namespace Cydario.Desktop
                 await pendingBatch;
                 if (!IsCurrent()) return;
                 ShowAttempts(run);
-                if (run.Attempts.All(attempt => attempt.Succeeded)) gjs.CloseModal();
+                if (run.Attempts.All(attempt => attempt.Succeeded)) window.CloseModal();
                 else send.IsEnabled = CanRetry(run);
             }
 

@@ -711,7 +711,7 @@ public partial class MainWindow
             .Where(entry => entry.Kind is not ("server" or "voice")).ToList();
         var session = new ForwardSession
         {
-            gjs = this, message = message, sourceChannel = Json.Int(message.Data["channelId"]), channel = _channelId,
+            window = this, message = message, sourceChannel = Json.Int(message.Data["channelId"]), channel = _channelId,
             load = _loadGeneration, navigation = _socialNavigationGeneration, account = _cloudAccountGeneration,
             server = _settings.Server, context = CaptureSurfaceContext(), connection = _server, host = modal, entries = entries,
             forums = Json.Arr(channels["channels"]).Where(row => Json.Str(row?["type"]) == "FORUM").Select(row => Json.Int(row!["id"])).ToHashSet(),
