@@ -300,54 +300,54 @@ public partial class MainWindow : Window
 	private bool IsDrawerDockVisible=>_drawerDocked&&DrawerPanel.Visibility==Visibility.Visible;
 	private bool MemberRailPreference=>!IsHome&&((ActualWidth>0?ActualWidth:Width)<1200?_narrowMembers:_settings.ShowMembers);
 	/// <summary>
-	/// Rebuilds the member list from the known users through xa: in a community only its members,
+	/// Rebuilds the member list from the known users through MemberRowBuilder: in a community only its members,
 	/// banned and deleted users left out, higher role groups first, then by name.
 	/// </summary>
 	private void RefreshMembers()
 	{
-		var members=new xa{fzi=this};
-		members.community=Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(members.fzj);
+		var members=new MemberRowBuilder{window=this};
+		members.community=Core.Json.Arr(_bootstrap?["communities"]).FirstOrDefault(members.IsCurrentCommunity);
 		members.memberIds=members.community?["memberIds"] is System.Text.Json.Nodes.JsonArray ids?ids.Select(id=>Core.Json.Int(id)).ToHashSet():null;
 		_vm.Members.Clear();
-		foreach(var member in _users.Values.Where(members.fzk).Select(members.fzl).OrderByDescending(m=>m.GroupPosition).ThenBy(m=>m.Name,StringComparer.CurrentCultureIgnoreCase))_vm.Members.Add(member);
+		foreach(var member in _users.Values.Where(members.IsListed).Select(members.ToMemberItem).OrderByDescending(m=>m.GroupPosition).ThenBy(m=>m.Name,StringComparer.CurrentCultureIgnoreCase))_vm.Members.Add(member);
 	}
 	// Member row builder for RefreshMembers (moved from MainWindow.ServerEventClosures.cs, which stays out of the build).
-	private sealed class xa
+	private sealed class MemberRowBuilder
 	{
-		public MainWindow fzi;
+		public MainWindow window;
 		public HashSet<int> memberIds;
 		public JsonNode community;
-		internal bool fzj(JsonNode c)
+		internal bool IsCurrentCommunity(JsonNode c)
 		{
-			return c != null && Json.Int(c["id"]) == fzi._communityId;
+			return c != null && Json.Int(c["id"]) == window._communityId;
 		}
-		internal bool fzk(JsonNode u)
+		internal bool IsListed(JsonNode u)
 		{
 			// Leaves out banned users and users named exactly "Deleted User". The member-id filter
 			// applies only when a set exists and a community is selected; with community 0 every
 			// remaining user passes.
-			return !Json.Bool(u["banned"]) && Json.Str(u["name"], "") != "Deleted User" && (this.memberIds is null || this.fzi._communityId == 0 || this.memberIds.Contains(Json.Int(u["id"])));
+			return !Json.Bool(u["banned"]) && Json.Str(u["name"], "") != "Deleted User" && (this.memberIds is null || this.window._communityId == 0 || this.memberIds.Contains(Json.Int(u["id"])));
 		}
-		internal MemberItem fzl(JsonNode u)
+		internal MemberItem ToMemberItem(JsonNode u)
 		{
 			var id = Json.Int(u["id"]);
 			// Status is lower-cased, so "DND" and "dnd" are handled the same way.
 			var status = Json.Str(u["status"]).ToLowerInvariant();
 			// Idle, away and do-not-disturb users count as online, so they get online grouping and
 			// role groups.
-			var Online = status == "online"
+			var online = status == "online"
 				|| status == "idle"
 				|| status == "away"
 				|| status == "dnd";
 			// Finds the first voice channel whose participant object has this user's id as a key.
 			// If none has it, the default pair has a null Value, so voiceState becomes null.
-			var voice = fzi._voiceUsers.FirstOrDefault(p => p.Value.ContainsKey(id.ToString()));
+			var voice = window._voiceUsers.FirstOrDefault(p => p.Value.ContainsKey(id.ToString()));
 			var voiceState = voice.Value?[id.ToString()];
 			// Voice activity takes priority: screen sharing, then muted, then plain voice. Without
 			// voice, the label comes from online or offline status.
 			var activity = voiceState != null
 				? (Json.Bool(voiceState["sharingScreen"]) ? Localization.T("正在共享屏幕") : Json.Bool(voiceState["micMuted"]) ? Localization.T("语音中 · 已静音") : Localization.T("语音中"))
-				: Online ? Localization.T("在线")
+				: online ? Localization.T("在线")
 				: Localization.T("离线");
 			// Outside voice, idle/away and dnd replace the plain online label with their own. For
 			// example, "dnd" with no voice state gives the dnd label.
@@ -362,26 +362,26 @@ public partial class MainWindow : Window
 			}
 			// Role groups are used only for online members, so offline members always fall into
 			// the offline group.
-			var group = Online ? this.community?["memberRoleGroups"]?[id.ToString()] : null;
+			var group = online ? this.community?["memberRoleGroups"]?[id.ToString()] : null;
 			var roleNames = this.community?["memberRoleNames"]?[id.ToString()];
 			var roles = RoleDisplay.Labels(roleNames is null ? Array.Empty<string>()
 				: Json.Arr(roleNames).Select(n => Json.Str(n, "")), null);
 			// Each status has its own color: offline, idle/away, dnd, and the remaining online
 			// statuses.
 			return new MemberItem(id, Json.Str(u["name"], ""), activity,
-					!Online ? "#80848E"
+					!online ? "#80848E"
 					: status is "idle" or "away" ? "#E2B45E"
 					: status == "dnd" ? "#DA373C"
 					: "#23A55A",
-					Online)
+					online)
 			{
 				Avatar = u["avatar"],
 				Roles = roles,
 				Activity = voiceState != null ? activity : "",
-				CustomStatus = this.fzi.UserCustomStatus(id),
-				NameColor = this.fzi.CommunityRoleColor(id, this.fzi._communityId),
-				DisplayGroup = group == null ? new MemberDisplayGroup(Online ? 0 : -1, Online ? Localization.T("在线") : Localization.T("离线")) : new MemberDisplayGroup(Json.Int(group["id"]), Json.Str(group["name"], "")),
-				GroupPosition = group != null ? Json.Int(group["position"]) : (Online ? 0 : -1)
+				CustomStatus = this.window.UserCustomStatus(id),
+				NameColor = this.window.CommunityRoleColor(id, this.window._communityId),
+				DisplayGroup = group == null ? new MemberDisplayGroup(online ? 0 : -1, online ? Localization.T("在线") : Localization.T("离线")) : new MemberDisplayGroup(Json.Int(group["id"]), Json.Str(group["name"], "")),
+				GroupPosition = group != null ? Json.Int(group["position"]) : (online ? 0 : -1)
 			};
 		}
 	}

@@ -930,7 +930,7 @@ public partial class MainWindow : Window
 					accepted++;
 					// Built as the member list builds its rows (RefreshMembers), with the voter's pronouns
 					// and about text as the second line.
-					var member = new xa { fzi = this }.fzl(user!) with
+					var member = new MemberRowBuilder { window = this }.ToMemberItem(user!) with
 					{
 						Activity = NativeProfileCard.Localized(NativeProfileCard.Json(user?["pronounsJson"]), ";"),
 						CustomStatus = NativeProfileCard.Localized(NativeProfileCard.Json(user?["aboutJson"]), "⏎ ")
