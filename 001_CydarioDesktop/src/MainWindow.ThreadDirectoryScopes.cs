@@ -5,7 +5,7 @@
  * result is dropped rather than applied to a view that has changed. Sync requests layer their
  * checks from cursor to access to structure. The thread composer creates one thread and then opens
  * it. The thread directory loads pages into button rows, and message-change events remove deleted
- * roots from it. Each row's ki entry checks again that the directory is current before calling the
+ * roots from it. Each row's ThreadDirectoryEntry checks again that the directory is current before calling the
  * Choose callback.
  */
 using System;
@@ -415,7 +415,7 @@ public partial class MainWindow : Window
                         // outside selection mode every row stays clickable.
                         button.IsEnabled = !Selection | canReply;
                         button.ToolTip = Selection && !canReply ? Localization.T("此讨论目前不能回复或接收转发。") : detail;
-                        var entry = new ki
+                        var entry = new ThreadDirectoryEntry
                         {
                             Directory = this,
                             Message = message,
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
         internal Task ReloadIfCurrentAsync() => Current() ? LoadAsync(false) : Task.CompletedTask;
     }
 
-    private sealed partial class ki
+    private sealed partial class ThreadDirectoryEntry
     {
         public Button Row;
         public int Id;
