@@ -641,7 +641,7 @@ public partial class MainWindow
         if ((_server is null && query is null) || _channelId == 0) return;
         _stopPinnedUpdates?.Invoke();
         var panel = OpenDrawer(Localization.T("置顶消息"), "pinned");
-        var pinned = new mz
+        var pinned = new PinnedDrawerScope
         {
             window = this, connection = _server, account = _ownId, channel = _channelId, generation = _drawerGeneration,
             session = CaptureSurfaceContext(), server = _settings.Server, query = query, navigate = navigate,

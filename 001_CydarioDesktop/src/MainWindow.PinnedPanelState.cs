@@ -26,7 +26,7 @@ public partial class MainWindow : Window
 
 
 
-    private sealed partial class mz
+    private sealed partial class PinnedDrawerScope
     {
         public bool suspended;
 

@@ -35,7 +35,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class mz
+    private sealed partial class PinnedDrawerScope
     {
         internal async Task LoadPinsAsync()
         {
@@ -57,11 +57,11 @@ public partial class MainWindow : Window
                     // Each object is deep-cloned before it is edited, so the response nodes are
                     // left as they were. An entry with no "pinned" value is marked pinned. The
                     // Select is lazy and runs when Reconcile enumerates it.
-                    var arrivals=items.OfType<JsonObject>().Select(_ => { var message=_.DeepClone();if(message["pinned"]is null){message["pinned"]=true;} return message; });
+                    var arrivals=items.OfType<JsonObject>().Select(item => { var message=item.DeepClone();if(message["pinned"]is null){message["pinned"]=true;} return message; });
                     // Keys are the ids, with 0 when an id is missing. A duplicate key makes
                     // ToDictionary throw, which the catch shows as an error while the old pins
                     // stay.
-                    pins=window._messageChanges.Reconcile(channel,read.Revision,arrivals).Where(IsPinnedInChannel).ToDictionary(_=>Json.Int(_["id"],0));denied=false;status.Text="";}
+                    pins=window._messageChanges.Reconcile(channel,read.Revision,arrivals).Where(IsPinnedInChannel).ToDictionary(pin=>Json.Int(pin["id"],0));denied=false;status.Text="";}
                 catch(Exception exception){if(!IsCurrent()||ticket!=loadGeneration){return;}if(exception is RpcException{Code:"FORBIDDEN"or"UNAUTHORIZED"or"NOT_FOUND"}){denied=true;pins.Clear();}status.Text=UserError.Format(exception);}
                 finally{if(IsCurrent()&&ticket==loadGeneration){busy=false;refresh.IsEnabled=true;Render();}}
                 }finally{read?.Dispose();}
