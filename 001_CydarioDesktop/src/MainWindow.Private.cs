@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Cydario.Core;
 using Cydario.Core.Media;
-using Ntf = Cydario.Core.Media.NotificationTone;
 
 namespace Cydario.Desktop;
 
@@ -80,7 +79,7 @@ public partial class MainWindow
                 if (!_callTimerReady) { _callRingTimer.Tick += PrivateCallTimerElapsed; _callTimerReady = true; }
                 if (state == "ringing" && _endingPrivateCall != id)
                 {
-                    if (!wasRinging) PlaySound(Ntf.CallRing);
+                    if (!wasRinging) PlaySound(NotificationTone.CallRing);
                     _callRingTimer.Start();
                     if (incoming && !wasRinging && !IsActive)
                         ShowTrayNotification(10000, "Cydario · " + title, Localization.T("邀请你进行语音通话"),
