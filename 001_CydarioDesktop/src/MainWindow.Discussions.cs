@@ -488,7 +488,7 @@ public partial class MainWindow
 
             // While a committed refresh is outstanding, its saved flag is used, because the detail
             // is about to be replaced.
-            bool privateNameChanged = committedRefresh?.Item3 ?? DetailNameChanged();
+            bool privateNameChanged = committedRefresh?.NameChanged ?? DetailNameChanged();
             if (name.Text.Length == 0 && selected.Count == 0 && !privateNameChanged)
             {
                 window.CloseModal();
@@ -535,7 +535,7 @@ public partial class MainWindow
         public TextBlock? error;
         public TextBox? detailName;
         public TextBlock? selectionNotice;
-        public (int, bool, bool)? committedRefresh;
+        public (int Id, bool Created, bool NameChanged)? committedRefresh;
         public CheckBox? showArchived;
         public TextBox? discussionSearch;
         public TextBox? name;
@@ -642,7 +642,7 @@ public partial class MainWindow
         {
             await LoadPrivateChannelParticipantsAsync();
             if (!DirectoryCurrent() || !directoryFresh || committedRefresh is not { } committed) return;
-            await RefreshDetail(committed.Item1, committed.Item3);
+            await RefreshDetail(committed.Id, committed.NameChanged);
             if (DirectoryCurrent()) committedRefresh = null;
         }
     }
