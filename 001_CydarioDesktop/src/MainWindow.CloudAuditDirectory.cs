@@ -7,7 +7,7 @@
  * preview and join. Each asynchronous surface captures generation counters (account, server,
  * channel, navigation, settings form) and a local version when it starts. It drops any awaited
  * result once one of those has changed or its panel has closed. Busy flags taken through
- * NoMoney.Scope keep each surface to one load or join in flight, and the join commits all local
+ * BusyHold.Scope keep each surface to one load or join in flight, and the join commits all local
  * state inside AppState.RunDirectoryJoinMutation.
  */
 using System.Globalization;
@@ -745,9 +745,9 @@ public partial class MainWindow : Window
         // load more. Only one load runs at a time.
         async Task LoadDirectoryAsync(bool append)
         {
-            var money = NoMoney.Scope(ref busy, () => busy = false);
-            if (money is null) return;
-            using var _ = money;
+            var hold = BusyHold.Scope(ref busy, () => busy = false);
+            if (hold is null) return;
+            using var _ = hold;
             var revision = queryRevision;
             activeRevision = revision;
             var term = query.Text.Trim();

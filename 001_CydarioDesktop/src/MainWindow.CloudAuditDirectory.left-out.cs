@@ -147,9 +147,9 @@ public partial class MainWindow
         // api runs.
         async Task LoadAsync()
         {
-            var money = NoMoney.Scope(ref reading);
-            if (money is null) return;
-            using var _ = money;
+            var hold = BusyHold.Scope(ref reading);
+            if (hold is null) return;
+            using var _ = hold;
             retry.Visibility = Visibility.Collapsed; join.Visibility = Visibility.Collapsed;
             status.Text = Localization.T("正在读取并校验公开服务器资料…");
             UiKit.SetActionsEnabled(shell, false);
@@ -238,9 +238,9 @@ public partial class MainWindow
                 account != _cloudAccountGeneration || server != _settings.Server || channel != _channelId ||
                 navigation != _socialNavigationGeneration ||
                 settings != _settingsFormGeneration || !shell.IsAlive())) return;
-            var money = Cydario.Control.NoMoney.Scope(ref joining);
-            if (money is null) return;
-            using var guard = money;
+            var hold = Cydario.Control.BusyHold.Scope(ref joining);
+            if (hold is null) return;
+            using var guard = hold;
             // All actions are disabled during the join, and they stay disabled afterwards.
             join.IsEnabled = false; retry.IsEnabled = false; UiKit.SetActionsEnabled(shell, false);
             status.Text = Localization.T("正在执行公开提供方独立验证…");
