@@ -33,7 +33,7 @@ public sealed class AudioProcessing : IDisposable
             {
                 // Frames are 960 samples and the filter length is 9600 samples, which is 200 ms at
                 // 48 kHz.
-                echo = Api.EchoInit(960, 9600);
+                echo = Api.EchoInit(FrameSamples, 9600);
                 if (echo == 0)
                     throw new IOException(Localization.T("无法初始化回声消除。"));
                 SetInt(echo, 24, 48000, Api.EchoControl);
@@ -43,7 +43,7 @@ public sealed class AudioProcessing : IDisposable
             // switched by the denoise flag.
             if (denoise || echoCancellation)
             {
-                preprocess = Api.PreprocessInit(960, 48000);
+                preprocess = Api.PreprocessInit(FrameSamples, 48000);
                 if (preprocess == 0)
                     throw new IOException(Localization.T("无法初始化降噪。"));
                 SetInt(preprocess, 0, denoise ? 1 : 0, Api.PreprocessControl);
