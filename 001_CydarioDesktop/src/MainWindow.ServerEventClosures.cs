@@ -35,77 +35,77 @@ namespace Cydario.Desktop;
 #pragma warning disable WPF0003
 public partial class MainWindow
 {
-    private sealed partial class vf
+    private sealed partial class MessageDeletedEvent
     {
-        internal void fve()
+        internal void Handle()
         {
             // The channel is read first so that events for a channel whose access was revoked
             // return before anything, including the sync record, is touched.
-            var ChannelId = Json.Int(n?["channelId"]);
-            if (this.fvd.fsw.MessageChannelRevoked(ChannelId))
+            var channelId = Json.Int(n?["channelId"]);
+            if (this.scope.window.MessageChannelRevoked(channelId))
             {
                 return;
             }
             // The sync event is recorded before any local state changes, and only for channels
             // that are still readable.
-            this.fvd.fsw.RememberSyncEvent(n);
-            var Id = Json.Int(n?["messageId"]);
+            this.scope.window.RememberSyncEvent(n);
+            var id = Json.Int(n?["messageId"]);
             // A null payload falls back to the open channel, so the cleanup calls below always get
             // a channel id to work on.
-            var channel = n == null ? this.fvd.fsw._channelId : Json.Int(n["channelId"]);
+            var channel = n == null ? this.scope.window._channelId : Json.Int(n["channelId"]);
             // The bookmark, change-log, sidebar, reply-target, thread-root and attachment updates
             // all run before the rows are removed, so they still see the deleted message.
-            this.fvd.fsw.BookmarkMessageDeleted(Id);
-            this.fvd.fsw._messageChanges.Record(channel, Id, null, false);
-            this.fvd.fsw.RemoveSidebarDiscussion(channel, Id);
-            this.fvd.fsw.MarkDeletedReplyTarget(channel, Id);
-            this.fvd.fsw.HandleOpenThreadRootDeletion(channel, Id);
-            this.fvd.fsw.ReconcileOpenAttachment(channel, Id);
+            this.scope.window.BookmarkMessageDeleted(id);
+            this.scope.window._messageChanges.Record(channel, id, null, false);
+            this.scope.window.RemoveSidebarDiscussion(channel, id);
+            this.scope.window.MarkDeletedReplyTarget(channel, id);
+            this.scope.window.HandleOpenThreadRootDeletion(channel, id);
+            this.scope.window.ReconcileOpenAttachment(channel, id);
             // Only the first row with this id is removed, both here and in the thread list below.
-            var message=this.fvd.fsw._vm.Messages.FirstOrDefault(m=>m.Id==Id);
+            var message=this.scope.window._vm.Messages.FirstOrDefault(m=>m.Id==id);
             if(message!=null)
             {
-                this.fvd.fsw._vm.Messages.Remove(message);
+                this.scope.window._vm.Messages.Remove(message);
             }
-            var threadMessage=this.fvd.fsw._threadMessages.FirstOrDefault(m=>m.Id==Id);
+            var threadMessage=this.scope.window._threadMessages.FirstOrDefault(m=>m.Id==id);
             if(threadMessage!=null)
             {
-                this.fvd.fsw._threadMessages.Remove(threadMessage);
+                this.scope.window._threadMessages.Remove(threadMessage);
             }
             // Runs after both lists have changed so the empty state matches the final row counts.
-            this.fvd.fsw.UpdateEmpty();
+            this.scope.window.UpdateEmpty();
         }
     }
-    private sealed class vg
+    private sealed class MessageIdFilter
     {
         public int id;
-        internal bool fvf(MessageItem m)
+        internal bool IsMessage(MessageItem m)
         {
             return m.Id == id;
         }
-        internal bool fvg(MessageItem m)
+        internal bool IsThreadMessage(MessageItem m)
         {
             return m.Id == id;
         }
     }
-    private sealed class vh
+    private sealed class TypingEvent
     {
         public JsonNode n;
-        public uy fvh;
-        internal void fvi()
+        public ServerEventScope scope;
+        internal void Handle()
         {
             // The connection is passed along with the payload, which lets ReceiveTyping judge
             // whether the event is still from the current server.
-            fvh.fsw.ReceiveTyping(n, fvh.connection);
+            scope.window.ReceiveTyping(n, scope.connection);
         }
     }
-    private sealed class vi
+    private sealed class ChannelAccessRevokedEvent
     {
         public JsonNode n;
-        public uy fvj;
-        internal void fvk()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (!ReferenceEquals(fvj.fsw._server, fvj.connection))
+            if (!ReferenceEquals(scope.window._server, scope.connection))
             {
                 return;
             }
@@ -113,385 +113,385 @@ public partial class MainWindow
             // The payload may be a bare channel id or an object with an "id" field, so both shapes
             // are accepted. The channel is revoked first so that the refreshes below already treat
             // it as unreadable.
-            fvj.fsw.RevokeMessageChannel(n is JsonValue ? Json.Int(n, 0) : Json.Int(n?["id"]));
+            scope.window.RevokeMessageChannel(n is JsonValue ? Json.Int(n, 0) : Json.Int(n?["id"]));
             // After a revoke, the cached bookmark, poll, ban, audit and scheduled-event data may
             // include content from the lost channel, so all of it is refreshed or marked stale.
-            fvj.fsw.RefreshBookmarkAccessAsync();
-            fvj.fsw.InvalidatePollAccess();
-            fvj.fsw._invalidatePollVoters?.Invoke();
-            fvj.fsw._invalidateCommunityBans?.Invoke();
-            fvj.fsw._invalidateCommunityAudit?.Invoke();
-            fvj.fsw._invalidateScheduledEvents?.Invoke();
-            fvj.fsw.Safe(Localization.T("刷新服务器和频道列表"), fvj.fsw.RefreshStructureAsync);
+            scope.window.RefreshBookmarkAccessAsync();
+            scope.window.InvalidatePollAccess();
+            scope.window._invalidatePollVoters?.Invoke();
+            scope.window._invalidateCommunityBans?.Invoke();
+            scope.window._invalidateCommunityAudit?.Invoke();
+            scope.window._invalidateScheduledEvents?.Invoke();
+            scope.window.Safe(Localization.T("刷新服务器和频道列表"), scope.window.RefreshStructureAsync);
         }
     }
-    private sealed class vj
+    private sealed class UserJoinedEvent
     {
         public JsonNode n;
-        public uy fvl;
-        internal void fvm()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (ReferenceEquals(fvl.fsw._server, fvl.connection))
+            if (ReferenceEquals(scope.window._server, scope.connection))
             {
                 // A missing status and an empty string both end up as "online". For example, a
                 // status of "" has length 0, so the fallback is used.
-                fvl.fsw.UpdateUserEvent(n, Json.Str(n?["status"], "online").Length > 0 ? Json.Str(n?["status"], "online") : "online");
+                scope.window.UpdateUserEvent(n, Json.Str(n?["status"], "online").Length > 0 ? Json.Str(n?["status"], "online") : "online");
             }
         }
     }
-    private sealed class vk
+    private sealed class NewMessageEvent
     {
         public JsonNode n;
-        public uy fvn;
-        internal void fvo()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fvn.fsw.OnMessage(n);
+            scope.window.OnMessage(n);
         }
     }
-    private sealed class vl
+    private sealed class UserLeftEvent
     {
         public JsonNode n;
-        public uy fvp;
-        internal void fvq()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (ReferenceEquals(fvp.fsw._server, fvp.connection))
+            if (ReferenceEquals(scope.window._server, scope.connection))
             {
-                fvp.fsw.UpdateUserEvent(n, "offline");
+                scope.window.UpdateUserEvent(n, "offline");
             }
         }
     }
-    private sealed class vm
+    private sealed class UserUpdatedEvent
     {
         public JsonNode n;
-        public uy fvr;
-        internal void fvs()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (ReferenceEquals(fvr.fsw._server, fvr.connection))
+            if (ReferenceEquals(scope.window._server, scope.connection))
             {
-                fvr.fsw.UpdateUserEvent(n);
+                scope.window.UpdateUserEvent(n);
             }
         }
     }
-    private sealed class vn
+    private sealed class UserCreatedEvent
     {
         public JsonNode n;
-        public uy fvt;
-        internal void fvu()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (ReferenceEquals(fvt.fsw._server, fvt.connection))
+            if (ReferenceEquals(scope.window._server, scope.connection))
             {
-                fvt.fsw.UpdateUserEvent(n);
+                scope.window.UpdateUserEvent(n);
             }
         }
     }
-    private sealed class vo
+    private sealed class UserDeletedEvent
     {
         public JsonNode n;
-        public uy fvv;
-        internal void fvw()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (!ReferenceEquals(fvv.fsw._server, fvv.connection))
+            if (!ReferenceEquals(scope.window._server, scope.connection))
             {
                 return;
             }
 
             // As with channel revokes, the removed user's id arrives either as a bare value or as
             // an object with an "id" field.
-            fvv.fsw._users.Remove(n is JsonValue ? Json.Int(n, 0) : Json.Int(n?["id"]));
+            scope.window._users.Remove(n is JsonValue ? Json.Int(n, 0) : Json.Int(n?["id"]));
             // Profiles are closed before the member list and social rows are rebuilt, so no view
             // still shows the removed user.
-            fvv.fsw.CloseUnavailableProfiles();
-            fvv.fsw.RefreshMembers();
-            fvv.fsw.RefreshSocialRows();
+            scope.window.CloseUnavailableProfiles();
+            scope.window.RefreshMembers();
+            scope.window.RefreshSocialRows();
         }
     }
-    private sealed class vp
+    private sealed class VoiceJoinEvent
     {
         public JsonNode n;
-        public uy fvx;
-        internal void fvy()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fvx.fsw.VoiceUserEvent(n, false);
+            scope.window.VoiceUserEvent(n, false);
         }
     }
-    private sealed class vq
+    private sealed class VoiceLeaveEvent
     {
         public JsonNode n;
-        public uy fvz;
-        internal void fwa()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fvz.fsw.VoiceUserEvent(n, true);
+            scope.window.VoiceUserEvent(n, true);
         }
     }
-    private sealed class vr
+    private sealed class VoiceStateEvent
     {
         public JsonNode n;
-        public uy fwb;
-        internal void fwc()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fwb.fsw.VoiceUserEvent(n, false);
+            scope.window.VoiceUserEvent(n, false);
         }
     }
-    private sealed class vs
+    private sealed class MessageUpdatedEvent
     {
         public JsonNode n;
-        public uy fwd;
-        internal void fwe()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fwd.fsw.OnMessage(n, true);
+            scope.window.OnMessage(n, true);
         }
     }
-    private sealed class vt
+    private sealed class ThreadReplyCountEvent
     {
         public JsonNode n;
-        public uy fwf;
-        internal void fwg()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fwf.fsw.ApplyThreadReplyCountEvent(n);
+            scope.window.ApplyThreadReplyCountEvent(n);
         }
     }
-    private sealed class vu
+    private sealed class ChannelPermissionsEvent
     {
         public JsonNode n;
-        public uy fwh;
-        internal void fwi()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (!ReferenceEquals(fwh.fsw._server, fwh.connection))
+            if (!ReferenceEquals(scope.window._server, scope.connection))
             {
                 return;
             }
 
             // Discussion permissions are applied before the cache refreshes, so those refreshes
             // run against the new rights.
-            fwh.fsw.ApplyImmediateDiscussionPermissions(n);
-            fwh.fsw.RefreshBookmarkAccessAsync();
-            fwh.fsw.InvalidatePollAccess();
-            fwh.fsw._invalidatePollVoters?.Invoke();
-            fwh.fsw._invalidateCommunityBans?.Invoke();
-            fwh.fsw._invalidateCommunityAudit?.Invoke();
-            fwh.fsw._invalidateScheduledEvents?.Invoke();
+            scope.window.ApplyImmediateDiscussionPermissions(n);
+            scope.window.RefreshBookmarkAccessAsync();
+            scope.window.InvalidatePollAccess();
+            scope.window._invalidatePollVoters?.Invoke();
+            scope.window._invalidateCommunityBans?.Invoke();
+            scope.window._invalidateCommunityAudit?.Invoke();
+            scope.window._invalidateScheduledEvents?.Invoke();
             // Only the drawer that is open is reloaded. The thread view's access reload goes
             // through Safe, while the directory reload is called directly.
-            if (fwh.fsw._drawerMode == "thread-directory" && fwh.fsw._reloadThreadDirectory != null)
+            if (scope.window._drawerMode == "thread-directory" && scope.window._reloadThreadDirectory != null)
             {
-                fwh.fsw._reloadThreadDirectory();
+                scope.window._reloadThreadDirectory();
             }
-            if (fwh.fsw._drawerMode == "thread" && fwh.fsw._reloadThreadAccess != null)
+            if (scope.window._drawerMode == "thread" && scope.window._reloadThreadAccess != null)
             {
-                fwh.fsw.Safe(fwh.fsw._reloadThreadAccess);
+                scope.window.Safe(scope.window._reloadThreadAccess);
             }
-            fwh.fsw.Safe(Localization.T("刷新服务器和频道列表"), fwh.fsw.RefreshStructureAsync);
+            scope.window.Safe(Localization.T("刷新服务器和频道列表"), scope.window.RefreshStructureAsync);
         }
     }
-    private sealed class vv
+    private sealed class ReadStateEvent
     {
         public JsonNode n;
-        public uy fwj;
-        internal void fwk()
+        public ServerEventScope scope;
+        internal void Handle()
         {
             // Read-state updates for revoked channels are dropped, so that no unread state comes
             // back for a channel the user can no longer see.
-            if (!fwj.fsw.MessageChannelRevoked(Json.Int(n?["channelId"])))
+            if (!scope.window.MessageChannelRevoked(Json.Int(n?["channelId"])))
             {
-                fwj.fsw.ApplyReadStates(n);
+                scope.window.ApplyReadStates(n);
             }
         }
     }
-    private sealed class vw
+    private sealed class ReadStateDeltaEvent
     {
         public JsonNode n;
-        public uy fwl;
-        internal void fwm()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            if (!fwl.fsw.MessageChannelRevoked(Json.Int(n?["channelId"])))
+            if (!scope.window.MessageChannelRevoked(Json.Int(n?["channelId"])))
             {
-                fwl.fsw.ApplyReadStateDelta(n);
+                scope.window.ApplyReadStateDelta(n);
             }
         }
     }
-    private sealed class vx
+    private sealed class BookmarksEvent
     {
         public JsonNode n;
-        public uy fwn;
-        internal void fwo()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fwn.fsw.ApplyBookmarkState(n);
+            scope.window.ApplyBookmarkState(n);
         }
     }
-    private sealed class vy
+    private sealed class RoleChangedEvent
     {
         public JsonNode n;
-        public uy fwp;
-        internal void fwq()
+        public ServerEventScope scope;
+        internal void Handle()
         {
-            fwp.fsw.ApplyBootstrapItem("roles", n, false);
+            scope.window.ApplyBootstrapItem("roles", n, false);
         }
     }
-    private sealed class vz
+    private sealed class ConnectedCheck
     {
         public Func<bool> connected;
-        public MainWindow fwr;
-        internal bool fws()
+        public MainWindow window;
+        internal bool IsConnected()
         {
             // The supplied delegate takes precedence whenever it is set, even when it returns
             // false. Without it the check uses the window's server, and a null server counts as
             // disconnected.
-            return connected?.Invoke() ?? fwr._server?.Connected == true;
+            return connected?.Invoke() ?? window._server?.Connected == true;
         }
     }
-    private sealed class wa
+    private sealed class ReconnectScope
     {
         /// <summary>
-        /// Can change after capture. fwv swaps in a renewed token, so code that reads this field
+        /// Can change after capture. RenewToken swaps in a renewed token, so code that reads this field
         /// later gets the latest value.
         /// </summary>
         public string token;
         public Func<ServerConnection, Task> resumeThread;
-        public vz fwt;
-        public Action<string> fwu;
-        internal void fwv(string renewed)
+        public ConnectedCheck connectedCheck;
+        public Action<string> renewTokenHandler;
+        internal void RenewToken(string renewed)
         {
             token = renewed;
         }
     }
-    private sealed class wb
+    private sealed class ResumeScope
     {
         public Func<ServerConnection, Task> resumeForward;
         public Func<ServerConnection, Task> resumePinned;
         public Func<ServerConnection, Task> resumeInbox;
-        public wa fww;
+        public ReconnectScope reconnect;
     }
-    private sealed class wc
+    private sealed class ReplacementResume
     {
         public ServerConnection replacement;
         public ServerConnection pinnedConnection;
         public ServerConnection inboxConnection;
         public ChannelItem channel;
-        public wb fwx;
+        public ResumeScope resume;
         /// <summary>
         /// Each method binds one captured connection to its resume delegate, so every resume step
         /// runs against the connection it was created for.
         /// </summary>
-        internal Task fwy()
+        internal Task ResumeForward()
         {
-            return fwx.resumeForward(replacement);
+            return resume.resumeForward(replacement);
         }
-        internal Task fwz()
+        internal Task ResumePinned()
         {
-            return fwx.resumePinned(pinnedConnection);
+            return resume.resumePinned(pinnedConnection);
         }
-        internal Task fxa()
+        internal Task ResumeInbox()
         {
-            return fwx.resumeInbox(inboxConnection);
+            return resume.resumeInbox(inboxConnection);
         }
-        internal Task fxb()
+        internal Task RecoverVoice()
         {
-            // Reaches the window through wb, wa and vz to recover voice for the captured channel,
+            // Reaches the window through ResumeScope, ReconnectScope and ConnectedCheck to recover voice for the captured channel,
             // passing false.
-            return fwx.fww.fwt.fwr.RecoverVoiceAsync(channel, false);
+            return resume.reconnect.connectedCheck.window.RecoverVoiceAsync(channel, false);
         }
     }
-    private sealed class wd
+    private sealed class ThreadResume
     {
         public ServerConnection replacement;
-        public wa fxc;
-        internal Task fxd()
+        public ReconnectScope reconnect;
+        internal Task ResumeThread()
         {
-            return fxc.resumeThread(replacement);
+            return reconnect.resumeThread(replacement);
         }
     }
-    private sealed class wj
+    private sealed class CommunityChannelsScope
     {
-        public MainWindow fxu;
+        public MainWindow window;
         public ChannelItem selected;
-        public Func<JsonNode, bool> fxv;
-        public Func<JsonNode, int> fxw;
-        internal bool fxx(JsonNode c)
+        public Func<JsonNode, bool> communityChannelFilter;
+        public Func<JsonNode, int> categoryPositionKey;
+        internal bool IsCommunityChannel(JsonNode c)
         {
             // Keeps only non-DM channels of the current community.
-            return Json.Int(c["communityId"]) == fxu._communityId && Json.Bool(c["isDm"]) == false;
+            return Json.Int(c["communityId"]) == window._communityId && Json.Bool(c["isDm"]) == false;
         }
-        internal int fxy(JsonNode c)
+        internal int CategoryPosition(JsonNode c)
         {
             // Sorts a channel by its category's position, found by matching the channel's
             // categoryId in the bootstrap "categories" array.
-            return Json.Int(Json.Arr(fxu._bootstrap?["categories"]).FirstOrDefault(g => g != null && Json.Int(g["id"]) == Json.Int(c["categoryId"]))?["position"]);
+            return Json.Int(Json.Arr(window._bootstrap?["categories"]).FirstOrDefault(g => g != null && Json.Int(g["id"]) == Json.Int(c["categoryId"]))?["position"]);
         }
-        internal bool fxz(ChannelItem c)
+        internal bool IsOpenChannel(ChannelItem c)
         {
-            return c.Id == fxu._channelId;
+            return c.Id == window._channelId;
         }
-        internal bool fya(ChannelItem c)
+        internal bool IsLastChannel(ChannelItem c)
         {
             // Matches the last channel stored for the current community. When that community has
             // no entry, it falls back to the global LastChannel.
-            return c.Id == fxu._settings.LastCommunityChannels.GetValueOrDefault(fxu._communityId, fxu._settings.LastChannel);
+            return c.Id == window._settings.LastCommunityChannels.GetValueOrDefault(window._communityId, window._settings.LastChannel);
         }
-        internal Task fyb()
+        internal Task SelectAsync()
         {
-            return fxu.SelectChannelAsync(selected);
+            return window.SelectChannelAsync(selected);
         }
     }
-    private sealed class wk
+    private sealed class ChannelNodeCategoryFilter
     {
         public JsonNode c;
-        internal bool fyc(JsonNode g)
+        internal bool IsCategory(JsonNode g)
         {
             return g != null && Json.Int(g["id"]) == Json.Int(c["categoryId"]);
         }
     }
-    private sealed class wl
+    private sealed class ChannelItemCategoryFilter
     {
         public ChannelItem channel;
-        internal bool fyd(JsonNode c)
+        internal bool IsCategory(JsonNode c)
         {
             return c != null && Json.Int(c["id"]) == channel.CategoryId;
         }
     }
-    private sealed class wn
+    private sealed class ChannelLoadScope
     {
         public ChannelItem channel;
         public SurfaceContext session;
-        public MainWindow fyg;
+        public MainWindow window;
         public long account;
         public string origin;
         public int generation;
-        internal bool fyh(JsonNode dm)
+        internal bool IsConversation(JsonNode dm)
         {
             return dm != null && Json.Int(dm["channelId"]) == channel.Id;
         }
-        internal bool fyi(JsonNode item)
+        internal bool IsCommunity(JsonNode item)
         {
             return item != null && Json.Int(item["id"]) == channel.CommunityId;
         }
-        internal bool fyj()
+        internal bool LoadCurrent()
         {
             // Used after an async load to drop stale results. Every captured value must still
             // match the window: session, account generation, server, selected channel and load
             // generation. Voice channels skip the VIEW_CHANNEL check, but text channels need it.
-            return session.SameSession(fyg)
-                && account == fyg._cloudAccountGeneration
-                && origin == fyg._settings.Server
-                && fyg._channelId == channel.Id
-                && generation == fyg._loadGeneration
-                && (channel.IsVoice || fyg.ChannelAllows(channel.Id, "VIEW_CHANNEL"));
+            return session.SameSession(window)
+                && account == window._cloudAccountGeneration
+                && origin == window._settings.Server
+                && window._channelId == channel.Id
+                && generation == window._loadGeneration
+                && (channel.IsVoice || window.ChannelAllows(channel.Id, "VIEW_CHANNEL"));
         }
     }
-    private sealed class wo
+    private sealed class MessagePageScope
     {
-        public MainWindow fyk;
+        public MainWindow window;
         public Func<bool> currentGuard;
-        internal bool fyl(MessageItem row)
+        internal bool IsListed(MessageItem row)
         {
             // Finds rows that are already present by id. Each call scans the whole message list.
-            return fyk._vm.Messages.Any(old => old.Id == row.Id);
+            return window._vm.Messages.Any(old => old.Id == row.Id);
         }
-        internal bool fym(MessageItem row)
+        internal bool IsListedAgain(MessageItem row)
         {
-            return fyk._vm.Messages.Any(old => old.Id == row.Id);
+            return window._vm.Messages.Any(old => old.Id == row.Id);
         }
     }
-    private sealed class wp
+    private sealed class MessagePageLoad
     {
         public SurfaceContext session;
         public long account;
@@ -499,34 +499,34 @@ public partial class MainWindow
         public int channel;
         public int generation;
         public int target;
-        public wo fyn;
-        internal bool fyo()
+        public MessagePageScope page;
+        internal bool PageCurrent()
         {
             // Same staleness checks as a channel load, except readability goes through
             // CanReadMessagePage for the captured channel.
-            if (!session.SameSession(this.fyn.fyk)
-                || account != this.fyn.fyk._cloudAccountGeneration
-                || origin != this.fyn.fyk._settings.Server
-                || channel != this.fyn.fyk._channelId
-                || generation != this.fyn.fyk._loadGeneration
-                || !this.fyn.fyk.CanReadMessagePage(this.channel))
+            if (!session.SameSession(this.page.window)
+                || account != this.page.window._cloudAccountGeneration
+                || origin != this.page.window._settings.Server
+                || channel != this.page.window._channelId
+                || generation != this.page.window._loadGeneration
+                || !this.page.window.CanReadMessagePage(this.channel))
             {
                 return false;
             }
             // A missing extra guard counts as a pass, because null compared with false is not
             // equal.
-            return this.fyn.currentGuard?.Invoke() != false;
+            return this.page.currentGuard?.Invoke() != false;
         }
-        internal bool fyp(MessageItem message)
+        internal bool IsNotTarget(MessageItem message)
         {
             return message.Id != this.target;
         }
     }
 
-    private sealed class ws
+    private sealed class EarlierMessageFilter
     {
         public MessageItem first;
-        internal bool fys(MessageItem m)
+        internal bool SortsBefore(MessageItem m)
         {
             // Selects messages that sort before first: an earlier createdAt, or the same createdAt
             // with a lower id. For example, if both are at 100 and the ids are 5 and 7, then 5
@@ -534,97 +534,97 @@ public partial class MainWindow
             return Json.Long(m.Data["createdAt"]) < Json.Long(first.Data["createdAt"]) || Json.Long(m.Data["createdAt"]) == Json.Long(first.Data["createdAt"]) && m.Id < first.Id;
         }
     }
-    private sealed class wt
+    private sealed class CommunityIdFilter
     {
         public int communityId;
-        internal bool fyt(JsonNode c)
+        internal bool IsCommunity(JsonNode c)
         {
             return c != null && Json.Int(c["id"]) == this.communityId;
         }
     }
-    private sealed class wu
+    private sealed class PayloadChannelFilter
     {
         public JsonNode data;
-        internal bool fyu(JsonNode c)
+        internal bool IsPayloadChannel(JsonNode c)
         {
             return c != null && Json.Int(c["id"]) == Json.Int(this.data["channelId"]);
         }
     }
-    private sealed class ww
+    private sealed class IncomingMessageScope
     {
         public JsonNode data;
-        public MainWindow fyw;
+        public MainWindow window;
         public int channel;
-        internal bool fyx(DiscussionSidebarItem row)
+        internal bool IsSidebarRow(DiscussionSidebarItem row)
         {
             return row.Id == Json.Int(data["id"]);
         }
-        internal bool fyy(JsonNode d)
+        internal bool IsSameChannel(JsonNode d)
         {
             return d != null && Json.Int(d["channelId"]) == Json.Int(data["channelId"]);
         }
-        internal bool fyz(JsonNode c)
+        internal bool IsDmChannel(JsonNode c)
         {
             // Matches the payload's channel only if it is a DM channel.
             return Json.Int(c["id"]) == Json.Int(data["channelId"]) && Json.Bool(c["isDm"]);
         }
-        internal bool fza(MessageItem m)
+        internal bool IsSameMessage(MessageItem m)
         {
             return m.Id == Json.Int(this.data["id"]);
         }
-        internal Task fzb()
+        internal Task ScrollToEndAsync()
         {
-            return fyw.MoveMessageViewportToEndAsync(true);
+            return window.MoveMessageViewportToEndAsync(true);
         }
     }
-    private sealed class wx
+    private sealed class IncomingMessageMarkRead
     {
         public ThreadReadScope privateThread;
-        public ww fzc;
-        internal Task fzd()
+        public IncomingMessageScope incoming;
+        internal Task MarkReadAsync()
         {
             // Reads privateThread.Current when the task starts, not when this object was created.
-            return fzc.fyw.MarkChannelReadAsync(fzc.channel, false, null, privateThread.Current);
+            return incoming.window.MarkChannelReadAsync(incoming.channel, false, null, privateThread.Current);
         }
     }
-    private sealed class wz
+    private sealed class MessageAuthorFilter
     {
         public int id;
-        public Func<MessageItem, bool> fzg;
-        internal bool fzh(MessageItem m)
+        public Func<MessageItem, bool> byUser;
+        internal bool IsByUser(MessageItem m)
         {
             return m.UserId == id;
         }
     }
-    private sealed class xb
+    private sealed class VoiceChannelUserFilter
     {
         public int id;
-        internal bool fzm(KeyValuePair<int, JsonObject> p)
+        internal bool HasUser(KeyValuePair<int, JsonObject> p)
         {
             return p.Value.ContainsKey(this.id.ToString());
         }
     }
-    private sealed class xc
+    private sealed class MissingParticipantFilter
     {
         public int[] ids;
-        public Func<VoiceParticipantItem, bool> fzn;
-        internal bool fzo(VoiceParticipantItem p)
+        public Func<VoiceParticipantItem, bool> isMissing;
+        internal bool IsMissing(VoiceParticipantItem p)
         {
             // Keeps participants whose ids are missing from ids. Each check scans the array.
             return !this.ids.Contains(p.Id);
         }
     }
-    private sealed class xd
+    private sealed class ParticipantIdFilter
     {
         public int id;
-        internal bool fzp(VoiceParticipantItem p)
+        internal bool IsParticipant(VoiceParticipantItem p)
         {
             return p.Id == id;
         }
     }
-    private sealed partial class xe
+    private sealed partial class MessageSendScope
     {
-        public MainWindow fzq;
+        public MainWindow window;
         public SurfaceContext session;
         public long account;
         public string server;
@@ -638,17 +638,17 @@ public partial class MainWindow
         public bool mentionSupport;
         public Func<JsonObject, Task<JsonNode>> sender;
         public string forumTitleDraft;
-        internal bool fzr(ChannelItem c)
+        internal bool IsOpenChannel(ChannelItem c)
         {
-            return c.Id == fzq._channelId;
+            return c.Id == window._channelId;
         }
-        internal bool fzs()
+        internal bool SendCurrent()
         {
             // Send guard: it checks only session, account generation and server, so switching
             // channels during a send does not cancel it.
-            return session.SameSession(fzq)
-                && account == fzq._cloudAccountGeneration
-                && server == fzq._settings.Server;
+            return session.SameSession(window)
+                && account == window._cloudAccountGeneration
+                && server == window._settings.Server;
         }
     }
 }
