@@ -120,13 +120,13 @@ public partial class MainWindow
     {
         if (Environment.ProcessPath is { } path) _trayBaseIcon = System.Drawing.Icon.ExtractAssociatedIcon(path);
         var menu = new ContextMenuStrip();
-        menu.Items.Add(new ContextMenuStripFill(Localization.T("打开"), null, (_, _) => RestoreWindow()));
-        _trayMuteItem = new ContextMenuStripFill(Localization.T("静音"), null, async (_, _) => await ToggleMuteAsync()) { Enabled = false };
-        _trayDeafenItem = new ContextMenuStripFill(Localization.T("关闭耳机"), null, async (_, _) => await ToggleDeafenAsync()) { Enabled = false };
+        menu.Items.Add(new ToolStripMenuItem(Localization.T("打开"), null, (_, _) => RestoreWindow()));
+        _trayMuteItem = new ToolStripMenuItem(Localization.T("静音"), null, async (_, _) => await ToggleMuteAsync()) { Enabled = false };
+        _trayDeafenItem = new ToolStripMenuItem(Localization.T("关闭耳机"), null, async (_, _) => await ToggleDeafenAsync()) { Enabled = false };
         menu.Items.Add(_trayMuteItem);
         menu.Items.Add(_trayDeafenItem);
-        menu.Items.Add(new ContextMenuStripSeparator());
-        menu.Items.Add(new ContextMenuStripFill(Localization.T("退出 Cydario"), null, (_, _) => { _exit = true; Close(); }));
+        menu.Items.Add(new ToolStripSeparator());
+        menu.Items.Add(new ToolStripMenuItem(Localization.T("退出 Cydario"), null, (_, _) => { _exit = true; Close(); }));
         _tray = new WinForms.NotifyIcon { Text = "Cydario", ContextMenuStrip = menu };
         _tray.MouseClick += (_, click) => { if (click.Button == WinForms.MouseButtons.Left) RestoreWindow(); };
         _tray.BalloonTipClicked += (_, _) => ActivateTrayNotification();
