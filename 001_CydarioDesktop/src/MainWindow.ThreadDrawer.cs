@@ -21,7 +21,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Cydario.Core;
-using WpfDrawerAlignment = System.Windows.VerticalAlignment;
 
 namespace Cydario.Desktop;
 
@@ -235,7 +234,7 @@ public partial class MainWindow : Window
             }
             // Right-docked controls were added first, so the file name fills the remaining space
             // to their left.
-            row.Children.Add(new TextBlock { Text = Path.GetFileName(path), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = WpfDrawerAlignment.Center });
+            row.Children.Add(new TextBlock { Text = Path.GetFileName(path), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center });
             rows.Children.Add(row);
         }
     }
