@@ -38,7 +38,6 @@ using WpfMouseButtonState = System.Windows.Input.MouseButtonState;
 using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
 using WpfContextMenu = System.Windows.Controls.ContextMenu;
 using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfMenuItemView = System.Windows.Controls.MenuItem;
 using WpfSeparator = System.Windows.Controls.Separator;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextBox = System.Windows.Controls.TextBox;
@@ -343,7 +342,7 @@ public partial class MainWindow
             && _messageSearchDrawerOpenVersion == drawerOpen;
         var menu = new ContextMenu();
         AddMenu(menu, Localization.T("个人资料"), () => { if (CurrentMenu()) ShowProfile(_ownId); });
-        var customStatusItem = new WpfMenuItemView { Header = Localization.T("自定义状态") };
+        var customStatusItem = new WpfMenuItem { Header = Localization.T("自定义状态") };
         // Without the customStatus server feature the item stays visible but disabled, with a
         // tooltip giving the reason.
         customStatusItem.IsEnabled = SupportsServerFeature("customStatus");
@@ -364,7 +363,7 @@ public partial class MainWindow
             var own = _users.GetValueOrDefault(_ownId);
             // The entry matching the user's stored status is checked; if the user is unknown, none
             // is checked.
-            var item = new WpfMenuItemView { Header = label, IsCheckable = true, IsChecked = (own is null ? null : Json.Str(own["status"])) == status };
+            var item = new WpfMenuItem { Header = label, IsCheckable = true, IsChecked = (own is null ? null : Json.Str(own["status"])) == status };
             item.Click += async (_, _) =>
             {
                 if (!CurrentMenu()) return;
