@@ -14,7 +14,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using Cydario.Core;
-using K = Cydario.Core.Json;
 
 namespace Cydario.Desktop;
 
@@ -38,21 +37,21 @@ public partial class MainWindow
 				// A missing userIds array leaves this null rather than empty, and ids that read as
 				// zero or less are dropped.
 				HashSet<int>? userIds = response?["userIds"] is JsonArray ids
-					? ids.Select(id => K.Int(id, 0)).Where(id => id > 0).ToHashSet()
+					? ids.Select(id => Json.Int(id, 0)).Where(id => id > 0).ToHashSet()
 					: null;
 				HashSet<int> allowedRoles = (response == null ? null
-					: K.Arr(response["roles"]).OfType<JsonObject>().Select(role => K.Int(role["id"], 0)).ToHashSet())
+					: Json.Arr(response["roles"]).OfType<JsonObject>().Select(role => Json.Int(role["id"], 0)).ToHashSet())
 					?? new HashSet<int>();
 				// Visible roles fall back to the allowed roles list when the response has no
 				// separate visibleRoles.
 				JsonNode? visibleRoles = response?["visibleRoles"] ?? response?["roles"];
-				MentionChoice[] choices = K.Arr(visibleRoles).OfType<JsonObject>()
+				MentionChoice[] choices = Json.Arr(visibleRoles).OfType<JsonObject>()
 					.Select(role => MentionRoleChoice(role, allowedRoles))
 					.Where(role => role.Id > 0 && !string.IsNullOrWhiteSpace(role.Name))
 					.ToArray();
 				// The everyone and here entries use id 0, which the role filter above would
 				// otherwise exclude, so they are prepended afterwards.
-				if (response != null && K.Bool(response["everyone"], false))
+				if (response != null && Json.Bool(response["everyone"], false))
 					choices =
 					[
 						new MentionChoice(0, "everyone", "everyone", null, null, true),
@@ -118,7 +117,7 @@ public partial class MainWindow
 				? await (query?.Invoke("dms.get") ?? connection!.QueryAsync("dms.get", null))
 				: null;
 			if (!Current() || accessRevision != _messageChannelAccessRevision) return;
-			var userNames = _users.ToDictionary(pair => pair.Key, pair => K.Str(pair.Value["name"], ""));
+			var userNames = _users.ToDictionary(pair => pair.Key, pair => Json.Str(pair.Value["name"], ""));
 			// The target must still appear, with the same kind and id, in a catalog built from the
 			// fresh structure.
 			if (!NavigationCatalog.Build(structure, dms, userNames, _unread, null)
@@ -209,9 +208,9 @@ public partial class MainWindow
 			JsonNode? detail = await api.Query("get", new JsonObject { ["eventId"] = eventId });
 			if (!Current()) return;
 			// The reply must echo the requested id and carry a positive community id.
-			if (detail == null || K.Int(detail["id"], 0) != eventId || K.Int(detail["communityId"], 0) <= 0)
+			if (detail == null || Json.Int(detail["id"], 0) != eventId || Json.Int(detail["communityId"], 0) <= 0)
 				throw new InvalidOperationException(Localization.T("活动不存在或无权查看。"));
-			await ShowEventDetailAsync(eventId, api, false, K.Int(detail["communityId"], 0));
+			await ShowEventDetailAsync(eventId, api, false, Json.Int(detail["communityId"], 0));
 		}
 		catch (Exception ex)
 		{
