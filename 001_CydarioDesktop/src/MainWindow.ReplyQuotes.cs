@@ -28,9 +28,6 @@ using Microsoft.Win32;
 using Cydario.Core;
 using Cydario.Core.Media;
 using static Cydario.Core.Localization;
-using PointI = System.Drawing.Point;
-using PointF = System.Windows.Point;
-using RectI = System.Drawing.Rectangle;
 
 namespace Cydario.Desktop;
 
