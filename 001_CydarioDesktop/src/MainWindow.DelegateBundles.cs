@@ -7,8 +7,6 @@
  */
 using Cydario.Core;
 using Cydario.Core.Media;
-using MediaCapturePoint = System.Drawing.Point;
-using MediaCaptureSize = System.Drawing.Size;
 
 using System;
 using System.Collections.Concurrent;
