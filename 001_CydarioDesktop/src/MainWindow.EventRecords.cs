@@ -23,11 +23,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Cydario.Core;
 
-using WinforeKeys      = System.Windows.Forms.Keys;
-using WinterKeyEventArgs = System.Windows.Forms.KeyEventArgs;
-using WinterKeyEventHandler = System.Windows.Forms.KeyEventHandler;
-using HTML = HtmlAgilityPack.HtmlDocument;
-
 namespace Cydario.Desktop;
 
 public partial class MainWindow
