@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Text = System.Windows.Documents.Inline;
 
 namespace Cydario.Desktop;
 
