@@ -24,7 +24,6 @@ using System.Threading.Channels;
 using Image = System.Windows.Controls.Image;
 using Path = System.IO.Path;
 using TabControl = System.Windows.Controls.TabControl;
-using Timer = System.Windows.Threading.DispatcherTimer;
 using Window = System.Windows.Window;
 
 namespace Cydario.Desktop;
