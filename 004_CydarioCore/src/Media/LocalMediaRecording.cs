@@ -180,7 +180,7 @@ public sealed class LocalMediaRecording
         var source = MemoryMarshal.Cast<byte, short>(pcm.AsSpan());
         // The cap is 480 * 2 * 12 = 11520 shorts, which is 5760 stereo frames or 120 ms; larger
         // packets are rejected on the next line.
-        Span<float> chunk = stackalloc float[Math.Min(source.Length, 48000 / 100 * 2 * 12)];
+        Span<float> chunk = stackalloc float[Math.Min(source.Length, SampleRate / 100 * 2 * 12)];
         if (source.Length > chunk.Length) return;
         // Maps 16-bit PCM onto the range -1 to just below 1.
         for (var i = 0; i < chunk.Length; i++) chunk[i] = source[i] / 32768f;
