@@ -141,7 +141,7 @@ internal sealed class AdvancedScreenRenderer : IAsyncDisposable {
         // afterwards. For example, if the first video frame is 8,294,400 bytes, the buffer is
         // fixed at that size and any later video frame of another length throws on the next line.
         var buffer=audio?_audioBuffer??=core.Environment.CreateSharedBuffer((ulong)bytes.Length):_videoBuffer??=core.Environment.CreateSharedBuffer((ulong)bytes.Length);
-        if((ulong)buffer.Size!=(ulong)bytes.Length)throw MediaError();
+        if(buffer.Size!=(ulong)bytes.Length)throw MediaError();
         System.Runtime.InteropServices.Marshal.Copy(bytes,0,buffer.Buffer,bytes.Length);
         // The page must return a result carrying the same id within 5 seconds. Every frame of a
         // kind is copied into the same buffer, and awaiting each write keeps only one frame of
