@@ -396,7 +396,7 @@ public partial class MainWindow : Window
         await Safe(async () =>
         {
             if (session.IsSharingAudio) { await session.StopApplicationAsync(); return; }
-            Panel content = (Panel)OpenModal(
+            Panel content = OpenModal(
                 Cydario.Core.Localization.T("一起听 · 应用声音"), 560);
             // Captured when the modal opens, so the start button can tell whether this modal and
             // session are still the ones on screen after awaits.
