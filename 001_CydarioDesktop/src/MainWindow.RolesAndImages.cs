@@ -22,7 +22,7 @@ public partial class MainWindow : Window
 {
     private async Task ShowCommunityDirectoryDetailAsync(int communityId, string searchText)
     {
-        Panel panel = (Panel)OpenModal(Localization.T("查看服务器"), 780);
+        Panel panel = OpenModal(Localization.T("查看服务器"), 780);
         Border currentHost = _modalHost; UiKit.Button(panel, Localization.T("返回目录"), async () => { if (currentHost != _modalHost) return; ShowCommunityDirectory(searchText); return; }, false);
         StackPanel content = new(); panel.Children.Add(content); content.Children.Add(UiKit.Text(Localization.T("正在加载服务器…"), 14, "#F2F3F5"));
         // The connection is captured once, so joining uses the same server that gave this detail.
