@@ -164,8 +164,8 @@ namespace Cydario.Desktop
          if (selected is not null) await OpenNavigationEntryAsync(selected);
       }
 
-      private void SelectCommunity(CommunityItem community) { ((Selector)CommunityList).SelectedItem = community; }
-      private void OpenCommunityInvites(CommunityItem community) { ((Selector)CommunityList).SelectedItem = community; Invite_Click(this, new RoutedEventArgs()); }
-      private void OpenServerCreationChannels() { ((Selector)CommunityList).SelectedItem = null; NewCommunity_Click(this, new RoutedEventArgs()); }
+      private void SelectCommunity(CommunityItem community) { CommunityList.SelectedItem = community; }
+      private void OpenCommunityInvites(CommunityItem community) { CommunityList.SelectedItem = community; Invite_Click(this, new RoutedEventArgs()); }
+      private void OpenServerCreationChannels() { CommunityList.SelectedItem = null; NewCommunity_Click(this, new RoutedEventArgs()); }
    }
 }
