@@ -108,7 +108,7 @@ public partial class MainWindow : Window
     {
         var scope = _threadReadScope;
         return scope is null || scope.ReadDenied || !scope.Current()
-            || !((Visual)scope.Panel).IsAncestorOf(source)
+            || !scope.Panel.IsAncestorOf(source)
             || (_drawerDocked
                 ? TopFixedSurface is not null
                 : !_floatingSurfaces.TryGetValue(DrawerPanel, out var surface)
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
     private bool IsDiscussionDrop(System.Windows.DragEventArgs e)
     {
         return _drawerMode == "thread" && e.OriginalSource is DependencyObject target
-            && (ReferenceEquals(DrawerPanel, target) || ((Visual)DrawerPanel).IsAncestorOf(target));
+            && (ReferenceEquals(DrawerPanel, target) || DrawerPanel.IsAncestorOf(target));
     }
     private void Files_Drop(object sender, System.Windows.DragEventArgs e)
     {
