@@ -23,25 +23,25 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-	private sealed partial class no
+	private sealed partial class CreateCommunityForm
 	{
 		internal async Task CreateCommunityAsync()
 		{
 			// The fixed accent "rose" is sent with every new community, and the description is
 			// sent untrimmed.
-			if (!context.ModalCurrent(eqn)) return;
+			if (!context.ModalCurrent(owner)) return;
 			var result = await api.Mutate("communities.create", new { name = name.Text.Trim(), description = description.Text, accent = "rose" });
 			// After the mutation the community exists on the server, so the list is refreshed
 			// while the session matches, even if the modal has closed. Selection and navigation
 			// wait for the modal check below.
-			if (!context.SameSession(eqn)) return;
+			if (!context.SameSession(owner)) return;
 			await api.Refresh();
-			if (!context.ModalCurrent(eqn)) return;
-			eqn._communityId = Json.Int(result?["id"]);
+			if (!context.ModalCurrent(owner)) return;
+			owner._communityId = Json.Int(result?["id"]);
 			// Selection resolves to null when the refreshed list lacks the new id.
-			eqn.CommunityList.SelectedItem = eqn._vm.Communities.FirstOrDefault(c => c.Id == eqn._communityId);
-			eqn.CloseModal();
-			eqn.RenderHome();
+			owner.CommunityList.SelectedItem = owner._vm.Communities.FirstOrDefault(c => c.Id == owner._communityId);
+			owner.CloseModal();
+			owner.RenderHome();
 		}
 	}
 	private sealed class HexColorPicker
@@ -281,7 +281,7 @@ public partial class MainWindow
 			await RunAsync();
 		}
 	}
-	private sealed partial class nx
+	private sealed partial class CommunityDirectorySearch
 	{
 		public SurfaceContext context;
 		public MainWindow owner;
@@ -335,8 +335,8 @@ public partial class MainWindow
 			// in insertion order.
 			foreach (var entry in entries.Values)
 			{
-				ny item = new ny();
-				item.esf = this;
+				CommunityDirectoryEntry item = new CommunityDirectoryEntry();
+				item.search = this;
 				StackPanel card = new();
 				item.id = Json.Int(entry["id"]);
 				JsonNode banner = entry["banner"];
@@ -346,10 +346,10 @@ public partial class MainWindow
 				card.Children.Add(UiKit.Text(Json.Str(entry["name"]), 16, "#F2F3F5"));
 				card.Children.Add(UiKit.Text(Json.Str(entry["description"]), 12, "#F2F3F5"));
 				card.Children.Add(UiKit.Text(Localization.F("{0} 位成员", Json.Int(entry["memberCount"])), 11, "#F2F3F5"));
-				// The joined badge shows when the server reports membership or when item.esg
+				// The joined badge shows when the server reports membership or when item.IsJoined
 				// matches one of the local communities.
-				if (Json.Bool(entry["isMember"]) || owner._vm.Communities.Any(item.esg)) card.Children.Add(UiKit.Text(Localization.T("已加入"), 12, "#23A55A"));
-				owner.DirectoryActionButton(card, Localization.T("查看服务器"), () => IsCurrent() && !busy, item.esh, false);
+				if (Json.Bool(entry["isMember"]) || owner._vm.Communities.Any(item.IsJoined)) card.Children.Add(UiKit.Text(Localization.T("已加入"), 12, "#23A55A"));
+				owner.DirectoryActionButton(card, Localization.T("查看服务器"), () => IsCurrent() && !busy, item.OpenDetailAsync, false);
 				results.Children.Add(UiKit.Card(card));
 			}
 			// An empty dictionary shows a "nothing found" message instead of a blank panel.
