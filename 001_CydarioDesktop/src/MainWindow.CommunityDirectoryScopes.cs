@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         /// </summary>
         public async Task SearchAsync(bool next)
         {
-            if (!ert())
+            if (!IsCurrent())
             {
                 return;
             }
@@ -54,18 +54,18 @@ public partial class MainWindow : Window
             // When an api was supplied, the connection state is not checked.
             if (!supplied && (context.Connection?.Connected != true))
             {
-                erv();
+                ClearResults();
                 status.Text = T("连接恢复后，请重新搜索服务器。");
                 return;
             }
-            // A first-page search calls erv() before it requests. A next-page search keeps what is
+            // A first-page search calls ClearResults() before it requests. A next-page search keeps what is
             // already shown, so new items merge into entries.
             if (!next)
             {
-                erv();
+                ClearResults();
             }
             busy = true;
-            eru();
+            UpdateButtons();
             // The revision is captured here. If the user types during the await, OnQueryChanged
             // increments queryRevision and this response is ignored.
             var revision = queryRevision;
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
                 var result = await api.Query("communities.discover", payload);
                 // A stale response returns without touching status. The finally block still clears
                 // busy and may start the queued search.
-                if (!ert() || revision != queryRevision)
+                if (!IsCurrent() || revision != queryRevision)
                 {
                     return;
                 }
@@ -123,14 +123,14 @@ public partial class MainWindow : Window
                 // keeps the previous cursor.
                 cursor = responseCursor;
                 status.Text = "";
-                erw();
+                RenderResults();
             }
             catch (Exception)
             {
                 // Failures of a stale request show nothing.
-                if (ert() && revision == queryRevision)
+                if (IsCurrent() && revision == queryRevision)
                 {
-                    erv();
+                    ClearResults();
                     status.Text = T("无法加载服务器目录，请重新搜索。");
                 }
             }
@@ -139,9 +139,9 @@ public partial class MainWindow : Window
                 // busy is cleared before the rerun so the rerun is not stopped by the busy guard
                 // at the top of the method.
                 busy = false;
-                if (ert())
+                if (IsCurrent())
                 {
-                    eru();
+                    UpdateButtons();
                     if (pendingSearch)
                     {
                         pendingSearch = false;
@@ -173,14 +173,14 @@ public partial class MainWindow : Window
 
         public void OnQueryChanged(object sender, TextChangedEventArgs e)
         {
-            if (!ert())
+            if (!IsCurrent())
             {
                 return;
             }
             // Incrementing the revision invalidates any response still in flight. Restarting the
             // timer resets the debounce window, so the search runs only after typing pauses.
             queryRevision++;
-            erv();
+            ClearResults();
             debounce.Stop();
             debounce.Start();
         }
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         /// <summary>
         /// The api is passed on only when one was supplied; otherwise null is passed.
         /// </summary>
-        public Task OpenDetailAsync() => search.err.ShowCommunityDirectoryDetailAsync(id, search.query.Text, search.supplied ? search.api : null);
+        public Task OpenDetailAsync() => search.owner.ShowCommunityDirectoryDetailAsync(id, search.query.Text, search.supplied ? search.api : null);
     }
 
     private sealed class CommunityDirectoryDetail
