@@ -46,7 +46,7 @@ public partial class MainWindow {
 		internal bool Matches(JsonNode? row) => row!=null&&Json.Int(row["channelId"])==channelId&&Json.Str(row["kind"])=="group";
 	}
 
-	private sealed partial class th {
+	private sealed partial class GroupCreateForm {
 		public long account;
 		public long modal;
 		public bool invalid;
@@ -61,7 +61,7 @@ public partial class MainWindow {
 		public MainWindow owner = null!;
 		public string server = null!;
 		public Func<int, bool>? isCurrentRequest;
-		public th() {
+		public GroupCreateForm() {
 		}
 		/// <summary>
 		/// Stale once the session, server or cloud account generation changes.
