@@ -27,18 +27,18 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class ew
+    private sealed partial class RoleAssignAction
     {
         internal async Task AssignRoleAsync()
         {
             // Without a member selection nothing is sent.
-            if (((Selector) this.bmb.member).SelectedItem is not Choice choice)
+            if (((Selector) this.scope.member).SelectedItem is not Choice choice)
                 return;
             // The assign flag decides whether the role is given or removed; the same call does
             // both.
-            await this.bmb.blo._server.MutateAsync("communities.roles.assign", (object) new { this.bmb.communityId, this.bmb.roleId, userId = choice.Id, this.assign });
-            await this.bmb.blo.RefreshStructureAsync();
-            this.bmb.blo.Notice(Localization.T("成员身份组已更新。"));
+            await this.scope.owner._server.MutateAsync("communities.roles.assign", (object) new { this.scope.communityId, this.scope.roleId, userId = choice.Id, this.assign });
+            await this.scope.owner.RefreshStructureAsync();
+            this.scope.owner.Notice(Localization.T("成员身份组已更新。"));
         }
     }
     private sealed class ActionListScope
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
 
         internal void OnUnchecked(object a, RoutedEventArgs b) => this.scope.selected.Remove(this.id);
     }
-    private sealed partial class fo
+    private sealed partial class ThreadStateDrawer
     {
         public StackPanel controls;
         public JsonNode state;
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
         UiKit.Button((Panel) this.controls, Json.Bool(this.state["following"], false) ? Localization.T("取消关注讨论") : Localization.T("关注讨论"), (Func<Task>) (async () =>
         {
           await this.connection.MutateAsync("threads.follow", (object) new{ id = this.messageId, enabled = !Json.Bool(this.state["following"], false) });
-          await this.bok();
+          await this.ReloadAsync();
         }));
         if (Json.Bool(this.state["locked"], false))
           UiKit.Label((Panel) this.controls, Localization.T("讨论已锁定"));
@@ -211,12 +211,12 @@ public partial class MainWindow : Window
         // Archive controls and tags need manage or edit rights; locking needs manage rights alone.
         if (Json.Bool(this.state["canManage"], false) || Json.Bool(this.state["canEdit"], false))
         {
-          UiKit.Button((Panel) this.controls, Json.Bool(this.state["archived"], false) ? Localization.T("恢复讨论") : Localization.T("归档讨论"), (Func<Task>) (() => this.bol(new JsonObject()
+          UiKit.Button((Panel) this.controls, Json.Bool(this.state["archived"], false) ? Localization.T("恢复讨论") : Localization.T("归档讨论"), (Func<Task>) (() => this.UpdateAsync(new JsonObject()
           {
             ["archived"] = (JsonNode) !Json.Bool(this.state["archived"], false)
           })));
           if (Json.Bool(this.state["canManage"], false))
-            UiKit.Button((Panel) this.controls, Json.Bool(this.state["locked"], false) ? Localization.T("解除锁定") : Localization.T("锁定讨论"), (Func<Task>) (() => this.bol(new JsonObject()
+            UiKit.Button((Panel) this.controls, Json.Bool(this.state["locked"], false) ? Localization.T("解除锁定") : Localization.T("锁定讨论"), (Func<Task>) (() => this.UpdateAsync(new JsonObject()
             {
               ["locked"] = (JsonNode) !Json.Bool(this.state["locked"], false)
             })));
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
           // With no tags, no save button is shown.
           if (boxes.Count <= 0)
             return;
-          UiKit.Button((Panel) this.controls, Localization.T("保存帖子标签"), (Func<Task>) (() => this.bol(new JsonObject()
+          UiKit.Button((Panel) this.controls, Localization.T("保存帖子标签"), (Func<Task>) (() => this.UpdateAsync(new JsonObject()
           {
             ["tags"] = (JsonNode) new JsonArray(boxes.Where(b => b.Box.IsChecked.GetValueOrDefault()).Select(b => (JsonNode?) JsonValue.Create(b.Id)).ToArray())
           })));
@@ -268,15 +268,15 @@ public partial class MainWindow : Window
           id = this.messageId,
           enabled = !Json.Bool(this.state["following"], false)
         });
-        await this.bok();
+        await this.ReloadAsync();
         }
 
-        internal Task ToggleArchivedAsync() => this.bol(new JsonObject()
+        internal Task ToggleArchivedAsync() => this.UpdateAsync(new JsonObject()
         {
           ["archived"] = (JsonNode) !Json.Bool(this.state["archived"], false)
         });
 
-        internal Task ToggleLockedAsync() => this.bol(new JsonObject()
+        internal Task ToggleLockedAsync() => this.UpdateAsync(new JsonObject()
         {
           ["locked"] = (JsonNode) !Json.Bool(this.state["locked"], false)
         });

@@ -9,7 +9,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class fo
+    private sealed partial class ThreadStateDrawer
     {
         internal bool IsChannel(JsonNode channel) => Json.Int(channel["id"], 0) == channelId;
 
@@ -47,7 +47,7 @@ public partial class MainWindow
     private sealed class ThreadTagSelection
     {
         public List<(string Tag, CheckBox Box)> boxes = null!;
-        public fo thread = null!;
+        public ThreadStateDrawer thread = null!;
 
         internal Task SaveAsync()
         {
