@@ -18,10 +18,10 @@ public partial class MainWindow
             var result = await connection.QueryAsync("threads.getState", new { messageId });
             // Drops the result if the server connection changed or a newer drawer was opened
             // meanwhile, so a stale reply never overwrites the shown thread.
-            if (boe._server == connection && generation == boe._drawerGeneration && result != null)
+            if (owner._server == connection && generation == owner._drawerGeneration && result != null)
             {
                 state = result;
-                bof();
+                RenderControls();
             }
         }
 
