@@ -26,7 +26,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class fx
+    private sealed partial class ForumTagScope
     {
         internal void OnModeratedCleared(object sender, RoutedEventArgs e)
         {
@@ -35,8 +35,8 @@ public partial class MainWindow : Window
 
         internal Task RemoveTagAsync()
         {
-            bpu.bpr.forumTags.Remove(tag);
-            bpu.bps();
+            editor.settings.forumTags.Remove(tag);
+            editor.RenderTags();
             return Task.CompletedTask;
         }
     }
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     {
         public System.Windows.Controls.TextBox tagName;
 
-        public MainWindow.fx tagScope;
+        public MainWindow.ForumTagScope tagScope;
 
         internal void OnNameChanged(object sender, TextChangedEventArgs e)
         {
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class gk
+    private sealed partial class ChannelPermissionEditor
     {
         public System.Windows.Controls.StackPanel syncPanel;
 
@@ -242,8 +242,8 @@ public partial class MainWindow : Window
 
         internal void RenderSync()
         {
-            MainWindow.gl a = new MainWindow.gl();
-            a.brp = this;
+            MainWindow.ChannelSyncToggle a = new MainWindow.ChannelSyncToggle();
+            a.editor = this;
             syncPanel.Children.Clear();
             // Channels outside a category have nothing to sync with, so the panel stays empty.
             if (data?["categoryId"] == null)
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
             // A missing flag reads as not synced, which offers the switch to syncing.
             a.synced = Cydario.Core.Json.Bool(data["permissionsSynced"], false);
             UiKit.Label(syncPanel, a.synced ? Cydario.Core.Localization.T("与分类同步") : Cydario.Core.Localization.T("独立权限"));
-            UiKit.Button(syncPanel, a.synced ? Cydario.Core.Localization.T("使用独立权限") : Cydario.Core.Localization.T("同步分类权限（替换当前覆盖）"), a.brq, false);
+            UiKit.Button(syncPanel, a.synced ? Cydario.Core.Localization.T("使用独立权限") : Cydario.Core.Localization.T("同步分类权限（替换当前覆盖）"), a.ConfirmAsync, false);
         }
 
         internal string TargetProperty()

@@ -103,7 +103,7 @@ public partial class MainWindow
             // loop.
             foreach (var item in settings.forumTags.ToArray())
             {
-                var scope = new fx { editor = this, tag = item };
+                var scope = new ForumTagScope { editor = this, tag = item };
                 var row = new fy { bpy = scope };
                 if (row.bpy.tag == null) continue;
                 var card = new StackPanel();
@@ -134,7 +134,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class fx
+    private sealed partial class ForumTagScope
     {
         public JsonNode? tag;
         public ForumTagEditing editor = null!;
