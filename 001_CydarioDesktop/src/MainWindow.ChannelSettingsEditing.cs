@@ -28,7 +28,7 @@ public partial class MainWindow
 
         internal async Task SaveAsync()
         {
-            var target = new fz();
+            var target = new CategoryMatch();
             // Slow mode must parse as a whole number from 0 to 21600 seconds; anything else throws
             // before any request is made.
             if (!int.TryParse(slow.Text, out var seconds) || seconds < 0 || seconds > 21600)
@@ -59,7 +59,7 @@ public partial class MainWindow
                 // this channel appended at the end; e.g. ids 4,7 at positions 0,1 become 4,7 plus
                 // this one.
                 var channelIds = owner._allChannels
-                    .Where(target.bqa)
+                    .Where(target.IsInCategory)
                     .OrderBy(item => Json.Int(item["position"], 0))
                     .Select(item => Json.Int(item["id"], 0))
                     .Append(channel.Id)
@@ -104,16 +104,16 @@ public partial class MainWindow
             foreach (var item in settings.forumTags.ToArray())
             {
                 var scope = new ForumTagScope { editor = this, tag = item };
-                var row = new fy { bpy = scope };
-                if (row.bpy.tag == null) continue;
+                var row = new ForumTagNameScope { tagScope = scope };
+                if (row.tagScope.tag == null) continue;
                 var card = new StackPanel();
                 tagsPanel.Children.Add(UiKit.Card(card));
-                row.tagName = UiKit.Input(card, Localization.T("标签名称"), Json.Str(row.bpy.tag["name"], ""), 30, false);
-                row.tagName.TextChanged += row.bpz;
-                var moderated = UiKit.Toggle(card, Localization.T("仅管理者可选"), Json.Bool(row.bpy.tag["moderated"], false));
-                moderated.Checked += row.bpy.ModeratedChecked;
-                moderated.Unchecked += row.bpy.bpw;
-                UiKit.Button(card, Localization.T("删除标签"), row.bpy.bpx, false);
+                row.tagName = UiKit.Input(card, Localization.T("标签名称"), Json.Str(row.tagScope.tag["name"], ""), 30, false);
+                row.tagName.TextChanged += row.OnNameChanged;
+                var moderated = UiKit.Toggle(card, Localization.T("仅管理者可选"), Json.Bool(row.tagScope.tag["moderated"], false));
+                moderated.Checked += row.tagScope.ModeratedChecked;
+                moderated.Unchecked += row.tagScope.OnModeratedCleared;
+                UiKit.Button(card, Localization.T("删除标签"), row.tagScope.RemoveTagAsync, false);
             }
         }
 
