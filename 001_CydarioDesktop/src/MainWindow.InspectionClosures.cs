@@ -24,15 +24,15 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class xz
+    private sealed partial class ModalCloseAction
     {
         internal async Task CloseModalAndContinueAsync()
         {
-            // Does nothing unless gdd.gdc() returns true; the modal is closed before Safe is
-            // awaited with gdf.
-            if (!gdd.gdc()) return;
-            gdd.gcw.CloseModal();
-            await gdd.gcw.Safe(gdf, false, null);
+            // Does nothing unless scope.IsCurrent() returns true; the modal is closed before Safe is
+            // awaited with work.
+            if (!scope.IsCurrent()) return;
+            scope.owner.CloseModal();
+            await scope.owner.Safe(work, false, null);
         }
     }
 
