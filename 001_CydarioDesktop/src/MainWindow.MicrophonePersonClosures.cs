@@ -17,37 +17,37 @@ namespace Cydario.Desktop
 {
 	public partial class MainWindow : Window
 	{
-		private sealed partial class mx
+		private sealed partial class SocialPersonMenu
 		{
 			public SocialPerson person;
 
 			internal async void RunClnSafely()
 			{
-				await clf.Safe(cln, false);
+				await window.Safe(cln, false);
 			}
 
 			internal async void CloseConversationSafely()
 			{
-				await clf.Safe(CloseConversationAsync, false);
+				await window.Safe(CloseConversationAsync, false);
 			}
 
 			internal async void RunClkSafely()
 			{
-				await clf.Safe(clk, false);
+				await window.Safe(clk, false);
 			}
 
 			internal async Task CloseConversationAsync()
 			{
-				await clf._server.MutateAsync("dms.close", new { channel = person.ChannelId });
+				await window._server.MutateAsync("dms.close", new { channel = person.ChannelId });
 				// If the closed conversation is the one on screen, the view moves back to the
 				// friends list; otherwise only the social data is reloaded.
-				if (clf._channelId == person.ChannelId)
+				if (window._channelId == person.ChannelId)
 				{
-					await clf.ShowFriendsAsync();
+					await window.ShowFriendsAsync();
 				}
 				else
 				{
-					await clf.RefreshSocialAsync();
+					await window.RefreshSocialAsync();
 				}
 			}
 
@@ -311,7 +311,7 @@ namespace Cydario.Desktop
 			}
 		}
 
-		private sealed partial class ng
+		private sealed partial class ThemeCardSet
 		{
 			public MainWindow window;
 
