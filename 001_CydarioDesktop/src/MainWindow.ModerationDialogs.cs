@@ -129,7 +129,7 @@ namespace Cydario.Desktop
             }
         }
 
-        private sealed partial class op
+        private sealed partial class ChannelSettingsDrawer
         {
             public ChannelItem channel;
             public JsonArray forumTags;
