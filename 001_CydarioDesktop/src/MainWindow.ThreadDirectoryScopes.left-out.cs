@@ -5,7 +5,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class jk
+    private sealed partial class RelationshipMenuScope
     {
         /// <summary>
         /// async void lets these be attached directly as handlers; the awaited outcome is not
@@ -13,55 +13,55 @@ public partial class MainWindow
         /// </summary>
         internal async void Accept()
         {
-            await ebc("accept");
+            await Run("accept");
         }
 
         internal async void Decline()
         {
-            await ebc("decline");
+            await Run("decline");
         }
 
         internal async void Cancel()
         {
-            await ebc("cancel");
+            await Run("cancel");
         }
 
         internal async void Unblock()
         {
-            await ebc("unblock");
+            await Run("unblock");
         }
 
         internal async void Request()
         {
-            await ebc("request");
+            await Run("request");
         }
 
         /// <summary>
-        /// The ??= stores the method group in eay on first use, so later calls hand the same
+        /// The ??= stores the method group in blockAction on first use, so later calls hand the same
         /// delegate instance to ConfirmUserBlock; relation == "friend" is passed as a plain bool.
         /// </summary>
         internal void Block()
         {
-            if (eba())
-                eaw.ConfirmUserBlock(id, relation == "friend", eay ??= BlockIfStillCurrentAsync);
+            if (IsCurrent())
+                owner.ConfirmUserBlock(id, relation == "friend", blockAction ??= BlockIfStillCurrentAsync);
         }
 
         /// <summary>
         /// The check runs when the confirmation callback fires, not when it was set up, so
-        /// ebb("block") happens only if eaz() still holds then; otherwise a completed task lets the
+        /// Apply("block") happens only if IsStillCurrent() still holds then; otherwise a completed task lets the
         /// caller await without branching.
         /// </summary>
-        internal Task BlockIfStillCurrentAsync() => eaz() ? ebb("block") : Task.CompletedTask;
+        internal Task BlockIfStillCurrentAsync() => IsStillCurrent() ? Apply("block") : Task.CompletedTask;
     }
     /// <summary>
     /// Pairs an action string with a row so the pair can be run later through RunAsync, which
-    /// forwards the action to the row's ebb.
+    /// forwards the action to the row's Apply.
     /// </summary>
     private sealed class RelationshipAction
     {
         public string Action;
-        public jk Row;
+        public RelationshipMenuScope Row;
 
-        internal Task RunAsync() => Row.ebb(Action);
+        internal Task RunAsync() => Row.Apply(Action);
     }
 }
