@@ -5,59 +5,59 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class ms
+    private sealed partial class MessageActionMenuScope
     {
         internal async void TranslateMessage()
         {
-            // emc is passed through rather than checked here, so the translation call decides when
+            // IsCurrent is passed through rather than checked here, so the translation call decides when
             // to consult it.
-            await elw.ChooseTranslationAsync(message, "en", emc);
+            await window.ChooseTranslationAsync(message, "en", IsCurrent);
         }
 
         internal async void ToggleMessagePin()
         {
-            // Every action but translation and RunQuietly stops silently when emc reports false.
-            if (!emc())
+            // Every action but translation and RunQuietly stops silently when IsCurrent reports false.
+            if (!IsCurrent())
             {
                 return;
             }
-            await elw.ToggleMessagePinAsync(message);
+            await window.ToggleMessagePinAsync(message);
         }
 
         internal async void OpenThread()
         {
-            if (!emc())
+            if (!IsCurrent())
             {
                 return;
             }
-            // The delegate is made once and kept in elx, so repeated clicks reuse the same
-            // instance; the same caching holds for ely, elz and ema below.
-            await elw.Safe(Localization.T("打开讨论串"), elx ?? (elx = emf));
+            // The delegate is made once and kept in openThreadAction, so repeated clicks reuse the same
+            // instance; the same caching holds for refreshAttachmentsAction, forwardAction and quietAction below.
+            await window.Safe(Localization.T("打开讨论串"), openThreadAction ?? (openThreadAction = OpenThreadAsync));
         }
 
         internal async void RefreshAttachments()
         {
-            if (!emc())
+            if (!IsCurrent())
             {
                 return;
             }
-            await elw.Safe(Localization.T("刷新消息附件"), ely ?? (ely = emi));
+            await window.Safe(Localization.T("刷新消息附件"), refreshAttachmentsAction ?? (refreshAttachmentsAction = RefreshAttachmentsAsync));
         }
 
         internal async void ForwardMessage()
         {
-            if (!emc())
+            if (!IsCurrent())
             {
                 return;
             }
-            await elw.Safe(Localization.T("转发消息"), elz ?? (elz = emk));
+            await window.Safe(Localization.T("转发消息"), forwardAction ?? (forwardAction = ForwardAsync));
         }
 
         internal async void RunQuietly()
         {
             // The false argument selects a different Safe overload from the labelled calls above,
             // with no localized label.
-            await elw.Safe(ema ?? (ema = emo), false);
+            await window.Safe(quietAction ?? (quietAction = QuietWorkAsync), false);
         }
     }
     private sealed class ActionMenuScope
@@ -213,8 +213,8 @@ public partial class MainWindow
             }
             // Keyboard.Modifiers must match exactly: with EnterSends, plain Enter (0) sends;
             // otherwise only Ctrl+Enter (Control = 2) does, and Ctrl+Shift+Enter (6) does not.
-            int num = window._settings.EnterSends ? 0 : 2;
-            if ((int)Keyboard.Modifiers != num)
+            int sendModifiers = window._settings.EnterSends ? 0 : 2;
+            if ((int)Keyboard.Modifiers != sendModifiers)
             {
                 return;
             }
