@@ -21,9 +21,9 @@ public partial class MainWindow
         /// scope above.
         /// </summary>
         internal bool IsCurrent()=>!imageToken.IsCancellationRequested&&preview.owner._closeMedia==close&&imageContext.SameSession(preview.owner)&&preview.owner.CanViewAttachmentSource(preview.attachment,preview.attachment.SourceChannelId)&&preview.attachment.RevealCurrent?.Invoke()!=false;
-        internal Task RenewAsync()=>epk(true);
+        internal Task RenewAsync()=>LoadImageAsync(true);
     }
-    private sealed partial class nj
+    private sealed partial class CloudSettingsScope
     {
         public SurfaceContext context;
         public MainWindow owner;
