@@ -223,32 +223,32 @@ public partial class MainWindow : Window
           System.Collections.Generic.HashSet<string> existing = Json.Arr(this.state["tags"]).Select<JsonNode?, string>((Func<JsonNode?, string>) (t => Json.Str(t, ""))).ToHashSet<string>();
           // The available tags come from the cached channel list; if the channel is not found, the
           // forum shows no tag boxes.
-          JsonNode? jsonNode = this.owner._allChannels.FirstOrDefault<JsonNode>((Func<JsonNode, bool>) (c => Json.Int(c["id"], 0) == this.channelId));
-          JsonArray? jsonArray;
-          if (jsonNode == null)
-            jsonArray = (JsonArray?) null;
+          JsonNode? forumChannel = this.owner._allChannels.FirstOrDefault<JsonNode>((Func<JsonNode, bool>) (c => Json.Int(c["id"], 0) == this.channelId));
+          JsonArray? forumTags;
+          if (forumChannel == null)
+            forumTags = (JsonArray?) null;
           else
-            jsonArray = Json.Arr(jsonNode["forumTags"]);
+            forumTags = Json.Arr(forumChannel["forumTags"]);
           List<(string Id, System.Windows.Controls.CheckBox Box)> boxes = new List<(string, System.Windows.Controls.CheckBox)>();
           JsonArray source;
-          if (jsonArray == null)
+          if (forumTags == null)
           {
             source = new JsonArray();
           }
           else
           {
-            source = jsonArray;
+            source = forumTags;
           }
           foreach (JsonNode? tag in source)
           {
             if (tag != null)
             {
-              string str = Json.Str(tag["id"], "");
-              System.Windows.Controls.CheckBox checkBox = UiKit.Toggle((Panel) this.controls, Json.Str(tag["name"], ""), existing.Contains(str));
+              string tagId = Json.Str(tag["id"], "");
+              System.Windows.Controls.CheckBox checkBox = UiKit.Toggle((Panel) this.controls, Json.Str(tag["name"], ""), existing.Contains(tagId));
               // Moderated tags can only be toggled by users with manage rights; others see them as
               // disabled.
               checkBox.IsEnabled = Json.Bool(this.state["canManage"], false) || !Json.Bool(tag["moderated"], false);
-              boxes.Add((str, checkBox));
+              boxes.Add((tagId, checkBox));
             }
           }
           // With no tags, no save button is shown.
