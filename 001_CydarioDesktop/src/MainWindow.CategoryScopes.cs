@@ -242,8 +242,8 @@ public partial class MainWindow : Window
 
         internal void RenderSync()
         {
-            MainWindow.ChannelSyncToggle a = new MainWindow.ChannelSyncToggle();
-            a.editor = this;
+            MainWindow.ChannelSyncToggle toggle = new MainWindow.ChannelSyncToggle();
+            toggle.editor = this;
             syncPanel.Children.Clear();
             // Channels outside a category have nothing to sync with, so the panel stays empty.
             if (data?["categoryId"] == null)
@@ -252,9 +252,9 @@ public partial class MainWindow : Window
             }
 
             // A missing flag reads as not synced, which offers the switch to syncing.
-            a.synced = Cydario.Core.Json.Bool(data["permissionsSynced"], false);
-            UiKit.Label(syncPanel, a.synced ? Cydario.Core.Localization.T("与分类同步") : Cydario.Core.Localization.T("独立权限"));
-            UiKit.Button(syncPanel, a.synced ? Cydario.Core.Localization.T("使用独立权限") : Cydario.Core.Localization.T("同步分类权限（替换当前覆盖）"), a.ConfirmAsync, false);
+            toggle.synced = Cydario.Core.Json.Bool(data["permissionsSynced"], false);
+            UiKit.Label(syncPanel, toggle.synced ? Cydario.Core.Localization.T("与分类同步") : Cydario.Core.Localization.T("独立权限"));
+            UiKit.Button(syncPanel, toggle.synced ? Cydario.Core.Localization.T("使用独立权限") : Cydario.Core.Localization.T("同步分类权限（替换当前覆盖）"), toggle.ConfirmAsync, false);
         }
 
         internal string TargetProperty()
