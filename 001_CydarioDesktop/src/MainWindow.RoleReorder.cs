@@ -1,11 +1,11 @@
 /*
  * Reorders a community's roles from the role list, either with up and down buttons that swap the
  * selected role with a neighbour, or by dragging a role and dropping it above or below another.
- * Both paths build a complete id order and pass it to ewv, which sends it with the last loaded
- * positions as the expected state and then reloads through ewu. Passing ewv a null order only
+ * Both paths build a complete id order and pass it to ReorderAsync, which sends it with the last loaded
+ * positions as the expected state and then reloads through ReloadAsync. Passing ReorderAsync a null order only
  * reloads. The shared fields busy, needsRefresh, draggingRoleId and ceiling decide when these
  * steps may run, and a role whose position is at or above ceiling can be neither dragged nor
- * dropped on. oz holds one settings editor's state and reports whether that editor is still
+ * dropped on. AccessEditorScope holds one settings editor's state and reports whether that editor is still
  * current.
  */
 using System;
@@ -23,16 +23,16 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class ov
+    private sealed partial class RoleReorderScope
     {
         /// <summary>
-        /// After each await, returns silently if ewc() fails or authority was revoked. A malformed
-        /// role or sync response throws instead, so that ewv reports it.
+        /// After each await, returns silently if IsCurrent() fails or authority was revoked. A malformed
+        /// role or sync response throws instead, so that ReorderAsync reports it.
         /// </summary>
-        internal async Task ewu()
+        internal async Task ReloadAsync()
         {
             JsonNode result = await api.Query("communities.roles.list", Json.Node(new { communityId }));
-            if (!ewc() || authorityRevoked)
+            if (!IsCurrent() || authorityRevoked)
             {
                 return;
             }
@@ -42,20 +42,20 @@ public partial class MainWindow : Window
             }
             // The revision is read before the sync query. If it changed while the query was out,
             // the structure may predate that change, so it is rejected rather than applied.
-            long revision = ewa._messageChannelAccessRevision;
+            long revision = window._messageChannelAccessRevision;
             JsonNode structure = await api.Query("communities.sync", null);
-            if (!ewc() || authorityRevoked)
+            if (!IsCurrent() || authorityRevoked)
             {
                 return;
             }
-            if (revision != ewa._messageChannelAccessRevision || !(structure?["channels"] is JsonArray) || !(structure["communities"] is JsonArray) || !(structure["categories"] is JsonArray) || !(structure["channelPermissions"] is JsonObject))
+            if (revision != window._messageChannelAccessRevision || !(structure?["channels"] is JsonArray) || !(structure["communities"] is JsonArray) || !(structure["categories"] is JsonArray) || !(structure["channelPermissions"] is JsonObject))
             {
                 throw new InvalidOperationException(Localization.T("无法刷新身份组顺序。"));
             }
             // The structure already fetched is passed in as a completed task, so
             // RefreshStructureAsync applies this exact response instead of querying again.
-            bool refreshed = await ewa.RefreshStructureAsync(ewc, () => Task.FromResult(structure));
-            if (!ewc() || authorityRevoked)
+            bool refreshed = await window.RefreshStructureAsync(IsCurrent, () => Task.FromResult(structure));
+            if (!IsCurrent() || authorityRevoked)
             {
                 return;
             }
@@ -65,12 +65,12 @@ public partial class MainWindow : Window
             }
             // Selection and the shown role are read before the list is rebuilt. The draft survives
             // only if settings are dirty and the draft belongs to the role that is still selected.
-            int selected = ewo();
+            int selected = SelectedRoleId();
             JsonNode shown = shownRole?.Tag as JsonNode;
-            ewa.DetectCommunitySettingsDraft();
-            bool restoreDraft = ewa._settingsDirty && shown != null && selected == Json.Int(shown["id"], 0);
+            window.DetectCommunitySettingsDraft();
+            bool restoreDraft = window._settingsDirty && shown != null && selected == Json.Int(shown["id"], 0);
             data = result;
-            roles = MainWindow.bkk(result);
+            roles = MainWindow.SortedRoles(result);
             // Missing fields default to false and 0. With ownPosition absent, ceiling is 0, so
             // every role at position 0 or above is locked against drag and drop.
             canManage = Json.Bool(result["canManage"], false);
@@ -79,29 +79,29 @@ public partial class MainWindow : Window
             // exactly the selection changes these steps cause.
             restoringSelection = true;
             list.Items.Clear();
-            ewl();
+            FillList();
             // Items are recreated, so the old selection is matched by role id. If that role is
             // gone, nothing ends up selected.
             list.SelectedItem = list.Items.Cast<ListBoxItem>().FirstOrDefault(item => Json.Int(((JsonNode)item.Tag)["id"], 0) == selected);
             restoringSelection = false;
             // The draft is reapplied only when the same role is still selected, ewd() passes and
-            // the role is below ceiling. Otherwise ewr() runs, except when nothing is selected, no
+            // the role is below ceiling. Otherwise ShowSelection() runs, except when nothing is selected, no
             // role was shown, settings are dirty and canManage is set.
             if (restoreDraft && list.SelectedItem is ListBoxItem selectedItem && selectedItem.Tag is JsonNode role && ewd() && Json.Int(role["position"], 0) < ceiling)
             {
                 shownRole = selectedItem;
-                ewa.RefreshScopedRoleDraft(detail, result, role);
+                window.RefreshScopedRoleDraft(detail, result, role);
             }
-            else if (list.SelectedItem != null || shown != null || !ewa._settingsDirty || !canManage)
+            else if (list.SelectedItem != null || shown != null || !window._settingsDirty || !canManage)
             {
-                ewr();
+                ShowSelection();
             }
             if (list.SelectedItem is ListBoxItem current)
             {
                 list.ScrollIntoView(current);
             }
             // Cleared only after a complete reload. Any early return or exception leaves it set,
-            // and ewv then refuses further reorders.
+            // and ReorderAsync then refuses further reorders.
             needsRefresh = false;
         }
 
@@ -110,15 +110,15 @@ public partial class MainWindow : Window
         /// one. For example, a role dropped back into its own slot stops here without contacting
         /// the server.
         /// </summary>
-        internal async Task ewv(int[] order, Button keyboardAction = null)
+        internal async Task ReorderAsync(int[] order, Button keyboardAction = null)
         {
-            if (busy || !ewe() || order != null && (needsRefresh || ewm().AsSpan().SequenceEqual(order)))
+            if (busy || !ewe() || order != null && (needsRefresh || CurrentOrder().AsSpan().SequenceEqual(order)))
             {
                 return;
             }
             busy = true;
             list.IsEnabled = false;
-            ewp();
+            UpdateButtons();
             bool conflict = false;
             bool saved = false;
             try
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
                             }).ToArray()
                         }));
                         saved = true;
-                        if (ewc() && !authorityRevoked)
+                        if (IsCurrent() && !authorityRevoked)
                         {
                             status.Text = Localization.T("排序已保存，正在刷新。");
                         }
@@ -156,19 +156,19 @@ public partial class MainWindow : Window
                 }
                 // If the context went stale during the save, no reload is attempted. finally still
                 // re-enables the list.
-                if (!ewc() || authorityRevoked)
+                if (!IsCurrent() || authorityRevoked)
                 {
                     return;
                 }
-                await ewu();
-                if (ewc() && !authorityRevoked)
+                await ReloadAsync();
+                if (IsCurrent() && !authorityRevoked)
                 {
                     status.Text = (conflict ? Localization.T("身份组顺序已变化。已刷新，请核对后重试。") : Localization.T("身份组顺序已刷新。"));
                 }
             }
             catch (Exception error)
             {
-                if (ewc() && !authorityRevoked)
+                if (IsCurrent() && !authorityRevoked)
                 {
                     // saved separates a save whose reload failed from a failure before or during
                     // the save. Errors end up in the status text and are not rethrown to the async
@@ -180,11 +180,11 @@ public partial class MainWindow : Window
             {
                 busy = false;
                 list.IsEnabled = true;
-                ewp();
+                UpdateButtons();
                 // Only button-started actions restore focus, since drops pass no button. Focus
                 // goes to refresh while a reload is still pending, else back to the pressed
                 // button, else to the selected item.
-                if (ewc() && keyboardAction != null)
+                if (IsCurrent() && keyboardAction != null)
                 {
                     if (needsRefresh)
                     {
@@ -207,46 +207,46 @@ public partial class MainWindow : Window
         /// selected and direction -1, index 1 and target 0 give [7,4,9]. Nothing is sent when no
         /// role is selected or the move would leave the list.
         /// </summary>
-        internal Task eww(int direction, Button button)
+        internal Task MoveAsync(int direction, Button button)
         {
-            int[] order = ewm();
-            int index = Array.IndexOf(order, ewo());
+            int[] order = CurrentOrder();
+            int index = Array.IndexOf(order, SelectedRoleId());
             int target = index + direction;
             if (index < 0 || target < 0 || target >= order.Length)
             {
                 return Task.CompletedTask;
             }
             (order[index], order[target]) = (order[target], order[index]);
-            return ewv(order, button);
+            return ReorderAsync(order, button);
         }
 
-        internal async void ewx(object a, RoutedEventArgs b)
+        internal async void MoveUp_Click(object a, RoutedEventArgs b)
         {
-            await eww(-1, up);
+            await MoveAsync(-1, up);
         }
 
-        internal async void ewy(object a, RoutedEventArgs b)
+        internal async void MoveDown_Click(object a, RoutedEventArgs b)
         {
-            await eww(1, down);
+            await MoveAsync(1, down);
         }
 
-        internal async void ewz(object a, RoutedEventArgs b)
+        internal async void Refresh_Click(object a, RoutedEventArgs b)
         {
-            await ewv(null, refresh);
+            await ReorderAsync(null, refresh);
         }
 
         /// <summary>
-        /// Records where the press happened and which item was under it, so exb can require the
+        /// Records where the press happened and which item was under it, so List_MouseMove can require the
         /// drag to start on the selected item and to pass the system drag distances.
         /// </summary>
-        internal void exa(object a, MouseButtonEventArgs e)
+        internal void List_MouseDown(object a, MouseButtonEventArgs e)
         {
             origin = e.GetPosition(list);
             DependencyObject original = e.OriginalSource as DependencyObject;
             pressedRole = ((original != null) ? (ItemsControl.ContainerFromElement(list, original) as ListBoxItem) : null);
         }
 
-        internal void exb(object a, MouseEventArgs e)
+        internal void List_MouseMove(object a, MouseEventArgs e)
         {
             if (!list.AllowDrop || e.LeftButton != MouseButtonState.Pressed || (object)pressedRole != list.SelectedItem || pressedRole == null)
             {
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
             draggingRoleId = roleId;
             try
             {
-                // DoDragDrop returns only when the drag ends. exe reads draggingRoleId before its
+                // DoDragDrop returns only when the drag ends. List_Drop reads draggingRoleId before its
                 // first await, so clearing it in finally doesn't affect the drop.
                 DragDrop.DoDragDrop(list, new DataObject("CydarioCommunityRole", roleId), DragDropEffects.Move);
             }
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         /// 2-pixel accent line marks the top or bottom edge, depending on which half of the item
         /// the pointer is over.
         /// </summary>
-        internal void exc(object a, DragEventArgs e)
+        internal void List_DragOver(object a, DragEventArgs e)
         {
             foreach (ListBoxItem item in list.Items.Cast<ListBoxItem>())
             {
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
             e.Effects = DragDropEffects.Move;
         }
 
-        internal void exd(object a, DragEventArgs b)
+        internal void List_DragLeave(object a, DragEventArgs b)
         {
             foreach (ListBoxItem item in list.Items.Cast<ListBoxItem>())
             {
@@ -322,14 +322,14 @@ public partial class MainWindow : Window
         /// <summary>
         /// Repeats the dragover checks, because a drop can land where dragover refused it.
         /// </summary>
-        internal async void exe(object a, DragEventArgs e)
+        internal async void List_Drop(object a, DragEventArgs e)
         {
             e.Handled = true;
             foreach (ListBoxItem item in list.Items.Cast<ListBoxItem>())
             {
                 ((Border)item.Content).BorderThickness = new Thickness(0.0);
             }
-            if (!list.AllowDrop || !ewc() || !draggingRoleId.HasValue)
+            if (!list.AllowDrop || !IsCurrent() || !draggingRoleId.HasValue)
             {
                 return;
             }
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
             // The dragged id is removed first, and the target is found in the shortened order. For
             // [4,7,9,12] with 4 dropped on the lower half of 9, removal gives [7,9,12], 9 sits at
             // index 1, the lower half moves it to 2, and the result is [7,9,4,12].
-            List<int> order = ewm().ToList();
+            List<int> order = CurrentOrder().ToList();
             // If the dragged id is no longer in the order, for example after a reload during the
             // drag, the drop does nothing.
             if (order.Remove(value))
@@ -362,28 +362,28 @@ public partial class MainWindow : Window
                         index++;
                     }
                     order.Insert(index, value);
-                    await ewv(order.ToArray());
+                    await ReorderAsync(order.ToArray());
                 }
             }
         }
 
         /// <summary>
-        /// True when the item's role id equals ewa._selectedScopedRole.
+        /// True when the item's role id equals window._selectedScopedRole.
         /// </summary>
-        internal bool exf(ListBoxItem i)
+        internal bool IsSelectedScopedRole(ListBoxItem i)
         {
-            return Json.Int(((JsonNode)i.Tag)["id"], 0) == ewa._selectedScopedRole;
+            return Json.Int(((JsonNode)i.Tag)["id"], 0) == window._selectedScopedRole;
         }
     }
 
-    private sealed partial class oz
+    private sealed partial class AccessEditorScope
     {
         public SurfaceContext scope;
 
-        public MainWindow exl;
+        public MainWindow window;
 
         /// <summary>
-        /// The settings form generation this editor was built for, which exm compares with the
+        /// The settings form generation this editor was built for, which IsCurrent compares with the
         /// window's current value.
         /// </summary>
         public int generation;
@@ -408,9 +408,9 @@ public partial class MainWindow : Window
         /// Any failing check means the scope changed, the form was rebuilt, the settings context
         /// moved on, or the editor left SettingsBody since the editor was made.
         /// </summary>
-        internal bool exm()
+        internal bool IsCurrent()
         {
-            return scope.SameScope(exl) && generation == exl._settingsFormGeneration && exl.SettingsContextCurrent && ((Visual)exl.SettingsBody).IsAncestorOf((DependencyObject)editor);
+            return scope.SameScope(window) && generation == window._settingsFormGeneration && window.SettingsContextCurrent && ((Visual)window.SettingsBody).IsAncestorOf((DependencyObject)editor);
         }
     }
 }
