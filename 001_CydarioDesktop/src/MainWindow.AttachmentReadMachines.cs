@@ -29,29 +29,29 @@ namespace Cydario.Desktop
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Produces a bool through ibj: false whenever a precondition or a post-await check fails,
-        /// otherwise the value ghd returns for the files it settles on.
+        /// Produces a bool through _builder: false whenever a precondition or a post-await check fails,
+        /// otherwise the value TryUpdate returns for the files it settles on.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct ahq : IAsyncStateMachine
+        private struct RefreshAttachmentAccessStateMachine : IAsyncStateMachine
         {
             /// <summary>
             /// Step marker: 0 means suspended on readMessage, -2 means finished, and any other
             /// value starts from the top.
             /// </summary>
-            public int ibi;
+            public int _state;
 
-            public AsyncTaskMethodBuilder<bool> ibj;
+            public AsyncTaskMethodBuilder<bool> _builder;
 
             public AttachmentItem attachment;
 
             public Func<bool> current;
 
-            public MainWindow ibk;
+            public MainWindow _window;
 
             /// <summary>
             /// When left null, the routine first requires a connected server and then uses the
-            /// captured ghf as the reader.
+            /// captured QueryOne as the reader.
             /// </summary>
             public Func<int, CancellationToken, Task<JsonNode>> readMessage;
 
@@ -61,7 +61,7 @@ namespace Cydario.Desktop
             /// Shared with the event handlers subscribed during the read, so the values it holds
             /// stay reachable until the routine ends.
             /// </summary>
-            private zb closure;
+            private AttachmentSource closure;
 
             /// <summary>
             /// Awaiter kept across a suspension; it is cleared as soon as the routine resumes.
@@ -70,8 +70,8 @@ namespace Cydario.Desktop
 
             void IAsyncStateMachine.MoveNext()
             {
-                int num = ibi;
-                MainWindow mainWindow = ibk;
+                int num = _state;
+                MainWindow mainWindow = _window;
                 bool flag;
                 try
                 {
@@ -81,10 +81,10 @@ namespace Cydario.Desktop
                         {
                             // Copies the inputs into a fresh captured object; the handlers and
                             // helper checks used later read from it.
-                            closure = new zb();
+                            closure = new AttachmentSource();
                             closure.attachment = attachment;
                             closure.current = current;
-                            closure.ggx = mainWindow;
+                            closure.window = mainWindow;
                             // Bails out with false before any request when current() reports
                             // false, when RevealCurrent is present and returns false, or when the
                             // attachment data has no _accessToken. A null RevealCurrent does not
@@ -96,8 +96,8 @@ namespace Cydario.Desktop
                             }
                             closure.fileId = Json.Int(closure.attachment.Data["id"]);
                             // Searches the channel messages and the thread messages together and
-                            // takes the first one that ggy accepts; source may be null.
-                            closure.source = mainWindow._vm.Messages.Concat(mainWindow._threadMessages).FirstOrDefault(closure.ggy);
+                            // takes the first one that IsSource accepts; source may be null.
+                            closure.source = mainWindow._vm.Messages.Concat(mainWindow._threadMessages).FirstOrDefault(closure.IsSource);
                             // The attachment's own SourceMessageId wins when it is positive.
                             // Example: SourceMessageId 0 with a matching source whose Id is 42
                             // gives 42, and with no source it gives 0, which fails the next check.
@@ -132,15 +132,15 @@ namespace Cydario.Desktop
                                 {
                                     throw new InvalidOperationException(Localization.T("尚未连接服务器。"));
                                 }
-                                readMessage = closure.ghf;
+                                readMessage = closure.QueryOne;
                             }
                             // Checked before the handlers are attached, so a cancelled call ends
                             // here with nothing left subscribed.
                             cancellation.ThrowIfCancellationRequested();
                             // Handlers stay attached across the await and are detached in the
                             // finally block once the routine is no longer suspended.
-                            mainWindow._messageChanges.Changed += closure.ghc;
-                            mainWindow._messageChanges.AttachmentsChanged += closure.ghb;
+                            mainWindow._messageChanges.Changed += closure.ObserveRow;
+                            mainWindow._messageChanges.AttachmentsChanged += closure.Observe;
                         }
                         try
                         {
@@ -159,9 +159,9 @@ namespace Cydario.Desktop
                                     if (!awaiter.IsCompleted)
                                     {
                                         int num2 = (num = 0);
-                                        ibi = num2;
+                                        _state = num2;
                                         pendingAwaiter = awaiter;
-                                        ibj.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                        _builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                         return;
                                     }
                                 }
@@ -172,7 +172,7 @@ namespace Cydario.Desktop
                                     awaiter = pendingAwaiter;
                                     pendingAwaiter = default(TaskAwaiter<JsonNode>);
                                     int num3 = (num = -1);
-                                    ibi = num3;
+                                    _state = num3;
                                 }
                                 jsonNode = awaiter.GetResult();
                             }
@@ -181,7 +181,7 @@ namespace Cydario.Desktop
                                 // Only these three error codes are handled here; any other failure
                                 // propagates to the task unchanged.
                                 cancellation.ThrowIfCancellationRequested();
-                                if (!closure.ggz())
+                                if (!closure.Current())
                                 {
                                     flag = false;
                                     break;
@@ -191,22 +191,22 @@ namespace Cydario.Desktop
                                 if (closure.observedFiles != null)
                                 {
                                     JsonArray observedFiles = closure.observedFiles;
-                                    flag = closure.ghd(observedFiles);
+                                    flag = closure.TryUpdate(observedFiles);
                                     break;
                                 }
-                                if (!closure.gha())
+                                if (!closure.Unchanged())
                                 {
                                     flag = false;
                                     break;
                                 }
-                                // When nothing was observed and gha passes, the message's
+                                // When nothing was observed and Unchanged passes, the message's
                                 // attachment list is set to an empty array, and then the original
                                 // error is rethrown to the caller.
                                 mainWindow.ApplyRefreshedAttachmentFiles(closure.channelId, closure.messageId, closure.source, new JsonArray());
                                 throw;
                             }
                             cancellation.ThrowIfCancellationRequested();
-                            if (!closure.ggz())
+                            if (!closure.Current())
                             {
                                 flag = false;
                                 break;
@@ -222,10 +222,10 @@ namespace Cydario.Desktop
                             if (closure.observedFiles != null)
                             {
                                 jsonArray = closure.observedFiles;
-                                flag = closure.ghd(jsonArray);
+                                flag = closure.TryUpdate(jsonArray);
                                 break;
                             }
-                            if (!closure.gha())
+                            if (!closure.Unchanged())
                             {
                                 flag = false;
                                 break;
@@ -237,9 +237,9 @@ namespace Cydario.Desktop
                             {
                                 throw new InvalidOperationException(Localization.T("无法刷新附件，请重新打开消息。"));
                             }
-                            // ghd is evaluated before the refreshed files are applied, and its
+                            // TryUpdate is evaluated before the refreshed files are applied, and its
                             // value becomes the routine's result.
-                            bool result = closure.ghd(jsonArray2);
+                            bool result = closure.TryUpdate(jsonArray2);
                             mainWindow.ApplyRefreshedAttachmentFiles(closure.channelId, closure.messageId, closure.source, jsonArray2);
                             flag = result;
                             break;
@@ -250,8 +250,8 @@ namespace Cydario.Desktop
                             // this is the only point where the handlers are removed.
                             if (num < 0)
                             {
-                                mainWindow._messageChanges.Changed -= closure.ghc;
-                                mainWindow._messageChanges.AttachmentsChanged -= closure.ghb;
+                                mainWindow._messageChanges.Changed -= closure.ObserveRow;
+                                mainWindow._messageChanges.AttachmentsChanged -= closure.Observe;
                             }
                         }
                     }
@@ -261,16 +261,16 @@ namespace Cydario.Desktop
                 {
                     // Marks the routine finished, drops the captured object and hands the
                     // exception to the returned task.
-                    ibi = -2;
+                    _state = -2;
                     closure = null;
-                    ibj.SetException(exception);
+                    _builder.SetException(exception);
                     return;
                 }
                 // Normal completion: the same cleanup, then the bool in flag becomes the task's
                 // result.
-                ibi = -2;
+                _state = -2;
                 closure = null;
-                ibj.SetResult(flag);
+                _builder.SetResult(flag);
             }
 
             /// <summary>
@@ -279,27 +279,27 @@ namespace Cydario.Desktop
             [DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                ibj.SetStateMachine(stateMachine);
+                _builder.SetStateMachine(stateMachine);
             }
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private partial struct aif : IAsyncStateMachine
+        private partial struct MarkReadStateMachine : IAsyncStateMachine
         {
             /// <summary>
             /// Step marker for this routine, with the same convention as the other structs: -2 once
             /// finished.
             /// </summary>
-            public int ier;
+            public int _state;
 
-            public AsyncTaskMethodBuilder ies;
+            public AsyncTaskMethodBuilder _builder;
 
             /// <summary>
             /// channel, targetMessageId and explicitRead are the values supplied by the caller.
             /// </summary>
             public ChannelItem channel;
 
-            public MainWindow iet;
+            public MainWindow _window;
 
             public int? targetMessageId;
 
@@ -309,32 +309,32 @@ namespace Cydario.Desktop
             /// The private fields below hold values that must survive across awaits, including one
             /// awaiter each for a plain Task, a JsonObject task and a bool task.
             /// </summary>
-            private wn ieu;
+            private ChannelLoadScope closure;
 
-            private ReadStateCoordinator iev;
+            private ReadStateCoordinator readState;
 
             private long iew;
 
             private int iex;
 
-            private MessageViewport iey;
+            private MessageViewport viewport;
 
             private bool iez;
 
             private bool ifa;
 
-            private TaskAwaiter ifb;
+            private TaskAwaiter pendingAwaiter;
 
             private long ifc;
 
-            private TaskAwaiter<JsonObject> ifd;
+            private TaskAwaiter<JsonObject> pendingObjectAwaiter;
 
-            private TaskAwaiter<bool> ife;
+            private TaskAwaiter<bool> pendingBoolAwaiter;
 
             [DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                ies.SetStateMachine(stateMachine);
+                _builder.SetStateMachine(stateMachine);
             }
         }
     }
