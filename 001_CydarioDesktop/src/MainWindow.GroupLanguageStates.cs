@@ -28,7 +28,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class th
+    private sealed partial class GroupCreateForm
     {
 
         /// <summary>
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsOtherFriend(KeyValuePair<int, string> pair)
         {
-            return pair.Value == "friend" && !(pair.Key == fmv._ownId);
+            return pair.Value == "friend" && !(pair.Key == owner._ownId);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal SocialPerson ToPerson(KeyValuePair<int, string> pair)
         {
-            return this.fmv.SocialUser(pair.Key, "friend", 0, 0);
+            return this.owner.SocialUser(pair.Key, "friend", 0, 0);
         }
 
         internal async Task CreateAsync()
@@ -101,10 +101,10 @@ public partial class MainWindow : Window
                 // created is set before anything else can throw, so the catch can tell a failure
                 // after the group exists from one before.
                 created = true;
-                this.fmv.CloseModal();
+                this.owner.CloseModal();
                 // The drawer generation is taken after CloseModal, so only a change made later
                 // cancels the open.
-                open.drawer = this.fmv._drawerGeneration;
+                open.drawer = this.owner._drawerGeneration;
                 if (open.IsCurrent())
                 {
                     // Passing IsCurrent as a delegate lets Open recheck the open state after its
@@ -123,9 +123,9 @@ public partial class MainWindow : Window
                     this.error.Text = UserError.Format(e);
                     this.error.BringIntoView();
                 }
-                else if (created && this.fmx() && this.modal == this.fmv._modalOpenVersion && this.fmv._modalHost == null)
+                else if (created && this.SessionCurrent() && this.modal == this.owner._modalOpenVersion && this.owner._modalHost == null)
                 {
-                    this.fmv.Notice(UserError.Format(e), NoticeKind.Error);
+                    this.owner.Notice(UserError.Format(e), NoticeKind.Error);
                 }
                 // Only the exception type name is logged, never its message.
                 AppLog.Write("group-create", e.GetType().Name);
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         internal bool IsInvalidMember(int id)
         {
             // An id missing from _relationships yields null and so also counts as invalid.
-            return id == fmv._ownId || fmv._relationships.GetValueOrDefault(id) != "friend";
+            return id == owner._ownId || owner._relationships.GetValueOrDefault(id) != "friend";
         }
 
         internal Task CancelAsync()
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
             // Closing only when current stops a stale handler from closing a newer modal.
             if (IsCurrent())
             {
-                fmv.CloseModal();
+                owner.CloseModal();
             }
 
             return Task.CompletedTask;
@@ -187,12 +187,12 @@ public partial class MainWindow : Window
     private sealed class GroupOpenState
     {
         public int drawer;
-        public MainWindow.th creation;
+        public MainWindow.GroupCreateForm creation;
         internal bool IsCurrent()
         {
             // All four must hold: the same modal version, no modal host showing, and a drawer
             // generation unchanged since the group was created.
-            return this.creation.fmx() && this.creation.modal == this.creation.fmv._modalOpenVersion && this.creation.fmv._modalHost == null && this.drawer == this.creation.fmv._drawerGeneration;
+            return this.creation.SessionCurrent() && this.creation.modal == this.creation.owner._modalOpenVersion && this.creation.owner._modalHost == null && this.drawer == this.creation.owner._drawerGeneration;
         }
     }
 
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            await this.fnu("leaveGroup", 0);
+            await this.RunAsync("leaveGroup", 0);
         }
 
         internal Task CloseAsync()
@@ -552,7 +552,7 @@ public partial class MainWindow : Window
             {
                 return Task.CompletedTask;
             }
-            return this.group.fnu(route, target);
+            return this.group.RunAsync(route, target);
         }
 
         internal Task RenameAsync()
@@ -708,9 +708,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class tp
+    private sealed partial class RecordingDirectoryState
     {
-        public MainWindow fot;
+        public MainWindow owner;
         public SurfaceContext scope;
         public int generation;
         public StackPanel panel;

@@ -4,7 +4,7 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class th
+    private sealed partial class GroupCreateForm
     {
         /// <summary>
         /// The invalid flag is sticky: once any check fails, or Detach sets it, this keeps
@@ -12,7 +12,7 @@ public partial class MainWindow
         /// </summary>
         internal bool IsCurrent()
         {
-            if (!fmx() || !context.ModalCurrent(fmv) || modal != fmv._modalOpenVersion)
+            if (!SessionCurrent() || !context.ModalCurrent(owner) || modal != owner._modalOpenVersion)
             {
                 invalid = true;
             }
