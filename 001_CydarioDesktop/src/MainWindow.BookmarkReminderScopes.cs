@@ -1,6 +1,6 @@
 /*
  * Nested helper classes of the main window that hold the state each UI handler needs. Screen-share
- * choices are copied from the selection controls into dwp and passed to dwp.start. The reminder,
+ * choices are copied from the selection controls into picker and passed to picker.start. The reminder,
  * snooze and bookmark-card scopes first check that the window still shows the account, channel,
  * bookmark set and reminder they captured. The reminder editor turns a local date and time into
  * Unix milliseconds, and the image-cache scope reports and clears cache usage. The handlers share
@@ -19,53 +19,53 @@ using System.Windows.Controls;
 
 namespace Cydario.Desktop {
 public partial class MainWindow : Window {
-private sealed partial class ik
+private sealed partial class ScreenShareOptionsScope
 {
 	internal void ApplyScreenChoice()
 	{
-		dwp.height = (int)quality.SelectedItem;
-		dwp.fps = (int)frames.SelectedItem;
+		picker.height = (int)quality.SelectedItem;
+		picker.fps = (int)frames.SelectedItem;
 		// The selected rate is multiplied by 1000, so a selection of 2500 is stored as 2500000.
-		dwp.kbps = (int)rate.SelectedItem * 1000;
-		dwp.audio = sound.IsChecked == true;
-		dwp.adaptive = adapt.IsChecked == true;
+		picker.kbps = (int)rate.SelectedItem * 1000;
+		picker.audio = sound.IsChecked == true;
+		picker.adaptive = adapt.IsChecked == true;
 		// advancedSharing may be null; in that case advanced is false.
-		dwp.advanced = advancedSharing!=null && advancedSharing.IsChecked == true;
+		picker.advanced = advancedSharing!=null && advancedSharing.IsChecked == true;
 	}
 
 	internal Task ApplyAsync()
 	{
-		// ApplyScreenChoice runs first so that dwp.dwc sees the current selections.
-		ApplyScreenChoice();dwp.dwc();
+		// ApplyScreenChoice runs first so that picker.dwc sees the current selections.
+		ApplyScreenChoice();picker.dwc();
 		return Task.CompletedTask;
 	}
 
 	internal async Task BeginScreenSharingAsync()
 	{
 		// This throws before the busy flag is touched, so a failed check leaves no state behind.
-		if(!dwp.dvz())throw new InvalidOperationException(Localization.T("当前会话已变化。"));
+		if(!picker.IsCurrent())throw new InvalidOperationException(Localization.T("当前会话已变化。"));
 		// A second click while a modal operation is running is ignored.
-		if (dwp.dvy._modalBusy) return;
+		if (picker.owner._modalBusy) return;
 		// The panel and back button stay disabled, and begin shows the in-progress label, until
 		// the finally block resets them.
-		ApplyScreenChoice();dwp.dvy._modalBusy=true;dwp.panel.IsEnabled=false;back.IsEnabled=false;begin.Content=Localization.T("正在开始共享…");
+		ApplyScreenChoice();picker.owner._modalBusy=true;picker.panel.IsEnabled=false;back.IsEnabled=false;begin.Content=Localization.T("正在开始共享…");
 		try
 		{
 			try
 			{
-				await dwp.start(new ScreenShareChoice(dwp.selected,dwp.height,dwp.fps,dwp.kbps,dwp.adaptive,dwp.audio,dwp.advanced,dwp.preference));
-				// After success, the busy flag is cleared and the modal closed only if dvz still
+				await picker.start(new ScreenShareChoice(picker.selected,picker.height,picker.fps,picker.kbps,picker.adaptive,picker.audio,picker.advanced,picker.preference));
+				// After success, the busy flag is cleared and the modal closed only if IsCurrent still
 				// returns true.
-				if(dwp.dvz()){dwp.dvy._modalBusy=false;dwp.dvy.CloseModal();}
+				if(picker.IsCurrent()){picker.owner._modalBusy=false;picker.owner.CloseModal();}
 			}
-			catch(Exception ex){if(dwp.dvz())UiKit.ShowError(dwp.panel,ex);}
+			catch(Exception ex){if(picker.IsCurrent())UiKit.ShowError(picker.panel,ex);}
 		}
 		finally
 		{
-			dwp.panel.IsEnabled=true;back.IsEnabled=true;begin.Content=Localization.T("开始共享");
+			picker.panel.IsEnabled=true;back.IsEnabled=true;begin.Content=Localization.T("开始共享");
 			// The busy flag is cleared only while this host is still the modal host, so a newer
-			// modal's flag is not reset; the modal is closed here if dvz is now false.
-			if(ReferenceEquals(dwp.host,dwp.dvy._modalHost)){dwp.dvy._modalBusy=false;if(!dwp.dvz())dwp.dvy.CloseModal();}
+			// modal's flag is not reset; the modal is closed here if IsCurrent is now false.
+			if(ReferenceEquals(picker.host,picker.owner._modalHost)){picker.owner._modalBusy=false;if(!picker.IsCurrent())picker.owner.CloseModal();}
 		}
 	}
 }
@@ -73,7 +73,7 @@ private sealed partial class ik
 private sealed class ScreenShareModeScope
 {
 	public ComboBox modes;
-	public ik options;
+	public ScreenShareOptionsScope options;
 	internal void UpdateModes()
 	{
 		// The mode list is enabled only while advanced sharing is checked, and it is shown at half
@@ -87,7 +87,7 @@ private sealed class ScreenShareModeScope
 	/// The preference stored here is later passed into ScreenShareChoice by
 	/// BeginScreenSharingAsync.
 	/// </summary>
-	internal void ModeChanged(object sender,SelectionChangedEventArgs e)=>options.dwp.preference=(string)modes.SelectedValue;
+	internal void ModeChanged(object sender,SelectionChangedEventArgs e)=>options.picker.preference=(string)modes.SelectedValue;
 }
 
 private sealed class BookmarkReminderScope
@@ -269,7 +269,7 @@ private sealed class ImageCacheScope
 	}
 }
 
-private sealed partial class ix
+private sealed partial class CategoryPermissionsScope
 {
 	public int generation;
 	public MainWindow owner;
@@ -295,9 +295,9 @@ private sealed partial class ix
 	internal string SelectedKind()=>kind.SelectedIndex switch{0=>"everyone",1=>"community",2=>"user",_=>"role"};
 	internal void ShowFields()
 	{
-		// A new iy is built on each call, and the old selectors are cleared before new ones are
+		// A new PermissionTargetScope is built on each call, and the old selectors are cleared before new ones are
 		// added.
-		var scope=new iy{dyu=this};
+		var scope=new PermissionTargetScope{editor=this};
 		checks.Children.Clear();
 		scope.selected=target.SelectedItem as Choice;
 		if(scope.selected==null)return;
@@ -306,19 +306,19 @@ private sealed partial class ix
 		// If targets was missing, the new array is stored in template, so later edits through
 		// scope.targets land in the template.
 		if(template["targets"]==null)template["targets"]=scope.targets;
-		var node=scope.targets.OfType<JsonObject>().FirstOrDefault(scope.dyw);
+		var node=scope.targets.OfType<JsonObject>().FirstOrDefault(scope.MatchesTarget);
 		// Everyone uses template["everyone"]; other kinds use the matching node's permissions,
 		// which is null when no node matches.
 		var permission=scope.targetKind=="everyone"?template["everyone"]:node?["permissions"];
 		foreach(var key in owner.EditableChannelPermissionKeys())
 		{
-			var entry=new iz{dyy=scope,permission=key};
-			var field=new ja{dzc=entry};
-			var value=Cydario.Core.Json.Arr(permission).FirstOrDefault(entry.dza);
+			var entry=new PermissionEntryScope{targetScope=scope,permission=key};
+			var field=new PermissionFieldScope{entry=entry};
+			var value=Cydario.Core.Json.Arr(permission).FirstOrDefault(entry.MatchesPermission);
 			// With no entry the first label is selected. Otherwise allow decides between the
 			// second and third labels, and a missing allow reads as false, giving the third.
 			field.choice=UiKit.Select<string>(checks,BasePermissionLabel(entry.permission),new[]{Localization.T("继承"),Localization.T("允许"),Localization.T("拒绝")},value==null?Localization.T("继承"):Cydario.Core.Json.Bool(value["allow"],false)?Localization.T("允许"):Localization.T("拒绝"));
-			field.choice.SelectionChanged+=field.dzd;
+			field.choice.SelectionChanged+=field.Choice_SelectionChanged;
 		}
 	}
 	internal void ShowOptions()
@@ -328,7 +328,7 @@ private sealed partial class ix
 		switch(selectedKind)
 		{
 			case "everyone":choices=new[]{new Choice(0,"@everyone")};break;
-			case "user":choices=Cydario.Core.Json.Arr(data["memberIds"]).Select(dyq).ToArray();break;
+			case "user":choices=Cydario.Core.Json.Arr(data["memberIds"]).Select(ToMemberChoice).ToArray();break;
 			default:
 				// The community kind lists data["roles"]; the role kind lists the bootstrap roles,
 				// which are null when _bootstrap is null.
