@@ -9,22 +9,22 @@ using Cydario.Core.Media;
 namespace Cydario.Desktop;
 public partial class MainWindow : Window
 {
-    private sealed partial class lo
+    private sealed partial class NotificationSettingsForm
     {
         internal Task Save()
         {
-            cgj.cfv._settings.Notifications = ((System.Windows.Controls.Primitives.ToggleButton)enabled).IsChecked.GetValueOrDefault();
-            cgj.cfv._settings.NotificationPreview = ((System.Windows.Controls.Primitives.ToggleButton)preview).IsChecked.GetValueOrDefault();
-            cgj.cfv._settings.NotificationSound = ((System.Windows.Controls.Primitives.ToggleButton)sound).IsChecked.GetValueOrDefault();
+            parent.window._settings.Notifications = ((System.Windows.Controls.Primitives.ToggleButton)enabled).IsChecked.GetValueOrDefault();
+            parent.window._settings.NotificationPreview = ((System.Windows.Controls.Primitives.ToggleButton)preview).IsChecked.GetValueOrDefault();
+            parent.window._settings.NotificationSound = ((System.Windows.Controls.Primitives.ToggleButton)sound).IsChecked.GetValueOrDefault();
             MainWindow.Choice a = ((System.Windows.Controls.Primitives.Selector)mode).SelectedItem as MainWindow.Choice;
             // The mode is kept as it was when nothing is selected; the toggles above are still
             // saved.
             if ((object)a != null)
             {
-                cgj.cfv._settings.DefaultNotificationMode = (Cydario.Core.MessageNotificationMode)a.Id;
+                parent.window._settings.DefaultNotificationMode = (Cydario.Core.MessageNotificationMode)a.Id;
             }
-            cgj.cfv._settings.Save();
-            cgj.cfv.Notice(Cydario.Core.Localization.T("通知设置已保存。"));
+            parent.window._settings.Save();
+            parent.window.Notice(Cydario.Core.Localization.T("通知设置已保存。"));
             return Task.CompletedTask;
         }
     }
@@ -36,62 +36,62 @@ public partial class MainWindow : Window
         public System.Windows.Controls.ComboBox text;
         public System.Windows.Controls.CheckBox enter;
         public System.Windows.Controls.CheckBox tray;
-        public MainWindow.ll parent;
+        public MainWindow.SettingsScope parent;
         internal Task Save()
         {
-            parent.cfv._settings.ReduceMotion = ((System.Windows.Controls.Primitives.ToggleButton)motion).IsChecked.GetValueOrDefault();
-            parent.cfv._settings.ShowMembers = ((System.Windows.Controls.Primitives.ToggleButton)members).IsChecked.GetValueOrDefault();
-            parent.cfv._settings.ShowArtwork = ((System.Windows.Controls.Primitives.ToggleButton)art).IsChecked.GetValueOrDefault();
+            parent.window._settings.ReduceMotion = ((System.Windows.Controls.Primitives.ToggleButton)motion).IsChecked.GetValueOrDefault();
+            parent.window._settings.ShowMembers = ((System.Windows.Controls.Primitives.ToggleButton)members).IsChecked.GetValueOrDefault();
+            parent.window._settings.ShowArtwork = ((System.Windows.Controls.Primitives.ToggleButton)art).IsChecked.GetValueOrDefault();
             // The unboxing cast requires the selected item to be a boxed double. No selection or
             // another type throws.
-            parent.cfv._settings.TextSize = (double)((System.Windows.Controls.Primitives.Selector)text).SelectedItem;
-            parent.cfv._settings.EnterSends = ((System.Windows.Controls.Primitives.ToggleButton)enter).IsChecked.GetValueOrDefault();
-            parent.cfv._settings.MinimizeToTray = ((System.Windows.Controls.Primitives.ToggleButton)tray).IsChecked.GetValueOrDefault();
+            parent.window._settings.TextSize = (double)((System.Windows.Controls.Primitives.Selector)text).SelectedItem;
+            parent.window._settings.EnterSends = ((System.Windows.Controls.Primitives.ToggleButton)enter).IsChecked.GetValueOrDefault();
+            parent.window._settings.MinimizeToTray = ((System.Windows.Controls.Primitives.ToggleButton)tray).IsChecked.GetValueOrDefault();
             // Appearance is applied before saving to disk, so the window updates even if the save
             // fails.
-            parent.cfv.ApplyAppearance();
-            parent.cfv._settings.Save();
-            parent.cfv.Notice(Cydario.Core.Localization.T("设置已保存。"));
+            parent.window.ApplyAppearance();
+            parent.window._settings.Save();
+            parent.window.Notice(Cydario.Core.Localization.T("设置已保存。"));
             return Task.CompletedTask;
         }
     }
     private sealed class RemoteControlSettingsForm
     {
         public System.Windows.Controls.CheckBox dryRun;
-        public MainWindow.ll parent;
+        public MainWindow.SettingsScope parent;
         internal Task Save()
         {
             // The mode cannot change while a remote session is active; the user is told to leave
             // voice first and nothing is saved.
-            if ((object)parent.cfv._remote != null)
+            if ((object)parent.window._remote != null)
             {
-                parent.cfv.Notice(Cydario.Core.Localization.T("请先离开语音频道，再修改远程控制模式。"));
+                parent.window.Notice(Cydario.Core.Localization.T("请先离开语音频道，再修改远程控制模式。"));
                 return Task.CompletedTask;
             }
-            parent.cfv._settings.RemoteControlDryRun = ((System.Windows.Controls.Primitives.ToggleButton)dryRun).IsChecked.GetValueOrDefault();
-            parent.cfv._settings.Save();
-            parent.cfv.Notice(Cydario.Core.Localization.T("远程控制模式已保存，请重新加入语音频道。"));
+            parent.window._settings.RemoteControlDryRun = ((System.Windows.Controls.Primitives.ToggleButton)dryRun).IsChecked.GetValueOrDefault();
+            parent.window._settings.Save();
+            parent.window.Notice(Cydario.Core.Localization.T("远程控制模式已保存，请重新加入语音频道。"));
             return Task.CompletedTask;
         }
     }
     private sealed class UpdateSettingsForm
     {
         public System.Windows.Controls.CheckBox automatic;
-        public MainWindow.ll parent;
+        public MainWindow.SettingsScope parent;
         internal Task Save()
         {
-            parent.cfv._settings.AutomaticUpdates = ((System.Windows.Controls.Primitives.ToggleButton)automatic).IsChecked.GetValueOrDefault();
-            parent.cfv._settings.Save();
+            parent.window._settings.AutomaticUpdates = ((System.Windows.Controls.Primitives.ToggleButton)automatic).IsChecked.GetValueOrDefault();
+            parent.window._settings.Save();
             // Turning updates off cancels any check that is running. Turning them on starts a
             // check at once, except in QA mode.
-            if (!parent.cfv._settings.AutomaticUpdates)
+            if (!parent.window._settings.AutomaticUpdates)
             {
-                parent.cfv._updateCancellation?.Cancel();
+                parent.window._updateCancellation?.Cancel();
             }
-            else if (!parent.cfv._qaMode)
+            else if (!parent.window._qaMode)
             {
                 // The check is started and not awaited, so Save returns before it finishes.
-                parent.cfv.CheckForUpdatesAsync(false);
+                parent.window.CheckForUpdatesAsync(false);
             }
             return Task.CompletedTask;
         }
@@ -383,7 +383,7 @@ public partial class MainWindow : Window
         public MainWindow owner;
         internal void Attach()
         {
-            mg state = new mg();
+            SettingsChangeState state = new SettingsChangeState();
             state.watch = this;
             // If the settings form has been rebuilt since this watch was created, the generation
             // differs and the watch does nothing, so no handlers are added to a newer form.
@@ -394,21 +394,21 @@ public partial class MainWindow : Window
             state.inputs = System.Linq.Enumerable.ToArray<DependencyObject>(System.Linq.Enumerable.Where<DependencyObject>(System.Linq.Enumerable.Where<DependencyObject>(MainWindow.SettingsDescendants(owner.SettingsBody), (DependencyObject c) => c is System.Windows.Controls.TextBox || c is System.Windows.Controls.ComboBox || c is System.Windows.Controls.CheckBox || c is System.Windows.Controls.Slider), MainWindow.dd.ban ?? (MainWindow.dd.ban = MainWindow.dd.avb.bgp)));
             // The original values are recorded once, in the same order as inputs, so index i of
             // each array refers to the same control.
-            state.original = System.Linq.Enumerable.ToArray<object>(System.Linq.Enumerable.Select<DependencyObject, object>(state.inputs, MainWindow.db.ava ?? (MainWindow.db.ava = MainWindow.aly)));
+            state.original = System.Linq.Enumerable.ToArray<object>(System.Linq.Enumerable.Select<DependencyObject, object>(state.inputs, MainWindow.db.ava ?? (MainWindow.db.ava = MainWindow.ControlValue)));
             // Handlers go on each Border child of SettingsBody rather than on each control. Routed
             // events from any control inside bubble up to them, which also covers controls the
             // filter above skipped.
             foreach (System.Windows.Controls.Border item in System.Linq.Enumerable.OfType<System.Windows.Controls.Border>((System.Collections.IEnumerable)((System.Windows.Controls.Panel)owner.SettingsBody).Children))
             {
-                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, (Delegate)new System.Windows.Controls.TextChangedEventHandler(state.ciu));
-                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, (Delegate)new System.Windows.Controls.SelectionChangedEventHandler(state.ciu));
-                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, (Delegate)new System.Windows.RoutedEventHandler(state.ciu));
-                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, (Delegate)new System.Windows.RoutedEventHandler(state.ciu));
-                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.RangeBase.ValueChangedEvent, (Delegate)new System.Windows.RoutedPropertyChangedEventHandler<double>(state.ciu));
+                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, (Delegate)new System.Windows.Controls.TextChangedEventHandler(state.Input_Changed));
+                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, (Delegate)new System.Windows.Controls.SelectionChangedEventHandler(state.Input_Changed));
+                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, (Delegate)new System.Windows.RoutedEventHandler(state.Input_Changed));
+                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, (Delegate)new System.Windows.RoutedEventHandler(state.Input_Changed));
+                ((System.Windows.UIElement)item).AddHandler(System.Windows.Controls.Primitives.RangeBase.ValueChangedEvent, (Delegate)new System.Windows.RoutedPropertyChangedEventHandler<double>(state.Input_Changed));
             }
         }
     }
-    private sealed partial class mg
+    private sealed partial class SettingsChangeState
     {
         public DependencyObject[] inputs;
         public object[] original;
