@@ -42,12 +42,12 @@ public partial class MainWindow : Window
     private sealed partial class ProfileOpener
     {
         /// <summary>
-        /// Hands the id to dgv.dgp.ShowProfile and returns an already completed task, so the method
+        /// Hands the id to scope.window.ShowProfile and returns an already completed task, so the method
         /// fits a Task-returning callback without doing any asynchronous work.
         /// </summary>
         internal Task OpenProfile()
         {
-            dgv.dgp.ShowProfile(id);
+            scope.window.ShowProfile(id);
             return Task.CompletedTask;
         }
     }
