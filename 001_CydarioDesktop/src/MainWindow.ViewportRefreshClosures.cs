@@ -23,50 +23,50 @@ namespace Cydario.Desktop;
 
 public partial class MainWindow : Window
 {
-    sealed partial class aam
+    sealed partial class NotificationModeOption
     {
         /// <summary>
-        /// A null mode removes the override entry for gma.key, and a value replaces any earlier
-        /// one. When gma.channel holds, the channel id is also taken out of MutedChannels, so the
+        /// A null mode removes the override entry for target.key, and a value replaces any earlier
+        /// one. When target.channel holds, the channel id is also taken out of MutedChannels, so the
         /// chosen mode is stored without a mute entry beside it.
         /// </summary>
         internal void ApplyNotificationMode(object sender, RoutedEventArgs e)
         {
-            if (!gma.glz())
+            if (!target.IsCurrent())
                 return;
             if (mode is { } value)
-                gma.gly._settings.NotificationOverrides[gma.key] = value;
+                target.window._settings.NotificationOverrides[target.key] = value;
             else
-                gma.gly._settings.NotificationOverrides.Remove(gma.key);
-            if (gma.channel)
-                gma.gly._settings.MutedChannels.Remove(gma.id);
-            gma.gly._settings.Save();
-            gma.gly.RefreshNavigationBadges();
+                target.window._settings.NotificationOverrides.Remove(target.key);
+            if (target.channel)
+                target.window._settings.MutedChannels.Remove(target.id);
+            target.window._settings.Save();
+            target.window.RefreshNavigationBadges();
         }
     }
     sealed class MentionSuppressionToggle
     {
-        public bool everyone; public MenuItem item; public aal target;
+        public bool everyone; public MenuItem item; public NotificationMenuScope target;
         public MentionSuppressionToggle()
         {
         }
         internal void Toggle(object sender, RoutedEventArgs e)
         {
-            if (!target.glz())
+            if (!target.IsCurrent())
                 return;
             // A missing entry starts with both flags false. The with-expression copies the record
             // and changes only the flag this toggle owns, so the other flag is kept: with current
             // (true, false), everyone false and the item checked, the result is (true, true).
-            var current = target.gly._settings.GroupMentionSuppressions.GetValueOrDefault(target.key) ?? new GroupMentionSuppression(false, false);
-            target.gly._settings.GroupMentionSuppressions[target.key] = everyone
+            var current = target.window._settings.GroupMentionSuppressions.GetValueOrDefault(target.key) ?? new GroupMentionSuppression(false, false);
+            target.window._settings.GroupMentionSuppressions[target.key] = everyone
                 ? current with { Everyone = item.IsChecked }
                 : current with { Roles = item.IsChecked };
-            target.gly._settings.Save();
+            target.window._settings.Save();
             // Counts are recalculated before the refreshes that follow, so the badges and social
             // rows are built from counts under the new suppression.
-            target.gly.RecalculateMentionCounts();
-            target.gly.RefreshNavigationBadges();
-            target.gly.RefreshSocialRows();
+            target.window.RecalculateMentionCounts();
+            target.window.RefreshNavigationBadges();
+            target.window.RefreshSocialRows();
         }
     }
     sealed class ChannelIdMatch
@@ -264,11 +264,11 @@ public partial class MainWindow : Window
         internal JsonNode Merge(JsonObject row) => retained.TryGetValue(Json.Int(row["id"]), out var old) ? MessageChangeJournal.MergeAttachmentUpdate(old.Data, row) : row;
         internal bool IsUnselected(MessageItem row) => !selected.Contains(row.Id);
     }
-    sealed partial class abc
+    sealed partial class CommunityReadScope
     {
-        public SurfaceContext scope; public MainWindow gny; public long account; public string server; public int navigation; public int communityId; public int? categoryId;
+        public SurfaceContext scope; public MainWindow window; public long account; public string server; public int navigation; public int communityId; public int? categoryId;
         public Func<JsonNode, bool> gnz; public Func<Task> goa;
-        public abc()
+        public CommunityReadScope()
         {
         }
         /// <summary>
@@ -276,11 +276,11 @@ public partial class MainWindow : Window
         /// server and social navigation generation are unchanged, no inspection is active, and the
         /// user is still a member of the community.
         /// </summary>
-        internal bool gob() => scope.SameScope(gny) && (scope.Connection?.Connected ?? false) && account == gny._cloudAccountGeneration && server == gny._settings.Server && navigation == gny._socialNavigationGeneration && !gny._inspectionActive && gny._vm.Communities.Any(community => community.Id == communityId && community.IsMember);
+        internal bool IsCurrent() => scope.SameScope(window) && (scope.Connection?.Connected ?? false) && account == window._cloudAccountGeneration && server == window._settings.Server && navigation == window._socialNavigationGeneration && !window._inspectionActive && window._vm.Communities.Any(community => community.Id == communityId && community.IsMember);
         /// <summary>
         /// True when the channel has unread messages, a manual read state, mentions, or any known
         /// mention read-state count above zero.
         /// </summary>
-        internal bool god(int channelId) => gny._unread.GetValueOrDefault(channelId) > 0 || gny._readState.IsManual(channelId) || gny._mentions.GetValueOrDefault(channelId) > 0 || (gny._mentionReadStates.TryGetValue(channelId, out var known) && known.Values.Any(count => count > 0));
+        internal bool HasUnread(int channelId) => window._unread.GetValueOrDefault(channelId) > 0 || window._readState.IsManual(channelId) || window._mentions.GetValueOrDefault(channelId) > 0 || (window._mentionReadStates.TryGetValue(channelId, out var known) && known.Values.Any(count => count > 0));
     }
 }
