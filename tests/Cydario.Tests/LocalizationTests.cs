@@ -58,7 +58,7 @@ public class LocalizationTests
         var literal = new Regex(@"(?<![\w.])(?:Localization\.)?[TF]\(\s*(@?)""((?:[^""\\]|\\.|"""")*)""");
         var escape = new Regex(@"\\(u[0-9a-fA-F]{4}|.)");
         var missing = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var part in new[] { "001_CydarioDesktop", "002_CydarioRemoteControl", "003_CydarioRemoteControlIntegration", "004_CydarioCore" })
+        foreach (var part in new[] { "Cydario.Desktop", "Cydario.RemoteControl", "Cydario.RemoteControl.Integration", "Cydario.Core" })
         {
             var dir = Path.Combine(root, part);
             // Files a project leaves out with <Compile Remove="…"/> (a * matches within one folder).
