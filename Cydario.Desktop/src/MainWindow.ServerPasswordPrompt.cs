@@ -161,7 +161,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class hu
+    private sealed partial class LoginTokenScope
     {
         public MainWindow owner;
         public string token;
