@@ -33,8 +33,8 @@ public partial class MainWindow
         {
             var more = new Button { Content = T("加载更多"), Margin = new Thickness(0, 8, 0, 0) };
             // The button removes itself before loading, so each page adds at most one "load more"
-            // button at the bottom.
-            more.Click += async (_, _) => { if (generation != _settingsFormGeneration) return; more.IsEnabled = false; panel.Children.Remove(more); await LoadMoreInboxAsync(connection, panel, generation, next).ConfigureAwait(true); };
+            // button at the bottom; a failed load puts it back, enabled, so the page can be retried.
+            more.Click += async (_, _) => { if (generation != _settingsFormGeneration) return; more.IsEnabled = false; panel.Children.Remove(more); try { await LoadMoreInboxAsync(connection, panel, generation, next).ConfigureAwait(true); } catch (Exception error) { if (_server != connection || generation != _settingsFormGeneration) return; more.IsEnabled = true; panel.Children.Add(more); _cloudStatus = error.Message; } };
             panel.Children.Add(more);
         }
     }
