@@ -149,8 +149,9 @@ public partial class MainWindow
                         foreach (var exact in exactMessageEntries) if (exact.MessageId > 0 && seenMessages.Add(exact.MessageId)) local.Add(exact);
                         var sourceArray = response?["results"] as JsonArray;
                         // Throws unless a response exists and its results is an array whose count
-                        // equals the parsed list. The catch below turns this into the retry state.
-                        if (response == null || (sourceArray == null && response["results"] != null) || sourceArray?.Count != local.Count) throw new NavigationResultException(T("快速切换结果无效，请重试。"));
+                        // equals the parsed list without the appended message matches. The catch
+                        // below turns this into the retry state.
+                        if (response == null || (sourceArray == null && response["results"] != null) || sourceArray?.Count != local.Count - seenMessages.Count) throw new NavigationResultException(T("快速切换结果无效，请重试。"));
                         // Closed text channels are hidden from the normal switcher but stay in the
                         // unread view.
                         if (!unreadOnly) local.RemoveAll(result => string.Equals(result.Kind, "text", StringComparison.Ordinal) && result.Closed);
