@@ -247,9 +247,9 @@ public partial class MainWindow
                 // Esc resolves with no choice, so the await below returns without navigating.
                 if (e.Key == Key.Escape) { e.Handled = true; completion.TrySetResult(null); floating?.Close(); }
             };
-            // Yields briefly before reading the selection, so the click's own handling finishes
-            // first.
-            results.PreviewMouseLeftButtonUp += async (_, __) => { await Task.Delay(1); await navigateAsync(); };
+            // Only a release over an entry opens it (not one on the scrollbar). Yields briefly
+            // before reading the selection, so the click's own handling finishes first.
+            results.PreviewMouseLeftButtonUp += async (_, e) => { if (ItemsControl.ContainerFromElement(results, e.OriginalSource as DependencyObject) is not ListBoxItem) return; await Task.Delay(1); await navigateAsync(); };
             // Clicks on empty areas return focus to the search box; clicks on controls keep their
             // focus.
             host.MouseLeftButtonDown += (_, e) => { if (e.OriginalSource is not System.Windows.Controls.Control && !input.IsKeyboardFocusWithin) input.Focus(); };
