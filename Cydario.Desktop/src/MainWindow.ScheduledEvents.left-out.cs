@@ -85,7 +85,7 @@ public partial class MainWindow
             // invalidates the open.
             var current = ActiveEventCurrent(scope, () => ValueTask.FromResult(this.EventOpenCurrent(uri, server, connection, token, eventLink.Operation, externalCurrent)));
             // Refreshes the session, validates the route, then either performs the link's
-            // operation or shows the event detail and scrolls to the linked reply. A
+            // operation or shows the event detail and scrolls to the linked reply, if any. A
             // navigation-generation change or a failed session refresh closes the surface and
             // completes the link as ended.
             async Task OpenAsync()
@@ -129,6 +129,8 @@ public partial class MainWindow
                 // opening the detail.
                 _ = MarkReadAsync("event", eventLink.Id, token, false, server, scopeCommunityId: eventLink.ScopeCommunityId);
                 await ShowEventDetailAsync(eventLink.Id, ScheduledApi(), notification: eventLink.Notification, scopeCommunity: eventLink.ScopeCommunityId);
+                // A link that names no reply ends at the detail; there is nothing to scroll to.
+                if (eventLink.ReplyId is null) return;
                 var detailScope = CaptureSurfaceContext();
                 // The base padding comes from the first child of the DockPanel that hosts the
                 // modal; it is null when the host has no DockPanel parent, and the reply is then
