@@ -61,6 +61,8 @@ public partial class MainWindow
         int? nextCursor = firstCursor;
         int? retryCursor = firstCursor;
         var loading = false;
+        // Set when a reload is asked for while a page is loading; the load runs it when it ends.
+        var reloadPending = false;
         var loadedPages = 0;
         Button? actionOwner = null;
         // entries maps notification index to its JSON and also rejects duplicates, and the control
@@ -235,22 +237,26 @@ public partial class MainWindow
             }
             finally
             {
-                // loading is always cleared. Re-enabling buttons and replaying deferred reads
-                // happen only while the panel is current. The replay runs after loading is false,
-                // so indices still missing are dropped instead of queued again.
+                // loading is always cleared. Re-enabling buttons, replaying deferred reads and
+                // running a deferred reload happen only while the panel is current. The replay runs
+                // after loading is false, so indices still missing are dropped instead of queued
+                // again.
                 loading = false;
                 if (PanelCurrent())
                 {
                     more!.IsEnabled = true; retry!.IsEnabled = true;
                     if (readsDuringLoad is not null) { var changed = readsDuringLoad; readsDuringLoad = null; MarkInboxIndicesReadLocally(changed); }
+                    if (reloadPending) { reloadPending = false; Reload(); }
                 }
             }
         }
-        // Reload is skipped while a page is loading. Otherwise it resets all state and loads the
-        // first page as a background task tied to this connection and generation.
+        // A reload asked for while a page is loading is deferred until that load ends. Otherwise
+        // it resets all state and loads the first page as a background task tied to this
+        // connection and generation.
         void Reload()
         {
-            if (!PanelCurrent() || loading) return;
+            if (!PanelCurrent()) return;
+            if (loading) { reloadPending = true; return; }
             ResetEntries();
             ObserveBackgroundTask(connection, generation, () => LoadAsync(firstCursor));
         }
@@ -327,10 +333,11 @@ public partial class MainWindow
             };
         };
         // Example: restore.Pages is 3 and the pages return cursors 20 and 40, giving three loads.
-        // If the second load throws, retry becomes visible and the loop stops after one page.
+        // If the second load throws, retry becomes visible and the loop stops after one page. A
+        // deferred reload that is loading the first page of a new filter or search also stops it.
         await LoadAsync(firstCursor);
         while (restore is not null && PanelCurrent() && loadedPages < restore.Pages && nextCursor is { } cursor &&
-            retry.Visibility != Visibility.Visible)
+            retry.Visibility != Visibility.Visible && !loading)
             await LoadAsync(cursor);
     }
 }
