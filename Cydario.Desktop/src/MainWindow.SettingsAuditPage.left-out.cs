@@ -48,7 +48,7 @@ public partial class MainWindow
                 string value = "inherit";
                 if (selected != null)
                     foreach (var item in Json.Arr(data?["channelPermissions"]))
-                        if (Json.Str(item?["permission"]) == permission.Item1 && Json.Int(item?["targetUserId"]) == selected.Id) { value = Json.Any(item?["granted"], null) == JsonValue.Create(true) ? "allow" : Json.Any(item?["granted"], null) == JsonValue.Create(false) ? "deny" : "inherit"; break; }
+                        if (Json.Str(item?["permission"]) == permission.Item1 && Json.Int(item?["targetUserId"]) == selected.Id) { value = JsonNode.DeepEquals(Json.Any(item?["granted"], null), JsonValue.Create(true)) ? "allow" : JsonNode.DeepEquals(Json.Any(item?["granted"], null), JsonValue.Create(false)) ? "deny" : "inherit"; break; }
                 selectedChecks[permission.Item1].SelectedIndex = value == "allow" ? 1 : value == "deny" ? 2 : 0;
             }
         }
