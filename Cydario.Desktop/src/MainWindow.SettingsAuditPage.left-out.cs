@@ -28,7 +28,9 @@ public partial class MainWindow
             var selectedTargetId = targets.SelectedItem is Choice selected ? selected.Id : 0;
             targets.Items.Clear(); checks.Children.Clear(); selectedChecks.Clear();
             var target = kind.SelectedItem as string;
-            if (target == "@everyone") foreach (var person in Json.Arr(data?["members"])) targets.Items.Add(new Choice(Json.Int(person?["userId"]), Json.Str(person?["displayName"])));
+            // Under @everyone, target 0 is the everyone role itself; the save sends any other
+            // target as the MEMBER role.
+            if (target == "@everyone") { targets.Items.Add(new Choice(0, "@everyone")); foreach (var person in Json.Arr(data?["members"])) targets.Items.Add(new Choice(Json.Int(person?["userId"]), Json.Str(person?["displayName"]))); }
             else if (target == T("社区身份组")) foreach (var role in Json.Arr(data?["communityRoles"])) targets.Items.Add(new Choice(Json.Int(role?["id"]), Json.Str(role?["name"])));
             else if (target == T("旧平台身份组")) foreach (var role in Json.Arr(data?["roles"])) targets.Items.Add(new Choice(Json.Int(role?["id"]), Json.Str(role?["displayName"])));
             else foreach (var person in Json.Arr(data?["members"])) targets.Items.Add(new Choice(Json.Int(person?["userId"]), Json.Str(person?["displayName"])));
