@@ -62,7 +62,7 @@ public partial class MainWindow
             if (targets.SelectedItem is not Choice selected) return;
             var payload = new Dictionary<string, object?> { ["channelId"] = channel.Id, ["kind"] = (kind.SelectedItem as string) switch { "@everyone" => "role", var k when k == T("社区身份组") || k == T("旧平台身份组") => "module_role", _ => "member" } };
             if (payload["kind"] is "member" or "module_role") payload["scope"] = targets.SelectedItem is Choice ? "module" : "modern";
-            if (payload["kind"] is "member" or "module_role") payload[targets.SelectedItem is Choice chosenTarget && Json.Arr(data!["communityRoles"]).Any(r => Json.Int(r["id"]) == chosenTarget.Id) ? "communityRoleId" : "userId"] = selected.Id;
+            if (payload["kind"] is "member" or "module_role") payload[kind.SelectedItem as string == T("社区身份组") ? "communityRoleId" : "userId"] = selected.Id;
             if (payload["kind"] is "role") payload["role"] = selected.Id == 0 ? "@everyone" : "MEMBER";
             // Only non-inherit choices are sent, one request per permission, and the sync panel
             // reloads after each. Leaving a permission at inherit does not remove an existing
@@ -74,7 +74,7 @@ public partial class MainWindow
             if (def is not null && !def.Any(kv => kv.Value?.GetValue<bool>() == true)) Notify(T("已保存覆盖项。默认角色没有独立的拒绝开关，因此某些默认全员权限可能仍不会生效。"), "warning");
             Notify(T("权限已保存"), "success");
         }, true);
-        UiKit.Button(body, T("删除覆盖并恢复继承"), async () => { if (targets.SelectedItem is not Choice selected) return; var payload = new Dictionary<string, object?> { ["channelId"] = channel.Id, ["kind"] = (kind.SelectedItem as string) switch { "@everyone" => "role", var k when k == T("社区身份组") || k == T("旧平台身份组") => "module_role", _ => "member" } }; if (payload["kind"] is "member" or "module_role") payload["scope"] = targets.SelectedItem is Choice ? "module" : "modern"; if (payload["kind"] is "member" or "module_role") payload[targets.SelectedItem is Choice chosenTarget && Json.Arr(data!["communityRoles"]).Any(r => Json.Int(r["id"]) == chosenTarget.Id) ? "communityRoleId" : "userId"] = selected.Id; if (payload["kind"] is "role") payload["role"] = selected.Id == 0 ? "@everyone" : "MEMBER"; await _server!.RequestAsync("channels.deletePermission", payload); await LoadPermissionSyncAsync(data); Notify(T("覆盖权限已删除"), "success"); }, false);
+        UiKit.Button(body, T("删除覆盖并恢复继承"), async () => { if (targets.SelectedItem is not Choice selected) return; var payload = new Dictionary<string, object?> { ["channelId"] = channel.Id, ["kind"] = (kind.SelectedItem as string) switch { "@everyone" => "role", var k when k == T("社区身份组") || k == T("旧平台身份组") => "module_role", _ => "member" } }; if (payload["kind"] is "member" or "module_role") payload["scope"] = targets.SelectedItem is Choice ? "module" : "modern"; if (payload["kind"] is "member" or "module_role") payload[kind.SelectedItem as string == T("社区身份组") ? "communityRoleId" : "userId"] = selected.Id; if (payload["kind"] is "role") payload["role"] = selected.Id == 0 ? "@everyone" : "MEMBER"; await _server!.RequestAsync("channels.deletePermission", payload); await LoadPermissionSyncAsync(data); Notify(T("覆盖权限已删除"), "success"); }, false);
     }
     private async Task Rules()
     {
