@@ -51,7 +51,9 @@ public partial class MainWindow
                 if (selected != null)
                     foreach (var item in Json.Arr(data?["channelPermissions"]))
                         if (Json.Str(item?["permission"]) == permission.Item1 && Json.Int(item?["targetUserId"]) == selected.Id) { value = JsonNode.DeepEquals(Json.Any(item?["granted"], null), JsonValue.Create(true)) ? "allow" : JsonNode.DeepEquals(Json.Any(item?["granted"], null), JsonValue.Create(false)) ? "deny" : "inherit"; break; }
-                selectedChecks[permission.Item1].SelectedIndex = value == "allow" ? 1 : value == "deny" ? 2 : 0;
+                // Refresh picks a target before it rebuilds the combos, and that selection runs this
+                // early; the call at its end then fills the new combos.
+                if (selectedChecks.TryGetValue(permission.Item1, out var combo)) combo.SelectedIndex = value == "allow" ? 1 : value == "deny" ? 2 : 0;
             }
         }
         kind.SelectionChanged += (_,_) => Refresh();
