@@ -348,10 +348,18 @@ public partial class MainWindow
                 }
             });
         }
+        var deleteAsked = false;
         UiKit.Button(memberActions, Localization.T("删除身份组…"), async () =>
         {
             memberState.Text = Localization.T("请确认删除此身份组？");
             memberState.Foreground = new SolidColorBrush((MediaColor)System.Windows.ColorConverter.ConvertFromString("#F23F42")!);
+            // The first click only asks; the next click runs the delete, and one after that asks again.
+            if (!deleteAsked)
+            {
+                deleteAsked = true;
+                return;
+            }
+            deleteAsked = false;
             // The message turns red while the delete runs. WithBusy returns false when the delete
             // fails, and then the message is reset to secondary text and nothing is refreshed.
             if (!await WithBusy(memberState, Localization.T("删除失败"), () => _server.MutateAsync("communities.roles.delete", new JsonObject { ["communityId"] = communityId, ["roleId"] = roleId })))
