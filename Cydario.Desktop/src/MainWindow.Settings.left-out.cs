@@ -381,9 +381,9 @@ public partial class MainWindow
                 value => SetAdvanced(value == true),
                 () => options,
                 false));
-            // preference is passed by ref so AdvancedFrameRate can change the local directly. The
-            // gate is active whenever capability is not green.
-            panel.Children.Add(UiKit.AdvancedFrameRate(ref preference, () => capability != "#23A55A"));
+            // AdvancedFrameRate gets the preference and a setter for the local, which its later
+            // changes call. The gate is active whenever capability is not green.
+            panel.Children.Add(UiKit.AdvancedFrameRate(preference, value => preference = value, () => capability != "#23A55A"));
 
             var apps = new List<Border>();
             // Builds one clickable card with a thumbnail from the matching preview, falling back
