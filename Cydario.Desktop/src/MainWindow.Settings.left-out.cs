@@ -566,14 +566,14 @@ public partial class MainWindow
                         previews.Add(new CapturePreview(source, stale));
                     }
                 }
-                // Packs the current tuning into one int handed to CapturePreviewSession.Start.
-                // Height goes in the low bits, then fps shifted by 10, kbps by 17, the adaptive
-                // flag by 22, the low two bits of the preference by 23, and the fixed quality word
-                // by 25.
+                // Packs the current tuning into one long handed to CapturePreviewSession.Start.
+                // Height goes in the low 12 bits (up to 4095), then fps shifted by 12 (8 bits),
+                // kbps by 20 (15 bits, up to 32767), the adaptive flag by 35, the low two bits of
+                // the preference by 36, and the fixed 21-bit quality word by 38.
                 var quality = 1 | (5000 << 4) | (1 << 20);
-                var card = height | (fps << 10) | (kbps << 17)
-                    | ((adaptive ? 1 : 0) << 22) | (((int)preference & 3) << 23)
-                    | (quality << 25);
+                var card = height | ((long)fps << 12) | ((long)kbps << 20)
+                    | ((adaptive ? 1L : 0L) << 35) | ((long)((int)preference & 3) << 36)
+                    | ((long)quality << 38);
                 var request = CapturePreviewSession.Start(service, owner, previews, card);
                 await CapturePreviewSession.RunAsync(request, (_, _) =>
                 {
