@@ -488,9 +488,7 @@ public partial class MainWindow
                 if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
                     // AVKit 是 AppKit 类型。在线程池回调事件会触初 CA_CheckIsMainThread，
                     // 必须先安装播放器，再把现有元素挂到当前 WPF 原生视图树。
-                    await Dispatcher.InvokeAsync(() => ApplyLoadedMetadata());
-                else if (!audio)
-                    return;
+                    await Dispatcher.InvokeAsync(() => { AddPlatformPlayerHost(panel, out player); player!.Open(new Uri(path)); ApplyLoadedMetadata(); });
                 else
                 {
                     // Completed by the first MediaOpened event; waiting more than 15 seconds
