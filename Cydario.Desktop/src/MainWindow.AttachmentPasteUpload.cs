@@ -510,9 +510,9 @@ public partial class MainWindow
                     if (await Task.WhenAny(initialized.Task, timeout) != initialized.Task)
                         throw new TimeoutException(Localization.T("媒体初始化超时。"));
                     // Removes the one-shot handler after it has fired so later opens do not
-                    // complete the source again.
+                    // complete the source again, then applies the loaded metadata.
                     await Dispatcher.InvokeAsync(() =>
-                    { if (player != null) player.MediaOpened -= initializedOnce; });
+                    { if (player != null) { player.MediaOpened -= initializedOnce; ApplyLoadedMetadata(); } });
                 }
                 if (!audio) await Dispatcher.InvokeAsync(() => PlayPreview(player!));
             }
