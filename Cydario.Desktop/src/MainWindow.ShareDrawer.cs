@@ -482,8 +482,9 @@ public partial class MainWindow
             var stream = ReadAdvancedStream(room, result?["session"])
                 ?? throw AdvancedConnectionError();
             // Stream isn't stored on media yet, so the teardown in catch would not release it; the
-            // session is released here before throwing.
-            if (!IsCurrent(room))
+            // session is released here before throwing, also when the publisher was stopped while
+            // the request was in flight.
+            if (!IsCurrent(room) || cancellation.IsCancellationRequested)
             {
                 await ReleaseAdvancedPublisherAsync(room, stream);
                 throw AdvancedConnectionError();
