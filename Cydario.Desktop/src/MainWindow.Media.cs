@@ -30,6 +30,8 @@ namespace Cydario.Desktop
         private void StopMicrophoneCheck()
         {
             _microphoneCheckGeneration++; _microphoneCheckTimer?.Stop(); _microphoneCheckTimer = null;
+            // A check started outside a call turned capture sharing off; it is turned back on.
+            if (_microphoneCheck is not null && _microphoneCheckVoice is null && _server is not null) _ = _server.UpdateCaptureSharingAsync(true);
             _microphoneCheck?.Cancel(); _microphoneCheck?.Dispose(); _microphoneCheck = null;
             // Mute and deafen are restored only if the check began in this same voice session.
             // After a reconnect, the saved states belong to a session that is gone.
