@@ -4,8 +4,8 @@
 // HealthMonitorAsync; ReconfigureShareAsync has the body of VoiceSession.PeerMonitor.cs's RunShareReconfigurationAsync;
 // the node-channel JoinAsync, CreateSenderAsync and ReconcileAudioLoopAsync give way to a JoinAsync built from
 // VoiceSession.ServerCalls.cs's JoinAsync(int, bool) and ConnectSenderAsync, with VoiceSession.ProducerReconciliation.cs's
-// ReconcileAudioAvailabilityAsync as the reconciliation. Kept here unchanged so that no line of the first commit
-// is lost.
+// ReconcileAudioAvailabilityAsync as the reconciliation. Kept here so that no line of the first commit is lost,
+// unchanged but for JoinAsync, which reads its initial mute flags as the built one does.
 namespace Cydario.Core.Media;
 
 public sealed partial class VoiceSession
@@ -129,6 +129,7 @@ public async Task<IReadOnlyDictionary<int, AudioListener[]>> GetAudioListenersAs
             await DisposeAsync();
             _disposed = false;
         }
+        SetLocalMute(initiallyMuted ?? _muted, initiallyDeafened);
         var response = await _server.MutateAsync("voice.join",
             new { channel = channelId, forceTokyo, caps = new { apps = ScreenApplicationCatalog.GetVisibleApplications().Select(app => new { id = app.Id, name = app.Name, icon = app.IconBase64 }), enhancedScreenAudio = true, accessibleVideoSurface = true } }, cancellationToken);
         _nodeProtocol = string.Equals(Json.Str(response?["clientProtocol"]), Transport.Protocol.nodeChannel, StringComparison.Ordinal);
