@@ -3,7 +3,7 @@
  * threads, keeps a selection of at most five destinations and sends the batch through
  * messages.send with forwardMessageId; the small classes hold the per-row, per-chip and
  * per-attempt state its WPF handlers need. Moved here from MainWindow.NotificationScopes.cs, whose other classes
- * stay out of the build.
+ * are built from that file.
  */
 #pragma warning disable CS1591, CS8600, CS8602, CS8603, CS8604, CS8625
 namespace Cydario.Desktop

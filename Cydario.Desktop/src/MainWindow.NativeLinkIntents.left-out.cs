@@ -1,5 +1,5 @@
 // Left out of the build (see the README): copies of MainWindow members from MainWindow.NativeLinkIntents.cs
-// that another file builds. Kept here unchanged so that no line of the first commit is lost.
+// that another file builds. Kept here so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
 

@@ -1,5 +1,5 @@
 // Left out of the build (see the README): MainWindow members from MainWindow.Settings.cs that nothing calls and that
-// need more than small mends (names no file holds). Kept here unchanged so that no line of the first commit is lost.
+// need more than small mends (names no file holds). Kept here so that no line of the first commit is lost.
 
 namespace Cydario.Desktop;
 
