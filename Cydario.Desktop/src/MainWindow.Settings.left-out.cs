@@ -271,7 +271,7 @@ public partial class MainWindow
             // Choosing size, resolution or frame rate switches to advanced mode. For size, the new
             // height comes from PreferredHeight, using the current height, the source's long side
             // and the chosen ratio divided by 100.
-            AddControl(Tile(Localization.T("屏幕尺寸"), "", ratios, source.Ratio,
+            AddControl(Tile(Localization.T("屏幕尺寸"), "", ratios, ratios[1],
                 v => { advanced = true; height = UiKit.PreferredHeight(height, source.Long, v / 100d); RenderPicker(); }), true);
             AddControl(Tile(Localization.T("分辨率"), "P", UiKit.Resolutions, actual.Height,
                 v => { advanced = true; height = v; RenderPicker(); }), true);
